@@ -1,0 +1,14 @@
+using System.Threading.Tasks;
+
+namespace DeviceContracts
+{
+    public interface IDeviceInfoProvider
+    {
+        /// <summary>
+        /// Static field shared across the whole process, not tied to any implementing instance.
+        /// </summary>
+        public static aCqhRP9cWHEIqBeB2Jf.SharedConfig SharedInstance;
+        Task<string> GetDeviceIdAsync();
+        bool IsAvailable();
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using System.Runtime.CompilerServices;
+
+namespace DorlaTor.Converters
+{
+    /// <summary>
+    /// Builds a Point from two bound numbers, scaled by an optional double parameter; with values 3
+    /// and 4 and parameter 2 the result is (6, 8).
+    /// </summary>
+    public class CoordsToPointConverter
+    : IMultiValueConverter
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            double num = 0.0;
+            double num2 = 0.0;
+            double num3 = 1.0;
+            // A parameter given as a string from XAML is not a double and leaves the scale at 1.
+            if (parameter != null && parameter is double)
+            {
+                num3 = (double)parameter;
+            }
+            if (values.Length != 0)
+            {
+                // Missing or non-convertible values become 0; a string that does not parse as a
+                // number throws.
+                num = ((values[0] as IConvertible)?.ToDouble(CultureInfo.InvariantCulture) ?? 0.0);
+            }
+            if (values.Length > 1)
+            {
+                num2 = ((values[1] as IConvertible)?.ToDouble(CultureInfo.InvariantCulture) ?? 0.0);
+            }
+            return new Point(num * num3, num2 * num3);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

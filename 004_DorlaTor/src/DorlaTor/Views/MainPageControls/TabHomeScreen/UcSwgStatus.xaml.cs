@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using GalaSoft.MvvmLight.Messaging;
+using DorlaTor.Languages;
+
+namespace DorlaTor.Views.MainPageControls.TabHomeScreen
+{
+    public partial class UcSwgStatus : UserControl
+    {
+        public UcSwgStatus()
+        {
+            // Builds the visual tree defined in the paired XAML file.
+            InitializeComponent();
+        }
+    }
+}

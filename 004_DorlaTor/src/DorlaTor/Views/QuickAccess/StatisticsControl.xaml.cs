@@ -1,0 +1,19 @@
+using System.Windows.Controls;
+using DorlaTor.ViewModel;
+
+namespace DorlaTor.Views.QuickAccess
+{
+    /// <summary>
+    /// Interaction logic for StatisticsControl.xaml
+    /// </summary>
+    public partial class StatisticsControl : UserControl
+    {
+        /// <summary>
+        /// Sets no DataContext, so its bindings use the one inherited from its parent.
+        /// </summary>
+        public StatisticsControl()
+        {
+            InitializeComponent();
+        }
+    }
+}

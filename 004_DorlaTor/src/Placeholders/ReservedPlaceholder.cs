@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+
+namespace Placeholders
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class ReservedPlaceholder
+    {
+    }
+}

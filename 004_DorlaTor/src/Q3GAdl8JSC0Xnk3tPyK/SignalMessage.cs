@@ -1,0 +1,11 @@
+namespace Q3GAdl8JSC0Xnk3tPyK
+{
+    using GalaSoft.MvvmLight.Messaging;
+
+    /// <summary>
+    /// Carries no data; receivers react to its type alone.
+    /// </summary>
+    internal class SignalMessage : MessageBase
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using DorlaTor.ViewModel;
+
+
+namespace wLFrpYM9cYrgU98p1ZC
+{
+    /// <summary>
+    /// Shared access to the taskbar icon view model and the running version.
+    /// </summary>
+    public interface IAppContext
+    {
+        ITaskbarIconVm TaskbarIconVm { get; }
+        System.Version CurrentAppVersion { get; }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using wOhQA4Uam670A0PaMub;
+
+namespace Accounts
+{
+    internal interface IRecordFetcher
+    {
+        /// <summary>
+        /// Returns a single Record despite the plural name; no retry or caching is shown.
+        /// </summary>
+        Task<Record> FetchRecordsAsync();
+    }
+}

@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
+using System.Threading.Tasks;
+using App.UpdateInfo;
+using Exceptions;
+using ShortcutReconciliation;
+
+namespace umX7XEIPT8BLSNXXLer
+{
+    public partial class gdTESVIXD3dRfanqBGi : IUpdateInfoSource
+    {
+        /// <summary>
+        /// Maps the call type this run was started with to its operation; an unknown value throws
+        /// instead of returning an error code.
+        /// </summary>
+        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
+        {
+            switch (productSettings.pUg1taBQyb().CallType)
+            {
+                case DorlaTor.Core.Updater.UpdaterCallType.Install:
+                    return await YFsHf2cFdy();
+                case DorlaTor.Core.Updater.UpdaterCallType.Uninstall:
+                    return await RollbackRebrandAsync();
+                case DorlaTor.Core.Updater.UpdaterCallType.HotfixInstaller:
+                    return await VxPHU7endr();
+                case DorlaTor.Core.Updater.UpdaterCallType.ConfigData:
+                    return await RestoreDowngradeAsync();
+                case DorlaTor.Core.Updater.UpdaterCallType.ChangeBrowserSettings:
+                    return await DvgH5IWMJ3();
+                case DorlaTor.Core.Updater.UpdaterCallType.CleanInstall:
+                    return await BackupDowngradeData();
+                case DorlaTor.Core.Updater.UpdaterCallType.Rebrand:
+                    return await RestoreDowngradeData();
+                default:
+                    throw new Exception($"Invalid updater call type: {productSettings.pUg1taBQyb().CallType}");
+            }
+        }
+
+        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> RestoreExportedConfigurationAsync()
+        {
+            var marker = DorlaTor.Core.Updater.DowngradeState.Read(B7QHVOQAId());
+
+            // A marker whose target version does not match the release being installed is treated
+            // as stale: it is cleared and reported as success rather than restored.
+            if (!AreVersionsCompatible(marker?.TargetVersion, productSettings.pUg1taBQyb().NewVersion))
+            {
+                log.Warn($"Downgrade marker target '{marker?.TargetVersion}' does not match the installed " +
+                    $"release '{productSettings.pUg1taBQyb().NewVersion}'; skipping restore of a stale/unrelated marker");
+
+                // Recorded as a success with no referenced files, so a stale marker never reports
+                // a failed downgrade.
+                lb7HcxptxS(true, null, null);
+                YwkHtAlbr5(null);
+                bootHooks.Remove(B7QHVOQAId());
+                await stateStore.xva1u3rSn1();
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+            }
+
+            // Declared outside the try so both catch blocks can pass whatever export was read,
+            // possibly null, to validation.
+            string exportJson = null;
+
+            try
+            {
+                exportJson = v9iHkLJ3oG();
+
+                log.Info("Downgrade: restoring configuration");
+
+                IReadOnlyList<string> referenced = GetBackupRestorer().lIk1pMgrrI(exportJson);
+                lb7HcxptxS(true, null, referenced);
+
+                // The state store is updated before the export is handed on and the boot hook
+                // removed, so a crash in between leaves the hook able to run the restore again.
+                await stateStore.xva1u3rSn1();
+                YwkHtAlbr5(exportJson);
+                bootHooks.Remove(B7QHVOQAId());
+
+                log.Info("Downgrade completed");
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+            }
+            catch (Errors.DowngradeExportException formatException)
+            {
+                log.Error(formatException, "Downgrade restore refused: incompatible export format");
+                lb7HcxptxS(false, "format", null);
+                await ValidateExportAsync(exportJson);
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+            }
+            catch (Exception exception)
+            {
+                log.Error(exception, "Downgrade restore failed after install");
+                lb7HcxptxS(false, "install", null);
+                await ValidateExportAsync(exportJson);
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+            }
+        }
+
+        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> CompleteRebrandingInstallAsync(DorlaTor.Core.Updater.DowngradeState marker)
+        {
+            try
+            {
+                // A partial registry carry-over is logged but does not stop the rebranding.
+                if (!eventLog.GfSFp82sL7("SOFTWARE\\Zenrora", DorlaTor.Core.DorlaTorProcess.AppKeyName))
+                {
+                    log.Error("Rebranding install: registry carry-over from 'SOFTWARE\\Zenrora' was incomplete; continuing");
+                }
+
+                await TRn10hiDL3();
+                await YAR1XsNJ57();
+
+                ShortcutReconciler.ReconcileInBackground(productSettings.pUg1taBQyb().InstallationDirectory);
+                installContext.DTU1iOlrpn();
+
+                // The relocated data roots come from the marker on both success and failure, so
+                // the saved result describes them either way.
+                SaveDowngradeResult(true, null, marker.DataRootsRelocated);
+                await stateStore.xva1u3rSn1();
+                YwkHtAlbr5(null);
+                bootHooks.Remove(B7QHVOQAId());
+
+                log.Info("Rebranding completed");
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+            }
+            catch (Exception exception)
+            {
+                log.Error(exception, "Rebranding install failed after file install");
+                SaveDowngradeResult(false, "install", marker.DataRootsRelocated);
+                // No export exists for a rebranding, so validation receives null.
+                await ValidateExportAsync(null);
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+            }
+        }
+
+        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> FailRebrandingTriggerAsync(string reason)
+        {
+            // Only the trigger state is cleared and stored with the reason; the legacy agent is
+            // not touched and the boot hook is left in place.
+            log.Error($"Rebranding trigger failed: {reason}; leaving the legacy agent untouched");
+            YwkHtAlbr5(null);
+            await stateStore.xva1u3rSn1($"Rebranding trigger failed: {reason}");
+            return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+        }
+
+        private async Task FinishWithExportAsync(string exportPath)
+        {
+            bootHooks.Remove(B7QHVOQAId());
+            await bRHHKQTJqe();
+            YwkHtAlbr5(exportPath);
+        }
+
+        private async Task InstallAsync(Func<Task> installDrivers)
+        {
+            log.Info("Starting install");
+
+            await installContext.JiI1C4XFbK(productSettings.pUg1taBQyb().Files);
+
+            try
+            {
+                await environment.AsE1eEbmjd();
+                await installDrivers();
+
+                if (!environment.fNM1BXLfAM())
+                {
+                    throw new ErrorCodeException("Failed to create the VpnHost service", huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any failure after the files were placed, including a missing VpnHost service,
+                // undoes the file install before the exception propagates.
+                await installContext.gp51qcpUiq();
+                // Rethrowing through ExceptionDispatchInfo keeps the original stack trace, and an
+                // ErrorCodeException thrown above reaches the caller with its InstallationFailed
+                // code intact.
+                ExceptionDispatchInfo.Capture(ex).Throw();
+            }
+
+            // Reached only when environment setup, drivers and service creation all succeeded.
+            await installContext.yVL1RAyqcs();
+        }
+    }
+}

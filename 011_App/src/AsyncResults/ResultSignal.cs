@@ -1,0 +1,33 @@
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using NK0lExL6rl2seDxW9hv;
+
+namespace AsyncResults
+{
+    /// <summary>
+    /// Turns a single native callback into an awaitable int.
+    /// </summary>
+    internal class ResultSignal : IIntCallback
+    {
+        private TaskCompletionSource<int> completionSource;
+
+        public ResultSignal()
+        {
+            completionSource = new TaskCompletionSource<int>();
+        }
+
+        /// <summary>
+        /// SetResult throws if called twice, so the callback must fire only once.
+        /// </summary>
+        public void SetResult2([In, MarshalAs(UnmanagedType.U4)] int result)
+        {
+            completionSource?.SetResult(result);
+        }
+
+        public async Task<int> WaitForResultAsync()
+        {
+            int result = await completionSource.Task;
+            return result;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using tNAkgX3LwiuNkjaWr7v3;
+
+namespace Callbacks
+{
+	/// <summary>
+	/// This is called with the details whenever the network changes.
+	/// </summary>
+	public interface INetworkChangeListener
+	{
+		void OnNetworkChanged(NetworkChangeArgs args);
+	}
+}

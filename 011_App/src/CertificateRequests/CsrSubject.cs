@@ -1,0 +1,46 @@
+using Newtonsoft.Json;
+
+namespace CertificateRequests
+{
+    /// <summary>
+    /// CSR subject fields; the JSON keys contain spaces and must match the payload exactly.
+    /// </summary>
+    public class CsrSubject
+    {
+
+        [JsonProperty("csr organization")]
+        public string Organization
+        {
+            get;
+            set;
+        }
+
+        [JsonProperty("csr country name")]
+        public string CountryName
+        {
+            get;
+            set;
+        }
+
+        [JsonProperty("csr locality")]
+        public string Locality
+        {
+            get;
+            set;
+        }
+
+        [JsonProperty("csr organizational unit")]
+        public string OrganizationalUnit
+        {
+            get;
+            set;
+        }
+
+        [JsonProperty("csr common name")]
+        public string CommonName
+        {
+            get;
+            set;
+        }
+    }
+}

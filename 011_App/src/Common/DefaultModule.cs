@@ -1,0 +1,11 @@
+using mMREh7olpUjY9B7oJxL;
+
+namespace Common
+{
+    /// <summary>
+    /// A plugin type with no members of its own; all of its behaviour comes from PluginBase.
+    /// </summary>
+    public class DefaultModule : PluginBase
+    {
+    }
+}

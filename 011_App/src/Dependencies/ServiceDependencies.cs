@@ -1,0 +1,40 @@
+namespace Dependencies
+{
+	using cD8JXXC5TE5aAxwaVle;
+	using DorlaTor.Core.SwgAlwaysOn;
+	using O2WFm2Ysuk2kj68lTsHW;
+
+	/// <summary>
+	/// Bundles the shared services that connection states obtain through their base class.
+	/// </summary>
+	public class ServiceDependencies
+	{
+		private readonly UserConfigManager userConfig;
+
+		private readonly AppPathProvider appPaths;
+
+		private readonly EventLog eventReporter;
+
+		public ServiceDependencies(UserConfigManager context, AppPathProvider serviceConfig, EventLog reportingSystem)
+		{
+			userConfig = context;
+			appPaths = serviceConfig;
+			eventReporter = reportingSystem;
+		}
+
+		public UserConfigManager GetUserConfig()
+		{
+			return userConfig;
+		}
+
+		public AppPathProvider GetAppPaths()
+		{
+			return appPaths;
+		}
+
+		public EventLog GetEventReporter()
+		{
+			return eventReporter;
+		}
+	}
+}

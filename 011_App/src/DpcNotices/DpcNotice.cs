@@ -1,0 +1,20 @@
+using DorlaTor.Service.DPCService.consts;
+
+namespace DpcNotices
+{
+    public class DpcNotice
+    {
+        public DPCComplianceStatus ComplianceStatus { get; set; }
+
+        public string Title { get; set; }
+
+        public string Message { get; set; }
+
+        public DpcNotice()
+        {
+            // Starting both strings empty means a notice built without them never holds null text.
+            Title = string.Empty;
+            Message = string.Empty;
+        }
+    }
+}

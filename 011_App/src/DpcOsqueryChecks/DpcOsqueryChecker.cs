@@ -1,0 +1,319 @@
+using hOWrkDn5hadDYPDaTCC;
+using OsqueryExecution;
+using Newtonsoft.Json.Linq;
+using NLog;
+using DorlaTor.Core.EventReporter;
+using DorlaTor.Core.Misc;
+using DorlaTor.Core.Osquery;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace DpcOsqueryChecks
+{
+    public class DpcOsqueryChecker
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static DpcData dpcData;
+        private readonly kZMPKrnc9YHr4pHkJO8 eventReporter;
+
+        public DpcOsqueryChecker(kZMPKrnc9YHr4pHkJO8 eventReporter)
+        {
+            this.eventReporter = eventReporter;
+        }
+
+        /// <summary>
+        /// Runs every query whose environment is osquery, reports each query's timing and the total
+        /// timing, and returns the compliance result. Queries for other environments never reach
+        /// the result.
+        /// </summary>
+        public DpcResult RunPostureCheck(string queryJson)
+        {
+            dpcData = JsonHelper.DeserializeAndVerify<DpcData>(queryJson);
+            List<List<string>> list = new List<List<string>>();
+            for (int i = 0; i < dpcData.Bundles.Length; i++)
+            {
+                DpcQuery[] queries = dpcData.Bundles[i].Queries;
+                foreach (DpcQuery dpcQuery in queries)
+                {
+                    // BundleIndex has to be set before the filtering below. Results are later
+                    // grouped by it and mapped back to dpcData.Bundles by that position.
+                    dpcQuery.BundleIndex = i;
+                }
+            }
+            List<DpcQuery> list2 = (from x in dpcData.Bundles.SelectMany((DpcBundle x) => x.Queries)
+                                    where x.ExecEnvironment.Equals("osquery", StringComparison.InvariantCultureIgnoreCase)
+                                    select x).ToList();
+
+            List<string> postureCheckTypes = dpcData.Bundles.Select((DpcBundle bundle) => bundle.Type).Distinct().ToList();
+
+            Stopwatch totalQueryStopwatch = Stopwatch.StartNew();
+            for (int j = 0; j < list2.Count; j++)
+            {
+                string query = list2[j].Query;
+                string postureCheckType = postureCheckTypes[list2[j].BundleIndex];
+                string deviceJson = LoadDevicesJson();
+                string postureCheckLabel = GetPostureLabel(deviceJson, postureCheckType);
+
+                logger.Debug("Calling RunCustomQuery : " + query + ", posture check type: " + postureCheckType);
+                Stopwatch osQueryStopwatch = Stopwatch.StartNew();
+                List<string> list3 = RunCustomQuery(query);
+                osQueryStopwatch.Stop();
+                double executionDuration = osQueryStopwatch.Elapsed.TotalMilliseconds;
+                list.Add(list3);
+
+                // This flag only feeds the event. Compliance is decided later by
+                // ProcessQueryResult.
+                bool succeeded = list3?.Any() ?? false;
+                string resultJson = string.Join(", ", list3 ?? new List<string>());
+                eventReporter.iTqnJY5p8O(ReportingEvent.BuildDpcOsquery(postureCheckLabel, query, succeeded, resultJson, executionDuration));
+            }
+            // list and list2 are filled in the same order, so index k pairs each query with its
+            // own output.
+            for (int k = 0; k < list2.Count; k++)
+            {
+                list2[k] = ProcessQueryResult(list2[k], list[k]);
+            }
+            // The total time covers result comparison as well as the query runs.
+            totalQueryStopwatch.Stop();
+
+            double totalExecutionDuration = totalQueryStopwatch.Elapsed.TotalMilliseconds;
+
+            DpcResult dpcResult = BuildResult(list2);
+            if (dpcResult == null)
+            {
+                eventReporter.iTqnJY5p8O(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, compliant: false, "Could not be executed"));
+            }
+            else
+            {
+                bool totalResult = dpcResult.TotalResult;
+                string hostStatus = (totalResult ? "Compliant" : "Not Compliant");
+                eventReporter.iTqnJY5p8O(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, totalResult, hostStatus));
+            }
+            return dpcResult;
+        }
+
+        /// <summary>
+        /// Returns dpc.form.ruleTypes[filterKey].label. Falls back to filterKey if that entry or
+        /// label is missing, if an outer key is absent (the exception is caught), or if the JSON
+        /// cannot be parsed.
+        /// </summary>
+        public string GetPostureLabel(string deviceJson, string filterKey)
+        {
+            try
+            {
+                JObject jObject = JObject.Parse(deviceJson);
+                return jObject["dpc"]["form"]["ruleTypes"][filterKey]?["label"]?.ToString() ?? filterKey;
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "An unexpected error occurred while processing type '" + filterKey + "'.");
+                return filterKey;
+            }
+        }
+
+        /// <summary>
+        /// Reads the embedded resource again on every call. If it is not embedded, this logs the
+        /// problem and throws FileNotFoundException.
+        /// </summary>
+        private string LoadDevicesJson()
+        {
+            string text = "DorlaTor.Service.devices.json";
+            try
+            {
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(text))
+                {
+                    if (stream == null)
+                    {
+                        logger.Error("Resource not found: " + text);
+                        throw new FileNotFoundException("Resource not found: " + text);
+                    }
+
+                    using (StreamReader streamReader = new StreamReader(stream))
+                    {
+                        return streamReader.ReadToEnd();
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "Error decoding resource at " + text);
+                // Rethrowing keeps the original stack trace, so a missing resource aborts the
+                // whole posture check.
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds Failed as the list of expected values that no output row matched.
+        /// </summary>
+        private DpcQuery ProcessQueryResult(DpcQuery Query, List<string> results)
+        {
+            logger.Debug("Running ProcessQueryResult: " + Query.Query);
+            if (results != null)
+            {
+                foreach (string result in results)
+                {
+                    logger.Debug("Results : " + result);
+                }
+            }
+            Query.Failed = new List<string>();
+            // When there are no expected values, null or empty output is still recorded as one
+            // failure entry, an empty string.
+            if (Query.Expected.Results.Length == 0 && (results == null || !results.Any()))
+            {
+                Query.Failed.Add("");
+            }
+            for (int j = 0; j < Query.Expected.Results.Length; j++)
+            {
+                DpcExpectedResult expectedResult = Query.Expected.Results[j];
+                bool flag = false;
+                // In SameResByIndex mode the expected value at index j needs at least j+1 output
+                // rows. For example, with 2 rows the third expected value fails. Past that count
+                // check, matching still scans every row.
+                if (results == null || (Query.CompareMode == CompareMode.SameResByIndex && results?.Count <= j))
+                {
+                    flag = false;
+                }
+                else if (expectedResult.Operator == DorlaTor.Equals && results.Any((string x) => x == expectedResult.Value))
+                {
+                    flag = true;
+                }
+                else if (expectedResult.Operator == DorlaTor.Contains && results.Any((string x) => x.Contains(expectedResult.Value)))
+                {
+                    flag = true;
+                }
+                if (!flag)
+                {
+                    Query.Failed.Add(expectedResult.Value);
+                }
+            }
+            return Query;
+        }
+
+        /// <summary>
+        /// Sets each bundle's Succeed from its queries. Data is filled only when some bundle
+        /// failed, and then it lists just the failed bundles.
+        /// </summary>
+        private DpcResult BuildResult(List<DpcQuery> queries)
+        {
+            DpcResult dpcResult = new DpcResult();
+            dpcResult.ProfileId = dpcData.ProfileId;
+            List<IGrouping<int, DpcQuery>> list = queries.GroupBy((DpcQuery x) => x.BundleIndex).ToList();
+            for (int i = 0; i < list.Count; i++)
+            {
+                // An "any_or" bundle passes if at least one of its queries succeeded. Any other
+                // mode string, compared case-sensitively, requires every query to succeed.
+                if (dpcData.Bundles[list[i].Key].CompareMode == "any_or" && (from query in list[i].ToList()
+                                                                            where query.Succeed == true
+                                                                            select query).Any())
+                {
+                    dpcData.Bundles[list[i].Key].Succeed = true;
+                }
+                else
+                {
+                    dpcData.Bundles[list[i].Key].Succeed = list[i].ToList().TrueForAll((DpcQuery x) => x.Succeed);
+                }
+            }
+            // This covers all bundles, including any without osquery queries, whose Succeed was
+            // not set above.
+            dpcResult.TotalResult = dpcData.Bundles.ToList().TrueForAll((DpcBundle x) => x.Succeed);
+            if (!dpcResult.TotalResult)
+            {
+                for (int j = 0; j < dpcData.Bundles.Length; j++)
+                {
+                    // Numbering bundles by array position matches the BundleIndex given to queries
+                    // at the start, so failed bundles can find their queries.
+                    dpcData.Bundles[j].BundleIndex = j;
+                }
+                List<DpcBundle> failedBundles = dpcData.Bundles.Where((DpcBundle x) => !x.Succeed).ToList();
+                dpcResult.Data = new DpcResultDataBundles();
+                dpcResult.Data.Bundles = new DpcResultBundle[failedBundles.Count];
+                for (int i = 0; i < failedBundles.Count; i++)
+                {
+                    DpcResultBundle dpcResultBundle = new DpcResultBundle();
+                    dpcResultBundle.Type = failedBundles[i].Type;
+                    // Only the queries of this bundle that did not succeed are reported.
+                    List<DpcQuery> list3 = queries.Where((DpcQuery x) => x.BundleIndex == failedBundles[i].BundleIndex && !x.Succeed).ToList();
+                    dpcResultBundle.Queries = new DpcResultQuery[list3.Count];
+                    for (int j = 0; j < list3.Count; j++)
+                    {
+                        dpcResultBundle.Queries[j] = new DpcResultQuery
+                        {
+                            Id = list3[j].Id,
+                            Result = list3[j].Succeed
+                        };
+                        if (!dpcResultBundle.Queries[j].Result)
+                        {
+                            dpcResultBundle.Queries[j].Payload = new DpcResultQueryPayload
+                            {
+                                Failed = list3[j].Failed.ToArray()
+                            };
+                            dpcResultBundle.Queries[j].ErrorDescription = list3[j].Description;
+                        }
+                    }
+                    dpcResult.Data.Bundles[i] = dpcResultBundle;
+                }
+            }
+            return dpcResult;
+        }
+
+        /// <summary>
+        /// First polls wscsvc in roughly 1 s waits until the timeout budget is used, then retries
+        /// the test query under the same budget until a row with visible text comes back. Each
+        /// attempt counts 1000 ms whatever it really took, so real elapsed time can exceed the
+        /// timeout.
+        /// </summary>
+        private void WaitForWscAvailability(int timeout, string query)
+        {
+            bool flag = false;
+            int j = 0;
+            for (int i = 0; j < timeout && !flag; i++)
+            {
+                flag = ServiceHelper.WaitServiceRunning("wscsvc", 1000);
+                logger.Info($"DPC: Waiting for WSC service to start, attempt = {i}, result = {flag}");
+                j += 1000;
+            }
+            if (flag)
+            {
+                logger.Info("DPC: WSC service runs, waiting performing custom test query");
+                bool flag2 = false;
+                OsqueryRunner osqueryRunner = new OsqueryRunner(eventReporter);
+                int num = 0;
+                for (int k = 0; num < timeout && !flag2; k++)
+                {
+                    List<string> list = osqueryRunner.ExecuteQuery(query);
+                    // Rows that are empty or whitespace-only do not count as data.
+                    flag2 = list?.Count > 0 && list.Any((string s) => !string.IsNullOrEmpty(s) && !string.IsNullOrWhiteSpace(s));
+                    logger.Info($"DPC: WSC Test query succeeded = {flag2}, attempt = {k}");
+                    logger.Info("DPC: test query output: " + string.Join(",", list ?? new List<string>()));
+                    num += 1000;
+                }
+            }
+            else
+            {
+                logger.Warn("DPC: Failed waiting for WSC service to start");
+            }
+        }
+
+        public List<string> RunCustomQuery(string query)
+        {
+            OsqueryRunner osqueryRunner = new OsqueryRunner(eventReporter);
+            if (osqueryRunner.IsWscQuery(query))
+            {
+                logger.Info("DPC: detected WSC query, checking availability of WSC data provider. Query: " + query);
+                // With 240000 this allows up to 240 service checks and then up to 240 test
+                // queries. The real query runs afterwards even if the waiting failed.
+                WaitForWscAvailability(240000, query);
+            }
+            else
+            {
+                logger.Info("DPC: non-wsc query: " + query);
+            }
+            return osqueryRunner.ExecuteQuery(query);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+
+namespace Environment.Updates;
+
+public interface IEnvironmentUpdater
+{
+    /// <summary>
+    /// The update is awaited, while its status is read separately as a string.
+    /// </summary>
+    Task UpdateEnvironment(string environment);
+
+    string GetUpdateStatus();
+}

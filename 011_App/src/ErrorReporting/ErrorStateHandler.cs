@@ -1,0 +1,26 @@
+using bd7bu8UX1LZmJVyDEWx;
+using iQSlttU3sva0I1Ur6mp;
+using Newtonsoft.Json.Linq;
+using OBtMCeBlAbGXMBZNGUL;
+using DorlaTor.Core.EventReporter;
+using sdpv2.api.model.events;
+using System;
+
+namespace ErrorReporting
+{
+    public class ErrorStateHandler : D13InUU9mY0q3S05p2N
+    {
+        public ErrorStateHandler(WeChpEUUrOHM01ofXWZ owner, Action callback) : base(owner, callback)
+        {
+        }
+
+        public override void HandleErrorState(JObject data = null)
+        {
+            EventReporter reporter = gdyUqQkDku().KaGUFwwPlo();
+            // Missing error_type or error_description fields are replaced with fixed placeholder
+            // texts, so the reported event never carries null for either.
+            ErrorStateData errorState = ((JToken)data).ToObject<ErrorStateData>();
+            reporter.iTqnJY5p8O(ReportingEvent.BuildSdpv2ErrorEvent(errorState.error_type ?? "General Error Type", errorState.error_description ?? "Missing error description"));
+        }
+    }
+}

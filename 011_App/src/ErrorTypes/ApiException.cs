@@ -1,0 +1,15 @@
+using pCoA2iDvyWZxqSjfoiE;
+
+namespace ErrorTypes
+{
+	/// <summary>
+	/// Passes an optional guid, which defaults to null, to the base exception.
+	/// </summary>
+	public class ApiException : ApiExceptionBase
+	{
+		public ApiException(string guid = null)
+			: base(guid)
+		{
+		}
+	}
+}

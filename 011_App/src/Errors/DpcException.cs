@@ -1,0 +1,22 @@
+using System;
+
+namespace Errors
+{
+    /// <summary>
+    /// Exception that also carries a detail text, read and written through GetDetail and SetDetail.
+    /// </summary>
+    public class DpcException : Exception
+    {
+        private string? detail;
+
+        public string GetDetail()
+        {
+            return detail;
+        }
+
+        public void SetDetail(string value)
+        {
+            detail = value;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+#pragma warning disable MD002
+namespace Errors2
+{
+    public class SdpException : ConnectionErrors.ConnectionFailedException
+    {
+        /// <summary>
+        /// Thrown by the BI parser when an envelope or statistics message is unusable.
+        /// </summary>
+        public SdpException(string message = null) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Errors3
+{
+    /// <summary>
+    /// Carries only a message and wraps no inner exception.
+    /// </summary>
+    internal class RecoveryException : Exception
+    {
+        public RecoveryException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,353 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using NLog;
+using Newtonsoft.Json;
+using hMpyR8ykEGyea7MjO1W;
+using YeB0uPhlWMudiueY0xu;
+using BoLQVu8I2Uv3Kx2ncmR;
+using fArIVo8hSQOL3g8HB0U;
+using xaelINRNW7lf0aUxlB1;
+using DorlaTor.Core.Extensions;
+using DorlaTor.Core;
+using Logging;
+using wvRnnh8FlvB5Ox17Nqo;
+using IFQC168vt5LFFZpJ0aG;
+using bJlUZPHbZlPBitH2oWX;
+using Requests;
+using d9hbvDJ2bm7ETjd1kY0;
+using d3knLNRJJMZUec0Fb0a;
+using nQXkfOo2ag7eL5ETcQD;
+using dpeSunDPA1SKK84CCwD;
+using yEhx0b8uPkXgNsnUeJW;
+using Ym1jegJdCX64igAQBL8;
+using IpRouteManagement;
+using zqo6p3Ib1gBO3oq0Ddn;
+
+namespace Firefly
+{
+    /// <summary>
+    /// Hosts the native library. It builds the library's JSON settings, routes the cloud and update
+    /// hosts, registers itself as the event callback and relays events to reporting.
+    /// </summary>
+    internal class FireflyModule : ModuleBase<ModuleSettings>, IFireflyHost
+    {
+        private static readonly NLog.Logger Log;
+
+        private static readonly string ComClassName;
+
+        private static readonly string LibraryFileName;
+
+        private static readonly string LibraryPath;
+
+        private static readonly string LibraryFolder;
+
+        private static readonly string CloudHost;
+
+        private static readonly string CloudUrl;
+
+        private static readonly string AvUpdateUrl;
+
+        private readonly string logLevel;
+
+        private readonly IpRouteManagerService ipRouteManager;
+
+        private List<System.Net.IPAddress> routedAddresses;
+
+        private ManagerHandle managerHandle;
+
+        /// <summary>
+        /// This payload carries only the library location; tenant id, rules and settings go in the
+        /// request envelopes.
+        /// </summary>
+        protected override string BuildConfigJson()
+        {
+            return JsonConvert.SerializeObject(new ConfigRequest
+            {
+                u2QJZJ2EjU = new LibraryInfo
+                {
+                    EVYH6grUBP = LibraryPath
+                }
+            }, Formatting.Indented);
+        }
+
+        protected virtual FireflyConfig BuildFireflyConfig(string rules)
+        {
+            return new FireflyConfig
+            {
+                clhJFuxT2k = new LogSettings
+                {
+                    Level = logLevel,
+                    DirectoryPath = DorlaTorProcess.GetFireflyLogsDirectory()
+                },
+                FhyJ1X9KyX = new WorkingSettings
+                {
+                    QRJRvgRBUY = DorlaTorProcess.GetFireflyWorkDirectory(),
+                    pooRdAKivc = LibraryFolder
+                }
+            };
+        }
+
+        /// <summary>
+        /// The rules string is parsed into an object so it nests as JSON in the payload rather than
+        /// as an escaped string. Rules that are not valid JSON throw from Newtonsoft here.
+        /// </summary>
+        protected virtual TenantRequest BuildTenantRequest(string id, string tenantId, string rules)
+        {
+            return new TenantRequest
+            {
+                TenantId = tenantId,
+                Rules = JsonConvert.DeserializeAnonymousType<object>(rules, null),
+                FireflyConfiguration = BuildFireflyConfig(rules)
+            };
+        }
+
+        /// <summary>
+        /// Builds the same tenant payload as SerializeUpdate and differs only in the envelope type
+        /// around it.
+        /// </summary>
+        protected override string SerializeEnvelope(string id, string tenantId, string rules)
+        {
+            return JsonConvert.SerializeObject(new RequestEnvelope
+            {
+                R7socq91fZ = BuildTenantRequest(id, tenantId, rules)
+            }, Formatting.Indented);
+        }
+
+        /// <summary>
+        /// Builds the same tenant payload as SerializeEnvelope, wrapped in the update envelope.
+        /// </summary>
+        protected override string SerializeUpdate(string id, string tenantId, string rules)
+        {
+            return JsonConvert.SerializeObject(new UpdateEnvelope
+            {
+                R7socq91fZ = BuildTenantRequest(id, tenantId, rules)
+            }, Formatting.Indented);
+        }
+
+        protected IEnumerable<string> GetCloudUrls()
+        {
+            return new List<string>
+            {
+                AvUpdateUrl
+            };
+        }
+
+        protected IEnumerable<string> GetAvUpdateUrls()
+        {
+            return new List<string>
+            {
+                CloudUrl
+            };
+        }
+
+        /// <summary>
+        /// Collects hosts from both URL lists. A URL that cannot be parsed is logged and skipped,
+        /// so it never fails the whole set. Duplicate hosts are removed ignoring case, so
+        /// "A.example" and "a.example" yield one entry.
+        /// </summary>
+        protected IEnumerable<string> GetRouteHosts(string rules)
+        {
+            List<string> urls = new List<string>();
+            List<string> hosts = new List<string>();
+            urls.AddRange(GetCloudUrls());
+            urls.AddRange(GetAvUpdateUrls());
+            foreach (string url in urls)
+            {
+                try
+                {
+                    string host = new Uri(url).Host;
+                    hosts.Add(host);
+                }
+                catch (UriFormatException exception)
+                {
+                    Log.Error((string)$"{MJkfjMfr0Yr()}: Invalid URL '{url}' - {exception.Message}");
+                }
+            }
+            return hosts.Distinct(StringComparer.OrdinalIgnoreCase);
+        }
+
+        protected void AddStaticRoutes(string rules)
+        {
+            foreach (string host in GetRouteHosts(rules))
+            {
+                // routedAddresses is passed by ref, so every resolve call works on the one shared
+                // list held by the module.
+                ipRouteManager.ResolveSwgAddresses(host, ref routedAddresses);
+            }
+        }
+
+        /// <summary>
+        /// A failure to add static routes is only logged; base route configuration still runs and
+        /// decides the result.
+        /// </summary>
+        public override bool ConfigureRoutes(string id, string tenantId, string rules)
+        {
+            try
+            {
+                AddStaticRoutes(rules);
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to add static routes because of exception");
+            }
+            return base.ConfigureRoutes(id, tenantId, rules);
+        }
+
+        /// <summary>
+        /// Returns true whatever the route table call does, unless that call throws.
+        /// </summary>
+        public override bool ClearRoutes(string id)
+        {
+            RouteTable.wKwfjfxUAfB(id);
+            return true;
+        }
+
+        /// <summary>
+        /// Called from the native library. The event is parsed first, so malformed JSON turns into
+        /// a COMException with the parse HRESULT for the caller and is never logged or reported.
+        /// </summary>
+        public void ReceiveEvent([In][MarshalAs(UnmanagedType.LPStr)] string eventJson)
+        {
+            try
+            {
+                JsonConvert.DeserializeAnonymousType<object>(eventJson, null);
+            }
+            catch
+            {
+                throw new COMException("Parsing failed", HResultMapper.EPNSaVJ0Bb());
+            }
+            Log.Info(MJkfjMfr0Yr() + ": Event received: " + eventJson);
+            oPZh5Fcfat.uEUftK9eg5e(DorlaTor.Core.EventReporter.ReportingEvent.BuildFireflyEvent(eventJson));
+        }
+
+        /// <summary>
+        /// Each registration runs in its own try, so a failure for one manager type still lets the
+        /// other register.
+        /// </summary>
+        private void RegisterCallbacks(FireflyModuleRef fireflyModule)
+        {
+            try
+            {
+                WithManager<IEventManager>(fireflyModule, RegisterEvents);
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to register events callback");
+            }
+            try
+            {
+                WithManager<IUiEventManager>(fireflyModule, RegisterUiEvents);
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to register UI events callback");
+            }
+        }
+
+        /// <summary>
+        /// Unregisters both managers independently; errors are logged and not rethrown, so teardown
+        /// continues.
+        /// </summary>
+        private void UnregisterCallbacks(FireflyModuleRef fireflyModule)
+        {
+            ArgumentNullException.ThrowIfNull(fireflyModule, "fireflyModule");
+            try
+            {
+                WithManager<IEventManager>(fireflyModule, manager => manager.KtKfjFQqm0o());
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to unregister from events");
+            }
+            try
+            {
+                WithManager<IUiEventManager>(fireflyModule, manager => manager.KtKfjFQqm0o());
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to unregister from UI events");
+            }
+        }
+
+        /// <summary>
+        /// A COMException here means the module does not expose that manager interface; it is
+        /// logged as a warning and rethrown so the caller's catch handles it.
+        /// </summary>
+        private TManager QueryManager<TManager>(FireflyModuleRef fireflyModule) where TManager : IEventManager
+        {
+            ArgumentNullException.ThrowIfNull(fireflyModule, "fireflyModule");
+            try
+            {
+                return COMHelper.QueryInterface<TManager>(fireflyModule);
+            }
+            catch (COMException comException)
+            {
+                Log.Warn((Exception)comException, (string)$"{MJkfjMfr0Yr()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                throw;
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Unexpected exception in COMHelper.QueryInterface");
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Looks up the manager and runs the action on it. Any failure is logged with the manager
+        /// type and then rethrown.
+        /// </summary>
+        private void WithManager<TManager>(FireflyModuleRef fireflyModule, Action<TManager> parameterAction) where TManager : IEventManager
+        {
+            ArgumentNullException.ThrowIfNull(fireflyModule, "fireflyModule");
+            ArgumentNullException.ThrowIfNull(parameterAction, "parameterAction");
+            TManager manager = QueryManager<TManager>(fireflyModule);
+            try
+            {
+                parameterAction(manager);
+            }
+            catch (COMException comException)
+            {
+                Log.Error((Exception)comException, (string)$"{MJkfjMfr0Yr()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                throw;
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to perform action with type " + typeof(TManager).Name);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// The library path and folder both derive from the same library folder, so the DLL is
+        /// always expected inside the folder given as the working library folder.
+        /// </summary>
+        static FireflyModule()
+        {
+            Log = LogManager.GetCurrentClassLogger();
+            ComClassName = ComConstants.GoVR1cxmf3;
+            LibraryFileName = "firefly.dll";
+            LibraryPath = Path.Combine(DorlaTorProcess.GetFireflyLibraryFolder(), LibraryFileName);
+            // Combining a single element gives back the folder path unchanged.
+            LibraryFolder = Path.Combine(new string[1] { DorlaTorProcess.GetFireflyLibraryFolder() });
+            CloudHost = "cp-external.example";
+            CloudUrl = "http://" + CloudHost;
+            AvUpdateUrl = "http://upgrade.bitdefender.com/av64bit";
+        }
+
+        private void RegisterEvents(IEventManager manager)
+        {
+            // The module itself is the event callback, so its ReceiveEvent is what the library
+            // calls.
+            manager.D9hfjcbJouQ(this);
+        }
+
+        private void RegisterUiEvents(IUiEventManager manager)
+        {
+            // UI events get the manager handle rather than this module.
+            manager.D9hfjcbJouQ(managerHandle);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+
+namespace FireflyConfig
+{
+    /// <summary>
+    /// Tenant settings. The keys use spaces or an underscore exactly as written.
+    /// </summary>
+    public class FireflySettings
+    {
+        private string _tenantId;
+        private object _rules;
+        private FireflyModels.FfConfigurationModel _ffConfiguration;
+        [JsonProperty("tenant id")]
+        public string TenantId { get => _tenantId; set => _tenantId = value; }
+        [JsonProperty("rules")]
+        public object Rules { get => _rules; set => _rules = value; }
+        [JsonProperty("ff_configuration")]
+        public FireflyModels.FfConfigurationModel FfConfiguration { get => _ffConfiguration; set => _ffConfiguration = value; }
+    }
+}

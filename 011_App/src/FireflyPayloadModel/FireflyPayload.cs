@@ -1,0 +1,17 @@
+using FireflyDataModel;
+namespace FireflyPayloadModel
+{
+    /// <summary>
+    /// Top-level wrapper that puts the data under the JSON key "firefly" for the apply request.
+    /// </summary>
+    public class FireflyPayload
+    {
+        private FireflyData firefly;
+        [Newtonsoft.Json.JsonProperty("firefly")]
+        public FireflyData Firefly
+        {
+            get => firefly;
+            set => firefly = value;
+        }
+    }
+}

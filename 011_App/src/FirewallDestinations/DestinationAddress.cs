@@ -1,0 +1,11 @@
+namespace FirewallDestinations;
+
+public class DestinationAddress
+{
+	public Networking2.IpSubnet Cidr { get; set; }
+
+	/// <summary>
+	/// A null Cidr stands for the "any" destination.
+	/// </summary>
+	public bool IsAny => Cidr == null;
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NLog;
+using mdM2ZeXrBxSySelPLwM;
+using Networking2;
+using FirewallPorts;
+using FirewallDestinations;
+
+namespace FirewallRuleParsing;
+
+internal static class FirewallRuleParser
+{
+	private static readonly Logger Log;
+
+	/// <summary>
+	/// These ports may not appear in any rule range, because a rule covering one of them is
+	/// rejected whole.
+	/// </summary>
+	private static readonly HashSet<int> ProtectedPorts;
+
+	internal static bool IsProtectedPort(int port)
+	{
+		return ProtectedPorts.Contains(port);
+	}
+
+	/// <summary>
+	/// Rules that are null, unsupported or invalid are dropped one at a time, and the others are
+	/// kept. The result runs from highest priority to lowest. OrderByDescending is stable, so rules
+	/// with equal priority keep their input order.
+	/// </summary>
+	public static IReadOnlyList<FirewallRules.FirewallRule> ParseRules(IReadOnlyList<FirewallModels.FirewallRule>? rules)
+	{
+		if (rules == null || rules.Count == 0)
+		{
+			return Array.Empty<FirewallRules.FirewallRule>();
+		}
+		List<FirewallRules.FirewallRule> list = new List<FirewallRules.FirewallRule>();
+		foreach (FirewallModels.FirewallRule? item in rules)
+		{
+			if (item != null && IsSupportedAction(item.Action) && TryBuildRule(item, out var rule))
+			{
+				list.Add(rule);
+			}
+		}
+		return list.OrderByDescending((FirewallRules.FirewallRule r) => r.Priority).ToList();
+	}
+
+	private static bool IsSupportedAction(string action)
+	{
+		if (!string.Equals(action, "drop", StringComparison.OrdinalIgnoreCase))
+		{
+			return string.Equals(action, "allow", StringComparison.OrdinalIgnoreCase);
+		}
+		return true;
+	}
+
+	private static bool TryBuildRule(FirewallModels.FirewallRule source, out FirewallRules.FirewallRule? rule)
+	{
+		rule = null;
+		bool flag = string.Equals(source.Protocol, "tcp", StringComparison.OrdinalIgnoreCase);
+		bool flag2 = string.Equals(source.Protocol, "udp", StringComparison.OrdinalIgnoreCase);
+		// A missing priority becomes 1. The name is built from priority and protocol, so two rules
+		// can share a name.
+		int num = source.Priority ?? 1;
+		string text = $"swglib-rule-{num}-{source.Protocol}";
+		if (!flag && !flag2)
+		{
+			LogRejected(text, "protocol='" + source.Protocol + "' is not 'tcp' or 'udp'");
+			return false;
+		}
+		if (!TryParseDestinations(source.Destination, text, out var destinations))
+		{
+			return false;
+		}
+		if (!TryParsePortRanges(source.PortRange, text, source.Protocol, out var portRanges))
+		{
+			return false;
+		}
+		ApplyResult action = (string.Equals(source.Action, "drop", StringComparison.OrdinalIgnoreCase) ? ApplyResult.Drop : ApplyResult.Allow);
+		FirewallRules.FirewallRule obj = new FirewallRules.FirewallRule
+		{
+			Name = text,
+			Priority = num,
+			Action = action,
+			Destinations = destinations
+		};
+		// Only one protocol list is filled. The other is left empty rather than null.
+		obj.TcpPorts = flag ? portRanges : Array.Empty<PortRange>();
+		obj.UdpPorts = flag2 ? portRanges : Array.Empty<PortRange>();
+		obj.Enabled = source.Log ?? true;
+		rule = obj;
+		return true;
+	}
+
+	private static bool TryParseDestinations(IReadOnlyList<string>? entries, string ruleName, out IReadOnlyList<DestinationAddress>? destinations)
+	{
+		destinations = null;
+		if (entries == null || entries.Count == 0)
+		{
+			LogRejected(ruleName, "destination[] is missing or empty");
+			return false;
+		}
+		List<DestinationAddress> list = new List<DestinationAddress>();
+		foreach (string item in entries)
+		{
+			// A single bad entry rejects the whole rule. Partial destination lists are never kept.
+			if (string.IsNullOrWhiteSpace(item))
+			{
+				LogRejected(ruleName, "destination entry is empty");
+				return false;
+			}
+			if (string.Equals(item, "any", StringComparison.OrdinalIgnoreCase))
+			{
+				list.Add(new DestinationAddress
+				{
+					Cidr = null
+				});
+				continue;
+			}
+			if (!IpSubnet.TryParseCidr(item, out var r))
+			{
+				LogRejected(ruleName, "destination '" + item + "' is not 'any' or a valid CIDR");
+				return false;
+			}
+			// An IPv6 CIDR parses successfully, so it is rejected here.
+			if (r.Address().AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+			{
+				LogRejected(ruleName, "destination '" + item + "' is IPv6; only IPv4 is supported");
+				return false;
+			}
+			list.Add(new DestinationAddress
+			{
+				Cidr = r
+			});
+		}
+		destinations = list;
+		return true;
+	}
+
+	private static bool TryParsePortRanges(IReadOnlyList<string>? entries, string ruleName, string protocol, out IReadOnlyList<PortRange>? ranges)
+	{
+		ranges = null;
+		if (entries == null || entries.Count == 0)
+		{
+			LogRejected(ruleName, "portRange[] is missing or empty");
+			return false;
+		}
+		List<PortRange> list = new List<PortRange>();
+		foreach (string item in entries)
+		{
+			if (!TryParsePortRange(item, out var range))
+			{
+				LogRejected(ruleName, protocol + " port entry '" + item + "' is not a valid port or range");
+				return false;
+			}
+			if (OverlapsProtectedPort(range.Start, range.End, out var num))
+			{
+				LogRejected(ruleName, $"{protocol} range [{range.Start},{range.End}] overlaps protected port {num}");
+				return false;
+			}
+			list.Add(range);
+		}
+		ranges = list;
+		return true;
+	}
+
+	internal static bool TryParsePortRange(string? text, out PortRange range)
+	{
+		range = default(PortRange);
+		if (string.IsNullOrWhiteSpace(text))
+		{
+			return false;
+		}
+		int num = text!.IndexOf('-');
+		if (num < 0)
+		{
+			if (ushort.TryParse(text, out var result) && result >= 1)
+			{
+				range = PortRange.Create(result, result);
+				return true;
+			}
+			return false;
+		}
+		string s = text.Substring(0, num);
+		string s2 = text.Substring(num + 1);
+		// Port 0 is refused and reversed ranges are rejected, e.g. "10-20" passes but "20-10" and
+		// "0-5" fail. A second '-' makes the upper part unparsable, so "1-2-3" fails.
+		if (ushort.TryParse(s, out var result2) && result2 >= 1 && ushort.TryParse(s2, out var result3) && result2 <= result3)
+		{
+			range = PortRange.Create(result2, result3);
+			return true;
+		}
+		return false;
+	}
+
+	private static bool OverlapsProtectedPort(ushort start, ushort end, out int port)
+	{
+		foreach (int item in ProtectedPorts)
+		{
+			// Finds the first protected port inside the range, e.g. 400-500 hits 443. The
+			// protected set is a HashSet, so which port is reported can vary.
+			if (item >= start && item <= end)
+			{
+				port = item;
+				return true;
+			}
+		}
+		port = 0;
+		return false;
+	}
+
+	private static void LogRejected(string? ruleName, string reason)
+	{
+		Log.Info("[HostFirewall] Rejected rule \"" + ruleName + "\": " + reason);
+	}
+
+	static FirewallRuleParser()
+	{
+		Log = LogManager.GetCurrentClassLogger();
+		ProtectedPorts = new HashSet<int> { 53, 67, 68, 80, 443, 1194, 1195, 5051, 50051, 51820 };
+	}
+}

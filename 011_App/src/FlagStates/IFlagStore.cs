@@ -1,0 +1,16 @@
+using DEAdXgZNcFZHp7mSm4Y;
+
+namespace FlagStates
+{
+    public interface IFlagStore
+    {
+        bool GetEnabled();
+
+        void SetEnabled(bool value);
+
+        /// <summary>
+        /// Handles one flag change described by FlagChangeArgs.
+        /// </summary>
+        void ProcessFlagChange(FlagChangeArgs provider);
+    }
+}

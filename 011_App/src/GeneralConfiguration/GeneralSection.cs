@@ -1,0 +1,22 @@
+using F1HIdXIbBTAYwJTHiOV;
+using Newtonsoft.Json;
+
+namespace GeneralConfiguration;
+
+public class GeneralSection
+{
+	private NetworkSettings general;
+
+	[JsonProperty("general")]
+	public NetworkSettings General
+	{
+		get
+		{
+			return general;
+		}
+		set
+		{
+			general = value;
+		}
+	}
+}

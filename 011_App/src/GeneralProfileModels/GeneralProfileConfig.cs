@@ -1,0 +1,7 @@
+using GeneralProfileConfiguration;
+
+namespace GeneralProfileModels;
+
+public class GeneralProfileConfig : GeneralProfileSection
+{
+}

@@ -1,0 +1,19 @@
+using DorlaTor.Core;
+using DorlaTor.Core.Ipc.Model;
+using System;
+using System.Collections.Generic;
+using System.Reactive;
+
+namespace Ipc.Connectivity
+{
+    public interface IConnectivityMonitor
+    {
+        /// <summary>
+        /// Each state arrives wrapped in Timestamped, carrying the time it was produced.
+        /// </summary>
+        IObservable<Timestamped<ConnectivityState>> ConnectivityStates { get; }
+        string ResolveHostAddress(string host);
+        IEnumerable<NetworkAdapterInfo> GetNetworkAdapters();
+        INetworkAdapter FindAdapter(NetworkAdapterInfo adapterInfo);
+    }
+}

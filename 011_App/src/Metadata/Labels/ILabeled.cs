@@ -1,0 +1,9 @@
+namespace Metadata.Labels;
+
+/// <summary>
+/// Anything that can report a single text label.
+/// </summary>
+public interface ILabeled
+{
+    string GetLabel();
+}

@@ -1,0 +1,9 @@
+namespace NamedItems;
+
+public interface INamedItem
+{
+    /// <summary>
+    /// Returns the name of this item.
+    /// </summary>
+    string GetName();
+}

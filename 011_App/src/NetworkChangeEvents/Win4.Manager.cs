@@ -1,0 +1,11 @@
+namespace NetworkChangeEvents
+{
+    /// <summary>
+    /// Gets general network changes and changes to one specific interface.
+    /// </summary>
+    public interface INetworkChangeListener
+    {
+        void OnNetworkChanged();
+        void OnInterfaceChanged(System.Net.NetworkInformation.NetworkInterface networkInterface);
+    }
+}

@@ -1,0 +1,18 @@
+using zhfROuE5ij0ZK0iuifQ;
+using XiE5BZEQ79ZOPN8WllS;
+using System.Runtime.InteropServices;
+
+namespace NutNfaEKSSdW8p0YRMI;
+
+/// <summary>
+/// Both views share offset 0 within a fixed 28-byte block, so writing one overwrites the other.
+/// </summary>
+[StructLayout(LayoutKind.Explicit, Size = 28)]
+internal struct ViewUnion
+{
+	[FieldOffset(0)]
+	public eT7tT8EjQLK6BUhlGuK ConfigView;
+
+	[FieldOffset(0)]
+	public PJkMWwEeEj1KKslDmFt StatusView;
+}

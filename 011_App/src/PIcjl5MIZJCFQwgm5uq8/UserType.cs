@@ -1,0 +1,24 @@
+using Grpc.Core;
+using PIcjl5MIZJCFQwgm5uq8;
+using Google.Protobuf.Reflection;
+
+namespace PIcjl5MIZJCFQwgm5uq8
+{
+    /// <summary>
+    /// Zero is the protobuf default, so an unset user type reads as Unspecified.
+    /// </summary>
+    public enum UserType
+    {
+        [OriginalName("UNSPECIFIED_USER_TYPE")]
+        Unspecified = 0,
+
+        [OriginalName("ADMIN")]
+        Admin = 1,
+
+        [OriginalName("MANAGER")]
+        Manager = 2,
+
+        [OriginalName("MEMBER")]
+        Member = 3
+    }
+}

@@ -1,0 +1,22 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace PayloadModels;
+
+public class DataPayload
+{
+	private JToken data;
+
+	[JsonProperty("data")]
+	public JToken Data
+	{
+		get
+		{
+			return data;
+		}
+		set
+		{
+			data = value;
+		}
+	}
+}

@@ -1,0 +1,60 @@
+using Newtonsoft.Json;
+using d9hbvDJ2bm7ETjd1kY0;
+
+namespace Requests
+{
+    /// <summary>
+    /// Tenant payload sent to the native library. Rules is kept as an untyped object so any JSON
+    /// structure passes through unchanged.
+    /// </summary>
+    public class TenantRequest
+    {
+        private string tenantId;
+
+        private object rules;
+
+        private FireflyConfig fireflyConfiguration;
+
+        [JsonProperty("tenant id")]
+        public string TenantId
+        {
+            get
+            {
+                return tenantId;
+            }
+            set
+            {
+                tenantId = value;
+            }
+        }
+
+        [JsonProperty("rules")]
+        public object Rules
+        {
+            get
+            {
+                return rules;
+            }
+            set
+            {
+                rules = value;
+            }
+        }
+
+        /// <summary>
+        /// Serialized under "ff_configuration"; this name must match the key the library expects.
+        /// </summary>
+        [JsonProperty("ff_configuration")]
+        public FireflyConfig FireflyConfiguration
+        {
+            get
+            {
+                return fireflyConfiguration;
+            }
+            set
+            {
+                fireflyConfiguration = value;
+            }
+        }
+    }
+}

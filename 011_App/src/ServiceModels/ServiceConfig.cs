@@ -1,0 +1,7 @@
+using StartRequestModels;
+
+namespace ServiceModels;
+
+public class ServiceConfig : FireflySettings
+{
+}

@@ -1,0 +1,7 @@
+using TunnelingModels;
+
+namespace ServiceOptionModels;
+
+public class ServiceSettings2 : TunnelingSettings
+{
+}

@@ -1,0 +1,23 @@
+using System;
+using DorlaTor.Core.Sdp;
+using ApplyResults;
+
+namespace SessionTracking
+{
+    /// <summary>
+    /// Times sessions against a configurable timeout.
+    /// </summary>
+    public interface ISessionTracker
+    {
+        /// <summary>
+        /// Elapsed time is returned as ticks, so callers convert it to a TimeSpan themselves.
+        /// </summary>
+        long GetElapsedTicks();
+        void StartTracking();
+        void StopTracking();
+        void RegisterSession(Session session);
+        void SetTimeout(TimeSpan timeout);
+        void ResetTracking();
+        ApplyResult GetSessionState(Session session);
+    }
+}

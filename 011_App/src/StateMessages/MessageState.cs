@@ -1,0 +1,14 @@
+namespace StateMessages
+{
+	using LgOeSqPMNhx57haDeLn;
+	/// <summary>
+	/// This adds nothing beyond naming the state for the base class.
+	/// </summary>
+	public class MessageState : StateBase
+	{
+		public MessageState(string? name = null)
+			: base(name)
+		{
+		}
+	}
+}

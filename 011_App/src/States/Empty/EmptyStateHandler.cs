@@ -1,0 +1,19 @@
+#pragma warning disable MD002
+using System;
+
+namespace States.Empty
+{
+    public class EmptyStateHandler : States.Base.StateHandlerBase
+    {
+        public EmptyStateHandler(Sessions.Context.SessionContext serviceRegistry, Action onConnectedCallback) : base(serviceRegistry, onConnectedCallback)
+        {
+        }
+
+        /// <summary>
+        /// Deliberately does nothing and never invokes completion. Connecting has no side effects.
+        /// </summary>
+        public override void Write(Newtonsoft.Json.Linq.JObject data = null)
+        {
+        }
+    }
+}

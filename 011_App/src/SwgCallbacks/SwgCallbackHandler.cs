@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using ComAutomation.Sinks;
+using ComMessaging;
+using FirewallConfigModels;
+using FirewallModels;
+using jRZwXESMqAG6Ilqh0OT;
+using mdM2ZeXrBxSySelPLwM;
+using Netfilter.Firewall;
+using Newtonsoft.Json;
+using NLog;
+using DorlaTor.Agent.Analytics;
+using DorlaTor.Core;
+using DorlaTor.Core.EventReporter;
+using DorlaTor.Core.Extensions;
+
+
+namespace SwgCallbacks
+{
+    public class SwgCallbackHandler : IComMessenger, ISwgLogSink, IComAutomationSink
+    {
+        private static readonly NLog.Logger logger = LogManager.GetLogger("swg");
+
+        private readonly YarkonEventReporter eventReporter;
+
+        public SwgCallbackHandler(YarkonEventReporter eventReporter)
+        {
+            this.eventReporter = eventReporter;
+        }
+
+        /// <summary>
+        /// Relays module log lines to the "swg" logger; unknown priorities fall back to Trace, so
+        /// no message is dropped.
+        /// </summary>
+        public void PostMessage(string message, uint priority)
+        {
+            switch ((ApplyResult.LogPriority)priority)
+            {
+                case ApplyResult.LogPriority.Info:
+                    logger.Info(message);
+                    break;
+                case ApplyResult.LogPriority.Error:
+                    logger.Error(message);
+                    break;
+                case ApplyResult.LogPriority.Warn:
+                    logger.Warn(message);
+                    break;
+                default:
+                    logger.Trace(message);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Converts a module traffic callback into at most one analytics event; threat types and
+        /// flag combinations that are not handled return without reporting.
+        /// </summary>
+        public void OnTrafficEvent(string url, uint sourceIp, uint destinationIp, string categories, string policyName, string ruleName, int threatType, int flags, string additionalEventData)
+        {
+            Uri uri = null;
+            // An unparsable URL is only logged; the event still goes out with "No information" in
+            // place of the host, path and query.
+            if (!url.IsNullOrEmpty())
+            {
+                try
+                {
+                    uri = new Uri(url);
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn(ex, "Fail to creat uri, Exception " + ex.Message + ", urlProcessed: " + url);
+                }
+            }
+            string value = "No information";
+            if (uri != null && uri.Host != null && uri.LocalPath != null)
+            {
+                value = uri.Host + uri.LocalPath;
+            }
+            // The IPAddress(long) constructor reads the address in network byte order, so the uint
+            // must arrive in that order.
+            IPAddress iPAddress = new IPAddress(destinationIp);
+            IPAddress iPAddress2 = new IPAddress(sourceIp);
+            ApplyResult.ThreatTypes left = (ApplyResult.ThreatTypes)threatType;
+            ApplyResult.FlagsRaised right = (ApplyResult.FlagsRaised)flags;
+            SnowplowTrafficActionType snowplowTrafficActionType = default;
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            switch (left)
+            {
+
+                case ApplyResult.ThreatTypes.Pua:
+                    // A PUA event is reported only when the flags equal exactly the modified flag,
+                    // with no other bits set.
+                    if (right != ApplyResult.FlagsRaised.AVP_FLAGS_MODIFIED)
+                    {
+                        return;
+                    }
+                    dictionary = ParseAdditionalEventData(additionalEventData);
+                    snowplowTrafficActionType = SnowplowTrafficActionType.MalwareShadowCalculated;
+                    break;
+                case ApplyResult.ThreatTypes.FileScanner:
+                    snowplowTrafficActionType = SnowplowTrafficActionType.MalwareVirusScan;
+                    dictionary = ParseAdditionalEventData(additionalEventData);
+                    string physDevPath = string.Empty;
+                    if (dictionary.ContainsKey("infectionName"))
+                    {
+                        physDevPath = dictionary["infectionName"];
+                    }
+                    // A fully downloaded file upgrades the report to payload-blocked; any other
+                    // flag value keeps the plain virus-scan action.
+                    switch (right)
+                    {
+                        case ApplyResult.FlagsRaised.AVP_FLAGS_FILE_FULLY_DOWNLOADED:
+                            logger.Info("Malicious payload was blocked: " + physDevPath);
+                            snowplowTrafficActionType = SnowplowTrafficActionType.MalwarePayloadBlocked;
+                            break;
+                        case ApplyResult.FlagsRaised.AVP_FLAGS_REQUIRES_POST_SCAN:
+                            logger.Info("Large file is being scanned for malware: " + physDevPath);
+                            break;
+                    }
+                    break;
+                case ApplyResult.ThreatTypes.ProviderNotResponding:
+                    snowplowTrafficActionType = SnowplowTrafficActionType.MalwareProtectionNotResponding;
+                    break;
+                case ApplyResult.ThreatTypes.DeviceQueueFull:
+                    switch (right)
+                    {
+                        case ApplyResult.FlagsRaised.AVP_FLAGS_ERROR_SENDING_HEADER:
+                            snowplowTrafficActionType = SnowplowTrafficActionType.MalwareDeviceQueueFullSkip;
+                            break;
+                        case ApplyResult.FlagsRaised.AVP_FLAGS_ERROR_SENDING_UNSPECIFIED:
+                            snowplowTrafficActionType = SnowplowTrafficActionType.MalwareDeviceQueueFullDrop;
+                            break;
+                        default:
+                            return;
+                    }
+                    break;
+
+                default:
+                    return;
+            }
+            string[] array = null;
+            if (!categories.IsNullOrEmpty())
+            {
+                // Quotes are removed, then the list is split on ';'; for example
+                // "\"ads\";\"news\"" becomes ["ads","news"].
+                array = categories.Replace("\"", string.Empty).Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
+            }
+            // Scan and not-responding use the plain traffic event; the other malware actions also
+            // carry the parsed key/value data.
+            switch (snowplowTrafficActionType)
+            {
+                case SnowplowTrafficActionType.MalwareVirusScan:
+                case SnowplowTrafficActionType.MalwareProtectionNotResponding:
+                    eventReporter.ReportEvent(ReportingEvent.BuildTrafficEvent(url, uri?.Host ?? "No information", value, uri?.Query ?? "No information", iPAddress2.ToString(), iPAddress.ToString(), snowplowTrafficActionType, array, policyName, ruleName));
+                    break;
+                case SnowplowTrafficActionType.MalwarePayloadBlocked:
+                case SnowplowTrafficActionType.MalwareShadowCalculated:
+                case SnowplowTrafficActionType.MalwareDeviceQueueFullSkip:
+                case SnowplowTrafficActionType.MalwareDeviceQueueFullDrop:
+                    eventReporter.ReportEvent(ReportingEvent.BuildTrafficMPEvent(snowplowTrafficActionType, url, uri?.Host ?? "No information", value, uri?.Query ?? "No information", iPAddress2.ToString(), iPAddress.ToString(), array, dictionary));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Parses "k1=v1;k2=v2" into a dictionary; entries without exactly one key and one value
+        /// are logged and skipped.
+        /// </summary>
+        private Dictionary<string, string> ParseAdditionalEventData(string data)
+        {
+            if (data.IsNullOrEmpty())
+            {
+                return new Dictionary<string, string>();
+            }
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            string[] array = data.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string text in array)
+            {
+                // Because empty parts are removed, "k=" yields one element and is skipped, and
+                // "a=b=c" yields three and is skipped as well.
+                string[] array2 = text.Split(new char[1] { '=' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                if (array2.Length != 2)
+                {
+                    logger.Warn("Unexpected number of elements in additionalEventData entry." + $"Expected 2, received {array2.Length}. Failed item: {text}, Original data: {data}");
+                }
+                else
+                {
+                    // Add throws on a repeated key, and the caller does not catch it, so the
+                    // exception escapes the traffic callback.
+                    dictionary.Add(array2[0], array2[1]);
+                }
+            }
+            return dictionary;
+        }
+
+        /// <summary>
+        /// Applies firewall rules pushed as JSON; on any failure the update is ignored and the
+        /// previous rules stay in place.
+        /// </summary>
+        public void NotifyMessage(string message)
+        {
+            try
+            {
+                FirewallConfig config = JsonConvert.DeserializeObject<FirewallConfig>(message);
+                var rules = config?.Rules ?? new List<FirewallRule>();
+                var ports = GetInspectPorts(config);
+
+                logger.Info($"onInterceptionRules: parsed {rules.Count} rule(s) -> {ports.Count} inspect TCP port(s)");
+
+                // The port list is applied before the host rules, in this order.
+                NetfilterRuleManager.SetSwgCustomHttpPorts(ports);
+                NetfilterRuleManager.UpdateHostRules(rules);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "onInterceptionRules: failed to apply rules payload; ignoring update");
+            }
+        }
+
+        /// <summary>
+        /// Collects TCP ports from rules whose action is "inspect"; values that are not numeric or
+        /// fall outside 0–65535 are dropped.
+        /// </summary>
+        internal static List<short> GetInspectPorts(FirewallConfig payload)
+        {
+            var ports = new List<short>();
+            if (payload?.Rules == null)
+            {
+                return ports;
+            }
+
+            foreach (var rule in payload.Rules)
+            {
+                if (!string.Equals(rule.Action, "inspect", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(rule.aHOokeUQ3r, "tcp", StringComparison.OrdinalIgnoreCase)) continue;
+                if (rule.UnjouafOb5 == null) continue;
+
+                foreach (var p in rule.UnjouafOb5)
+                {
+                    if (ushort.TryParse(p, out var port))
+                    {
+                        // Ports above 32767 become negative shorts; for example, 65535 is stored
+                        // as -1, with the same bit pattern.
+                        ports.Add((short)port);
+                    }
+                }
+            }
+
+            return ports;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace Troubleshooting
+{
+    using System.Configuration;
+    using System.Management.Automation;
+
+    /// <summary>
+    /// Reads troubleshooting switches from the application's config file.
+    /// </summary>
+    internal static class TroubleshootingHelper
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static bool IsAuthCmdSimulationEnabled()
+        {
+            bool shouldSimulate;
+            // A missing or unparseable value leaves shouldSimulate false, so simulation is off
+            // unless set to a valid true value.
+            bool.TryParse(ConfigurationManager.AppSettings["Troubleshooting.SimulateAuthCmdNotReachingOvpnServer"], out shouldSimulate);
+            return shouldSimulate;
+        }
+    }
+}

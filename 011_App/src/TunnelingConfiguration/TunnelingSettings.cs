@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace TunnelingConfiguration
+{
+    /// <summary>
+    /// JSON model whose key "split tunneling" contains a space.
+    /// </summary>
+    public class TunnelingSettings
+    {
+        [JsonProperty("split tunneling")]
+        public SplitTunnelingSettings SplitTunneling { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Newtonsoft.Json.Linq;
+
+namespace U0DTVDytWDFeVgviBbth
+{
+    public interface IPayloadSender
+    {
+        /// <summary>
+        /// Callers that omit the argument pass null as the metadata.
+        /// </summary>
+        void SendPayload(JObject configurationMetaData = null);
+    }
+}

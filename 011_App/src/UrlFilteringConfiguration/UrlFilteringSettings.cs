@@ -1,0 +1,8 @@
+using EndpointConfiguration;
+using Newtonsoft.Json;
+
+namespace UrlFilteringConfiguration;
+
+public class UrlFilteringSettings : EndpointUrls
+{
+}

@@ -1,0 +1,16 @@
+using System.Net;
+
+namespace Uu3OhOeuTwgI5bS5IRQ
+{
+    public interface IWebRequestClient
+    {
+        /// <summary>
+        /// Builds an HttpWebRequest from a string, which the other two members then take.
+        /// </summary>
+        HttpWebRequest CreateRequest(string value);
+
+        void WriteRequestBody(HttpWebRequest request, string value);
+
+        HttpWebResponse GetResponse(HttpWebRequest request);
+    }
+}

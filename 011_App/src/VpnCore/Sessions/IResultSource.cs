@@ -1,0 +1,8 @@
+using gGCanfNTQBU0ct8kqlWM;
+
+namespace VpnCore.Sessions;
+
+public interface IResultSource
+{
+    H3IV9INTbhDNpmAbholM GetCurrentResult();
+}

@@ -1,0 +1,28 @@
+using System.Net;
+
+namespace WebRequests
+{
+    /// <summary>
+    /// Creates HTTP requests through WebRequest, so that request creation can be replaced through
+    /// IWebRequestFactory.
+    /// </summary>
+    public class WindowsHttpClient : IWebRequestFactory
+    {
+        public HttpWebRequest CreateRequest(string url)
+        {
+            // The cast throws InvalidCastException for URLs whose scheme does not produce an
+            // HttpWebRequest.
+            return (HttpWebRequest)WebRequest.Create(url);
+        }
+
+        public void SetMethod(HttpWebRequest httpWebRequest, string method)
+        {
+            httpWebRequest.Method = method;
+        }
+
+        public HttpWebResponse GetResponse(HttpWebRequest webRequest)
+        {
+            return (HttpWebResponse)webRequest.GetResponse();
+        }
+    }
+}

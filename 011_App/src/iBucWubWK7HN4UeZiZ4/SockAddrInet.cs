@@ -1,0 +1,16 @@
+using System.Runtime.InteropServices;
+using EB2d2yb0wl9n7fnW3aU;
+using tKGWU1beYYSNxh7Pxnr;
+
+namespace iBucWubWK7HN4UeZiZ4
+{
+	[StructLayout(LayoutKind.Explicit, Size = 28)]
+	internal struct SockAddrInet
+	{
+		[FieldOffset(0)]
+		public SockAddrIn4 Ipv4Address;
+
+		[FieldOffset(0)]
+		public SockAddrIn6 Ipv6Address;
+	}
+}

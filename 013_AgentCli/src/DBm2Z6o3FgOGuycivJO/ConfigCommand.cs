@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Dynamic;
+using System.Linq;
+using System.Threading.Tasks;
+using DorlaTor.Core.Ipc.Model;
+
+namespace DBm2Z6o3FgOGuycivJO
+{
+    /// <summary>
+    /// Reads and changes the user profile held by the service through the given IPC client.
+    /// </summary>
+    public class ConfigCommand
+    {
+        private readonly NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP _ipc;
+
+        public ConfigCommand(NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP ipc)
+        {
+            _ipc = ipc;
+        }
+        public NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP GetClient()
+        {
+            return _ipc;
+        }
+
+        public async Task LogProfileAsync()
+        {
+            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi("ProfileData");
+            var profileData = new ExpandoObject();
+            var profile = await GetClient().pGKNL3QXA();
+            if (profile == null)
+            {
+                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi("Profile data: not available");
+                return;
+            }
+
+            // Properties marked Browsable(false) are skipped; a property with no Browsable
+            // attribute counts as browsable.
+            foreach (var p in profile.GetType().GetProperties())
+            {
+                var attr = p.GetCustomAttributes(typeof(BrowsableAttribute), false)
+                    .OfType<BrowsableAttribute>().FirstOrDefault();
+                var browsable = attr?.Browsable ?? true;
+                if (browsable)
+                {
+                    object value = p.GetValue(profile);
+                    ((IDictionary<string, object>)profileData).TryAdd(p.Name, value);
+                    if (value is System.Collections.IEnumerable list and not string)
+                    {
+                        // A collection prints as its items joined by commas, e.g. a list of "a"
+                        // and "b" prints "a,b"; an empty one prints "<empty>". Strings are
+                        // excluded because they are also enumerable.
+                        value = list.GetEnumerator().MoveNext() == false
+                            ? "<empty>"
+                            : string.Join(",", list.Cast<object>());
+                    }
+
+                    Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi($"{p.Name} = {value}");
+                }
+            }
+
+            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().vU8oWw2VRU("ProfileData", profileData);
+        }
+
+        public async Task<bool> SetSettingAsync(string settingName, string value)
+        {
+            var profile = await GetClient().pGKNL3QXA();
+            // The setting name must match a public property name exactly, including case.
+            var p = profile.GetType().GetProperty(settingName);
+            if (p == null)
+            {
+                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Invalid config item " + settingName);
+                return false;
+            }
+
+            try
+            {
+                if (p.PropertyType == typeof(UserProfileSetting<bool>))
+                {
+                    var s = (UserProfileSetting<bool>)p.GetValue(profile);
+                    // An enforced setting is left unchanged and the call returns false without
+                    // logging a reason.
+                    if (s.Enforced)
+                    {
+                        return false;
+                    }
+
+                    // A new setting object is assigned so the Enforced flag is carried over and
+                    // only the value changes; bool.Parse accepts "true" or "false" in any case.
+                    p.SetValue(profile, new UserProfileSetting<bool>{Enforced = s.Enforced, Value = bool.Parse(value) });
+                }
+                else
+                {
+                    var t = TypeDescriptor.GetConverter(p.PropertyType);
+                    var newValue = t.ConvertFromString(value);
+                    p.SetValue(profile, newValue);
+                }
+            }
+            catch
+            {
+                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Invalid config value " + value);
+                return false;
+            }
+
+            await GetClient().PuTUxukOi(profile);
+            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi(settingName + " was set to " + value);
+            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().Result("done");
+            return true;
+        }
+   }
+}
