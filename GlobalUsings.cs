@@ -1,0 +1,4013 @@
+// Joins the scrambled namespaces: every namespace that a file of the repository declares or imports.
+// Kept sorted; one line in each list per namespace (see BUILD.md).
+global using A7GVNcrZxPr727lXmKAU;
+global using AFUgwGtqTHfx4OYSBmD;
+global using AJioSUampbxIqA1Fx4H;
+global using ARecordTypes;
+global using AST0nL3gkj86MLpyNkFw;
+global using AaCtaXQuMqqAYaTSum8l;
+global using Accounts;
+global using Ace;
+global using AdapterConfiguration;
+global using AdapterEndpoints;
+global using AdapterStates;
+global using AeDebugRegistry;
+global using AfqlQJ4hdr6JJLG1nWG;
+global using AgUdeUIwUR1Ma2S12hh;
+global using Agent.Configuration;
+global using Agent.EndpointPolicy;
+global using Agent.EventMessages;
+global using Agent.Host;
+global using Agent.PageConfiguration;
+global using Agent.TunnelingConfiguration;
+global using AgentCli;
+global using AgentCommands;
+global using AgentConfiguration;
+global using AgentEnvironment;
+global using AgentEvents;
+global using AgentEvents.Publishing;
+global using AgentEventsProto;
+global using AgentRecoveryEvents;
+global using AgentShutdown;
+global using AgentStartFailedProtos;
+global using AgentStartup;
+global using AgentUpdates;
+global using AgentsRpc;
+global using AirplaneModeChecks;
+global using Allowlist;
+global using AlveDor;
+global using AlveDorHost;
+global using Analytics;
+global using Antivirus;
+global using AntivirusEngineModel;
+global using ApiResponses;
+global using App.AssemblyAttributes;
+global using App.Cleanup;
+global using App.Cli;
+global using App.ComCallbacks;
+global using App.ComInterop;
+global using App.Config.CsrSubject;
+global using App.Config.Extras;
+global using App.Config.Features;
+global using App.Config.License;
+global using App.Config.Logging;
+global using App.Config.Proxy;
+global using App.Config.Templates;
+global using App.Configuration;
+global using App.Connectivity.Decisions;
+global using App.Connectivity.Health;
+global using App.ConnectivityEvents;
+global using App.Contracts;
+global using App.Conversion;
+global using App.Converters;
+global using App.DependencyInjection;
+global using App.Diagnostics;
+global using App.DnsRedirection;
+global using App.Dpc.Events;
+global using App.Environments;
+global using App.Events.ChannelState;
+global using App.Exceptions;
+global using App.Exceptions.Notices;
+global using App.Exceptions.Wrappers;
+global using App.FieldBehaviors;
+global using App.FileListing;
+global using App.Files;
+global using App.Formatting;
+global using App.Hardware;
+global using App.Identity;
+global using App.ImageLoading;
+global using App.Imaging;
+global using App.Ipc;
+global using App.Ipc.Contracts;
+global using App.Launching;
+global using App.Layouts;
+global using App.Lifecycle;
+global using App.Locations;
+global using App.Logging;
+global using App.Login;
+global using App.Lookup;
+global using App.Model;
+global using App.Native.Marshalling;
+global using App.NetworkEvents;
+global using App.PipeProxies;
+global using App.PreLogin;
+global using App.Processing;
+global using App.ProductInfo;
+global using App.Protocols;
+global using App.Readiness;
+global using App.Rebranding;
+global using App.Reporting;
+global using App.ServiceState;
+global using App.Services;
+global using App.Sessions;
+global using App.Settings;
+global using App.Shell;
+global using App.SilentSso;
+global using App.Sso;
+global using App.Sso.Contracts;
+global using App.Staging;
+global using App.Startup;
+global using App.Statistics;
+global using App.Support;
+global using App.Swg.Module;
+global using App.Swg.Routing;
+global using App.TrustedNetworks;
+global using App.Tunnel;
+global using App.Uninstall;
+global using App.Unions;
+global using App.UpdateInfo;
+global using App.Updates;
+global using App.UserProfiles;
+global using App.Validation;
+global using App.Verification;
+global using App.WireGuard;
+global using AppArguments;
+global using AppFileManager;
+global using AppHostContracts;
+global using AppLifecycle;
+global using AppSettingsNamespace;
+global using AppUpdate;
+global using ApplyResults;
+global using ArchiveCore;
+global using ArpLookup;
+global using AsciiStreamReader;
+global using AssemblyAttributes;
+global using AsyncBuilders;
+global using AsyncComControl;
+global using AsyncComService;
+global using AsyncOperationArgs;
+global using AsyncOperations;
+global using AsyncResults;
+global using AsyncValueCells;
+global using AsyncWorkflow;
+global using Auth0.Api;
+global using Auth0.Clients;
+global using Auth0.Connections;
+global using Auth0.Connections.AzureAd;
+global using Auth0.Connections.Database;
+global using Auth0.Connections.Okta;
+global using Auth0.DeviceFlow;
+global using Auth0.Scim;
+global using Auth0.Tenants;
+global using Auth0.Tokens;
+global using Authentication;
+global using Authorization.Callbacks;
+global using AuthorizationCallbacks;
+global using AuthorizationFlow;
+global using AutoLogout;
+global using AutoUpdate;
+global using B8O8QugEAYTvoyEGV6yR;
+global using BAhbGd7rNWaMA6aCKc9;
+global using BTncIRqdNv9JC1o5NLh;
+global using BUhN5wyXiejVBSFKxTj;
+global using BZDqvpKhOux5SO7D6S;
+global using BaWFfZqenU0nV9ywjmq;
+global using BatchProcessing;
+global using BbSSEUBRuaQ0QDQ2n3rF;
+global using Bc2qd2HcFKZFFrfdDLv;
+global using BiEventModels;
+global using BiEvents;
+global using BiServices;
+global using BitFlags;
+global using BjcQ2mlKjllSuklJBVZ;
+global using BlPCRxSH9x4a85X1e4M;
+global using BoLQVu8I2Uv3Kx2ncmR;
+global using BoolConverters;
+global using BrowserLauncher;
+global using BrowserLinks;
+global using BuildConstants;
+global using BundleQueries;
+global using C5M4GRY81b9qPUIWmYpK;
+global using CIUQrUHQwHq7bGGLHmI;
+global using CNameRecords;
+global using CacheIpc;
+global using CallbackProxies;
+global using Callbacks;
+global using CaptivePortalModel;
+global using CategoryResolution;
+global using CategoryService;
+global using CertificateRequest;
+global using CertificateRequests;
+global using CertificateStore;
+global using CertificateStoreTools;
+global using CertificateValidation;
+global using ChangeNotification;
+global using ChannelClients;
+global using ChannelInfo;
+global using ChannelManagement;
+global using ChannelManagement2;
+global using ChannelServices;
+global using ChannelStates;
+global using Channels.Base;
+global using Channels.Default;
+global using Channels.Extended;
+global using Channels.Fallback;
+global using Channels.Pending;
+global using Channels.Transitions;
+global using Checkpoint.VPN.CrossSolution.Helpers;
+global using ChinaConnectivity;
+global using ChinaDetection;
+global using ChinaDetectionCache;
+global using ChinaDetectionContracts;
+global using ChinaGeo;
+global using ChinaGeoDetection;
+global using ChinaLicenseGating;
+global using ChinaLicenseStates;
+global using ChinaLicensing;
+global using ChinaLocation;
+global using ChinaNetworkMonitoring;
+global using ChinaProbe.Endpoints;
+global using ChinaProbe.Firewall;
+global using ChinaProbe.Results;
+global using ChinaProbe.Routing;
+global using ChinaProbe.State;
+global using ChinaProbe2;
+global using ChinaProbeRouting;
+global using ClearSettings.DataAccess;
+global using ClientKeys;
+global using ClientProcess;
+global using ClientStartup;
+global using ClientUi;
+global using Clock;
+global using CnR1KZt2dQXclfYDOxh;
+global using Com.EVBEZO.Ixrilia.Firefly.Events;
+global using Com.EVBEZO.Yarkon.Agent.Common;
+global using Com.EVBEZO.Yarkon.Agent.Events;
+global using Com.EVBEZO.Yarkon.Agent.Events.Security.Events;
+global using Com.EVBEZO.Yarkon.Agent.Health;
+global using Com.EVBEZO.Yarkon.Common;
+global using Com.EVBEZO.Yarkon.Firefly.Common;
+global using Com.EVBEZO.Yarkon.Firefly.Events;
+global using ComAdapterInterop;
+global using ComAutomation.Sinks;
+global using ComBridge.Handlers;
+global using ComBufferInterop;
+global using ComCallbackInterop;
+global using ComCallbacks;
+global using ComConnectionPoints;
+global using ComEndpoints;
+global using ComEventSinkInterop;
+global using ComEventSinks;
+global using ComInterop;
+global using ComLegacyBridge;
+global using ComLogging;
+global using ComMessaging;
+global using ComOperationHosts;
+global using ComOperations;
+global using ComServiceHosts;
+global using ComSessions;
+global using ComStatusOperations;
+global using ComStopHosts;
+global using ComStringBridge;
+global using CommandBehaviors;
+global using CommandLine;
+global using CommandLineApp;
+global using CommandLineApp.Agent;
+global using CommandLineApp.EnvironmentInfo;
+global using CommandLineApp.Help;
+global using CommandLineApp.Network;
+global using CommandLineApp.Output;
+global using CommandLineParsing;
+global using CommandResults;
+global using Common;
+global using ComparisonFilters;
+global using CompletionBuilders;
+global using CompletionCallbacks;
+global using CompletionSignals;
+global using CompletionWaiters;
+global using ConfigIpc;
+global using ConfigManagerApi;
+global using ConfigManagerApi.Constants;
+global using ConfigManagerApi.Consumer;
+global using ConfigManagerApi.Helpers;
+global using ConfigManagerApi.Identity;
+global using ConfigManagerApi.Interfaces.Consumer;
+global using ConfigManagerApi.Interfaces.Library;
+global using ConfigManagerApi.Interfaces.Subscription;
+global using ConfigManagerApi.Internal;
+global using ConfigManagerApi.Internal.Constants;
+global using ConfigManagerApi.Interop;
+global using ConfigManagerApi.KeyValue;
+global using ConfigManagerApi.Model;
+global using ConfigManagerApi.Subscription;
+global using Configuration;
+global using Configuration2;
+global using ConfigurationExport;
+global using ConfigurationImporter;
+global using ConnectResults;
+global using ConnectionDecision;
+global using ConnectionDecisions;
+global using ConnectionModels;
+global using ConnectionParameters;
+global using ConnectionSettingsModel;
+global using ConnectionStateModels;
+global using ConnectionStatistics;
+global using ConnectionThrottling;
+global using ConnectionTiming;
+global using Connectivity;
+global using Connectivity.Probes;
+global using ConnectivityHealth;
+global using ConnectivityMonitoring;
+global using ConnectivityObservers;
+global using ConsoleOutput;
+global using Contracts;
+global using Control;
+global using ControllerWatchdog;
+global using Controls;
+global using Costura;
+global using Cphsmon.Api;
+global using Cphsmon.Api.Constants;
+global using Cphsmon.Api.Enums;
+global using Cphsmon.Api.Model;
+global using CredentialChecks;
+global using Crypto.KeyAccess;
+global using CryptoProcessingService;
+global using CsrConfig;
+global using CsrParametersModel;
+global using CsrSettingsModel;
+global using CuPOIk7nauElINwbs3;
+global using CustomControls;
+global using D3AM9G34xgxoDuYVvf1Z;
+global using D7Wms0IfhcefHgyRyAx;
+global using DBm2Z6o3FgOGuycivJO;
+global using DEAdXgZNcFZHp7mSm4Y;
+global using DQ0JVDF86WBBSG0gjmr;
+global using DZkMs0rPMHkG62C2SRrI;
+global using DataMessages;
+global using DebugSettingsModel;
+global using Dependencies;
+global using DependencyInjectionExtensions;
+global using Deployment;
+global using DetectionCacheResults;
+global using DeviceAuth;
+global using DeviceAuthorization;
+global using DeviceContextHost;
+global using DeviceContracts;
+global using DeviceFlowErrors;
+global using DeviceFlowStates;
+global using DeviceIdentity;
+global using DeviceService;
+global using DeviceSessionManagement;
+global using DeviceSessionState;
+global using DeviceSessions;
+global using DeviceState;
+global using DftJy7cRSLgpuPJxDPc;
+global using Dhcp;
+global using DhcpExceptions;
+global using DhcpFiltering;
+global using DhcpOptionLists;
+global using DhcpOptions;
+global using DhcpPacket;
+global using DhcpRouteCleanup;
+global using DhcpRouteMonitoring;
+global using DhcpSignals;
+global using Diagnostics;
+global using Diagnostics.Collection;
+global using Diagnostics.Writers;
+global using DiagnosticsBase;
+global using DiagnosticsCollection;
+global using DiagnosticsCollection2;
+global using DiagnosticsLogs;
+global using DiagnosticsSection;
+global using DirectoryModels;
+global using DirectorySettings;
+global using DisableStartMinimizedDescriptors;
+global using DisableStartMinimizedSettings;
+global using DisconnectedStates;
+global using Dispatching;
+global using DjgQfOg9LHvWGWgqbCsv;
+global using DkreL6JdIC8P14GTlDi;
+global using Dns.Rules;
+global using DnsCache;
+global using DnsDiagnostics;
+global using DnsFormatting;
+global using DnsInterop;
+global using DnsLeakFix;
+global using DnsLogging;
+global using DnsMessaging;
+global using DnsNames;
+global using DnsPolicy;
+global using DnsProbes;
+global using DnsQuestions;
+global using DnsRecordModel;
+global using DnsRecordTypes;
+global using DnsRecords;
+global using DnsRedirection;
+global using DnsReplaceRules;
+global using DnsResolution;
+global using DnsResolver;
+global using DnsRewrite;
+global using DnsStatusCodes;
+global using DnsWire;
+global using DorlaTor;
+global using DorlaTor.Adorners;
+global using DorlaTor.Advanced.Constants;
+global using DorlaTor.Agent.Analytics;
+global using DorlaTor.AppGlobalServices;
+global using DorlaTor.Bridges.DataModels;
+global using DorlaTor.Common.Model;
+global using DorlaTor.Connectivity;
+global using DorlaTor.Contracts;
+global using DorlaTor.Controls;
+global using DorlaTor.Converters;
+global using DorlaTor.Core;
+global using DorlaTor.Core.API;
+global using DorlaTor.Core.Abstract;
+global using DorlaTor.Core.Abstract.AbstractClass;
+global using DorlaTor.Core.Api.Models;
+global using DorlaTor.Core.AppInfo.Model;
+global using DorlaTor.Core.AppInfo.Model.Abstract;
+global using DorlaTor.Core.Arp;
+global using DorlaTor.Core.Auth;
+global using DorlaTor.Core.Authentication;
+global using DorlaTor.Core.Billing;
+global using DorlaTor.Core.BindingVariablesProviders;
+global using DorlaTor.Core.CMServices;
+global using DorlaTor.Core.CircuitBreaker;
+global using DorlaTor.Core.ClientLogsCollection;
+global using DorlaTor.Core.Commands.MultiProtocolCommands;
+global using DorlaTor.Core.Common;
+global using DorlaTor.Core.Common.Helpers;
+global using DorlaTor.Core.CommonClientCode.ViewModel;
+global using DorlaTor.Core.Config;
+global using DorlaTor.Core.Configuration;
+global using DorlaTor.Core.ConfigurationCM;
+global using DorlaTor.Core.Configurations;
+global using DorlaTor.Core.Connectivity;
+global using DorlaTor.Core.Connectivity.Probes;
+global using DorlaTor.Core.Constants;
+global using DorlaTor.Core.Context;
+global using DorlaTor.Core.Cooldown;
+global using DorlaTor.Core.CrossFramework.EqualityComparer;
+global using DorlaTor.Core.CrossSolution;
+global using DorlaTor.Core.CrossSolutionEvents;
+global using DorlaTor.Core.CrossSolutionEvents.Model.Events.Kernel;
+global using DorlaTor.Core.DNSInfo;
+global using DorlaTor.Core.DeviceAuth;
+global using DorlaTor.Core.Diagnostics;
+global using DorlaTor.Core.Diagnostics.Enums;
+global using DorlaTor.Core.DllLoader;
+global using DorlaTor.Core.DomainHandlers;
+global using DorlaTor.Core.EnrichmentNS;
+global using DorlaTor.Core.EventReporter;
+global using DorlaTor.Core.EventReporters;
+global using DorlaTor.Core.EventReporters.Reporters;
+global using DorlaTor.Core.Events;
+global using DorlaTor.Core.Extensions;
+global using DorlaTor.Core.FeatureFlags;
+global using DorlaTor.Core.FileUtilities;
+global using DorlaTor.Core.Forticlient;
+global using DorlaTor.Core.Fwo;
+global using DorlaTor.Core.Fwo.Serializables;
+global using DorlaTor.Core.HW;
+global using DorlaTor.Core.Helpers;
+global using DorlaTor.Core.Http;
+global using DorlaTor.Core.Http.Client;
+global using DorlaTor.Core.Ichi;
+global using DorlaTor.Core.IdentityAssertion;
+global using DorlaTor.Core.IdentityCM;
+global using DorlaTor.Core.IdleMonitoring;
+global using DorlaTor.Core.Implementations;
+global using DorlaTor.Core.InterProcCommunication;
+global using DorlaTor.Core.InterProcessCommunication;
+global using DorlaTor.Core.Interfaces;
+global using DorlaTor.Core.Ipc;
+global using DorlaTor.Core.Ipc.Client;
+global using DorlaTor.Core.Ipc.Interfaces;
+global using DorlaTor.Core.Ipc.Model;
+global using DorlaTor.Core.Ipc.Model.Profile;
+global using DorlaTor.Core.Ipc.Model.Wifi;
+global using DorlaTor.Core.Ipc.Models;
+global using DorlaTor.Core.Ipc.Server;
+global using DorlaTor.Core.Ipc.Service;
+global using DorlaTor.Core.KeyValueCM;
+global using DorlaTor.Core.Log;
+global using DorlaTor.Core.Logging;
+global using DorlaTor.Core.Management;
+global using DorlaTor.Core.Misc;
+global using DorlaTor.Core.Misc.CommandLine;
+global using DorlaTor.Core.Misc.Dns;
+global using DorlaTor.Core.Models;
+global using DorlaTor.Core.Models.Auth;
+global using DorlaTor.Core.Models.Authentication;
+global using DorlaTor.Core.Models.Connection;
+global using DorlaTor.Core.Models.Sdp;
+global using DorlaTor.Core.Models.Sso;
+global using DorlaTor.Core.Modules.ProcessPID;
+global using DorlaTor.Core.NRPT;
+global using DorlaTor.Core.NamedPipesIpc;
+global using DorlaTor.Core.NamedPipesIpc.Proxies;
+global using DorlaTor.Core.NamedPipesIpc.Responses;
+global using DorlaTor.Core.Native.Power;
+global using DorlaTor.Core.Native.Services;
+global using DorlaTor.Core.Native.WindowsService;
+global using DorlaTor.Core.Network;
+global using DorlaTor.Core.Network.Adapter;
+global using DorlaTor.Core.Network.Lib;
+global using DorlaTor.Core.Notifications;
+global using DorlaTor.Core.Osquery;
+global using DorlaTor.Core.Packages;
+global using DorlaTor.Core.Paths;
+global using DorlaTor.Core.Persistence;
+global using DorlaTor.Core.Pia;
+global using DorlaTor.Core.PrlDebug;
+global using DorlaTor.Core.ProfileManager;
+global using DorlaTor.Core.ProfileManager.Abstract;
+global using DorlaTor.Core.ProfileManager.Model;
+global using DorlaTor.Core.Properties;
+global using DorlaTor.Core.Proto.SpeedTestService;
+global using DorlaTor.Core.PwdSpecific;
+global using DorlaTor.Core.Resources;
+global using DorlaTor.Core.SSO;
+global using DorlaTor.Core.Sdp;
+global using DorlaTor.Core.Sdp.Models;
+global using DorlaTor.Core.Sdp.Services;
+global using DorlaTor.Core.Sdp.Services.Patterns;
+global using DorlaTor.Core.SdpValidatorApi;
+global using DorlaTor.Core.Security;
+global using DorlaTor.Core.Security.Certificate.Manager;
+global using DorlaTor.Core.Security.Certificate.Store;
+global using DorlaTor.Core.Security.Enums;
+global using DorlaTor.Core.Security.Mac;
+global using DorlaTor.Core.Server;
+global using DorlaTor.Core.Servers;
+global using DorlaTor.Core.Services;
+global using DorlaTor.Core.Services.Abstract;
+global using DorlaTor.Core.Services.Authentication;
+global using DorlaTor.Core.Settings;
+global using DorlaTor.Core.Snowplow;
+global using DorlaTor.Core.Speed;
+global using DorlaTor.Core.Sso;
+global using DorlaTor.Core.StateMachine;
+global using DorlaTor.Core.Storage;
+global using DorlaTor.Core.SupportTools;
+global using DorlaTor.Core.SwgAlwaysOn;
+global using DorlaTor.Core.SwgAlwaysOn.Exceptions;
+global using DorlaTor.Core.SwgAlwaysOnCache;
+global using DorlaTor.Core.Trigger;
+global using DorlaTor.Core.TrustedWifi;
+global using DorlaTor.Core.Updater;
+global using DorlaTor.Core.Validations;
+global using DorlaTor.Core.Validations.FeatureValidation;
+global using DorlaTor.Core.Varutils;
+global using DorlaTor.Core.Vpn;
+global using DorlaTor.Core.Vpn.Abstract;
+global using DorlaTor.Core.Vpn.Contract;
+global using DorlaTor.Core.VpnCore;
+global using DorlaTor.Core.VpnCore.VpnConnection;
+global using DorlaTor.Core.VpnCore.VpnConnection.Types;
+global using DorlaTor.Core.WFPBypassRouteProvider;
+global using DorlaTor.Core.WLANAuthManager;
+global using DorlaTor.Core.WMI;
+global using DorlaTor.Core.WebApiEntities;
+global using DorlaTor.Core.WebApiForSmb;
+global using DorlaTor.Core.WebApiForSmb.AppSync;
+global using DorlaTor.Core.WebApiForSmb.Auth0;
+global using DorlaTor.Core.WebApiForSmb.Auth0.SilentSso;
+global using DorlaTor.Core.WebApiForSmb.EndpointProtection;
+global using DorlaTor.Core.WebApiInterface;
+global using DorlaTor.Core.WebApiInterface.Appium;
+global using DorlaTor.Core.WebApiInterface.Object;
+global using DorlaTor.Core.WfpModuleApi;
+global using DorlaTor.Core.Win32.IpHelpers;
+global using DorlaTor.Core.WindowsServiceUtils;
+global using DorlaTor.Core.Wpf;
+global using DorlaTor.Device;
+global using DorlaTor.EncryptionDll;
+global using DorlaTor.Enums;
+global using DorlaTor.Flavors.Service.China;
+global using DorlaTor.HardwareChecks;
+global using DorlaTor.Helpers;
+global using DorlaTor.Host;
+global using DorlaTor.Http;
+global using DorlaTor.ImageConversion;
+global using DorlaTor.ImageLoading;
+global using DorlaTor.Imaging;
+global using DorlaTor.Ipc.ClientBridge;
+global using DorlaTor.Languages;
+global using DorlaTor.LocalizedGroups;
+global using DorlaTor.Messages;
+global using DorlaTor.Misc;
+global using DorlaTor.NavigationExtensions;
+global using DorlaTor.Networking;
+global using DorlaTor.Properties;
+global using DorlaTor.Service;
+global using DorlaTor.Service.API.InterServices;
+global using DorlaTor.Service.ApplicationControl;
+global using DorlaTor.Service.Authentication.Sso;
+global using DorlaTor.Service.Core;
+global using DorlaTor.Service.CoreApi;
+global using DorlaTor.Service.DNS;
+global using DorlaTor.Service.DPCService;
+global using DorlaTor.Service.DPCService.consts;
+global using DorlaTor.Service.Languages;
+global using DorlaTor.Service.NetFilterHelpers;
+global using DorlaTor.Service.NetworkFiltering;
+global using DorlaTor.Service.PreLogonAccess.IPC.api.model;
+global using DorlaTor.Service.Properties;
+global using DorlaTor.Service.Security;
+global using DorlaTor.Service.SplitTunnel;
+global using DorlaTor.Service.Update;
+global using DorlaTor.Service.Utils;
+global using DorlaTor.Service.WireGuard;
+global using DorlaTor.ServiceStartup;
+global using DorlaTor.Settings;
+global using DorlaTor.SingleInstance;
+global using DorlaTor.SkinManagement;
+global using DorlaTor.StyleExtensions;
+global using DorlaTor.SysTray.Model;
+global using DorlaTor.Taskbar;
+global using DorlaTor.TaskbarIconExtensions;
+global using DorlaTor.Telemetry;
+global using DorlaTor.Toast;
+global using DorlaTor.Toast.Enums;
+global using DorlaTor.Toast.Interfaces;
+global using DorlaTor.Toast.Model;
+global using DorlaTor.TrustedNetworks.Contracts;
+global using DorlaTor.Uninstall;
+global using DorlaTor.Update;
+global using DorlaTor.Updater.Components;
+global using DorlaTor.Utility;
+global using DorlaTor.ViewModel;
+global using DorlaTor.ViewModel.Abstraction;
+global using DorlaTor.ViewModel.DependenciesManagers;
+global using DorlaTor.ViewModel.ExternalModulesWrappers;
+global using DorlaTor.ViewModel.Mock;
+global using DorlaTor.ViewModel.Wrappers;
+global using DorlaTor.ViewModel.Wrappers.ExternalModulesWrappers;
+global using DorlaTor.ViewModel.Wrappers.StaticModulesWrappers;
+global using DorlaTor.ViewModels;
+global using DorlaTor.Views;
+global using DorlaTor.Views.Helpers;
+global using DorlaTor.Views.LoginPageControls;
+global using DorlaTor.Views.MainPageControls;
+global using DorlaTor.Views.MainPageControls.TabHomeScreen;
+global using DorlaTor.Views.MainPageControls.TabNetworksScreen;
+global using DorlaTor.Views.MainPageControls.TabNetworksScreen.Filtering;
+global using DorlaTor.Views.MainPageControls.TabSettingsScreen.SettingsNetwork;
+global using DorlaTor.Views.MainPageControls.TabSupportScreen;
+global using DorlaTor.Views.MainPageControls.TabSupportScreen.Details;
+global using DorlaTor.Views.Misc;
+global using DorlaTor.Views.Misc.ConnFeedbackStars;
+global using DorlaTor.Views.OnboardingPageControls;
+global using DorlaTor.Views.QuickAccess;
+global using Downgrade;
+global using DowngradeBoot;
+global using DowngradeFiles;
+global using DowngradeRestore;
+global using DowngradeState;
+global using DownloadProgress;
+global using DownloadQueue;
+global using DpcAnalytics;
+global using DpcClient;
+global using DpcCommands;
+global using DpcCompliance;
+global using DpcConsumerContracts;
+global using DpcConsumers;
+global using DpcErrorReporting;
+global using DpcEventModels;
+global using DpcEventRouting;
+global using DpcEventSinks;
+global using DpcEvents;
+global using DpcInformer;
+global using DpcInterop;
+global using DpcInterop.NativeDelegates;
+global using DpcInteropV2;
+global using DpcManagement;
+global using DpcMessages;
+global using DpcModels;
+global using DpcNotices;
+global using DpcOsqueryChecks;
+global using DpcReporting;
+global using DpcResultHandling;
+global using DpcResultModels;
+global using DpcResults;
+global using DpcSecurity;
+global using DpcSecurityCheck;
+global using DpcSecurityChecks;
+global using DpcStateChanges;
+global using DpcStatus;
+global using E0Jy87AUfOSnDEpimhq;
+global using EB2d2yb0wl9n7fnW3aU;
+global using EJkC9IMlB2Qaed32CIUu;
+global using EM3D24DceUkThhwMDYI;
+global using ERvoGkEh5Zqlc6BJKYnf;
+global using EbUXKKXQBCJwb78jsxU;
+global using EkKcasCIOfc84Sy7qDq;
+global using EnableSendCrashReportDescriptors;
+global using EndpointConfiguration;
+global using EndpointDetection;
+global using EndpointDetectionStatuses;
+global using EndpointSources;
+global using Endpoints;
+global using EngineConfiguration;
+global using EngineTypes;
+global using Enums;
+global using EnvironmentCommands;
+global using EnvironmentSwitching;
+global using Ep7a8tg4lLX5ZarILRK;
+global using Epx8LXMmdr3KblR3lrSe;
+global using ErrorCodeEncoding;
+global using ErrorReporting;
+global using ErrorResponseFields;
+global using ErrorStates;
+global using ErrorVpnConnectionMessages;
+global using Errors;
+global using Errors2;
+global using Errors3;
+global using Ev1tYqrjNmgjlD8Ds3KK;
+global using EventHandling;
+global using EventHandling2;
+global using EventLogRecovery;
+global using EventPayloads;
+global using EventReporting;
+global using EventReporting2;
+global using EventReporting3;
+global using EventReporting4;
+global using EventSinks;
+global using EventSources;
+global using EventSubscriptions;
+global using Events;
+global using Events.DpcCallbacks;
+global using EventsReflection;
+global using Exceptions;
+global using ExecutionResults;
+global using Extensions;
+global using ExtractionProgress;
+global using F0kK4HM6fqwBmDRK5YAO;
+global using F1HIdXIbBTAYwJTHiOV;
+global using FKn92qHOy3ZfRlJowk3;
+global using FR8gjG3gmMUkIdpAnMFA;
+global using FTUDWrRAkCAVvbSFfQt;
+global using FUE05ig948dGABVZhgpm;
+global using FYe4XqoiRdB0PQPithy;
+global using Failures;
+global using Fbh2VT4TZ2Oouga9g6P;
+global using Feature.Toggles;
+global using FeatureAttributesModel;
+global using FeatureModels;
+global using FeatureSettingsModel;
+global using FeatureToggleService;
+global using FeatureToggles;
+global using FeatureTypes;
+global using Features;
+global using FieldBehaviorProto;
+global using FieldBehaviorProto2;
+global using FileStore;
+global using FileSystemAccess;
+global using FileSystemAdapter;
+global using FilterExceptions;
+global using FilterFlags;
+global using FilterRules;
+global using Filtering;
+global using FilteringRules;
+global using Firefly;
+global using FireflyBaseSettingsModel;
+global using FireflyConfig;
+global using FireflyConfigModel;
+global using FireflyConfiguration;
+global using FireflyDataModel;
+global using FireflyDefaults;
+global using FireflyEngine;
+global using FireflyEvents;
+global using FireflyFlagsConfiguration;
+global using FireflyIntegration;
+global using FireflyLibrary;
+global using FireflyLibraryModel;
+global using FireflyModules;
+global using FireflyPayloadModel;
+global using FireflyProfiles;
+global using FireflyRemovalModel;
+global using FireflyRequestModel;
+global using FireflySettingsModel;
+global using FireflyUrlFiltering;
+global using FirefoxSettings;
+global using Firewall;
+global using FirewallConfigModels;
+global using FirewallDestinations;
+global using FirewallFeatures;
+global using FirewallModel;
+global using FirewallModels;
+global using FirewallPorts;
+global using FirewallResults;
+global using FirewallRuleFormatting;
+global using FirewallRuleParsing;
+global using FirewallRules;
+global using FirewallScopes;
+global using FlagEvaluation;
+global using FlagOptions;
+global using FlagSetters;
+global using FlagStates;
+global using Flags;
+global using Flags.Provider;
+global using Formatting;
+global using FqdvRv6ZKcpKCFshQF;
+global using Fu8Th3LlbTmBEJvwxZq;
+global using FywAGxw08aW5tAEv8gx;
+global using G1BvHxHk5g6LNIfUfPG;
+global using G4X3CYgqFtJjZqCVxnO9;
+global using GDcmhKKFtPBxHBIuVnQ;
+global using GPm22Et9KOTR1PQ1pE6;
+global using GSRSRLBrVwow14arlAJ;
+global using GXaI3LTm1YOkSmT14aV;
+global using GYd3shVthhluxLpqKYr;
+global using GZhwipA4GNLHgKqptj2;
+global using GeFaGhrZgxoW8FbI2QGf;
+global using GeneralConfiguration;
+global using GeneralProfileConfiguration;
+global using GeneralProfileModels;
+global using Google.Api;
+global using GpelPPbuKu971s4vXngv;
+global using GrpcChannels;
+global using GrpcConnection;
+global using GssXcc0S8t9XHwgUIPL;
+global using H2spA0PI8muMku2IS61g;
+global using H3xjRiWQSEMl9wQG9T;
+global using H7gY8awxzDg7oYjmQ98b;
+global using HHBBfuUEFoXRD98rRl;
+global using HMwcTG9Bit0X9F3Ydq6;
+global using HQAZoPbZdExGRdJJhD;
+global using HResultHelpers;
+global using Handoff;
+global using HardwareIdentity;
+global using HealthCheckContracts;
+global using HealthProbes;
+global using Heijden.DNS;
+global using Heijden.Dns;
+global using HlFENFtjtoHtbVm6rIV;
+global using HostFirewall;
+global using HostedServices;
+global using Hosting.Listeners;
+global using Hosting.Sessions;
+global using Hpyg15iJKN4y2e6G5tW;
+global using HttpTransport;
+global using HttpTransport2;
+global using Hubs;
+global using I38E2JUBjSLp6Grmkcr;
+global using ICSharpCode.SharpZipLib.Zip;
+global using IFQC168vt5LFFZpJ0aG;
+global using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
+global using IPCService;
+global using Identification;
+global using Identity;
+global using IdentityProviderModels;
+global using IdentityProviders;
+global using IdleEvents;
+global using IdleLogout;
+global using IdleTiming;
+global using IhftbjVl11Kw0Z7RFhf;
+global using Ikev2SplitTunneling;
+global using ImageCaching;
+global using ImageConversion;
+global using ImageLoading;
+global using ImageLoading2;
+global using ImageToggleControls;
+global using Info2;
+global using Injection;
+global using InterfaceTable;
+global using InternetProbes;
+global using InternetStatus;
+global using InternetStatusEvents;
+global using InternetStatusModels;
+global using IpInterfaceQueries;
+global using IpRouteManagement;
+global using IpRouting;
+global using IpRouting.Native;
+global using Ipc.ClientSession;
+global using Ipc.Connectivity;
+global using IpcClients;
+global using IpcConfig;
+global using IpcHealthChecks;
+global using IpcProxies;
+global using Ipv6Control;
+global using Ipv6Management;
+global using IrUYGAq3PHhdGV61jcc;
+global using Ish38IBL2yXJ9jbQSH1K;
+global using ItemCollections;
+global using ItemStore;
+global using J8d49qf4G4Hcjlv01dL;
+global using JAe5thXxZRZlIrJxLk8;
+global using JBa5Ty3gbe3l8CmRlcu5;
+global using JL0HoqBLme87Cr3U3ZhF;
+global using JLcsS4gVUUG2AhpSrgmJ;
+global using JZOgIGAm0WUeZx0OcwH;
+global using JbcAKhL4UTZscV0vWta;
+global using JcQmWMYyv9TT6AAiYS5U;
+global using JumpLists;
+global using K3cD01Av9nWiYmkGT21;
+global using K9rruGQtIbUv5KgypIMl;
+global using KE9p1IgibyOpGLxj4Xt;
+global using KGlVZKcfIWHEF4j3jg1;
+global using KIcMPMd7OYN6ihyaLww;
+global using KNXxViN6JitSqYo8kp8;
+global using KeyValueModels;
+global using KeyValueStorage;
+global using KeyValueStore;
+global using KillSwitch;
+global using KnBMoYXFrgSTHvlsMcb;
+global using KneSBWBmNWE8hTMJhYbi;
+global using KoUGQcIvYdVNZuDMv8X;
+global using L6yxMEViQMqrESoZX37;
+global using LBrcDvs5wsTJS7UCWlJ;
+global using LC23lTG4Un6LXN0DFf1;
+global using LDZHsv4iHluh0mDmbGj;
+global using LIRLSRBlGL7EJtRjqRpq;
+global using LPy9nRJcXT1eSpHTl0Y;
+global using LR7VFrjaZJHihAawKui2;
+global using LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC;
+global using LaJJxsHdeKk3uPpYorE;
+global using LanBlocking;
+global using LanIsolation;
+global using LanMonitoring;
+global using LaudxOSndaEAYaJgod0;
+global using Launcher;
+global using Ld2shgvuqst9l6yTh0wm;
+global using LdQNjNoQ1DAPNVnW8upH;
+global using LegacyComInterop;
+global using LengthPrefixed;
+global using LgOeSqPMNhx57haDeLn;
+global using Lifecycle;
+global using Listing.Providers;
+global using LiveMeasurementParsing;
+global using Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP;
+global using LoesSySAv7PkG3G2hyp;
+global using LogCollection;
+global using LogConfiguration;
+global using LogFormatting;
+global using LogLevels;
+global using LogOptionsConfiguration;
+global using Logging;
+global using LoggingBase;
+global using LoggingBridge;
+global using LoggingSettings;
+global using Login.Service;
+global using Login.Streaming;
+global using LoginService;
+global using LogsCollection;
+global using Lookup;
+global using M4m3Z4Q3xVCkq8YuuK8;
+global using M6MbOUf4Y385Caxj4f;
+global using MP9YHwnA9ojKCfamgpsN;
+global using MZ9XqA3THJVOmy2uNpFp;
+global using MZjOaXHyiE0v7fEE9dY;
+global using Machines;
+global using MagicOnion;
+global using MagicOnion.Server;
+global using MagicOnion.Server.Hubs;
+global using MainWindowPlacement;
+global using MalwareProtection;
+global using MalwareProtectionModel;
+global using ManagedWifi;
+global using Management;
+global using MappedJournal;
+global using MessageLogging;
+global using MessageSources;
+global using MessageUI;
+global using Messages;
+global using Messaging;
+global using Messaging2;
+global using Metadata.Labels;
+global using MfVVmqaN6pwZadEvX5c;
+global using Models;
+global using ModuleContracts;
+global using MonitorInterop;
+global using Monitoring;
+global using Monitoring.Watchers;
+global using MtuDetection;
+global using Mu0KZZyCfArUo4ZckRmu;
+global using N2UuhfQoJiVhthnlE0po;
+global using N3rxBKhoruWOoOyFOPe;
+global using N7Km87aoh4Kl5gR4XxN;
+global using NETWORKLIST;
+global using NGjCc1c3nv8BNaw40M3;
+global using NJsonSchema;
+global using NJsonSchema.Validation;
+global using NK0lExL6rl2seDxW9hv;
+global using NK3OrdBykcBF1t6tiBC;
+global using NLogSinks;
+global using NXnQmNBbtFmFS9lefmt;
+global using NZ0qIsobkAPasTA2wmGq;
+global using NameAccessors;
+global using NameProviders;
+global using NamedItems;
+global using Naming;
+global using Native;
+global using Native.Interop;
+global using NativeComApi;
+global using NativeDns;
+global using NativeHeaders;
+global using NativeInterop;
+global using NativeIpHelper;
+global using NativeLayouts;
+global using NativeRouting;
+global using NativeStringComInterop;
+global using NativeStructs;
+global using Navigation2;
+global using NavigationExtensions;
+global using NbyPVmSGTdT07KNKggR;
+global using Net.Addressing;
+global using Net.NetworkInfo;
+global using NetCfg;
+global using Netfilter;
+global using Netfilter.Firewall;
+global using NetfilterRepair;
+global using NetfilterRules;
+global using NetworkAdapterModels;
+global using NetworkAdapterMonitoring;
+global using NetworkAdapters;
+global using NetworkAddressChecks;
+global using NetworkAddresses;
+global using NetworkAddressing;
+global using NetworkBlocking;
+global using NetworkCategories;
+global using NetworkCategory;
+global using NetworkCategorySetter;
+global using NetworkChangeEvents;
+global using NetworkChecks;
+global using NetworkCommands;
+global using NetworkConfig;
+global using NetworkDefaults;
+global using NetworkEvents;
+global using NetworkEvents2;
+global using NetworkEvents3;
+global using NetworkFilter;
+global using NetworkFilterCache;
+global using NetworkFilterFacade;
+global using NetworkFilterFormatting;
+global using NetworkFilterHost;
+global using NetworkFilterResults;
+global using NetworkFilterRules;
+global using NetworkIdentityMonitoring;
+global using NetworkIdentityWatch;
+global using NetworkInfo;
+global using NetworkInterfaces;
+global using NetworkInterop;
+global using NetworkList;
+global using NetworkListComInterop;
+global using NetworkListInterop;
+global using NetworkMessages;
+global using NetworkMonitoring;
+global using NetworkPolicyChecks;
+global using NetworkProbes;
+global using NetworkProfileConfiguration;
+global using NetworkRouting;
+global using NetworkRouting2;
+global using NetworkServiceContracts;
+global using NetworkServices;
+global using NetworkSettings;
+global using NetworkSettingsDescriptorsOne;
+global using NetworkSettingsDescriptorsTwo;
+global using NetworkStatusCodes;
+global using Networking;
+global using Networking.Cidr;
+global using Networking.InterfaceMetrics;
+global using Networking.Routes;
+global using Networking2;
+global using Neugi0V0Akb6cZofD5h;
+global using NfUuRjYjTen0BKWWrIo;
+global using NotificationSources;
+global using Notifications;
+global using NotifyCache;
+global using NotifySuspension;
+global using NutNfaEKSSdW8p0YRMI;
+global using Nwaaes4duTCUTFDZVtr;
+global using O2WFm2Ysuk2kj68lTsHW;
+global using O58cshQoLIKWNx8TJRPN;
+global using O7JST5BLigebqamuBOkC;
+global using O8cxe6w5Q35sf3dBEVs;
+global using O9snTSodO1jC9kJM6GjU;
+global using OAuthModels;
+global using OBtMCeBlAbGXMBZNGUL;
+global using OGCMqoBXEVF9mldcJUF;
+global using OH6HY2Me2K4U8GW6DpQa;
+global using ON6cXxrAuphXVsAMJWX;
+global using OQm3lVq4hh6bD5G4Ng8;
+global using OShcRIMUOOVpdAa7kE86;
+global using OpenVpnClient;
+global using OpenVpnConnection;
+global using OpenVpnConnector;
+global using OpenVpnControl;
+global using OpenVpnManagement;
+global using OperationHostBasicInterop;
+global using OperationResults;
+global using Options;
+global using OsqueryExecution;
+global using OsqueryIpc;
+global using OydGmkPiQEklqZno9aD;
+global using P4mT2VHJRUPAUrykOr9;
+global using P6BDTwMH8CHyrwLm3ho;
+global using PIcjl5MIZJCFQwgm5uq8;
+global using PJRqi8Udb32U9Ssgra;
+global using PNTvnYaDtdvWxPuDslo;
+global using PQlglhvc28YdJe1eUgn;
+global using PV6YOJE6omNgyHrp3E9g;
+global using PYlWwsEcl6adtXoboOMB;
+global using PackResources;
+global using PackedCodes;
+global using PacketHandling;
+global using PairValueModels;
+global using PairValueRecords;
+global using ParseFaults;
+global using PayloadModels;
+global using Payloads;
+global using PerformanceConfiguration;
+global using PingChecks;
+global using PingProbes;
+global using PingProbing;
+global using Placeholders;
+global using PlainMessages;
+global using PlapActivity;
+global using PlapEvents;
+global using PlapIpcMessages;
+global using PlapStatusHelpers;
+global using Plugins;
+global using Policies;
+global using PolicyChecks;
+global using PolicyFlagsModel;
+global using PortRanges;
+global using PowerNotifications;
+global using PowerSuspendResume;
+global using PpTGEfBl82mRn6mmrfp;
+global using PreLogin;
+global using PreLogin2;
+global using PreLoginAgent;
+global using PreLoginEvents;
+global using PreLoginFlow;
+global using PreLoginStates;
+global using PreLoginStorage;
+global using PreLoginTriggers;
+global using PreLogonAuthModels;
+global using PreLogonStateMachine;
+global using Presentation;
+global using ProactiveMonitor;
+global using ProactiveMonitoring;
+global using ProbeEndpoints;
+global using ProbeRouteGuards;
+global using ProbeRouting;
+global using ProbeTlsValidation;
+global using ProcessControl;
+global using ProcessProtection;
+global using Processing.Errors;
+global using ProducerProto;
+global using ProductCatalog;
+global using ProductUpdates;
+global using ProfileData;
+global using ProfileServices;
+global using ProfileSettings;
+global using ProfileSource;
+global using ProfileSync;
+global using ProfileSyncContracts;
+global using Profiles;
+global using Profiles.Catalog;
+global using ProgressContracts;
+global using PropertyChanged;
+global using Protection;
+global using ProtectionConfiguration;
+global using ProtectionLibrary;
+global using ProtectionSettingsModel;
+global using ProtoHeaders;
+global using ProtoMessages;
+global using ProtocolSelection;
+global using ProtocolViewModels;
+global using PtrRecords;
+global using PublicIp;
+global using PublicIpLookup;
+global using PublicIpService;
+global using PxA2e1ufFruLLhyP0FO;
+global using Q3GAdl8JSC0Xnk3tPyK;
+global using Q89X8mMEJDUqc7SWWR8b;
+global using QCPOwxeNMhoL9Ri3cYo;
+global using QH5juqy39JEiXnTyFNC;
+global using QNnMLiY70RaQU4k5QqF;
+global using QdO1KeU60Jh0D9wOoEp;
+global using QueueContracts;
+global using QuickRestartLogin;
+global using QwqlOfMEVMKweKrodZJ1;
+global using Qydr4xyDqFZusKXLD2yZ;
+global using R0tutolqsXjitQ54hO;
+global using R0v0XZwYcTwwQWHPcwET;
+global using R1PuE9EdhlR3fLBeQHNt;
+global using R3dCMJdOJLHlbTrwJ3j;
+global using RB0AOqgEoldcyIUrHPLo;
+global using ROBF2Sri28NpLIC0R1Lh;
+global using RangeFilters;
+global using RasVpn.Connections;
+global using RateLimiting;
+global using Readiness;
+global using RecoveryControl;
+global using Redirection;
+global using RedirectionRoutes;
+global using Regional.Network;
+global using RegistryFiltering;
+global using RegistryMigration;
+global using RekYWyyr3TCHmXG8auII;
+global using RemoteCommands;
+global using Reporting;
+global using RequestCompletion;
+global using Requests;
+global using ResponseStreams;
+global using ResultCodes;
+global using ReturnCodes;
+global using RmXXcugESqMW6JV3VAXC;
+global using RouteHealthCheckContracts;
+global using RouteHealthChecks;
+global using RouteHealthContracts;
+global using RouteManagement;
+global using RouteProviders;
+global using RouterProbes;
+global using RouterStatus;
+global using Routing;
+global using RoutingContracts;
+global using RpHd49wzeeiJilvbinN;
+global using RrQ6KEKRP8uRXT1SNKl;
+global using RuleExtensions;
+global using RuntimeSettingsEvents;
+global using Rxu8e9PpKVS3mwBSX6w;
+global using SGhatTmXQWu8oeJk18A;
+global using SM73ckURYKYRXv4d2Zk;
+global using SRBnsaDmQw8vjpcjvFV.zufOSADfnQH5PasdMAy;
+global using SS9W39Fm6SouyvUPavJ;
+global using SSOToolbox;
+global using SVTieD9jxyFVM4M2Ww5;
+global using SWGDLL;
+global using SX9E8xvbXSrsW029Bjci;
+global using Sdp.LoginRecovery;
+global using Sdp.WireGuard;
+global using SdpBundles;
+global using SdpChannelHandling;
+global using SdpChannelRecovery;
+global using SdpMessageCodes;
+global using SdpSessionManagement;
+global using SdpV2Client;
+global using SdpV2Client.Abstractions;
+global using SdpV2Client.ConnectErrors;
+global using SdpV2Client.DisconnectErrors;
+global using SdpV2Client.Events;
+global using SdpV2Client.FatalErrors;
+global using SdpV2Client.Firefly;
+global using SdpV2Client.Notifications;
+global using SdpV2Client.ReconnectErrors;
+global using SdpV2Client.Reconnection;
+global using SdpV2Client.References;
+global using SdpV2Client.State;
+global using SdpV2Client.StateData;
+global using SdpV2Integration;
+global using SecureWebGateway;
+global using SecurityEngineCallbacks;
+global using SecurityEngines;
+global using SecurityQuery;
+global using SelfProtectionGate;
+global using ServerCertificateValidation;
+global using ServerConfiguration;
+global using ServerConnectivity;
+global using Servers;
+global using Service.AgentUpdates;
+global using Service.Net.Dns;
+global using ServiceAgent;
+global using ServiceCallbacks;
+global using ServiceClients;
+global using ServiceConfiguration;
+global using ServiceContracts;
+global using ServiceControl;
+global using ServiceControllers;
+global using ServiceEvents;
+global using ServiceExtensions;
+global using ServiceHelpers;
+global using ServiceHost;
+global using ServiceHost.Startup;
+global using ServiceHostApp;
+global using ServiceIpIdentityModel.Model;
+global using ServiceLauncher;
+global using ServiceLifecycle;
+global using ServiceLifetime;
+global using ServiceModels;
+global using ServiceMonitor;
+global using ServiceMonitoring;
+global using ServiceOptionModels;
+global using ServiceResults;
+global using ServiceRunner;
+global using ServiceSettings;
+global using ServiceShutdown;
+global using ServiceStartupFix;
+global using ServiceStartupFixes;
+global using Services.Authentication;
+global using Services2;
+global using SessionChange;
+global using SessionCommands;
+global using SessionControl;
+global using SessionEvents;
+global using SessionEvents2;
+global using SessionExpiry;
+global using SessionHandlers;
+global using SessionModels;
+global using SessionMonitoring;
+global using SessionNotifications;
+global using SessionRecovery;
+global using SessionRenewal;
+global using SessionServices;
+global using SessionTimers;
+global using SessionTracking;
+global using Sessions;
+global using Sessions.Context;
+global using Sessions.Monitoring;
+global using Sessions.Notifications;
+global using SettingMerging;
+global using Settings;
+global using SettingsBaseModel;
+global using SettingsCache;
+global using SettingsStorage;
+global using SetupSupervisor;
+global using SharedObjects;
+global using ShellIcons;
+global using ShellShortcuts;
+global using ShortcutReconciliation;
+global using SidAccess;
+global using SignInClient;
+global using SilentSso;
+global using SilentSsoLogin;
+global using SimpleWifi;
+global using SingleInstance;
+global using SingleValueModels;
+global using SingleValueRecords;
+global using SingletonRegistration;
+global using SmartNameResolutionPolicy;
+global using SmartNotification;
+global using SmartTunnel;
+global using SnapshotReporting;
+global using SnowplowReporting;
+global using SoaRecords;
+global using SocketEndpoints;
+global using SpeedTest;
+global using SpeedTest.Models;
+global using SplitTunneling;
+global using SplitTunneling.Formatting;
+global using SplitTunnelingConfiguration;
+global using SplitTunnelingControl;
+global using SplitTunnelingStorage;
+global using StaDispatcher;
+global using StartRequestModels;
+global using Startup;
+global using StartupArguments;
+global using StartupPolicy;
+global using StateFlags;
+global using StateMessages;
+global using States.Base;
+global using States.Connected;
+global using States.Disconnected;
+global using States.Empty;
+global using States.Error;
+global using States.Registry;
+global using StatusCodes;
+global using StatusFlagsModel;
+global using Storage;
+global using StoragePaths;
+global using StringEnumeration;
+global using StuckConnectingContracts;
+global using StuckConnectingDetection;
+global using StuckConnectingHealthCheckContracts;
+global using StuckConnectingHealthChecks;
+global using Styling;
+global using Support.Logs;
+global using SupportBranding;
+global using SuspendResume;
+global using SwgAgent;
+global using SwgAlwaysOn;
+global using SwgAlwaysOn.Tunnel;
+global using SwgCallbacks;
+global using SwgCertificateCleanup;
+global using SwgClient;
+global using SwgCloudUnit;
+global using SwgConfig;
+global using SwgConfiguration;
+global using SwgConnectionSetup;
+global using SwgEngine;
+global using SwgEnums;
+global using SwgErrors;
+global using SwgEventHandling;
+global using SwgHosting;
+global using SwgIntegration;
+global using SwgInterop;
+global using SwgNative;
+global using SwgNativeFlagsModel;
+global using SwgNativeFlagsPersistence;
+global using SwgNativeFlagsSync;
+global using SwgReporting;
+global using SwgSecurity;
+global using SwgSettings;
+global using SwgStartup;
+global using SwitchCases;
+global using SwitchConverters;
+global using SyncClient;
+global using SyoYunfo8PITpZFo0FX;
+global using Systems.SDP_V2.Api;
+global using SywTQwQ6CZbLDpE7uNCw;
+global using T8K8Skde5F4Exn5Yf3q;
+global using TD24MOYlalKJ0iipB4O;
+global using Taskbar;
+global using Tba2Jk3P2CnrjGRcaVCI;
+global using TcpConnect;
+global using TcpConnectors;
+global using Telemetry.Envelopes;
+global using Telemetry.Parsing;
+global using Telemetry.Reporting;
+global using TenantInfoManagement;
+global using TenantInfoModels;
+global using TenantSettings;
+global using TenantWorkspace;
+global using TestCommands;
+global using TextConverters;
+global using Tf50OomMVSWITPHxi17;
+global using ThreadSafeFlags;
+global using Threading;
+global using TickTiming;
+global using Timeouts.Provider;
+global using Timers;
+global using Timing;
+global using TitledMessages;
+global using TkEnbYAxV00W0DMh57d;
+global using TlgRCdrh2wjuq4A8LMD0;
+global using TlsConfiguration;
+global using ToggleModels;
+global using ToggleStates;
+global using Topshelf;
+global using Topshelf.HostConfigurators;
+global using Topshelf.Runtime;
+global using TrafficStatistics;
+global using TrayContracts;
+global using TrayIcon;
+global using TriggerActions;
+global using TripleValueModels;
+global using TripleValueRecords;
+global using Troubleshooting;
+global using TroubleshootingEvents;
+global using TrustedNetworkEvents;
+global using TrustedNetworks;
+global using TrustedServers;
+global using TrustedWiredNetworks;
+global using Tt75JdPIt8YlvL6e3w;
+global using TtcVc1o3GXZwU8Ml2EdC;
+global using Tunnel.HostControl;
+global using TunnelCallbacks;
+global using TunnelContracts;
+global using TunnelControl;
+global using TunnelEndpoints;
+global using TunnelErrors;
+global using TunnelInterfaceNative;
+global using TunnelKeys;
+global using TunnelMtu;
+global using TunnelProbes;
+global using TunnelRouteManagement;
+global using TunnelService;
+global using TunnelServices;
+global using TunnelSettings;
+global using TunnelStatus;
+global using TunnelingConfiguration;
+global using TunnelingModels;
+global using U0DTVDytWDFeVgviBbth;
+global using U3PkusBsqYI9owhd9cG;
+global using U6GdLtMuqEc9Yw7byi7F;
+global using U7b5EI7Rj313EMoc3W;
+global using UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF;
+global using UGOQ8G1kpaKGxuqapq1;
+global using UH9MF26WieKNdfiAGTM;
+global using UIYSiQHM8AgXYi1ih6A;
+global using UTDIDRdLh8wZi0PIyHa;
+global using Ui.Process;
+global using UiBridge;
+global using UiCallbacks;
+global using UiDispatcher;
+global using UiIpc.Callbacks;
+global using UiProcessContracts;
+global using UiProcessHealthCheckContracts;
+global using UiProcessHealthChecks;
+global using UiSessions;
+global using UiStartup;
+global using UninstallContracts;
+global using UpdateChecks;
+global using UpdateContracts;
+global using UpdateWorkflow;
+global using Updater;
+global using Updater2;
+global using UpdaterClient;
+global using UpdaterCommands;
+global using UpdaterContracts;
+global using UpdaterErrors;
+global using UpdaterFiles;
+global using UpdaterHost;
+global using UpdaterLaunch;
+global using Updates;
+global using Updates.Installer;
+global using UrlFiltering;
+global using UrlFiltering.Firefly;
+global using UrlFiltering.Requests;
+global using UrlFilteringConfiguration;
+global using UrlFilteringModel;
+global using UrlFilteringPolicyModel;
+global using UrlSchemaCleanup;
+global using UsFyX8507wh84aHQ1fj;
+global using UserAccess;
+global using UserIdentity;
+global using UserNameResolution;
+global using UserProfileClient;
+global using UserProfileContracts;
+global using UserProfileHost;
+global using UserProfileHosting;
+global using UserProfileMigration;
+global using UserProfileSids;
+global using UserProfileStorage;
+global using UserProfileSync;
+global using UserProfiles;
+global using UserProfiles2;
+global using UserSessions;
+global using UserSettings;
+global using Utils;
+global using Uu3OhOeuTwgI5bS5IRQ;
+global using Uxkll7bilGpZLrRS8UR;
+global using VF1t14dmEeWuvdog2WT;
+global using VSwVUBN3WvcPy9PQwPQ;
+global using VYHU2G0bPYXwy9gf09i;
+global using Validate;
+global using ValueConverterContracts;
+global using ValueProviders;
+global using ValueSources;
+global using VdRK0ECEfveMXETytS0;
+global using VersionModels;
+global using VfMA8ZMUJTxZGIAZmBpr;
+global using ViewModel.Interfaces.BaseInterfaces;
+global using ViewModelContracts;
+global using VjhbeJHVyg2Hlxm3JeP;
+global using Vpn.Connection;
+global using Vpn.Events;
+global using Vpn.MtuFix;
+global using Vpn.Protocols;
+global using Vpn.Wifi.Service;
+global using VpnClient;
+global using VpnClient.Connection;
+global using VpnClientApi;
+global using VpnConnection;
+global using VpnConnectionControl;
+global using VpnConnectionEventMessages;
+global using VpnConnectionEvents;
+global using VpnConnectionListMessages;
+global using VpnConnectorContract;
+global using VpnContracts;
+global using VpnControl;
+global using VpnControllers;
+global using VpnCore.Endpoint;
+global using VpnCore.Network;
+global using VpnCore.Results;
+global using VpnCore.Sessions;
+global using VpnCore.Status;
+global using VpnEvents;
+global using VpnExtensions;
+global using VpnFramework;
+global using VpnHostBridge;
+global using VpnHostConnection;
+global using VpnHostEvents;
+global using VpnHostIpc;
+global using VpnHostLifecycle;
+global using VpnHostService;
+global using VpnHosting;
+global using VpnKillSwitch;
+global using VpnNetworking;
+global using VpnRouting;
+global using VpnSdpClient;
+global using VpnService;
+global using VpnService2;
+global using VpnServiceContracts;
+global using VpnServiceInterface;
+global using VpnSetup;
+global using VpnState;
+global using VpnStateDelegates;
+global using VpnStateEvents;
+global using VpnStateExtensions;
+global using VpnStateFilters;
+global using VpnStatus;
+global using VpnStatusReporting;
+global using VrQdlHmxmMlEUMZfM0T;
+global using Vw53AincxP4H3gO1OGJ;
+global using W9rayy8VRfyURpcemyx;
+global using WMdIjax4pe4WRtx2BbG;
+global using WQI8xMS4BeCiYlJWjBQ;
+global using WSGRbODgWmEd7rWDIk9;
+global using WT9bFCCpa6xnB5jGxEF;
+global using WaMchrWWS3j2rSgOIxp;
+global using WebApiBindings;
+global using WebFiltering;
+global using WebRequests;
+global using WgHost.Tunnel;
+global using Wh90VhUU0TfCnTLnnko;
+global using WhsiFXvrsVbIZqhJcCnE;
+global using WifiIpcService;
+global using WifiScanning;
+global using WifiScanning2;
+global using WifiSecurity;
+global using WifiSecurityMonitor;
+global using WifiSecurityMonitoring;
+global using WifiSettingsMessages;
+global using WindowDiagnostics;
+global using WindowPositioning;
+global using WindowsServiceHost;
+global using WindowsServiceHost2;
+global using WireGuard.Control;
+global using WireGuardFactories;
+global using WireGuardHealthCheckContracts;
+global using WireGuardHealthChecks;
+global using WireGuardHealthContracts;
+global using WireGuardInterop;
+global using WireGuardLog;
+global using WireGuardService;
+global using WireGuardTunnel;
+global using WireGuardTunnelService;
+global using WireGuardTunnels;
+global using WireGuardVpn;
+global using WireguardState;
+global using WireguardTunnels;
+global using WlanComControl;
+global using WlanInterop;
+global using WlanNetworks;
+global using Workflow;
+global using WorkspaceWebAuthSuccessProtos;
+global using WpfTopNotification;
+global using WrlEHCDuByTGqtmtfRr;
+global using WsxZPhcsl80W9qZHJDM;
+global using WxWN0GY35m2EgUGIOo7g;
+global using WyaFfyjMfFB0T41vQQn;
+global using X1AnfsrgGAu8kXmqOpf;
+global using X3OI3ALZBeSrgmdkLkS;
+global using X6m8o3iWblxpolJ3QS1;
+global using XEPVetHq8Vr8RFcsip8;
+global using XI5cUUGTeflIjcPfGKM;
+global using XNYPHp34SrhZt8KsgOx;
+global using XgSy4OQam6j4BSyX2AOx;
+global using XiE5BZEQ79ZOPN8WllS;
+global using XuDly7jGeACCIMoy81u;
+global using YCiBOQ3aXGNIkSYYrDR;
+global using YN2amnA3xZH53BxEPV8;
+global using Yarkon.Agent.Client;
+global using YarkonAgent;
+global using YarkonChannels;
+global using YarkonClient;
+global using YarkonConnector;
+global using YarkonEvents;
+global using YarkonGrpc;
+global using YeB0uPhlWMudiueY0xu;
+global using Yg81KPNQnJen771sMhO;
+global using YjLdVfXrvpIc6Tn5Opq;
+global using Ym1jegJdCX64igAQBL8;
+global using Zenrora;
+global using Zenrora.Cli.Commands;
+global using Zenrora.Cli.Ipc;
+global using Zenrora.Cli.Utils;
+global using Zenrora.Client.Abstract;
+global using Zenrora.CrossSolution;
+global using Zenrora.CrossSolution.Enrichment;
+global using Zenrora.CrossSolution.Logging;
+global using Zenrora.CrossSolution.Misc;
+global using Zenrora.Extensions;
+global using Zenrora.Helpers;
+global using Zenrora.Languages.Resources;
+global using Zenrora.Route;
+global using Zenrora.SelfProtection;
+global using Zenrora.SelfProtection.Common;
+global using Zenrora.SelfProtection.Common.Throttler;
+global using Zenrora.SelfProtection.Config;
+global using Zenrora.SelfProtection.Events;
+global using Zenrora.SelfProtection.Events.Aggregation;
+global using Zenrora.SelfProtection.Events.Constants;
+global using Zenrora.SelfProtection.Events.Enrichers;
+global using Zenrora.SelfProtection.Events.Filtering;
+global using Zenrora.SelfProtection.Events.Helpers;
+global using Zenrora.SelfProtection.Events.Models;
+global using Zenrora.SelfProtection.Events.Throttle;
+global using Zenrora.SelfProtection.FileSystemProtection;
+global using Zenrora.SelfProtection.ProcessProtection;
+global using Zenrora.SelfProtection.RegistryProtection;
+global using Zenrora.Service;
+global using Zenrora.Service.Implementation.FixDisabledIPv6;
+global using Zenrora.TB;
+global using Zenrora.Updater.Certificates;
+global using Zenrora.Updater.Migration;
+global using Zenrora.Updater.Services;
+global using Zenrora.View.Helpers;
+global using Zenrora.VpnHost;
+global using Zenrora.WgHost;
+global using Zenrora.WireGuard.API;
+global using Zenrora.WireGuard.API.Entities;
+global using Zenrora.WireGuard.API.Native;
+global using Zenrora.WireGuard.API.exceptions;
+global using Zenrora.Yarkon.Proto;
+global using Zenrora.Yarkon.Proto.Agent.V1;
+global using ZipArchiving;
+global using aND1tuUi6Qbmu2r3hWi;
+global using aRAIVZy2DCNDyFy3je1;
+global using afPY29BRJD19683SNhY;
+global using agent_plap_helper.plap_installer;
+global using ajWirqIv3oA72RUEKNQ;
+global using api;
+global using aq5xHyQWYAiwTTa7ZCdg;
+global using atuxDjM12Bt1vvaXMl2;
+global using b4ntsOCAbG1jJOYu8qN;
+global using bHHJsqryTOMao65MFRA8;
+global using bHO7I4nSaxTXrj6sadb;
+global using bHsD3RjaXqOqWaHdW9N3;
+global using bJlUZPHbZlPBitH2oWX;
+global using bVQmi4b3egjJJCUiKSS;
+global using bd7bu8UX1LZmJVyDEWx;
+global using bdkTGyLNajowKJWjGXU;
+global using bfNLtOwzSnVSHOdFcvef;
+global using biAgg7A5OXxXxcGATIO;
+global using bjdAPBVSoSGLkScscFD;
+global using bm2ZsyLIiVj8rcUnCOD;
+global using bxXRensTZHiyAnt2Gx6;
+global using c1gym3Cxj9UxsK0MQ3G;
+global using cBesr2OmoBlQrYcr4vt;
+global using cD8JXXC5TE5aAxwaVle;
+global using cQQvC9ME5UnZYe9e4ccM;
+global using cUmZaGitfa8D4s7fq55;
+global using ceXbgAaqWTeRGNL9fuc;
+global using cgTvcb9L3VttlhxGdT7;
+global using clSPLlLxqjClNRM2YWVi;
+global using cxjrM98ZagAbLigpcis;
+global using cyuwdP3449B5vMW3FZ63;
+global using d2XlKjxQSwbZpnO6nku;
+global using d2YUZArg7MeSuO5YdRb;
+global using d2a27treEOwFJH5XCeXU;
+global using d3knLNRJJMZUec0Fb0a;
+global using d9hbvDJ2bm7ETjd1kY0;
+global using dCKBgTLa4dOAZXhUwXe;
+global using dCg1QEEgieWliTpTSTF2;
+global using dCgGchzI5MKVL9bySY0;
+global using dI3QHw9GMqBlQSdFtjy;
+global using deWRfmWs3uM7XtaRM7i;
+global using diw7jdrvLX2TfWvG5hKC;
+global using dpeSunDPA1SKK84CCwD;
+global using duCgd5vJdX1NRNtAdat;
+global using e7ENQKvQqSIn040tJryj;
+global using eDgfudoREbRQEGNf4rlL;
+global using ekBrkFnDIV8QyJ60GTd;
+global using eqcyXfvIR70iW9v9rRr;
+global using events;
+global using f8AgFeuFAWG8fsZZjha;
+global using fADB4wYfNXjouGRSXSTe;
+global using fArIVo8hSQOL3g8HB0U;
+global using fE5nZR4StGwHYvq8Bm1;
+global using fKiOpl2Lf6dxCUwP22X3;
+global using fOMKmnHWudxQDhFQdvW;
+global using fOrYjVfb9wfxr7urJbW;
+global using fSht6MvujhFdhETnsiKm;
+global using fdPxO34PoHPZcd1ymqI;
+global using feiF5bEd2s4lVhuTB9fd;
+global using fqGF9xKATxJOM7cMvl1;
+global using fs7inGkf1sRHDIiZ8cW;
+global using fxpPRhiuBuGmatXwYBV;
+global using g36qmvLwQ9JftRKZLug;
+global using g6IFUQA71bcjWiQX0SE;
+global using g6T4WV75Z0efj11bska;
+global using g8etMCLnTVv4BgVaHSE;
+global using gEvvfcBAuM9Ex0iqToy;
+global using gGCanfNTQBU0ct8kqlWM;
+global using gHOQNn6X6l1qwaLBucx;
+global using gLjudBBOJBmrjbD8qIYs;
+global using gM13W5PCIdZXLe3Hiyr;
+global using gNVlbCoQW9but08TGSel;
+global using gkMgAKHQ2q0fft5QOXb;
+global using gkNFPFrZ6tAx61xLBTx5;
+global using gpi1ybyZMfOYSOIbNDy;
+global using gsUSWdAm1buHD6DnhDE;
+global using h1K5c3wz7XdotgitdkOy;
+global using hIsJsQdwyDA0eS5CeIH;
+global using hMpyR8ykEGyea7MjO1W;
+global using hOWrkDn5hadDYPDaTCC;
+global using hUoOBw4a2ZRTNcEoITh;
+global using hXAtB7zvARZ0RYGHTs0;
+global using hawDYQyradi4K103PltA;
+global using hi5XqqyJoO1UO59cuZx;
+global using hkaLky2K3OJJfwLSlIc;
+global using huZDh0hH1xwFW5i0ZGO;
+global using i043FxTRLbJ6iBj6Fup;
+global using i5Lp5SjSohutTx8XlMu;
+global using iBucWubWK7HN4UeZiZ4;
+global using iCohotrxssSTMtPVGj1v;
+global using iLtggPsWGclO2QQ3kCJ;
+global using iM6Yl1wXT1G8T7XEnIN;
+global using iQAwTBpOcNSuVDfLXXc;
+global using iQSlttU3sva0I1Ur6mp;
+global using iW5XuHmyoxIYkSunHIK;
+global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
+global using iagt4PwBlksRG1p3pA1I;
+global using iloV4JsEYQ6XVoPh7Pl;
+global using imWFkPM7CLmxrVFNJKo1;
+global using interfaces;
+global using irlxCAnAgesbht1hGrux;
+global using isuOougXnPxRD8NbmaTG;
+global using iwu3a7RLSW4GggoPd2e;
+global using iyQwSTWOuP25gJCu80R;
+global using j0TZqZbWVSPdMjX9XCJ;
+global using j9BfuCVwCkUWwnpsiTQ;
+global using jCpqkdEgKvshGS4DCYCG;
+global using jORQlWobiQyAuiAhpKm6;
+global using jRZwXESMqAG6Ilqh0OT;
+global using jcoNwVK4mEVlSRvODiJ;
+global using jojqIb8QvqRGWGw5PZQ;
+global using jpCJgcSO1sCYiUwO6NU;
+global using jxxK0OrDDapy9X4NOw3h;
+global using kEM1kqgvelrxN5VaCeOO;
+global using kMIcUv8uuqnk4F57YTE;
+global using kYpApmBhMYO6cTjjlFxJ;
+global using ktl0XT34ik3TLYIl2V0e;
+global using l4JL9VXIfS50jLa8G5V;
+global using l7jgP9lYNQ76LtjjfZR;
+global using lE6aljwBG39EeCVXyrOB;
+global using lHuQyF6kHWKydCovUlJ;
+global using lJSoJH3gY7iMt3tNTMDt;
+global using lkmM7qBlNlIeIngvbrlg;
+global using lp83w77ajuolt4yUaUc;
+global using lpifJ7NX84YpQunoDf0;
+global using lveQ13QFP20AxoYbCAt6;
+global using m647Ne5NNB5oKVrp1TK;
+global using m7qTLLo31cWm26bAg8DF;
+global using mBCoiJiRBC7W2p5t685;
+global using mC1rVq6Lyo349WCuwxZ;
+global using mFl6KyIQQPJE9TXwU4X;
+global using mI2qtWVF5nDuLOIvw91;
+global using mIEWXGAOx9YdZOZ7wVu;
+global using mMREh7olpUjY9B7oJxL;
+global using mMUWg3Qa6q2CLgN57WuA;
+global using mNQyeGvijLEF5qdCB0a;
+global using mQbOZRBusY06w4aTFv10;
+global using mUZtRZlsevCKu7bBVaH;
+global using mVwpT5eNf7O5VyNIaqx;
+global using mbW8wmG614viuHR3SdX;
+global using mbmS57Qj24b3r2X8DJQv;
+global using mcL14U34eO2gFj3TPZrm;
+global using mdM2ZeXrBxSySelPLwM;
+global using mk1h3vmNQGO28kn18FQ;
+global using mkdicW8N3nsGT47dW9Z;
+global using n5Boau8rZV2MuLiRo4;
+global using n7Ixgh4u16Fi5ijff6G;
+global using nCJRetUjWwUs3WGft6J;
+global using nFenTl4riUKllSrOcsl;
+global using nHWYwXmDBXArjpxo7s0;
+global using nMHJTxpnK2bnZ6X5chj;
+global using nQXkfOo2ag7eL5ETcQD;
+global using nRovNWjmRlgd5ONdhq;
+global using nfapinet;
+global using nrQhKpaeR96gfsNuiIe;
+global using nwJyj2HEWbmbxT2l0A2;
+global using o0k38tgesndtdk64tPQ;
+global using o13B4KXKbCWLcVx5LtC;
+global using o1PGV0o307CHiUYsOSGU;
+global using o1d5emoxymCBA3aGlF9T;
+global using oBOQ5BCnNWcewHft4pt;
+global using oFQk1Rwl4yxoR1kW5jAk;
+global using oKbtkKCHdCaA54aiDNW;
+global using oSuhYlQbkquPcqqMrW6Q;
+global using oVBICKPPag8k5lqe46W;
+global using oVNW0qYlErA7prkowmbG;
+global using obZL3aMAvmW3mclpRNVa;
+global using ofrEQlvlTNVshck12RxS;
+global using oqGLlTh5CBrphOuoQSa.bkxJx4XQre;
+global using orjSKfBWQwrwIe4Xva74;
+global using p7mhtcd2rbJwMSLrREB;
+global using p8JgFiKBrb25FsCvubi;
+global using p8jFZVXko66AyDSpDBx;
+global using p8jv8FQ7a895YC7oxyZS;
+global using p8v1mAfKXSxcxHCNipv;
+global using pCoA2iDvyWZxqSjfoiE;
+global using pFdJnJeElKUhCfne2OY;
+global using pHGq0n0y1C2jTSQ3Cal;
+global using pIYLunQWxEh7CAm76BCo;
+global using pRLXVNhfYdWjCc2YQcL;
+global using phfNrgbJC5VbNkGK87i;
+global using pjY4XTUHHvI2NCxihEL;
+global using plXlKTjaHHh18coOnuNI;
+global using pm.api;
+global using pm.api.impl;
+global using pm.api.interfaces;
+global using pm.api.interop;
+global using pnJ75dfJO6mE0RmPg1;
+global using po4VKtQvbCq8uVUDJx89;
+global using pyfq5LBLp4fOMKtIIQDo;
+global using q14NdjQFEpZkmTy7kYg9;
+global using q1vrJuBkZfhTbIXkjC0;
+global using q2VJrGGWEIE5M9kkOxp;
+global using q6eXcfgtyY0YBLPPlPjq;
+global using q6pkERkySOuHgBKl6cS;
+global using qO3fDFEeEhn6Xa42vtU;
+global using qSBeug1fsQANLo1dnuy;
+global using qbQ351fQtw0E7f9CaAB;
+global using qhQ1PPjzHmnY3TkdJQH;
+global using qrG96Y8YZtmIYC7VU6A;
+global using r0b2dp3pX88Rx6t4BqO1;
+global using r1kupi2xa7NEkSdT4Xo;
+global using r4C3nRb9P2sGpnAJYuK;
+global using rAPTgwzBHp5iCAweJPW;
+global using rFhr1wsGXRedeiTiT5t;
+global using rXg753SA4h6ThspJvJv;
+global using rbcvpfm0QR8089aJZo9v;
+global using rfLFqtyDWmBN2K2g64hs;
+global using roGgfUo3WO1oc7BvDgSA;
+global using rpLd5ikD1dWp9aFuKtH;
+global using rvmc1LAVNUYAcjyN05g;
+global using s3MaJDwz6dPsKu35B24l;
+global using sGuKaxQuEnSZfCLHKSW;
+global using sPqBc2rsLfYmcc700nq;
+global using sReUDWbBxahRO2HSbkha;
+global using sdpv2;
+global using sdpv2.api;
+global using sdpv2.api.constants;
+global using sdpv2.api.interfaces;
+global using sdpv2.api.model;
+global using sdpv2.api.model.events;
+global using sdpv2.api.support.interfaces;
+global using sdpv2.utils;
+global using seVs2eB5nrncbnlqxFF0;
+global using sfbMDUYnZmJGqd2nSKx;
+global using sgATHjg3oHBesnDGSktg;
+global using shMvfIgfrwYPCFkGoCa;
+global using slMt2CBXdn3nxIpaMU1;
+global using soeySCkBDZMQUetoB1k;
+global using strBmy3gKlpIol2vFTF9;
+global using t4EdRlGw4HNjo5nhlhV;
+global using t5D4Tpim9V8LUKvXpLK;
+global using t7jM0KcXodJ9NOiK5JB;
+global using t8uXscj0lcpx9FmDhnEc;
+global using tIW1TqjpZmp4kRZH8hI;
+global using tKGWU1beYYSNxh7Pxnr;
+global using tMDuSSPFvrnVr6dCw9T;
+global using tNAkgX3LwiuNkjaWr7v3;
+global using tPJpilrvsOvqHp2brCfL;
+global using tZ4WcjjRc2Dj8OOrtN0;
+global using tcNx7MSOxloBQOZaYYV;
+global using tf6hpQ2UAPVlJqoE5l2;
+global using thAraNEWmmPV5nksLE3i;
+global using tmXRgeQFbwVt14fOqDcD;
+global using tornevio;
+global using tornevio.library_loader;
+global using tornevio.library_loader.Exceptions;
+global using u0l6MoJfYjVLiFfRS2L;
+global using u2QMdQrZYDcZrgTnLAMY;
+global using u7XPakqO5rCtkDGjFMR;
+global using uJX9EVEtMU4amR7v2iQ;
+global using uWeaGKoZKj3ZCxG1QHS;
+global using umX7XEIPT8BLSNXXLer;
+global using ume0GvhRueKK2x1dXeD;
+global using unZ8MJ9OQ6S7R1iQZ7n;
+global using uqdS8f3ghE1ObacxSkfp;
+global using uqos8t5SY9klGaaFqhG;
+global using v6rwEcg3K8Ypx8fR7KY8;
+global using vAPpyjmBwcXZ4yLU0tn;
+global using vCS0j2QoM4RJVVnHjZwK;
+global using vS5mbuXvtPWOLhSvFMT;
+global using vUeCqYhrWK9xShhLsaw;
+global using vaR3MRPZOd6UZGS0xNj;
+global using vbk8nG2X1EwALN69xW;
+global using vrUxiML5SFyd8BD64aN;
+global using w1ZgyXhpGMxwhf2TFiG;
+global using wChwBnRuYOmYbr81Tl6;
+global using wGXHRw6LwmrNubC8fQH;
+global using wLFrpYM9cYrgU98p1ZC;
+global using wOhQA4Uam670A0PaMub;
+global using wTDA7pS0CLiqZ9EFrEs;
+global using wWffGd5fWoV2Uib13uv;
+global using whVdeuHxs3Lswu5v3g4;
+global using wkVycN3QwZy7u9vtCHY;
+global using wqp7a6riltNpIQYDMDu;
+global using wvRnnh8FlvB5Ox17Nqo;
+global using x1RhZGjyiwQVuSVi12E;
+global using x1T5HOHjbPPyUoJYeGb;
+global using x3at985E6PHbCBArSp4;
+global using xEMf5DrW0ei0VyweGkU;
+global using xHNt39mN2Yua0HXdg1I;
+global using xXHe1uScEcPt1e2kSMb;
+global using xa4U5asGp1w3BZjKru9;
+global using xaelINRNW7lf0aUxlB1;
+global using xdrevBackDcpXMW95Zp;
+global using xieSFCg3p0pxLfrDvIYd;
+global using xnCxaIb7W8PdGvYlmns;
+global using xpwuS4en7SKIjSSAQCi;
+global using xqCGMDA2Tdje6gFSEfc;
+global using xrsvsIu29QKyiF9mr1X;
+global using xsZnNK91TFwQaVm6jcL;
+global using y5E73Z7aD87G7r7Hqev;
+global using yANUDxyrkYJsMmnLfKHu;
+global using yC7ItT3jvJ3KVZnXZ4E;
+global using yEhx0b8uPkXgNsnUeJW;
+global using yWk36Q0mPOlLRdJQHd;
+global using yunOfaOZWmTbtjKLTvg;
+global using yyoiFYQbXTGWgFRfiZsV;
+global using z0vhTOARj4aAHXON00a;
+global using z2WEdO9kGwlSe8DEMac;
+global using zXJnoFy9Mb8AgtOimTK;
+global using zhZPOjgmaANkYNqykv8f;
+global using zhfROuE5ij0ZK0iuifQ;
+global using zqo6p3Ib1gBO3oq0Ddn;
+global using zthA3G2NPAvRlni8bIZ;
+global using zu9jrU1O43Qfv4EKnY5;
+
+namespace A7GVNcrZxPr727lXmKAU { }
+namespace AFUgwGtqTHfx4OYSBmD { }
+namespace AJioSUampbxIqA1Fx4H { }
+namespace ARecordTypes { }
+namespace AST0nL3gkj86MLpyNkFw { }
+namespace AaCtaXQuMqqAYaTSum8l { }
+namespace Accounts { }
+namespace Ace { }
+namespace AdapterConfiguration { }
+namespace AdapterEndpoints { }
+namespace AdapterStates { }
+namespace AeDebugRegistry { }
+namespace AfqlQJ4hdr6JJLG1nWG { }
+namespace AgUdeUIwUR1Ma2S12hh { }
+namespace Agent.Configuration { }
+namespace Agent.EndpointPolicy { }
+namespace Agent.EventMessages { }
+namespace Agent.Host { }
+namespace Agent.PageConfiguration { }
+namespace Agent.TunnelingConfiguration { }
+namespace AgentCli { }
+namespace AgentCommands { }
+namespace AgentConfiguration { }
+namespace AgentEnvironment { }
+namespace AgentEvents { }
+namespace AgentEvents.Publishing { }
+namespace AgentEventsProto { }
+namespace AgentRecoveryEvents { }
+namespace AgentShutdown { }
+namespace AgentStartFailedProtos { }
+namespace AgentStartup { }
+namespace AgentUpdates { }
+namespace AgentsRpc { }
+namespace AirplaneModeChecks { }
+namespace Allowlist { }
+namespace AlveDor { }
+namespace AlveDorHost { }
+namespace Analytics { }
+namespace Antivirus { }
+namespace AntivirusEngineModel { }
+namespace ApiResponses { }
+namespace App.AssemblyAttributes { }
+namespace App.Cleanup { }
+namespace App.Cli { }
+namespace App.ComCallbacks { }
+namespace App.ComInterop { }
+namespace App.Config.CsrSubject { }
+namespace App.Config.Extras { }
+namespace App.Config.Features { }
+namespace App.Config.License { }
+namespace App.Config.Logging { }
+namespace App.Config.Proxy { }
+namespace App.Config.Templates { }
+namespace App.Configuration { }
+namespace App.Connectivity.Decisions { }
+namespace App.Connectivity.Health { }
+namespace App.ConnectivityEvents { }
+namespace App.Contracts { }
+namespace App.Conversion { }
+namespace App.Converters { }
+namespace App.DependencyInjection { }
+namespace App.Diagnostics { }
+namespace App.DnsRedirection { }
+namespace App.Dpc.Events { }
+namespace App.Environments { }
+namespace App.Events.ChannelState { }
+namespace App.Exceptions { }
+namespace App.Exceptions.Notices { }
+namespace App.Exceptions.Wrappers { }
+namespace App.FieldBehaviors { }
+namespace App.FileListing { }
+namespace App.Files { }
+namespace App.Formatting { }
+namespace App.Hardware { }
+namespace App.Identity { }
+namespace App.ImageLoading { }
+namespace App.Imaging { }
+namespace App.Ipc { }
+namespace App.Ipc.Contracts { }
+namespace App.Launching { }
+namespace App.Layouts { }
+namespace App.Lifecycle { }
+namespace App.Locations { }
+namespace App.Logging { }
+namespace App.Login { }
+namespace App.Lookup { }
+namespace App.Model { }
+namespace App.Native.Marshalling { }
+namespace App.NetworkEvents { }
+namespace App.PipeProxies { }
+namespace App.PreLogin { }
+namespace App.Processing { }
+namespace App.ProductInfo { }
+namespace App.Protocols { }
+namespace App.Readiness { }
+namespace App.Rebranding { }
+namespace App.Reporting { }
+namespace App.ServiceState { }
+namespace App.Services { }
+namespace App.Sessions { }
+namespace App.Settings { }
+namespace App.Shell { }
+namespace App.SilentSso { }
+namespace App.Sso { }
+namespace App.Sso.Contracts { }
+namespace App.Staging { }
+namespace App.Startup { }
+namespace App.Statistics { }
+namespace App.Support { }
+namespace App.Swg.Module { }
+namespace App.Swg.Routing { }
+namespace App.TrustedNetworks { }
+namespace App.Tunnel { }
+namespace App.Uninstall { }
+namespace App.Unions { }
+namespace App.UpdateInfo { }
+namespace App.Updates { }
+namespace App.UserProfiles { }
+namespace App.Validation { }
+namespace App.Verification { }
+namespace App.WireGuard { }
+namespace AppArguments { }
+namespace AppFileManager { }
+namespace AppHostContracts { }
+namespace AppLifecycle { }
+namespace AppSettingsNamespace { }
+namespace AppUpdate { }
+namespace ApplyResults { }
+namespace ArchiveCore { }
+namespace ArpLookup { }
+namespace AsciiStreamReader { }
+namespace AssemblyAttributes { }
+namespace AsyncBuilders { }
+namespace AsyncComControl { }
+namespace AsyncComService { }
+namespace AsyncOperationArgs { }
+namespace AsyncOperations { }
+namespace AsyncResults { }
+namespace AsyncValueCells { }
+namespace AsyncWorkflow { }
+namespace Auth0.Api { }
+namespace Auth0.Clients { }
+namespace Auth0.Connections { }
+namespace Auth0.Connections.AzureAd { }
+namespace Auth0.Connections.Database { }
+namespace Auth0.Connections.Okta { }
+namespace Auth0.DeviceFlow { }
+namespace Auth0.Scim { }
+namespace Auth0.Tenants { }
+namespace Auth0.Tokens { }
+namespace Authentication { }
+namespace Authorization.Callbacks { }
+namespace AuthorizationCallbacks { }
+namespace AuthorizationFlow { }
+namespace AutoLogout { }
+namespace AutoUpdate { }
+namespace B8O8QugEAYTvoyEGV6yR { }
+namespace BAhbGd7rNWaMA6aCKc9 { }
+namespace BTncIRqdNv9JC1o5NLh { }
+namespace BUhN5wyXiejVBSFKxTj { }
+namespace BZDqvpKhOux5SO7D6S { }
+namespace BaWFfZqenU0nV9ywjmq { }
+namespace BatchProcessing { }
+namespace BbSSEUBRuaQ0QDQ2n3rF { }
+namespace Bc2qd2HcFKZFFrfdDLv { }
+namespace BiEventModels { }
+namespace BiEvents { }
+namespace BiServices { }
+namespace BitFlags { }
+namespace BjcQ2mlKjllSuklJBVZ { }
+namespace BlPCRxSH9x4a85X1e4M { }
+namespace BoLQVu8I2Uv3Kx2ncmR { }
+namespace BoolConverters { }
+namespace BrowserLauncher { }
+namespace BrowserLinks { }
+namespace BuildConstants { }
+namespace BundleQueries { }
+namespace C5M4GRY81b9qPUIWmYpK { }
+namespace CIUQrUHQwHq7bGGLHmI { }
+namespace CNameRecords { }
+namespace CacheIpc { }
+namespace CallbackProxies { }
+namespace Callbacks { }
+namespace CaptivePortalModel { }
+namespace CategoryResolution { }
+namespace CategoryService { }
+namespace CertificateRequest { }
+namespace CertificateRequests { }
+namespace CertificateStore { }
+namespace CertificateStoreTools { }
+namespace CertificateValidation { }
+namespace ChangeNotification { }
+namespace ChannelClients { }
+namespace ChannelInfo { }
+namespace ChannelManagement { }
+namespace ChannelManagement2 { }
+namespace ChannelServices { }
+namespace ChannelStates { }
+namespace Channels.Base { }
+namespace Channels.Default { }
+namespace Channels.Extended { }
+namespace Channels.Fallback { }
+namespace Channels.Pending { }
+namespace Channels.Transitions { }
+namespace Checkpoint.VPN.CrossSolution.Helpers { }
+namespace ChinaConnectivity { }
+namespace ChinaDetection { }
+namespace ChinaDetectionCache { }
+namespace ChinaDetectionContracts { }
+namespace ChinaGeo { }
+namespace ChinaGeoDetection { }
+namespace ChinaLicenseGating { }
+namespace ChinaLicenseStates { }
+namespace ChinaLicensing { }
+namespace ChinaLocation { }
+namespace ChinaNetworkMonitoring { }
+namespace ChinaProbe.Endpoints { }
+namespace ChinaProbe.Firewall { }
+namespace ChinaProbe.Results { }
+namespace ChinaProbe.Routing { }
+namespace ChinaProbe.State { }
+namespace ChinaProbe2 { }
+namespace ChinaProbeRouting { }
+namespace ClearSettings.DataAccess { }
+namespace ClientKeys { }
+namespace ClientProcess { }
+namespace ClientStartup { }
+namespace ClientUi { }
+namespace Clock { }
+namespace CnR1KZt2dQXclfYDOxh { }
+namespace Com.EVBEZO.Ixrilia.Firefly.Events { }
+namespace Com.EVBEZO.Yarkon.Agent.Common { }
+namespace Com.EVBEZO.Yarkon.Agent.Events { }
+namespace Com.EVBEZO.Yarkon.Agent.Events.Security.Events { }
+namespace Com.EVBEZO.Yarkon.Agent.Health { }
+namespace Com.EVBEZO.Yarkon.Common { }
+namespace Com.EVBEZO.Yarkon.Firefly.Common { }
+namespace Com.EVBEZO.Yarkon.Firefly.Events { }
+namespace ComAdapterInterop { }
+namespace ComAutomation.Sinks { }
+namespace ComBridge.Handlers { }
+namespace ComBufferInterop { }
+namespace ComCallbackInterop { }
+namespace ComCallbacks { }
+namespace ComConnectionPoints { }
+namespace ComEndpoints { }
+namespace ComEventSinkInterop { }
+namespace ComEventSinks { }
+namespace ComInterop { }
+namespace ComLegacyBridge { }
+namespace ComLogging { }
+namespace ComMessaging { }
+namespace ComOperationHosts { }
+namespace ComOperations { }
+namespace ComServiceHosts { }
+namespace ComSessions { }
+namespace ComStatusOperations { }
+namespace ComStopHosts { }
+namespace ComStringBridge { }
+namespace CommandBehaviors { }
+namespace CommandLine { }
+namespace CommandLineApp { }
+namespace CommandLineApp.Agent { }
+namespace CommandLineApp.EnvironmentInfo { }
+namespace CommandLineApp.Help { }
+namespace CommandLineApp.Network { }
+namespace CommandLineApp.Output { }
+namespace CommandLineParsing { }
+namespace CommandResults { }
+namespace Common { }
+namespace ComparisonFilters { }
+namespace CompletionBuilders { }
+namespace CompletionCallbacks { }
+namespace CompletionSignals { }
+namespace CompletionWaiters { }
+namespace ConfigIpc { }
+namespace ConfigManagerApi { }
+namespace ConfigManagerApi.Constants { }
+namespace ConfigManagerApi.Consumer { }
+namespace ConfigManagerApi.Helpers { }
+namespace ConfigManagerApi.Identity { }
+namespace ConfigManagerApi.Interfaces.Consumer { }
+namespace ConfigManagerApi.Interfaces.Library { }
+namespace ConfigManagerApi.Interfaces.Subscription { }
+namespace ConfigManagerApi.Internal { }
+namespace ConfigManagerApi.Internal.Constants { }
+namespace ConfigManagerApi.Interop { }
+namespace ConfigManagerApi.KeyValue { }
+namespace ConfigManagerApi.Model { }
+namespace ConfigManagerApi.Subscription { }
+namespace Configuration { }
+namespace Configuration2 { }
+namespace ConfigurationExport { }
+namespace ConfigurationImporter { }
+namespace ConnectResults { }
+namespace ConnectionDecision { }
+namespace ConnectionDecisions { }
+namespace ConnectionModels { }
+namespace ConnectionParameters { }
+namespace ConnectionSettingsModel { }
+namespace ConnectionStateModels { }
+namespace ConnectionStatistics { }
+namespace ConnectionThrottling { }
+namespace ConnectionTiming { }
+namespace Connectivity { }
+namespace Connectivity.Probes { }
+namespace ConnectivityHealth { }
+namespace ConnectivityMonitoring { }
+namespace ConnectivityObservers { }
+namespace ConsoleOutput { }
+namespace Contracts { }
+namespace Control { }
+namespace ControllerWatchdog { }
+namespace Controls { }
+namespace Costura { }
+namespace Cphsmon.Api { }
+namespace Cphsmon.Api.Constants { }
+namespace Cphsmon.Api.Enums { }
+namespace Cphsmon.Api.Model { }
+namespace CredentialChecks { }
+namespace Crypto.KeyAccess { }
+namespace CryptoProcessingService { }
+namespace CsrConfig { }
+namespace CsrParametersModel { }
+namespace CsrSettingsModel { }
+namespace CuPOIk7nauElINwbs3 { }
+namespace CustomControls { }
+namespace D3AM9G34xgxoDuYVvf1Z { }
+namespace D7Wms0IfhcefHgyRyAx { }
+namespace DBm2Z6o3FgOGuycivJO { }
+namespace DEAdXgZNcFZHp7mSm4Y { }
+namespace DQ0JVDF86WBBSG0gjmr { }
+namespace DZkMs0rPMHkG62C2SRrI { }
+namespace DataMessages { }
+namespace DebugSettingsModel { }
+namespace Dependencies { }
+namespace DependencyInjectionExtensions { }
+namespace Deployment { }
+namespace DetectionCacheResults { }
+namespace DeviceAuth { }
+namespace DeviceAuthorization { }
+namespace DeviceContextHost { }
+namespace DeviceContracts { }
+namespace DeviceFlowErrors { }
+namespace DeviceFlowStates { }
+namespace DeviceIdentity { }
+namespace DeviceService { }
+namespace DeviceSessionManagement { }
+namespace DeviceSessionState { }
+namespace DeviceSessions { }
+namespace DeviceState { }
+namespace DftJy7cRSLgpuPJxDPc { }
+namespace Dhcp { }
+namespace DhcpExceptions { }
+namespace DhcpFiltering { }
+namespace DhcpOptionLists { }
+namespace DhcpOptions { }
+namespace DhcpPacket { }
+namespace DhcpRouteCleanup { }
+namespace DhcpRouteMonitoring { }
+namespace DhcpSignals { }
+namespace Diagnostics { }
+namespace Diagnostics.Collection { }
+namespace Diagnostics.Writers { }
+namespace DiagnosticsBase { }
+namespace DiagnosticsCollection { }
+namespace DiagnosticsCollection2 { }
+namespace DiagnosticsLogs { }
+namespace DiagnosticsSection { }
+namespace DirectoryModels { }
+namespace DirectorySettings { }
+namespace DisableStartMinimizedDescriptors { }
+namespace DisableStartMinimizedSettings { }
+namespace DisconnectedStates { }
+namespace Dispatching { }
+namespace DjgQfOg9LHvWGWgqbCsv { }
+namespace DkreL6JdIC8P14GTlDi { }
+namespace Dns.Rules { }
+namespace DnsCache { }
+namespace DnsDiagnostics { }
+namespace DnsFormatting { }
+namespace DnsInterop { }
+namespace DnsLeakFix { }
+namespace DnsLogging { }
+namespace DnsMessaging { }
+namespace DnsNames { }
+namespace DnsPolicy { }
+namespace DnsProbes { }
+namespace DnsQuestions { }
+namespace DnsRecordModel { }
+namespace DnsRecordTypes { }
+namespace DnsRecords { }
+namespace DnsRedirection { }
+namespace DnsReplaceRules { }
+namespace DnsResolution { }
+namespace DnsResolver { }
+namespace DnsRewrite { }
+namespace DnsStatusCodes { }
+namespace DnsWire { }
+namespace DorlaTor { }
+namespace DorlaTor.Adorners { }
+namespace DorlaTor.Advanced.Constants { }
+namespace DorlaTor.Agent.Analytics { }
+namespace DorlaTor.AppGlobalServices { }
+namespace DorlaTor.Bridges.DataModels { }
+namespace DorlaTor.Common.Model { }
+namespace DorlaTor.Connectivity { }
+namespace DorlaTor.Contracts { }
+namespace DorlaTor.Controls { }
+namespace DorlaTor.Converters { }
+namespace DorlaTor.Core { }
+namespace DorlaTor.Core.API { }
+namespace DorlaTor.Core.Abstract { }
+namespace DorlaTor.Core.Abstract.AbstractClass { }
+namespace DorlaTor.Core.Api.Models { }
+namespace DorlaTor.Core.AppInfo.Model { }
+namespace DorlaTor.Core.AppInfo.Model.Abstract { }
+namespace DorlaTor.Core.Arp { }
+namespace DorlaTor.Core.Auth { }
+namespace DorlaTor.Core.Authentication { }
+namespace DorlaTor.Core.Billing { }
+namespace DorlaTor.Core.BindingVariablesProviders { }
+namespace DorlaTor.Core.CMServices { }
+namespace DorlaTor.Core.CircuitBreaker { }
+namespace DorlaTor.Core.ClientLogsCollection { }
+namespace DorlaTor.Core.Commands.MultiProtocolCommands { }
+namespace DorlaTor.Core.Common { }
+namespace DorlaTor.Core.Common.Helpers { }
+namespace DorlaTor.Core.CommonClientCode.ViewModel { }
+namespace DorlaTor.Core.Config { }
+namespace DorlaTor.Core.Configuration { }
+namespace DorlaTor.Core.ConfigurationCM { }
+namespace DorlaTor.Core.Configurations { }
+namespace DorlaTor.Core.Connectivity { }
+namespace DorlaTor.Core.Connectivity.Probes { }
+namespace DorlaTor.Core.Constants { }
+namespace DorlaTor.Core.Context { }
+namespace DorlaTor.Core.Cooldown { }
+namespace DorlaTor.Core.CrossFramework.EqualityComparer { }
+namespace DorlaTor.Core.CrossSolution { }
+namespace DorlaTor.Core.CrossSolutionEvents { }
+namespace DorlaTor.Core.CrossSolutionEvents.Model.Events.Kernel { }
+namespace DorlaTor.Core.DNSInfo { }
+namespace DorlaTor.Core.DeviceAuth { }
+namespace DorlaTor.Core.Diagnostics { }
+namespace DorlaTor.Core.Diagnostics.Enums { }
+namespace DorlaTor.Core.DllLoader { }
+namespace DorlaTor.Core.DomainHandlers { }
+namespace DorlaTor.Core.EnrichmentNS { }
+namespace DorlaTor.Core.EventReporter { }
+namespace DorlaTor.Core.EventReporters { }
+namespace DorlaTor.Core.EventReporters.Reporters { }
+namespace DorlaTor.Core.Events { }
+namespace DorlaTor.Core.Extensions { }
+namespace DorlaTor.Core.FeatureFlags { }
+namespace DorlaTor.Core.FileUtilities { }
+namespace DorlaTor.Core.Forticlient { }
+namespace DorlaTor.Core.Fwo { }
+namespace DorlaTor.Core.Fwo.Serializables { }
+namespace DorlaTor.Core.HW { }
+namespace DorlaTor.Core.Helpers { }
+namespace DorlaTor.Core.Http { }
+namespace DorlaTor.Core.Http.Client { }
+namespace DorlaTor.Core.Ichi { }
+namespace DorlaTor.Core.IdentityAssertion { }
+namespace DorlaTor.Core.IdentityCM { }
+namespace DorlaTor.Core.IdleMonitoring { }
+namespace DorlaTor.Core.Implementations { }
+namespace DorlaTor.Core.InterProcCommunication { }
+namespace DorlaTor.Core.InterProcessCommunication { }
+namespace DorlaTor.Core.Interfaces { }
+namespace DorlaTor.Core.Ipc { }
+namespace DorlaTor.Core.Ipc.Client { }
+namespace DorlaTor.Core.Ipc.Interfaces { }
+namespace DorlaTor.Core.Ipc.Model { }
+namespace DorlaTor.Core.Ipc.Model.Profile { }
+namespace DorlaTor.Core.Ipc.Model.Wifi { }
+namespace DorlaTor.Core.Ipc.Models { }
+namespace DorlaTor.Core.Ipc.Server { }
+namespace DorlaTor.Core.Ipc.Service { }
+namespace DorlaTor.Core.KeyValueCM { }
+namespace DorlaTor.Core.Log { }
+namespace DorlaTor.Core.Logging { }
+namespace DorlaTor.Core.Management { }
+namespace DorlaTor.Core.Misc { }
+namespace DorlaTor.Core.Misc.CommandLine { }
+namespace DorlaTor.Core.Misc.Dns { }
+namespace DorlaTor.Core.Models { }
+namespace DorlaTor.Core.Models.Auth { }
+namespace DorlaTor.Core.Models.Authentication { }
+namespace DorlaTor.Core.Models.Connection { }
+namespace DorlaTor.Core.Models.Sdp { }
+namespace DorlaTor.Core.Models.Sso { }
+namespace DorlaTor.Core.Modules.ProcessPID { }
+namespace DorlaTor.Core.NRPT { }
+namespace DorlaTor.Core.NamedPipesIpc { }
+namespace DorlaTor.Core.NamedPipesIpc.Proxies { }
+namespace DorlaTor.Core.NamedPipesIpc.Responses { }
+namespace DorlaTor.Core.Native.Power { }
+namespace DorlaTor.Core.Native.Services { }
+namespace DorlaTor.Core.Native.WindowsService { }
+namespace DorlaTor.Core.Network { }
+namespace DorlaTor.Core.Network.Adapter { }
+namespace DorlaTor.Core.Network.Lib { }
+namespace DorlaTor.Core.Notifications { }
+namespace DorlaTor.Core.Osquery { }
+namespace DorlaTor.Core.Packages { }
+namespace DorlaTor.Core.Paths { }
+namespace DorlaTor.Core.Persistence { }
+namespace DorlaTor.Core.Pia { }
+namespace DorlaTor.Core.PrlDebug { }
+namespace DorlaTor.Core.ProfileManager { }
+namespace DorlaTor.Core.ProfileManager.Abstract { }
+namespace DorlaTor.Core.ProfileManager.Model { }
+namespace DorlaTor.Core.Properties { }
+namespace DorlaTor.Core.Proto.SpeedTestService { }
+namespace DorlaTor.Core.PwdSpecific { }
+namespace DorlaTor.Core.Resources { }
+namespace DorlaTor.Core.SSO { }
+namespace DorlaTor.Core.Sdp { }
+namespace DorlaTor.Core.Sdp.Models { }
+namespace DorlaTor.Core.Sdp.Services { }
+namespace DorlaTor.Core.Sdp.Services.Patterns { }
+namespace DorlaTor.Core.SdpValidatorApi { }
+namespace DorlaTor.Core.Security { }
+namespace DorlaTor.Core.Security.Certificate.Manager { }
+namespace DorlaTor.Core.Security.Certificate.Store { }
+namespace DorlaTor.Core.Security.Enums { }
+namespace DorlaTor.Core.Security.Mac { }
+namespace DorlaTor.Core.Server { }
+namespace DorlaTor.Core.Servers { }
+namespace DorlaTor.Core.Services { }
+namespace DorlaTor.Core.Services.Abstract { }
+namespace DorlaTor.Core.Services.Authentication { }
+namespace DorlaTor.Core.Settings { }
+namespace DorlaTor.Core.Snowplow { }
+namespace DorlaTor.Core.Speed { }
+namespace DorlaTor.Core.Sso { }
+namespace DorlaTor.Core.StateMachine { }
+namespace DorlaTor.Core.Storage { }
+namespace DorlaTor.Core.SupportTools { }
+namespace DorlaTor.Core.SwgAlwaysOn { }
+namespace DorlaTor.Core.SwgAlwaysOn.Exceptions { }
+namespace DorlaTor.Core.SwgAlwaysOnCache { }
+namespace DorlaTor.Core.Trigger { }
+namespace DorlaTor.Core.TrustedWifi { }
+namespace DorlaTor.Core.Updater { }
+namespace DorlaTor.Core.Validations { }
+namespace DorlaTor.Core.Validations.FeatureValidation { }
+namespace DorlaTor.Core.Varutils { }
+namespace DorlaTor.Core.Vpn { }
+namespace DorlaTor.Core.Vpn.Abstract { }
+namespace DorlaTor.Core.Vpn.Contract { }
+namespace DorlaTor.Core.VpnCore { }
+namespace DorlaTor.Core.VpnCore.VpnConnection { }
+namespace DorlaTor.Core.VpnCore.VpnConnection.Types { }
+namespace DorlaTor.Core.WFPBypassRouteProvider { }
+namespace DorlaTor.Core.WLANAuthManager { }
+namespace DorlaTor.Core.WMI { }
+namespace DorlaTor.Core.WebApiEntities { }
+namespace DorlaTor.Core.WebApiForSmb { }
+namespace DorlaTor.Core.WebApiForSmb.AppSync { }
+namespace DorlaTor.Core.WebApiForSmb.Auth0 { }
+namespace DorlaTor.Core.WebApiForSmb.Auth0.SilentSso { }
+namespace DorlaTor.Core.WebApiForSmb.EndpointProtection { }
+namespace DorlaTor.Core.WebApiInterface { }
+namespace DorlaTor.Core.WebApiInterface.Appium { }
+namespace DorlaTor.Core.WebApiInterface.Object { }
+namespace DorlaTor.Core.WfpModuleApi { }
+namespace DorlaTor.Core.Win32.IpHelpers { }
+namespace DorlaTor.Core.WindowsServiceUtils { }
+namespace DorlaTor.Core.Wpf { }
+namespace DorlaTor.Device { }
+namespace DorlaTor.EncryptionDll { }
+namespace DorlaTor.Enums { }
+namespace DorlaTor.Flavors.Service.China { }
+namespace DorlaTor.HardwareChecks { }
+namespace DorlaTor.Helpers { }
+namespace DorlaTor.Host { }
+namespace DorlaTor.Http { }
+namespace DorlaTor.ImageConversion { }
+namespace DorlaTor.ImageLoading { }
+namespace DorlaTor.Imaging { }
+namespace DorlaTor.Ipc.ClientBridge { }
+namespace DorlaTor.Languages { }
+namespace DorlaTor.LocalizedGroups { }
+namespace DorlaTor.Messages { }
+namespace DorlaTor.Misc { }
+namespace DorlaTor.NavigationExtensions { }
+namespace DorlaTor.Networking { }
+namespace DorlaTor.Properties { }
+namespace DorlaTor.Service { }
+namespace DorlaTor.Service.API.InterServices { }
+namespace DorlaTor.Service.ApplicationControl { }
+namespace DorlaTor.Service.Authentication.Sso { }
+namespace DorlaTor.Service.Core { }
+namespace DorlaTor.Service.CoreApi { }
+namespace DorlaTor.Service.DNS { }
+namespace DorlaTor.Service.DPCService { }
+namespace DorlaTor.Service.DPCService.consts { }
+namespace DorlaTor.Service.Languages { }
+namespace DorlaTor.Service.NetFilterHelpers { }
+namespace DorlaTor.Service.NetworkFiltering { }
+namespace DorlaTor.Service.PreLogonAccess.IPC.api.model { }
+namespace DorlaTor.Service.Properties { }
+namespace DorlaTor.Service.Security { }
+namespace DorlaTor.Service.SplitTunnel { }
+namespace DorlaTor.Service.Update { }
+namespace DorlaTor.Service.Utils { }
+namespace DorlaTor.Service.WireGuard { }
+namespace DorlaTor.ServiceStartup { }
+namespace DorlaTor.Settings { }
+namespace DorlaTor.SingleInstance { }
+namespace DorlaTor.SkinManagement { }
+namespace DorlaTor.StyleExtensions { }
+namespace DorlaTor.SysTray.Model { }
+namespace DorlaTor.Taskbar { }
+namespace DorlaTor.TaskbarIconExtensions { }
+namespace DorlaTor.Telemetry { }
+namespace DorlaTor.Toast { }
+namespace DorlaTor.Toast.Enums { }
+namespace DorlaTor.Toast.Interfaces { }
+namespace DorlaTor.Toast.Model { }
+namespace DorlaTor.TrustedNetworks.Contracts { }
+namespace DorlaTor.Uninstall { }
+namespace DorlaTor.Update { }
+namespace DorlaTor.Updater.Components { }
+namespace DorlaTor.Utility { }
+namespace DorlaTor.ViewModel { }
+namespace DorlaTor.ViewModel.Abstraction { }
+namespace DorlaTor.ViewModel.DependenciesManagers { }
+namespace DorlaTor.ViewModel.ExternalModulesWrappers { }
+namespace DorlaTor.ViewModel.Mock { }
+namespace DorlaTor.ViewModel.Wrappers { }
+namespace DorlaTor.ViewModel.Wrappers.ExternalModulesWrappers { }
+namespace DorlaTor.ViewModel.Wrappers.StaticModulesWrappers { }
+namespace DorlaTor.ViewModels { }
+namespace DorlaTor.Views { }
+namespace DorlaTor.Views.Helpers { }
+namespace DorlaTor.Views.LoginPageControls { }
+namespace DorlaTor.Views.MainPageControls { }
+namespace DorlaTor.Views.MainPageControls.TabHomeScreen { }
+namespace DorlaTor.Views.MainPageControls.TabNetworksScreen { }
+namespace DorlaTor.Views.MainPageControls.TabNetworksScreen.Filtering { }
+namespace DorlaTor.Views.MainPageControls.TabSettingsScreen.SettingsNetwork { }
+namespace DorlaTor.Views.MainPageControls.TabSupportScreen { }
+namespace DorlaTor.Views.MainPageControls.TabSupportScreen.Details { }
+namespace DorlaTor.Views.Misc { }
+namespace DorlaTor.Views.Misc.ConnFeedbackStars { }
+namespace DorlaTor.Views.OnboardingPageControls { }
+namespace DorlaTor.Views.QuickAccess { }
+namespace Downgrade { }
+namespace DowngradeBoot { }
+namespace DowngradeFiles { }
+namespace DowngradeRestore { }
+namespace DowngradeState { }
+namespace DownloadProgress { }
+namespace DownloadQueue { }
+namespace DpcAnalytics { }
+namespace DpcClient { }
+namespace DpcCommands { }
+namespace DpcCompliance { }
+namespace DpcConsumerContracts { }
+namespace DpcConsumers { }
+namespace DpcErrorReporting { }
+namespace DpcEventModels { }
+namespace DpcEventRouting { }
+namespace DpcEventSinks { }
+namespace DpcEvents { }
+namespace DpcInformer { }
+namespace DpcInterop { }
+namespace DpcInterop.NativeDelegates { }
+namespace DpcInteropV2 { }
+namespace DpcManagement { }
+namespace DpcMessages { }
+namespace DpcModels { }
+namespace DpcNotices { }
+namespace DpcOsqueryChecks { }
+namespace DpcReporting { }
+namespace DpcResultHandling { }
+namespace DpcResultModels { }
+namespace DpcResults { }
+namespace DpcSecurity { }
+namespace DpcSecurityCheck { }
+namespace DpcSecurityChecks { }
+namespace DpcStateChanges { }
+namespace DpcStatus { }
+namespace E0Jy87AUfOSnDEpimhq { }
+namespace EB2d2yb0wl9n7fnW3aU { }
+namespace EJkC9IMlB2Qaed32CIUu { }
+namespace EM3D24DceUkThhwMDYI { }
+namespace ERvoGkEh5Zqlc6BJKYnf { }
+namespace EbUXKKXQBCJwb78jsxU { }
+namespace EkKcasCIOfc84Sy7qDq { }
+namespace EnableSendCrashReportDescriptors { }
+namespace EndpointConfiguration { }
+namespace EndpointDetection { }
+namespace EndpointDetectionStatuses { }
+namespace EndpointSources { }
+namespace Endpoints { }
+namespace EngineConfiguration { }
+namespace EngineTypes { }
+namespace Enums { }
+namespace EnvironmentCommands { }
+namespace EnvironmentSwitching { }
+namespace Ep7a8tg4lLX5ZarILRK { }
+namespace Epx8LXMmdr3KblR3lrSe { }
+namespace ErrorCodeEncoding { }
+namespace ErrorReporting { }
+namespace ErrorResponseFields { }
+namespace ErrorStates { }
+namespace ErrorVpnConnectionMessages { }
+namespace Errors { }
+namespace Errors2 { }
+namespace Errors3 { }
+namespace Ev1tYqrjNmgjlD8Ds3KK { }
+namespace EventHandling { }
+namespace EventHandling2 { }
+namespace EventLogRecovery { }
+namespace EventPayloads { }
+namespace EventReporting { }
+namespace EventReporting2 { }
+namespace EventReporting3 { }
+namespace EventReporting4 { }
+namespace EventSinks { }
+namespace EventSources { }
+namespace EventSubscriptions { }
+namespace Events { }
+namespace Events.DpcCallbacks { }
+namespace EventsReflection { }
+namespace Exceptions { }
+namespace ExecutionResults { }
+namespace Extensions { }
+namespace ExtractionProgress { }
+namespace F0kK4HM6fqwBmDRK5YAO { }
+namespace F1HIdXIbBTAYwJTHiOV { }
+namespace FKn92qHOy3ZfRlJowk3 { }
+namespace FR8gjG3gmMUkIdpAnMFA { }
+namespace FTUDWrRAkCAVvbSFfQt { }
+namespace FUE05ig948dGABVZhgpm { }
+namespace FYe4XqoiRdB0PQPithy { }
+namespace Failures { }
+namespace Fbh2VT4TZ2Oouga9g6P { }
+namespace Feature.Toggles { }
+namespace FeatureAttributesModel { }
+namespace FeatureModels { }
+namespace FeatureSettingsModel { }
+namespace FeatureToggleService { }
+namespace FeatureToggles { }
+namespace FeatureTypes { }
+namespace Features { }
+namespace FieldBehaviorProto { }
+namespace FieldBehaviorProto2 { }
+namespace FileStore { }
+namespace FileSystemAccess { }
+namespace FileSystemAdapter { }
+namespace FilterExceptions { }
+namespace FilterFlags { }
+namespace FilterRules { }
+namespace Filtering { }
+namespace FilteringRules { }
+namespace Firefly { }
+namespace FireflyBaseSettingsModel { }
+namespace FireflyConfig { }
+namespace FireflyConfigModel { }
+namespace FireflyConfiguration { }
+namespace FireflyDataModel { }
+namespace FireflyDefaults { }
+namespace FireflyEngine { }
+namespace FireflyEvents { }
+namespace FireflyFlagsConfiguration { }
+namespace FireflyIntegration { }
+namespace FireflyLibrary { }
+namespace FireflyLibraryModel { }
+namespace FireflyModules { }
+namespace FireflyPayloadModel { }
+namespace FireflyProfiles { }
+namespace FireflyRemovalModel { }
+namespace FireflyRequestModel { }
+namespace FireflySettingsModel { }
+namespace FireflyUrlFiltering { }
+namespace FirefoxSettings { }
+namespace Firewall { }
+namespace FirewallConfigModels { }
+namespace FirewallDestinations { }
+namespace FirewallFeatures { }
+namespace FirewallModel { }
+namespace FirewallModels { }
+namespace FirewallPorts { }
+namespace FirewallResults { }
+namespace FirewallRuleFormatting { }
+namespace FirewallRuleParsing { }
+namespace FirewallRules { }
+namespace FirewallScopes { }
+namespace FlagEvaluation { }
+namespace FlagOptions { }
+namespace FlagSetters { }
+namespace FlagStates { }
+namespace Flags { }
+namespace Flags.Provider { }
+namespace Formatting { }
+namespace FqdvRv6ZKcpKCFshQF { }
+namespace Fu8Th3LlbTmBEJvwxZq { }
+namespace FywAGxw08aW5tAEv8gx { }
+namespace G1BvHxHk5g6LNIfUfPG { }
+namespace G4X3CYgqFtJjZqCVxnO9 { }
+namespace GDcmhKKFtPBxHBIuVnQ { }
+namespace GPm22Et9KOTR1PQ1pE6 { }
+namespace GSRSRLBrVwow14arlAJ { }
+namespace GXaI3LTm1YOkSmT14aV { }
+namespace GYd3shVthhluxLpqKYr { }
+namespace GZhwipA4GNLHgKqptj2 { }
+namespace GeFaGhrZgxoW8FbI2QGf { }
+namespace GeneralConfiguration { }
+namespace GeneralProfileConfiguration { }
+namespace GeneralProfileModels { }
+namespace Google.Api { }
+namespace GpelPPbuKu971s4vXngv { }
+namespace GrpcChannels { }
+namespace GrpcConnection { }
+namespace GssXcc0S8t9XHwgUIPL { }
+namespace H2spA0PI8muMku2IS61g { }
+namespace H3xjRiWQSEMl9wQG9T { }
+namespace H7gY8awxzDg7oYjmQ98b { }
+namespace HHBBfuUEFoXRD98rRl { }
+namespace HMwcTG9Bit0X9F3Ydq6 { }
+namespace HQAZoPbZdExGRdJJhD { }
+namespace HResultHelpers { }
+namespace Handoff { }
+namespace HardwareIdentity { }
+namespace HealthCheckContracts { }
+namespace HealthProbes { }
+namespace Heijden.DNS { }
+namespace Heijden.Dns { }
+namespace HlFENFtjtoHtbVm6rIV { }
+namespace HostFirewall { }
+namespace HostedServices { }
+namespace Hosting.Listeners { }
+namespace Hosting.Sessions { }
+namespace Hpyg15iJKN4y2e6G5tW { }
+namespace HttpTransport { }
+namespace HttpTransport2 { }
+namespace Hubs { }
+namespace I38E2JUBjSLp6Grmkcr { }
+namespace ICSharpCode.SharpZipLib.Zip { }
+namespace IFQC168vt5LFFZpJ0aG { }
+namespace IP3JdOn2z8AfUNrJh05.fMr8vj3Xep { }
+namespace IPCService { }
+namespace Identification { }
+namespace Identity { }
+namespace IdentityProviderModels { }
+namespace IdentityProviders { }
+namespace IdleEvents { }
+namespace IdleLogout { }
+namespace IdleTiming { }
+namespace IhftbjVl11Kw0Z7RFhf { }
+namespace Ikev2SplitTunneling { }
+namespace ImageCaching { }
+namespace ImageConversion { }
+namespace ImageLoading { }
+namespace ImageLoading2 { }
+namespace ImageToggleControls { }
+namespace Info2 { }
+namespace Injection { }
+namespace InterfaceTable { }
+namespace InternetProbes { }
+namespace InternetStatus { }
+namespace InternetStatusEvents { }
+namespace InternetStatusModels { }
+namespace IpInterfaceQueries { }
+namespace IpRouteManagement { }
+namespace IpRouting { }
+namespace IpRouting.Native { }
+namespace Ipc.ClientSession { }
+namespace Ipc.Connectivity { }
+namespace IpcClients { }
+namespace IpcConfig { }
+namespace IpcHealthChecks { }
+namespace IpcProxies { }
+namespace Ipv6Control { }
+namespace Ipv6Management { }
+namespace IrUYGAq3PHhdGV61jcc { }
+namespace Ish38IBL2yXJ9jbQSH1K { }
+namespace ItemCollections { }
+namespace ItemStore { }
+namespace J8d49qf4G4Hcjlv01dL { }
+namespace JAe5thXxZRZlIrJxLk8 { }
+namespace JBa5Ty3gbe3l8CmRlcu5 { }
+namespace JL0HoqBLme87Cr3U3ZhF { }
+namespace JLcsS4gVUUG2AhpSrgmJ { }
+namespace JZOgIGAm0WUeZx0OcwH { }
+namespace JbcAKhL4UTZscV0vWta { }
+namespace JcQmWMYyv9TT6AAiYS5U { }
+namespace JumpLists { }
+namespace K3cD01Av9nWiYmkGT21 { }
+namespace K9rruGQtIbUv5KgypIMl { }
+namespace KE9p1IgibyOpGLxj4Xt { }
+namespace KGlVZKcfIWHEF4j3jg1 { }
+namespace KIcMPMd7OYN6ihyaLww { }
+namespace KNXxViN6JitSqYo8kp8 { }
+namespace KeyValueModels { }
+namespace KeyValueStorage { }
+namespace KeyValueStore { }
+namespace KillSwitch { }
+namespace KnBMoYXFrgSTHvlsMcb { }
+namespace KneSBWBmNWE8hTMJhYbi { }
+namespace KoUGQcIvYdVNZuDMv8X { }
+namespace L6yxMEViQMqrESoZX37 { }
+namespace LBrcDvs5wsTJS7UCWlJ { }
+namespace LC23lTG4Un6LXN0DFf1 { }
+namespace LDZHsv4iHluh0mDmbGj { }
+namespace LIRLSRBlGL7EJtRjqRpq { }
+namespace LPy9nRJcXT1eSpHTl0Y { }
+namespace LR7VFrjaZJHihAawKui2 { }
+namespace LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC { }
+namespace LaJJxsHdeKk3uPpYorE { }
+namespace LanBlocking { }
+namespace LanIsolation { }
+namespace LanMonitoring { }
+namespace LaudxOSndaEAYaJgod0 { }
+namespace Launcher { }
+namespace Ld2shgvuqst9l6yTh0wm { }
+namespace LdQNjNoQ1DAPNVnW8upH { }
+namespace LegacyComInterop { }
+namespace LengthPrefixed { }
+namespace LgOeSqPMNhx57haDeLn { }
+namespace Lifecycle { }
+namespace Listing.Providers { }
+namespace LiveMeasurementParsing { }
+namespace Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP { }
+namespace LoesSySAv7PkG3G2hyp { }
+namespace LogCollection { }
+namespace LogConfiguration { }
+namespace LogFormatting { }
+namespace LogLevels { }
+namespace LogOptionsConfiguration { }
+namespace Logging { }
+namespace LoggingBase { }
+namespace LoggingBridge { }
+namespace LoggingSettings { }
+namespace Login.Service { }
+namespace Login.Streaming { }
+namespace LoginService { }
+namespace LogsCollection { }
+namespace Lookup { }
+namespace M4m3Z4Q3xVCkq8YuuK8 { }
+namespace M6MbOUf4Y385Caxj4f { }
+namespace MP9YHwnA9ojKCfamgpsN { }
+namespace MZ9XqA3THJVOmy2uNpFp { }
+namespace MZjOaXHyiE0v7fEE9dY { }
+namespace Machines { }
+namespace MagicOnion { }
+namespace MagicOnion.Server { }
+namespace MagicOnion.Server.Hubs { }
+namespace MainWindowPlacement { }
+namespace MalwareProtection { }
+namespace MalwareProtectionModel { }
+namespace ManagedWifi { }
+namespace Management { }
+namespace MappedJournal { }
+namespace MessageLogging { }
+namespace MessageSources { }
+namespace MessageUI { }
+namespace Messages { }
+namespace Messaging { }
+namespace Messaging2 { }
+namespace Metadata.Labels { }
+namespace MfVVmqaN6pwZadEvX5c { }
+namespace Models { }
+namespace ModuleContracts { }
+namespace MonitorInterop { }
+namespace Monitoring { }
+namespace Monitoring.Watchers { }
+namespace MtuDetection { }
+namespace Mu0KZZyCfArUo4ZckRmu { }
+namespace N2UuhfQoJiVhthnlE0po { }
+namespace N3rxBKhoruWOoOyFOPe { }
+namespace N7Km87aoh4Kl5gR4XxN { }
+namespace NETWORKLIST { }
+namespace NGjCc1c3nv8BNaw40M3 { }
+namespace NJsonSchema { }
+namespace NJsonSchema.Validation { }
+namespace NK0lExL6rl2seDxW9hv { }
+namespace NK3OrdBykcBF1t6tiBC { }
+namespace NLogSinks { }
+namespace NXnQmNBbtFmFS9lefmt { }
+namespace NZ0qIsobkAPasTA2wmGq { }
+namespace NameAccessors { }
+namespace NameProviders { }
+namespace NamedItems { }
+namespace Naming { }
+namespace Native { }
+namespace Native.Interop { }
+namespace NativeComApi { }
+namespace NativeDns { }
+namespace NativeHeaders { }
+namespace NativeInterop { }
+namespace NativeIpHelper { }
+namespace NativeLayouts { }
+namespace NativeRouting { }
+namespace NativeStringComInterop { }
+namespace NativeStructs { }
+namespace Navigation2 { }
+namespace NavigationExtensions { }
+namespace NbyPVmSGTdT07KNKggR { }
+namespace Net.Addressing { }
+namespace Net.NetworkInfo { }
+namespace NetCfg { }
+namespace Netfilter { }
+namespace Netfilter.Firewall { }
+namespace NetfilterRepair { }
+namespace NetfilterRules { }
+namespace NetworkAdapterModels { }
+namespace NetworkAdapterMonitoring { }
+namespace NetworkAdapters { }
+namespace NetworkAddressChecks { }
+namespace NetworkAddresses { }
+namespace NetworkAddressing { }
+namespace NetworkBlocking { }
+namespace NetworkCategories { }
+namespace NetworkCategory { }
+namespace NetworkCategorySetter { }
+namespace NetworkChangeEvents { }
+namespace NetworkChecks { }
+namespace NetworkCommands { }
+namespace NetworkConfig { }
+namespace NetworkDefaults { }
+namespace NetworkEvents { }
+namespace NetworkEvents2 { }
+namespace NetworkEvents3 { }
+namespace NetworkFilter { }
+namespace NetworkFilterCache { }
+namespace NetworkFilterFacade { }
+namespace NetworkFilterFormatting { }
+namespace NetworkFilterHost { }
+namespace NetworkFilterResults { }
+namespace NetworkFilterRules { }
+namespace NetworkIdentityMonitoring { }
+namespace NetworkIdentityWatch { }
+namespace NetworkInfo { }
+namespace NetworkInterfaces { }
+namespace NetworkInterop { }
+namespace NetworkList { }
+namespace NetworkListComInterop { }
+namespace NetworkListInterop { }
+namespace NetworkMessages { }
+namespace NetworkMonitoring { }
+namespace NetworkPolicyChecks { }
+namespace NetworkProbes { }
+namespace NetworkProfileConfiguration { }
+namespace NetworkRouting { }
+namespace NetworkRouting2 { }
+namespace NetworkServiceContracts { }
+namespace NetworkServices { }
+namespace NetworkSettings { }
+namespace NetworkSettingsDescriptorsOne { }
+namespace NetworkSettingsDescriptorsTwo { }
+namespace NetworkStatusCodes { }
+namespace Networking { }
+namespace Networking.Cidr { }
+namespace Networking.InterfaceMetrics { }
+namespace Networking.Routes { }
+namespace Networking2 { }
+namespace Neugi0V0Akb6cZofD5h { }
+namespace NfUuRjYjTen0BKWWrIo { }
+namespace NotificationSources { }
+namespace Notifications { }
+namespace NotifyCache { }
+namespace NotifySuspension { }
+namespace NutNfaEKSSdW8p0YRMI { }
+namespace Nwaaes4duTCUTFDZVtr { }
+namespace O2WFm2Ysuk2kj68lTsHW { }
+namespace O58cshQoLIKWNx8TJRPN { }
+namespace O7JST5BLigebqamuBOkC { }
+namespace O8cxe6w5Q35sf3dBEVs { }
+namespace O9snTSodO1jC9kJM6GjU { }
+namespace OAuthModels { }
+namespace OBtMCeBlAbGXMBZNGUL { }
+namespace OGCMqoBXEVF9mldcJUF { }
+namespace OH6HY2Me2K4U8GW6DpQa { }
+namespace ON6cXxrAuphXVsAMJWX { }
+namespace OQm3lVq4hh6bD5G4Ng8 { }
+namespace OShcRIMUOOVpdAa7kE86 { }
+namespace OpenVpnClient { }
+namespace OpenVpnConnection { }
+namespace OpenVpnConnector { }
+namespace OpenVpnControl { }
+namespace OpenVpnManagement { }
+namespace OperationHostBasicInterop { }
+namespace OperationResults { }
+namespace Options { }
+namespace OsqueryExecution { }
+namespace OsqueryIpc { }
+namespace OydGmkPiQEklqZno9aD { }
+namespace P4mT2VHJRUPAUrykOr9 { }
+namespace P6BDTwMH8CHyrwLm3ho { }
+namespace PIcjl5MIZJCFQwgm5uq8 { }
+namespace PJRqi8Udb32U9Ssgra { }
+namespace PNTvnYaDtdvWxPuDslo { }
+namespace PQlglhvc28YdJe1eUgn { }
+namespace PV6YOJE6omNgyHrp3E9g { }
+namespace PYlWwsEcl6adtXoboOMB { }
+namespace PackResources { }
+namespace PackedCodes { }
+namespace PacketHandling { }
+namespace PairValueModels { }
+namespace PairValueRecords { }
+namespace ParseFaults { }
+namespace PayloadModels { }
+namespace Payloads { }
+namespace PerformanceConfiguration { }
+namespace PingChecks { }
+namespace PingProbes { }
+namespace PingProbing { }
+namespace Placeholders { }
+namespace PlainMessages { }
+namespace PlapActivity { }
+namespace PlapEvents { }
+namespace PlapIpcMessages { }
+namespace PlapStatusHelpers { }
+namespace Plugins { }
+namespace Policies { }
+namespace PolicyChecks { }
+namespace PolicyFlagsModel { }
+namespace PortRanges { }
+namespace PowerNotifications { }
+namespace PowerSuspendResume { }
+namespace PpTGEfBl82mRn6mmrfp { }
+namespace PreLogin { }
+namespace PreLogin2 { }
+namespace PreLoginAgent { }
+namespace PreLoginEvents { }
+namespace PreLoginFlow { }
+namespace PreLoginStates { }
+namespace PreLoginStorage { }
+namespace PreLoginTriggers { }
+namespace PreLogonAuthModels { }
+namespace PreLogonStateMachine { }
+namespace Presentation { }
+namespace ProactiveMonitor { }
+namespace ProactiveMonitoring { }
+namespace ProbeEndpoints { }
+namespace ProbeRouteGuards { }
+namespace ProbeRouting { }
+namespace ProbeTlsValidation { }
+namespace ProcessControl { }
+namespace ProcessProtection { }
+namespace Processing.Errors { }
+namespace ProducerProto { }
+namespace ProductCatalog { }
+namespace ProductUpdates { }
+namespace ProfileData { }
+namespace ProfileServices { }
+namespace ProfileSettings { }
+namespace ProfileSource { }
+namespace ProfileSync { }
+namespace ProfileSyncContracts { }
+namespace Profiles { }
+namespace Profiles.Catalog { }
+namespace ProgressContracts { }
+namespace PropertyChanged { }
+namespace Protection { }
+namespace ProtectionConfiguration { }
+namespace ProtectionLibrary { }
+namespace ProtectionSettingsModel { }
+namespace ProtoHeaders { }
+namespace ProtoMessages { }
+namespace ProtocolSelection { }
+namespace ProtocolViewModels { }
+namespace PtrRecords { }
+namespace PublicIp { }
+namespace PublicIpLookup { }
+namespace PublicIpService { }
+namespace PxA2e1ufFruLLhyP0FO { }
+namespace Q3GAdl8JSC0Xnk3tPyK { }
+namespace Q89X8mMEJDUqc7SWWR8b { }
+namespace QCPOwxeNMhoL9Ri3cYo { }
+namespace QH5juqy39JEiXnTyFNC { }
+namespace QNnMLiY70RaQU4k5QqF { }
+namespace QdO1KeU60Jh0D9wOoEp { }
+namespace QueueContracts { }
+namespace QuickRestartLogin { }
+namespace QwqlOfMEVMKweKrodZJ1 { }
+namespace Qydr4xyDqFZusKXLD2yZ { }
+namespace R0tutolqsXjitQ54hO { }
+namespace R0v0XZwYcTwwQWHPcwET { }
+namespace R1PuE9EdhlR3fLBeQHNt { }
+namespace R3dCMJdOJLHlbTrwJ3j { }
+namespace RB0AOqgEoldcyIUrHPLo { }
+namespace ROBF2Sri28NpLIC0R1Lh { }
+namespace RangeFilters { }
+namespace RasVpn.Connections { }
+namespace RateLimiting { }
+namespace Readiness { }
+namespace RecoveryControl { }
+namespace Redirection { }
+namespace RedirectionRoutes { }
+namespace Regional.Network { }
+namespace RegistryFiltering { }
+namespace RegistryMigration { }
+namespace RekYWyyr3TCHmXG8auII { }
+namespace RemoteCommands { }
+namespace Reporting { }
+namespace RequestCompletion { }
+namespace Requests { }
+namespace ResponseStreams { }
+namespace ResultCodes { }
+namespace ReturnCodes { }
+namespace RmXXcugESqMW6JV3VAXC { }
+namespace RouteHealthCheckContracts { }
+namespace RouteHealthChecks { }
+namespace RouteHealthContracts { }
+namespace RouteManagement { }
+namespace RouteProviders { }
+namespace RouterProbes { }
+namespace RouterStatus { }
+namespace Routing { }
+namespace RoutingContracts { }
+namespace RpHd49wzeeiJilvbinN { }
+namespace RrQ6KEKRP8uRXT1SNKl { }
+namespace RuleExtensions { }
+namespace RuntimeSettingsEvents { }
+namespace Rxu8e9PpKVS3mwBSX6w { }
+namespace SGhatTmXQWu8oeJk18A { }
+namespace SM73ckURYKYRXv4d2Zk { }
+namespace SRBnsaDmQw8vjpcjvFV.zufOSADfnQH5PasdMAy { }
+namespace SS9W39Fm6SouyvUPavJ { }
+namespace SSOToolbox { }
+namespace SVTieD9jxyFVM4M2Ww5 { }
+namespace SWGDLL { }
+namespace SX9E8xvbXSrsW029Bjci { }
+namespace Sdp.LoginRecovery { }
+namespace Sdp.WireGuard { }
+namespace SdpBundles { }
+namespace SdpChannelHandling { }
+namespace SdpChannelRecovery { }
+namespace SdpMessageCodes { }
+namespace SdpSessionManagement { }
+namespace SdpV2Client { }
+namespace SdpV2Client.Abstractions { }
+namespace SdpV2Client.ConnectErrors { }
+namespace SdpV2Client.DisconnectErrors { }
+namespace SdpV2Client.Events { }
+namespace SdpV2Client.FatalErrors { }
+namespace SdpV2Client.Firefly { }
+namespace SdpV2Client.Notifications { }
+namespace SdpV2Client.ReconnectErrors { }
+namespace SdpV2Client.Reconnection { }
+namespace SdpV2Client.References { }
+namespace SdpV2Client.State { }
+namespace SdpV2Client.StateData { }
+namespace SdpV2Integration { }
+namespace SecureWebGateway { }
+namespace SecurityEngineCallbacks { }
+namespace SecurityEngines { }
+namespace SecurityQuery { }
+namespace SelfProtectionGate { }
+namespace ServerCertificateValidation { }
+namespace ServerConfiguration { }
+namespace ServerConnectivity { }
+namespace Servers { }
+namespace Service.AgentUpdates { }
+namespace Service.Net.Dns { }
+namespace ServiceAgent { }
+namespace ServiceCallbacks { }
+namespace ServiceClients { }
+namespace ServiceConfiguration { }
+namespace ServiceContracts { }
+namespace ServiceControl { }
+namespace ServiceControllers { }
+namespace ServiceEvents { }
+namespace ServiceExtensions { }
+namespace ServiceHelpers { }
+namespace ServiceHost { }
+namespace ServiceHost.Startup { }
+namespace ServiceHostApp { }
+namespace ServiceIpIdentityModel.Model { }
+namespace ServiceLauncher { }
+namespace ServiceLifecycle { }
+namespace ServiceLifetime { }
+namespace ServiceModels { }
+namespace ServiceMonitor { }
+namespace ServiceMonitoring { }
+namespace ServiceOptionModels { }
+namespace ServiceResults { }
+namespace ServiceRunner { }
+namespace ServiceSettings { }
+namespace ServiceShutdown { }
+namespace ServiceStartupFix { }
+namespace ServiceStartupFixes { }
+namespace Services.Authentication { }
+namespace Services2 { }
+namespace SessionChange { }
+namespace SessionCommands { }
+namespace SessionControl { }
+namespace SessionEvents { }
+namespace SessionEvents2 { }
+namespace SessionExpiry { }
+namespace SessionHandlers { }
+namespace SessionModels { }
+namespace SessionMonitoring { }
+namespace SessionNotifications { }
+namespace SessionRecovery { }
+namespace SessionRenewal { }
+namespace SessionServices { }
+namespace SessionTimers { }
+namespace SessionTracking { }
+namespace Sessions { }
+namespace Sessions.Context { }
+namespace Sessions.Monitoring { }
+namespace Sessions.Notifications { }
+namespace SettingMerging { }
+namespace Settings { }
+namespace SettingsBaseModel { }
+namespace SettingsCache { }
+namespace SettingsStorage { }
+namespace SetupSupervisor { }
+namespace SharedObjects { }
+namespace ShellIcons { }
+namespace ShellShortcuts { }
+namespace ShortcutReconciliation { }
+namespace SidAccess { }
+namespace SignInClient { }
+namespace SilentSso { }
+namespace SilentSsoLogin { }
+namespace SimpleWifi { }
+namespace SingleInstance { }
+namespace SingleValueModels { }
+namespace SingleValueRecords { }
+namespace SingletonRegistration { }
+namespace SmartNameResolutionPolicy { }
+namespace SmartNotification { }
+namespace SmartTunnel { }
+namespace SnapshotReporting { }
+namespace SnowplowReporting { }
+namespace SoaRecords { }
+namespace SocketEndpoints { }
+namespace SpeedTest { }
+namespace SpeedTest.Models { }
+namespace SplitTunneling { }
+namespace SplitTunneling.Formatting { }
+namespace SplitTunnelingConfiguration { }
+namespace SplitTunnelingControl { }
+namespace SplitTunnelingStorage { }
+namespace StaDispatcher { }
+namespace StartRequestModels { }
+namespace Startup { }
+namespace StartupArguments { }
+namespace StartupPolicy { }
+namespace StateFlags { }
+namespace StateMessages { }
+namespace States.Base { }
+namespace States.Connected { }
+namespace States.Disconnected { }
+namespace States.Empty { }
+namespace States.Error { }
+namespace States.Registry { }
+namespace StatusCodes { }
+namespace StatusFlagsModel { }
+namespace Storage { }
+namespace StoragePaths { }
+namespace StringEnumeration { }
+namespace StuckConnectingContracts { }
+namespace StuckConnectingDetection { }
+namespace StuckConnectingHealthCheckContracts { }
+namespace StuckConnectingHealthChecks { }
+namespace Styling { }
+namespace Support.Logs { }
+namespace SupportBranding { }
+namespace SuspendResume { }
+namespace SwgAgent { }
+namespace SwgAlwaysOn { }
+namespace SwgAlwaysOn.Tunnel { }
+namespace SwgCallbacks { }
+namespace SwgCertificateCleanup { }
+namespace SwgClient { }
+namespace SwgCloudUnit { }
+namespace SwgConfig { }
+namespace SwgConfiguration { }
+namespace SwgConnectionSetup { }
+namespace SwgEngine { }
+namespace SwgEnums { }
+namespace SwgErrors { }
+namespace SwgEventHandling { }
+namespace SwgHosting { }
+namespace SwgIntegration { }
+namespace SwgInterop { }
+namespace SwgNative { }
+namespace SwgNativeFlagsModel { }
+namespace SwgNativeFlagsPersistence { }
+namespace SwgNativeFlagsSync { }
+namespace SwgReporting { }
+namespace SwgSecurity { }
+namespace SwgSettings { }
+namespace SwgStartup { }
+namespace SwitchCases { }
+namespace SwitchConverters { }
+namespace SyncClient { }
+namespace SyoYunfo8PITpZFo0FX { }
+namespace Systems.SDP_V2.Api { }
+namespace SywTQwQ6CZbLDpE7uNCw { }
+namespace T8K8Skde5F4Exn5Yf3q { }
+namespace TD24MOYlalKJ0iipB4O { }
+namespace Taskbar { }
+namespace Tba2Jk3P2CnrjGRcaVCI { }
+namespace TcpConnect { }
+namespace TcpConnectors { }
+namespace Telemetry.Envelopes { }
+namespace Telemetry.Parsing { }
+namespace Telemetry.Reporting { }
+namespace TenantInfoManagement { }
+namespace TenantInfoModels { }
+namespace TenantSettings { }
+namespace TenantWorkspace { }
+namespace TestCommands { }
+namespace TextConverters { }
+namespace Tf50OomMVSWITPHxi17 { }
+namespace ThreadSafeFlags { }
+namespace Threading { }
+namespace TickTiming { }
+namespace Timeouts.Provider { }
+namespace Timers { }
+namespace Timing { }
+namespace TitledMessages { }
+namespace TkEnbYAxV00W0DMh57d { }
+namespace TlgRCdrh2wjuq4A8LMD0 { }
+namespace TlsConfiguration { }
+namespace ToggleModels { }
+namespace ToggleStates { }
+namespace Topshelf { }
+namespace Topshelf.HostConfigurators { }
+namespace Topshelf.Runtime { }
+namespace TrafficStatistics { }
+namespace TrayContracts { }
+namespace TrayIcon { }
+namespace TriggerActions { }
+namespace TripleValueModels { }
+namespace TripleValueRecords { }
+namespace Troubleshooting { }
+namespace TroubleshootingEvents { }
+namespace TrustedNetworkEvents { }
+namespace TrustedNetworks { }
+namespace TrustedServers { }
+namespace TrustedWiredNetworks { }
+namespace Tt75JdPIt8YlvL6e3w { }
+namespace TtcVc1o3GXZwU8Ml2EdC { }
+namespace Tunnel.HostControl { }
+namespace TunnelCallbacks { }
+namespace TunnelContracts { }
+namespace TunnelControl { }
+namespace TunnelEndpoints { }
+namespace TunnelErrors { }
+namespace TunnelInterfaceNative { }
+namespace TunnelKeys { }
+namespace TunnelMtu { }
+namespace TunnelProbes { }
+namespace TunnelRouteManagement { }
+namespace TunnelService { }
+namespace TunnelServices { }
+namespace TunnelSettings { }
+namespace TunnelStatus { }
+namespace TunnelingConfiguration { }
+namespace TunnelingModels { }
+namespace U0DTVDytWDFeVgviBbth { }
+namespace U3PkusBsqYI9owhd9cG { }
+namespace U6GdLtMuqEc9Yw7byi7F { }
+namespace U7b5EI7Rj313EMoc3W { }
+namespace UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF { }
+namespace UGOQ8G1kpaKGxuqapq1 { }
+namespace UH9MF26WieKNdfiAGTM { }
+namespace UIYSiQHM8AgXYi1ih6A { }
+namespace UTDIDRdLh8wZi0PIyHa { }
+namespace Ui.Process { }
+namespace UiBridge { }
+namespace UiCallbacks { }
+namespace UiDispatcher { }
+namespace UiIpc.Callbacks { }
+namespace UiProcessContracts { }
+namespace UiProcessHealthCheckContracts { }
+namespace UiProcessHealthChecks { }
+namespace UiSessions { }
+namespace UiStartup { }
+namespace UninstallContracts { }
+namespace UpdateChecks { }
+namespace UpdateContracts { }
+namespace UpdateWorkflow { }
+namespace Updater { }
+namespace Updater2 { }
+namespace UpdaterClient { }
+namespace UpdaterCommands { }
+namespace UpdaterContracts { }
+namespace UpdaterErrors { }
+namespace UpdaterFiles { }
+namespace UpdaterHost { }
+namespace UpdaterLaunch { }
+namespace Updates { }
+namespace Updates.Installer { }
+namespace UrlFiltering { }
+namespace UrlFiltering.Firefly { }
+namespace UrlFiltering.Requests { }
+namespace UrlFilteringConfiguration { }
+namespace UrlFilteringModel { }
+namespace UrlFilteringPolicyModel { }
+namespace UrlSchemaCleanup { }
+namespace UsFyX8507wh84aHQ1fj { }
+namespace UserAccess { }
+namespace UserIdentity { }
+namespace UserNameResolution { }
+namespace UserProfileClient { }
+namespace UserProfileContracts { }
+namespace UserProfileHost { }
+namespace UserProfileHosting { }
+namespace UserProfileMigration { }
+namespace UserProfileSids { }
+namespace UserProfileStorage { }
+namespace UserProfileSync { }
+namespace UserProfiles { }
+namespace UserProfiles2 { }
+namespace UserSessions { }
+namespace UserSettings { }
+namespace Utils { }
+namespace Uu3OhOeuTwgI5bS5IRQ { }
+namespace Uxkll7bilGpZLrRS8UR { }
+namespace VF1t14dmEeWuvdog2WT { }
+namespace VSwVUBN3WvcPy9PQwPQ { }
+namespace VYHU2G0bPYXwy9gf09i { }
+namespace Validate { }
+namespace ValueConverterContracts { }
+namespace ValueProviders { }
+namespace ValueSources { }
+namespace VdRK0ECEfveMXETytS0 { }
+namespace VersionModels { }
+namespace VfMA8ZMUJTxZGIAZmBpr { }
+namespace ViewModel.Interfaces.BaseInterfaces { }
+namespace ViewModelContracts { }
+namespace VjhbeJHVyg2Hlxm3JeP { }
+namespace Vpn.Connection { }
+namespace Vpn.Events { }
+namespace Vpn.MtuFix { }
+namespace Vpn.Protocols { }
+namespace Vpn.Wifi.Service { }
+namespace VpnClient { }
+namespace VpnClient.Connection { }
+namespace VpnClientApi { }
+namespace VpnConnection { }
+namespace VpnConnectionControl { }
+namespace VpnConnectionEventMessages { }
+namespace VpnConnectionEvents { }
+namespace VpnConnectionListMessages { }
+namespace VpnConnectorContract { }
+namespace VpnContracts { }
+namespace VpnControl { }
+namespace VpnControllers { }
+namespace VpnCore.Endpoint { }
+namespace VpnCore.Network { }
+namespace VpnCore.Results { }
+namespace VpnCore.Sessions { }
+namespace VpnCore.Status { }
+namespace VpnEvents { }
+namespace VpnExtensions { }
+namespace VpnFramework { }
+namespace VpnHostBridge { }
+namespace VpnHostConnection { }
+namespace VpnHostEvents { }
+namespace VpnHostIpc { }
+namespace VpnHostLifecycle { }
+namespace VpnHostService { }
+namespace VpnHosting { }
+namespace VpnKillSwitch { }
+namespace VpnNetworking { }
+namespace VpnRouting { }
+namespace VpnSdpClient { }
+namespace VpnService { }
+namespace VpnService2 { }
+namespace VpnServiceContracts { }
+namespace VpnServiceInterface { }
+namespace VpnSetup { }
+namespace VpnState { }
+namespace VpnStateDelegates { }
+namespace VpnStateEvents { }
+namespace VpnStateExtensions { }
+namespace VpnStateFilters { }
+namespace VpnStatus { }
+namespace VpnStatusReporting { }
+namespace VrQdlHmxmMlEUMZfM0T { }
+namespace Vw53AincxP4H3gO1OGJ { }
+namespace W9rayy8VRfyURpcemyx { }
+namespace WMdIjax4pe4WRtx2BbG { }
+namespace WQI8xMS4BeCiYlJWjBQ { }
+namespace WSGRbODgWmEd7rWDIk9 { }
+namespace WT9bFCCpa6xnB5jGxEF { }
+namespace WaMchrWWS3j2rSgOIxp { }
+namespace WebApiBindings { }
+namespace WebFiltering { }
+namespace WebRequests { }
+namespace WgHost.Tunnel { }
+namespace Wh90VhUU0TfCnTLnnko { }
+namespace WhsiFXvrsVbIZqhJcCnE { }
+namespace WifiIpcService { }
+namespace WifiScanning { }
+namespace WifiScanning2 { }
+namespace WifiSecurity { }
+namespace WifiSecurityMonitor { }
+namespace WifiSecurityMonitoring { }
+namespace WifiSettingsMessages { }
+namespace WindowDiagnostics { }
+namespace WindowPositioning { }
+namespace WindowsServiceHost { }
+namespace WindowsServiceHost2 { }
+namespace WireGuard.Control { }
+namespace WireGuardFactories { }
+namespace WireGuardHealthCheckContracts { }
+namespace WireGuardHealthChecks { }
+namespace WireGuardHealthContracts { }
+namespace WireGuardInterop { }
+namespace WireGuardLog { }
+namespace WireGuardService { }
+namespace WireGuardTunnel { }
+namespace WireGuardTunnelService { }
+namespace WireGuardTunnels { }
+namespace WireGuardVpn { }
+namespace WireguardState { }
+namespace WireguardTunnels { }
+namespace WlanComControl { }
+namespace WlanInterop { }
+namespace WlanNetworks { }
+namespace Workflow { }
+namespace WorkspaceWebAuthSuccessProtos { }
+namespace WpfTopNotification { }
+namespace WrlEHCDuByTGqtmtfRr { }
+namespace WsxZPhcsl80W9qZHJDM { }
+namespace WxWN0GY35m2EgUGIOo7g { }
+namespace WyaFfyjMfFB0T41vQQn { }
+namespace X1AnfsrgGAu8kXmqOpf { }
+namespace X3OI3ALZBeSrgmdkLkS { }
+namespace X6m8o3iWblxpolJ3QS1 { }
+namespace XEPVetHq8Vr8RFcsip8 { }
+namespace XI5cUUGTeflIjcPfGKM { }
+namespace XNYPHp34SrhZt8KsgOx { }
+namespace XgSy4OQam6j4BSyX2AOx { }
+namespace XiE5BZEQ79ZOPN8WllS { }
+namespace XuDly7jGeACCIMoy81u { }
+namespace YCiBOQ3aXGNIkSYYrDR { }
+namespace YN2amnA3xZH53BxEPV8 { }
+namespace Yarkon.Agent.Client { }
+namespace YarkonAgent { }
+namespace YarkonChannels { }
+namespace YarkonClient { }
+namespace YarkonConnector { }
+namespace YarkonEvents { }
+namespace YarkonGrpc { }
+namespace YeB0uPhlWMudiueY0xu { }
+namespace Yg81KPNQnJen771sMhO { }
+namespace YjLdVfXrvpIc6Tn5Opq { }
+namespace Ym1jegJdCX64igAQBL8 { }
+namespace Zenrora { }
+namespace Zenrora.Cli.Commands { }
+namespace Zenrora.Cli.Ipc { }
+namespace Zenrora.Cli.Utils { }
+namespace Zenrora.Client.Abstract { }
+namespace Zenrora.CrossSolution { }
+namespace Zenrora.CrossSolution.Enrichment { }
+namespace Zenrora.CrossSolution.Logging { }
+namespace Zenrora.CrossSolution.Misc { }
+namespace Zenrora.Extensions { }
+namespace Zenrora.Helpers { }
+namespace Zenrora.Languages.Resources { }
+namespace Zenrora.Route { }
+namespace Zenrora.SelfProtection { }
+namespace Zenrora.SelfProtection.Common { }
+namespace Zenrora.SelfProtection.Common.Throttler { }
+namespace Zenrora.SelfProtection.Config { }
+namespace Zenrora.SelfProtection.Events { }
+namespace Zenrora.SelfProtection.Events.Aggregation { }
+namespace Zenrora.SelfProtection.Events.Constants { }
+namespace Zenrora.SelfProtection.Events.Enrichers { }
+namespace Zenrora.SelfProtection.Events.Filtering { }
+namespace Zenrora.SelfProtection.Events.Helpers { }
+namespace Zenrora.SelfProtection.Events.Models { }
+namespace Zenrora.SelfProtection.Events.Throttle { }
+namespace Zenrora.SelfProtection.FileSystemProtection { }
+namespace Zenrora.SelfProtection.ProcessProtection { }
+namespace Zenrora.SelfProtection.RegistryProtection { }
+namespace Zenrora.Service { }
+namespace Zenrora.Service.Implementation.FixDisabledIPv6 { }
+namespace Zenrora.TB { }
+namespace Zenrora.Updater.Certificates { }
+namespace Zenrora.Updater.Migration { }
+namespace Zenrora.Updater.Services { }
+namespace Zenrora.View.Helpers { }
+namespace Zenrora.VpnHost { }
+namespace Zenrora.WgHost { }
+namespace Zenrora.WireGuard.API { }
+namespace Zenrora.WireGuard.API.Entities { }
+namespace Zenrora.WireGuard.API.Native { }
+namespace Zenrora.WireGuard.API.exceptions { }
+namespace Zenrora.Yarkon.Proto { }
+namespace Zenrora.Yarkon.Proto.Agent.V1 { }
+namespace ZipArchiving { }
+namespace aND1tuUi6Qbmu2r3hWi { }
+namespace aRAIVZy2DCNDyFy3je1 { }
+namespace afPY29BRJD19683SNhY { }
+namespace agent_plap_helper.plap_installer { }
+namespace ajWirqIv3oA72RUEKNQ { }
+namespace api { }
+namespace aq5xHyQWYAiwTTa7ZCdg { }
+namespace atuxDjM12Bt1vvaXMl2 { }
+namespace b4ntsOCAbG1jJOYu8qN { }
+namespace bHHJsqryTOMao65MFRA8 { }
+namespace bHO7I4nSaxTXrj6sadb { }
+namespace bHsD3RjaXqOqWaHdW9N3 { }
+namespace bJlUZPHbZlPBitH2oWX { }
+namespace bVQmi4b3egjJJCUiKSS { }
+namespace bd7bu8UX1LZmJVyDEWx { }
+namespace bdkTGyLNajowKJWjGXU { }
+namespace bfNLtOwzSnVSHOdFcvef { }
+namespace biAgg7A5OXxXxcGATIO { }
+namespace bjdAPBVSoSGLkScscFD { }
+namespace bm2ZsyLIiVj8rcUnCOD { }
+namespace bxXRensTZHiyAnt2Gx6 { }
+namespace c1gym3Cxj9UxsK0MQ3G { }
+namespace cBesr2OmoBlQrYcr4vt { }
+namespace cD8JXXC5TE5aAxwaVle { }
+namespace cQQvC9ME5UnZYe9e4ccM { }
+namespace cUmZaGitfa8D4s7fq55 { }
+namespace ceXbgAaqWTeRGNL9fuc { }
+namespace cgTvcb9L3VttlhxGdT7 { }
+namespace clSPLlLxqjClNRM2YWVi { }
+namespace cxjrM98ZagAbLigpcis { }
+namespace cyuwdP3449B5vMW3FZ63 { }
+namespace d2XlKjxQSwbZpnO6nku { }
+namespace d2YUZArg7MeSuO5YdRb { }
+namespace d2a27treEOwFJH5XCeXU { }
+namespace d3knLNRJJMZUec0Fb0a { }
+namespace d9hbvDJ2bm7ETjd1kY0 { }
+namespace dCKBgTLa4dOAZXhUwXe { }
+namespace dCg1QEEgieWliTpTSTF2 { }
+namespace dCgGchzI5MKVL9bySY0 { }
+namespace dI3QHw9GMqBlQSdFtjy { }
+namespace deWRfmWs3uM7XtaRM7i { }
+namespace diw7jdrvLX2TfWvG5hKC { }
+namespace dpeSunDPA1SKK84CCwD { }
+namespace duCgd5vJdX1NRNtAdat { }
+namespace e7ENQKvQqSIn040tJryj { }
+namespace eDgfudoREbRQEGNf4rlL { }
+namespace ekBrkFnDIV8QyJ60GTd { }
+namespace eqcyXfvIR70iW9v9rRr { }
+namespace events { }
+namespace f8AgFeuFAWG8fsZZjha { }
+namespace fADB4wYfNXjouGRSXSTe { }
+namespace fArIVo8hSQOL3g8HB0U { }
+namespace fE5nZR4StGwHYvq8Bm1 { }
+namespace fKiOpl2Lf6dxCUwP22X3 { }
+namespace fOMKmnHWudxQDhFQdvW { }
+namespace fOrYjVfb9wfxr7urJbW { }
+namespace fSht6MvujhFdhETnsiKm { }
+namespace fdPxO34PoHPZcd1ymqI { }
+namespace feiF5bEd2s4lVhuTB9fd { }
+namespace fqGF9xKATxJOM7cMvl1 { }
+namespace fs7inGkf1sRHDIiZ8cW { }
+namespace fxpPRhiuBuGmatXwYBV { }
+namespace g36qmvLwQ9JftRKZLug { }
+namespace g6IFUQA71bcjWiQX0SE { }
+namespace g6T4WV75Z0efj11bska { }
+namespace g8etMCLnTVv4BgVaHSE { }
+namespace gEvvfcBAuM9Ex0iqToy { }
+namespace gGCanfNTQBU0ct8kqlWM { }
+namespace gHOQNn6X6l1qwaLBucx { }
+namespace gLjudBBOJBmrjbD8qIYs { }
+namespace gM13W5PCIdZXLe3Hiyr { }
+namespace gNVlbCoQW9but08TGSel { }
+namespace gkMgAKHQ2q0fft5QOXb { }
+namespace gkNFPFrZ6tAx61xLBTx5 { }
+namespace gpi1ybyZMfOYSOIbNDy { }
+namespace gsUSWdAm1buHD6DnhDE { }
+namespace h1K5c3wz7XdotgitdkOy { }
+namespace hIsJsQdwyDA0eS5CeIH { }
+namespace hMpyR8ykEGyea7MjO1W { }
+namespace hOWrkDn5hadDYPDaTCC { }
+namespace hUoOBw4a2ZRTNcEoITh { }
+namespace hXAtB7zvARZ0RYGHTs0 { }
+namespace hawDYQyradi4K103PltA { }
+namespace hi5XqqyJoO1UO59cuZx { }
+namespace hkaLky2K3OJJfwLSlIc { }
+namespace huZDh0hH1xwFW5i0ZGO { }
+namespace i043FxTRLbJ6iBj6Fup { }
+namespace i5Lp5SjSohutTx8XlMu { }
+namespace iBucWubWK7HN4UeZiZ4 { }
+namespace iCohotrxssSTMtPVGj1v { }
+namespace iLtggPsWGclO2QQ3kCJ { }
+namespace iM6Yl1wXT1G8T7XEnIN { }
+namespace iQAwTBpOcNSuVDfLXXc { }
+namespace iQSlttU3sva0I1Ur6mp { }
+namespace iW5XuHmyoxIYkSunHIK { }
+namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
+namespace iagt4PwBlksRG1p3pA1I { }
+namespace iloV4JsEYQ6XVoPh7Pl { }
+namespace imWFkPM7CLmxrVFNJKo1 { }
+namespace interfaces { }
+namespace irlxCAnAgesbht1hGrux { }
+namespace isuOougXnPxRD8NbmaTG { }
+namespace iwu3a7RLSW4GggoPd2e { }
+namespace iyQwSTWOuP25gJCu80R { }
+namespace j0TZqZbWVSPdMjX9XCJ { }
+namespace j9BfuCVwCkUWwnpsiTQ { }
+namespace jCpqkdEgKvshGS4DCYCG { }
+namespace jORQlWobiQyAuiAhpKm6 { }
+namespace jRZwXESMqAG6Ilqh0OT { }
+namespace jcoNwVK4mEVlSRvODiJ { }
+namespace jojqIb8QvqRGWGw5PZQ { }
+namespace jpCJgcSO1sCYiUwO6NU { }
+namespace jxxK0OrDDapy9X4NOw3h { }
+namespace kEM1kqgvelrxN5VaCeOO { }
+namespace kMIcUv8uuqnk4F57YTE { }
+namespace kYpApmBhMYO6cTjjlFxJ { }
+namespace ktl0XT34ik3TLYIl2V0e { }
+namespace l4JL9VXIfS50jLa8G5V { }
+namespace l7jgP9lYNQ76LtjjfZR { }
+namespace lE6aljwBG39EeCVXyrOB { }
+namespace lHuQyF6kHWKydCovUlJ { }
+namespace lJSoJH3gY7iMt3tNTMDt { }
+namespace lkmM7qBlNlIeIngvbrlg { }
+namespace lp83w77ajuolt4yUaUc { }
+namespace lpifJ7NX84YpQunoDf0 { }
+namespace lveQ13QFP20AxoYbCAt6 { }
+namespace m647Ne5NNB5oKVrp1TK { }
+namespace m7qTLLo31cWm26bAg8DF { }
+namespace mBCoiJiRBC7W2p5t685 { }
+namespace mC1rVq6Lyo349WCuwxZ { }
+namespace mFl6KyIQQPJE9TXwU4X { }
+namespace mI2qtWVF5nDuLOIvw91 { }
+namespace mIEWXGAOx9YdZOZ7wVu { }
+namespace mMREh7olpUjY9B7oJxL { }
+namespace mMUWg3Qa6q2CLgN57WuA { }
+namespace mNQyeGvijLEF5qdCB0a { }
+namespace mQbOZRBusY06w4aTFv10 { }
+namespace mUZtRZlsevCKu7bBVaH { }
+namespace mVwpT5eNf7O5VyNIaqx { }
+namespace mbW8wmG614viuHR3SdX { }
+namespace mbmS57Qj24b3r2X8DJQv { }
+namespace mcL14U34eO2gFj3TPZrm { }
+namespace mdM2ZeXrBxSySelPLwM { }
+namespace mk1h3vmNQGO28kn18FQ { }
+namespace mkdicW8N3nsGT47dW9Z { }
+namespace n5Boau8rZV2MuLiRo4 { }
+namespace n7Ixgh4u16Fi5ijff6G { }
+namespace nCJRetUjWwUs3WGft6J { }
+namespace nFenTl4riUKllSrOcsl { }
+namespace nHWYwXmDBXArjpxo7s0 { }
+namespace nMHJTxpnK2bnZ6X5chj { }
+namespace nQXkfOo2ag7eL5ETcQD { }
+namespace nRovNWjmRlgd5ONdhq { }
+namespace nfapinet { }
+namespace nrQhKpaeR96gfsNuiIe { }
+namespace nwJyj2HEWbmbxT2l0A2 { }
+namespace o0k38tgesndtdk64tPQ { }
+namespace o13B4KXKbCWLcVx5LtC { }
+namespace o1PGV0o307CHiUYsOSGU { }
+namespace o1d5emoxymCBA3aGlF9T { }
+namespace oBOQ5BCnNWcewHft4pt { }
+namespace oFQk1Rwl4yxoR1kW5jAk { }
+namespace oKbtkKCHdCaA54aiDNW { }
+namespace oSuhYlQbkquPcqqMrW6Q { }
+namespace oVBICKPPag8k5lqe46W { }
+namespace oVNW0qYlErA7prkowmbG { }
+namespace obZL3aMAvmW3mclpRNVa { }
+namespace ofrEQlvlTNVshck12RxS { }
+namespace oqGLlTh5CBrphOuoQSa.bkxJx4XQre { }
+namespace orjSKfBWQwrwIe4Xva74 { }
+namespace p7mhtcd2rbJwMSLrREB { }
+namespace p8JgFiKBrb25FsCvubi { }
+namespace p8jFZVXko66AyDSpDBx { }
+namespace p8jv8FQ7a895YC7oxyZS { }
+namespace p8v1mAfKXSxcxHCNipv { }
+namespace pCoA2iDvyWZxqSjfoiE { }
+namespace pFdJnJeElKUhCfne2OY { }
+namespace pHGq0n0y1C2jTSQ3Cal { }
+namespace pIYLunQWxEh7CAm76BCo { }
+namespace pRLXVNhfYdWjCc2YQcL { }
+namespace phfNrgbJC5VbNkGK87i { }
+namespace pjY4XTUHHvI2NCxihEL { }
+namespace plXlKTjaHHh18coOnuNI { }
+namespace pm.api { }
+namespace pm.api.impl { }
+namespace pm.api.interfaces { }
+namespace pm.api.interop { }
+namespace pnJ75dfJO6mE0RmPg1 { }
+namespace po4VKtQvbCq8uVUDJx89 { }
+namespace pyfq5LBLp4fOMKtIIQDo { }
+namespace q14NdjQFEpZkmTy7kYg9 { }
+namespace q1vrJuBkZfhTbIXkjC0 { }
+namespace q2VJrGGWEIE5M9kkOxp { }
+namespace q6eXcfgtyY0YBLPPlPjq { }
+namespace q6pkERkySOuHgBKl6cS { }
+namespace qO3fDFEeEhn6Xa42vtU { }
+namespace qSBeug1fsQANLo1dnuy { }
+namespace qbQ351fQtw0E7f9CaAB { }
+namespace qhQ1PPjzHmnY3TkdJQH { }
+namespace qrG96Y8YZtmIYC7VU6A { }
+namespace r0b2dp3pX88Rx6t4BqO1 { }
+namespace r1kupi2xa7NEkSdT4Xo { }
+namespace r4C3nRb9P2sGpnAJYuK { }
+namespace rAPTgwzBHp5iCAweJPW { }
+namespace rFhr1wsGXRedeiTiT5t { }
+namespace rXg753SA4h6ThspJvJv { }
+namespace rbcvpfm0QR8089aJZo9v { }
+namespace rfLFqtyDWmBN2K2g64hs { }
+namespace roGgfUo3WO1oc7BvDgSA { }
+namespace rpLd5ikD1dWp9aFuKtH { }
+namespace rvmc1LAVNUYAcjyN05g { }
+namespace s3MaJDwz6dPsKu35B24l { }
+namespace sGuKaxQuEnSZfCLHKSW { }
+namespace sPqBc2rsLfYmcc700nq { }
+namespace sReUDWbBxahRO2HSbkha { }
+namespace sdpv2 { }
+namespace sdpv2.api { }
+namespace sdpv2.api.constants { }
+namespace sdpv2.api.interfaces { }
+namespace sdpv2.api.model { }
+namespace sdpv2.api.model.events { }
+namespace sdpv2.api.support.interfaces { }
+namespace sdpv2.utils { }
+namespace seVs2eB5nrncbnlqxFF0 { }
+namespace sfbMDUYnZmJGqd2nSKx { }
+namespace sgATHjg3oHBesnDGSktg { }
+namespace shMvfIgfrwYPCFkGoCa { }
+namespace slMt2CBXdn3nxIpaMU1 { }
+namespace soeySCkBDZMQUetoB1k { }
+namespace strBmy3gKlpIol2vFTF9 { }
+namespace t4EdRlGw4HNjo5nhlhV { }
+namespace t5D4Tpim9V8LUKvXpLK { }
+namespace t7jM0KcXodJ9NOiK5JB { }
+namespace t8uXscj0lcpx9FmDhnEc { }
+namespace tIW1TqjpZmp4kRZH8hI { }
+namespace tKGWU1beYYSNxh7Pxnr { }
+namespace tMDuSSPFvrnVr6dCw9T { }
+namespace tNAkgX3LwiuNkjaWr7v3 { }
+namespace tPJpilrvsOvqHp2brCfL { }
+namespace tZ4WcjjRc2Dj8OOrtN0 { }
+namespace tcNx7MSOxloBQOZaYYV { }
+namespace tf6hpQ2UAPVlJqoE5l2 { }
+namespace thAraNEWmmPV5nksLE3i { }
+namespace tmXRgeQFbwVt14fOqDcD { }
+namespace tornevio { }
+namespace tornevio.library_loader { }
+namespace tornevio.library_loader.Exceptions { }
+namespace u0l6MoJfYjVLiFfRS2L { }
+namespace u2QMdQrZYDcZrgTnLAMY { }
+namespace u7XPakqO5rCtkDGjFMR { }
+namespace uJX9EVEtMU4amR7v2iQ { }
+namespace uWeaGKoZKj3ZCxG1QHS { }
+namespace umX7XEIPT8BLSNXXLer { }
+namespace ume0GvhRueKK2x1dXeD { }
+namespace unZ8MJ9OQ6S7R1iQZ7n { }
+namespace uqdS8f3ghE1ObacxSkfp { }
+namespace uqos8t5SY9klGaaFqhG { }
+namespace v6rwEcg3K8Ypx8fR7KY8 { }
+namespace vAPpyjmBwcXZ4yLU0tn { }
+namespace vCS0j2QoM4RJVVnHjZwK { }
+namespace vS5mbuXvtPWOLhSvFMT { }
+namespace vUeCqYhrWK9xShhLsaw { }
+namespace vaR3MRPZOd6UZGS0xNj { }
+namespace vbk8nG2X1EwALN69xW { }
+namespace vrUxiML5SFyd8BD64aN { }
+namespace w1ZgyXhpGMxwhf2TFiG { }
+namespace wChwBnRuYOmYbr81Tl6 { }
+namespace wGXHRw6LwmrNubC8fQH { }
+namespace wLFrpYM9cYrgU98p1ZC { }
+namespace wOhQA4Uam670A0PaMub { }
+namespace wTDA7pS0CLiqZ9EFrEs { }
+namespace wWffGd5fWoV2Uib13uv { }
+namespace whVdeuHxs3Lswu5v3g4 { }
+namespace wkVycN3QwZy7u9vtCHY { }
+namespace wqp7a6riltNpIQYDMDu { }
+namespace wvRnnh8FlvB5Ox17Nqo { }
+namespace x1RhZGjyiwQVuSVi12E { }
+namespace x1T5HOHjbPPyUoJYeGb { }
+namespace x3at985E6PHbCBArSp4 { }
+namespace xEMf5DrW0ei0VyweGkU { }
+namespace xHNt39mN2Yua0HXdg1I { }
+namespace xXHe1uScEcPt1e2kSMb { }
+namespace xa4U5asGp1w3BZjKru9 { }
+namespace xaelINRNW7lf0aUxlB1 { }
+namespace xdrevBackDcpXMW95Zp { }
+namespace xieSFCg3p0pxLfrDvIYd { }
+namespace xnCxaIb7W8PdGvYlmns { }
+namespace xpwuS4en7SKIjSSAQCi { }
+namespace xqCGMDA2Tdje6gFSEfc { }
+namespace xrsvsIu29QKyiF9mr1X { }
+namespace xsZnNK91TFwQaVm6jcL { }
+namespace y5E73Z7aD87G7r7Hqev { }
+namespace yANUDxyrkYJsMmnLfKHu { }
+namespace yC7ItT3jvJ3KVZnXZ4E { }
+namespace yEhx0b8uPkXgNsnUeJW { }
+namespace yWk36Q0mPOlLRdJQHd { }
+namespace yunOfaOZWmTbtjKLTvg { }
+namespace yyoiFYQbXTGWgFRfiZsV { }
+namespace z0vhTOARj4aAHXON00a { }
+namespace z2WEdO9kGwlSe8DEMac { }
+namespace zXJnoFy9Mb8AgtOimTK { }
+namespace zhZPOjgmaANkYNqykv8f { }
+namespace zhfROuE5ij0ZK0iuifQ { }
+namespace zqo6p3Ib1gBO3oq0Ddn { }
+namespace zthA3G2NPAvRlni8bIZ { }
+namespace zu9jrU1O43Qfv4EKnY5 { }
