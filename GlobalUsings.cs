@@ -435,7 +435,6 @@ global using DorlaTor.Core.ConfigurationCM;
 global using DorlaTor.Core.Configurations;
 global using DorlaTor.Core.Connectivity;
 global using DorlaTor.Core.Connectivity.Probes;
-global using DorlaTor.Core.Constants;
 global using DorlaTor.Core.Context;
 global using DorlaTor.Core.Cooldown;
 global using DorlaTor.Core.CrossFramework.EqualityComparer;
@@ -2441,7 +2440,6 @@ namespace DorlaTor.Core.ConfigurationCM { }
 namespace DorlaTor.Core.Configurations { }
 namespace DorlaTor.Core.Connectivity { }
 namespace DorlaTor.Core.Connectivity.Probes { }
-namespace DorlaTor.Core.Constants { }
 namespace DorlaTor.Core.Context { }
 namespace DorlaTor.Core.Cooldown { }
 namespace DorlaTor.Core.CrossFramework.EqualityComparer { }
