@@ -188,7 +188,7 @@ namespace ServiceHost
         {
             try
             {
-                Service = new WindowsService("test_service");
+                Service = new WindowsService(Utils.GetDefaultServiceName());
 
                 Service.WhenStarting(() =>
                 {
@@ -200,8 +200,8 @@ namespace ServiceHost
                     {
                         Client = new ServiceCallbackHandler();
 
-                        Client.On(
-                            CommandId.StopService,
+                        Client.RegisterHandler(
+                            CommandId.ServiceStopRequest,
                             delegate (object[] args)
                             {
                                 // The stop is moved onto another task so the IPC callback is not

@@ -1,0 +1,10 @@
+namespace CuPOIk7nauElINwbs3
+{
+    /// <summary>
+    /// Commands that the main service sends to the helper service; each has one registered handler.
+    /// </summary>
+    public enum CommandId
+    {
+        ServiceStopRequest,
+    }
+}
