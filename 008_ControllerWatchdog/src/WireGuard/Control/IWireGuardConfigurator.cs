@@ -12,7 +12,7 @@ namespace WireGuard.Control
     {
         void SetName(ulong adapterHandle, string name);
 
-        void SetListenPort(ulong adapterHandle, uint value);
+        void SetMtu(ulong adapterHandle, uint mtu);
 
         /// <summary>
         /// Takes the whole allowed address list in one call.
