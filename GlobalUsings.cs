@@ -1745,6 +1745,7 @@ global using dpeSunDPA1SKK84CCwD;
 global using duCgd5vJdX1NRNtAdat;
 global using e7ENQKvQqSIn040tJryj;
 global using eDgfudoREbRQEGNf4rlL;
+global using eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr;
 global using ekBrkFnDIV8QyJ60GTd;
 global using eqcyXfvIR70iW9v9rRr;
 global using events;
@@ -3751,6 +3752,7 @@ namespace dpeSunDPA1SKK84CCwD { }
 namespace duCgd5vJdX1NRNtAdat { }
 namespace e7ENQKvQqSIn040tJryj { }
 namespace eDgfudoREbRQEGNf4rlL { }
+namespace eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr { }
 namespace ekBrkFnDIV8QyJ60GTd { }
 namespace eqcyXfvIR70iW9v9rRr { }
 namespace events { }

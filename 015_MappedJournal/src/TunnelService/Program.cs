@@ -1,3 +1,4 @@
+using NLog;
 using NLog.Targets.Wrappers;
 using DorlaTor.Core;
 using DorlaTor.Core.Misc;
@@ -23,12 +24,12 @@ namespace TunnelService
 
         private static async void controlThreadEntryPoint(RingLogger ringlogger, NLog.Logger logger, CancellationToken token)
         {
-            uint cursor = RingLogger.InitialCursor;
+            uint cursor = RingLogger.UnsetIndex;
             while(true)
             {
                 // The cursor is passed by ref so each call returns only entries newer than the
                 // last read.
-                var msgs = ringlogger.ReadEntries(ref cursor);
+                var msgs = ringlogger.ReadSince(ref cursor);
                 foreach(var msg in msgs)
                 {
                     logger.Info(msg);
