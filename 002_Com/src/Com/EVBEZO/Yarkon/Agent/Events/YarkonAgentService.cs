@@ -1848,6 +1848,22 @@ namespace Com.EVBEZO.Yarkon.Agent.Events {
         "SendSecurityEvent",
         __Marshaller_com_evbezo_yarkon_agent_events_SecurityEvent,
         __Marshaller_com_evbezo_yarkon_common_YarkonReply);
+
+    /// <summary>
+    /// The anti-tampering report is a later call than the ones agents_rpc.proto lists: its wire name
+    /// follows the "Send" + type name pattern of SendSecurityEvent, and it answers with the common
+    /// YarkonReply.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("grpc_csharp_plugin", null)]
+    static readonly grpc::Marshaller<global::Com.EVBEZO.Yarkon.Agent.Events.Security.Events.AgentSecurityEvent> __Marshaller_com_evbezo_yarkon_agent_events_security_events_AgentSecurityEvent = grpc::Marshallers.Create(__Helper_SerializeMessage, context => __Helper_DeserializeMessage(context, global::Com.EVBEZO.Yarkon.Agent.Events.Security.Events.AgentSecurityEvent.Parser));
+
+    [global::System.CodeDom.Compiler.GeneratedCode("grpc_csharp_plugin", null)]
+    static readonly grpc::Method<global::Com.EVBEZO.Yarkon.Agent.Events.Security.Events.AgentSecurityEvent, global::Com.EVBEZO.Yarkon.Common.YarkonReply> __Method_SendAgentSecurityEvent = new grpc::Method<global::Com.EVBEZO.Yarkon.Agent.Events.Security.Events.AgentSecurityEvent, global::Com.EVBEZO.Yarkon.Common.YarkonReply>(
+        grpc::MethodType.Unary,
+        __ServiceName,
+        "SendAgentSecurityEvent",
+        __Marshaller_com_evbezo_yarkon_agent_events_security_events_AgentSecurityEvent,
+        __Marshaller_com_evbezo_yarkon_common_YarkonReply);
   }
 }
 #endregion
