@@ -55,22 +55,22 @@ public class FileSystemProtectionEventEnricher : IProtectionEventEnricher
     }
 
     /// <summary>
-    /// Codes not listed here map to NONE rather than throwing, so an unexpected operation still
+    /// Codes not listed here map to Unspecified rather than throwing, so an unexpected operation still
     /// yields an event.
     /// </summary>
     private static FileSystemOperationType MapFileSystemOperation(uint operation)
     {
         return operation switch
         {
-            Cphsmon.Api.Enums.FileOperations.ACCESS => FileSystemOperationType.ACCESS,
-            Cphsmon.Api.Enums.FileOperations.OPEN => FileSystemOperationType.OPEN,
-            Cphsmon.Api.Enums.FileOperations.CREATE => FileSystemOperationType.CREATE,
-            Cphsmon.Api.Enums.FileOperations.READ => FileSystemOperationType.READ,
-            Cphsmon.Api.Enums.FileOperations.WRITE => FileSystemOperationType.WRITE,
-            Cphsmon.Api.Enums.FileOperations.RENAME => FileSystemOperationType.RENAME,
-            Cphsmon.Api.Enums.FileOperations.NEW_HARDLINK => FileSystemOperationType.NEW_HARDLINK,
-            Cphsmon.Api.Enums.FileOperations.DELETE => FileSystemOperationType.DELETE,
-            _ => FileSystemOperationType.NONE
+            Cphsmon.Api.Enums.FileOperations.ACCESS => FileSystemOperationType.Unspecified,
+            Cphsmon.Api.Enums.FileOperations.OPEN => FileSystemOperationType.Create,
+            Cphsmon.Api.Enums.FileOperations.CREATE => FileSystemOperationType.Create,
+            Cphsmon.Api.Enums.FileOperations.READ => FileSystemOperationType.Read,
+            Cphsmon.Api.Enums.FileOperations.WRITE => FileSystemOperationType.Write,
+            Cphsmon.Api.Enums.FileOperations.RENAME => FileSystemOperationType.Rename,
+            Cphsmon.Api.Enums.FileOperations.NEW_HARDLINK => FileSystemOperationType.Rename,
+            Cphsmon.Api.Enums.FileOperations.DELETE => FileSystemOperationType.Delete,
+            _ => FileSystemOperationType.Unspecified
         };
     }
 }

@@ -50,7 +50,7 @@ public class ProcessProtectionEventEnricher : IProtectionEventEnricher
         string baseMessage = $"{evt.Source.Image.Path} (cmd: {evt.Source.CommandLine}) attempted {operationType} " +
             $"on {evt.Target.Image.Path} — {actionText} by Anti-Tampering process protection";
 
-        if (operationType == ProcessOperationType.TERMINATE)
+        if (evt.Operation == PROCESS_OPERATIONS.TERMINATE)
         {
             baseMessage += $" (caller: {evt.Caller.Image.Path}, PID {evt.Caller.ProcessId})";
         }
@@ -59,15 +59,15 @@ public class ProcessProtectionEventEnricher : IProtectionEventEnricher
     }
 
     /// <summary>
-    /// Codes other than access and terminate map to NONE.
+    /// Codes other than access and terminate map to Unspecified.
     /// </summary>
     private static ProcessOperationType MapProcessOperation(uint operation)
     {
         return operation switch
         {
-            PROCESS_OPERATIONS.ACCESS => ProcessOperationType.ACCESS,
-            PROCESS_OPERATIONS.TERMINATE => ProcessOperationType.TERMINATE,
-            _ => ProcessOperationType.NONE
+            PROCESS_OPERATIONS.ACCESS => ProcessOperationType.HandleCreate,
+            PROCESS_OPERATIONS.TERMINATE => ProcessOperationType.HandleCreate,
+            _ => ProcessOperationType.Unspecified
         };
     }
 }

@@ -55,7 +55,7 @@ public class RegistryProtectionEventEnricher : IProtectionEventEnricher
         if (evt.Operation == REG_OPERATIONS.SET_VALUE)
         {
             // The mapped value type and the raw NativeValueType are both kept, so codes outside
-            // the range 0–11 are still recorded even though they map to UNKNOWN.
+            // the range 0–11 are still recorded even though they map to Other.
             operation.ValueType = MapRegistryValueType(evt.ValueType);
             operation.ValueDataSize = evt.ValueDataSize;
             operation.NativeValueType = evt.ValueType;
@@ -108,43 +108,43 @@ public class RegistryProtectionEventEnricher : IProtectionEventEnricher
     {
         return operation switch
         {
-            REG_OPERATIONS.DELETE_KEY => RegistryOperationType.DELETE_KEY,
-            REG_OPERATIONS.DELETE_KEY_2 => RegistryOperationType.DELETE_KEY_2,
-            REG_OPERATIONS.SET_VALUE => RegistryOperationType.SET_VALUE,
-            REG_OPERATIONS.DELETE_VALUE => RegistryOperationType.DELETE_VALUE,
-            REG_OPERATIONS.HIVE_LOAD => RegistryOperationType.HIVE_LOAD,
-            REG_OPERATIONS.HIVE_UNLOAD => RegistryOperationType.HIVE_UNLOAD,
-            REG_OPERATIONS.SET_INFORMATION_KEY => RegistryOperationType.SET_INFORMATION_KEY,
-            REG_OPERATIONS.SET_KEY_SECURITY => RegistryOperationType.SET_KEY_SECURITY,
-            REG_OPERATIONS.POST_SET_VALUE => RegistryOperationType.POST_SET_VALUE,
-            REG_OPERATIONS.KEY_HANDLE_CLOSE_POST => RegistryOperationType.KEY_HANDLE_CLOSE_POST,
-            REG_OPERATIONS.OPEN_KEY => RegistryOperationType.OPEN_KEY,
-            REG_OPERATIONS.OPEN_KEY_EX => RegistryOperationType.OPEN_KEY_EX,
-            _ => RegistryOperationType.NONE
+            REG_OPERATIONS.DELETE_KEY => RegistryOperationType.DeleteKey,
+            REG_OPERATIONS.DELETE_KEY_2 => RegistryOperationType.DeleteKey,
+            REG_OPERATIONS.SET_VALUE => RegistryOperationType.SetValue,
+            REG_OPERATIONS.DELETE_VALUE => RegistryOperationType.DeleteValue,
+            REG_OPERATIONS.HIVE_LOAD => RegistryOperationType.LoadKey,
+            REG_OPERATIONS.HIVE_UNLOAD => RegistryOperationType.UnloadKey,
+            REG_OPERATIONS.SET_INFORMATION_KEY => RegistryOperationType.SetInformationKey,
+            REG_OPERATIONS.SET_KEY_SECURITY => RegistryOperationType.SetKeySecurity,
+            REG_OPERATIONS.POST_SET_VALUE => RegistryOperationType.SetValue,
+            REG_OPERATIONS.KEY_HANDLE_CLOSE_POST => RegistryOperationType.KeyHandleClose,
+            REG_OPERATIONS.OPEN_KEY => RegistryOperationType.OpenKey,
+            REG_OPERATIONS.OPEN_KEY_EX => RegistryOperationType.OpenKey,
+            _ => RegistryOperationType.Unspecified
         };
     }
 
     /// <summary>
     /// Codes 0–11 map to the named registry value types in order. Anything above 11 maps to
-    /// UNKNOWN.
+    /// Other.
     /// </summary>
     private static RegistryValueType MapRegistryValueType(uint valueType)
     {
         return valueType switch
         {
-            0 => RegistryValueType.NONE,
-            1 => RegistryValueType.REG_SZ,
-            2 => RegistryValueType.REG_EXPAND_SZ,
-            3 => RegistryValueType.REG_BINARY,
-            4 => RegistryValueType.REG_DWORD,
-            5 => RegistryValueType.REG_DWORD_BIG_ENDIAN,
-            6 => RegistryValueType.REG_LINK,
-            7 => RegistryValueType.REG_MULTI_SZ,
-            8 => RegistryValueType.REG_RESOURCE_LIST,
-            9 => RegistryValueType.REG_FULL_RESOURCE_DESCRIPTOR,
-            10 => RegistryValueType.REG_RESOURCE_REQUIREMENTS_LIST,
-            11 => RegistryValueType.REG_QWORD,
-            _ => RegistryValueType.UNKNOWN,
+            0 => RegistryValueType.None,
+            1 => RegistryValueType.Sz,
+            2 => RegistryValueType.ExpandSz,
+            3 => RegistryValueType.Binary,
+            4 => RegistryValueType.Dword,
+            5 => RegistryValueType.DwordBigEndian,
+            6 => RegistryValueType.Link,
+            7 => RegistryValueType.MultiSz,
+            8 => RegistryValueType.ResourceList,
+            9 => RegistryValueType.FullResourceDescriptor,
+            10 => RegistryValueType.ResourceRequirementsList,
+            11 => RegistryValueType.Qword,
+            _ => RegistryValueType.Other,
         };
     }
 }

@@ -74,15 +74,15 @@ public class AntiTamperingEventBuilder
     private static EventMetadata BuildMetadata(CommonAction action) =>
         new()
         {
-            Product = CommonProduct.PmsSecurity,
-            ProductFamily = CommonProductFamily.PmsSecurity,
-            Severity = action == CommonAction.Blocked ? CommonSeverity.Medium : CommonSeverity.Low,
-            ProtectionType = CommonProtectionType.AntiTampering,
+            Product = CommonProduct.ProductAntiTampering,
+            ProductFamily = CommonProductFamily.ProductFamilyAntiTampering,
+            Severity = action == CommonAction.ActionBlock ? CommonSeverity.SeverityMedium : CommonSeverity.SeverityLow,
+            ProtectionType = CommonProtectionType.ProtectionTypeBehavioral,
         };
 
     // The driver reports 1 for a blocked attempt.
     private static CommonAction MapAction(uint action) =>
-        action == 1 ? CommonAction.Blocked : CommonAction.Detected;
+        action == 1 ? CommonAction.ActionBlock : CommonAction.ActionDetect;
 
     private static string SafeGetFileName(Guid correlationId, string path)
     {

@@ -390,7 +390,7 @@ namespace DorlaTor.Agent.Analytics
                 Action = !string.IsNullOrEmpty(reportingEvent.EventAction) ? reportingEvent.EventAction : "UNKNOWN",
                 TenantId = !string.IsNullOrEmpty(reportingEvent.TenantId) ? reportingEvent.TenantId : "UNKNOWN",
                 UserId = !string.IsNullOrEmpty(reportingEvent.UserId) ? reportingEvent.UserId : "UNKNOWN",
-                UserType = Com.EVBEZO.Yarkon.Agent.Common.UserType.Internal,
+                UserType = Com.EVBEZO.Yarkon.Agent.Common.UserType.UnspecifiedUserType,
                 DeviceId = !string.IsNullOrEmpty(reportingEvent.DeviceId) ?
                             reportingEvent.DeviceId : (!string.IsNullOrEmpty(DeviceId) ? DeviceId : "UNKNOWN"),
                 AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
@@ -507,13 +507,13 @@ namespace DorlaTor.Agent.Analytics
             switch (protocol)
             {
                 case "1":
-                    return VPN_PROTOCOL_TYPE.VpnProtocolWireguard;
+                    return VPN_PROTOCOL_TYPE.Wireguard;
                 case "2":
-                    return VPN_PROTOCOL_TYPE.VpnProtocolIkev2;
+                    return VPN_PROTOCOL_TYPE.Ipsec;
                 case "3":
-                    return VPN_PROTOCOL_TYPE.VpnProtocolOpenvpn;
+                    return VPN_PROTOCOL_TYPE.Openvpn;
                 default:
-                    return VPN_PROTOCOL_TYPE.VpnProtocolUnknown;
+                    return VPN_PROTOCOL_TYPE.UndefinedProtocolType;
             }
         }
 
@@ -1451,7 +1451,7 @@ namespace DorlaTor.Agent.Analytics
             var settingsProtocolsVpnChanged = new SettingsProtocolsVpnChanged()
             {
                 AgentCommon = BuildAgentCommonAttributes(reportingEvent),
-                PreviousVpnProtocolSelection = SettingsProtocolsVpnChanged.Types.SETTINGS_PROTOCOLS_OPTIONS.None,
+                PreviousVpnProtocolSelection = SettingsProtocolsVpnChanged.Types.SETTINGS_PROTOCOLS_OPTIONS.UndefinedProtocolType,
                 SelectedVpnProtocolSelection = ParseVpnProtocolOption(GetSwgContextSafe(reportingEvent, "vpn_protocol", "UNKNOWN")),
             };
 
@@ -1474,7 +1474,7 @@ namespace DorlaTor.Agent.Analytics
                 case "default":
                     return SettingsProtocolsVpnChanged.Types.SETTINGS_PROTOCOLS_OPTIONS.Default;
                 default:
-                    return SettingsProtocolsVpnChanged.Types.SETTINGS_PROTOCOLS_OPTIONS.None;
+                    return SettingsProtocolsVpnChanged.Types.SETTINGS_PROTOCOLS_OPTIONS.UndefinedProtocolType;
             }
         }
 
