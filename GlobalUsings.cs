@@ -1519,7 +1519,6 @@ global using UserProfiles;
 global using UserProfiles2;
 global using UserSessions;
 global using UserSettings;
-global using Utils;
 global using Uu3OhOeuTwgI5bS5IRQ;
 global using Uxkll7bilGpZLrRS8UR;
 global using VF1t14dmEeWuvdog2WT;
@@ -3525,7 +3524,6 @@ namespace UserProfiles { }
 namespace UserProfiles2 { }
 namespace UserSessions { }
 namespace UserSettings { }
-namespace Utils { }
 namespace Uu3OhOeuTwgI5bS5IRQ { }
 namespace Uxkll7bilGpZLrRS8UR { }
 namespace VF1t14dmEeWuvdog2WT { }

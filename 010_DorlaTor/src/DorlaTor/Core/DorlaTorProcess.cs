@@ -546,6 +546,73 @@ namespace DorlaTor.Core
 
         public static string ProductRegistryPath => @"SOFTWARE\" + ProductName;
 
+        /// <summary>The key that product keys sit under: RegistryRoot + product name.</summary>
+        public static string RegistryRoot => @"SOFTWARE\";
+
+        public static string WgHostExePath => Path.Combine(ExeDir, ProductName + WgHostSuffixWithExtension);
+
+        public static string OsQueryPath => GetAbsolutePath(@"bin\osqueryi.exe");
+
+        /// <summary>The file of the settings kept as XML before the JSON settings file.</summary>
+        public static string GetSettingsXmlFileName()
+        {
+            return ProductName.ToLower() + "_settings.xml";
+        }
+
+        /// <summary>
+        /// The product's local app data folder of the current user, or, given a SID, of that user
+        /// (from the profile list). A SID with a leading backslash, as registry hive names give
+        /// it, is taken as it is. Null when the user's profile is not known.
+        /// </summary>
+        public static string GetAppDataPath(string sid = null)
+        {
+            if (string.IsNullOrEmpty(sid))
+            {
+                return GetAppDataDirectory();
+            }
+
+            try
+            {
+                string separator = sid.StartsWith(@"\") ? string.Empty : @"\";
+                string profilePath = RegistryManager.GetValue(ProfileListKeyName + separator + sid, "ProfileImagePath") as string;
+                return string.IsNullOrEmpty(profilePath) ? null : Path.Combine(Environment.ExpandEnvironmentVariables(profilePath), @"AppData\Local", ProductName);
+            }
+            catch (Exception e)
+            {
+                Logger.Debug(e, $"No profile for {sid}");
+                return null;
+            }
+        }
+
+        private static string ProfileListKeyName => @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
+
+        private static string ServiceTcpPortValueName => "ServiceTcpPort";
+
+        /// <summary>Saves the local TCP port the service listens on, for the desktop program.</summary>
+        public static bool StoreServiceTcpPort(int port)
+        {
+            try
+            {
+                RegistryManager.CreateKeyAndSetValue(AppKeyName, ServiceTcpPortValueName, port);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e, "Failed to store the service tcp port");
+                return false;
+            }
+        }
+
+        public static int GetServiceTcpPort()
+        {
+            return (int)RegistryManager.GetValue(AppKeyName, ServiceTcpPortValueName);
+        }
+
+        public static bool ShouldAgentUpdateOnBoot(Version currentVersion)
+        {
+            return VersionHelper.ShouldAgentUpdateOnBoot(currentVersion);
+        }
+
         public static string GetStaticWorkspace()
         {
             try

@@ -67,6 +67,14 @@ namespace DorlaTor.Core.Misc
         }
 
         /// <summary>
+        /// Decrypts a blob of the format before DPAPI (AES), as older profiles hold it.
+        /// </summary>
+        public static string LegacyUnprotect(string encryptedData)
+        {
+            return LegacyAesDecrypt(encryptedData);
+        }
+
+        /// <summary>
         /// Read a protected text file. Detects the DPAPI prefix; otherwise treats the content as a
         /// legacy plaintext file — we return it as-is and the next write will promote it to the
         /// DPAPI form.

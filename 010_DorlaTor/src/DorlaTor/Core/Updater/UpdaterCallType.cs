@@ -15,5 +15,30 @@ public enum UpdaterCallType
     Uninstall,
     BeforeUninstall,
     BackupConfig,
-    RestoreConfig
+    RestoreConfig,
+    Cleanup,
+    MigrationAppFilesCreate,
+
+    // Names the copies of the agent service and the updater use for the values above.
+    None = Unknown,
+    Upgrade = Update,
+    Upgrader = Update,
+    AutoUpdate = Update,
+    AppProcess = Update,
+    Installer = Install,
+    Repair = Install,
+    Unpack = Unzip,
+    UpdaterCallTypeInstall = Install,
+    UpdaterCallTypeUnzip = Unzip,
+    UpdaterCallTypeUninstall = Uninstall,
+    UpdaterCallTypeBeforeUninstall = BeforeUninstall,
+    UpdaterCallTypeBackupConfig = BackupConfig,
+    UpdaterCallTypeRestoreConfig = RestoreConfig,
+    // The call-type dispatch of the updater's core (umX7XEIPT8BLSNXXLer/gdTESVIXD3dRfanqBGi.cs)
+    // names the seven values in their order under these names.
+    HotfixInstaller = Unzip,
+    ConfigData = Uninstall,
+    ChangeBrowserSettings = BeforeUninstall,
+    CleanInstall = BackupConfig,
+    Rebrand = RestoreConfig
 }
