@@ -205,14 +205,29 @@ namespace DorlaTor.Core.Misc
             return await Task.Run(() => WaitServiceStopped(serviceName, timeoutMs));
         }
 
+        /// <summary>A service that can no longer be queried (removed) counts as stopped.</summary>
         public static bool WaitServiceStopped(string serviceName, int timeoutMs)
         {
-            return WaitServiceStateEx(serviceName, new[] { ServiceState.Stopped }, timeoutMs);
+            return WaitForStatus(serviceName, ServiceControllerStatus.Stopped, timeoutMs);
         }
 
         public static bool WaitServiceRunning(string serviceName, int timeoutMs)
         {
-            return WaitServiceStateEx(serviceName, new[] { ServiceState.Running }, timeoutMs);
+            return WaitForStatus(serviceName, ServiceControllerStatus.Running, timeoutMs);
+        }
+
+        private static bool WaitForStatus(string serviceName, ServiceControllerStatus status, int timeoutMs)
+        {
+            try
+            {
+                using var controller = new ServiceController(serviceName);
+                return ServiceControllerExtensions.WaitForStatus(controller, status, TimeSpan.FromMilliseconds(timeoutMs));
+            }
+            catch (Exception e)
+            {
+                Logger.Warn(e, $"Cannot wait for service {serviceName} to reach {status}");
+                return false;
+            }
         }
 
         /// <summary>

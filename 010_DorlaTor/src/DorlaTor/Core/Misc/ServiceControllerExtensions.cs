@@ -4,9 +4,9 @@ using System.Threading.Tasks;
 using System.ServiceProcess;
 using System.ComponentModel;
 
-namespace ServiceHelpers
+namespace DorlaTor.Core.Misc
 {
-    internal static class ServiceControllerExtensions
+    public static class ServiceControllerExtensions
     {
         /// <summary>
         /// Polls every 500 ms until the status matches or the timeout passes, and returns false on
