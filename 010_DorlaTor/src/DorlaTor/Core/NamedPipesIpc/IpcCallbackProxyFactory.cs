@@ -1,20 +1,19 @@
 using System;
 using Castle.DynamicProxy;
-using DorlaTor.Core.NamedPipesIpc;
 
-namespace IpcProxies
+namespace DorlaTor.Core.NamedPipesIpc
 {
 	/// <summary>
 	/// Builds interface proxies whose calls become callback broadcasts to all connected clients,
 	/// named by proxy type and method.
 	/// </summary>
-	internal class CallbackProxyFactory
+	public class IpcCallbackProxyFactory
 	{
 		private static readonly ProxyGenerator Generator;
 
 		private readonly IServerCallInvoker _invoker;
 
-		public CallbackProxyFactory(IServerCallInvoker proxyInvoker)
+		public IpcCallbackProxyFactory(IServerCallInvoker proxyInvoker)
 		{
 			_invoker = proxyInvoker;
 		}
@@ -27,12 +26,12 @@ namespace IpcProxies
 			return Generator.CreateInterfaceProxyWithoutTarget(proxyType, interceptor);
 		}
 
-		public TProxy CreateProxy<TProxy>()
+		public TProxy Create<TProxy>()
 		{
 			return (TProxy)CreateProxy(typeof(TProxy));
 		}
 
-		static CallbackProxyFactory()
+		static IpcCallbackProxyFactory()
 		{
 			Generator = new ProxyGenerator();
 		}
