@@ -29,7 +29,7 @@ namespace Zenrora.SelfProtection
         // The agent's Windows services that are protected against deletion while protection is on.
         // Deletion is denied when protection starts and allowed again on initialize and when protection
         // stops or fails to start.
-        private static readonly string[] _protectedServiceNames =
+        internal static readonly string[] _protectedServiceNames =
         {
             DorlaTorProcess.MainServiceName,
             DorlaTorProcess.HelperServiceName,

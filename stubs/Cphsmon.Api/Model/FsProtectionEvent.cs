@@ -1,0 +1,9 @@
+// Stands in for the self-protection driver client cphsmon-client.dll (Cphsmon.Api), which can't be had:
+// only the members that 001_ZenroraSelfProtection and the agent's start-up call.
+namespace Cphsmon.Api.Model
+{
+    public class FsProtectionEvent : ProtectionEventBase
+    {
+        public string TargetPath { get; set; }
+    }
+}
