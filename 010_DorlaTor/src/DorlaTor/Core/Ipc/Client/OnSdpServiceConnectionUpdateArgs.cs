@@ -1,0 +1,9 @@
+namespace DorlaTor.Core.Ipc.Client;
+
+/// <summary>
+/// Sent when the state of an SDP service connection changes.
+/// </summary>
+public class OnSdpServiceConnectionUpdateArgs
+{
+
+}

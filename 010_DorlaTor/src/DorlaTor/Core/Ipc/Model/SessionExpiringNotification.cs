@@ -1,0 +1,9 @@
+namespace DorlaTor.Core.Ipc.Model;
+
+/// <summary>
+/// Warns the client that the user session is about to expire.
+/// </summary>
+public class SessionExpiringNotification
+{
+
+}

@@ -1,0 +1,9 @@
+namespace DorlaTor.Core.Ipc.Service;
+
+/// <summary>
+/// Arguments of ILogsCollectionSvc.CollectLogs.
+/// </summary>
+public class CollectLogsArgs
+{
+
+}

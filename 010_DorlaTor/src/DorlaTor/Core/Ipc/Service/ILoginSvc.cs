@@ -1,0 +1,24 @@
+using DorlaTor.Core.Ipc.Model;
+using System.Threading.Tasks;
+
+namespace DorlaTor.Core.Ipc.Service;
+
+/// <summary>
+/// Sign-in commands of the agent service.
+/// </summary>
+public interface ILoginSvc
+{
+    Task<LoginCallResult> AutoLogin(AutoLoginArgs args);
+
+    Task<LoginCallResult> ImplicitLogin(LoginArgs args);
+
+    Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args);
+
+    Task<LoginState> GetLoginStatus();
+
+    Task Logout(LogoutNotification logoutNotification);
+
+    Task<TimeSpan> GetIdleTimeAsync();
+
+    Task<bool> IsSecurityCheckNotNeededForSpecificSignIn();
+}

@@ -1,0 +1,17 @@
+namespace DorlaTor.Core.Ipc.Service;
+
+/// <summary>
+/// Arguments of the interactive and implicit login calls.
+/// </summary>
+public class LoginArgs
+{
+    public int clientPid { get; set; }
+
+    public string tenantId { get; set; }
+
+    public string email { get; set; }
+
+    public string apiKey { get; set; }
+
+    public string idToken { get; set; }
+}
