@@ -854,7 +854,7 @@ namespace ClientUi
                             // Waits up to 10 seconds for the VPN state stream to report
                             // CONNECTING. If nothing arrives in time, the timeout falls back to
                             // false, so this await always finishes. The result is only logged.
-                            bool isConnecting = await Observable.Timeout(Observable.Any(mainPageVm.ConnectionStateChanges, (VPNConnectionState state) => state == VPNConnectionState.CONNECTING), TimeSpan.FromSeconds(10.0), Observable.Return(value: false));
+                            bool isConnecting = await Observable.Timeout(Observable.Any(mainPageVm.ConnectionStateChanges, (VPNConnectionState state) => state == VPNConnectionState.Connecting), TimeSpan.FromSeconds(10.0), Observable.Return(value: false));
                             logger.Trace($"OnNetworkConnectivityChanged: Switching the UI back to normal. connecting={isConnecting}");
                             mainPageVm.IsInternetAccessibleInternal = true;
                             mainPageVm.SdpClosedByAirplaneMode = connectivityState.WasAirplaneModeOn;

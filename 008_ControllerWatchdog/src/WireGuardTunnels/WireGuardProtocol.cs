@@ -154,7 +154,7 @@ namespace WireGuardTunnels
                 // The returned info reports CONNECTED as soon as the adapter is up. The Connected
                 // state transition happens later, when the driver logs the first handshake
                 // response.
-                return VpnConnectionInfo.Empty with { ConnectionState = VPNConnectionState.CONNECTED, PrivateIp = tunnel.Address };
+                return VpnConnectionInfo.Empty with { ConnectionState = VPNConnectionState.Connected, PrivateIp = tunnel.Address };
             }
             catch (OperationCanceledException)
             {

@@ -318,7 +318,7 @@ namespace WireGuardHealthChecks
                 return null;
             }
 
-            if (_stateMachine.CurrentProtocol != ProtocolType.Wireguard)
+            if (_stateMachine.CurrentProtocol != ProtocolType.WireGuard)
             {
                 return null;
             }

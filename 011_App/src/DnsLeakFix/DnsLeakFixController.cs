@@ -76,20 +76,20 @@ namespace DnsLeakFix
                     TurnOffDnsLeakExecutedCallback();
                 }
 
-                if (args.CurrentVpnState.IsAnyOf(VPNConnectionState.CONNECTING, VPNConnectionState.DISCONNECTING,
-                    VPNConnectionState.DISCONNECTED))
+                if (args.CurrentVpnState.IsAnyOf(VPNConnectionState.Connecting, VPNConnectionState.Disconnecting,
+                    VPNConnectionState.Disconnected))
                 {
                     // Any state other than connected removes the rules, so no block on port 53
                     // remains without a tunnel.
                     TurnOffDnsLeakExecutedCallback();
                 }
 
-                if (args.CurrentVpnState == VPNConnectionState.CONNECTED && IsEnabled)
+                if (args.CurrentVpnState == VPNConnectionState.Connected && IsEnabled)
                 {
                     TurnOnDnsLeakExecutedCallback(service);
                 }
 
-                if (args.CurrentVpnState == VPNConnectionState.CONNECTED && !IsEnabled)
+                if (args.CurrentVpnState == VPNConnectionState.Connected && !IsEnabled)
                 {
                     Logger.Info($"Skipping DNS leak fix rules - since DNS leak fix is disabled.");
                 }

@@ -92,17 +92,17 @@ namespace DnsLeakFix
 
                 // Rules exist only while connected; every other listed state clears them, and
                 // removal is a no-op when none are stored.
-                if (args.ConnectionState().IsAnyOf(VPNConnectionState.disconnected, VPNConnectionState.connecting, VPNConnectionState.disconnecting))
+                if (args.ConnectionState().IsAnyOf(VPNConnectionState.Disconnected, VPNConnectionState.Connecting, VPNConnectionState.Disconnecting))
                 {
                     RemoveDnsLeakFixRules();
                 }
 
-                if (args.ConnectionState() == VPNConnectionState.connected && IsEnabled)
+                if (args.ConnectionState() == VPNConnectionState.Connected && IsEnabled)
                 {
                     AddDnsLeakFixRules(service);
                 }
 
-                if (args.ConnectionState() == VPNConnectionState.connected && !IsEnabled)
+                if (args.ConnectionState() == VPNConnectionState.Connected && !IsEnabled)
                 {
                     logger.Info("Skipping DNS leak fix rules - since DNS leak fix is disabled.");
                 }

@@ -54,7 +54,7 @@ namespace OpenVpnClient
 
 		public override ProtocolType GetProtocolType()
 		{
-			return ProtocolType.OpenVpn;
+			return ProtocolType.OpenVPN;
 		}
 
 		public string GetManagementAddress()
@@ -461,11 +461,11 @@ namespace OpenVpnClient
 			// nothing.
 			if (reason == "network|disconnect_keep_alive_fail")
 			{
-				Reporter.Report(ReportingEvent.BuildNetworkEvent("network|disconnect_keep_alive_fail", GetConfig().NetworkId, GetConfig().NetworkName, ProtocolType.OpenVpn.ToString()).WithServiceId(BasicLogger.LoggerDetails.ServiceId));
+				Reporter.Report(ReportingEvent.BuildNetworkEvent("network|disconnect_keep_alive_fail", GetConfig().NetworkId, GetConfig().NetworkName, ProtocolType.OpenVPN.ToString()).WithServiceId(BasicLogger.LoggerDetails.ServiceId));
 			}
 			else if (!string.IsNullOrEmpty(reason))
 			{
-				Reporter.Report(ReportingEvent.BuildNetworkEvent("network|disconnect_app_initiated", GetConfig().NetworkId, GetConfig().NetworkName, ProtocolType.OpenVpn.ToString(), reason));
+				Reporter.Report(ReportingEvent.BuildNetworkEvent("network|disconnect_app_initiated", GetConfig().NetworkId, GetConfig().NetworkName, ProtocolType.OpenVPN.ToString(), reason));
 			}
 			OnStateChanged(VPNConnectionState.Disconnecting);
 			DeleteIPDefaultRoute();

@@ -695,18 +695,18 @@ namespace OpenVpnControl
                     callbacks.eQKKJN7kKt()(IPAddress.Parse(array[3]));
                     break;
                 case "CONNECTED":
-                    callbacks?.tV3kJn07rR(VPNConnectionState.connected, null);
+                    callbacks?.tV3kJn07rR(VPNConnectionState.Connected, null);
                     break;
                 case "RECONNECTING":
                     // A RECONNECTING seen while disconnecting does not move the state back to
                     // connecting.
-                    if (callbacks.ConnectionState != VPNConnectionState.disconnecting)
+                    if (callbacks.ConnectionState != VPNConnectionState.Disconnecting)
                     {
-                        callbacks.tV3kJn07rR(VPNConnectionState.connecting, null);
+                        callbacks.tV3kJn07rR(VPNConnectionState.Connecting, null);
                     }
                     break;
                 case "ERROR":
-                    callbacks.tV3kJn07rR(VPNConnectionState.error, null);
+                    callbacks.tV3kJn07rR(VPNConnectionState.Error, null);
                     break;
                 case "EXITING":
                     logger.Debug("Received EXITING");

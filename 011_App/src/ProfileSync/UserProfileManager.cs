@@ -900,11 +900,11 @@ namespace ProfileSync
             switch (dataToUpdate?.ToLowerInvariant())
             {
                 case "wireguard":
-                    return ProtocolType.Wireguard;
+                    return ProtocolType.WireGuard;
                 case "openvpn":
-                    return ProtocolType.Openvpn;
+                    return ProtocolType.OpenVPN;
                 default:
-                    return ProtocolType.Wireguard;
+                    return ProtocolType.WireGuard;
             }
         }
 

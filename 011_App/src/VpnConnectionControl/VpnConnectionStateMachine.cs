@@ -476,7 +476,7 @@ namespace VpnConnectionControl;
             // The probe runs only after at least three WireGuard failures, while WireGuard is the
             // current protocol, and only once per fallback. After OpenVPN is chosen,
             // GetFallbackProtocol is non-null.
-            if (wireGuardFailureCount < 3 || GetCurrentProtocol() != ProtocolType.Wireguard || GetFallbackProtocol() != null)
+            if (wireGuardFailureCount < 3 || GetCurrentProtocol() != ProtocolType.WireGuard || GetFallbackProtocol() != null)
                 return;
 
             logger.Warn($"Probing restricted-network status (counter={wireGuardFailureCount})");
@@ -498,7 +498,7 @@ namespace VpnConnectionControl;
                 return;
             }
 
-            SetFallbackProtocol(ProtocolType.OpenVpn);
+            SetFallbackProtocol(ProtocolType.OpenVPN);
             logger.Warn("Restricted network detected, falling back to OpenVPN");
 
             // The report runs in the background so the disconnect does not wait on event

@@ -221,7 +221,7 @@ namespace kMIcUv8uuqnk4F57YTE
                 }
 
                 if (args.GetConnectionState()
-                    .IsAnyOf(VPNConnectionState.CONNECTING, VPNConnectionState.CONNECTING_FOLLOWING_PAUSE))
+                    .IsAnyOf(VPNConnectionState.Connecting, VPNConnectionState.ConnectingAfterDisconnect))
                 {
                     log.Info("VPN is connecting - applying Kill Switch rules");
 
@@ -230,17 +230,17 @@ namespace kMIcUv8uuqnk4F57YTE
 
                 // Once connected the block is lifted entirely; always-on rules are only considered
                 // on disconnect.
-                if (args.GetConnectionState() == VPNConnectionState.CONNECTED && IsEnabled())
+                if (args.GetConnectionState() == VPNConnectionState.Connected && IsEnabled())
                 {
                     RemoveRules(false);
                 }
 
-                if (args.GetConnectionState() == VPNConnectionState.CONNECTED && !IsEnabled())
+                if (args.GetConnectionState() == VPNConnectionState.Connected && !IsEnabled())
                 {
                     log.Info($"Skipping Kill Switch rules - since Kill Switch is disabled.");
                 }
 
-                if (args.GetConnectionState() == VPNConnectionState.DISCONNECTED)
+                if (args.GetConnectionState() == VPNConnectionState.Disconnected)
                 {
                     // Always-on blocking is dropped when the split tunneling service reports
                     // internet access.

@@ -25,10 +25,10 @@ namespace App.Converters
                 case VPNConnectionState.Connected:
                 case VPNConnectionState.Connecting:
                     return "/Skin/images/icons/connected.ico";
-                case VPNConnectionState.Initalizing:
+                case VPNConnectionState.Initializing:
                 case VPNConnectionState.Switching:
                     return "/Skin/images/icons/connecting.ico";
-                case VPNConnectionState.Initalized:
+                case VPNConnectionState.Initialized:
                     return "/Skin/images/icons/app_tray.ico";
             }
 

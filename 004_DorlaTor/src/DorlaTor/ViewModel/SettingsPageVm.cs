@@ -1167,7 +1167,7 @@ namespace DorlaTor.ViewModel
         {
             // Restricted mode takes effect only while OpenVPN is the selected protocol. If the
             // user selects another protocol, IsRestrictedConnection becomes false again.
-            IsRestrictedConnection = (RestrictedConnectionState == RestrictedConnectionStates.ResctrictionEnabled) && (SelectedIndex == IndexOfProtocol(ProtocolType.Openvpn));
+            IsRestrictedConnection = (RestrictedConnectionState == RestrictedConnectionStates.ResctrictionEnabled) && (SelectedIndex == IndexOfProtocol(ProtocolType.OpenVPN));
         }    
 
         /// <summary>
@@ -1186,7 +1186,7 @@ namespace DorlaTor.ViewModel
 
             if (SupportedProtocols != null)
             {
-                var index = IndexOfProtocol(ProtocolType.Openvpn);
+                var index = IndexOfProtocol(ProtocolType.OpenVPN);
                 // If OpenVPN is missing, IndexOfProtocol returns -1 and the current selection is
                 // kept, so SelectedIndex is never set to -1.
                 SelectedIndex = index >= 0 ? index : SelectedIndex;
@@ -1385,8 +1385,8 @@ namespace DorlaTor.ViewModel
             return new ObservableCollection<ProtocolViewModel>
             {
                 new ProtocolViewModel(ProtocolType.Auto),
-                new ProtocolViewModel(ProtocolType.Wireguard),
-                new ProtocolViewModel(ProtocolType.Openvpn)
+                new ProtocolViewModel(ProtocolType.WireGuard),
+                new ProtocolViewModel(ProtocolType.OpenVPN)
             };
         }
 
@@ -1567,8 +1567,8 @@ namespace DorlaTor.ViewModel
                 var protocol = selectedProtocol switch
                 {
                     ProtocolType.Auto => "auto",
-                    ProtocolType.Wireguard => "wireguard",
-                    ProtocolType.Openvpn => "openvpn",
+                    ProtocolType.WireGuard => "wireguard",
+                    ProtocolType.OpenVPN => "openvpn",
                     ProtocolType.MsSstp => throw new InvalidOperationException("Deprecated protocol used"), //Do not report deprecated protocol
                     _ => "unknown"
                 };

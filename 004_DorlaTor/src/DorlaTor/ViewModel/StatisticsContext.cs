@@ -25,6 +25,6 @@ namespace DorlaTor.ViewModel
                 IsSignedIn: isSignedIn,
                 HasInternetAccess: hasInternetAccess,
                 IsTrustedNetwork: isSignedIn && isTrustedNetwork,
-                IsVpnConnected: isSignedIn && vpnConnectionState == VPNConnectionState.CONNECTED);
+                IsVpnConnected: isSignedIn && vpnConnectionState == VPNConnectionState.Connected);
     }
 }

@@ -1171,15 +1171,15 @@ namespace Agent.Host
 
                 // Waits only when a connection is underway and the SDP channel opened. Otherwise
                 // there is nothing to time.
-                if (vpnServiceHost.CurrentConnectionState != VPNConnectionState.DISCONNECTED
-                    && vpnServiceHost.CurrentConnectionState != VPNConnectionState.DISCONNECTING
+                if (vpnServiceHost.CurrentConnectionState != VPNConnectionState.Disconnected
+                    && vpnServiceHost.CurrentConnectionState != VPNConnectionState.Disconnecting
                     && channelOpened)
                 {
                     Logger.Info("Waiting for connect after sleep.");
                     // The infinite delay ends only on cancellation, so this waits until CONNECTED
                     // or cancel without throwing.
                     await Task.WhenAny(
-                        vpnServiceHost.WhenInState(VPNConnectionState.CONNECTED),
+                        vpnServiceHost.WhenInState(VPNConnectionState.Connected),
                         Task.Delay(Timeout.Infinite, token)
                     );
 

@@ -989,9 +989,9 @@ namespace App.Settings
         {
             return val?.ToLowerInvariant() switch
             {
-                "wireguard" => ProtocolType.Wireguard,
+                "wireguard" => ProtocolType.WireGuard,
                 "openvpn" => ProtocolType.OpenVPN,
-                _ => ProtocolType.Wireguard,
+                _ => ProtocolType.WireGuard,
             };
         }
 

@@ -611,7 +611,7 @@ namespace App.UserProfiles
                 });
             
             // Notify subscribers if DefaultProtocol changed while the selected protocol is automatic
-            if (defaultProtocolChanged && GetUserProfile().ProtocolType == ProtocolType.Automatic)
+            if (defaultProtocolChanged && GetUserProfile().ProtocolType == ProtocolType.Auto)
             {
                 ProtocolChanged?.Invoke(this, EventArgs.Empty);
             }
@@ -909,9 +909,9 @@ namespace App.UserProfiles
         /// </summary>
         private static ProtocolType _parseProtocolType(string val) => val?.ToLowerInvariant() switch
         {
-            "wireguard" => ProtocolType.Wireguard,
+            "wireguard" => ProtocolType.WireGuard,
             "openvpn" => ProtocolType.OpenVPN,
-            _ => ProtocolType.Wireguard  // Default to WireGuard if invalid
+            _ => ProtocolType.WireGuard  // Default to WireGuard if invalid
         };
 
         #endregion

@@ -72,14 +72,14 @@ namespace RasVpn.Connections
 
         internal static bool CanTransition(VPNConnectionState current, VPNConnectionState requested)
         {
-            if (current == VPNConnectionState.RECONNECTING)
+            if (current == VPNConnectionState.Reconnecting)
             {
                 // Only a RECONNECTING state restricts transitions; the inner test can only be true
                 // here, so from RECONNECTING this always returns false, and every other current
                 // state allows any requested state.
-                if (requested != VPNConnectionState.RECONNECTING || current != VPNConnectionState.DISCONNECTING)
+                if (requested != VPNConnectionState.Reconnecting || current != VPNConnectionState.Disconnecting)
                 {
-                    return requested == VPNConnectionState.CONNECTING && current == VPNConnectionState.DISCONNECTING;
+                    return requested == VPNConnectionState.Connecting && current == VPNConnectionState.Disconnecting;
                 }
             }
 
@@ -112,13 +112,13 @@ namespace RasVpn.Connections
         public override void HangUp()
         {
             SetReconnectEnabled(false);
-            if (ConnectionState == VPNConnectionState.DISCONNECTED)
+            if (ConnectionState == VPNConnectionState.Disconnected)
             {
                 return;
             }
 
             J3bhhSFfgD();
-            z6JhAs8O6I(VPNConnectionState.DISCONNECTING, null);
+            z6JhAs8O6I(VPNConnectionState.Disconnecting, null);
             ERbYDuR1CqNJ1bWDmEE currentDialer = dialer;
             currentDialer?.xB7R4xN8Q3();
             // When the dialer is still busy after cancelling, the hang-up and entry removal are
@@ -137,7 +137,7 @@ namespace RasVpn.Connections
                     {
                         // No active connection exists, so the state is moved to DISCONNECTED
                         // directly; with an active connection, that is left to the hang-up path.
-                        z6JhAs8O6I(VPNConnectionState.DISCONNECTED, new VpnStateTransitionPredicate(CanTransition));
+                        z6JhAs8O6I(VPNConnectionState.Disconnected, new VpnStateTransitionPredicate(CanTransition));
                     }
                 }
                 catch (System.Exception exception)
@@ -157,13 +157,13 @@ namespace RasVpn.Connections
             // Keeps an already recorded session hash; only an unset value (-1) is replaced.
             System.Threading.Interlocked.CompareExchange(ref activeSessionHash, connection.Handle.GetHashCode(), -1);
             SetReconnectEnabled(true);
-            z6JhAs8O6I(VPNConnectionState.CONNECTING, null);
+            z6JhAs8O6I(VPNConnectionState.Connecting, null);
             SetStateConnected();
         }
 
         internal override void HandleConnectionError(ConnectionErrorType errorType)
         {
-            z6JhAs8O6I(VPNConnectionState.ERROR, null);
+            z6JhAs8O6I(VPNConnectionState.Error, null);
             base.HandleConnectionError(errorType);
         }
 
@@ -197,21 +197,21 @@ namespace RasVpn.Connections
 
             switch (ConnectionState)
             {
-                case VPNConnectionState.DISCONNECTED:
-                case VPNConnectionState.ERROR:
+                case VPNConnectionState.Disconnected:
+                case VPNConnectionState.Error:
                     ERbYDuR1CqNJ1bWDmEE dialingDialer = null;
                     ThreadPool.QueueUserWorkItem(delegate (object state)
                     {
                         try
                         {
                             Log.Info("Trying to connect to: {0}, VPN Type: {1}, FQDN: {2}", GfL4LmnXpE, GetType().Name, i7Ox7d3jWu()?.DomainName ?? "");
-                            z6JhAs8O6I(VPNConnectionState.CONNECTING);
+                            z6JhAs8O6I(VPNConnectionState.Connecting);
                             mkGxEUkv6M();
                             // When this check fails the connection goes back to DISCONNECTED
                             // without dialing or raising an error.
                             if (!PRmhq93RXJ())
                             {
-                                z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+                                z6JhAs8O6I(VPNConnectionState.Disconnected);
                             }
                             else
                             {
@@ -232,10 +232,10 @@ namespace RasVpn.Connections
                                     Interlocked.Exchange(ref dialRetryCount, 0L);
                                     dialingDialer.h1rRhmNvGy();
                                 }
-                                else if (ConnectionState != VPNConnectionState.CONNECTED)
+                                else if (ConnectionState != VPNConnectionState.Connected)
                                 {
                                     LogSkippedDial(dialingDialer, flag);
-                                    z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+                                    z6JhAs8O6I(VPNConnectionState.Disconnected);
                                 }
                             }
                         }
@@ -363,7 +363,7 @@ namespace RasVpn.Connections
             {
                 Log.Info("The connection was canceled by the user");
                 TryRemoveRasConnection();
-                z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+                z6JhAs8O6I(VPNConnectionState.Disconnected);
             }
             else if (args.jvXHuXPjgu())
             {
@@ -453,7 +453,7 @@ namespace RasVpn.Connections
             if (dialer != null && dialer.XvARoY6Nx3())
             {
                 Log.Info("No reconnects required for RasHandle hash code {0} - dialer is Canceled", sessionHandleHash);
-                z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+                z6JhAs8O6I(VPNConnectionState.Disconnected);
             }
             else
             {
@@ -501,7 +501,7 @@ namespace RasVpn.Connections
                                 num++;
                                 try
                                 {
-                                    z6JhAs8O6I(VPNConnectionState.RECONNECTING);
+                                    z6JhAs8O6I(VPNConnectionState.Reconnecting);
                                     bool isDns = PRmhq93RXJ();
                                     dialer.r3eR8n0tXG = CreateCredentials();
                                     // The old entry is removed and recreated on every attempt so
@@ -552,7 +552,7 @@ namespace RasVpn.Connections
                                             CUuhL6AL0i(connection.LtFV2KqoSG().we8dMLa6MG());
                                         }
                                     }
-                                    z6JhAs8O6I(VPNConnectionState.CONNECTED);
+                                    z6JhAs8O6I(VPNConnectionState.Connected);
                                     Log.Info("{0} reconnection attempts finished successfully. Number of attempts: {1}", GfL4LmnXpE, num);
                                     return;
                                 }
@@ -570,12 +570,12 @@ namespace RasVpn.Connections
                             }
 
                             Log.Info("{0} reconnection attempts {1}. Number of attempts: {2}", GfL4LmnXpE, IsReconnectEnabled() ? "finished unsuccessfully" : "have been canceled", num);
-                            z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+                            z6JhAs8O6I(VPNConnectionState.Disconnected);
                         }
                         else
                         {
                             Log.Info("No reconnects required for RasHandle hash code {0}", sessionHandleHash);
-                            z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+                            z6JhAs8O6I(VPNConnectionState.Disconnected);
                         }
                     }
                     catch (System.Exception exception)
@@ -598,7 +598,7 @@ namespace RasVpn.Connections
 
         public void SetStateConnected()
         {
-            z6JhAs8O6I(VPNConnectionState.CONNECTED, null);
+            z6JhAs8O6I(VPNConnectionState.Connected, null);
         }
 
         private void FailConnection()
@@ -607,8 +607,8 @@ namespace RasVpn.Connections
             // listeners see the error state before the final one.
             TryRemoveRasConnection();
             F9HhGUYyDA(ConnectionErrorType.CONNECTION_ERROR);
-            z6JhAs8O6I(VPNConnectionState.ERROR, null);
-            z6JhAs8O6I(VPNConnectionState.DISCONNECTED);
+            z6JhAs8O6I(VPNConnectionState.Error, null);
+            z6JhAs8O6I(VPNConnectionState.Disconnected);
         }
 
         public bool TryRemoveRasConnection()

@@ -1201,7 +1201,7 @@ namespace Vpn.Connection
                     CheckAndFixMetrics();
                     // Sets the restricted flag only when Wireguard is both the current protocol
                     // and the state machine's fallback.
-                    if (GetProtocolType() == DorlaTor.Core.Ipc.Model.ProtocolType.Wireguard && stateMachine?.GetFallbackProtocol() == DorlaTor.Core.Ipc.Model.ProtocolType.Wireguard)
+                    if (GetProtocolType() == DorlaTor.Core.Ipc.Model.ProtocolType.WireGuard && stateMachine?.GetFallbackProtocol() == DorlaTor.Core.Ipc.Model.ProtocolType.WireGuard)
                     {
                         isRestricted = true;
                     }

@@ -35,7 +35,7 @@ namespace DorlaTor.Ipc.ClientBridge
         /// The subject starts as DISCONNECTED and replays the latest state to new subscribers,
         /// which the await helpers rely on.
         /// </summary>
-        readonly BehaviorSubject<VPNConnectionState> m_vpnConnectionState = new BehaviorSubject<VPNConnectionState>(VPNConnectionState.DISCONNECTED);
+        readonly BehaviorSubject<VPNConnectionState> m_vpnConnectionState = new BehaviorSubject<VPNConnectionState>(VPNConnectionState.Disconnected);
         /// <summary>
         /// Starts at LoginStatus.Null until the service pushes a login state.
         /// </summary>
@@ -273,7 +273,7 @@ namespace DorlaTor.Ipc.ClientBridge
             // sent.
             await GetVpnConnectionStateSubject()
                 .TakeUntil(DateTimeOffset.UtcNow.AddSeconds(m_serviceTimeoutSec))
-                .FirstAsync((state) => state == VPNConnectionState.CONNECTED);
+                .FirstAsync((state) => state == VPNConnectionState.Connected);
         }
 
         public async Task<VpnConnectionInfo> GetConnectionInfoAsync()
@@ -301,7 +301,7 @@ namespace DorlaTor.Ipc.ClientBridge
             // FirstAsync, which the summary above does not list.
             await GetVpnConnectionStateSubject()
                 .TakeUntil(DateTimeOffset.UtcNow.AddSeconds(m_serviceTimeoutSec))
-                .FirstAsync((state) => state == VPNConnectionState.DISCONNECTED);
+                .FirstAsync((state) => state == VPNConnectionState.Disconnected);
         }
 
         /// <summary>
