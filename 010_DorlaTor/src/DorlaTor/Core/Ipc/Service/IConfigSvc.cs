@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+
+namespace DorlaTor.Core.Ipc.Service;
+
+/// <summary>
+/// Configuration queries of the clients.
+/// </summary>
+public interface IConfigSvc
+{
+    Task<bool> IsSwgEnabled();
+
+    Task<UserConfig> GetUserConfig(string sid);
+
+    Task<UserConfig> UpdateUserLanguageConfigAsync(ChangeLanguageRequest request);
+
+    Task<bool> IsConnectedToTrustedNetwork();
+}

@@ -1,0 +1,9 @@
+namespace DorlaTor.Core.Ipc.Service;
+
+/// <summary>
+/// Kill switch settings of the service.
+/// </summary>
+public class KillSwitchSettings
+{
+
+}
