@@ -1576,13 +1576,13 @@ global using VpnService2;
 global using VpnServiceContracts;
 global using VpnServiceInterface;
 global using VpnSetup;
-global using VpnState;
 global using VpnStateDelegates;
 global using VpnStateEvents;
 global using VpnStateExtensions;
 global using VpnStateFilters;
 global using VpnStatus;
 global using VpnStatusReporting;
+global using VpnStatusSnapshot;
 global using VrQdlHmxmMlEUMZfM0T;
 global using Vw53AincxP4H3gO1OGJ;
 global using W9rayy8VRfyURpcemyx;
@@ -3582,13 +3582,13 @@ namespace VpnService2 { }
 namespace VpnServiceContracts { }
 namespace VpnServiceInterface { }
 namespace VpnSetup { }
-namespace VpnState { }
 namespace VpnStateDelegates { }
 namespace VpnStateEvents { }
 namespace VpnStateExtensions { }
 namespace VpnStateFilters { }
 namespace VpnStatus { }
 namespace VpnStatusReporting { }
+namespace VpnStatusSnapshot { }
 namespace VrQdlHmxmMlEUMZfM0T { }
 namespace Vw53AincxP4H3gO1OGJ { }
 namespace W9rayy8VRfyURpcemyx { }

@@ -14,7 +14,7 @@ using ProbeRouteGuards;
 using Profiles.Catalog;
 using DorlaTor.Core.Vpn;
 using VpnService;
-using VpnState;
+using VpnStatusSnapshot;
 
 namespace ChinaProbeRouting
 {

@@ -1,4 +1,4 @@
-namespace VpnState
+namespace VpnStatusSnapshot
 {
     /// <summary>
     /// An immutable snapshot of the VPN connection, exposed through methods instead of properties,

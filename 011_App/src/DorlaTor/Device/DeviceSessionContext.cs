@@ -25,7 +25,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using VpnState;
+using VpnStatusSnapshot;
 
 namespace DorlaTor.Device
 {
