@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace PayloadModels;
+namespace DorlaTor.Core.WebApiInterface;
 
 public class DataPayload
 {
