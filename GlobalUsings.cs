@@ -1377,7 +1377,6 @@ global using SwgCallbacks;
 global using SwgCertificateCleanup;
 global using SwgClient;
 global using SwgCloudUnit;
-global using SwgConfig;
 global using SwgConfiguration;
 global using SwgConnectionSetup;
 global using SwgEngine;
@@ -3383,7 +3382,6 @@ namespace SwgCallbacks { }
 namespace SwgCertificateCleanup { }
 namespace SwgClient { }
 namespace SwgCloudUnit { }
-namespace SwgConfig { }
 namespace SwgConfiguration { }
 namespace SwgConnectionSetup { }
 namespace SwgEngine { }

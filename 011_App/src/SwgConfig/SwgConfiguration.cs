@@ -1,4 +1,4 @@
-namespace SwgConfig
+namespace SwgConfiguration
 {
     /// <summary>
     /// Adds nothing. All settings come from the base type.
