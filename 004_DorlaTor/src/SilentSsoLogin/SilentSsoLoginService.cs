@@ -79,10 +79,10 @@ namespace SilentSsoLogin
             // A null result falls to the default branch and counts as Failed.
             switch (entra?.Outcome)
             {
-                // Guest is a normal outcome, not a failure, so no failure event is reported.
-                case EntraTokenOutcome.Guest:
+                // A user the identity provider does not know is a normal outcome, not a failure, so no failure event is reported.
+                case EntraTokenOutcome.NotIdpUser:
                     Logger.Info("[SilentSSO] OS user is not an IDP user; skipping the service SSO login.");
-                    return new SsoLoginResult { Outcome = SsoLoginOutcome.Guest };
+                    return new SsoLoginResult { Outcome = SsoLoginOutcome.NotIdpUser };
 
                 case EntraTokenOutcome.Acquired:
                     // Failures inside the service login are not reported through the failure
