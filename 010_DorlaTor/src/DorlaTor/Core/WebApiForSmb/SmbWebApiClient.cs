@@ -164,6 +164,14 @@ namespace DorlaTor.Core.WebApiForSmb
             Send(HttpMethod.Post, path, accessToken, results, options, CancellationToken.None);
         }
 
+        /// <summary>
+        /// The device's public address as the backend sees it.
+        /// </summary>
+        public GeoIpInfo GetGeoIpInfo(CancellationToken cancellationToken)
+        {
+            return JsonConvert.DeserializeObject<GeoIpInfo>(Send(HttpMethod.Get, "/api/v1/geoip", null, null, null, cancellationToken));
+        }
+
         private Session SendForSession(string path, SmbWebApiAuth auth)
         {
             var body = new JObject { ["tenantId"] = auth.TenantId };
