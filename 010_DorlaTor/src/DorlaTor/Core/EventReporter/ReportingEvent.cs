@@ -77,13 +77,13 @@ namespace DorlaTor.Core.EventReporter
             return BuildEvent("System", eventName);
         }
 
-        public static ReportingEvent BuildNetworkEvent(string eventName, string networkId, string networkName, string protocol, string reason = null)
+        public static ReportingEvent BuildNetworkEvent(string eventName, object networkId, string networkName, object protocol, object reason = null)
         {
             var evt = BuildEvent("Network", eventName)
-                .WithContextParam("networkID", networkId)
+                .WithContextParam("networkID", networkId?.ToString())
                 .WithContextParam("networkName", networkName)
-                .WithContextParam("vpn_protocol", protocol);
-            return reason == null ? evt : evt.WithContextParam("reason", reason);
+                .WithContextParam("vpn_protocol", protocol?.ToString());
+            return reason == null ? evt : evt.WithContextParam("reason", reason.ToString());
         }
 
         public static ReportingEvent BuilDPCFailureEvent(string reason)
@@ -261,7 +261,7 @@ namespace DorlaTor.Core.EventReporter
             return BuildEvent("Sdp", "sdpv2|status").WithContextParam("status", status);
         }
 
-        public static ReportingEvent BuildSdpv2StatusEvent(string status, bool value)
+        public static ReportingEvent BuildSdpv2StatusEvent(string status, object value)
         {
             return BuildSdpv2StatusEvent(status).WithContextParam("value", value);
         }
