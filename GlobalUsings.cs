@@ -1376,7 +1376,6 @@ global using SwgCallbacks;
 global using SwgCertificateCleanup;
 global using SwgClient;
 global using SwgCloudUnit;
-global using SwgConfig;
 global using SwgConfiguration;
 global using SwgConnectionSetup;
 global using SwgEngine;
@@ -3382,7 +3381,6 @@ namespace SwgCallbacks { }
 namespace SwgCertificateCleanup { }
 namespace SwgClient { }
 namespace SwgCloudUnit { }
-namespace SwgConfig { }
 namespace SwgConfiguration { }
 namespace SwgConnectionSetup { }
 namespace SwgEngine { }
