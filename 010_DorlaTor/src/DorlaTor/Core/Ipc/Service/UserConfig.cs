@@ -1,9 +1,0 @@
-namespace DorlaTor.Core.Ipc.Service;
-
-/// <summary>
-/// Configuration of one Windows user kept by the service.
-/// </summary>
-public class UserConfig
-{
-
-}
