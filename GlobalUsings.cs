@@ -1376,7 +1376,6 @@ global using SwgCallbacks;
 global using SwgCertificateCleanup;
 global using SwgClient;
 global using SwgCloudUnit;
-global using SwgConfig;
 global using SwgConfiguration;
 global using SwgConnectionSetup;
 global using SwgEngine;
@@ -1575,13 +1574,13 @@ global using VpnService2;
 global using VpnServiceContracts;
 global using VpnServiceInterface;
 global using VpnSetup;
-global using VpnState;
 global using VpnStateDelegates;
 global using VpnStateEvents;
 global using VpnStateExtensions;
 global using VpnStateFilters;
 global using VpnStatus;
 global using VpnStatusReporting;
+global using VpnStatusSnapshot;
 global using VrQdlHmxmMlEUMZfM0T;
 global using Vw53AincxP4H3gO1OGJ;
 global using W9rayy8VRfyURpcemyx;
@@ -3381,7 +3380,6 @@ namespace SwgCallbacks { }
 namespace SwgCertificateCleanup { }
 namespace SwgClient { }
 namespace SwgCloudUnit { }
-namespace SwgConfig { }
 namespace SwgConfiguration { }
 namespace SwgConnectionSetup { }
 namespace SwgEngine { }
@@ -3580,13 +3578,13 @@ namespace VpnService2 { }
 namespace VpnServiceContracts { }
 namespace VpnServiceInterface { }
 namespace VpnSetup { }
-namespace VpnState { }
 namespace VpnStateDelegates { }
 namespace VpnStateEvents { }
 namespace VpnStateExtensions { }
 namespace VpnStateFilters { }
 namespace VpnStatus { }
 namespace VpnStatusReporting { }
+namespace VpnStatusSnapshot { }
 namespace VrQdlHmxmMlEUMZfM0T { }
 namespace Vw53AincxP4H3gO1OGJ { }
 namespace W9rayy8VRfyURpcemyx { }
