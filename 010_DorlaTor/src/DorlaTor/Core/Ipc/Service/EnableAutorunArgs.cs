@@ -5,5 +5,7 @@ namespace DorlaTor.Core.Ipc.Service;
 /// </summary>
 public class EnableAutorunArgs
 {
+    public bool value;
 
+    public DorlaTor.Core.Ipc.Model.AutorunReason reason;
 }
