@@ -11,7 +11,9 @@ namespace DorlaTor.Core.Extensions
         private const uint TOKEN_QUERY = 0x0008;
 
         /// <summary>S-1-0-0: stands for "no user" where a SID is expected.</summary>
-        public static readonly SecurityIdentifier NullSid = new SecurityIdentifier(WellKnownSidType.NullSid, null);
+        public static SecurityIdentifier NullSid => nullSid ??= new SecurityIdentifier(WellKnownSidType.NullSid, null);
+
+        private static SecurityIdentifier nullSid;
 
         /// <summary>The user of the process's token, or NullSid when it cannot be read.</summary>
         public static SecurityIdentifier OwnerSid(this Process process)

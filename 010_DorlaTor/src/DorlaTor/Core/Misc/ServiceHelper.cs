@@ -25,7 +25,9 @@ namespace DorlaTor.Core.Misc
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        private static readonly SecurityIdentifier Everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+        // Made when used: outside Windows the constructor throws, which in a static field would
+        // break every call of this class.
+        private static SecurityIdentifier Everyone => new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
         private const int PollIntervalMs = 250;
 
