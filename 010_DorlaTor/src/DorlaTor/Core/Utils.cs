@@ -15,6 +15,9 @@ namespace DorlaTor.Core
         /// <summary>Platform tag sent with the version to the backend ("win_1.2.3.4").</summary>
         public static string OsPlatformPrefix => "win";
 
+        /// <summary>The backend environment the agent talks to (ConfigurationManager's).</summary>
+        public static string CurrentEnvironment => ConfigurationManager.CurrentEnvironment;
+
         public static Version GetCurrentAppVersion => (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
 
         /// <summary>
