@@ -1,8 +1,8 @@
 using System;
-using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using DorlaTor.Core;
+using DorlaTor.Core.Misc;
 using NLog;
 using tornevio.library_loader;
 
@@ -27,11 +27,6 @@ namespace tornevio
         /// (011 WireGuardTunnelManager.GetServiceName).
         /// </summary>
         const string ServiceNamePrefix = "WireGuardTunnel$";
-
-        const uint SC_MANAGER_CONNECT = 0x0001;
-        const uint SERVICE_STOP = 0x0020;
-        const uint DELETE = 0x00010000;
-        const uint SERVICE_CONTROL_STOP = 0x00000001;
 
         /// <summary>
         /// Pipe on which the agent reads the tunnel's log lines; the agent's side
@@ -70,34 +65,12 @@ namespace tornevio
             {
                 return;
             }
-            IntPtr scm = IntPtr.Zero;
-            IntPtr service = IntPtr.Zero;
-            try
-            {
-                scm = OpenSCManager(null, null, SC_MANAGER_CONNECT);
-                if (scm == IntPtr.Zero)
-                    throw new Win32Exception();
-                service = OpenService(scm, ServiceNamePrefix + tunnelName, SERVICE_STOP | DELETE);
-                if (service == IntPtr.Zero)
-                    throw new Win32Exception();
-                if (!DeleteService(service))
-                    throw new Win32Exception();
-                // A service that is already stopping refuses the control; it is removed all the
-                // same once it has stopped.
-                ControlService(service, SERVICE_CONTROL_STOP, out _);
-                Logger.Info($"Tunnel service for '{tunnelName}' removed");
-            }
-            catch (Exception e)
-            {
-                Logger.Error(e, $"Failed to remove the tunnel service for '{tunnelName}'");
-            }
-            finally
-            {
-                if (service != IntPtr.Zero)
-                    CloseServiceHandle(service);
-                if (scm != IntPtr.Zero)
-                    CloseServiceHandle(scm);
-            }
+            string serviceName = ServiceNamePrefix + tunnelName;
+            // Deletion is marked first; the stop then ends Run, and the service is removed once it
+            // has stopped. Both helpers log their own failures and return false.
+            bool deleted = ServiceHelper.DeleteService(serviceName);
+            ServiceHelper.StopServiceByName(serviceName);
+            Logger.Info($"Tunnel service for '{tunnelName}' removed: {deleted}");
         }
 
         /// <summary>
@@ -107,35 +80,5 @@ namespace tornevio
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
         delegate bool TunnelServiceDelegate([MarshalAs(UnmanagedType.LPWStr)] string configFile);
-
-        [StructLayout(LayoutKind.Sequential)]
-        struct SERVICE_STATUS
-        {
-            public uint dwServiceType;
-            public uint dwCurrentState;
-            public uint dwControlsAccepted;
-            public uint dwWin32ExitCode;
-            public uint dwServiceSpecificExitCode;
-            public uint dwCheckPoint;
-            public uint dwWaitHint;
-        }
-
-        [DllImport("advapi32", EntryPoint = "OpenSCManagerW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)]
-        static extern IntPtr OpenSCManager(string machineName, string databaseName, uint desiredAccess);
-
-        [DllImport("advapi32", EntryPoint = "OpenServiceW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)]
-        static extern IntPtr OpenService(IntPtr scManager, string serviceName, uint desiredAccess);
-
-        [DllImport("advapi32", SetLastError = true, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        static extern bool DeleteService(IntPtr service);
-
-        [DllImport("advapi32", SetLastError = true, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        static extern bool ControlService(IntPtr service, uint control, out SERVICE_STATUS status);
-
-        [DllImport("advapi32", SetLastError = true, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        static extern bool CloseServiceHandle(IntPtr handle);
     }
 }
