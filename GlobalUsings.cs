@@ -337,7 +337,6 @@ global using DataMessages;
 global using DebugSettingsModel;
 global using Dependencies;
 global using DependencyInjectionExtensions;
-global using Deployment;
 global using DetectionCacheResults;
 global using DeviceAuth;
 global using DeviceAuthorization;
@@ -703,6 +702,7 @@ global using EngineConfiguration;
 global using EngineTypes;
 global using Enums;
 global using EnvironmentCommands;
+global using EnvironmentModels;
 global using EnvironmentSwitching;
 global using Ep7a8tg4lLX5ZarILRK;
 global using Epx8LXMmdr3KblR3lrSe;
@@ -2341,7 +2341,6 @@ namespace DataMessages { }
 namespace DebugSettingsModel { }
 namespace Dependencies { }
 namespace DependencyInjectionExtensions { }
-namespace Deployment { }
 namespace DetectionCacheResults { }
 namespace DeviceAuth { }
 namespace DeviceAuthorization { }
@@ -2707,6 +2706,7 @@ namespace EngineConfiguration { }
 namespace EngineTypes { }
 namespace Enums { }
 namespace EnvironmentCommands { }
+namespace EnvironmentModels { }
 namespace EnvironmentSwitching { }
 namespace Ep7a8tg4lLX5ZarILRK { }
 namespace Epx8LXMmdr3KblR3lrSe { }

@@ -15,8 +15,8 @@ namespace CommandLine
         /// </summary>
         private void ShowUsage(string component)
         {
-            OutputLogger.Instance().Help("Usage: " + DorlaTorProcess.ExeName + " (component) (command) [args]");
-            OutputLogger.Instance().Help("");
+            OutputLogger.Instance.Help("Usage: " + DorlaTorProcess.ExeName + " (component) (command) [args]");
+            OutputLogger.Instance.Help("");
 
             if ("agent".Equals(component, System.StringComparison.InvariantCultureIgnoreCase))
             {
@@ -34,11 +34,11 @@ namespace CommandLine
             else
             {
 
-                OutputLogger.Instance().Help("List of components:");
-                OutputLogger.Instance().Help(" - agent   : used to control and support the overall work of the agent");
-                OutputLogger.Instance().Help(" - network : used to manage and monitor networks and connections");
-                OutputLogger.Instance().Help(" - environment : used to display or change the environment");
-                OutputLogger.Instance().Help(" - help    : to get detailed info about different components. Use component name as command");
+                OutputLogger.Instance.Help("List of components:");
+                OutputLogger.Instance.Help(" - agent   : used to control and support the overall work of the agent");
+                OutputLogger.Instance.Help(" - network : used to manage and monitor networks and connections");
+                OutputLogger.Instance.Help(" - environment : used to display or change the environment");
+                OutputLogger.Instance.Help(" - help    : to get detailed info about different components. Use component name as command");
             }
         }
 

@@ -14,10 +14,7 @@ public class OutputLogger
 
     private static OutputLogger instance;
 
-    public static OutputLogger Instance()
-    {
-        return instance;
-    }
+    public static OutputLogger Instance => instance;
 
     public static void SetInstance(OutputLogger logger)
     {
@@ -48,6 +45,15 @@ public class OutputLogger
             Console.WriteLine(text);
         }
     }
+
+    // Title, InfoLine and WriteResult print a plain line as WriteLine does: the obfuscated twin
+    // (App/Cli/Program.cs, DBm2Z6o3FgOGuycivJO/ConfigCommand.cs) and the older copies of the
+    // commands write these same lines with their WriteLine.
+    public void Title(string text) => WriteLine(text);
+
+    public void InfoLine(string text) => WriteLine(text);
+
+    public void WriteResult(string text) => WriteLine(text);
 
     public void WriteNamed(string name, string value)
     {

@@ -1,6 +1,6 @@
-namespace Deployment
+namespace EnvironmentModels
 {
-    public enum DeploymentStage
+    public enum EnvironmentKind
     {
         /// <summary>
         /// Unknown is -1 so that the default value 0 maps to Production.

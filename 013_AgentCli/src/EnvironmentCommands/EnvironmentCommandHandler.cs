@@ -49,13 +49,13 @@ namespace EnvironmentCommands
                 var environment = DetectEnvironment();
                 var environmentName = environment.ToString();
                 logger.Info(environmentName);
-                OutputLogger.Instance().WriteResult(environmentName);
+                OutputLogger.Instance.WriteResult(environmentName);
             }
             else if ("display-env".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
             {
                 var environmentNatives = ConfigurationManager.CurrentEnvironment;
                 logger.Info(environmentNatives);
-                OutputLogger.Instance().WriteResult(environmentNatives);
+                OutputLogger.Instance.WriteResult(environmentNatives);
             }
             else if ("set-env".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
             {
@@ -64,7 +64,7 @@ namespace EnvironmentCommands
                 if (!arguments.Any())
                 {
                     logger.Error("Invalid environment set arguments");
-                    OutputLogger.Instance().WriteError("invalid environment set arguments");
+                    OutputLogger.Instance.WriteError("invalid environment set arguments");
                     ShowHelp();
                 }
                 else
@@ -81,7 +81,7 @@ namespace EnvironmentCommands
                     if (ConfigurationManager.CurrentEnvironment != environment)
                     {
                         logger.Error("Failed to set environment to " + environment);
-                        OutputLogger.Instance().WriteError("Failed to set environment to " + environment);
+                        OutputLogger.Instance.WriteError("Failed to set environment to " + environment);
                     }
 
                     // The restart flag is honoured only as exactly the second argument; any extra
@@ -89,12 +89,12 @@ namespace EnvironmentCommands
                     if (arguments.Length == 2 && arguments[1].Equals("/r", StringComparison.InvariantCultureIgnoreCase))
                     {
                         logger.Info("Restarting Service...");
-                        OutputLogger.Instance().WriteResult("Restarting Service...");
+                        OutputLogger.Instance.WriteResult("Restarting Service...");
                         RestartService(false);
                     }
 
-                    OutputLogger.Instance().WriteResult("done.");
-                    OutputLogger.Instance().Result("done");
+                    OutputLogger.Instance.WriteResult("done.");
+                    OutputLogger.Instance.Result("done");
                 }
             }
             else if ("set".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
@@ -103,7 +103,7 @@ namespace EnvironmentCommands
                 if (!arguments.Any())
                 {
                     logger.Error("Invalid environment set arguments");
-                    OutputLogger.Instance().WriteError("invalid environment set arguments");
+                    OutputLogger.Instance.WriteError("invalid environment set arguments");
                     ShowHelp();
                 }
                 else
@@ -120,7 +120,7 @@ namespace EnvironmentCommands
                         if (currentEnvironment == EnvironmentModels.EnvironmentKind.Unknown)
                         {
                             logger.Error("Failed to detect the environment");
-                            OutputLogger.Instance().WriteError("Failed to detect the environment");
+                            OutputLogger.Instance.WriteError("Failed to detect the environment");
                             return;
                         }
 
@@ -146,7 +146,7 @@ namespace EnvironmentCommands
                                 // end up here.
                                 default:
                                     logger.Error($"Incorrect environment {parsedEnvironment}");
-                                    OutputLogger.Instance().WriteError($"Incorrect environment {parsedEnvironment}");
+                                    OutputLogger.Instance.WriteError($"Incorrect environment {parsedEnvironment}");
                                     return;
                             }
 
@@ -157,7 +157,7 @@ namespace EnvironmentCommands
                             if (ConfigurationManager.CurrentEnvironment != hostName)
                             {
                                 logger.Error($"Failed to set environment to {parsedEnvironment}");
-                                OutputLogger.Instance().WriteError($"Failed to set environment to {parsedEnvironment}");
+                                OutputLogger.Instance.WriteError($"Failed to set environment to {parsedEnvironment}");
                                 return;
                             }
 
@@ -169,19 +169,19 @@ namespace EnvironmentCommands
                             catch (Exception e)
                             {
                                 logger.Error($"Failed to restart the service. {e}");
-                                OutputLogger.Instance().WriteError($"Failed to restart the service. {e}");
+                                OutputLogger.Instance.WriteError($"Failed to restart the service. {e}");
                                 return;
                             }
                         }
 
 
-                        OutputLogger.Instance().WriteResult("done.");
-                        OutputLogger.Instance().Result("done");
+                        OutputLogger.Instance.WriteResult("done.");
+                        OutputLogger.Instance.Result("done");
                     }
                     else
                     {
                         logger.Error("Invalid environment set arguments: " + environmentArg);
-                        OutputLogger.Instance().WriteError("invalid environment set arguments: " + environmentArg);
+                        OutputLogger.Instance.WriteError("invalid environment set arguments: " + environmentArg);
                         ShowHelp();
                     }
                 }
@@ -192,7 +192,7 @@ namespace EnvironmentCommands
                 foreach (KeyValuePair<string, string> pair in ConfigurationManager.AppSettingsEnumerable)
                 {
                     logger.Info(pair.Key, pair.Value?.ToString());
-                    OutputLogger.Instance().WriteNamedLine(pair.Key, pair.Value?.ToString());
+                    OutputLogger.Instance.WriteNamedLine(pair.Key, pair.Value?.ToString());
                 }
             }
             else if ("set-env-metadata".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
@@ -201,7 +201,7 @@ namespace EnvironmentCommands
                 if (arguments.Length < 2)
                 {
                     logger.Error("invalid set-env-metadata arguments. set-env-metadata <key> <value>");
-                    OutputLogger.Instance().WriteError("invalid set-env-metadata arguments. set-env-metadata <key> <value>");
+                    OutputLogger.Instance.WriteError("invalid set-env-metadata arguments. set-env-metadata <key> <value>");
                     ShowHelp();
                     return;
                 }
@@ -217,7 +217,7 @@ namespace EnvironmentCommands
                     if (ConfigurationManager.CurrentEnvironment != value)
                     {
                         logger.Error("Failed to set environment to " + value);
-                        OutputLogger.Instance().WriteError("Failed to set environment to " + value);
+                        OutputLogger.Instance.WriteError("Failed to set environment to " + value);
                     }
                 }
 
@@ -225,12 +225,12 @@ namespace EnvironmentCommands
                 if (arguments.Length == 3 && arguments[2].Equals("/r", StringComparison.InvariantCultureIgnoreCase))
                 {
                     logger.Info("Restarting Service...");
-                    OutputLogger.Instance().WriteResult("Restarting Service...");
+                    OutputLogger.Instance.WriteResult("Restarting Service...");
                     RestartService(false);
                 }
 
-                OutputLogger.Instance().WriteResult("done.");
-                OutputLogger.Instance().Result("done");
+                OutputLogger.Instance.WriteResult("done.");
+                OutputLogger.Instance.Result("done");
             }
             else if ("clear-env-metadata".Equals(command, System.StringComparison.InvariantCultureIgnoreCase) || "clear-env".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
             {
@@ -239,36 +239,36 @@ namespace EnvironmentCommands
                 if (arguments.Length == 1 && arguments[0].Equals("/r", System.StringComparison.InvariantCultureIgnoreCase))
                 {
                     logger.Info("Restarting Service...");
-                    OutputLogger.Instance().WriteResult("Restarting Service...");
+                    OutputLogger.Instance.WriteResult("Restarting Service...");
                     RestartService(false);
                 }
 
-                OutputLogger.Instance().WriteResult("done.");
-                OutputLogger.Instance().Result("done");
+                OutputLogger.Instance.WriteResult("done.");
+                OutputLogger.Instance.Result("done");
             }
             else if ("stop".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
             {
                 logger.Info("Stopping service...");
-                OutputLogger.Instance().WriteResult("Stop Service...");
+                OutputLogger.Instance.WriteResult("Stop Service...");
                 StopProcess(GetServiceExecutablePath(), "stop -clearProfile");
                 logger.Info("Service stopped...");
-                OutputLogger.Instance().WriteResult("Stopping service done.");
-                OutputLogger.Instance().Result("Stopping service done");
+                OutputLogger.Instance.WriteResult("Stopping service done.");
+                OutputLogger.Instance.Result("Stopping service done");
             }
             else if ("restart".Equals(command, System.StringComparison.InvariantCultureIgnoreCase))
             {
                 logger.Info("Restarting Service...");
-                OutputLogger.Instance().WriteResult("Restarting Service...");
+                OutputLogger.Instance.WriteResult("Restarting Service...");
                 // true limits the restart to the service; the desktop app is left running.
                 RestartService(true);
-                OutputLogger.Instance().WriteResult("Restarting service done.");
-                OutputLogger.Instance().Result("Restarting service done.");
+                OutputLogger.Instance.WriteResult("Restarting service done.");
+                OutputLogger.Instance.Result("Restarting service done.");
             }
             else
             {
                 logger.Error("Invalid environment command: " + command);
-                OutputLogger.Instance().WriteError("Invalid environment command: " + command);
-                OutputLogger.Instance().Help($"Please run {DorlaTorProcess.ProductName} help environment");
+                OutputLogger.Instance.WriteError("Invalid environment command: " + command);
+                OutputLogger.Instance.Help($"Please run {DorlaTorProcess.ProductName} help environment");
             }
         }
 
@@ -278,7 +278,7 @@ namespace EnvironmentCommands
         /// </summary>
         private void RestartService(bool serviceOnly = false)
         {
-            OutputLogger.Instance().WriteResult("Stop Service...");
+            OutputLogger.Instance.WriteResult("Stop Service...");
             StopProcess(GetServiceExecutablePath(), "stop -clearProfile");
 
             if (!serviceOnly)
@@ -286,7 +286,7 @@ namespace EnvironmentCommands
                 StopProcess(GetUiExecutablePath(), "/exit");
             }
 
-            OutputLogger.Instance().WriteResult("Start Service...");
+            OutputLogger.Instance.WriteResult("Start Service...");
             if (!serviceOnly)
             {
                 Process.Start(GetUiExecutablePath());
@@ -386,33 +386,33 @@ namespace EnvironmentCommands
 
         public static void ShowHelp()
         {
-            OutputLogger.Instance().Help("List of commands for environment:");
-            OutputLogger.Instance().Help(" - display-env : prints the current environment");
-            OutputLogger.Instance().Help(" - set-env <env>: change the selected environment. Changes will take affect after service restart only.");
-            OutputLogger.Instance().Help(" - set-env <env> /r: change the selected environment, and restart the service");
-            OutputLogger.Instance().Help(" - clear-env : revert environment selection. Changes will take affect after service restart only.");
-            OutputLogger.Instance().Help(" - clear-env /r : revert environment selection, and restart the service");
-            OutputLogger.Instance().Help(" - display : prints the current environment");
-            OutputLogger.Instance().Help(" - get-env-metadata    : retrieve current metadata");
-            OutputLogger.Instance().Help(" --- deprecated commands ---");
-            OutputLogger.Instance().Help(" - set : change the selected environment (production,staging,integration)");
-            OutputLogger.Instance().Help(" - set-env-metadata <key> <value>: set a field inside metadata. Changes will take affect after service restart only.");
-            OutputLogger.Instance().Help(" - set-env-metadata <key> <value> /r: set a field inside metadata, and restart the service");
-            OutputLogger.Instance().Help(" - clear-env-metadata: revert all metadata changes. Changes will take affect after service restart.");
-            OutputLogger.Instance().Help(" - clear-env-metadata /r: revert all metadata changes, and restart the service.");
-            OutputLogger.Instance().Help("");
-            OutputLogger.Instance().Help("Examples:");
-            OutputLogger.Instance().Help("environment display-env");
-            OutputLogger.Instance().Help("environment set-env dev-sandbox.example");
-            OutputLogger.Instance().Help("environment set-env eu2.region.example /r");
-            OutputLogger.Instance().Help("environment get-env-metadata");
-            OutputLogger.Instance().Help("environment clear-env /r");
-            OutputLogger.Instance().Help(" --- deprecated commands ---");
-            OutputLogger.Instance().Help("environment display");
-            OutputLogger.Instance().Help("environment set production");
-            OutputLogger.Instance().Help("environment set-env-metadata WebApi.Host https://api.staging.example");
-            OutputLogger.Instance().Help("environment set-env-metadata WebApi.Host https://api.staging.example /r");
-            OutputLogger.Instance().Help("environment clear-env-metadata /r");
+            OutputLogger.Instance.Help("List of commands for environment:");
+            OutputLogger.Instance.Help(" - display-env : prints the current environment");
+            OutputLogger.Instance.Help(" - set-env <env>: change the selected environment. Changes will take affect after service restart only.");
+            OutputLogger.Instance.Help(" - set-env <env> /r: change the selected environment, and restart the service");
+            OutputLogger.Instance.Help(" - clear-env : revert environment selection. Changes will take affect after service restart only.");
+            OutputLogger.Instance.Help(" - clear-env /r : revert environment selection, and restart the service");
+            OutputLogger.Instance.Help(" - display : prints the current environment");
+            OutputLogger.Instance.Help(" - get-env-metadata    : retrieve current metadata");
+            OutputLogger.Instance.Help(" --- deprecated commands ---");
+            OutputLogger.Instance.Help(" - set : change the selected environment (production,staging,integration)");
+            OutputLogger.Instance.Help(" - set-env-metadata <key> <value>: set a field inside metadata. Changes will take affect after service restart only.");
+            OutputLogger.Instance.Help(" - set-env-metadata <key> <value> /r: set a field inside metadata, and restart the service");
+            OutputLogger.Instance.Help(" - clear-env-metadata: revert all metadata changes. Changes will take affect after service restart.");
+            OutputLogger.Instance.Help(" - clear-env-metadata /r: revert all metadata changes, and restart the service.");
+            OutputLogger.Instance.Help("");
+            OutputLogger.Instance.Help("Examples:");
+            OutputLogger.Instance.Help("environment display-env");
+            OutputLogger.Instance.Help("environment set-env dev-sandbox.example");
+            OutputLogger.Instance.Help("environment set-env eu2.region.example /r");
+            OutputLogger.Instance.Help("environment get-env-metadata");
+            OutputLogger.Instance.Help("environment clear-env /r");
+            OutputLogger.Instance.Help(" --- deprecated commands ---");
+            OutputLogger.Instance.Help("environment display");
+            OutputLogger.Instance.Help("environment set production");
+            OutputLogger.Instance.Help("environment set-env-metadata WebApi.Host https://api.staging.example");
+            OutputLogger.Instance.Help("environment set-env-metadata WebApi.Host https://api.staging.example /r");
+            OutputLogger.Instance.Help("environment clear-env-metadata /r");
         }
 
         public EnvironmentCommandHandler()

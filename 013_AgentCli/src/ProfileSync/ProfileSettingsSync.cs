@@ -27,12 +27,12 @@ public class ProfileSettingsSync
 
     public async Task LoadProfileAsync()
     {
-        OutputLogger.Instance().WriteLine("ProfileData");
+        OutputLogger.Instance.WriteLine("ProfileData");
         ExpandoObject profileData = new ExpandoObject();
         UserProfile userProfile = await GetClient().GetUserProfileAsync();
         if (userProfile == null)
         {
-            OutputLogger.Instance().WriteLine("Profile data: not available");
+            OutputLogger.Instance.WriteLine("Profile data: not available");
             return;
         }
         PropertyInfo[] properties = userProfile.GetType().GetProperties();
@@ -47,10 +47,10 @@ public class ProfileSettingsSync
                 {
                     value = (enumerable.GetEnumerator().MoveNext() ? string.Join(",", enumerable.Cast<object>()) : "<empty>");
                 }
-                OutputLogger.Instance().WriteLine($"{propertyInfo.Name} = {value}");
+                OutputLogger.Instance.WriteLine($"{propertyInfo.Name} = {value}");
             }
         }
-        OutputLogger.Instance().Capture("ProfileData", profileData);
+        OutputLogger.Instance.Capture("ProfileData", profileData);
     }
 
     public async Task<bool> TrySetSettingAsync(string settingName, string value)
@@ -58,13 +58,13 @@ public class ProfileSettingsSync
         UserProfile userProfile = await GetClient().GetUserProfileAsync();
         if (userProfile == null)
         {
-            OutputLogger.Instance().WriteError("Profile data: not available");
+            OutputLogger.Instance.WriteError("Profile data: not available");
             return false;
         }
         PropertyInfo property = userProfile.GetType().GetProperty(settingName);
         if (property == null)
         {
-            OutputLogger.Instance().WriteError("Invalid config item " + settingName);
+            OutputLogger.Instance.WriteError("Invalid config item " + settingName);
             return false;
         }
         try
@@ -90,12 +90,12 @@ public class ProfileSettingsSync
         }
         catch
         {
-            OutputLogger.Instance().WriteError("Invalid config value " + value);
+            OutputLogger.Instance.WriteError("Invalid config value " + value);
             return false;
         }
         await GetClient().UpdateUserProfileAsync(userProfile);
-        OutputLogger.Instance().WriteLine(settingName + " was set to " + value);
-        OutputLogger.Instance().Result("done");
+        OutputLogger.Instance.WriteLine(settingName + " was set to " + value);
+        OutputLogger.Instance.Result("done");
         return true;
     }
 }

@@ -80,7 +80,7 @@ namespace uWeaGKoZKj3ZCxG1QHS
                 }
                 else if ("environment".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    new EnvironmentCommandHandler().Run(command, commandArgs);
+                    new EnvironmentCommandHandler().Execute(command, commandArgs);
                 }
                 else if ("help".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {

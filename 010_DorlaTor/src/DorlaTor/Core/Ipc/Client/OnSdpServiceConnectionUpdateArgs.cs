@@ -1,3 +1,5 @@
+using DorlaTor.Core.Sdp.Models;
+
 namespace DorlaTor.Core.Ipc.Client;
 
 /// <summary>
@@ -5,5 +7,5 @@ namespace DorlaTor.Core.Ipc.Client;
 /// </summary>
 public class OnSdpServiceConnectionUpdateArgs
 {
-
+    public ServiceConnectionState sdpServiceConnectionState { get; set; }
 }

@@ -1,3 +1,6 @@
+using System.Collections.Immutable;
+using DorlaTor.Core.WebApiInterface;
+
 namespace DorlaTor.Core.Ipc.Model;
 
 /// <summary>
@@ -5,5 +8,5 @@ namespace DorlaTor.Core.Ipc.Model;
 /// </summary>
 public class VpnNetworks
 {
-
+    public ImmutableArray<Location> Networks { get; set; }
 }
