@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.IO;
+using System.Threading.Tasks;
+using ConsoleOutput;
+using DorlaTor.Core;
+using DorlaTor.Core.Ipc.Client;
+using DorlaTor.Core.Ipc.Model;
+using DorlaTor.Core.Ipc.Service;
+using DorlaTor.Core.NamedPipesIpc;
+using DorlaTor.Core.Vpn;
+using DorlaTor.Core.WebApiInterface;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using CliProgram = uWeaGKoZKj3ZCxG1QHS.Program;
+
+namespace Tests.Cli
+{
+    /// <summary>
+    /// The CLI runs on the agent's main pipe name and writes to the console, so its tests run
+    /// alone, after the parallel ones.
+    /// </summary>
+    [CollectionDefinition(nameof(CliCollection), DisableParallelization = true)]
+    public class CliCollection
+    {
+    }
+
+    /// <summary>
+    /// The service end the CLI talks to: the calls of the agent service interfaces it makes.
+    /// </summary>
+    public class FakeAgentService : ILoginSvc, IUserProfileSvc, ISvcToUiHub, IPublicIpSvc
+    {
+        public LoginState State = new LoginState();
+        public UserProfile Profile = new UserProfile();
+        public LoginArgs TokenLogin;
+        public bool LoggedOut;
+        public readonly TaskCompletionSource ProfileLoaded = new TaskCompletionSource();
+        /// <summary>
+        /// When set, GetLoginStatus waits on it (and clears it) instead of answering.
+        /// </summary>
+        public TaskCompletionSource<LoginState> HeldStatus;
+        public readonly TaskCompletionSource StatusHeld = new TaskCompletionSource();
+
+        public Task<LoginCallResult> AutoLogin(AutoLoginArgs args) => Task.FromResult(new LoginCallResult());
+
+        public Task<LoginCallResult> ImplicitLogin(LoginArgs args) => Task.FromResult(new LoginCallResult());
+
+        public Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args)
+        {
+            TokenLogin = args;
+            return Task.FromResult(new LoginCallResult { LoginSucceeded = true });
+        }
+
+        public Task<LoginState> GetLoginStatus()
+        {
+            var held = HeldStatus;
+            HeldStatus = null;
+            if (held == null)
+            {
+                return Task.FromResult(State);
+            }
+            StatusHeld.TrySetResult();
+            return held.Task;
+        }
+
+        public Task Logout(LogoutNotification logoutNotification)
+        {
+            LoggedOut = true;
+            return Task.CompletedTask;
+        }
+
+        public Task<TimeSpan> GetIdleTimeAsync() => Task.FromResult(TimeSpan.Zero);
+
+        public Task<bool> IsSecurityCheckNotNeededForSpecificSignIn() => Task.FromResult(false);
+
+        public Task<UserProfile> LoadProfile(LoadProfileArgs args)
+        {
+            ProfileLoaded.TrySetResult();
+            return Task.FromResult(Profile);
+        }
+
+        public Task<UserProfile> GetUserProfile() => Task.FromResult(Profile);
+
+        public Task UpdateUserProfile(UserProfile profile) => Task.CompletedTask;
+
+        public Task SetCallback() => Task.CompletedTask;
+
+        public Task OnUiExit() => Task.CompletedTask;
+
+        public Task BreakPipe() => Task.CompletedTask;
+
+        public Task UpdateEnvironment(string environment) => Task.CompletedTask;
+
+        public Task<GeoIpResult> GetPublicIp() =>
+            Task.FromResult(new GeoIpResult { GeoIpInfo = new GeoIpInfo { Ip = "203.0.113.5" } });
+    }
+
+    /// <summary>
+    /// The VPN end of the service: one network, a tunnel whose state changes are pushed to the
+    /// clients as the real service does.
+    /// </summary>
+    public class FakeVpnService : IVpnSvc
+    {
+        public ServerCallInvoker Invoker;
+        public VPNConnectionState State;
+        public readonly List<string> Calls = new List<string>();
+
+        private void SetState(VPNConnectionState state)
+        {
+            State = state;
+            Invoker.BroadcastCallback(typeof(IVpnSvcCallback), nameof(IVpnSvcCallback.OnConnectionStateChanged), GetInfo());
+        }
+
+        private VpnConnectionInfo GetInfo() => new VpnConnectionInfo("n1", State, "10.0.0.2");
+
+        public Task PushStateToClient()
+        {
+            SetState(State);
+            return Task.CompletedTask;
+        }
+
+        public Task<VpnNetworks> GetVpnNetworksList() => Task.FromResult(new VpnNetworks
+        {
+            Networks = ImmutableArray.Create(new Location { Id = "n1", Name = "Office", IsPrivate = true })
+        });
+
+        public Task<VpnConnectionInfo> GetCurrentConnectionInfo() => Task.FromResult(GetInfo());
+
+        public Task<(string, bool)> GetBestNetworkId() => Task.FromResult(("n1", false));
+
+        public Task SelectNetwork((string, bool) network)
+        {
+            Calls.Add($"SelectNetwork {network.Item1} {network.Item2}");
+            return Task.CompletedTask;
+        }
+
+        public Task SelectProtocol(ProtocolType protocol)
+        {
+            Calls.Add($"SelectProtocol {protocol}");
+            return Task.CompletedTask;
+        }
+
+        public Task ConnectVpnByUser()
+        {
+            Calls.Add("ConnectVpnByUser");
+            SetState(VPNConnectionState.Connected);
+            return Task.CompletedTask;
+        }
+
+        public Task DisconnectVpn(DisconnectVpnArgs args)
+        {
+            Calls.Add("DisconnectVpn");
+            SetState(VPNConnectionState.TunnelDown);
+            return Task.CompletedTask;
+        }
+
+        public Task DisConnectAll(DisconnectVpnArgs args) => Task.CompletedTask;
+
+        public Task Terminate(string reason) => Task.CompletedTask;
+    }
+
+    [Collection(nameof(CliCollection))]
+    public class CliTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+
+        /// <summary>
+        /// A tests-only agent service on the main pipe.
+        /// </summary>
+        private sealed class Service : IDisposable
+        {
+            private readonly IpcServer server = new IpcServer(DorlaTorProcess.MainPipeName);
+            private readonly ServerCallInvoker invoker;
+
+            private Service(FakeAgentService handler, FakeVpnService vpn)
+            {
+                invoker = new ServerCallInvoker(server);
+                if (vpn != null)
+                {
+                    vpn.Invoker = invoker;
+                    invoker.RegisterCallHandler(typeof(IVpnSvc), vpn);
+                }
+                invoker.RegisterCallHandler(typeof(ILoginSvc), handler);
+                invoker.RegisterCallHandler(typeof(IUserProfileSvc), handler);
+                invoker.RegisterCallHandler(typeof(ISvcToUiHub), handler);
+                invoker.RegisterCallHandler(typeof(IPublicIpSvc), handler);
+            }
+
+            /// <summary>
+            /// Starts a server, trying again while the pipe of a server just disposed is still
+            /// being released.
+            /// </summary>
+            public static async Task<Service> StartAsync(FakeAgentService handler, FakeVpnService vpn = null)
+            {
+                for (int attempt = 0; ; attempt++)
+                {
+                    var service = new Service(handler, vpn);
+                    service.server.Start();
+                    try
+                    {
+                        await service.server.InitializationTask.WaitAsync(Timeout);
+                        return service;
+                    }
+                    catch (Exception) when (attempt < 20)
+                    {
+                        service.Dispose();
+                        await Task.Delay(100);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                invoker.Dispose();
+                server.Dispose();
+            }
+        }
+
+        private static async Task<string> RunCliAsync(params string[] args)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                await CliProgram.RunAsync(args).WaitAsync(Timeout);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                // --json replaces the shared output logger for the rest of the process.
+                OutputLogger.SetInstance(new OutputLogger(false));
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public async Task AgentStatusPrintsTheServiceStateAsJson()
+        {
+            var agent = new FakeAgentService
+            {
+                State = new LoginState
+                {
+                    Status = LoginStatus.LoggedIn, UserName = "jane", TenantId = "acme", DpcCheckSucceeded = false,
+                    SwgEnabled = true, WF_State = "Enabled", MP_State = "Disabled"
+                }
+            };
+            using var service = await Service.StartAsync(agent);
+
+            var json = JObject.Parse(await RunCliAsync("agent", "status", "--json"));
+
+            Assert.Equal("jane", (string)json["UserName"]);
+            Assert.Equal("acme", (string)json["TenantId"]);
+            Assert.Equal("LoggedIn", (string)json["Status"]);
+            Assert.Equal("203.0.113.5", (string)json["PublicIP"]);
+            Assert.Equal("At Risk", (string)json["DPC"]);
+            Assert.Equal("On", (string)json["SWG"]);
+            Assert.Equal("Disabled", (string)json["MWP_State"]);
+        }
+
+        [Fact]
+        public async Task NetworkConnectLeavesTheLiveTunnelThenConnectsWithTheProfileProtocol()
+        {
+            var vpn = new FakeVpnService { State = VPNConnectionState.Connected };
+            var agent = new FakeAgentService { Profile = new UserProfile { ProtocolType = ProtocolType.WireGuard } };
+            using var service = await Service.StartAsync(agent, vpn);
+
+            string output = await RunCliAsync("network", "connect", "Office");
+
+            Assert.Contains("Disconnecting... Connecting...  done.", output);
+            Assert.Equal(new[] { "DisconnectVpn", "SelectNetwork n1 False", "SelectProtocol WireGuard", "ConnectVpnByUser" }, vpn.Calls);
+        }
+
+        [Fact]
+        public async Task WithoutACommandItPrintsUsageAndCallsNoService()
+        {
+            string output = await RunCliAsync("agent");
+
+            Assert.StartsWith("Usage: ", output);
+            Assert.Contains(" - agent ", output);
+        }
+
+        [Fact]
+        public async Task AuthWithATokenSignsInWithTheTokenAndTenantInsteadOfTheEmail()
+        {
+            var agent = new FakeAgentService();
+            using var service = await Service.StartAsync(agent);
+
+            string output = await RunCliAsync("agent", "auth", "--email", "jane@company.example", "--tenant", "acme", "--token", "t0k3n");
+
+            Assert.Contains("Authenticating... success!", output);
+            Assert.Equal("acme", agent.TokenLogin.tenantId);
+            Assert.Equal("t0k3n", agent.TokenLogin.idToken);
+            Assert.Null(agent.TokenLogin.email);
+        }
+
+        [Fact]
+        public async Task LogoutIsRefusedWhenTheProfileDisablesSignOut()
+        {
+            var agent = new FakeAgentService
+            {
+                Profile = new UserProfile { DisableSignOut = true },
+                State = new LoginState { Status = LoginStatus.LoggedIn, LoginType = LoginType.Sso }
+            };
+            using var service = await Service.StartAsync(agent);
+
+            string output = await RunCliAsync("agent", "logout");
+
+            Assert.Contains("Service error: Sign out is disabled by admin", output);
+            Assert.False(agent.LoggedOut);
+        }
+
+        [Fact]
+        public async Task ACommandCutOffByADroppedPipeIsRunAgain()
+        {
+            var agent = new FakeAgentService
+            {
+                State = new LoginState { UserName = "jane" },
+                HeldStatus = new TaskCompletionSource<LoginState>()
+            };
+            var first = await Service.StartAsync(agent);
+            var run = RunCliAsync("agent", "status");
+
+            // The profile load of the first connection is answered before its pipe drops.
+            await agent.StatusHeld.Task.WaitAsync(Timeout);
+            await agent.ProfileLoaded.Task.WaitAsync(Timeout);
+            await Task.Delay(500);
+            first.Dispose();
+            using var second = await Service.StartAsync(agent);
+            string output = await run;
+
+            Assert.Contains("Error accessing service, retrying 1 of 5...", output);
+            Assert.DoesNotContain("retrying 2 of 5", output);
+            Assert.Contains("User Name:                jane", output);
+        }
+    }
+}
