@@ -399,6 +399,7 @@ global using DnsResolver;
 global using DnsRewrite;
 global using DnsStatusCodes;
 global using DnsWire;
+global using DorlaTor.WindowLayout;
 global using DorlaTor;
 global using DorlaTor.Adorners;
 global using DorlaTor.Advanced.Constants;
@@ -610,7 +611,6 @@ global using DorlaTor.Service.Update;
 global using DorlaTor.Service.Utils;
 global using DorlaTor.Service.WireGuard;
 global using DorlaTor.ServiceStartup;
-global using DorlaTor.Settings;
 global using DorlaTor.SingleInstance;
 global using DorlaTor.SkinManagement;
 global using DorlaTor.StyleExtensions;
@@ -967,6 +967,7 @@ global using Messaging;
 global using Messaging2;
 global using Metadata.Labels;
 global using MfVVmqaN6pwZadEvX5c;
+global using Microsoft.Expression.Media.Effects;
 global using Models;
 global using ModuleContracts;
 global using MonitorInterop;
@@ -2614,7 +2615,6 @@ namespace DorlaTor.Service.Update { }
 namespace DorlaTor.Service.Utils { }
 namespace DorlaTor.Service.WireGuard { }
 namespace DorlaTor.ServiceStartup { }
-namespace DorlaTor.Settings { }
 namespace DorlaTor.SingleInstance { }
 namespace DorlaTor.SkinManagement { }
 namespace DorlaTor.StyleExtensions { }
@@ -2654,6 +2654,7 @@ namespace DorlaTor.Views.Misc { }
 namespace DorlaTor.Views.Misc.ConnFeedbackStars { }
 namespace DorlaTor.Views.OnboardingPageControls { }
 namespace DorlaTor.Views.QuickAccess { }
+namespace DorlaTor.WindowLayout { }
 namespace Downgrade { }
 namespace DowngradeBoot { }
 namespace DowngradeFiles { }
@@ -2971,6 +2972,7 @@ namespace Messaging { }
 namespace Messaging2 { }
 namespace Metadata.Labels { }
 namespace MfVVmqaN6pwZadEvX5c { }
+namespace Microsoft.Expression.Media.Effects { }
 namespace Models { }
 namespace ModuleContracts { }
 namespace MonitorInterop { }

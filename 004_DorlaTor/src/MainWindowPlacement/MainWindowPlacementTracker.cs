@@ -7,7 +7,7 @@ using NLog;
 
 using DorlaTor.Core;
 using DorlaTor.Core.Storage;
-using DorlaTor.Settings;
+using DorlaTor.WindowLayout;
 
 namespace MainWindowPlacement
 {

@@ -5,7 +5,7 @@ namespace Q3GAdl8JSC0Xnk3tPyK
     /// <summary>
     /// Carries no data; receivers react to its type alone.
     /// </summary>
-    internal class SignalMessage : MessageBase
+    internal class UserSettingsChangedMessage : MessageBase
     {
     }
 }

@@ -33,7 +33,7 @@ namespace Taskbar
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void HidePopupIfOfType<TItem>(this TaskbarIcon tbi) where TItem : IBalloonItem
+        internal static void HidePopupIfOfType<TItem>(this TaskbarIcon tbi) where TItem : ITrayBalloonSettings
         {
             lock (syncRoot)
             {
@@ -51,17 +51,17 @@ namespace Taskbar
         {
             lock (syncRoot)
             {
-                IBalloonItem newItem = null;
+                ITrayBalloonSettings newItem = null;
                 FrameworkElement frameworkElement = content as FrameworkElement;
                 if (frameworkElement != null)
                 {
-                    newItem = (frameworkElement.DataContext as IBalloonItem);
+                    newItem = (frameworkElement.DataContext as ITrayBalloonSettings);
                 }
 
-                IBalloonItem currentItem = GetCurrentItem();
+                ITrayBalloonSettings currentItem = GetCurrentItem();
                 if (currentItem != null)
                 {
-                    // Content without an IBalloonItem never displaces a tracked balloon; a
+                    // Content without an ITrayBalloonSettings never displaces a tracked balloon; a
                     // lower-priority item is dropped, and equal priority replaces.
                     if (newItem == null || newItem.BaloonPriority < currentItem.BaloonPriority)
                     {
@@ -101,13 +101,13 @@ namespace Taskbar
 
         #region Private Methods
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static IBalloonItem GetCurrentItem()
+        private static ITrayBalloonSettings GetCurrentItem()
         {
             if (currentBalloon == null)
             {
                 return null;
             }
-            return currentBalloon.DataContext as IBalloonItem;
+            return currentBalloon.DataContext as ITrayBalloonSettings;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using DorlaTor.Core.FileUtilities;
 
-namespace DorlaTor.Settings;
+namespace DorlaTor.WindowLayout;
 
 /// <summary>
 /// Saved main window position and the work area it was in, all nullable so a missing JSON field

@@ -12,7 +12,7 @@ using DorlaTor.Core.Api.Models;
 using DorlaTor.Core.AppInfo.Model;
 using DorlaTor.Core.AppInfo.Model.Abstract;
 using DorlaTor.Core.Configurations;
-using DorlaTor.Core.Constants;
+using static DorlaTor.Core.Constants;
 using DorlaTor.Core.Diagnostics;
 using DorlaTor.Core.Diagnostics.Enums;
 using DorlaTor.Core.EventReporter;
@@ -90,7 +90,7 @@ namespace DorlaTor.ViewModel
 			MinimizeCommand = new RelayCommand(MinimizeMainWindow);
 			HideQuickAccessCommand = new RelayCommand(HideQuickAccess);
 			CloseWindowCommand = new RelayCommand(CloseMainWindow);
-			CloseQuickAccessWindowCommand = new RelayCommand(CloseQuickAccessWindowCommand);
+			CloseQuickAccessWindowCommand = new RelayCommand(OnCloseQuickAccessWindowCommand);
 			CloseNotificationWindowCommand = new RelayCommand<int>(CloseNotificationWindow);
 			ShowQuickAccessNetworksCommand = new RelayCommand<bool>(ShowNetworksWindow);
 			SettingsFromQuickAccessCommand = new RelayCommand(ShowSettingsFromQuickAccess);

@@ -178,7 +178,7 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         _application.MainWindow.Close();
     }
 
-    private void CloseQuickAccessWindowCommand()
+    private void OnCloseQuickAccessWindowCommand()
     {
         CloseQuickAccessWindowCommandImpl();
     }

@@ -2,6 +2,7 @@ using System.Windows;
 using NLog;
 using System;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Microsoft.Extensions.DependencyInjection;
 using DorlaTor.ViewModel.DependenciesManagers;
 using DorlaTor.ViewModel;

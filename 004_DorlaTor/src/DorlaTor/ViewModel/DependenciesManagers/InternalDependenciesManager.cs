@@ -15,11 +15,11 @@ namespace DorlaTor.ViewModel.DependenciesManagers;
 /// </summary>
 public class InternalDependenciesManager
 {
-    public Context.IVpnService AppContext;
+    public DorlaTor.Contracts.IVpnService AppContext;
 
     public AppHostContracts.IAppServices ApplicationServices;
 
-    public Imaging2.IImageLoader ImageProvider;
+    public DorlaTor.Imaging.IImageLoader ImageProvider;
 
     public ISkinManager SkinManager;
 
@@ -29,7 +29,7 @@ public class InternalDependenciesManager
     public IFeatureFlagService FeatureFlagService;
     public ISilentSsoLoginService SilentSsoLoginService;
 
-    public InternalDependenciesManager(Context.IVpnService appContext, AppHostContracts.IAppServices applicationServices, Imaging2.IImageLoader imageProvider, ISkinManager skinManager,
+    public InternalDependenciesManager(DorlaTor.Contracts.IVpnService appContext, AppHostContracts.IAppServices applicationServices, DorlaTor.Imaging.IImageLoader imageProvider, ISkinManager skinManager,
         Info2.IAppContext applicationInfo, IVpnSvc vpnSvc, IFeatureFlagService featureFlagService, ISilentSsoLoginService silentSsoLoginService)
     {
         // Arguments are stored as given, with no null checks, so a missing service only shows up

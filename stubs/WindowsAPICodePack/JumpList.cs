@@ -1,0 +1,92 @@
+// Stands in for the Windows API Code Pack's taskbar jump list (Microsoft.WindowsAPICodePack.Taskbar),
+// which is not served. The taskbar's jump list is a Windows shell feature: IsPlatformSupported is false
+// elsewhere, and callers check it first.
+using System;
+using System.Collections.Generic;
+using Microsoft.WindowsAPICodePack.Shell;
+
+namespace Microsoft.WindowsAPICodePack.Taskbar
+{
+    public class TaskbarManager
+    {
+        private static readonly TaskbarManager instance = new TaskbarManager();
+
+        public static bool IsPlatformSupported => OperatingSystem.IsWindowsVersionAtLeast(6, 1);
+
+        public static TaskbarManager Instance => instance;
+
+        /// <summary>The AppUserModelID the process's taskbar buttons and jump list are grouped under.</summary>
+        public string ApplicationId { get; set; }
+    }
+
+    public abstract class JumpListTask
+    {
+    }
+
+    public class JumpListLink : JumpListTask
+    {
+        public JumpListLink(string pathValue, string titleValue)
+        {
+            Path = pathValue;
+            Title = titleValue;
+        }
+
+        public string Path { get; set; }
+
+        public string Title { get; set; }
+
+        public string Arguments { get; set; }
+
+        public IconReference IconReference { get; set; }
+    }
+
+    public class JumpList
+    {
+        private readonly List<JumpListTask> userTasks = new List<JumpListTask>();
+
+        private JumpList()
+        {
+        }
+
+        public static JumpList CreateJumpList()
+        {
+            return new JumpList();
+        }
+
+        public void ClearAllUserTasks()
+        {
+            userTasks.Clear();
+        }
+
+        public void AddUserTasks(params JumpListTask[] tasks)
+        {
+            userTasks.AddRange(tasks);
+        }
+
+        /// <summary>Hands the tasks to the shell; without the Windows shell there is nothing to hand them to.</summary>
+        public void Refresh()
+        {
+            if (!TaskbarManager.IsPlatformSupported)
+            {
+                throw new PlatformNotSupportedException("The taskbar jump list needs the Windows shell.");
+            }
+        }
+    }
+}
+
+namespace Microsoft.WindowsAPICodePack.Shell
+{
+    /// <summary>An icon inside a file: its path and resource index.</summary>
+    public struct IconReference
+    {
+        public IconReference(string moduleName, int resourceId)
+        {
+            ModuleName = moduleName;
+            ResourceId = resourceId;
+        }
+
+        public string ModuleName { get; set; }
+
+        public int ResourceId { get; set; }
+    }
+}
