@@ -34,6 +34,7 @@ using NavigationExtensions;
 using TrayIcon;
 using UserProfileSync;
 using WindowDiagnostics;
+using PowerBroadcastType = DorlaTor.Helpers.PowerEventCode;
 using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;

@@ -5,7 +5,7 @@ using ProgressContracts;
 
 namespace DownloadQueue;
 
-internal class ThrottledDownloader : IDownloadQueue
+internal class ThrottledDownloader : IProgressRunner
 {
     private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
     private readonly object _queueLock = new object();

@@ -69,6 +69,7 @@ namespace Launcher
         /// </summary>
         bool IVpnService.IsSwgEnabled
         {
+            get => IsSwgEnabled;
             set => _swgEnabledByService = value;
         }
 

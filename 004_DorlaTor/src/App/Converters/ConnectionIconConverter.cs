@@ -10,7 +10,7 @@ namespace App.Converters
     /// </summary>
     public class ConnectionIconConverter : IMultiValueConverter
     {
-        private static readonly ImagePathConverter _imagePathConverter;
+        private static readonly PackImageConverter _imagePathConverter;
         public static string GetIconPath(VPNConnectionState state, bool networkIsActive, bool isVpnConnected)
         {
             // Disabled wins always 
@@ -66,7 +66,7 @@ namespace App.Converters
 
         static ConnectionIconConverter()
         {
-            _imagePathConverter = new ImagePathConverter();
+            _imagePathConverter = new PackImageConverter();
         }
     }
 }

@@ -22,13 +22,13 @@ using DorlaTor.ViewModel.Wrappers.ExternalModulesWrappers;
 
 namespace App.Uninstall;
 
-public class UninstallCheck
+public class UninstallGuard
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     // dependencies
     private readonly IAppContext? _appContext;
-    private IEnvironmentWrapper _environmentWrapper;
+    private IProcessExitService _environmentWrapper;
     private readonly ISkinManager _skinManager;
     private readonly Mutex? _uninstallCheckMutex;
     private IConfirmationCodeService _confirmationCodeService;
@@ -45,9 +45,12 @@ public class UninstallCheck
     private UserProfile? _CurrentProfile => _appContext?.CurrentProfile;
     public bool IsUninstallAllowed { get; }
 
+    /// <summary>True when the uninstaller started this instance with the allow-uninstall switch.</summary>
+    public bool IsLaunchedWithFlag() => IsUninstallAllowed;
+
     private string[]? args;
 
-    public UninstallCheck(StartupEventArgs e, InternalDependenciesManager internalDependenciesManager, IEnvironmentWrapper environmentWrapper, IConfirmationCodeService confirmationCodeService)
+    public UninstallGuard(StartupEventArgs e, InternalDependenciesManager internalDependenciesManager, IProcessExitService environmentWrapper, IConfirmationCodeService confirmationCodeService)
     {
         _environmentWrapper = environmentWrapper;
         _confirmationCodeService = confirmationCodeService;
@@ -73,7 +76,7 @@ public class UninstallCheck
         }
     }
 
-    public UninstallCheck(StartupArgs startupArgs, InternalDependenciesManager internalDependenciesManager, IEnvironmentWrapper environmentWrapper, IConfirmationCodeService confirmationCodeService)
+    public UninstallGuard(StartupArgsHolder startupArgs, InternalDependenciesManager internalDependenciesManager, IProcessExitService environmentWrapper, IConfirmationCodeService confirmationCodeService)
     {
         _environmentWrapper = environmentWrapper;
         _confirmationCodeService = confirmationCodeService;
@@ -106,7 +109,7 @@ public class UninstallCheck
         if (!_shouldDisableUninstall)
         {
             Logger.Info("Uninstall not disabled. Proceeding to uninstall.");
-            _environmentWrapper.Exit(0);
+            _environmentWrapper.ForceExit(0);
             return;
         }
         
@@ -120,7 +123,7 @@ public class UninstallCheck
                 if (!createdNew)
                 {
                     Logger.Info("Uninstall check mutex already exists, exiting.");
-                    _environmentWrapper.Exit(1);
+                    _environmentWrapper.ForceExit(1);
                     return;
                 }
 
@@ -129,7 +132,7 @@ public class UninstallCheck
                 if (confirmationCode != null && args?.Contains(confirmationCode) == true)
                 {
                     Logger.Info("Code is inside the startup args. Proceeding to uninstall.");
-                    _environmentWrapper.Exit(0);
+                    _environmentWrapper.ForceExit(0);
                     return;
                 }
 
@@ -138,7 +141,7 @@ public class UninstallCheck
                 var exitCode = confirmationResult ? 0 : 1;
                 Logger.Info($"Sending result to uninstaller: {exitCode}");
 
-                _environmentWrapper.Exit(confirmationResult ? 0 : 1);
+                _environmentWrapper.ForceExit(confirmationResult ? 0 : 1);
                 return;
             }
         }
@@ -157,7 +160,7 @@ public class UninstallCheck
         catch (Exception ex)
         {
             Logger.Error($"Error during uninstall check: {ex.Message}");
-            _environmentWrapper.Exit(1);
+            _environmentWrapper.ForceExit(1);
             return;
         }
         finally
@@ -303,7 +306,7 @@ public class UninstallCheck
         return window.ShowDialog().GetValueOrDefault();
     }
 
-    public class StartupArgs
+    public class StartupArgsHolder
     {
         private string[]? _args;
 
@@ -311,7 +314,7 @@ public class UninstallCheck
 
         public void SetArgs(string[]? args) => _args = args;
 
-        public StartupArgs(string[]? args)
+        public StartupArgsHolder(string[]? args)
         {
             SetArgs(args);
         }

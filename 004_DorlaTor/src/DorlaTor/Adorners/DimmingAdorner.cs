@@ -1,4 +1,5 @@
 using DorlaTor.Core;
+using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;

@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight;
 using System.Linq;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
+using DorlaTor.Core.WebApiInterface.Tunnels;
 using DorlaTor.Languages;
 
 namespace DorlaTor.ViewModel

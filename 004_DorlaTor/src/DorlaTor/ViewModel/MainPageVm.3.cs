@@ -14,6 +14,7 @@ using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
+using DorlaTor.Core.WebApiInterface.Tunnels;
 using DorlaTor.Core.WebApiInterface.Appium;
 using DorlaTor.Utility;
 using DorlaTor.ViewModel.DependenciesManagers;

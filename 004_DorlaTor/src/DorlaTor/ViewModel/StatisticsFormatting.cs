@@ -133,11 +133,11 @@ namespace DorlaTor.ViewModel
 
             switch (splitMode.Value)
             {
-                case SplitMode.INCLUDE:
+                case SplitMode.ThroughVpn:
                     return Resources.StatisticsScreen_TunnelMode_SplitInclude;
-                case SplitMode.EXCLUDE:
+                case SplitMode.Outside:
                     return Resources.StatisticsScreen_TunnelMode_SplitExclude;
-                // Any value other than INCLUDE or EXCLUDE is shown as full tunnel.
+                // Any value other than ThroughVpn or Outside is shown as full tunnel.
                 default:
                     return Resources.StatisticsScreen_TunnelMode_Full;
             }
@@ -148,13 +148,13 @@ namespace DorlaTor.ViewModel
             string label;
             switch (posture?.State)
             {
-                case SecurityCheckStatus.PASS:
+                case SecurityCheckStatus.Passed:
                     label = Resources.StatisticsScreen_Posture_Compliant;
                     break;
-                case SecurityCheckStatus.FAIL:
+                case SecurityCheckStatus.Failed:
                     label = Resources.StatisticsScreen_Posture_NonCompliant;
                     break;
-                // Null posture and any state other than PASS or FAIL show a dash, so posture is
+                // Null posture and any state other than Passed or Failed show a dash, so posture is
                 // never null past this switch.
                 default:
                     return "—";

@@ -10,4 +10,7 @@ public class LoginCallResult
     public bool NewSdpChannelOpened { get; set; }
 
     public bool IsPreLoginRestore { get; set; }
+
+    /// <summary>Why the login failed; null when it succeeded.</summary>
+    public LoginError Error { get; set; }
 }

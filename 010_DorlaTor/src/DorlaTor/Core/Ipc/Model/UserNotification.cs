@@ -10,4 +10,9 @@ public class UserNotification
     public string MessagePt1 { get; set; }
 
     public string MessagePt2 { get; set; }
+
+    public NotificationMode Mode { get; set; }
+
+    /// <summary>Values put in place of the %name% marks in the title and message.</summary>
+    public System.Collections.Generic.Dictionary<string, string> Parameters { get; set; }
 }

@@ -14,6 +14,9 @@ public interface ILoginSvc
 
     Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args);
 
+    /// <summary>Signs in with the Entra token of the OS-logged-in user (LoginArgs.azureToken).</summary>
+    Task<LoginCallResult> LoginWithSSO(LoginArgs args);
+
     Task<LoginState> GetLoginStatus();
 
     Task Logout(LogoutNotification logoutNotification);

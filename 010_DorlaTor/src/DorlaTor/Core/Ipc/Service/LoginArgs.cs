@@ -14,4 +14,7 @@ public class LoginArgs
     public string apiKey { get; set; }
 
     public string idToken { get; set; }
+
+    /// <summary>The Entra token of the OS-logged-in user, for the silent SSO login.</summary>
+    public string azureToken { get; set; }
 }

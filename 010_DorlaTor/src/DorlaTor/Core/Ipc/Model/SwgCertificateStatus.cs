@@ -1,0 +1,11 @@
+namespace DorlaTor.Core.Ipc.Model;
+
+/// <summary>
+/// State of the secure web gateway's root certificate on this machine.
+/// </summary>
+public enum SwgCertificateStatus
+{
+    OK,
+    MISSING,
+    EXPIRED
+}

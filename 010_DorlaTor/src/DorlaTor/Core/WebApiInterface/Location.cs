@@ -1,0 +1,34 @@
+using DorlaTor.Core.WebApiInterface.Tunnels;
+
+namespace DorlaTor.Core.WebApiInterface
+{
+    /// <summary>
+    /// A network (location) the user may connect to, as the web API lists it, with its tunnel
+    /// configurations.
+    /// </summary>
+    public class Location
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        /// <summary>Object id of the flag image in the web API's storage.</summary>
+        public string FlagObjId { get; set; }
+
+        /// <summary>Address of the flag image.</summary>
+        public string FlagImage { get; set; }
+
+        /// <summary>A private (workspace) network rather than a public gateway.</summary>
+        public bool IsPrivate { get; set; }
+
+        public bool SplitTunnelingEnabled { get; set; }
+
+        public bool PrivateDNSEnabled { get; set; }
+
+        public bool DnsFilteringEnabled { get; set; }
+
+        public OpenVPNConfig OpenVPNConfig { get; set; }
+
+        public WireGuardConfig WireGuardConfig { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+namespace DorlaTor.Core.WebApiInterface
+{
+    /// <summary>
+    /// What every tunnel configuration of a location holds: its split-tunnelling lists.
+    /// </summary>
+    public abstract class VPNConfigBase
+    {
+        /// <summary>Addresses or subnets the split tunnel applies to.</summary>
+        public string[] SplitTunnelingDestinations { get; set; }
+
+        /// <summary>Host names the split tunnel applies to.</summary>
+        public string[] SplitTunnelingFQDNs { get; set; }
+
+        /// <summary>Names of the backend-updated object lists the split tunnel applies to.</summary>
+        public string[] SplitTunnelingUpdatableObjects { get; set; }
+    }
+}
