@@ -399,7 +399,9 @@ global using DnsResolver;
 global using DnsRewrite;
 global using DnsStatusCodes;
 global using DnsWire;
+global using DorlaTor.Core.Commands.Models;
 global using DorlaTor.WindowLayout;
+global using DorlaTor.WpfExtensions;
 global using DorlaTor;
 global using DorlaTor.Adorners;
 global using DorlaTor.Advanced.Constants;
@@ -1697,6 +1699,7 @@ global using Zenrora.WireGuard.API.exceptions;
 global using Zenrora.Yarkon.Proto;
 global using Zenrora.Yarkon.Proto.Agent.V1;
 global using ZipArchiving;
+global using aCqhRP9cWHEIqBeB2Jf;
 global using aND1tuUi6Qbmu2r3hWi;
 global using aRAIVZy2DCNDyFy3je1;
 global using afPY29BRJD19683SNhY;
@@ -1795,6 +1798,7 @@ global using iQSlttU3sva0I1Ur6mp;
 global using iW5XuHmyoxIYkSunHIK;
 global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 global using iagt4PwBlksRG1p3pA1I;
+global using ijNoL5Vi3KGO84Kex6w;
 global using iloV4JsEYQ6XVoPh7Pl;
 global using imWFkPM7CLmxrVFNJKo1;
 global using interfaces;
@@ -2430,6 +2434,7 @@ namespace DorlaTor.Core.BindingVariablesProviders { }
 namespace DorlaTor.Core.CMServices { }
 namespace DorlaTor.Core.CircuitBreaker { }
 namespace DorlaTor.Core.ClientLogsCollection { }
+namespace DorlaTor.Core.Commands.Models { }
 namespace DorlaTor.Core.Commands.MultiProtocolCommands { }
 namespace DorlaTor.Core.Common { }
 namespace DorlaTor.Core.Common.Helpers { }
@@ -2655,6 +2660,7 @@ namespace DorlaTor.Views.Misc.ConnFeedbackStars { }
 namespace DorlaTor.Views.OnboardingPageControls { }
 namespace DorlaTor.Views.QuickAccess { }
 namespace DorlaTor.WindowLayout { }
+namespace DorlaTor.WpfExtensions { }
 namespace Downgrade { }
 namespace DowngradeBoot { }
 namespace DowngradeFiles { }
@@ -3702,6 +3708,7 @@ namespace Zenrora.WireGuard.API.exceptions { }
 namespace Zenrora.Yarkon.Proto { }
 namespace Zenrora.Yarkon.Proto.Agent.V1 { }
 namespace ZipArchiving { }
+namespace aCqhRP9cWHEIqBeB2Jf { }
 namespace aND1tuUi6Qbmu2r3hWi { }
 namespace aRAIVZy2DCNDyFy3je1 { }
 namespace afPY29BRJD19683SNhY { }
@@ -3800,6 +3807,7 @@ namespace iQSlttU3sva0I1Ur6mp { }
 namespace iW5XuHmyoxIYkSunHIK { }
 namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
 namespace iagt4PwBlksRG1p3pA1I { }
+namespace ijNoL5Vi3KGO84Kex6w { }
 namespace iloV4JsEYQ6XVoPh7Pl { }
 namespace imWFkPM7CLmxrVFNJKo1 { }
 namespace interfaces { }

@@ -17,11 +17,11 @@ namespace DorlaTor.Converters
             {
                 switch (type)
                 {
-                    case ProtocolType.Default:
+                    case ProtocolType.Auto:
                         return Resources.Protocol_Default_Description;
                     case ProtocolType.WireGuard:
                         return Resources.Protocol_WireGuard_Description;
-                    case ProtocolType.IKEv2:
+                    case ProtocolType.Ikev2:
                         return Resources.Protocol_IKEv2_Description;
                     case ProtocolType.OpenVPN:
                         return Resources.Protocol_OpenVPN_Description;

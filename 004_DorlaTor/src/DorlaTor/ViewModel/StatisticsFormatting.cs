@@ -106,7 +106,7 @@ namespace DorlaTor.ViewModel
 
             // This check comes before the selected value, so the limited-network label wins even
             // when OpenVPN was chosen explicitly.
-            if (isRestrictedNetwork && active == ProtocolType.OPENVPN)
+            if (isRestrictedNetwork && active == ProtocolType.OpenVPN)
             {
                 return Resources.StatisticsScreen_Protocol_OpenVpnLimitedNetwork;
             }
@@ -231,7 +231,7 @@ namespace DorlaTor.ViewModel
         {
             switch (protocol)
             {
-                case ProtocolType.OPENVPN:
+                case ProtocolType.OpenVPN:
                     return Resources.StatisticsScreen_Protocol_OpenVpn;
                 case ProtocolType.WIREGUARD:
                     return Resources.StatisticsScreen_Protocol_WireGuard;

@@ -387,7 +387,7 @@ public class StatisticsPageVm : ViewModelBase
         // and not signed in, until RecomputeContext resolves the real one.
         ApplyRowVisibility(default(StatisticsContext));
 
-        MessengerInstance.Register<Vpn_PollTimer_Timeout_Message>(
+        MessengerInstance.Register<ConnectionStateMessage>(
             this,
             OnVpnConnectionMessage,
             false);
@@ -556,7 +556,7 @@ public class StatisticsPageVm : ViewModelBase
         }
     }
 
-    private void OnVpnConnectionMessage(Vpn_PollTimer_Timeout_Message message)
+    private void OnVpnConnectionMessage(ConnectionStateMessage message)
     {
         TriggerRecompute();
     }

@@ -32,7 +32,7 @@ namespace DorlaTor.Views
         public FreeTrialSignupPage()
         {
             // Set before InitializeComponent so the window resizes to this page's content.
-            App.Current.MainWindow.SizeToContent = SizeToContent.WidthAndHeight;
+            Application.Current.MainWindow.SizeToContent = SizeToContent.WidthAndHeight;
             InitializeComponent();
      
             PasswordBox.PasswordChanged += PasswordBoxOnPasswordChanged;

@@ -177,10 +177,10 @@ namespace DorlaTor.Views
             SetProtocolsVisisbility(msg.ConnectionState);
         }
 
-        private void SetProtocolsVisisbility(ConnectionState state)
+        private void SetProtocolsVisisbility(VPNConnectionState state)
         {
             // Any state other than Disconnected locks the protocol list.
-            if (state == ConnectionState.Disconnected)
+            if (state == VPNConnectionState.Disconnected)
             {
                 ProtocolsTabContentTitle = "Select a VPN Protocol:";
                 ProtocolsSelectionEnabled = true;
