@@ -592,7 +592,6 @@ global using DorlaTor.Messages;
 global using DorlaTor.Misc;
 global using DorlaTor.NavigationExtensions;
 global using DorlaTor.Networking;
-global using DorlaTor.Properties;
 global using DorlaTor.Service;
 global using DorlaTor.Service.API.InterServices;
 global using DorlaTor.Service.ApplicationControl;

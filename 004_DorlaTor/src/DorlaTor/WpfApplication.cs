@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
+using NavigationWindow = DorlaTor.Views.NavigationWindow;
 using System.Windows.Threading;
 using AgentStartup;
 using App.Shell;

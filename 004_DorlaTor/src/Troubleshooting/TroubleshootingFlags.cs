@@ -1,4 +1,5 @@
 using System.Configuration;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.Runtime.CompilerServices;
 
 namespace Troubleshooting
