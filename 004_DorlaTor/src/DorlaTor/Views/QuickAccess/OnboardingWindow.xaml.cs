@@ -13,7 +13,7 @@ namespace DorlaTor.Views.QuickAccess
     /// <summary>
     /// Interaction logic for OnboardingWindow.xaml
     /// </summary>
-    public partial class OnboardingWindow : NavigationWindow
+    public partial class OnboardingWindow : System.Windows.Navigation.NavigationWindow
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
