@@ -84,17 +84,24 @@ public class WpfApplication : Application, IAppContext
 
     public AppStartupController GetAppSettings() => _appSettings;
 
+    // The same holder under the name most callers use.
+    public AppStartupController GetApp() => _appSettings;
+
+    public static WpfApplication Instance => GetInstance();
+
     private readonly string _currentUserSid = WindowsIdentity.GetCurrent().User?.Value;
 
     private System.Windows.Forms.NotifyIcon _notifyIcon;
 
     private static IServiceProvider _serviceProvider;
     public static IServiceProvider GetServiceProvider() => _serviceProvider;
+    public static IServiceProvider ServiceProvider => _serviceProvider;
     public static void SetServiceProvider(IServiceProvider serviceProvider) => _serviceProvider = serviceProvider;
 
     private ServiceUiClient _serviceUiClient;
 
     internal ServiceUiClient GetServiceHub() => _serviceUiClient;
+    internal ServiceUiClient GetAppServices() => _serviceUiClient;
 
     public NavigationService GetNavigationService() => ((NavigationWindow)MainWindow)?.NavigationService;
 
@@ -349,7 +356,7 @@ public class WpfApplication : Application, IAppContext
         else if (AppStartup.IsBackgroundArg(e.Args))
         {
             _logger.Info("Agent started after silent install");
-            GetAppSettings().IsSwgEnabled = true;
+            GetAppSettings().SetSilentInstall(true);
         }
         else if (AppStartup.IsNoAutoUpdateArg(e.Args))
         {

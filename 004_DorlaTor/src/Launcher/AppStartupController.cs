@@ -132,6 +132,21 @@ namespace Launcher
 
         public LoginPageVm LoginPageVm { get; internal set; }
         public SettingsPageVm SettingsPageVm { get; internal set; }
+
+        public LoginPageVm GetLoginPageVm() => LoginPageVm;
+        public void SetLoginPageVm(LoginPageVm loginPageVm) => LoginPageVm = loginPageVm;
+        public SettingsPageVm GetSettingsPage() => SettingsPageVm;
+        public void SetSettingsPage(SettingsPageVm settingsPageVm) => SettingsPageVm = settingsPageVm;
+
+        // The first-session flag is DpcCheckPassed (set on the very first launch, cleared once onboarding ran).
+        public bool GetIsFirstRun() => DpcCheckPassed;
+        public void SetIsFirstRun(bool isFirstRun) => DpcCheckPassed = isFirstRun;
+
+        private bool _isSilentInstall;
+
+        /// <summary>True when the installer started the app in the background after a silent install.</summary>
+        public bool IsSilentInstall() => _isSilentInstall;
+        public void SetSilentInstall(bool isSilentInstall) => _isSilentInstall = isSilentInstall;
         public StatisticsPageVm StatisticsPageVm { get; internal set; }
 
         public UserProfile UserProfile { get; set; }
