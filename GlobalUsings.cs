@@ -424,6 +424,7 @@ global using DorlaTor.Core.BindingVariablesProviders;
 global using DorlaTor.Core.CMServices;
 global using DorlaTor.Core.CircuitBreaker;
 global using DorlaTor.Core.ClientLogsCollection;
+global using DorlaTor.Core.Commands.Models;
 global using DorlaTor.Core.Commands.MultiProtocolCommands;
 global using DorlaTor.Core.Common;
 global using DorlaTor.Core.Common.Helpers;
@@ -588,7 +589,6 @@ global using DorlaTor.Messages;
 global using DorlaTor.Misc;
 global using DorlaTor.NavigationExtensions;
 global using DorlaTor.Networking;
-global using DorlaTor.Properties;
 global using DorlaTor.Service;
 global using DorlaTor.Service.API.InterServices;
 global using DorlaTor.Service.ApplicationControl;
@@ -609,7 +609,6 @@ global using DorlaTor.Service.Update;
 global using DorlaTor.Service.Utils;
 global using DorlaTor.Service.WireGuard;
 global using DorlaTor.ServiceStartup;
-global using DorlaTor.Settings;
 global using DorlaTor.SingleInstance;
 global using DorlaTor.SkinManagement;
 global using DorlaTor.StyleExtensions;
@@ -649,6 +648,8 @@ global using DorlaTor.Views.Misc;
 global using DorlaTor.Views.Misc.ConnFeedbackStars;
 global using DorlaTor.Views.OnboardingPageControls;
 global using DorlaTor.Views.QuickAccess;
+global using DorlaTor.WindowLayout;
+global using DorlaTor.WpfExtensions;
 global using Downgrade;
 global using DowngradeBoot;
 global using DowngradeFiles;
@@ -1696,6 +1697,7 @@ global using Zenrora.WireGuard.API.exceptions;
 global using Zenrora.Yarkon.Proto;
 global using Zenrora.Yarkon.Proto.Agent.V1;
 global using ZipArchiving;
+global using aCqhRP9cWHEIqBeB2Jf;
 global using aND1tuUi6Qbmu2r3hWi;
 global using aRAIVZy2DCNDyFy3je1;
 global using afPY29BRJD19683SNhY;
@@ -1794,6 +1796,7 @@ global using iQSlttU3sva0I1Ur6mp;
 global using iW5XuHmyoxIYkSunHIK;
 global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 global using iagt4PwBlksRG1p3pA1I;
+global using ijNoL5Vi3KGO84Kex6w;
 global using iloV4JsEYQ6XVoPh7Pl;
 global using imWFkPM7CLmxrVFNJKo1;
 global using interfaces;
@@ -2428,6 +2431,7 @@ namespace DorlaTor.Core.BindingVariablesProviders { }
 namespace DorlaTor.Core.CMServices { }
 namespace DorlaTor.Core.CircuitBreaker { }
 namespace DorlaTor.Core.ClientLogsCollection { }
+namespace DorlaTor.Core.Commands.Models { }
 namespace DorlaTor.Core.Commands.MultiProtocolCommands { }
 namespace DorlaTor.Core.Common { }
 namespace DorlaTor.Core.Common.Helpers { }
@@ -2613,7 +2617,6 @@ namespace DorlaTor.Service.Update { }
 namespace DorlaTor.Service.Utils { }
 namespace DorlaTor.Service.WireGuard { }
 namespace DorlaTor.ServiceStartup { }
-namespace DorlaTor.Settings { }
 namespace DorlaTor.SingleInstance { }
 namespace DorlaTor.SkinManagement { }
 namespace DorlaTor.StyleExtensions { }
@@ -2653,6 +2656,8 @@ namespace DorlaTor.Views.Misc { }
 namespace DorlaTor.Views.Misc.ConnFeedbackStars { }
 namespace DorlaTor.Views.OnboardingPageControls { }
 namespace DorlaTor.Views.QuickAccess { }
+namespace DorlaTor.WindowLayout { }
+namespace DorlaTor.WpfExtensions { }
 namespace Downgrade { }
 namespace DowngradeBoot { }
 namespace DowngradeFiles { }
@@ -3700,6 +3705,7 @@ namespace Zenrora.WireGuard.API.exceptions { }
 namespace Zenrora.Yarkon.Proto { }
 namespace Zenrora.Yarkon.Proto.Agent.V1 { }
 namespace ZipArchiving { }
+namespace aCqhRP9cWHEIqBeB2Jf { }
 namespace aND1tuUi6Qbmu2r3hWi { }
 namespace aRAIVZy2DCNDyFy3je1 { }
 namespace afPY29BRJD19683SNhY { }
@@ -3798,6 +3804,7 @@ namespace iQSlttU3sva0I1Ur6mp { }
 namespace iW5XuHmyoxIYkSunHIK { }
 namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
 namespace iagt4PwBlksRG1p3pA1I { }
+namespace ijNoL5Vi3KGO84Kex6w { }
 namespace iloV4JsEYQ6XVoPh7Pl { }
 namespace imWFkPM7CLmxrVFNJKo1 { }
 namespace interfaces { }

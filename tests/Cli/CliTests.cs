@@ -46,6 +46,8 @@ namespace Tests.Cli
 
         public Task<LoginCallResult> ImplicitLogin(LoginArgs args) => Task.FromResult(new LoginCallResult());
 
+        public Task<LoginCallResult> LoginWithSSO(LoginArgs args) => Task.FromResult(new LoginCallResult());
+
         public Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args)
         {
             TokenLogin = args;

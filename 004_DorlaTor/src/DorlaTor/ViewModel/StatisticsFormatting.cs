@@ -106,7 +106,7 @@ namespace DorlaTor.ViewModel
 
             // This check comes before the selected value, so the limited-network label wins even
             // when OpenVPN was chosen explicitly.
-            if (isRestrictedNetwork && active == ProtocolType.OPENVPN)
+            if (isRestrictedNetwork && active == ProtocolType.OpenVPN)
             {
                 return Resources.StatisticsScreen_Protocol_OpenVpnLimitedNetwork;
             }
@@ -133,11 +133,11 @@ namespace DorlaTor.ViewModel
 
             switch (splitMode.Value)
             {
-                case SplitMode.INCLUDE:
+                case SplitMode.ThroughVpn:
                     return Resources.StatisticsScreen_TunnelMode_SplitInclude;
-                case SplitMode.EXCLUDE:
+                case SplitMode.Outside:
                     return Resources.StatisticsScreen_TunnelMode_SplitExclude;
-                // Any value other than INCLUDE or EXCLUDE is shown as full tunnel.
+                // Any value other than ThroughVpn or Outside is shown as full tunnel.
                 default:
                     return Resources.StatisticsScreen_TunnelMode_Full;
             }
@@ -148,13 +148,13 @@ namespace DorlaTor.ViewModel
             string label;
             switch (posture?.State)
             {
-                case SecurityCheckStatus.PASS:
+                case SecurityCheckStatus.Passed:
                     label = Resources.StatisticsScreen_Posture_Compliant;
                     break;
-                case SecurityCheckStatus.FAIL:
+                case SecurityCheckStatus.Failed:
                     label = Resources.StatisticsScreen_Posture_NonCompliant;
                     break;
-                // Null posture and any state other than PASS or FAIL show a dash, so posture is
+                // Null posture and any state other than Passed or Failed show a dash, so posture is
                 // never null past this switch.
                 default:
                     return "—";
@@ -231,7 +231,7 @@ namespace DorlaTor.ViewModel
         {
             switch (protocol)
             {
-                case ProtocolType.OPENVPN:
+                case ProtocolType.OpenVPN:
                     return Resources.StatisticsScreen_Protocol_OpenVpn;
                 case ProtocolType.WIREGUARD:
                     return Resources.StatisticsScreen_Protocol_WireGuard;

@@ -109,7 +109,7 @@ namespace App.Login
         /// Exchanges the Azure subject token passed by the client for SDP tokens
         /// and completes the login.
         /// </summary>
-        public async Task<LoginCallResult> LoginWithSSOAsync(LoginArgs args)
+        public async Task<LoginCallResult> LoginWithSSO(LoginArgs args)
         {
             loginState.LoginType = LoginType.Sso;
 

@@ -6,7 +6,9 @@ namespace DorlaTor.Core.Ipc.Model;
 /// <summary>
 /// The networks the user may connect to.
 /// </summary>
-public class VpnNetworks
+public class VpnNetworks : IVpnNetworks
 {
     public ImmutableArray<Location> Networks { get; set; }
+
+    public string AutomaticPublicNetworkId { get; set; }
 }

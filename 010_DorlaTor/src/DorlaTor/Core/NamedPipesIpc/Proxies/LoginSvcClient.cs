@@ -22,6 +22,9 @@ namespace DorlaTor.Core.NamedPipesIpc.Proxies
             return callInvoker.ExecuteCallAsync<LoginCallResult>(typeof(ILoginSvc), nameof(AutoLogin), args);
         }
 
+        /// <summary>Signs in with the id token the browser sign-in returned.</summary>
+        public Task<LoginCallResult> Login(LoginArgs args) => ImplicitLogin(args);
+
         public Task<LoginCallResult> ImplicitLogin(LoginArgs args)
         {
             return callInvoker.ExecuteCallAsync<LoginCallResult>(typeof(ILoginSvc), nameof(ImplicitLogin), args);
@@ -30,6 +33,11 @@ namespace DorlaTor.Core.NamedPipesIpc.Proxies
         public Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args)
         {
             return callInvoker.ExecuteCallAsync<LoginCallResult>(typeof(ILoginSvc), nameof(LoginWithImplicitToken), args);
+        }
+
+        public Task<LoginCallResult> LoginWithSSO(LoginArgs args)
+        {
+            return callInvoker.ExecuteCallAsync<LoginCallResult>(typeof(ILoginSvc), nameof(LoginWithSSO), args);
         }
 
         public Task<LoginState> GetLoginStatus()
