@@ -8,4 +8,19 @@ public class LogoutNotification
     public string Title { get; set; }
 
     public string Message { get; set; }
+
+    /// <summary>
+    /// Why the session ends, as the terminal event named it.
+    /// </summary>
+    public string Cause { get; set; }
+
+    /// <summary>
+    /// Who ended the session.
+    /// </summary>
+    public string Source { get; set; }
+
+    /// <summary>
+    /// The logout comes from Windows tearing down the user session.
+    /// </summary>
+    public bool IsWindowsMSTeardown { get; set; }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 
 namespace DorlaTor.Core.Ipc.Service;
@@ -52,4 +53,9 @@ public interface IServiceConfigSvc
     Task CollectPowerSettings(string destinationDirectory);
 
     Task CollectServicesAndDrivers(string destinationDirectory);
+
+    /// <summary>
+    /// Raised inside the service when extensive logs collection is switched on or off.
+    /// </summary>
+    event EventHandler<bool> OnExtensiveLogsCollectionChanged;
 }

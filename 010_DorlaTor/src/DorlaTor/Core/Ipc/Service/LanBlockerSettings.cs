@@ -5,5 +5,5 @@ namespace DorlaTor.Core.Ipc.Service;
 /// </summary>
 public class LanBlockerSettings
 {
-
+    public bool? IsLanBlockerEnabled { get; set; }
 }

@@ -25,4 +25,16 @@ public class LoginState
     public string WF_State { get; set; }
 
     public string MP_State { get; set; }
+
+    /// <summary>
+    /// The Windows SID of the signed-in user.
+    /// </summary>
+    public string Sid { get; set; }
+
+    /// <summary>
+    /// The environment the sign-in was made in.
+    /// </summary>
+    public string Environment { get; set; }
+
+    public string SessionToken { get; set; }
 }

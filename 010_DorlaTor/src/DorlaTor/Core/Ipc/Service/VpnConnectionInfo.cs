@@ -19,4 +19,8 @@ public record VpnConnectionInfo(string NetworkId, VPNConnectionState ConnectionS
     public bool IsPublicNetwork { get; init; }
 
     public bool IsRetriesToPublicNetworkExhausted { get; init; }
+
+    public bool IsUserTriggered { get; init; }
+
+    public bool InitiatedFromTrustedNetwork { get; init; }
 }

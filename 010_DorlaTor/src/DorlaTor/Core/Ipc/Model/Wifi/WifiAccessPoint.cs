@@ -5,5 +5,13 @@ namespace DorlaTor.Core.Ipc.Model.Wifi;
 /// </summary>
 public class WifiAccessPoint
 {
+    public string SSID { get; set; }
 
+    public bool IsConnected { get; set; }
+
+    public bool IsSecure { get; set; }
+
+    public bool HasProfile { get; set; }
+
+    public Dot11AuthAlgorithm AuthAlgorithm { get; set; }
 }
