@@ -1,3 +1,5 @@
+using DorlaTor.Core.SupportTools;
+
 namespace DorlaTor.Core.Ipc.Service;
 
 /// <summary>
@@ -5,5 +7,7 @@ namespace DorlaTor.Core.Ipc.Service;
 /// </summary>
 public class CollectLogsArgs
 {
+    public CollectLogsRequest LogsRequest { get; set; }
 
+    public LogsCollectionMode LogsMode { get; set; }
 }
