@@ -348,7 +348,15 @@ namespace DorlaTor.Core.Sdp
                 await client.ConnectAsync(address, port, cancellationToken).ConfigureAwait(false);
                 ApplyKeepAlive(client.Client);
                 var tls = new SslStream(client.GetStream(), false);
-                await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, cancellationToken).ConfigureAwait(false);
+                }
+                catch (System.Security.Authentication.AuthenticationException e)
+                {
+                    client.Dispose();
+                    throw new SdpChannelServerCertificateException($"The SDP server {host} was not accepted: {e.Message}", e);
+                }
 
                 session = new SdpTlsSession(hostAddress, client, tls);
                 lock (_sessionLock)

@@ -3,7 +3,7 @@ namespace DorlaTor.Core.Ipc.Model;
 /// <summary>
 /// Sent with a sign-out; when set, the client shows it to the user.
 /// </summary>
-public class LogoutNotification
+public class LogoutNotification : ILoginError
 {
     public string Title { get; set; }
 
