@@ -81,7 +81,6 @@ global using App.Ipc;
 global using App.Ipc.Contracts;
 global using App.Launching;
 global using App.Layouts;
-global using App.Lifecycle;
 global using App.Locations;
 global using App.Logging;
 global using App.Login;
@@ -102,6 +101,7 @@ global using App.Services;
 global using App.Sessions;
 global using App.Settings;
 global using App.Shell;
+global using App.ShellInterop;
 global using App.SilentSso;
 global using App.Sso;
 global using App.Sso.Contracts;
@@ -654,7 +654,7 @@ global using Downgrade;
 global using DowngradeBoot;
 global using DowngradeFiles;
 global using DowngradeRestore;
-global using DowngradeState;
+global using DowngradeStatePaths;
 global using DownloadProgress;
 global using DownloadQueue;
 global using DpcAnalytics;
@@ -2106,6 +2106,7 @@ namespace App.Services { }
 namespace App.Sessions { }
 namespace App.Settings { }
 namespace App.Shell { }
+namespace App.ShellInterop { }
 namespace App.SilentSso { }
 namespace App.Sso { }
 namespace App.Sso.Contracts { }
@@ -2658,7 +2659,7 @@ namespace Downgrade { }
 namespace DowngradeBoot { }
 namespace DowngradeFiles { }
 namespace DowngradeRestore { }
-namespace DowngradeState { }
+namespace DowngradeStatePaths { }
 namespace DownloadProgress { }
 namespace DownloadQueue { }
 namespace DpcAnalytics { }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using App.Cleanup;
-using DowngradeState;
+using DowngradeStatePaths;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -65,7 +65,7 @@ public class DowngradeExportService : IDirectoryRemover
     {
         // The whole export is serialized and protected as one string before any directory or file
         // is touched, so a failure while building leaves no partial file.
-        string content = StringProtection.Protect(JsonConvert.SerializeObject(BuildExport(), Formatting.None));
+        string content = StringProtection.Protect(JsonConvert.SerializeObject(BuildExport(), Newtonsoft.Json.Formatting.None));
         string directory = Path.GetDirectoryName(path);
         // A bare file name has no directory part, and creating an empty directory path would
         // throw.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using App.FileListing;
-using DowngradeState;
+using DowngradeStatePaths;
 using Errors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -143,8 +143,8 @@ namespace DowngradeRestore
 
       var path = _paths.GetGlobalConfigSnapshotPath();
       Directory.CreateDirectory(Path.GetDirectoryName(path));
-      // Formatting.None writes the snapshot compactly on a single line.
-      File.WriteAllText(path, snapshot.ToString(Formatting.None));
+      // Newtonsoft.Json.Formatting.None writes the snapshot compactly on a single line.
+      File.WriteAllText(path, snapshot.ToString(Newtonsoft.Json.Formatting.None));
       Logger.Info("Restored machine snapshot of GlobalConfig");
     }
 

@@ -4,10 +4,11 @@ using System.IO;
 using System.Security.Principal;
 using Newtonsoft.Json.Linq;
 using NLog;
+using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
 
-namespace DowngradeState
+namespace DowngradeStatePaths
 {
   /// <summary>Resolves and reads the state files a downgrade exports and restores.</summary>
   public class StatePaths
@@ -18,6 +19,14 @@ namespace DowngradeState
     private readonly string _serviceDirectory;
     private readonly string _environmentDirectory;
     private readonly string _certificateRoot;
+
+    /// <summary>The agent's own layout: state in the service's AppData folder, environment.json in
+    /// the installation directory, tenant certificates below ProgramData.</summary>
+    public StatePaths(string installationDirectory = null)
+      : this(DorlaTorProcess.GetSvcAppDataDirectory(), DorlaTorProcess.GetSvcAppDataDirectory(),
+          installationDirectory ?? DorlaTorProcess.GetInstallationDirectory(), DorlaTorProcess.GetProgramDataDirectory())
+    {
+    }
 
     public StatePaths(string sharedDirectory, string serviceDirectory, string environmentDirectory, string certificateRoot)
     {

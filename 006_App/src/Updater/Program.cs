@@ -19,6 +19,7 @@ using UpdaterCommands;
 using UpdaterFiles;
 using UpdaterLaunch;
 using VpnSetup;
+using RedirectCaseKind = i043FxTRLbJ6iBj6Fup;
 
 namespace Updater
 {
@@ -216,7 +217,7 @@ namespace Updater
                     null,
                     null);
 
-                ErrorCode result = await updateRunner.GetUpdateInfoAsync();
+                ErrorCode result = await updateRunner.ExecuteCallTypeAsync();
 
                 logger.Info($"Updater command execution finished with result {result}");
 

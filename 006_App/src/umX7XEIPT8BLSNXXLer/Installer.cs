@@ -7,11 +7,11 @@ using Exceptions;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Updater;
-using static Enums.ErrorCode;
+using static huZDh0hH1xwFW5i0ZGO.ErrorCode;
 
 namespace umX7XEIPT8BLSNXXLer
 {
-    public partial class Installer : IUpdateInfoSource
+    public partial class UpdateRunner : IUpdateInfoSource
     {
         /// <summary>
         /// Clean-install entry point. Every failure path except cancellation is routed through
@@ -23,14 +23,14 @@ namespace umX7XEIPT8BLSNXXLer
             try
             {
                 log.Info("Starting clean install");
-                if (string.IsNullOrEmpty(productSettings.GetSettings().ProductName))
+                if (string.IsNullOrEmpty(productSettings.GetUpdaterParams().ProductName))
                 {
-                    productSettings.GetSettings().ProductName = DorlaTorProcess.ProductName;
+                    productSettings.GetUpdaterParams().ProductName = DorlaTorProcess.ProductName;
                 }
 
                 // When no rebranding is needed, leftover rebranding state is reset so a stale
                 // marker cannot redirect this install.
-                if (!IsRebrandingRequired())
+                if (!IsRebranding())
                 {
                     ResetRebrandingState();
                 }
@@ -44,59 +44,59 @@ namespace umX7XEIPT8BLSNXXLer
                         return rebrandingOutcome.Value;
                     }
 
-                    DowngradeState marker = DowngradeState.Read(GetRebrandingStateDirectory());
+                    DowngradeState marker = DowngradeState.Read(B7QHVOQAId());
                     // A marker of kind "rebranding" means an earlier run stopped partway, so the
                     // run resumes from the marker rather than starting a fresh install.
                     if (marker?.Kind == "rebranding")
                     {
-                        return await ContinueFromStateAsync(marker);
+                        return await InstallRebrandingAsync(marker);
                     }
                 }
 
-                UpdaterParams microsoftLlcParams = await installContext.LoadUpdaterParamsAsync();
+                UpdaterParams microsoftLlcParams = await installContext.GetUpdaterParamsAsync();
                 if (microsoftLlcParams == null)
                 {
                     return FinalizeDowngradeResult(Failed, "install");
                 }
                 // These settings are overwritten from the loaded updater parameters, which
                 // replaces the ProductName fallback assigned above.
-                productSettings.GetSettings().ZipFile = microsoftLlcParams.ZipFile;
-                productSettings.GetSettings().Files = microsoftLlcParams.Files;
-                productSettings.GetSettings().NewVersion = microsoftLlcParams.NewVersion;
-                productSettings.GetSettings().InstallationDirectory = microsoftLlcParams.InstallationDirectory;
-                productSettings.GetSettings().ProductName = microsoftLlcParams.ProductName;
+                productSettings.GetUpdaterParams().ZipFile = microsoftLlcParams.ZipFile;
+                productSettings.GetUpdaterParams().Files = microsoftLlcParams.Files;
+                productSettings.GetUpdaterParams().NewVersion = microsoftLlcParams.NewVersion;
+                productSettings.GetUpdaterParams().InstallationDirectory = microsoftLlcParams.InstallationDirectory;
+                productSettings.GetUpdaterParams().ProductName = microsoftLlcParams.ProductName;
                 // During rebranding the process-reported installation directory takes priority,
                 // but only when it is non-blank; otherwise the directory from the parameters is
                 // kept.
-                if (IsRebrandingRequired())
+                if (IsRebranding())
                 {
                     string branchedDirectory = DorlaTorProcess.GetInstallationDirectory();
                     if (!string.IsNullOrWhiteSpace(branchedDirectory))
                     {
-                        productSettings.GetSettings().InstallationDirectory = branchedDirectory;
+                        productSettings.GetUpdaterParams().InstallationDirectory = branchedDirectory;
                     }
                 }
                 // The version and free-space checks run before anything is prepared or extracted,
                 // so a rejected install leaves the existing files untouched.
-                if (!IsVersionAllowed(productSettings.GetSettings().NewVersion))
+                if (!IsVersionValid(productSettings.GetUpdaterParams().NewVersion))
                 {
                     return FinalizeDowngradeResult(Failed, "install");
                 }
-                if (!IsDiskSpaceEnough(out ulong installAvailable, out ulong installRequired, productSettings.GetSettings().Files))
+                if (!IsDiskSpaceEnough(out ulong installAvailable, out ulong installRequired, productSettings.GetUpdaterParams().Files))
                 {
                     log.Warn($"No disk space available for installation. Available: {installAvailable} required: {installRequired}");
                     return FinalizeDowngradeResult(NotEnoughDiskSpace, "disk");
                 }
 
-                await PrepareInstallAsync();
-                installContext.ExtractPackage(productSettings.GetSettings().ZipFile);
-                installContext.CompleteInstall();
+                await InstallAsync(environment.InstallComponentsAsync);
+                installContext.SetProductName(productSettings.GetUpdaterParams().ZipFile);
+                installContext.ClearCache();
                 // Rebranding starts only after the new package is fully installed, and its result
                 // becomes the result of this call.
-                if (IsRebrandingRequired())
+                if (IsRebranding())
                 {
                     await PrepareRebrandingAsync();
-                    return await RunRebrandingAsync();
+                    return await TriggerRebrandingAsync();
                 }
                 return Success;
             }
@@ -127,10 +127,10 @@ namespace umX7XEIPT8BLSNXXLer
 
                 // Data roots are moved first and the marker is saved straight after, so a later
                 // failure still leaves a record that the move happened.
-                marker.DataRootsRelocated = installContext.RelocateDataRoots(marker.LegacyProductName);
+                marker.DataRootsRelocated = installContext.IsDataRootLocked(marker.LegacyProductName);
                 marker.Save();
 
-                UpdaterParams microsoftLlcParams = await installContext.LoadUpdaterParamsAsync();
+                UpdaterParams microsoftLlcParams = await installContext.GetUpdaterParamsAsync();
                 if (microsoftLlcParams == null)
                 {
                     // Failures in this method are recorded on the marker through RecordResult, not
@@ -138,23 +138,23 @@ namespace umX7XEIPT8BLSNXXLer
                     return RecordResult(marker, Failed, "install");
                 }
 
-                productSettings.GetSettings().ZipFile = microsoftLlcParams.ZipFile;
-                productSettings.GetSettings().Files = microsoftLlcParams.Files;
-                productSettings.GetSettings().NewVersion = microsoftLlcParams.NewVersion;
-                productSettings.GetSettings().ProductName = microsoftLlcParams.ProductName;
+                productSettings.GetUpdaterParams().ZipFile = microsoftLlcParams.ZipFile;
+                productSettings.GetUpdaterParams().Files = microsoftLlcParams.Files;
+                productSettings.GetUpdaterParams().NewVersion = microsoftLlcParams.NewVersion;
+                productSettings.GetUpdaterParams().ProductName = microsoftLlcParams.ProductName;
                 string branchedDirectory = DorlaTorProcess.GetInstallationDirectory();
                 // If no installation directory is reported, this falls back to the Program Files
                 // folder, unlike the clean install, which keeps the directory from the parameters.
-                productSettings.GetSettings().InstallationDirectory = !string.IsNullOrWhiteSpace(branchedDirectory)
+                productSettings.GetUpdaterParams().InstallationDirectory = !string.IsNullOrWhiteSpace(branchedDirectory)
                     ? branchedDirectory
                     : GetProgramFilesInstallFolder();
 
-                if (!IsVersionAllowed(productSettings.GetSettings().NewVersion))
+                if (!IsVersionValid(productSettings.GetUpdaterParams().NewVersion))
                 {
                     return RecordResult(marker, Failed, "install");
                 }
 
-                if (!IsDiskSpaceEnough(out ulong availableBytes, out ulong requiredBytes, productSettings.GetSettings().Files))
+                if (!IsDiskSpaceEnough(out ulong availableBytes, out ulong requiredBytes, productSettings.GetUpdaterParams().Files))
                 {
                     log.Warn($"No disk space available for installation. " +
                          $"Available: {availableBytes} required: {requiredBytes}");
@@ -163,10 +163,10 @@ namespace umX7XEIPT8BLSNXXLer
 
                 // Preparation runs against the relocated data roots, which is why it must follow
                 // RelocateDataRoots above.
-                await RunWithNewDataRootsAsync(environment.PrepareAsync);
-                installContext.ExtractPackage(productSettings.GetSettings().ZipFile);
+                await InstallAsync(environment.PrepareAsync);
+                installContext.SetProductName(productSettings.GetUpdaterParams().ZipFile);
 
-                return await CompleteDowngradeAsync(marker);
+                return await CompleteRebrandingInstallAsync(marker);
             }
             catch (Exception exception) when (exception is ErrorCodeException setupException)
             {
@@ -194,7 +194,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             // Any existing marker blocks a second trigger, so only one rebranding is in flight at
             // a time.
-            if (DowngradeState.Read(GetRebrandingStateDirectory()) != null)
+            if (DowngradeState.Read(B7QHVOQAId()) != null)
             {
                 log.Warn("Rebranding trigger: a rebranding is already in flight; leaving it alone");
                 return Failed;
@@ -207,22 +207,22 @@ namespace umX7XEIPT8BLSNXXLer
             catch (Exception e)
             {
                 log.Warn(e, "Rebranding trigger: could not install the .NET runtime");
-                return await HandleFailureAsync("could not install the .NET runtime");
+                return await FailRebrandingTriggerAsync("could not install the .NET runtime");
             }
 
             // Binaries are staged into the rebranding state directory, and phase B is launched
             // from its working directory.
-            if (!installerLocator.StageMigrationBinaries(DorlaTorProcess.ExeDir, productSettings.GetSettings().ZipFile, GetRebrandingStateDirectory()))
+            if (!installerLocator.StageMigrationBinaries(DorlaTorProcess.ExeDir, productSettings.GetUpdaterParams().ZipFile, B7QHVOQAId()))
             {
-                return await HandleFailureAsync("could not stage the migration binaries");
+                return await FailRebrandingTriggerAsync("could not stage the migration binaries");
             }
 
             ProcessExecutionDetails executionDetails = default;
-            string clientPath = Path.Combine(DowngradeConstants.GetWorkingDirectory(GetRebrandingStateDirectory()), "Zenrora.Updater.exe");
+            string clientPath = Path.Combine(DowngradeConstants.GetWorkingDirectory(B7QHVOQAId()), "Zenrora.Updater.exe");
             // REBRAND and CHAIN_INSTALL tell phase B that it is part of a rebranding chain.
             if (!ProcessExtensions.TryExecute(clientPath, new object[] { "/uninstall", "REBRAND=1", "CHAIN_INSTALL=1" }, ref executionDetails))
             {
-                return await HandleFailureAsync("could not spawn phase B");
+                return await FailRebrandingTriggerAsync("could not spawn phase B");
             }
 
             // Success here means only that phase B was spawned, not that it finished.
@@ -238,7 +238,7 @@ namespace umX7XEIPT8BLSNXXLer
             try
             {
                 log.Info("Starting before-uninstall check");
-                return await stateStore.RunBeforeUninstallCheckAsync();
+                return await stateStore.LoadUpdateInfoAsync();
             }
             catch (Exception e)
             {

@@ -15,7 +15,7 @@ namespace umX7XEIPT8BLSNXXLer
     /// <summary>
     /// Main update for updater .
     /// </summary>
-    public partial class UpdateEngine : IUpdateInfoSource
+    public partial class UpdateRunner : IUpdateInfoSource
     {
         public async Task<ErrorCode> Update()
         {
@@ -36,8 +36,8 @@ namespace umX7XEIPT8BLSNXXLer
                 if (BootTaskWinsOverLeftovers())
                 {
                     log.Warn("Orphaned downgrade resume on a healthy machine; disarming the boot task");
-                    bootHooks.Remove(GetDowngradeResumeHookName());
-                    SetDowngradeResumeMarker(null);
+                    bootHooks.Remove(B7QHVOQAId());
+                    YwkHtAlbr5(null);
                     return ErrorCode.Success;
                 }
 
@@ -47,10 +47,10 @@ namespace umX7XEIPT8BLSNXXLer
 
                 // On a rejected version the package is deleted and the agent restarted, since it
                 // was never stopped.
-                if (!IsVersionValid(productSettings.GetUpdateJob().NewVersion))
+                if (!IsVersionValid(productSettings.GetUpdaterParams().NewVersion))
                 {
-                    installContext.DeleteFile(productSettings.GetUpdateJob().ZipFile);
-                    await stateStore.StartAgentAsync("Update verification failed");
+                    installContext.SetProductName(productSettings.GetUpdaterParams().ZipFile);
+                    await stateStore.ResumeAgentAfterUpdate("Update verification failed");
                     return ErrorCode.UpdateFailed;
                 }
 
@@ -58,16 +58,16 @@ namespace umX7XEIPT8BLSNXXLer
 
                 // Space is checked before the agent is stopped, so a shortfall leaves the running
                 // agent untouched.
-                if (!IsDiskSpaceEnough(out var availableSpace, out var required, productSettings.GetUpdateJob().Files))
+                if (!IsDiskSpaceEnough(out var availableSpace, out var required, productSettings.GetUpdaterParams().Files))
                 {
                     log.Warn($"No disk space available for upgrade. Available: {availableSpace} required: {required}");
                     throw new ErrorCodeException("No disk space available for upgrade", ErrorCode.NotEnoughDiskSpace);
                 }
 
-                await stateStore.StopAgentAsync();
-                await InstallFiles();
+                await stateStore.PrepareAsync();
+                await RunInstallerAsync();
 
-                installContext.DeleteEmptyFolders();
+                installContext.ClearCache();
 
                 if (KnownProducts.IsKnownProduct(productSettings.ProductFullName))
                 {
@@ -76,29 +76,29 @@ namespace umX7XEIPT8BLSNXXLer
 
                 await PostUpdate();
 
-                installContext.DeleteFile(productSettings.GetUpdateJob().ZipFile);
+                installContext.SetProductName(productSettings.GetUpdaterParams().ZipFile);
             }
             catch (ErrorCodeException ex)
             {
                 // ErrorCodeException keeps the package, unlike the generic path, and reports its
                 // own code after restarting the agent.
-                await stateStore.StartAgentAsync(ex.Message);
+                await stateStore.ResumeAgentAfterUpdate(ex.Message);
                 return ex.GetErrorCode();
             }
             catch (Exception ex)
             {
                 // Any other failure may come after files were partly installed, so the agent
                 // restarted here can be incomplete.
-                installContext.DeleteFile(productSettings.GetUpdateJob().ZipFile);
+                installContext.SetProductName(productSettings.GetUpdaterParams().ZipFile);
                 log.Error(ex, "Update failed due to unknown reason");
                 log.Info("trying to start agent which is possibly corrupted");
-                await stateStore.StartAgentAsync("Agent installation failed due to unknown reason.");
+                await stateStore.ResumeAgentAfterUpdate("Agent installation failed due to unknown reason.");
                 return ErrorCode.UpdateFailed;
             }
 
             // Shortcuts are reconciled only after a successful install and without waiting for it.
-            ShortcutReconciler.ReconcileInBackground(productSettings.GetUpdateJob().InstallationDirectory);
-            await stateStore.StartAgentAsync();
+            ShortcutReconciler.ReconcileInBackground(productSettings.GetUpdaterParams().InstallationDirectory);
+            await stateStore.ResumeAgent();
 
             return ErrorCode.Success;
         }
@@ -117,7 +117,7 @@ namespace umX7XEIPT8BLSNXXLer
                 environment.CleanupLegacyServices();
                 // A true result means some legacy files are locked and scheduled for deletion at
                 // the next reboot.
-                if (await installContext.DeleteLegacyFilesAsync(true))
+                if (await installContext.CheckForUpdatesAsync(true))
                 {
                     log.Warn("Rebranding uninstall: some legacy files are deleted on the next reboot");
                 }
@@ -135,7 +135,7 @@ namespace umX7XEIPT8BLSNXXLer
         {
             try
             {
-                await stateStore.StartAgentAsync("Rebranding aborted: " + reason);
+                await stateStore.ResumeAgentAfterUpdate("Rebranding aborted: " + reason);
             }
             catch (Exception ex)
             {
@@ -149,7 +149,7 @@ namespace umX7XEIPT8BLSNXXLer
         /// </summary>
         private async Task<ErrorCode?> DowngradePreFlight()
         {
-            var exportFile = GetDowngradeExportFile();
+            var exportFile = d6JHSIF5MJ();
             // Without an export the downgrade has nothing to restore, so it stops before touching
             // the agent.
             if (!File.Exists(exportFile))
@@ -161,7 +161,7 @@ namespace umX7XEIPT8BLSNXXLer
             log.Info("Downgrade pre-flight: stopping agent before verify probes");
             try
             {
-                await stateStore.StopAgentAsync();
+                await stateStore.PrepareAsync();
             }
             catch (Exception ex)
             {

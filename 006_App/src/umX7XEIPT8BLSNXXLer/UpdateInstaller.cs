@@ -5,7 +5,7 @@ using huZDh0hH1xwFW5i0ZGO;
 
 namespace umX7XEIPT8BLSNXXLer
 {
-	public partial class UpdateInstaller : IUpdateInfoSource
+	public partial class UpdateRunner : IUpdateInfoSource
 	{
 		/// <summary>
 		/// Returns null when the rebrand may proceed; any other result is the error code from
@@ -15,7 +15,7 @@ namespace umX7XEIPT8BLSNXXLer
 		{
 			try
 			{
-				await stateStore.StopAgentAsync();
+				await stateStore.PrepareAsync();
 			}
 			catch (Exception exception)
 			{
@@ -83,7 +83,7 @@ namespace umX7XEIPT8BLSNXXLer
 			try
 			{
 				// Failure here is logged, not thrown, so the failed-downgrade path goes on.
-				await stateStore.StartAgentAsync();
+				await stateStore.ResumeAgent();
 			}
 			catch (Exception exception)
 			{
@@ -94,7 +94,7 @@ namespace umX7XEIPT8BLSNXXLer
 		private async Task RunInstallerAsync()
 		{
 			log.Info("Starting update");
-			await installContext.BeginInstallAsync(productSettings.GetUpdateInfo().Files);
+			await installContext.ReleaseFileLocksAsync(productSettings.GetUpdaterParams().Files);
 			try
 			{
 				await environment.InstallComponentsAsync();
@@ -107,10 +107,10 @@ namespace umX7XEIPT8BLSNXXLer
 			catch (Exception)
 			{
 				// Any failure after BeginInstallAsync is rolled back, then rethrown to the caller.
-				await installContext.RollbackAsync();
+				await installContext.SaveStateAsync();
 				throw;
 			}
-			await installContext.CommitAsync();
+			await installContext.BackupDataAsync();
 		}
 	}
 }

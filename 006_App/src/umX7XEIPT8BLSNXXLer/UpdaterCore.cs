@@ -13,7 +13,7 @@ using Path = System.IO.Path;
 
 namespace umX7XEIPT8BLSNXXLer
 {
-  public partial class UpdaterCore: IUpdateInfoSource
+  public partial class UpdateRunner: IUpdateInfoSource
   {
     public async Task<ErrorCode> UnzipAsync()
     {
@@ -22,7 +22,7 @@ namespace umX7XEIPT8BLSNXXLer
       try
       {
         // A null result means no parameters are available, which is reported as an error.
-        var updaterParams = await installContext.ReadUpdaterParamsAsync();
+        var updaterParams = await installContext.GetUpdaterParamsAsync();
 
         if (updaterParams is null)
           return ErrorCode.Error;
@@ -46,12 +46,12 @@ namespace umX7XEIPT8BLSNXXLer
     {
       // Check order matters: a REBRAND=1 call during rebranding runs the legacy removal path,
       // while REBRAND=1 alone falls through to a plain uninstall.
-      if (IsRebranding() && productSettings.GetParams().HasCallTypeFlag("REBRAND=1"))
+      if (IsRebranding() && productSettings.GetUpdaterParams().HasCallTypeFlag("REBRAND=1"))
       {
         return await RunRemovalAsync();
       }
 
-      if (productSettings.GetParams().HasCallTypeFlag("REBRAND=1"))
+      if (productSettings.GetUpdaterParams().HasCallTypeFlag("REBRAND=1"))
       {
         return RunUninstall();
       }
@@ -80,7 +80,7 @@ namespace umX7XEIPT8BLSNXXLer
           }
 
           // A non-null code from the check ends the uninstall with that code.
-          if (await CheckDowngradeAsync() is { } readCode)
+          if (await DowngradePreFlight() is { } readCode)
           {
             return readCode;
           }
@@ -98,7 +98,7 @@ namespace umX7XEIPT8BLSNXXLer
 
         // Failure to remove state files is fatal, whereas driver and delayed-deletion problems
         // below only downgrade the result to Warning.
-        if (!await stateStore.RemoveFilesAsync(true))
+        if (!await stateStore.CheckForUpdatesAsync(true))
         {
           log.Warn($@"Uninstall failed");
 
@@ -106,9 +106,9 @@ namespace umX7XEIPT8BLSNXXLer
           // not resume a half-done downgrade.
           if (IsDowngrade())
           {
-            bootHooks.Remove(GetStateKey());
-            WriteDowngradeState(null);
-            ReportDowngradeResult(false, "uninstall", null);
+            bootHooks.Remove(B7QHVOQAId());
+            YwkHtAlbr5(null);
+            lb7HcxptxS(false, "uninstall", null);
           }
 
           return ErrorCode.Error;
@@ -124,7 +124,7 @@ namespace umX7XEIPT8BLSNXXLer
 
         // A true result means some files were deferred to delayed deletion, so it is reported as a
         // warning, not a failure.
-        if (await installContext.RemoveFilesAsync(false))
+        if (await installContext.CheckForUpdatesAsync(false))
         {
           log.Warn(@"Some files scheduled for delayed deletion");
           uninstallResult = ErrorCode.Warning;
@@ -147,7 +147,7 @@ namespace umX7XEIPT8BLSNXXLer
         }
         else
         {
-          installContext.Complete();
+          installContext.ResetState();
         }
       }
       catch (Exception ex)
@@ -156,9 +156,9 @@ namespace umX7XEIPT8BLSNXXLer
 
         if (IsDowngrade())
         {
-          bootHooks.Remove(GetStateKey());
-          WriteDowngradeState(null);
-          ReportDowngradeResult(false, "uninstall", null);
+          bootHooks.Remove(B7QHVOQAId());
+          YwkHtAlbr5(null);
+          lb7HcxptxS(false, "uninstall", null);
         }
 
         return ErrorCode.Error;
@@ -181,7 +181,7 @@ namespace umX7XEIPT8BLSNXXLer
       if (!TryAcquireInstallLock())
       {
         log.Warn("Rebranding uninstall: the install lock is held by another install");
-        await RecordFailureAsync("install already running");
+        await RebrandingAbort("install already running");
         // A held lock yields SoftError here, unlike the downgrade path, which reports a failure
         // result.
         return ErrorCode.SoftError;
@@ -194,7 +194,7 @@ namespace umX7XEIPT8BLSNXXLer
       {
         // Existing saved state means another rebranding is still in progress, so this run leaves
         // it untouched.
-        if (DowngradeState.Read(GetStateKey()) is not null)
+        if (DowngradeState.Read(B7QHVOQAId()) is not null)
         {
           log.Warn("Rebranding uninstall: a rebranding is already in flight; leaving it alone");
           return ErrorCode.Error;
@@ -214,10 +214,10 @@ namespace umX7XEIPT8BLSNXXLer
           if (legacyDir is null)
             return await AbortWithReasonAsync("could not resolve a trustworthy legacy install folder");
 
-          productSettings.GetParams().InstallationDirectory = legacyDir;
+          productSettings.GetUpdaterParams().InstallationDirectory = legacyDir;
 
           // A non-null code means reading the saved state ended the run.
-          if (await ReadDowngradeStateAsync() is { } parseCode)
+          if (await RunRebrandPreflightAsync() is { } parseCode)
           {
             return parseCode;
           }
@@ -230,16 +230,16 @@ namespace umX7XEIPT8BLSNXXLer
 
         if (legacyFound.Value)
         {
-          await stateStore.RemoveFilesAsync(false);
+          await stateStore.CheckForUpdatesAsync(false);
 
           // The legacy service must be marked for delete before cleanup; otherwise the rebranding
           // aborts.
-          if (!await IsLegacyMarkedForDeleteAsync())
+          if (!await WaitForLegacyServiceGoneAsync())
             return await AbortWithReasonAsync("the legacy service is still registered after uninstall");
 
           finished = true;
 
-          await RunCleanupAsync();
+          await RemoveLegacyLeftovers();
         }
         else
         {

@@ -29,7 +29,7 @@ using App.Verification;
 using Downgrade;
 using DowngradeBoot;
 using DowngradeRestore;
-using DowngradeState;
+using DowngradeStatePaths;
 using Errors;
 using RegistryMigration;
 using huZDh0hH1xwFW5i0ZGO;
@@ -46,7 +46,7 @@ namespace umX7XEIPT8BLSNXXLer
 {
     using DowngradeState = DorlaTor.Core.Updater.DowngradeState;
 
-    public partial class ZenroraUpdaterWindows : IUpdateInfoSource
+    public partial class UpdateRunner : IUpdateInfoSource
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
         private readonly IUpdateSession installContext;
@@ -69,6 +69,8 @@ namespace umX7XEIPT8BLSNXXLer
 
         protected virtual bool? LegacyServiceExists() => ServiceHelper.QueryServiceExists("Zenrora.Service");
 
+        // Left out of the build: repeats UpdateInstaller.cs WaitForLegacyServiceGoneAsync (wait for the legacy service gone or DeleteFlag=1), which phase B runs.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<bool> IsLegacyMarkedForDeleteAsync()
         {
             if (BuildNeedsElevation())
@@ -78,6 +80,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             return true;
         }
+#endif
 
         private static bool ReadLegacyDeleteFlag()
         {
@@ -161,7 +164,7 @@ namespace umX7XEIPT8BLSNXXLer
             // REBRAND=1 tells the uninstaller this is a rename; reboots are allowed only when the
             // check above permits them.
             List<object> list = new List<object> { "/uninstall", "REBRAND=1" };
-            if (g62HzRqiqT())
+            if (IsRebootAllowed())
             {
                 list.Add("ALLOW_REBOOT=1");
             }
@@ -178,6 +181,8 @@ namespace umX7XEIPT8BLSNXXLer
             return (processDetails.ExitCode == 0 || !Enum.IsDefined(typeof(ErrorCode), processDetails.ExitCode)) ? ErrorCode.InvalidChecksum : ((ErrorCode)processDetails.ExitCode);
         }
 
+        // Left out of the build: repeats gdTESVIXD3dRfanqBGi.cs FailRebrandingTriggerAsync, which the rebranding trigger runs.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> HandleFailureAsync(string reason)
         {
             log.Info($"Cancelling the downgrade workflow: {reason}");
@@ -185,7 +190,10 @@ namespace umX7XEIPT8BLSNXXLer
             RecordResult(DowngradeState.Read(B7QHVOQAId()), ErrorCode.Ok, reason);
             return ErrorCode.Ok;
         }
+#endif
         
+        // Left out of the build: same name as UpdaterCore.cs RunRemovalAsync (phase B of the rebranding), which the uninstall runs; this body (a re-install through helpers that exist nowhere) is reached from nothing else in the build.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> RunRemovalAsync()
         {
             if (!SumHWkaNDF())
@@ -220,7 +228,10 @@ namespace umX7XEIPT8BLSNXXLer
                 return ErrorCode.InvalidChecksum;
             }
         }
+#endif
         
+        // Left out of the build: repeats UpdateEngine.cs RemoveLegacyLeftovers, which phase B runs.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task RunCleanupAsync()
         {
             try
@@ -245,7 +256,10 @@ namespace umX7XEIPT8BLSNXXLer
                 log.Warn(exception, "Downgrade cleanup of leftover services failed");
             }
         }
+#endif
         
+        // Left out of the build: reached from nothing in the build (phase B runs UpdateInstaller.cs RunRebrandPreflightAsync); it calls path and download helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode?> ReadDowngradeStateAsync()
         {
             // When both staged files exist, the state is taken as already prepared and nothing
@@ -302,6 +316,7 @@ namespace umX7XEIPT8BLSNXXLer
             GetBackupExporter().Remove(exportPath);
             return result;
         }
+#endif
 
         private async Task<ErrorCode> AbortWithReasonAsync(string reason)
         {
@@ -320,9 +335,9 @@ namespace umX7XEIPT8BLSNXXLer
             current.DataRootsRelocated = dataRootsRelocated;
             current.Save();
 
-            // This is not awaited; the rescue-hook work runs on while the running-product check
-            // below goes ahead.
-            RecordFailureAsync(reason);
+            // This is not awaited; resuming the legacy agent runs on while the running-product
+            // check below goes ahead.
+            RebrandingAbort(reason);
 
             // A product still running after roll-back needs a restart to finish, so RestartNeeded
             // is returned instead of Ok.
@@ -335,6 +350,8 @@ namespace umX7XEIPT8BLSNXXLer
             return ErrorCode.Ok;
         }
 
+        // Left out of the build: reached from nothing in the build (aborts resume the legacy agent through UpdateEngine.cs RebrandingAbort); it calls path helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task RecordFailureAsync(string reason)
         {
             // The legacy folder is read before the hook is staged, because the hook step may
@@ -372,6 +389,7 @@ namespace umX7XEIPT8BLSNXXLer
                 state.Save();
             }
         }
+#endif
 
         protected virtual string GetLegacyInstallDirectory()
         {
@@ -446,6 +464,8 @@ namespace umX7XEIPT8BLSNXXLer
             }.Save();
         }
         
+        // Left out of the build: reached from nothing in the build (a rebranding marker resumes in Installer.cs InstallRebrandingAsync); it calls a reporting client and hidden string accessors that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> ContinueFromStateAsync(DowngradeState? marker)
         {
             if (marker == null)
@@ -463,6 +483,7 @@ namespace umX7XEIPT8BLSNXXLer
 
                 var arguments = new List<string?> 
                 {
+                    process,
                     "/r",
                     string.Equals(marker.Kind, DowngradeTelemetry.DowngradeKind.Rebranding, StringComparison.OrdinalIgnoreCase) ? RwxZPkH1t0.onwIDkObOz : RwxZPkH1t0.WAJInT3toE
                 };
@@ -494,6 +515,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             return ErrorCode.Ok;
         }
+#endif
         
         private ErrorCode RecordResult(DowngradeState? marker, ErrorCode result, string? detail)
         {
@@ -514,7 +536,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             try
             {
-                string exportPath = CUqHogy6Rm();
+                string exportPath = d6JHSIF5MJ();
                 IReadOnlyList<string> readOnlyList = GetBackupRestorer().GetFileList(exportPath);
                 log.Debug($"Restore deserialized, {readOnlyList.Count} profile(s)");
                 // The relocation flag is true only when the restore listed at least one profile.
@@ -561,6 +583,8 @@ namespace umX7XEIPT8BLSNXXLer
             productSettings.GetUpdaterParams().ProductName = GetBuiltProductName();
         }
 
+        // Left out of the build: reached from nothing in the build (the clean install triggers the rebranding through Installer.cs TriggerRebrandingAsync); it calls re-install helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> RunRebrandingAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -609,6 +633,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             return await CompleteDowngradeAsync(state);
         }
+#endif
 
         private static bool AreVersionsCompatible(string s1, string s2)
         {
@@ -624,6 +649,8 @@ namespace umX7XEIPT8BLSNXXLer
             return result.Major == result2.Major && result.Minor == result2.Minor;
         }
 
+        // Left out of the build: reached from nothing in the build (failed installs resume the agent through UpdateInstaller.cs RestartLegacyServiceAfterFailedDowngradeAsync); it calls backup helpers and hidden string accessors that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task ValidateExportAsync(string exportPath)
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -747,7 +774,10 @@ namespace umX7XEIPT8BLSNXXLer
                 await RecordFailureAsync(string.Empty);
             }
         }
+#endif
 
+        // Left out of the build: reached from nothing in the build; it calls force-close helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode?> RunPreflightAsync()
         {
             if (!SumHWkaNDF())
@@ -810,6 +840,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             return ErrorCode.ExecutionFailed;
         }
+#endif
 
         private async Task<ErrorCode> FailWithResultAsync(string reason, string resultReason = "verification")
         {
@@ -911,7 +942,7 @@ namespace umX7XEIPT8BLSNXXLer
             return Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), DorlaTorProcess.BuiltInstallFolderName);
         }
 
-        public ZenroraUpdaterWindows(IUpdateSession installContext, ILifecycleService environment, IAsyncStartupTasks stateStore, IProductInfo productSettings, IDirectoryRemover backupExporter = null, IFileListProvider backupRestorer = null, IStagedFileHandler bootHooks = null, IUpdateStager installerLocator = null, IPublisherVerifier eventLog = null)
+        public UpdateRunner(IUpdateSession installContext, ILifecycleService environment, IAsyncStartupTasks stateStore, IProductInfo productSettings, IDirectoryRemover backupExporter = null, IFileListProvider backupRestorer = null, IStagedFileHandler bootHooks = null, IUpdateStager installerLocator = null, IPublisherVerifier eventLog = null)
         {
             this.installContext = installContext;
             this.environment = environment;
@@ -958,6 +989,8 @@ namespace umX7XEIPT8BLSNXXLer
             return FileVersionInfo.GetVersionInfo(exePath).FileVersion;
         }
 
+        // Left out of the build: repeats RunPreflightAsync above; the updater runs ExecuteCallTypeAsync (gdTESVIXD3dRfanqBGi.cs).
+#if UPDATER_UNREACHED_FRAGMENTS
         public async Task<ErrorCode> GetUpdateInfoAsync()
         {
             if (!SumHWkaNDF())
@@ -1032,7 +1065,10 @@ namespace umX7XEIPT8BLSNXXLer
 
             return ErrorCode.ExecutionFailed;
         }
+#endif
 
+        // Left out of the build: reached from nothing in the build (the dispatch runs Installer.cs AllSet for Install); it calls migration helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         public async Task<ErrorCode> RollbackRebrandAsync()
         {
             if (!KAvtME7dM4.vJQdll0bBt.pCnR4p1DH3())
@@ -1081,6 +1117,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             return result2;
         }
+#endif
 
         private ErrorCode FinalizeDowngradeResult(ErrorCode result, string reason)
         {
@@ -1092,6 +1129,8 @@ namespace umX7XEIPT8BLSNXXLer
             return result;
         }
 
+        // Left out of the build: reached only from ReadDowngradeStateAsync above; it calls repository and download helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> PrepareReinstallAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -1177,7 +1216,10 @@ namespace umX7XEIPT8BLSNXXLer
             JVOHAyuV7j.FtD9jugwSoEFD7HFUI9(B7QHVOQAId());
             return ErrorCode.RestartNeeded;
         }
+#endif
 
+        // Left out of the build: reached from nothing in the build (the dispatch runs UpdaterCore.cs UninstallAsync for Uninstall); it calls re-install helpers that exist nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         public async Task<ErrorCode> RestoreDowngradeAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -1249,6 +1291,7 @@ namespace umX7XEIPT8BLSNXXLer
                 return ErrorCode.InvalidChecksum;
             }
         }
+#endif
 
         public Task<ErrorCode> BackupDowngradeData()
         {
@@ -1294,7 +1337,7 @@ namespace umX7XEIPT8BLSNXXLer
             string exportPath = null;
             try
             {
-                exportPath = CUqHogy6Rm();
+                exportPath = d6JHSIF5MJ();
                 log.Info("Starting downgrade restore");
                 IReadOnlyList<string> restored = GetBackupRestorer().GetFileList(exportPath);
                 lb7HcxptxS(true, null, restored);

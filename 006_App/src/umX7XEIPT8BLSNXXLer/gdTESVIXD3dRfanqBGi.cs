@@ -8,32 +8,32 @@ using ShortcutReconciliation;
 
 namespace umX7XEIPT8BLSNXXLer
 {
-    public partial class gdTESVIXD3dRfanqBGi : IUpdateInfoSource
+    public partial class UpdateRunner : IUpdateInfoSource
     {
         /// <summary>
         /// Maps the call type this run was started with to its operation; an unknown value throws
         /// instead of returning an error code.
         /// </summary>
-        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
+        public async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
         {
-            switch (productSettings.pUg1taBQyb().CallType)
+            switch (productSettings.GetUpdaterParams().CallType)
             {
+                case DorlaTor.Core.Updater.UpdaterCallType.Update:
+                    return await Update();
                 case DorlaTor.Core.Updater.UpdaterCallType.Install:
-                    return await YFsHf2cFdy();
-                case DorlaTor.Core.Updater.UpdaterCallType.Uninstall:
-                    return await RollbackRebrandAsync();
+                    return await AllSet();
                 case DorlaTor.Core.Updater.UpdaterCallType.HotfixInstaller:
-                    return await VxPHU7endr();
+                    return await UnzipAsync();
                 case DorlaTor.Core.Updater.UpdaterCallType.ConfigData:
-                    return await RestoreDowngradeAsync();
+                    return await UninstallAsync();
                 case DorlaTor.Core.Updater.UpdaterCallType.ChangeBrowserSettings:
-                    return await DvgH5IWMJ3();
+                    return await BeforeUninstall();
                 case DorlaTor.Core.Updater.UpdaterCallType.CleanInstall:
                     return await BackupDowngradeData();
                 case DorlaTor.Core.Updater.UpdaterCallType.Rebrand:
                     return await RestoreDowngradeData();
                 default:
-                    throw new Exception($"Invalid updater call type: {productSettings.pUg1taBQyb().CallType}");
+                    throw new Exception($"Invalid updater call type: {productSettings.GetUpdaterParams().CallType}");
             }
         }
 
@@ -43,17 +43,17 @@ namespace umX7XEIPT8BLSNXXLer
 
             // A marker whose target version does not match the release being installed is treated
             // as stale: it is cleared and reported as success rather than restored.
-            if (!AreVersionsCompatible(marker?.TargetVersion, productSettings.pUg1taBQyb().NewVersion))
+            if (!AreVersionsCompatible(marker?.TargetVersion, productSettings.GetUpdaterParams().NewVersion))
             {
                 log.Warn($"Downgrade marker target '{marker?.TargetVersion}' does not match the installed " +
-                    $"release '{productSettings.pUg1taBQyb().NewVersion}'; skipping restore of a stale/unrelated marker");
+                    $"release '{productSettings.GetUpdaterParams().NewVersion}'; skipping restore of a stale/unrelated marker");
 
                 // Recorded as a success with no referenced files, so a stale marker never reports
                 // a failed downgrade.
                 lb7HcxptxS(true, null, null);
                 YwkHtAlbr5(null);
                 bootHooks.Remove(B7QHVOQAId());
-                await stateStore.xva1u3rSn1();
+                await stateStore.ResumeAgent();
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
             }
 
@@ -63,16 +63,16 @@ namespace umX7XEIPT8BLSNXXLer
 
             try
             {
-                exportJson = v9iHkLJ3oG();
+                exportJson = d6JHSIF5MJ();
 
                 log.Info("Downgrade: restoring configuration");
 
-                IReadOnlyList<string> referenced = GetBackupRestorer().lIk1pMgrrI(exportJson);
+                IReadOnlyList<string> referenced = GetBackupRestorer().GetFileList(exportJson);
                 lb7HcxptxS(true, null, referenced);
 
                 // The state store is updated before the export is handed on and the boot hook
                 // removed, so a crash in between leaves the hook able to run the restore again.
-                await stateStore.xva1u3rSn1();
+                await stateStore.ResumeAgent();
                 YwkHtAlbr5(exportJson);
                 bootHooks.Remove(B7QHVOQAId());
 
@@ -83,14 +83,14 @@ namespace umX7XEIPT8BLSNXXLer
             {
                 log.Error(formatException, "Downgrade restore refused: incompatible export format");
                 lb7HcxptxS(false, "format", null);
-                await ValidateExportAsync(exportJson);
+                await RestartLegacyServiceAfterFailedDowngradeAsync();
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
             }
             catch (Exception exception)
             {
                 log.Error(exception, "Downgrade restore failed after install");
                 lb7HcxptxS(false, "install", null);
-                await ValidateExportAsync(exportJson);
+                await RestartLegacyServiceAfterFailedDowngradeAsync();
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
             }
         }
@@ -100,21 +100,21 @@ namespace umX7XEIPT8BLSNXXLer
             try
             {
                 // A partial registry carry-over is logged but does not stop the rebranding.
-                if (!eventLog.GfSFp82sL7("SOFTWARE\\Zenrora", DorlaTor.Core.DorlaTorProcess.AppKeyName))
+                if (!eventLog.VerifyPublisher("SOFTWARE\\Zenrora", DorlaTor.Core.DorlaTorProcess.AppKeyName))
                 {
                     log.Error("Rebranding install: registry carry-over from 'SOFTWARE\\Zenrora' was incomplete; continuing");
                 }
 
-                await TRn10hiDL3();
-                await YAR1XsNJ57();
+                await CreateServices();
+                await PostUpdate();
 
-                ShortcutReconciler.ReconcileInBackground(productSettings.pUg1taBQyb().InstallationDirectory);
-                installContext.DTU1iOlrpn();
+                ShortcutReconciler.ReconcileInBackground(productSettings.GetUpdaterParams().InstallationDirectory);
+                installContext.ClearCache();
 
                 // The relocated data roots come from the marker on both success and failure, so
                 // the saved result describes them either way.
                 SaveDowngradeResult(true, null, marker.DataRootsRelocated);
-                await stateStore.xva1u3rSn1();
+                await stateStore.ResumeAgent();
                 YwkHtAlbr5(null);
                 bootHooks.Remove(B7QHVOQAId());
 
@@ -126,7 +126,7 @@ namespace umX7XEIPT8BLSNXXLer
                 log.Error(exception, "Rebranding install failed after file install");
                 SaveDowngradeResult(false, "install", marker.DataRootsRelocated);
                 // No export exists for a rebranding, so validation receives null.
-                await ValidateExportAsync(null);
+                await RestartLegacyServiceAfterFailedDowngradeAsync();
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
             }
         }
@@ -137,26 +137,29 @@ namespace umX7XEIPT8BLSNXXLer
             // not touched and the boot hook is left in place.
             log.Error($"Rebranding trigger failed: {reason}; leaving the legacy agent untouched");
             YwkHtAlbr5(null);
-            await stateStore.xva1u3rSn1($"Rebranding trigger failed: {reason}");
+            await stateStore.ResumeAgentAfterUpdate($"Rebranding trigger failed: {reason}");
             return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
         }
 
+        // Left out of the build: reached from nothing, and it calls a step that exists nowhere.
+#if UPDATER_UNREACHED_FRAGMENTS
         private async Task FinishWithExportAsync(string exportPath)
         {
             bootHooks.Remove(B7QHVOQAId());
             await bRHHKQTJqe();
             YwkHtAlbr5(exportPath);
         }
+#endif
 
         private async Task InstallAsync(Func<Task> installDrivers)
         {
             log.Info("Starting install");
 
-            await installContext.JiI1C4XFbK(productSettings.pUg1taBQyb().Files);
+            await installContext.ReleaseFileLocksAsync(productSettings.GetUpdaterParams().Files);
 
             try
             {
-                await environment.AsE1eEbmjd();
+                await environment.RegisterServicesAsync();
                 await installDrivers();
 
                 if (!environment.fNM1BXLfAM())
@@ -168,7 +171,7 @@ namespace umX7XEIPT8BLSNXXLer
             {
                 // Any failure after the files were placed, including a missing VpnHost service,
                 // undoes the file install before the exception propagates.
-                await installContext.gp51qcpUiq();
+                await installContext.SaveStateAsync();
                 // Rethrowing through ExceptionDispatchInfo keeps the original stack trace, and an
                 // ErrorCodeException thrown above reaches the caller with its InstallationFailed
                 // code intact.
@@ -176,7 +179,7 @@ namespace umX7XEIPT8BLSNXXLer
             }
 
             // Reached only when environment setup, drivers and service creation all succeeded.
-            await installContext.yVL1RAyqcs();
+            await installContext.BackupDataAsync();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace App.Updates
     public interface IProductInfo
     {
         public UpdaterParams GetUpdaterParams();
-        public IReadOnlySet<string> GetProductTags();
+        public IReadOnlySet<string> GetProtectedNames();
         public string ProductFullName { get; }
     }
 }

@@ -12,13 +12,13 @@ using DorlaTor.Core.Misc;
 
 namespace DorlaTor.Updater.Components
 {
-    class PreUpdaterComponent : RequiredComponent
+    partial class DriverSetupTask : ILifecycleService
     {
         private static Logger logger = LogManager.GetCurrentClassLogger();
-        private UpdaterContext context;
+        private IProductInfo context;
         private static readonly Version RequiredDotnetRuntimeVersion = new Version("8.0.5");
 
-        public PreUpdaterComponent(UpdaterContext context)
+        public DriverSetupTask(IProductInfo context)
         {
             this.context = context;
         }
@@ -148,7 +148,7 @@ namespace DorlaTor.Updater.Components
         public async Task UpdateDrivers()
         {
             logger.Info("Updating drivers");
-            var minitLwfServiceName = context.GetApplicationConfiguration().ProductName + "netfilter2";
+            var minitLwfServiceName = context.GetUpdaterParams().ProductName + "netfilter2";
 
             if (!UpdateNetFilter(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\" + minitLwfServiceName + ".sys"),

@@ -113,6 +113,13 @@ namespace DorlaTor.Core.Extensions
                 environment, logOutput, timeoutMs, attempts, runAsSystem);
         }
 
+        /// <summary>Runs the file with the arguments and waits for it, when its output is not needed.</summary>
+        public static bool TryExecute(this string fileName, object[] args)
+        {
+            ProcessExecutionDetails details = default;
+            return TryExecute(fileName, args, ref details);
+        }
+
         /// <summary>Runs the file without arguments.</summary>
         public static bool TryExecute(this string fileName, out ProcessExecutionDetails details)
         {

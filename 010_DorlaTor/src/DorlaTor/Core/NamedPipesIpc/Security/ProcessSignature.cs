@@ -107,7 +107,7 @@ namespace DorlaTor.Core.Security
             }
         }
 
-        private static string GetVerifiedSignerSubject(string path)
+        internal static string GetVerifiedSignerSubject(string path)
         {
             var fileInfo = new WINTRUST_FILE_INFO
             {

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using DorlaTor.Core;
+using DorlaTor.Core.Updater;
+using NLog;
+
+namespace App.Staging
+{
+    /// <summary>
+    /// Stages under the legacy updater name (Zenrora.Updater.exe), the name the rebranding's phase B
+    /// is started by.
+    /// </summary>
+    public class UpdateStager : IUpdateStager
+    {
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
+        public string StageLegacyUpdater(string updaterPath, string productName)
+        {
+            try
+            {
+                DowngradeConstants.EnsureWorkingDirectory(productName);
+                string stagedPath = DowngradeConstants.GetStagedUpdaterPath(productName);
+                File.Copy(updaterPath, stagedPath, overwrite: true);
+                Log.Info($"Staged '{updaterPath}' as '{stagedPath}'");
+                return stagedPath;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, $"Failed to stage the updater '{updaterPath}'");
+                return null;
+            }
+        }
+
+        public bool StageMigrationBinaries(string updaterDirectory, string zipFile, string productName)
+        {
+            string updaterPath = Path.Combine(updaterDirectory, Path.GetFileName(Environment.ProcessPath ?? DorlaTorProcess.UpdaterExePath));
+            if (StageLegacyUpdater(updaterPath, productName) == null)
+            {
+                return false;
+            }
+
+            try
+            {
+                File.Copy(zipFile, DowngradeConstants.GetStagedContentZipPath(productName), overwrite: true);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, $"Failed to stage the package '{zipFile}'");
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using DorlaTor.Core;
+using DorlaTor.Core.Misc;
+using DorlaTor.Core.Updater;
+using huZDh0hH1xwFW5i0ZGO;
+
+namespace umX7XEIPT8BLSNXXLer
+{
+    using DowngradeState = DorlaTor.Core.Updater.DowngradeState;
+
+    /// <summary>
+    /// The members the six pieces of the core call and none of them holds: the state key, the
+    /// elevation check, the call-type flags, the downgrade marker and result, and the steps of the
+    /// update around the file copy.
+    /// </summary>
+    public partial class UpdateRunner
+    {
+        /// <summary>The product the downgrade state, result and boot hook are kept under: the built product.</summary>
+        private string B7QHVOQAId() => GetBuiltProductName();
+
+        /// <summary>Elevated: an administrator token on Windows, root elsewhere.</summary>
+        protected virtual bool SumHWkaNDF() => Environment.IsPrivilegedProcess;
+
+        private bool IsDowngrade() => productSettings.GetUpdaterParams().HasCallTypeFlag("DOWNGRADE=1");
+
+        private bool IsRebootAllowed() => productSettings.GetUpdaterParams().HasCallTypeFlag("ALLOW_REBOOT=1");
+
+        /// <summary>A downgrade to the legacy product (TARGET_PRODUCT=Zenrora).</summary>
+        private bool IsLegacyTarget()
+        {
+            return IsDowngrade() && string.Equals(productSettings.GetUpdaterParams().GetCallTypeSetting("TARGET_PRODUCT"),
+                LegacyProductName.PRODUCT_NAME, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The export file: the one the command names, else the product's default.</summary>
+        private string d6JHSIF5MJ()
+        {
+            return productSettings.GetUpdaterParams().ExportPath ?? DowngradeConstants.GetExportPath(B7QHVOQAId());
+        }
+
+        /// <summary>Clears the downgrade marker and deletes the export at the path (none when null).</summary>
+        private void YwkHtAlbr5(string exportPath)
+        {
+            DowngradeState.Delete(B7QHVOQAId());
+            if (!string.IsNullOrEmpty(exportPath) && File.Exists(exportPath))
+            {
+                File.Delete(exportPath);
+            }
+        }
+
+        /// <summary>Leaves the downgrade's outcome, with the export fields that were not restored, for the agent to report.</summary>
+        private void lb7HcxptxS(bool succeeded, string reason, IReadOnlyList<string> unrestoredFields)
+        {
+            new DowngradeResult
+            {
+                Succeeded = succeeded,
+                Reason = reason,
+                DataRootsRelocated = xpyHXjlGxV(),
+                UnrestoredFields = unrestoredFields
+            }.Save(B7QHVOQAId());
+        }
+
+        /// <summary>Whether the marker records the legacy data roots as moved.</summary>
+        private bool xpyHXjlGxV() => DowngradeState.Read(B7QHVOQAId())?.DataRootsRelocated ?? false;
+
+        /// <summary>A downgrade uninstall needs the marker a finished backup left.</summary>
+        private bool DowngradePreconditionsMet()
+        {
+            var state = DowngradeState.Read(B7QHVOQAId());
+            if (state?.Phase != DowngradePhase.BackupCompleted)
+            {
+                log.Error($"Downgrade uninstall refused: the configuration backup is not completed (phase {state?.Phase.ToString() ?? "none"})");
+                return false;
+            }
+
+            return true;
+        }
+
+        private void ReportOutcome(ErrorCode result)
+        {
+            log.Info($"Uninstall finished with {result}; the boot hook resumes the work after the reboot");
+        }
+
+        private void FinalizeLegacyTarget()
+        {
+            installContext.ResetState();
+        }
+
+        /// <summary>The executable the boot hook resumes: the staged updater, else the updater in the recorded folder.</summary>
+        private string gORHA4II51(string installDirectory)
+        {
+            string staged = DowngradeConstants.GetStagedUpdaterPath(B7QHVOQAId());
+            return File.Exists(staged) || string.IsNullOrEmpty(installDirectory)
+                ? staged
+                : Path.Combine(installDirectory, LegacyProductName.UPDATER_FILE);
+        }
+
+        /// <summary>A resume marker while the agent is registered: the downgrade it would resume was overtaken.</summary>
+        private bool BootTaskWinsOverLeftovers()
+        {
+            var state = DowngradeState.Read(B7QHVOQAId());
+            return (state?.Phase == DowngradePhase.AwaitingBinary || state?.Phase == DowngradePhase.AwaitingReboot)
+                && ServiceHelper.QueryServiceExists(DorlaTorProcess.MainServiceName) == true;
+        }
+
+        /// <summary>Deletes a downgrade working directory no marker refers to.</summary>
+        private void CleanLeftovers()
+        {
+            string directory = DowngradeConstants.GetWorkingDirectory(B7QHVOQAId());
+            if (DowngradeState.Read(B7QHVOQAId()) != null || !Directory.Exists(directory))
+            {
+                return;
+            }
+
+            try
+            {
+                Directory.Delete(directory, true);
+                log.Info($"Deleted the downgrade leftovers in '{directory}'");
+            }
+            catch (Exception e)
+            {
+                log.Warn(e, $"Cannot delete the downgrade leftovers in '{directory}'");
+            }
+        }
+
+        /// <summary>
+        /// The extracted update must be signed like the installed files and carry the version the
+        /// parameters name.
+        /// </summary>
+        private bool IsVersionValid(string version)
+        {
+            string extractedDirectory = DorlaTorProcess.GetExtractedUpdateDirectory();
+            foreach (FileToValidate installed in GetFilesToValidate())
+            {
+                var candidate = new FileToValidate
+                {
+                    FileName = Path.Combine(extractedDirectory, Path.GetFileName(installed.FileName)),
+                    IssuedTo = installed.IssuedTo
+                };
+                if (!ValidateFileCertificate(candidate, out string error))
+                {
+                    log.Error("Update verification failed: " + error);
+                    return false;
+                }
+            }
+
+            string fileVersion = GetFileVersion(Path.Combine(extractedDirectory, Path.GetFileName(DorlaTorProcess.ServiceExePath)));
+            if (!string.IsNullOrEmpty(version) && fileVersion != version)
+            {
+                log.Error($"Update verification failed: version {fileVersion}, expected {version}");
+                return false;
+            }
+
+            return true;
+        }
+
+        private async Task CreateServices()
+        {
+            log.Info("Creating services");
+            if (!environment.fNM1BXLfAM())
+            {
+                log.Warn("The VpnHost service was not created, it will be created on the first connect");
+            }
+        }
+
+        private async Task PostUpdate()
+        {
+            log.Info("Starting post update");
+            await environment.InstallComponentsAsync();
+        }
+
+        /// <summary>A rebranding marker left by an earlier run is dropped when no rebranding is due.</summary>
+        private void ResetRebrandingState()
+        {
+            if (DowngradeState.Read(B7QHVOQAId())?.Kind == "rebranding")
+            {
+                log.Info("Clearing a stale rebranding marker");
+                YwkHtAlbr5(null);
+            }
+        }
+
+        /// <summary>The outcome an earlier rebranding run left, or null when there is none.</summary>
+        private ErrorCode? GetPendingRebrandingResult()
+        {
+            var result = DowngradeResult.Read(B7QHVOQAId());
+            if (result?.Kind != "rebranding")
+            {
+                return null;
+            }
+
+            return result.Succeeded ? ErrorCode.Success : ErrorCode.InstallationFailed;
+        }
+
+        /// <summary>Records the new install folder before phase B removes the legacy one.</summary>
+        private Task PrepareRebrandingAsync()
+        {
+            EnsureInstallDirectoryRecorded(productSettings.GetUpdaterParams().InstallationDirectory);
+            return Task.CompletedTask;
+        }
+
+        private Task InstallDotNetRuntimeAsync() => environment.CheckDotnetRuntime();
+    }
+
+    /// <summary>Reads a value of the product's registry key.</summary>
+    internal static class uZjOllybLo
+    {
+        /// <summary>The value as text, or null when the name is null or the value is absent.</summary>
+        internal static string GetIfExists(string valueName)
+        {
+            if (valueName == null || !RegistryManager.ValueExists(DorlaTorProcess.AppKeyName, valueName))
+            {
+                return null;
+            }
+
+            return RegistryManager.GetValue(DorlaTorProcess.AppKeyName, valueName)?.ToString();
+        }
+    }
+
+    /// <summary>
+    /// An accessor of the strings the code hides. The hidden strings are not in the repository and
+    /// are not decoded here: the accessor gives no text, so nothing is read under it.
+    /// </summary>
+    internal static class CXBhKbw58I
+    {
+        internal static string wcyHgdICF3 => null;
+    }
+
+    /// <summary>The product's processes.</summary>
+    internal static class LTjReai9LW
+    {
+        /// <summary>True while the product's UI or main service is running.</summary>
+        internal static bool WgasuvetcM(string productName)
+        {
+            return Process.GetProcessesByName(productName).Length > 0
+                || Process.GetProcessesByName(productName + ".Service").Length > 0;
+        }
+    }
+}

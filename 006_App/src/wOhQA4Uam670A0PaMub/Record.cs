@@ -1,0 +1,7 @@
+namespace wOhQA4Uam670A0PaMub
+{
+    /// <summary>What Accounts/IRecordFetcher.cs fetches; the code names no member of it.</summary>
+    public class Record
+    {
+    }
+}
