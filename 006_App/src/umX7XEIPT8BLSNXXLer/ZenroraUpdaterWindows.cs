@@ -635,7 +635,7 @@ namespace umX7XEIPT8BLSNXXLer
         }
 #endif
 
-        private static bool AreVersionsCompatible(string s1, string s2)
+        internal static bool AreVersionsCompatible(string s1, string s2)
         {
             // Unparsable versions count as compatible, so a missing or malformed version never
             // blocks a downgrade.

@@ -1,0 +1,158 @@
+using System.IO.Compression;
+using System.Reflection;
+using App.Staging;
+using Downgrade;
+using DowngradeRestore;
+using DowngradeStatePaths;
+using DorlaTor.Core;
+using DorlaTor.Core.Updater;
+using DorlaTor.Updater.Components;
+using huZDh0hH1xwFW5i0ZGO;
+using i043FxTRLbJ6iBj6Fup;
+using Newtonsoft.Json;
+using umX7XEIPT8BLSNXXLer;
+using Updater2;
+using UpdaterFiles;
+using UpdaterLaunch;
+using Xunit;
+
+namespace Tests.Updater;
+
+public sealed class UpdaterTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("updater-tests").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    // The updater as Program.cs joins it; the test host is not built as the product, so the built
+    // name is taken from the running one (no rebranding).
+    private sealed class Runner : UpdateRunner
+    {
+        public Runner(UpdaterParams updaterParams) : this(new InstallerUpdaterFileProvider(updaterParams)) { }
+
+        private Runner(InstallerUpdaterFileProvider provider) : this(provider, new AgentServiceManager(provider)) { }
+
+        private Runner(InstallerUpdaterFileProvider provider, AgentServiceManager manager)
+            : base(new AppUpdater(provider, manager), new DriverSetupTask(provider), manager, provider) { }
+
+        protected override string GetBuiltProductName() => DorlaTorProcess.ProductName;
+    }
+
+    private string Zip(params string[] entries)
+    {
+        string path = Path.Combine(_root, Guid.NewGuid() + ".zip");
+        using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (string entry in entries)
+        {
+            using var writer = new StreamWriter(archive.CreateEntry(entry).Open());
+            writer.Write(entry);
+        }
+
+        return path;
+    }
+
+    [Fact]
+    public async Task UnzipVerbExtractsThePackageAndLeavesItsParameters()
+    {
+        var main = typeof(UpdateRunner).Assembly.GetType("Updater.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string callargs = Path.Combine(DorlaTorProcess.ExeDir, "callargs.json");
+        try
+        {
+            await (Task)main.Invoke(null, new object[] { new[] { "/unzip:" + Zip("bin/core.dll", "app.exe") } })!;
+
+            Assert.Equal((int)ErrorCode.Success, Environment.ExitCode);
+            var written = JsonConvert.DeserializeObject<UpdaterParams>(File.ReadAllText(callargs))!;
+            Assert.Equal(new[] { @"bin\core.dll", "app.exe" }, written.Files);
+            Assert.True(File.Exists(Path.Combine(DorlaTorProcess.GetExtractedUpdateDirectory(), "bin", "core.dll")));
+        }
+        finally
+        {
+            Environment.ExitCode = 0;
+            File.Delete(callargs);
+        }
+    }
+
+    [Fact]
+    public async Task AnEntryOutsideTheExtractionFolderFailsTheExtraction()
+    {
+        var provider = new InstallerUpdaterFileProvider(new UpdaterParams { ZipFile = Zip("../escaped.txt") });
+
+        Assert.Null(await new AppUpdater(provider, new AgentServiceManager(provider)).GetUpdaterParamsAsync());
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(DorlaTorProcess.GetExtractedUpdateDirectory())!, "escaped.txt")));
+    }
+
+    [Fact]
+    public async Task AnUpdateWhoseFilesAreNotSignedIsRefusedAndItsPackageDeleted()
+    {
+        string package = Zip(Path.GetFileName(DorlaTorProcess.ServiceExePath));
+        var runner = new Runner(new UpdaterParams
+        {
+            CallType = UpdaterCallType.Update, ZipFile = package, NewVersion = "1.0.0.0", InstallationDirectory = _root
+        });
+
+        Assert.Equal(ErrorCode.UpdateFailed, await runner.ExecuteCallTypeAsync());
+        Assert.False(File.Exists(package));
+    }
+
+    [Fact]
+    public async Task TheUiRefusingTheUninstallStopsIt()
+    {
+        string ui = Path.Combine(_root, DorlaTorProcess.ProductName + DorlaTorProcess.UiSuffixWithExtension);
+        File.WriteAllText(ui, "#!/bin/sh\nexit 1\n");
+        File.SetUnixFileMode(ui, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.BeforeUninstall, InstallationDirectory = _root });
+
+        Assert.Equal(ErrorCode.NotAllowed, await runner.ExecuteCallTypeAsync());
+    }
+
+    [Fact]
+    public void TheLegacyUpdaterHandsACleanupToTheRebrandedUpdaterAsAnUninstall()
+    {
+        var command = UpdaterLaunchResolver.Resolve("Zenrora.Updater.exe", Path.GetFullPath(LegacyProductName.DefaultInstallDirectory),
+            "Rebranded", new[] { "/cleanup" }, true, Path.Combine(_root, "Rebranded.Service.exe"), null);
+
+        Assert.Equal(UpdaterCommandKind.LaunchTarget, command.GetKind());
+        Assert.Equal(Path.Combine(_root, "Rebranded.Updater.exe"), command.GetPath());
+        Assert.Equal(new[] { "/uninstall" }, command.GetArguments());
+    }
+
+    [Fact]
+    public void TheBackupCollectsTheMachineStateFiles()
+    {
+        var paths = new StatePaths(Path.Combine(_root, "shared"), Path.Combine(_root, "service"), Path.Combine(_root, "install"), Path.Combine(_root, "certs"));
+        Directory.CreateDirectory(Path.Combine(_root, "service"));
+        Directory.CreateDirectory(Path.Combine(_root, "install"));
+        File.WriteAllText(paths.GetServiceContextPath(), "{\"DeviceId\":\"device-1\",\"TenantId\":\"tenant-1\",\"InstallationId\":\"install-1\"}");
+        File.WriteAllText(paths.GetEnvironmentPath(), "{\"name\":\"staging\"}");
+
+        DowngradeExport export = new DowngradeExportService(paths).BuildExport();
+
+        Assert.Equal(1, export.FormatVersion);
+        Assert.Equal("device-1", export.Machine.ServiceContext.DeviceId);
+        Assert.Equal("tenant-1", export.Machine.ServiceContext.TenantId);
+        Assert.Equal("staging", (string)export.Machine.Environment["name"]);
+        Assert.Null(export.Machine.GlobalConfigMachineSnapshot);
+        Assert.Empty(export.Profiles);
+    }
+
+    [Fact]
+    public void AnExportInAFolderOthersCanWriteIsNotRestored()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(_root, "open")).FullName;
+        File.SetUnixFileMode(folder, (UnixFileMode)0b111_111_111);
+        File.WriteAllText(Path.Combine(folder, "export.dat"), "planted");
+
+        var restorer = new ExportRestorer(new StatePaths(_root, _root, _root, _root));
+
+        Assert.Throws<UnauthorizedAccessException>(() => restorer.GetFileList(Path.Combine(folder, "export.dat")));
+    }
+
+    [Fact]
+    public void ADowngradeTargetMatchesOnMajorAndMinorOnly()
+    {
+        Assert.True(UpdateRunner.AreVersionsCompatible("5.2.1", "5.2.9"));
+        Assert.False(UpdateRunner.AreVersionsCompatible("5.2", "5.3"));
+        Assert.True(UpdateRunner.AreVersionsCompatible(null, "5.3"));
+    }
+}
