@@ -4,7 +4,7 @@ using DorlaTor.Core.Updater;
 namespace App.Updates
 {
     /// <summary>
-    /// Supplies the updater's parameters, product tags and full product name.
+    /// Supplies the updater's parameters, the file names an uninstall keeps and the full product name.
     /// </summary>
     public interface IProductInfo
     {

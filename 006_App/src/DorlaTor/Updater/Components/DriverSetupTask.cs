@@ -111,11 +111,12 @@ namespace DorlaTor.Updater.Components
             return success;
         }
 
-        public async Task RemoveRegistryEntriesAsync()
+        /// <summary>
+        /// The product key itself stays: it holds the inst_dir breadcrumb a downgrade resumes from.
+        /// </summary>
+        public Task RemoveRegistryEntriesAsync()
         {
-            await RemoveRegistryKeys();
-            logger.Info("Removing " + DorlaTorProcess.AppKeyName);
-            RegistryManager.DeleteSubKeyTree(DorlaTorProcess.AppKeyName);
+            return RemoveRegistryKeys();
         }
 
         /// <summary>Deletes the netfilter driver file left in the system's drivers folder.</summary>

@@ -18,10 +18,29 @@ public static class DowngradeConstants
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), productName + ".Downgrade");
     }
 
+    /// <summary>
+    /// Creates the working directory writable by the administrators and the system only, the
+    /// protection <see cref="VerifyProtected"/> asks of it.
+    /// </summary>
     public static string EnsureWorkingDirectory(string productName)
     {
         var directory = GetWorkingDirectory(productName);
         Directory.CreateDirectory(directory);
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(directory, File.GetUnixFileMode(directory) & ~(UnixFileMode.GroupWrite | UnixFileMode.OtherWrite));
+            return directory;
+        }
+
+        var security = new DirectorySecurity();
+        security.SetAccessRuleProtection(true, false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        {
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        }
+
+        new DirectoryInfo(directory).SetAccessControl(security);
         return directory;
     }
 
