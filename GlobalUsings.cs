@@ -865,6 +865,7 @@ global using Info2;
 global using Injection;
 global using InterfaceTable;
 global using InternetProbes;
+global using InternetProbing;
 global using InternetStatus;
 global using InternetStatusEvents;
 global using InternetStatusModels;
@@ -1208,6 +1209,7 @@ global using ResponseStreams;
 global using ResultCodes;
 global using ReturnCodes;
 global using RmXXcugESqMW6JV3VAXC;
+global using RouteHealth;
 global using RouteHealthCheckContracts;
 global using RouteHealthChecks;
 global using RouteHealthContracts;
@@ -1361,6 +1363,7 @@ global using StatusFlagsModel;
 global using Storage;
 global using StoragePaths;
 global using StringEnumeration;
+global using StuckConnecting;
 global using StuckConnectingContracts;
 global using StuckConnectingDetection;
 global using StuckConnectingHealthCheckContracts;
@@ -1476,6 +1479,7 @@ global using UiCallbacks;
 global using UiDispatcher;
 global using UiIpc.Callbacks;
 global using UiProcessContracts;
+global using UiProcessHealth;
 global using UiProcessHealthCheckContracts;
 global using UiProcessHealthChecks;
 global using UiSessions;
@@ -1608,6 +1612,7 @@ global using WindowsServiceHost;
 global using WindowsServiceHost2;
 global using WireGuard.Control;
 global using WireGuardFactories;
+global using WireGuardHealth;
 global using WireGuardHealthCheckContracts;
 global using WireGuardHealthChecks;
 global using WireGuardHealthContracts;
@@ -1997,6 +2002,7 @@ global using yunOfaOZWmTbtjKLTvg;
 global using yyoiFYQbXTGWgFRfiZsV;
 global using z0vhTOARj4aAHXON00a;
 global using z2WEdO9kGwlSe8DEMac;
+global using z5ASQ5QfjdRUfKlVxvSj;
 global using zXJnoFy9Mb8AgtOimTK;
 global using zhZPOjgmaANkYNqykv8f;
 global using zhfROuE5ij0ZK0iuifQ;
@@ -2869,6 +2875,7 @@ namespace Info2 { }
 namespace Injection { }
 namespace InterfaceTable { }
 namespace InternetProbes { }
+namespace InternetProbing { }
 namespace InternetStatus { }
 namespace InternetStatusEvents { }
 namespace InternetStatusModels { }
@@ -3212,6 +3219,7 @@ namespace ResponseStreams { }
 namespace ResultCodes { }
 namespace ReturnCodes { }
 namespace RmXXcugESqMW6JV3VAXC { }
+namespace RouteHealth { }
 namespace RouteHealthCheckContracts { }
 namespace RouteHealthChecks { }
 namespace RouteHealthContracts { }
@@ -3365,6 +3373,7 @@ namespace StatusFlagsModel { }
 namespace Storage { }
 namespace StoragePaths { }
 namespace StringEnumeration { }
+namespace StuckConnecting { }
 namespace StuckConnectingContracts { }
 namespace StuckConnectingDetection { }
 namespace StuckConnectingHealthCheckContracts { }
@@ -3480,6 +3489,7 @@ namespace UiCallbacks { }
 namespace UiDispatcher { }
 namespace UiIpc.Callbacks { }
 namespace UiProcessContracts { }
+namespace UiProcessHealth { }
 namespace UiProcessHealthCheckContracts { }
 namespace UiProcessHealthChecks { }
 namespace UiSessions { }
@@ -3612,6 +3622,7 @@ namespace WindowsServiceHost { }
 namespace WindowsServiceHost2 { }
 namespace WireGuard.Control { }
 namespace WireGuardFactories { }
+namespace WireGuardHealth { }
 namespace WireGuardHealthCheckContracts { }
 namespace WireGuardHealthChecks { }
 namespace WireGuardHealthContracts { }
@@ -4001,6 +4012,7 @@ namespace yunOfaOZWmTbtjKLTvg { }
 namespace yyoiFYQbXTGWgFRfiZsV { }
 namespace z0vhTOARj4aAHXON00a { }
 namespace z2WEdO9kGwlSe8DEMac { }
+namespace z5ASQ5QfjdRUfKlVxvSj { }
 namespace zXJnoFy9Mb8AgtOimTK { }
 namespace zhZPOjgmaANkYNqykv8f { }
 namespace zhfROuE5ij0ZK0iuifQ { }

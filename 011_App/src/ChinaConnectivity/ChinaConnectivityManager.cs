@@ -167,7 +167,7 @@ namespace ChinaConnectivity
                 return;
             }
 
-            if (_chinaLicenseState.ShouldReportDetection())
+            if (_chinaLicenseState.IsChinaEnabled)
             {
                 EmitChinaDetectionEvents(result);
             }
@@ -967,7 +967,7 @@ namespace ChinaConnectivity
             // it. The cheap gated checks come first.
             bool reprobe = reprobeCandidate && IsLastProtocolWireGuard() &&
                 ConfigurationManager.IsChinaEnvironment(_envSwitcher.GetUpdateStatus()) &&
-                _chinaGeoDetector.ShouldReprobe();
+                _chinaGeoDetector.ShouldRefresh();
             if (!rearmPending && !reprobe)
             {
                 return;

@@ -118,7 +118,7 @@ namespace ChinaGeoDetection
         {
             var stopwatch = Stopwatch.StartNew();
 
-            if (!_chinaLicenseState.IsEnabled())
+            if (!_chinaLicenseState.IsChinaEnabled)
             {
                 LogDecision("skipped", "license-disabled", false, stopwatch.ElapsedMilliseconds);
                 // Each caller gets its own copy, so setting the latency does not touch the
@@ -222,7 +222,7 @@ namespace ChinaGeoDetection
             stopwatch.Restart();
 
             // The license is checked again because it may have changed during the backoff wait.
-            if (!_chinaLicenseState.IsEnabled())
+            if (!_chinaLicenseState.IsChinaEnabled)
             {
                 LogDecision("skipped", "license-disabled", false, stopwatch.ElapsedMilliseconds);
                 var disabled = ChinaDetectionResult.CreateSkipped("license-disabled").Clone();
@@ -232,7 +232,7 @@ namespace ChinaGeoDetection
 
             (long networkGeneration, long localEndpointGeneration) = CaptureNetworkRefreshGenerations();
 
-            using var route = _routeGuard.Observe();
+            using var route = _routeGuard.CreateProbeRoute();
             if (!route.GetIsLoaded())
             {
                 // The catalog name doubles as the failure reason when one is present.

@@ -34,7 +34,7 @@ namespace ChinaLicenseGating
                 {
                     // Reads config under the same lock the change handler writes it under, so a
                     // value and its revocation clear are seen together.
-                    return this.ResolveChinaLicense(this.config);
+                    return this.IsLicenseAllowed(this.config);
                 }
             }
         }
@@ -44,7 +44,7 @@ namespace ChinaLicenseGating
         /// (unset) config falls back to the registry flag. A refresh in progress forces false
         /// regardless.
         /// </summary>
-        public bool ResolveChinaLicense(bool? chinaLicense)
+        public bool IsLicenseAllowed(bool? chinaLicense)
         {
             if (this.revoked)
             {
@@ -56,9 +56,9 @@ namespace ChinaLicenseGating
 
         /// <summary>
         /// Returns false if a refresh is already running, so only one caller at a time owns the
-        /// revoked window. The winner must call EndRefresh to restore the normal answer.
+        /// revoked window. The winner must call MarkLicenseGranted to restore the normal answer.
         /// </summary>
-        public bool TryBeginRefresh()
+        public bool MarkLicenseMissing()
         {
             lock (this.syncRoot)
             {
@@ -72,7 +72,7 @@ namespace ChinaLicenseGating
             }
         }
 
-        public void EndRefresh()
+        public void MarkLicenseGranted()
         {
             lock (this.syncRoot)
             {

@@ -78,11 +78,11 @@ namespace ChinaNetworkMonitoring
 
             // Cached geo results are dropped before the delayed check so it sees the new network,
             // not the old answer.
-            this._chinaGeoDetector.InvalidateCache();
+            this._chinaGeoDetector.OnNetworkChanged();
 
             if (this._ipRouteManagerService.IsDnsConfigured())
             {
-                this._chinaGeoDetector.ResetProbeSuppress();
+                this._chinaGeoDetector.InvalidateAddress();
             }
 
             return this.BeginCheck();
@@ -169,7 +169,7 @@ namespace ChinaNetworkMonitoring
                 return;
             }
 
-            string ip = this._chinaGeoDetector.GetPublicIp();
+            string ip = this._chinaGeoDetector.GetCachedAddress();
             // A null or empty address is not published, leaving any earlier cached address in
             // place.
             if (string.IsNullOrEmpty(ip))

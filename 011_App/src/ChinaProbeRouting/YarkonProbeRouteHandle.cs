@@ -159,7 +159,7 @@ namespace ChinaProbeRouting
         private bool PinFirewall(IReadOnlyList<ProbeEndpoint> endpoints, PinnedProbeScope scope)
         {
             ApplyResult result;
-            try { result = _firewall.AllowProbeEndpoints(endpoints); }
+            try { result = _firewall.OpenScope(endpoints); }
             catch { scope.SetFirewallRejected(true); throw; }
 
             // The allowance is held, and must be released on disposal, whenever rules were
@@ -335,8 +335,8 @@ namespace ChinaProbeRouting
                 // When this scope wrote the allowance, success means the probe is not filtered at
                 // all, not that particular endpoints are listed.
                 if (_openedFailClosed)
-                    return !_firewall.IsProbeFiltered();
-                return _firewall.AreEndpointsAllowed(_pinnedEndpoints);
+                    return !_firewall.IsFirewallResident();
+                return _firewall.TryApplyRules(_pinnedEndpoints);
             }
 
             /// <summary>
@@ -397,7 +397,7 @@ namespace ChinaProbeRouting
                         if (firewall == null)
                             return;
 
-                        firewall.ReleaseProbeEndpoints();
+                        firewall.CloseScope();
                     }
                 } finally
                 {

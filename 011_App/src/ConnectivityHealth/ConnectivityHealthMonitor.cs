@@ -133,7 +133,7 @@ namespace ConnectivityHealth
             HealthProbes.HealthProbeResult stuck = null;
             try
             {
-                stuck = _stuck_connect_probe.InspectStuckConnect();
+                stuck = _stuck_connect_probe.Evaluate();
             }
             catch (Exception ex)
             {
@@ -409,7 +409,7 @@ namespace ConnectivityHealth
 
             // The internet is probed only when the router probe succeeded, so the first broken
             // layer wins.
-            var internet_result = _internet_probe.Check();
+            var internet_result = _internet_probe.RunCheck();
             if (!internet_result.Succeeded())
             {
                 return ("Cat2_Internet", detected_utc => TryReportInternetStatus(
@@ -490,9 +490,9 @@ namespace ConnectivityHealth
             // independently.
             RunStuckConnectInspection(now_tick64);
             RunL2Probe(_ipc_broken_probe.GetAuthToken, ref _ipc_broken_cat4_reported, "IpcBrokenProbe");
-            RunL2Probe(_ui_process_probe.CheckUiProcessAlive, ref _ui_process_cat4_reported, "UiProcessProbe");
-            RunL2Probe(_vpn_host_process_probe.CheckVpnHostProcessAlive, ref _vpn_host_process_cat4_reported, "VpnHostProcessProbe");
-            RunL2Probe(_stale_route_probe.InspectRouteRewriteLayer, ref _stale_route_reported, "StaleRouteProbe");
+            RunL2Probe(_ui_process_probe.Evaluate, ref _ui_process_cat4_reported, "UiProcessProbe");
+            RunL2Probe(_vpn_host_process_probe.Evaluate, ref _vpn_host_process_cat4_reported, "VpnHostProcessProbe");
+            RunL2Probe(_stale_route_probe.Evaluate, ref _stale_route_reported, "StaleRouteProbe");
         }
 
         // A null result means healthy and re-arms the report; a failure is reported once per episode.

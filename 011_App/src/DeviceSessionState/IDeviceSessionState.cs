@@ -6,13 +6,13 @@ using DorlaTor.Core.Sdp.Models;
 using DorlaTor.Service;
 using System;
 
-namespace DeviceSessionState
+namespace DeviceState
 {
     /// <summary>
     /// The members marked new hide the IDeviceContext members of the same name, so which one runs
     /// depends on the static type of the reference.
     /// </summary>
-    public interface IDeviceSessionState : IDeviceContext
+    public interface IDeviceContextState : IDeviceContext
     {
         bool CancelAutoSignIn { get; set; }
 
@@ -36,7 +36,7 @@ namespace DeviceSessionState
 
         string TimeZone { get; }
 
-        UserSessionInfo CurrentUserSession { get; set; }
+        SettingsStorage.SettingsStore CurrentUserSession { get; set; }
 
         string UserProfileDir { get; set; }
 
@@ -52,17 +52,17 @@ namespace DeviceSessionState
 
         new event EventHandler OnCertificatesRefreshed;
 
-        event NIIIgM50hxZ8lM2XhLS.Wsd5GT5HFW4eeaI0FYB.TokensRefreshedHandler OnTokensRefreshed;
+        event DorlaTor.Device.DeviceSessionContext.SdpSessionRefreshedHandler OnTokensRefreshed;
 
         /// <summary>
         /// Begin starts a public IP probe, while Peek reads the current probe state, so a caller
         /// can poll without starting a second probe.
         /// </summary>
-        PublicIpProbeState BeginPublicIpProbe();
+        VpnStatusSnapshot.VpnStatus BeginPublicIpProbe();
 
-        PublicIpProbeState PeekPublicIpProbeState();
+        VpnStatusSnapshot.VpnStatus PeekPublicIpProbeState();
 
-        void CacheAgentPublicIpForBiEvents(string resolvedIp, PublicIpProbeState result);
+        void CacheAgentPublicIpForBiEvents(string resolvedIp, VpnStatusSnapshot.VpnStatus result);
 
         void ClearCachedPublicIp();
 

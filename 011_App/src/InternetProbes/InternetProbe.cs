@@ -9,7 +9,7 @@ using DorlaTor.Core.EventReporters;
 using DorlaTor.Core.Sdp;
 using InternetStatus;
 using IInternetHealthProbe =
-    qWwHB5Q6FWA6PgoEhqBx.InternetProbe;
+    InternetProbing.InternetProbe;
 
 namespace InternetProbes;
 

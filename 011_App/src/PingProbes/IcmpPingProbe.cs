@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 
 namespace PingProbes;
 
-public class IcmpPingProbe : PingProbing.IPingProbe
+public class PingProbe : PingProbing.IPingProbe
 {
     public bool Ping(IPAddress ip, int timeoutMs)
     {

@@ -139,7 +139,7 @@ namespace PublicIpLookup
         {
             if (DorlaTor.Core.ConfigurationManager.IsChinaEnvironment(DorlaTor.Core.ConfigurationManager.SnapshotEnvironment()))
             {
-                string cachedIp = _chinaGeoDetector.Value.GetCachedIp();
+                string cachedIp = _chinaGeoDetector.Value.GetCachedAddress();
                 // An empty cache is reported as an unknown error rather than as a success with no
                 // IP.
                 if (string.IsNullOrEmpty(cachedIp))

@@ -262,7 +262,7 @@ namespace SdpV2Integration
         /// </summary>
         internal bool ShouldReportChinaRestart(bool swgEnabled, string environment)
         {
-            if (swgEnabled && (chinaLicenseState?.kJakXFUeBXw() ?? false))
+            if (swgEnabled && (chinaLicenseState?.IsChinaEnabled ?? false))
             {
                 return DorlaTor.Core.ConfigurationManager.IsChinaEnvironment(environment);
             }

@@ -26,7 +26,7 @@ namespace UserIdentity
         /// Returns false if any of the three values is null or empty; the out values are still set
         /// and may be partial.
         /// </summary>
-        public bool TryGetIdentity(out string userId, out string tenantId, out string installationId)
+        public bool TryGetSessionIds(out string userId, out string tenantId, out string installationId)
         {
             // A missing user configuration gives null for both ids and makes the result false.
             userId = _userConfigManager.UserConfig?.UserId;

@@ -10,7 +10,7 @@ using DorlaTor.Core;
 
 namespace ChinaProbe.Endpoints
 {
-    public sealed class ChinaProbeEndpointProvider : ydHp2fQb8yYG4A9BVYYY.EndpointSourceBase
+    public sealed class ChinaProbeEndpointProvider : EndpointSources.EndpointSourceBase
     {
         /// <summary>
         /// Endpoints are accepted only inside these ranges unless another list is passed to the

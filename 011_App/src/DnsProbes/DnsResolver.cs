@@ -1,0 +1,11 @@
+namespace uW9YiEQ6jFjD46LCrwYI
+{
+    /// <summary>
+    /// Checks that a host name resolves within the timeout. DnsNameProbe implements it. Callers
+    /// name it by its namespace, as DnsResolution.DnsResolver is a different class.
+    /// </summary>
+    public interface DnsResolver
+    {
+        bool HasResolvableAddress(string host, int timeoutMs);
+    }
+}
