@@ -294,7 +294,7 @@ namespace AgentUpdates {
         public async Task TryStartForcedUpgrade() {
             // Both conditions must hold: automatic updates are on (a missing profile counts as
             // off) and the host reports that connecting is blocked by a forced upgrade.
-            if (!(bool)(this.userSettingsProvider.TTNk7E7L7uP()?.AutomaticUpdates ?? (UserProfileSetting<bool>)false) || !this.agentStateManager.IsConnectBlockedByForcedUpgrade) {
+            if (!(bool)(this.userSettingsProvider.GetCurrentUserProfile()?.AutomaticUpdates ?? (UserProfileSetting<bool>)false) || !this.agentStateManager.IsConnectBlockedByForcedUpgrade) {
                 return;
             }
 
@@ -899,14 +899,14 @@ namespace AgentUpdates {
             // With no package on disk, a silent download is started when automatic updates are on,
             // and this call reports nothing to install.
             if (!this.fileSystem.FileExists(GetUpdateZipPath())) {
-                if ((bool)this.userSettingsProvider.TTNk7E7L7uP().AutomaticUpdates) {
+                if ((bool)this.userSettingsProvider.GetCurrentUserProfile().AutomaticUpdates) {
                     this.StartAutoUpdate();
                 }
 
                 return false;
             }
 
-            return (bool)(this.userSettingsProvider.TTNk7E7L7uP()?.AutomaticUpdates ?? (UserProfileSetting<bool>)false);
+            return (bool)(this.userSettingsProvider.GetCurrentUserProfile()?.AutomaticUpdates ?? (UserProfileSetting<bool>)false);
         }
 
         private bool ShouldExecuteContentZipUpdate() {
@@ -1062,7 +1062,7 @@ namespace AgentUpdates {
         }
 
         private bool ShouldAutoDowngrade(Version installedVersion, Version targetVersion) {
-            return (bool)(this.userSettingsProvider.TTNk7E7L7uP()?.AutomaticUpdates ?? (UserProfileSetting<bool>)false) && VersionHelper.CanDowngradeTo(installedVersion, targetVersion);
+            return (bool)(this.userSettingsProvider.GetCurrentUserProfile()?.AutomaticUpdates ?? (UserProfileSetting<bool>)false) && VersionHelper.CanDowngradeTo(installedVersion, targetVersion);
         }
 
         /// <summary>
@@ -1492,7 +1492,7 @@ namespace AgentUpdates {
         }
 
         Task ISessionListener.OnSessionStarting(SettingsStore s) {
-            if ((bool)this.userSettingsProvider.TTNk7E7L7uP().AutomaticUpdates) {
+            if ((bool)this.userSettingsProvider.GetCurrentUserProfile().AutomaticUpdates) {
                 this.StartAutoUpdate();
             }
 

@@ -10,19 +10,19 @@ using DorlaTor.Core.Misc;
 
 namespace DiagnosticsCollection2
 {
-    public class DiagnosticsCollector : zwa66WezW27n2C6ni20.DiagnosticCollectorBase
+    public class DiagnosticsCollector : DiagnosticsBase.DiagnosticCollectorBase
     {
         private IDeviceContextState deviceContextState;
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         private string outputDirectory;
 
-        public string CopiedLogsFileName() { return "copied_logs.txt"; }
-        public string AppLogsFolderName() { return "app_logs"; }
-        public string DumpFilesFolderName() { return "dump_files"; }
-        public string RoutingTableFileName() { return "routing_table.txt"; }
+        public string GetSummaryFileName() { return "copied_logs.txt"; }
+        public string GetLogBackupFolderName() { return "app_logs"; }
+        public string GetServiceLogsFolderName() { return "dump_files"; }
+        public string GetRoutesFileName() { return "routing_table.txt"; }
 
-        public string OutputDirectory() { return outputDirectory; }
-        public void SetOutputDirectory(string directory) { outputDirectory = directory; }
+        public string GetLogPath() { return outputDirectory; }
+        public void SetLogPath(string directory) { outputDirectory = directory; }
 
         public string UserProfileDir { get { return this.deviceContextState.UserProfileDir; } }
 
@@ -31,7 +31,7 @@ namespace DiagnosticsCollection2
             deviceContextState = logConfigurationService;
         }
 
-        public IEnumerable<(string username, string dir)> GetUserProfileDirsForAppLogs()
+        public IEnumerable<(string username, string dir)> GetAppLogsSubfolders()
         {
             // The trailing backslash makes the combined path end in a separator.
             string logsSubFolderInUserProfile = @"AppData\Local\" + DorlaTorProcess.ProductName + @"\";
@@ -94,7 +94,7 @@ namespace DiagnosticsCollection2
             return string.IsNullOrWhiteSpace(userProfileDir) || !userProfileDir.StartsWith("C:\\Users\\", StringComparison.OrdinalIgnoreCase);
         }
 
-        public Boolean CreateDirectory(string dumpFileDir)
+        public Boolean CreateFolderIfNotExists(string dumpFileDir)
         {
             try
             {
@@ -111,12 +111,12 @@ namespace DiagnosticsCollection2
                 Log.Error(e, $"failed to create directory: {e.Message}");
                 // The error text overwrites the copied-logs file in the output directory, which
                 // must already be set and exist for this write to succeed.
-                File.WriteAllText(Path.Combine(OutputDirectory(), CopiedLogsFileName()), e.Message);
+                File.WriteAllText(Path.Combine(GetLogPath(), GetSummaryFileName()), e.Message);
                 return false;
             }
         }
 
-        public void CopyLogFiles(IList<string> appLogFiles, String targetAppLogsDir, List<string> copiedAppLogFiles, CancellationTokenSource cts)
+        public void CopyAppLogs(IList<string> appLogFiles, String targetAppLogsDir, List<string> copiedAppLogFiles, CancellationTokenSource cts)
         {
             foreach (var logFile in appLogFiles)
             {

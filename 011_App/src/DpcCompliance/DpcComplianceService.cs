@@ -192,7 +192,7 @@ namespace DpcCompliance
       // cannot arrive with no total-result callback in place.
       _eventRouter.GetResultHandler().OnTotalDpc(HandleTotalDpcResult);
 
-      _dpcManager.OnEvent += HandleDPCLibEvent;
+      _dpcManager.DpcEvent += HandleDPCLibEvent;
 
       _sessionChangeNotifier.AddSessionChangeHandler(OnSessionChanged);
       _plapActivityProvider.PlapActivityStarted += ActivateBundle;

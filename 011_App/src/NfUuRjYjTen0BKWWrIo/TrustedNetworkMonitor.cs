@@ -407,7 +407,7 @@ namespace NfUuRjYjTen0BKWWrIo
             {
                 try
                 {
-                    var result = await networkSettingsStore.kHik8X0ngih(serverAddress, token);
+                    var result = await networkSettingsStore.CheckServerReachableAsync(serverAddress, token);
                     logger.Info($"Https server certification validation result: {result}");
                     ReportHttpsServerCheck(time, serverAddress, result, isCertificateValidationOn: true);
                     return (result, swgEnabled);

@@ -64,7 +64,7 @@ namespace PreLogin2
                 _vpnConnection.RegisterCallback(this);
 
                 // Try to get user profile, but don't fail if not found
-                var profile = this.userManager.GetProfile();
+                var profile = this.userManager.GetCurrentUserProfile();
                 // A missing profile or protocol falls back to WireGuard rather than failing.
                 var protocol = profile?.ProtocolType ?? ProtocolType.WireGuard;
                 _logger.Info($"Using protocol: {protocol}");

@@ -407,7 +407,7 @@ namespace WireGuardTunnel
                 // tunnelArgs is set by OnSdpServiceOpened2, and WaitForSdpService returning true
                 // is relied on to mean that has happened. If the service reported null content, no
                 // settings were built for this attempt.
-                var errorType = await controller.N2OQzHRJtFv(tunnelArgs!);
+                var errorType = await controller.StartTunnelAsync(tunnelArgs!);
 
                 if (errorType != ConnectionErrorType.None)
                 {
@@ -420,10 +420,10 @@ namespace WireGuardTunnel
                 // A disconnect can arrive while the handshake wait is pending. It is checked again
                 // afterwards so a tunnel started just now is stopped, and not reported as
                 // Connected.
-                var handshakeReceived = await controller.i7oQzYDjUsf();
+                var handshakeReceived = await controller.WaitForConnectionAsync();
                 if (IsDisconnectRequested())
                 {
-                    await controller.SKQQznf5FqM();
+                    await controller.StopTunnelAsync();
                     return ConnectionErrorType.GeneralError;
                 }
 
@@ -445,7 +445,7 @@ namespace WireGuardTunnel
                 if (IsDisconnectRequested())
                 {
                     Log.Info(e, "Exception during connect, ignoring because it's cancelled");
-                    await controller.SKQQznf5FqM();
+                    await controller.StopTunnelAsync();
                     return ConnectionErrorType.GeneralError;
                 }
 
@@ -500,7 +500,7 @@ namespace WireGuardTunnel
             try
             {
                 OnStateChanged(VPNConnectionState.Disconnecting);
-                await controller.SKQQznf5FqM();
+                await controller.StopTunnelAsync();
 
                 // The state ends as Stopped whether stopping succeeds or throws. Stopped then
                 // disables the bypass and removes DNS routes in OnStateChanged.
@@ -523,7 +523,7 @@ namespace WireGuardTunnel
         {
             if (GetCurrentConfig() is not null)
             {
-                return controller.wEmQzpegU4U();
+                return controller.FindTunnelAdapter();
             }
             else
                 Log.Info("GetNetworkInterfaceImpl: network is not selected");

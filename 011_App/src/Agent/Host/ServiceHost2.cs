@@ -229,7 +229,7 @@ namespace Agent.Host
                 userSid = identity.User?.Value;
                 Logger.Info("No interactive user signed in; falling back to session-0 sid: " + userSid);
             }
-            var hardwareId = serviceProvider.GetRequiredService<HardwareIdentityProvider>().GetHardwareId();
+            var hardwareId = serviceProvider.GetRequiredService<HardwareIdentityProvider>().GetInstallationId();
             Logger.Info("Initializing config manager - service start - user sid " + userSid);
             configurationManager.Initialize(hardwareId, userSid);
 

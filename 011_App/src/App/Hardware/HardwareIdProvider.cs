@@ -6,7 +6,7 @@ using NLog;
 
 namespace App.Hardware;
 
-public class HardwareIdProvider : HardwareIdentityProvider
+public partial class HardwareIdProvider : HardwareIdentityProvider
 {
     private const string NativeLibraryName = "SysIdUtils.dll";
 

@@ -102,7 +102,7 @@ namespace App.Login
                             // activeUserInfo runs at most about once a minute, not on every
                             // 5-second retry.
                             if (schedule.TryConsumeTimeout())
-                                this.activeUserInfo?.q8YkXJCdKL5();
+                                this.activeUserInfo?.Clear();
                         }
                         else
                         {
@@ -252,7 +252,7 @@ namespace App.Login
                     {
                         Log2.Warn(
                             $"[SilentSSO] SSO login still failing on transient errors (attempt {attempt}).");
-                        this.activeUserInfo?.QVakXd5lBAC();
+                        this.activeUserInfo?.Flush();
                     }
                 }
 

@@ -68,7 +68,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
             stopwatch.Start();
           else if (stopwatch.ElapsedMilliseconds >= 60000L)
           {
-            this.activeUserInfo?.QVakXd5lBAC();
+            this.activeUserInfo?.Flush();
             stopwatch.Restart();
           }
           // A cancelled delay throws and is caught below, ending in Failed.

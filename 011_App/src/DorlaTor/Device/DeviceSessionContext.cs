@@ -149,15 +149,15 @@ namespace DorlaTor.Device
                     // yields different log sources per architecture.
                     if (RuntimeInformation.ProcessArchitecture == Architecture.X64)
                     {
-                        idSource = "Cpuid=" + _identitySource.GetCPUId();
+                        idSource = "Cpuid=" + _identitySource.GetCpuId();
                     }
                     else // arm
                     {
-                        idSource = "SystemUUID=" + _identitySource.GetSystemUUID();
+                        idSource = "SystemUUID=" + _identitySource.GetUuid();
                     }
                     Log.Info($"Installation Id '{_installationId}' generated based on {idSource}" +
-                                $" BaseboardSerialNumber='{_identitySource.GetBaseboardSerialNumber()}'" +
-                                $" BiosSerialNumber='{_identitySource.GetBiosSerialNumber()}'");
+                                $" BaseboardSerialNumber='{_identitySource.GetBaseboardSerial()}'" +
+                                $" BiosSerialNumber='{_identitySource.GetBiosSerial()}'");
                 }
                 return _installationId;
             }
