@@ -8,7 +8,7 @@ namespace AgentConfiguration
     /// serialized format.
     /// </summary>
     [Serializable]
-    internal class AgentConfig
+    public class AgentConfig
     {
         [JsonProperty("workDirectoryPath")]
         public string WorkDirectoryPath { get; set; }

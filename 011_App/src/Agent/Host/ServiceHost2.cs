@@ -369,7 +369,7 @@ namespace Agent.Host
             connectionSessionMonitor.Refresh();
 
             var vpnHostClient = serviceProvider.GetRequiredService<VpnHostClient>();
-            connectionSessionMonitor.AddLogSeverityChangedHandler((sender, severity) => vpnHostClient.PushLogSeverity(severity));
+            connectionSessionMonitor.Faulted += (sender, severity) => vpnHostClient.PushLogSeverity(severity);
             vpnHostClient.AddStarted((sender, args) => vpnHostClient.PushLogSeverity(connectionSessionMonitor.SessionId));
 
             sessionNotifier = serviceProvider.GetRequiredService<ISessionNotifier>();

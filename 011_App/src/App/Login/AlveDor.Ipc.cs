@@ -199,7 +199,7 @@ namespace App.Login
                 {
                     WebApi.AgentConfigEndpointUrl = globalConfig.AgentConfigEndpointUrl;
                     WebApi.AgentConfigCheckInterval = globalConfig.AgentConfigCheckInterval;
-                    policyProvider.SetCheckInterval(globalConfig.AgentConfigCheckInterval);
+                    policyProvider.SetSessionTimeout(globalConfig.AgentConfigCheckInterval);
                 }
 
                 // Global support links are pushed to the UI only when no app config has supplied a
