@@ -6,7 +6,7 @@ namespace Troubleshooting
     /// <summary>
     /// Reads troubleshooting switches from the application's config file.
     /// </summary>
-    internal static class TroubleshootingHelper
+    internal static partial class TroubleshootingHelper
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool IsAuthCmdSimulationEnabled()

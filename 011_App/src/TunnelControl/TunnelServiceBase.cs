@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DorlaTor.Core.NetworkInterfaces;
+using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Vpn;
 using RecoveryControl;

@@ -379,8 +379,8 @@ namespace Agent.Host
             logsCleaner = new LogsCleaner("service_*.log");
             logsCleaner.Start();
             trustedWiredNetworkService = serviceProvider.GetRequiredService<TrustedWiredNetworkService>();
-            trustedWiredNetworkService.LoadSettings();
-            trustedWiredNetworkService.StartMonitoring();
+            trustedWiredNetworkService.LogTrustedNetworkSettings();
+            trustedWiredNetworkService.InitializeStandalone();
             swgStartupService = serviceProvider.GetRequiredService<SwgStartupService>();
 
             tenantInfoManager = serviceProvider.GetRequiredService<TenantInfoManager>();
@@ -873,7 +873,7 @@ namespace Agent.Host
                 try
                 {
                     // Re-evaluate the session expiry on resume.
-                    autoLogoutService?.ReevaluateExpiry();
+                    autoLogoutService?.CheckLogout();
                     sessionExpiryScheduler?.Resume();
                 }
                 catch (Exception ex)
@@ -948,7 +948,7 @@ namespace Agent.Host
 
             // In simulation each PowerStatusChange alternates. The first becomes Suspend, the next
             // ResumeSuspend, and so on.
-            if (Troubleshooting.SimulatePowerEvents() && powerStatus == PowerBroadcastStatus.PowerStatusChange)
+            if (Troubleshooting.TroubleshootingHelper.SimulatePowerEvents() && powerStatus == PowerBroadcastStatus.PowerStatusChange)
             {
                 powerStatus = simulatedResume ? PowerBroadcastStatus.ResumeSuspend : PowerBroadcastStatus.Suspend;
                 simulatedResume = !simulatedResume;

@@ -1,0 +1,15 @@
+using System;
+
+namespace Agent.Host
+{
+    /// <summary>
+    /// Windows version checks of the service start-up and the kill switch.
+    /// </summary>
+    public static class WinVersions
+    {
+        /// <summary>
+        /// Windows 7 is version 6.1.
+        /// </summary>
+        public static bool IsWin7OrHigher => OperatingSystem.IsWindowsVersionAtLeast(6, 1);
+    }
+}
