@@ -299,11 +299,11 @@ namespace ServiceHost.Startup
             services.AddSingleton<ChinaLicenseState, ChinaLicenseGate>();
             // Contract and implementation share the class name but live in different namespaces.
             // Both qualifiers are needed to tell them apart.
-            services.AddSingleton<ChinaConnectivityContracts.ChinaConnectivityManager, ChinaConnectivity.ChinaConnectivityManager>();
+            services.AddSingleton<q14NdjQFEpZkmTy7kYg9.ChinaConnectivityManager, ChinaConnectivity.ChinaConnectivityManager>();
             // The explicit cast assumes the registered implementation also implements
             // ISessionListener. If it does not, resolving the listener list throws
             // InvalidCastException.
-            services.AddSingleton<ISessionListener>(provider => (ISessionListener)provider.GetRequiredService<ChinaConnectivityContracts.ChinaConnectivityManager>());
+            services.AddSingleton<ISessionListener>(provider => (ISessionListener)provider.GetRequiredService<q14NdjQFEpZkmTy7kYg9.ChinaConnectivityManager>());
             services.AddSingleton<Firewall2, ChinaProbeFirewallScope>();
             services.AddSingleton<ProbeRouteGuard, ChinaProbeRouter>();
             services.AddSingleton<ChinaGeoDetector, ChinaPublicIpDetector>();
@@ -377,9 +377,9 @@ namespace ServiceHost.Startup
             services.AddSingleton<TcpConnector>();
             services.AddSingleton<ITcpConnector>(provider => provider.GetService<TcpConnector>());
             services.AddSingleton<DnsNameProbe>();
-            services.AddSingleton<DnsProbeContracts.DnsResolver>(provider => provider.GetService<DnsNameProbe>());
+            services.AddSingleton<uW9YiEQ6jFjD46LCrwYI.DnsResolver>(provider => provider.GetService<DnsNameProbe>());
             services.AddSingleton<InternetProbes.InternetProbe>();
-            services.AddSingleton<InternetProbeContracts.InternetProbe>(provider => provider.GetService<InternetProbes.InternetProbe>());
+            services.AddSingleton<InternetProbing.InternetProbe>(provider => provider.GetService<InternetProbes.InternetProbe>());
             services.AddSingleton<TunnelProbe>();
             services.AddSingleton<IFlagEvaluator>(provider => provider.GetService<TunnelProbe>());
             services.AddSingleton<ConnectingTimeTracker>();
