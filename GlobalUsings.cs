@@ -40,6 +40,7 @@ global using AlveDorHost;
 global using Analytics;
 global using Antivirus;
 global using AntivirusEngineModel;
+global using ApiErrors;
 global using ApiResponses;
 global using App.AssemblyAttributes;
 global using App.Cleanup;
@@ -395,7 +396,6 @@ global using DnsRecords;
 global using DnsRedirection;
 global using DnsReplaceRules;
 global using DnsResolution;
-global using DnsResolver;
 global using DnsRewrite;
 global using DnsStatusCodes;
 global using DnsWire;
@@ -704,6 +704,7 @@ global using EngineTypes;
 global using Enums;
 global using EnvironmentCommands;
 global using EnvironmentSwitching;
+global using EnvironmentUpdates;
 global using Ep7a8tg4lLX5ZarILRK;
 global using Epx8LXMmdr3KblR3lrSe;
 global using ErrorCodeEncoding;
@@ -762,7 +763,6 @@ global using Filtering;
 global using FilteringRules;
 global using Firefly;
 global using FireflyBaseSettingsModel;
-global using FireflyConfig;
 global using FireflyConfigModel;
 global using FireflyConfiguration;
 global using FireflyDataModel;
@@ -818,7 +818,6 @@ global using GeneralProfileModels;
 global using Google.Api;
 global using GpelPPbuKu971s4vXngv;
 global using GrpcChannels;
-global using GrpcConnection;
 global using GssXcc0S8t9XHwgUIPL;
 global using H2spA0PI8muMku2IS61g;
 global using H3xjRiWQSEMl9wQG9T;
@@ -965,7 +964,7 @@ global using MessageUI;
 global using Messages;
 global using Messaging;
 global using Messaging2;
-global using Metadata.Labels;
+global using MetadataLabels;
 global using MfVVmqaN6pwZadEvX5c;
 global using Models;
 global using ModuleContracts;
@@ -1019,7 +1018,6 @@ global using NetworkAddresses;
 global using NetworkAddressing;
 global using NetworkBlocking;
 global using NetworkCategories;
-global using NetworkCategory;
 global using NetworkCategorySetter;
 global using NetworkChangeEvents;
 global using NetworkChecks;
@@ -1053,7 +1051,6 @@ global using NetworkRouting;
 global using NetworkRouting2;
 global using NetworkServiceContracts;
 global using NetworkServices;
-global using NetworkSettings;
 global using NetworkSettingsDescriptorsOne;
 global using NetworkSettingsDescriptorsTwo;
 global using NetworkStatusCodes;
@@ -1082,7 +1079,6 @@ global using OH6HY2Me2K4U8GW6DpQa;
 global using ON6cXxrAuphXVsAMJWX;
 global using OQm3lVq4hh6bD5G4Ng8;
 global using OShcRIMUOOVpdAa7kE86;
-global using OpenVpnClient;
 global using OpenVpnConnection;
 global using OpenVpnConnector;
 global using OpenVpnControl;
@@ -1280,8 +1276,8 @@ global using ServiceLauncher;
 global using ServiceLifecycle;
 global using ServiceLifetime;
 global using ServiceModels;
-global using ServiceMonitor;
 global using ServiceMonitoring;
+global using ServiceMonitors;
 global using ServiceOptionModels;
 global using ServiceResults;
 global using ServiceRunner;
@@ -1578,7 +1574,6 @@ global using VpnStateDelegates;
 global using VpnStateEvents;
 global using VpnStateExtensions;
 global using VpnStateFilters;
-global using VpnStatus;
 global using VpnStatusReporting;
 global using VpnStatusSnapshot;
 global using VrQdlHmxmMlEUMZfM0T;
@@ -2044,6 +2039,7 @@ namespace AlveDorHost { }
 namespace Analytics { }
 namespace Antivirus { }
 namespace AntivirusEngineModel { }
+namespace ApiErrors { }
 namespace ApiResponses { }
 namespace App.AssemblyAttributes { }
 namespace App.Cleanup { }
@@ -2399,7 +2395,6 @@ namespace DnsRecords { }
 namespace DnsRedirection { }
 namespace DnsReplaceRules { }
 namespace DnsResolution { }
-namespace DnsResolver { }
 namespace DnsRewrite { }
 namespace DnsStatusCodes { }
 namespace DnsWire { }
@@ -2708,6 +2703,7 @@ namespace EngineTypes { }
 namespace Enums { }
 namespace EnvironmentCommands { }
 namespace EnvironmentSwitching { }
+namespace EnvironmentUpdates { }
 namespace Ep7a8tg4lLX5ZarILRK { }
 namespace Epx8LXMmdr3KblR3lrSe { }
 namespace ErrorCodeEncoding { }
@@ -2766,7 +2762,6 @@ namespace Filtering { }
 namespace FilteringRules { }
 namespace Firefly { }
 namespace FireflyBaseSettingsModel { }
-namespace FireflyConfig { }
 namespace FireflyConfigModel { }
 namespace FireflyConfiguration { }
 namespace FireflyDataModel { }
@@ -2822,7 +2817,6 @@ namespace GeneralProfileModels { }
 namespace Google.Api { }
 namespace GpelPPbuKu971s4vXngv { }
 namespace GrpcChannels { }
-namespace GrpcConnection { }
 namespace GssXcc0S8t9XHwgUIPL { }
 namespace H2spA0PI8muMku2IS61g { }
 namespace H3xjRiWQSEMl9wQG9T { }
@@ -2969,7 +2963,7 @@ namespace MessageUI { }
 namespace Messages { }
 namespace Messaging { }
 namespace Messaging2 { }
-namespace Metadata.Labels { }
+namespace MetadataLabels { }
 namespace MfVVmqaN6pwZadEvX5c { }
 namespace Models { }
 namespace ModuleContracts { }
@@ -3023,7 +3017,6 @@ namespace NetworkAddresses { }
 namespace NetworkAddressing { }
 namespace NetworkBlocking { }
 namespace NetworkCategories { }
-namespace NetworkCategory { }
 namespace NetworkCategorySetter { }
 namespace NetworkChangeEvents { }
 namespace NetworkChecks { }
@@ -3057,7 +3050,6 @@ namespace NetworkRouting { }
 namespace NetworkRouting2 { }
 namespace NetworkServiceContracts { }
 namespace NetworkServices { }
-namespace NetworkSettings { }
 namespace NetworkSettingsDescriptorsOne { }
 namespace NetworkSettingsDescriptorsTwo { }
 namespace NetworkStatusCodes { }
@@ -3086,7 +3078,6 @@ namespace OH6HY2Me2K4U8GW6DpQa { }
 namespace ON6cXxrAuphXVsAMJWX { }
 namespace OQm3lVq4hh6bD5G4Ng8 { }
 namespace OShcRIMUOOVpdAa7kE86 { }
-namespace OpenVpnClient { }
 namespace OpenVpnConnection { }
 namespace OpenVpnConnector { }
 namespace OpenVpnControl { }
@@ -3284,8 +3275,8 @@ namespace ServiceLauncher { }
 namespace ServiceLifecycle { }
 namespace ServiceLifetime { }
 namespace ServiceModels { }
-namespace ServiceMonitor { }
 namespace ServiceMonitoring { }
+namespace ServiceMonitors { }
 namespace ServiceOptionModels { }
 namespace ServiceResults { }
 namespace ServiceRunner { }
@@ -3582,7 +3573,6 @@ namespace VpnStateDelegates { }
 namespace VpnStateEvents { }
 namespace VpnStateExtensions { }
 namespace VpnStateFilters { }
-namespace VpnStatus { }
 namespace VpnStatusReporting { }
 namespace VpnStatusSnapshot { }
 namespace VrQdlHmxmMlEUMZfM0T { }

@@ -1,7 +1,7 @@
 using ChannelManagement2;
 using ChinaDetection;
 using ChinaLocation;
-using Environment.Updates;
+using EnvironmentUpdates;
 using EventReporting;
 using lveQ13QFP20AxoYbCAt6;
 using mdM2ZeXrBxSySelPLwM;

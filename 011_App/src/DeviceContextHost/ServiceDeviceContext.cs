@@ -4,7 +4,7 @@ using System.IO;
 using DorlaTor.Core.Sdp;
 using Newtonsoft.Json;
 using DorlaTor.Core;
-using DorlaTor.Core.Logger;
+using DorlaTor.Core.Logging;
 using DorlaTor.Core.SwgAlwaysOn;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.EventReporter;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using Metadata.Labels;
+using MetadataLabels;
 using Netfilter.Firewall;
 using NLog;
 using PortRanges;

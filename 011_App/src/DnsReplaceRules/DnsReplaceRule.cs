@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 using DnsNames;
-using Metadata.Labels;
+using MetadataLabels;
 
 namespace DnsReplaceRules;
 

@@ -1,6 +1,6 @@
 using pCoA2iDvyWZxqSjfoiE;
 
-namespace ErrorTypes
+namespace ApiErrors
 {
 	/// <summary>
 	/// Passes an optional guid, which defaults to null, to the base exception.

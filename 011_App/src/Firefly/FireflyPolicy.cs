@@ -7,8 +7,8 @@ namespace Firefly
     /// </summary>
     public class FireflyPolicy
     {
-        private FireflyConfig.FireflySettings _firefly;
+        private FireflyConfiguration.FireflySettings _firefly;
         [JsonProperty("firefly")]
-        public FireflyConfig.FireflySettings Firefly { get => _firefly; set => _firefly = value; }
+        public FireflyConfiguration.FireflySettings Firefly { get => _firefly; set => _firefly = value; }
     }
 }

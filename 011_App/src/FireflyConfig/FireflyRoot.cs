@@ -1,4 +1,4 @@
-namespace FireflyConfig
+namespace FireflyConfiguration
 {
     /// <summary>
     /// Places the engine settings under a top-level "firefly" key in the config JSON.

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace FireflyConfig
+namespace FireflyConfiguration
 {
     /// <summary>
     /// Tenant settings. The keys use spaces or an underscore exactly as written.

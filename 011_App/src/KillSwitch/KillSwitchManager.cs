@@ -1,6 +1,6 @@
 using EventReporting;
 using EventSubscriptions;
-using Metadata.Labels;
+using MetadataLabels;
 using Netfilter.Firewall;
 using NetworkEvents2;
 using NLog;

@@ -8,7 +8,7 @@ using System.Threading;
 using EventHandling;
 using Firewall;
 using LanMonitoring;
-using Metadata.Labels;
+using MetadataLabels;
 using Monitoring.Watchers;
 using NetworkAdapters;
 using NetworkFilterRules;

@@ -2,7 +2,7 @@ using LogConfiguration;
 using DirectorySettings;
 using Newtonsoft.Json;
 
-namespace LoggingConfiguration;
+namespace LogConfiguration;
 
 public class LogConfig
 {

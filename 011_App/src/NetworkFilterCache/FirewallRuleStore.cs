@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using DnsNames;
 using DnsReplaceRules;
-using Metadata.Labels;
+using MetadataLabels;
 using NetworkFilterRules;
 using Networking2;
 using nfapinet;

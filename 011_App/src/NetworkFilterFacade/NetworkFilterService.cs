@@ -3,7 +3,7 @@ namespace NetworkFilterFacade {
     using System.Collections.Generic;
     using System.Net;
     using Firewall;
-    using Metadata.Labels;
+    using MetadataLabels;
     using mdM2ZeXrBxSySelPLwM;
     using Netfilter.Firewall;
     using NetworkFilterRules;

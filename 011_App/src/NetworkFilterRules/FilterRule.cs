@@ -1,4 +1,4 @@
-using Metadata.Labels;
+using MetadataLabels;
 using Networking2;
 using PortRanges;
 using RuleExtensions;

@@ -2,7 +2,7 @@ namespace RuleExtensions;
 
 using System;
 using System.Net;
-using Metadata.Labels;
+using MetadataLabels;
 using NetworkFilterRules;
 using DorlaTor.Service.NetworkFiltering;
 

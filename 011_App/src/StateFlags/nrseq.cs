@@ -99,7 +99,7 @@ namespace CacheIpc
 	}
 }
 
-namespace ServiceMonitor
+namespace ServiceMonitors
 {
 	public class AgentMonitor : IServiceMonitorSvc
 	{
@@ -290,7 +290,7 @@ namespace ServiceMonitor
 	}
 }
 
-namespace GrpcConnection
+namespace GrpcConnections
 {
 	internal class YarkonGrpcClient
 	{

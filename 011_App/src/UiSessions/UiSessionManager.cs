@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using SdpBundles;
 using SwgAgent;
 using App.Ipc;
-using Environment.Updates;
+using EnvironmentUpdates;
 using Zenrora.CrossSolution;
 using UserSessions;
 using UiCallbacks;

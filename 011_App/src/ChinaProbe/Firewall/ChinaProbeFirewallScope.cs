@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using Firewall;
 using mdM2ZeXrBxSySelPLwM;
-using Metadata.Labels;
+using MetadataLabels;
 using NLog;
 using oSuhYlQbkquPcqqMrW6Q;
 using ProbeEndpoints;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace Environment.Updates;
+namespace EnvironmentUpdates;
 
 public interface IEnvironmentUpdater
 {

@@ -1,4 +1,4 @@
-namespace Metadata.Labels;
+namespace MetadataLabels;
 
 /// <summary>
 /// Anything that can report a single text label.

@@ -13,7 +13,7 @@ using EventReporting;
 using Failures;
 using FirewallRuleParsing;
 using HostFirewall;
-using Metadata.Labels;
+using MetadataLabels;
 using Networking2;
 using NetworkFilterCache;
 using NetworkFilterResults;

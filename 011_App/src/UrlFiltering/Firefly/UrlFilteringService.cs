@@ -49,7 +49,7 @@ namespace UrlFiltering.Firefly
         protected override string BuildConfigJson()
         {
             return Newtonsoft.Json.JsonConvert.SerializeObject(
-                new FireflyConfig.FireflyRoot
+                new FireflyConfiguration.FireflyRoot
                 {
                     Firefly = new fsgC2YwT582qjln1HrH.xdVQbTwCKe2NH8dtFGq
                     {
