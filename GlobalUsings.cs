@@ -296,6 +296,7 @@ global using Configuration2;
 global using ConfigurationExport;
 global using ConfigurationImporter;
 global using ConnectResults;
+global using ConnectionCredentials;
 global using ConnectionDecision;
 global using ConnectionDecisions;
 global using ConnectionModels;
@@ -305,11 +306,10 @@ global using ConnectionStateModels;
 global using ConnectionStatistics;
 global using ConnectionThrottling;
 global using ConnectionTiming;
-global using Connectivity;
-global using Connectivity.Probes;
 global using ConnectivityHealth;
 global using ConnectivityMonitoring;
 global using ConnectivityObservers;
+global using ConnectivityProbes;
 global using ConsoleOutput;
 global using Contracts;
 global using Control;
@@ -1146,7 +1146,6 @@ global using Processing.Errors;
 global using ProducerProto;
 global using ProductCatalog;
 global using ProductUpdates;
-global using ProfileData;
 global using ProfileServices;
 global using ProfileSettings;
 global using ProfileSource;
@@ -1406,7 +1405,6 @@ global using Telemetry.Parsing;
 global using Telemetry.Reporting;
 global using TenantInfoManagement;
 global using TenantInfoModels;
-global using TenantSettings;
 global using TenantWorkspace;
 global using TestCommands;
 global using TextConverters;
@@ -1540,7 +1538,6 @@ global using VpnClientApi;
 global using VpnConnection;
 global using VpnConnectionControl;
 global using VpnConnectionEventMessages;
-global using VpnConnectionEvents;
 global using VpnConnectionListMessages;
 global using VpnConnectorContract;
 global using VpnContracts;
@@ -1550,7 +1547,6 @@ global using VpnCore.Endpoint;
 global using VpnCore.Network;
 global using VpnCore.Results;
 global using VpnCore.Sessions;
-global using VpnCore.Status;
 global using VpnEvents;
 global using VpnExtensions;
 global using VpnFramework;
@@ -2295,6 +2291,7 @@ namespace Configuration2 { }
 namespace ConfigurationExport { }
 namespace ConfigurationImporter { }
 namespace ConnectResults { }
+namespace ConnectionCredentials { }
 namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
 namespace ConnectionModels { }
@@ -2304,11 +2301,10 @@ namespace ConnectionStateModels { }
 namespace ConnectionStatistics { }
 namespace ConnectionThrottling { }
 namespace ConnectionTiming { }
-namespace Connectivity { }
-namespace Connectivity.Probes { }
 namespace ConnectivityHealth { }
 namespace ConnectivityMonitoring { }
 namespace ConnectivityObservers { }
+namespace ConnectivityProbes { }
 namespace ConsoleOutput { }
 namespace Contracts { }
 namespace Control { }

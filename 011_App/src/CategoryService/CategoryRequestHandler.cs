@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using static SwgCloudUnit.DomainsService;
+using SwgStatus = sdpv2.api.model.SwgStatus;
 
 namespace CategoryService
 {

@@ -15,6 +15,7 @@ using Rxu8e9PpKVS3mwBSX6w;
 using SS9W39Fm6SouyvUPavJ;
 using vrUxiML5SFyd8BD64aN;
 using XuDly7jGeACCIMoy81u;
+using ResultCode = StatusCodes.ResultCode;
 
 namespace CategoryService
 {

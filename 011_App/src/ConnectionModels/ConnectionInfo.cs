@@ -1,4 +1,4 @@
-namespace ConnectionModels;
+namespace ConnectionCredentials;
 
 /// <summary>
 /// Plain holder with getter and setter methods rather than properties, so JSON serializers that

@@ -1,5 +1,4 @@
 using Net.NetworkInfo;
-using Connectivity;
 using Listing.Providers;
 using NLog;
 using DorlaTor.Core;

@@ -7,7 +7,7 @@ using Logging;
 using DpcConsumers;
 using DpcCommands;
 using DpcEvents;
-using Connectivity.Probes;
+using ConnectivityProbes;
 using ErrorCodeEncoding;
 using DorlaTor.Core.DllLoader;
 using DpcLoadResult = Connectivity.Probes.IConnectivityProbe.DpcLoadResult;

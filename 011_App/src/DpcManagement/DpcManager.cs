@@ -9,7 +9,7 @@ using DorlaTor.Core.EventReporters;
 using DorlaTor.Core.EventReporter;
 using Newtonsoft.Json;
 using System.IO;
-using Connectivity.Probes;
+using ConnectivityProbes;
 using DpcClient;
 using DpcEvents;
 using EventReporting;

@@ -8,6 +8,9 @@ using Networking2;
 using FirewallPorts;
 using FirewallRules;
 using FirewallDestinations;
+using FirewallRule = FirewallRules.FirewallRule;
+using PortRange = FirewallPorts.PortRange;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 
 namespace HostFirewall
 {

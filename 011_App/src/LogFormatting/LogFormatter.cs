@@ -2,6 +2,7 @@ using ARSoft.Tools.Net.Dns;
 using System;
 using System.Linq;
 using System.Net.Sockets;
+using DnsMessage = ARSoft.Tools.Net.Dns.DnsMessage;
 
 namespace LogFormatting
 {

@@ -5,6 +5,7 @@ using RuleExtensions;
 using DorlaTor.Service.NetworkFiltering;
 using System;
 using System.Collections.Generic;
+using PortRange = PortRanges.PortRange;
 
 namespace NetworkFilterRules
 {

@@ -1,4 +1,3 @@
-using Connectivity;
 using IpRouting;
 using Listing.Providers;
 using NetworkChecks;

@@ -33,7 +33,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using App.Ipc;
 using ChannelManagement2;
-using Connectivity;
 using DeviceState;
 using DpcNotices;
 using EventSubscriptions;

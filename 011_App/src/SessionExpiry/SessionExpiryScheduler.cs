@@ -5,6 +5,7 @@ using App.Ipc;
 using NLog;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Model;
+using Timer = System.Timers.Timer;
 
 namespace SessionExpiry
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using ARSoft.Tools.Net.Dns;
 using Formatting;
+using DnsMessage = ARSoft.Tools.Net.Dns.DnsMessage;
 
 namespace VrQdlHmxmMlEUMZfM0T
 {

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using DpcEvents;
 
-namespace Connectivity.Probes;
+namespace ConnectivityProbes;
 
 public partial interface IConnectivityProbe
 {

@@ -26,6 +26,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Service.NetworkFiltering;
 using WfpRuleAction = DorlaTor.Core.WfpModuleApi.WfpRuleAction;
+using PortRange = PortRanges.PortRange;
 
 namespace Netfilter.Firewall;
 

@@ -32,7 +32,6 @@ using ChinaProbe2;
 using ChinaProbeRouting;
 using ClientProcess;
 using ConfigSnapshotReporting = SnapshotReporting;
-using Connectivity;
 using ConnectivityHealth;
 using ConnectivityMonitoring;
 using ConnectionDecision;

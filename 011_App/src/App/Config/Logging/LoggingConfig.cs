@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using LogSettings = Logging.LogSettings;
 
 namespace App.Config.Logging
 {

@@ -29,6 +29,7 @@ using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
+using StatusCode = Grpc.Core.StatusCode;
 
 namespace DorlaTor.Agent.Analytics
 {
