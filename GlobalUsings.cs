@@ -40,6 +40,7 @@ global using AlveDorHost;
 global using Analytics;
 global using Antivirus;
 global using AntivirusEngineModel;
+global using ApiErrors;
 global using ApiResponses;
 global using App.AssemblyAttributes;
 global using App.Cleanup;
@@ -295,6 +296,7 @@ global using Configuration2;
 global using ConfigurationExport;
 global using ConfigurationImporter;
 global using ConnectResults;
+global using ConnectionCredentials;
 global using ConnectionDecision;
 global using ConnectionDecisions;
 global using ConnectionModels;
@@ -304,11 +306,10 @@ global using ConnectionStateModels;
 global using ConnectionStatistics;
 global using ConnectionThrottling;
 global using ConnectionTiming;
-global using Connectivity;
-global using Connectivity.Probes;
 global using ConnectivityHealth;
 global using ConnectivityMonitoring;
 global using ConnectivityObservers;
+global using ConnectivityProbes;
 global using ConsoleOutput;
 global using Contracts;
 global using Control;
@@ -394,7 +395,6 @@ global using DnsRecords;
 global using DnsRedirection;
 global using DnsReplaceRules;
 global using DnsResolution;
-global using DnsResolver;
 global using DnsRewrite;
 global using DnsStatusCodes;
 global using DnsWire;
@@ -705,6 +705,7 @@ global using Enums;
 global using EnvironmentCommands;
 global using EnvironmentModels;
 global using EnvironmentSwitching;
+global using EnvironmentUpdates;
 global using Ep7a8tg4lLX5ZarILRK;
 global using Epx8LXMmdr3KblR3lrSe;
 global using ErrorCodeEncoding;
@@ -763,7 +764,6 @@ global using Filtering;
 global using FilteringRules;
 global using Firefly;
 global using FireflyBaseSettingsModel;
-global using FireflyConfig;
 global using FireflyConfigModel;
 global using FireflyConfiguration;
 global using FireflyDataModel;
@@ -819,7 +819,6 @@ global using GeneralProfileModels;
 global using Google.Api;
 global using GpelPPbuKu971s4vXngv;
 global using GrpcChannels;
-global using GrpcConnection;
 global using GssXcc0S8t9XHwgUIPL;
 global using H2spA0PI8muMku2IS61g;
 global using H3xjRiWQSEMl9wQG9T;
@@ -967,7 +966,7 @@ global using MessageUI;
 global using Messages;
 global using Messaging;
 global using Messaging2;
-global using Metadata.Labels;
+global using MetadataLabels;
 global using MfVVmqaN6pwZadEvX5c;
 global using Models;
 global using ModuleContracts;
@@ -1021,7 +1020,6 @@ global using NetworkAddresses;
 global using NetworkAddressing;
 global using NetworkBlocking;
 global using NetworkCategories;
-global using NetworkCategory;
 global using NetworkCategorySetter;
 global using NetworkChangeEvents;
 global using NetworkChecks;
@@ -1055,7 +1053,6 @@ global using NetworkRouting;
 global using NetworkRouting2;
 global using NetworkServiceContracts;
 global using NetworkServices;
-global using NetworkSettings;
 global using NetworkSettingsDescriptorsOne;
 global using NetworkSettingsDescriptorsTwo;
 global using NetworkStatusCodes;
@@ -1084,7 +1081,6 @@ global using OH6HY2Me2K4U8GW6DpQa;
 global using ON6cXxrAuphXVsAMJWX;
 global using OQm3lVq4hh6bD5G4Ng8;
 global using OShcRIMUOOVpdAa7kE86;
-global using OpenVpnClient;
 global using OpenVpnConnection;
 global using OpenVpnConnector;
 global using OpenVpnControl;
@@ -1152,7 +1148,6 @@ global using Processing.Errors;
 global using ProducerProto;
 global using ProductCatalog;
 global using ProductUpdates;
-global using ProfileData;
 global using ProfileServices;
 global using ProfileSettings;
 global using ProfileSource;
@@ -1283,8 +1278,8 @@ global using ServiceLauncher;
 global using ServiceLifecycle;
 global using ServiceLifetime;
 global using ServiceModels;
-global using ServiceMonitor;
 global using ServiceMonitoring;
+global using ServiceMonitors;
 global using ServiceOptionModels;
 global using ServiceResults;
 global using ServiceRunner;
@@ -1412,7 +1407,6 @@ global using Telemetry.Parsing;
 global using Telemetry.Reporting;
 global using TenantInfoManagement;
 global using TenantInfoModels;
-global using TenantSettings;
 global using TenantWorkspace;
 global using TestCommands;
 global using TextConverters;
@@ -1547,7 +1541,6 @@ global using VpnClientApi;
 global using VpnConnection;
 global using VpnConnectionControl;
 global using VpnConnectionEventMessages;
-global using VpnConnectionEvents;
 global using VpnConnectionListMessages;
 global using VpnConnectorContract;
 global using VpnContracts;
@@ -1557,7 +1550,6 @@ global using VpnCore.Endpoint;
 global using VpnCore.Network;
 global using VpnCore.Results;
 global using VpnCore.Sessions;
-global using VpnCore.Status;
 global using VpnEvents;
 global using VpnExtensions;
 global using VpnFramework;
@@ -1581,7 +1573,6 @@ global using VpnStateDelegates;
 global using VpnStateEvents;
 global using VpnStateExtensions;
 global using VpnStateFilters;
-global using VpnStatus;
 global using VpnStatusReporting;
 global using VpnStatusSnapshot;
 global using VrQdlHmxmMlEUMZfM0T;
@@ -2052,6 +2043,7 @@ namespace AlveDorHost { }
 namespace Analytics { }
 namespace Antivirus { }
 namespace AntivirusEngineModel { }
+namespace ApiErrors { }
 namespace ApiResponses { }
 namespace App.AssemblyAttributes { }
 namespace App.Cleanup { }
@@ -2308,6 +2300,7 @@ namespace Configuration2 { }
 namespace ConfigurationExport { }
 namespace ConfigurationImporter { }
 namespace ConnectResults { }
+namespace ConnectionCredentials { }
 namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
 namespace ConnectionModels { }
@@ -2317,11 +2310,10 @@ namespace ConnectionStateModels { }
 namespace ConnectionStatistics { }
 namespace ConnectionThrottling { }
 namespace ConnectionTiming { }
-namespace Connectivity { }
-namespace Connectivity.Probes { }
 namespace ConnectivityHealth { }
 namespace ConnectivityMonitoring { }
 namespace ConnectivityObservers { }
+namespace ConnectivityProbes { }
 namespace ConsoleOutput { }
 namespace Contracts { }
 namespace Control { }
@@ -2407,7 +2399,6 @@ namespace DnsRecords { }
 namespace DnsRedirection { }
 namespace DnsReplaceRules { }
 namespace DnsResolution { }
-namespace DnsResolver { }
 namespace DnsRewrite { }
 namespace DnsStatusCodes { }
 namespace DnsWire { }
@@ -2719,6 +2710,7 @@ namespace Enums { }
 namespace EnvironmentCommands { }
 namespace EnvironmentModels { }
 namespace EnvironmentSwitching { }
+namespace EnvironmentUpdates { }
 namespace Ep7a8tg4lLX5ZarILRK { }
 namespace Epx8LXMmdr3KblR3lrSe { }
 namespace ErrorCodeEncoding { }
@@ -2777,7 +2769,6 @@ namespace Filtering { }
 namespace FilteringRules { }
 namespace Firefly { }
 namespace FireflyBaseSettingsModel { }
-namespace FireflyConfig { }
 namespace FireflyConfigModel { }
 namespace FireflyConfiguration { }
 namespace FireflyDataModel { }
@@ -2833,7 +2824,6 @@ namespace GeneralProfileModels { }
 namespace Google.Api { }
 namespace GpelPPbuKu971s4vXngv { }
 namespace GrpcChannels { }
-namespace GrpcConnection { }
 namespace GssXcc0S8t9XHwgUIPL { }
 namespace H2spA0PI8muMku2IS61g { }
 namespace H3xjRiWQSEMl9wQG9T { }
@@ -2981,7 +2971,7 @@ namespace MessageUI { }
 namespace Messages { }
 namespace Messaging { }
 namespace Messaging2 { }
-namespace Metadata.Labels { }
+namespace MetadataLabels { }
 namespace MfVVmqaN6pwZadEvX5c { }
 namespace Models { }
 namespace ModuleContracts { }
@@ -3035,7 +3025,6 @@ namespace NetworkAddresses { }
 namespace NetworkAddressing { }
 namespace NetworkBlocking { }
 namespace NetworkCategories { }
-namespace NetworkCategory { }
 namespace NetworkCategorySetter { }
 namespace NetworkChangeEvents { }
 namespace NetworkChecks { }
@@ -3069,7 +3058,6 @@ namespace NetworkRouting { }
 namespace NetworkRouting2 { }
 namespace NetworkServiceContracts { }
 namespace NetworkServices { }
-namespace NetworkSettings { }
 namespace NetworkSettingsDescriptorsOne { }
 namespace NetworkSettingsDescriptorsTwo { }
 namespace NetworkStatusCodes { }
@@ -3098,7 +3086,6 @@ namespace OH6HY2Me2K4U8GW6DpQa { }
 namespace ON6cXxrAuphXVsAMJWX { }
 namespace OQm3lVq4hh6bD5G4Ng8 { }
 namespace OShcRIMUOOVpdAa7kE86 { }
-namespace OpenVpnClient { }
 namespace OpenVpnConnection { }
 namespace OpenVpnConnector { }
 namespace OpenVpnControl { }
@@ -3297,8 +3284,8 @@ namespace ServiceLauncher { }
 namespace ServiceLifecycle { }
 namespace ServiceLifetime { }
 namespace ServiceModels { }
-namespace ServiceMonitor { }
 namespace ServiceMonitoring { }
+namespace ServiceMonitors { }
 namespace ServiceOptionModels { }
 namespace ServiceResults { }
 namespace ServiceRunner { }
@@ -3597,7 +3584,6 @@ namespace VpnStateDelegates { }
 namespace VpnStateEvents { }
 namespace VpnStateExtensions { }
 namespace VpnStateFilters { }
-namespace VpnStatus { }
 namespace VpnStatusReporting { }
 namespace VpnStatusSnapshot { }
 namespace VrQdlHmxmMlEUMZfM0T { }

@@ -1,10 +1,11 @@
-using Metadata.Labels;
+using MetadataLabels;
 using Networking2;
 using PortRanges;
 using RuleExtensions;
 using DorlaTor.Service.NetworkFiltering;
 using System;
 using System.Collections.Generic;
+using PortRange = PortRanges.PortRange;
 
 namespace NetworkFilterRules
 {
