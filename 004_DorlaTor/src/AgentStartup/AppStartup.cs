@@ -30,6 +30,7 @@ using WindowDiagnostics;
 
 namespace AgentStartup
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     public class AppStartup : SingleInstanceHost
     {
         private readonly Application application;
@@ -55,7 +56,7 @@ namespace AgentStartup
                     .GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)
                     .FirstOrDefault();
                 return attribute == null
-                    ? DorlaTor.WpfApplication.SYOQJBev0M().CurrentAppVersion.ToString()
+                    ? DorlaTor.WpfApplication.GetInstance().CurrentAppVersion.ToString()
                     : attribute.Description;
             }
         }
@@ -72,22 +73,22 @@ namespace AgentStartup
 
         public static bool IsShutdownArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.SThd4V4pXN);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Exit);
         }
 
         public static bool IsRelaunchArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.QlhjzQQaru);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Relaunch);
         }
 
         public static bool IsUninstallArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.KwWd5S28Dx);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Uninstall);
         }
 
         public static bool IsSettingsArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.DFmd9379cE);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Settings);
         }
 
         public static bool HasUpgradeFailedReason(System.Collections.Generic.IEnumerable<string> args)
@@ -104,17 +105,17 @@ namespace AgentStartup
 
         public static bool IsBackgroundArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.hUmddIOWjo);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Background);
         }
 
         public static bool IsNoAutoUpdateArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Qe6d1qsLtj);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.NoAutoUpdate);
         }
 
         public static bool IsUninstallEnforcementArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.SsWdpHlPqY);
+            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.UninstallEnforcement);
         }
 
         private static bool HasArg(System.Collections.Generic.IEnumerable<string> args, string arg)
@@ -294,7 +295,7 @@ namespace AgentStartup
             
             // Putting this on the start of the process so that there is more chances that other processes have already started.
             // Actually, this flow here is only supposed to happen on Windows startup, but just to be sure...
-            if (ct9KKTjTmke2rKbA26f.JumpListArguments.RfwjA3N2BW())
+            if (ct9KKTjTmke2rKbA26f.JumpListArguments.HasStartupDelay())
             {
                 System.Threading.Thread.Sleep(15000);
             }
@@ -356,7 +357,7 @@ namespace AgentStartup
                 // Post-stop failures only: a pre-stop failure is retried and must not show the notification.
                 if (HasUpgradeFailedWithAgentReason(e.CommandLine))
                 {
-                    WpfApplication.SYOQJBev0M().kdMQDkfy7l().MainPageVm?.ShowUpdateFailedNotification();
+                    WpfApplication.GetInstance().GetApp().MainPageVm?.ShowUpdateFailedNotification();
                 }
                 return;
             }
@@ -380,7 +381,7 @@ namespace AgentStartup
                 return;
             }
             
-            if (HasArg(e.CommandLine, ct9KKTjTmke2rKbA26f.JumpListArguments.t09djHLxva))
+            if (HasArg(e.CommandLine, ct9KKTjTmke2rKbA26f.JumpListArguments.SignOut))
             {
                 AppShell.GetLogoutCommand().Execute(null);
                 return;
@@ -388,13 +389,13 @@ namespace AgentStartup
             
             // If the app was launched again with windows startup we should exit the function.
             // Its bad from service to trigger an app startup with this arg, but just to be sure we handle any edge case.
-            if (ct9KKTjTmke2rKbA26f.JumpListArguments.P3Cjs8n9Jj(e.CommandLine))
+            if (ct9KKTjTmke2rKbA26f.JumpListArguments.IsWindowsStartup(e.CommandLine))
             {
                 Log.Info("Windows startup launch ignored; the agent UI is already running");
                 return;
             }
             
-            if (HasArg(e.CommandLine, ct9KKTjTmke2rKbA26f.JumpListArguments.jundB1y6BW))
+            if (HasArg(e.CommandLine, ct9KKTjTmke2rKbA26f.JumpListArguments.Restart))
             {
                 return;
             }
@@ -421,7 +422,7 @@ namespace AgentStartup
                     Log.Warn($"Rejected callback URL ({RedactUrl(url)}): {ex.Message.Replace(url, "<redacted>")}");
                     return;
                 }
-                content = WpfApplication.SYOQJBev0M().aKfQST7SFP().Content;
+                content = WpfApplication.GetInstance().GetNavigationService().Content;
                 // The current page decides the target: login and onboarding pages take any
                 // validated callback, the main page only the cases below, and any other page drops
                 // it.
@@ -441,7 +442,7 @@ namespace AgentStartup
                     {
                         RelogWithCallback(url);
                     }
-                    else if (!string.IsNullOrEmpty(parsed.Get("id_token")) && WpfApplication.SYOQJBev0M().kdMQDkfy7l().XrjLxK6cT7())
+                    else if (!string.IsNullOrEmpty(parsed.Get("id_token")) && WpfApplication.GetInstance().GetApp().TryRefreshSession())
                     {
                         Log.Info($"Got callback for a requested session renew ({RedactUrl(url)})");
                         RelogWithCallback(url);
@@ -465,20 +466,20 @@ namespace AgentStartup
 
         private static void RelogWithCallback(string url)
         {
-            var vm = WpfApplication.SYOQJBev0M().kdMQDkfy7l();
-            vm.coyLRj9hqJ().Reset();
+            var vm = WpfApplication.GetInstance().GetApp();
+            vm.ConnectedSignal.Reset();
             // Logout runs off the UI thread; the continuation is scheduled on the synchronization
             // context captured here, so this method must be called from the UI thread for the page
             // check and CallbackReceived to run there.
             Task.Run(async () =>
             {
                 await AppShell.LogoutAsync(null, false);
-                WpfApplication.SYOQJBev0M().kdMQDkfy7l().G3bL3AyBGA();
+                WpfApplication.GetInstance().GetApp().Disconnect();
             }).ContinueWith(_ =>
             {
                 // The callback is handed over only if logout actually ended on the login page;
                 // otherwise the URL is dropped and logged as a failure.
-                if (WpfApplication.SYOQJBev0M().aKfQST7SFP().Content is LoginPage lp)
+                if (WpfApplication.GetInstance().GetNavigationService().Content is LoginPage lp)
                 {
                     ((LoginPageVm)lp.DataContext).CallbackReceived(url);
                 }

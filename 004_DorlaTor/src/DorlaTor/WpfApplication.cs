@@ -59,6 +59,7 @@ using UiDispatcher;
 using ViewModelContracts;
 
 namespace DorlaTor;
+using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 
 /// <summary>
 /// Application object for the client. It owns the tray icon, the startup settings, the service hub
@@ -102,6 +103,15 @@ public class WpfApplication : Application, IAppContext
 
     internal ServiceUiClient GetServiceHub() => _serviceUiClient;
     internal ServiceUiClient GetAppServices() => _serviceUiClient;
+
+    // Application.Current as this class, and the same holders under the other names their readers use.
+    public static new WpfApplication Current => Application.Current as WpfApplication;
+    public static WpfApplication GetCurrent() => GetInstance();
+    public AppStartupController Context => _appSettings;
+    internal ServiceUiClient ClientApp => _serviceUiClient;
+    internal ServiceUiClient GetServiceUiClient() => _serviceUiClient;
+    internal ServiceUiClient GetServices() => _serviceUiClient;
+    internal IAppServices ApplicationServices() => _serviceUiClient;
 
     public NavigationService GetNavigationService() => ((NavigationWindow)MainWindow)?.NavigationService;
 

@@ -36,7 +36,7 @@ namespace ImageLoading
                     // directly.
                     imgStream = GetTransparentPixelStream();
                 }
-                ImageCache imageCache = WpfApplication.iSF0VyEw2m().yCH01ZO0Hj().ImagesCache;
+                ImageCache imageCache = WpfApplication.GetInstance().GetServiceHub().ImagesCache;
                 if (imgStream == null && !noCache)
                 {
                     try

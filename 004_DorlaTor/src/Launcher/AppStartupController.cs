@@ -29,7 +29,7 @@ namespace Launcher
         }
 
         private readonly FileStorage<AppContextInfo> _appContextInfoStorage = FileStorage<AppContextInfo>.ForDirectory(DorlaTorProcess.GetAppDataDirectory());
-        private readonly SessionRenewalGate _sessionRenewalGate = new SessionRenewalGate();
+        private readonly SessionRenewalGate _sessionRenewalGate = new SessionRenewalGate(() => DateTime.UtcNow, SessionRenewalGate.DefaultMaxAge);
 
         private volatile bool _isSwgEnabled = false;
 

@@ -10,7 +10,7 @@ namespace Reporting {
     public static class EventReporting {
         private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
         public static async Task ReportEventAsync(ReportingEvent evt, bool awaitExecution = false) {
-            var pending = new SvcClientFactory(WpfApplication.SYOQJBev0M().y9dQEVrMQQ().IpcCallInvoker)
+            var pending = new SvcClientFactory(WpfApplication.GetInstance().GetServiceHub().IpcCallInvoker)
                 .Create<IEventReportingSvc>()
                 .ReportYarkonEvent(evt);
 

@@ -11,7 +11,7 @@ namespace SessionRenewal
     internal class SessionRenewalGate
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private static readonly TimeSpan DefaultMaxAge = TimeSpan.FromMinutes(10);
+        internal static readonly TimeSpan DefaultMaxAge = TimeSpan.FromMinutes(10);
 
         private readonly Func<DateTime> utcNow;
         private readonly TimeSpan maxAge;

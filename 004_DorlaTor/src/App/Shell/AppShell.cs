@@ -27,6 +27,7 @@ using System.Windows.Input;
 
 namespace App.Shell
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     public static class AppShell
     {
         private static Logger Log = LogManager.GetCurrentClassLogger();

@@ -45,6 +45,7 @@ using WindowDiagnostics;
 
 namespace DorlaTor.ViewModel
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     public class LoginPageVm : SupportViewModelBase, ILoginSvcCallback
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

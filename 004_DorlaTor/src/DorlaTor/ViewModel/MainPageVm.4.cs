@@ -76,6 +76,7 @@ using System.Reactive.Linq;
 
 namespace DorlaTor.ViewModel
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 	public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCallback
 	{
 		protected void InitCommands()

@@ -24,6 +24,7 @@ using XEPVetHq8Vr8RFcsip8;
 #nullable disable warnings
 
 namespace DorlaTor.ViewModel;
+using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 
 public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCallback
 {

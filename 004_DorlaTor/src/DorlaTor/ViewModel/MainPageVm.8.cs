@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 
 namespace DorlaTor.ViewModel
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     public partial class MainPageVm : SupportViewModelBase,
         IMainPageHost,
         Core.Ipc.Client.IVpnSvcCallback

@@ -14,6 +14,7 @@ using Resources = DorlaTor.Languages.Resources;
 
 namespace DorlaTor.ViewModel
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     /// <summary>
     /// Drives the four-page onboarding tour. Page indexes run 0 to 3, and index 3 is the last page.
     /// </summary>
@@ -226,7 +227,7 @@ namespace DorlaTor.ViewModel
         {
             // The analytics event is started without being awaited, so the browser opens without
             // waiting for reporting to finish.
-            EventReporting.ReportEventAsync(EventReporter.ReportingEvent.BuildEvent("Sign In","workspace|launch"),false);
+            EventReporting.ReportEventAsync(Core.EventReporter.ReportingEvent.BuildEvent("Sign In","workspace|launch"),false);
             // Authentication continues in the external browser. Its result comes back through
             // CallbackReceived.
             BrowserLink.OpenUrl(SmbWebApiAuth.BuildAuthUrlFromCurrentEnvironment(Constants.CurrentSchema));

@@ -19,6 +19,7 @@ using Reporting;
 using qrG96Y8YZtmIYC7VU6A;
 
 namespace DorlaTor.ViewModel;
+using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 
 /// <summary>
 /// Backs the Statistics page: a fixed set of connection-detail rows, the public IP, and live
