@@ -35,6 +35,7 @@ using TrayIcon;
 using UserProfileSync;
 using WindowDiagnostics;
 using PowerBroadcastType = DorlaTor.Helpers.PowerEventCode;
+using ConnectivityLevel = Windows.Networking.Connectivity.NetworkConnectivityLevel;
 using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
@@ -44,6 +45,7 @@ using System.Threading.Tasks;
 
 namespace ClientUi
 {
+    using PowerNotifications = DorlaTor.Helpers.PowerNotifications; // the service's PowerNotifications namespace would hide the class here
     internal class ServiceUiClient : ISvcToUiCallbacks, IAppServices
     {
         private static readonly Logger logger;

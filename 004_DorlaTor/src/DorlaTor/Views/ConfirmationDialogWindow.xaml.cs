@@ -42,14 +42,14 @@ public partial class ConfirmationDialogWindow : Window
     {
         get => _vm.DialogType;
 
-        // Only ExitWithoutCode and Logout assign an automation ID, which UI automation clients use
+        // Only Exit and Logout assign an automation ID, which UI automation clients use
         // to find the window. Other types leave the current ID unchanged.
         set
         {
             _vm.DialogType = value;
             switch (value)
             {
-                case ConfirmationDialogVm.ConfirmationDialogType.ExitWithoutCode:
+                case ConfirmationDialogVm.ConfirmationDialogType.Exit:
                     AutomationProperties.SetAutomationId(this, "QuitConfirmationDialog");
                     break;
                 case ConfirmationDialogVm.ConfirmationDialogType.Logout:

@@ -98,7 +98,7 @@ namespace DorlaTor.Views.QuickAccess
             {
                 // Notifications are suspended while the page is rebuilt; the finally block resumes
                 // them even on the early return for null Networks, which leaves the page empty.
-                VisibleNetworks.BeginUpdate();
+                VisibleNetworks.SuspendNotifications();
                 VisibleNetworks.Clear();
 
                 if (Networks == null) return;

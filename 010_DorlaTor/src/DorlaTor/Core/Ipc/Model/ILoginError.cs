@@ -1,7 +1,7 @@
 namespace DorlaTor.Core.Ipc.Model;
 
 /// <summary>
-/// A login failure as the client shows it: a title and the service's message.
+/// Why a sign-in failed, as the client shows it.
 /// </summary>
 public interface ILoginError
 {

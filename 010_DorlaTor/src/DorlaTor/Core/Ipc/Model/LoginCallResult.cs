@@ -11,6 +11,15 @@ public class LoginCallResult
 
     public bool IsPreLoginRestore { get; set; }
 
-    /// <summary>Why the login failed; null when it succeeded.</summary>
-    public LoginError Error { get; set; }
+    /// <summary>
+    /// Why the sign-in failed; null on success.
+    /// </summary>
+    public ILoginError Error { get; set; }
+
+    /// <summary>
+    /// The tenant signs in through SSO, so the client must run the SSO sign-in.
+    /// </summary>
+    public bool RequiresSsoLogin { get; set; }
+
+    public string SsoClientId { get; set; }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace DorlaTor.Core.Ipc.Model;
 
 /// <summary>
@@ -5,5 +7,7 @@ namespace DorlaTor.Core.Ipc.Model;
 /// </summary>
 public class SessionExpiringNotification
 {
+    public SessionExpiryThreshold Threshold { get; set; }
 
+    public DateTime SessionEndUtc { get; set; }
 }

@@ -5,5 +5,5 @@ namespace DorlaTor.Core.Ipc.Service;
 /// </summary>
 public class KillSwitchSettings
 {
-
+    public bool? IsKillSwitchEnabled { get; set; }
 }

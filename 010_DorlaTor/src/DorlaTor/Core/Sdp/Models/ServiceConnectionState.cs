@@ -1,8 +1,86 @@
-namespace DorlaTor.Core.Sdp.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
-/// <summary>
-/// State of a connection to an SDP service, as the service reports it to its clients.
-/// </summary>
-public class ServiceConnectionState
+namespace DorlaTor.Core.Sdp.Models
 {
+    /// <summary>
+    /// The state of a service connection as the SDP reports it in its service connection update.
+    /// A WireGuard update carries the WireGuard peer settings, so <see cref="GetFromJson"/> reads
+    /// it as a <see cref="WireGuardServiceConnectionState"/>.
+    /// </summary>
+    public class ServiceConnectionState
+    {
+        public enum Codes
+        {
+            Opening,
+            Open,
+            Closed,
+
+            // The same states under the other names the callers use.
+            ConnectionOpened = Open,
+            CONNECTED = Open,
+            ConnectionClosed = Closed,
+            CLOSED = Closed,
+        }
+
+        public enum CloseReasons
+        {
+            None,
+            SocketClosed,
+            UserRequested,
+            AirplaneMode,
+            Unknown,
+
+            // The same reasons under the other names the callers use.
+            DORLATOR_DISCONNECT = UserRequested,
+            NeedsReboot = UserRequested,
+            AIRPLANE_MODE = AirplaneMode,
+            OutOfControl = AirplaneMode,
+            ConnectionPrivilegeCompromised = AirplaneMode,
+        }
+
+        public const string WireGuardServiceType = "wireguard";
+
+        [JsonProperty("serviceId")]
+        public string ServiceId { get; set; }
+
+        [JsonProperty("networkId")]
+        public string NetworkId { get; set; }
+
+        [JsonProperty("serviceType")]
+        public string ServiceType { get; set; }
+
+        [JsonProperty("state")]
+        public Codes State { get; set; }
+
+        [JsonProperty("closeReason")]
+        public CloseReasons CloseReason { get; set; }
+
+        /// <summary>
+        /// The gateway's address.
+        /// </summary>
+        [JsonProperty("ipAddress")]
+        public string IpAddress { get; set; }
+
+        [JsonProperty("serviceConnection")]
+        public ServiceConnection ServiceConnection { get; set; }
+
+        public static ServiceConnectionState GetFromJson(string json)
+        {
+            var obj = JObject.Parse(json);
+            if (string.Equals((string)obj["serviceType"], WireGuardServiceType, System.StringComparison.OrdinalIgnoreCase))
+            {
+                var state = obj.ToObject<WireGuardServiceConnectionState>();
+                state.Connection = obj["serviceConnection"]?.ToObject<WireGuardServiceConnection>();
+                return state;
+            }
+
+            return obj.ToObject<ServiceConnectionState>();
+        }
+
+        public override string ToString()
+        {
+            return $"{ServiceType} {NetworkId}: {State} (close reason {CloseReason})";
+        }
+    }
 }
