@@ -1,4 +1,4 @@
-using DorlaTor.Core.Ipc.Model;
+using DorlaTor.Core.SupportTools;
 
 namespace DorlaTor.Core.Ipc.Service;
 
