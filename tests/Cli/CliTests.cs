@@ -74,6 +74,8 @@ namespace Tests.Cli
 
         public Task<TimeSpan> GetIdleTimeAsync() => Task.FromResult(TimeSpan.Zero);
 
+        public Task UpdateIdleTimeAsync(TimeSpan idleTime) => Task.CompletedTask;
+
         public Task<bool> IsSecurityCheckNotNeededForSpecificSignIn() => Task.FromResult(false);
 
         public Task<UserProfile> LoadProfile(LoadProfileArgs args)

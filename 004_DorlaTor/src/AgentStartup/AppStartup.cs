@@ -504,8 +504,8 @@ namespace AgentStartup
 
             // Callback links are recognised by either the old or the new scheme followed by "://",
             // ignoring case.
-            return value.StartsWith(DorlaTor.Core.Misc.Constants.OldSchema + "://", StringComparison.OrdinalIgnoreCase)
-                || value.StartsWith(DorlaTor.Core.Misc.Constants.NewSchema + "://", StringComparison.OrdinalIgnoreCase);
+            return value.StartsWith(DorlaTor.Core.Constants.OldSchema + "://", StringComparison.OrdinalIgnoreCase)
+                || value.StartsWith(DorlaTor.Core.Constants.NewSchema + "://", StringComparison.OrdinalIgnoreCase);
         }
 
         private static string RedactUrl(string value)

@@ -207,7 +207,7 @@ public class WpfApplication : Application, IAppContext
         // renders.
         RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
 
-        foreach (var scheme in Misc.Constants.SupportedSchemas)
+        foreach (var scheme in Core.Constants.SupportedSchemas)
             SchemeHandler.RegisterUriScheme(scheme, DorlaTorProcess.ProductName + " scheme", DorlaTorProcess.UiExePath);
 
         EnableModernTls();
@@ -461,7 +461,7 @@ public class WpfApplication : Application, IAppContext
         {
             // Check runtime settings _after_ the connection to service is established
             if (WebApi.AppConfig != null)
-                await GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(WebApi.AppConfig);
+                await GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(ServiceRuntimeSettings.FromAppConfig(WebApi.AppConfig));
 
             var appSettings = WpfApplication.GetInstance().GetAppSettings();
 
@@ -492,7 +492,7 @@ public class WpfApplication : Application, IAppContext
     private void OnOnReconnected(object sender, EventArgs e)
     {
         if (WebApi.AppConfig != null)
-            GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(WebApi.AppConfig).GetAwaiter().GetResult();
+            GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(ServiceRuntimeSettings.FromAppConfig(WebApi.AppConfig)).GetAwaiter().GetResult();
     }
 
     private void InitializeLanguage()

@@ -22,5 +22,24 @@ namespace DorlaTor.Core.WebApiForSmb
         public string UserName { get; }
 
         public string DeviceId { get; }
+
+        /// <summary>
+        /// The browser sign-in page of the current environment ("WebApi.Auth"). It calls the
+        /// client back on schema://&lt;environment&gt; ("Auth0.CallbackHost"), the launch the
+        /// running instance hands to its sign-in page.
+        /// </summary>
+        public static string BuildAuthUrlFromCurrentEnvironment(string schema)
+        {
+            string callbackUrl = schema + "://" + ConfigurationManager.AppSettings["Auth0.CallbackHost"];
+            return AuthBaseUrl + "/login?redirect_uri=" + System.Uri.EscapeDataString(callbackUrl);
+        }
+
+        /// <summary>The sign-up page of the current environment.</summary>
+        public static string BuildSignupUrl()
+        {
+            return AuthBaseUrl + "/signup";
+        }
+
+        private static string AuthBaseUrl => ConfigurationManager.AppSettings["WebApi.Auth"]?.TrimEnd('/');
     }
 }

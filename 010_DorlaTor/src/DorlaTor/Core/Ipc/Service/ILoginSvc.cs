@@ -23,5 +23,8 @@ public interface ILoginSvc
 
     Task<TimeSpan> GetIdleTimeAsync();
 
+    /// <summary>The UI reports how long the user has not touched mouse or keyboard.</summary>
+    Task UpdateIdleTimeAsync(TimeSpan idleTime);
+
     Task<bool> IsSecurityCheckNotNeededForSpecificSignIn();
 }

@@ -1,3 +1,6 @@
+using System.Linq;
+using DorlaTor.Core.WebApiInterface;
+
 namespace DorlaTor.Core.Ipc.Service;
 
 /// <summary>
@@ -11,4 +14,15 @@ public class ServiceRuntimeSettings
     public string[] NetworkDomainNameResolvers { get; set; }
 
     public string OpenVpnConfigTemplate { get; set; }
+
+    /// <summary>The settings an app config carries: its two network resolvers (those set) and OpenVPN template.</summary>
+    public static ServiceRuntimeSettings FromAppConfig(IAppConfig appConfig)
+    {
+        return new ServiceRuntimeSettings
+        {
+            NetworkDomainNameResolvers = new[] { appConfig.PrimaryNetworkIpResolver, appConfig.SecondaryNetworkIpResolver }
+                .Where(resolver => !string.IsNullOrWhiteSpace(resolver)).ToArray(),
+            OpenVpnConfigTemplate = appConfig.OpenVpnConfigTemplate,
+        };
+    }
 }

@@ -55,6 +55,11 @@ namespace DorlaTor.Core.NamedPipesIpc.Proxies
             return callInvoker.ExecuteCallAsync<TimeSpan>(typeof(ILoginSvc), nameof(GetIdleTimeAsync));
         }
 
+        public Task UpdateIdleTimeAsync(TimeSpan idleTime)
+        {
+            return callInvoker.ExecuteCallAsync(typeof(ILoginSvc), nameof(UpdateIdleTimeAsync), idleTime);
+        }
+
         public Task<bool> IsSecurityCheckNotNeededForSpecificSignIn()
         {
             return callInvoker.ExecuteCallAsync<bool>(typeof(ILoginSvc), nameof(IsSecurityCheckNotNeededForSpecificSignIn));
