@@ -150,6 +150,7 @@ namespace Launcher
         public StatisticsPageVm StatisticsPageVm { get; internal set; }
 
         public UserProfile UserProfile { get; set; }
+        public UserProfile CurrentProfile => UserProfile;
 
 
         private readonly ManualResetEventSlim _connectedSignal = new ManualResetEventSlim(false);
@@ -256,6 +257,13 @@ namespace Launcher
                 ConnectedSignal.Wait();
             }
         }
+
+        public void SetLoggedIn(bool isLoggedIn) => ((IVpnService)this).IsUserSignedIn = isLoggedIn;
+
+        // The start after a failed update sets the public IsUserSignedIn (WpfApplication.OnStartup);
+        // the interface's IsUserSignedIn is the sign-in state.
+        public bool IsUpdateFailed() => IsUserSignedIn;
+        public void SetUpdateFailed(bool isUpdateFailed) => IsUserSignedIn = isUpdateFailed;
 
         private (UserProfile user, AppContextInfo context) LoadLastContext()
         {

@@ -27,7 +27,7 @@ public class UninstallGuard
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     // dependencies
-    private readonly IAppContext? _appContext;
+    private readonly DorlaTor.Contracts.IVpnService? _appContext;
     private IProcessExitService _environmentWrapper;
     private readonly ISkinManager _skinManager;
     private readonly Mutex? _uninstallCheckMutex;

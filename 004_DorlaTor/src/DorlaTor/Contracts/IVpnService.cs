@@ -27,6 +27,9 @@ namespace DorlaTor.Contracts
 
 		DorlaTor.Core.Ipc.Model.UserProfile UserProfile { get; set; }
 
+		/// <summary>The same profile as UserProfile.</summary>
+		DorlaTor.Core.Ipc.Model.UserProfile CurrentProfile { get; }
+
 		DorlaTor.Core.Sdp.Models.UserState UserState { get; set; }
 
 		/// <summary>
@@ -92,5 +95,16 @@ namespace DorlaTor.Contracts
 		bool IsSwgEnabled { get; set; }
 
 		void Disconnect();
+
+		/// <summary>Sets IsUserSignedIn.</summary>
+		void SetLoggedIn(bool isLoggedIn);
+
+		/// <summary>
+		/// The app was started after an update that failed once the agents were stopped; the main
+		/// page shows the failure once.
+		/// </summary>
+		bool IsUpdateFailed();
+
+		void SetUpdateFailed(bool isUpdateFailed);
 	}
 }

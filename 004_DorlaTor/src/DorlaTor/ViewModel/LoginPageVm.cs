@@ -1694,7 +1694,7 @@ namespace DorlaTor.ViewModel
 
         private bool IsProfileSyncedWithService()
         {
-            return _applicationServices.UserProfileAppService.IsSyncedWithService();
+            return _applicationServices.UserProfileAppService.IsSyncPending;
         }
 
         private void BringAppToFront()

@@ -367,7 +367,7 @@ namespace DorlaTor.ViewModel
 
         public bool IsSWGEnabled => _appContext.IsSwgEnabled;
 
-        public bool IsSWGError => _appContext.IsSwgError();
+        public bool IsSWGError => _appContext.IsAutoConnectEnabled;
 
         public RelayCommand SettingsQuickAccessCommand
         {

@@ -305,7 +305,7 @@ namespace DorlaTor.ViewModel
 				CurrentProfile.LastLocations.Add(item.LocationId);
 
 			if (_applicationServices.UserProfileAppService != null)
-				_applicationServices.UserProfileAppService.SaveProfile();
+				_applicationServices.UserProfileAppService.PushProfileUpdate();
 
 			UpdateQuickAccessLocations();
 		}

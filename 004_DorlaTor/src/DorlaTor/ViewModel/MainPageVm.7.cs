@@ -21,9 +21,9 @@ namespace DorlaTor.ViewModel
         {
             _appContext.IsUserSignedIn = false;
             _appContext.SetLoggedIn(false);
-            _appContext.GetHeartBeatCoord()?.NotifyStateChanged();
+            _appContext.StatisticsPageVm?.NotifyStateChanged();
 
-            TaskbarIconVm taskbarIconVm = WpfApplication.GetBestMainWindowVm()?.GetTaskbarIconVm();
+            TaskbarIconVm taskbarIconVm = WpfApplication.GetInstance()?.GetTaskbarIconVm();
             if (taskbarIconVm != null)
                 taskbarIconVm.IsUserSignedIn = false;
         }
@@ -51,7 +51,7 @@ namespace DorlaTor.ViewModel
                     _lastUpdatePublicIpCall = DateTime.UtcNow;
                     Logger.Info($"{nameof(UpdatePublicIp)}: public IP resolved");
 
-                    _appContext.GetHeartBeatCoord()?.NotifyPublicIpResolved();
+                    _appContext.StatisticsPageVm?.NotifyPublicIpResolved();
 
                     OnConnectionSucceeded();
                     return;
@@ -100,15 +100,15 @@ namespace DorlaTor.ViewModel
 
             // The pending list is locked while notifications are delivered and cleared, so none
             // added concurrently are lost or sent twice.
-            lock (_appContext.GetPendingUserNotifications())
+            lock (_appContext.UserNotifications)
             {
-                foreach (UserNotification notification in _appContext.GetPendingUserNotifications())
+                foreach (UserNotification notification in _appContext.UserNotifications)
                     _applicationServices.OnNotificationToUser(notification);
 
-                _appContext.GetPendingUserNotifications().Clear();
+                _appContext.UserNotifications.Clear();
             }
 
-            SessionExpiringNotification sessionExpiring = _appContext.GetSessionExpiringNotification();
+            SessionExpiringNotification sessionExpiring = _appContext.TakeSessionExpiringNotice();
             // An expiry notice whose end time has passed is dropped.
             if (sessionExpiring != null && sessionExpiring.SessionEndUtc > DateTime.UtcNow)
                 ShowSessionExpiringNotification(sessionExpiring);

@@ -1648,8 +1648,8 @@ namespace DorlaTor.ViewModel
                 Value = EnableExtensiveLogsCollection
             };
             
-            SettingsCacheFile.CopyUserProfileProperties(CurrentProfile);
-            _applicationServices.UserProfileAppService.SetUserProfile();
+            SettingsCacheFile.Save(CurrentProfile);
+            _applicationServices.UserProfileAppService.PushProfileUpdate();
 
             Logger.Info($"User applied settings: " + $"AlwaysOn={AlwaysOnEnabled}, " + $"ConnectOnLaunch={_connectOnLaunch}, " + $"AutoWifiSec={_autoWifiSecEnabled}, " +
                         $"DnsLeakFix={EnableDnsLeakFix}, " + $"AutomaticUpdates={AutomaticUpdates}");

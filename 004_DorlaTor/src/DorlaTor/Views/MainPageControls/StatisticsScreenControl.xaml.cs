@@ -18,9 +18,9 @@ public partial class StatisticsScreenControl : UserControl
             return;
 
         // Builds the view model only once; later instances of this control reuse the same one.
-        if (WpfApplication.GetApp().ServiceProvider.StatisticsPageVm is null)
+        if (WpfApplication.GetInstance().GetApp().StatisticsPageVm is null)
         {
-            WpfApplication.GetApp().ServiceProvider.StatisticsPageVm = new StatisticsPageVm(
+            WpfApplication.GetInstance().GetApp().StatisticsPageVm = new StatisticsPageVm(
                 WpfApplication.GetServiceProvider().GetRequiredService<DorlaTor.Contracts.IVpnService>(),
                 WpfApplication.GetServiceProvider().GetRequiredService<IApplicationDispatcherWrapper>(),
                 WpfApplication.GetServiceProvider().GetRequiredService<Core.Ipc.Service.IStatisticsSvc>(),
@@ -29,7 +29,7 @@ public partial class StatisticsScreenControl : UserControl
                 null);
         }
 
-        var sem = WpfApplication.GetApp().ServiceProvider.StatisticsPageVm!;
+        var sem = WpfApplication.GetInstance().GetApp().StatisticsPageVm!;
         if (Application.Current?.MainWindow is { } mainWindow)
         {
             // Visible means shown and not minimized.

@@ -176,6 +176,12 @@ namespace DorlaTor.Core.Misc
             }
         }
 
+        /// <summary>True for a value Protect wrote (it carries the DPAPI prefix).</summary>
+        public static bool IsProtected(string data)
+        {
+            return HasDpapiPrefix(data);
+        }
+
         private static bool HasDpapiPrefix(string data)
         {
             return data != null && data.StartsWith(DpapiPrefix, StringComparison.Ordinal);
