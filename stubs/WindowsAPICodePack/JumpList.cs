@@ -37,6 +37,8 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
 
         public string Arguments { get; set; }
 
+        public string WorkingDirectory { get; set; }
+
         public IconReference IconReference { get; set; }
     }
 

@@ -522,7 +522,7 @@ namespace ClientUi
             }
             // Parameters are passed only when there is a notification. In that case auto-login is
             // turned off so the user can read why they were signed out.
-            NavigationServiceExtensions.NavigateToPage<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), notification != null ? new WorkspaceSelectionPageParams
+            NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), notification != null ? new WorkspaceSelectionPageParams
             {
                 Notification = notification,
                 PerformAutoLogin = false
@@ -532,7 +532,7 @@ namespace ClientUi
         internal static async CompletionSignal NavigateToLoginPageAsync()
         {
             logger.Info("Sign-out start navigating to the login page. " + WindowStateReader.DescribeWindowState());
-            NavigationServiceExtensions.NavigateToPage<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), new WorkspaceSelectionPageParams
+            NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), new WorkspaceSelectionPageParams
             {
                 ShowSignoutProgress = true
             });
@@ -717,7 +717,7 @@ namespace ClientUi
             // on the UI thread.
             System.Windows.Application.Current.Dispatcher.Invoke((System.Action)delegate
             {
-                AppShell.GetLogoutNotificationCommand()
+                AppShell.GetChildNavigateBackCommand()
                     .Execute(logoutNotification);
             });
         }

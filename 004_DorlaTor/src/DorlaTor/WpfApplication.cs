@@ -590,6 +590,16 @@ public class WpfApplication : Application, IAppContext
         AppShell.ShowMainWindow();
     }
 
+    /// <summary>
+    /// Called before the app closes itself. Its only mouse handling is the class handlers that
+    /// OnStartup registers for text boxes, which WPF cannot unregister and which do not block
+    /// closing, so nothing is left to remove here; the main window's hook is removed by its own
+    /// UninstallHook.
+    /// </summary>
+    public void UninstallProgrammaticallyOnlyMouseHook()
+    {
+    }
+
     public static bool IsRunningAsAdmin()
     {
         var id = WindowsIdentity.GetCurrent();

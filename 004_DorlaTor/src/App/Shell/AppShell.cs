@@ -128,7 +128,7 @@ namespace App.Shell
 
             navigateCommand = new RelayCommand<Type>((pageType) =>
             {
-                NavigationServiceExtensions.NavigateByType(WpfApplication.Current.GetNavigationService(), pageType, null);
+                NavigationServiceExtensions.NavigateToType(WpfApplication.Current.GetNavigationService(), pageType, null);
             }, (pageType) =>
             {
                 if (pageType == null)
@@ -498,7 +498,7 @@ namespace App.Shell
             Log.Info("RemoveBlockingClosureHooks() called");
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                (System.Windows.Application.Current as DorlaTor.App)?.UninstallProgrammaticallyOnlyMouseHook();
+                (System.Windows.Application.Current as DorlaTor.WpfApplication)?.UninstallProgrammaticallyOnlyMouseHook();
                 (System.Windows.Application.Current.MainWindow as NavigationWindow)?.UninstallHook();
             });
         }

@@ -217,18 +217,18 @@ public class SkinManager : ISkinManager, INotifyPropertyChanged
     {
         Resources.Culture = new System.Globalization.CultureInfo(cultureCode);
         // The cast throws if the resource key is missing or holds a non-string value.
-        AppDispNameShort = (string)App.Current.Resources["AppDispNameShort"];
+        AppDispNameShort = (string)WpfApplication.Current.Resources["AppDispNameShort"];
         // Raised again after the setter so bindings refresh even when the text stayed the same, as
         // brand names usually do across languages.
         OnPropertyChanged(nameof(AppDispNameShort));
 
-        AppNameLong = (string)App.Current.Resources["AppNameLong"];
+        AppNameLong = (string)WpfApplication.Current.Resources["AppNameLong"];
         OnPropertyChanged(nameof(AppNameLong));
 
-        FindWorkspaceUrl = (string)App.Current.Resources["FindWorkspaceUrl"];
+        FindWorkspaceUrl = (string)WpfApplication.Current.Resources["FindWorkspaceUrl"];
         OnPropertyChanged(nameof(FindWorkspaceUrl));
 
-        SupportEmail = (string)App.Current.Resources["SupportEmail"];
+        SupportEmail = (string)WpfApplication.Current.Resources["SupportEmail"];
         OnPropertyChanged(nameof(SupportEmail));
 
         ExitWindowTitle = Resources.ExitWindowTitle;
@@ -259,10 +259,10 @@ public class SkinManager : ISkinManager, INotifyPropertyChanged
     /// </summary>
     private SkinManager()
     {
-        AppDispNameShort = (string)App.Current.Resources["AppDispNameShort"];
-        AppNameLong = (string)App.Current.Resources["AppNameLong"];
-        FindWorkspaceUrl = (string)App.Current.Resources["FindWorkspaceUrl"];
-        SupportEmail = (string)App.Current.Resources["SupportEmail"];
+        AppDispNameShort = (string)WpfApplication.Current.Resources["AppDispNameShort"];
+        AppNameLong = (string)WpfApplication.Current.Resources["AppNameLong"];
+        FindWorkspaceUrl = (string)WpfApplication.Current.Resources["FindWorkspaceUrl"];
+        SupportEmail = (string)WpfApplication.Current.Resources["SupportEmail"];
         ExitWindowTitle = Resources.ExitWindowTitle;
         ExitWindowCodeTitle = Resources.ExitWindowCodeTitle;
         LogoutWindowTitle = Resources.LogoutWindowTitle;

@@ -29,6 +29,6 @@ public class NavigationServiceWrapper : INavigationServiceWrapper
     /// </summary>
     public bool Navigate<TPage>(object? navigationState = null) where TPage : System.Windows.Controls.Page
     {
-        return NavigationServiceExtensions.NavigateToPage<TPage>(_navigationService, navigationState);
+        return NavigationServiceExtensions.NavigateTo<TPage>(_navigationService, navigationState);
     }
 }

@@ -31,7 +31,7 @@ namespace DorlaTor.ViewModel.Wrappers.StaticModulesWrappers
 
         public static ICommand ShowWindowCommand => AppShell.GetShowWindowCommand();
         public static ICommand SignOutCommand => AppShell.GetLogoutCommand();
-        public static ICommand AutoLogoutCommand => AppShell.GetAutoLogoutCommand();
+        public static ICommand AutoLogoutCommand => AppShell.GetChildNavigateBackCommand();
         public static ICommand OpenLocationsWindowCommand => AppShell.GetMouseDownCommand();
 
         public void ShowQuickAccessWindow() => AppShell.ShowQuickAccess();
