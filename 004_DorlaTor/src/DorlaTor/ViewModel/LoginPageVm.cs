@@ -1953,7 +1953,7 @@ namespace DorlaTor.ViewModel
                 TopNotification.MessagePt1 += " " + Resources.ContactWorkspaceAdmin;
             }
 
-            _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true);
+            _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true);
         }
 
         private void SetSessionExpiredError(string errTitle, string errMessage)
@@ -1970,7 +1970,7 @@ namespace DorlaTor.ViewModel
                 ResetEnabled = false
             };
 
-            _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true);
+            _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true);
         }
 
         private string SubstituteAppName(string text)
@@ -2012,7 +2012,7 @@ namespace DorlaTor.ViewModel
 
             // Can be called from the login worker, so showing the window is moved to the UI
             // thread.
-            CallOnMainThread(() => _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true));
+            CallOnMainThread(() => _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true));
         }
 
         public void ShowUserNotification(UserNotification notification)
@@ -2048,7 +2048,7 @@ namespace DorlaTor.ViewModel
             };
 
             //for showing it even when the application is not in focus
-            CallOnMainThread(() => { _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true); });
+            CallOnMainThread(() => { _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true); });
         }
 
         /// <summary>

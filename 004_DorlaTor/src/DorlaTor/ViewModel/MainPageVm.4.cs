@@ -544,7 +544,7 @@ namespace DorlaTor.ViewModel
 			}
 			if (newState == VPNConnectionState.Connecting || newState == VPNConnectionState.Connected)
 			{
-				timerLabel.StartStopWatch();
+				timerLabel.Start();
 			}
 			if (newState == VPNConnectionState.Disconnecting || newState == VPNConnectionState.Disconnected)
 			{
@@ -623,8 +623,8 @@ namespace DorlaTor.ViewModel
 		{
 			var prevConState = ConnectionState;
 			ConnectionState = VPNConnectionState.Disconnected;
-			timerLabel.StopStopWatch();
-			timerLabel.SetTimerTime(TimeSpan.Zero);
+			timerLabel.Stop();
+			timerLabel.ResetTo(TimeSpan.Zero);
 			_applicationDispatcher.BeginInvoke((Action)EnableConnectFlag, Array.Empty<object>());
 			TaskbarIconTooltip = GetDisconnectedTaskbarIconTooltip();
 

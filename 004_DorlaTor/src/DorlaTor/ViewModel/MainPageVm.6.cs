@@ -317,7 +317,7 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         NavigateToLocationPageCommand.RaiseCanExecuteChanged();
         _navigationService.Navigate<MainPage>();
         ReportingEvent obj = ReportingEvent.BuildNetworkEvent("network|choose_network", locVm.LocationId, locVm.Name, SelectedProtocol.ToString()).WithLabel("Change Network");
-        EventReporting.ReportEventAsync(obj, exitInSameThread: false);
+        EventReporting.ReportEventAsync(obj, awaitExecution: false);
         VPNConnectionState connectionState = ConnectionState;
         VPNConnectionState vPNConnectionState = connectionState;
         // Only a disconnected client selects the location and starts a new connection. When
@@ -478,22 +478,22 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
 
     private void ShowTopNotificationOne()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
     }
 
     private void ShowTopNotificationTwo()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
     }
 
     private void ShowTopNotificationThree()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
     }
 
     private void ShowTopNotificationFour()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
     }
 
     private RelayCommand<string> CreateUrlCommand()
@@ -525,17 +525,17 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
 
     private void ShowTopNotificationFive()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
     }
 
     private void ShowTopNotificationSix()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
     }
 
     private void ShowTopNotificationSeven()
     {
-        _appCommands.ShowNotificationWindow(this.TopNotification, isNew: true, keepBackOnReset: false);
+        _appCommands.ShowNotificationWindow(this.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
 
     }
 
@@ -544,7 +544,7 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
     /// </summary>
     private async void RestartAgentFireAndForget()
     {
-        await RestartAgent();
+        await RestartAgentAsync();
     }
 
     private void ConnectAfterTrustConfirmed()
@@ -554,13 +554,13 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
 
     private void OpenUserGuides()
     {
-        EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Knowledge Base", "support|user_guides|enter"), exitInSameThread: false);
+        EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Knowledge Base", "support|user_guides|enter"), awaitExecution: false);
         _browser.OpenUrl(WebApi.AppConfig.KnowledgeBaseUrl);
     }
 
     private void OpenLiveChat()
     {
-        EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Chat", "support|chat|start"), exitInSameThread: false);
+        EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Chat", "support|chat|start"), awaitExecution: false);
         string text = WebApi.AppConfig.LiveChatUrl;
         if (string.IsNullOrEmpty(text))
         {
@@ -579,7 +579,7 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
 
     private void RunTroubleshooting()
     {
-        EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start"), exitInSameThread: false);
+        EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start"), awaitExecution: false);
         IsShaded = true;
         TroubleshootingWindow troubleshootingWindow = new TroubleshootingWindow
         {

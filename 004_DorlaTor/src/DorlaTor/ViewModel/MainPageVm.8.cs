@@ -53,7 +53,7 @@ namespace DorlaTor.ViewModel
             IsShaded = true;
             IsLoading = true;
             LoadingText = Resources.SigningOut;
-            await RunAsyncOperation();
+            await SetSignedOutStateAsync();
             await UpdateTaskbarTooltipAsync();
             // Service events are unhooked last, after sign-out and the tooltip update finish.
             UnhookServiceEvents();
@@ -222,7 +222,7 @@ namespace DorlaTor.ViewModel
             }
 
             // Fire-and-forget on the thread pool; the handler does not wait for the refresh.
-            _ = Task.Run(new Func<Task>(StartAsyncOperation));
+            _ = Task.Run(new Func<Task>(UpdatePublicIp));
         }
 
         private async Task<VPNConnectionState> WhenConnectionStable()

@@ -158,7 +158,7 @@ namespace DorlaTor.ViewModel
         /// The profile is fetched from the VPN service on every access and may be null. Every
         /// caller here guards it with ?.
         /// </summary>
-        private UserProfile CurrentProfile => _appContext.get_UserProfile();
+        private UserProfile CurrentProfile => _appContext.UserProfile;
 
         /// <summary>
         /// The comparison is lifted, so a null profile or null list makes Count &gt; 0 false
@@ -220,7 +220,7 @@ namespace DorlaTor.ViewModel
             // This runs on every page change. The statistics view model therefore receives false
             // when index 4 is left, as well as true when it is entered. If there is no statistics
             // view model, the call is skipped.
-            _appContext.get_StatisticsPageVm()?.SetPageSelected(SelectedPageIndex == 4);
+            _appContext.StatisticsPageVm?.SetPageSelected(SelectedPageIndex == 4);
         }
 
         /// <summary>

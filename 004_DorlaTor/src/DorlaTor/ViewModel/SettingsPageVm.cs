@@ -1134,7 +1134,7 @@ namespace DorlaTor.ViewModel
                     ResetCommand = new RelayCommand(_appContext.MainPageVm.ResetTopNotification)
                 };
 
-                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, forceDisplayNotification: true, cancelOverlappingNotification: false);
+                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
             }
             else if (RestrictedConnectionState == RestrictedConnectionStates.Error)
             {
@@ -1146,7 +1146,7 @@ namespace DorlaTor.ViewModel
                     ResetCommand = new RelayCommand(_appContext.MainPageVm.ResetTopNotification)
                 };
 
-                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, forceDisplayNotification: true, cancelOverlappingNotification: false);
+                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
             }
         }
 

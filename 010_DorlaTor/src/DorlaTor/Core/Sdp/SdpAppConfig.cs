@@ -41,6 +41,8 @@ namespace DorlaTor.Core.Sdp
 
         public string InviteFriendsUrl { get; set; }
 
+        public string TrueAlwaysOnConfirmationPresharedKey { get; set; }
+
         public string AutoUpdateUrl { get; set; }
 
         public string InstallerDownloadUrl { get; set; }

@@ -39,6 +39,9 @@ namespace DorlaTor.Core.WebApiInterface
 
         string InviteFriendsUrl { get; }
 
+        /// <summary>The key the admin confirmation codes are made from (quit or sign out under Always-On).</summary>
+        string TrueAlwaysOnConfirmationPresharedKey { get; }
+
         string GetLinkAutoUpdate();
 
         string GetInstallerDownloadLink();
