@@ -764,6 +764,31 @@ namespace DorlaTor.ViewModel
 
         public string SignInButtonContent => Resources.SignInButton;
 
+        public LoginPageVm(ExternalDependenciesManager externalDependenciesManager, StaticDependenciesManager staticDependenciesManager, InternalDependenciesManager internalDependenciesManager)
+            : base(externalDependenciesManager.Application, internalDependenciesManager)
+        {
+            _externalDependenciesManager = externalDependenciesManager;
+            _staticDependenciesManager = staticDependenciesManager;
+            _internalDependenciesManager = internalDependenciesManager;
+            _application = externalDependenciesManager.Application;
+            _applicationDispatcher = externalDependenciesManager.ApplicationDispatcher;
+            _navigationService = externalDependenciesManager.NavigationService;
+            _authUrlParser = externalDependenciesManager.AuthUrlParser;
+            _autoLoginWorker = externalDependenciesManager.BackgroundWorker.Create(true);
+            _callbackLoginWorker = externalDependenciesManager.BackgroundWorker.Create(true);
+            _dorlaTorApp = staticDependenciesManager.DorlaTorApp;
+            _appCommands = staticDependenciesManager.AppCommands;
+            _browser = staticDependenciesManager.Browser;
+            _whoAmI = staticDependenciesManager.WhoAmI;
+            _appContext = internalDependenciesManager.AppContext;
+            _skinManager = internalDependenciesManager.SkinManager;
+            _applicationServices = internalDependenciesManager.ApplicationServices;
+            _applicationInfo = internalDependenciesManager.ApplicationInfo;
+            _vpnSvcClient = internalDependenciesManager.VpnSvc;
+            _silentSsoLoginService = internalDependenciesManager.SilentSsoLoginService;
+            Init();
+        }
+
         protected virtual void Init()
         {
             _navigationService.LoadCompleted += NavigationService_LoadCompleted;

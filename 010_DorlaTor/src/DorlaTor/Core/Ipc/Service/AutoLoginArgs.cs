@@ -8,4 +8,10 @@ public class AutoLoginArgs
     public int clientPid { get; set; }
 
     public string userPrincipalName { get; set; }
+
+    /// <summary>The Windows user name of the client's user.</summary>
+    public string userName { get; set; }
+
+    /// <summary>Sign in without asking for SSO again (the user is not an SSO user).</summary>
+    public bool skipSso { get; set; }
 }
