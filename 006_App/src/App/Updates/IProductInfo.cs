@@ -4,12 +4,12 @@ using DorlaTor.Core.Updater;
 namespace App.Updates
 {
     /// <summary>
-    /// Supplies the updater's parameters, product tags and full product name.
+    /// Supplies the updater's parameters, the file names an uninstall keeps and the full product name.
     /// </summary>
     public interface IProductInfo
     {
         public UpdaterParams GetUpdaterParams();
-        public IReadOnlySet<string> GetProductTags();
+        public IReadOnlySet<string> GetProtectedNames();
         public string ProductFullName { get; }
     }
 }

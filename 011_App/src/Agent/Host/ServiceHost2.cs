@@ -229,7 +229,7 @@ namespace Agent.Host
                 userSid = identity.User?.Value;
                 Logger.Info("No interactive user signed in; falling back to session-0 sid: " + userSid);
             }
-            var hardwareId = serviceProvider.GetRequiredService<HardwareIdentityProvider>().GetHardwareId();
+            var hardwareId = serviceProvider.GetRequiredService<HardwareIdentityProvider>().GetInstallationId();
             Logger.Info("Initializing config manager - service start - user sid " + userSid);
             configurationManager.Initialize(hardwareId, userSid);
 
@@ -369,7 +369,7 @@ namespace Agent.Host
             connectionSessionMonitor.Refresh();
 
             var vpnHostClient = serviceProvider.GetRequiredService<VpnHostClient>();
-            connectionSessionMonitor.AddLogSeverityChangedHandler((sender, severity) => vpnHostClient.PushLogSeverity(severity));
+            connectionSessionMonitor.Faulted += (sender, severity) => vpnHostClient.PushLogSeverity(severity);
             vpnHostClient.AddStarted((sender, args) => vpnHostClient.PushLogSeverity(connectionSessionMonitor.SessionId));
 
             sessionNotifier = serviceProvider.GetRequiredService<ISessionNotifier>();
@@ -379,8 +379,8 @@ namespace Agent.Host
             logsCleaner = new LogsCleaner("service_*.log");
             logsCleaner.Start();
             trustedWiredNetworkService = serviceProvider.GetRequiredService<TrustedWiredNetworkService>();
-            trustedWiredNetworkService.LoadSettings();
-            trustedWiredNetworkService.StartMonitoring();
+            trustedWiredNetworkService.LogTrustedNetworkSettings();
+            trustedWiredNetworkService.InitializeStandalone();
             swgStartupService = serviceProvider.GetRequiredService<SwgStartupService>();
 
             tenantInfoManager = serviceProvider.GetRequiredService<TenantInfoManager>();
@@ -873,7 +873,7 @@ namespace Agent.Host
                 try
                 {
                     // Re-evaluate the session expiry on resume.
-                    autoLogoutService?.ReevaluateExpiry();
+                    autoLogoutService?.CheckLogout();
                     sessionExpiryScheduler?.Resume();
                 }
                 catch (Exception ex)
@@ -948,7 +948,7 @@ namespace Agent.Host
 
             // In simulation each PowerStatusChange alternates. The first becomes Suspend, the next
             // ResumeSuspend, and so on.
-            if (Troubleshooting.SimulatePowerEvents() && powerStatus == PowerBroadcastStatus.PowerStatusChange)
+            if (Troubleshooting.TroubleshootingHelper.SimulatePowerEvents() && powerStatus == PowerBroadcastStatus.PowerStatusChange)
             {
                 powerStatus = simulatedResume ? PowerBroadcastStatus.ResumeSuspend : PowerBroadcastStatus.Suspend;
                 simulatedResume = !simulatedResume;

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Win32;
 
-namespace DorlaTor.Core
+namespace DorlaTor
 {
     /// <summary>
     /// A line about the processor for the start of each log: its name and the number of logical
