@@ -46,6 +46,7 @@ using System.Threading.Tasks;
 namespace ClientUi
 {
     using PowerNotifications = DorlaTor.Helpers.PowerNotifications; // the service's PowerNotifications namespace would hide the class here
+    using ImageLoader = ImageLoading2.ImageLoader; // the service hub's loader, not the static helper of ImageLoading
     internal class ServiceUiClient : ISvcToUiCallbacks, IAppServices
     {
         private static readonly Logger logger;

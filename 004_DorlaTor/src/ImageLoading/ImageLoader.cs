@@ -43,7 +43,7 @@ namespace ImageLoading
                     {
                         // A cache read failure is only logged, and the image is then downloaded as
                         // if it were not cached.
-                        imgStream = imageCache.TryReadFromCache(uri);
+                        imgStream = imageCache.LoadFromCache(uri);
                     }
                     catch (Exception)
                     {
@@ -64,7 +64,7 @@ namespace ImageLoading
                             // and 2.
                             if (retryNumber < maxRetries)
                             {
-                                UiDispatcher.elKmoY5FIt().BeginInvoke(self, self, retryNumber + 1);
+                                UiDispatcher.UiThread.Dispatcher.BeginInvoke(self, self, retryNumber + 1);
                                 return;
                             }
                             if (t.Exception != null)
@@ -85,7 +85,7 @@ namespace ImageLoading
                             // The cache write leaves the position at the end, so both seeks are
                             // needed before each read.
                             imgStream.Seek(0L, SeekOrigin.Begin);
-                            imageCache.SaveToCache(uri, imgStream);
+                            imageCache.SaveToCache(uri.OriginalString, imgStream);
                         }
                         imgStream.Seek(0L, SeekOrigin.Begin);
                         BitmapImage bitmapImage2 = CreateBitmapSafe(imgStream, "Failed to create the bitmap for " + uri);
@@ -97,13 +97,13 @@ namespace ImageLoading
                 onComplete(bitmapImage);
             };
             // Attempt 0 starts on the UI dispatcher, so cache hits complete there.
-            UiDispatcher.elKmoY5FIt().BeginInvoke(e, e, 0);
+            UiDispatcher.UiThread.Dispatcher.BeginInvoke(e, e, 0);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static BitmapImage LoadPackImage(string path)
         {
-            Uri uri = PackUriFactory.hGWw0Fvkoq(path);
+            Uri uri = PackImageConverter.BuildPackUri(path);
             StreamResourceInfo resourceStream = Application.GetResourceStream(uri);
             if (resourceStream != null)
             {
@@ -152,7 +152,7 @@ namespace ImageLoading
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static Stream GetTransparentPixelStream()
         {
-            return Application.GetResourceStream(PackUriFactory.hGWw0Fvkoq("/Images/transparent-pixel.png")).Stream;
+            return Application.GetResourceStream(PackImageConverter.BuildPackUri("/Images/transparent-pixel.png")).Stream;
         }
     }
 }

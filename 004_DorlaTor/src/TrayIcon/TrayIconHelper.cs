@@ -21,7 +21,7 @@ namespace TrayIcon
             {
                 try
                 {
-                    var icon_uri = DorlaTor.ImageLoading.PackUriImageConverter.BuildPackUri(IconPath);
+                    var icon_uri = global::App.Imaging.PackImageConverter.BuildPackUri(IconPath);
                     WpfApplication.Current.MainWindow.Icon = System.Windows.Media.Imaging.BitmapFrame.Create(icon_uri);
                 }
                 catch (Exception ex) { Log.Error(ex, "Unexpected exception when trying to set default app icon"); }

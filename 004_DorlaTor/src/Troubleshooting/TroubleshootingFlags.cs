@@ -28,6 +28,14 @@ namespace Troubleshooting
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool SimulateDelayBeforeConnecting()
+        {
+            bool value;
+            bool.TryParse(ConfigurationManager.AppSettings["Troubleshooting.SimulateDelayBeforeConnecting"], out value);
+            return value;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool ForceOpenVpnAuthFailure()
         {
             bool value;

@@ -13,4 +13,6 @@ public interface IImageLoader
 	/// </summary>
 	Task PreloadImagesAsync(IEnumerable<string> paths, CancellationToken cancellationToken);
 	BitmapImage LoadImage(string path);
+	/// <summary>The flag image of a location key (the skin's flag of that name).</summary>
+	BitmapImage GetLocationFlag(string key);
 }

@@ -5,15 +5,22 @@ using DorlaTor.Languages;
 
 namespace DorlaTor.ViewModel
 {
-    public class AutomaticLocationVm(Location location, IImageLoader imageProvider) : LocationVm(location, imageProvider)
+    public class AutomaticLocationVm(Location location, IImageLoader imageProvider) : LocationVm(location)
     {
         /// <summary>
         /// Null until UpdateLocation runs; Group, LocationId and IsPrivateLocation throw before
         /// then.
         /// </summary>
         private LocationVm locationVm;
-        private readonly BitmapImage listItemImage = imageProvider.GetLocationFlag(Location.Automatic.Key);
+        private readonly BitmapImage listItemImage = imageProvider.GetLocationFlag("automatic");
         private IImageLoader _imageProvider = imageProvider;
+
+        /// <summary>The automatic entry for the given location of the list.</summary>
+        public AutomaticLocationVm(LocationVm locVm, DependenciesManagers.InternalDependenciesManager dependencies)
+            : this(locVm.Location, dependencies.ImageProvider)
+        {
+            UpdateLocation(locVm);
+        }
 
         /// <summary>
         /// One less than the base order, so it lists before that location.

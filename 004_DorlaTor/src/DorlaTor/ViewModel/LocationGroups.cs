@@ -48,9 +48,9 @@ namespace DorlaTor.ViewModel
         {
             if (WpfApplication.Current != null)
             {
-                QuickAccess.HeaderIcon = WpfApplication.Current.ApplicationServices().ImageProvider.GetImage(@"/Skin/images/vpnlist/group-favorite.png");
-                PrivateLocations.HeaderIcon = WpfApplication.Current.ApplicationServices().ImageProvider.GetImage(@"/Skin/images/vpnlist/group-private.png");
-                SharedLocations.HeaderIcon = WpfApplication.Current.ApplicationServices().ImageProvider.GetImage(@"/Skin/images/vpnlist/group-public.png");
+                QuickAccess.HeaderIcon = WpfApplication.Current.ApplicationServices().ImageProvider.LoadImage(@"/Skin/images/vpnlist/group-favorite.png");
+                PrivateLocations.HeaderIcon = WpfApplication.Current.ApplicationServices().ImageProvider.LoadImage(@"/Skin/images/vpnlist/group-private.png");
+                SharedLocations.HeaderIcon = WpfApplication.Current.ApplicationServices().ImageProvider.LoadImage(@"/Skin/images/vpnlist/group-public.png");
             }
         }
 

@@ -716,7 +716,7 @@ namespace DorlaTor.ViewModel
         {
             get
             {
-                return DpcCheckSucceeded != false && LocationsVm.Any(l => l.IsLocationLocal);
+                return DpcCheckSucceeded != false && LocationsVm.Any(l => l.IsPrivateLocation);
             }
         }
 
@@ -724,7 +724,7 @@ namespace DorlaTor.ViewModel
         {
             get
             {
-                return DpcCheckSucceeded != false && LocationsVm.Any(l => !l.IsLocationLocal);
+                return DpcCheckSucceeded != false && LocationsVm.Any(l => !l.IsPrivateLocation);
             }
         }
 
@@ -814,7 +814,7 @@ namespace DorlaTor.ViewModel
             cv.GroupDescriptions.Add(new PropertyGroupDescription
             {
                 PropertyName = nameof(LocationVm.Group),
-                Converter = new LocalizedGroupHeaderConverter()
+                Converter = new global::App.Locations.LocationHeaderConverter()
             });
             cv.SortDescriptions.Insert(0, new System.ComponentModel.SortDescription("ListItemName", System.ComponentModel.ListSortDirection.Ascending));
             cv.SortDescriptions.Insert(0, new System.ComponentModel.SortDescription("ListItemOrder", System.ComponentModel.ListSortDirection.Ascending));

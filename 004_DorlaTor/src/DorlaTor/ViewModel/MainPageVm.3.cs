@@ -218,7 +218,7 @@ namespace DorlaTor.ViewModel
 				// When the protocol-specific config is missing for DorlaTorProtocol, the OpenVPN
 				// config is tried before the WireGuard one. Other protocols get no fallback and
 				// return null.
-				if (config == null && SelectedProtocol == ProtocolType.DorlaTorProtocol)
+				if (config == null && SelectedProtocol == ProtocolType.Auto)
 					config = loc.OpenVPNConfig ?? (VPNConfigBase)loc.WireGuardConfig;
 
 				return config;
@@ -555,7 +555,7 @@ namespace DorlaTor.ViewModel
                 return;
             }
 
-            CallOnMainThread(() => locVm.IsDeletedByRemoteClient());
+            CallOnMainThread(() => RemoveLocationVm(locVm));
         }
 
 		public void OnVpnNetworksChanged(OnVpnNetworksChangedArgs args)
@@ -571,10 +571,10 @@ namespace DorlaTor.ViewModel
                 if (locVm is AutomaticLocationVm curAutoVm)
 				    autoVm = curAutoVm;
 
-                // Deleted locations are only marked, not removed here, and they are left out of
+                // Deleted locations are removed on the main thread and left out of
                 // allUndeletedAndNew.
                 if (args.locationIdsToDelete.Contains(locVm.LocationId))
-                    CallOnMainThread(() => locVm.IsDeletedByRemoteClient());
+                    CallOnMainThread(() => RemoveLocationVm(locVm));
                 else
                     allUndeletedAndNew.Add(locVm);
 
@@ -589,7 +589,7 @@ namespace DorlaTor.ViewModel
             {
 				// Additions are checked against both lists, so a duplicate id in locationsToAdd or
 				// an existing entry never creates a second LocationVm.
-				if (!allUndeletedAndNew.Any(x => x.LocationId == loc.LocationId) && !LocationsVm.Any(x=>x.LocationId == loc.LocationId))
+				if (!allUndeletedAndNew.Any(x => x.LocationId == loc.Id) && !LocationsVm.Any(x=>x.LocationId == loc.Id))
                 {
                     var locVm = CreateLocationVm(loc, ovpnInstallOk);
                     allUndeletedAndNew.Add(locVm);
@@ -600,7 +600,7 @@ namespace DorlaTor.ViewModel
 
             // This is recorded before the automatic location is reconciled, so the reload can tell
             // a first arrival of locations from a loss of all of them.
-            var hadLocationsBeforeReload = LocationsVm.Any(x => !x.IsDummyLocation);
+            var hadLocationsBeforeReload = LocationsVm.Any(NotDummyLocation);
             ReloadLocations_AutoLocation(allUndeletedAndNew, args.newAutomaticLocationId, autoVm, hadLocationsBeforeReload);
 
             CallOnMainThread(SelectFirstLocationIfNone);
@@ -650,7 +650,7 @@ namespace DorlaTor.ViewModel
 
             // If there previously were no locations and some new locations arrived, 
             // we select the first location and automatically connect
-            var newLocationsAvailable = LocationsVm.Any(x => !x.IsDummyLocation);
+            var newLocationsAvailable = LocationsVm.Any(NotDummyLocation);
             // This fires only on the transition from no real locations to some, and then connects
             // automatically.
             if (!hadLocationsBeforeReload && newLocationsAvailable)
@@ -745,7 +745,7 @@ namespace DorlaTor.ViewModel
             if (appConfig == null)
                 return false;
 
-			if (Core.Troubleshooting.SimulateNewVersionAvailable())
+			if (TroubleshootingFlags.SimulateNewVersionAvailable())
                 return true;
 
 			// A latest version that cannot be parsed counts as no pending rollout.

@@ -482,7 +482,7 @@ namespace DorlaTor.ViewModel
 					}
 				}
 			}
-			QuickAccessLocations = new ObservableCollection<LocationVm>(LocationsVm.Where(l => l.NetType == "Public" && l.IsQuickAccess).OrderBy(l => l.ListItemOrder).Take(3));
+			QuickAccessLocations = new ObservableCollection<LocationVm>(LocationsVm.Where(l => l.IsSharedLocation && l.IsQuickAccess).OrderBy(l => l.ListItemOrder).Take(3));
 			_locationsVm_CollectionChanged(this, null);
 		}
 
@@ -495,7 +495,7 @@ namespace DorlaTor.ViewModel
 			}
 			vm.SetWireGuardConfig(loc.WireGuardConfig);
 			vm.IsPrivateLocation = loc.IsPrivate;
-			_imageProvider.GetFromCacheAsync(vm.FlagImageUri).ContinueWith(t =>
+			_imageProvider.LoadImageAsync(vm.FlagImageUri).ContinueWith(t =>
 			{
 				var result = t.Result;
 				return result;
@@ -577,7 +577,7 @@ namespace DorlaTor.ViewModel
 					Title = wslWarnTitle,
 					MessagePt1 = Resources.WslFixMtu,
 					Mode = TopNotificationMode.Expired,
-					Command = new RelayCommand(FixWslInternetAccess, true),
+					Command = new RelayCommand(() => LaunchWslMtuChange(wslEth0Mtu, suggestedWslMtu, wslWarnTitle), true),
 					CommandTitle = Resources.FixWslInternetAccess,
 					ResetCommand = new RelayCommand(ResetTopNotification, true),
 					ResetEnabled = true,

@@ -154,7 +154,7 @@ namespace DorlaTor.ViewModel
 
             try
             {
-                if (Troubleshooting.SimulateDelayBeforeConnecting())
+                if (TroubleshootingFlags.SimulateDelayBeforeConnecting())
                     Thread.Sleep(5000);
 
                 // Network must be selected before protocol and before connecting; the flag tells

@@ -143,7 +143,7 @@ namespace DorlaTor.ViewModel
         {
             // If the pending slot refuses this batch, another call already holds it and this one
             // returns without refreshing.
-            if (!_pendingImagesRefresh.TryEnqueue(allUndeletedAndNew.ToArray()))
+            if (!_pendingImagesRefresh.TryEnqueue2(allUndeletedAndNew.ToArray()))
             {
                 return;
             }
@@ -170,7 +170,7 @@ namespace DorlaTor.ViewModel
                         Logger.Trace("Connection did not stabilise within the wait; refreshing anyway");
                     }
 
-                    bool hasPending = _pendingImagesRefresh.TryTake(out LocationVm[] locations);
+                    bool hasPending = _pendingImagesRefresh.TryDequeue2(out LocationVm[] locations);
                     // Cleared right after the take, so the finally empties the pending slot only
                     // when cancellation or an error hit before the batch was taken.
                     refreshPending = false;
@@ -179,11 +179,11 @@ namespace DorlaTor.ViewModel
                         return;
                     }
 
-                    await _imageProvider.RefreshCacheAsync(locations.Select(LocationFilterCache.Instance.GetFlagImage), token);
+                    await _imageProvider.PreloadImagesAsync(locations.Select(LocationFilterCache.Instance.GetFlagImage), token);
                     foreach (LocationVm location in locations)
                     {
                         var assigner = new FlagImageAssigner { location = location };
-                        _imageProvider.GetImageAsync(assigner.location.FlagImageUri).ContinueWith(assigner.AssignFlagImage);
+                        _imageProvider.LoadImageAsync(assigner.location.FlagImageUri).ContinueWith(assigner.AssignFlagImage);
                     }
                 }
                 catch (OperationCanceledException)
@@ -199,7 +199,7 @@ namespace DorlaTor.ViewModel
             {
                 if (refreshPending)
                 {
-                    _pendingImagesRefresh.TryTake(out _);
+                    _pendingImagesRefresh.TryDequeue2(out _);
                 }
             }
         }
@@ -228,6 +228,40 @@ namespace DorlaTor.ViewModel
         private async Task<VPNConnectionState> WhenConnectionStable()
         {
             return await stateChanges.FirstAsync(LocationFilterCache.Instance.IsActiveOrIdle).ToTask();
+        }
+
+        // The state the lambdas of the methods above share, as named classes.
+
+        private sealed class LocationFilterCache
+        {
+            public static readonly LocationFilterCache Instance = new LocationFilterCache();
+
+            public string GetFlagImage(LocationVm location) => location.FlagImageUri;
+
+            /// <summary>Connected or disconnected: no connection attempt under way.</summary>
+            public bool IsActiveOrIdle(VPNConnectionState state) => state == VPNConnectionState.Connected || state == VPNConnectionState.Disconnected;
+        }
+
+        private sealed class FlagImageAssigner
+        {
+            public LocationVm location;
+
+            public void AssignFlagImage(Task<System.Windows.Media.Imaging.BitmapImage> image) => location.FlagImage = image.Result;
+        }
+
+        private sealed class NetworkIdMatcher
+        {
+            public string newNetworkId;
+
+            public bool MatchesNewNetworkId(LocationVm location) => location.LocationId == newNetworkId;
+        }
+
+        private sealed class ConnectionDroppedNotifier
+        {
+            public MainPageVm Owner;
+            public ConnectionDroppedWarnVm vm;
+
+            public void ShowDroppedNotification() => Owner.ShowConnectionDroppedNotification(vm);
         }
     }
 }

@@ -1217,7 +1217,7 @@ namespace DorlaTor.ViewModel
             // A missing or unparsable latest version skips both the upgrade and the downgrade
             // branches, unless the troubleshooting flag forces the upgrade notice.
             var validVersionInfoReceived = Version.TryParse(appConfig.LatestVersion, out var latestVersionAvailableInServer);
-            var simulateNewVersionAvailable = DorlaTor.Core.Troubleshooting.SimulateNewVersionAvailable();
+            var simulateNewVersionAvailable = TroubleshootingFlags.SimulateNewVersionAvailable();
             var upgradeTriggered = false;
             if ((validVersionInfoReceived && VersionHelper.NeedUpdateTo(_applicationInfo.CurrentAppVersion, latestVersionAvailableInServer)) || simulateNewVersionAvailable)
             {
@@ -1595,7 +1595,7 @@ namespace DorlaTor.ViewModel
             {
                 var validVersionInfoReceived = Version.TryParse(WebApi.AppConfig.LatestVersion, out var latestVersionAvailableInServer);
                 if ((validVersionInfoReceived && VersionHelper.NeedUpdateTo(_applicationInfo.CurrentAppVersion, latestVersionAvailableInServer))
-                    || DorlaTor.Core.Troubleshooting.SimulateNewVersionAvailable())
+                    || TroubleshootingFlags.SimulateNewVersionAvailable())
                 {
                     try
                     {

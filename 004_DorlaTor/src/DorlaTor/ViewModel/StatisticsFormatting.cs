@@ -111,7 +111,7 @@ namespace DorlaTor.ViewModel
                 return Resources.StatisticsScreen_Protocol_OpenVpnLimitedNetwork;
             }
 
-            if (selected.Value != ProtocolType.AUTOMATIC)
+            if (selected.Value != ProtocolType.Auto)
             {
                 return ProtocolName(selected) ?? "—";
             }
@@ -233,7 +233,7 @@ namespace DorlaTor.ViewModel
             {
                 case ProtocolType.OpenVPN:
                     return Resources.StatisticsScreen_Protocol_OpenVpn;
-                case ProtocolType.WIREGUARD:
+                case ProtocolType.WireGuard:
                     return Resources.StatisticsScreen_Protocol_WireGuard;
                 default:
                     return null;

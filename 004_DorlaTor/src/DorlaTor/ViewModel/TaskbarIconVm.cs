@@ -147,7 +147,7 @@ namespace DorlaTor.ViewModel
         /// </param>
         private static Icon LoadIconFromResources(string iconPath)
         {
-            return LoadIconFromResources(PackUriImageConverter.BuildPackUri(iconPath));
+            return LoadIconFromResources(PackImageConverter.BuildPackUri(iconPath));
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace DorlaTor.ViewModel
                         {
                             // Converts the image to a 32-pixel icon in a memory stream that the
                             // Icon constructor can read.
-                            IconConverter.ConvertToIcon(stream, ms, 32, false);
+                            PngToIconConverter.ConvertToIcon(stream, ms, 32, false);
                         }
 
                         // seek back so Icon constructor can read the image

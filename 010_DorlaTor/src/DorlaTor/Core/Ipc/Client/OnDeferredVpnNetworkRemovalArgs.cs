@@ -5,5 +5,7 @@ namespace DorlaTor.Core.Ipc.Client;
 /// </summary>
 public class OnDeferredVpnNetworkRemovalArgs
 {
+    public string networkId { get; set; }
 
+    public string networkName { get; set; }
 }
