@@ -35,6 +35,7 @@ using TrayIcon;
 using UserProfileSync;
 using WindowDiagnostics;
 using PowerBroadcastType = DorlaTor.Helpers.PowerEventCode;
+using ConnectivityLevel = Windows.Networking.Connectivity.NetworkConnectivityLevel;
 using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
@@ -44,6 +45,8 @@ using System.Threading.Tasks;
 
 namespace ClientUi
 {
+    using PowerNotifications = DorlaTor.Helpers.PowerNotifications; // the service's PowerNotifications namespace would hide the class here
+    using ImageLoader = ImageLoading2.ImageLoader; // the service hub's loader, not the static helper of ImageLoading
     internal class ServiceUiClient : ISvcToUiCallbacks, IAppServices
     {
         private static readonly Logger logger;
@@ -520,7 +523,7 @@ namespace ClientUi
             }
             // Parameters are passed only when there is a notification. In that case auto-login is
             // turned off so the user can read why they were signed out.
-            NavigationServiceExtensions.NavigateToPage<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), notification != null ? new WorkspaceSelectionPageParams
+            NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), notification != null ? new WorkspaceSelectionPageParams
             {
                 Notification = notification,
                 PerformAutoLogin = false
@@ -530,7 +533,7 @@ namespace ClientUi
         internal static async CompletionSignal NavigateToLoginPageAsync()
         {
             logger.Info("Sign-out start navigating to the login page. " + WindowStateReader.DescribeWindowState());
-            NavigationServiceExtensions.NavigateToPage<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), new WorkspaceSelectionPageParams
+            NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), new WorkspaceSelectionPageParams
             {
                 ShowSignoutProgress = true
             });
@@ -715,7 +718,7 @@ namespace ClientUi
             // on the UI thread.
             System.Windows.Application.Current.Dispatcher.Invoke((System.Action)delegate
             {
-                AppShell.GetLogoutNotificationCommand()
+                AppShell.GetChildNavigateBackCommand()
                     .Execute(logoutNotification);
             });
         }

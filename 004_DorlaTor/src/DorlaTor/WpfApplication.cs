@@ -59,6 +59,7 @@ using UiDispatcher;
 using ViewModelContracts;
 
 namespace DorlaTor;
+using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 
 /// <summary>
 /// Application object for the client. It owns the tray icon, the startup settings, the service hub
@@ -102,6 +103,15 @@ public class WpfApplication : Application, IAppContext
 
     internal ServiceUiClient GetServiceHub() => _serviceUiClient;
     internal ServiceUiClient GetAppServices() => _serviceUiClient;
+
+    // Application.Current as this class, and the same holders under the other names their readers use.
+    public static new WpfApplication Current => Application.Current as WpfApplication;
+    public static WpfApplication GetCurrent() => GetInstance();
+    public AppStartupController Context => _appSettings;
+    internal ServiceUiClient ClientApp => _serviceUiClient;
+    internal ServiceUiClient GetServiceUiClient() => _serviceUiClient;
+    internal ServiceUiClient GetServices() => _serviceUiClient;
+    internal IAppServices ApplicationServices() => _serviceUiClient;
 
     public NavigationService GetNavigationService() => ((NavigationWindow)MainWindow)?.NavigationService;
 
@@ -197,7 +207,7 @@ public class WpfApplication : Application, IAppContext
         // renders.
         RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
 
-        foreach (var scheme in Misc.Constants.SupportedSchemas)
+        foreach (var scheme in Core.Constants.SupportedSchemas)
             SchemeHandler.RegisterUriScheme(scheme, DorlaTorProcess.ProductName + " scheme", DorlaTorProcess.UiExePath);
 
         EnableModernTls();
@@ -451,7 +461,7 @@ public class WpfApplication : Application, IAppContext
         {
             // Check runtime settings _after_ the connection to service is established
             if (WebApi.AppConfig != null)
-                await GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(WebApi.AppConfig);
+                await GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(ServiceRuntimeSettings.FromAppConfig(WebApi.AppConfig));
 
             var appSettings = WpfApplication.GetInstance().GetAppSettings();
 
@@ -482,7 +492,7 @@ public class WpfApplication : Application, IAppContext
     private void OnOnReconnected(object sender, EventArgs e)
     {
         if (WebApi.AppConfig != null)
-            GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(WebApi.AppConfig).GetAwaiter().GetResult();
+            GetServiceHub().ServiceConfigSvc.SetRuntimeSettings(ServiceRuntimeSettings.FromAppConfig(WebApi.AppConfig)).GetAwaiter().GetResult();
     }
 
     private void InitializeLanguage()
@@ -578,6 +588,16 @@ public class WpfApplication : Application, IAppContext
     private void SystrayMenuOpened(object sender, RoutedEventArgs e)
     {
         AppShell.ShowMainWindow();
+    }
+
+    /// <summary>
+    /// Called before the app closes itself. Its only mouse handling is the class handlers that
+    /// OnStartup registers for text boxes, which WPF cannot unregister and which do not block
+    /// closing, so nothing is left to remove here; the main window's hook is removed by its own
+    /// UninstallHook.
+    /// </summary>
+    public void UninstallProgrammaticallyOnlyMouseHook()
+    {
     }
 
     public static bool IsRunningAsAdmin()

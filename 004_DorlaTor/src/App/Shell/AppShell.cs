@@ -27,6 +27,7 @@ using System.Windows.Input;
 
 namespace App.Shell
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     public static class AppShell
     {
         private static Logger Log = LogManager.GetCurrentClassLogger();
@@ -127,7 +128,7 @@ namespace App.Shell
 
             navigateCommand = new RelayCommand<Type>((pageType) =>
             {
-                NavigationServiceExtensions.NavigateByType(WpfApplication.Current.GetNavigationService(), pageType, null);
+                NavigationServiceExtensions.NavigateToType(WpfApplication.Current.GetNavigationService(), pageType, null);
             }, (pageType) =>
             {
                 if (pageType == null)
@@ -497,7 +498,7 @@ namespace App.Shell
             Log.Info("RemoveBlockingClosureHooks() called");
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                (System.Windows.Application.Current as DorlaTor.App)?.UninstallProgrammaticallyOnlyMouseHook();
+                (System.Windows.Application.Current as DorlaTor.WpfApplication)?.UninstallProgrammaticallyOnlyMouseHook();
                 (System.Windows.Application.Current.MainWindow as NavigationWindow)?.UninstallHook();
             });
         }

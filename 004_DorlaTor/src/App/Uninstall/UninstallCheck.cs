@@ -27,7 +27,7 @@ public class UninstallGuard
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     // dependencies
-    private readonly IAppContext? _appContext;
+    private readonly DorlaTor.Contracts.IVpnService? _appContext;
     private IProcessExitService _environmentWrapper;
     private readonly ISkinManager _skinManager;
     private readonly Mutex? _uninstallCheckMutex;
@@ -58,7 +58,7 @@ public class UninstallGuard
         _skinManager = internalDependenciesManager.SkinManager;
 
         args = e.Args;
-        IsUninstallAllowed = args.Contains(StartupSwitches.AllowUninstall);
+        IsUninstallAllowed = args.Contains(ct9KKTjTmke2rKbA26f.JumpListArguments.UninstallEnforcement);
 
         Logger.Info($"CheckUninstallAllowed {IsUninstallAllowed}");
 
@@ -84,7 +84,7 @@ public class UninstallGuard
         _skinManager = internalDependenciesManager.SkinManager;
         
         args = startupArgs.GetArgs();
-        IsUninstallAllowed = args.Contains(StartupSwitches.AllowUninstall);
+        IsUninstallAllowed = args.Contains(ct9KKTjTmke2rKbA26f.JumpListArguments.UninstallEnforcement);
 
         Logger.Info($"CheckUninstallAllowed {IsUninstallAllowed}");
 

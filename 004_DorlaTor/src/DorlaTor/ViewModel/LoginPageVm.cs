@@ -45,6 +45,7 @@ using WindowDiagnostics;
 
 namespace DorlaTor.ViewModel
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
     public class LoginPageVm : SupportViewModelBase, ILoginSvcCallback
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
@@ -762,6 +763,31 @@ namespace DorlaTor.ViewModel
         public string Login_CantConnect_Text => Resources.Login_CantConnect_Text;
 
         public string SignInButtonContent => Resources.SignInButton;
+
+        public LoginPageVm(ExternalDependenciesManager externalDependenciesManager, StaticDependenciesManager staticDependenciesManager, InternalDependenciesManager internalDependenciesManager)
+            : base(externalDependenciesManager.Application, internalDependenciesManager)
+        {
+            _externalDependenciesManager = externalDependenciesManager;
+            _staticDependenciesManager = staticDependenciesManager;
+            _internalDependenciesManager = internalDependenciesManager;
+            _application = externalDependenciesManager.Application;
+            _applicationDispatcher = externalDependenciesManager.ApplicationDispatcher;
+            _navigationService = externalDependenciesManager.NavigationService;
+            _authUrlParser = externalDependenciesManager.AuthUrlParser;
+            _autoLoginWorker = externalDependenciesManager.BackgroundWorker.Create(true);
+            _callbackLoginWorker = externalDependenciesManager.BackgroundWorker.Create(true);
+            _dorlaTorApp = staticDependenciesManager.DorlaTorApp;
+            _appCommands = staticDependenciesManager.AppCommands;
+            _browser = staticDependenciesManager.Browser;
+            _whoAmI = staticDependenciesManager.WhoAmI;
+            _appContext = internalDependenciesManager.AppContext;
+            _skinManager = internalDependenciesManager.SkinManager;
+            _applicationServices = internalDependenciesManager.ApplicationServices;
+            _applicationInfo = internalDependenciesManager.ApplicationInfo;
+            _vpnSvcClient = internalDependenciesManager.VpnSvc;
+            _silentSsoLoginService = internalDependenciesManager.SilentSsoLoginService;
+            Init();
+        }
 
         protected virtual void Init()
         {
@@ -1693,7 +1719,7 @@ namespace DorlaTor.ViewModel
 
         private bool IsProfileSyncedWithService()
         {
-            return _applicationServices.UserProfileAppService.IsSyncedWithService();
+            return _applicationServices.UserProfileAppService.IsSyncPending;
         }
 
         private void BringAppToFront()
@@ -1952,7 +1978,7 @@ namespace DorlaTor.ViewModel
                 TopNotification.MessagePt1 += " " + Resources.ContactWorkspaceAdmin;
             }
 
-            _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true);
+            _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true);
         }
 
         private void SetSessionExpiredError(string errTitle, string errMessage)
@@ -1969,7 +1995,7 @@ namespace DorlaTor.ViewModel
                 ResetEnabled = false
             };
 
-            _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true);
+            _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true);
         }
 
         private string SubstituteAppName(string text)
@@ -2011,7 +2037,7 @@ namespace DorlaTor.ViewModel
 
             // Can be called from the login worker, so showing the window is moved to the UI
             // thread.
-            CallOnMainThread(() => _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true));
+            CallOnMainThread(() => _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true));
         }
 
         public void ShowUserNotification(UserNotification notification)
@@ -2047,7 +2073,7 @@ namespace DorlaTor.ViewModel
             };
 
             //for showing it even when the application is not in focus
-            CallOnMainThread(() => { _appCommands.ShowNotificationWindow(TopNotification, forceUiToFront: true); });
+            CallOnMainThread(() => { _appCommands.ShowNotificationWindow(TopNotification, showIfQuickAccessUiActive: true); });
         }
 
         /// <summary>

@@ -76,6 +76,7 @@ using System.Reactive.Linq;
 
 namespace DorlaTor.ViewModel
 {
+    using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 	public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCallback
 	{
 		protected void InitCommands()
@@ -304,7 +305,7 @@ namespace DorlaTor.ViewModel
 				CurrentProfile.LastLocations.Add(item.LocationId);
 
 			if (_applicationServices.UserProfileAppService != null)
-				_applicationServices.UserProfileAppService.SaveProfile();
+				_applicationServices.UserProfileAppService.PushProfileUpdate();
 
 			UpdateQuickAccessLocations();
 		}
@@ -481,7 +482,7 @@ namespace DorlaTor.ViewModel
 					}
 				}
 			}
-			QuickAccessLocations = new ObservableCollection<LocationVm>(LocationsVm.Where(l => l.NetType == "Public" && l.IsQuickAccess).OrderBy(l => l.ListItemOrder).Take(3));
+			QuickAccessLocations = new ObservableCollection<LocationVm>(LocationsVm.Where(l => l.IsSharedLocation && l.IsQuickAccess).OrderBy(l => l.ListItemOrder).Take(3));
 			_locationsVm_CollectionChanged(this, null);
 		}
 
@@ -494,7 +495,7 @@ namespace DorlaTor.ViewModel
 			}
 			vm.SetWireGuardConfig(loc.WireGuardConfig);
 			vm.IsPrivateLocation = loc.IsPrivate;
-			_imageProvider.GetFromCacheAsync(vm.FlagImageUri).ContinueWith(t =>
+			_imageProvider.LoadImageAsync(vm.FlagImageUri).ContinueWith(t =>
 			{
 				var result = t.Result;
 				return result;
@@ -543,7 +544,7 @@ namespace DorlaTor.ViewModel
 			}
 			if (newState == VPNConnectionState.Connecting || newState == VPNConnectionState.Connected)
 			{
-				timerLabel.StartStopWatch();
+				timerLabel.Start();
 			}
 			if (newState == VPNConnectionState.Disconnecting || newState == VPNConnectionState.Disconnected)
 			{
@@ -576,7 +577,7 @@ namespace DorlaTor.ViewModel
 					Title = wslWarnTitle,
 					MessagePt1 = Resources.WslFixMtu,
 					Mode = TopNotificationMode.Expired,
-					Command = new RelayCommand(FixWslInternetAccess, true),
+					Command = new RelayCommand(() => LaunchWslMtuChange(wslEth0Mtu, suggestedWslMtu, wslWarnTitle), true),
 					CommandTitle = Resources.FixWslInternetAccess,
 					ResetCommand = new RelayCommand(ResetTopNotification, true),
 					ResetEnabled = true,
@@ -622,8 +623,8 @@ namespace DorlaTor.ViewModel
 		{
 			var prevConState = ConnectionState;
 			ConnectionState = VPNConnectionState.Disconnected;
-			timerLabel.StopStopWatch();
-			timerLabel.SetTimerTime(TimeSpan.Zero);
+			timerLabel.Stop();
+			timerLabel.ResetTo(TimeSpan.Zero);
 			_applicationDispatcher.BeginInvoke((Action)EnableConnectFlag, Array.Empty<object>());
 			TaskbarIconTooltip = GetDisconnectedTaskbarIconTooltip();
 

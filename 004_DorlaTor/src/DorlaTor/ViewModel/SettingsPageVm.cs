@@ -1134,7 +1134,7 @@ namespace DorlaTor.ViewModel
                     ResetCommand = new RelayCommand(_appContext.MainPageVm.ResetTopNotification)
                 };
 
-                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, forceDisplayNotification: true, cancelOverlappingNotification: false);
+                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
             }
             else if (RestrictedConnectionState == RestrictedConnectionStates.Error)
             {
@@ -1146,7 +1146,7 @@ namespace DorlaTor.ViewModel
                     ResetCommand = new RelayCommand(_appContext.MainPageVm.ResetTopNotification)
                 };
 
-                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, forceDisplayNotification: true, cancelOverlappingNotification: false);
+                _appCommands.ShowNotificationWindow(_appContext.MainPageVm.TopNotification, showIfQuickAccessUiActive: true, showIfMainWindowActive: false);
             }
         }
 
@@ -1217,7 +1217,7 @@ namespace DorlaTor.ViewModel
             // A missing or unparsable latest version skips both the upgrade and the downgrade
             // branches, unless the troubleshooting flag forces the upgrade notice.
             var validVersionInfoReceived = Version.TryParse(appConfig.LatestVersion, out var latestVersionAvailableInServer);
-            var simulateNewVersionAvailable = DorlaTor.Core.Troubleshooting.SimulateNewVersionAvailable();
+            var simulateNewVersionAvailable = TroubleshootingFlags.SimulateNewVersionAvailable();
             var upgradeTriggered = false;
             if ((validVersionInfoReceived && VersionHelper.NeedUpdateTo(_applicationInfo.CurrentAppVersion, latestVersionAvailableInServer)) || simulateNewVersionAvailable)
             {
@@ -1595,7 +1595,7 @@ namespace DorlaTor.ViewModel
             {
                 var validVersionInfoReceived = Version.TryParse(WebApi.AppConfig.LatestVersion, out var latestVersionAvailableInServer);
                 if ((validVersionInfoReceived && VersionHelper.NeedUpdateTo(_applicationInfo.CurrentAppVersion, latestVersionAvailableInServer))
-                    || DorlaTor.Core.Troubleshooting.SimulateNewVersionAvailable())
+                    || TroubleshootingFlags.SimulateNewVersionAvailable())
                 {
                     try
                     {
@@ -1648,8 +1648,8 @@ namespace DorlaTor.ViewModel
                 Value = EnableExtensiveLogsCollection
             };
             
-            SettingsCacheFile.CopyUserProfileProperties(CurrentProfile);
-            _applicationServices.UserProfileAppService.SetUserProfile();
+            SettingsCacheFile.Save(CurrentProfile);
+            _applicationServices.UserProfileAppService.PushProfileUpdate();
 
             Logger.Info($"User applied settings: " + $"AlwaysOn={AlwaysOnEnabled}, " + $"ConnectOnLaunch={_connectOnLaunch}, " + $"AutoWifiSec={_autoWifiSecEnabled}, " +
                         $"DnsLeakFix={EnableDnsLeakFix}, " + $"AutomaticUpdates={AutomaticUpdates}");

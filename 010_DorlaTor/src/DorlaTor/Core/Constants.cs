@@ -19,5 +19,15 @@ namespace DorlaTor.Core
         /// name in lower case.
         /// </summary>
         public static readonly string[] SupportedSchemas = { DorlaTorProcess.ProductName.ToLowerInvariant() };
+
+        /// <summary>
+        /// The scheme of the older sign-in callbacks and the one the browser sign-in now calls back
+        /// on. The one scheme the UI registers serves as both.
+        /// </summary>
+        public static string OldSchema => SupportedSchemas[0];
+
+        public static string NewSchema => SupportedSchemas[0];
+
+        public static string CurrentSchema => NewSchema;
     }
 }

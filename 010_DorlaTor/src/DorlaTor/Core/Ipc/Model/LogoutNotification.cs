@@ -23,4 +23,14 @@ public class LogoutNotification : ILoginError
     /// The logout comes from Windows tearing down the user session.
     /// </summary>
     public bool IsWindowsMSTeardown { get; set; }
+
+    /// <summary>
+    /// The client offers the support link with the notice.
+    /// </summary>
+    public bool ShowSupportLink { get; set; }
+
+    /// <summary>
+    /// The session ran out (as opposed to a sign-out); the client asks the user to sign in again.
+    /// </summary>
+    public bool IsSessionExpired { get; set; }
 }
