@@ -8,5 +8,7 @@ public enum NotificationMode
     Info,
     Positive,
     Expired,
-    Alert
+    Alert,
+    /// <summary>A quiet notice in the status area.</summary>
+    Statusbar
 }
