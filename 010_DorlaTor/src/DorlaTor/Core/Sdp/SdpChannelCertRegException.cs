@@ -1,4 +1,6 @@
+using DorlaTor.Core.WebApiInterface;
 using System;
+using System.Net;
 
 namespace DorlaTor.Core.Sdp
 {
@@ -11,5 +13,11 @@ namespace DorlaTor.Core.Sdp
             : base("Registering the device certificates for the SDP channel failed", innerException)
         {
         }
+
+        /// <summary>
+        /// The status the backend answered with; null when no answer came or the failure was not
+        /// the backend's.
+        /// </summary>
+        public HttpStatusCode? HttpStatus => (InnerException as HttpClientException)?.HttpStatus;
     }
 }

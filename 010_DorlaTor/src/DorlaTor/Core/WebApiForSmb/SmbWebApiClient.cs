@@ -94,6 +94,32 @@ namespace DorlaTor.Core.WebApiForSmb
             return JsonConvert.DeserializeObject<UserIdInfo>(answer);
         }
 
+        /// <summary>
+        /// Registers the device with its certificate request (PEM). The token is the user's SDP
+        /// access token, or the tenant's token for a tenant registration, which also carries the
+        /// activation data.
+        /// </summary>
+        public DeviceCertificate RegisterDevice(string token, string tenantId, string csrPem, ActivationData activationData, bool tenantRegistration)
+        {
+            var body = new JObject { ["csr"] = csrPem, ["tenantRegistration"] = tenantRegistration };
+            if (activationData != null)
+                body["activationData"] = JObject.FromObject(activationData);
+            string answer = Send(HttpMethod.Post, $"/api/v1/tenants/{Uri.EscapeDataString(tenantId)}/devices", token, body, null, CancellationToken.None);
+            return JsonConvert.DeserializeObject<DeviceCertificate>(answer);
+        }
+
+        /// <summary>
+        /// Renews a registered device's certificate. No token is sent: the request is signed with
+        /// the device's current private key (base64 signature over the request's PEM text).
+        /// </summary>
+        public DeviceCertificate RenewDeviceCertificate(string tenantId, string deviceId, string csrPem, string signature)
+        {
+            var body = new JObject { ["csr"] = csrPem, ["signature"] = signature };
+            string path = $"/api/v1/tenants/{Uri.EscapeDataString(tenantId)}/devices/{Uri.EscapeDataString(deviceId)}/certificate";
+            string answer = Send(HttpMethod.Post, path, null, body, null, CancellationToken.None);
+            return JsonConvert.DeserializeObject<DeviceCertificate>(answer);
+        }
+
         public ImplicitToken ObtainImpiclitToken(string tenantId, string email, string apiKey)
         {
             var body = new JObject { ["email"] = email, ["apiKey"] = apiKey };
