@@ -81,7 +81,6 @@ global using App.Ipc;
 global using App.Ipc.Contracts;
 global using App.Launching;
 global using App.Layouts;
-global using App.Lifecycle;
 global using App.Locations;
 global using App.Logging;
 global using App.Login;
@@ -102,6 +101,7 @@ global using App.Services;
 global using App.Sessions;
 global using App.Settings;
 global using App.Shell;
+global using App.ShellInterop;
 global using App.SilentSso;
 global using App.Sso;
 global using App.Sso.Contracts;
@@ -654,7 +654,7 @@ global using Downgrade;
 global using DowngradeBoot;
 global using DowngradeFiles;
 global using DowngradeRestore;
-global using DowngradeState;
+global using DowngradeStatePaths;
 global using DownloadProgress;
 global using DownloadQueue;
 global using DpcAnalytics;
@@ -866,6 +866,7 @@ global using Info2;
 global using Injection;
 global using InterfaceTable;
 global using InternetProbes;
+global using InternetProbing;
 global using InternetStatus;
 global using InternetStatusEvents;
 global using InternetStatusModels;
@@ -1209,6 +1210,7 @@ global using ResponseStreams;
 global using ResultCodes;
 global using ReturnCodes;
 global using RmXXcugESqMW6JV3VAXC;
+global using RouteHealth;
 global using RouteHealthCheckContracts;
 global using RouteHealthChecks;
 global using RouteHealthContracts;
@@ -1300,7 +1302,6 @@ global using SessionEvents2;
 global using SessionExpiry;
 global using SessionHandlers;
 global using SessionModels;
-global using SessionMonitoring;
 global using SessionNotifications;
 global using SessionRecovery;
 global using SessionRenewal;
@@ -1309,7 +1310,6 @@ global using SessionTimers;
 global using SessionTracking;
 global using Sessions;
 global using Sessions.Context;
-global using Sessions.Monitoring;
 global using Sessions.Notifications;
 global using SettingMerging;
 global using Settings;
@@ -1362,6 +1362,7 @@ global using StatusFlagsModel;
 global using Storage;
 global using StoragePaths;
 global using StringEnumeration;
+global using StuckConnecting;
 global using StuckConnectingContracts;
 global using StuckConnectingDetection;
 global using StuckConnectingHealthCheckContracts;
@@ -1477,6 +1478,7 @@ global using UiCallbacks;
 global using UiDispatcher;
 global using UiIpc.Callbacks;
 global using UiProcessContracts;
+global using UiProcessHealth;
 global using UiProcessHealthCheckContracts;
 global using UiProcessHealthChecks;
 global using UiSessions;
@@ -1609,6 +1611,7 @@ global using WindowsServiceHost;
 global using WindowsServiceHost2;
 global using WireGuard.Control;
 global using WireGuardFactories;
+global using WireGuardHealth;
 global using WireGuardHealthCheckContracts;
 global using WireGuardHealthChecks;
 global using WireGuardHealthContracts;
@@ -1950,6 +1953,7 @@ global using tornevio.library_loader.Exceptions;
 global using u0l6MoJfYjVLiFfRS2L;
 global using u2QMdQrZYDcZrgTnLAMY;
 global using u7XPakqO5rCtkDGjFMR;
+global using u8hPghY1Whta5Cks3q6;
 global using uJX9EVEtMU4amR7v2iQ;
 global using uWeaGKoZKj3ZCxG1QHS;
 global using umX7XEIPT8BLSNXXLer;
@@ -2000,6 +2004,7 @@ global using yunOfaOZWmTbtjKLTvg;
 global using yyoiFYQbXTGWgFRfiZsV;
 global using z0vhTOARj4aAHXON00a;
 global using z2WEdO9kGwlSe8DEMac;
+global using z5ASQ5QfjdRUfKlVxvSj;
 global using zXJnoFy9Mb8AgtOimTK;
 global using zhZPOjgmaANkYNqykv8f;
 global using zhfROuE5ij0ZK0iuifQ;
@@ -2109,6 +2114,7 @@ namespace App.Services { }
 namespace App.Sessions { }
 namespace App.Settings { }
 namespace App.Shell { }
+namespace App.ShellInterop { }
 namespace App.SilentSso { }
 namespace App.Sso { }
 namespace App.Sso.Contracts { }
@@ -2662,7 +2668,7 @@ namespace Downgrade { }
 namespace DowngradeBoot { }
 namespace DowngradeFiles { }
 namespace DowngradeRestore { }
-namespace DowngradeState { }
+namespace DowngradeStatePaths { }
 namespace DownloadProgress { }
 namespace DownloadQueue { }
 namespace DpcAnalytics { }
@@ -2874,6 +2880,7 @@ namespace Info2 { }
 namespace Injection { }
 namespace InterfaceTable { }
 namespace InternetProbes { }
+namespace InternetProbing { }
 namespace InternetStatus { }
 namespace InternetStatusEvents { }
 namespace InternetStatusModels { }
@@ -3217,6 +3224,7 @@ namespace ResponseStreams { }
 namespace ResultCodes { }
 namespace ReturnCodes { }
 namespace RmXXcugESqMW6JV3VAXC { }
+namespace RouteHealth { }
 namespace RouteHealthCheckContracts { }
 namespace RouteHealthChecks { }
 namespace RouteHealthContracts { }
@@ -3370,6 +3378,7 @@ namespace StatusFlagsModel { }
 namespace Storage { }
 namespace StoragePaths { }
 namespace StringEnumeration { }
+namespace StuckConnecting { }
 namespace StuckConnectingContracts { }
 namespace StuckConnectingDetection { }
 namespace StuckConnectingHealthCheckContracts { }
@@ -3485,6 +3494,7 @@ namespace UiCallbacks { }
 namespace UiDispatcher { }
 namespace UiIpc.Callbacks { }
 namespace UiProcessContracts { }
+namespace UiProcessHealth { }
 namespace UiProcessHealthCheckContracts { }
 namespace UiProcessHealthChecks { }
 namespace UiSessions { }
@@ -3617,6 +3627,7 @@ namespace WindowsServiceHost { }
 namespace WindowsServiceHost2 { }
 namespace WireGuard.Control { }
 namespace WireGuardFactories { }
+namespace WireGuardHealth { }
 namespace WireGuardHealthCheckContracts { }
 namespace WireGuardHealthChecks { }
 namespace WireGuardHealthContracts { }
@@ -3958,6 +3969,7 @@ namespace tornevio.library_loader.Exceptions { }
 namespace u0l6MoJfYjVLiFfRS2L { }
 namespace u2QMdQrZYDcZrgTnLAMY { }
 namespace u7XPakqO5rCtkDGjFMR { }
+namespace u8hPghY1Whta5Cks3q6 { }
 namespace uJX9EVEtMU4amR7v2iQ { }
 namespace uWeaGKoZKj3ZCxG1QHS { }
 namespace umX7XEIPT8BLSNXXLer { }
@@ -4008,6 +4020,7 @@ namespace yunOfaOZWmTbtjKLTvg { }
 namespace yyoiFYQbXTGWgFRfiZsV { }
 namespace z0vhTOARj4aAHXON00a { }
 namespace z2WEdO9kGwlSe8DEMac { }
+namespace z5ASQ5QfjdRUfKlVxvSj { }
 namespace zXJnoFy9Mb8AgtOimTK { }
 namespace zhZPOjgmaANkYNqykv8f { }
 namespace zhfROuE5ij0ZK0iuifQ { }
