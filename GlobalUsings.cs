@@ -789,7 +789,6 @@ global using FirewallFeatures;
 global using FirewallModel;
 global using FirewallModels;
 global using FirewallPorts;
-global using FirewallResults;
 global using FirewallRuleFormatting;
 global using FirewallRuleParsing;
 global using FirewallRules;
@@ -1845,7 +1844,6 @@ global using mVwpT5eNf7O5VyNIaqx;
 global using mbW8wmG614viuHR3SdX;
 global using mbmS57Qj24b3r2X8DJQv;
 global using mcL14U34eO2gFj3TPZrm;
-global using mdM2ZeXrBxSySelPLwM;
 global using mk1h3vmNQGO28kn18FQ;
 global using mkdicW8N3nsGT47dW9Z;
 global using n5Boau8rZV2MuLiRo4;
@@ -2312,6 +2310,7 @@ namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
 namespace ConnectionModels { }
 namespace ConnectionParameters { }
+namespace ConnectionResults { }
 namespace ConnectionSettingsModel { }
 namespace ConnectionStateModels { }
 namespace ConnectionStatistics { }
@@ -2826,6 +2825,7 @@ namespace GSRSRLBrVwow14arlAJ { }
 namespace GXaI3LTm1YOkSmT14aV { }
 namespace GYd3shVthhluxLpqKYr { }
 namespace GZhwipA4GNLHgKqptj2 { }
+namespace GatewayDial { }
 namespace GeFaGhrZgxoW8FbI2QGf { }
 namespace GeneralConfiguration { }
 namespace GeneralProfileConfiguration { }
@@ -3592,6 +3592,7 @@ namespace VpnService { }
 namespace VpnService2 { }
 namespace VpnServiceContracts { }
 namespace VpnServiceInterface { }
+namespace VpnServices { }
 namespace VpnSetup { }
 namespace VpnStateDelegates { }
 namespace VpnStateEvents { }

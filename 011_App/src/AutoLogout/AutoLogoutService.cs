@@ -8,6 +8,7 @@ using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Sdp;
 using SessionControl;
+using ApplyResult = global::AutoLogout.AutoLogoutState;
 
 namespace AutoLogout;
 

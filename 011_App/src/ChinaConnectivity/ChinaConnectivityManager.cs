@@ -24,6 +24,7 @@ using System.Threading.Tasks;
 using tmXRgeQFbwVt14fOqDcD;
 using VpnService;
 using yyoiFYQbXTGWgFRfiZsV;
+using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
 
 namespace ChinaConnectivity
 {

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
 
 namespace q14NdjQFEpZkmTy7kYg9
 {

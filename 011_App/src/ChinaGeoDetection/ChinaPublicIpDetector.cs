@@ -12,6 +12,7 @@ using ChinaProbe.Routing;
 using ChinaProbe.State;
 using NLog;
 using Profiles.Catalog;
+using ApplyResult = global::mdM2ZeXrBxSySelPLwM.ApplyResult;
 
 namespace ChinaGeoDetection
 {

@@ -10,6 +10,7 @@ using System;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
+using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
 
 namespace ChinaNetworkMonitoring
 {

@@ -184,7 +184,7 @@ namespace ChinaProbe2
                 var result = new ChinaProbe.State.ProbeFirewallState();
                 result.SetState(parsed.InChina.Value
                     ? mdM2ZeXrBxSySelPLwM.ApplyResult.InChina
-                    : mdM2ZeXrBxSySelPLwM.ApplyResult.OutsideChina);
+                    : mdM2ZeXrBxSySelPLwM.ApplyResult.NotInChina);
                 result.SetExitIp(exitIp);
                 result.SetLatency(sw.Elapsed);
                 return (result, null);

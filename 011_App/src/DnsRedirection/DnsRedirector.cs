@@ -13,6 +13,7 @@ using mdM2ZeXrBxSySelPLwM;
 using NLog;
 using DnsLogging;
 using PacketHandling;
+using ApplyResult = global::PacketHandling.InjectionResult;
 
 namespace DnsRedirection
 {

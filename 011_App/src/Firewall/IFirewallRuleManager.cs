@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Net;
 using Metadata.Labels;
 using DorlaTor.Service.NetworkFiltering;
+using ApplyResult = global::FirewallResults.ApplyResult;
 
 namespace Firewall
 {

@@ -6,6 +6,7 @@ using mdM2ZeXrBxSySelPLwM;
 using Networking2;
 using FirewallPorts;
 using FirewallDestinations;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace FirewallRuleParsing;
 

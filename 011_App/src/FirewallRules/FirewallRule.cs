@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using mdM2ZeXrBxSySelPLwM;
 using FirewallDestinations;
 using FirewallPorts;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace FirewallRules;
 

@@ -8,6 +8,7 @@ using Networking2;
 using FirewallPorts;
 using FirewallRules;
 using FirewallDestinations;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace HostFirewall
 {

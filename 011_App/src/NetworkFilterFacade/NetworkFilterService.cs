@@ -8,6 +8,7 @@ namespace NetworkFilterFacade {
     using Netfilter.Firewall;
     using NetworkFilterRules;
     using DorlaTor.Service.NetworkFiltering;
+    using ApplyResult = global::FirewallResults.ApplyResult;
 
     /// <summary>
     /// <see cref="IFirewallRuleManager"/> implementation.

@@ -27,6 +27,7 @@ using mdM2ZeXrBxSySelPLwM;
 using mMUWg3Qa6q2CLgN57WuA;
 using po4VKtQvbCq8uVUDJx89;
 using XgSy4OQam6j4BSyX2AOx;
+using ApplyResult = global::PacketHandling.InjectionResult;
 
 namespace NetworkFilterHost
 {

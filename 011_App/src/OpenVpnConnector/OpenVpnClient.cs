@@ -39,6 +39,7 @@ using Netfilter.Firewall;
 using IpRouting;
 using OpenVpnManagement;
 using mdM2ZeXrBxSySelPLwM;
+using ApplyResult = global::ConnectionResults.ApplyResult;
 using ProtocolType = DorlaTor.Core.Ipc.Model.ProtocolType;
 
 namespace OpenVpnConnector

@@ -18,6 +18,7 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.StateMachine;
 using DorlaTor.Service.PreLogonAccess.IPC.api.model;
 using VpnConnectorContract;
+using ApplyResult = global::PreLoginStates.PreLoginFlowState;
 
 namespace PreLogonStateMachine
 {

@@ -1,6 +1,7 @@
 using System;
 using DorlaTor.Core.Sdp;
 using ApplyResults;
+using ApplyResult = global::AutoLogout.AutoLogoutState;
 
 namespace SessionTracking
 {

@@ -7,6 +7,7 @@ namespace SmartNameResolutionPolicy {
     using aq5xHyQWYAiwTTa7ZCdg;
     using mdM2ZeXrBxSySelPLwM;
     using pIYLunQWxEh7CAm76BCo;
+    using ApplyResult = global::Microsoft.Win32.RegistryHive;
 
     /// <summary>
     /// The policy provider implementation class.

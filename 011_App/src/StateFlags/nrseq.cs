@@ -404,7 +404,7 @@ namespace Lifecycle
 	{
 		Created,
 		Initialized,
-		Running
+		Running, YQFmYYTER3G = Created, Y7oFYLHDCBA = Initialized, FMTFY0wj5ER = Running // the names SwgAgent.SwgManager reads
 	}
 }
 

@@ -51,6 +51,7 @@ using TrustedWiredNetworks;
 using TunnelingConfiguration;
 using VersionModels;
 using wTDA7pS0CLiqZ9EFrEs;
+using ApplyResult = global::Lifecycle.LifecycleState;
 
 namespace SwgAgent
 {

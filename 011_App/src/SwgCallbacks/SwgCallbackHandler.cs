@@ -15,6 +15,7 @@ using DorlaTor.Agent.Analytics;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Extensions;
+using ApplyResult = global::SwgCallbacks.SwgEventCodes;
 
 
 namespace SwgCallbacks

@@ -21,6 +21,7 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.StateMachine;
 using ErrorExtractor = DorlaTor.Core.EventReporters.ErrorExtractor;
 using SywTQwQ6CZbLDpE7uNCw;
+using IVpnService = global::VpnServices.IVpnService;
 
 namespace VpnConnectionControl;
 

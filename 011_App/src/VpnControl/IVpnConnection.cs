@@ -5,6 +5,8 @@ using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using ApplyResults;
 using VpnServiceContracts;
+using IVpnService = global::VpnServices.IVpnService;
+using ApplyResult = global::ConnectionResults.ApplyResult;
 
 namespace VpnControl
 {

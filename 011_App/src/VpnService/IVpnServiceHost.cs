@@ -5,6 +5,7 @@ using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.StateMachine;
 using DorlaTor.Core.Vpn;
 using ApplyResults;
+using ApplyResult = global::GatewayDial.ApplyResult;
 
 namespace VpnService
 {

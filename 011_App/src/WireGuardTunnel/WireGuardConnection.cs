@@ -41,6 +41,7 @@ using tf6hpQ2UAPVlJqoE5l2;
 using Vpn.Connection;
 using VpnConnectionControl;
 using WireGuardService;
+using ApplyResult = global::ConnectionResults.ApplyResult;
 
 // ReSharper disable once CheckNamespace
 #nullable enable

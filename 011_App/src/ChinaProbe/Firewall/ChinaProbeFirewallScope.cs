@@ -10,6 +10,7 @@ using oSuhYlQbkquPcqqMrW6Q;
 using ProbeEndpoints;
 using DorlaTor.Core;
 using DorlaTor.Service.NetworkFiltering;
+using ApplyResult = global::FirewallResults.ApplyResult;
 
 namespace ChinaProbe.Firewall
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ProbeEndpoints;
+using ApplyResult = global::FirewallResults.ApplyResult;
 
 namespace FirewallScopes
 {

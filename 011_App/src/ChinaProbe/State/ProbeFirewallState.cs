@@ -1,5 +1,6 @@
 using System;
 using mdM2ZeXrBxSySelPLwM;
+using ApplyResult = global::FirewallResults.ApplyResult;
 
 namespace ChinaProbe.State
 {

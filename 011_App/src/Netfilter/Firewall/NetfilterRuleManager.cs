@@ -25,6 +25,7 @@ using PortRanges;
 using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Service.NetworkFiltering;
+using ApplyResult = global::FirewallResults.ApplyResult;
 using WfpRuleAction = DorlaTor.Core.WfpModuleApi.WfpRuleAction;
 
 namespace Netfilter.Firewall;
