@@ -519,8 +519,8 @@ namespace VpnService
             Log.Info($"Terminating the VPN connection: {reason}");
             await stateMachine.TriggerStateChange(VpnConnectionTrigger.AlwaysOnChanged, false);
             await stateMachine.TriggerStateChange(VpnConnectionTrigger.Disconnect, (reason, false));
-            if (CurrentConnectionState != VPNConnectionState.Disconnected
-                && await Task.WhenAny(WhenInState(VPNConnectionState.Disconnected), Task.Delay(ConnectionTimeoutMs)) is not Task<VPNConnectionState>)
+            var disconnected = WhenInState(VPNConnectionState.Disconnected);
+            if (await Task.WhenAny(disconnected, Task.Delay(ConnectionTimeoutMs)) != disconnected)
             {
                 Log.Warn($"VPN still {CurrentConnectionState} after terminating: {reason}");
             }
