@@ -7,6 +7,7 @@ using Networking2;
 using FirewallPorts;
 using FirewallDestinations;
 using PortRange = FirewallPorts.PortRange;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace FirewallRuleParsing;
 

@@ -4,6 +4,7 @@ using mdM2ZeXrBxSySelPLwM;
 using FirewallDestinations;
 using FirewallPorts;
 using PortRange = FirewallPorts.PortRange;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace FirewallRules;
 

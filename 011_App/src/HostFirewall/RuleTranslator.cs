@@ -11,6 +11,7 @@ using FirewallDestinations;
 using FirewallRule = FirewallRules.FirewallRule;
 using PortRange = FirewallPorts.PortRange;
 using ProtocolType = System.Net.Sockets.ProtocolType;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace HostFirewall
 {
