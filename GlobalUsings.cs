@@ -830,8 +830,6 @@ global using Handoff;
 global using HardwareIdentity;
 global using HealthCheckContracts;
 global using HealthProbes;
-global using Heijden.DNS;
-global using Heijden.Dns;
 global using HlFENFtjtoHtbVm6rIV;
 global using HostFirewall;
 global using HostedServices;

@@ -237,7 +237,7 @@ namespace DeviceService
                 sdpSession = client.RefreshTokens(sdpSession, false);
             }
 
-            return client.Logout(new SmbWebApiAuth(sdpSession.AccessToken, state.TenantId, state.DeviceId));
+            return client.Logout(new SmbWebApiAuth(sdpSession.AccessToken, state.TenantId, deviceId: state.DeviceId));
         }
 
         public void AcquireRefreshLock()

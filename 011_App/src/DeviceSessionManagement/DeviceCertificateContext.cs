@@ -243,7 +243,7 @@ public class DeviceCertificateContext: DeviceContext, ISessionEvents
         {
             obj = smbWebApiClient.RefreshTokens(obj);
         }
-        return smbWebApiClient.Logout(new SmbWebApiAuth(obj.AccessToken, serviceContextState.TenantId, serviceContextState.DeviceId));
+        return smbWebApiClient.Logout(new SmbWebApiAuth(obj.AccessToken, serviceContextState.TenantId, deviceId: serviceContextState.DeviceId));
     }
 
     public void AcquireSessionLock()

@@ -201,7 +201,7 @@ namespace ServiceMonitoring
             var UiExePath = Utils.GetUiExePath();
             // The UI is relaunched in the user session only if killing it succeeded.
             if (ProcessExtensions.KillProcess(Path.GetFileNameWithoutExtension(UiExePath)))
-                ProcessExtensions.StartProcessAsCurrentUser(UiExePath, InterProcCommunication.AppStartReasonCmdArg.Compose(AppStartReasons.RestartServ), DorlaTorProcess.ExeDir, true);
+                ProcessExtensions.StartProcessAsCurrentUser(UiExePath, AppStartReasonCmdArg.Compose(AppStartReasons.RestartServ), DorlaTorProcess.ExeDir, true);
 
             // Runs the dump tool against this process, waiting at most 30 s, then terminates with
             // FailFast. FailFast happens whether or not the dump succeeded.

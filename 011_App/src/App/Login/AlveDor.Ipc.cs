@@ -267,7 +267,7 @@ namespace App.Login
                     if (!expiryRecoveryNeeded && !environmentNotLoaded && !CertificateManager.CancelAutoSignIn && SessionStore.GetSettings().SdpSession != null &&
                         SessionStore.GetSettings().TenantId != null && SessionStore.GetSettings().QuickLoginEnabled)
                     {
-                        var webApiClientForSmb = WebApi.NewSmbWebApiClient(webApiSettings);
+                        var webApiClientForSmb = WebApi.NewSmbWebApiClient(eventReportingSvc);
                         // Tokens stay locked while the session is restored and the certificate
                         // manager is configured. The unlock in finally runs even when the restore
                         // throws.
@@ -419,7 +419,7 @@ namespace App.Login
                                         Log2.Error(ex, "Error while disconnecting from SDP V2 during auto login");
                                     }
 
-                                    var switchUserClient = WebApi.NewSmbWebApiClient(webApiSettings);
+                                    var switchUserClient = WebApi.NewSmbWebApiClient(eventReportingSvc);
                                     await SignInSmbUser(switchUserClient, clientProcSid.Value, userPrincipalName, tenantIdToUse);
                                     await ConnectionWaiter.Configure(tenantIdToUse);
                                     ConnectionWaiter.Start();

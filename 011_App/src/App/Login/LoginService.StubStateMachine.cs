@@ -160,7 +160,7 @@ namespace App.Login
             }
 
             DorlaTor.Core.WebApiForSmb.SmbWebApiAuth auth = new DorlaTor.Core.WebApiForSmb.SmbWebApiAuth(payload.RawJwt, payload.TenantId, null);
-            DorlaTor.Core.WebApiForSmb.SmbWebApiClient client = DorlaTor.Core.WebApiInterface.WebApi.NewSmbWebApiClient(webApiConfig);
+            DorlaTor.Core.WebApiForSmb.SmbWebApiClient client = DorlaTor.Core.WebApiInterface.WebApi.NewSmbWebApiClient(eventReportingSvc);
             cancellationToken.ThrowIfCancellationRequested();
             ReportConnecting(DorlaTor.Core.Resources.ProgressMessageKeys.LoginInComplete);
             DorlaTor.Core.Sdp.Session session = null;

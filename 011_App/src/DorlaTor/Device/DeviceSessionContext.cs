@@ -405,7 +405,7 @@ namespace DorlaTor.Device
             }
 
             return smbWebApiClient.Logout(new SmbWebApiAuth(
-                session.AccessToken, context.TenantId, context.DeviceId));
+                session.AccessToken, context.TenantId, deviceId: context.DeviceId));
         }
 
         private static void CleanupTenantCertificates(string tenantId)

@@ -30,6 +30,7 @@ using DorlaTor.Core.Misc;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using StatusCode = Grpc.Core.StatusCode;
+using DeviceType = Com.EVBEZO.Yarkon.Agent.Common.DeviceType;
 
 namespace DorlaTor.Agent.Analytics
 {

@@ -1,0 +1,45 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+
+namespace nfapinet
+{
+    /// <summary>Turns the driver's sockaddr buffers into endpoints.</summary>
+    public static class NFUtil
+    {
+        private const int SockaddrSize = 28;
+
+        public static SocketAddress convertToSocketAddress(byte[] buf)
+        {
+            if (buf == null || buf.Length < 2)
+                return null;
+            var family = (AddressFamily)BitConverter.ToUInt16(buf, 0);
+            var address = new SocketAddress(family, family == AddressFamily.InterNetworkV6 ? SockaddrSize : 16);
+            for (var i = 2; i < address.Size && i < buf.Length; i++)
+                address[i] = buf[i];
+            return address;
+        }
+
+        public static IPEndPoint convertToIpEndpoint(SocketAddress address)
+        {
+            if (address == null)
+                return null;
+            var template = address.Family == AddressFamily.InterNetworkV6
+                ? new IPEndPoint(IPAddress.IPv6Any, 0)
+                : new IPEndPoint(IPAddress.Any, 0);
+            return (IPEndPoint)template.Create(address);
+        }
+
+        public static IPEndPoint convertToIpEndpoint(byte[] buf) => convertToIpEndpoint(convertToSocketAddress(buf));
+
+        public static IPEndPoint convertToIpEndpoint(IntPtr sockaddr)
+        {
+            if (sockaddr == IntPtr.Zero)
+                return null;
+            var buf = new byte[SockaddrSize];
+            Marshal.Copy(sockaddr, buf, 0, buf.Length);
+            return convertToIpEndpoint(buf);
+        }
+    }
+}
