@@ -9,7 +9,7 @@ namespace g36qmvLwQ9JftRKZLug
 	/// Holds one network interface and a copy of the (address, bytes) pairs passed in. Later
 	/// changes to the caller's list are not reflected.
 	/// </summary>
-	class NetworkAdapterInfo
+	public class NetworkAdapterInfo
 	{
 		readonly List<Tuple<IPAddress, Byte[]>> addresses;
 		NetworkInterface adapter;
