@@ -1,7 +1,6 @@
 namespace Troubleshooting
 {
     using System.Configuration;
-    using System.Management.Automation;
 
     /// <summary>
     /// Reads troubleshooting switches from the application's config file.
