@@ -87,7 +87,7 @@ namespace CompletionBuilders
             // continuation to run.
             StateMachineBox<TStateMachine> box = new StateMachineBox<TStateMachine>();
             box.stateMachine = stateMachine;
-            return new Action(box.ati);
+            return new Action(box.Resume);
         }
 
         private sealed partial class StateMachineBox<TStateMachine>

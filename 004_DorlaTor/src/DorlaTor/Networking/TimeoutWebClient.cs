@@ -9,6 +9,7 @@ namespace DorlaTor.Networking
 #pragma warning disable SYSLIB0014 // WebClient and WebRequest are what the tray icon download uses.
     public class TimeoutWebClient : WebClient
     {
+        [System.ComponentModel.DesignerSerializationVisibility(System.ComponentModel.DesignerSerializationVisibility.Hidden)]
         public int TimeoutMilliseconds { get; set; } = 100000;
 
         protected override WebRequest GetWebRequest(Uri address)

@@ -23,7 +23,7 @@ namespace DorlaTor.Core.Configuration
 
         public bool HideKnowledgeBase { get; set; }
 
-        public List<string> SupportPhones { get; set; }
+        public List<DorlaTor.Core.API.SupportPhoneEntry> SupportPhones { get; set; }
 
         public bool HideSupportPhones { get; set; }
 

@@ -21,7 +21,7 @@ namespace DorlaTor.Core.WebApiInterface
 
         bool HideKnowledgeBase { get; }
 
-        List<string> SupportPhones { get; }
+        List<DorlaTor.Core.API.SupportPhoneEntry> SupportPhones { get; }
 
         bool HideSupportPhones { get; }
 

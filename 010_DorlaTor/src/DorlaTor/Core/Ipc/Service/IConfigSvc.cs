@@ -9,6 +9,8 @@ public interface IConfigSvc
 {
     Task<bool> IsSwgEnabled();
 
+    Task<GlobalConfig> GetGlobalConfig();
+
     Task<UserConfig> GetUserConfig(string sid);
 
     Task<UserConfig> UpdateUserLanguageConfigAsync(ChangeLanguageRequest request);
