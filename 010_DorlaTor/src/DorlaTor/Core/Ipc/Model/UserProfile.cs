@@ -34,6 +34,14 @@ public class UserProfile
 
     public List<string> TrustedWifiNetworks { get; set; }
 
+    /// <summary>
+    /// The trusted wired networks and trusted web servers of the tenant's policy (the service's
+    /// settings entries); the client only tells whether there are any.
+    /// </summary>
+    public List<object> TrustedWiredNetworks { get; set; }
+
+    public List<object> TrustedWebServers { get; set; }
+
     public bool DisableSignOut { get; set; }
 
     public bool SignOutOnIdle { get; set; }
