@@ -411,7 +411,7 @@ namespace DorlaTor.ViewModel
         /// non-MFA, so sign-out stays disabled. Only an MFA login keeps sign-out available.
         /// </summary>
         private bool DisableSignOut => CurrentProfile?.DisableSignOut == true
-                                && Task.Run(() => _ipcClient.GetLoginTypeAsync()).Result is var loginState
+                                && Task.Run(() => GetLoginStatusAsync()).Result is var loginState
                                 && (loginState == null || loginState.LoginType != LoginType.Mfa);
 
         /// <summary>

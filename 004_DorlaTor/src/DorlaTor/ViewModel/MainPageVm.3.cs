@@ -611,10 +611,8 @@ namespace DorlaTor.ViewModel
 
         protected async Task UpdateImagesAsync(IEnumerable<LocationVm> allUndeletedAndNew)
         {
-			await TaskUtils.BackgroundTask(() =>
-            {
-                LocationIcons.UpdateLocationImagesIfNeeded(allUndeletedAndNew);
-            });
+			// The images are refreshed as RefreshImagesAsync (MainPageVm.8) does it.
+			await RefreshImagesAsync(allUndeletedAndNew);
         }
 
         private void ReloadLocations_AutoLocation(List<LocationVm> allUndeletedAndNew, string newAutomaticLocationId, AutomaticLocationVm curAutoVm, bool hadLocationsBeforeReload)
@@ -669,7 +667,7 @@ namespace DorlaTor.ViewModel
             {
                 // The method is async void and runs on the dispatcher. Exceptions from the connect
                 // are not observed by the callers.
-                ConnectOrUpgrade_Execute();
+                ConnectAndNavigate();
                 // wait for connect to take effect
                 await Task.Delay(500);
             });
@@ -692,13 +690,13 @@ namespace DorlaTor.ViewModel
 
         private void ChangeLocationsVm(Action<ObservableCollection<LocationVm>> act)
         {
-            // Collection changes are marshalled to the main thread and then done through
-            // InvokeLocationsVm, so every change to LocationsVm goes one way.
+            // Collection changes are marshalled to the main thread and then done through the
+            // dispatcher's Invoke, so every change to LocationsVm goes one way.
             CallOnMainThread(() =>
             {
-                _applicationDispatcher.InvokeLocationsVm(coll =>
+                _applicationDispatcher.Invoke(() =>
                 {
-                    act(coll);
+                    act(LocationsVm);
                 });
             });
         }
@@ -794,7 +792,7 @@ namespace DorlaTor.ViewModel
 						if (protocol != null)
 							CurrentProfile.ProtocolType = protocol.Value;
 
-						Connect_Execute();
+						ConnectOrConfirmTrustedNetwork();
 					});
 				}
 				else
@@ -850,7 +848,7 @@ namespace DorlaTor.ViewModel
 
 		private async Task ConnectToVpnHub()
 		{
-			await _applicationServices.VPNProxy.Connect();
+			await SubscribeAndPushStateAsync();
 		}
 
 		protected void OnWinServiceConnectedOrReconnectedImpl(bool reconnected)

@@ -97,7 +97,7 @@ namespace DorlaTor.ViewModel
 			SettingsFromQuickAccessCommand = new RelayCommand(ShowSettingsFromQuickAccess);
 			SupportQuickAccessCommand = new RelayCommand(SupportQuickAccessImpl);
 			SettingsQuickAccessCommand = new RelayCommand(SettingsQuickAccessImpl);
-			Connect = new RelayCommand(ConnectOrConfirmTrustedNetwork, ConnectEnabled);
+			Connect = new RelayCommand(ConnectOrConfirmTrustedNetwork, () => canConnect);
 			ConnectOrUpgrade = new RelayCommand(ConnectAndNavigate);
 			SelectAndConnect = new RelayCommand<object>(ChangeSelectedNetwork);
 			NavigateToLocationPageCommand = new RelayCommand(ShowLocationsPageDirect, CanChangeNetwork);
@@ -356,7 +356,7 @@ namespace DorlaTor.ViewModel
 			}
 			ResetTopNotification();
 			ConnectionState = VPNConnectionState.Connecting;
-			RunConnect(activeLocation, caller);
+			ConnectToLocation(activeLocation, caller);
 		}
 
 		protected void LogAndShowConnectionErrorsOnUiIfNeeded(AggregateException aggrEx)

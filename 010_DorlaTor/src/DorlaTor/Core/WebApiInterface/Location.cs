@@ -30,5 +30,20 @@ namespace DorlaTor.Core.WebApiInterface
         public OpenVPNConfig OpenVPNConfig { get; set; }
 
         public WireGuardConfig WireGuardConfig { get; set; }
+
+        /// <summary>The location's configuration for a protocol; null for one it has none for.</summary>
+        public VPNConfigBase GetConfig(DorlaTor.Core.Ipc.Model.ProtocolType protocol)
+        {
+            switch (protocol)
+            {
+                case DorlaTor.Core.Ipc.Model.ProtocolType.WireGuard:
+                    return WireGuardConfig;
+                case DorlaTor.Core.Ipc.Model.ProtocolType.OpenVPN:
+                case DorlaTor.Core.Ipc.Model.ProtocolType.OpenVpnOverUdp:
+                    return OpenVPNConfig;
+                default:
+                    return null;
+            }
+        }
     }
 }

@@ -13,5 +13,16 @@ namespace DorlaTor.Core.WebApiInterface
 
         /// <summary>Names of the backend-updated object lists the split tunnel applies to.</summary>
         public string[] SplitTunnelingUpdatableObjects { get; set; }
+
+        /// <summary>
+        /// The lists name what bypasses the tunnel (exclusion) rather than what goes through it.
+        /// </summary>
+        public bool SplitTunnelingExclusionMode { get; set; }
+
+        /// <summary>True when any of the split-tunnelling lists has an entry.</summary>
+        public bool HasSplitTunnelingSettings()
+        {
+            return SplitTunnelingDestinations?.Length > 0 || SplitTunnelingFQDNs?.Length > 0 || SplitTunnelingUpdatableObjects?.Length > 0;
+        }
     }
 }
