@@ -781,7 +781,7 @@ namespace DorlaTor.ViewModel
 				
 				if (GetConnectCommandFromArgumentsOrNull(out var location, out var protocol))
 				{
-					Debug2.Assert("Command Line: requested VPN=" + location.LocationName + " protocol=" + protocol);
+					Debug2.Assert("Command Line: requested VPN=" + location.Name + " protocol=" + protocol);
 					_applicationDispatcher.BeginInvoke(() =>
 					{
 						SelectedConfiguration = CreateLocationVm(location, ovpnInstallOk);
@@ -801,11 +801,12 @@ namespace DorlaTor.ViewModel
 				}
 			});
 
+			// The upgraded notice, like the service's pending notices, goes through
+			// HandleWinServiceEvents (MainPageVm.7), which also hooks the service connection events;
+			// the decompiled call named a tray notification API no part has.
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
-				if (showUpgradedNotification)
-					_dorlaTorApp.ShowNotification("DorlaTor", Translations.YouHaveBeenUpgradedToDotDotDot.Translate(),
-						TrayIcon.BalloonIcon.Info);
+				HandleWinServiceEvents(showUpgradedNotification);
 			});
 		}
 

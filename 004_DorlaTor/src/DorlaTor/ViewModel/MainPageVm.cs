@@ -143,6 +143,10 @@ namespace DorlaTor.ViewModel
         private RelayCommand reconnectCommand;
         private RelayCommand logoutConfirmCommand;
         private RelayCommand quitCommand;
+        private RelayCommand _userGuidesCommand;
+        private RelayCommand _liveChatCommand;
+        private RelayCommand _runTroubleshootingCommand;
+        private RelayCommand _restartAgentCommand;
 
         /// <summary>
         /// The factory is static, so one factory serves every MainPageVm instance. Assigning it
@@ -152,6 +156,67 @@ namespace DorlaTor.ViewModel
         {
             get => AppConfigFactory;
             set => AppConfigFactory = value;
+        }
+
+        static MainPageVm()
+        {
+            Logger = NLog.LogManager.GetCurrentClassLogger();
+            AppConfigFactory = () => WebApi.AppConfig;
+        }
+
+        /// <summary>
+        /// The main page of a signed-in user over the networks the service sent; the given network
+        /// (or the automatic one) is selected.
+        /// </summary>
+        public MainPageVm(VpnNetworks vpnNetworks, ExternalDependenciesManager externalDependenciesManager,
+            StaticDependenciesManager staticDependenciesManager, InternalDependenciesManager internalDependenciesManager,
+            string networkIdToSelect, bool isAutoLocation)
+            : base(externalDependenciesManager.Application, internalDependenciesManager)
+        {
+            _application = externalDependenciesManager.Application;
+            _applicationDispatcher = externalDependenciesManager.ApplicationDispatcher;
+            _navigationService = externalDependenciesManager.NavigationService;
+            _trustedNetworkDialogService = externalDependenciesManager.TrustedNetworkDialogService;
+            _dorlaTorApp = staticDependenciesManager.DorlaTorApp;
+            _appCommands = staticDependenciesManager.AppCommands;
+            _browser = staticDependenciesManager.Browser;
+            _internalDependenciesManager = internalDependenciesManager;
+            _appContext = internalDependenciesManager.AppContext;
+            _skinManager = internalDependenciesManager.SkinManager;
+            _applicationServices = internalDependenciesManager.ApplicationServices;
+            _imageProvider = internalDependenciesManager.ImageProvider;
+            _applicationInfo = internalDependenciesManager.ApplicationInfo;
+            _vpnSvcClient = internalDependenciesManager.VpnSvc;
+
+            _pendingImagesRefresh = new Handoff.OneShotSlot<LocationVm[]>();
+            _imagesRefreshCts = new CancellationTokenSource();
+            stateChanges = new BehaviorSubject<VPNConnectionState>(VPNConnectionState.Disconnected);
+            // The protocols with a tunnel configuration that carries split-tunnelling lists.
+            protocolsSupportingSplitTunnel = new[] { ProtocolType.Auto, ProtocolType.WireGuard, ProtocolType.OpenVPN, ProtocolType.OpenVpnOverUdp };
+            LastConnectedLocations = new ObservableCollection<LocationVm>();
+            QuickAccessLocations = new ObservableCollection<LocationVm>();
+            LocationsVm = new ObservableCollection<LocationVm>();
+
+            ReadConfigs(vpnNetworks, networkIdToSelect, isAutoLocation);
+            Init();
+            LanguageManager.LanguageChanged += ChangeLanguage;
+        }
+
+        /// <summary>
+        /// A connect request on the command line: the protocol the app was started with
+        /// (IVpnService.PreferredProtocol) and the first argument that names a network of the list,
+        /// by id or name. False when no argument names one.
+        /// </summary>
+        private bool GetConnectCommandFromArgumentsOrNull(out Location location, out ProtocolType? protocol)
+        {
+            protocol = _appContext.PreferredProtocol?.Protocol;
+            var args = Environment.GetCommandLineArgs().Skip(1).Select(arg => arg.TrimStart('-', '/')).ToArray();
+            location = LocationsVm.OfType<LocationVm>()
+                .Where(l => !(l is AutomaticLocationVm))
+                .FirstOrDefault(l => args.Any(arg => string.Equals(arg, l.LocationId, StringComparison.OrdinalIgnoreCase)
+                                                    || string.Equals(arg, l.Name, StringComparison.OrdinalIgnoreCase)))
+                ?.Location;
+            return location != null;
         }
 
         /// <summary>

@@ -1,0 +1,17 @@
+using System;
+
+namespace DorlaTor
+{
+    /// <summary>
+    /// The entry point WPF would generate from an application definition: the application object
+    /// runs through RunWithEmbeddedAssemblies, whose result is the process exit code.
+    /// </summary>
+    public static class Program
+    {
+        [STAThread]
+        public static int Main()
+        {
+            return new WpfApplication().RunWithEmbeddedAssemblies();
+        }
+    }
+}
