@@ -244,22 +244,22 @@ namespace DorlaTor.ViewModel
 
         private sealed class FlagImageAssigner
         {
-            public LocationVm location;
+            public LocationVm location = null!;
 
             public void AssignFlagImage(Task<System.Windows.Media.Imaging.BitmapImage> image) => location.FlagImage = image.Result;
         }
 
         private sealed class NetworkIdMatcher
         {
-            public string newNetworkId;
+            public string? newNetworkId;
 
             public bool MatchesNewNetworkId(LocationVm location) => location.LocationId == newNetworkId;
         }
 
         private sealed class ConnectionDroppedNotifier
         {
-            public MainPageVm Owner;
-            public ConnectionDroppedWarnVm vm;
+            public MainPageVm Owner = null!;
+            public ConnectionDroppedWarnVm vm = null!;
 
             public void ShowDroppedNotification() => Owner.ShowConnectionDroppedNotification(vm);
         }
