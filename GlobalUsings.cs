@@ -40,6 +40,7 @@ global using AlveDorHost;
 global using Analytics;
 global using Antivirus;
 global using AntivirusEngineModel;
+global using ApiErrors;
 global using ApiResponses;
 global using App.AssemblyAttributes;
 global using App.Cleanup;
@@ -295,6 +296,7 @@ global using Configuration2;
 global using ConfigurationExport;
 global using ConfigurationImporter;
 global using ConnectResults;
+global using ConnectionCredentials;
 global using ConnectionDecision;
 global using ConnectionDecisions;
 global using ConnectionModels;
@@ -304,11 +306,10 @@ global using ConnectionStateModels;
 global using ConnectionStatistics;
 global using ConnectionThrottling;
 global using ConnectionTiming;
-global using Connectivity;
-global using Connectivity.Probes;
 global using ConnectivityHealth;
 global using ConnectivityMonitoring;
 global using ConnectivityObservers;
+global using ConnectivityProbes;
 global using ConsoleOutput;
 global using Contracts;
 global using Control;
@@ -394,7 +395,6 @@ global using DnsRecords;
 global using DnsRedirection;
 global using DnsReplaceRules;
 global using DnsResolution;
-global using DnsResolver;
 global using DnsRewrite;
 global using DnsStatusCodes;
 global using DnsWire;
@@ -705,6 +705,7 @@ global using Enums;
 global using EnvironmentCommands;
 global using EnvironmentModels;
 global using EnvironmentSwitching;
+global using EnvironmentUpdates;
 global using Ep7a8tg4lLX5ZarILRK;
 global using Epx8LXMmdr3KblR3lrSe;
 global using ErrorCodeEncoding;
@@ -763,7 +764,6 @@ global using Filtering;
 global using FilteringRules;
 global using Firefly;
 global using FireflyBaseSettingsModel;
-global using FireflyConfig;
 global using FireflyConfigModel;
 global using FireflyConfiguration;
 global using FireflyDataModel;
@@ -789,7 +789,6 @@ global using FirewallFeatures;
 global using FirewallModel;
 global using FirewallModels;
 global using FirewallPorts;
-global using FirewallResults;
 global using FirewallRuleFormatting;
 global using FirewallRuleParsing;
 global using FirewallRules;
@@ -819,7 +818,6 @@ global using GeneralProfileModels;
 global using Google.Api;
 global using GpelPPbuKu971s4vXngv;
 global using GrpcChannels;
-global using GrpcConnection;
 global using GssXcc0S8t9XHwgUIPL;
 global using H2spA0PI8muMku2IS61g;
 global using H3xjRiWQSEMl9wQG9T;
@@ -967,7 +965,7 @@ global using MessageUI;
 global using Messages;
 global using Messaging;
 global using Messaging2;
-global using Metadata.Labels;
+global using MetadataLabels;
 global using MfVVmqaN6pwZadEvX5c;
 global using Models;
 global using ModuleContracts;
@@ -1021,7 +1019,6 @@ global using NetworkAddresses;
 global using NetworkAddressing;
 global using NetworkBlocking;
 global using NetworkCategories;
-global using NetworkCategory;
 global using NetworkCategorySetter;
 global using NetworkChangeEvents;
 global using NetworkChecks;
@@ -1055,7 +1052,6 @@ global using NetworkRouting;
 global using NetworkRouting2;
 global using NetworkServiceContracts;
 global using NetworkServices;
-global using NetworkSettings;
 global using NetworkSettingsDescriptorsOne;
 global using NetworkSettingsDescriptorsTwo;
 global using NetworkStatusCodes;
@@ -1084,7 +1080,6 @@ global using OH6HY2Me2K4U8GW6DpQa;
 global using ON6cXxrAuphXVsAMJWX;
 global using OQm3lVq4hh6bD5G4Ng8;
 global using OShcRIMUOOVpdAa7kE86;
-global using OpenVpnClient;
 global using OpenVpnConnection;
 global using OpenVpnConnector;
 global using OpenVpnControl;
@@ -1152,7 +1147,6 @@ global using Processing.Errors;
 global using ProducerProto;
 global using ProductCatalog;
 global using ProductUpdates;
-global using ProfileData;
 global using ProfileServices;
 global using ProfileSettings;
 global using ProfileSource;
@@ -1283,8 +1277,8 @@ global using ServiceLauncher;
 global using ServiceLifecycle;
 global using ServiceLifetime;
 global using ServiceModels;
-global using ServiceMonitor;
 global using ServiceMonitoring;
+global using ServiceMonitors;
 global using ServiceOptionModels;
 global using ServiceResults;
 global using ServiceRunner;
@@ -1412,7 +1406,6 @@ global using Telemetry.Parsing;
 global using Telemetry.Reporting;
 global using TenantInfoManagement;
 global using TenantInfoModels;
-global using TenantSettings;
 global using TenantWorkspace;
 global using TestCommands;
 global using TextConverters;
@@ -1547,7 +1540,6 @@ global using VpnClientApi;
 global using VpnConnection;
 global using VpnConnectionControl;
 global using VpnConnectionEventMessages;
-global using VpnConnectionEvents;
 global using VpnConnectionListMessages;
 global using VpnConnectorContract;
 global using VpnContracts;
@@ -1557,7 +1549,6 @@ global using VpnCore.Endpoint;
 global using VpnCore.Network;
 global using VpnCore.Results;
 global using VpnCore.Sessions;
-global using VpnCore.Status;
 global using VpnEvents;
 global using VpnExtensions;
 global using VpnFramework;
@@ -1581,7 +1572,6 @@ global using VpnStateDelegates;
 global using VpnStateEvents;
 global using VpnStateExtensions;
 global using VpnStateFilters;
-global using VpnStatus;
 global using VpnStatusReporting;
 global using VpnStatusSnapshot;
 global using VrQdlHmxmMlEUMZfM0T;
@@ -1846,7 +1836,6 @@ global using mVwpT5eNf7O5VyNIaqx;
 global using mbW8wmG614viuHR3SdX;
 global using mbmS57Qj24b3r2X8DJQv;
 global using mcL14U34eO2gFj3TPZrm;
-global using mdM2ZeXrBxSySelPLwM;
 global using mk1h3vmNQGO28kn18FQ;
 global using mkdicW8N3nsGT47dW9Z;
 global using n5Boau8rZV2MuLiRo4;
@@ -2053,6 +2042,7 @@ namespace AlveDorHost { }
 namespace Analytics { }
 namespace Antivirus { }
 namespace AntivirusEngineModel { }
+namespace ApiErrors { }
 namespace ApiResponses { }
 namespace App.AssemblyAttributes { }
 namespace App.Cleanup { }
@@ -2309,20 +2299,21 @@ namespace Configuration2 { }
 namespace ConfigurationExport { }
 namespace ConfigurationImporter { }
 namespace ConnectResults { }
+namespace ConnectionCredentials { }
 namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
 namespace ConnectionModels { }
 namespace ConnectionParameters { }
+namespace ConnectionResults { }
 namespace ConnectionSettingsModel { }
 namespace ConnectionStateModels { }
 namespace ConnectionStatistics { }
 namespace ConnectionThrottling { }
 namespace ConnectionTiming { }
-namespace Connectivity { }
-namespace Connectivity.Probes { }
 namespace ConnectivityHealth { }
 namespace ConnectivityMonitoring { }
 namespace ConnectivityObservers { }
+namespace ConnectivityProbes { }
 namespace ConsoleOutput { }
 namespace Contracts { }
 namespace Control { }
@@ -2408,7 +2399,6 @@ namespace DnsRecords { }
 namespace DnsRedirection { }
 namespace DnsReplaceRules { }
 namespace DnsResolution { }
-namespace DnsResolver { }
 namespace DnsRewrite { }
 namespace DnsStatusCodes { }
 namespace DnsWire { }
@@ -2720,6 +2710,7 @@ namespace Enums { }
 namespace EnvironmentCommands { }
 namespace EnvironmentModels { }
 namespace EnvironmentSwitching { }
+namespace EnvironmentUpdates { }
 namespace Ep7a8tg4lLX5ZarILRK { }
 namespace Epx8LXMmdr3KblR3lrSe { }
 namespace ErrorCodeEncoding { }
@@ -2778,7 +2769,6 @@ namespace Filtering { }
 namespace FilteringRules { }
 namespace Firefly { }
 namespace FireflyBaseSettingsModel { }
-namespace FireflyConfig { }
 namespace FireflyConfigModel { }
 namespace FireflyConfiguration { }
 namespace FireflyDataModel { }
@@ -2827,6 +2817,7 @@ namespace GSRSRLBrVwow14arlAJ { }
 namespace GXaI3LTm1YOkSmT14aV { }
 namespace GYd3shVthhluxLpqKYr { }
 namespace GZhwipA4GNLHgKqptj2 { }
+namespace GatewayDial { }
 namespace GeFaGhrZgxoW8FbI2QGf { }
 namespace GeneralConfiguration { }
 namespace GeneralProfileConfiguration { }
@@ -2834,7 +2825,6 @@ namespace GeneralProfileModels { }
 namespace Google.Api { }
 namespace GpelPPbuKu971s4vXngv { }
 namespace GrpcChannels { }
-namespace GrpcConnection { }
 namespace GssXcc0S8t9XHwgUIPL { }
 namespace H2spA0PI8muMku2IS61g { }
 namespace H3xjRiWQSEMl9wQG9T { }
@@ -2982,7 +2972,7 @@ namespace MessageUI { }
 namespace Messages { }
 namespace Messaging { }
 namespace Messaging2 { }
-namespace Metadata.Labels { }
+namespace MetadataLabels { }
 namespace MfVVmqaN6pwZadEvX5c { }
 namespace Models { }
 namespace ModuleContracts { }
@@ -3036,7 +3026,6 @@ namespace NetworkAddresses { }
 namespace NetworkAddressing { }
 namespace NetworkBlocking { }
 namespace NetworkCategories { }
-namespace NetworkCategory { }
 namespace NetworkCategorySetter { }
 namespace NetworkChangeEvents { }
 namespace NetworkChecks { }
@@ -3070,7 +3059,6 @@ namespace NetworkRouting { }
 namespace NetworkRouting2 { }
 namespace NetworkServiceContracts { }
 namespace NetworkServices { }
-namespace NetworkSettings { }
 namespace NetworkSettingsDescriptorsOne { }
 namespace NetworkSettingsDescriptorsTwo { }
 namespace NetworkStatusCodes { }
@@ -3099,7 +3087,6 @@ namespace OH6HY2Me2K4U8GW6DpQa { }
 namespace ON6cXxrAuphXVsAMJWX { }
 namespace OQm3lVq4hh6bD5G4Ng8 { }
 namespace OShcRIMUOOVpdAa7kE86 { }
-namespace OpenVpnClient { }
 namespace OpenVpnConnection { }
 namespace OpenVpnConnector { }
 namespace OpenVpnControl { }
@@ -3298,8 +3285,8 @@ namespace ServiceLauncher { }
 namespace ServiceLifecycle { }
 namespace ServiceLifetime { }
 namespace ServiceModels { }
-namespace ServiceMonitor { }
 namespace ServiceMonitoring { }
+namespace ServiceMonitors { }
 namespace ServiceOptionModels { }
 namespace ServiceResults { }
 namespace ServiceRunner { }
@@ -3593,12 +3580,12 @@ namespace VpnService { }
 namespace VpnService2 { }
 namespace VpnServiceContracts { }
 namespace VpnServiceInterface { }
+namespace VpnServices { }
 namespace VpnSetup { }
 namespace VpnStateDelegates { }
 namespace VpnStateEvents { }
 namespace VpnStateExtensions { }
 namespace VpnStateFilters { }
-namespace VpnStatus { }
 namespace VpnStatusReporting { }
 namespace VpnStatusSnapshot { }
 namespace VrQdlHmxmMlEUMZfM0T { }

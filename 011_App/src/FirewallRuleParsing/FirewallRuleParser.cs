@@ -6,6 +6,8 @@ using mdM2ZeXrBxSySelPLwM;
 using Networking2;
 using FirewallPorts;
 using FirewallDestinations;
+using PortRange = FirewallPorts.PortRange;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace FirewallRuleParsing;
 

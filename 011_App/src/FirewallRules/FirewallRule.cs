@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using mdM2ZeXrBxSySelPLwM;
 using FirewallDestinations;
 using FirewallPorts;
+using PortRange = FirewallPorts.PortRange;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace FirewallRules;
 

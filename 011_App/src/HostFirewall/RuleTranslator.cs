@@ -8,6 +8,10 @@ using Networking2;
 using FirewallPorts;
 using FirewallRules;
 using FirewallDestinations;
+using FirewallRule = FirewallRules.FirewallRule;
+using PortRange = FirewallPorts.PortRange;
+using ProtocolType = System.Net.Sockets.ProtocolType;
+using ApplyResult = global::FirewallRules.FirewallRuleAction;
 
 namespace HostFirewall
 {

@@ -3,11 +3,12 @@ namespace NetworkFilterFacade {
     using System.Collections.Generic;
     using System.Net;
     using Firewall;
-    using Metadata.Labels;
+    using MetadataLabels;
     using mdM2ZeXrBxSySelPLwM;
     using Netfilter.Firewall;
     using NetworkFilterRules;
     using DorlaTor.Service.NetworkFiltering;
+    using ApplyResult = global::FirewallResults.ApplyResult;
 
     /// <summary>
     /// <see cref="IFirewallRuleManager"/> implementation.

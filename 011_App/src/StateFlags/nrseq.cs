@@ -99,7 +99,7 @@ namespace CacheIpc
 	}
 }
 
-namespace ServiceMonitor
+namespace ServiceMonitors
 {
 	public class AgentMonitor : IServiceMonitorSvc
 	{
@@ -290,7 +290,7 @@ namespace ServiceMonitor
 	}
 }
 
-namespace GrpcConnection
+namespace GrpcConnections
 {
 	internal class YarkonGrpcClient
 	{
@@ -404,7 +404,7 @@ namespace Lifecycle
 	{
 		Created,
 		Initialized,
-		Running
+		Running, YQFmYYTER3G = Created, Y7oFYLHDCBA = Initialized, FMTFY0wj5ER = Running // the names SwgAgent.SwgManager reads
 	}
 }
 

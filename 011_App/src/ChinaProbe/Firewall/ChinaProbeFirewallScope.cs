@@ -4,12 +4,13 @@ using System.Linq;
 using System.Threading;
 using Firewall;
 using mdM2ZeXrBxSySelPLwM;
-using Metadata.Labels;
+using MetadataLabels;
 using NLog;
 using oSuhYlQbkquPcqqMrW6Q;
 using ProbeEndpoints;
 using DorlaTor.Core;
 using DorlaTor.Service.NetworkFiltering;
+using ApplyResult = global::FirewallResults.ApplyResult;
 
 namespace ChinaProbe.Firewall
 {

@@ -13,7 +13,7 @@ using EventReporting;
 using Failures;
 using FirewallRuleParsing;
 using HostFirewall;
-using Metadata.Labels;
+using MetadataLabels;
 using Networking2;
 using NetworkFilterCache;
 using NetworkFilterResults;
@@ -25,7 +25,9 @@ using PortRanges;
 using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Service.NetworkFiltering;
+using ApplyResult = global::FirewallResults.ApplyResult;
 using WfpRuleAction = DorlaTor.Core.WfpModuleApi.WfpRuleAction;
+using PortRange = PortRanges.PortRange;
 
 namespace Netfilter.Firewall;
 
