@@ -8,6 +8,24 @@ namespace DorlaTor.Core.WebApiInterface
     public class OpenVPNConfig : VPNConfigBase
     {
         /// <summary>
+        /// The OpenVPN client the installer puts beside the program.
+        /// </summary>
+        public string OpenVpnExePath => DorlaTorProcess.OpenVpnExePath;
+
+        /// <summary>
+        /// Where the configuration the client is started with is written.
+        /// </summary>
+        public string OpenVpnConfigDir => Path.Combine(DorlaTorProcess.GetSvcAppDataDirectory(), "OpenVPN");
+
+        public string OpenVpnConfigFilePath => Path.Combine(OpenVpnConfigDir, NetworkId + ".ovpn");
+
+        /// <summary>
+        /// The network's own OpenVPN configuration; "{$DNS}" in it stands for the domain name.
+        /// When blank, the configuration template of the application configuration is used.
+        /// </summary>
+        public string OpenVpnConfigFileContent { get; set; }
+
+        /// <summary>
         /// True when the OpenVPN client the installer puts beside the program is there to run the
         /// configuration.
         /// </summary>

@@ -1,0 +1,48 @@
+namespace DorlaTor.Core.Vpn
+{
+    /// <summary>
+    /// What every tunnel configuration of a network holds: the network, its credentials and its
+    /// split-tunnelling lists.
+    /// </summary>
+    public abstract class VPNConfigBase
+    {
+        public string NetworkId { get; set; }
+
+        public string NetworkName { get; set; }
+
+        /// <summary>The name the network is shown and logged under.</summary>
+        public string DisplayName => NetworkName;
+
+        /// <summary>A public network (gateway) rather than a private (workspace) one.</summary>
+        public bool IsPublicNetwork { get; set; }
+
+        /// <summary>The network's domain name: the open request of a public network names it.</summary>
+        public string DomainName { get; set; }
+
+        /// <summary>The network resolves names through its own DNS servers.</summary>
+        public bool CustomDnsEnabled { get; set; }
+
+        /// <summary>The tunnel user name (the session secret's access key).</summary>
+        public string VpnUsername { get; set; }
+
+        /// <summary>The tunnel password (the session secret's secret key).</summary>
+        public string VpnPassword { get; set; }
+
+        public bool SplitTunnelingEnabled { get; set; }
+
+        /// <summary>The split-tunnel lists name what stays out of the tunnel, rather than what goes in.</summary>
+        public bool SplitTunnelingExclusionMode { get; set; }
+
+        /// <summary>Addresses or subnets the split tunnel applies to.</summary>
+        public string[] SplitTunnelingDestinations { get; set; }
+
+        /// <summary>Host names the split tunnel applies to.</summary>
+        public string[] SplitTunnelingFQDNs { get; set; }
+
+        /// <summary>Names of the backend-updated object lists the split tunnel applies to.</summary>
+        public string[] SplitTunnelingUpdatableObjects { get; set; }
+
+        /// <summary>Subnets excepted from the split tunnel's lists.</summary>
+        public string[] SplitTunnelingCidrExceptions { get; set; }
+    }
+}

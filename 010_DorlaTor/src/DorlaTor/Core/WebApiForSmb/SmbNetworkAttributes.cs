@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace DorlaTor.Core.WebApiForSmb
+{
+    public class SmbNetworkAttributes
+    {
+        [JsonProperty("splitTunnel")]
+        public SplitTunneling SplitTunnel { get; set; }
+    }
+}
