@@ -1,3 +1,4 @@
+using DorlaTor.Core.Osquery;
 using DorlaTor.Core.Sdp;
 using DorlaTor.Core.WebApiInterface;
 using Newtonsoft.Json;
@@ -178,10 +179,10 @@ namespace DorlaTor.Core.WebApiForSmb
             return Send(HttpMethod.Get, path, accessToken, null, null, CancellationToken.None);
         }
 
-        public DataPayload GetDpcBundle(string accessToken, string tenantId, string deviceId, RequestOptions options = null)
+        public DpcResponse GetDpcBundle(string accessToken, string tenantId, string deviceId, RequestOptions options = null)
         {
             string path = $"/api/v1/tenants/{Uri.EscapeDataString(tenantId)}/devices/{Uri.EscapeDataString(deviceId)}/dpc/bundle";
-            return JsonConvert.DeserializeObject<DataPayload>(Send(HttpMethod.Get, path, accessToken, null, options, CancellationToken.None));
+            return JsonConvert.DeserializeObject<DpcResponse>(Send(HttpMethod.Get, path, accessToken, null, options, CancellationToken.None));
         }
 
         public void UploadDpcCheckResults(string accessToken, string tenantId, string deviceId, object results, RequestOptions options = null)

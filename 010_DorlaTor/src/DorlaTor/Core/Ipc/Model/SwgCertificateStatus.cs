@@ -7,5 +7,10 @@ public enum SwgCertificateStatus
 {
     OK,
     MISSING,
-    EXPIRED
+    EXPIRED,
+
+    // The same states under the names the service uses.
+    Present = OK,
+    Absent = MISSING,
+    Expired = EXPIRED,
 }

@@ -1,9 +1,30 @@
+using System;
+using DorlaTor.Core.Ipc.Model;
+
 namespace DorlaTor.Core.Ipc.Service;
 
 /// <summary>
-/// Details of the current connection shown on the statistics screen.
+/// Details of the current connection shown on the statistics screen. A detail the service could
+/// not read is null.
 /// </summary>
 public class ConnectionDetails
 {
+    public DateTime? SessionExpiryUtc { get; set; }
 
+    public string TrustedNetworkName { get; set; }
+
+    public string ConnectedSsid { get; set; }
+
+    /// <summary>The protocol of the tunnel whose adapter is up.</summary>
+    public ProtocolType? ActiveProtocol { get; set; }
+
+    public int? TunnelMtu { get; set; }
+
+    public DpcStatusInfo Posture { get; set; }
+
+    public SwgCertificateStatus? SwgCertificateStatus { get; set; }
+
+    public InternetAccessInfo InternetAccess { get; set; }
+
+    public DateTime? VersionInstalledAt { get; set; }
 }
