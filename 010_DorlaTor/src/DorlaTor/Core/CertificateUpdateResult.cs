@@ -23,5 +23,6 @@ namespace DorlaTor.Core
         // The same results under the other names the callers use.
         Updated = Loaded,
         CertificatesUpdated = Loaded,
+        ValidCertificate = Loaded,
     }
 }

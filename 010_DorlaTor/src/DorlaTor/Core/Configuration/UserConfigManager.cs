@@ -1,4 +1,5 @@
 using System;
+using DorlaTor.Core.Ipc.Model;
 
 namespace DorlaTor.Core.Configuration
 {
@@ -14,6 +15,22 @@ namespace DorlaTor.Core.Configuration
         {
             get => UserConfig;
             set => UserConfig = (UserConfig)value;
+        }
+
+        /// <summary>
+        /// The user config of a profile: its tenant, user and Wi-Fi security choice, with the
+        /// device id and language given.
+        /// </summary>
+        public static UserConfig createUserConfig(string deviceId, UserProfile userProfile, string selectedLanguage)
+        {
+            return new UserConfig
+            {
+                TenantId = userProfile.TenantId,
+                UserId = userProfile.UserID,
+                DeviceId = deviceId,
+                IsWifiSecurityEnabled = userProfile.AutoWifiSecurity?.Value ?? false,
+                SelectedLanguage = selectedLanguage,
+            };
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace DorlaTor.Core.NamedPipesIpc
 {
-    public interface IIpcServer
+    public interface IIpcServer : IDisposable
     {
         event EventHandler<ClientConnectedEventArgs> OnClientConnected;
 

@@ -89,7 +89,7 @@ namespace DorlaTor.Core
             return index >= 0;
         }
 
-        public static IPAddress GetIpv4Address(INetworkAdapter adapter)
+        public static IPAddress GetIpv4Address(this INetworkAdapter adapter)
         {
             return adapter?.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork)?.Address;
         }

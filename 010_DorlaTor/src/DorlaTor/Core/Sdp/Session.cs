@@ -61,6 +61,15 @@ namespace DorlaTor.Core.Sdp
         }
 
         /// <summary>
+        /// Whether a saved session can still be used: its refresh token has not expired, or, when
+        /// it has none, its access or TCP token has not.
+        /// </summary>
+        public bool IsRestorable()
+        {
+            return HasNoRefreshToken() ? GetSessionEndWithoutRefreshTokenUtc() > DateTime.UtcNow : !HasRefreshTokenExpired();
+        }
+
+        /// <summary>
         /// Without a refresh token the session lasts as long as the later of its access and TCP
         /// tokens. UnixEpoch when neither carries an expiration.
         /// </summary>

@@ -54,6 +54,12 @@ public static class DowngradeConstants
         return Path.Combine(GetWorkingDirectory(productName), LegacyProductName.UPDATER_FILE);
     }
 
+    /// <summary>The target package's installer, staged to resume the downgrade after the reboot.</summary>
+    public static string GetStagedResumeInstallerPath(string productName)
+    {
+        return Path.Combine(GetWorkingDirectory(productName), Path.GetFileName(DorlaTorProcess.ProductInstallerExePath));
+    }
+
     public static string GetStagedContentZipPath(string productName)
     {
         return Path.Combine(GetWorkingDirectory(productName), "content.zip");

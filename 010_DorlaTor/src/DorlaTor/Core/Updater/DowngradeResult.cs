@@ -25,6 +25,14 @@ public class DowngradeResult
     /// <summary>Export fields the restore could not apply.</summary>
     public IReadOnlyList<string> UnrestoredFields { get; set; }
 
+    /// <summary>The same fields under the name the agent uses.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<string> UnrestorableFields
+    {
+        get => UnrestoredFields;
+        set => UnrestoredFields = value;
+    }
+
     public void Save(string productName)
     {
         DowngradeConstants.EnsureWorkingDirectory(productName);

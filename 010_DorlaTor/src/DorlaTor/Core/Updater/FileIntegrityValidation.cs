@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using DorlaTor.Core.Security;
 
 namespace DorlaTor.Core.Updater;
@@ -38,6 +39,40 @@ public static class FileIntegrityValidation
 
         error = null;
         return true;
+    }
+
+    /// <summary>
+    /// Whether the file carries a valid signature, whoever signed it.
+    /// </summary>
+    public static bool IsTrusted(string path)
+    {
+        try
+        {
+            return OperatingSystem.IsWindows() && ProcessSignature.GetVerifiedSignerSubject(path) != null;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Checks the installed binaries (<see cref="FilesToValidateInitializer"/>): each must carry a
+    /// valid signature issued to its recorded name. The failures are listed in <paramref name="error"/>.
+    /// </summary>
+    public static bool ValidateFiles(out string error)
+    {
+        var errors = new List<string>();
+        foreach (var file in FilesToValidateInitializer.GetFilesToValidate())
+        {
+            if (!CertificateIsValid(file, out var fileError))
+            {
+                errors.Add(fileError);
+            }
+        }
+
+        error = string.Join(Environment.NewLine, errors);
+        return errors.Count == 0;
     }
 
     /// <summary>The CN of a certificate subject ("CN=name, O=..."), or the whole subject when it has none.</summary>

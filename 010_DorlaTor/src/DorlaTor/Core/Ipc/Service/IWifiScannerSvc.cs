@@ -1,4 +1,5 @@
 using DorlaTor.Core.Ipc.Model.Wifi;
+using System;
 using System.Threading.Tasks;
 
 namespace DorlaTor.Core.Ipc.Service;
@@ -15,4 +16,10 @@ public interface IWifiScannerSvc
     string GetWifiMacAddress();
 
     string GetConnectedSsid();
+
+    /// <summary>Whether the device is on Wi-Fi now.</summary>
+    WifiStatus CurrentWifiStatus { get; }
+
+    /// <summary>Raised in the service when the device joins or leaves a Wi-Fi network.</summary>
+    event EventHandler<WifiStatusEventArgs> ConnectionStatusChanged;
 }

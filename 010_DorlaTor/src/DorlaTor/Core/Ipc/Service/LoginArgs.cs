@@ -17,4 +17,7 @@ public class LoginArgs
 
     /// <summary>The Entra token of the OS-logged-in user, for the silent SSO login.</summary>
     public string azureToken { get; set; }
+
+    /// <summary>How the client signs in; the service's login state reports it.</summary>
+    public LoginType loginType { get; set; }
 }

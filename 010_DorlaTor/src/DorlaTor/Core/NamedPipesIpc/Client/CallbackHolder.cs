@@ -18,6 +18,9 @@ namespace DorlaTor.Core.Ipc.Client
 
         public T Callback { get; }
 
+        /// <summary>The callback under the name the support logs collector reads.</summary>
+        public T Proxy => Callback;
+
         public event EventHandler CallbackChanged;
     }
 }

@@ -18,6 +18,8 @@ namespace DorlaTor.Core.Sdp.Models
             // The same states under the other names the callers use.
             Opened = Open,
             Updated = Update,
+            OPENED = Open,
+            UPDATE = Update,
         }
 
         public enum CloseReasons
