@@ -10,6 +10,13 @@ public record VpnConnectionInfo(string NetworkId, VPNConnectionState ConnectionS
     public static VpnConnectionInfo Empty { get; } = new VpnConnectionInfo(null, VPNConnectionState.Disconnected, null);
 
     /// <summary>
+    /// For an object initializer that sets the connection's values by name.
+    /// </summary>
+    public VpnConnectionInfo() : this(null, VPNConnectionState.Disconnected, null)
+    {
+    }
+
+    /// <summary>
     /// Time since the connection came up.
     /// </summary>
     public TimeSpan Duration { get; init; }
