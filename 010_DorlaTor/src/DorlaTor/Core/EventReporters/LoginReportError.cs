@@ -6,5 +6,6 @@ namespace DorlaTor.Core.EventReporters
     public enum LoginReportError
     {
         unknown,
+        DeviceCertificateRegisterFailed,
     }
 }

@@ -3,11 +3,11 @@ using System;
 namespace DorlaTor.Core.InterProcCommunication
 {
     /// <summary>
-    /// A failed connection attempt and why it failed.
+    /// A VPN connection attempt failed; the code says why.
     /// </summary>
     public class ConnectionAttemptException : Exception
     {
-        public ConnectionAttemptException(ConnectionAttemptErrorCode errorCode, Exception innerException)
+        public ConnectionAttemptException(ConnectionAttemptErrorCode errorCode, Exception innerException = null)
             : base("Connection attempt failed: " + errorCode, innerException)
         {
             ErrorCode = errorCode;

@@ -13,5 +13,6 @@ public class AutoLoginArgs
     public string userName { get; set; }
 
     /// <summary>Sign in without asking for SSO again (the user is not an SSO user).</summary>
+    /// <summary>Sign in from the cached session only, without falling back to silent SSO.</summary>
     public bool skipSso { get; set; }
 }
