@@ -206,7 +206,6 @@ global using Channels.Fallback;
 global using Channels.Pending;
 global using Channels.Transitions;
 global using Checkpoint.VPN.CrossSolution.Helpers;
-global using ChinaConnectivity;
 global using ChinaDetection;
 global using ChinaDetectionCache;
 global using ChinaDetectionContracts;
@@ -961,7 +960,6 @@ global using MessageLogging;
 global using MessageSources;
 global using MessageUI;
 global using Messages;
-global using Messaging;
 global using Messaging2;
 global using MetadataLabels;
 global using MfVVmqaN6pwZadEvX5c;
@@ -1648,7 +1646,6 @@ global using Zenrora;
 global using Zenrora.Cli.Commands;
 global using Zenrora.Cli.Ipc;
 global using Zenrora.Cli.Utils;
-global using Zenrora.Client.Abstract;
 global using Zenrora.CrossSolution;
 global using Zenrora.CrossSolution.Enrichment;
 global using Zenrora.CrossSolution.Logging;
@@ -3662,7 +3659,6 @@ namespace Zenrora { }
 namespace Zenrora.Cli.Commands { }
 namespace Zenrora.Cli.Ipc { }
 namespace Zenrora.Cli.Utils { }
-namespace Zenrora.Client.Abstract { }
 namespace Zenrora.CrossSolution { }
 namespace Zenrora.CrossSolution.Enrichment { }
 namespace Zenrora.CrossSolution.Logging { }

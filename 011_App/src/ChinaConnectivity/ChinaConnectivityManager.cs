@@ -25,6 +25,7 @@ using tmXRgeQFbwVt14fOqDcD;
 using VpnService;
 using yyoiFYQbXTGWgFRfiZsV;
 using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace ChinaConnectivity
 {

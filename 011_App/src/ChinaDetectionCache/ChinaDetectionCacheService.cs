@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using DorlaTor.Core.Configuration;
 using ILogger = NLog.ILogger;
 using NLogLogManager = NLog.LogManager;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace ChinaDetectionCache;
 

@@ -11,6 +11,7 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace ChinaNetworkMonitoring
 {

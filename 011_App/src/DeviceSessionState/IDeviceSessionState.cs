@@ -12,7 +12,7 @@ namespace DeviceState
     /// The members marked new hide the IDeviceContext members of the same name, so which one runs
     /// depends on the static type of the reference.
     /// </summary>
-    public interface IDeviceContextState : IDeviceContext
+    public partial interface IDeviceContextState : IDeviceContext
     {
         bool CancelAutoSignIn { get; set; }
 

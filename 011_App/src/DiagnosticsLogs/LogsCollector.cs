@@ -18,6 +18,7 @@ using DorlaTor.Core.Misc;
 using DorlaTor.Core.Network.Adapter;
 using DorlaTor.Core.Storage;
 using SpeedTest;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace DiagnosticsLogs
 {

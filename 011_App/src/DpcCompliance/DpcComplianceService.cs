@@ -29,6 +29,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace DpcCompliance
 {

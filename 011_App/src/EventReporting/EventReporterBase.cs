@@ -14,6 +14,7 @@ using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Storage;
 using DorlaTor.Service;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace EventReporting
 {

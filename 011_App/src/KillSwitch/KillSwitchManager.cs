@@ -18,6 +18,7 @@ using System.Net;
 using System.Threading;
 using VpnControl;
 using VpnEvents;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace KillSwitch
 {

@@ -14,6 +14,7 @@ using DorlaTor.Service.PreLogonAccess.IPC.api.model;
 using DeviceState;
 using PreLogonStateMachine;
 using TenantInfoManagement;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace PreLoginAgent
 {

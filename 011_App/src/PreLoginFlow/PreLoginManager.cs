@@ -20,6 +20,7 @@ using DorlaTor.Core.WebApiForSmb.Auth0;
 using DorlaTor.Core.WebApiInterface;
 using SdpSessionManagement;
 using SettingsStorage;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 /// <summary>
 /// PreLogin JWT Authentication

@@ -32,6 +32,7 @@ using SettingsStorage;
 using UserProfileMigration;
 using wqp7a6riltNpIQYDMDu;
 using Constants = DorlaTor.Core.Misc.Constants;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 #endregion
 
 namespace ProfileSync

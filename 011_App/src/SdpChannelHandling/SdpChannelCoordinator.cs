@@ -51,6 +51,7 @@ using VpnService;
 using NfUuRjYjTen0BKWWrIo;
 using SywTQwQ6CZbLDpE7uNCw;
 using q14NdjQFEpZkmTy7kYg9;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace SdpChannelHandling
 {

@@ -26,6 +26,7 @@ using SdpV2Client.ReconnectErrors;
 using SdpV2Client.References;
 using SdpV2Client.State;
 using SdpV2Client.StateData;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace SdpV2Client;
 

@@ -23,6 +23,7 @@ using Sessions.Context;
 using SwgAgent;
 using VpnStatusReporting;
 using NLogLogManager = NLog.LogManager;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace SdpV2Client;
 

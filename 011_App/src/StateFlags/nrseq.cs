@@ -27,6 +27,7 @@ using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.NamedPipesIpc;
 using DorlaTor.Core.Vpn;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace StateFlags
 {

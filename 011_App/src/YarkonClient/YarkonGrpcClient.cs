@@ -4,6 +4,7 @@ using DorlaTor.Core.Sdp;
 using DorlaTor.Core;
 using System;
 using YarkonChannels;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace YarkonClient
 {

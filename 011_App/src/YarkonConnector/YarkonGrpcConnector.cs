@@ -6,6 +6,7 @@ using DorlaTor.Core.Sdp;
 using System;
 using System.Threading;
 using YarkonChannels;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace YarkonConnector
 {

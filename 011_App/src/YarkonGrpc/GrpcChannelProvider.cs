@@ -8,6 +8,7 @@ using System;
 using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 #nullable disable
 namespace YarkonGrpc

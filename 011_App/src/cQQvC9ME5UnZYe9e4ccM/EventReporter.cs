@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 #nullable disable
 namespace cQQvC9ME5UnZYe9e4ccM

@@ -43,6 +43,7 @@ using ConfigManagerApi.Constants;
 using ServiceIpIdentityModel.Model;
 using Errors;
 using OwnedEvent = DorlaTor.Core.Ipc.Model.OwnedEvent;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace App.Login
 {

@@ -49,6 +49,7 @@ using UserSessions;
 using VpnService;
 using WifiIpcService;
 using WindowsServiceHost;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace App.Login
 {

@@ -7,6 +7,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.Configuration;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Sdp;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace App.Sso
 {

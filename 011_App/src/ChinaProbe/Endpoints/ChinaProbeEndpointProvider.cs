@@ -7,6 +7,7 @@ using Networking2;
 using NLog;
 using ProbeEndpoints;
 using DorlaTor.Core;
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace ChinaProbe.Endpoints
 {

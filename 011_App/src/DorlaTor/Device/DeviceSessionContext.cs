@@ -26,6 +26,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using VpnStatusSnapshot;
+using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace DorlaTor.Device
 {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using Zenrora.Client.Abstract;
 using DorlaTor.ViewModel;
 using DorlaTor.ViewModel.DependenciesManagers;
 using Zenrora.Helpers;
