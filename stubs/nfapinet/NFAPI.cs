@@ -25,6 +25,11 @@ namespace nfapinet
             return status;
         }
 
+        /// <summary>Detaches from the driver.</summary>
+        public static void nfsdk_free()
+        {
+        }
+
         public static NF_STATUS nfsdk_setRulesEx(NF_RULE_EX[] rules) => NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 
         public static void nfsdk_clearUdpHashes()
@@ -34,6 +39,18 @@ namespace nfapinet
         public static string nfsdk_getProcessName(uint processId) => nf_getProcessName(processId);
 
         public static string nf_getProcessName(uint processId) => string.Empty;
+
+        public static NF_STATUS nfsdk_tcpClose(ulong id) => nf_tcpClose(id);
+
+        public static NF_STATUS nfsdk_tcpPostReceive(ulong id, IntPtr buf, int len) => nf_tcpPostReceive(id, buf, len);
+
+        public static NF_STATUS nfsdk_tcpPostSend(ulong id, IntPtr buf, int len) => nf_tcpPostSend(id, buf, len);
+
+        public static NF_STATUS nfsdk_udpPostReceive(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options) =>
+            nf_udpPostReceive(id, remoteAddress, buf, len, options);
+
+        public static NF_STATUS nfsdk_udpPostSend(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options) =>
+            nf_udpPostSend(id, remoteAddress, buf, len, options);
 
         public static NF_STATUS nf_tcpClose(ulong id) => NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 

@@ -1,0 +1,11 @@
+namespace DorlaTor.Core.WfpModuleApi
+{
+    /// <summary>
+    /// What a rule given to the WFP module does with matching traffic.
+    /// </summary>
+    public enum WfpRuleAction
+    {
+        Allow,
+        Block,
+    }
+}
