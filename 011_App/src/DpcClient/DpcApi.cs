@@ -10,7 +10,8 @@ using DpcEvents;
 using ConnectivityProbes;
 using ErrorCodeEncoding;
 using DorlaTor.Core.DllLoader;
-using DpcLoadResult = Connectivity.Probes.IConnectivityProbe.DpcLoadResult;
+using DpcLoadResult = ConnectivityProbes.IConnectivityProbe.DpcLoadResult;
+using LogSeverity = pm.api.constants.LogSeverity;
 
 namespace DpcClient
 {
@@ -21,7 +22,7 @@ namespace DpcClient
     public class DpcApi : IConnectivityProbe
     {
         private readonly object syncRoot;
-        private DorlaTor.Core.DllLoader.LibraryLoader? libraryLoader;
+        private LibraryLoader? libraryLoader;
         private readonly string libraryFileName;
         private readonly ILogger? logger;
         private static readonly Logger? dpcLogger = LogManager.GetLogger("dpc");
@@ -31,7 +32,7 @@ namespace DpcClient
         private DpcConsumer? consumer;
         private IDpcCommandHandler? commandHandler;
 
-        public event EventHandler<DpcEventArgs> EventReceived;
+        public event EventHandler<DpcEventArgs> DpcEventReceived;
 
         public DpcApi([In] string consumerName, [In] string libraryFileName, [In][Optional] ILogger? logger)
         {
@@ -65,7 +66,7 @@ namespace DpcClient
 
         private void OnConsumerEventReceived(object sender, DpcEventArgs e)
         {
-            EventReceived?.Invoke(this, e);
+            DpcEventReceived?.Invoke(this, e);
         }
 
         private DpcLoadResult InitializeLibrary(string dpcParamsJson)

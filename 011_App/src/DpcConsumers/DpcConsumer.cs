@@ -7,6 +7,7 @@ using vCS0j2QoM4RJVVnHjZwK;
 using NLog;
 using DpcEventSinks;
 using SdpMessageCodes;
+using LogSeverity = pm.api.constants.LogSeverity;
 
 namespace DpcConsumers;
 

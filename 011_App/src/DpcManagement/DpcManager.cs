@@ -256,11 +256,11 @@ public class DpcManager : IRemoteCommandChannel, IDisposable
             {
                 // Subscribes only after a Success result, so events are forwarded only from an
                 // instance that loaded.
-                NativeApi!.OnDpcEvent += handleDpcEvent;
+                NativeApi!.DpcEventReceived += handleDpcEvent;
                 Log.Info("[DPC] initialization succeeded");
                 return true;
             }
-            else if (initResult == IConnectivityProbe.DpcLoadResult.InitializationFailedLoadLibraryFailed)
+            else if (initResult == IConnectivityProbe.DpcLoadResult.ErrorFailedToLoadLibrary)
             {
                 // Only the load-library failure goes to both reporters; every other non-success
                 // result is just logged.
