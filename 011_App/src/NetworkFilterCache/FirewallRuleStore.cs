@@ -33,10 +33,8 @@ public class FirewallRuleStore {
     private readonly ReaderWriterLockSlim rulesLock;
     private ReadOnlyCollection<ILabeled> CurrentRules { get; set; }
 
-    public ILabeled[] RulesArray {
-        get {
-            return GetRulesInternal().ToArray();
-        }
+    public ILabeled[] RulesArray() {
+        return GetRulesInternal().ToArray();
     }
 
     public int RuleCount {

@@ -60,6 +60,8 @@ namespace NetworkFilterRules
         public string Name { get; set; }
         public string Description { get; set; }
 
+        public string GetGroupName() => Description;
+
         #endregion
 
         #region Ctors

@@ -5,5 +5,5 @@ namespace MetadataLabels;
 /// </summary>
 public interface ILabeled
 {
-    string GetLabel();
+    string GetGroupName();
 }

@@ -967,7 +967,7 @@ public static partial class NetfilterRuleManager
         }
 
         // Group labels are compared case-insensitively here and in AnyRuleInGroup.
-        RemoveMatchingRules(rule => string.Equals(rule.Label, rulesGroup, StringComparison.OrdinalIgnoreCase));
+        RemoveMatchingRules(rule => string.Equals(rule.GetGroupName(), rulesGroup, StringComparison.OrdinalIgnoreCase));
     }
 
     public static void RemoveRulesByGroups(params string[] rulesGroups)
@@ -977,7 +977,7 @@ public static partial class NetfilterRuleManager
             return;
         }
 
-        RemoveMatchingRules(rule => rulesGroups.Contains(rule.Label, StringComparer.OrdinalIgnoreCase));
+        RemoveMatchingRules(rule => rulesGroups.Contains(rule.GetGroupName(), StringComparer.OrdinalIgnoreCase));
     }
 
     /// <summary>
@@ -998,7 +998,7 @@ public static partial class NetfilterRuleManager
             Logger.Trace("Removed {0} netfilter rules. Remaining rules: {1}, groups: {2}",
                 removed,
                 RuleStore.RuleCount(),
-                string.Join(", ", RuleStore.RulesArray().Select(r => r.Label).Distinct()));
+                string.Join(", ", RuleStore.RulesArray().Select(r => r.GetGroupName()).Distinct()));
             LogCurrentRules();
             // Written before a possible deactivation, so WFP already holds the reduced set.
             WriteCurrentRulesToWfpModule();
@@ -1167,7 +1167,7 @@ public static partial class NetfilterRuleManager
     private static bool AnyRuleInGroup(string rulesGroup)
     {
         return RuleStore.RulesArray().Any(rule =>
-            string.Equals(rule.Label, rulesGroup, StringComparison.OrdinalIgnoreCase));
+            string.Equals(rule.GetGroupName(), rulesGroup, StringComparison.OrdinalIgnoreCase));
     }
 
     private static bool AtLeastOneBlockingRulePresent()
