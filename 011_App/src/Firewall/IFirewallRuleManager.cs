@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
-using Metadata.Labels;
+using MetadataLabels;
 using DorlaTor.Service.NetworkFiltering;
 using ApplyResult = global::FirewallResults.ApplyResult;
 
