@@ -16,6 +16,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Extensions;
 using ApplyResult = global::SwgCallbacks.SwgEventCodes;
+using FirewallRule = FirewallModels.FirewallRule;
 
 
 namespace SwgCallbacks
@@ -235,10 +236,10 @@ namespace SwgCallbacks
             foreach (var rule in payload.Rules)
             {
                 if (!string.Equals(rule.Action, "inspect", StringComparison.OrdinalIgnoreCase)) continue;
-                if (!string.Equals(rule.aHOokeUQ3r, "tcp", StringComparison.OrdinalIgnoreCase)) continue;
-                if (rule.UnjouafOb5 == null) continue;
+                if (!string.Equals(rule.Protocol, "tcp", StringComparison.OrdinalIgnoreCase)) continue;
+                if (rule.PortRange == null) continue;
 
-                foreach (var p in rule.UnjouafOb5)
+                foreach (var p in rule.PortRange)
                 {
                     if (ushort.TryParse(p, out var port))
                     {
