@@ -276,6 +276,7 @@ global using CompletionBuilders;
 global using CompletionCallbacks;
 global using CompletionSignals;
 global using CompletionWaiters;
+global using ConfigAccess;
 global using ConfigIpc;
 global using ConfigManagerApi;
 global using ConfigManagerApi.Constants;
@@ -1544,6 +1545,7 @@ global using VpnConnectionListMessages;
 global using VpnConnectorContract;
 global using VpnContracts;
 global using VpnControl;
+global using VpnControlBase;
 global using VpnControllers;
 global using VpnCore.Endpoint;
 global using VpnCore.Network;
@@ -2279,6 +2281,7 @@ namespace CompletionBuilders { }
 namespace CompletionCallbacks { }
 namespace CompletionSignals { }
 namespace CompletionWaiters { }
+namespace ConfigAccess { }
 namespace ConfigIpc { }
 namespace ConfigManagerApi { }
 namespace ConfigManagerApi.Constants { }
@@ -3556,6 +3559,7 @@ namespace VpnConnectionListMessages { }
 namespace VpnConnectorContract { }
 namespace VpnContracts { }
 namespace VpnControl { }
+namespace VpnControlBase { }
 namespace VpnControllers { }
 namespace VpnCore.Endpoint { }
 namespace VpnCore.Network { }

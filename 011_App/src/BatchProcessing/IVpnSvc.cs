@@ -19,7 +19,7 @@ namespace BatchProcessing
         /// Cancellation is passed through so a long batch can be abandoned without waiting on every
         /// endpoint.
         /// </summary>
-        Task<ChinaProbe.State.ProbeFirewallState> ProcessBatchAsync(IReadOnlyList<ProbeEndpoint> uris, CancellationToken ct);
+        Task<ChinaProbe.Results.ProbeFirewallState> ProcessBatchAsync(IReadOnlyList<ProbeEndpoint> uris, CancellationToken ct);
     }
 }
 

@@ -13,6 +13,7 @@ using ChinaProbe.State;
 using NLog;
 using Profiles.Catalog;
 using ApplyResult = global::mdM2ZeXrBxSySelPLwM.ApplyResult;
+using ProbeFirewallState = global::ChinaProbe.Results.ProbeFirewallState;
 
 namespace ChinaGeoDetection
 {
@@ -561,14 +562,14 @@ namespace ChinaGeoDetection
                     result.SetStatus(ChinaLocationStatus.InChina);
                     result.SetReason("probe");
                     result.SetProbeResult(true);
-                    result.SetProbeIp(authoritativeProbe.Name());
+                    result.SetProbeIp(authoritativeProbe.ExitIp());
                     break;
                 case ApplyResult.NotInChina:
                     result = new ChinaDetectionResult();
                     result.SetStatus(ChinaLocationStatus.NotInChina);
                     result.SetReason("probe");
                     result.SetProbeResult(false);
-                    result.SetProbeIp(authoritativeProbe.Name());
+                    result.SetProbeIp(authoritativeProbe.ExitIp());
                     break;
                 case ApplyResult.Timeout:
                     result = new ChinaDetectionResult();

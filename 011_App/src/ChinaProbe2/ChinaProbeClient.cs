@@ -40,7 +40,7 @@ namespace ChinaProbe2
 
         // MARK: - Public API
 
-        public async Task<ChinaProbe.State.ProbeFirewallState> ProcessBatchAsync(
+        public async Task<ChinaProbe.Results.ProbeFirewallState> ProcessBatchAsync(
             IReadOnlyList<ProbeEndpoints.ProbeEndpoint> endpoints,
             CancellationToken ct)
         {
@@ -57,7 +57,7 @@ namespace ChinaProbe2
             // For example, 3 endpoints × 2 timeouts = 6 attempts. Endpoint order is outer, so one
             // endpoint uses all its timeouts before the next endpoint is tried.
             int totalAttempts = probeUrls.Count * schedule.Count;
-            ChinaProbe.State.ProbeFirewallState lastResult = null;
+            ChinaProbe.Results.ProbeFirewallState lastResult = null;
             string lastFailure = null;
             int attemptNumber = 0;
 
@@ -68,7 +68,7 @@ namespace ChinaProbe2
                     ct.ThrowIfCancellationRequested();
                     attemptNumber++;
 
-                    (ChinaProbe.State.ProbeFirewallState Result, string Failure) attempt =
+                    (ChinaProbe.Results.ProbeFirewallState Result, string Failure) attempt =
                         await ProbeOnceAsync(url, schedule[i], attemptNumber, ct).ConfigureAwait(false);
 
                     lastResult = attempt.Result;
@@ -128,7 +128,7 @@ namespace ChinaProbe2
 
         // MARK: - Single attempt
 
-        private async Task<(ChinaProbe.State.ProbeFirewallState Result, string Failure)> ProbeOnceAsync(
+        private async Task<(ChinaProbe.Results.ProbeFirewallState Result, string Failure)> ProbeOnceAsync(
             string probeUrl,
             TimeSpan attemptTimeout,
             int attemptNumber,
@@ -181,7 +181,7 @@ namespace ChinaProbe2
                                     ? parsed.Ip
                                     : null;
 
-                var result = new ChinaProbe.State.ProbeFirewallState();
+                var result = new ChinaProbe.Results.ProbeFirewallState();
                 result.SetState(parsed.InChina.Value
                     ? mdM2ZeXrBxSySelPLwM.ApplyResult.InChina
                     : mdM2ZeXrBxSySelPLwM.ApplyResult.NotInChina);
@@ -242,17 +242,17 @@ namespace ChinaProbe2
 
         // MARK: - Helpers
 
-        private static ChinaProbe.State.ProbeFirewallState Timeout(TimeSpan elapsed)
+        private static ChinaProbe.Results.ProbeFirewallState Timeout(TimeSpan elapsed)
         {
-            var result = new ChinaProbe.State.ProbeFirewallState();
+            var result = new ChinaProbe.Results.ProbeFirewallState();
             result.SetState(mdM2ZeXrBxSySelPLwM.ApplyResult.Timeout);
             result.SetLatency(elapsed);
             return result;
         }
 
-        private static ChinaProbe.State.ProbeFirewallState Inconclusive(TimeSpan elapsed)
+        private static ChinaProbe.Results.ProbeFirewallState Inconclusive(TimeSpan elapsed)
         {
-            var result = new ChinaProbe.State.ProbeFirewallState();
+            var result = new ChinaProbe.Results.ProbeFirewallState();
             result.SetState(mdM2ZeXrBxSySelPLwM.ApplyResult.Inconclusive);
             result.SetLatency(elapsed);
             return result;

@@ -151,7 +151,7 @@ namespace ConnectionStatistics
                 INetworkAdapter adapter;
                 try
                 {
-                    adapter = connection.GetNetworkAdapter();
+                    adapter = connection.GetVpnAdapter();
                 }
                 catch (Exception ex)
                 {

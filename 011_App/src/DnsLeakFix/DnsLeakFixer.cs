@@ -86,13 +86,13 @@ public class DnsLeakFixer : ITelemetryReporter
 
     public void ReportEvent(IVpnConnection service)
     {
-        service.BeforeEnvoySetup += (args) =>
+        service.SetGatewayChanged(service.GetGatewayChanged() + ((args) =>
         {
-            // The resolver is recorded before setup, but rule building reads service.GatewayDns,
+            // The resolver is recorded before setup, but rule building reads service.GetGatewayDns(),
             // not this field.
             _resolver = args.GetAddress();
-        };
-        service.AfterEnvoySetup((sender, args) => OnConnectionStateChanged(service, args));
+        }));
+        service.AddStateChanged((sender, args) => OnConnectionStateChanged(service, args));
     }
 
     public void Unbind()
@@ -112,9 +112,9 @@ public class DnsLeakFixer : ITelemetryReporter
 
         // A network id change drops rules built for the previous network before this event's state
         // is handled, even when the state is Connected and new rules follow.
-        if (_currentNetworkId != service.RequiredConfig.NetworkId)
+        if (_currentNetworkId != service.GetVpnConfig().NetworkId)
         {
-            _currentNetworkId = service.RequiredConfig.NetworkId;
+            _currentNetworkId = service.GetVpnConfig().NetworkId;
             ClearDnsLeakFixRules();
         }
 
@@ -136,7 +136,7 @@ public class DnsLeakFixer : ITelemetryReporter
 
     private void ApplyDnsLeakFixRules(IVpnConnection service)
     {
-        var gatewayConfig = service.RequiredConfig;
+        var gatewayConfig = service.GetVpnConfig();
 
         var isSplitTunnelingEnabled = gatewayConfig.SplitTunnelingEnabled;
 
@@ -145,7 +145,7 @@ public class DnsLeakFixer : ITelemetryReporter
             Log.Info($"Connection.SplitTunnelingEnabled: {isSplitTunnelingEnabled}");
         }
 
-        var gatewayDns = service.GatewayDns;
+        var gatewayDns = service.GetGatewayDns();
 
         // Rules are built outside the lock because BuildDnsRules touches no instance state; only
         // the swap and the apply step need the lock.

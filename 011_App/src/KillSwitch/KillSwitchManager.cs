@@ -191,7 +191,7 @@ namespace KillSwitch
                 {
                     Logger.Info("Skipped KillSwitch VpnServerAddressResolved handling since the KillSwitch is disabled");
                 }
-                else if (connection.GetSettings().SplitTunnelingEnabled && connection.GetSettings().HasSplitTunnelingSettings())
+                else if (connection.GetVpnConfig().SplitTunnelingEnabled && connection.GetVpnConfig().HasSplitTunnelingSettings())
                 {
                     Logger.Info("Skipped KillSwitch VpnServerAddressResolved handling since Split Tunneling is enabled.");
                 }
@@ -221,7 +221,7 @@ namespace KillSwitch
                 }
                 else 
                 {
-                    if (connection.GetSettings().SplitTunnelingEnabled && connection.GetSettings().HasSplitTunnelingSettings())
+                    if (connection.GetVpnConfig().SplitTunnelingEnabled && connection.GetVpnConfig().HasSplitTunnelingSettings())
                     {
 
                         // Rules may be left over from a connect that ran before split tunnelling

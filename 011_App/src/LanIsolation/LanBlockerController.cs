@@ -130,7 +130,7 @@ namespace LanIsolation
 
 		public void SubscribeToConnectionChanges(IVpnConnection vpnConnectStateMonitor)
 		{
-			vpnConnectStateMonitor.SubscribeStateChanged(OnVpnStateChanged);
+			vpnConnectStateMonitor.AddStateChanged(OnVpnStateChanged);
 		}
 
 		/// <summary>

@@ -71,7 +71,7 @@ namespace MtuDetection
         /// </summary>
         public void ApplyVpnBlock(IVpnConnection service)
         {
-            service.OnConnectionChanged((_, args) =>
+            service.AddStateChanged((_, args) =>
             {
                 if (!IsBlocking()) return;
 

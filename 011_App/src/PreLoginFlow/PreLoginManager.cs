@@ -252,7 +252,7 @@ public class PreLoginManager : SdpChannelServiceBase, IClientSession
     {
         try
         {
-            SessionStore.InitializeTenant(tenantId);
+            SessionStore.EnforceTenantContinuityAndReset(tenantId);
             // The profile set at the start of the flow is filled in only after the tenant is
             // initialized.
             SessionStore.GetCurrentUserProfile().TenantId = tenantId;

@@ -19,6 +19,7 @@ using DorlaTor.Core.StateMachine;
 using DorlaTor.Service.PreLogonAccess.IPC.api.model;
 using VpnConnectorContract;
 using ApplyResult = global::PreLoginStates.PreLoginFlowState;
+using PreLoginTrigger = global::VpnCore.Status.VpnStatus;
 
 namespace PreLogonStateMachine
 {

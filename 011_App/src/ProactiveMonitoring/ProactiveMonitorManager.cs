@@ -278,7 +278,7 @@ namespace ProactiveMonitoring
                 return;
             }
 
-            INetworkAdapter interfaceAdapter = vpnConnectionService.GetNetworkAdapterTunnel();
+            INetworkAdapter interfaceAdapter = vpnConnectionService.GetVpnAdapter();
             if (interfaceAdapter is null || !NetworkInterfaceHelper.TryGetNetworkInterfaceIndex(interfaceAdapter, out int tunnelIfIndex))
             {
                 await StartBasePathOnlyAsync("Could not find tunnel interface");
@@ -311,8 +311,8 @@ namespace ProactiveMonitoring
             // on a negative, so a bad value here means no start, not a wrong interface.
             ResolvedBasePhysicalIfIndex = _networkManager.GetMtu();
             serverName = vpnConnectionService.GetDeviceIdentifier();
-            country = vpnConnectionService.GetCountry();
-            serverHostname = vpnConnectionService.GetServerHostname();
+            country = vpnConnectionService.GetGatewayCountryCode();
+            serverHostname = vpnConnectionService.GetGatewayPublicIp();
             deviceId = vpnConnectionService.GetAccountName();
             VPNConfigBase vpnConfig = vpnConnectionService.GetVpnConfig();
             tunnelNetworkId = vpnConfig?.NetworkId;
@@ -1062,7 +1062,7 @@ namespace ProactiveMonitoring
             {
                 try
                 {
-                    var netInterface = conn.GetNetworkAdapterTunnel();
+                    var netInterface = conn.GetVpnAdapter();
                     if (netInterface is null)
                     {
                         continue;

@@ -1023,7 +1023,7 @@ namespace VpnConnectionControl;
                     SetPreLoginConnected((bool)trigger.Param);
 
                     // If VPN is already connected from the PreLogin session, skip reconnection
-                    if (m_preLoginStateStore?.IsPreLoginConnected == true && base.CurrentState == VPNConnectionState.Connected)
+                    if (m_preLoginStateStore?.HasRestorableState() == true && base.CurrentState == VPNConnectionState.Connected)
                     {
                         logger.Info("[PreLogin] VPN already connected from PreLogin session, skipping Launch transition");
                         stateChanged = false;

@@ -333,7 +333,7 @@ namespace Agent.Host
             serviceProvider.GetRequiredService<ConnectivityHealthMonitor>();
             serviceProvider.GetRequiredService<ConnectionDecisionEvaluator>();
             userProfileManager = serviceProvider.GetRequiredService<UserProfileManager>();
-            userProfileManager.SetAntiTamperGate(antiTamperGate);
+            userProfileManager.SetAntiTamperingGuard(antiTamperGate);
             vpnServiceHost = serviceProvider.GetRequiredService<IVpnServiceHost>();
             var dpcEventReporter = serviceProvider.GetRequiredService<IDpcEventReporter>();
             serviceProvider.GetRequiredService<VpnConnectionStateMachine>().SetProtocolConnector(dpcEventReporter);

@@ -224,7 +224,7 @@ namespace App.Login
                     if (string.Equals(loginState.Sid, clientProcSid.Value, StringComparison.OrdinalIgnoreCase))
                     {
                         Log2.Info("Launch from AutoLoginWithSid");
-                        await GetCallbackHost().Launch(SessionStore.GetSettings()?.ConnectOnLaunch?.Value ?? false);
+                        await GetCallbackHost().Launch(SessionStore.GetCurrentUserProfile()?.ConnectOnLaunch?.Value ?? false);
                         loginState.LoginType = LoginType.AutoLogin;
                         return new LoginCallResult() { LoginSucceeded = true, NewSdpChannelOpened = false };
                     }
@@ -264,8 +264,8 @@ namespace App.Login
                     // recovery is pending, the environment is known, auto sign-in is not
                     // cancelled, and the settings have a session, a tenant and quick login
                     // enabled.
-                    if (!expiryRecoveryNeeded && !environmentNotLoaded && !CertificateManager.CancelAutoSignIn && SessionStore.GetSettings().SdpSession != null &&
-                        SessionStore.GetSettings().TenantId != null && SessionStore.GetSettings().QuickLoginEnabled)
+                    if (!expiryRecoveryNeeded && !environmentNotLoaded && !CertificateManager.CancelAutoSignIn && SessionStore.GetCurrentUserProfile().SdpSession != null &&
+                        SessionStore.GetCurrentUserProfile().TenantId != null && SessionStore.GetCurrentUserProfile().QuickLoginEnabled)
                     {
                         var webApiClientForSmb = WebApi.NewSmbWebApiClient(webApiSettings);
                         // Tokens stay locked while the session is restored and the certificate
@@ -276,20 +276,20 @@ namespace App.Login
                         try
                         {
                             (Session Session, SdpResolution Resolution) result =
-                                await RestoreSmbSessionAsync(webApiClientForSmb, SessionStore.GetSettings().SdpSession, clientProcSid,
+                                await RestoreSmbSessionAsync(webApiClientForSmb, SessionStore.GetCurrentUserProfile().SdpSession, clientProcSid,
                                     cancellation.Token);
 
                             oauthSession = result.Session;
                             tokenStatus = result.Resolution;
 
-                            CertificateManager.Configure(SessionStore.GetSettings().TenantId, oauthSession);
+                            CertificateManager.Configure(SessionStore.GetCurrentUserProfile().TenantId, oauthSession);
                             profileWatcher.UpdateSession(oauthSession);
                         }
                         finally
                         {
                             CertificateManager.UnlockTokensForUpdate();
                         }
-                        string cachedTenantId = SessionStore.GetSettings().TenantId;
+                        string cachedTenantId = SessionStore.GetCurrentUserProfile().TenantId;
                         string liveTenantId = pollingScheduler.GetLiveTenantId();
 
                         // If the live tenant differs from the cached one, event processing is
@@ -327,7 +327,7 @@ namespace App.Login
                     // A null session is handled here: never restored, refresh failed after a
                     // tenant switch, or expiry recovery. Silent SSO is preferred over any device
                     // assignment.
-                    if (oauthSession == null || SessionStore.GetSettings().TenantId == null)
+                    if (oauthSession == null || SessionStore.GetCurrentUserProfile().TenantId == null)
                     {
                         if (CanAutoSignIn(skipSso))
                         {
@@ -439,7 +439,7 @@ namespace App.Login
                     {
                         // A restored session completes the login here, and this SID becomes the
                         // recorded session owner.
-                        await AfterLogin(profile, oauthSession, SessionStore.GetSettings().TenantId, SessionStore.GetSettings().UserName);
+                        await AfterLogin(profile, oauthSession, SessionStore.GetCurrentUserProfile().TenantId, SessionStore.GetCurrentUserProfile().UserName);
                         loginState.LoginType = LoginType.AutoLogin;
                         CertificateManager.SetSessionUserSid(clientProcSid.Value);
                         return CreateSuccessLoginResult();

@@ -29,7 +29,7 @@ namespace App.Login
                     idleMonitor.RemovePowerListener(OnIdleStateChanged);
 
                 if (SessionStore != null)
-                    SessionStore.RemoveProfileChangedListener(OnProfileChanged);
+                    SessionStore.RemoveProfileSavedHandler(OnProfileChanged);
 
                 loginLock?.Release("Dispose");
                 cancellation?.Dispose();
@@ -137,9 +137,9 @@ namespace App.Login
             {
                 // Tenant and user are committed before any channel or certificate work, so the
                 // steps below read the new tenant.
-                SessionStore.GetNewLoginState(tenantId);
-                SessionStore.GetCommittedSettingsState().TenantId = tenantId;
-                SessionStore.GetCommittedSettingsState().UserName = userName;
+                SessionStore.EnforceTenantContinuityAndReset(tenantId);
+                SessionStore.GetCurrentUserProfile().TenantId = tenantId;
+                SessionStore.GetCurrentUserProfile().UserName = userName;
 
                 //Generate integrity check files.
                 ReportConnecting(ProgressMessageKeys.IntegrityFile);
@@ -172,13 +172,13 @@ namespace App.Login
                 await ConfigureTunnelAsync(cancellation.Token);
                 // The session is protected before being stored, and quick login is switched on
                 // together with it.
-                SessionStore.GetCommittedSettingsState().ProtectedSdpSession = StringProtection.Protect(CertificateManager.SdpSession.ToString());
-                SessionStore.GetCommittedSettingsState().QuickLoginEnabled = true;
-                SessionStore.PersistSdpSession(true, false);
+                SessionStore.GetCurrentUserProfile().ProtectedSdpSession = StringProtection.Protect(CertificateManager.SdpSession.ToString());
+                SessionStore.GetCurrentUserProfile().QuickLoginEnabled = true;
+                SessionStore.SaveSettings2(true, false);
 
                 //Save session into registry while quick login is enabled
-                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CM_KV_DOMAIN_INTERNAL, "protected_sdp_session", SessionStore.GetCommittedSettingsState().ProtectedSdpSession);
-                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CM_KV_DOMAIN_INTERNAL, "quick_login_enabled", SessionStore.GetCommittedSettingsState().QuickLoginEnabled.ToString());
+                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CM_KV_DOMAIN_INTERNAL, "protected_sdp_session", SessionStore.GetCurrentUserProfile().ProtectedSdpSession);
+                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CM_KV_DOMAIN_INTERNAL, "quick_login_enabled", SessionStore.GetCurrentUserProfile().QuickLoginEnabled.ToString());
 
                 tokenStore?.UpdateHostTag();
                 CertificateManager.CurrentUserSession = userSession;
@@ -187,7 +187,7 @@ namespace App.Login
                 {
                     // A static workspace that belongs to another tenant is removed. A failure here
                     // is logged and does not stop the login.
-                    if (DorlaTorProcess.GetStaticWorkspace() != SessionStore.GetCommittedSettingsState().TenantId)
+                    if (DorlaTorProcess.GetStaticWorkspace() != SessionStore.GetCurrentUserProfile().TenantId)
                         DorlaTorProcess.DeleteStaticWorkspace();
                 }
                 catch (Exception e)
@@ -205,8 +205,8 @@ namespace App.Login
                 // still propagate, but the finally block will not mark the login as Failed.
                 SetLoginStatus(LoginStatus.Logged);
 
-                loginState.TenantId = SessionStore.GetCommittedSettingsState().TenantId;
-                loginState.UserName = SessionStore.GetCommittedSettingsState().UserName;
+                loginState.TenantId = SessionStore.GetCurrentUserProfile().TenantId;
+                loginState.UserName = SessionStore.GetCurrentUserProfile().UserName;
                 loginState.ProgressMessage = string.Empty;
                 loginState.Sid = userSession.Sid();
                 NotifyLoginStateChanged(loginState);
@@ -215,10 +215,10 @@ namespace App.Login
                 {
                     // If either setting has no value, .Value throws and the catch below turns wifi
                     // security off.
-                    var alwaysOnEnabled = SessionStore.GetCommittedSettingsState().AlwaysOnEnabled.Value;
+                    var alwaysOnEnabled = SessionStore.GetCurrentUserProfile().AlwaysOnEnabled.Value;
                     // Wifi security is on only when auto wifi security is enabled and always-on is
                     // off.
-                    idleEventSource.SetWifiSecurityEnabled(SessionStore.GetCommittedSettingsState().AutoWifiSecurity.Value && !alwaysOnEnabled);
+                    idleEventSource.SetWifiSecurityEnabled(SessionStore.GetCurrentUserProfile().AutoWifiSecurity.Value && !alwaysOnEnabled);
                 }
                 catch (Exception e)
                 {
@@ -246,8 +246,8 @@ namespace App.Login
                     }
                     else
                     {
-                        idleMonitor.SetRunning(SessionStore.GetCommittedSettingsState().SignOutOnIdle.SignOutOnIdleEnabled);
-                        idleMonitor.SetExitCode(SessionStore.GetCommittedSettingsState().SignOutOnIdle.IdleTimeoutMinutes);
+                        idleMonitor.SetRunning(SessionStore.GetCurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled);
+                        idleMonitor.SetExitCode(SessionStore.GetCurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes);
                     }
 
                     await idleMonitor.StartAsync();

@@ -36,14 +36,14 @@ namespace App.Login
                 // The null-conditional stops this from throwing when there is no current profile.
                 // The dereferences below rely on this guard, since they read CurrentUserProfile()
                 // again without it.
-                if (SessionStore.CurrentUserProfile()?.SignOutOnIdle == null)
+                if (SessionStore.GetCurrentUserProfile()?.SignOutOnIdle == null)
                 {
                     Log2.Warn("Cannot start idle monitoring: CurrentUserProfile or SignOutOnIdle is null");
                     return;
                 }
                 
-                idleMonitor.SetEnabled(SessionStore.CurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled);
-                idleMonitor.SetTimeoutMinutes(SessionStore.CurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes);
+                idleMonitor.SetEnabled(SessionStore.GetCurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled);
+                idleMonitor.SetTimeoutMinutes(SessionStore.GetCurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes);
 
                 await idleMonitor.StartAsync();
                 
@@ -233,13 +233,13 @@ namespace App.Login
             if (!keepSession)
             {
                 CertificateManager.CancelAutoSignIn = true;
-                await RunProfileAsync(SessionStore.CurrentUserProfile());
+                await RunProfileAsync(SessionStore.GetCurrentUserProfile());
             }
             
             ReportProgressStep(ProgressMessageKeys.CleanUp_CleanEnvironment);
             // accountProvider and clientResolver are cleared here a second time, after the profile
             // has run.
-            SessionStore.ResetUserSpecificSettings(true, false);
+            SessionStore.SaveSettings2(true, false);
             accountProvider.ClearLastState();
             clientResolver.Reset();
             

@@ -413,7 +413,7 @@ namespace App.Login
             {
                 if (OrZ4uO1cYSiqhvCBXCg6() != ZenroraServicePipeMessageDispatcher.ServiceMode.User) return;
                 var currentSid = IntPtr.Size == 8
-                    ? SessionStore.TTNk7E7L7uP().UserSid
+                    ? SessionStore.GetCurrentUserProfile().UserSid
                     : AndijJaX5JZCS8CwkAK7.NOYY4JUSXEs8xhRL1lLC(loginState.TenantId, loginState.UserName);
                 var sid = new SecurityIdentifier(currentSid);
                 var su = DVMyNowDH8K0ukublCrw.fjQMAa2OwuP(DorlaTor.Core.Ipc.Service.LoginStatus.None, LoginType.SsoLogin,
@@ -426,7 +426,7 @@ namespace App.Login
                 }
 
                 var currentSessionObj =
-                    VGlW4lIxhgmW7H7L51Fw(session, SessionStore.TTNk7E7L7uP(), null);
+                    VGlW4lIxhgmW7H7L51Fw(session, SessionStore.GetCurrentUserProfile(), null);
                 await UnitTestsHelper.Instance.UnitTestsLockMutex(cancellationToken);
                 await DataPlaneServiceIpcHelper.EnsureRemoteSessionFor(su, currentSessionObj, cancellationToken);
             }
@@ -533,12 +533,12 @@ namespace App.Login
             SettingsStore result = new SettingsStore(userSid.Value);
             loginState.Sid = userSid.Value;
 
-            if (!SessionStore.WYTrM41VED(result))
+            if (!SessionStore.LoadUserProfile(result))
             {
                 return null;
             }
 
-            SessionStore.FRYxYkat7E(false);
+            SessionStore.SetNeedsSave(false);
             return result;
         }
 
@@ -596,8 +596,8 @@ namespace App.Login
         private void ApplyLoggedOutState()
         {
             SetLoginStatus(LoginStatus.None);
-            loginState.TenantId = SessionStore.TTNk7E7L7uP().TenantId;
-            loginState.UserName = SessionStore.TTNk7E7L7uP().UserName;
+            loginState.TenantId = SessionStore.GetCurrentUserProfile().TenantId;
+            loginState.UserName = SessionStore.GetCurrentUserProfile().UserName;
             loginState.ProgressMessage = string.Empty;
             loginState.Sid = string.Empty;
             loginState.LoginType = LoginType.None;
@@ -795,12 +795,12 @@ namespace App.Login
 
         private void PersistSessionAndProfile(UserProfile userProfile, Session sdpSession, string windowsSid)
         {
-            SessionStore.tVdk7j4MEF0(userProfile);
-            SessionStore.TTNk7E7L7uP().ProtectedSdpSession = StringProtection.Protect(sdpSession.ToString());
-            SessionStore.TTNk7E7L7uP().QuickLoginEnabled = true;
-            SessionStore.jMFk7KhHXSL(true, false);
-            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", SessionStore.TTNk7E7L7uP().ProtectedSdpSession);
-            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "quick_login_enabled", SessionStore.TTNk7E7L7uP().QuickLoginEnabled.ToString());
+            SessionStore.SetCurrentUserProfile(userProfile);
+            SessionStore.GetCurrentUserProfile().ProtectedSdpSession = StringProtection.Protect(sdpSession.ToString());
+            SessionStore.GetCurrentUserProfile().QuickLoginEnabled = true;
+            SessionStore.SaveSettings2(true, false);
+            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", SessionStore.GetCurrentUserProfile().ProtectedSdpSession);
+            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "quick_login_enabled", SessionStore.GetCurrentUserProfile().QuickLoginEnabled.ToString());
             Log2.Info("User profile applied with session persistence enabled: " + userProfile.UserID);
             if (SGrQAtam0Rx.UserConfig is not null)
             {

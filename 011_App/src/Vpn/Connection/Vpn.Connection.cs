@@ -58,6 +58,7 @@ namespace Vpn.Connection
         protected object syncRoot;
 
         protected abstract string GetServiceName();
+        public string GetConnectionName() { return GetServiceName(); }
 
         public abstract DorlaTor.Core.Ipc.Model.ProtocolType GetProtocolType();
 

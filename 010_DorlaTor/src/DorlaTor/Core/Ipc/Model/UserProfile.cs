@@ -19,6 +19,14 @@ public class UserProfile
 
     public string ProtectedSdpSession { get; set; }
 
+    /// <summary>
+    /// The stored session, unprotected; null when none is stored.
+    /// </summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public DorlaTor.Core.Sdp.Session SdpSession => string.IsNullOrEmpty(ProtectedSdpSession) ? null : DorlaTor.Core.Sdp.Session.Parse(DorlaTor.Core.Misc.StringProtection.Unprotect(ProtectedSdpSession));
+
+    public bool QuickLoginEnabled { get; set; }
+
     public DateTime LastSyncedDateTimeUtc { get; set; }
 
     public ProtocolType ProtocolType { get; set; }
