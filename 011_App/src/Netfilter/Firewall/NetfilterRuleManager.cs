@@ -38,7 +38,7 @@ namespace Netfilter.Firewall;
 ///     3. Maintain knowledge about the current filtering rules
 ///     4. Build OpenVpn and WireGuard rules
 /// </summary>
-public static class NetfilterRuleManager
+public static partial class NetfilterRuleManager
 {
     /// <summary>
     /// Separate logger so that full rule dumps from LogCurrentRules and DNS lookups stay apart from
