@@ -63,7 +63,7 @@ namespace OpenVpnConnector
 			// instance.
 			this.ListenPort = Utils.GetFreePort(22122, 44044);
 			this.networkBlocker = networkBlocker;
-			killSwitchManager.AttachConnection(this);
+			killSwitchManager.Subscribe(this);
 			lanBlockerController.SubscribeToConnectionChanges(this);
 			telemetryReporter.ReportEvent(this);
 			networkBlocker.ApplyVpnBlock(this);
@@ -96,7 +96,7 @@ namespace OpenVpnConnector
 		{
 			get
 			{
-				return this.GetGatewayPort();
+				return this.GetPort();
 			}
 		}
 
@@ -104,7 +104,7 @@ namespace OpenVpnConnector
 		{
 			get
 			{
-				return this.GetGatewayHost();
+				return this.GetGatewayOverride();
 			}
 		}
 
@@ -355,7 +355,7 @@ namespace OpenVpnConnector
 				base.OnStateChanged(state);
 				if (state == VPNConnectionState.Connected && (this.HasSplitTunnelFqdns() || this.HasSplitTunnelUpdatableObjects()))
 				{
-					int ipv4Index = this.GetPhysicalAdapter().Ipv4Index;
+					int ipv4Index = this.GetPhysicalInterfaceIndex();
 					bool flag = this.TryAddRoute("0.0.0.0/0", new int?(ipv4Index));
 					Log.Info($"Route 0.0.0.0/0 remove for adapter{ipv4Index} result : {flag}");
 					flag = new RouteManager().MatchesSubnet(IPAddress.Parse("0.0.0.0"), IPAddress.Parse("0.0.0.0"), this.connectionEvents.GetLocalAddress(), this.connectionEvents.GetMtu());

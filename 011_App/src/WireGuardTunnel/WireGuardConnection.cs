@@ -129,7 +129,7 @@ namespace WireGuardTunnel
             // replacing them.
             SetGatewayChanged(GetGatewayChanged() + new Action<IpAddressEventArgs>(OnRouteToGatewayRequested));
 
-            killSwitchManager.e2xNGsWM8y(this);
+            killSwitchManager.Subscribe(this);
             lanBlockerController.SubscribeToConnectionChanges(this);
             telemetryReporter.ReportEvent(this);
             networkBlocker.ApplyVpnBlock(this);
@@ -191,7 +191,7 @@ namespace WireGuardTunnel
         /// </summary>
         protected override void OnStateChanged(VPNConnectionState state)
         {
-            lock (prys1GpjEM)
+            lock (syncRoot)
             {
                 // Init routes are added only on Connected with split tunneling in include mode,
                 // meaning enabled but not exclusion mode.
@@ -518,7 +518,7 @@ namespace WireGuardTunnel
 
         public override AService CreateSdpService()
         {
-            return new WireGuardSdpService((SdpChannel)dXQVGrWgE0(), GetCurrentConfig().NetworkId);
+            return new WireGuardSdpService((SdpChannel)GetSdpChannel(), GetCurrentConfig().NetworkId);
         }
         public override INetworkAdapter? GetVpnAdapter()
         {
@@ -539,7 +539,7 @@ namespace WireGuardTunnel
         {
             // Uptime is read synchronously before the background report so it reflects the moment
             // of failure.
-            var uptime = ck24FkBJj2();
+            var uptime = GetConnectionDuration();
             Task.Run(() =>
             {
                 // statsReporter stays null until SetStatsReporter is called. In that case nothing
@@ -569,7 +569,7 @@ namespace WireGuardTunnel
 
         private void OnRouteToGatewayRequested(IpAddressEventArgs args)
         {
-            var routeTable = new RouteTable(GHKVgifArJ)
+            var routeTable = new RouteTable(networkChecker)
             {
                 LocalAddress = connectionEvents.GetLocalAddress(),
                 Gateway = connectionEvents.GetGatewayAddress(),
