@@ -1184,6 +1184,7 @@ global using R1PuE9EdhlR3fLBeQHNt;
 global using R3dCMJdOJLHlbTrwJ3j;
 global using RB0AOqgEoldcyIUrHPLo;
 global using ROBF2Sri28NpLIC0R1Lh;
+global using RQ1x9LII4Ap51L01nSOC;
 global using RangeFilters;
 global using RasVpn.Connections;
 global using RateLimiting;
@@ -1804,10 +1805,12 @@ global using jCpqkdEgKvshGS4DCYCG;
 global using jORQlWobiQyAuiAhpKm6;
 global using jRZwXESMqAG6Ilqh0OT;
 global using jcoNwVK4mEVlSRvODiJ;
+global using jjwZNFTpre3fiQlAXaF;
 global using jojqIb8QvqRGWGw5PZQ;
 global using jpCJgcSO1sCYiUwO6NU;
 global using jxxK0OrDDapy9X4NOw3h;
 global using kEM1kqgvelrxN5VaCeOO;
+global using kFH4cVlT90HwEZsv3ES;
 global using kMIcUv8uuqnk4F57YTE;
 global using kYpApmBhMYO6cTjjlFxJ;
 global using ktl0XT34ik3TLYIl2V0e;
@@ -3194,6 +3197,7 @@ namespace R1PuE9EdhlR3fLBeQHNt { }
 namespace R3dCMJdOJLHlbTrwJ3j { }
 namespace RB0AOqgEoldcyIUrHPLo { }
 namespace ROBF2Sri28NpLIC0R1Lh { }
+namespace RQ1x9LII4Ap51L01nSOC { }
 namespace RangeFilters { }
 namespace RasVpn.Connections { }
 namespace RateLimiting { }
@@ -3820,10 +3824,12 @@ namespace jCpqkdEgKvshGS4DCYCG { }
 namespace jORQlWobiQyAuiAhpKm6 { }
 namespace jRZwXESMqAG6Ilqh0OT { }
 namespace jcoNwVK4mEVlSRvODiJ { }
+namespace jjwZNFTpre3fiQlAXaF { }
 namespace jojqIb8QvqRGWGw5PZQ { }
 namespace jpCJgcSO1sCYiUwO6NU { }
 namespace jxxK0OrDDapy9X4NOw3h { }
 namespace kEM1kqgvelrxN5VaCeOO { }
+namespace kFH4cVlT90HwEZsv3ES { }
 namespace kMIcUv8uuqnk4F57YTE { }
 namespace kYpApmBhMYO6cTjjlFxJ { }
 namespace ktl0XT34ik3TLYIl2V0e { }

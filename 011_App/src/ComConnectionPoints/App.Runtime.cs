@@ -481,7 +481,7 @@ namespace HResultHelpers
     using System.Runtime.InteropServices;
     using DorlaTor.Core.Extensions;
 
-    public static class ComHResultHelper
+    public static partial class ComHResultHelper
     {
         public static readonly Guid NetworkClassGuidFirst;
         public static readonly Guid NetworkClassGuidSecond;

@@ -11,7 +11,7 @@ namespace Dhcp
     public class DhcpPacket
     {
         private static readonly Logger _logger;
-        private dBFcJ8BGJ5RHAGy71XCP.DhcpOptions _options;
+        private DhcpOptionLists.DhcpOptionList _options;
 
         private byte _operation;
         private byte _hardwareType;
@@ -62,7 +62,7 @@ namespace Dhcp
         { get { return this._bootFileName; } set { this._bootFileName = value; } }
         public byte[] MagicCookie
         { get { return this._magicCookie; } set { this._magicCookie = value; } }
-        public dBFcJ8BGJ5RHAGy71XCP.DhcpOptions Options
+        public DhcpOptionLists.DhcpOptionList Options
         { get { return this._options; } }
 
         public bool IsReply()
@@ -133,7 +133,7 @@ namespace Dhcp
                         MagicCookie = reader.ReadBytes(4);
                         // Everything after the cookie is options: a 300-byte packet with hlen of
                         // 16 or less leaves 300 - 240 = 60 option bytes.
-                        this._options = dBFcJ8BGJ5RHAGy71XCP.DhcpOptions.FromBytes(reader.ReadBytes((data.Length) - Convert.ToInt32(reader.BaseStream.Position)));
+                        this._options = DhcpOptionLists.DhcpOptionList.FromBytes(reader.ReadBytes((data.Length) - Convert.ToInt32(reader.BaseStream.Position)));
                     }
                 }
             }
@@ -179,7 +179,7 @@ namespace Dhcp
 
         public DhcpPacket()
         {
-            this._options = new dBFcJ8BGJ5RHAGy71XCP.DhcpOptions();
+            this._options = new DhcpOptionLists.DhcpOptionList();
 
             _transactionId = new byte[4];
             _seconds = new byte[2];

@@ -9,23 +9,23 @@ using DorlaTor.Core.Sdp;
 
 namespace EnvironmentSwitching;
 
-public sealed class EnvironmentSwitcher : EnvironmentSwitchBase
+public sealed class EnvironmentSwitcher : IEnvironmentUpdater
 {
 	private static readonly Logger Log;
 
-	private readonly YarkonReporter _yarkonReporter;
+	private readonly YarkonEventReporter _yarkonReporter;
 
-	private readonly VCEoNizlsqp4GoSeYs5.WFxvnizitgM1aTkee7a _sdpV2Manager;
+	private readonly SdpV2Manager _sdpV2Manager;
 
 	private readonly global::DorlaTor.Core.Configuration.ConfigurationManager _configurationManager;
 
-	private readonly ClientCallbackProvider<ISvcToUiCallbacks> _clientCallbackProvider;
+	private readonly IHolder<ISvcToUiCallbacks> _clientCallbackProvider;
 
 	private readonly Lazy<ISdpChannel<SdpChannelState>> _sdpV1Channel;
 
-	public string CurrentEnvironment => global::DorlaTor.Core.ConfigurationManager.CurrentEnvironment;
+	public string GetUpdateStatus() => global::DorlaTor.Core.ConfigurationManager.CurrentEnvironment;
 
-	public EnvironmentSwitcher(YarkonReporter yarkonReporter, VCEoNizlsqp4GoSeYs5.WFxvnizitgM1aTkee7a sdpV2Manager, global::DorlaTor.Core.Configuration.ConfigurationManager configurationManager, ClientCallbackProvider<ISvcToUiCallbacks> clientCallbackProvider, Lazy<ISdpChannel<SdpChannelState>> sdpV1Channel = null)
+	public EnvironmentSwitcher(YarkonEventReporter yarkonReporter, SdpV2Manager sdpV2Manager, global::DorlaTor.Core.Configuration.ConfigurationManager configurationManager, IHolder<ISvcToUiCallbacks> clientCallbackProvider, Lazy<ISdpChannel<SdpChannelState>> sdpV1Channel = null)
 	{
 		_yarkonReporter = yarkonReporter ?? throw new ArgumentNullException("yarkonReporter");
 		_sdpV2Manager = sdpV2Manager ?? throw new ArgumentNullException("sdpV2Manager");
@@ -57,7 +57,7 @@ public sealed class EnvironmentSwitcher : EnvironmentSwitchBase
 		// below, and neither can fail the switch already committed.
 		try
 		{
-			_yarkonReporter.f9uodvQCjX3();
+			_yarkonReporter.ReconnectYarkonChannel();
 		}
 		catch (Exception ex)
 		{
@@ -65,7 +65,7 @@ public sealed class EnvironmentSwitcher : EnvironmentSwitchBase
 		}
 		try
 		{
-			await _sdpV2Manager.O9EoYbYcefe().ConfigureAwait(continueOnCapturedContext: false);
+			await _sdpV2Manager.Reconnect().ConfigureAwait(continueOnCapturedContext: false);
 		}
 		catch (Exception ex2)
 		{
@@ -88,7 +88,7 @@ public sealed class EnvironmentSwitcher : EnvironmentSwitchBase
 		{
 			try
 			{
-				ISvcToUiCallbacks iSvcToUiCallbacks = _clientCallbackProvider.iBtotoHg7lG();
+				ISvcToUiCallbacks iSvcToUiCallbacks = _clientCallbackProvider.GetValue();
 				if (iSvcToUiCallbacks == null)
 				{
 					Log.Info("No UI attached for the environment change; it re-reads at process start");

@@ -78,7 +78,7 @@ namespace MtuDetection
                 if (args.GetState() == VPNConnectionState.Connected)
                 {
                     var outerGatewayIp = service.GetAccountName();
-                    var vpnInterface = service.GetVpnInterface();
+                    var vpnInterface = service.GetVpnAdapter();
                     var protocol = service.GetProtocolType().ToString().ToLowerInvariant();
                     var newCts = new CancellationTokenSource();
                     // The swap is atomic, so a second Connected event supersedes the first

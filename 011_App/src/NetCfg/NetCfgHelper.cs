@@ -75,7 +75,7 @@ namespace NetCfg
                     return false;
                 }
 
-                _netCfg.RDYQbL5NY0n(IntPtr.Zero);
+                _netCfg.Initialize(IntPtr.Zero);
             }
             catch (COMException ex)
             {
@@ -95,7 +95,7 @@ namespace NetCfg
         {
             try
             {
-                int hr = _netCfgCast.J4Tkk80naD6(timeout, productName, out var ptrHolderName); 
+                int hr = _netCfgCast.AcquireWriteLock(timeout, productName, out var ptrHolderName); 
                 // A successful result marks the lock as held, so Dispose knows to release it.
                 if (COMHelper.SUCCEEDED(hr))
                 {
@@ -133,13 +133,13 @@ namespace NetCfg
         {
             try
             {
-                _netCfg.RX8kQ1vWael(guid, out var netCfgComponentClass);
+                _netCfg.EnumComponents(guid, out var netCfgComponentClass);
                 // Enumeration stops when the enumerator stops returning the success code or
                 // fetches no item, and null is returned if no component matched.
-                while (netCfgComponentClass.WD6kQ9uHhbE(1, out var netCfgComponent, out var fetched) == ComHResultHelper.SuccessCode() && fetched == 1)
+                while (netCfgComponentClass.Next(1, out var netCfgComponent, out var fetched) == ComHResultHelper.SuccessCode() && fetched == 1)
                 {
                     string name;
-                    var hr = netCfgComponent.NHqkQLEaYiZ(out name);
+                    var hr = netCfgComponent.GetBindName(out name);
                     // A component whose bind name cannot be read is skipped rather than ending the
                     // search.
                     if(string.IsNullOrEmpty(name))
@@ -178,7 +178,7 @@ namespace NetCfg
             {
                 // The component is looked up by componentId before the adapter, so an unknown
                 // component fails before the adapter search runs.
-                _netCfg.P3DkQyciTOZ(componentId, out var netCfgComponentClass);
+                _netCfg.FindComponent(componentId, out var netCfgComponentClass);
                 // Adapters are looked up by bind name within the network adapter class, and nicId
                 // is compared against that name.
                 var networkInterface = FindComponentByBindName(ComHResultHelper.NetworkAdapterClassGuid, nicId);
@@ -187,10 +187,10 @@ namespace NetCfg
                     _logger.Warn($"Failed to find interface component with bind name: {nicId}");
                     return false;
                 }
-                ((NetCfgInterop.INetCfgComponentBindings)netCfgComponentClass).LpQkQqxNukN(networkInterface);
+                ((NetCfgInterop.INetCfgComponentBindings)netCfgComponentClass).UnbindFrom(networkInterface);
                 // Each change is applied immediately, so every bind or unbind is saved on its own
                 // and not batched.
-                _netCfg.mGUkQvaiEQp();
+                _netCfg.Apply();
                 return true;
             }
             catch (COMException ex)
@@ -217,7 +217,7 @@ namespace NetCfg
 
             try
             {
-                _netCfg.P3DkQyciTOZ(componentId, out var netCfgComponentClass);
+                _netCfg.FindComponent(componentId, out var netCfgComponentClass);
                 var networkInterface = FindComponentByBindName(ComHResultHelper.NetworkAdapterClassGuid, nicId);
                 if (networkInterface == null)
                 {
@@ -225,10 +225,10 @@ namespace NetCfg
                     return false;
                 }
                 string name;
-                networkInterface.TO3kQDOJOXW(out name);
-                ((NetCfgInterop.INetCfgComponentBindings)netCfgComponentClass).HqHkQTGrTdw(networkInterface);
+                networkInterface.GetDisplayName(out name);
+                ((NetCfgInterop.INetCfgComponentBindings)netCfgComponentClass).BindTo(networkInterface);
                 // Each binding is saved as soon as it is made, like in UnbindComponent.
-                _netCfg.mGUkQvaiEQp();
+                _netCfg.Apply();
                 return true;
             }
             catch (COMException ex)
@@ -255,9 +255,9 @@ namespace NetCfg
                 // The lock is released only if it was actually taken. Dispose can run after a
                 // failed Initialize, where _netCfg exists but no lock is held.
                 if (_isLocked)
-                    _netCfgCast.hGwkkQr9l6E();
+                    _netCfgCast.ReleaseWriteLock();
 
-                _netCfg.LDCkQtsKJu5();
+                _netCfg.Uninitialize();
                 // _netCfgCast and _netCfg come from the same COM object through a cast, and each
                 // one is released here.
                 Marshal.ReleaseComObject(_netCfgCast);

@@ -494,14 +494,14 @@ namespace App.Login
                 return;
             }
 
-            if (((ConfigManagerBase)SGrQAtam0Rx).LoadConfig(userSid.Value)
-                && !string.IsNullOrEmpty(SGrQAtam0Rx.UserConfig?.TenantId)
-                && !string.IsNullOrEmpty(SGrQAtam0Rx.UserConfig?.UserId))
+            if (((ConfigManagerBase)userConfigManager).LoadConfig(userSid.Value)
+                && !string.IsNullOrEmpty(userConfigManager.UserConfig?.TenantId)
+                && !string.IsNullOrEmpty(userConfigManager.UserConfig?.UserId))
             {
-                Log2.Info("phase[2/3 of identity] - before login - migrating tenant id from legacy user config: " + SGrQAtam0Rx.UserConfig.TenantId);
-                configurationManager.Identity.setTenantId(SGrQAtam0Rx.UserConfig.TenantId);
-                Log2.Info("phase[3/3 of identity] - before login - migrating user id from legacy user config: " + SGrQAtam0Rx.UserConfig.UserId);
-                configurationManager.Identity.setUserId(SGrQAtam0Rx.UserConfig.UserId);
+                Log2.Info("phase[2/3 of identity] - before login - migrating tenant id from legacy user config: " + userConfigManager.UserConfig.TenantId);
+                configurationManager.Identity.setTenantId(userConfigManager.UserConfig.TenantId);
+                Log2.Info("phase[3/3 of identity] - before login - migrating user id from legacy user config: " + userConfigManager.UserConfig.UserId);
+                configurationManager.Identity.setUserId(userConfigManager.UserConfig.UserId);
                 return;
             }
 
@@ -776,7 +776,7 @@ namespace App.Login
 
         private Task ApplyPreLoginConfig(UserProfile userProfile, Session sdpSession, string windowsSid)
         {
-            CertificateManager.UserSid = ((ConfigManagerBase)globalConfig).Sid = ((ConfigManagerBase)SGrQAtam0Rx).Sid = windowsSid;
+            CertificateManager.UserSid = ((ConfigManagerBase)globalConfig).Sid = ((ConfigManagerBase)userConfigManager).Sid = windowsSid;
             if (globalConfig.GlobalConfig is not null)
             {
                 globalConfig.OnGlobalConfigReceived(globalConfig.GlobalConfig);
@@ -802,9 +802,9 @@ namespace App.Login
             configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", SessionStore.GetCurrentUserProfile().ProtectedSdpSession);
             configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "quick_login_enabled", SessionStore.GetCurrentUserProfile().QuickLoginEnabled.ToString());
             Log2.Info("User profile applied with session persistence enabled: " + userProfile.UserID);
-            if (SGrQAtam0Rx.UserConfig is not null)
+            if (userConfigManager.UserConfig is not null)
             {
-                ((ConfigManagerBase)SGrQAtam0Rx).SaveConfig(windowsSid, (ConfigBase)SGrQAtam0Rx.UserConfig);
+                ((ConfigManagerBase)userConfigManager).SaveConfig(windowsSid, (ConfigBase)userConfigManager.UserConfig);
                 Log2.Trace("[PreLogin] UserConfig copied from Session0 to Windows user directory");
             }
         }
