@@ -78,11 +78,11 @@ namespace DnsLogging
             // record type, and a null record prints as <null>.
             if (record is ARecord A)
             {
-                return $"[A] {A.Address()}";
+                return $"[A] {A.Address}";
             }
             if (record is CNameRecord CNAME)
             {
-                return $"[CNAME] {CNAME.CanonicalName()}";
+                return $"[CNAME] {CNAME.CanonicalName}";
             }
             if (record is DnsRecords.AaaaRecord AAAA)
             {
@@ -90,14 +90,14 @@ namespace DnsLogging
             }
             if (record is PtrRecord PTR)
             {
-                return $"[PTR] {PTR.get_Target()}";
+                return $"[PTR] {PTR.Target}";
             }
             if (record is SoaRecord SOA)
             {
-                return $"[SOA] {SOA.get_PrimaryNameServer()}";
+                return $"[SOA] {SOA.PrimaryNameServer}";
             }
 
-            return $"Type:{record.get_RecordType()}";
+            return $"Type:{record.RecordType}";
         }
 
         public static string FormatDnsMessage(DnsMessage? msg)
@@ -112,22 +112,22 @@ namespace DnsLogging
             string authority = string.Empty;
             string additional = string.Empty;
 
-            queries = string.Join(",", msg.Questions().Select(q => q));
-            answers = string.Join(",", msg.Answers().Select(r => FormatResourceRecord(r)));
-            authority = string.Join(",", msg.Authorities().Select(r => FormatResourceRecord(r)));
-            additional = string.Join(",", msg.Additionals().Select(r => FormatResourceRecord(r)));
+            queries = string.Join(",", msg.Questions.Select(q => q));
+            answers = string.Join(",", msg.Answers.Select(r => FormatResourceRecord(r)));
+            authority = string.Join(",", msg.Authorities.Select(r => FormatResourceRecord(r)));
+            additional = string.Join(",", msg.Additionals.Select(r => FormatResourceRecord(r)));
 
-            string text = $"[DNS {FormatTransactionId(msg.Id())}]";
+            string text = $"[DNS {FormatTransactionId(msg.Id)}]";
             // Queries carry no meaningful return code, so it is shown only on replies.
-            if (!msg.IsQuery())
+            if (!msg.IsQuery)
             {
-                text += $" RetCode={msg.ResponseCode()}";
+                text += $" RetCode={msg.ResponseCode}";
             }
             // The native status appears only when nonzero, as eight uppercase hex digits, e.g.
             // 0x0000251D.
-            if (msg.NativeStatus() != 0)
+            if (msg.NativeStatus != 0)
             {
-                text += $" ExtractStatus=0x{msg.NativeStatus():X8}";
+                text += $" ExtractStatus=0x{msg.NativeStatus:X8}";
             }
 
             // Each section is appended only when non-empty, so a reply with no records is just the

@@ -726,7 +726,7 @@ namespace NfUuRjYjTen0BKWWrIo
                 {
                     // An all-zero MAC means the ARP entry has not resolved yet; it does not count
                     // as a match but can start the reread poll.
-                    if (item.UvOpicdk3m(i).Item2.All(singleByte => singleByte == 0))
+                    if (item.GetItem(i).Item2.All(singleByte => singleByte == 0))
                     {
                         flag3 = true;
                         continue;
@@ -735,17 +735,17 @@ namespace NfUuRjYjTen0BKWWrIo
                     flag2 = true;
                     foreach (byte[] entry in trustedGatewayMacs)
                     {
-                        logger.Trace("Trusted check for address " + BitConverter.ToString(item.UvOpicdk3m(i).Item2) + " ...");
+                        logger.Trace("Trusted check for address " + BitConverter.ToString(item.GetItem(i).Item2) + " ...");
 
                         // With trustAnyGateway set, any resolved gateway of matching length counts
                         // as trusted, as long as at least one trusted MAC of that length is
                         // configured.
-                        if (entry.Length != item.UvOpicdk3m(i).Item2.Length || !(flag = entry.AsSpan().SequenceEqual(item.UvOpicdk3m(i).Item2) || trustAnyGateway))
+                        if (entry.Length != item.GetItem(i).Item2.Length || !(flag = entry.AsSpan().SequenceEqual(item.GetItem(i).Item2) || trustAnyGateway))
                         {
                             continue;
                         }
 
-                        TrustedGatewayMac = BitConverter.ToString(item.UvOpicdk3m(i).Item2);
+                        TrustedGatewayMac = BitConverter.ToString(item.GetItem(i).Item2);
                         // SWG is disabled only when the matching setting exists and has SwgEnabled
                         // false; with no matching setting it stays enabled.
                         SwgDisabled = trustedWiredSettings.FirstOrDefault(x => entry.AsSpan().SequenceEqual(ParseMacAddress(x.MacAddress)))
@@ -753,7 +753,7 @@ namespace NfUuRjYjTen0BKWWrIo
                         trustedRouterAdapter = item.GetAdapter();
                         if (SwgDisabled)
                         {
-                            logger.Trace("Trusted network " + BitConverter.ToString(item.UvOpicdk3m(i).Item2) + " found and SWG should be disabled...");
+                            logger.Trace("Trusted network " + BitConverter.ToString(item.GetItem(i).Item2) + " found and SWG should be disabled...");
                         }
 
                         break;

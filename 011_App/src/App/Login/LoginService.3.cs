@@ -138,7 +138,7 @@ namespace App.Login
             Log2.Trace("LoginHub::ConnectToSdpV2");
             try
             {
-                await this.ConnectionWaiter.WE2QzSZhB4F();
+                await this.ConnectionWaiter.StartChannelAsync();
             }
             catch (System.Exception ex)
             {
@@ -154,7 +154,7 @@ namespace App.Login
         private async System.Threading.Tasks.Task DisconnectSdpV2Async(CancellationToken cancellationToken)
         {
             var waiter = new ChannelWaitHandler();
-            if (this.ConnectionWaiter.JCVkC7avUAZ() == ChannelState.Disconnected)
+            if (this.ConnectionWaiter.GetChannelState() == ChannelState.Disconnected)
             {
                 Log2.Trace("Already disconnected from sdpv2, exiting");
                 return;
@@ -166,10 +166,10 @@ namespace App.Login
             Log2.Trace("Subscribing to SDPV2Manager.OnStateChange to wait for Disconnected state.");
             // Subscribe before asking for the disconnect, so a Disconnected event raised while the
             // request is still in flight is not missed.
-            this.ConnectionWaiter.RaYkCu6oWo7(waiter.OnChannelStateChanged);
+            this.ConnectionWaiter.AddChannelStateListener(waiter.OnChannelStateChanged);
             try
             {
-                var accepted = await this.ConnectionWaiter.VP6QzLQ0Nuc();
+                var accepted = await this.ConnectionWaiter.StopChannelAsync();
                 if (!accepted)
                 {
                     Log2.Warn(
@@ -184,7 +184,7 @@ namespace App.Login
             {
                 // Always unsubscribe, including on cancel or early return, so the handler does not
                 // hold on to this waiter.
-                this.ConnectionWaiter.lpQkCUCsBlq(waiter.OnChannelStateChanged);
+                this.ConnectionWaiter.RemoveChannelStateListener(waiter.OnChannelStateChanged);
             }
         }
 
@@ -195,7 +195,7 @@ namespace App.Login
         private async System.Threading.Tasks.Task<DorlaTor.Core.Ipc.Model.LoginCallResult> SilentSsoLoginAsync(
             string azureToken, int clientPid, CancellationToken cancellationToken)
         {
-            var bearer = this.ssoProvider.D2tk7gHBsup();
+            var bearer = this.ssoProvider.GetAuth0ClientId();
 
             var schedule = new TimeoutGate(60000L);
             var attempt = 0;

@@ -226,8 +226,8 @@ namespace App.Login
             }
             ReportProgressStep(ProgressMessageKeys.CleanUp_Protocols);
             await GetCallbackHost().Terminate("Sign out");
-            accountProvider.ClearLastState();
-            clientResolver.Reset();
+            accountProvider.Disable();
+            clientResolver.ResetLanBlocking();
             ReportProgressStep(ProgressMessageKeys.CleanUp_Initialize);
             // With keepSession set, auto sign-in is not cancelled and the profile is not re-run.
             if (!keepSession)
@@ -240,8 +240,8 @@ namespace App.Login
             // accountProvider and clientResolver are cleared here a second time, after the profile
             // has run.
             SessionStore.SaveSettings2(true, false);
-            accountProvider.ClearLastState();
-            clientResolver.Reset();
+            accountProvider.Disable();
+            clientResolver.ResetLanBlocking();
             
             // Save the session before clearing it
             var userSession = CertificateManager.CurrentUserSession;

@@ -131,8 +131,8 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     SessionTerminationContext context = new SessionTerminationContext();
     this.Channel.TriggerWaitClose();
     await this.GetCallbackHost().Terminate("Renewable session expiry");
-    this.accountProvider.PfwN7SdmHc();
-    this.clientResolver.gle3CXonj0();
+    this.accountProvider.Disable();
+    this.clientResolver.ResetLanBlocking();
     context.userSession = this.CertificateManager.CurrentUserSession;
     this.QPTQigUCEN6(context.NotifySessionEndedOnSignOut);
     this.CertificateManager.CurrentUserSession = null;

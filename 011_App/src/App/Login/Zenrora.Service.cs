@@ -443,13 +443,13 @@ namespace App.Login
             if (state.Status == LoginStatus.Connected)
             {
                 Log2.Info("User logged in");
-                ConnectionWaiter.ooPkCZA79Rg(false);
+                ConnectionWaiter.SetChannelActive(false);
             }
 
             if (state.Status == LoginStatus.None)
             {
                 Log2.Info("User logged out");
-                ConnectionWaiter.ooPkCZA79Rg(true);
+                ConnectionWaiter.SetChannelActive(true);
                 profileWatcher.StopTracking();
             }
         }

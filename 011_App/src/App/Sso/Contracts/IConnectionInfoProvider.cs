@@ -8,6 +8,6 @@ namespace App.Sso.Contracts
     {
         bool IsAvailable();
         string GetConnectionLabel();
-        string GetConnectionDetail();
+        string GetAuth0ClientId();
     }
 }
