@@ -232,7 +232,7 @@ namespace SdpV2Integration
                     return;
                 }
 
-                var errorType = ErrorFieldReader.THaQGSbTEED(stateChangedEvent.state.data);
+                var errorType = ErrorFieldReader.GetErrorType(stateChangedEvent.state.data);
                 if (ErrorTypes.Parse(errorType) == ErrorType.CHINA_LICENSE_MISSING)
                 {
                     Log.Info("[SDPv2] CHINA_LICENSE_MISSING received; notifying China manager");

@@ -680,7 +680,7 @@ namespace SwgAgent
                 0 => LogLevelNames.ErrorLevel,
                 1 => LogLevelNames.WarnLevel,
                 2 => LogLevelNames.InfoLevel,
-                3 => LogLevelNames.x68mBYSBUC,
+                3 => LogLevelNames.DebugLevel,
                 4 => LogLevelNames.TraceLevel,
                 _ => null,
             };
@@ -1038,7 +1038,7 @@ namespace SwgAgent
                 NetDriver = DorlaTorProcess.NetfilterServiceName,
                 Folder = _localCertStorage,
                 Workers = 0,
-                I2DTETE5KB = certStoragePath,
+                CertificatesStoragePath = certStoragePath,
                 DeviceId = _installationId,
                 TenantId = "BA2B293D-4AA8-432C-8EF7-377A1290EC2B",
                 BlockInvalidCertificate = nativeFlags.IsBlockInvalidCertificate(),
@@ -1121,7 +1121,7 @@ namespace SwgAgent
                         throw new COMException("Failed to initialize swg module", hResult);
                     }
 
-                    SwgRootCertificateCleaner.Rold6xBdRt();
+                    SwgRootCertificateCleaner.RemoveSupersededSwgCertificates();
                     _splitTunneling = new SplitTunnelingManager(_swgModule);
                     _internalInitializeSplitTunneling();
                     await InitializeNetworkProfileAsync();
