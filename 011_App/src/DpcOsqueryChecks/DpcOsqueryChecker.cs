@@ -18,9 +18,9 @@ namespace DpcOsqueryChecks
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private static DpcData dpcData;
-        private readonly kZMPKrnc9YHr4pHkJO8 eventReporter;
+        private readonly DorlaTor.Core.EventReporter.IEventReporter eventReporter;
 
-        public DpcOsqueryChecker(kZMPKrnc9YHr4pHkJO8 eventReporter)
+        public DpcOsqueryChecker(DorlaTor.Core.EventReporter.IEventReporter eventReporter)
         {
             this.eventReporter = eventReporter;
         }
@@ -69,7 +69,7 @@ namespace DpcOsqueryChecks
                 // ProcessQueryResult.
                 bool succeeded = list3?.Any() ?? false;
                 string resultJson = string.Join(", ", list3 ?? new List<string>());
-                eventReporter.iTqnJY5p8O(ReportingEvent.BuildDpcOsquery(postureCheckLabel, query, succeeded, resultJson, executionDuration));
+                eventReporter.ReportEvent(ReportingEvent.BuildDpcOsquery(postureCheckLabel, query, succeeded, resultJson, executionDuration));
             }
             // list and list2 are filled in the same order, so index k pairs each query with its
             // own output.
@@ -85,13 +85,13 @@ namespace DpcOsqueryChecks
             DpcResult dpcResult = BuildResult(list2);
             if (dpcResult == null)
             {
-                eventReporter.iTqnJY5p8O(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, compliant: false, "Could not be executed"));
+                eventReporter.ReportEvent(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, compliant: false, "Could not be executed"));
             }
             else
             {
                 bool totalResult = dpcResult.TotalResult;
                 string hostStatus = (totalResult ? "Compliant" : "Not Compliant");
-                eventReporter.iTqnJY5p8O(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, totalResult, hostStatus));
+                eventReporter.ReportEvent(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, totalResult, hostStatus));
             }
             return dpcResult;
         }

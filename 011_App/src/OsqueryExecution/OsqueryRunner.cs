@@ -16,9 +16,9 @@ namespace OsqueryExecution
     public class OsqueryRunner
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
-        private readonly kZMPKrnc9YHr4pHkJO8 eventReporter;
+        private readonly DorlaTor.Core.EventReporter.IEventReporter eventReporter;
 
-        public OsqueryRunner(kZMPKrnc9YHr4pHkJO8 eventReporter)
+        public OsqueryRunner(DorlaTor.Core.EventReporter.IEventReporter eventReporter)
         {
             this.eventReporter = eventReporter;
         }
