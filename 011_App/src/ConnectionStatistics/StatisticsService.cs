@@ -264,7 +264,7 @@ namespace ConnectionStatistics
         private static DpcStatusInfo ToDpcStatusInfo(DpcResultSnapshot db)
         {
             // Any compliance value not listed here maps to Unknown.
-            var status = db.GetComplianceStatus() switch
+            var status = db.ComplianceStatus switch
             {
                 DPCComplianceStatus.Compliant => SecurityCheckStatus.Compliant,
                 DPCComplianceStatus.NonCompliant => SecurityCheckStatus.PostureNonCompliant,
@@ -279,7 +279,7 @@ namespace ConnectionStatistics
             return new DpcStatusInfo
             {
                 State = status,
-                LastCheckUtc = compliant || nonCompliant ? db.GetLastCheckUtc() : null,
+                LastCheckUtc = compliant || nonCompliant ? db.LastCheckUtc : null,
                 // Only a determinate failed check carries its reason.
                 PostureFailureReason = status == SecurityCheckStatus.PostureNonCompliant
                     ? db.Message

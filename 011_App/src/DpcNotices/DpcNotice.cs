@@ -5,6 +5,8 @@ namespace DpcNotices
     public class DpcNotice
     {
         public DPCComplianceStatus ComplianceStatus { get; set; }
+        public DPCComplianceStatus GetComplianceStatus() { return ComplianceStatus; }
+        public void SetComplianceStatus(DPCComplianceStatus value) { ComplianceStatus = value; }
 
         public string Title { get; set; }
 
