@@ -443,7 +443,7 @@ namespace DpcCompliance
       {
         var cached = new DpcPayload
         {
-          Status = new DpcStatusInfo2 { DpcEnabled = enabled },
+          DpcStatus = new DpcStatusInfo2 { Enabled = enabled },
           // Forward the bundle only when the policy is enabled.
           Bundle = enabled ? dpcBundle : null
         };
@@ -538,7 +538,7 @@ namespace DpcCompliance
         }
 
         policy = JsonConvert.DeserializeObject<DpcPayload>(cachedPolicy);
-        if (policy?.Status == null)
+        if (policy?.DpcStatus == null)
         {
           Logger.Error("[DPCService] DPC policy in cache is invalid (missing status)");
           PublishState(DPCComplianceStatus.NonCompliant, "Failed to apply DPC bundle");
@@ -547,7 +547,7 @@ namespace DpcCompliance
 
         // A payload that says the policy is disabled also drops the retained verdict, so tray
         // queries stop showing an old result.
-        if (!policy.Status.DpcEnabled)
+        if (!policy.DpcStatus.Enabled)
         {
           Logger.Info("[DPCService] DPC policy is Disabled - publishing Disabled");
           PublishState(DPCComplianceStatus.Disabled, clearRetainedVerdict: true);
