@@ -118,7 +118,7 @@ namespace PreLogonStateMachine
             _preLoginStateStore = preLoginStateStore;
             // The store's callback is routed to PlapActivityFinished, so store changes also signal
             // the end of activity.
-            _preLoginStateStore.RegisterCallback(RaisePlapActivityFinished);
+            _preLoginStateStore.AddRestoreCallback(RaisePlapActivityFinished);
         }
 
 
