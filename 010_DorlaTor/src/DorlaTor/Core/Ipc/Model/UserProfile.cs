@@ -20,10 +20,10 @@ public class UserProfile
     public string ProtectedSdpSession { get; set; }
 
     /// <summary>
-    /// The stored session, unprotected; null when none is stored.
+    /// The stored session's text, unprotected; null when none is stored.
     /// </summary>
     [Newtonsoft.Json.JsonIgnore]
-    public DorlaTor.Core.Sdp.Session SdpSession => string.IsNullOrEmpty(ProtectedSdpSession) ? null : DorlaTor.Core.Sdp.Session.Parse(DorlaTor.Core.Misc.StringProtection.Unprotect(ProtectedSdpSession));
+    public string SdpSession => string.IsNullOrEmpty(ProtectedSdpSession) ? null : DorlaTor.Core.Misc.StringProtection.Unprotect(ProtectedSdpSession);
 
     public bool QuickLoginEnabled { get; set; }
 
