@@ -275,6 +275,7 @@ global using CompletionBuilders;
 global using CompletionCallbacks;
 global using CompletionSignals;
 global using CompletionWaiters;
+global using ConfigAccess;
 global using ConfigIpc;
 global using ConfigManagerApi;
 global using ConfigManagerApi.Constants;
@@ -1181,6 +1182,7 @@ global using R1PuE9EdhlR3fLBeQHNt;
 global using R3dCMJdOJLHlbTrwJ3j;
 global using RB0AOqgEoldcyIUrHPLo;
 global using ROBF2Sri28NpLIC0R1Lh;
+global using RQ1x9LII4Ap51L01nSOC;
 global using RangeFilters;
 global using RasVpn.Connections;
 global using RateLimiting;
@@ -1540,6 +1542,7 @@ global using VpnConnectionListMessages;
 global using VpnConnectorContract;
 global using VpnContracts;
 global using VpnControl;
+global using VpnControlBase;
 global using VpnControllers;
 global using VpnCore.Endpoint;
 global using VpnCore.Network;
@@ -1799,10 +1802,12 @@ global using jCpqkdEgKvshGS4DCYCG;
 global using jORQlWobiQyAuiAhpKm6;
 global using jRZwXESMqAG6Ilqh0OT;
 global using jcoNwVK4mEVlSRvODiJ;
+global using jjwZNFTpre3fiQlAXaF;
 global using jojqIb8QvqRGWGw5PZQ;
 global using jpCJgcSO1sCYiUwO6NU;
 global using jxxK0OrDDapy9X4NOw3h;
 global using kEM1kqgvelrxN5VaCeOO;
+global using kFH4cVlT90HwEZsv3ES;
 global using kMIcUv8uuqnk4F57YTE;
 global using kYpApmBhMYO6cTjjlFxJ;
 global using ktl0XT34ik3TLYIl2V0e;
@@ -2274,6 +2279,7 @@ namespace CompletionBuilders { }
 namespace CompletionCallbacks { }
 namespace CompletionSignals { }
 namespace CompletionWaiters { }
+namespace ConfigAccess { }
 namespace ConfigIpc { }
 namespace ConfigManagerApi { }
 namespace ConfigManagerApi.Constants { }
@@ -3188,6 +3194,7 @@ namespace R1PuE9EdhlR3fLBeQHNt { }
 namespace R3dCMJdOJLHlbTrwJ3j { }
 namespace RB0AOqgEoldcyIUrHPLo { }
 namespace ROBF2Sri28NpLIC0R1Lh { }
+namespace RQ1x9LII4Ap51L01nSOC { }
 namespace RangeFilters { }
 namespace RasVpn.Connections { }
 namespace RateLimiting { }
@@ -3551,6 +3558,7 @@ namespace VpnConnectionListMessages { }
 namespace VpnConnectorContract { }
 namespace VpnContracts { }
 namespace VpnControl { }
+namespace VpnControlBase { }
 namespace VpnControllers { }
 namespace VpnCore.Endpoint { }
 namespace VpnCore.Network { }
@@ -3812,10 +3820,12 @@ namespace jCpqkdEgKvshGS4DCYCG { }
 namespace jORQlWobiQyAuiAhpKm6 { }
 namespace jRZwXESMqAG6Ilqh0OT { }
 namespace jcoNwVK4mEVlSRvODiJ { }
+namespace jjwZNFTpre3fiQlAXaF { }
 namespace jojqIb8QvqRGWGw5PZQ { }
 namespace jpCJgcSO1sCYiUwO6NU { }
 namespace jxxK0OrDDapy9X4NOw3h { }
 namespace kEM1kqgvelrxN5VaCeOO { }
+namespace kFH4cVlT90HwEZsv3ES { }
 namespace kMIcUv8uuqnk4F57YTE { }
 namespace kYpApmBhMYO6cTjjlFxJ { }
 namespace ktl0XT34ik3TLYIl2V0e { }

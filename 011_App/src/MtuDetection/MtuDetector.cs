@@ -71,14 +71,14 @@ namespace MtuDetection
         /// </summary>
         public void ApplyVpnBlock(IVpnConnection service)
         {
-            service.OnConnectionChanged((_, args) =>
+            service.AddStateChanged((_, args) =>
             {
                 if (!IsBlocking()) return;
 
                 if (args.GetState() == VPNConnectionState.Connected)
                 {
                     var outerGatewayIp = service.GetAccountName();
-                    var vpnInterface = service.GetVpnInterface();
+                    var vpnInterface = service.GetVpnAdapter();
                     var protocol = service.GetProtocolType().ToString().ToLowerInvariant();
                     var newCts = new CancellationTokenSource();
                     // The swap is atomic, so a second Connected event supersedes the first

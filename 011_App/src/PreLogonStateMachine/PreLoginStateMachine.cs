@@ -19,6 +19,7 @@ using DorlaTor.Core.StateMachine;
 using DorlaTor.Service.PreLogonAccess.IPC.api.model;
 using VpnConnectorContract;
 using ApplyResult = global::PreLoginStates.PreLoginFlowState;
+using PreLoginTrigger = global::VpnCore.Status.VpnStatus;
 
 namespace PreLogonStateMachine
 {
@@ -117,7 +118,7 @@ namespace PreLogonStateMachine
             _preLoginStateStore = preLoginStateStore;
             // The store's callback is routed to PlapActivityFinished, so store changes also signal
             // the end of activity.
-            _preLoginStateStore.RegisterCallback(RaisePlapActivityFinished);
+            _preLoginStateStore.AddRestoreCallback(RaisePlapActivityFinished);
         }
 
 

@@ -130,7 +130,7 @@ namespace WireGuardTunnel
             // replacing them.
             SetGatewayChanged(GetGatewayChanged() + new Action<IpAddressEventArgs>(OnRouteToGatewayRequested));
 
-            killSwitchManager.e2xNGsWM8y(this);
+            killSwitchManager.Subscribe(this);
             lanBlockerController.SubscribeToConnectionChanges(this);
             telemetryReporter.ReportEvent(this);
             networkBlocker.ApplyVpnBlock(this);
@@ -192,7 +192,7 @@ namespace WireGuardTunnel
         /// </summary>
         protected override void OnStateChanged(VPNConnectionState state)
         {
-            lock (prys1GpjEM)
+            lock (syncRoot)
             {
                 // Init routes are added only on Connected with split tunneling in include mode,
                 // meaning enabled but not exclusion mode.
@@ -519,7 +519,7 @@ namespace WireGuardTunnel
 
         public override AService CreateSdpService()
         {
-            return new WireGuardSdpService((SdpChannel)dXQVGrWgE0(), GetCurrentConfig().NetworkId);
+            return new WireGuardSdpService((SdpChannel)GetSdpChannel(), GetCurrentConfig().NetworkId);
         }
         public override INetworkAdapter? GetVpnAdapter()
         {
@@ -540,7 +540,7 @@ namespace WireGuardTunnel
         {
             // Uptime is read synchronously before the background report so it reflects the moment
             // of failure.
-            var uptime = ck24FkBJj2();
+            var uptime = GetConnectionDuration();
             Task.Run(() =>
             {
                 // statsReporter stays null until SetStatsReporter is called. In that case nothing
@@ -570,7 +570,7 @@ namespace WireGuardTunnel
 
         private void OnRouteToGatewayRequested(IpAddressEventArgs args)
         {
-            var routeTable = new RouteTable(GHKVgifArJ)
+            var routeTable = new RouteTable(networkChecker)
             {
                 LocalAddress = connectionEvents.GetLocalAddress(),
                 Gateway = connectionEvents.GetGatewayAddress(),

@@ -1,14 +1,16 @@
 namespace DorlaTor.Service.NetworkFiltering
 {
     /// <summary>
-    /// The address family a filter rule applies to, with the values of
-    /// System.Net.Sockets.AddressFamily (the rule store compares the two as integers).
-    /// Unspecified matches both families.
+    /// Address family of a filter rule, with the values of System.Net.Sockets.AddressFamily so
+    /// the two convert by cast.
     /// </summary>
     public enum NfAddressFamily
     {
         Unspecified = 0,
         InterNetwork = 2,
         InterNetworkV6 = 23,
+
+        // The same value under the other name a caller uses.
+        None = Unspecified,
     }
 }
