@@ -1429,8 +1429,8 @@ global using TrayIcon;
 global using TriggerActions;
 global using TripleValueModels;
 global using TripleValueRecords;
-global using Troubleshooting;
 global using TroubleshootingEvents;
+global using TroubleshootingSwitches;
 global using TrustedNetworkEvents;
 global using TrustedNetworks;
 global using TrustedServers;
@@ -3440,8 +3440,8 @@ namespace TrayIcon { }
 namespace TriggerActions { }
 namespace TripleValueModels { }
 namespace TripleValueRecords { }
-namespace Troubleshooting { }
 namespace TroubleshootingEvents { }
+namespace TroubleshootingSwitches { }
 namespace TrustedNetworkEvents { }
 namespace TrustedNetworks { }
 namespace TrustedServers { }

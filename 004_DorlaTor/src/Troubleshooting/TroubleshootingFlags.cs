@@ -2,7 +2,7 @@ using System.Configuration;
 using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.Runtime.CompilerServices;
 
-namespace Troubleshooting
+namespace TroubleshootingSwitches
 {
     /// <summary>
     /// Test switches read from appSettings on every call.

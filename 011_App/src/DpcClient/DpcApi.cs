@@ -21,7 +21,7 @@ namespace DpcClient
     public class DpcApi : IConnectivityProbe
     {
         private readonly object syncRoot;
-        private DorlaTor.Core.DllLoader.LibraryLoader? libraryLoader;
+        private tornevio.library_loader.LibraryLoader? libraryLoader;
         private readonly string libraryFileName;
         private readonly ILogger? logger;
         private static readonly Logger? dpcLogger = LogManager.GetLogger("dpc");

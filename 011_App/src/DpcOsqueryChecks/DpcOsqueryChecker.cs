@@ -178,11 +178,11 @@ namespace DpcOsqueryChecks
                 {
                     flag = false;
                 }
-                else if (expectedResult.Operator == DorlaTor.Equals && results.Any((string x) => x == expectedResult.Value))
+                else if (expectedResult.Operator == DpcOperator.Equals && results.Any((string x) => x == expectedResult.Value))
                 {
                     flag = true;
                 }
-                else if (expectedResult.Operator == DorlaTor.Contains && results.Any((string x) => x.Contains(expectedResult.Value)))
+                else if (expectedResult.Operator == DpcOperator.Contains && results.Any((string x) => x.Contains(expectedResult.Value)))
                 {
                     flag = true;
                 }

@@ -17,7 +17,7 @@ namespace OsqueryIpc
         private bool dpcCheckPerformed;
         private readonly IEventReporter eventReporter;
 
-        public OsqueryService(IServerCallInvoker callInvoker, EventReporter2 eventReporter)
+        public OsqueryService(IServerCallInvoker callInvoker, IEventReporter eventReporter)
         {
             // Registers this instance as the handler for IOsquerySvc calls, so it must be fully
             // usable once constructed.
@@ -35,8 +35,8 @@ namespace OsqueryIpc
         public DpcResult RunDpcBundle(string certId, CancellationTokenSource cancellation)
         {
             // A new processor is created for each call, so no state carries over between runs.
-            var processor = new DpcBundleProcessor(eventReporter);
-            return processor.Process(certId);
+            var processor = new DpcOsqueryChecker(eventReporter);
+            return processor.RunPostureCheck(certId);
         }
 
         public Task<bool> IsDpcCheckPerformedForUser()

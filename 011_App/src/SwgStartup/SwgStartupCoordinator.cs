@@ -13,8 +13,8 @@ namespace SwgStartup
         private readonly SdpManager sdpManager;
         private static readonly Logger logger;
         private readonly CertificateConfigurator certificateConfigurator;
-        private readonly DorlaTor.Core.SwgAlwaysOn.UserConfigManager userConfigManager;
-        private readonly DorlaTor.Core.SwgAlwaysOn.SwgConfigManager swgConfigManager;
+        private readonly DorlaTor.Core.Configuration.UserConfigManager userConfigManager;
+        private readonly DorlaTor.Core.Configuration.SwgConfigManager swgConfigManager;
         private readonly IpRouteManagerService ipRouteManagerService;
         private readonly SwgTunnelController swgTunnelController;
         private readonly IPublicIpSvc publicIpService;

@@ -21,7 +21,7 @@ namespace TenantInfoManagement
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private readonly DeviceState.IDeviceContextState deviceTokenService;
         private readonly DorlaTor.Agent.Analytics.YarkonEventReporter eventReporter;
-        private DorlaTor.Core.SwgAlwaysOn.UserConfigManager userConfigManager;
+        private DorlaTor.Core.Configuration.UserConfigManager userConfigManager;
         private readonly string tenantInfoPath;
         private readonly int retryDelayMs;
         private readonly ChannelManagement2.IChannelManager machineConfigManager;
@@ -30,7 +30,7 @@ namespace TenantInfoManagement
         public TenantInfoManager(
             DeviceState.IDeviceContextState deviceTokenService,
             DorlaTor.Agent.Analytics.YarkonEventReporter csr,
-            DorlaTor.Core.SwgAlwaysOn.UserConfigManager userConfigManager,
+            DorlaTor.Core.Configuration.UserConfigManager userConfigManager,
             ChannelManagement2.IChannelManager machineConfigManager,
             string tenantInfoPath = null,
             string encryptedTenantInfoPath = null,

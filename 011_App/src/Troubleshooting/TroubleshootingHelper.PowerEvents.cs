@@ -1,4 +1,4 @@
-namespace Troubleshooting
+namespace TroubleshootingSwitches
 {
     using System.Configuration;
 

@@ -42,6 +42,7 @@ using Vpn.Connection;
 using VpnConnectionControl;
 using WireGuardService;
 using ApplyResult = global::ConnectionResults.ApplyResult;
+using WireGuardConfig = DorlaTor.Core.WebApiInterface.Tunnels.WireGuardConfig;
 
 // ReSharper disable once CheckNamespace
 #nullable enable

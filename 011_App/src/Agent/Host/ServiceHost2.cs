@@ -948,7 +948,7 @@ namespace Agent.Host
 
             // In simulation each PowerStatusChange alternates. The first becomes Suspend, the next
             // ResumeSuspend, and so on.
-            if (Troubleshooting.TroubleshootingHelper.SimulatePowerEvents() && powerStatus == PowerBroadcastStatus.PowerStatusChange)
+            if (TroubleshootingSwitches.TroubleshootingHelper.SimulatePowerEvents() && powerStatus == PowerBroadcastStatus.PowerStatusChange)
             {
                 powerStatus = simulatedResume ? PowerBroadcastStatus.ResumeSuspend : PowerBroadcastStatus.Suspend;
                 simulatedResume = !simulatedResume;

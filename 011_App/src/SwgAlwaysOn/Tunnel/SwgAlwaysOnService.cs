@@ -14,7 +14,7 @@ namespace SwgAlwaysOn.Tunnel
         private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
         private static readonly string StoragePath = Path.Combine(DorlaTorProcess.GetAppDataDirectory("Temp"), "swg_storage.dat");
         
-        private readonly DorlaTor.Core.SwgAlwaysOn.GlobalConfigManager globalConfigManager;
+        private readonly DorlaTor.Core.Configuration.GlobalConfigManager globalConfigManager;
         private readonly V2TAam6gBe1JMi8hP3.UserContext userContext;
         private readonly BZGAM0CDJ7BJTkWexe6.MUTwcjCjq0NDZyibksr routeManager;
         
