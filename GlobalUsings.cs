@@ -299,6 +299,7 @@ global using ConnectResults;
 global using ConnectionCredentials;
 global using ConnectionDecision;
 global using ConnectionDecisions;
+global using ConnectionErrors;
 global using ConnectionModels;
 global using ConnectionParameters;
 global using ConnectionSettingsModel;
@@ -2300,6 +2301,7 @@ namespace ConnectResults { }
 namespace ConnectionCredentials { }
 namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
+namespace ConnectionErrors { }
 namespace ConnectionModels { }
 namespace ConnectionParameters { }
 namespace ConnectionResults { }
