@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using ICallbackObject = CompletionCallbacks.ICompletionCallback;
 using System.Threading;
 using System.Threading.Tasks;
 using DorlaTor.Core;

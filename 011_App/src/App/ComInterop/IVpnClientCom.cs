@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using IStatusCallback = CompletionCallbacks.ICompletionCallback;
 using App.ComCallbacks;
 
 namespace App.ComInterop
