@@ -1,0 +1,42 @@
+using System;
+
+namespace NetworkListComInterop
+{
+    /// <summary>
+    /// The Network List Manager enums (netlistmgr.h) that the COM interfaces above pass, with their
+    /// Windows values.
+    /// </summary>
+    public partial class NetworkListInterfaces
+    {
+        /// <summary>NLM_CONNECTIVITY.</summary>
+        [Flags]
+        public enum NetworkConnectivity
+        {
+            NLM_CONNECTIVITY_IPV4_LOCALNETWORK = 0x20,
+            NLM_CONNECTIVITY_IPV6_LOCALNETWORK = 0x200,
+        }
+
+        /// <summary>NLM_CONNECTION_PROPERTY_CHANGE.</summary>
+        [Flags]
+        public enum NetworkConnectionProperty
+        {
+        }
+
+        /// <summary>NLM_NETWORK_CATEGORY.</summary>
+        public enum NetworkCategory
+        {
+            Private = 1,
+            NLM_NETWORK_CATEGORY_DOMAIN_AUTHENTICATED = 2,
+        }
+
+        /// <summary>NLM_ENUM_NETWORK.</summary>
+        public enum NetworkEnumFlags
+        {
+        }
+
+        /// <summary>NLM_DOMAIN_TYPE.</summary>
+        public enum NetworkDomainType
+        {
+        }
+    }
+}
