@@ -702,27 +702,27 @@ namespace OpenVpnManagement
             Logger.Trace($"ExecuteAsyncEvent({obj.GetKind()})");
             switch (obj.GetKind())
             {
-                case LogMessage.MessageKind.Password:
+                case LogMessage.MessageKind.verification_needed:
                     HandlePasswordNeed(obj);
                     break;
 
-                case LogMessage.MessageKind.Hold:
+                case LogMessage.MessageKind.hold:
                     HandleHold(obj);
                     break;
 
-                case LogMessage.MessageKind.State:
+                case LogMessage.MessageKind.state_line:
                     HandleStateSingleLine(obj);
                     break;
 
-                case LogMessage.MessageKind.Log:
+                case LogMessage.MessageKind.log_line:
                     HandleLog(obj);
                     break;
 
-                case LogMessage.MessageKind.Fatal:
+                case LogMessage.MessageKind.fatal_error:
                     _serviceConnection.HandleConnectionError(DorlaTor.Core.Vpn.ConnectionErrorType.Native);
                     break;
 
-                case LogMessage.MessageKind.Unknown:
+                case LogMessage.MessageKind.unknown:
                 default:
                     break;
             }
@@ -930,18 +930,18 @@ namespace OpenVpnManagement
                 LogMessage.MessageKind type = LogMessage.ParseKind(notification);
                 switch (type)
                 {
-                    case LogMessage.MessageKind.NeedOk:
-                        // NEED-OK carries a single-quoted name; only the text between the first
+                    case LogMessage.MessageKind.need_str:
+                        // NEED-STR carries a single-quoted name; only the text between the first
                         // pair of quotes is kept as the one argument.
                         string quotedArgs = args.Substring(args.IndexOf('\'') + 1);
                         arguments = new string[] { quotedArgs.Substring(0, quotedArgs.IndexOf('\'')) };
                         break;
 
-                    case LogMessage.MessageKind.State:
+                    case LogMessage.MessageKind.state_line:
                         arguments = args.Split(',');
                         break;
 
-                    case LogMessage.MessageKind.Password:
+                    case LogMessage.MessageKind.verification_needed:
 
                         // For ">PASSWORD:Need 'Auth' username/password" this yields { "Auth",
                         // "username/password", "Need" }, the order HandlePasswordNeed reads back
@@ -970,7 +970,7 @@ namespace OpenVpnManagement
                 // Recognised ">" notifications are handled as asynchronous events and never
                 // treated as command responses; unknown ones fall through to the response check
                 // below.
-                if (type != LogMessage.MessageKind.Unknown)
+                if (type != LogMessage.MessageKind.unknown)
                 {
                     ExecuteAsyncEvent(new LogMessage(type, args, arguments));
                     return;
