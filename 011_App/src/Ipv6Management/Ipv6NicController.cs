@@ -12,7 +12,7 @@ namespace Ipv6Management
     /// Remembers at most one adapter whose IPv6 binding it removed, so a later ReenableIpv6 can
     /// restore that same adapter by name.
     /// </summary>
-    public class Ipv6NicController : FixDisabledIPv6RecoveryBase
+    public class Ipv6NicController : FixDisabledIPv6RecoveryBase, Ipv6Control.IIpv6Controller
     {
         private static readonly Logger _logger;
         private string _nicWithDisabledIpv6;
