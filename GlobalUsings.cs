@@ -299,6 +299,7 @@ global using ConnectResults;
 global using ConnectionCredentials;
 global using ConnectionDecision;
 global using ConnectionDecisions;
+global using ConnectionErrors;
 global using ConnectionModels;
 global using ConnectionParameters;
 global using ConnectionSettingsModel;
@@ -1429,8 +1430,8 @@ global using TrayIcon;
 global using TriggerActions;
 global using TripleValueModels;
 global using TripleValueRecords;
-global using Troubleshooting;
 global using TroubleshootingEvents;
+global using TroubleshootingSwitches;
 global using TrustedNetworkEvents;
 global using TrustedNetworks;
 global using TrustedServers;
@@ -2303,6 +2304,7 @@ namespace ConnectResults { }
 namespace ConnectionCredentials { }
 namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
+namespace ConnectionErrors { }
 namespace ConnectionModels { }
 namespace ConnectionParameters { }
 namespace ConnectionResults { }
@@ -3444,8 +3446,8 @@ namespace TrayIcon { }
 namespace TriggerActions { }
 namespace TripleValueModels { }
 namespace TripleValueRecords { }
-namespace Troubleshooting { }
 namespace TroubleshootingEvents { }
+namespace TroubleshootingSwitches { }
 namespace TrustedNetworkEvents { }
 namespace TrustedNetworks { }
 namespace TrustedServers { }
