@@ -32,11 +32,6 @@ namespace nfapinet
 
         public static NF_STATUS nfsdk_setRulesEx(NF_RULE_EX[] rules) => NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 
-        /// <summary>Detaches from the driver; without one there is nothing to release.</summary>
-        public static void nfsdk_free()
-        {
-        }
-
         public static void nfsdk_clearUdpHashes()
         {
         }
