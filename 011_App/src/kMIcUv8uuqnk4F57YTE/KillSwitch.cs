@@ -14,7 +14,6 @@ using DorlaTor.Service.Security;
 using NLog;
 using DorlaTor.Core.EventReporters;
 using fADB4wYfNXjouGRSXSTe;
-using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace kMIcUv8uuqnk4F57YTE
 {
