@@ -30,6 +30,11 @@ internal sealed class HostProcess : IDisposable
     {
         if (!Process.HasExited)
             Process.Kill(true);
+        Process.WaitForExit();
         Process.Dispose();
+        // The program logs under <LocalAppData>/<ProductName>; this run's product name is its own.
+        string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductName);
+        if (Directory.Exists(appData))
+            Directory.Delete(appData, true);
     }
 }
