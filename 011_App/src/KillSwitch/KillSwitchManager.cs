@@ -160,10 +160,10 @@ namespace KillSwitch
                     activeRules.InsertRange(0, list);
                     // The allow rules are applied before the block-all rule, so the VPN, host and
                     // DNS paths stay open at the moment the block takes effect.
-                    NetfilterRuleManager.ApplyRules(list, guaranteeBlock: true);
+                    NetfilterRuleManager.ApplyRules(list, prepend: true);
                     IList<ILabeled> list2 = CreateBlockAllRules("KillSwitch_1");
                     activeRules.AddRange(list2);
-                    NetfilterRuleManager.ApplyRules(list2, guaranteeBlock: false);
+                    NetfilterRuleManager.ApplyRules(list2, prepend: false);
                     eventReporter.ReportEvent
                     (
                         ReportingEventV2.BuildNetworkKillSwitchEnableEndEvent(DateTime.UtcNow)
@@ -206,7 +206,7 @@ namespace KillSwitch
                     {
                         var rule = NetfilterRuleManager.CreateAllowRule(vpnServerAddress, 0, "KillSwitch_1");
                         activeRules.Insert(0, rule);
-                        NetfilterRuleManager.ApplyRules(new List<ILabeled> { rule }, guaranteeBlock: true);
+                        NetfilterRuleManager.ApplyRules(new List<ILabeled> { rule }, prepend: true);
                     }
                 }
             };
@@ -377,7 +377,7 @@ namespace KillSwitch
                 {
                     // The always-on rules are applied before the KillSwitch_1 rules are removed,
                     // so no moment passes without a block.
-                    NetfilterRuleManager.ApplyRules(rules, guaranteeBlock: false);
+                    NetfilterRuleManager.ApplyRules(rules, prepend: false);
                 }
                 if (list.Count == 0)
                 {

@@ -377,7 +377,7 @@ namespace VpnService
             var changes = new OnVpnNetworksChangedArgs
             {
                 locationsToAdd = offered.Where(location => !previousOffered.Any(old => old.Id == location.Id)).ToList(),
-                locationIdsToDelete = removed.Select(location => location.Id).ToList(),
+                locationIdsToDelete = removed.Select(location => location.Id).ToHashSet(),
                 updatedOrUnchanged = offered.Where(location => previousOffered.Any(old => old.Id == location.Id)).ToDictionary(location => location.Id),
             };
             NotifyCallbacks(callback => callback.OnVpnNetworksChanged(changes));
