@@ -1,4 +1,5 @@
 using FeatureAttributesModel;
+using FeatureAttributes = global::Agent.EndpointPolicy.EndpointPolicy2;
 namespace FeatureSettingsModel
 {
     /// <summary>

@@ -929,23 +929,23 @@ namespace SwgAgent
                 return false;
             }
 
-            if (settings.SplitTunneling?.ArqfYP3AKD != null)
+            if (settings.SplitTunneling?.Attributes != null)
             {
                 var updatableObjectsUrl = DorlaTor.Core.ConfigurationManager.AppSettings["UpdatableObjects.Address"];
-                settings.SplitTunneling.ArqfYP3AKD.ilIf62xLiu = updatableObjectsUrl;
+                settings.SplitTunneling.Attributes.UpdatableObjectsUrl = updatableObjectsUrl;
                 Logger.Info($"UpdatableObjectsUrl set to {updatableObjectsUrl}");
             }
 
             if (_globalConfigManager?.GlobalConfig?.FeatureFlags?.Contains("ffKey.agent.updatable.objects.split.tunneling") != true)
             {
-                if (settings.SplitTunneling?.ArqfYP3AKD?.d0TftrAujI != null)
+                if (settings.SplitTunneling?.Attributes?.UpdatableObjectIds != null)
                 {
                     Logger.Info("Feature flag 'ffKey.agent.updatable.objects.split.tunneling' is missing. Clearing updatableObjectIds list.");
-                    settings.SplitTunneling.ArqfYP3AKD.d0TftrAujI = new string[0];
+                    settings.SplitTunneling.Attributes.UpdatableObjectIds = new string[0];
                 }
             }
 
-            if (settings.SplitTunneling?.ArqfYP3AKD != null)
+            if (settings.SplitTunneling?.Attributes != null)
             {
                 var internalFqdnExclusions = new List<string>();
                 var sdpV2Address = DorlaTor.Core.ConfigurationManager.AppSettings["SdpV2.Address"];
@@ -956,7 +956,7 @@ namespace SwgAgent
                     internalFqdnExclusions.AddRange(DorlaTor.Core.ConfigurationManager.FireflyInternalFqdns);
                 internalFqdnExclusions = FilterInternalFqdnExclusions(
                     internalFqdnExclusions, sdpV2Address, _globalConfigManager?.GlobalConfig?.FeatureFlags);
-                settings.SplitTunneling.ArqfYP3AKD.nHZfJEOTsd = internalFqdnExclusions.ToArray();
+                settings.SplitTunneling.Attributes.InternalFqdnExclusions = internalFqdnExclusions.ToArray();
                 Logger.Info($"internalFqdnExclusions set to [{string.Join(", ", internalFqdnExclusions)}]");
             }
 

@@ -273,10 +273,10 @@ namespace Vpn.Connection
                 vpnInterfaceIndex,
                 new TunnelingConfiguration.TunnelingSection
                 {
-                    SplitTunneling = new FeatureConfiguration.FeatureSettings
+                    SplitTunneling = new FeatureSettingsModel.FeatureSettings
                     {
                         Enabled = cfg.SplitTunnelingEnabled,
-                        Attributes = new SplitTunnelingConfiguration.ExclusionAttributes
+                        Attributes = new global::Agent.EndpointPolicy.EndpointPolicy2
                         {
                             CidrSharedObjects = FilterProbeAddresses(cfg.SplitTunnelingDestinations),
                             FqdnSharedObjects = cfg.SplitTunnelingFQDNs ?? new string[0],
