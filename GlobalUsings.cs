@@ -206,7 +206,6 @@ global using Channels.Fallback;
 global using Channels.Pending;
 global using Channels.Transitions;
 global using Checkpoint.VPN.CrossSolution.Helpers;
-global using ChinaConnectivity;
 global using ChinaDetection;
 global using ChinaDetectionCache;
 global using ChinaDetectionContracts;
@@ -300,6 +299,7 @@ global using ConnectResults;
 global using ConnectionCredentials;
 global using ConnectionDecision;
 global using ConnectionDecisions;
+global using ConnectionErrors;
 global using ConnectionModels;
 global using ConnectionParameters;
 global using ConnectionSettingsModel;
@@ -962,7 +962,6 @@ global using MessageLogging;
 global using MessageSources;
 global using MessageUI;
 global using Messages;
-global using Messaging;
 global using Messaging2;
 global using MetadataLabels;
 global using MfVVmqaN6pwZadEvX5c;
@@ -1431,8 +1430,8 @@ global using TrayIcon;
 global using TriggerActions;
 global using TripleValueModels;
 global using TripleValueRecords;
-global using Troubleshooting;
 global using TroubleshootingEvents;
+global using TroubleshootingSwitches;
 global using TrustedNetworkEvents;
 global using TrustedNetworks;
 global using TrustedServers;
@@ -1651,7 +1650,6 @@ global using Zenrora;
 global using Zenrora.Cli.Commands;
 global using Zenrora.Cli.Ipc;
 global using Zenrora.Cli.Utils;
-global using Zenrora.Client.Abstract;
 global using Zenrora.CrossSolution;
 global using Zenrora.CrossSolution.Enrichment;
 global using Zenrora.CrossSolution.Logging;
@@ -2306,6 +2304,7 @@ namespace ConnectResults { }
 namespace ConnectionCredentials { }
 namespace ConnectionDecision { }
 namespace ConnectionDecisions { }
+namespace ConnectionErrors { }
 namespace ConnectionModels { }
 namespace ConnectionParameters { }
 namespace ConnectionResults { }
@@ -3447,8 +3446,8 @@ namespace TrayIcon { }
 namespace TriggerActions { }
 namespace TripleValueModels { }
 namespace TripleValueRecords { }
-namespace Troubleshooting { }
 namespace TroubleshootingEvents { }
+namespace TroubleshootingSwitches { }
 namespace TrustedNetworkEvents { }
 namespace TrustedNetworks { }
 namespace TrustedServers { }
@@ -3670,7 +3669,6 @@ namespace Zenrora { }
 namespace Zenrora.Cli.Commands { }
 namespace Zenrora.Cli.Ipc { }
 namespace Zenrora.Cli.Utils { }
-namespace Zenrora.Client.Abstract { }
 namespace Zenrora.CrossSolution { }
 namespace Zenrora.CrossSolution.Enrichment { }
 namespace Zenrora.CrossSolution.Logging { }

@@ -3,19 +3,11 @@ using System;
 namespace NetworkListComInterop
 {
     /// <summary>
-    /// The Network List Manager enums the COM interfaces above carry (netlistmgr.h); members keep
-    /// the native values, and only the ones the code names are listed.
+    /// The Network List Manager enumerations (netlistmgr.h) that the COM interfaces above take and
+    /// return, with the members the agent reads.
     /// </summary>
     public partial class NetworkListInterfaces
     {
-        /// <summary>NLM_CONNECTIVITY flags.</summary>
-        [Flags]
-        public enum NetworkConnectivity
-        {
-            NLM_CONNECTIVITY_IPV4_LOCALNETWORK = 0x20,
-            NLM_CONNECTIVITY_IPV6_LOCALNETWORK = 0x200,
-        }
-
         /// <summary>NLM_NETWORK_CATEGORY.</summary>
         public enum NetworkCategory
         {
@@ -23,8 +15,15 @@ namespace NetworkListComInterop
             NLM_NETWORK_CATEGORY_DOMAIN_AUTHENTICATED = 2,
         }
 
-        /// <summary>NLM_CONNECTION_PROPERTY_CHANGE flags.</summary>
+        /// <summary>NLM_CONNECTIVITY (flags).</summary>
         [Flags]
+        public enum NetworkConnectivity
+        {
+            NLM_CONNECTIVITY_IPV4_LOCALNETWORK = 0x20,
+            NLM_CONNECTIVITY_IPV6_LOCALNETWORK = 0x200,
+        }
+
+        /// <summary>NLM_CONNECTION_PROPERTY_CHANGE.</summary>
         public enum NetworkConnectionProperty
         {
         }

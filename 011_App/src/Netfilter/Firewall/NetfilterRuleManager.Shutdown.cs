@@ -3,8 +3,7 @@ namespace Netfilter.Firewall;
 public static partial class NetfilterRuleManager
 {
     /// <summary>
-    /// Tears down what Initialize started, each part only when it did start: the WFP module,
-    /// then the netfilter driver binding.
+    /// Releases what Initialize started: the WFP module and the driver, each only if it started.
     /// </summary>
     public static void Shutdown()
     {

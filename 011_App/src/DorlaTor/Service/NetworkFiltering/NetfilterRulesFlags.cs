@@ -3,20 +3,21 @@ using System;
 namespace DorlaTor.Service.NetworkFiltering
 {
     /// <summary>
-    /// The groups of driver rules the rule manager has applied; each flag stands for one group.
+    /// The groups of driver rules that are in force; each set flag adds its group's rules to the
+    /// rule list given to the driver.
     /// </summary>
     [Flags]
     public enum NetfilterRulesFlags
     {
         None = 0,
-        Dns = 1 << 0,
-        DHCP = 1 << 1,
-        QUIC = 1 << 2,
-        SWGDns = 1 << 3,
-        SWGHttp = 1 << 4,
-        WireguardBypass = 1 << 5,
-        OpenVPNBypass = 1 << 6,
-        HostFirewall = 1 << 7,
-        AgentProcessesBypass = 1 << 8,
+        Dns = 1,
+        DHCP = 2,
+        HostFirewall = 4,
+        AgentProcessesBypass = 8,
+        SWGHttp = 16,
+        SWGDns = 32,
+        WireguardBypass = 64,
+        OpenVPNBypass = 128,
+        QUIC = 256,
     }
 }

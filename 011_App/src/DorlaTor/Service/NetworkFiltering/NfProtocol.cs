@@ -1,7 +1,8 @@
 namespace DorlaTor.Service.NetworkFiltering
 {
     /// <summary>
-    /// Transport protocol of a filter rule as its IP protocol number; Unspecified matches any.
+    /// The IP protocol a filter rule applies to, by its protocol number (as the driver's rule and
+    /// the WFP module take it). Unspecified matches every protocol.
     /// </summary>
     public enum NfProtocol
     {

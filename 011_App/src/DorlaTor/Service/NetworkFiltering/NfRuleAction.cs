@@ -1,8 +1,7 @@
 namespace DorlaTor.Service.NetworkFiltering
 {
     /// <summary>
-    /// What a filter rule does with matching traffic, numbered as the driver's NF_ALLOW and
-    /// NF_BLOCK.
+    /// What a matching filter rule does, with the driver's NF_FILTERING_FLAG values.
     /// </summary>
     public enum NfRuleAction
     {

@@ -1,7 +1,7 @@
 namespace DorlaTor.Service.NetworkFiltering
 {
     /// <summary>
-    /// Traffic direction a filter rule applies to, numbered as the driver's NF_DIRECTION.
+    /// The traffic direction a filter rule applies to, with the driver's NF_DIRECTION values.
     /// </summary>
     public enum NfRuleDirection
     {

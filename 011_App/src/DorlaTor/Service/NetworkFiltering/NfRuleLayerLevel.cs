@@ -1,11 +1,12 @@
 namespace DorlaTor.Service.NetworkFiltering
 {
     /// <summary>
-    /// Filtering layer a rule is placed at: per connection of an application, or per IP packet.
+    /// The filtering layer a rule is enforced at: Application (per-connection, the default) or Ip
+    /// (per-packet).
     /// </summary>
     public enum NfRuleLayerLevel
     {
-        Application,
-        Ip,
+        Application = 0,
+        Ip = 1,
     }
 }

@@ -1,7 +1,30 @@
 namespace DorlaTor.Core.Ipc.Model;
 
 /// <summary>
-/// Sent when a log collection ends: how it ended, the file it made (or uploaded), the support
-/// ticket it went to, if any, and the folder the logs were collected into.
+/// Sent when a log collection ends.
 /// </summary>
-public record LogsCollectionCompletedArgs(LogCollectionCompletedStatus LogCollectionCompletedStatus, string FileName, string TicketNumber, string FolderPath);
+public class LogsCollectionCompletedArgs
+{
+    public LogsCollectionCompletedArgs()
+    {
+    }
+
+    public LogsCollectionCompletedArgs(LogCollectionCompletedStatus status, string fileName, string ticketNumber, string folderPath)
+    {
+        LogCollectionCompletedStatus = status;
+        FileName = fileName;
+        TicketNumber = ticketNumber;
+        FolderPath = folderPath;
+    }
+
+    public LogCollectionCompletedStatus LogCollectionCompletedStatus { get; set; }
+
+    /// <summary>The archive of the collected logs (or where it was uploaded).</summary>
+    public string FileName { get; set; }
+
+    /// <summary>The support ticket the logs were sent for, when there is one.</summary>
+    public string TicketNumber { get; set; }
+
+    /// <summary>The folder the collected logs are in.</summary>
+    public string FolderPath { get; set; }
+}
