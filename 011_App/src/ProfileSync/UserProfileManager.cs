@@ -212,7 +212,7 @@ namespace ProfileSync
         internal Boolean LoadUserProfile(SettingsStore machineSettings)
         {
             _userProfileStorage = (FileStorage<UserProfile>)machineSettings.GetStorage<UserProfile>();
-            _solutionUserId = machineSettings.Sid();
+            _solutionUserId = machineSettings.Sid;
             Logger.Info("Loading user profile from: " + _userProfileStorage.OutputFilePath);
 
             try
@@ -236,7 +236,7 @@ namespace ProfileSync
             // explicitly set it to null. An empty string still goes on to load, or to produce an
             // empty profile.
             if (!File.Exists(_userProfileStorage.OutputFilePath) && _userProfileDir == null) {
-                Logger.Warn($"UserProfileDir explicitly null from client; skipping profile load for {_userProfileStorage.OutputFilePath}, sid={machineSettings.Sid()}");
+                Logger.Warn($"UserProfileDir explicitly null from client; skipping profile load for {_userProfileStorage.OutputFilePath}, sid={machineSettings.Sid}");
                 return false;
             }
 

@@ -112,7 +112,7 @@ public class ServiceConfigService : IServiceConfigSvc
     {
         return Task.FromResult(new KillSwitchSettings
         {
-            IsKillSwitchEnabled = _killSwitchManager.IsEnabled()
+            IsKillSwitchEnabled = _killSwitchManager.IsEnabled
         });
     }
 
@@ -127,14 +127,14 @@ public class ServiceConfigService : IServiceConfigSvc
             return Task.CompletedTask;
         }
 
-        var isKillSwitchEnabled = s.IsKillSwitchEnabled ?? _killSwitchManager.IsEnabled();
-        if (_killSwitchManager.IsEnabled() != isKillSwitchEnabled)
+        var isKillSwitchEnabled = s.IsKillSwitchEnabled ?? _killSwitchManager.IsEnabled;
+        if (_killSwitchManager.IsEnabled != isKillSwitchEnabled)
         {
             Logger.Info($"Changing KillSwitch state to: {isKillSwitchEnabled}");
-            _killSwitchManager.SetEnable(isKillSwitchEnabled);
+            _killSwitchManager.IsEnabled = isKillSwitchEnabled;
             ServiceSettings.Instance.IsNetworkKillSwitchEnabled = isKillSwitchEnabled;
 
-            if (!_killSwitchManager.IsEnabled())
+            if (!_killSwitchManager.IsEnabled)
             {
                 _killSwitchManager.Disable();
             }
@@ -181,7 +181,7 @@ public class ServiceConfigService : IServiceConfigSvc
     /// </summary>
     public Task SetSdpControllerAddress(string controllerAddress)
     {
-        _killSwitchManager.SetControllerAddress(controllerAddress);
+        _killSwitchManager.SetSdpServerAddress(controllerAddress);
         return Task.CompletedTask;
     }
 
@@ -208,7 +208,7 @@ public class ServiceConfigService : IServiceConfigSvc
             _eventReporter.ReportEvent(ReportingEventV2.BuildSettingsAlwaysOnStatusEvent(enable, DateTime.UtcNow));
         }
 
-        if (!_killSwitchManager.IsEnabled())
+        if (!_killSwitchManager.IsEnabled)
         {
             _killSwitchManager.Disable();
         }

@@ -28,6 +28,7 @@ using DorlaTor.Service.NetworkFiltering;
 using ApplyResult = global::FirewallResults.ApplyResult;
 using WfpRuleAction = DorlaTor.Core.WfpModuleApi.WfpRuleAction;
 using PortRange = PortRanges.PortRange;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 
 namespace Netfilter.Firewall;
 
@@ -997,7 +998,7 @@ public static partial class NetfilterRuleManager
                 !DefaultPersistentRules.Contains<ILabeled>(rule) && matchRule(rule));
             Logger.Trace("Removed {0} netfilter rules. Remaining rules: {1}, groups: {2}",
                 removed,
-                RuleStore.RuleCount(),
+                RuleStore.RuleCount,
                 string.Join(", ", RuleStore.RulesArray().Select(r => r.GetGroupName()).Distinct()));
             LogCurrentRules();
             // Written before a possible deactivation, so WFP already holds the reduced set.
@@ -1051,7 +1052,7 @@ public static partial class NetfilterRuleManager
             LogCurrentRules();
             // The first rules in an idle store activate netfiltering. That path writes the whole
             // store, so no separate write is needed.
-            if (!_netfilteringEnabled && RuleStore.RuleCount() > 0)
+            if (!_netfilteringEnabled && RuleStore.RuleCount > 0)
             {
                 ActivateNetfiltering();
                 return;
