@@ -379,7 +379,7 @@ namespace ConnectivityHealth
                     return;
                 }
 
-                var (error_code, error_message) = ErrorExtractor.Get(failure.Reason());
+                var (error_code, error_message) = ErrorExtractor.Get(failure.Reason);
 
                 _reporting_client.ReportEvent(
                     ReportingEventV2.BuildTunnelStatusFailedEvent(
@@ -400,7 +400,7 @@ namespace ConnectivityHealth
         private (string layer, Func<DateTime, bool> report) DetermineChainLayerReport()
         {
             var router_result = _router_probe.GetProfile();
-            if (!router_result.Succeeded())
+            if (!router_result.Succeeded)
             {
                 // The report is returned as a closure so callers can suppress on the layer name
                 // without sending anything. The probe result is captured at check time.
@@ -410,10 +410,10 @@ namespace ConnectivityHealth
             // The internet is probed only when the router probe succeeded, so the first broken
             // layer wins.
             var internet_result = _internet_probe.RunCheck();
-            if (!internet_result.Succeeded())
+            if (!internet_result.Succeeded)
             {
                 return ("Cat2_Internet", detected_utc => TryReportInternetStatus(
-                    detected_utc, router_result.AdapterType(), internet_result));
+                    detected_utc, router_result.AdapterType, internet_result));
             }
 
             return (null, null);
@@ -436,12 +436,12 @@ namespace ConnectivityHealth
             }
 
             // This relies on a failed result always carrying an error; .Value throws otherwise.
-            var (error_code, error_message) = ErrorExtractor.Get(result.Error().Value);
+            var (error_code, error_message) = ErrorExtractor.Get(result.Error.Value);
             _reporting_client.ReportEvent(
                 ReportingEventV2.BuildRouterStatusFailedEvent(
-                    detected_utc, result.AdapterType(), (error_code, error_message)));
+                    detected_utc, result.AdapterType, (error_code, error_message)));
             Log.Info($"Router status event emitted: errorCode={error_code}, " +
-                     $"connectionType={result.AdapterType()}");
+                     $"connectionType={result.AdapterType}");
             return true;
         }
 
@@ -453,13 +453,13 @@ namespace ConnectivityHealth
                 return false;
             }
 
-            var (error_code, error_message) = ErrorExtractor.Get(result.Error().Value);
+            var (error_code, error_message) = ErrorExtractor.Get(result.Error.Value);
             _reporting_client.ReportEvent(
                 ReportingEventV2.BuildInternetStatusFailedEvent(
-                    detected_utc, adapter_type, result.Detail(),
+                    detected_utc, adapter_type, result.Detail,
                     (error_code, error_message)));
             Log.Info($"Internet status event emitted: errorCode={error_code}, " +
-                     $"connectionType={adapter_type}, url={result.Detail()}");
+                     $"connectionType={adapter_type}, url={result.Detail}");
             return true;
         }
 

@@ -71,9 +71,9 @@ namespace App.Login
                     return CreateFailedLoginResult(null);
                 }
 
-                if (uiNotifier.HasPreLoginSession())
+                if (uiNotifier.HasRestorableState())
                 {
-                    var preLoginBackend = uiNotifier.GetPreLoginSession();
+                    var preLoginBackend = uiNotifier.LoadState();
                     Log2.Info($"[PreLogin] Detected active pre-login session, restoring for user {clientProcSid.Value}");
                     Log2.Trace($"[PreLogin] Pre-login backend UserId: {preLoginBackend.UserId}, TenantId: {preLoginBackend.GetProfile()?.TenantId}");
 
@@ -185,7 +185,7 @@ namespace App.Login
                         {
                             Log2.Error(ex, "[PreLogin] Failed to clear PreLogin mode");
                         }
-                        uiNotifier.ClearPreLoginSession();
+                        uiNotifier.ClearState();
                     }
                 }
 
@@ -240,7 +240,7 @@ namespace App.Login
                 }
 
                 await tokenProvider.RefreshAsync();
-                idleEventSource.SetWifiSecurityEnabled(userConfigManager.UserConfig.IsWifiSecurityEnabled);
+                idleEventSource.SetEnabled(userConfigManager.UserConfig.IsWifiSecurityEnabled);
 
                 Session oauthSession = null;
                 var tokenStatus = SdpResolution.NotAttempted;
@@ -284,7 +284,7 @@ namespace App.Login
                             tokenStatus = result.Resolution;
 
                             CertificateManager.Configure(SessionStore.GetCurrentUserProfile().TenantId, oauthSession);
-                            profileWatcher.UpdateSession(oauthSession);
+                            profileWatcher.GetSessionState(oauthSession);
                         }
                         finally
                         {
@@ -344,7 +344,7 @@ namespace App.Login
                         if (bitlockerSupportStatus)
                         {
                             await ConnectionWaiter.Configure(CertificateManager.TenantId);
-                            ConnectionWaiter.Start();
+                            ConnectionWaiter.OpenChannel();
                             CertificateManager.SetSessionUserSid(clientProcSid.Value);
                         }
                         else if (string.Equals(CertificateManager.SessionUserSid, clientProcSid.Value, StringComparison.OrdinalIgnoreCase))
@@ -423,7 +423,7 @@ namespace App.Login
                                     var switchUserClient = WebApi.NewSmbWebApiClient(eventReportingSvc);
                                     await SignInSmbUser(switchUserClient, clientProcSid.Value, userPrincipalName, tenantIdToUse);
                                     await ConnectionWaiter.Configure(tenantIdToUse);
-                                    ConnectionWaiter.Start();
+                                    ConnectionWaiter.OpenChannel();
                                 }
                                 else
                                 {

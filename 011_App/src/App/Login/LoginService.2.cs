@@ -196,7 +196,7 @@ namespace App.Login
                 }
 
                 Log2.Info(
-                    "Login succeded. Current user sid: {0}, Ip:{1}, Country Code: {2}, Region: {3}", userSession.Sid(), "Unknown",
+                    "Login succeded. Current user sid: {0}, Ip:{1}, Country Code: {2}, Region: {3}", userSession.Sid, "Unknown",
                     CertificateManager.CountryCode, CertificateManager.TimeZone);
 
                 Log2.Info(Zenrora.CrossSolution.Logging.LogIdentity.Login() + "Login Finished successfully");
@@ -208,7 +208,7 @@ namespace App.Login
                 loginState.TenantId = SessionStore.GetCurrentUserProfile().TenantId;
                 loginState.UserName = SessionStore.GetCurrentUserProfile().UserName;
                 loginState.ProgressMessage = string.Empty;
-                loginState.Sid = userSession.Sid();
+                loginState.Sid = userSession.Sid;
                 NotifyLoginStateChanged(loginState);
 
                 try
@@ -218,11 +218,11 @@ namespace App.Login
                     var alwaysOnEnabled = SessionStore.GetCurrentUserProfile().AlwaysOnEnabled.Value;
                     // Wifi security is on only when auto wifi security is enabled and always-on is
                     // off.
-                    idleEventSource.SetWifiSecurityEnabled(SessionStore.GetCurrentUserProfile().AutoWifiSecurity.Value && !alwaysOnEnabled);
+                    idleEventSource.SetEnabled(SessionStore.GetCurrentUserProfile().AutoWifiSecurity.Value && !alwaysOnEnabled);
                 }
                 catch (Exception e)
                 {
-                    idleEventSource.SetWifiSecurityEnabled(false);
+                    idleEventSource.SetEnabled(false);
                     Log2.Error(e, "Error setting wifi service state after login");
                 }
 

@@ -270,9 +270,9 @@ namespace App.Login
                 if (!await IsSecurityCheckNotNeededForSpecificSignIn())
                 {
                     var msg = this.GetSessionRegistry();
-                    msg.bQYkXvqFdXU();
+                    msg.SaveBundle();
                     this.ReportConnecting(ProgressMessageKeys.MessagePerformingSecurityCheck);
-                    var result = await msg.DFKkXDWfTZI(cancellationToken);
+                    var result = await msg.FetchBundleAsync(cancellationToken);
                     Log2.Info($"[PreLogin] DPC result: {result.GetComplianceStatus()}");
                     // Pending and Disabled are treated like Compliant, so only an explicit
                     // NonCompliant status blocks the restore. Any status not listed passes through

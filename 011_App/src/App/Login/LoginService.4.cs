@@ -28,7 +28,7 @@ namespace App.Login
         {
             // This runs outside the try, so if it throws, the exception goes to the caller and
             // idle monitoring is never configured.
-            profileWatcher.StartAutoLogoutService(sdpSession);
+            profileWatcher.RegisterSession(sdpSession);
             Log2.Info($"Auto-logout service started for user {windowsSid}");
             
             try
@@ -42,12 +42,12 @@ namespace App.Login
                     return;
                 }
                 
-                idleMonitor.SetEnabled(SessionStore.GetCurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled);
-                idleMonitor.SetTimeoutMinutes(SessionStore.GetCurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes);
+                idleMonitor.SetRunning(SessionStore.GetCurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled);
+                idleMonitor.SetExitCode(SessionStore.GetCurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes);
 
                 await idleMonitor.StartAsync();
                 
-                Log2.Info($"Idle monitoring started: IsEnabled={idleMonitor.IsEnabled()}, IdleTimeoutMinutes={idleMonitor.GetTimeoutMinutes()}");
+                Log2.Info($"Idle monitoring started: IsEnabled={idleMonitor.IsRunning()}, IdleTimeoutMinutes={idleMonitor.GetExitCode()}");
             }
             catch (Exception ex)
             {
@@ -124,7 +124,7 @@ namespace App.Login
 
                 // A SSO login is only meaningful when silent SSO is configured;
                 // otherwise fail closed without touching the API.
-                if (!ssoProvider.IsConfigured())
+                if (!ssoProvider.IsAvailable())
                 {
                     Log2.Warn("[SilentSSO] LoginWithSSO called while silent SSO is not configured; failing closed.");
                     loginState.LoginType = LoginType.Cancelled;

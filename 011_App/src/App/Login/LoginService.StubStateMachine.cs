@@ -17,10 +17,10 @@ namespace App.Login
 
             // Clear the previous result first so the wait below cannot return a stale notice from
             // an earlier check.
-            GetSessionRegistry().ResetResult();
+            GetSessionRegistry().SaveBundle();
             ReportConnecting(DorlaTor.Core.Resources.ProgressMessageKeys.DeviceSecurityCheck);
             Log2.Info("Waiting for DPC result...");
-            DpcNotices.DpcNotice notice = await GetSessionRegistry().WaitForResultAsync(cancellationToken);
+            DpcNotices.DpcNotice notice = await GetSessionRegistry().FetchBundleAsync(cancellationToken);
             Log2.Info($"DPC result during login: {notice.GetComplianceStatus()}");
             switch (notice.GetComplianceStatus())
             {

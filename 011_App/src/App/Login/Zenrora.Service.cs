@@ -95,7 +95,7 @@ namespace App.Login
             {
                 // Read the latest DPC status on every call so the IPC layer always delivers the current value
                 // to the UI.
-                loginState.DpcCheckSucceeded = GetSessionRegistry()?.YlNkXh2DeLV()?.W9CQTPkFGnE() switch
+                loginState.DpcCheckSucceeded = GetSessionRegistry()?.GetBundle()?.GetComplianceStatus() switch
                 {
                     DPCComplianceStatus.Compliant => true,
                     DPCComplianceStatus.NonCompliant => false,
