@@ -202,11 +202,11 @@ namespace DnsRedirection
 
                     // A reply whose transaction id differs from the query is dropped, because the
                     // client would reject it anyway.
-                    if (dnsReplyMessage.Id() != dnsMessage.Id())
+                    if (dnsReplyMessage.Id != dnsMessage.Id)
                     {
                         _logger.Warn(
                             $"[DnsRedirector] id={id} Received a reply with mismatched transaction id. " +
-                            $"Expected: {dnsMessage.Id()}, Received: {dnsReplyMessage.Id()} " +
+                            $"Expected: {dnsMessage.Id}, Received: {dnsReplyMessage.Id} " +
                             $"Original DnsMessage: {DnsFormatter.FormatDnsMessage(dnsMessage)}, " +
                             $"Reply DnsMessage: {DnsFormatter.FormatDnsMessage(dnsReplyMessage)}");
                         return;
@@ -315,7 +315,7 @@ namespace DnsRedirection
                 return false;
             }
 
-            if (!dnsMessage.IsQuery())
+            if (!dnsMessage.IsQuery)
             {
                 _logger.Warn(
                     $"[DnsRedirector] Received a non-query DNS message: {DnsFormatter.FormatDnsMessage(dnsMessage)}, " +
@@ -408,7 +408,7 @@ namespace DnsRedirection
 
             try
             {
-                var dnsResponse = AdjustDnsResponseIdForClientRequest(response, originalMessage.Id());
+                var dnsResponse = AdjustDnsResponseIdForClientRequest(response, originalMessage.Id);
                 ApplyResult injectionResult =
                     injectionCallback?.Invoke(id, remote, dnsResponse, options) ?? ApplyResult.Failed;
 
@@ -462,14 +462,14 @@ namespace DnsRedirection
         /// </summary>
         private static string GetSimpleCacheKeyOrNull(DnsMessage dnsMessage)
         {
-            var firstQuestion = dnsMessage.Questions()?.FirstOrDefault();
+            var firstQuestion = dnsMessage.Questions?.FirstOrDefault();
             if (firstQuestion == null)
             {
                 return null;
             }
 
-            string domainName = firstQuestion.Name().ToString().TrimEnd('.').ToLowerInvariant();
-            return $"{domainName}_{firstQuestion.Type()}_{firstQuestion.Class()}";
+            string domainName = firstQuestion.Name.ToString().TrimEnd('.').ToLowerInvariant();
+            return $"{domainName}_{firstQuestion.Type}_{firstQuestion.Class}";
         }
 
         /// <summary>

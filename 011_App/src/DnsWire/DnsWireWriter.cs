@@ -19,13 +19,13 @@ internal static class DnsWireWriter
     public static void SerializeMessage(DnsMessage message, bool lengthPrefixed, out byte[] bytes)
     {
         if (message is null) throw new ArgumentNullException(nameof(message));
-        if (message.Authorities().Count != 0) throw new NotSupportedException($"DnsWireWriter does not serialize authority records; got {message.Authorities().Count}.");
-        if (message.Additionals().Count != 0) throw new NotSupportedException($"DnsWireWriter does not serialize additional records; got {message.Additionals().Count}.");
-        foreach (var ext in message.Answers()) if (ext is not ARecord) throw new NotSupportedException("DnsWireWriter only supports A answer records; got " + (ext?.GetType().Name ?? "null") + ".");
+        if (message.Authorities.Count != 0) throw new NotSupportedException($"DnsWireWriter does not serialize authority records; got {message.Authorities.Count}.");
+        if (message.Additionals.Count != 0) throw new NotSupportedException($"DnsWireWriter does not serialize additional records; got {message.Additionals.Count}.");
+        foreach (var ext in message.Answers) if (ext is not ARecord) throw new NotSupportedException("DnsWireWriter only supports A answer records; got " + (ext?.GetType().Name ?? "null") + ".");
         using var b = new MemoryStream();
         WriteHeader(b, message);
-        WriteQuestions(b, message.Questions());
-        WriteAnswers(b, message.Answers());
+        WriteQuestions(b, message.Questions);
+        WriteAnswers(b, message.Answers);
         // 65535 is the most a 16-bit length or TCP prefix can express, so a larger body could not
         // be framed.
         if (b.Length > 65535) throw new FormatException($"DNS message exceeds {65535} bytes ({b.Length}).");
@@ -39,11 +39,11 @@ internal static class DnsWireWriter
     {
         // The low four bits of the flags word are replaced by the response code, so any code above
         // 15 loses its high bits.
-        ushort word = (ushort)((msg.Flags() & 0xFFF0) | ((byte)msg.ResponseCode() & 0x0F));
-        WriteUInt16(m, msg.Id());
+        ushort word = (ushort)((msg.Flags & 0xFFF0) | ((byte)msg.ResponseCode & 0x0F));
+        WriteUInt16(m, msg.Id);
         WriteUInt16(m, word);
-        WriteUInt16(m, (ushort)msg.Questions().Count);
-        WriteUInt16(m, (ushort)msg.Answers().Count);
+        WriteUInt16(m, (ushort)msg.Questions.Count);
+        WriteUInt16(m, (ushort)msg.Answers.Count);
         // Authority and additional counts are always zero, matching the checks that reject those
         // sections.
         WriteUInt16(m, 0);
@@ -54,9 +54,9 @@ internal static class DnsWireWriter
     {
         foreach (var q in l)
         {
-            WriteName(m, q.Name());
-            WriteUInt16(m, (ushort)q.Type());
-            WriteUInt16(m, (ushort)q.Class());
+            WriteName(m, q.Name);
+            WriteUInt16(m, (ushort)q.Type);
+            WriteUInt16(m, (ushort)q.Class);
         }
     }
 
@@ -74,7 +74,7 @@ internal static class DnsWireWriter
             // RDLENGTH of 4 is written before the address, so the address length check must fail
             // rather than write a mismatched body.
             WriteUInt16(m, 4);
-            var bytesA = record.Address().GetAddressBytes();
+            var bytesA = record.Address.GetAddressBytes();
             if (bytesA.Length != 4) throw new FormatException($"ARecord address must be IPv4 ({4} bytes); got {bytesA.Length} bytes.");
             m.Write(bytesA, 0, bytesA.Length);
         }

@@ -100,7 +100,7 @@ namespace DpcClient
                     // packed code means failure.
                     var e = initializeLibrary(consumer, ref commandHandler);
 
-                    if (e != ErrorCodeBits.PackedCodeNone())
+                    if (e != ErrorCodeBits.PackedCodeNone)
                     {
                         logger?.Error($"dpc_initializeLibrary failed. Status: {e}");
                         return DpcLoadResult.ErrorDpcInitializeLibraryFailed;
@@ -116,7 +116,7 @@ namespace DpcClient
                 }
 
                 //If we could successfully load the library file, then, call the function which initializes the library object.
-                if (commandHandler.Initialize(dpcParamsJson) != ErrorCodeBits.PackedCodeNone())
+                if (commandHandler.Initialize(dpcParamsJson) != ErrorCodeBits.PackedCodeNone)
                 {
                     logger?.Error("Failed to initialize DPC library");
                     UnloadLibrary();
@@ -311,7 +311,7 @@ namespace DpcClient
                     // initialization or unloading.
                     int status = library.SetBundle(policyBundleJson);
 
-                    if (status != ErrorCodeBits.PackedCodeNone())
+                    if (status != ErrorCodeBits.PackedCodeNone)
                     {
                         logger?.Error($"Failed to Set bundle to DPC library. Status: {status}");
                         return false;
@@ -362,7 +362,7 @@ namespace DpcClient
                 {
                     int status = library.SetBundle("");
 
-                    if (status != ErrorCodeBits.PackedCodeNone())
+                    if (status != ErrorCodeBits.PackedCodeNone)
                     {
                         logger?.Error($"Failed to stop DPC library bundle processing. Status: {status}");
                         return false;

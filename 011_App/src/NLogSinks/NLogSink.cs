@@ -36,7 +36,7 @@ public class NLogSink : ILogSink
         // dropped.
         if (!this.TryWriteLog(severity, message))
         {
-            throw new COMException($"Failed to log message {message} with {severity} severity.", ErrorCodeBits.PackedCode1());
+            throw new COMException($"Failed to log message {message} with {severity} severity.", ErrorCodeBits.PackedCode1);
         }
     }
 

@@ -245,7 +245,7 @@ namespace NetworkFilterHost
                     {
                         msg = DnsMessage.Parse(data);
 
-                        answers = string.Join(", ", msg.Answers().Select(r => $"{r.RecordClass} {r.OwnerName}"));
+                        answers = string.Join(", ", msg.Answers.Select(r => $"{r.RecordClass} {r.OwnerName}"));
                     }
                     catch (Exception ex)
                     {
@@ -259,29 +259,29 @@ namespace NetworkFilterHost
                         {
                             // Only the first question and the first answer are compared against
                             // the pending name. ?? false turns absent sections into a non-match.
-                            var qOk = msg.Questions()?.FirstOrDefault()?.Name().Equals(_socketToReplaceMap[id].Item2) ?? false;
-                            var ansOk = msg.Answers()?.FirstOrDefault()?.OwnerName.Equals(_socketToReplaceMap[id].Item2) ?? false;
+                            var qOk = msg.Questions?.FirstOrDefault()?.Name.Equals(_socketToReplaceMap[id].Item2) ?? false;
+                            var ansOk = msg.Answers?.FirstOrDefault()?.OwnerName.Equals(_socketToReplaceMap[id].Item2) ?? false;
 
                             _socketReplaceMapLock.EnterWriteLock();
                             try
                             {
                                 (var newIp, var replaceName) = _socketToReplaceMap[id];
-                                var firstQuestion = msg.Questions()?.FirstOrDefault();
+                                var firstQuestion = msg.Questions?.FirstOrDefault();
                                 // A synthetic answer is built only when the first question names
                                 // the pending domain and its type is A. Otherwise the pending
                                 // entry is dropped in the else branch and the original reply goes
                                 // through unchanged.
-                                if (qOk && firstQuestion?.Type() == RecordType.A && firstQuestion?.Class() == RecordType.A)
+                                if (qOk && firstQuestion?.Type == RecordType.A && firstQuestion?.Class == RecordType.A)
                                 {
                                     msg.SetResponseCode(DnsExtractStatus.NoError);
-                                    msg.Answers()?.Clear();
-                                    if (msg.Answers() == null)
+                                    msg.Answers?.Clear();
+                                    if (msg.Answers == null)
                                         msg.SetAnswers(new List<DnsResourceRecord>());
-                                    msg.Authorities()?.Clear();
-                                    msg.Additionals()?.Clear();
+                                    msg.Authorities?.Clear();
+                                    msg.Additionals?.Clear();
                                     // The injected A record carries a 300-second TTL (five
                                     // minutes), whatever TTL the real reply had.
-                                    msg.Answers().Add(new ARecord(replaceName, 300u, newIp));
+                                    msg.Answers.Add(new ARecord(replaceName, 300u, newIp));
                                     // newData is passed as the payload length because the rebuilt
                                     // message can differ in size from the received len.
                                     msg.ToBytes(false, out var newData);
@@ -291,7 +291,7 @@ namespace NetworkFilterHost
                                     Log.Info($"UDP id={id} [in] len={len} <- {remoteEndpoint} " +
                                           $"(Replace for {replaceName}, IP: {newIp}, " +
                                           $"ttl=300, " +
-                                          $"extractStatus=0x{msg.NativeStatus():X8}), " +
+                                          $"extractStatus=0x{msg.NativeStatus:X8}), " +
                                           $"PostReceive: {postStatus}, " +
                                           $"Found in Answers:{ansOk} in Questions:{qOk}");
 
@@ -432,7 +432,7 @@ namespace NetworkFilterHost
 
                     if (msg is not null)
                     {
-                        s += string.Join(", ", msg.Questions().Select(q => $"{q.Class()} {q.Name()}"));
+                        s += string.Join(", ", msg.Questions.Select(q => $"{q.Class} {q.Name}"));
                     }
 
                     // A DNS query whose options carry the flag bit is dropped after being logged,
@@ -447,11 +447,11 @@ namespace NetworkFilterHost
                     {
                         foreach (var dnsReplace in _hostFirewallRulesController.RulesArray().OfType<DnsReplaceRule>())
                         {
-                            foreach (var qMsg in msg.Questions())
+                            foreach (var qMsg in msg.Questions)
                             {
-                                if (qMsg.Name().Equals(dnsReplace.GetDomainName()))
+                                if (qMsg.Name.Equals(dnsReplace.GetDomainName()))
                                 {
-                                    Log.Trace($"...Found DnsReplace matches for {qMsg.Name()}, trying replace IP with {dnsReplace.GetIpAddress()}");
+                                    Log.Trace($"...Found DnsReplace matches for {qMsg.Name}, trying replace IP with {dnsReplace.GetIpAddress()}");
                                     _socketReplaceMapLock.EnterWriteLock();
                                     try
                                     {
@@ -459,7 +459,7 @@ namespace NetworkFilterHost
                                         // query is forwarded, so it is in place when udpReceive
                                         // sees the reply for the same socket id. A second matching
                                         // query on the socket overwrites the earlier entry.
-                                        _socketToReplaceMap[id] = (dnsReplace.GetIpAddress(), qMsg.Name());
+                                        _socketToReplaceMap[id] = (dnsReplace.GetIpAddress(), qMsg.Name);
                                     }
                                     finally
                                     {

@@ -1115,7 +1115,7 @@ namespace OpenVpnManagement
                     }
 
                     // Use data from the service connection
-                    int portFromServer = _serviceConnection.ResolveListenPort();
+                    int portFromServer = _serviceConnection.ResolveListenPort;
                     string protocolFromServer = _serviceConnection.GetConnectionProtocol();
 
                     if (portFromServer > 0 && !string.IsNullOrEmpty(protocolFromServer))
