@@ -635,7 +635,7 @@ namespace NfUuRjYjTen0BKWWrIo
             // Entries are rebuilt on every pass; a gateway that is now gone must not still match.
             physicalAddressEntries.Clear();
             logger.Info("Starting physical addresses resolving");
-            arpResolver.BeginResolve();
+            arpResolver.EnableCache();
             try
             {
                 foreach (INetworkAdapter networkAdapter in allInterfaces)
@@ -668,7 +668,7 @@ namespace NfUuRjYjTen0BKWWrIo
 
                                 // The list is resolved per adapter and cleared afterwards, so each
                                 // entry holds only that adapter's gateways.
-                                var item =  arpResolver.Resolve(list);
+                                var item =  arpResolver.ResolveMacs(list);
                                 logger.Info($"Resolved {item.Count} physical addresses for {networkAdapter.Description ?? Empty} adapter");
 
                                 if (item.Count > 0)
@@ -699,7 +699,7 @@ namespace NfUuRjYjTen0BKWWrIo
 
                 if (list.Any())
                 {
-                    var item =  arpResolver.Resolve(list);
+                    var item =  arpResolver.ResolveMacs(list);
                     logger.Info($"Resolved {item.Count} physical addresses for gateways not linked to adapters ({string.Join(',',list)})");
 
                     if (item.Count > 0)
@@ -711,7 +711,7 @@ namespace NfUuRjYjTen0BKWWrIo
             }
             finally
             {
-                arpResolver.EndResolve();
+                arpResolver.DisableCache();
             }
         }
 

@@ -180,7 +180,7 @@ public class SdpV2Manager : IChannelManager, IDisposable
 
         try
         {
-            var errorType = ErrorFieldReader.ReadErrorType(data);
+            var errorType = ErrorFieldReader.GetErrorType(data);
             // An unreadable error_type leaves the gate open. Only a type recognised as fatal
             // blocks dialling.
             if (errorType == null)

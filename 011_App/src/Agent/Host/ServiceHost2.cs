@@ -320,7 +320,7 @@ namespace Agent.Host
                 }).ToArray());
 
                 // 2. Run Implicit Sync for Network Kill Switch
-                killSwitchManager.SetEnabled(ServiceSettings.Instance.IsNetworkKillSwitchEnabled ?? false);
+                killSwitchManager.IsEnabled = ServiceSettings.Instance.IsNetworkKillSwitchEnabled ?? false;
 
                 // 3. Run Implicit Sync for LAN Blocker
                 lanBlockerController.SetEnabled(ServiceSettings.Instance.IsLanBlockerEnabled ?? false);
@@ -502,7 +502,7 @@ namespace Agent.Host
                     removing.ContinueWith(t => Logger.Error(t.Exception, "VPN teardown faulted after the connection-break timeout"), TaskContinuationOptions.OnlyOnFaulted);
                 }
 
-                killSwitchManager.ResetKillSwitch();
+                killSwitchManager.Disable();
                 lanBlockerController.ResetLanBlocking();
                 dnsLeakFixer.Unbind();
             }
@@ -642,7 +642,7 @@ namespace Agent.Host
                 // LAN blocker and DNS binding are reset only after the tunnels are down.
                 vpnServiceHost.Terminate("Service stop").GetAwaiter().GetResult();
 
-                killSwitchManager.ResetKillSwitch();
+                killSwitchManager.Disable();
                 lanBlockerController.ResetLanBlocking();
                 dnsLeakFixer.Unbind();
 
