@@ -221,6 +221,33 @@ namespace Tests.Cli
             }
         }
 
+        /// <summary>
+        /// The CLI runs in its own process, which ends with the command and drops its pending
+        /// fire-and-forget (async void) calls. Here they outlive the command, so what they throw
+        /// after the test's service is gone is kept out of the test host.
+        /// </summary>
+        private sealed class CommandProcessContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    SetSynchronizationContext(this);
+                    try
+                    {
+                        d(state);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    finally
+                    {
+                        SetSynchronizationContext(null);
+                    }
+                });
+            }
+        }
+
         private static async Task<string> RunCliAsync(params string[] args)
         {
             var output = new StringWriter();
@@ -228,7 +255,18 @@ namespace Tests.Cli
             Console.SetOut(output);
             try
             {
-                await CliProgram.RunAsync(args).WaitAsync(Timeout);
+                Task command;
+                var previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new CommandProcessContext());
+                try
+                {
+                    command = CliProgram.RunAsync(args);
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
+                await command.WaitAsync(Timeout);
             }
             finally
             {
