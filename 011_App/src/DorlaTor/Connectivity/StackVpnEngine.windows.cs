@@ -25,7 +25,7 @@ namespace DorlaTor.Connectivity
             _routing = new RouteTable();
         }
 
-        public void AddRoutes(NetworkInterface networkInterface = null)
+        public void AddRoutes(INetworkAdapter networkInterface = null)
         {
             log.Info("AddNetworkConnectivityCheckRoutes");
 
