@@ -377,15 +377,15 @@ namespace App.Login
                                 LoginDecision decision = EvaluateLoginDecision(
                                     recordedOwnerSid, clientProcSid.Value, callerHasUpn, IsSwitchUserEnabled);
 
-                                if (decision == LoginDecision.SkipAlreadyOwner)
+                                if (decision == LoginDecision.SameUser)
                                 {
                                     Log2.Trace($"User is the same ({clientProcSid.Value}) after refresh, skipping switch-user.");
                                 }
-                                else if (decision == LoginDecision.UserSwitchDisabled)
+                                else if (decision == LoginDecision.SwitchRejected)
                                 {
                                     return HandleUserSwitchDisabled(recordedOwnerSid, clientProcSid.Value);
                                 }
-                                else if (decision == LoginDecision.ReassociateDevice)
+                                else if (decision == LoginDecision.Proceed)
                                 {
                                     Log2.Info(
                                         $"Re-associating device with current user from '{recordedOwnerSid}' " +
