@@ -79,12 +79,9 @@ namespace OpenVpnConnector
 
 		public string ConfigTemplate { get; set; }
 
-		public override ProtocolType GetProtocolType
+		public override ProtocolType GetProtocolType()
 		{
-			get
-			{
-				return ProtocolType.OpenVpnOverUdp;
-			}
+			return ProtocolType.OpenVpnOverUdp;
 		}
 
 		public string GatewayAddress { get; private set; }
