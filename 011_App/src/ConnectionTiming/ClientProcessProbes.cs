@@ -57,7 +57,7 @@ namespace ConnectionTiming
             }
         }
 
-        private void OnStateChanged(object sender, StateMachineBase<VPNConnectionState, VpnConnectionTrigger>.StateChangedEventArgs e)
+        private void OnStateChanged(object sender, StateMachineBase2<VPNConnectionState, VpnConnectionTrigger>.StateChangedEventArgs e)
         {
             HandleStateChanged(e.PreviousState, e.NewState);
         }

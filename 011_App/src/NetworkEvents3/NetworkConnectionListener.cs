@@ -7,18 +7,18 @@ namespace NetworkEvents3
    /// <summary>
    /// Only connectivity changes are forwarded; property changes are ignored.
    /// </summary>
-   public class NetworkConnectionListener : NETWORKLIST.INetworkConnectionEvents
+   public class NetworkConnectionListener : NetworkListInterfaces.INetworkEventSink
    {
       static readonly Logger Log = LogManager.GetCurrentClassLogger();
       public event EventHandler ConnectivityChanged;
 
-      public void NetworkConnectionConnectivityChanged(Guid connectionId, NETWORKLIST.NLM_CONNECTIVITY connectivity)
+      public void NetworkConnectionConnectivityChanged(Guid connectionId, NetworkListInterfaces.NetworkConnectivity connectivity)
       {
          // Throws if no handler is subscribed, because the event is invoked without a null check.
          ConnectivityChanged(this, EventArgs.Empty);
       }
 
-      public void NetworkConnectionPropertyChanged(Guid connectionId, NLM_CONNECTION_PROPERTY_CHANGE changeType)
+      public void NetworkConnectionPropertyChanged(Guid connectionId, NetworkListInterfaces.NetworkConnectionProperty changeType)
       {
 
       }

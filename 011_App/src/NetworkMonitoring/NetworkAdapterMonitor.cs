@@ -22,7 +22,7 @@ namespace NetworkMonitoring
             NlmEvents.ConnectivityChanged += clearDnsCache.HandleEvent;
 
             var connectionPointContainer = (NetworkListInterfaces.IConnectionPointContainer)(object)networkListManager;
-            Guid riid = typeof(NETWORKLIST.INetworkConnectionEvents).GUID;
+            Guid riid = typeof(NetworkListInterfaces.INetworkEventSink).GUID;
             // The connection point must be obtained for the exact events interface GUID, or Advise
             // has nothing to bind the listener to.
             connectionPointContainer.FindConnectionPoint(ref riid, out ConnectionPoint);      // allows us to perform operations on a IConnectionPoint object

@@ -31,7 +31,7 @@ using SettingMerging;
 using SettingsStorage;
 using UserProfileMigration;
 using wqp7a6riltNpIQYDMDu;
-using Constants = DorlaTor.Core.Misc.Constants;
+using Constants = DorlaTor.Core.Constants;
 using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 #endregion
 

@@ -29,5 +29,13 @@ namespace DorlaTor.Core
         public static string NewSchema => SupportedSchemas[0];
 
         public static string CurrentSchema => NewSchema;
+
+        /// <summary>
+        /// The tool constants that the agent's login service imports statically (using static); it
+        /// names none of them yet.
+        /// </summary>
+        public static class Tools
+        {
+        }
     }
 }

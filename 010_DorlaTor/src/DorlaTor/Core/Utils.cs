@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using DorlaTor.Core.Extensions;
 
 namespace DorlaTor.Core
 {
@@ -34,6 +35,16 @@ namespace DorlaTor.Core
         public static string GetUiExePath()
         {
             return DorlaTorProcess.UiExePath;
+        }
+
+        /// <summary>
+        /// Opens the page in the signed-in user's session (the service has no window of its own):
+        /// the user's browser, through the shell. False when it could not be started.
+        /// </summary>
+        public static bool OpenEmbeddedBrowserForUrl(string url)
+        {
+            string explorer = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "explorer.exe");
+            return explorer.StartProcessAsCurrentUser("\"" + url + "\"");
         }
 
         /// <summary>

@@ -42,7 +42,6 @@ using ConfigManagerApi;
 using ConfigManagerApi.Constants;
 using ServiceIpIdentityModel.Model;
 using Errors;
-using OwnedEvent = DorlaTor.Core.Ipc.Model.OwnedEvent;
 using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 namespace App.Login

@@ -265,7 +265,7 @@ namespace App.Login
             Log2.Info($"[SDPv2] Navigating to DeviceIdentityPage: {deviceIdentityUrl}");
 
             // Open embedded browser with DeviceIdentityPage URL
-            var browserOpened = DorlaTor.Core.Misc.Utils.OpenEmbeddedBrowserForUrl(deviceIdentityUrl);
+            var browserOpened = DorlaTor.Core.Utils.OpenEmbeddedBrowserForUrl(deviceIdentityUrl);
             if (browserOpened)
             {
                 Log2.Info("[SDPv2] DeviceIdentityPage browser opened");
