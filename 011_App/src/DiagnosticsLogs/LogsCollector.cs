@@ -32,6 +32,11 @@ namespace DiagnosticsLogs
         public event EventHandler<string> OnSendStatusMessage;
         public string OutputDirectory => _fileOperationsWrapper.GetLogPath();
         public bool IsRunning { get; set; }
+        public void AddProgressHandler(EventHandler<string> handler) => OnSendStatusMessage += handler;
+        public void RemoveProgressHandler(EventHandler<string> handler) => OnSendStatusMessage -= handler;
+        public bool GetIsRunning() => IsRunning;
+        public void SetIsRunning(bool value) => IsRunning = value;
+        public void RecollectPowerSettings() => CopyApplicationEvents();
 
         public LogsCollector(DiagnosticCollectorBase fileOperationsWrapper, IServiceConfigSvc serviceConfigSvc, INetworkChecker networkChecker)
         {
