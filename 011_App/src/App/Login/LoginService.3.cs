@@ -342,7 +342,7 @@ namespace App.Login
         }
         
  
-        private async Task<TimeSpan> GetComputerIdleTimePastAsync()
+        public async Task<TimeSpan> GetIdleTimeAsync()
         {
             try
             {

@@ -397,12 +397,12 @@ namespace App.Login
             return false;
         }
 
-        public Task<LoginCallResult> RejectImplicitLogin(LoginArgs a)
+        public Task<LoginCallResult> ImplicitLogin(LoginArgs a)
         {
             throw new UnauthorizedAccessException("Implicit login disabled for security");
         }
 
-        public Task<LoginCallResult> RejectImplicitSsoLogin(LoginArgs a)
+        public Task<LoginCallResult> LoginWithImplicitToken(LoginArgs a)
         {
             throw new UnauthorizedAccessException("Implicit login disabled for security");
         }
