@@ -23,7 +23,7 @@ namespace SwgClient
 
         protected readonly object syncRoot;
 
-        protected readonly Reporting.IEventReporter eventReporter;
+        protected readonly DorlaTor.Core.EventReporter.IEventReporter eventReporter;
 
         protected readonly TWrapper securityEngineWrapper;
 
@@ -32,7 +32,7 @@ namespace SwgClient
             get { return engineName; }
         }
 
-        public SwgModule(TWrapper securityEngineWrapper, Reporting.IEventReporter eventReporter, string engineName = null)
+        public SwgModule(TWrapper securityEngineWrapper, DorlaTor.Core.EventReporter.IEventReporter eventReporter, string engineName = null)
         {
             this.engineName = "SwgSecurityEngine";
             syncRoot = new object();
