@@ -25,14 +25,25 @@ public class HelperServiceTests
     [Fact]
     public async Task HelperForwardsTheDisplayStateToTheAgentPipe()
     {
-        using var server = new IpcServer(DorlaTorProcess.MainPipeName);
+        // The helper reads the agent's pipe name from the product name; this run gets its own.
+        string productName = "HelperTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        ServiceCallbackHandler helper;
+        Environment.SetEnvironmentVariable("Zenrora_ProductName", productName);
+        try
+        {
+            helper = new ServiceCallbackHandler();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("Zenrora_ProductName", null);
+        }
+        using var server = new IpcServer(productName + "_main_pipe");
         using var invoker = new ServerCallInvoker(server);
         var receiver = new PowerReceiver();
         invoker.RegisterCallHandler(typeof(IPowerNotifications), receiver);
         server.Start();
         await server.InitializationTask;
 
-        var helper = new ServiceCallbackHandler();
         await helper.ConnectAsync();
         await helper.SendCallAsync(typeof(IPowerNotifications), "NotifyDisplayStatusChange", 2u);
 
