@@ -367,7 +367,7 @@ namespace DpcCompliance
     /// Gets the CM config source for the current DPC delivery pipeline.
     /// </summary>
     private CMConfigurationSource ActiveSource() =>
-      _dpcOverSdpV2Enabled ? CMConfigurationSource.DpcPolicy : CMConfigurationSource.DpcBundle;
+      _dpcOverSdpV2Enabled ? CMConfigurationSource.DpcPolicy : CMConfigurationSource.SDPV1DpcPolicy;
 
     /// <summary>
     /// Handles changes of the DPC-over-SDPv2 feature flag.
@@ -410,7 +410,7 @@ namespace DpcCompliance
         return;
       }
 
-      var writeOk = PersistDpcPolicy(enabled, dpcBundle, CMConfigurationSource.DpcBundle);
+      var writeOk = PersistDpcPolicy(enabled, dpcBundle, CMConfigurationSource.SDPV1DpcPolicy);
       if (!writeOk)
       {
         PublishNonCompliantIfNoCachedPolicy();
@@ -695,7 +695,7 @@ namespace DpcCompliance
     /// </summary>
     private void ClearAllDpcPolicySources([System.Runtime.CompilerServices.CallerMemberName] string caller = null)
     {
-      var sources = new[] { CMConfigurationSource.DpcBundle, CMConfigurationSource.SDPV2DpcPolicy };
+      var sources = new[] { CMConfigurationSource.SDPV1DpcPolicy, CMConfigurationSource.SDPV2DpcPolicy };
       foreach (var source in sources)
       {
         if (!_configurationManager.TryUpdateConfiguration(source, null))

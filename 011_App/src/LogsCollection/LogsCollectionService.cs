@@ -73,12 +73,12 @@ namespace LogsCollection {
 			diagnosticsCollector = l;
 			textUtilities = m;
 			serviceConfig.OnExtensiveLogsCollectionChanged += OnExtensiveLogsCollectionChanged;
-			diagnosticsCollector.SubscribeStatus(OnCollectorStatus);
+			diagnosticsCollector.OnSendStatusMessage += OnCollectorStatus;
 		}
 		public async Task CollectLogs(
 			CollectLogsArgs args) {
 			logsMode = args.LogsMode;
-			diagnosticsCollector.SetAutomaticMode(logsMode == LogsCollectionMode.Automatic);
+			diagnosticsCollector.IsRunning = logsMode == LogsCollectionMode.Automatic;
 			// The mode fields are written before this check, so a second call while a run is in
 			// progress also changes the mode the running collection reports with.
 			if (isRunning) {
@@ -148,7 +148,7 @@ namespace LogsCollection {
 			diagnosticsCollector.CollectPowerSettings(cancellationTokenSource);
 		}
 		private void CollectApplicationEventLog() {
-			diagnosticsCollector.CollectApplicationEventLog();
+			diagnosticsCollector.CopyApplicationEvents();
 		}
 		private void CollectSystemEventLog() {
 			diagnosticsCollector.UploadReport();

@@ -428,8 +428,8 @@ namespace SdpChannelHandling
             Logger.Info("GlobalConfig processed by SDPv1");
             // The SDP copy is stored first and the combined configuration is read back, so locally
             // overridden sources take effect. An empty combined result aborts the update.
-            _configurationProvider.UpdateConfiguration(CMConfigurationSource.GLOBAL_CONFIG_SDP, content);
-            var message = _configurationProvider.GetConfiguration(CMConfigurationSource.GLOBAL_CONFIG_COMBINED);
+            _configurationProvider.UpdateConfiguration(CMConfigurationSource.SDPV1Global, content);
+            var message = _configurationProvider.GetConfiguration(CMConfigurationSource.Global);
             if (string.IsNullOrEmpty(message))
             {
                 throw new Exception("[SDPv1] Failed to get global configuration from configuration manager");
@@ -495,10 +495,10 @@ namespace SdpChannelHandling
                         throw new TimeoutException("Failed to update networks due to SDP Channel connection not being updated in time.");
                     }
                     var message = m.ContentString;
-                    _configurationProvider.UpdateConfiguration(CMConfigurationSource.USER_PROFILE_SDP, message);
+                    _configurationProvider.UpdateConfiguration(CMConfigurationSource.SDPV1UserProfile, message);
                     // The profile is read back from the combined source, not from the raw message,
                     // so the SDP copy is merged with any other profile sources first.
-                    message = _configurationProvider.GetConfiguration(CMConfigurationSource.USER_PROFILE_COMBINED);
+                    message = _configurationProvider.GetConfiguration(CMConfigurationSource.UserProfile);
                     if (string.IsNullOrEmpty(message))
                     {
                         throw new Exception("[SDPv1] Failed to get user profile configuration from configuration manager");
@@ -574,7 +574,7 @@ namespace SdpChannelHandling
                     {
                         if (sdpChnl.Connection.ChannelState != null)
                         {
-                            _configurationProvider.UpdateConfiguration(CMConfigurationSource.CHANNEL_STATE_SDP, JsonConvert.SerializeObject(sdpChnl.Connection.ChannelState));
+                            _configurationProvider.UpdateConfiguration(CMConfigurationSource.SDPV1ChannelState, JsonConvert.SerializeObject(sdpChnl.Connection.ChannelState));
                         }
                         else
                         {
@@ -583,9 +583,9 @@ namespace SdpChannelHandling
 
                         // Each value is stored as the SDP source and replaced by the resolved
                         // combined value, so the connection carries the merged result used below.
-                        sdpChnl.Connection.UserState = _configurationProvider.StoreAndResolveConfiguration(sdpChnl.Connection.UserState, CMConfigurationSource.USER_STATE_SDP, CMConfigurationSource.USER_STATE_COMBINED);
-                        sdpChnl.Connection.AccountState = _configurationProvider.StoreAndResolveConfiguration(sdpChnl.Connection.AccountState, CMConfigurationSource.ACCOUNT_STATE_SDP, CMConfigurationSource.ACCOUNT_STATE_COMBINED);
-                        sdpChnl.Connection.SessionSecret = _configurationProvider.StoreAndResolveConfiguration(sdpChnl.Connection.SessionSecret, CMConfigurationSource.SESSION_SECRET_SDP, CMConfigurationSource.SESSION_SECRET_COMBINED);
+                        sdpChnl.Connection.UserState = _configurationProvider.StoreAndResolveConfiguration(sdpChnl.Connection.UserState, CMConfigurationSource.SDPV1UserState, CMConfigurationSource.UserState);
+                        sdpChnl.Connection.AccountState = _configurationProvider.StoreAndResolveConfiguration(sdpChnl.Connection.AccountState, CMConfigurationSource.SDPV1AccountState, CMConfigurationSource.AccountState);
+                        sdpChnl.Connection.SessionSecret = _configurationProvider.StoreAndResolveConfiguration(sdpChnl.Connection.SessionSecret, CMConfigurationSource.SDPV1SessionSecrets, CMConfigurationSource.SessionSecrets);
                     }
 
                     // A closed connection is reported with its close reason as both error and

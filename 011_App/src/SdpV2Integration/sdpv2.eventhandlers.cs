@@ -281,7 +281,7 @@ namespace SdpV2Integration
             logger.Info("[SDPv2] SWG policy is " + ((swgMessage.Message?.Status?.Enabled == true) ? "enabled" : "disabled"));
             // The deserialized Message is stored after being serialized again, not the raw push.
             var policy = JsonConvert.SerializeObject(swgMessage.Message);
-            configurationManager.UpdateConfiguration(CMConfigurationSource.SaasSwgPolicy, policy);
+            configurationManager.UpdateConfiguration(CMConfigurationSource.SDPV2Swg, policy);
             DorlaTor.Service.ServiceSettings.Instance.SwgPolicyReceivedAtUtc = DateTime.UtcNow;
             Log.Info("[SDPv2] SwgPolicy event received and processed");
             swgManager.UpdateSwgState(swgMessage.Message.Status.Enabled, swgMessage.UserId, swgMessage.TenantId, deviceState.InstallationId);
@@ -328,9 +328,9 @@ namespace SdpV2Integration
             // read back, and that merged view is what gets applied.
             var mergedAppSettings = JsonHelper.DeserializeAndVerify<sdpv2.api.model.SdpV2Message<AppSettings>>(message).Message;
             var appSettingsToPersist = JsonConvert.SerializeObject(mergedAppSettings);
-            configurationManager.UpdateConfiguration(CMConfigurationSource.DeviceSettings, appSettingsToPersist);
+            configurationManager.UpdateConfiguration(CMConfigurationSource.SDPV2UserProfile, appSettingsToPersist);
 
-            appSettingsToPersist = configurationManager.GetConfiguration(CMConfigurationSource.UserSettings);
+            appSettingsToPersist = configurationManager.GetConfiguration(CMConfigurationSource.UserProfile);
             if (string.IsNullOrEmpty(appSettingsToPersist))
             {
                 throw new Exception("[SDPv2] Failed to get user profile configuration from configuration manager");
@@ -395,9 +395,9 @@ namespace SdpV2Integration
             // The options are stored, and then EnvironmentConfig is read back. That combined
             // config is deserialized into two separate views.
             string configuration = JsonConvert.SerializeObject(globalConfigMessage.Message);
-            configurationManager.UpdateConfiguration(CMConfigurationSource.SdpOptions, configuration);
+            configurationManager.UpdateConfiguration(CMConfigurationSource.SDPV2Global, configuration);
 
-            configuration = configurationManager.GetConfiguration(CMConfigurationSource.EnvironmentConfig);
+            configuration = configurationManager.GetConfiguration(CMConfigurationSource.Global);
             if (string.IsNullOrEmpty(configuration))
             {
                 throw new Exception("[SDPv2] Failed to get global configuration from configuration manager");

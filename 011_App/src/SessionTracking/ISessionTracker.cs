@@ -18,7 +18,7 @@ namespace SessionTracking
         void StopTracking();
         void RegisterSession(Session session);
         void SetTimeout(TimeSpan timeout);
-        void ResetTracking();
+        void CheckLogout();
         ApplyResult GetSessionState(Session session);
     }
 }

@@ -1395,7 +1395,7 @@ namespace SwgAgent
             try
             {
                 policyString = _configurationManager.GetConfiguration(
-                    CMConfigurationSource.Cache);
+                    CMConfigurationSource.Swg);
 
                 if (!string.IsNullOrEmpty(policyString))
                 {

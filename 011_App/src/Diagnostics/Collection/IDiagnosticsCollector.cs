@@ -10,11 +10,9 @@ namespace Diagnostics.Collection;
 public interface IDiagnosticsCollector
 {
     /// <summary>
-    /// Progress arrives as strings through the handlers added here.
+    /// Progress arrives as strings through this event.
     /// </summary>
-    void AddProgressHandler(EventHandler<string> handler);
-
-    void RemoveProgressHandler(EventHandler<string> handler);
+    event EventHandler<string> OnSendStatusMessage;
 
     /// <summary>
     /// Passing the source rather than a token lets the callee cancel as well as observe
@@ -40,7 +38,7 @@ public interface IDiagnosticsCollector
 
     void CollectPowerSettings(CancellationTokenSource cancellation);
 
-    void RecollectPowerSettings();
+    void CopyApplicationEvents();
 
     void UploadReport();
 
@@ -61,9 +59,7 @@ public interface IDiagnosticsCollector
     void SetOutputPath(string path);
 
     /// <summary>
-    /// Running state is a get and set method pair, not a property.
+    /// While true, status messages reach the OnSendStatusMessage subscribers.
     /// </summary>
-    bool GetIsRunning();
-
-    void SetIsRunning(bool value);
+    bool IsRunning { get; set; }
 }

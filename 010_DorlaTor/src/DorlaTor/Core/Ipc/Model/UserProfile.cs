@@ -52,7 +52,7 @@ public class UserProfile
 
     public bool DisableSignOut { get; set; }
 
-    public bool SignOutOnIdle { get; set; }
+    public SignOutOnIdleSettings SignOutOnIdle { get; set; }
 
     public bool StartMinimized { get; set; }
 

@@ -27,7 +27,7 @@ namespace DorlaTor.Core.WebApiForSmb.AppSync
         public PlatformSetting<bool> DisableSignOut { get; set; }
 
         [JsonProperty("signOutOnIdle")]
-        public PlatformSetting<bool> SignOutOnIdle { get; set; }
+        public PlatformSetting<DorlaTor.Core.Ipc.Model.SignOutOnIdleSettings> SignOutOnIdle { get; set; }
 
         [JsonProperty("blockUninstall")]
         public PlatformSetting<bool> BlockUninstall { get; set; }
