@@ -52,7 +52,7 @@ namespace Firefly
 
         private readonly string logLevel;
 
-        private readonly IpRouteManagerService ipRouteManager;
+        private readonly NetworkRouteCache ipRouteManager;
 
         private List<System.Net.IPAddress> routedAddresses;
 
@@ -175,7 +175,7 @@ namespace Firefly
             {
                 // routedAddresses is passed by ref, so every resolve call works on the one shared
                 // list held by the module.
-                ipRouteManager.ResolveSwgAddresses(host, ref routedAddresses);
+                ipRouteManager.ResolveAddresses(host, ref routedAddresses);
             }
         }
 
