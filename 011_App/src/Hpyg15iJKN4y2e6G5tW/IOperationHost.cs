@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using fxpPRhiuBuGmatXwYBV;
+using ComUnknown = CompletionCallbacks.ICompletionCallback;
 
 namespace Hpyg15iJKN4y2e6G5tW;
 

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using iBucWubWK7HN4UeZiZ4;
 using phfNrgbJC5VbNkGK87i;
 using Uxkll7bilGpZLrRS8UR;
+using NetworkInterfaceKind = System.Net.NetworkInformation.NetworkInterfaceType;
 
 namespace NetworkAdapterModels
 {
