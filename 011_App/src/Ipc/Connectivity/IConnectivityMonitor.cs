@@ -11,9 +11,9 @@ namespace Ipc.Connectivity
         /// <summary>
         /// Each state arrives wrapped in Timestamped, carrying the time it was produced.
         /// </summary>
-        IObservable<Timestamped<ConnectivityState>> ConnectivityStates { get; }
-        string ResolveHostAddress(string host);
-        IEnumerable<NetworkAdapterInfo> GetNetworkAdapters();
-        INetworkAdapter FindAdapter(NetworkAdapterInfo adapterInfo);
+        IObservable<Timestamped<ConnectivityState>> ConnectivityChanges { get; }
+        string ResolveNetworkId(string host);
+        IEnumerable<IListingProvider> GetNetworkAdapters();
+        INetworkAdapter FindAdapter(IListingProvider adapterInfo);
     }
 }
