@@ -1,0 +1,17 @@
+namespace wTDA7pS0CLiqZ9EFrEs
+{
+    /// <summary>
+    /// The security engine as SwgManager drives it: VpnFramework.SwgEngineBase&lt;T&gt; holds the logic,
+    /// FireflyIntegration.FireflyService is the Firefly engine.
+    /// </summary>
+    internal interface EngineHostBase
+    {
+        string SO9kGISSSOB();
+        bool InitializeEngine();
+        bool FinalizeEngine();
+        bool start(string userId, string tenantId, string policy);
+        bool stop();
+        bool Refresh(string userId, string tenantId, string policy);
+        bool IsConfigurationValid(string config);
+    }
+}
