@@ -91,7 +91,7 @@ namespace SwgAgent
         private readonly IDeviceContextState _deviceContext;
         private string _installationId;
         #region SWG State Cache
-        private GZhwipA4GNLHgKqptj2.TiccgGAplIIlKdjFoTi _lastIntendedSwgState;
+        private GZhwipA4GNLHgKqptj2.AccountStatus _lastIntendedSwgState;
         private bool _disabledBecauseInTrusted;
         private string _lastResolvedIp = string.Empty;
         private List<IPAddress> _remoteServers = new List<IPAddress>();
@@ -308,7 +308,7 @@ namespace SwgAgent
                     shouldSwgBeEnabled,
                     _lastIntendedSwgState.userId,
                     _lastIntendedSwgState.tenantId,
-                    _lastIntendedSwgState.evCAhDecOo());
+                    _lastIntendedSwgState.token);
 
                 _deviceContext.IsSwgEnabled = shouldSwgBeEnabled;
             }
@@ -336,13 +336,13 @@ namespace SwgAgent
             Logger.Info($"UpdateSwgState: enable = {enable}, userId = {userId}, tenantId = {tenantId}");
             lock (_adtLock)
             {
-                _lastIntendedSwgState = new GZhwipA4GNLHgKqptj2.TiccgGAplIIlKdjFoTi
+                _lastIntendedSwgState = new GZhwipA4GNLHgKqptj2.AccountStatus
                 {
                     enabled = enable,
                     userId = userId,
                     tenantId = tenantId,
                 };
-                _lastIntendedSwgState.P9jAOqBj4X(installationId);
+                _lastIntendedSwgState.token = installationId;
                 if (_disabledBecauseInTrusted)
                 {
                     Logger.Info("UpdateSwgState: skipping state change because DisabledBecauseInTrusted = true");
