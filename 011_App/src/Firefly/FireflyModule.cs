@@ -25,6 +25,7 @@ using yEhx0b8uPkXgNsnUeJW;
 using Ym1jegJdCX64igAQBL8;
 using IpRouteManagement;
 using zqo6p3Ib1gBO3oq0Ddn;
+using FireflyModuleRef = FireflyModules.IOperationHostExtended;
 
 namespace Firefly
 {
@@ -32,7 +33,7 @@ namespace Firefly
     /// Hosts the native library. It builds the library's JSON settings, routes the cloud and update
     /// hosts, registers itself as the event callback and relays events to reporting.
     /// </summary>
-    internal class FireflyModule : ModuleBase<ModuleSettings>, IFireflyHost
+    internal partial class FireflyService : SwgEngineBase<SwgModuleWrapper>, IFireflyHost
     {
         private static readonly NLog.Logger Log;
 
@@ -62,7 +63,7 @@ namespace Firefly
         /// This payload carries only the library location; tenant id, rules and settings go in the
         /// request envelopes.
         /// </summary>
-        protected override string BuildConfigJson()
+        protected override string BuildInitParams()
         {
             return JsonConvert.SerializeObject(new ConfigRequest
             {
@@ -105,10 +106,10 @@ namespace Firefly
         }
 
         /// <summary>
-        /// Builds the same tenant payload as SerializeUpdate and differs only in the envelope type
+        /// Builds the same tenant payload as BuildRefreshParams and differs only in the envelope type
         /// around it.
         /// </summary>
-        protected override string SerializeEnvelope(string id, string tenantId, string rules)
+        protected override string BuildStartParams(string id, string tenantId, string rules)
         {
             return JsonConvert.SerializeObject(new RequestEnvelope
             {
@@ -117,9 +118,9 @@ namespace Firefly
         }
 
         /// <summary>
-        /// Builds the same tenant payload as SerializeEnvelope, wrapped in the update envelope.
+        /// Builds the same tenant payload as BuildStartParams, wrapped in the update envelope.
         /// </summary>
-        protected override string SerializeUpdate(string id, string tenantId, string rules)
+        protected override string BuildRefreshParams(string id, string tenantId, string rules)
         {
             return JsonConvert.SerializeObject(new UpdateEnvelope
             {
@@ -163,7 +164,7 @@ namespace Firefly
                 }
                 catch (UriFormatException exception)
                 {
-                    Log.Error((string)$"{MJkfjMfr0Yr()}: Invalid URL '{url}' - {exception.Message}");
+                    Log.Error((string)$"{SO9kGISSSOB()}: Invalid URL '{url}' - {exception.Message}");
                 }
             }
             return hosts.Distinct(StringComparer.OrdinalIgnoreCase);
@@ -183,7 +184,7 @@ namespace Firefly
         /// A failure to add static routes is only logged; base route configuration still runs and
         /// decides the result.
         /// </summary>
-        public override bool ConfigureRoutes(string id, string tenantId, string rules)
+        public override bool start(string id, string tenantId, string rules)
         {
             try
             {
@@ -191,17 +192,17 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to add static routes because of exception");
+                Log.Error(exception, SO9kGISSSOB() + ": Failed to add static routes because of exception");
             }
-            return base.ConfigureRoutes(id, tenantId, rules);
+            return base.start(id, tenantId, rules);
         }
 
         /// <summary>
-        /// Returns true whatever the route table call does, unless that call throws.
+        /// Returns true whatever the configuration update does, unless that call throws.
         /// </summary>
-        public override bool ClearRoutes(string id)
+        public override bool IsConfigurationValid(string id)
         {
-            RouteTable.wKwfjfxUAfB(id);
+            securityEngine.CancelProcess(id);
             return true;
         }
 
@@ -219,8 +220,8 @@ namespace Firefly
             {
                 throw new COMException("Parsing failed", HResultMapper.EPNSaVJ0Bb());
             }
-            Log.Info(MJkfjMfr0Yr() + ": Event received: " + eventJson);
-            oPZh5Fcfat.uEUftK9eg5e(DorlaTor.Core.EventReporter.ReportingEvent.BuildFireflyEvent(eventJson));
+            Log.Info(SO9kGISSSOB() + ": Event received: " + eventJson);
+            ReportEvent(DorlaTor.Core.EventReporter.ReportingEvent.BuildFireflyEvent(eventJson));
         }
 
         /// <summary>
@@ -235,7 +236,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to register events callback");
+                Log.Error(exception, SO9kGISSSOB() + ": Failed to register events callback");
             }
             try
             {
@@ -243,7 +244,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to register UI events callback");
+                Log.Error(exception, SO9kGISSSOB() + ": Failed to register UI events callback");
             }
         }
 
@@ -260,7 +261,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to unregister from events");
+                Log.Error(exception, SO9kGISSSOB() + ": Failed to unregister from events");
             }
             try
             {
@@ -268,7 +269,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to unregister from UI events");
+                Log.Error(exception, SO9kGISSSOB() + ": Failed to unregister from UI events");
             }
         }
 
@@ -285,12 +286,12 @@ namespace Firefly
             }
             catch (COMException comException)
             {
-                Log.Warn((Exception)comException, (string)$"{MJkfjMfr0Yr()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                Log.Warn((Exception)comException, (string)$"{SO9kGISSSOB()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
                 throw;
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Unexpected exception in COMHelper.QueryInterface");
+                Log.Error(exception, SO9kGISSSOB() + ": Unexpected exception in COMHelper.QueryInterface");
                 throw;
             }
         }
@@ -310,12 +311,12 @@ namespace Firefly
             }
             catch (COMException comException)
             {
-                Log.Error((Exception)comException, (string)$"{MJkfjMfr0Yr()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                Log.Error((Exception)comException, (string)$"{SO9kGISSSOB()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
                 throw;
             }
             catch (Exception exception)
             {
-                Log.Error(exception, MJkfjMfr0Yr() + ": Failed to perform action with type " + typeof(TManager).Name);
+                Log.Error(exception, SO9kGISSSOB() + ": Failed to perform action with type " + typeof(TManager).Name);
                 throw;
             }
         }
@@ -324,7 +325,7 @@ namespace Firefly
         /// The library path and folder both derive from the same library folder, so the DLL is
         /// always expected inside the folder given as the working library folder.
         /// </summary>
-        static FireflyModule()
+        static FireflyService()
         {
             Log = LogManager.GetCurrentClassLogger();
             ComClassName = ComConstants.GoVR1cxmf3;

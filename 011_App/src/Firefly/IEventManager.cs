@@ -1,0 +1,27 @@
+using System.Runtime.InteropServices;
+
+namespace Firefly
+{
+    /// <summary>
+    /// An events manager of the native module: D9hfjcbJouQ registers the event callback,
+    /// KtKfjFQqm0o unregisters it. The native side's IID is not in this source, so none is given here.
+    /// </summary>
+    [ComVisible(true)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IEventManager
+    {
+        void D9hfjcbJouQ([In][MarshalAs(UnmanagedType.Interface)] IFireflyHost callback);
+
+        void KtKfjFQqm0o();
+    }
+
+    /// <summary>
+    /// The UI events manager of the native module; same register/unregister calls as IEventManager.
+    /// The native side's IID is not in this source, so none is given here.
+    /// </summary>
+    [ComVisible(true)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IUiEventManager : IEventManager
+    {
+    }
+}
