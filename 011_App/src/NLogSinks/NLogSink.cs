@@ -6,6 +6,7 @@ using N2UuhfQoJiVhthnlE0po;
 using ErrorCodeEncoding;
 using NLog;
 using NLogLevel = NLog.LogLevel;
+using LogSeverity = pm.api.constants.LogSeverity;
 
 namespace NLogSinks;
 
@@ -66,10 +67,10 @@ public class NLogSink : ILogSink
     /// </summary>
     private NLogLevel GetNLogLevel(LogSeverity severity) => severity switch
     {
-        LogSeverity.YELR_TRACE => NLogLevel.Trace,
-        LogSeverity.YELR_INFO => NLogLevel.Info,
-        LogSeverity.YELR_WARNING => NLogLevel.Warn,
-        LogSeverity.YELR_ERROR => NLogLevel.Error,
+        LogSeverity.Trace => NLogLevel.Trace,
+        LogSeverity.Info => NLogLevel.Info,
+        LogSeverity.Warning => NLogLevel.Warn,
+        LogSeverity.Error => NLogLevel.Error,
         _ => NLogLevel.Debug
     };
 }
