@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using UrlFilteringOptions = EndpointConfiguration.EndpointUrls;
 
 namespace UrlFiltering
 {
