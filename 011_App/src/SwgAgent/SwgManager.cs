@@ -52,6 +52,7 @@ using TunnelingConfiguration;
 using VersionModels;
 using wTDA7pS0CLiqZ9EFrEs;
 using ApplyResult = global::Lifecycle.LifecycleState;
+using SwgNativeLibrary = SwgNative.NativeLibrary;
 
 namespace SwgAgent
 {
@@ -197,7 +198,7 @@ namespace SwgAgent
                 Logger.Info("looking for firefly.dll at: " + _fireflyPath);
                 uint size = 128u;
                 byte[] buffer = new byte[(int)size];
-                int hResult = SwgNativeLibrary.Swg_GetLibVersion(_fireflyPath, buffer, ref size);
+                int hResult = SwgNativeLibrary.GetLibVersion(_fireflyPath, buffer, ref size);
                 if (hResult == SwgHResults.GetSwgSuccess())
                 {
                     string json = Encoding.ASCII.GetString(buffer, 0, (int)size).TrimEnd('\0');
@@ -209,7 +210,7 @@ namespace SwgAgent
                 {
                     Logger.Trace($"GetFireflyVersion - buffer too small, retrying with size: {size}");
                     buffer = new byte[(int)size];
-                    hResult = SwgNativeLibrary.Swg_GetLibVersion(_fireflyPath, buffer, ref size);
+                    hResult = SwgNativeLibrary.GetLibVersion(_fireflyPath, buffer, ref size);
                     if (hResult == SwgHResults.GetSwgSuccess())
                     {
                         string json = Encoding.ASCII.GetString(buffer, 0, (int)size).TrimEnd('\0');
@@ -1059,21 +1060,21 @@ namespace SwgAgent
         private async void InitializeSwgAsync()
         {
             Logger.Info("SWG: starting initialization");
-            int hResult = SwgNativeLibrary.Swg_InitializeLibrary();
+            int hResult = SwgNativeLibrary.InitializeLibrary();
             if (!COMHelper.SUCCEEDED(hResult))
             {
                 throw new COMException($"Swg_InitializeLibrary failed. hResult = {hResult}", hResult);
             }
 
             _loggerCallback = new SwgEventHandler(_reporter);
-            hResult = SwgNativeLibrary.Swg_RegisterDebugLogCallback(
+            hResult = SwgNativeLibrary.RegisterDebugLogCallback(
                 Marshal.GetComInterfaceForObject(_loggerCallback, typeof(IComMessenger), CustomQueryInterfaceMode.Allow));
             if (!COMHelper.SUCCEEDED(hResult))
             {
                 Logger.Warn($"Failed to register debug log callback. hResult = {hResult}");
             }
 
-            hResult = SwgNativeLibrary.Swg_GetModule(ref _swgModule);
+            hResult = SwgNativeLibrary.GetModule(ref _swgModule);
             if (!COMHelper.SUCCEEDED(hResult))
             {
                 throw new COMException("Swg_GetModule failed", hResult);

@@ -6,11 +6,11 @@ namespace SwgNative;
 public static partial class NativeLibrary
 {
     /// <summary>
-    /// ModuleInfo is passed by reference so the native side can fill it in; its field layout must
-    /// match the native struct exactly.
+    /// The module is passed by reference so the native side can fill it in: it comes back as the
+    /// module's COM interface.
     /// </summary>
     [DllImport("swglib.dll", EntryPoint = "Swg_GetModule", CallingConvention = CallingConvention.StdCall)]
-    public static extern int GetModule(ref ModuleInfo moduleInfo);
+    public static extern int GetModule([MarshalAs(UnmanagedType.Interface)] ref ComBridge.Handlers.IComCallback moduleInfo);
 
     /// <summary>
     /// Only a raw pointer crosses over, so the delegate behind it must stay referenced until
