@@ -52,6 +52,7 @@ using TunnelingConfiguration;
 using VersionModels;
 using wTDA7pS0CLiqZ9EFrEs;
 using ApplyResult = global::Lifecycle.LifecycleState;
+using SwgNativeLibrary = SwgNative.NativeLibrary;
 
 namespace SwgAgent
 {
@@ -91,7 +92,7 @@ namespace SwgAgent
         private readonly IDeviceContextState _deviceContext;
         private string _installationId;
         #region SWG State Cache
-        private GZhwipA4GNLHgKqptj2.TiccgGAplIIlKdjFoTi _lastIntendedSwgState;
+        private GZhwipA4GNLHgKqptj2.AccountStatus _lastIntendedSwgState;
         private bool _disabledBecauseInTrusted;
         private string _lastResolvedIp = string.Empty;
         private List<IPAddress> _remoteServers = new List<IPAddress>();
@@ -197,7 +198,7 @@ namespace SwgAgent
                 Logger.Info("looking for firefly.dll at: " + _fireflyPath);
                 uint size = 128u;
                 byte[] buffer = new byte[(int)size];
-                int hResult = SwgNativeLibrary.Swg_GetLibVersion(_fireflyPath, buffer, ref size);
+                int hResult = SwgNativeLibrary.GetLibVersion(_fireflyPath, buffer, ref size);
                 if (hResult == SwgHResults.GetSwgSuccess())
                 {
                     string json = Encoding.ASCII.GetString(buffer, 0, (int)size).TrimEnd('\0');
@@ -209,7 +210,7 @@ namespace SwgAgent
                 {
                     Logger.Trace($"GetFireflyVersion - buffer too small, retrying with size: {size}");
                     buffer = new byte[(int)size];
-                    hResult = SwgNativeLibrary.Swg_GetLibVersion(_fireflyPath, buffer, ref size);
+                    hResult = SwgNativeLibrary.GetLibVersion(_fireflyPath, buffer, ref size);
                     if (hResult == SwgHResults.GetSwgSuccess())
                     {
                         string json = Encoding.ASCII.GetString(buffer, 0, (int)size).TrimEnd('\0');
@@ -308,7 +309,7 @@ namespace SwgAgent
                     shouldSwgBeEnabled,
                     _lastIntendedSwgState.userId,
                     _lastIntendedSwgState.tenantId,
-                    _lastIntendedSwgState.evCAhDecOo());
+                    _lastIntendedSwgState.token);
 
                 _deviceContext.IsSwgEnabled = shouldSwgBeEnabled;
             }
@@ -336,13 +337,13 @@ namespace SwgAgent
             Logger.Info($"UpdateSwgState: enable = {enable}, userId = {userId}, tenantId = {tenantId}");
             lock (_adtLock)
             {
-                _lastIntendedSwgState = new GZhwipA4GNLHgKqptj2.TiccgGAplIIlKdjFoTi
+                _lastIntendedSwgState = new GZhwipA4GNLHgKqptj2.AccountStatus
                 {
                     enabled = enable,
                     userId = userId,
                     tenantId = tenantId,
                 };
-                _lastIntendedSwgState.P9jAOqBj4X(installationId);
+                _lastIntendedSwgState.token = installationId;
                 if (_disabledBecauseInTrusted)
                 {
                     Logger.Info("UpdateSwgState: skipping state change because DisabledBecauseInTrusted = true");
@@ -1059,21 +1060,21 @@ namespace SwgAgent
         private async void InitializeSwgAsync()
         {
             Logger.Info("SWG: starting initialization");
-            int hResult = SwgNativeLibrary.Swg_InitializeLibrary();
+            int hResult = SwgNativeLibrary.InitializeLibrary();
             if (!COMHelper.SUCCEEDED(hResult))
             {
                 throw new COMException($"Swg_InitializeLibrary failed. hResult = {hResult}", hResult);
             }
 
             _loggerCallback = new SwgEventHandler(_reporter);
-            hResult = SwgNativeLibrary.Swg_RegisterDebugLogCallback(
+            hResult = SwgNativeLibrary.RegisterDebugLogCallback(
                 Marshal.GetComInterfaceForObject(_loggerCallback, typeof(IComMessenger), CustomQueryInterfaceMode.Allow));
             if (!COMHelper.SUCCEEDED(hResult))
             {
                 Logger.Warn($"Failed to register debug log callback. hResult = {hResult}");
             }
 
-            hResult = SwgNativeLibrary.Swg_GetModule(ref _swgModule);
+            hResult = SwgNativeLibrary.GetModule(ref _swgModule);
             if (!COMHelper.SUCCEEDED(hResult))
             {
                 throw new COMException("Swg_GetModule failed", hResult);
