@@ -23,7 +23,7 @@ namespace AsyncComService
 						[MarshalAs(UnmanagedType.LPWStr)]
 						[In] string paramsJson,
 						[In]
-						[Optional] [MarshalAs(UnmanagedType.Interface)] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						[Optional] [MarshalAs(UnmanagedType.Interface)] CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out] [In]
 						[Optional] ref System.IntPtr operationHandle);
 
@@ -31,7 +31,7 @@ namespace AsyncComService
 						[MarshalAs(UnmanagedType.LPWStr)]
 						[In] string paramsJson,
 						[In]
-						[Optional] [MarshalAs(UnmanagedType.Interface)] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						[Optional] [MarshalAs(UnmanagedType.Interface)] CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out] [In]
 						[Optional] ref System.IntPtr operationHandle);
 
@@ -39,7 +39,7 @@ namespace AsyncComService
 						[MarshalAs(UnmanagedType.LPWStr)]
 						[In] string paramsJson,
 						[In]
-						[Optional] [MarshalAs(UnmanagedType.Interface)] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						[Optional] [MarshalAs(UnmanagedType.Interface)] CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out] [In]
 						[Optional] ref System.IntPtr operationHandle);
 
@@ -51,7 +51,7 @@ namespace AsyncComService
 						[MarshalAs(UnmanagedType.LPWStr)]
 						[In] string paramsJson,
 						[In]  [Optional] [MarshalAs(UnmanagedType.Interface)]
-						h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out] [In]
 						[Optional] ref System.IntPtr operationHandle);
 
@@ -59,7 +59,7 @@ namespace AsyncComService
 						[MarshalAs(UnmanagedType.LPWStr)]
 						[In] string paramsJson,
 						[In]
-						[Optional] [MarshalAs(UnmanagedType.Interface)] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						[Optional] [MarshalAs(UnmanagedType.Interface)] CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out] [In]
 						[Optional] ref System.IntPtr operationHandle);
 

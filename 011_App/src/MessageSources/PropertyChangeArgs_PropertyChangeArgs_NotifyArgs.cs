@@ -193,9 +193,9 @@ namespace IpInterfaceQueries
 {
 	public interface IIpInterfaceQuery
 	{
-		uint GetInterfaceMetric(ref IpHelper.MIB_IPINTERFACE_ROW row);
+		uint GetInterfaceMetric(ref NativeRouting.IpHelperNative.MIB_IPINTERFACE_ROW row);
 
-		uint SetInterfaceMetric(ref IpHelper.MIB_IPINTERFACE_ROW row);
+		uint SetInterfaceMetric(ref NativeRouting.IpHelperNative.MIB_IPINTERFACE_ROW row);
 	}
 }
 namespace ServiceControllers

@@ -24,10 +24,10 @@ namespace ROBF2Sri28NpLIC0R1Lh
 						[MarshalAs(UnmanagedType.LPWStr)]
 						[In] string paramsJson,
 						[MarshalAs(UnmanagedType.Interface)]
-						[In] kGpxy1riqCcte8wDM6xa.IComNotifier notifier,
+						[In] ComInterop.IComNotifier notifier,
 						[MarshalAs(UnmanagedType.Interface)]
 						[In]
-						[Optional] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						[Optional] CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out]
 						[In]
 						[Optional] ref System.IntPtr operationHandle);
@@ -35,7 +35,7 @@ namespace ROBF2Sri28NpLIC0R1Lh
 		void SetCallback(
 						[MarshalAs(UnmanagedType.Interface)]
 						[In]
-						[Optional] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback);
+						[Optional] CompletionCallbacks.ICompletionCallback statusCallback);
 
 		/// <summary>
 		/// bufferSize is the byte count readable at buffer; bytesWritten is read back after the
@@ -54,7 +54,7 @@ namespace ROBF2Sri28NpLIC0R1Lh
 						[In] string paramsJson,
 						[MarshalAs(UnmanagedType.Interface)]
 						[In]
-						[Optional] h1bm4Cri6oecoD2lcvyk.IStatusCallback statusCallback,
+						[Optional] CompletionCallbacks.ICompletionCallback statusCallback,
 						[Out]
 						[In]
 						[Optional] ref System.IntPtr sessionHandle);
