@@ -41,7 +41,7 @@ namespace NetworkIdentityWatch
         #region FIELDS
         private readonly INetworkInterfaceHelper networkInterfaceHelper;
         private readonly IWifiScannerSvc wifiScannerSvc;
-        private readonly ConnectionHolders.IHolder<ISvcToUiCallbacks> clientCallbackProvider;
+        private readonly App.Ipc.IHolder<ISvcToUiCallbacks> clientCallbackProvider;
         private readonly IIpcServer ipcServer;
         private readonly TimeProvider timeProvider;
 
@@ -57,7 +57,7 @@ namespace NetworkIdentityWatch
         internal NetworkIdentityMonitor(
             INetworkInterfaceHelper networkInterfaceHelper,
             IWifiScannerSvc wifiScannerSvc,
-            ConnectionHolders.IHolder<ISvcToUiCallbacks> clientCallbackProvider,
+            App.Ipc.IHolder<ISvcToUiCallbacks> clientCallbackProvider,
             IIpcServer ipcServer,
             TimeProvider timeProvider)
         {
