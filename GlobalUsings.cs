@@ -891,6 +891,7 @@ global using JLcsS4gVUUG2AhpSrgmJ;
 global using JZOgIGAm0WUeZx0OcwH;
 global using JbcAKhL4UTZscV0vWta;
 global using JcQmWMYyv9TT6AAiYS5U;
+global using JsonSettings;
 global using JumpLists;
 global using K3cD01Av9nWiYmkGT21;
 global using K9rruGQtIbUv5KgypIMl;
@@ -2902,6 +2903,7 @@ namespace JLcsS4gVUUG2AhpSrgmJ { }
 namespace JZOgIGAm0WUeZx0OcwH { }
 namespace JbcAKhL4UTZscV0vWta { }
 namespace JcQmWMYyv9TT6AAiYS5U { }
+namespace JsonSettings { }
 namespace JumpLists { }
 namespace K3cD01Av9nWiYmkGT21 { }
 namespace K9rruGQtIbUv5KgypIMl { }

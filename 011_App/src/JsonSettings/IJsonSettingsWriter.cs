@@ -1,0 +1,13 @@
+using Newtonsoft.Json.Linq;
+
+namespace JsonSettings
+{
+    /// <summary>
+    /// A channel-state handler as the state machine sees it: it is handed the state's JSON data
+    /// (States.Base.StateHandlerBase implements it; States.Registry.StateHandlerRegistry returns it).
+    /// </summary>
+    public interface IJsonSettingsWriter
+    {
+        void Write(JObject data = null);
+    }
+}
