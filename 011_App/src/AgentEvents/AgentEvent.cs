@@ -11,7 +11,7 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
     /// This stays null until an unrecognised tag is parsed or merged in.
     /// </summary>
     private global::Google.Protobuf.UnknownFieldSet _unknownFields = null;
-    private global::AgentCommonInfo agentCommon_;
+    private global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes agentCommon_;
     private string eventType_ = "";
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
     {
         return new AgentEvent(this);
     }
-    public global::AgentCommonInfo AgentCommon
+    public global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes AgentCommon
     {
         [global::System.Diagnostics.DebuggerNonUserCode]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -222,7 +222,7 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
         {
             if (agentCommon_ == null)
             {
-                AgentCommon = new global::AgentCommonInfo();
+                AgentCommon = new global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes();
             }
             AgentCommon.MergeFrom(other.AgentCommon);
         }
@@ -258,7 +258,7 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
                     // replacing it, as the wire format requires for embedded messages.
                     if (agentCommon_ == null)
                     {
-                        AgentCommon = new global::AgentCommonInfo();
+                        AgentCommon = new global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes();
                     }
                     input.ReadMessage(AgentCommon);
                     break;

@@ -1,5 +1,7 @@
 using scope = global::Google.Protobuf;
 using parser = global::Google.Protobuf.Reflection;
+using SeverityLevel = global::Com.EVBEZO.Yarkon.Common.CommonSeverity;
+using ActionKind = global::Com.EVBEZO.Yarkon.Common.CommonAction;
 namespace AgentEvents {
   /// <summary>
   /// Protobuf message for one threat detection. Field numbers 1 to 9 fix the wire format, and
