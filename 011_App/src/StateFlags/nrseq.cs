@@ -232,6 +232,8 @@ namespace ServiceMonitors
 			}
 		}
 
+		public bool IsUiRunning() => this.uiProcessId >= 0; // as ServiceMonitoring.ServiceMonitor answers IServiceMonitorSvc
+
 		public bool IsClientExited()
 		{
 			// -1 means no UI has connected yet, which is not reported as exited.
