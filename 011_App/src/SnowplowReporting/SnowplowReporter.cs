@@ -3,6 +3,7 @@ using Identity;
 using DorlaTor.Core.InterProcessCommunication;
 using DorlaTor.Core.NamedPipesIpc;
 using DorlaTor.Core.Snowplow;
+using SnowplowEvent = DorlaTor.Core.EventReporter.ReportingEvent; // the event reported under its older name
 
 namespace SnowplowReporting
 {
