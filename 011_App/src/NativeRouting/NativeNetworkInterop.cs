@@ -178,13 +178,13 @@ namespace NativeRouting
             public UInt32 ValidLifetime;
             public UInt32 PreferredLifetime;
             public UInt32 Metric;
-            public MIB_IPFORWARD_PROTO Protocol;
+            public IpHelperNative.NlRouteProtocol Protocol;
             public byte Loopback;
             public byte AutoconfigureAddress;
             public byte Publish;
             public byte Immortal;
             public UInt32 Age;
-            public NL_ROUTE_ORIGIN Origin;
+            public IpHelperNative.NlRouteOrigin Origin;
         }
 
         /// <summary>
