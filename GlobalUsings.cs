@@ -800,7 +800,6 @@ global using FlagSetters;
 global using FlagStates;
 global using Flags;
 global using Flags.Provider;
-global using Formatting;
 global using FqdvRv6ZKcpKCFshQF;
 global using Fu8Th3LlbTmBEJvwxZq;
 global using FywAGxw08aW5tAEv8gx;
@@ -941,7 +940,7 @@ global using LoggingBridge;
 global using LoggingSettings;
 global using Login.Service;
 global using Login.Streaming;
-global using LoginService;
+global using LoginServices;
 global using LogsCollection;
 global using Lookup;
 global using M4m3Z4Q3xVCkq8YuuK8;
@@ -1166,7 +1165,7 @@ global using ProtocolViewModels;
 global using PtrRecords;
 global using PublicIp;
 global using PublicIpLookup;
-global using PublicIpService;
+global using PublicIpServices;
 global using PxA2e1ufFruLLhyP0FO;
 global using Q3GAdl8JSC0Xnk3tPyK;
 global using Q89X8mMEJDUqc7SWWR8b;
@@ -1282,7 +1281,6 @@ global using ServiceMonitors;
 global using ServiceOptionModels;
 global using ServiceResults;
 global using ServiceRunner;
-global using ServiceSettings;
 global using ServiceShutdown;
 global using ServiceStartupFix;
 global using ServiceStartupFixes;
@@ -1333,8 +1331,8 @@ global using SoaRecords;
 global using SocketEndpoints;
 global using SpeedTest;
 global using SpeedTest.Models;
-global using SplitTunneling;
-global using SplitTunneling.Formatting;
+global using SplitTunnelingConfig;
+global using SplitTunnelingConfig.Formatting;
 global using SplitTunnelingConfiguration;
 global using SplitTunnelingControl;
 global using SplitTunnelingStorage;
@@ -1344,13 +1342,13 @@ global using Startup;
 global using StartupArguments;
 global using StartupPolicy;
 global using StateFlags;
+global using StateHandlers.Base;
+global using StateHandlers.Connected;
+global using StateHandlers.Disconnected;
+global using StateHandlers.Empty;
+global using StateHandlers.Error;
+global using StateHandlers.Registry;
 global using StateMessages;
-global using States.Base;
-global using States.Connected;
-global using States.Disconnected;
-global using States.Empty;
-global using States.Error;
-global using States.Registry;
 global using StatusCodes;
 global using StatusFlagsModel;
 global using Storage;
@@ -2809,7 +2807,6 @@ namespace FlagSetters { }
 namespace FlagStates { }
 namespace Flags { }
 namespace Flags.Provider { }
-namespace Formatting { }
 namespace FqdvRv6ZKcpKCFshQF { }
 namespace Fu8Th3LlbTmBEJvwxZq { }
 namespace FywAGxw08aW5tAEv8gx { }
@@ -2953,7 +2950,7 @@ namespace LoggingBridge { }
 namespace LoggingSettings { }
 namespace Login.Service { }
 namespace Login.Streaming { }
-namespace LoginService { }
+namespace LoginServices { }
 namespace LogsCollection { }
 namespace Lookup { }
 namespace M4m3Z4Q3xVCkq8YuuK8 { }
@@ -3180,7 +3177,7 @@ namespace ProtocolViewModels { }
 namespace PtrRecords { }
 namespace PublicIp { }
 namespace PublicIpLookup { }
-namespace PublicIpService { }
+namespace PublicIpServices { }
 namespace PxA2e1ufFruLLhyP0FO { }
 namespace Q3GAdl8JSC0Xnk3tPyK { }
 namespace Q89X8mMEJDUqc7SWWR8b { }
@@ -3296,7 +3293,6 @@ namespace ServiceMonitors { }
 namespace ServiceOptionModels { }
 namespace ServiceResults { }
 namespace ServiceRunner { }
-namespace ServiceSettings { }
 namespace ServiceShutdown { }
 namespace ServiceStartupFix { }
 namespace ServiceStartupFixes { }
@@ -3349,8 +3345,8 @@ namespace SoaRecords { }
 namespace SocketEndpoints { }
 namespace SpeedTest { }
 namespace SpeedTest.Models { }
-namespace SplitTunneling { }
-namespace SplitTunneling.Formatting { }
+namespace SplitTunnelingConfig { }
+namespace SplitTunnelingConfig.Formatting { }
 namespace SplitTunnelingConfiguration { }
 namespace SplitTunnelingControl { }
 namespace SplitTunnelingStorage { }
@@ -3360,13 +3356,13 @@ namespace Startup { }
 namespace StartupArguments { }
 namespace StartupPolicy { }
 namespace StateFlags { }
+namespace StateHandlers.Base { }
+namespace StateHandlers.Connected { }
+namespace StateHandlers.Disconnected { }
+namespace StateHandlers.Empty { }
+namespace StateHandlers.Error { }
+namespace StateHandlers.Registry { }
 namespace StateMessages { }
-namespace States.Base { }
-namespace States.Connected { }
-namespace States.Disconnected { }
-namespace States.Empty { }
-namespace States.Error { }
-namespace States.Registry { }
 namespace StatusCodes { }
 namespace StatusFlagsModel { }
 namespace Storage { }

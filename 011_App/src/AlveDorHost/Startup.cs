@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using EventReporting;
-using LoginService;
+using LoginServices;
 using Microsoft.Extensions.DependencyInjection;
 using Zenrora.CrossSolution;
 using DorlaTor.Core;

@@ -4,7 +4,7 @@ namespace JsonSettings
 {
     /// <summary>
     /// A channel-state handler as the state machine sees it: it is handed the state's JSON data
-    /// (States.Base.StateHandlerBase implements it; States.Registry.StateHandlerRegistry returns it).
+    /// (StateHandlers.Base.StateHandlerBase implements it; StateHandlers.Registry.StateHandlerRegistry returns it).
     /// </summary>
     public interface IJsonSettingsWriter
     {

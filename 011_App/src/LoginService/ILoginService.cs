@@ -4,7 +4,7 @@ using System;
 using System.Security.Principal;
 using System.Threading.Tasks;
 
-namespace LoginService {
+namespace LoginServices {
 
     public interface ILoginService {
         Task<LoginCallResult> AutoLoginWithSid(SecurityIdentifier sid);

@@ -33,7 +33,7 @@ using DorlaTor.Service.DPCService.consts;
 using sdpv2.api.constants;
 using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
-namespace LoginService
+namespace LoginServices
 {
     public partial class LoginService2 : IpcServiceBase, ILoginSvc, ILoginServiceInternal
     {

@@ -62,7 +62,7 @@ using WSGRbODgWmEd7rWDIk9;
 using WsxZPhcsl80W9qZHJDM;
 using yunOfaOZWmTbtjKLTvg;
 
-namespace LoginService
+namespace LoginServices
 {
 	public class LoginServiceImpl : ctVQIwBLyfab035bkuMV, ILoginSvc, BZfpehBLFOWgk0SfDAdb
 	{

@@ -22,7 +22,7 @@ using System.Threading.Tasks;
 using LoginState = DorlaTor.Core.Ipc.Service.LoginState;
 using LoginStatus = DorlaTor.Core.Ipc.Service.LoginStatus;
 
-namespace LoginService
+namespace LoginServices
 {
     public class LoginSession : ILoginSvc, ILoginContext
     {

@@ -51,7 +51,7 @@ using xEMf5DrW0ei0VyweGkU;
 using xrsvsIu29QKyiF9mr1X;
 using xsZnNK91TFwQaVm6jcL;
 
-namespace LoginService
+namespace LoginServices
 {
     /// <summary>
     /// Login service for the agent. One login-type operation at a time holds _loginLock. _loginCts

@@ -20,11 +20,11 @@ namespace Machines
         /// </summary>
         private Dictionary<sdpv2.api.constants.ChannelState, HashSet<sdpv2.api.constants.ChannelState>> stateTransitions;
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-        private readonly States.Registry.StateHandlerRegistry handlerRegistry;
+        private readonly StateHandlers.Registry.StateHandlerRegistry handlerRegistry;
 
         public ChannelStateMachine(Sessions.Context.SessionContext serviceRegistry, Action<sdpv2.api.constants.ChannelState> reportChannelState)
         {
-            handlerRegistry = new States.Registry.StateHandlerRegistry(serviceRegistry, reportChannelState);
+            handlerRegistry = new StateHandlers.Registry.StateHandlerRegistry(serviceRegistry, reportChannelState);
         }
 
         /// <summary>

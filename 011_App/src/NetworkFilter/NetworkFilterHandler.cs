@@ -18,8 +18,8 @@ using NLog;
 using Zenrora.CrossSolution.Misc;
 using Redirection;
 using RegistryFiltering;
-using SplitTunneling;
-using SplitTunneling.Formatting;
+using SplitTunnelingConfig;
+using SplitTunnelingConfig.Formatting;
 using Utils;
 using nfapinet;
 

@@ -8,7 +8,7 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.WebApiInterface;
 
-namespace PublicIpService
+namespace PublicIpServices
 {
     public class PublicIpProvider : IPublicIpSvc
     {

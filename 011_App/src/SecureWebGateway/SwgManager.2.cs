@@ -38,7 +38,7 @@ using DorlaTor.Core.SwgAlwaysOnCache;
 using DorlaTor.Core.WebApiInterface;
 using SecurityEngines;
 using Sessions;
-using SplitTunneling;
+using SplitTunnelingConfig;
 using SwgCallbacks;
 using SwgConfiguration;
 using SwgEngine;

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace SplitTunneling
+namespace SplitTunnelingConfig
 {
     /// <summary>
     /// Holds the split-tunneling mode read from the "splitTunneling" key.

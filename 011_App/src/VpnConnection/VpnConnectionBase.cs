@@ -30,7 +30,7 @@ using Notifications;
 using ProtocolSelection;
 using NetworkAdapters;
 using Reporting;
-using SplitTunneling;
+using SplitTunnelingConfig;
 using Routing;
 using FilterRules;
 using NetworkCategories;

@@ -2,7 +2,7 @@
 using System;
 using Newtonsoft.Json.Linq;
 
-namespace States.Base
+namespace StateHandlers.Base
 {
     public abstract class StateHandlerBase : JsonSettings.IJsonSettingsWriter
     {

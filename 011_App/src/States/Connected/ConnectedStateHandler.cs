@@ -3,13 +3,13 @@ using System;
 using System.Collections.Generic;
 using NLog;
 
-namespace States.Connected
+namespace StateHandlers.Connected
 {
     /// <summary>
     /// Runs when the channel reports Connected. It persists the identity the server returned, then
     /// signals completion.
     /// </summary>
-    public class ConnectedStateHandler : States.Base.StateHandlerBase
+    public class ConnectedStateHandler : StateHandlers.Base.StateHandlerBase
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         public ConnectedStateHandler(Sessions.Context.SessionContext serviceRegistry, Action onConnectedCallback) : base(serviceRegistry, onConnectedCallback)

@@ -2,9 +2,9 @@
 using System;
 using NLog;
 
-namespace States.Disconnected
+namespace StateHandlers.Disconnected
 {
-    public class DisconnectedStateHandler : States.Base.StateHandlerBase
+    public class DisconnectedStateHandler : StateHandlers.Base.StateHandlerBase
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         public DisconnectedStateHandler(Sessions.Context.SessionContext serviceRegistry, Action onConnectedCallback) : base(serviceRegistry, onConnectedCallback)

@@ -1,9 +1,9 @@
 #pragma warning disable MD002
 using System;
 
-namespace States.Empty
+namespace StateHandlers.Empty
 {
-    public class EmptyStateHandler : States.Base.StateHandlerBase
+    public class EmptyStateHandler : StateHandlers.Base.StateHandlerBase
     {
         public EmptyStateHandler(Sessions.Context.SessionContext serviceRegistry, Action onConnectedCallback) : base(serviceRegistry, onConnectedCallback)
         {

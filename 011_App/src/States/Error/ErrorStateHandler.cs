@@ -3,9 +3,9 @@ using System;
 using Ace;
 using ErrorResponseFields;
 
-namespace States.Error
+namespace StateHandlers.Error
 {
-    public class ErrorStateHandler : States.Base.StateHandlerBase
+    public class ErrorStateHandler : StateHandlers.Base.StateHandlerBase
     {
         public ErrorStateHandler(Sessions.Context.SessionContext serviceRegistry, Action onConnectedCallback) : base(serviceRegistry, onConnectedCallback){}
 

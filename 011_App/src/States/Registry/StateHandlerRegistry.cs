@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using NLog;
 
-namespace States.Registry
+namespace StateHandlers.Registry
 {
     /// <summary>
     /// Builds one handler per known state. Each completion callback reports that handler's own
@@ -12,17 +12,17 @@ namespace States.Registry
     public class StateHandlerRegistry
     {
         private readonly Logger log;
-        private readonly Dictionary<sdpv2.api.constants.ChannelState, States.Base.StateHandlerBase> handlers;
+        private readonly Dictionary<sdpv2.api.constants.ChannelState, StateHandlers.Base.StateHandlerBase> handlers;
 
         public StateHandlerRegistry(Sessions.Context.SessionContext serviceRegistry, Action<sdpv2.api.constants.ChannelState> reportChannelState)
         {
             log = LogManager.GetCurrentClassLogger();
-            handlers = new Dictionary<sdpv2.api.constants.ChannelState, States.Base.StateHandlerBase>
+            handlers = new Dictionary<sdpv2.api.constants.ChannelState, StateHandlers.Base.StateHandlerBase>
             {
-                [sdpv2.api.constants.ChannelState.Disconnected] = new States.Disconnected.DisconnectedStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Disconnected)),
-                [sdpv2.api.constants.ChannelState.Connected] = new States.Connected.ConnectedStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Connected)),
-                [sdpv2.api.constants.ChannelState.Error] = new States.Error.ErrorStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Error)),
-                [sdpv2.api.constants.ChannelState.Connecting] = new States.Empty.EmptyStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Connecting))
+                [sdpv2.api.constants.ChannelState.Disconnected] = new StateHandlers.Disconnected.DisconnectedStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Disconnected)),
+                [sdpv2.api.constants.ChannelState.Connected] = new StateHandlers.Connected.ConnectedStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Connected)),
+                [sdpv2.api.constants.ChannelState.Error] = new StateHandlers.Error.ErrorStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Error)),
+                [sdpv2.api.constants.ChannelState.Connecting] = new StateHandlers.Empty.EmptyStateHandler(serviceRegistry, () => reportChannelState(sdpv2.api.constants.ChannelState.Connecting))
             };
         }
 
