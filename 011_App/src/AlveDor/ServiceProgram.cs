@@ -401,7 +401,7 @@ namespace AlveDor
                     {
                         logger.Warn("Failed waiting for helper service to install");
                     }
-                    PreLoginService.InstallPlap();
+                    PreLoginService.InstallPlapIfNeeded();
                     if (!ServiceHelper.ServiceExists(DorlaTorProcess.VpnHostServiceName))
                     {
                         var vpnHostPath = $"\"{DorlaTorProcess.VpnHostExePath.Trim('"')}\"";
@@ -583,7 +583,7 @@ namespace AlveDor
                 };
 
                 loggingConfiguration.AddTarget(consoleTarget);
-                loggingConfiguration.LoggingRules.Add(new LoggingRule("*", LogLevel.Trace, consoleTarget));
+                loggingConfiguration.LoggingRules.Add(new LoggingRule("*", NLog.LogLevel.Trace, consoleTarget));
             }
             setup.LoadConfiguration(loggingConfiguration);
 

@@ -202,6 +202,7 @@ using WireGuardTunnel;
 using Yarkon.Agent.Client;
 using ZipArchiving;
 using DeviceState;
+using FileSystemOperations = FileSystemAdapter.FileSystemOperations;
 
 namespace ServiceHost.Startup
 {

@@ -1,7 +1,7 @@
-// Stands in for the native WFP filtering module that the agent drives next to the NetFilter
-// driver (the module is not part of the sources and does not run here): Initialize answers that
-// the module did not load, and the rule calls enforce nothing.
-using DorlaTor.Service.NetworkFiltering;
+// Stand-in (stubs/): the native WFP filtering module that the agent drives next to the NetFilter
+// driver is not part of the sources and does not run here. Initialize answers that the module did
+// not load, and the rule calls enforce nothing.
+using System;
 using System.Net.Sockets;
 
 namespace DorlaTor.Core.WfpModuleApi
@@ -43,8 +43,8 @@ namespace DorlaTor.Core.WfpModuleApi
 
         public void AddRule(byte[] localAddress, byte[] remoteAddress, byte[] localMask, byte[] remoteMask,
             AddressFamily addressFamily, string processPath, ushort localPortMin, ushort localPortMax,
-            ushort remotePortMin, ushort remotePortMax, WfpRuleAction action, NfRuleDirection direction,
-            NfRuleLayerLevel layerLevel, string name, string description, ushort protocol)
+            ushort remotePortMin, ushort remotePortMax, WfpRuleAction action, Enum direction,
+            Enum layerLevel, string name, string description, ushort protocol)
         {
         }
 

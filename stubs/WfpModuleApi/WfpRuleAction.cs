@@ -1,3 +1,4 @@
+// Stand-in (stubs/): the rule action of the native WFP filtering module's interface.
 namespace DorlaTor.Core.WfpModuleApi
 {
     /// <summary>
