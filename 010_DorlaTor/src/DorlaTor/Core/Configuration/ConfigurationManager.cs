@@ -1,19 +1,21 @@
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using NLog;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace DorlaTor.Core
 {
     /// <summary>
     /// The static environment configuration: the backend environment the agent talks to (a domain
     /// such as "&lt;product&gt;.com") and the endpoint settings derived from it ("WebApi.Host",
-    /// "WebApi.Auth", "SdpV2.Address", "Yarkon.Address", ...). The environment and the settings that
-    /// override the derived ones are kept in environment.json in the ProgramData product folder, so
-    /// the service, the client and the CLI read the same values.
+    /// "WebApi.Auth", "SdpV2.Address", "Yarkon.Address", ...). It is kept in environment.json beside
+    /// the executable, where the downgrade export reads it and the restore writes it: a JSON object
+    /// in UTF-16 whose "Environment" names the environment; its other string values set the
+    /// settings of those names over the derived ones (a server address such as "Sdp.Address").
     /// </summary>
     public static class ConfigurationManager
     {
@@ -32,6 +34,7 @@ namespace DorlaTor.Core
         /// </summary>
         public const string NO_USER = "NO_USER";
 
+        private const string EnvironmentKey = "Environment";
         private const string ChinaSuffix = ".cn";
         private const string GlobalSuffix = ".com";
 
@@ -47,7 +50,7 @@ namespace DorlaTor.Core
             TryReloadEnvironmentFromDisk();
         }
 
-        private static string EnvironmentFilePath => Path.Combine(DorlaTorProcess.GetProgramDataDirectory(), "environment.json");
+        private static string EnvironmentFilePath => Path.Combine(DorlaTorProcess.ExeDir ?? AppContext.BaseDirectory, "environment.json");
 
         public static NameValueCollection AppSettings { get; private set; } = new NameValueCollection();
 
@@ -146,16 +149,19 @@ namespace DorlaTor.Core
                         return false;
                     }
 
-                    var stored = JsonConvert.DeserializeObject<StoredEnvironment>(File.ReadAllText(EnvironmentFilePath));
-                    if (stored == null || string.IsNullOrWhiteSpace(stored.Environment))
+                    var stored = JObject.Parse(File.ReadAllText(EnvironmentFilePath));
+                    var environment = (string)stored[EnvironmentKey];
+                    if (string.IsNullOrWhiteSpace(environment))
                     {
                         if (_state == ConfigurationState.Loaded)
                             _state = ConfigurationState.NotLoaded;
                         return false;
                     }
 
-                    _currentEnvironment = NormalizeEnvironment(stored.Environment);
-                    _overrides = stored.Settings ?? new Dictionary<string, string>();
+                    _currentEnvironment = NormalizeEnvironment(environment);
+                    _overrides = stored.Properties()
+                        .Where(p => p.Name != EnvironmentKey && p.Value.Type == JTokenType.String)
+                        .ToDictionary(p => p.Name, p => (string)p.Value);
                     AppSettings = BuildSettings(_currentEnvironment, _overrides);
                     _state = ConfigurationState.Loaded;
                     return true;
@@ -171,15 +177,12 @@ namespace DorlaTor.Core
         }
 
         /// <summary>
-        /// The environment domains whose servers the agent accepts: the product's own domains and
-        /// those listed in the "Environment.AllowedDomains" setting.
+        /// The environment domains whose servers the agent accepts: the product's own domains.
         /// </summary>
         public static IEnumerable<string> GetAllowedEnvironmentList()
         {
             string product = DorlaTorProcess.ProductName.ToLowerInvariant();
-            var domains = new List<string> { product + ".com", product + ".biz", product + ".in", product + ChinaSuffix };
-            domains.AddRange(SplitList(SnapshotSetting("Environment.AllowedDomains")));
-            return domains;
+            return new List<string> { product + ".com", product + ".biz", product + ".in", product + ChinaSuffix };
         }
 
         public static bool IsEnvironmentValid(string environment)
@@ -321,8 +324,13 @@ namespace DorlaTor.Core
         private static void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(EnvironmentFilePath));
-            var stored = new StoredEnvironment { Environment = _currentEnvironment, Settings = _overrides };
-            File.WriteAllText(EnvironmentFilePath, JsonConvert.SerializeObject(stored, Newtonsoft.Json.Formatting.Indented));
+            var stored = new JObject { [EnvironmentKey] = _currentEnvironment };
+            foreach (var pair in _overrides)
+            {
+                stored[pair.Key] = pair.Value;
+            }
+
+            File.WriteAllText(EnvironmentFilePath, stored.ToString(), Encoding.Unicode);
         }
 
         private static string NormalizeEnvironment(string environment)
@@ -357,13 +365,6 @@ namespace DorlaTor.Core
             return string.IsNullOrWhiteSpace(value)
                 ? new List<string>()
                 : value.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-        }
-
-        private class StoredEnvironment
-        {
-            public string Environment { get; set; }
-
-            public Dictionary<string, string> Settings { get; set; }
         }
     }
 }
