@@ -1,5 +1,6 @@
 // Stands in for Microsoft.Xaml.Behaviors.TriggerAction<T> (Microsoft.Xaml.Behaviors.Wpf, not served):
-// an action attached to an element that a trigger invokes.
+// an action attached to an element that a trigger invokes. Nothing places such an action, so the
+// stand-in holds only what the action's code overrides and reads: it attaches to nothing.
 using System;
 using System.Windows;
 
@@ -7,46 +8,10 @@ namespace Microsoft.Xaml.Behaviors
 {
     public abstract class TriggerAction<T> : Freezable where T : DependencyObject
     {
-        private T associatedObject;
-
         /// <summary>The element the action is attached to, or null while detached.</summary>
-        protected T AssociatedObject => associatedObject;
-
-        public void Attach(DependencyObject dependencyObject)
-        {
-            if (dependencyObject == associatedObject)
-            {
-                return;
-            }
-            if (associatedObject != null)
-            {
-                throw new InvalidOperationException("The action is already attached to another element.");
-            }
-            associatedObject = dependencyObject as T
-                ?? throw new InvalidOperationException($"The action can only be attached to a {typeof(T).Name}.");
-            OnAttached();
-        }
-
-        public void Detach()
-        {
-            OnDetaching();
-            associatedObject = null;
-        }
-
-        /// <summary>Called by the trigger; runs the action while it is attached.</summary>
-        public void CallInvoke(object parameter)
-        {
-            if (associatedObject != null)
-            {
-                Invoke(parameter);
-            }
-        }
+        protected T AssociatedObject { get; }
 
         protected virtual void OnAttached()
-        {
-        }
-
-        protected virtual void OnDetaching()
         {
         }
 

@@ -1,6 +1,7 @@
 // Stands in for the Windows API Code Pack's taskbar jump list (Microsoft.WindowsAPICodePack.Taskbar),
-// which is not served. The taskbar's jump list is a Windows shell feature: IsPlatformSupported is false
-// elsewhere, and callers check it first.
+// which is not served. The taskbar's jump list is a Windows shell feature that the stand-in does not
+// reach: IsPlatformSupported is false off Windows, and callers check it first; on Windows, setting the
+// application id and handing the list to the shell report "not supported".
 using System;
 using System.Collections.Generic;
 using Microsoft.WindowsAPICodePack.Shell;
@@ -16,7 +17,10 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
         public static TaskbarManager Instance => instance;
 
         /// <summary>The AppUserModelID the process's taskbar buttons and jump list are grouped under.</summary>
-        public string ApplicationId { get; set; }
+        public string ApplicationId
+        {
+            set => throw new PlatformNotSupportedException("The stand-in cannot set the taskbar's application id.");
+        }
     }
 
     public abstract class JumpListTask
@@ -65,13 +69,10 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
             userTasks.AddRange(tasks);
         }
 
-        /// <summary>Hands the tasks to the shell; without the Windows shell there is nothing to hand them to.</summary>
+        /// <summary>Hands the tasks to the shell, which the stand-in does not reach.</summary>
         public void Refresh()
         {
-            if (!TaskbarManager.IsPlatformSupported)
-            {
-                throw new PlatformNotSupportedException("The taskbar jump list needs the Windows shell.");
-            }
+            throw new PlatformNotSupportedException("The stand-in cannot hand the jump list to the Windows shell.");
         }
     }
 }

@@ -1,3 +1,5 @@
+// Stand-in for the NetFilter SDK's nfapinet binding (see nfapinet.csproj): its helpers that turn the
+// driver's sockaddr buffers into .NET endpoints.
 using System;
 using System.Net;
 using System.Net.Sockets;

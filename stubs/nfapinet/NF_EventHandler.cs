@@ -1,3 +1,5 @@
+// Stand-in for the NetFilter SDK's nfapinet binding (see nfapinet.csproj): the callback interface the
+// driver calls for the flows it intercepts; the stand-in loads no driver, so nothing calls it.
 using System;
 
 namespace nfapinet

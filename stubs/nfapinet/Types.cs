@@ -1,3 +1,5 @@
+// Stand-in for the NetFilter SDK's nfapinet binding (see nfapinet.csproj): its status codes, rule and
+// connection structures, with the fields the agent sets or reads.
 namespace nfapinet
 {
     public enum NF_STATUS
@@ -43,12 +45,10 @@ namespace nfapinet
         public ushort remotePort;
         public ushort ip_family;
         public byte[] localIpAddress;
-        public byte[] localIpAddressMask;
         public byte[] remoteIpAddress;
         public byte[] remoteIpAddressMask;
         public uint filteringFlag;
         public string processName;
-        public NF_PORT_RANGE localPortRange;
         public NF_PORT_RANGE remotePortRange;
     }
 
