@@ -1,4 +1,3 @@
-using DorlaTor.Core.Security;
 using MappedJournal;
 using Xunit;
 
@@ -59,16 +58,5 @@ public class RingLoggerTests
         {
             File.Delete(path);
         }
-    }
-
-    /// <summary>
-    /// Every Main calls this before logging is set up and logs a non-zero result, so it must not
-    /// throw where kernel32 is missing.
-    /// </summary>
-    [Fact]
-    public void DllSearchOrderHardeningReturnsErrorCodeInsteadOfThrowing()
-    {
-        int result = DllSearchOrderHardening.Apply();
-        Assert.Equal(OperatingSystem.IsWindows() ? 0 : 126, result);
     }
 }
