@@ -1,5 +1,5 @@
 // Joins the scrambled namespaces: every namespace that a file of the repository declares or imports.
-// Kept sorted; one line in each list per namespace (see BUILD.md).
+// Kept sorted; one line in each list per namespace (see README.md, "Build and test").
 global using A7GVNcrZxPr727lXmKAU;
 global using AFUgwGtqTHfx4OYSBmD;
 global using AJioSUampbxIqA1Fx4H;
