@@ -21,5 +21,8 @@ namespace AgentConfiguration
 
         [JsonProperty("deviceId")]
         public string DeviceId { get; set; }
+
+        [JsonProperty("latency-and-performance")]
+        public PerformanceConfiguration.PerformanceConfig LatencyAndPerformance { get; set; }
     }
 }

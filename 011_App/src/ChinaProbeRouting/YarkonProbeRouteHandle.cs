@@ -107,7 +107,7 @@ namespace ChinaProbeRouting
                 return PinnedProbeScope.CreateFailed("probe-route-unavailable");
             }
 
-            // No baseline here: the VPN is up, so HasStateTransition always reports false for this
+            // No baseline here: the VPN is up, so RefreshProfiles always reports false for this
             // scope.
             var scope = new PinnedProbeScope(_routeManager, _firewall, _serviceContext, _vpnSvc, null);
             try
@@ -343,7 +343,7 @@ namespace ChinaProbeRouting
             /// Whether the VPN state left Disconnected during the pass. Always false for a scope opened
             /// without a baseline.
             /// </summary>
-            public bool HasStateTransition()
+            public bool RefreshProfiles()
             {
                 // A baseline exists only for scopes opened while Disconnected.
                 if (_standingBaseline == null)

@@ -196,7 +196,7 @@ namespace DpcClient
             try
             {
                 // The loader takes ownership of the module handle; ReleaseLibrary disposes it.
-                libraryLoader = new LibraryLoader(libraryFileName);
+                libraryLoader = new LibraryLoader(libraryFileName, (ILogger?)null);
                 return true;
             }
             catch (Exception e)

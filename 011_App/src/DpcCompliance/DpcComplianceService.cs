@@ -191,7 +191,7 @@ namespace DpcCompliance
       _eventRouter = new DpcEventRouter(yarkonReporter, healthMonitor);
       // The result handler is registered before the library events are wired, so a result event
       // cannot arrive with no total-result callback in place.
-      _eventRouter.GetResultHandler().OnTotalDpc(HandleTotalDpcResult);
+      _eventRouter.GetResultHandler().OnResult += HandleTotalDpcResult;
 
       _dpcManager.DpcEvent += HandleDPCLibEvent;
 
@@ -206,7 +206,7 @@ namespace DpcCompliance
         // runs.
         _configurationManager.Subscribe(
           CMConfigurationSource.DpcPolicy,
-          CMSubscriptionType.CurrentValue,
+          CMSubscriptionType.OnChanged,
           OnGroupPolicyChanged);
       }
       catch (Exception ex)

@@ -11,5 +11,12 @@ namespace Networking
         private readonly bool _isTemporary;
         public bool IsRateLimited() => _isRateLimited;
         public bool IsTemporary() => _isTemporary;
+
+        public NetworkException(Exception innerException, bool isRateLimited, bool isTemporary)
+            : base(innerException?.Message, innerException)
+        {
+            _isRateLimited = isRateLimited;
+            _isTemporary = isTemporary;
+        }
     }
 }

@@ -1018,7 +1018,7 @@ namespace ProactiveMonitoring
                 case LogSeverity.Error:
                     logger.Error($"{PmTag} DLL: " + message);
                     break;
-                case LogSeverity.Warn:
+                case LogSeverity.Warning:
                     logger.Warn($"{PmTag} DLL: " + message);
                     break;
                 case LogSeverity.Info:
@@ -1207,14 +1207,14 @@ namespace ProactiveMonitoring
 
         private static PmData MapKindsToFlags(LiveDataKinds kinds)
         {
-            PmData data = PmData.None;
+            PmData data = 0;
             if (kinds.HasFlag(LiveDataKinds.Latency))
             {
-                data |= PmData.Latency;
+                data |= PmData.Network;
             }
             if (kinds.HasFlag(LiveDataKinds.Metrics))
             {
-                data |= PmData.OS;
+                data |= PmData.Os;
             }
             return data;
         }
@@ -1227,7 +1227,7 @@ namespace ProactiveMonitoring
                     return BuildMeasurement(LiveMeasurementStatus.NotRunning, "library reported not active");
                 case PmMeasurementError.Cancelled:
                     return BuildMeasurement(LiveMeasurementStatus.NotRunning, "library cancelled the measurement");
-                case PmMeasurementError.InvalidConfiguration:
+                case PmMeasurementError.InvalidParam:
                     logger.Error(ex, $"{PmTag} Measure rejected as invalid");
                     return BuildMeasurement(LiveMeasurementStatus.InvalidRequest, "rejected as invalid");
                 default:

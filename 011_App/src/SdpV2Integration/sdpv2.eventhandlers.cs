@@ -233,7 +233,7 @@ namespace SdpV2Integration
                 }
 
                 var errorType = ErrorFieldReader.GetErrorType(stateChangedEvent.state.data);
-                if (ErrorTypes.Parse(errorType) == ErrorType.CHINA_LICENSE_MISSING)
+                if (ErrorTypes.Parse(errorType) == ErrorType.ConfigChinaLicenseMissing)
                 {
                     Log.Info("[SDPv2] CHINA_LICENSE_MISSING received; notifying China manager");
                     // The channel is reset before the China manager is told, so it acts on a reset
@@ -295,8 +295,8 @@ namespace SdpV2Integration
             });
 
             // Re-evaluate trusted network at time of SWG state update
-            if (vpnServiceHost.CurrentConnectionState == VpnConnectionState.Disconnected &&
-                PolicyChecks.IsAlwaysOnDisabledForSession(deviceState, userProfileManager?.GetCurrentUserProfile()))
+            if (vpnServiceHost.CurrentConnectionState == VPNConnectionState.Disconnected &&
+                NetworkPolicyChecks.PolicyChecks.IsAlwaysOnDisabledForSession(deviceState, userProfileManager?.GetCurrentUserProfile()))
             {
                 Log.Info("[SDPv2] Standalone TN active: re-evaluating trusted network after SWG state update");
                 // The recheck runs off the push thread. Nothing awaits it, so its exceptions must
@@ -370,7 +370,7 @@ namespace SdpV2Integration
                         trustedNetworkMonitor.SetTrustedWebServers(userProfileManager.GetCurrentUserProfile().TrustedWebServers);
 
                         // check require tn
-                        if (vpnServiceHost.CurrentConnectionState == VpnConnectionState.Disconnected)
+                        if (vpnServiceHost.CurrentConnectionState == VPNConnectionState.Disconnected)
                         {
                             // The recheck runs only while disconnected.
                             trustedNetworkMonitor.RecheckNetworkEnvironment();

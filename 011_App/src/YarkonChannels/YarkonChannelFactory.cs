@@ -13,6 +13,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 
 namespace YarkonChannels
 {

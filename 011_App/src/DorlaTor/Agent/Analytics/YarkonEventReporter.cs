@@ -233,7 +233,7 @@ namespace DorlaTor.Agent.Analytics
             // it already holds.
             if (GetUserProfile() == null)
             {
-                SetUserProfile(new UserProfile(tenantId, userId));
+                SetUserProfile(new UserProfile { TenantId = tenantId, UserID = userId });
                 ReporterLogger.Trace(
                     "Created new UserProfile with TenantId: " + tenantId + ", UserId: " + userId
                 );

@@ -13,6 +13,7 @@ using Com.EVBEZO.Yarkon.Common;
 using Com.EVBEZO.Yarkon.Agent.Events.Security.Events;
 using Com.EVBEZO.Yarkon.Agent.Health;
 using DorlaTor.Core.Extensions;
+using StatusCode = Grpc.Core.StatusCode;
 
 namespace Yarkon.Agent.Client
 {
