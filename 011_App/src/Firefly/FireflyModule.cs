@@ -65,28 +65,28 @@ namespace Firefly
         /// </summary>
         protected override string BuildInitParams()
         {
-            return JsonConvert.SerializeObject(new ConfigRequest
+            return JsonConvert.SerializeObject(new FireflySection
             {
-                u2QJZJ2EjU = new LibraryInfo
+                Firefly = new FireflyOptions
                 {
-                    EVYH6grUBP = LibraryPath
+                    LibraryPath = LibraryPath
                 }
             }, Formatting.Indented);
         }
 
-        protected virtual FireflyConfig BuildFireflyConfig(string rules)
+        protected virtual LogConfig BuildFireflyConfig(string rules)
         {
-            return new FireflyConfig
+            return new LogConfig
             {
-                clhJFuxT2k = new LogSettings
+                Log = new LogSettings2
                 {
                     Level = logLevel,
                     DirectoryPath = DorlaTorProcess.GetFireflyLogsDirectory()
                 },
-                FhyJ1X9KyX = new WorkingSettings
+                Global = new DirectoryPaths
                 {
-                    QRJRvgRBUY = DorlaTorProcess.GetFireflyWorkDirectory(),
-                    pooRdAKivc = LibraryFolder
+                    WorkDirectoryPath = DorlaTorProcess.GetFireflyWorkDirectory(),
+                    LibsDirectoryPath = LibraryFolder
                 }
             };
         }
@@ -111,9 +111,9 @@ namespace Firefly
         /// </summary>
         protected override string BuildStartParams(string id, string tenantId, string rules)
         {
-            return JsonConvert.SerializeObject(new RequestEnvelope
+            return JsonConvert.SerializeObject(new FireflyPolicy
             {
-                R7socq91fZ = BuildTenantRequest(id, tenantId, rules)
+                Firefly = BuildTenantRequest(id, tenantId, rules)
             }, Formatting.Indented);
         }
 
@@ -122,9 +122,9 @@ namespace Firefly
         /// </summary>
         protected override string BuildRefreshParams(string id, string tenantId, string rules)
         {
-            return JsonConvert.SerializeObject(new UpdateEnvelope
+            return JsonConvert.SerializeObject(new FireflyPolicy
             {
-                R7socq91fZ = BuildTenantRequest(id, tenantId, rules)
+                Firefly = BuildTenantRequest(id, tenantId, rules)
             }, Formatting.Indented);
         }
 
@@ -218,7 +218,7 @@ namespace Firefly
             }
             catch
             {
-                throw new COMException("Parsing failed", HResultMapper.EPNSaVJ0Bb());
+                throw new COMException("Parsing failed", SwgHResults.SWG_E_PARSING_FAILED);
             }
             Log.Info(SO9kGISSSOB() + ": Event received: " + eventJson);
             ReportEvent(DorlaTor.Core.EventReporter.ReportingEvent.BuildFireflyEvent(eventJson));

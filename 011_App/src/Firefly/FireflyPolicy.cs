@@ -7,8 +7,8 @@ namespace Firefly
     /// </summary>
     public class FireflyPolicy
     {
-        private FireflyConfiguration.FireflySettings _firefly;
+        private Requests.TenantRequest _firefly;
         [JsonProperty("firefly")]
-        public FireflyConfiguration.FireflySettings Firefly { get => _firefly; set => _firefly = value; }
+        public Requests.TenantRequest Firefly { get => _firefly; set => _firefly = value; }
     }
 }

@@ -13,7 +13,7 @@ namespace Requests
 
         private object rules;
 
-        private FireflyConfig fireflyConfiguration;
+        private LogConfiguration.LogConfig fireflyConfiguration;
 
         [JsonProperty("tenant id")]
         public string TenantId
@@ -45,7 +45,7 @@ namespace Requests
         /// Serialized under "ff_configuration"; this name must match the key the library expects.
         /// </summary>
         [JsonProperty("ff_configuration")]
-        public FireflyConfig FireflyConfiguration
+        public LogConfiguration.LogConfig FireflyConfiguration
         {
             get
             {

@@ -53,6 +53,7 @@ using VersionModels;
 using wTDA7pS0CLiqZ9EFrEs;
 using ApplyResult = global::Lifecycle.LifecycleState;
 using SwgNativeLibrary = SwgNative.NativeLibrary;
+using SwgStatus = sdpv2.api.model.SwgStatus;
 
 namespace SwgAgent
 {
@@ -233,7 +234,7 @@ namespace SwgAgent
         {
             try
             {
-                string version = JsonConvert.DeserializeObject<ComponentVersionInfo>(json)?.Firefly?.GGQowdSULr;
+                string version = JsonConvert.DeserializeObject<AgentModules>(json)?.Firefly?.Version;
                 Logger.Info("Parsed firefly version: " + (version ?? "null"));
                 return version;
             }
@@ -1204,7 +1205,7 @@ namespace SwgAgent
             {
                 var completionSink = new ComCompletionSink();
                 nint cookie = 0;
-                _nativeNetworkProfile.Initialize(string.Empty, completionSink, ref cookie);
+                _nativeNetworkProfile.StartOperation(string.Empty, completionSink, ref cookie);
                 int hResult = await completionSink.WaitForResultAsync();
                 if (!COMHelper.SUCCEEDED(hResult))
                 {
@@ -1238,7 +1239,7 @@ namespace SwgAgent
             {
                 var completionSink = new ComCompletionSink();
                 nint cookie = 0;
-                _nativeNetworkProfile.start(policyString, completionSink, ref cookie);
+                _nativeNetworkProfile.ReconnectOperation(policyString, completionSink, ref cookie);
                 int hResult = completionSink.WaitForResultAsync().GetAwaiter().GetResult();
                 if (!COMHelper.SUCCEEDED(hResult))
                 {
@@ -1268,7 +1269,7 @@ namespace SwgAgent
             {
                 var completionSink = new ComCompletionSink();
                 nint cookie = 0;
-                _nativeNetworkProfile.GetStatus(policyString, completionSink, ref cookie);
+                _nativeNetworkProfile.UpdateOperation(policyString, completionSink, ref cookie);
                 int hResult = completionSink.WaitForResultAsync().GetAwaiter().GetResult();
                 if (!COMHelper.SUCCEEDED(hResult))
                 {
@@ -1296,7 +1297,7 @@ namespace SwgAgent
             {
                 var completionSink = new ComCompletionSink();
                 nint cookie = 0;
-                _nativeNetworkProfile.stop(string.Empty, completionSink, ref cookie);
+                _nativeNetworkProfile.Stop(string.Empty, completionSink, ref cookie);
                 int hResult = await completionSink.WaitForResultAsync();
                 if (!COMHelper.SUCCEEDED(hResult))
                 {
@@ -1326,7 +1327,7 @@ namespace SwgAgent
                 {
                     var completionSink = new ComCompletionSink();
                     nint cookie = 0;
-                    _nativeNetworkProfile.Subscribe(string.Empty, completionSink, ref cookie);
+                    _nativeNetworkProfile.ConnectOperation(string.Empty, completionSink, ref cookie);
                     int hResult = await completionSink.WaitForResultAsync();
                     if (!COMHelper.SUCCEEDED(hResult))
                     {
