@@ -1366,6 +1366,7 @@ global using SuspendResume;
 global using SwgAgent;
 global using SwgAlwaysOn;
 global using SwgAlwaysOn.Tunnel;
+global using SwgAlwaysOnCache;
 global using SwgCallbacks;
 global using SwgCertificateCleanup;
 global using SwgClient;
@@ -3380,6 +3381,7 @@ namespace SuspendResume { }
 namespace SwgAgent { }
 namespace SwgAlwaysOn { }
 namespace SwgAlwaysOn.Tunnel { }
+namespace SwgAlwaysOnCache { }
 namespace SwgCallbacks { }
 namespace SwgCertificateCleanup { }
 namespace SwgClient { }

@@ -136,15 +136,15 @@ namespace ProactiveMonitoring
         #endregion class members
 
         #region Constructor
-        internal ProactiveMonitorManager(
+        public ProactiveMonitorManager(
             IEnumerable<IVpnConnection> connectionServices,
             IVpnServiceHost vpnServiceHost,
             INetworkManager networkManager,
             INetworkChecker networkChecker,
             INetworkInterfaceHelper networkInterfaceHelper,
             YarkonEventReporter eventReporter,
-            TimeProvider timer,
-            Func<bool> networkAvailabilityCheck)
+            TimeProvider timer = null,
+            Func<bool> networkAvailabilityCheck = null)
         {
             this.connectionServices = connectionServices;
             _vpnServiceHost = vpnServiceHost;

@@ -238,7 +238,7 @@ namespace App.Login
                     return CreateFailedLoginResult(null);
                 }
 
-                await tokenProvider.RefreshAsync();
+                await tokenProvider.StartOfflineServicesAsync();
                 idleEventSource.SetEnabled(userConfigManager.UserConfig.IsWifiSecurityEnabled);
 
                 Session oauthSession = null;
@@ -297,7 +297,7 @@ namespace App.Login
                         if (!string.IsNullOrEmpty(liveTenantId) && liveTenantId != cachedTenantId)
                         {
                             Log2.Warn($"Tenant switch detected: {cachedTenantId} -> {liveTenantId}");
-                            ConnectionWaiter.SetEventsProcessingEnabled(true);
+                            ConnectionWaiter.SetChannelActive(true);
                             Log2.Info("SDPV2EventsProcessing enabled due to tenant switch.");
                         }
 

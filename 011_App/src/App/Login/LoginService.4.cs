@@ -222,7 +222,7 @@ namespace App.Login
             {
                 // If sessionManager is null, awaiting the null task throws a
                 // NullReferenceException.
-                await sessionManager?.Disconnect();
+                await sessionManager?.ShutdownAsync();
             }
             ReportProgressStep(ProgressMessageKeys.CleanUp_Protocols);
             await GetCallbackHost().Terminate("Sign out");
