@@ -1,12 +1,12 @@
 namespace ArchiveCore
 {
     /// <summary>
-    /// TransformText works on a string, while ReplaceText and NormalizeText act on the file at the
+    /// GetSafeHostName works on a string, while ReplaceText and NormalizeText act on the file at the
     /// path.
     /// </summary>
     public interface ITextUtilities
     {
-        string TransformText(string text);
+        string GetSafeHostName(string fallbackName);
         void ReplaceText(string path, string oldValue, string newValue);
         void NormalizeText(string path);
     }

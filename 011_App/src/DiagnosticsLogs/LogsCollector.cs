@@ -376,17 +376,17 @@ namespace DiagnosticsLogs
         {
             SendStatusMessage("LogsCollection_WireGuardLogs");
 
-            List<string> locations = WireGuardLogger.GetDefaultLocations();
+            List<string> locations = WireGuardLogFile.GetLogFilePaths();
 
             List<string> logEntries = new List<string>();
             ProcessExecutionDetails details = default;
 
             foreach (var location in locations)
             {
-                WireGuardLogger logger = new WireGuardLogger(location);
+                WireGuardLogFile logger = new WireGuardLogFile(location);
 
                 // Entries from all default locations are concatenated in list order into one file.
-                logEntries.AddRange(logger.Read());
+                logEntries.AddRange(logger.ReadEntries());
             }
 
             using (StreamWriter outputFile = new StreamWriter(Path.Combine(OutputDirectory, "wireguardlog.txt"), false))

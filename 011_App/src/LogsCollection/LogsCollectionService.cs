@@ -256,7 +256,7 @@ namespace LogsCollection {
 			// Local time to the second, e.g. 20240131094500; the same value is passed to
 			// ReplaceText below.
 			string path = DateTime.Now.ToString("yyyyMMddHHmmss");
-			string text = textUtilities.FormatDeviceId(deviceContext.DeviceId);
+			string text = textUtilities.GetSafeHostName(deviceContext.DeviceId);
 			// Shape is tenant-timestamp-user-device; it names both the temp directory and the
 			// saved zip.
 			fileName = $"{deviceContext.TenantId}-{path}-{userProfile.UserID}-{text}";
