@@ -1567,9 +1567,9 @@ global using VpnService2;
 global using VpnServiceContracts;
 global using VpnServiceInterface;
 global using VpnSetup;
+global using VpnStateAwaiting;
 global using VpnStateDelegates;
 global using VpnStateEvents;
-global using VpnStateExtensions;
 global using VpnStateFilters;
 global using VpnStatusReporting;
 global using VpnStatusSnapshot;
@@ -3585,9 +3585,9 @@ namespace VpnServiceContracts { }
 namespace VpnServiceInterface { }
 namespace VpnServices { }
 namespace VpnSetup { }
+namespace VpnStateAwaiting { }
 namespace VpnStateDelegates { }
 namespace VpnStateEvents { }
-namespace VpnStateExtensions { }
 namespace VpnStateFilters { }
 namespace VpnStatusReporting { }
 namespace VpnStatusSnapshot { }

@@ -544,7 +544,7 @@ namespace AgentUpdates {
                 Log.Info("Signatures and versions verification passed");
                 ulong availableSpace = 0;
                 ulong totalSpaceRequired = 0;
-                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(ref availableSpace, ref totalSpaceRequired, array)) {
+                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(out availableSpace, out totalSpaceRequired, array)) {
                     Log.Warn($"No disk space available for upgrade. Available: {availableSpace} required: {totalSpaceRequired}");
                     this.eventReporter.ReportEvent(ReportingEvent.BuildEvent("Upgrade", "UPGRADE_FAILED").WithError("", $"No disk space available for upgrade. Available: {availableSpace} required: {totalSpaceRequired}"));
                     return Task.FromResult(false);
@@ -966,7 +966,7 @@ namespace AgentUpdates {
 
                 ulong freeOrTotal = 0;
                 ulong totalSpaceRequired = 0;
-                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(ref freeOrTotal, ref totalSpaceRequired, array)) {
+                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(out freeOrTotal, out totalSpaceRequired, array)) {
                     Log.Warn($"No disk space for content.zip update. Available: {freeOrTotal} required: {totalSpaceRequired}");
                     return Task.FromResult(false);
                 }

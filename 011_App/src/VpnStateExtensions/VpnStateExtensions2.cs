@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using NLog;
 using DorlaTor.Core.Vpn;
 
-namespace VpnStateExtensions
+namespace VpnStateAwaiting
 {
     public static class VpnStateExtensions2
     {

@@ -520,7 +520,7 @@ namespace ServiceHost.Startup
             services.AddForwardedSingleton<UserProfileService, IUserProfileSvc>();
             services.AddForwardedSingleton<PowerNotifier, IPowerNotifications>();
             services.AddForwardedSingleton<HttpRequestFactory, IHttpTransport>();
-            services.AddForwardedSingleton<FileSystemOperations, IFileStore>();
+            services.AddForwardedSingleton<FileSystemAdapter.FileSystemOperations, IFileStore>();
 
             // Each ISessionListener line adds another entry. Injecting
             // IEnumerable<ISessionListener> yields all of them, including the China connectivity

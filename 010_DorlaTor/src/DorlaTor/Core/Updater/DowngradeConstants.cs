@@ -13,6 +13,12 @@ namespace DorlaTor.Core.Updater;
 /// </summary>
 public static class DowngradeConstants
 {
+    /// <summary>
+    /// The first release under a product name other than "Zenrora": a downgrade of such a build to
+    /// an older version goes back to the "Zenrora" product. The release this source carries.
+    /// </summary>
+    public static readonly Version FIRST_REBRANDED_VERSION = new Version(13, 3, 1);
+
     public static string GetWorkingDirectory(string productName)
     {
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), productName + ".Downgrade");
