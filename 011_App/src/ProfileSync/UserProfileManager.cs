@@ -712,7 +712,7 @@ namespace ProfileSync
                     Autorun.Instance.Enable(val.Value, AutorunReason.TrayUi);
                 });
 
-            GetCurrentUserProfile().DisableSignOut = SettingMerger.MergeSetting(GetCurrentUserProfile().DisableSignOut,
+            GetCurrentUserProfile().DisableSignOut = (bool)SettingMerger.MergeSetting((UserProfileSetting<bool>)GetCurrentUserProfile().DisableSignOut,
                 newSettings.DisableSignOut,
                 (val) => { });
 
@@ -977,7 +977,7 @@ namespace ProfileSync
                         // The session is saved without notifying the UI. The same protected string
                         // is then mirrored into machine key-value storage.
                         SaveSettings2(false, false);
-                        _configurationManager?.KeyValueStorage.setValue(CMKeyValueDomain.LocalMachineProperties, "protected_sdp_session", protectedSession);
+                        _configurationManager?.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", protectedSession);
                     }
                     else
                     {
@@ -1024,7 +1024,7 @@ namespace ProfileSync
                 userStorage.SaveEncryptedUserProfile(profile, false);
                 Logger.Info("SaveSessionToUserProfileStorage: persisted refreshed session to UserProfile");
 
-                _configurationManager?.KeyValueStorage.setValue(CMKeyValueDomain.LocalMachineProperties, "protected_sdp_session", accessToken);
+                _configurationManager?.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", accessToken);
             }
         }
 

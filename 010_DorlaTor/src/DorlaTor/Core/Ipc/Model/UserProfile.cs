@@ -46,9 +46,9 @@ public class UserProfile
     /// The trusted wired networks and trusted web servers of the tenant's policy (the service's
     /// settings entries); the client only tells whether there are any.
     /// </summary>
-    public List<object> TrustedWiredNetworks { get; set; }
+    public List<DorlaTor.Service.TrustedWiredNetworkSetting> TrustedWiredNetworks { get; set; }
 
-    public List<object> TrustedWebServers { get; set; }
+    public List<DorlaTor.Service.TrustedWebServer> TrustedWebServers { get; set; }
 
     public bool DisableSignOut { get; set; }
 
