@@ -21,5 +21,22 @@ namespace AgentConfiguration
 
         [JsonProperty("deviceId")]
         public string DeviceId { get; set; }
+
+        /// <summary>
+        /// The logging section of the agent configuration the service receives; left out of the
+        /// JSON when not set.
+        /// </summary>
+        [JsonProperty("logging", NullValueHandling = NullValueHandling.Ignore)]
+        public AgentLoggingConfig Logging { get; set; }
+    }
+
+    [Serializable]
+    public class AgentLoggingConfig
+    {
+        /// <summary>
+        /// Log severity name, e.g. "INFO"; an unknown name leaves the default level.
+        /// </summary>
+        [JsonProperty("severity")]
+        public string Severity { get; set; }
     }
 }

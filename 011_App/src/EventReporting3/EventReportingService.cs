@@ -42,7 +42,7 @@ public class EventReportingService :
     {
         // The publisher is set before the session is reported as started, so events sent during
         // the session carry the current profile.
-        _eventReporter.SetPublisher(_userProfileManager.GetCurrentUserProfile());
+        _eventReporter.SetUserProfile(_userProfileManager.GetCurrentUserProfile());
         return Task.CompletedTask;
     }
 
@@ -55,6 +55,6 @@ public class EventReportingService :
     {
         // Clearing the publisher stops events after the session ends from being tied to the
         // previous user.
-        _eventReporter.SetPublisher(null);
+        _eventReporter.SetUserProfile(null);
     }
 }

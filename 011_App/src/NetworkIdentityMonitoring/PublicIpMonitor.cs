@@ -5,6 +5,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Agent.Analytics;
 using NLog;
+using WebApiInterface = DorlaTor.Core.WebApiInterface;
 
 namespace NetworkIdentityMonitoring;
 
@@ -257,7 +258,7 @@ public sealed class PublicIpMonitor : IDisposable
 
             // If the probe cannot start, the baseline is left unchanged so the same change still
             // counts as new on a later pass.
-            if (!_serviceContext.BeginPublicIpProbe())
+            if (!_serviceContext.BeginPublicIpProbe().IsConnected())
             {
                 Logger.Trace("Physical network changed while a tunnel may be up - deferring to a route-free pass");
                 return;

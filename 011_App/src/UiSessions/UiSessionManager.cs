@@ -339,7 +339,7 @@ namespace UiSessions
                     // gets up to 5 s, one after another, so with 2 processes the wait is at most
                     // 10 s.
                     Callbacks.OnUiExitRequested();
-                    uiProcesses.ForEach(process => process.WaitForExit(5000));
+                    Array.ForEach(uiProcesses, process => process.WaitForExit(5000));
                 }
             }
             catch (Exception e)

@@ -4,6 +4,7 @@ using NLog;
 using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Model.Wifi;
 using DorlaTor.Core.Ipc.Service;
+using EventReporters = DorlaTor.Core.EventReporters;
 
 namespace WifiScanning2;
 

@@ -17,7 +17,7 @@ public partial class HardwareIdProvider : HardwareIdentityProvider
     /// TypeInitializationException.
     /// </summary>
     private static readonly nint NativeLibraryHandle =
-        NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, NativeLibraryName));
+        System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, NativeLibraryName));
 
     /// <summary>
     /// Each import returns a BSTR that the marshaller copies into a managed string and then frees.

@@ -12,5 +12,10 @@ namespace DorlaTor.Core.Native.Power
         {
             return (PBT_POWER_BROADCAST_TYPE)eventType;
         }
+
+        public static POWER_DISPLAY_STATE ToPowerDisplayState(this uint displayState)
+        {
+            return (POWER_DISPLAY_STATE)displayState;
+        }
     }
 }
