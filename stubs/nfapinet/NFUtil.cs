@@ -33,13 +33,28 @@ namespace nfapinet
 
         public static IPEndPoint convertToIpEndpoint(byte[] buf) => convertToIpEndpoint(convertToSocketAddress(buf));
 
-        public static IPEndPoint convertToIpEndpoint(IntPtr sockaddr)
+        public static IPEndPoint convertToIpEndpoint(IntPtr sockaddr) => convertToIpEndpoint(convertToAddressBytes(sockaddr));
+
+        /// <summary>Copies the driver's sockaddr buffer at <paramref name="sockaddr"/>.</summary>
+        public static byte[] convertToAddressBytes(IntPtr sockaddr)
         {
             if (sockaddr == IntPtr.Zero)
                 return null;
             var buf = new byte[SockaddrSize];
             Marshal.Copy(sockaddr, buf, 0, buf.Length);
-            return convertToIpEndpoint(buf);
+            return buf;
+        }
+
+        /// <summary>The sockaddr buffer of <paramref name="endpoint"/>, as the driver takes it.</summary>
+        public static byte[] convertToAddressBytes(IPEndPoint endpoint)
+        {
+            var address = endpoint.Serialize();
+            var buf = new byte[SockaddrSize];
+            // The family is written as AddressFamily numbers it, which convertToSocketAddress reads.
+            BitConverter.GetBytes((ushort)endpoint.AddressFamily).CopyTo(buf, 0);
+            for (var i = 2; i < address.Size && i < buf.Length; i++)
+                buf[i] = address[i];
+            return buf;
         }
     }
 }

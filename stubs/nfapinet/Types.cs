@@ -71,6 +71,13 @@ namespace nfapinet
         public byte[] localAddress;
     }
 
+    /// <summary>The options that come with a UDP datagram (flags; the option bytes follow it).</summary>
+    public struct NF_UDP_OPTIONS
+    {
+        public uint flags;
+        public int optionsLength;
+    }
+
     public struct NF_UDP_CONN_REQUEST
     {
         public uint filteringFlag;

@@ -14,6 +14,7 @@ using Telemetry.Reporting;
 using VpnControl;
 using VpnEvents;
 using NfAddressFamily = DorlaTor.Service.NetworkFiltering.NfAddressFamily;
+using PortRange = PortRanges.PortRange;
 
 namespace DnsLeakFix;
 

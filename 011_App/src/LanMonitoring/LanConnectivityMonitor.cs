@@ -156,8 +156,8 @@ public class LanConnectivityMonitor
             {
                 var macAddress = isConnected ? _lastConnectedMacAddress : _lastDisconnectedMacAddress;
                 var eventInfo = isConnected
-                    ? EventReporters.ReportingEventV2.BuildLanStatusConnectedStartSingleEvent(DateTime.UtcNow, macAddress, null)
-                    : EventReporters.ReportingEventV2.BuildLanStatusDisconnectedStartSingleEvent(DateTime.UtcNow, macAddress, null);
+                    ? ReportingEventV2.BuildLanStatusConnectedStartSingleEvent(DateTime.UtcNow, macAddress, null)
+                    : ReportingEventV2.BuildLanStatusDisconnectedStartSingleEvent(DateTime.UtcNow, macAddress, null);
 
                 EventReporter.ReportEvent(eventInfo);
                 Logger.Info($"Reported LAN {(isConnected ? "Connected" : "Disconnected")} event with MAC: {macAddress ?? "null"}");

@@ -56,6 +56,8 @@ namespace NetworkFilterHost
             // The redirector is built here with DnsInject, so its injected replies use this
             // handler's post path.
             _processAnalyzer = processAnalyzer ?? new Func<ulong, IPEndPoint, IPEndPoint, byte[], byte[], bool>(_dnsRedirector.HandleQuery);
+            InitDhcp();
+            InitProcessing();
         }
 
         public DnsRedirector GetDnsRedirector()
@@ -208,7 +210,7 @@ namespace NetworkFilterHost
                 var remoteEndpoint = NFUtil.convertToIpEndpoint(remoteAddress);
 
                 IPEndPoint? localEndpoint = null;
-                _socketToProcessMap.TryGetValue(id, ref localEndpoint);
+                _socketToProcessMap.TryGetValue(id, out localEndpoint);
 
                 try
                 {
@@ -396,10 +398,10 @@ namespace NetworkFilterHost
             try
             {
                 IPEndPoint? localEndpoint = null;
-                _socketToProcessMap.TryGetValue(id, ref localEndpoint);
+                _socketToProcessMap.TryGetValue(id, out localEndpoint);
 
                 uint processId = 0;
-                _socketToProcessIdMap.TryGetValue(id, ref processId);
+                _socketToProcessIdMap.TryGetValue(id, out processId);
 
                 // message part
                 s += $"{localEndpoint} -> ";
@@ -593,7 +595,7 @@ namespace NetworkFilterHost
         void InitProcessing()
         {
             _dhcpFilter = new DhcpFilter(new PacketHandler(DhcpInject));
-            _dhcpFilter.LoadIPAddressesFromDeviceRegistry();
+            _dhcpFilter.Enable();
         }
 
         [Conditional("DHCP_FILTERING")]
@@ -601,7 +603,7 @@ namespace NetworkFilterHost
         {
             // The null-forgiving operator relies on InitProcessing having run, and both are
             // compiled under the same DHCP_FILTERING symbol.
-            if (_dhcpFilter!.UdpFilter(id, local, remote, data, options))
+            if (_dhcpFilter!.FilterOffer(id, local, remote, data, options))
             {
                 throw new EarlyReturnException();
             }
