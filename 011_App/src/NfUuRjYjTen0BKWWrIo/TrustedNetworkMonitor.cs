@@ -106,7 +106,7 @@ namespace NfUuRjYjTen0BKWWrIo
 
         private event NetworkStateHandler? SwgStateChanged;
 
-        protected TrustedNetworkMonitor(YarkonEventReporter eventReporter, Lazy<ISdpChannel<SdpChannelState>?> sdpChannel, IIdentifiable identifiable, u8hPghY1Whta5Cks3q6.NetworkSettingsStore networkSettingsStore, bool trustAnyGateway, IConnectionDecisionEvaluator connectionDecisionEvaluator, TimeProvider timeProvider)
+        public TrustedNetworkMonitor(YarkonEventReporter eventReporter, Lazy<ISdpChannel<SdpChannelState>?> sdpChannel, IIdentifiable identifiable, u8hPghY1Whta5Cks3q6.NetworkSettingsStore networkSettingsStore, bool trustAnyGateway = false, IConnectionDecisionEvaluator connectionDecisionEvaluator = null, TimeProvider timeProvider = null)
         {
             rereadTimer = (timeProvider ?? TimeProvider.System).CreateTimer(OnRereadTimer, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             this.eventReporter = eventReporter;
@@ -907,7 +907,7 @@ namespace NfUuRjYjTen0BKWWrIo
                 }
 
                 // Get IPv4 address from the found interface
-                var ipv4Address = GetIpv4Address(activeInterface);
+                var ipv4Address = activeInterface.GetIpv4Address();
                 if (ipv4Address != null)
                 {
                     logger.Info($"Found local IP: {ipv4Address} on interface {activeInterface.Name} (Type: {activeInterface.InterfaceType})");
