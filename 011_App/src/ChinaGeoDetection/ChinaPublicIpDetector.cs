@@ -523,7 +523,7 @@ namespace ChinaGeoDetection
         {
             try
             {
-                return observation.DidRoutingChange() ? "probe-routing-changed" : null;
+                return observation.HasStateTransition() ? "probe-routing-changed" : null;
             }
             catch (Exception ex)
             {

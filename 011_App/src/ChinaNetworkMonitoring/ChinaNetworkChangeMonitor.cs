@@ -33,6 +33,15 @@ namespace ChinaNetworkMonitoring
 
         internal Task PendingCheck { get; private set; }
 
+        public ChinaNetworkChangeMonitor(
+            ChinaConnectivityManager chinaConnectivityManager,
+            INetworkManager ipRouteManagerService,
+            ChinaGeoDetector chinaGeoDetector,
+            IDeviceContextState serviceContext)
+            : this(chinaConnectivityManager, ipRouteManagerService, chinaGeoDetector, serviceContext, TimeProvider.System)
+        {
+        }
+
         internal ChinaNetworkChangeMonitor(
             ChinaConnectivityManager chinaConnectivityManager,
             INetworkManager ipRouteManagerService,

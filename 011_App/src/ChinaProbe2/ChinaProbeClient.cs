@@ -24,6 +24,14 @@ namespace ChinaProbe2
         private readonly IReadOnlyList<TimeSpan> retrySchedule;
         private int rotationCounter = -1;
 
+        /// <summary>
+        /// Probes over a client that accepts only servers chaining to the China probe's trust anchors.
+        /// </summary>
+        public ChinaProbeClient(DorlaTor.Core.Security.IChinaProbeTrustAnchors trustAnchors)
+            : this(new HttpClient(CreateHandler(trustAnchors)), RetryDelays)
+        {
+        }
+
         private ChinaProbeClient(HttpClient client, IReadOnlyList<TimeSpan> retryDelays)
         {
             httpClient = client;

@@ -47,6 +47,11 @@ namespace ChinaProbe.Endpoints
 
         private readonly IReadOnlyList<IpSubnet> _allowedRanges;
 
+        public ChinaProbeEndpointProvider()
+            : this(null)
+        {
+        }
+
         /// <summary>
         /// A null source reads the setting at each GetEndpoints call; a null range list falls back
         /// to AwsChinaRanges.

@@ -18,4 +18,6 @@ public interface IProfileCatalog : IDisposable
     bool RefreshProfiles();
 
     IReadOnlyList<ProbeEndpoint> GetProfiles();
+
+    bool HasStateTransition();
 }

@@ -57,6 +57,6 @@ namespace DorlaTor.Core.Sdp
 
         Task CloseForEnvSwitchAsync(CancellationToken cancellationToken);
 
-        Task ReopenAfterEnvSwitchAsync(CancellationToken cancellationToken);
+        Task<bool> ReopenAfterEnvSwitchAsync(CancellationToken cancellationToken);
     }
 }

@@ -252,11 +252,15 @@ namespace DorlaTor.Core.Sdp
             }, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task ReopenAfterEnvSwitchAsync(CancellationToken cancellationToken)
+        /// <summary>
+        /// True when the channel came back open; false when it ended closed or in error.
+        /// </summary>
+        public async Task<bool> ReopenAfterEnvSwitchAsync(CancellationToken cancellationToken)
         {
             await Task.Run(() => WaitForCloseIndefinitely(cancellationToken), cancellationToken).ConfigureAwait(false);
             await TriggerOpen().ConfigureAwait(false);
             await WhenOpenedOrError(cancellationToken).ConfigureAwait(false);
+            return State == SdpChannelState.Open;
         }
 
         /// <summary>
