@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using NLog;
 using DorlaTor.Core.Http.Client;
 using DorlaTor.Core.StateMachine;
+using ApiResponse = ApiResponses.ApiResponse;
 
 namespace PreLogin;
 

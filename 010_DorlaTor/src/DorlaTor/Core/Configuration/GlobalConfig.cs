@@ -31,7 +31,7 @@ namespace DorlaTor.Core.Configuration
 
         public bool? SwitchUserDetectionEnabled { get; set; }
 
-        public bool? PreLoginTunnelEnabled { get; set; }
+        public bool PreLoginTunnelEnabled { get; set; }
 
         public bool? ChinaLicense { get; set; }
 
