@@ -94,6 +94,11 @@ public class AutoLogoutService : ISessionTracker, IDisposable
         } while (current != expected);
     }
 
+    public AutoLogoutService(IHolder<ISvcToUiCallbacks> serviceToUiCallbacks, YarkonEventReporter eventReporter)
+        : this(serviceToUiCallbacks, eventReporter, () => DateTime.Now)
+    {
+    }
+
     /// <summary>
     ///     Aggregates all wiring for auto-sign-out, both on the server side and the client side.
     /// </summary>
@@ -384,7 +389,7 @@ public class AutoLogoutService : ISessionTracker, IDisposable
                 // Null when the holder or its value is missing; the sign-out is then skipped but
                 // the report and reset still happen.
                 ServiceToUiCallbacks
-                    ?.AutoLogoutAct(idle: true); // The only place where this flag is set to true
+                    ?.AutoLogoutAct(isIdleLogout: true); // The only place where this flag is set to true
 
                 var nowStr = DateTime.Now
                     .ToString("yyyy-MM-dd HH:mm:ss");
@@ -492,7 +497,7 @@ public class AutoLogoutService : ISessionTracker, IDisposable
                 }
 
                 LogFireMarkers();
-                ServiceToUiCallbacks?.AutoLogoutAct(idle: false);
+                ServiceToUiCallbacks?.AutoLogoutAct(isIdleLogout: false);
 
                 var refreshTokenExpirationDateString = SessionExpiration.ToString("yyyy-MM-dd HH:mm:ss");
                 var autologoutDateString = ScheduledLogout.ToString("yyyy-MM-dd HH:mm:ss");

@@ -54,6 +54,15 @@ namespace NetworkIdentityWatch
         private bool disposed;
         #endregion
 
+        public NetworkIdentityMonitor(
+            INetworkInterfaceHelper networkInterfaceHelper,
+            IWifiScannerSvc wifiScannerSvc,
+            App.Ipc.IHolder<ISvcToUiCallbacks> clientCallbackProvider,
+            IIpcServer ipcServer)
+            : this(networkInterfaceHelper, wifiScannerSvc, clientCallbackProvider, ipcServer, TimeProvider.System)
+        {
+        }
+
         internal NetworkIdentityMonitor(
             INetworkInterfaceHelper networkInterfaceHelper,
             IWifiScannerSvc wifiScannerSvc,

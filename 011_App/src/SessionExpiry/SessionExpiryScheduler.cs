@@ -73,6 +73,11 @@ namespace SessionExpiry
             }
         }
 
+        public SessionExpiryScheduler(IHolder<ISvcToUiCallbacks> callbacksRef)
+            : this(callbacksRef, () => DateTime.Now)
+        {
+        }
+
         /// <summary>
         /// Creates a scheduler that delivers signals through the given callback registration.
         /// </summary>
