@@ -429,8 +429,8 @@ namespace ConfigurationImporter
 
             // The session is stored already protected, or as null when empty. The quick-login flag
             // is stored as the text "True" or "False" and defaults to false.
-            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.SESSION, "protected_sdp_session", ProtectValue(profile.UserProfile?.SdpSession));
-            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.SESSION, "quick_login_enabled", (profile.UserProfile?.QuickLoginEnabled ?? false).ToString());
+            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", ProtectValue(profile.UserProfile?.SdpSession));
+            configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "quick_login_enabled", (profile.UserProfile?.QuickLoginEnabled ?? false).ToString());
 
             LOG.Info($"[ConfigurationImporter] Restored the Configuration Manager identity and session for SID {profile.Sid}");
         }

@@ -204,6 +204,9 @@ namespace Agent.Host
 
         private async Task RunStartupAsync(DateTime startUtcTime)
         {
+            // A configuration exported before a downgrade is restored before anything loads it.
+            DowngradeRestore.DowngradeStartupImport.ImportDowngradeExport();
+
             var services = new ServiceCollection();
             new Startup2().ConfigureServices(services);
             serviceProvider = services.BuildServiceProvider();
