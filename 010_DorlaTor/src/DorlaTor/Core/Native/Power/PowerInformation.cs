@@ -6,7 +6,7 @@ namespace DorlaTor.Core.Native.Power
 {
     /// <summary>
     /// The machine's power capabilities (GetPwrCapabilities), logged once so a log tells whether
-    /// the machine sleeps through modern standby or S3. Windows only: elsewhere there are none to read.
+    /// the machine sleeps through modern standby or S3 (powrprof.dll, Windows only).
     /// </summary>
     public static class PowerInformation
     {
@@ -48,12 +48,6 @@ namespace DorlaTor.Core.Native.Power
 
         public static void LogPowerCapabilities()
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                Logger.Info("Power capabilities: not available on this system");
-                return;
-            }
-
             if (!GetPwrCapabilities(out var capabilities))
             {
                 Logger.Warn($"Power capabilities: GetPwrCapabilities failed, error {Marshal.GetLastWin32Error()}");
