@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using huZDh0hH1xwFW5i0ZGO;
 using Newtonsoft.Json;
 
 namespace DorlaTor.Core.Updater;
@@ -33,6 +34,10 @@ public class DowngradeState
 
     public bool DataRootsRelocated { get; set; }
 
+    public ErrorCode UpdateResult { get; set; }
+
+    public string PreDowngradeManagerUrl { get; set; }
+
     /// <summary>The product's state, or null when there is none or it cannot be read.</summary>
     public static DowngradeState Read(string productName)
     {
@@ -59,7 +64,33 @@ public class DowngradeState
     public void Save()
     {
         DowngradeConstants.EnsureWorkingDirectory(ProductName);
-        File.WriteAllText(GetPath(ProductName), JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented));
+        File.WriteAllText(GetPath(ProductName), ToJson());
+    }
+
+    /// <summary>Reloads the saved fields over this instance.</summary>
+    public void Refresh()
+    {
+        var path = GetPath(ProductName);
+        if (File.Exists(path))
+        {
+            JsonConvert.PopulateObject(File.ReadAllText(path), this);
+        }
+    }
+
+    /// <summary>The copy of the state a backup check leaves for the older version to validate.</summary>
+    public string GetValidationFile()
+    {
+        return Path.Combine(DowngradeConstants.GetWorkingDirectory(ProductName), "downgrade-state.validation.json");
+    }
+
+    public string ToJson()
+    {
+        return JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
+    }
+
+    public string GetAsString(string header)
+    {
+        return header + " " + JsonConvert.SerializeObject(this);
     }
 
     private static string GetPath(string productName)
