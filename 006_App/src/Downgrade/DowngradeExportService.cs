@@ -78,6 +78,20 @@ public class DowngradeExportService : IDirectoryRemover
         Log.Info("Downgrade export written to " + path);
     }
 
+    public IEnumerable<string> szFT71GDJ9(string path)
+    {
+        return Directory.EnumerateFileSystemEntries(path);
+    }
+
+    public void Remove(string path)
+    {
+        if (Directory.Exists(path))
+        {
+            Directory.Delete(path, true);
+            Log.Info("Removed " + path);
+        }
+    }
+
     private MachineSection BuildMachineSection()
     {
         ServiceContextEntry serviceContext = ReadServiceContext();

@@ -95,6 +95,47 @@ namespace DowngradeBoot
       }
     }
 
+    /// <summary>Whether the version's task is registered; a failure is logged and reported as false.</summary>
+    public bool ZZshCMQrlg(string version)
+    {
+      var taskName = DowngradeConstants.GetBootTaskName(version);
+      try
+      {
+        return TaskSchedulerService.FindChild("\\").GetTask(taskName) != null;
+      }
+      catch (FileNotFoundException)
+      {
+        return false;
+      }
+      catch (Exception ex)
+      {
+        Logger.Error(ex, "Failed to look up downgrade boot hook '" + taskName + "'");
+        return false;
+      }
+    }
+
+    /// <summary>
+    /// The rescue hook: the updater and the package are copied aside first, so the roll-back still
+    /// finds them when the staged ones are cleaned up. A failed copy is logged and stages nothing.
+    /// </summary>
+    public bool UJndscoO4T(string version, string updaterPath, string rescueUpdaterPath, string packagePath, string rescuePackagePath, string arguments)
+    {
+      try
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(rescueUpdaterPath));
+        File.Copy(updaterPath, rescueUpdaterPath, true);
+        Directory.CreateDirectory(Path.GetDirectoryName(rescuePackagePath));
+        File.Copy(packagePath, rescuePackagePath, true);
+      }
+      catch (Exception ex)
+      {
+        Logger.Error(ex, "Failed to copy the roll-back binaries for '" + version + "'");
+        return false;
+      }
+
+      return TryStage(version, rescueUpdaterPath, arguments);
+    }
+
     private static IComFactory TaskSchedulerService
     {
       get

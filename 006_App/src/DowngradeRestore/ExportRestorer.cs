@@ -115,6 +115,11 @@ namespace DowngradeRestore
       return issues;
     }
 
+    public IEnumerable<string> szFT71GDJ9(string exportPath)
+    {
+      return Directory.EnumerateFiles(Path.GetDirectoryName(Path.GetFullPath(exportPath)));
+    }
+
     /// <summary>
     /// Field paths a restore could not apply (undecodable base64, a rejected,
     /// missing or failed section).

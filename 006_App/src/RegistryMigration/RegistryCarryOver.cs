@@ -1,9 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using App.Verification;
 using Microsoft.Win32;
 using NLog;
+using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Misc;
+using DorlaTor.Core.Updater;
+using huZDh0hH1xwFW5i0ZGO;
 
 namespace RegistryMigration;
 
@@ -36,6 +40,23 @@ public class RegistryCarryOver : IPublisherVerifier
         "Migrations",
         "AeDebug",
     };
+
+    /// <summary>
+    /// Runs the installer the agent staged for the downgrade (the resume installer of the target
+    /// build) and waits for it; its exit code is the result.
+    /// </summary>
+    public Task<ErrorCode> pB6sy28Zjn(string productName, bool elevate, string arguments = null)
+    {
+        ProcessExecutionDetails details = default;
+        if (DowngradeConstants.GetStagedResumeInstallerPath(productName).TryExecute(new object[] { arguments }, ref details, runElevated: elevate))
+        {
+            return Task.FromResult(ErrorCode.Ok);
+        }
+
+        return Task.FromResult(details.ExitCode != 0 && Enum.IsDefined(typeof(ErrorCode), details.ExitCode)
+            ? (ErrorCode)details.ExitCode
+            : ErrorCode.ExecutionFailed);
+    }
 
     /// <summary>
     /// Merges the registration of a previous install into the current one:

@@ -49,7 +49,7 @@ namespace umX7XEIPT8BLSNXXLer
                     // run resumes from the marker rather than starting a fresh install.
                     if (marker?.Kind == "rebranding")
                     {
-                        return await InstallRebrandingAsync(marker);
+                        return await ContinueFromStateAsync(marker);
                     }
                 }
 
@@ -96,7 +96,7 @@ namespace umX7XEIPT8BLSNXXLer
                 if (IsRebranding())
                 {
                     await PrepareRebrandingAsync();
-                    return await TriggerRebrandingAsync();
+                    return await RunRebrandingAsync();
                 }
                 return Success;
             }

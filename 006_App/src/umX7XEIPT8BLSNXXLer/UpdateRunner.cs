@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using DorlaTor.Core;
+using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
 using huZDh0hH1xwFW5i0ZGO;
@@ -203,6 +205,32 @@ namespace umX7XEIPT8BLSNXXLer
         }
 
         private Task InstallDotNetRuntimeAsync() => environment.CheckDotnetRuntime();
+
+        /// <summary>Ok when the unzipped update is signed and of the expected version, else the failure code.</summary>
+        private ErrorCode F4fsbfEt6jQoGXQgckv(ErrorCode failure)
+        {
+            return IsVersionValid(productSettings.GetUpdaterParams().NewVersion) ? ErrorCode.Ok : failure;
+        }
+
+        /// <summary>Copies the helper into the folder it is deployed from.</summary>
+        private void PrepareFwpMigrationHelper(string helperPath, string targetFolder)
+        {
+            File.Copy(helperPath, Path.Combine(targetFolder, Path.GetFileName(helperPath)), true);
+        }
+
+        /// <summary>Runs the helper and waits for it; a defined exit code other than 0 is the result.</summary>
+        private Task<ErrorCode> RunMaintenanceHelper(string helperPath)
+        {
+            ProcessExecutionDetails details = default;
+            if (helperPath.TryExecute(Array.Empty<object>(), ref details))
+            {
+                return Task.FromResult(ErrorCode.Ok);
+            }
+
+            return Task.FromResult(details.ExitCode != 0 && Enum.IsDefined(typeof(ErrorCode), details.ExitCode)
+                ? (ErrorCode)details.ExitCode
+                : ErrorCode.ExecutionFailed);
+        }
     }
 
     /// <summary>Reads a value of the product's registry key.</summary>
@@ -238,5 +266,20 @@ namespace umX7XEIPT8BLSNXXLer
             return Process.GetProcessesByName(productName).Length > 0
                 || Process.GetProcessesByName(productName + ".Service").Length > 0;
         }
+
+        /// <summary>Force-closes the product's UI and main service; true when none runs any more.</summary>
+        internal static async Task<bool> ADsW66cSYt(string productName)
+        {
+            foreach (Process process in Process.GetProcessesByName(productName).Concat(Process.GetProcessesByName(productName + ".Service")))
+            {
+                process.Kill();
+                await process.WaitForExitAsync();
+            }
+
+            return !WgasuvetcM(productName);
+        }
+
+        /// <summary>Stops the product's main service.</summary>
+        internal static bool Z9tJ4NVwCo(string productName) => ServiceHelper.StopServiceByName(productName + ".Service");
     }
 }

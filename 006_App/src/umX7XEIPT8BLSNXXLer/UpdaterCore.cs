@@ -181,7 +181,7 @@ namespace umX7XEIPT8BLSNXXLer
       if (!TryAcquireInstallLock())
       {
         log.Warn("Rebranding uninstall: the install lock is held by another install");
-        await RebrandingAbort("install already running");
+        await RecordFailureAsync("install already running");
         // A held lock yields SoftError here, unlike the downgrade path, which reports a failure
         // result.
         return ErrorCode.SoftError;
@@ -217,7 +217,7 @@ namespace umX7XEIPT8BLSNXXLer
           productSettings.GetUpdaterParams().InstallationDirectory = legacyDir;
 
           // A non-null code means reading the saved state ended the run.
-          if (await RunRebrandPreflightAsync() is { } parseCode)
+          if (await ReadDowngradeStateAsync() is { } parseCode)
           {
             return parseCode;
           }

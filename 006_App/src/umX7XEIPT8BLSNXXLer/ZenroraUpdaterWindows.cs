@@ -70,7 +70,7 @@ namespace umX7XEIPT8BLSNXXLer
         protected virtual bool? LegacyServiceExists() => ServiceHelper.QueryServiceExists("Zenrora.Service");
 
         // Left out of the build: repeats UpdateInstaller.cs WaitForLegacyServiceGoneAsync (wait for the legacy service gone or DeleteFlag=1), which phase B runs.
-#if UPDATER_UNREACHED_FRAGMENTS
+#if UPDATER_REPEATED_METHODS
         private async Task<bool> IsLegacyMarkedForDeleteAsync()
         {
             if (BuildNeedsElevation())
@@ -182,7 +182,7 @@ namespace umX7XEIPT8BLSNXXLer
         }
 
         // Left out of the build: repeats gdTESVIXD3dRfanqBGi.cs FailRebrandingTriggerAsync, which the rebranding trigger runs.
-#if UPDATER_UNREACHED_FRAGMENTS
+#if UPDATER_REPEATED_METHODS
         private async Task<ErrorCode> HandleFailureAsync(string reason)
         {
             log.Info($"Cancelling the downgrade workflow: {reason}");
@@ -192,8 +192,8 @@ namespace umX7XEIPT8BLSNXXLer
         }
 #endif
         
-        // Left out of the build: same name as UpdaterCore.cs RunRemovalAsync (phase B of the rebranding), which the uninstall runs; this body (a re-install through helpers that exist nowhere) is reached from nothing else in the build.
-#if UPDATER_UNREACHED_FRAGMENTS
+        // Left out of the build: same name and parameters as UpdaterCore.cs RunRemovalAsync (phase B of the rebranding), the copy that is built; its callers (UninstallAsync, ValidateExportAsync) run that one.
+#if UPDATER_REPEATED_METHODS
         private async Task<ErrorCode> RunRemovalAsync()
         {
             if (!SumHWkaNDF())
@@ -231,7 +231,7 @@ namespace umX7XEIPT8BLSNXXLer
 #endif
         
         // Left out of the build: repeats UpdateEngine.cs RemoveLegacyLeftovers, which phase B runs.
-#if UPDATER_UNREACHED_FRAGMENTS
+#if UPDATER_REPEATED_METHODS
         private async Task RunCleanupAsync()
         {
             try
@@ -258,8 +258,6 @@ namespace umX7XEIPT8BLSNXXLer
         }
 #endif
         
-        // Left out of the build: reached from nothing in the build (phase B runs UpdateInstaller.cs RunRebrandPreflightAsync); it calls path and download helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode?> ReadDowngradeStateAsync()
         {
             // When both staged files exist, the state is taken as already prepared and nothing
@@ -316,7 +314,6 @@ namespace umX7XEIPT8BLSNXXLer
             GetBackupExporter().Remove(exportPath);
             return result;
         }
-#endif
 
         private async Task<ErrorCode> AbortWithReasonAsync(string reason)
         {
@@ -335,9 +332,9 @@ namespace umX7XEIPT8BLSNXXLer
             current.DataRootsRelocated = dataRootsRelocated;
             current.Save();
 
-            // This is not awaited; resuming the legacy agent runs on while the running-product
-            // check below goes ahead.
-            RebrandingAbort(reason);
+            // This is not awaited; the rescue-hook work runs on while the running-product check
+            // below goes ahead.
+            RecordFailureAsync(reason);
 
             // A product still running after roll-back needs a restart to finish, so RestartNeeded
             // is returned instead of Ok.
@@ -350,8 +347,6 @@ namespace umX7XEIPT8BLSNXXLer
             return ErrorCode.Ok;
         }
 
-        // Left out of the build: reached from nothing in the build (aborts resume the legacy agent through UpdateEngine.cs RebrandingAbort); it calls path helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task RecordFailureAsync(string reason)
         {
             // The legacy folder is read before the hook is staged, because the hook step may
@@ -389,7 +384,6 @@ namespace umX7XEIPT8BLSNXXLer
                 state.Save();
             }
         }
-#endif
 
         protected virtual string GetLegacyInstallDirectory()
         {
@@ -464,8 +458,6 @@ namespace umX7XEIPT8BLSNXXLer
             }.Save();
         }
         
-        // Left out of the build: reached from nothing in the build (a rebranding marker resumes in Installer.cs InstallRebrandingAsync); it calls a reporting client and hidden string accessors that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> ContinueFromStateAsync(DowngradeState? marker)
         {
             if (marker == null)
@@ -515,7 +507,6 @@ namespace umX7XEIPT8BLSNXXLer
 
             return ErrorCode.Ok;
         }
-#endif
         
         private ErrorCode RecordResult(DowngradeState? marker, ErrorCode result, string? detail)
         {
@@ -583,8 +574,6 @@ namespace umX7XEIPT8BLSNXXLer
             productSettings.GetUpdaterParams().ProductName = GetBuiltProductName();
         }
 
-        // Left out of the build: reached from nothing in the build (the clean install triggers the rebranding through Installer.cs TriggerRebrandingAsync); it calls re-install helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> RunRebrandingAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -633,7 +622,6 @@ namespace umX7XEIPT8BLSNXXLer
 
             return await CompleteDowngradeAsync(state);
         }
-#endif
 
         internal static bool AreVersionsCompatible(string s1, string s2)
         {
@@ -649,8 +637,6 @@ namespace umX7XEIPT8BLSNXXLer
             return result.Major == result2.Major && result.Minor == result2.Minor;
         }
 
-        // Left out of the build: reached from nothing in the build (failed installs resume the agent through UpdateInstaller.cs RestartLegacyServiceAfterFailedDowngradeAsync); it calls backup helpers and hidden string accessors that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task ValidateExportAsync(string exportPath)
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -774,10 +760,7 @@ namespace umX7XEIPT8BLSNXXLer
                 await RecordFailureAsync(string.Empty);
             }
         }
-#endif
 
-        // Left out of the build: reached from nothing in the build; it calls force-close helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode?> RunPreflightAsync()
         {
             if (!SumHWkaNDF())
@@ -840,7 +823,6 @@ namespace umX7XEIPT8BLSNXXLer
 
             return ErrorCode.ExecutionFailed;
         }
-#endif
 
         private async Task<ErrorCode> FailWithResultAsync(string reason, string resultReason = "verification")
         {
@@ -990,7 +972,7 @@ namespace umX7XEIPT8BLSNXXLer
         }
 
         // Left out of the build: repeats RunPreflightAsync above; the updater runs ExecuteCallTypeAsync (gdTESVIXD3dRfanqBGi.cs).
-#if UPDATER_UNREACHED_FRAGMENTS
+#if UPDATER_REPEATED_METHODS
         public async Task<ErrorCode> GetUpdateInfoAsync()
         {
             if (!SumHWkaNDF())
@@ -1067,8 +1049,6 @@ namespace umX7XEIPT8BLSNXXLer
         }
 #endif
 
-        // Left out of the build: reached from nothing in the build (the dispatch runs Installer.cs AllSet for Install); it calls migration helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         public async Task<ErrorCode> RollbackRebrandAsync()
         {
             if (!KAvtME7dM4.vJQdll0bBt.pCnR4p1DH3())
@@ -1096,7 +1076,7 @@ namespace umX7XEIPT8BLSNXXLer
 
                 migrationTargetFolder = Path.Combine(n5otyOvuj4uZg61EjH8.x7JmsvQz69(), "fwpMigrationHelper");
                 Directory.CreateDirectory(migrationTargetFolder);
-                await stateStore.ExolF8Due7();
+                await stateStore.KillMainAgent();
                 PrepareFwpMigrationHelper(text, migrationTargetFolder);
                 await Task.Delay(2000);
             }
@@ -1117,7 +1097,6 @@ namespace umX7XEIPT8BLSNXXLer
 
             return result2;
         }
-#endif
 
         private ErrorCode FinalizeDowngradeResult(ErrorCode result, string reason)
         {
@@ -1129,8 +1108,6 @@ namespace umX7XEIPT8BLSNXXLer
             return result;
         }
 
-        // Left out of the build: reached only from ReadDowngradeStateAsync above; it calls repository and download helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task<ErrorCode> PrepareReinstallAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -1216,10 +1193,7 @@ namespace umX7XEIPT8BLSNXXLer
             JVOHAyuV7j.FtD9jugwSoEFD7HFUI9(B7QHVOQAId());
             return ErrorCode.RestartNeeded;
         }
-#endif
 
-        // Left out of the build: reached from nothing in the build (the dispatch runs UpdaterCore.cs UninstallAsync for Uninstall); it calls re-install helpers that exist nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         public async Task<ErrorCode> RestoreDowngradeAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
@@ -1291,7 +1265,6 @@ namespace umX7XEIPT8BLSNXXLer
                 return ErrorCode.InvalidChecksum;
             }
         }
-#endif
 
         public Task<ErrorCode> BackupDowngradeData()
         {

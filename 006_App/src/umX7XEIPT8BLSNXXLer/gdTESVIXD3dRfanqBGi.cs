@@ -12,7 +12,9 @@ namespace umX7XEIPT8BLSNXXLer
     {
         /// <summary>
         /// Maps the call type this run was started with to its operation; an unknown value throws
-        /// instead of returning an error code.
+        /// instead of returning an error code. The cases stand in the order of the call-type values
+        /// (Update ... RestoreConfig) under scrambled names; the labels are the values that
+        /// Updater/Program.cs and the service's callargs.json set.
         /// </summary>
         public async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
         {
@@ -21,11 +23,11 @@ namespace umX7XEIPT8BLSNXXLer
                 case DorlaTor.Core.Updater.UpdaterCallType.Update:
                     return await Update();
                 case DorlaTor.Core.Updater.UpdaterCallType.Install:
-                    return await AllSet();
+                    return await RollbackRebrandAsync();
                 case DorlaTor.Core.Updater.UpdaterCallType.HotfixInstaller:
                     return await UnzipAsync();
                 case DorlaTor.Core.Updater.UpdaterCallType.ConfigData:
-                    return await UninstallAsync();
+                    return await RestoreDowngradeAsync();
                 case DorlaTor.Core.Updater.UpdaterCallType.ChangeBrowserSettings:
                     return await BeforeUninstall();
                 case DorlaTor.Core.Updater.UpdaterCallType.CleanInstall:
@@ -83,14 +85,14 @@ namespace umX7XEIPT8BLSNXXLer
             {
                 log.Error(formatException, "Downgrade restore refused: incompatible export format");
                 lb7HcxptxS(false, "format", null);
-                await RestartLegacyServiceAfterFailedDowngradeAsync();
+                await ValidateExportAsync(exportJson);
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
             }
             catch (Exception exception)
             {
                 log.Error(exception, "Downgrade restore failed after install");
                 lb7HcxptxS(false, "install", null);
-                await RestartLegacyServiceAfterFailedDowngradeAsync();
+                await ValidateExportAsync(exportJson);
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
             }
         }
@@ -126,7 +128,7 @@ namespace umX7XEIPT8BLSNXXLer
                 log.Error(exception, "Rebranding install failed after file install");
                 SaveDowngradeResult(false, "install", marker.DataRootsRelocated);
                 // No export exists for a rebranding, so validation receives null.
-                await RestartLegacyServiceAfterFailedDowngradeAsync();
+                await ValidateExportAsync(null);
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
             }
         }
@@ -141,15 +143,12 @@ namespace umX7XEIPT8BLSNXXLer
             return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
         }
 
-        // Left out of the build: reached from nothing, and it calls a step that exists nowhere.
-#if UPDATER_UNREACHED_FRAGMENTS
         private async Task FinishWithExportAsync(string exportPath)
         {
             bootHooks.Remove(B7QHVOQAId());
-            await bRHHKQTJqe();
+            await RestartLegacyServiceAfterFailedDowngradeAsync();
             YwkHtAlbr5(exportPath);
         }
-#endif
 
         private async Task InstallAsync(Func<Task> installDrivers)
         {

@@ -7,5 +7,11 @@ namespace App.Cleanup
     {
         /// <summary>Writes the export of the current configuration to the path.</summary>
         void DeleteDirectory(string path);
+
+        /// <summary>The entries of the folder, listed as they are read.</summary>
+        System.Collections.Generic.IEnumerable<string> szFT71GDJ9(string path);
+
+        /// <summary>Deletes the folder with all it holds.</summary>
+        void Remove(string path);
     }
 }

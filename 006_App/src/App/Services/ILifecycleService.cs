@@ -47,5 +47,8 @@ namespace App.Services
         Task CleanupOldProduct();
 
         Task CleanupSystemSettings();
+
+        /// <summary>Places the package of the build to re-install at the target path.</summary>
+        huZDh0hH1xwFW5i0ZGO.ErrorCode mbegb0eqh7(string targetPath, bool overwrite);
     }
 }

@@ -20,13 +20,16 @@ namespace App.ShellInterop
                 [MarshalAs(UnmanagedType.Struct)] object domain, [MarshalAs(UnmanagedType.Struct)] object password);
         }
 
-        /// <summary>ITaskFolder: DeleteTask, RegisterTaskDefinition.</summary>
+        /// <summary>ITaskFolder: GetTask, DeleteTask, RegisterTaskDefinition.</summary>
         [ComImport, Guid("8CFAC062-A080-4C15-9A88-AA7C2AF80DFC"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
         public interface ITaskFolderItem
         {
-            void _VtblGap1_8();
-            void DeleteTask([MarshalAs(UnmanagedType.BStr)] string name, int flags);
+            void _VtblGap1_6();
+            [return: MarshalAs(UnmanagedType.Interface)]
+            object GetTask([MarshalAs(UnmanagedType.BStr)] string path);
             void _VtblGap2_1();
+            void DeleteTask([MarshalAs(UnmanagedType.BStr)] string name, int flags);
+            void _VtblGap3_1();
             [return: MarshalAs(UnmanagedType.Interface)]
             object RegisterTaskDefinition([MarshalAs(UnmanagedType.BStr)] string path, ITaskDefinitionItem definition, int flags,
                 [MarshalAs(UnmanagedType.Struct)] object userId, [MarshalAs(UnmanagedType.Struct)] object password,

@@ -9,5 +9,14 @@ namespace App.Staging
         bool TryStage(string version, string executablePath, string arguments);
 
         void Remove(string version);
+
+        /// <summary>Whether the boot hook of the version is registered.</summary>
+        bool ZZshCMQrlg(string version);
+
+        /// <summary>
+        /// Copies the updater and the package to where the rescue hook keeps them, then stages the
+        /// copied updater with the arguments.
+        /// </summary>
+        bool UJndscoO4T(string version, string updaterPath, string rescueUpdaterPath, string packagePath, string rescuePackagePath, string arguments);
     }
 }

@@ -11,5 +11,11 @@ namespace App.Staging
 
         /// <summary>Copies the updater from the folder and the package; false when a copy fails.</summary>
         bool StageMigrationBinaries(string updaterDirectory, string zipFile, string productName);
+
+        /// <summary>
+        /// Runs the staged updater's configuration export; true when it did not succeed, with the
+        /// code it ended with.
+        /// </summary>
+        bool jNakn3R7xn(out huZDh0hH1xwFW5i0ZGO.ErrorCode result);
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using DorlaTor.Core;
+using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Updater;
 using NLog;
 
@@ -29,6 +30,23 @@ namespace App.Staging
                 Log.Error(e, $"Failed to stage the updater '{updaterPath}'");
                 return null;
             }
+        }
+
+        public bool jNakn3R7xn(out huZDh0hH1xwFW5i0ZGO.ErrorCode result)
+        {
+            string productName = DorlaTorProcess.BuiltProductName;
+            ProcessExecutionDetails details = default;
+            if (DowngradeConstants.GetStagedUpdaterPath(productName).TryExecute(
+                new object[] { "/backupconfig:" + DowngradeConstants.GetExportPath(productName) }, ref details))
+            {
+                result = huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+                return false;
+            }
+
+            result = details.ExitCode != 0 && Enum.IsDefined(typeof(huZDh0hH1xwFW5i0ZGO.ErrorCode), details.ExitCode)
+                ? (huZDh0hH1xwFW5i0ZGO.ErrorCode)details.ExitCode
+                : huZDh0hH1xwFW5i0ZGO.ErrorCode.ExecutionFailed;
+            return true;
         }
 
         public bool StageMigrationBinaries(string updaterDirectory, string zipFile, string productName)

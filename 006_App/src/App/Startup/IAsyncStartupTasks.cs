@@ -15,6 +15,9 @@ namespace App.Startup
         /// <summary>Stops the UI, the services and the host processes; throws when a service cannot be stopped.</summary>
         Task PrepareAsync();
 
+        /// <summary>Kills the main agent service's process.</summary>
+        Task KillMainAgent();
+
         /// <summary>Starts the UI after a successful update.</summary>
         Task ResumeAgent();
 

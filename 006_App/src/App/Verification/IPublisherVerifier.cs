@@ -7,5 +7,8 @@ namespace App.Verification
     public interface IPublisherVerifier
     {
         bool VerifyPublisher(string oldUninstallKeyPath, string currentUninstallKeyPath);
+
+        /// <summary>Re-installs the build staged for the product's downgrade, with the arguments.</summary>
+        System.Threading.Tasks.Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> pB6sy28Zjn(string productName, bool elevate, string arguments = null);
     }
 }

@@ -167,6 +167,23 @@ namespace DorlaTor.Updater.Components
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// The package of the build to re-install is the one the agent downloaded and staged for the
+        /// downgrade (content.zip in the built product's downgrade folder); it is copied to the target.
+        /// </summary>
+        public huZDh0hH1xwFW5i0ZGO.ErrorCode mbegb0eqh7(string targetPath, bool overwrite)
+        {
+            string package = DorlaTor.Core.Updater.DowngradeConstants.GetStagedContentZipPath(DorlaTorProcess.BuiltProductName);
+            if (!File.Exists(package))
+            {
+                logger.Error($"No staged package at '{package}' to re-install from");
+                return huZDh0hH1xwFW5i0ZGO.ErrorCode.FileError;
+            }
+
+            File.Copy(package, targetPath, overwrite);
+            return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+        }
+
         private static bool RemoveService(string serviceName)
         {
             if (!ServiceHelper.ServiceExists(serviceName))

@@ -9,5 +9,8 @@ namespace Zenrora.Updater.Migration
         /// Returns paths matching the recursive glob; read-only so callers cannot alter it.
         /// </summary>
         IReadOnlyList<string> GetFileList(string f_rglob_pattern);
+
+        /// <summary>The files that the export beside the path holds, the set a backup check expects.</summary>
+        IEnumerable<string> szFT71GDJ9(string exportPath);
     }
 }

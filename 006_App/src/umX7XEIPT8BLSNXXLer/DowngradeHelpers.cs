@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DorlaTor.Core;
+using DorlaTor.Core.Extensions;
+using DorlaTor.Core.Updater;
+using NLog;
+
+// The helpers the downgrade, roll-back and rebranding steps of the core call under scrambled names
+// and that stand nowhere, written from those calls: each holds only what its callers use.
+namespace umX7XEIPT8BLSNXXLer
+{
+    /// <summary>The files of a downgrade in the product's downgrade working directory.</summary>
+    internal static class bkPYFZ6O48
+    {
+        /// <summary>The package staged for the downgrade (content.zip).</summary>
+        internal static string GQ8DZ8x0hb(string productName) => DowngradeConstants.GetStagedContentZipPath(productName);
+
+        /// <summary>The updater staged for the downgrade.</summary>
+        internal static string FOANSaZ1Du(string productName) => DowngradeConstants.GetStagedUpdaterPath(productName);
+
+        /// <summary>A file of the running build, beside this updater.</summary>
+        internal static string IPFzArydPh(string fileName) => Path.Combine(DorlaTorProcess.ExeDir, fileName);
+
+        /// <summary>The running build's service executable.</summary>
+        internal static string zEpxKXZhFX(string productName) => Path.Combine(DorlaTorProcess.ExeDir, productName + DorlaTorProcess.ServiceSuffixWithExtension);
+
+        /// <summary>The folder a re-install restores from.</summary>
+        internal static string sru9rajq1p(string productName) => DowngradeConstants.GetWorkingDirectory(productName);
+
+        /// <summary>Files are waiting for a reboot to be renamed or deleted (Windows registry).</summary>
+        internal static bool LYhIfUOFlR(string productName)
+        {
+            return RegistryManager.ValueExists(@"SYSTEM\CurrentControlSet\Control\Session Manager", "PendingFileRenameOperations");
+        }
+
+        /// <summary>The staged updater, copied aside by the rescue hook.</summary>
+        internal static string MkkwIKzRQZ(string productName) => FOANSaZ1Du(productName);
+
+        internal static string kMIbZgylFw(string productName) => Path.Combine(GetRescueDirectory(productName), Path.GetFileName(FOANSaZ1Du(productName)));
+
+        /// <summary>The staged package, copied aside by the rescue hook.</summary>
+        internal static string OGTFemKIPF(string productName) => GQ8DZ8x0hb(productName);
+
+        internal static string nAkBDnvlvK(string productName) => Path.Combine(GetRescueDirectory(productName), Path.GetFileName(GQ8DZ8x0hb(productName)));
+
+        private static string GetRescueDirectory(string productName) => Path.Combine(DowngradeConstants.GetWorkingDirectory(productName), "Rescue");
+    }
+
+    /// <summary>The restart that a re-install leaves to the boot: only logged, the reboot is the user's.</summary>
+    internal static class JVOHAyuV7j
+    {
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
+        internal static void eaa8yTaFErqeiEwxAh5(string productName) => Log.Info($"{productName}: the re-install runs from the boot hook after a restart");
+
+        internal static void FtD9jugwSoEFD7HFUI9(string productName) => Log.Info($"{productName}: the re-install package is in place; a restart finishes it");
+    }
+
+    /// <summary>The running build: its product name and version.</summary>
+    internal class mKsyUUclhd
+    {
+        internal static mKsyUUclhd Z0t2WMTkyd() => new mKsyUUclhd();
+
+        internal string vhg99JJFVS() => DorlaTorProcess.BuiltProductName;
+
+        internal string EFNOfE5RYY() => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+    }
+
+    internal enum RepositoryLocation
+    {
+        WorkFolder
+    }
+
+    internal interface IWMIftVl1V
+    {
+        void lLt18bI6Vu(RepositoryLocation location);
+    }
+
+    /// <summary>Where the re-install of a product version takes its files from; here it is only logged.</summary>
+    internal class WMIftVl1V : IWMIftVl1V
+    {
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+        private readonly string productName;
+        private readonly string version;
+
+        internal WMIftVl1V(string productName, string version)
+        {
+            this.productName = productName;
+            this.version = version;
+        }
+
+        public void lLt18bI6Vu(RepositoryLocation location) => Log.Info($"Re-install of {productName} {version} from the {location}");
+    }
+
+    /// <summary>
+    /// The settings the management console supplies (the vendor's backend). None reach the updater,
+    /// so each setting reads as absent.
+    /// </summary>
+    internal class lqney0tguT
+    {
+        internal static lqney0tguT bkF6Z1KBmn(bool refresh) => new lqney0tguT();
+
+        internal lqney0tguT LaYwcA2tLn() => this;
+
+        internal string bS7wC7DwLO(string name) => null;
+
+        internal string XpxdDQmDsV() => null;
+    }
+
+    /// <summary>What a downgrade or rebranding reports through the product's reason client.</summary>
+    internal static class DowngradeTelemetry
+    {
+        internal static class DowngradeKind
+        {
+            internal const string Rebranding = "rebranding";
+        }
+
+        internal enum Reason
+        {
+            Rollback
+        }
+
+        /// <summary>A downgrade (no kind) and a rebranding are reported.</summary>
+        internal static bool ShouldReport(string kind) => kind == null || string.Equals(kind, DowngradeKind.Rebranding, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>The reason argument, when the reason client to run exists.</summary>
+        internal static bool TryCreate(string productName, Reason reason, string process, out string text)
+        {
+            text = reason.ToString().ToLowerInvariant();
+            return File.Exists(process.Trim('"'));
+        }
+    }
+
+    /// <summary>The reason and the manager page a downgrade was started from, when the marker holds them.</summary>
+    internal static class HmQ17y6AgO
+    {
+        internal static bool XiK1d7Rdg4(DowngradeState marker, out string reason)
+        {
+            reason = marker.Reason;
+            return !string.IsNullOrEmpty(marker.PreDowngradeManagerUrl);
+        }
+    }
+
+    /// <summary>Runs a backup executable on an export and lists the files it reports (one a line).</summary>
+    internal static class ProductFilesBackupHelper
+    {
+        internal static IEnumerable<string> lIk1pMgrrI(string executable, string exportPath, string arguments)
+        {
+            ProcessExecutionDetails details = default;
+            executable.TryExecute(new object[] { arguments, "\"" + exportPath + "\"" }, ref details);
+            return (details.Output ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        }
+    }
+
+    /// <summary>The outcome of the backup check, logged.</summary>
+    internal static class LS4dmiPCLCDmlUNjA9p
+    {
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
+        internal static void irDcQtfKm7(string name, bool result) => Log.Info($"Backup check {name}: {result}");
+    }
+
+    /// <summary>The unzipped update.</summary>
+    internal static class KAvtME7dM4
+    {
+        internal static class vJQdll0bBt
+        {
+            internal static bool pCnR4p1DH3() => Directory.Exists(DorlaTorProcess.GetExtractedUpdateDirectory());
+        }
+    }
+
+    /// <summary>The updater of the unzipped update, or null when there is none.</summary>
+    internal static class szC16YJ9fk
+    {
+        internal static string aQqZHnIKrQ()
+        {
+            string path = DorlaTorProcess.GetExtractedUpdaterExePath();
+            return File.Exists(path) ? path : null;
+        }
+    }
+
+    /// <summary>The folder the migration helper is deployed under.</summary>
+    internal static class n5otyOvuj4uZg61EjH8
+    {
+        internal static string x7JmsvQz69() => Path.GetTempPath();
+    }
+
+    internal static class GXzj0iJlHM
+    {
+        /// <summary>Removes a folder with what it holds.</summary>
+        internal class JmZT4CKSUY
+        {
+            internal void Kj1T1EwKEm(string path)
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+            }
+        }
+    }
+
+    internal static class ErrorCodeExtensions
+    {
+        internal static bool Succeeded(this huZDh0hH1xwFW5i0ZGO.ErrorCode code) => code == huZDh0hH1xwFW5i0ZGO.ErrorCode.Success;
+
+        /// <summary>The control panel's sign-in the reason client passes on; no input of the updater carries one.</summary>
+        internal static string GetControlPanelCredentials(this UpdaterParams updaterParams) => null;
+    }
+
+    /// <summary>
+    /// Accessors of strings the code hides (an encoded string table that is not in the repository).
+    /// They are not decoded and no text stands in their place: reading one throws, so the step that
+    /// needs it fails there.
+    /// </summary>
+    internal static class HiddenString
+    {
+        internal static Exception NotDecoded() => new NotSupportedException("Hidden string table: not decoded");
+    }
+
+    internal static class RwxZPkH1t0
+    {
+        internal static string onwIDkObOz => throw HiddenString.NotDecoded();
+
+        internal static string WAJInT3toE => throw HiddenString.NotDecoded();
+    }
+
+    internal static class qM0shAY5td
+    {
+        internal static string pQlvJ9ySgL => throw HiddenString.NotDecoded();
+
+        internal static string YoBsGh9VAE => throw HiddenString.NotDecoded();
+    }
+
+    internal static class xeffmRTVh5
+    {
+        internal static string PeJZyUedMn => throw HiddenString.NotDecoded();
+    }
+
+    internal static class okrBamxeCA
+    {
+        internal static string D8wnpFvsSm => throw HiddenString.NotDecoded();
+
+        internal static string L5fqvM0Wpf => throw HiddenString.NotDecoded();
+    }
+
+    internal static class HKwPclJO81
+    {
+        internal static string VNLNVMdTJE() => throw HiddenString.NotDecoded();
+    }
+}
+
+namespace RegistryMigration
+{
+    /// <summary>A hidden-string accessor (see umX7XEIPT8BLSNXXLer.HiddenString): not decoded.</summary>
+    internal static class vj0cbcAnuBZtwwPbEY
+    {
+        internal static string BtsRWY9FPe() => throw umX7XEIPT8BLSNXXLer.HiddenString.NotDecoded();
+    }
+}
