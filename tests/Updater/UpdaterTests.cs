@@ -1,15 +1,19 @@
 using System.IO.Compression;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using App.Staging;
 using Downgrade;
 using DowngradeRestore;
 using DowngradeStatePaths;
 using DorlaTor.Core;
+using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
 using DorlaTor.Updater.Components;
 using huZDh0hH1xwFW5i0ZGO;
 using i043FxTRLbJ6iBj6Fup;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using umX7XEIPT8BLSNXXLer;
 using Updater2;
 using UpdaterFiles;
@@ -24,18 +28,48 @@ public sealed class UpdaterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    // The updater as Program.cs joins it; the test host is not built as the product, so the built
-    // name is taken from the running one (no rebranding).
+    // The updater as Program.cs joins it, run elevated as it is installed; the test host is not
+    // built as the product, so the built name is the running one (no rebranding), or a test's own.
     private sealed class Runner : UpdateRunner
     {
-        public Runner(UpdaterParams updaterParams) : this(new InstallerUpdaterFileProvider(updaterParams)) { }
+        private readonly string _product;
 
-        private Runner(InstallerUpdaterFileProvider provider) : this(provider, new AgentServiceManager(provider)) { }
+        public Runner(UpdaterParams updaterParams, string product = null, IFileListProvider restorer = null)
+            : this(new InstallerUpdaterFileProvider(updaterParams), product, restorer) { }
 
-        private Runner(InstallerUpdaterFileProvider provider, AgentServiceManager manager)
-            : base(new AppUpdater(provider, manager), new DriverSetupTask(provider), manager, provider) { }
+        private Runner(InstallerUpdaterFileProvider provider, string product, IFileListProvider restorer)
+            : this(provider, new AgentServiceManager(provider), product, restorer) { }
 
-        protected override string GetBuiltProductName() => DorlaTorProcess.ProductName;
+        private Runner(InstallerUpdaterFileProvider provider, AgentServiceManager manager, string product, IFileListProvider restorer)
+            : base(new AppUpdater(provider, manager), new DriverSetupTask(provider), manager, provider, backupRestorer: restorer)
+        {
+            _product = product ?? DorlaTorProcess.ProductName;
+        }
+
+        protected override string GetBuiltProductName() => _product;
+
+        protected override string GetProductName() => _product;
+
+        protected override bool SumHWkaNDF() => true;
+    }
+
+    // A product of its own per test, so its downgrade folder (machine-wide) is the test's.
+    private static string DowngradeProduct(out string folder)
+    {
+        string product = "UpdaterTest" + Guid.NewGuid().ToString("N");
+        folder = DowngradeConstants.EnsureWorkingDirectory(product);
+        return product;
+    }
+
+    // /backupconfig protects the export with DPAPI, which does not run here; the restore also reads
+    // the legacy AES form (key from the hardware id), so the made-up export is written in that form.
+    private static string LegacyProtect(string text)
+    {
+        using var aes = Aes.Create();
+        aes.Key = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(Hardware.Current.Id), new byte[8], 10, HashAlgorithmName.SHA1, 16);
+        aes.IV = new byte[16];
+        byte[] data = Encoding.UTF8.GetBytes(text);
+        return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
     }
 
     private string Zip(params string[] entries)
@@ -146,6 +180,62 @@ public sealed class UpdaterTests : IDisposable
         var restorer = new ExportRestorer(new StatePaths(_root, _root, _root, _root));
 
         Assert.Throws<UnauthorizedAccessException>(() => restorer.GetFileList(Path.Combine(folder, "export.dat")));
+    }
+
+    [Fact]
+    public async Task TheDowngradeUninstallRestoresTheExportTheBackupLeft()
+    {
+        string product = DowngradeProduct(out string folder);
+        try
+        {
+            string export = DowngradeConstants.GetExportPath(product);
+            File.WriteAllText(export, LegacyProtect(JsonConvert.SerializeObject(new DowngradeExport
+            {
+                FormatVersion = 1,
+                Machine = new MachineSection { ServiceContext = new ServiceContextEntry { DeviceId = "device-42", TenantId = "tenant-7" } }
+            })));
+            new DowngradeState { ProductName = product, Phase = DowngradePhase.BackupCompleted, ExportPath = export, TargetVersion = "5.1.0" }.Save();
+            var paths = new StatePaths(_root, _root, _root, _root);
+            var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.Uninstall, CallTypeSettings = "DOWNGRADE=1 CHAIN_INSTALL=1" },
+                product, new ExportRestorer(paths));
+
+            Assert.Equal(ErrorCode.Success, await runner.ExecuteCallTypeAsync());
+            Assert.Equal("device-42", (string)JObject.Parse(File.ReadAllText(paths.GetServiceContextPath()))["DeviceId"]);
+            Assert.True(DowngradeResult.Read(product).Succeeded);
+            Assert.Null(DowngradeState.Read(product));
+            Assert.False(File.Exists(export));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task TheRebrandRollbackReinstallsTheStagedBuildAndMarksItRolledBack()
+    {
+        string product = DowngradeProduct(out string folder);
+        try
+        {
+            // What the rebranding install left: its marker and the staged package and installer.
+            File.WriteAllText(DowngradeConstants.GetStagedContentZipPath(product), "package");
+            string installer = DowngradeConstants.GetStagedResumeInstallerPath(product);
+            File.WriteAllText(installer, $"#!/bin/sh\necho \"$@\" > '{folder}/args'\n");
+            File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            new DowngradeState { ProductName = product, Phase = DowngradePhase.AwaitingBinary, Kind = "rebranding" }.Save();
+
+            var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.Uninstall }, product);
+
+            Assert.Equal(ErrorCode.Success, await runner.ExecuteCallTypeAsync());
+            Assert.Equal("/rollback", File.ReadAllText(Path.Combine(folder, "args")).Trim());
+            DowngradeState state = DowngradeState.Read(product);
+            Assert.Equal(DowngradePhase.RolledBack, state.Phase);
+            Assert.Equal("rollback", state.Reason);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 
     [Fact]
