@@ -108,12 +108,12 @@ internal sealed class VpnHostClient : ITunnelHostControl, IDisposable, ISessionL
             // The tunnel flag is cleared first, so a drop caused by the shutdown itself is not
             // reported as a recoverable error.
             _tunnelStarted = false;
-            if (_started && _connector.Client != null)
+            if (_started && _connector.Svc != null)
             {
                 try
                 {
                     Log.Info("VpnHost shutdown requested over IPC");
-                    await _connector.Client.Shutdown().ConfigureAwait(false);
+                    await _connector.Svc.Shutdown().ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -135,9 +135,9 @@ internal sealed class VpnHostClient : ITunnelHostControl, IDisposable, ISessionL
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (!_started || _connector.Client == null)
+            if (!_started || _connector.Svc == null)
                 throw new InvalidOperationException("VpnHost is not connected; call Start first.");
-            await _connector.Client.StartTunnel(args).ConfigureAwait(false);
+            await _connector.Svc.StartTunnel(args).ConfigureAwait(false);
             // This is set only after the host accepts the start, so a failed StartTunnel never
             // makes a later drop look like a lost tunnel.
             _tunnelStarted = true;
@@ -160,8 +160,8 @@ internal sealed class VpnHostClient : ITunnelHostControl, IDisposable, ISessionL
             // This is cleared before StopTunnel. If StopTunnel throws, the flag stays false and
             // _started is unchanged.
             _tunnelStarted = false;
-            if (_started && _connector.Client != null)
-                await _connector.Client.StopTunnel().ConfigureAwait(false);
+            if (_started && _connector.Svc != null)
+                await _connector.Svc.StopTunnel().ConfigureAwait(false);
         }
         finally
         {
@@ -196,9 +196,9 @@ internal sealed class VpnHostClient : ITunnelHostControl, IDisposable, ISessionL
             {
                 // Fire-and-forget pushes can arrive before Start or after teardown, and they are
                 // silently ignored then.
-                if (_disposed || !_started || _connector.Client == null)
+                if (_disposed || !_started || _connector.Svc == null)
                     return;
-                await _connector.Client.SetLogSeverity(severity).ConfigureAwait(false);
+                await _connector.Svc.SetLogSeverity(severity).ConfigureAwait(false);
             }
             finally
             {
