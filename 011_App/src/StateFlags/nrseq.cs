@@ -401,16 +401,6 @@ namespace VpnStateEvents
 	internal delegate bool VpnStateChangeHandler(VPNConnectionState currentState, VPNConnectionState previousState);
 }
 
-namespace Lifecycle
-{
-	public enum LifecycleState
-	{
-		Created,
-		Initialized,
-		Running, YQFmYYTER3G = Created, Y7oFYLHDCBA = Initialized, FMTFY0wj5ER = Running // the names SwgAgent.SwgManager reads
-	}
-}
-
 namespace ProtoHeaders
 {
 	public enum HttpHeaderField
