@@ -155,7 +155,7 @@ namespace Tests.Cli
         public Task DisconnectVpn(DisconnectVpnArgs args)
         {
             Calls.Add("DisconnectVpn");
-            SetState(VPNConnectionState.TunnelDown);
+            SetState(VPNConnectionState.Disconnected);
             return Task.CompletedTask;
         }
 

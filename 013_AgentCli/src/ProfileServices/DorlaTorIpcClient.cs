@@ -32,10 +32,10 @@ namespace ProfileServices
         private IVpnSvc vpnSvc;
         private IPublicIpSvc publicIpSvc;
         /// <summary>
-        /// Starts as TunnelDown, so a disconnect-and-wait issued before any state push returns at
+        /// Starts as Disconnected, so a disconnect-and-wait issued before any state push returns at
         /// once.
         /// </summary>
-        private readonly BehaviorSubject<VPNConnectionState> vpnState = new(VPNConnectionState.TunnelDown);
+        private readonly BehaviorSubject<VPNConnectionState> vpnState = new(VPNConnectionState.Disconnected);
         private readonly BehaviorSubject<LoginStatus> loginStatus = new(LoginStatus.NotLogged);
         private int maxConnectDelaySeconds;
         private IpcClient pipeClient;
@@ -283,11 +283,12 @@ namespace ProfileServices
         public async Task DisconnectAndWaitAsync()
         {
             await DisconnectVpnAsync();
-            // Same wait pattern as connecting, but for TunnelDown. If the tunnel is already down,
-            // this completes immediately because of the BehaviorSubject's current value.
+            // Same wait pattern as connecting, but for Disconnected (the state the agent reports once
+            // the tunnel is down). If the tunnel is already down, this completes immediately because
+            // of the BehaviorSubject's current value.
             await GetConnectionStateSubject()
                 .TakeUntil(DateTimeOffset.UtcNow.AddSeconds((double)maxConnectDelaySeconds))
-                .FirstAsync(state => state == VPNConnectionState.TunnelDown);
+                .FirstAsync(state => state == VPNConnectionState.Disconnected);
         }
 
         public async Task<bool> DownloadAndUpdateAsync()

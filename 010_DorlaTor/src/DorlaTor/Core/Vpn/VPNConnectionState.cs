@@ -17,7 +17,6 @@ public enum VPNConnectionState
     NotConnected,
     Paused,
     Degraded,
-    TunnelDown,
     Interrupted,
     Initializing,
     Initialized,
