@@ -304,6 +304,7 @@ namespace DorlaTor.Core
                 settings["WebApi.Auth"] = "https://auth." + environment;
                 settings["Auth0.CustomDomain"] = "auth." + environment;
                 settings["Auth0.CallbackHost"] = environment;
+                settings["Sdp.Address"] = "sdp-agent." + environment;
                 settings["SdpV2.Address"] = "sdpv2-agent-ws." + environment;
                 settings["Yarkon.Address"] = "https://yarkon-events." + environment;
                 settings["UpdatableObjects.Address"] = "https://updates." + environment;
