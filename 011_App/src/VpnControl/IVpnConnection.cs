@@ -32,6 +32,7 @@ namespace VpnControl
         string GetDeviceIdentifier();
         string GetConnectionName();
         string GetAccountName();
+        int GetPort();
         /// <summary>
         /// Gateway resolution for a location reports its outcome as an ApplyResult.
         /// </summary>

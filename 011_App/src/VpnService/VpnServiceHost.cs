@@ -579,6 +579,10 @@ namespace VpnService
             _ = stateMachine.TriggerStateChange(VpnConnectionTrigger.TrustedWirelessNetworkChanged, true);
         }
 
+        /// <summary>
+        /// Protocol, gateway address, server port and network of the last connect attempt, as the
+        /// gateway-dial telemetry reads them.
+        /// </summary>
         public (string, string, string, string) GetGatewayInfo()
         {
             var connection = activeConnection;
@@ -587,7 +591,7 @@ namespace VpnService
                 return (null, null, null, null);
             }
 
-            return (connection.GetProtocolType().ToString(), connection.GetAccountName(), null, stateMachine.GetCurrentNetwork().newNetwork);
+            return (connection.GetProtocolType().ToString(), connection.GetAccountName(), connection.GetPort().ToString(), stateMachine.GetCurrentNetwork().newNetwork);
         }
 
         #endregion

@@ -90,7 +90,7 @@ namespace Vpn.Connection
         /// Null makes FindConnectionInfo fall back to the VPN adapter's IPv4 address.
         /// </summary>
         protected virtual System.Net.IPAddress GetClientAddress() { return null; }
-        protected int GetPort() { return port; }
+        public int GetPort() { return port; }
         protected string GetProtocol() { return protocol; }
         public TConfig GetCurrentConfig() { return currentConfig; }
         public void SetCurrentConfig(TConfig config) { currentConfig = config; }
@@ -749,7 +749,7 @@ namespace Vpn.Connection
             // HandleStateChanged removes on Disconnecting and Disconnected.
             NetworkFilterRules.FilterRule dnsRule = Netfilter.Firewall.NetfilterRuleManager.CreateBlockIpRule(null, 53, "P81NetworkResolution");
             dnsRule.AddressFamily = DorlaTor.Service.NetworkFiltering.NfAddressFamily.InterNetworkV6;
-            var rules = new List<Metadata.Labels.ILabeled>
+            var rules = new List<MetadataLabels.ILabeled>
             {
                 dnsRule
             };
@@ -1206,7 +1206,7 @@ namespace Vpn.Connection
                     {
                         isRestricted = true;
                     }
-                    if (userProfileManager?.GetCurrentUserProfile().DnsLeakFix == true)
+                    if (userProfileManager?.GetCurrentUserProfile().DnsLeakFix?.Value == true)
                     {
                         // The regional suffixes take precedence. The custom list is used only when
                         // custom DNS is on and the list is not empty.

@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace DorlaTor.Core.Vpn
 {
     /// <summary>
@@ -44,6 +46,40 @@ namespace DorlaTor.Core.Vpn
 
         /// <summary>Subnets excepted from the split tunnel's lists.</summary>
         public string[] SplitTunnelingCidrExceptions { get; set; }
+
+        /// <summary>The tunnel protocol the configuration is for.</summary>
+        public virtual DorlaTor.Core.Ipc.Model.ProtocolType Protocol => DorlaTor.Core.Ipc.Model.ProtocolType.None;
+
+        /// <summary>DNS suffixes the network's own DNS servers resolve.</summary>
+        public string[] CustomDnsSuffixes { get; set; } = new string[0];
+
+        /// <summary>DNS suffixes of the user's region; they take precedence over the network's own.</summary>
+        public string[] CustomDnsSuffixesRegional { get; set; }
+
+        /// <summary>
+        /// The running tunnel cannot take the change to <paramref name="other"/>: the network's kind,
+        /// domain, DNS or split-tunnel mode differs.
+        /// </summary>
+        public bool IsReconnectNeeded(VPNConfigBase other)
+        {
+            return IsPublicNetwork != other.IsPublicNetwork || DomainName != other.DomainName
+                || CustomDnsEnabled != other.CustomDnsEnabled || !SameList(CustomDnsSuffixes, other.CustomDnsSuffixes)
+                || SplitTunnelingEnabled != other.SplitTunnelingEnabled || SplitTunnelingExclusionMode != other.SplitTunnelingExclusionMode;
+        }
+
+        /// <summary>
+        /// Only the split tunnel's lists changed: refreshing its routes is enough.
+        /// </summary>
+        public bool IsSplitTunnelRefreshSufficient(VPNConfigBase other)
+        {
+            return !SameList(SplitTunnelingDestinations, other.SplitTunnelingDestinations) || !SameList(SplitTunnelingFQDNs, other.SplitTunnelingFQDNs)
+                || !SameList(SplitTunnelingUpdatableObjects, other.SplitTunnelingUpdatableObjects) || !SameList(SplitTunnelingCidrExceptions, other.SplitTunnelingCidrExceptions);
+        }
+
+        private static bool SameList(string[] a, string[] b)
+        {
+            return (a ?? new string[0]).SequenceEqual(b ?? new string[0]);
+        }
 
         public bool HasSplitTunnelingSettings()
         {

@@ -23,6 +23,9 @@ namespace DorlaTor.Core.WebApiForSmb
         [JsonProperty("customDnsEnabled")]
         public bool CustomDnsEnabled { get; set; }
 
+        [JsonProperty("customDnsSuffixes")]
+        public string[] CustomDnsSuffixes { get; set; }
+
         /// <summary>
         /// The network's own OpenVPN configuration, when it has one.
         /// </summary>

@@ -7,6 +7,8 @@ namespace DorlaTor.Core.WebApiInterface
     /// </summary>
     public class OpenVPNConfig : VPNConfigBase
     {
+        public override DorlaTor.Core.Ipc.Model.ProtocolType Protocol => DorlaTor.Core.Ipc.Model.ProtocolType.OpenVPN;
+
         /// <summary>
         /// The OpenVPN client the installer puts beside the program.
         /// </summary>

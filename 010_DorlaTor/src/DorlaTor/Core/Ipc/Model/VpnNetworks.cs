@@ -55,6 +55,7 @@ public class VpnNetworks : IVpnNetworks
         vpnConfig.IsPublicNetwork = config.IsPublic;
         vpnConfig.DomainName = config.DomainName;
         vpnConfig.CustomDnsEnabled = config.CustomDnsEnabled;
+        vpnConfig.CustomDnsSuffixes = config.CustomDnsSuffixes ?? new string[0];
         vpnConfig.VpnUsername = sessionSecret?.AccessKey;
         vpnConfig.VpnPassword = sessionSecret?.SecretKey;
         vpnConfig.SplitTunnelingEnabled = splitTunnel?.Enabled ?? false;

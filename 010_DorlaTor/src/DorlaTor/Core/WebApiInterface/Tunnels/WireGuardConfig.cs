@@ -7,5 +7,6 @@ namespace DorlaTor.Core.WebApiInterface.Tunnels
     /// </summary>
     public class WireGuardConfig : VPNConfigBase
     {
+        public override DorlaTor.Core.Ipc.Model.ProtocolType Protocol => DorlaTor.Core.Ipc.Model.ProtocolType.WireGuard;
     }
 }
