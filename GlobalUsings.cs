@@ -1230,7 +1230,6 @@ global using Sdp.LoginRecovery;
 global using Sdp.WireGuard;
 global using SdpBundles;
 global using SdpChannelHandling;
-global using SdpChannelRecovery;
 global using SdpMessageCodes;
 global using SdpSessionManagement;
 global using SdpV2Client;
@@ -3242,7 +3241,6 @@ namespace Sdp.LoginRecovery { }
 namespace Sdp.WireGuard { }
 namespace SdpBundles { }
 namespace SdpChannelHandling { }
-namespace SdpChannelRecovery { }
 namespace SdpMessageCodes { }
 namespace SdpSessionManagement { }
 namespace SdpV2Client { }

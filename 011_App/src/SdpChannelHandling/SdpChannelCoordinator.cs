@@ -953,6 +953,31 @@ namespace SdpChannelHandling
         }
 
         /// <summary>
+        /// After a service connection update: when the SDP host or the default gateway changed since
+        /// the last check, the host is pinged once in the background and the round trip kept as the
+        /// initial ping (-1 when it does not answer).
+        /// </summary>
+        private void vPNC_DoPingIfNeeded()
+        {
+            _hostAddress = (Channel as SdpChannel)?.Session?.HostAddress;
+            var gateway = _networkManager.GetGatewayAddress();
+            if (!IPAddress.TryParse(_hostAddress, out var host) || (host.Equals(_lastHostIpAddress) && Equals(gateway, _lastGatewayIpAddress)))
+            {
+                return;
+            }
+
+            _lastHostIpAddress = host;
+            _lastGatewayIpAddress = gateway;
+            _ = Task.Run(() =>
+            {
+                using var ping = new System.Net.NetworkInformation.Ping();
+                var reply = ping.Send(host, 2000);
+                _initialPingMillis = reply.Status == System.Net.NetworkInformation.IPStatus.Success ? (int)reply.RoundtripTime : -1;
+                Logger.Info($"SDP host {host} ping: {_initialPingMillis} ms (gateway {gateway})");
+            });
+        }
+
+        /// <summary>
         /// Every SmbVpnConfig whose split tunnel is not already enabled is switched to enabled
         /// exclusion mode. Missing attributes, entries and lists are created, with empty arrays, so
         /// later code need not null-check them. Configs already enabled are left exactly as

@@ -25,6 +25,19 @@ public class UserProfile
     [Newtonsoft.Json.JsonIgnore]
     public string SdpSession => string.IsNullOrEmpty(ProtectedSdpSession) ? null : DorlaTor.Core.Misc.StringProtection.Unprotect(ProtectedSdpSession);
 
+    /// <summary>
+    /// The SDP session secret (tunnel user name and password), protected as stored.
+    /// </summary>
+    public string ProtectedSessionSecretUserName { get; set; }
+
+    public string ProtectedSessionSecretPassword { get; set; }
+
+    [Newtonsoft.Json.JsonIgnore]
+    public string SessionSecretUserName => string.IsNullOrEmpty(ProtectedSessionSecretUserName) ? null : DorlaTor.Core.Misc.StringProtection.Unprotect(ProtectedSessionSecretUserName);
+
+    [Newtonsoft.Json.JsonIgnore]
+    public string SessionSecretPassword => string.IsNullOrEmpty(ProtectedSessionSecretPassword) ? null : DorlaTor.Core.Misc.StringProtection.Unprotect(ProtectedSessionSecretPassword);
+
     public bool QuickLoginEnabled { get; set; }
 
     public DateTime LastSyncedDateTimeUtc { get; set; }
@@ -46,9 +59,9 @@ public class UserProfile
     /// The trusted wired networks and trusted web servers of the tenant's policy (the service's
     /// settings entries); the client only tells whether there are any.
     /// </summary>
-    public List<object> TrustedWiredNetworks { get; set; }
+    public List<DorlaTor.Service.TrustedWiredNetworkSetting> TrustedWiredNetworks { get; set; }
 
-    public List<object> TrustedWebServers { get; set; }
+    public List<DorlaTor.Service.TrustedWebServer> TrustedWebServers { get; set; }
 
     public bool DisableSignOut { get; set; }
 
