@@ -11,13 +11,13 @@ namespace ArpLookup
 {
 	public class ArpResolver
 	{
-		private ArpCache arpCache;
+		private ArpTable arpCache;
 
 		private bool cacheEnabled;
 
 		public ArpResolver()
 		{
-			this.arpCache = new ArpCache();
+			this.arpCache = new ArpTable();
 		}
 
 		public void EnableCache()
@@ -75,7 +75,7 @@ namespace ArpLookup
 					this.arpCache.Refresh();
 					foreach (IPAddress ipaddress in ipAddresses)
 					{
-						byte[] byts = this.arpCache.Lookup(ipaddress);
+						byte[] byts = this.arpCache.FindPhysicalAddressByIPAddress(ipaddress);
 
 						try
 						{
@@ -144,7 +144,7 @@ namespace ArpLookup
 						num = networkInterface.GetIPProperties().GetIPv6Properties().Index;
 					}
 					row.InterfaceIndex = (uint)num;
-					if (IpHelperApi.ResolveIpNetEntry2(ref row, IntPtr.Zero) == 0)
+					if (NativeIpHelperMethods.ResolveIpNetEntry2(ref row, IntPtr.Zero) == 0)
 					{
 						byte[] array = new byte[row.PhysicalAddressLength];
 						Array.Copy(row.PhysicalAddress, array, (long)((ulong)row.PhysicalAddressLength));

@@ -122,7 +122,7 @@ namespace ConnectionDecision
 
             // This is called before the reason is read; its return value is not used.
             _vpn_state_machine.CanConnectAlwaysOn();
-            var reason = _vpn_state_machine.GetReportableNotConnectReason();
+            var reason = _vpn_state_machine.GetCannotConnectReason();
 
             if (string.IsNullOrEmpty(reason))
             {

@@ -827,8 +827,8 @@ namespace IpRouting
 
                 foreach (var routeRow in routes.Table)
                 {
-                    var addr = new IPAddress(routeRow.DestinationPrefix.Prefix.Ipv6.sin6_addr.Byte);
-                    var mask = new IPAddress(routeRow.NextHop.Ipv6.sin6_addr.Byte);
+                    var addr = new IPAddress(routeRow.DestinationPrefix.Prefix.Ipv6.Address.Bytes);
+                    var mask = new IPAddress(routeRow.NextHop.Ipv6.Address.Bytes);
                     // An all-zero next hop (IPv6None) means the route has no gateway, so it is
                     // printed as On-link.
                     var peerFriendlyMask = IPAddress.IPv6None.Equals(mask) ? "On-link" : mask.ToString();

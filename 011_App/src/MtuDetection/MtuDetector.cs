@@ -19,6 +19,7 @@ using VpnEvents;
 using NativeRouting;
 using IpRouting;
 using DorlaTor.Agent.Analytics;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 
 namespace MtuDetection
 {

@@ -35,6 +35,13 @@ namespace Networking2
             this.prefixLength = prefixLength;
         }
 
+        /// <summary>
+        /// A single address: the whole prefix length of its family.
+        /// </summary>
+        public IpSubnet(IPAddress address) : this(address, GetMaxPrefixLength(address.AddressFamily))
+        {
+        }
+
         public static IpSubnet[] PrivateRangesV4() => privateRangesV4;
 
         public static IpSubnet[] PrivateRangesV6() => privateRangesV6;

@@ -53,6 +53,13 @@ namespace Networking.Cidr
         }
 
         /// <summary>
+        /// A single address: the whole prefix length of its family.
+        /// </summary>
+        public IpNetwork(IPAddress address) : this(address, MaxPrefixLength(address.AddressFamily))
+        {
+        }
+
+        /// <summary>
         /// Returns the shared array itself, so callers must not replace its elements.
         /// </summary>
         public static IpNetwork[] PrivateRanges

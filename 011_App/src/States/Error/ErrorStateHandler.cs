@@ -24,10 +24,10 @@ namespace StateHandlers.Error
                     description.IsNotNullOrEmpty() ? description : "Missing error description"));
             // Severity is looked up from the raw errorType, not from the fallback text.
             var severity = sdpv2.api.constants.ErrorTypes.SeverityOf(errorType);
-            // Only these two severities signal completion. Every other error is reported but
-            // leaves the callback uninvoked.
-            if (severity == sdpv2.api.constants.ErrorSeverity.LogoutUser ||
-                severity == sdpv2.api.constants.ErrorSeverity.RestartProxyAndDisconnectWG)
+            // Only these two severities (the ones that end retrying) signal completion. Every other
+            // error is reported but leaves the callback uninvoked.
+            if (severity == sdpv2.api.constants.ErrorSeverity.Fatal ||
+                severity == sdpv2.api.constants.ErrorSeverity.Config)
             {
                 // Notify the callback if the error is critical
                 completed.Invoke();
