@@ -497,6 +497,15 @@ namespace OpenVpnManagement
             }
         }
 
+        /// <summary>
+        /// Prepares the class before a first client starts: clients left running by an earlier run
+        /// of the service are stopped.
+        /// </summary>
+        public static void Initialize()
+        {
+            KillExistingOpenVPNProcesses();
+        }
+
         public static void KillExistingOpenVPNProcesses()
         {
             // check existing processes and kill them
@@ -882,12 +891,12 @@ namespace OpenVpnManagement
             else if (response.Equals("Verification Failed", StringComparison.OrdinalIgnoreCase))
             {
                 Logger.Info("Authentication Failed said remote server");
-                _serviceConnection.HandleConnectionError(ManagementAuthFailed);
+                _serviceConnection.HandleConnectionError(AuthFail);
             }
             else
             {
                 Logger.Info("Unknown 'PASSWORD' reply from remote server: " + response);
-                _serviceConnection.HandleConnectionError(ManagementAuthFailed);
+                _serviceConnection.HandleConnectionError(AuthFail);
             }
         }
 

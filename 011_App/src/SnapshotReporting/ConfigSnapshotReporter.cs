@@ -152,7 +152,7 @@ namespace SnapshotReporting
             // see an exception.
             try
             {
-                _eventReporter.UpdateClientLogClientConfigSnapshot(_userProfileManager?.GetCurrentUserProfile());
+                _eventReporter.SetUserProfile(_userProfileManager?.GetCurrentUserProfile());
 
                 var reportingEvent = ReportingEventV2.BuildConfigSnapshotEvent(
                            utcEventTimestamp: DateTime.UtcNow,

@@ -36,10 +36,10 @@ namespace SplitTunnelingControl
         private ComBridge.Handlers.IComCallback swgModule;
 
         /// <summary>
-        /// Null when the callback object does not expose IOperationHostBasic; every public method
+        /// Null when the callback object does not expose the module operations; every public method
         /// then logs and returns false instead of calling it.
         /// </summary>
-        private OperationHostBasicInterop.IOperationHostBasic? operationHost;
+        private FireflyModules.IOperationHostExtended? operationHost;
 
         private List<IPAddress> addresses;
 
@@ -54,7 +54,7 @@ namespace SplitTunnelingControl
             this.swgModule = swgModule;
             // The query happens once here, so a module that gains the interface later is not
             // picked up by this instance.
-            operationHost = COMHelper.QueryInterface<IOperationHostBasic>(this.swgModule);
+            operationHost = COMHelper.QueryInterface<FireflyModules.IOperationHostExtended>(this.swgModule);
         }
 
         /// <summary>
@@ -148,13 +148,13 @@ namespace SplitTunnelingControl
                 {
                     TunnelingSettings startParams = new TunnelingSettings
                     {
-                        SplitTunneling = new SplitTunnelSettings
+                        SplitTunneling = new SmartTunnelConfig
                         {
                             PhysicalGatewayAddress = physicalGateway,
                             VpnGatewayAddress = vpnGateway,
                             PhysicalInterfaceIndex = physicalAdapterIndex,
                             VpnInterfaceIndex = vpnAdapterIndex,
-                            SplitRules = JsonConvert.DeserializeAnonymousType(stRules, (object)null)
+                            Rules = JsonConvert.DeserializeAnonymousType(stRules, (object)null)
                         }
                     };
                     ComCompletionSink completionSink = new ComCompletionSink();
@@ -200,7 +200,7 @@ namespace SplitTunnelingControl
         }
 
         /// <summary>
-        /// Takes the same inputs as start and builds the same SplitTunnelSettings shape, but sends
+        /// Takes the same inputs as start and builds the same SmartTunnelConfig shape, but sends
         /// it through GetStatus and logs the raw result code before converting it to bool.
         /// </summary>
         public bool RefreshRules(string rules, string physicalGateway, string vpnGateway, string physicalAdapterIndex, string vpnAdapterIndex)
@@ -221,13 +221,13 @@ namespace SplitTunnelingControl
                 {
                     ServiceSettings2 refreshParams = new ServiceSettings2
                     {
-                        SplitTunneling = new SplitTunnelSettings
+                        SplitTunneling = new SmartTunnelConfig
                         {
                             PhysicalGatewayAddress = physicalGateway,
                             VpnGatewayAddress = vpnGateway,
                             PhysicalInterfaceIndex = physicalAdapterIndex,
                             VpnInterfaceIndex = vpnAdapterIndex,
-                            SplitRules = JsonConvert.DeserializeAnonymousType(rules, (object)null)
+                            Rules = JsonConvert.DeserializeAnonymousType(rules, (object)null)
                         }
                     };
                     ComCompletionSink completionSink = new ComCompletionSink();

@@ -8,6 +8,6 @@ namespace TunnelingConfiguration
     public class TunnelingSettings
     {
         [JsonProperty("split tunneling")]
-        public SplitTunnelingSettings SplitTunneling { get; set; }
+        public SmartTunnel.SmartTunnelConfig SplitTunneling { get; set; }
     }
 }

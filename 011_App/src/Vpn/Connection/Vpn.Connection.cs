@@ -91,7 +91,7 @@ namespace Vpn.Connection
         /// </summary>
         protected virtual System.Net.IPAddress GetClientAddress() { return null; }
         public int GetPort() { return port; }
-        protected string GetProtocol() { return protocol; }
+        public string GetConnectionProtocol() { return protocol; }
         public TConfig GetCurrentConfig() { return currentConfig; }
         public void SetCurrentConfig(TConfig config) { currentConfig = config; }
         public VpnServices.IVpnService GetStatusSink() { return statusSink; }

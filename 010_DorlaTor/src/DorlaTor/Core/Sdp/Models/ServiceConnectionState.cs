@@ -5,8 +5,8 @@ namespace DorlaTor.Core.Sdp.Models
 {
     /// <summary>
     /// The state of a service connection as the SDP reports it in its service connection update.
-    /// A WireGuard update carries the WireGuard peer settings, so <see cref="GetFromJson"/> reads
-    /// it as a <see cref="WireGuardServiceConnectionState"/>.
+    /// A WireGuard or OpenVPN update carries that protocol's gateway settings, so <see cref="GetFromJson"/>
+    /// reads it as a <see cref="WireGuardServiceConnectionState"/> or <see cref="OpenVpnServiceConnectionState"/>.
     /// </summary>
     public class ServiceConnectionState
     {
@@ -41,6 +41,8 @@ namespace DorlaTor.Core.Sdp.Models
 
         public const string WireGuardServiceType = "wireguard";
 
+        public const string OpenVpnServiceType = "openvpn";
+
         [JsonProperty("serviceId")]
         public string ServiceId { get; set; }
 
@@ -72,6 +74,13 @@ namespace DorlaTor.Core.Sdp.Models
             {
                 var state = obj.ToObject<WireGuardServiceConnectionState>();
                 state.Connection = obj["serviceConnection"]?.ToObject<WireGuardServiceConnection>();
+                return state;
+            }
+
+            if (string.Equals((string)obj["serviceType"], OpenVpnServiceType, System.StringComparison.OrdinalIgnoreCase))
+            {
+                var state = obj.ToObject<OpenVpnServiceConnectionState>();
+                state.Connection = obj["serviceConnection"]?.ToObject<OpenVpnServiceConnection>();
                 return state;
             }
 
