@@ -68,7 +68,7 @@ namespace DorlaTor.Core.Vpn
         }
 
         /// <summary>
-        /// Only the split tunnel's lists changed: refreshing its routes is enough.
+        /// The split tunnel's lists changed; when no reconnect is needed, refreshing its routes is enough.
         /// </summary>
         public bool IsSplitTunnelRefreshSufficient(VPNConfigBase other)
         {
