@@ -44,6 +44,8 @@ namespace Tests.Cli
 
         public Task<LoginCallResult> AutoLogin(AutoLoginArgs args) => Task.FromResult(new LoginCallResult());
 
+        public Task<LoginCallResult> Login(LoginArgs args) => Task.FromResult(new LoginCallResult());
+
         public Task<LoginCallResult> ImplicitLogin(LoginArgs args) => Task.FromResult(new LoginCallResult());
 
         public Task<LoginCallResult> LoginWithSSO(LoginArgs args) => Task.FromResult(new LoginCallResult());

@@ -9,6 +9,18 @@ namespace Errors
     {
         private string? detail;
 
+        public DpcException()
+        {
+        }
+
+        /// <summary>
+        /// The device posture check's message, kept as the detail the sign-in error shows.
+        /// </summary>
+        public DpcException(string detail) : base(detail)
+        {
+            this.detail = detail;
+        }
+
         public string GetDetail()
         {
             return detail;

@@ -91,8 +91,8 @@ namespace App.Login
                             Log2.Info("[PreLogin] Clearing previous (session-0) identity domains before re-key");
                             // Both storage domains are cleared so no identity data from the
                             // session-0 pre-logon context is left behind after re-keying.
-                            configurationManager.KeyValueStorage.clearDomain(CMKeyValueDomain.CMPerUserStorageDomain);
-                            configurationManager.KeyValueStorage.clearDomain(CMKeyValueDomain.CMPerMachineStorageDomain);
+                            configurationManager.KeyValueStorage.clearDomain(CMKeyValueDomain.User);
+                            configurationManager.KeyValueStorage.clearDomain(CMKeyValueDomain.Device);
 
                             string currentInstallationId = CertificateManager.InstallationId;
 
@@ -117,7 +117,7 @@ namespace App.Login
                             // pre-logon settings move to the new user's store.
                             configurationManager.UpdateAllConfigurations(allPreLoginConfigs);
 
-                            await ApplyPreLoginSessionAsync(preLoginBackend, clientProcSid.Value, cancellation.Token);
+                            await ApplyPreLoginSessionStateAsync(preLoginBackend, clientProcSid.Value, cancellation.Token);
 
                             try
                             {
@@ -127,7 +127,7 @@ namespace App.Login
                                 var currentIdentity = WindowsIdentity.GetCurrent()?.User?.Value;
 
                                 var cmWorkingDir = Path.Combine(DorlaTorProcess.GetSvcAppDataDirectory(), currentIdentity);
-                                keyStore.DeleteWorkingDirectory(cmWorkingDir);
+                                keyStore.EnsureFolder(cmWorkingDir);
                             }
                             catch (Exception ex)
                             {
@@ -238,7 +238,7 @@ namespace App.Login
                     return CreateFailedLoginResult(null);
                 }
 
-                await tokenProvider.RefreshAsync();
+                await tokenProvider.StartOfflineServicesAsync();
                 idleEventSource.SetEnabled(userConfigManager.UserConfig.IsWifiSecurityEnabled);
 
                 Session oauthSession = null;
@@ -290,18 +290,18 @@ namespace App.Login
                             CertificateManager.UnlockTokensForUpdate();
                         }
                         string cachedTenantId = SessionStore.GetCurrentUserProfile().TenantId;
-                        string liveTenantId = pollingScheduler.GetLiveTenantId();
+                        string liveTenantId = pollingScheduler.GetTenantIdFromEncryptedFile();
 
                         // If the live tenant differs from the cached one, event processing is
                         // turned on for the new tenant.
                         if (!string.IsNullOrEmpty(liveTenantId) && liveTenantId != cachedTenantId)
                         {
                             Log2.Warn($"Tenant switch detected: {cachedTenantId} -> {liveTenantId}");
-                            ConnectionWaiter.SetEventsProcessingEnabled(true);
+                            ConnectionWaiter.SetChannelActive(true);
                             Log2.Info("SDPV2EventsProcessing enabled due to tenant switch.");
                         }
 
-                        if (tokenStatus == SdpResolution.RefreshFailed)
+                        if (tokenStatus == SdpResolution.Discard)
                         {
                             // A failed refresh ends the attempt only when the tenant is unchanged
                             // or unknown. After a tenant switch, control continues to the
@@ -335,7 +335,7 @@ namespace App.Login
                             return CreateSsoRequiredResult();
                         }
 
-                        bool bitlockerSupportStatus = await pollingScheduler.TryAssignUserAsync(clientProcSid.Value, cancellation.Token, userPrincipalName);
+                        bool bitlockerSupportStatus = await pollingScheduler.ConfigureTenantFromFileAsync(clientProcSid.Value, cancellation.Token, userPrincipalName);
                         Log2.Trace($"processed result: {bitlockerSupportStatus}");
 
                         // When assignment succeeds, the tenant connection starts and this SID is
@@ -404,7 +404,7 @@ namespace App.Login
                                     try
                                     {
                                         Log2.Trace("Disconnecting from SDP V2 during auto login");
-                                        await InitializeAsync(cancellation.Token);
+                                        await DisconnectSdpV2Async(cancellation.Token);
                                         Log2.Trace("Disconnect call to SDP V2 manager completed, waiting for Disconnected event...");
                                     }
                                     catch (OperationCanceledException)
@@ -420,7 +420,7 @@ namespace App.Login
                                     }
 
                                     var switchUserClient = WebApi.NewSmbWebApiClient(eventReportingSvc);
-                                    await SignInSmbUser(switchUserClient, clientProcSid.Value, userPrincipalName, tenantIdToUse);
+                                    await AssignUserToDeviceWithRetryAsync(clientProcSid.Value, userPrincipalName, tenantIdToUse, switchUserClient);
                                     await ConnectionWaiter.Configure(tenantIdToUse);
                                     ConnectionWaiter.OpenChannel();
                                 }

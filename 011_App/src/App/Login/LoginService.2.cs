@@ -64,11 +64,11 @@ namespace App.Login
         /// </summary>
         private bool CanAutoSignIn(bool fromLogout)
         {
-            // Auto sign-in is skipped after a logout or a cancellation, and when there is no
-            // earlier SSO sign-in.
+            // Auto sign-in is skipped after a logout or a cancellation, and when silent SSO is not
+            // configured.
             return !fromLogout &&
                    !CertificateManager.CancelAutoSignIn &&
-                   ssoProvider.HasPreviousSignIn();
+                   ssoProvider.IsAvailable();
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace App.Login
             }
         }
 
-        private async Task PerformLoginCoreAsync(SettingsStore userSession, string tenantId, string userName, bool cleanCertificates)
+        private async Task AfterLogin(SettingsStore userSession, DorlaTor.Core.Sdp.Session currentSession, string tenantId, string userName, bool cleanCertificates = false)
         {
             try
             {
@@ -163,13 +163,13 @@ namespace App.Login
                     CertificateManager.ClearTenantCerts();
                 }
 
-                await CheckAndGenerateCertificates(tenantId, cancellation.Token);
+                await MaintainDeviceCertificateAsync(tenantId, cancellation.Token);
                 ReportConnecting(ProgressMessageKeys.ConfigureFirewallStart);
-                // The channel is opened and then handed to recovery to reopen, and only then is
-                // the tunnel configured.
+                // The channel is opened and then handed to recovery to reopen, and only then does
+                // the device security check run.
                 await OpenChannelAsync(default);
-                await SdpChannelRecovery.ReopenChannelAsync(Channel);
-                await ConfigureTunnelAsync(cancellation.Token);
+                await SessionRecovery.SdpChannelRecovery.ReopenChannelAsync(Channel);
+                await WaitForDeviceSecurityCheckAsync(cancellation.Token);
                 // The session is protected before being stored, and quick login is switched on
                 // together with it.
                 SessionStore.GetCurrentUserProfile().ProtectedSdpSession = StringProtection.Protect(CertificateManager.SdpSession.ToString());
@@ -177,10 +177,10 @@ namespace App.Login
                 SessionStore.SaveSettings2(true, false);
 
                 //Save session into registry while quick login is enabled
-                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CM_KV_DOMAIN_INTERNAL, "protected_sdp_session", SessionStore.GetCurrentUserProfile().ProtectedSdpSession);
-                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CM_KV_DOMAIN_INTERNAL, "quick_login_enabled", SessionStore.GetCurrentUserProfile().QuickLoginEnabled.ToString());
+                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "protected_sdp_session", SessionStore.GetCurrentUserProfile().ProtectedSdpSession);
+                configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.User, "quick_login_enabled", SessionStore.GetCurrentUserProfile().QuickLoginEnabled.ToString());
 
-                tokenStore?.UpdateHostTag();
+                tokenStore?.ReportLoginSnapshot();
                 CertificateManager.CurrentUserSession = userSession;
 
                 try

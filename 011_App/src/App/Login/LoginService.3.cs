@@ -40,7 +40,7 @@ using DorlaTor.Core.Forticlient;
 using Microsoft.Win32;
 using DorlaTor.Service.Update;
 using DorlaTor.Update;
-using static DorlaTor.Service.Providers.IIdleTimeGetter;
+using static IdleTiming.IIdleTimeProvider;
 using System.Security.Principal;
 using DorlaTor.Core.CircuitBreaker;
 using DorlaTor.Core.Cooldown;
@@ -305,15 +305,15 @@ namespace App.Login
         public async Task HandleRenewableSessionExpiry(DorlaTor.Core.Ipc.Model.LogoutNotification terminalNotification)
         {
             var gate = false;
-            // Teardown runs before the login lock is taken. A failure here is not caught by the
-            // handler below and reaches the caller.
-            await this.CompleteSessionTeardownAsync();
+            // Consecutive re-login cycles are paced before the login lock is taken; the soft
+            // teardown itself runs in TryToSilentRenewAfterClose.
+            await this.EnforceSilentSsoMinimumSpacingAsync();
             try
             {
                 await this.loginLock.WaitAsync("HandleRenewableSessionExpiry");
                 try
                 {
-                    gate = await this.TryTerminateSessionAsync(terminalNotification);
+                    gate = await this.TryToSilentRenewAfterClose(terminalNotification);
                 }
                 finally
                 {

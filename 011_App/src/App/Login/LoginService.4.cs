@@ -55,7 +55,7 @@ namespace App.Login
             }
         }
 
-        public async Task<LoginCallResult> LoginAsync(LoginArgs args)
+        public async Task<LoginCallResult> Login(LoginArgs args)
         {
             // This is set before waiting on the lock, so a caller still queued behind another
             // login or logout has already changed loginState.LoginType.
@@ -101,7 +101,7 @@ namespace App.Login
             finally
             {
                 loginLock.Release("Login");
-                DisposeLoginCancellationTokenSource(cts);
+                ReleaseLoginCancellationSource(cts);
             }
         }
 
@@ -138,7 +138,7 @@ namespace App.Login
                     return CreateFailedLoginResult(null);
                 }
 
-                ssoResult = await LoginWithAzureToken(args.azureToken, args.clientPid, cts.Token);
+                ssoResult = await SilentSsoLoginAsync(args.azureToken, args.clientPid, cts.Token);
                 LoginCallResult response = ssoResult;
                 return response;
             }
@@ -169,7 +169,7 @@ namespace App.Login
                 // holding the login lock. ssoResult is still null here when the method returned
                 // early or threw, and that null is what gets reported.
                 loginLock.Release("LoginWithSSO");
-                DisposeLoginCancellationTokenSource(cts);
+                ReleaseLoginCancellationSource(cts);
                 ReportSilentSsoOutcome(ssoResult);
             }
         }
@@ -222,7 +222,7 @@ namespace App.Login
             {
                 // If sessionManager is null, awaiting the null task throws a
                 // NullReferenceException.
-                await sessionManager?.Disconnect();
+                await sessionManager?.StopSplitTunnelingAsync();
             }
             ReportProgressStep(ProgressMessageKeys.CleanUp_Protocols);
             await GetCallbackHost().Terminate("Sign out");
@@ -246,7 +246,7 @@ namespace App.Login
             // Save the session before clearing it
             var userSession = CertificateManager.CurrentUserSession;
             
-            InvokeOnLogout(session => session?.Invoke(userSession));
+            InvokeAllSessionAware(listener => listener.OnSessionEnded(userSession));
             CertificateManager.CurrentUserSession = null;
 
             Channel.TriggerClose();

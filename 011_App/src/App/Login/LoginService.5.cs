@@ -35,11 +35,11 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
       if (previousSdpSession == null)
         return (null, SdpResolution.Failed);
       DorlaTor.Core.Sdp.Session session = DorlaTor.Core.Sdp.Session.Parse(previousSdpSession);
-      // A non-null verdict means the session needs no refresh; only Restored hands back the parsed
-      // session.
+      // A non-null verdict means the session is not refreshed; only ReuseWithoutRefresh hands back the
+      // parsed session.
       SdpResolution? resolution = LoginService.EvaluateSessionRestorability(session);
       if (resolution.HasValue)
-        return (resolution.Value == SdpResolution.Restored ? session : null, resolution.Value);
+        return (resolution.Value == SdpResolution.ReuseWithoutRefresh ? session : null, resolution.Value);
       this.ReportConnecting(ProgressMessageKeys.RestoringSession);
       Stopwatch stopwatch = new Stopwatch();
       // Retries only network failures, every 5 seconds, until cancelled; any other HTTP error
@@ -134,7 +134,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     this.accountProvider.Disable();
     this.clientResolver.ResetLanBlocking();
     context.userSession = this.CertificateManager.CurrentUserSession;
-    this.QPTQigUCEN6(context.NotifySessionEndedOnSignOut);
+    this.InvokeAllSessionAware(context.NotifySessionEndedOnSignOut);
     this.CertificateManager.CurrentUserSession = null;
     this.Channel.TriggerClose();
     this.GetSessionRegistry().Disable();
@@ -165,7 +165,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     this.lastStateChangeTime = DateTime.UtcNow;
     try
     {
-      await this.SoftTeardownForSsoReLogin();
+      await this.TerminateRenewableSessionAsync();
       // Set only after a successful teardown, so the failure path never leaves the service marked
       // as shutting down.
       this.isShuttingDown = true;

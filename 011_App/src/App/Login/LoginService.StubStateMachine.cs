@@ -48,7 +48,7 @@ namespace App.Login
             try
             {
                 Log2.Info($"[PreLogin] Applying pre-login session state for Windows user {windowsSid}, backend UserId: {state.UserId}");
-                DorlaTor.Core.Sdp.Session session = await CreatePreLoginSessionAsync(state);
+                DorlaTor.Core.Sdp.Session session = await RestorePreLoginSessionAsync(state);
                 // Check cancellation after the session is created but before any login state
                 // changes, so a cancelled restore leaves the status untouched.
                 cancellationToken.ThrowIfCancellationRequested();
@@ -61,15 +61,15 @@ namespace App.Login
                 NotifyLoginStateChanged(loginState);
                 Log2.Trace("[PreLogin] UI notified of login progress - QAUI is now responsive");
                 await ApplyPreLoginConfig(state.GetProfile(), session, windowsSid);
-                uiNotifier.NotifySessionChanged();
+                uiNotifier.BeginRestore();
                 // Pending login work runs before Success is reported, so observers never see
                 // Success while that work is still queued.
-                await ProcessPendingLoginAsync(cancellationToken);
+                await RunPreLoginSecurityCheckAsync(cancellationToken);
                 SetLoginStatus(DorlaTor.Core.Ipc.Service.LoginStatus.Success);
                 loginState.LoginType = DorlaTor.Core.Ipc.Service.LoginType.LoginWithWindowsPassword;
                 NotifyLoginStateChanged(loginState);
-                await LoginWithWindowsSidAsync(state, windowsSid);
-                await LoginWithSdpSessionAsync(session, windowsSid);
+                await StartWindowsSidSessionAsync(windowsSid);
+                await StartAutoLogoutServiceAsync(session, windowsSid);
                 Log2.Info($"[PreLogin] Transition Summary: " +
                     $"WindowsSid={windowsSid}, " +
                     $"BackendUserId={state.UserId}, " +
@@ -145,7 +145,7 @@ namespace App.Login
         /// Signs in with an identity token. An issuer outside the allowed domains returns a mapped
         /// failure result instead of throwing.
         /// </summary>
-        public async System.Threading.Tasks.Task<DorlaTor.Core.Ipc.Model.LoginCallResult> LoginWithIdToken(int clientPid, string idToken, System.Threading.CancellationToken cancellationToken)
+        public async System.Threading.Tasks.Task<DorlaTor.Core.Ipc.Model.LoginCallResult> AuthorizeIdTokenAndCompleteLoginAsync(string idToken, int clientPid, System.Threading.CancellationToken cancellationToken)
         {
             string invalidDomain = default;
             RefreshConfigBeforeLogin(GetProcessOwnerSid(clientPid));
@@ -181,7 +181,7 @@ namespace App.Login
             cancellationToken.ThrowIfCancellationRequested();
             await AfterLogin(settings, session, payload.TenantId, payload.Name, true);
             RecordSessionOwner(clientPid);
-            profileWatcher.Watch(CertificateManager.SdpSession);
+            profileWatcher.RegisterSession(CertificateManager.SdpSession);
             return CreateSuccessLoginResult();
         }
 

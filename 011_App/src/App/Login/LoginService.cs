@@ -435,12 +435,12 @@ namespace App.Login
                 LoginStatus current = loginState.Status;
                 if (current == LoginStatus.LoggedOut)
                 {
-                    Log2.Info("User " + CertificateManager.CurrentUserSession?.GetUserName() + " logged out");
+                    Log2.Info("User " + CertificateManager.CurrentUserSession?.Sid + " logged out");
                     return;
                 }
                 if (current == LoginStatus.LoggedIn)
                 {
-                    Log2.Info("User " + CertificateManager.CurrentUserSession?.GetUserName() + " already logged in, quitting...");
+                    Log2.Info("User " + CertificateManager.CurrentUserSession?.Sid + " already logged in, quitting...");
                     // A login that completed before cancellation took effect is undone by logging
                     // out, synchronously while holding the login lock.
                     LogoutImpl(null, true).GetAwaiter().GetResult();

@@ -2,7 +2,8 @@ namespace App.Login;
 
 /// <summary>
 /// Outcome of restoring a stored SDP session at sign-in: not tried, restored (refreshed),
-/// reused as it is (no refresh token), to be retried, to be discarded, refresh failed, or failed.
+/// reused as it is (no refresh token), to be retried, to be discarded (refresh refused or session
+/// expired), or failed.
 /// </summary>
 public enum SdpResolution
 {
@@ -11,6 +12,5 @@ public enum SdpResolution
     ReuseWithoutRefresh,
     Retry,
     Discard,
-    RefreshFailed,
     Failed,
 }

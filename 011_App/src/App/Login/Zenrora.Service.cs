@@ -39,7 +39,6 @@ using DorlaTor.Service.DPCService.consts;
 using CryptoProcessingService;
 using IPCService;
 using Zenrora.WireGuard.API.Entities;
-using NorthHighwayService = NorthHighwayService;
 using Systems.SDP_V2.Api;
 using DorlaTor.Service.Authentication.Sso;
 using SdpSessionManagement;
@@ -48,7 +47,6 @@ using SessionEvents2;
 using SettingsStorage;
 using NetworkPolicyChecks;
 using Errors;
-using Port = DorlaTor.Core.WebApiEntities.Port;
 
 namespace App.Login
 {
@@ -135,106 +133,13 @@ namespace App.Login
 
         private void ReportProgressStep(ProgressMessageKeys progressMsg)
         {
-            SetLoginStatus(LoginStatus.Connecting);
+            SetLoginStatus(LoginStatus.LoggingOut);
             loginState.ProgressMessage =
                 NotificationResourceHelper.ToResourceKey(progressMsg);
             NotifyLoginStateChanged(loginState);
         }
 
-        /// <summary>
-        /// Checks all available trusted networks if there are any wrong definitions (currently old windows path patterns).
-        /// Generates new client certificate if missing or has a wrong path pattern.
-        /// Store calculate thumbprint for the new client certificate.
-        /// </summary>
-        private async Task<CertificateUpdateResult> CheckAndGenerateCertificates(string tenantId, CancellationToken cancellationToken)
-        {
-            Log2.Info("Checking certificates...");
-
-            bool trustedNetworkChanged = false;
-            string newClientCertThumbprint = null;
-            var trustedNetworks = NetworkUtils.TrustedNetworks;
-            var webServers = NetworkUtils.TrustedWebServers;
-
-            foreach (var tw in trustedNetworks)
-            {
-                if (tw.IsWrongPathPattern())
-                {
-                    trustedNetworkChanged = true;
-                    Log2.Info($"Updating wrong path pattern in trusted network definition {tw}");
-                    tw.UpdatePathPattern();
-                }
-            }
-
-            var clientTrustedNetwk = trustedNetworks.FirstOrDefault(t => t.IsClientTrustedNetworkDefinition(tenantId));
-            Log2.Info("Valid client trusted network: " + (clientTrustedNetwk != null));
-            if (clientTrustedNetwk != null)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                var requestWebCertAction = new Func<byte[]>(() =>
-                {
-                    using var apiClient = new SaferEntWebApiClient(tenantId, NorthHighwayService.Instance, CertificateManager);
-                    var result = apiClient.GetTrustedCert<byte[]>();
-                    return result;
-                });
-
-                var reqCertAction = new Func<IEnumerable<CertParseResponse>>(() =>
-                {
-                    using var apiClient = new SaferEntWebApiClient(tenantId, NorthHighwayService.Instance, CertificateManager);
-                    var certsResult = apiClient.GetTrustedCerts();
-                    return certsResult;
-                });
-
-                var isWebCertMatchAction = new Func<string, bool>(x => !clientTrustedNetwk.CertificatesThumbprint.Equals(x, StringComparison.InvariantCultureIgnoreCase));
-                var newThumbprint = CertificateHandler.SafeRequestTrustedCert(
-
-                   requestWebCertAction,
-                   isWebCertMatchAction,
-                   reqCertAction,
-                   CertificateType.Cert_Type_Client);
-
-                cancellationToken.ThrowIfCancellationRequested();
-                Log2.Info($"new thumbprint for client trusted network = {newThumbprint}");
-                trustedNetworkChanged = !string.IsNullOrEmpty(newThumbprint);
-                if (trustedNetworkChanged)
-                {
-                    newClientCertThumbprint = newThumbprint;
-                    Log2.Info($"Updating client trusted network definition " +
-                                $"with new certificate thumbprint {newThumbprint}");
-
-                    clientTrustedNetwk.CertificatesThumbprint = newThumbprint;
-                }
-            }
-
-            Log2.Info("Checking any existing Web Server certificates");
-            string newWebServerCertificate = null;
-            foreach (var webServer in webServers)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                Log2.Info($"Generating new certificate for URL {webServer.Id}");
-                string newWebServerCertThumbprint = CertificateHandler.GenerateNewCert
-                    (
-                        CertificateType.Cert_Type_Server,
-                        webServer.Id
-                    );
-
-                cancellationToken.ThrowIfCancellationRequested();
-                Log2.Info($"New thumbprint for server {webServer} is = {newWebServerCertThumbprint}");
-                if (!string.IsNullOrEmpty(newWebServerCertThumbprint))
-                {
-                    trustedNetworkChanged = true;
-                    newWebServerCertificate = newWebServerCertThumbprint;
-                    Log2.Info($"Updating Client Web server " +
-                                $"with new certificate thumbprint {newWebServerCertThumbprint}");
-                    webServer.CertificatesThumbprint = newWebServerCertThumbprint;
-                }
-            }
-
-            return new CertificateUpdateResult(
-                wasChanged: trustedNetworkChanged,
-                newClientCertThumbprint: newClientCertThumbprint,
-                newWebServerCertThumbprint: newWebServerCertificate);
-        }
-
+#if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
         /// <summary>
         /// Callback for SDPv2 verification status events.
         /// Called when the SSO OTC callback is received after browser authentication.
@@ -275,133 +180,9 @@ namespace App.Login
                 Log2.Warn("[SDPv2] Failed to open embedded browser for DeviceIdentityPage");
             }
         }
-
-        /// <summary>
-        /// Called after a successful login, to populate the shared state and call the relevant <see cref="items"/>.
-        /// When SMB mode, user session is in state0.
-        /// When Legacy mode, we want to explicitly switch to the user-session in a way that the user-session is displayed.
-        /// </summary>
-        /// <param name="userSession">userSession reference</param>
-        /// <param name="currentSession">currentSession to save as persistent state.</param>
-        /// <param name="tenantId">Tenant Id used to log in the current user.</param>
-        /// <param name="userName">Username.</param>
-        /// <param name="cleanCertificates">When true, client certificates will be cleanup.</param>
-        protected internal virtual async Task AfterLogin(SettingsStore userSession, Session currentSession, string tenantId,
-            string userName, bool cleanCertificates = false)
-        {
-            await ComplianceWebApiWorkflow.Instance.StartDpcCheck();
-
-            var userSid = userSession.Sid;
-            OnUserLoggedIn(userSid);
-            SetDpcStatus();
-            SetLoginStatus(LoginStatus.Connected);
-            loginState.SessionToken = (userSession as SmbUserSession)?.SessionToken ?? string.Empty;
-            SetIsFirstLogin(false);
-            SetTenantId(tenantId);
-            SetUserName(userName);
-            SetAModeSmupCounter(Session.AmSmupCounter);
-
-            var lastKnownPrincipalName = gkDoAkKTc9jkQtGdzey.HNWUFVIC348();
-            Log2.Info(
-                $"[Post-login profile fetch] lastKnownPrincipalName: {lastKnownPrincipalName} userSid={userSid}");
-
-            try
-            {
-                // Fetch profile
-                if (OrZ4uO1cYSiqhvCBXCg6() == ZenroraServicePipeMessageDispatcher.ServiceMode.User)
-                {
-                    var profile = await FetchAndTrackLicenseStateAsync(c =>
-                            VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid, c),
-                        tenantId,
-                        userSid);
-
-                    LFOQWvnKVU(false, gkDoAkKTc9jkQtGdzey);
-                    SLuofwBmBh(profile);
-                }
-
-                await FetchSwgConfig();
-
-                //validate always-on
-                CheckSwgAlwaysOn();
-
-                // load map with remote setting
-                var managementServerAddress =
-                   VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid).RemoteAddress;
-
-                List<Port> defaultPorts;
-
-                using (var apiClient =
-                       new SaferEntWebApiClient(CertificateManager.TenantId, NorthHighwayService.Instance, null))
-                {
-                    // get vpn local ports definition from tenant remote settings
-                    var settingsResult = apiClient.GetRemoteSettings();
-                    var localPorts = settingsResult.PortSetting?.LocalPorts ?? [];
-
-                    // set the local ports for the current feature set
-                    gkDoAkKTc9jkQtGdzey.PortList = localPorts;
-
-                    // get default ports from system settings
-                    var systemSettings = apiClient.GetSystemSettings();
-
-                    if (!Uri.TryCreate(configurationManager.KeyValueStorage.getValue(CMKeyValueDomain.TenantBase.WireguardAPI()), UriKind.Absolute, out Uri uriResult))
-                        Log2.Error("Wg endpoint url is not valid uri");
-                    else if (!string.IsNullOrEmpty(managementServerAddress))
-                        ServiceIdentityClient.Reset();
-
-                    Log2.Warn($"Set port from tenant remote settings = {localPorts}");
-                    defaultPorts = systemSettings?.GlobalVpnSettings?.DefaultPorts ?? [];
-                    Log2.Warn($"Set port from tenant system settings = {defaultPorts}");
-                }
-
-                StartManagementConnection(managementServerAddress);
-
-                await ProtocolManager.Instance.SetProtocolMapForTunnel(NorthHighwayService.Instance, VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid),
-                    defaultPorts);
-
-#if PRODUCTION
-                Log2.Info("Revoking admin Privileges ");
-                PrivilegedActionManager.Instance.Do(() =>
-                {
-                    var adAclHandler = new KKGokqf8slUUiRDoDkN8();
-                    adAclHandler.SetUserReadOnlyAccess(Systems.User.CurrentLoginedUser.Instance.SID);
-                });
 #endif
-                await RecheckTrustedNetworkAfterTeardown(userSid, targetStateForRollback: gkDoAkKTc9jkQtGdzey);
 
-                await CheckCertificateDates(userSid);
-
-                IpcServer.Instance?.dS9TglcFLYn(SessionStore.z6tTEuOu0fD() == 0
-                                                ? VhJfcwgHliiSnhsK1Mkf.kXC6FPxvamW.LahOeuwOxhd(userSid)
-                                                : VhJfcwgHliiSnhsK1Mkf.unknown);
-                // Network Connectivity Stabiliser check for Notification system
-                VhJfcwgHliiSnhsK1Mkf.kXC6FPxvamWTask(IsConnErrorNotified);
-
-                clean_server_cert(cleanCertificates);
-
-                // Firing post login actions
-                await DataPlaneServiceIpcClient.Instance.InstallDefaultWireguardServerCert();
-
-                LxewgtYlxVoy0OpN8j28.WXhEfcZTGr9.RunToCompletion(() => ExecuteWireguardTask(userSid, targetStateForRollback: gkDoAkKTc9jkQtGdzey));
-                VdhP2RYZToLu7mdGZVrd.zZsMNOcO4pGTask();
-            }
-            catch (SdpChannelEventException aex)
-            {
-                Log2.Error(aex, "Fatal error in after login block - Exception was thrown from sdp event channel");
-                throw;
-            }
-            catch (WebApiException aex)
-            {
-                Log2.Error(aex, "Fatal error in after login block - Exception was thrown from APIs");
-                throw;
-            }
-            catch (Exception ex)
-            {
-                Log2.Error(ex.InnerException, "Fatal error in after block - Exception was thrown from system ");
-                throw;
-            }
-        }
-
-
+#if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
         /// <summary>
         /// Toggles user sessions to switch and make the specified user session, the current active user session.
         /// This only does something when the service runs in user mode.
@@ -435,6 +216,7 @@ namespace App.Login
                 Log2.Error(exception, $"Session Manager - error while toggle session explicitly");
             }
         }
+#endif
 
         private void NotifyLoginStateChanged(LoginState state)
         {
@@ -546,7 +328,7 @@ namespace App.Login
         {
             var psi = Process.GetProcessById(pid);
             var sid = psi.OwnerSid();
-            if (sid.IsNullSid())
+            if (Win32ProcessExtensions.IsNullSid(sid))
             {
                 throw new InvalidOperationException($"Failed to determine SID for process {psi.ProcessName} (pid:{pid})");
             }
@@ -566,14 +348,14 @@ namespace App.Login
                 return;
             }
 
-            await LogoutImpl(logoutNotification);
+            await LogoutAsync(logoutNotification);
         }
 
         private void PersistTrustedNetworks()
         {
             var trustedWiredNetworks = ServiceSettings.Instance?.TrustedWiredNetworks;
             var trustedWebServers = ServiceSettings.Instance?.TrustedWebServers?.ToList() ?? new List<TrustedWebServer>();
-            var enabled = PolicyChecks.HasActiveTrustedNetwork(
+            var enabled = NetworkPolicyChecks.PolicyChecks.HasActiveTrustedNetwork(
                 trustedWiredNetworks,
                 trustedWebServers,
                 ServiceSettings.Instance?.TrustedWiredNetworksEnabled ?? false);
@@ -605,103 +387,9 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
+#if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
         private async Task CompleteSessionTeardownAsync() => await FWcsFUlebTwwzSKnWPqK().JSxy6vlbvZ1(false);
-
-        /// <summary>
-        /// Tears down the full VPN data plane for a soft logout.
-        /// Same WG + data-plane teardown and trusted-network coordination as normal logout (<see cref="LogoutImpl"/>),
-        /// but without switching back to legacy mode, state1 is kept till the next login.
-        /// </summary>
-        protected internal virtual async Task SoftTeardownForSsoReLogin()
-        {
-            if (logoutActive != 0) { Log2.Warn("[SoftTeardown] Logout already in progress, skipping"); return; }
-
-            bool semaphoreAcquired = false;
-            try
-            {
-                semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
-
-                if (Interlocked.Exchange(ref logoutActive, 1) != 0)
-                {
-                    Log2.Warn("[SoftTeardown] Another soft operation already in progress — skipping");
-                    return;
-                }
-
-                // Capture and check login epoch after acquiring the semaphore.
-                if (Volatile.Read(ref loginEpoch) != s_capturedEpoch)
-                {
-                    Log2.Info($"[SoftTeardown] Logout aborted — new login signal detected (epoch changed {s_capturedEpoch} → {Volatile.Read(ref loginEpoch)})");
-                    return;
-                }
-
-                Log2.Info("[SoftTeardown] Starting full VPN teardown (state1 kept for hard restore)");
-
-                AbortCurrentOperation();
-
-                await ExecuteFromPipeline(CancellationToken.None);
-
-                Log2.Info("[SoftTeardown] Executing Prologout functions");
-                SetLoginStateChanges();
-
-                Log2.Info("[SoftTeardown] Continuing with the full teardown");
-                // High profile, soft tunnel and enforce DNS operations should be stopped before
-                // initiating the pipeline operations, else there could be a controlled exception
-                // while stopping SSO protection (like during system restart) which would disrupt the flow.
-                typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
-                    ?.SetValue(null, null);
-                myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
-                craPEbu4CLJTask(nh: NorthHighwayService.Instance, tenantId: XGfoFl33Dsf.FGokR0dYkzc());
-                myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
-                var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
-                await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
-                loginState.TenantId = null;
-
-                await ExecuteFromPipeline(CancellationToken.None);
-                await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
-                ProtectedSessionManager.ClearSessionArea();
-                await ExecuteFromPipeline(CancellationToken.None);
-
-                if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
-                    DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
-
-                // Deliberately do not switch session back to legacy - remains in user mode (State 1), user stays logged
-
-                // Re-apply the per-tenant ZTA FQDN after the full teardown wiped the WG
-                // peer. Skip when the current network is already a trusted zero-trust
-                // network - restoring routing AND starting the Zenrora tunnel
-                // simultaneously loops the traffic and stalls both connections.
-                if (SoftLogoutController.Instance.ShouldRestoreZtaDataAccess(TrustedNetworkSettings.Instance, zZsMNOcO4pGkQdGhS7Xk4.GIgOh4qeLKC().TenantId, ztaNetworkProvider, Log2))
-                {
-                    await Ghhjb8bs0vNoya3Q2diZ.GzAJVvkX5IyySICNLmQa(Log2);
-                }
-
-                // Restore state0 trusted networks now that the VPN session is fully closed.
-                RestoreTrustedNetworkState();
-
-                // Capture before the login state is reset to preserve the SoftLogout signal.
-                var tenantIdToRestore = loginState.TenantId;
-
-                ClearSessionSafe();
-                ApplyLoggedOutState();
-
-                // Signal ready-to-serve only. Hard restore is driven by TrustedNetworkChanged in NetworkMonitorSupport
-                // to avoid a second restore attempt for the same trusted-network event.
-                TrustedLogoutFlowGate.CompleteSoftTeardown(tenantIdToRestore);
-
-                Log2.Info("[SoftTeardown] Full VPN teardown complete. State1 kept for hard restore.");
-            }
-            catch (Exception ex)
-            {
-                Log2.Error(ex, "[SoftTeardown] Failed during soft teardown");
-                TrustedLogoutFlowGate.ClearPendingRestore();
-                throw;
-            }
-            finally
-            {
-                if (semaphoreAcquired) semaphoreSlim.Release();
-                Interlocked.Exchange(ref logoutActive, 0);
-            }
-        }
+#endif
 
         private void InvokeAllSessionAware(Action<ISessionListener> action)
         {

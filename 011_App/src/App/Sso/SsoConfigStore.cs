@@ -64,7 +64,7 @@ namespace App.Sso
             string storedJson;
             try
             {
-                storedJson = _configurationManager.KeyValueStorage.getValue(CMKeyValueDomain.CMCOMMON, BootstrapConfigKey);
+                storedJson = _configurationManager.KeyValueStorage.getValue(CMKeyValueDomain.Global, BootstrapConfigKey);
             }
             catch (Exception ex)
             {
@@ -199,7 +199,7 @@ namespace App.Sso
             try
             {
                 var json = JsonConvert.SerializeObject(bootstrapConfig);
-                stored = _configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.CMCOMMON, BootstrapConfigKey, json);
+                stored = _configurationManager.KeyValueStorage.setValue(CMKeyValueDomain.Global, BootstrapConfigKey, json);
             }
             catch (Exception ex)
             {

@@ -5,6 +5,7 @@ using ConfigManagerApi.KeyValue;
 using Newtonsoft.Json;
 using NLog;
 using System;
+using System.Collections.Generic;
 
 namespace DorlaTor.Core.Configuration
 {
@@ -60,6 +61,33 @@ namespace DorlaTor.Core.Configuration
         public string GetConfiguration(CMConfigurationSource source)
         {
             return _api.getConfiguration(source);
+        }
+
+        /// <summary>
+        /// The value of every configuration source that holds one, to carry them over a Refresh to
+        /// another user (UpdateAllConfigurations writes them back).
+        /// </summary>
+        public Dictionary<CMConfigurationSource, string> GetAllConfigurations()
+        {
+            var configurations = new Dictionary<CMConfigurationSource, string>();
+            foreach (CMConfigurationSource source in Enum.GetValues(typeof(CMConfigurationSource)))
+            {
+                string value = GetConfiguration(source);
+                if (!string.IsNullOrEmpty(value))
+                {
+                    configurations[source] = value;
+                }
+            }
+
+            return configurations;
+        }
+
+        public void UpdateAllConfigurations(Dictionary<CMConfigurationSource, string> configurations)
+        {
+            foreach (var configuration in configurations)
+            {
+                UpdateConfiguration(configuration.Key, configuration.Value);
+            }
         }
 
         /// <summary>

@@ -10,6 +10,9 @@ public interface ILoginSvc
 {
     Task<LoginCallResult> AutoLogin(AutoLoginArgs args);
 
+    /// <summary>Signs in with the id token the browser sign-in returned (LoginArgs.idToken).</summary>
+    Task<LoginCallResult> Login(LoginArgs args);
+
     Task<LoginCallResult> ImplicitLogin(LoginArgs args);
 
     Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args);

@@ -23,7 +23,10 @@ namespace DorlaTor.Core.NamedPipesIpc.Proxies
         }
 
         /// <summary>Signs in with the id token the browser sign-in returned.</summary>
-        public Task<LoginCallResult> Login(LoginArgs args) => ImplicitLogin(args);
+        public Task<LoginCallResult> Login(LoginArgs args)
+        {
+            return callInvoker.ExecuteCallAsync<LoginCallResult>(typeof(ILoginSvc), nameof(Login), args);
+        }
 
         public Task<LoginCallResult> ImplicitLogin(LoginArgs args)
         {
