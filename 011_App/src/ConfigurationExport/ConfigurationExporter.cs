@@ -42,7 +42,7 @@ namespace ConfigurationExport
             // The machine section and the profiles are built first. The session owner is resolved
             // next, and only then are the tenants collected, because certificate lookup needs the
             // tenant ids from both.
-            List<string> profileSids = UserSidProvider.UserProfileSidReader.GetUserProfileSids();
+            List<string> profileSids = UserProfileSids.UserProfileSidReader.GetUserProfileSids();
 
             ServiceContextState serviceContextState = StoragePaths.StoragePaths2.LoadServiceContextState();
             // A missing service context still produces an export. It just has no machine session,

@@ -50,8 +50,6 @@ namespace DeviceState
 
         string UserName { get; set; }
 
-        string FireflyVersion { get; set; }
-
         new event EventHandler OnCertificatesRefreshed;
 
         event DorlaTor.Device.DeviceSessionContext.SdpSessionRefreshedHandler OnTokensRefreshed;
