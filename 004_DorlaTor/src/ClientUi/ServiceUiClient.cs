@@ -137,9 +137,7 @@ namespace ClientUi
             // power source, but this delegate is never removed from the list.
             PowerNotifications.OnPowerEvent = (PowerNotifications.PowerEventHandler)Delegate.Combine(PowerNotifications.OnPowerEvent, new PowerNotifications.PowerEventHandler(NotifyPowerChangedEventHandler));
             PowerNotifications.Subscribe();
-            // Connecting is started without waiting. Everything that depends on the service runs
-            // in the connection event handlers.
-            IpcClient.ConnectAsync();
+            // WpfApplication connects once it has attached its own connection handlers.
             _imageProvider = new ImageLoader(new ThrottledDownloader());
             _imagesCache = new ImageCache();
             _logsCleaner = new LogsCleaner("app_*.log|service_*.log");

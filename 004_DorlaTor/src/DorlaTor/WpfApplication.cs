@@ -66,7 +66,7 @@ using EventReporting = global::Reporting.EventReporting; // the service's EventR
 /// and the process-wide service provider. Most registrations in that provider hand out instances
 /// created here, so this object must exist before any of them is resolved.
 /// </summary>
-public class WpfApplication : Application, IAppContext
+public partial class WpfApplication : Application, IAppContext
 {
     private static Logger _logger;
     private int _dllHardeningErrorCode;
@@ -400,6 +400,10 @@ public class WpfApplication : Application, IAppContext
         // Subscribed after the handlers added in InitApplicationLogic.
         GetServiceHub().IpcClient.OnConnected += OnOnConnected;
         GetServiceHub().IpcClient.OnReconnected += OnOnReconnected;
+        // IpcClient raises OnConnected once, so connecting starts only now that every handler above
+        // is attached. It is not awaited: everything that depends on the service runs in the
+        // connection event handlers.
+        GetServiceHub().IpcClient.ConnectAsync();
 
         base.OnStartup(e);
     }

@@ -25,14 +25,17 @@ namespace ct9KKTjTmke2rKbA26f
         /// <summary>The program is being uninstalled: quit and clear its settings.</summary>
         public const string Uninstall = "/uninstall";
 
-        /// <summary>Started after a successful update.</summary>
-        public const string Settings = "/settings";
+        /// <summary>Started after a successful update: the updater's start reason (/StartReasons:32).</summary>
+        public static readonly string Settings = AppStartReasonCmdArg.Compose(AppStartReasons.UpdateCompleted);
 
         /// <summary>Started in the background after a silent install.</summary>
         public const string Background = "/background";
 
-        /// <summary>Started after a user switch; the main window is not brought up.</summary>
-        public const string NoAutoUpdate = "/noautoupdate";
+        /// <summary>
+        /// Started after a user switch (the agent's start reason, /StartReasons:1024); the main window
+        /// is not brought up.
+        /// </summary>
+        public static readonly string NoAutoUpdate = AppStartReasonCmdArg.Compose(AppStartReasons.UserSwitched);
 
         /// <summary>
         /// The updater asks whether uninstall is allowed (the exit code answers); this instance may

@@ -6,7 +6,8 @@ namespace DorlaTor.SingleInstance
     /// <summary>
     /// Runs the application once per user session through the Visual Basic application model: the
     /// first instance gets OnStartup, a later one hands its command line to the first instance's
-    /// OnStartupNextInstance and its RunSingleInstance throws CantStartSingleInstanceException.
+    /// OnStartupNextInstance (on the WPF application's UI thread) and its RunSingleInstance throws
+    /// CantStartSingleInstanceException.
     /// </summary>
     public abstract class SingleInstanceHost
     {
@@ -58,7 +59,10 @@ namespace DorlaTor.SingleInstance
 
             protected override void OnStartupNextInstance(StartupNextInstanceEventArgs eventArgs)
             {
-                owner.OnStartupNextInstance(eventArgs);
+                // Without a WinForms main form the application model raises this on the thread-pool
+                // thread that read the next instance's pipe; the WPF windows and Shutdown belong to
+                // the application's UI thread.
+                System.Windows.Application.Current.Dispatcher.Invoke(() => owner.OnStartupNextInstance(eventArgs));
             }
         }
     }
