@@ -234,7 +234,7 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         networksWindow.Closed += OnNetworksWindowClosed;
         networksWindow.WindowStartupLocation = WindowStartupLocation.Manual;
         networksWindow.Networks = from x in LocationsVm
-                                   where isPublic != false
+                                   where x.IsSharedLocation == isPublic
                                    orderby x.Name
                                    select x;
 

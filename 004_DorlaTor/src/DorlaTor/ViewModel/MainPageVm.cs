@@ -204,18 +204,14 @@ namespace DorlaTor.ViewModel
 
         /// <summary>
         /// A connect request on the command line: the protocol the app was started with
-        /// (IVpnService.PreferredProtocol) and the first argument that names a network of the list,
-        /// by id or name. False when no argument names one.
+        /// (IVpnService.PreferredProtocol) and the network its "/l" launch token names (key: network id,
+        /// value: network name), which the caller adds to the list and connects. False without a token.
         /// </summary>
         private bool GetConnectCommandFromArgumentsOrNull(out Location location, out ProtocolType? protocol)
         {
             protocol = _appContext.PreferredProtocol?.Protocol;
-            var args = Environment.GetCommandLineArgs().Skip(1).Select(arg => arg.TrimStart('-', '/')).ToArray();
-            location = LocationsVm.OfType<LocationVm>()
-                .Where(l => !(l is AutomaticLocationVm))
-                .FirstOrDefault(l => args.Any(arg => string.Equals(arg, l.LocationId, StringComparison.OrdinalIgnoreCase)
-                                                    || string.Equals(arg, l.Name, StringComparison.OrdinalIgnoreCase)))
-                ?.Location;
+            var token = CommandLineParsing.LaunchToken.Parse(Environment.GetCommandLineArgs());
+            location = token == null ? null : new Location { Id = token.GetKey(), Name = token.GetValue() };
             return location != null;
         }
 

@@ -34,6 +34,8 @@ namespace DorlaTor.ViewModel
     using Info2;
     using ProtocolViewModels;
     using Q3GAdl8JSC0Xnk3tPyK;
+    // The settings-applied message is the one MainPageVm listens for.
+    using CloseSettingWinMessage = Q3GAdl8JSC0Xnk3tPyK.UserSettingsChangedMessage;
     using Reporting;
     using SettingsCache;
     using NLog;

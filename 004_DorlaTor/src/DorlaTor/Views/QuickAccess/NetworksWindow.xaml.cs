@@ -16,9 +16,10 @@ namespace DorlaTor.Views.QuickAccess
     public partial class NetworksWindow : Window
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+        // The list shown (lstNetworks binds to it), registered under this window's Networks.
         public static readonly DependencyProperty NetworksProperty =
-            DependencyProperty.Register("NetworksWindow", typeof(IEnumerable<LocationVm>),
-                typeof(NetworkListControl), new PropertyMetadata(null));
+            DependencyProperty.Register(nameof(Networks), typeof(IEnumerable<LocationVm>),
+                typeof(NetworksWindow), new PropertyMetadata(null));
 
         public IEnumerable<LocationVm> Networks
         {
