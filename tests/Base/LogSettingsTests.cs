@@ -1,3 +1,4 @@
+using LogSettings = Zenrora.CrossSolution.Logging.LogSettings;
 using NLog;
 using NLog.Config;
 using NLog.Targets;

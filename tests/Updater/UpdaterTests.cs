@@ -1,3 +1,4 @@
+using ZipFile = System.IO.Compression.ZipFile;
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;

@@ -1,3 +1,4 @@
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 using System.Collections.Generic;
 using DorlaTor.Core;
 using DorlaTor.Core.Configuration;

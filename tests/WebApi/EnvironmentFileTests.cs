@@ -1,3 +1,4 @@
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 using System.IO;
 using System.Text;
 using Downgrade;

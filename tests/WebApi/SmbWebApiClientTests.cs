@@ -1,3 +1,4 @@
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
