@@ -8,11 +8,12 @@ namespace Tests.Hosts;
 /// </summary>
 internal sealed class HostProcess : IDisposable
 {
-    public readonly string ProductName = "HostTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+    public readonly string ProductName;
     public readonly Process Process;
 
-    public HostProcess(string dll, string args = "")
+    public HostProcess(string dll, string args = "", string productName = null)
     {
+        ProductName = productName ?? NewProductName();
         var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, dll)}\" {args}")
         {
             RedirectStandardOutput = true,
@@ -25,6 +26,8 @@ internal sealed class HostProcess : IDisposable
         Process.BeginOutputReadLine();
         Process.BeginErrorReadLine();
     }
+
+    public static string NewProductName() => "HostTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
     public void Dispose()
     {
