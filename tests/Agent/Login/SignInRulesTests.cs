@@ -1,0 +1,183 @@
+using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+using App.Login;
+using DorlaTor.Core;
+using DorlaTor.Core.Sdp;
+using DorlaTor.Core.WebApiForSmb.Auth0.SilentSso;
+using DorlaTor.Core.WebApiInterface;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Agent.Login
+{
+    /// <summary>
+    /// The rules the agent's sign-in (LoginService) rests on, against a tests-only backend and auth
+    /// server on loopback. LoginService itself is not built here: Startup2 stops before registering
+    /// it, at the DNS leak fix's STA thread, and every sign-in starts from the caller's SID
+    /// (OpenProcessToken) and the configuration engine (config-manager.dll). The endpoints are
+    /// process-wide settings, so these run with the tests that run alone.
+    /// </summary>
+    [Collection(nameof(Tests.Cli.CliCollection))]
+    public class SignInRulesTests : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private readonly ConcurrentQueue<(string Path, string Authorization, string Body)> requests = new();
+        private readonly string webApiHost = ConfigurationManager.AppSettings["WebApi.Host"];
+        private readonly string webApiAuth = ConfigurationManager.AppSettings["WebApi.Auth"];
+
+        public SignInRulesTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string host = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            listener.Prefixes.Add(host + "/");
+            listener.Start();
+            Task.Run(ServeAsync);
+            ConfigurationManager.AppSettings["WebApi.Host"] = host;
+            ConfigurationManager.AppSettings["WebApi.Auth"] = host;
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+            ConfigurationManager.AppSettings["WebApi.Host"] = webApiHost;
+            ConfigurationManager.AppSettings["WebApi.Auth"] = webApiAuth;
+        }
+
+        /// <summary>
+        /// Answers by the token sent: "accepted" is taken, "refused" and "revoked" are refused for
+        /// good, "busy" and "limited" are errors the client may get over.
+        /// </summary>
+        private async Task ServeAsync()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                string path = context.Request.Url.AbsolutePath;
+                requests.Enqueue((path, context.Request.Headers["Authorization"], body));
+                string token = path == "/oauth/token"
+                    ? HttpUtility.ParseQueryString(body)["subject_token"]
+                    : (string)JObject.Parse(body)["refreshToken"];
+
+                (int status, string answer) = token switch
+                {
+                    "accepted" => (200, "{\"access_token\":\"exchanged-token\"}"),
+                    "busy" => (503, "{\"message\":\"try later\"}"),
+                    "limited" => (429, "{\"message\":\"slow down\"}"),
+                    _ => (path == "/oauth/token" ? 400 : 401, "{\"message\":\"refused\"}"),
+                };
+                byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        /// <summary>
+        /// A stored session whose refresh the backend refuses is discarded (the sign-in then asks
+        /// to sign in again), one the backend is too busy for is retried, as RestoreSmbSessionAsync
+        /// classifies the web API client's errors.
+        /// </summary>
+        [Fact]
+        public void ARefusedRefreshDiscardsTheStoredSessionABusyOneIsRetried()
+        {
+            var client = DorlaTor.Core.WebApiInterface.WebApi.NewSmbWebApiClient(null);
+            SdpResolution Refresh(string refreshToken)
+            {
+                var error = Assert.Throws<HttpClientException>(() => client.RefreshTokens(new Session { AccessToken = "a", RefreshToken = refreshToken }, true));
+                Assert.False(error.NetworkIssue);
+                return LoginService.ClassifyHttpError(error);
+            }
+
+            Assert.Equal(SdpResolution.Discard, Refresh("revoked"));
+            Assert.Equal(SdpResolution.Retry, Refresh("busy"));
+            Assert.Equal(SdpResolution.Retry, Refresh("limited"));
+        }
+
+        /// <summary>
+        /// A stored session is refreshed only while it can be restored and holds a refresh token;
+        /// without one it is used as it is, and an expired one is discarded.
+        /// </summary>
+        [Fact]
+        public void AStoredSessionIsRefreshedReusedOrDiscarded()
+        {
+            SdpResolution? Verdict(Session session) => LoginService.EvaluateSessionRestorability(Session.Parse(session.ToString()));
+            DateTime later = DateTime.UtcNow.AddDays(1);
+
+            Assert.Null(Verdict(new Session { AccessToken = "a", RefreshToken = "r", RefreshTokenExpirationUtc = later }));
+            Assert.Equal(SdpResolution.ReuseWithoutRefresh, Verdict(new Session { AccessToken = "a", AccessTokenExpirationUtc = later }));
+            Assert.Equal(SdpResolution.Discard, Verdict(new Session { RefreshToken = "r", RefreshTokenExpirationUtc = DateTime.UtcNow.AddDays(-1), AccessTokenExpirationUtc = later }));
+        }
+
+        /// <summary>
+        /// The silent SSO sign-in exchanges the Windows user's token at the auth server, with the
+        /// SSO client id as bearer: an accepted exchange gives the token to sign in with, a refused
+        /// one nothing (the sign-in fails closed), a busy server an error with its status.
+        /// </summary>
+        [Fact]
+        public async Task TheSsoExchangeGivesTheTokenNothingWhenRefusedAndThrowsWhenBusy()
+        {
+            IAuth0TokenExchangeClient exchange = new Auth0TokenExchangeClient();
+
+            Assert.Equal("exchanged-token", await exchange.ExchangeAsync("auth0-client", "accepted", default));
+            Assert.True(requests.TryDequeue(out var request));
+            Assert.Equal(("/oauth/token", "Bearer auth0-client"), (request.Path, request.Authorization));
+            Assert.Equal("urn:ietf:params:oauth:grant-type:token-exchange", HttpUtility.ParseQueryString(request.Body)["grant_type"]);
+
+            Assert.Null(await exchange.ExchangeAsync("auth0-client", "refused", default));
+            var busy = await Assert.ThrowsAsync<HttpClientException>(() => exchange.ExchangeAsync("auth0-client", "busy", default));
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, busy.HttpStatus);
+        }
+
+        /// <summary>
+        /// An id token is taken only from the product's auth server: its issuer is read from the
+        /// token's payload and checked against the product's domains; a token that is no JWT has
+        /// no issuer and is refused.
+        /// </summary>
+        [Fact]
+        public void AnIdTokenIsTakenOnlyFromTheProductsAuthServer()
+        {
+            static string Token(string issuer) => "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+                new JObject { ["iss"] = issuer, ["name"] = "Jöe ?>" }.ToString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+            string error = null;
+
+            Assert.True(ConfigurationManager.IsValidDomain(LoginService.ExtractJwtIssuer(Token($"https://auth.{DorlaTorProcess.ProductName.ToLowerInvariant()}.com/")), ref error));
+            Assert.False(ConfigurationManager.IsValidDomain(LoginService.ExtractJwtIssuer(Token("https://login.example.org/")), ref error));
+            Assert.False(ConfigurationManager.IsValidDomain(LoginService.ExtractJwtIssuer("not-a-jwt"), ref error));
+        }
+
+        /// <summary>
+        /// An automatic sign-in by another Windows user than the device's recorded owner
+        /// re-associates the device only when switching users is enabled; with no recorded owner,
+        /// only when the caller also has a user principal name.
+        /// </summary>
+        [Fact]
+        public void TheRecordedOwnerDecidesWhetherAnotherUserMaySignIn()
+        {
+            Assert.Equal(LoginDecision.SameUser, LoginService.EvaluateLoginDecision("S-1-5-21-7", "s-1-5-21-7", false, false));
+            Assert.Equal(LoginDecision.Proceed, LoginService.EvaluateLoginDecision("S-1-5-21-7", "S-1-5-21-8", false, true));
+            Assert.Equal(LoginDecision.SwitchRejected, LoginService.EvaluateLoginDecision("S-1-5-21-7", "S-1-5-21-8", true, false));
+            Assert.Equal(LoginDecision.Proceed, LoginService.EvaluateLoginDecision(null, "S-1-5-21-8", true, true));
+            Assert.Equal(LoginDecision.Skip, LoginService.EvaluateLoginDecision(" ", "S-1-5-21-8", false, true));
+        }
+    }
+}
