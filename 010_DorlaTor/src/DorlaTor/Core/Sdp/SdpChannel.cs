@@ -218,13 +218,23 @@ namespace DorlaTor.Core.Sdp
         }
 
         /// <summary>
-        /// True once the channel is open; false when it is closed first or the wait is cancelled.
+        /// True once the channel is open; false when it closes while waited on, or the wait is
+        /// cancelled. A channel that is closed when the wait begins is waited on until it opens
+        /// (the connect flow waits here and retries on false).
         /// </summary>
         public Task<bool> WhenOpened(CancellationToken cancellationToken = default)
         {
-            return WaitForState(state => state == SdpChannelState.Open ? true
-                : state == SdpChannelState.Closed ? false
-                : (bool?)null, cancellationToken);
+            var notYetOpening = State == SdpChannelState.Closed;
+            return WaitForState(state =>
+            {
+                if (state == SdpChannelState.Open)
+                {
+                    return true;
+                }
+
+                notYetOpening &= state == SdpChannelState.Closed;
+                return state == SdpChannelState.Closed && !notYetOpening ? false : (bool?)null;
+            }, cancellationToken);
         }
 
         public async Task WhenOpenedOrError(CancellationToken cancellationToken = default)
