@@ -103,12 +103,13 @@ namespace Tests.Cli
     }
 
     /// <summary>
-    /// The VPN end of the service: one network, a tunnel whose state changes are pushed to the
-    /// clients as the real service does.
+    /// The VPN end of the service where a tunnel must come up: one network, a tunnel whose state
+    /// changes are pushed to the clients as the real service does. (The agent's own VpnServiceHost,
+    /// which the other network commands run on, can't connect here: see tests/Agent/Vpn.)
     /// </summary>
     public class FakeVpnService : IVpnSvc
     {
-        public ServerCallInvoker Invoker;
+        private ServerCallInvoker Invoker;
         public VPNConnectionState State;
         public readonly List<string> Calls = new List<string>();
 
@@ -119,6 +120,12 @@ namespace Tests.Cli
         }
 
         private VpnConnectionInfo GetInfo() => new VpnConnectionInfo("n1", State, "10.0.0.2");
+
+        public IVpnSvc Start(ServerCallInvoker invoker)
+        {
+            Invoker = invoker;
+            return this;
+        }
 
         public Task PushStateToClient()
         {
@@ -172,20 +179,19 @@ namespace Tests.Cli
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// A tests-only agent service on the main pipe.
+        /// A tests-only agent service on the main pipe; its VPN end is made on the pipe's invoker.
         /// </summary>
-        private sealed class Service : IDisposable
+        internal sealed class Service : IDisposable
         {
             private readonly IpcServer server = new IpcServer(DorlaTorProcess.MainPipeName);
             private readonly ServerCallInvoker invoker;
 
-            private Service(FakeAgentService handler, FakeVpnService vpn)
+            private Service(FakeAgentService handler, Func<ServerCallInvoker, IVpnSvc> vpn)
             {
                 invoker = new ServerCallInvoker(server);
                 if (vpn != null)
                 {
-                    vpn.Invoker = invoker;
-                    invoker.RegisterCallHandler(typeof(IVpnSvc), vpn);
+                    invoker.RegisterCallHandler(typeof(IVpnSvc), vpn(invoker));
                 }
                 invoker.RegisterCallHandler(typeof(ILoginSvc), handler);
                 invoker.RegisterCallHandler(typeof(IUserProfileSvc), handler);
@@ -197,7 +203,7 @@ namespace Tests.Cli
             /// Starts a server, trying again while the pipe of a server just disposed is still
             /// being released.
             /// </summary>
-            public static async Task<Service> StartAsync(FakeAgentService handler, FakeVpnService vpn = null)
+            public static async Task<Service> StartAsync(FakeAgentService handler, Func<ServerCallInvoker, IVpnSvc> vpn = null)
             {
                 for (int attempt = 0; ; attempt++)
                 {
@@ -250,7 +256,7 @@ namespace Tests.Cli
             }
         }
 
-        private static async Task<string> RunCliAsync(params string[] args)
+        internal static async Task<string> RunCliAsync(params string[] args)
         {
             var output = new StringWriter();
             var console = Console.Out;
@@ -308,7 +314,7 @@ namespace Tests.Cli
         {
             var vpn = new FakeVpnService { State = VPNConnectionState.Connected };
             var agent = new FakeAgentService { Profile = new UserProfile { ProtocolType = ProtocolType.WireGuard } };
-            using var service = await Service.StartAsync(agent, vpn);
+            using var service = await Service.StartAsync(agent, invoker => vpn.Start(invoker));
 
             string output = await RunCliAsync("network", "connect", "Office");
 
