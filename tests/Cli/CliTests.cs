@@ -12,6 +12,7 @@ using DorlaTor.Core.NamedPipesIpc;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using Newtonsoft.Json.Linq;
+using Tests.Agent.Handlers;
 using Xunit;
 using CliProgram = uWeaGKoZKj3ZCxG1QHS.Program;
 
@@ -27,15 +28,13 @@ namespace Tests.Cli
     }
 
     /// <summary>
-    /// The service end the CLI talks to: the calls of the agent service interfaces it makes.
+    /// The sign-in end the CLI talks to; the agent's own handlers answer its other calls.
     /// </summary>
-    public class FakeAgentService : ILoginSvc, IUserProfileSvc, ISvcToUiHub, IPublicIpSvc
+    public class FakeAgentService : ILoginSvc
     {
         public LoginState State = new LoginState();
-        public UserProfile Profile = new UserProfile();
         public LoginArgs TokenLogin;
         public bool LoggedOut;
-        public readonly TaskCompletionSource ProfileLoaded = new TaskCompletionSource();
         /// <summary>
         /// When set, GetLoginStatus waits on it (and clears it) instead of answering.
         /// </summary>
@@ -79,27 +78,6 @@ namespace Tests.Cli
         public Task UpdateIdleTimeAsync(TimeSpan idleTime) => Task.CompletedTask;
 
         public Task<bool> IsSecurityCheckNotNeededForSpecificSignIn() => Task.FromResult(false);
-
-        public Task<UserProfile> LoadProfile(LoadProfileArgs args)
-        {
-            ProfileLoaded.TrySetResult();
-            return Task.FromResult(Profile);
-        }
-
-        public Task<UserProfile> GetUserProfile() => Task.FromResult(Profile);
-
-        public Task UpdateUserProfile(UserProfile profile) => Task.CompletedTask;
-
-        public Task SetCallback() => Task.CompletedTask;
-
-        public Task OnUiExit() => Task.CompletedTask;
-
-        public Task BreakPipe() => Task.CompletedTask;
-
-        public Task UpdateEnvironment(string environment) => Task.CompletedTask;
-
-        public Task<GeoIpResult> GetPublicIp() =>
-            Task.FromResult(new GeoIpResult { GeoIpInfo = new GeoIpInfo { Ip = "203.0.113.5" } });
     }
 
     /// <summary>
@@ -172,55 +150,20 @@ namespace Tests.Cli
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// A tests-only agent service on the main pipe.
+        /// The agent's handlers on the main pipe, with the tests-only sign-in and VPN ends.
         /// </summary>
-        private sealed class Service : IDisposable
+        private static Task<AgentHandlers> StartAgentAsync(FakeAgentService login, FakeVpnService vpn = null, UserProfile profile = null)
         {
-            private readonly IpcServer server = new IpcServer(DorlaTorProcess.MainPipeName);
-            private readonly ServerCallInvoker invoker;
-
-            private Service(FakeAgentService handler, FakeVpnService vpn)
+            return AgentHandlers.StartAsync(agent =>
             {
-                invoker = new ServerCallInvoker(server);
+                agent.Profiles.SetCurrentUserProfile(profile ?? new UserProfile());
+                agent.Invoker.RegisterCallHandler(typeof(ILoginSvc), login);
                 if (vpn != null)
                 {
-                    vpn.Invoker = invoker;
-                    invoker.RegisterCallHandler(typeof(IVpnSvc), vpn);
+                    vpn.Invoker = agent.Invoker;
+                    agent.Invoker.RegisterCallHandler(typeof(IVpnSvc), vpn);
                 }
-                invoker.RegisterCallHandler(typeof(ILoginSvc), handler);
-                invoker.RegisterCallHandler(typeof(IUserProfileSvc), handler);
-                invoker.RegisterCallHandler(typeof(ISvcToUiHub), handler);
-                invoker.RegisterCallHandler(typeof(IPublicIpSvc), handler);
-            }
-
-            /// <summary>
-            /// Starts a server, trying again while the pipe of a server just disposed is still
-            /// being released.
-            /// </summary>
-            public static async Task<Service> StartAsync(FakeAgentService handler, FakeVpnService vpn = null)
-            {
-                for (int attempt = 0; ; attempt++)
-                {
-                    var service = new Service(handler, vpn);
-                    service.server.Start();
-                    try
-                    {
-                        await service.server.InitializationTask.WaitAsync(Timeout);
-                        return service;
-                    }
-                    catch (Exception) when (attempt < 20)
-                    {
-                        service.Dispose();
-                        await Task.Delay(100);
-                    }
-                }
-            }
-
-            public void Dispose()
-            {
-                invoker.Dispose();
-                server.Dispose();
-            }
+            });
         }
 
         /// <summary>
@@ -250,7 +193,7 @@ namespace Tests.Cli
             }
         }
 
-        private static async Task<string> RunCliAsync(params string[] args)
+        internal static async Task<string> RunCliAsync(params string[] args)
         {
             var output = new StringWriter();
             var console = Console.Out;
@@ -290,7 +233,8 @@ namespace Tests.Cli
                     SwgEnabled = true, WF_State = "Enabled", MP_State = "Disabled"
                 }
             };
-            using var service = await Service.StartAsync(agent);
+            using var service = await StartAgentAsync(agent);
+            using var backend = new GeoIpBackend(200, "{\"ip\":\"203.0.113.5\",\"countryCode\":\"NL\"}");
 
             var json = JObject.Parse(await RunCliAsync("agent", "status", "--json"));
 
@@ -307,8 +251,7 @@ namespace Tests.Cli
         public async Task NetworkConnectLeavesTheLiveTunnelThenConnectsWithTheProfileProtocol()
         {
             var vpn = new FakeVpnService { State = VPNConnectionState.Connected };
-            var agent = new FakeAgentService { Profile = new UserProfile { ProtocolType = ProtocolType.WireGuard } };
-            using var service = await Service.StartAsync(agent, vpn);
+            using var service = await StartAgentAsync(new FakeAgentService(), vpn, new UserProfile { ProtocolType = ProtocolType.WireGuard });
 
             string output = await RunCliAsync("network", "connect", "Office");
 
@@ -329,7 +272,7 @@ namespace Tests.Cli
         public async Task AuthWithATokenSignsInWithTheTokenAndTenantInsteadOfTheEmail()
         {
             var agent = new FakeAgentService();
-            using var service = await Service.StartAsync(agent);
+            using var service = await StartAgentAsync(agent);
 
             string output = await RunCliAsync("agent", "auth", "--email", "jane@company.example", "--tenant", "acme", "--token", "t0k3n");
 
@@ -342,12 +285,8 @@ namespace Tests.Cli
         [Fact]
         public async Task LogoutIsRefusedWhenTheProfileDisablesSignOut()
         {
-            var agent = new FakeAgentService
-            {
-                Profile = new UserProfile { DisableSignOut = true },
-                State = new LoginState { Status = LoginStatus.LoggedIn, LoginType = LoginType.Sso }
-            };
-            using var service = await Service.StartAsync(agent);
+            var agent = new FakeAgentService { State = new LoginState { Status = LoginStatus.LoggedIn, LoginType = LoginType.Sso } };
+            using var service = await StartAgentAsync(agent, profile: new UserProfile { DisableSignOut = true });
 
             string output = await RunCliAsync("agent", "logout");
 
@@ -363,15 +302,16 @@ namespace Tests.Cli
                 State = new LoginState { UserName = "jane" },
                 HeldStatus = new TaskCompletionSource<LoginState>()
             };
-            var first = await Service.StartAsync(agent);
+            using var backend = new GeoIpBackend(200, "{\"ip\":\"203.0.113.5\"}");
+            var first = await StartAgentAsync(agent);
             var run = RunCliAsync("agent", "status");
 
-            // The profile load of the first connection is answered before its pipe drops.
+            // The first connection's profile load (refused here at the client's SID) is answered
+            // before its pipe drops.
             await agent.StatusHeld.Task.WaitAsync(Timeout);
-            await agent.ProfileLoaded.Task.WaitAsync(Timeout);
             await Task.Delay(500);
             first.Dispose();
-            using var second = await Service.StartAsync(agent);
+            using var second = await StartAgentAsync(agent);
             string output = await run;
 
             Assert.Contains("Error accessing service, retrying 1 of 5...", output);

@@ -51,14 +51,19 @@ namespace DorlaTor.Core.NamedPipesIpc
         }
 
         /// <summary>
-        /// The method of the interface (or of an interface it extends) with this name and number
-        /// of parameters; null when there is none.
+        /// The method of the interface (or of an interface it extends) with this name that takes
+        /// this number of arguments, the parameters past them being optional (as a call that
+        /// leaves out an optional argument sends it); the one with the fewest parameters first;
+        /// null when there is none.
         /// </summary>
         public static MethodInfo FindMethod(Type interfaceType, string methodName, int argumentCount)
         {
             return new[] { interfaceType }.Concat(interfaceType.GetInterfaces())
                 .SelectMany(type => type.GetMethods())
-                .FirstOrDefault(method => method.Name == methodName && method.GetParameters().Length == argumentCount);
+                .Where(method => method.Name == methodName && method.GetParameters().Length >= argumentCount
+                    && method.GetParameters().Skip(argumentCount).All(parameter => parameter.IsOptional))
+                .OrderBy(method => method.GetParameters().Length)
+                .FirstOrDefault();
         }
 
         public static string SerializeArguments(MethodInfo method, object[] arguments)
@@ -83,7 +88,9 @@ namespace DorlaTor.Core.NamedPipesIpc
             var arguments = new object[parameters.Length];
             for (int i = 0; i < parameters.Length; i++)
             {
-                arguments[i] = FromToken(i < array.Count ? array[i] : null, parameters[i].ParameterType);
+                arguments[i] = i >= array.Count && parameters[i].HasDefaultValue
+                    ? parameters[i].DefaultValue
+                    : FromToken(i < array.Count ? array[i] : null, parameters[i].ParameterType);
             }
             return arguments;
         }

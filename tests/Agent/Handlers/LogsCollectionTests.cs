@@ -1,0 +1,81 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DorlaTor.Core;
+using DorlaTor.Core.Ipc.Model;
+using DorlaTor.Core.Ipc.Service;
+using ICSharpCode.SharpZipLib.Zip;
+using Tests.Cli;
+using Xunit;
+using ZipArchiving;
+
+namespace Tests.Agent.Handlers
+{
+    /// <summary>
+    /// The desktop client's log collection and troubleshooting (LogsCollectionService over
+    /// LogsCollector and LogArchiver).
+    /// </summary>
+    [Collection(nameof(CliCollection))]
+    public class LogsCollectionTests
+    {
+        /// <summary>
+        /// Here the run stops at its app-settings step (WindowsIdentity), after the app and
+        /// service logs, and so ends Failed; on Windows it goes on to the archive.
+        /// </summary>
+        [Fact]
+        public async Task AnAutomaticCollectionReportsItsStepsAndItsEndToTheUi()
+        {
+            using var agent = await AgentHandlers.StartAsync();
+            string profileDir = Directory.CreateTempSubdirectory("profile").FullName;
+            agent.Device.Answer("get_UserProfileDir", profileDir).Answer("get_DeviceId", "device1").Answer("get_TenantId", "acme");
+            agent.Profiles.SetUserProfileDir(profileDir);
+            agent.Profiles.SetCurrentUserProfile(new UserProfile { UserID = "u1" });
+            var ui = await agent.ConnectUiAsync();
+
+            await ui.Calls.ExecuteCallAsync(typeof(ILogsCollectionSvc), nameof(ILogsCollectionSvc.CollectLogs),
+                new CollectLogsArgs { LogsMode = LogsCollectionMode.Automatic });
+
+            var end = (LogsCollectionCompletedArgs)(await ui.Callbacks.Called("OnLogsCollectionCompleted"))[0];
+            var steps = ui.Callbacks.Log.Where(c => c.Member == "OnLogsCollectionStatus").Select(c => (string)c.Args[0]).ToList();
+            Assert.Equal(LogCollectionCompletedStatus.Failed, end.LogCollectionCompletedStatus);
+            Assert.Equal(DorlaTorProcess.GetCollectedLogsDirectory(), end.FolderPath);
+            Assert.StartsWith("acme-", end.FileName);
+            Assert.Equal(new[] { "LogsCollection_StartingJob", "LogsCollection_AppLogs", "LogsCollection_ServiceLogs",
+                "LogsCollection_AppSettings" }, steps.Where(s => s.StartsWith("LogsCollection_")));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(profileDir, "Temp")));
+            Directory.Delete(profileDir, true);
+        }
+
+        /// <summary>
+        /// The run's last steps as RunCollection takes them: the collected files zipped under the
+        /// run's timestamp, the zip copied to the collected-logs folder and wrapped in an outer
+        /// archive there.
+        /// </summary>
+        [Fact]
+        public void TheCollectedFilesEndInAnOuterArchiveAroundOneLockedWithTheTimestamp()
+        {
+            string root = Directory.CreateTempSubdirectory("logs").FullName;
+            string collection = Path.Combine(root, "Temp", "acme-20240131094500-u1-host");
+            Directory.CreateDirectory(Path.Combine(collection, "app_logs", "jane"));
+            File.WriteAllText(Path.Combine(collection, "app_logs", "jane", "agent.log"), "agent log");
+            string saved = Path.Combine(root, "acme-20240131094500-u1-host.zip");
+            var archiver = new LogArchiver();
+
+            archiver.ReplaceText("20240131094500", collection + ".zip", collection);
+            File.Copy(collection + ".zip", saved);
+            archiver.NormalizeText(saved);
+
+            Assert.False(File.Exists(saved));
+            using var outer = new ZipFile(Directory.GetFiles(root, "*.zip").Single());
+            Assert.Equal(Path.GetFileName(saved), Assert.Single(outer.Cast<ZipEntry>()).Name);
+            var copy = new MemoryStream();
+            outer.GetInputStream(0).CopyTo(copy);
+            using var inner = new ZipFile(copy) { Password = "20240131094500" };
+            var entry = inner.GetEntry("app_logs/jane/agent.log");
+            Assert.True(entry.IsCrypted);
+            using var log = new StreamReader(inner.GetInputStream(entry));
+            Assert.Equal("agent log", log.ReadToEnd());
+            Directory.Delete(root, true);
+        }
+    }
+}
