@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using ConsoleOutput;
 using DorlaTor.Core;
@@ -28,13 +30,13 @@ namespace Tests.Cli
     }
 
     /// <summary>
-    /// The sign-in end the CLI talks to; the agent's own handlers answer its other calls.
+    /// The sign-in end, only where a test needs a state the agent's own LoginService can't reach
+    /// here: every sign-in stops at the client's owner SID (OpenProcessToken), so it is never
+    /// signed in, and it answers at once.
     /// </summary>
     public class FakeAgentService : ILoginSvc
     {
         public LoginState State = new LoginState();
-        public LoginArgs TokenLogin;
-        public bool LoggedOut;
         /// <summary>
         /// When set, GetLoginStatus waits on it (and clears it) instead of answering.
         /// </summary>
@@ -49,11 +51,7 @@ namespace Tests.Cli
 
         public Task<LoginCallResult> LoginWithSSO(LoginArgs args) => Task.FromResult(new LoginCallResult());
 
-        public Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args)
-        {
-            TokenLogin = args;
-            return Task.FromResult(new LoginCallResult { LoginSucceeded = true });
-        }
+        public Task<LoginCallResult> LoginWithImplicitToken(LoginArgs args) => Task.FromResult(new LoginCallResult());
 
         public Task<LoginState> GetLoginStatus()
         {
@@ -67,11 +65,7 @@ namespace Tests.Cli
             return held.Task;
         }
 
-        public Task Logout(LogoutNotification logoutNotification)
-        {
-            LoggedOut = true;
-            return Task.CompletedTask;
-        }
+        public Task Logout(LogoutNotification logoutNotification) => Task.CompletedTask;
 
         public Task<TimeSpan> GetIdleTimeAsync() => Task.FromResult(TimeSpan.Zero);
 
@@ -157,19 +151,38 @@ namespace Tests.Cli
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// The agent's handlers on the main pipe, with the tests-only sign-in and VPN ends.
+        /// The agent's handlers on the main pipe; the tests-only sign-in end when one is given.
         /// </summary>
-        internal static Task<AgentHandlers> StartAgentAsync(FakeAgentService login, Func<ServerCallInvoker, IVpnSvc> vpn = null, UserProfile profile = null)
+        internal static Task<AgentHandlers> StartAgentAsync(FakeAgentService login = null, Func<ServerCallInvoker, IVpnSvc> vpn = null, UserProfile profile = null)
         {
             return AgentHandlers.StartAsync(agent =>
             {
-                agent.Profiles.SetCurrentUserProfile(profile ?? new UserProfile());
-                agent.Invoker.RegisterCallHandler(typeof(ILoginSvc), login);
+                if (login != null)
+                {
+                    agent.Invoker.RegisterCallHandler(typeof(ILoginSvc), login);
+                }
                 if (vpn != null)
                 {
                     agent.Invoker.RegisterCallHandler(typeof(IVpnSvc), vpn(agent.Invoker));
                 }
-            });
+            }, profile ?? new UserProfile());
+        }
+
+        /// <summary>
+        /// The sign-in calls that reach the agent, as sent: method and arguments.
+        /// </summary>
+        private static ConcurrentQueue<(string Method, JArray Args)> SignInCalls(AgentHandlers agent)
+        {
+            var calls = new ConcurrentQueue<(string, JArray)>();
+            string prefix = typeof(ILoginSvc).FullName + ".";
+            agent.Server.OnMessage += (_, e) =>
+            {
+                if (e.Message.SubType?.StartsWith(prefix) == true)
+                {
+                    calls.Enqueue((e.Message.SubType.Substring(prefix.Length), JArray.Parse(e.Message.Content ?? "[]")));
+                }
+            };
+            return calls;
         }
 
         /// <summary>
@@ -228,6 +241,26 @@ namespace Tests.Cli
             return output.ToString();
         }
 
+        /// <summary>
+        /// Before sign-in the agent's LoginService reports signed out, with the user and tenant of
+        /// the profile it started with; the signed-in fields stay blank.
+        /// </summary>
+        [Fact]
+        public async Task AgentStatusBeforeSignInIsSignedOutWithTheProfilesUser()
+        {
+            using var service = await StartAgentAsync(profile: new UserProfile { UserName = "jane", TenantId = "acme" });
+            using var backend = new GeoIpBackend(200, "{\"ip\":\"203.0.113.5\"}");
+
+            var json = JObject.Parse(await RunCliAsync("agent", "status", "--json"));
+
+            Assert.Equal(("jane", "acme"), ((string)json["UserName"], (string)json["TenantId"]));
+            Assert.Equal(LoginStatus.LoggedOut, Enum.Parse<LoginStatus>((string)json["Status"]));
+            Assert.Equal(JTokenType.Null, json["DPC"].Type);
+        }
+
+        /// <summary>
+        /// A signed-in status (the fake's: the agent can't sign in here) prints every field.
+        /// </summary>
         [Fact]
         public async Task AgentStatusPrintsTheServiceStateAsJson()
         {
@@ -257,7 +290,7 @@ namespace Tests.Cli
         public async Task NetworkConnectLeavesTheLiveTunnelThenConnectsWithTheProfileProtocol()
         {
             var vpn = new FakeVpnService { State = VPNConnectionState.Connected };
-            using var service = await StartAgentAsync(new FakeAgentService(), vpn.Start, new UserProfile { ProtocolType = ProtocolType.WireGuard });
+            using var service = await StartAgentAsync(null, vpn.Start, new UserProfile { ProtocolType = ProtocolType.WireGuard });
 
             string output = await RunCliAsync("network", "connect", "Office");
 
@@ -274,32 +307,61 @@ namespace Tests.Cli
             Assert.Contains(" - agent ", output);
         }
 
+        /// <summary>
+        /// A token is sent with the tenant instead of the email (LoginWithImplicitToken), an email
+        /// with ImplicitLogin; the agent refuses both.
+        /// </summary>
         [Fact]
-        public async Task AuthWithATokenSignsInWithTheTokenAndTenantInsteadOfTheEmail()
+        public async Task AuthWithATokenOrAnEmailIsRefusedByTheAgent()
         {
-            var agent = new FakeAgentService();
-            using var service = await StartAgentAsync(agent);
+            using var service = await StartAgentAsync();
+            var calls = SignInCalls(service);
 
             string output = await RunCliAsync("agent", "auth", "--email", "jane@company.example", "--tenant", "acme", "--token", "t0k3n");
+            string byEmail = await RunCliAsync("agent", "auth", "--tenant", "acme", "--email", "jane@company.example");
 
-            Assert.Contains("Authenticating... success!", output);
-            Assert.Equal("acme", agent.TokenLogin.tenantId);
-            Assert.Equal("t0k3n", agent.TokenLogin.idToken);
-            Assert.Null(agent.TokenLogin.email);
+            Assert.Contains("Implicit login disabled for security", output);
+            Assert.Contains("Implicit login disabled for security", byEmail);
+            var sent = calls.Where(c => c.Method != nameof(ILoginSvc.GetLoginStatus)).ToArray();
+            Assert.Equal(new[] { nameof(ILoginSvc.LoginWithImplicitToken), nameof(ILoginSvc.ImplicitLogin) }, sent.Select(c => c.Method));
+            var token = sent[0].Args[0];
+            Assert.Equal(("acme", "t0k3n", JTokenType.Null), ((string)token["tenantId"], (string)token["idToken"], token["email"].Type));
         }
 
+        /// <summary>
+        /// With sign-out disabled by the profile the CLI sends no Logout.
+        /// </summary>
         [Fact]
         public async Task LogoutIsRefusedWhenTheProfileDisablesSignOut()
         {
-            var agent = new FakeAgentService { State = new LoginState { Status = LoginStatus.LoggedIn, LoginType = LoginType.Sso } };
-            using var service = await StartAgentAsync(agent, profile: new UserProfile { DisableSignOut = true });
+            using var service = await StartAgentAsync(profile: new UserProfile { DisableSignOut = true });
+            var calls = SignInCalls(service);
 
             string output = await RunCliAsync("agent", "logout");
 
             Assert.Contains("Service error: Sign out is disabled by admin", output);
-            Assert.False(agent.LoggedOut);
+            Assert.DoesNotContain(calls, c => c.Method == nameof(ILoginSvc.Logout));
         }
 
+        /// <summary>
+        /// A logout before sign-in ends at once: the agent signs nothing out (the VPN is left alone).
+        /// </summary>
+        [Fact]
+        public async Task LogoutBeforeSignInSignsNothingOut()
+        {
+            using var service = await StartAgentAsync();
+            var calls = SignInCalls(service);
+
+            string output = await RunCliAsync("agent", "logout");
+
+            Assert.Contains("Logging out... done.", output);
+            Assert.Contains(calls, c => c.Method == nameof(ILoginSvc.Logout));
+            Assert.DoesNotContain(service.Vpn.Log, c => c.Member == nameof(IVpnSvc.Terminate));
+        }
+
+        /// <summary>
+        /// The fake holds the status call (the agent's own answers at once) while the pipe drops.
+        /// </summary>
         [Fact]
         public async Task ACommandCutOffByADroppedPipeIsRunAgain()
         {

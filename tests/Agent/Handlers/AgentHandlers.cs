@@ -81,13 +81,13 @@ namespace Tests.Agent.Handlers
     }
 
     /// <summary>
-    /// The agent's IPC handlers on the main pipe, each given what Startup2 gives it. Startup2
-    /// itself stops here at its first Windows step (DnsLeakFixer's policy change on an STA
-    /// thread), and the device context it hands every handler at the native installation id
-    /// (SysIdUtils.dll), so the handlers are built directly. Collaborators that stop at Windows
-    /// here (device context, VPN host, firewall, adapter monitor) are Stands; SwgManager is its
-    /// bare instance (its full constructor starts the SWG engine, swglib.dll); what the jobs here
-    /// never reach is null.
+    /// The agent's IPC handlers on the main pipe, sign-in included, each given what Startup2
+    /// gives it. Startup2 itself stops here at its first Windows step (DnsLeakFixer's policy
+    /// change on an STA thread), and the device context it hands every handler at the native
+    /// installation id (SysIdUtils.dll), so the handlers are built directly. Collaborators that
+    /// stop at Windows here (device context, VPN host, firewall, adapter monitor) are Stands;
+    /// SwgManager is its bare instance (its full constructor starts the SWG engine, swglib.dll);
+    /// what the jobs here never reach is null.
     /// </summary>
     public sealed class AgentHandlers : IDisposable
     {
@@ -104,36 +104,60 @@ namespace Tests.Agent.Handlers
         public readonly PublicIpService PublicIp;
         public readonly UiSessionManager UiSessions;
         public readonly LogsCollectionService LogsCollection;
+        public readonly GlobalConfigManager GlobalConfig = new GlobalConfigManager();
+        public readonly LoginService Login;
 
-        private AgentHandlers()
+        private AgentHandlers(UserProfile profile)
         {
             Invoker = new ServerCallInvoker(Server);
             var device = Device.As<IDeviceContextState>();
-            var uiCallbacks = new UiCallbackProxy(new IpcCallbackProxyFactory(Invoker).Create<ISvcToUiCallbacks>());
+            var callbacks = new IpcCallbackProxyFactory(Invoker);
+            var uiCallbacks = new UiCallbackProxy(callbacks.Create<ISvcToUiCallbacks>());
+            var killSwitch = new KillSwitchManager(null, Reporter);
             var lanBlocker = new LanBlockerController(new Stand().As<IFirewallRuleManager>(), new Stand().As<IMonitorWatcher>(), Reporter, null, null);
-            var serviceConfig = new ServiceConfigService(new KillSwitchManager(null, Reporter), lanBlocker, new DnsLeakFixer(), null,
-                Invoker, new WifiSvcHandler(Invoker, uiCallbacks, null, Reporter), Reporter);
-            Profiles = new UserProfileManager(device, new DorlaTor.Core.Configuration.UserConfigManager(), null, serviceConfig, null, Reporter, uiCallbacks);
-            ProfileService = new UserProfileService(Profiles, Vpn.As<IVpnServiceHost>(), null, Invoker, new Stand().As<IConnectionDecisionEvaluator>());
+            var wifi = new WifiSvcHandler(Invoker, uiCallbacks, null, Reporter);
+            var serviceConfig = new ServiceConfigService(killSwitch, lanBlocker, new DnsLeakFixer(), null, Invoker, wifi, Reporter);
+            var userConfig = new DorlaTor.Core.Configuration.UserConfigManager();
+            var evaluator = new ConnectionDecisionEvaluator(new VpnConnectionStateMachine(Reporter), Reporter);
+            var swg = new SwgManager();
+            Profiles = new UserProfileManager(device, userConfig, null, serviceConfig, null, Reporter, uiCallbacks);
+            Profiles.SetCurrentUserProfile(profile);
+            ProfileService = new UserProfileService(Profiles, Vpn.As<IVpnServiceHost>(), null, Invoker, evaluator);
             PublicIp = new PublicIpService(device, Reporter, new Lazy<ChinaGeo.ChinaGeoDetector>(() => null));
-            UiSessions = new UiSessionManager(null, uiCallbacks, uiCallbacks, new SwgManager(), Reporter, null, null, null, null, device, new SessionChangeNotifier(), null);
+            UiSessions = new UiSessionManager(null, uiCallbacks, uiCallbacks, swg, Reporter, null, null, null, null, device, new SessionChangeNotifier(), null);
             LogsCollection = new LogsCollectionService(uiCallbacks, serviceConfig, Profiles, device, Reporter,
                 new LogsCollector(new DiagnosticsCollector(device), serviceConfig, null), new LogArchiver());
+            // The sign-in (ILoginSvc): what only a completed sign-in reaches (the DPC bundle, the
+            // trusted networks, the SWG's offline start) is null.
+            var autoLogout = new AutoLogoutService(uiCallbacks, Reporter);
+            var idleTime = new IdleTimeProvider();
+            var eventReporting = new EventReportingService(Profiles, Invoker, Reporter);
+            var channel = new SdpChannel(eventReporting, evaluator, DorlaTor.Core.ConfigurationManager.IsChinaEnvironment);
+            var channelManager = new SdpV2Manager(device, userConfig, Profiles, Reporter, swg);
+            var configuration = DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create(Reporter);
+            Login = new LoginService(channel, channelManager, device, null, swg, Vpn.As<IVpnServiceHost>(), killSwitch, lanBlocker,
+                uiCallbacks, Profiles, new ISessionListener[] { eventReporting, wifi }, null, callbacks.Create<ILoginSvcCallback>(),
+                userConfig, GlobalConfig, null, eventReporting, wifi, autoLogout, new TenantInfoManager(device, Reporter, userConfig, channelManager),
+                new IdleLogoutService(autoLogout, idleTime), idleTime, Reporter, new InMemoryPreLoginStateStore(), configuration,
+                new FileSystemAdapter.FileSystemOperations(), new AgentConfigChecker(new HttpClientWrapper()),
+                new ConfigSnapshotReporter(channel, Profiles, GlobalConfig, Reporter, autoLogout),
+                new SilentSsoConfigProvider(GlobalConfig, new SsoConfigStore(configuration)), new Auth0TokenExchangeClient(), evaluator);
             // ServiceHost2.RunStartupAsync registers these; the others register themselves.
             Invoker.RegisterCallHandler(typeof(DorlaTor.Core.Ipc.Service.ISvcToUiHub), UiSessions);
+            Invoker.RegisterCallHandler(typeof(DorlaTor.Core.Ipc.Service.ILoginSvc), Login);
             Invoker.RegisterCallHandler(typeof(DorlaTor.Core.Ipc.Service.IPublicIpSvc), PublicIp);
             Invoker.RegisterCallHandler(typeof(DorlaTor.Core.Ipc.Service.ILogsCollectionSvc), LogsCollection);
         }
 
         /// <summary>
         /// Starts the pipe, trying again while the pipe of a server just disposed is still being
-        /// released.
+        /// released. The profile is the one the profile manager holds when the handlers are made.
         /// </summary>
-        public static async Task<AgentHandlers> StartAsync(Action<AgentHandlers> register = null)
+        public static async Task<AgentHandlers> StartAsync(Action<AgentHandlers> register = null, UserProfile profile = null)
         {
             for (int attempt = 0; ; attempt++)
             {
-                var agent = new AgentHandlers();
+                var agent = new AgentHandlers(profile);
                 register?.Invoke(agent);
                 agent.Server.Start();
                 try

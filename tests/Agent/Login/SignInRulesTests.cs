@@ -2,6 +2,7 @@ using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,20 +10,24 @@ using System.Threading.Tasks;
 using System.Web;
 using App.Login;
 using DorlaTor.Core;
+using DorlaTor.Core.Configuration;
+using DorlaTor.Core.Ipc.Model;
+using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.Sdp;
 using DorlaTor.Core.WebApiForSmb.Auth0.SilentSso;
 using DorlaTor.Core.WebApiInterface;
 using Newtonsoft.Json.Linq;
+using Tests.Agent.Handlers;
 using Xunit;
 
 namespace Tests.Agent.Login
 {
     /// <summary>
-    /// The rules the agent's sign-in (LoginService) rests on, against a tests-only backend and auth
-    /// server on loopback. LoginService itself is not built here: Startup2 stops before registering
-    /// it, at the DNS leak fix's STA thread, and every sign-in starts from the caller's SID
-    /// (OpenProcessToken) and the configuration engine (config-manager.dll). The endpoints are
-    /// process-wide settings, so these run with the tests that run alone.
+    /// The agent's sign-in (LoginService, built as Startup2 builds it: see AgentHandlers) and the
+    /// rules it rests on, against a tests-only backend and auth server on loopback. Every sign-in
+    /// stops here at the caller's SID (OpenProcessToken), before the configuration engine
+    /// (config-manager.dll) it goes on to, so the rules past it are taken on their own.
+    /// The endpoints are process-wide settings, so these run with the tests that run alone.
     /// </summary>
     [Collection(nameof(Tests.Cli.CliCollection))]
     public class SignInRulesTests : IDisposable
@@ -90,6 +95,30 @@ namespace Tests.Agent.Login
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
+        }
+
+        /// <summary>
+        /// The desktop client's silent SSO sign-in fails closed, the agent staying signed out: when
+        /// SSO is not configured, without asking the auth server; when it is (in the global config
+        /// from the backend), when the exchange of the token at the auth server, asked with the
+        /// configured Auth0 client id, is refused. An accepted exchange goes on to the client's
+        /// owner SID, where it stops here.
+        /// </summary>
+        [Fact]
+        public async Task SsoSignInFailsClosedWhenNotConfiguredOrRefused()
+        {
+            using var agent = await AgentHandlers.StartAsync();
+            var sso = new LoginArgs { azureToken = "refused", clientPid = Environment.ProcessId };
+
+            Assert.False((await agent.Login.LoginWithSSO(sso)).LoginSucceeded);
+            Assert.Empty(requests);
+            Assert.Equal(LoginType.Cancelled, (await agent.Login.GetLoginStatus()).LoginType);
+
+            agent.GlobalConfig.OnGlobalConfigReceived(new GlobalConfig { Sso = new SsoConfig { SsoClientId = "sso", Auth0ClientId = "auth0-client" } });
+            Assert.False((await agent.Login.LoginWithSSO(sso)).LoginSucceeded);
+            var state = await agent.Login.GetLoginStatus();
+            Assert.Equal((LoginStatus.LoggedOut, LoginType.NoLogin), (state.Status, state.LoginType));
+            Assert.Equal(("/oauth/token", "Bearer auth0-client"), Assert.Single(requests.Select(r => (r.Path, r.Authorization))));
         }
 
         /// <summary>

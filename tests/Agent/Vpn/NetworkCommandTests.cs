@@ -28,7 +28,7 @@ public class NetworkCommandTests
     public async Task NetworkListShowsTheSdpNetworksPrivateThenPublic()
     {
         AgentVpn vpn = null;
-        using var service = await CliTests.StartAgentAsync(new FakeAgentService(), invoker => (vpn = new AgentVpn(invoker)).Host);
+        using var service = await CliTests.StartAgentAsync(null, invoker => (vpn = new AgentVpn(invoker)).Host);
         vpn.Host.UpdateVpnNetworks(SdpNetworks());
 
         string output = await CliTests.RunCliAsync("network", "list");
@@ -44,7 +44,7 @@ public class NetworkCommandTests
     public async Task NetworkDisconnectEndsWhenTheAgentReportsTheTunnelDown()
     {
         AgentVpn vpn = null;
-        using var service = await CliTests.StartAgentAsync(new FakeAgentService(), invoker => (vpn = new AgentVpn(invoker)).Host);
+        using var service = await CliTests.StartAgentAsync(null, invoker => (vpn = new AgentVpn(invoker)).Host);
         vpn.Host.UpdateVpnNetworks(SdpNetworks());
         await vpn.Host.SelectNetwork(("n1", false));
         await vpn.Host.SelectProtocol(ProtocolType.WireGuard);
