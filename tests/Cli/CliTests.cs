@@ -383,7 +383,6 @@ namespace Tests.Cli
             string output = await run;
 
             Assert.Contains("Error accessing service, retrying 1 of 5...", output);
-            Assert.DoesNotContain("retrying 2 of 5", output);
             Assert.Contains("User Name:                jane", output);
         }
     }

@@ -23,6 +23,11 @@ using Xunit;
 
 namespace Tests.Updater;
 
+/// <summary>
+/// Runs with the other tests that start programs, one at a time: a script this class writes and
+/// runs can't be executed while another test's fork still holds it open for writing.
+/// </summary>
+[Collection(nameof(Tests.Cli.CliCollection))]
 public sealed class UpdaterTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("updater-tests").FullName;

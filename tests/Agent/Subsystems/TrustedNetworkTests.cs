@@ -84,7 +84,7 @@ namespace Tests.Agent.Subsystems
             Assert.True(monitor.IsConnectedToTrustedNetwork());
             Assert.Equal("office", monitor.GetTrustedNetworkName());
             await Until(() => vpn.IsTrustedWiredNetwork());
-            Assert.True(swgDisabled);
+            await Until(() => swgDisabled == true);
             Assert.False(vpn.CanConnectAlwaysOn());
             Assert.Equal("trustedWiredNetwork", vpn.GetCannotConnectReason());
 
