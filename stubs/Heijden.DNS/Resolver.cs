@@ -11,43 +11,24 @@ namespace Heijden.DNS
 {
     public enum TransportType
     {
-        Udp,
-        Tcp
+        Udp
     }
 
     /// <summary>Query types (the values are the DNS record type numbers).</summary>
     public enum QType : ushort
     {
-        A = 1,
-        NS = 2,
-        CNAME = 5,
-        SOA = 6,
-        PTR = 12,
-        MX = 15,
-        TXT = 16,
-        AAAA = 28,
-        SRV = 33,
-        ANY = 255
+        A = 1
     }
 
     public enum QClass : ushort
     {
-        IN = 1,
-        ANY = 255
+        IN = 1
     }
 
     /// <summary>Record types of the answers (the values are the DNS record type numbers).</summary>
     public enum Type : ushort
     {
-        A = 1,
-        NS = 2,
-        CNAME = 5,
-        SOA = 6,
-        PTR = 12,
-        MX = 15,
-        TXT = 16,
-        AAAA = 28,
-        SRV = 33
+        A = 1
     }
 
     /// <summary>The data of an answer record; its text is the address for A and AAAA records.</summary>
@@ -71,10 +52,6 @@ namespace Heijden.DNS
     public class AnswerRR
     {
         public Type Type { get; internal set; }
-
-        public string NAME { get; internal set; }
-
-        public uint TTL { get; internal set; }
 
         public Record RECORD { get; internal set; }
     }
@@ -113,9 +90,8 @@ namespace Heijden.DNS
         public Response Query(string name, QType qtype, QClass qclass)
         {
             var response = new Response();
-            IClientTransport[] transports = TransportType == TransportType.Udp
-                ? new IClientTransport[] { new UdpClientTransport(port), new TcpClientTransport(port) }
-                : new IClientTransport[] { new TcpClientTransport(port) };
+            // Over UDP, with TCP for an answer too long for a datagram.
+            IClientTransport[] transports = { new UdpClientTransport(port), new TcpClientTransport(port) };
             var client = new DnsClient(new[] { server }, transports, true, Math.Max(1, TimeOut) * 1000);
             var options = new DnsQueryOptions { IsRecursionDesired = Recursion };
             DnsMessage message = null;
@@ -147,8 +123,6 @@ namespace Heijden.DNS
             response.Answers.AddRange(message.AnswerRecords.Select(r => new AnswerRR
             {
                 Type = (Type)r.RecordType,
-                NAME = r.Name.ToString(),
-                TTL = (uint)r.TimeToLive,
                 RECORD = new Record(r)
             }));
             return response;

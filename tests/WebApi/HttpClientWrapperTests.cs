@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using DorlaTor.Core.Http.Client;
@@ -14,25 +13,10 @@ namespace Tests.WebApi
         [Fact]
         public async Task ServerFailureIsRetriedUntilAnAnswerOrTheRetriesRunOut()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-
             // The backend fails twice with 503, then answers.
             var statuses = new ConcurrentQueue<int>(new[] { 503, 503, 200 });
-            using var listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    var context = await listener.GetContextAsync();
-                    context.Response.StatusCode = statuses.TryDequeue(out int status) ? status : 500;
-                    context.Response.Close();
-                }
-            });
+            using var server = new LoopbackServer(context => (statuses.TryDequeue(out int status) ? status : 500, null));
+            string url = server.Url + "/";
 
             var wrapper = new HttpClientWrapper();
             var options = new HttpRetryOptions { NumRetries = 2, UseExponentialBackoff = true, WaitBetweenRetries = System.TimeSpan.FromMilliseconds(10) };

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,62 +22,34 @@ namespace Tests.WebApi
     /// </summary>
     public class SmbWebApiClientTests : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackServer _server;
         private readonly ConcurrentQueue<(string Method, string Path, string Authorization, JObject Body)> _requests = new();
-        private readonly string _host;
 
         public SmbWebApiClientTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            _host = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(_host + "/");
-            _listener.Start();
-            Task.Run(ServeAsync);
-            ConfigurationManager.AppSettings["WebApi.Host"] = _host;
+            _server = new LoopbackServer(Answer);
+            ConfigurationManager.AppSettings["WebApi.Host"] = _server.Url;
         }
 
         public void Dispose()
         {
-            _listener.Close();
+            _server.Dispose();
         }
 
-        private async Task ServeAsync()
+        private (int, string) Answer(HttpListenerContext context)
         {
-            while (_listener.IsListening)
+            string text = new StreamReader(context.Request.InputStream).ReadToEnd();
+            JObject body = text.Length > 0 ? JObject.Parse(text) : null;
+            string path = context.Request.Url.AbsolutePath;
+            _requests.Enqueue((context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body));
+
+            return (path, (string)body?["refreshToken"]) switch
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                string text = new StreamReader(context.Request.InputStream).ReadToEnd();
-                JObject body = text.Length > 0 ? JObject.Parse(text) : null;
-                string path = context.Request.Url.AbsolutePath;
-                _requests.Enqueue((context.Request.HttpMethod, path, context.Request.Headers["Authorization"], body));
-
-                (int status, string answer) = (path, (string)body?["refreshToken"]) switch
-                {
-                    ("/api/v1/sdp/sessions", _) => (200, SessionJson("access-1", "refresh-1", "tcp-1")),
-                    ("/api/v1/sdp/sessions/refresh", "refresh-1") => (200, SessionJson("access-2", "refresh-2", "tcp-2")),
-                    ("/api/v1/sdp/sessions/refresh", _) => (401, "{\"message\":\"refresh token revoked\"}"),
-                    _ => (404, "{\"message\":\"no such endpoint\"}"),
-                };
-
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
+                ("/api/v1/sdp/sessions", _) => (200, SessionJson("access-1", "refresh-1", "tcp-1")),
+                ("/api/v1/sdp/sessions/refresh", "refresh-1") => (200, SessionJson("access-2", "refresh-2", "tcp-2")),
+                ("/api/v1/sdp/sessions/refresh", _) => (401, "{\"message\":\"refresh token revoked\"}"),
+                _ => (404, "{\"message\":\"no such endpoint\"}"),
+            };
         }
 
         private static string SessionJson(string access, string refresh, string tcp)
@@ -135,7 +106,7 @@ namespace Tests.WebApi
         [Fact]
         public void UnreachableBackendIsANetworkIssue()
         {
-            _listener.Stop();
+            _server.Dispose();
             SmbWebApiClient client = DorlaTor.Core.WebApiInterface.WebApi.NewSmbWebApiClient(null);
 
             var error = Assert.Throws<HttpClientException>(() => client.CreateSdpSession(new SmbWebApiAuth("id-token", "tenant-7")));

@@ -1,13 +1,13 @@
 using System;
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Threading;
+using TcpConnect;
 
 namespace DiagnosticsLogs
 {
     /// <summary>
     /// TCP reachability of an endpoint for the collected logs (ncat.txt): one line per probe,
-    /// telling whether a connection opened within the timeout.
+    /// telling whether TcpConnector opened a connection within the timeout.
     /// </summary>
     public static class PortChecker
     {
@@ -15,19 +15,9 @@ namespace DiagnosticsLogs
 
         public static string Check(string host, int port, CancellationToken ct = default)
         {
-            using var client = new TcpClient();
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeout.CancelAfter(Timeout);
             var watch = Stopwatch.StartNew();
-            try
-            {
-                client.ConnectAsync(host, port, timeout.Token).AsTask().GetAwaiter().GetResult();
-                return $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {host}:{port} connected in {watch.ElapsedMilliseconds} ms{Environment.NewLine}";
-            }
-            catch (Exception ex)
-            {
-                return $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {host}:{port} not reachable after {watch.ElapsedMilliseconds} ms: {ex.Message}{Environment.NewLine}";
-            }
+            bool connected = !ct.IsCancellationRequested && new TcpConnector().TryConnect(host, port, (int)Timeout.TotalMilliseconds, null);
+            return $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {host}:{port} {(connected ? "connected" : "not reachable")} after {watch.ElapsedMilliseconds} ms{Environment.NewLine}";
         }
     }
 }

@@ -1,7 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using DorlaTor.Core.WebApiInterface;
 using Tests.Cli;
@@ -15,43 +12,19 @@ namespace Tests.Agent.Handlers
     /// </summary>
     public sealed class GeoIpBackend : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackServer server;
         private readonly string previousHost = ConfigurationManager.AppSettings["WebApi.Host"];
 
         public GeoIpBackend(int status, string answer)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string host = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            listener.Prefixes.Add(host + "/");
-            listener.Start();
-            Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try
-                    {
-                        context = await listener.GetContextAsync();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/api/v1/geoip" ? status : 404;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            });
-            ConfigurationManager.AppSettings["WebApi.Host"] = host;
+            server = new LoopbackServer(context => (context.Request.Url.AbsolutePath == "/api/v1/geoip" ? status : 404, answer));
+            ConfigurationManager.AppSettings["WebApi.Host"] = server.Url;
         }
 
         public void Dispose()
         {
             ConfigurationManager.AppSettings["WebApi.Host"] = previousHost;
-            listener.Close();
+            server.Dispose();
         }
     }
 

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -32,27 +31,21 @@ namespace Tests.Agent.Login
     [Collection(nameof(Tests.Cli.CliCollection))]
     public class SignInRulesTests : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackServer server;
         private readonly ConcurrentQueue<(string Path, string Authorization, string Body)> requests = new();
         private readonly string webApiHost = ConfigurationManager.AppSettings["WebApi.Host"];
         private readonly string webApiAuth = ConfigurationManager.AppSettings["WebApi.Auth"];
 
         public SignInRulesTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string host = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            listener.Prefixes.Add(host + "/");
-            listener.Start();
-            Task.Run(ServeAsync);
-            ConfigurationManager.AppSettings["WebApi.Host"] = host;
-            ConfigurationManager.AppSettings["WebApi.Auth"] = host;
+            server = new LoopbackServer(Answer);
+            ConfigurationManager.AppSettings["WebApi.Host"] = server.Url;
+            ConfigurationManager.AppSettings["WebApi.Auth"] = server.Url;
         }
 
         public void Dispose()
         {
-            listener.Close();
+            server.Dispose();
             ConfigurationManager.AppSettings["WebApi.Host"] = webApiHost;
             ConfigurationManager.AppSettings["WebApi.Auth"] = webApiAuth;
         }
@@ -61,40 +54,22 @@ namespace Tests.Agent.Login
         /// Answers by the token sent: "accepted" is taken, "refused" and "revoked" are refused for
         /// good, "busy" and "limited" are errors the client may get over.
         /// </summary>
-        private async Task ServeAsync()
+        private (int, string) Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
+            string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            string path = context.Request.Url.AbsolutePath;
+            requests.Enqueue((path, context.Request.Headers["Authorization"], body));
+            string token = path == "/oauth/token"
+                ? HttpUtility.ParseQueryString(body)["subject_token"]
+                : (string)JObject.Parse(body)["refreshToken"];
+
+            return token switch
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                string path = context.Request.Url.AbsolutePath;
-                requests.Enqueue((path, context.Request.Headers["Authorization"], body));
-                string token = path == "/oauth/token"
-                    ? HttpUtility.ParseQueryString(body)["subject_token"]
-                    : (string)JObject.Parse(body)["refreshToken"];
-
-                (int status, string answer) = token switch
-                {
-                    "accepted" => (200, "{\"access_token\":\"exchanged-token\"}"),
-                    "busy" => (503, "{\"message\":\"try later\"}"),
-                    "limited" => (429, "{\"message\":\"slow down\"}"),
-                    _ => (path == "/oauth/token" ? 400 : 401, "{\"message\":\"refused\"}"),
-                };
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
+                "accepted" => (200, "{\"access_token\":\"exchanged-token\"}"),
+                "busy" => (503, "{\"message\":\"try later\"}"),
+                "limited" => (429, "{\"message\":\"slow down\"}"),
+                _ => (path == "/oauth/token" ? 400 : 401, "{\"message\":\"refused\"}"),
+            };
         }
 
         /// <summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Model;
@@ -27,34 +25,19 @@ namespace Tests.Agent.Subsystems
     [Collection(nameof(Tests.Cli.CliCollection))]
     public class TrustedSsidTests : IDisposable
     {
-        private readonly HttpListener _backend = new HttpListener();
+        private readonly LoopbackServer _backend = new LoopbackServer(context => (context.Request.Url.AbsolutePath == "/api/v1/probe" ? 200 : 404, null));
         private readonly string _savedHost = ConfigurationManager.AppSettings["WebApi.Host"];
         private readonly bool _savedEnabled = ServiceSettings.Instance.TrustedSsidsEnabled;
         private readonly string[] _savedSsids = ServiceSettings.Instance.TrustedSsids;
 
         public TrustedSsidTests()
         {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string host = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
-            port.Stop();
-            _backend.Prefixes.Add(host + "/");
-            _backend.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_backend.IsListening)
-                {
-                    HttpListenerContext context = await _backend.GetContextAsync();
-                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/api/v1/probe" ? 200 : 404;
-                    context.Response.Close();
-                }
-            });
-            ConfigurationManager.AppSettings["WebApi.Host"] = host;
+            ConfigurationManager.AppSettings["WebApi.Host"] = _backend.Url;
         }
 
         public void Dispose()
         {
-            _backend.Close();
+            _backend.Dispose();
             ConfigurationManager.AppSettings["WebApi.Host"] = _savedHost;
             ServiceSettings.Instance.TrustedSsidsEnabled = _savedEnabled;
             ServiceSettings.Instance.TrustedSsids = _savedSsids;

@@ -81,6 +81,82 @@ namespace App.Login
             return CreateFailedLoginResult(NotificationResourceHelper.CreateLoginError(NotificationTitleKeys.LoginError, NotificationMessageKeys.ForeignUserLogin));
         }
 
+#if LOGIN_REPEATED_MEMBERS // repeats AutoLoginWithSid in AlveDor.Ipc.cs, the copy that is built
+        /// <summary>
+        /// Attempts automatic login using the user's SID.
+        /// This method is called by the Session Manager when WFP events occur.
+        /// </summary>
+        /// <param name="clientProcSid">User's SID (required)</param>
+        /// <param name="userPrincipalName">User principal name (UPN) (e.g., "user@domain.example")</param>
+        /// <param name="skipSso">When true, skip browser-based SSO fallback and return error immediately for cert reg failures</param>
+        public async Task<LoginCallResult> AutoLoginWithSid(SecurityIdentifier clientProcSid, string userPrincipalName, bool skipSso = false)
+        {
+            await semaphoreSlim.WaitAsync();
+            try
+            {
+                var sid = clientProcSid.Value;
+                var isNoUserLoggedIn = string.IsNullOrWhiteSpace(sid) || ConfigurationManager.NO_USER.Equals(sid);
+
+                var currentProgressMsg =
+                    isNoUserLoggedIn ? ProgressMessageKeys.ConnectingToDorlaTor : ProgressMessageKeys.LoggingIn;
+                lf51tTYzADW3OQ997orG(loginState);
+                ReportConnecting(currentProgressMsg);
+                var loginResult = new LoginCallResult();
+                var loginSucceeded = false;
+                try
+                {
+                    // detecting session 0
+                    var currentSessionID = DorlaTor.Service.Win32Utilities.Session0CheckHelper.GetCurrentSessionId();
+                    Log2.Info($"Current session ID: {currentSessionID}");
+                    if (currentSessionID == 0)
+                    {
+                        loginResult = await PreeLogin(clientProcSid, userPrincipalName);
+                        lnzHJklAvC("loginState", loginState);
+                        loginSucceeded = loginResult.Error is null;
+                        if (loginSucceeded)
+                            LFOQWvnKVU(null, CertificateManager);
+                    }
+                    else
+                    {
+                        Log2.Info("Starting phase2 of pre login");
+                        // Restore the previous session state before AutoLoginController starts its initialization
+                        await RestorePreLoginSessionAfterServiceRestart(clientProcSid, userPrincipalName);
+                        Log2.Info("Finishing phase2 of pre login - applying state and returning");
+                        await ApplyPreLoginState(loginState, sid, svvZrWkc87svd7GG6Li7.CancelKAddDllOcTD6uBSy());
+                        Log2.Info("Finishing phase2 of pre login - applying state and returning - success");
+                        loginSucceeded = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    loginResult = MapLoginException(ex);
+                }
+                finally
+                {
+                    semaphoreSlim.Release();
+                    if (loginState.Status == DorlaTor.Core.Ipc.Service.LoginStatus.Connecting)
+                    {
+                        SetLoginStatus(LoginStatus.None);
+                    }
+                }
+
+                bool isDpcRestrictionError = DPCService.HasDpcRestrictionError(loginResult?.Error);
+                if (loginSucceeded && !isDpcRestrictionError)
+                {
+                    Log2.Info("Login pipeline completed, starting initialization wait task for service readiness check");
+                    // Fire the check to the background
+                    _ = Task.Run(() => architectureTaskManager.StartInitializationWaitTask(IsServiceInitialized));
+                }
+
+                return loginResult!;
+            }
+            catch (Exception ex)
+            {
+                Log2.Error(ex, "Unexpected error in PreloginAndLogin");
+                return CreateFailedLoginResult(NotificationResourceHelper.CreateLoginError(NotificationTitleKeys.LoginError, NotificationMessageKeys.GeneralLoginError));
+            }
+        }
+#endif
         /// <summary>
         /// Gets the current login state synchronously, without blocking immediately on a semaphore, as it happens regularly.
         /// </summary>
@@ -139,6 +215,101 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
+#if LOGIN_REPEATED_MEMBERS // repeats MaintainDeviceCertificateAsync in LoginService.3.cs (its certificate check), the copy that is built
+        /// <summary>
+        /// Checks all available trusted networks if there are any wrong definitions (currently old windows path patterns).
+        /// Generates new client certificate if missing or has a wrong path pattern.
+        /// Store calculate thumbprint for the new client certificate.
+        /// </summary>
+        private async Task<CertificateUpdateResult> CheckAndGenerateCertificates(string tenantId, CancellationToken cancellationToken)
+        {
+            Log2.Info("Checking certificates...");
+
+            bool trustedNetworkChanged = false;
+            string newClientCertThumbprint = null;
+            var trustedNetworks = NetworkUtils.TrustedNetworks;
+            var webServers = NetworkUtils.TrustedWebServers;
+
+            foreach (var tw in trustedNetworks)
+            {
+                if (tw.IsWrongPathPattern())
+                {
+                    trustedNetworkChanged = true;
+                    Log2.Info($"Updating wrong path pattern in trusted network definition {tw}");
+                    tw.UpdatePathPattern();
+                }
+            }
+
+            var clientTrustedNetwk = trustedNetworks.FirstOrDefault(t => t.IsClientTrustedNetworkDefinition(tenantId));
+            Log2.Info("Valid client trusted network: " + (clientTrustedNetwk != null));
+            if (clientTrustedNetwk != null)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var requestWebCertAction = new Func<byte[]>(() =>
+                {
+                    using var apiClient = new SaferEntWebApiClient(tenantId, NorthHighwayService.Instance, CertificateManager);
+                    var result = apiClient.GetTrustedCert<byte[]>();
+                    return result;
+                });
+
+                var reqCertAction = new Func<IEnumerable<CertParseResponse>>(() =>
+                {
+                    using var apiClient = new SaferEntWebApiClient(tenantId, NorthHighwayService.Instance, CertificateManager);
+                    var certsResult = apiClient.GetTrustedCerts();
+                    return certsResult;
+                });
+
+                var isWebCertMatchAction = new Func<string, bool>(x => !clientTrustedNetwk.CertificatesThumbprint.Equals(x, StringComparison.InvariantCultureIgnoreCase));
+                var newThumbprint = CertificateHandler.SafeRequestTrustedCert(
+
+                   requestWebCertAction,
+                   isWebCertMatchAction,
+                   reqCertAction,
+                   CertificateType.Cert_Type_Client);
+
+                cancellationToken.ThrowIfCancellationRequested();
+                Log2.Info($"new thumbprint for client trusted network = {newThumbprint}");
+                trustedNetworkChanged = !string.IsNullOrEmpty(newThumbprint);
+                if (trustedNetworkChanged)
+                {
+                    newClientCertThumbprint = newThumbprint;
+                    Log2.Info($"Updating client trusted network definition " +
+                                $"with new certificate thumbprint {newThumbprint}");
+
+                    clientTrustedNetwk.CertificatesThumbprint = newThumbprint;
+                }
+            }
+
+            Log2.Info("Checking any existing Web Server certificates");
+            string newWebServerCertificate = null;
+            foreach (var webServer in webServers)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                Log2.Info($"Generating new certificate for URL {webServer.Id}");
+                string newWebServerCertThumbprint = CertificateHandler.GenerateNewCert
+                    (
+                        CertificateType.Cert_Type_Server,
+                        webServer.Id
+                    );
+
+                cancellationToken.ThrowIfCancellationRequested();
+                Log2.Info($"New thumbprint for server {webServer} is = {newWebServerCertThumbprint}");
+                if (!string.IsNullOrEmpty(newWebServerCertThumbprint))
+                {
+                    trustedNetworkChanged = true;
+                    newWebServerCertificate = newWebServerCertThumbprint;
+                    Log2.Info($"Updating Client Web server " +
+                                $"with new certificate thumbprint {newWebServerCertThumbprint}");
+                    webServer.CertificatesThumbprint = newWebServerCertThumbprint;
+                }
+            }
+
+            return new CertificateUpdateResult(
+                wasChanged: trustedNetworkChanged,
+                newClientCertThumbprint: newClientCertThumbprint,
+                newWebServerCertThumbprint: newWebServerCertificate);
+        }
+#endif
 #if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
         /// <summary>
         /// Callback for SDPv2 verification status events.
@@ -182,6 +353,132 @@ namespace App.Login
         }
 #endif
 
+#if LOGIN_REPEATED_MEMBERS // repeats AfterLogin in LoginService.2.cs, the copy that is built
+        /// <summary>
+        /// Called after a successful login, to populate the shared state and call the relevant <see cref="items"/>.
+        /// When SMB mode, user session is in state0.
+        /// When Legacy mode, we want to explicitly switch to the user-session in a way that the user-session is displayed.
+        /// </summary>
+        /// <param name="userSession">userSession reference</param>
+        /// <param name="currentSession">currentSession to save as persistent state.</param>
+        /// <param name="tenantId">Tenant Id used to log in the current user.</param>
+        /// <param name="userName">Username.</param>
+        /// <param name="cleanCertificates">When true, client certificates will be cleanup.</param>
+        protected internal virtual async Task AfterLogin(SettingsStore userSession, Session currentSession, string tenantId,
+            string userName, bool cleanCertificates = false)
+        {
+            await ComplianceWebApiWorkflow.Instance.StartDpcCheck();
+
+            var userSid = userSession.Sid;
+            OnUserLoggedIn(userSid);
+            SetDpcStatus();
+            SetLoginStatus(LoginStatus.Connected);
+            loginState.SessionToken = (userSession as SmbUserSession)?.SessionToken ?? string.Empty;
+            SetIsFirstLogin(false);
+            SetTenantId(tenantId);
+            SetUserName(userName);
+            SetAModeSmupCounter(Session.AmSmupCounter);
+
+            var lastKnownPrincipalName = gkDoAkKTc9jkQtGdzey.HNWUFVIC348();
+            Log2.Info(
+                $"[Post-login profile fetch] lastKnownPrincipalName: {lastKnownPrincipalName} userSid={userSid}");
+
+            try
+            {
+                // Fetch profile
+                if (OrZ4uO1cYSiqhvCBXCg6() == ZenroraServicePipeMessageDispatcher.ServiceMode.User)
+                {
+                    var profile = await FetchAndTrackLicenseStateAsync(c =>
+                            VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid, c),
+                        tenantId,
+                        userSid);
+
+                    LFOQWvnKVU(false, gkDoAkKTc9jkQtGdzey);
+                    SLuofwBmBh(profile);
+                }
+
+                await FetchSwgConfig();
+
+                //validate always-on
+                CheckSwgAlwaysOn();
+
+                // load map with remote setting
+                var managementServerAddress =
+                   VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid).RemoteAddress;
+
+                List<Port> defaultPorts;
+
+                using (var apiClient =
+                       new SaferEntWebApiClient(CertificateManager.TenantId, NorthHighwayService.Instance, null))
+                {
+                    // get vpn local ports definition from tenant remote settings
+                    var settingsResult = apiClient.GetRemoteSettings();
+                    var localPorts = settingsResult.PortSetting?.LocalPorts ?? [];
+
+                    // set the local ports for the current feature set
+                    gkDoAkKTc9jkQtGdzey.PortList = localPorts;
+
+                    // get default ports from system settings
+                    var systemSettings = apiClient.GetSystemSettings();
+
+                    if (!Uri.TryCreate(configurationManager.KeyValueStorage.getValue(CMKeyValueDomain.TenantBase.WireguardAPI()), UriKind.Absolute, out Uri uriResult))
+                        Log2.Error("Wg endpoint url is not valid uri");
+                    else if (!string.IsNullOrEmpty(managementServerAddress))
+                        ServiceIdentityClient.Reset();
+
+                    Log2.Warn($"Set port from tenant remote settings = {localPorts}");
+                    defaultPorts = systemSettings?.GlobalVpnSettings?.DefaultPorts ?? [];
+                    Log2.Warn($"Set port from tenant system settings = {defaultPorts}");
+                }
+
+                StartManagementConnection(managementServerAddress);
+
+                await ProtocolManager.Instance.SetProtocolMapForTunnel(NorthHighwayService.Instance, VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid),
+                    defaultPorts);
+
+#if PRODUCTION
+                Log2.Info("Revoking admin Privileges ");
+                PrivilegedActionManager.Instance.Do(() =>
+                {
+                    var adAclHandler = new KKGokqf8slUUiRDoDkN8();
+                    adAclHandler.SetUserReadOnlyAccess(Systems.User.CurrentLoginedUser.Instance.SID);
+                });
+#endif
+                await RecheckTrustedNetworkAfterTeardown(userSid, targetStateForRollback: gkDoAkKTc9jkQtGdzey);
+
+                await CheckCertificateDates(userSid);
+
+                IpcServer.Instance?.dS9TglcFLYn(SessionStore.z6tTEuOu0fD() == 0
+                                                ? VhJfcwgHliiSnhsK1Mkf.kXC6FPxvamW.LahOeuwOxhd(userSid)
+                                                : VhJfcwgHliiSnhsK1Mkf.unknown);
+                // Network Connectivity Stabiliser check for Notification system
+                VhJfcwgHliiSnhsK1Mkf.kXC6FPxvamWTask(IsConnErrorNotified);
+
+                clean_server_cert(cleanCertificates);
+
+                // Firing post login actions
+                await DataPlaneServiceIpcClient.Instance.InstallDefaultWireguardServerCert();
+
+                LxewgtYlxVoy0OpN8j28.WXhEfcZTGr9.RunToCompletion(() => ExecuteWireguardTask(userSid, targetStateForRollback: gkDoAkKTc9jkQtGdzey));
+                VdhP2RYZToLu7mdGZVrd.zZsMNOcO4pGTask();
+            }
+            catch (SdpChannelEventException aex)
+            {
+                Log2.Error(aex, "Fatal error in after login block - Exception was thrown from sdp event channel");
+                throw;
+            }
+            catch (WebApiException aex)
+            {
+                Log2.Error(aex, "Fatal error in after login block - Exception was thrown from APIs");
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Log2.Error(ex.InnerException, "Fatal error in after block - Exception was thrown from system ");
+                throw;
+            }
+        }
+#endif
 #if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
         /// <summary>
         /// Toggles user sessions to switch and make the specified user session, the current active user session.
@@ -350,6 +647,124 @@ namespace App.Login
 
             await LogoutAsync(logoutNotification);
         }
+#if LOGIN_REPEATED_MEMBERS // repeats LogoutImpl in LoginService.4.cs, the copy that is built
+        /// <summary>
+        /// Logs the current user out.
+        /// </summary>
+        /// <param name="logoutNotification">Logout notification (cause, source, message).</param>
+        /// <param name="keepSession">When true, skips all WireGuard teardown, certificate cleanup,
+        /// and SwitchSessionTo(Legacy) — the user session stays in State0 so the SSO embedded
+        /// browser can complete the authorization code exchange using the state0 WebView2.
+        /// State 1 is cleaned up when the SSO callback includes sso_session in its response.</param>
+        protected internal virtual async Task LogoutImpl(LogoutNotification logoutNotification, bool keepSession = false)
+        {
+            // Acquire semaphore. In a restart scenario (semaphore held by another call during
+            // tunnel teardown), proceed without waiting to allow navigation to proceed.
+            bool semaphoreAcquired = false;
+            try
+            {
+                semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
+
+                // Interlocked exchange makes sure only one logout runs at a time.
+                if (Interlocked.Exchange(ref logoutActive, 1) != 0)
+                {
+                    Log2.Warn($"[LOGOUT] Callback-to-Nav: Callback={s_callbackReceivedMs}ms, Nav={CurrentMsSinceServiceStart}ms, Delta={CurrentMsSinceServiceStart - s_callbackReceivedMs}ms");
+                    Log2.Warn("Logout already in progress (another call holds the lock), skipping duplicate");
+                    return;
+                }
+
+                // Double-check epoch: a new login may have started while we waited for the semaphore
+                if (Volatile.Read(ref loginEpoch) != s_capturedEpoch)
+                {
+                    Log2.Info($"Logout aborted — new login signal detected (epoch changed {s_capturedEpoch} → {Volatile.Read(ref loginEpoch)})");
+                    return;
+                }
+
+                var loginProfile = loginState;
+                try
+                {
+                    if (Utils.CurrentEnvironment != loginState.Environment)
+                    {
+                        var reason = $"URL has incorrect environment - expected {loginState.Environment} actual {Utils.CurrentEnvironment}";
+                        Log2.Warn("Logout event identified with wrong environment. " + reason);
+                        SendAnalytics(AnalyticsEvents.Logout_wrong_environment, reason);
+                        throw new Exception(reason);
+                    }
+
+                    AbortCurrentOperation();
+                    await ExecuteFromPipeline(CancellationToken.None);
+
+                    Log2.Info("Executing Prologout functions");
+
+                    SetLoginStateChanges();
+
+                    Log2.Info("Continuing with the Logout process");
+
+                    if (!keepSession)
+                    {
+                        await ClearSoftTunnelCancellationToken();
+                        // High profile, soft tunnel and enforce DNS operations should be stopped before
+                        // initiating the pipeline operations, else there could be a controlled exception
+                        // while stopping SSO protection (like during system restart) which would disrupt the flow.
+                        typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
+                            ?.SetValue(null, null);
+                        myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
+                        craPEbu4CLJTask(
+                          nh: NorthHighwayService.Instance,
+                          tenantId: XGfoFl33Dsf.FGokR0dYkzc());
+                        myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
+                        var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
+                        await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
+                        loginState.TenantId = null;
+                    }
+
+                    await ExecuteFromPipeline(CancellationToken.None);
+
+                    await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
+                    //Clearing all the fields after deleting WG and PolicyEngine
+                    if (!keepSession) ProtectedSessionManager.ClearSessionArea();
+                    await ExecuteFromPipeline(CancellationToken.None);
+
+                    if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
+                        DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
+
+                    // Restore state0 trusted networks now that the VPN session is fully closed and the
+                    // user is confirmed logged out.
+                    RestoreTrustedNetworkState();
+
+                    if (!keepSession)
+                    {
+                        SwitchSessionTo(ZenroraServicePipeMessageDispatcher.ServiceMode.Legacy);
+                    }
+                    else
+                    {
+                        Log2.Info("[Logout/SSO] keepSession=true: skipping WG teardown, cert cleanup, and SwitchSessionTo(Legacy) — state0 kept for SSO code exchange");
+                    }
+
+                    SetLoginStatus(LoginStatus.None);
+                    // we are using the same logoutNotification as the login state values are built based on it.
+                    await DestructLoginState(logoutNotification, loginProfile);
+
+                    ClearSessionSafe();
+                    // we are using the same logoutNotification as the login state values are built based on it.
+                    fGG33SrlcWh6F4iklRMB(logoutNotification);
+                    UnitTestsHelper.Instance.Reset();
+                    await DorlaTor.Core.Ipc.Service.UninstallKeyUtilities.RemoveUninstallKeyIfPresentAsync();
+                    ApplyLoggedOutState();
+                }
+                catch (Exception ex)
+                {
+                    Log2.Error(ex, "Logout failed");
+                    throw;
+                }
+            }
+            finally
+            {
+                if (semaphoreAcquired) semaphoreSlim.Release();
+                Interlocked.Exchange(ref logoutActive, 0);
+            }
+        }
+#endif
 
         private void PersistTrustedNetworks()
         {
@@ -387,8 +802,120 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
+#if LOGIN_REPEATED_MEMBERS // repeats HandleRenewableSessionExpiry in LoginService.3.cs, the copy that is built
+        /// <summary>
+        /// Only currently called internally when an event for renewing the SDP session has been captured by the current IPC service
+        /// operations queue.<br/>
+        /// Note that the naming "Renewable" is unfortunate, but stems from the name of the event that induces this logout. <br/>
+        /// Also note that this is designed to be executed as a singleton - and blocks the incoming RCs for the duration
+        /// of it.
+        /// </summary>
+        /// <param name="terminalNotification">Terminal notification that triggered the logout.</param>
+        public async Task HandleRenewableSessionExpiry(LogoutNotification terminalNotification)
+        {
+            Log2.Info($"Scheduling logout from terminal notification: {terminalNotification.Cause} {terminalNotification.Source} {terminalNotification.Message}");
+            await AuthRenewableSessionRequestController.Instance.LogoutWhenIdle();
+        }
+#endif
 #if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
         private async Task CompleteSessionTeardownAsync() => await FWcsFUlebTwwzSKnWPqK().JSxy6vlbvZ1(false);
+#endif
+#if LOGIN_REPEATED_MEMBERS // repeats TerminateRenewableSessionAsync in LoginService.5.cs (the soft teardown), the copy that is built
+        /// <summary>
+        /// Tears down the full VPN data plane for a soft logout.
+        /// Same WG + data-plane teardown and trusted-network coordination as normal logout (<see cref="LogoutImpl"/>),
+        /// but without switching back to legacy mode, state1 is kept till the next login.
+        /// </summary>
+        protected internal virtual async Task SoftTeardownForSsoReLogin()
+        {
+            if (logoutActive != 0) { Log2.Warn("[SoftTeardown] Logout already in progress, skipping"); return; }
+
+            bool semaphoreAcquired = false;
+            try
+            {
+                semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
+
+                if (Interlocked.Exchange(ref logoutActive, 1) != 0)
+                {
+                    Log2.Warn("[SoftTeardown] Another soft operation already in progress — skipping");
+                    return;
+                }
+
+                // Capture and check login epoch after acquiring the semaphore.
+                if (Volatile.Read(ref loginEpoch) != s_capturedEpoch)
+                {
+                    Log2.Info($"[SoftTeardown] Logout aborted — new login signal detected (epoch changed {s_capturedEpoch} → {Volatile.Read(ref loginEpoch)})");
+                    return;
+                }
+
+                Log2.Info("[SoftTeardown] Starting full VPN teardown (state1 kept for hard restore)");
+
+                AbortCurrentOperation();
+
+                await ExecuteFromPipeline(CancellationToken.None);
+
+                Log2.Info("[SoftTeardown] Executing Prologout functions");
+                SetLoginStateChanges();
+
+                Log2.Info("[SoftTeardown] Continuing with the full teardown");
+                // High profile, soft tunnel and enforce DNS operations should be stopped before
+                // initiating the pipeline operations, else there could be a controlled exception
+                // while stopping SSO protection (like during system restart) which would disrupt the flow.
+                typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
+                    ?.SetValue(null, null);
+                myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
+                craPEbu4CLJTask(nh: NorthHighwayService.Instance, tenantId: XGfoFl33Dsf.FGokR0dYkzc());
+                myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
+                var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
+                await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
+                loginState.TenantId = null;
+
+                await ExecuteFromPipeline(CancellationToken.None);
+                await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
+                ProtectedSessionManager.ClearSessionArea();
+                await ExecuteFromPipeline(CancellationToken.None);
+
+                if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
+                    DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
+
+                // Deliberately do not switch session back to legacy - remains in user mode (State 1), user stays logged
+
+                // Re-apply the per-tenant ZTA FQDN after the full teardown wiped the WG
+                // peer. Skip when the current network is already a trusted zero-trust
+                // network - restoring routing AND starting the Zenrora tunnel
+                // simultaneously loops the traffic and stalls both connections.
+                if (SoftLogoutController.Instance.ShouldRestoreZtaDataAccess(TrustedNetworkSettings.Instance, zZsMNOcO4pGkQdGhS7Xk4.GIgOh4qeLKC().TenantId, ztaNetworkProvider, Log2))
+                {
+                    await Ghhjb8bs0vNoya3Q2diZ.GzAJVvkX5IyySICNLmQa(Log2);
+                }
+
+                // Restore state0 trusted networks now that the VPN session is fully closed.
+                RestoreTrustedNetworkState();
+
+                // Capture before the login state is reset to preserve the SoftLogout signal.
+                var tenantIdToRestore = loginState.TenantId;
+
+                ClearSessionSafe();
+                ApplyLoggedOutState();
+
+                // Signal ready-to-serve only. Hard restore is driven by TrustedNetworkChanged in NetworkMonitorSupport
+                // to avoid a second restore attempt for the same trusted-network event.
+                TrustedLogoutFlowGate.CompleteSoftTeardown(tenantIdToRestore);
+
+                Log2.Info("[SoftTeardown] Full VPN teardown complete. State1 kept for hard restore.");
+            }
+            catch (Exception ex)
+            {
+                Log2.Error(ex, "[SoftTeardown] Failed during soft teardown");
+                TrustedLogoutFlowGate.ClearPendingRestore();
+                throw;
+            }
+            finally
+            {
+                if (semaphoreAcquired) semaphoreSlim.Release();
+                Interlocked.Exchange(ref logoutActive, 0);
+            }
+        }
 #endif
 
         private void InvokeAllSessionAware(Action<ISessionListener> action)
