@@ -1365,7 +1365,6 @@ global using SuspendResume;
 global using SwgAgent;
 global using SwgAlwaysOn;
 global using SwgAlwaysOn.Tunnel;
-global using SwgAlwaysOnCache;
 global using SwgCallbacks;
 global using SwgCertificateCleanup;
 global using SwgClient;
@@ -3379,7 +3378,6 @@ namespace SuspendResume { }
 namespace SwgAgent { }
 namespace SwgAlwaysOn { }
 namespace SwgAlwaysOn.Tunnel { }
-namespace SwgAlwaysOnCache { }
 namespace SwgCallbacks { }
 namespace SwgCertificateCleanup { }
 namespace SwgClient { }
