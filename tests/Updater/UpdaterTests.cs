@@ -189,11 +189,13 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task TheDowngradeUninstallRestoresTheExportTheBackupLeft()
+    public async Task TheDowngradeReinstallKeepsTheExportTheUninstallRestores()
     {
         string product = DowngradeProduct(out string folder);
         try
         {
+            string staged = DowngradeConstants.GetStagedContentZipPath(product);
+            File.Copy(Zip(Path.GetFileName(DorlaTorProcess.ServiceExePath)), staged);
             string export = DowngradeConstants.GetExportPath(product);
             File.WriteAllText(export, LegacyProtect(JsonConvert.SerializeObject(new DowngradeExport
             {
@@ -201,9 +203,16 @@ public sealed class UpdaterTests : IDisposable
                 Machine = new MachineSection { ServiceContext = new ServiceContextEntry { DeviceId = "device-42", TenantId = "tenant-7" } }
             })));
             new DowngradeState { ProductName = product, Phase = DowngradePhase.BackupCompleted, ExportPath = export, TargetVersion = "5.1.0" }.Save();
+            var updaterParams = new UpdaterParams { CallType = UpdaterCallType.Uninstall, CallTypeSettings = "DOWNGRADE=1 CHAIN_INSTALL=1", ExportPath = export };
+
+            // The re-install's step without a version to go back to (PrepareReinstallAsync, which
+            // stops here earlier, at the registry's pending-rename check): its target is the export.
+            Assert.Equal(ErrorCode.Ok, new DriverSetupTask(new InstallerUpdaterFileProvider(updaterParams)).mbegb0eqh7(export, overwrite: true));
+            // The re-install takes the package; the uninstall that resumes restores the export.
+            File.Delete(staged);
+
             var paths = new StatePaths(_root, _root, _root, _root);
-            var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.Uninstall, CallTypeSettings = "DOWNGRADE=1 CHAIN_INSTALL=1" },
-                product, new ExportRestorer(paths));
+            var runner = new Runner(updaterParams, product, new ExportRestorer(paths));
 
             Assert.Equal(ErrorCode.Success, await runner.ExecuteCallTypeAsync());
             Assert.Equal("device-42", (string)JObject.Parse(File.ReadAllText(paths.GetServiceContextPath()))["DeviceId"]);

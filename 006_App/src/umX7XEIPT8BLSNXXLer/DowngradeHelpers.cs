@@ -49,7 +49,10 @@ namespace umX7XEIPT8BLSNXXLer
         private static string GetRescueDirectory(string productName) => Path.Combine(DowngradeConstants.GetWorkingDirectory(productName), "Rescue");
     }
 
-    /// <summary>The restart that a re-install leaves to the boot: only logged, the reboot is the user's.</summary>
+    /// <summary>
+    /// Reports that a re-install waits for a restart. Its callers save the marker, arm the boot hook
+    /// and return RestartNeeded themselves, and nothing reads an effect of these calls: they log.
+    /// </summary>
     internal static class JVOHAyuV7j
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
@@ -79,7 +82,11 @@ namespace umX7XEIPT8BLSNXXLer
         void lLt18bI6Vu(RepositoryLocation location);
     }
 
-    /// <summary>Where the re-install of a product version takes its files from; here it is only logged.</summary>
+    /// <summary>
+    /// Where the re-install of the running build's version takes its files from. Nothing reads a
+    /// location or file of it (the marker the core logs after building it is not handed to it, and
+    /// the step that follows runs on ILifecycleService), so it logs the location.
+    /// </summary>
     internal class WMIftVl1V : IWMIftVl1V
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
@@ -96,18 +103,33 @@ namespace umX7XEIPT8BLSNXXLer
     }
 
     /// <summary>
-    /// The settings the management console supplies (the vendor's backend). None reach the updater,
-    /// so each setting reads as absent.
+    /// The named settings that reach the updater: the call-type settings of the running updater's
+    /// parameters (NAME=value after the verb), handed on when the UpdateRunner is built.
     /// </summary>
     internal class lqney0tguT
     {
+        private static UpdaterParams current;
+
+        internal static void Use(UpdaterParams updaterParams) => current = updaterParams;
+
         internal static lqney0tguT bkF6Z1KBmn(bool refresh) => new lqney0tguT();
 
         internal lqney0tguT LaYwcA2tLn() => this;
 
-        internal string bS7wC7DwLO(string name) => null;
+        /// <summary>The setting's value, or null when it is absent.</summary>
+        internal string bS7wC7DwLO(string name) => current?.GetCallTypeSetting(name);
 
-        internal string XpxdDQmDsV() => null;
+        /// <summary>
+        /// The migration target of a re-install of another version: the export file that the product
+        /// it brings back (TARGET_PRODUCT, else the built product) restores from when it starts.
+        /// </summary>
+        internal string XpxdDQmDsV()
+        {
+            string product = bS7wC7DwLO("TARGET_PRODUCT");
+            product = string.IsNullOrWhiteSpace(product) ? DorlaTorProcess.BuiltProductName : product;
+            DowngradeConstants.EnsureWorkingDirectory(product);
+            return DowngradeConstants.GetExportPath(product);
+        }
     }
 
     /// <summary>What a downgrade or rebranding reports through the product's reason client.</summary>

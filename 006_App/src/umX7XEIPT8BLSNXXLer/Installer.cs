@@ -207,14 +207,14 @@ namespace umX7XEIPT8BLSNXXLer
             catch (Exception e)
             {
                 log.Warn(e, "Rebranding trigger: could not install the .NET runtime");
-                return await FailRebrandingTriggerAsync("could not install the .NET runtime");
+                return await HandleFailureAsync("could not install the .NET runtime");
             }
 
             // Binaries are staged into the rebranding state directory, and phase B is launched
             // from its working directory.
             if (!installerLocator.StageMigrationBinaries(DorlaTorProcess.ExeDir, productSettings.GetUpdaterParams().ZipFile, B7QHVOQAId()))
             {
-                return await FailRebrandingTriggerAsync("could not stage the migration binaries");
+                return await HandleFailureAsync("could not stage the migration binaries");
             }
 
             ProcessExecutionDetails executionDetails = default;
@@ -222,7 +222,7 @@ namespace umX7XEIPT8BLSNXXLer
             // REBRAND and CHAIN_INSTALL tell phase B that it is part of a rebranding chain.
             if (!ProcessExtensions.TryExecute(clientPath, new object[] { "/uninstall", "REBRAND=1", "CHAIN_INSTALL=1" }, ref executionDetails))
             {
-                return await FailRebrandingTriggerAsync("could not spawn phase B");
+                return await HandleFailureAsync("could not spawn phase B");
             }
 
             // Success here means only that phase B was spawned, not that it finished.

@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
@@ -82,10 +84,20 @@ namespace umX7XEIPT8BLSNXXLer
             return true;
         }
 
+        /// <summary>Records the uninstall's outcome on the downgrade marker the boot hook resumes from.</summary>
         private void ReportOutcome(ErrorCode result)
         {
-            log.Info($"Uninstall finished with {result}; the boot hook resumes the work after the reboot");
+            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
+            state.UpdateResult = result;
+            state.Save();
         }
+
+        /// <summary>
+        /// The legacy build is still to be removed: its service is neither gone nor marked for
+        /// deletion once WaitForLegacyServiceGoneAsync has waited for it (the check of its one
+        /// caller, IsLegacyMarkedForDeleteAsync).
+        /// </summary>
+        private bool BuildNeedsElevation() => !WaitForLegacyServiceGoneAsync().GetAwaiter().GetResult();
 
         private void FinalizeLegacyTarget()
         {
@@ -248,13 +260,10 @@ namespace umX7XEIPT8BLSNXXLer
         }
     }
 
-    /// <summary>
-    /// An accessor of the strings the code hides. The hidden strings are not in the repository and
-    /// are not decoded here: the accessor gives no text, so nothing is read under it.
-    /// </summary>
+    /// <summary>A hidden-string accessor (see HiddenString): not decoded.</summary>
     internal static class CXBhKbw58I
     {
-        internal static string wcyHgdICF3 => null;
+        internal static string wcyHgdICF3 => throw HiddenString.NotDecoded();
     }
 
     /// <summary>The product's processes.</summary>
@@ -267,16 +276,36 @@ namespace umX7XEIPT8BLSNXXLer
                 || Process.GetProcessesByName(productName + ".Service").Length > 0;
         }
 
-        /// <summary>Force-closes the product's UI and main service; true when none runs any more.</summary>
-        internal static async Task<bool> ADsW66cSYt(string productName)
+        /// <summary>
+        /// Force-closes the product's UI and main service. The core uses the one call two ways:
+        /// awaited, it is true when none runs any more; enumerated, it lists the processes closed.
+        /// </summary>
+        internal static ForceClose ADsW66cSYt(string productName) => new ForceClose(productName);
+
+        internal sealed class ForceClose : IEnumerable<ProcessExecutionDetails>
         {
-            foreach (Process process in Process.GetProcessesByName(productName).Concat(Process.GetProcessesByName(productName + ".Service")))
+            private readonly string productName;
+
+            internal ForceClose(string productName) => this.productName = productName;
+
+            public TaskAwaiter<bool> GetAwaiter() => Task.Run(() =>
             {
-                process.Kill();
-                await process.WaitForExitAsync();
+                _ = this.ToList();
+                return !WgasuvetcM(productName);
+            }).GetAwaiter();
+
+            /// <summary>Kills each process and waits for its end: its name, exit code 0.</summary>
+            public IEnumerator<ProcessExecutionDetails> GetEnumerator()
+            {
+                foreach (Process process in Process.GetProcessesByName(productName).Concat(Process.GetProcessesByName(productName + ".Service")))
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                    yield return new ProcessExecutionDetails { ImageName = process.ProcessName, StandardError = string.Empty };
+                }
             }
 
-            return !WgasuvetcM(productName);
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
 
         /// <summary>Stops the product's main service.</summary>

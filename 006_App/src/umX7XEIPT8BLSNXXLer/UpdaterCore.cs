@@ -234,12 +234,12 @@ namespace umX7XEIPT8BLSNXXLer
 
           // The legacy service must be marked for delete before cleanup; otherwise the rebranding
           // aborts.
-          if (!await WaitForLegacyServiceGoneAsync())
+          if (!await IsLegacyMarkedForDeleteAsync())
             return await AbortWithReasonAsync("the legacy service is still registered after uninstall");
 
           finished = true;
 
-          await RemoveLegacyLeftovers();
+          await RunCleanupAsync();
         }
         else
         {

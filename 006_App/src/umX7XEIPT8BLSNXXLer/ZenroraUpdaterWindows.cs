@@ -69,8 +69,6 @@ namespace umX7XEIPT8BLSNXXLer
 
         protected virtual bool? LegacyServiceExists() => ServiceHelper.QueryServiceExists("Zenrora.Service");
 
-        // Left out of the build: repeats UpdateInstaller.cs WaitForLegacyServiceGoneAsync (wait for the legacy service gone or DeleteFlag=1), which phase B runs.
-#if UPDATER_REPEATED_METHODS
         private async Task<bool> IsLegacyMarkedForDeleteAsync()
         {
             if (BuildNeedsElevation())
@@ -80,7 +78,6 @@ namespace umX7XEIPT8BLSNXXLer
 
             return true;
         }
-#endif
 
         private static bool ReadLegacyDeleteFlag()
         {
@@ -181,8 +178,6 @@ namespace umX7XEIPT8BLSNXXLer
             return (processDetails.ExitCode == 0 || !Enum.IsDefined(typeof(ErrorCode), processDetails.ExitCode)) ? ErrorCode.InvalidChecksum : ((ErrorCode)processDetails.ExitCode);
         }
 
-        // Left out of the build: repeats gdTESVIXD3dRfanqBGi.cs FailRebrandingTriggerAsync, which the rebranding trigger runs.
-#if UPDATER_REPEATED_METHODS
         private async Task<ErrorCode> HandleFailureAsync(string reason)
         {
             log.Info($"Cancelling the downgrade workflow: {reason}");
@@ -190,7 +185,6 @@ namespace umX7XEIPT8BLSNXXLer
             RecordResult(DowngradeState.Read(B7QHVOQAId()), ErrorCode.Ok, reason);
             return ErrorCode.Ok;
         }
-#endif
         
         // Left out of the build: same name and parameters as UpdaterCore.cs RunRemovalAsync (phase B of the rebranding), the copy that is built; its callers (UninstallAsync, ValidateExportAsync) run that one.
 #if UPDATER_REPEATED_METHODS
@@ -230,8 +224,6 @@ namespace umX7XEIPT8BLSNXXLer
         }
 #endif
         
-        // Left out of the build: repeats UpdateEngine.cs RemoveLegacyLeftovers, which phase B runs.
-#if UPDATER_REPEATED_METHODS
         private async Task RunCleanupAsync()
         {
             try
@@ -256,7 +248,6 @@ namespace umX7XEIPT8BLSNXXLer
                 log.Warn(exception, "Downgrade cleanup of leftover services failed");
             }
         }
-#endif
         
         private async Task<ErrorCode?> ReadDowngradeStateAsync()
         {
@@ -512,7 +503,7 @@ namespace umX7XEIPT8BLSNXXLer
         {
             // This always records a failure; the ErrorCode passed in is returned unchanged to the
             // caller.
-            SaveDowngradeResult(false, detail, marker.DataRootsRelocated);
+            SaveDowngradeResult(false, detail, marker?.DataRootsRelocated ?? false);
             return result;
         }
 
@@ -937,6 +928,7 @@ namespace umX7XEIPT8BLSNXXLer
             this.bootHooks = bootHooks ?? new BootTaskScheduler();
             this.installerLocator = installerLocator ?? new UpdateStager();
             this.eventLog = eventLog ?? new RegistryCarryOver();
+            lqney0tguT.Use(productSettings.GetUpdaterParams());
         }
 
         private IFileListProvider GetBackupRestorer()

@@ -48,7 +48,7 @@ namespace App.Services
 
         Task CleanupSystemSettings();
 
-        /// <summary>Places the package of the build to re-install at the target path.</summary>
+        /// <summary>Places the downgrade export at the re-install's migration target.</summary>
         huZDh0hH1xwFW5i0ZGO.ErrorCode mbegb0eqh7(string targetPath, bool overwrite);
     }
 }

@@ -168,19 +168,24 @@ namespace DorlaTor.Updater.Components
         }
 
         /// <summary>
-        /// The package of the build to re-install is the one the agent downloaded and staged for the
-        /// downgrade (content.zip in the built product's downgrade folder); it is copied to the target.
+        /// Places the downgrade export (the one the backup wrote: the parameters' export path, else
+        /// the built product's) at the migration target, where the re-installed build restores
+        /// from; a target that is the export itself already holds it.
         /// </summary>
         public huZDh0hH1xwFW5i0ZGO.ErrorCode mbegb0eqh7(string targetPath, bool overwrite)
         {
-            string package = DorlaTor.Core.Updater.DowngradeConstants.GetStagedContentZipPath(DorlaTorProcess.BuiltProductName);
-            if (!File.Exists(package))
+            string export = context.GetUpdaterParams().ExportPath ?? DorlaTor.Core.Updater.DowngradeConstants.GetExportPath(DorlaTorProcess.BuiltProductName);
+            if (!File.Exists(export))
             {
-                logger.Error($"No staged package at '{package}' to re-install from");
+                logger.Error($"No downgrade export at '{export}' for the re-install to restore from");
                 return huZDh0hH1xwFW5i0ZGO.ErrorCode.FileError;
             }
 
-            File.Copy(package, targetPath, overwrite);
+            if (!string.Equals(Path.GetFullPath(export), Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Copy(export, targetPath, overwrite);
+            }
+
             return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
         }
 
