@@ -366,7 +366,7 @@ public partial class WpfApplication : Application, IAppContext
         else if (AppStartup.IsBackgroundArg(e.Args))
         {
             _logger.Info("Agent started after silent install");
-            GetAppSettings().SetSilentInstall(true);
+            GetAppSettings().IsSwgEnabled = true;
         }
         else if (AppStartup.IsNoAutoUpdateArg(e.Args))
         {

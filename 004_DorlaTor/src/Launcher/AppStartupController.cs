@@ -142,11 +142,8 @@ namespace Launcher
         public bool GetIsFirstRun() => DpcCheckPassed;
         public void SetIsFirstRun(bool isFirstRun) => DpcCheckPassed = isFirstRun;
 
-        private bool _isSilentInstall;
-
-        /// <summary>True when the installer started the app in the background after a silent install.</summary>
-        public bool IsSilentInstall() => _isSilentInstall;
-        public void SetSilentInstall(bool isSilentInstall) => _isSilentInstall = isSilentInstall;
+        /// <summary>The /background start after a silent install sets IsSwgEnabled (WpfApplication.OnStartup).</summary>
+        public bool IsSilentInstall() => IsSwgEnabled;
         public StatisticsPageVm StatisticsPageVm { get; internal set; }
 
         public UserProfile UserProfile { get; set; }

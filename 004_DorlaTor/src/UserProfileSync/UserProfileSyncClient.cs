@@ -58,6 +58,9 @@ namespace UserProfileSync
             }
         }
 
+        /// <summary>True once a profile synced with the SDP channel has arrived (IsSyncPending), until sign-out.</summary>
+        public bool IsSyncedWithService() => IsSyncPending;
+
         public void PushProfileUpdate()
         {
             ProfileService.UpdateUserProfile(

@@ -19,11 +19,12 @@ namespace Tests.Agent.Handlers
     public class LogsCollectionTests
     {
         /// <summary>
-        /// Here the run stops at its app-settings step (WindowsIdentity), after the app and
-        /// service logs, and so ends Failed; on Windows it goes on to the archive.
+        /// The collection TroubleshootingWindowVm.Run starts, in the mode it sends. Here the run
+        /// stops at its app-settings step (WindowsIdentity), after the app and service logs, and so
+        /// ends Failed; on Windows it goes on to the archive.
         /// </summary>
         [Fact]
-        public async Task AnAutomaticCollectionReportsItsStepsAndItsEndToTheUi()
+        public async Task TheTroubleshootingWindowsCollectionReportsItsStepsAndItsEndToTheUi()
         {
             using var agent = await AgentHandlers.StartAsync();
             string profileDir = Directory.CreateTempSubdirectory("profile").FullName;
@@ -33,7 +34,7 @@ namespace Tests.Agent.Handlers
             var ui = await agent.ConnectUiAsync();
 
             await ui.Calls.ExecuteCallAsync(typeof(ILogsCollectionSvc), nameof(ILogsCollectionSvc.CollectLogs),
-                new CollectLogsArgs { LogsMode = LogsCollectionMode.Automatic });
+                new CollectLogsArgs { LogsMode = LogsCollectionMode.CliTroubleshoot });
 
             var end = (LogsCollectionCompletedArgs)(await ui.Callbacks.Called("OnLogsCollectionCompleted"))[0];
             var steps = ui.Callbacks.Log.Where(c => c.Member == "OnLogsCollectionStatus").Select(c => (string)c.Args[0]).ToList();

@@ -48,6 +48,8 @@ namespace DorlaTor.ViewModel
             get { return locationVm.IsPrivateLocation; }
         }
 
+        public override bool IsVirtualLocation => false;
+
         public void UpdateLocation(LocationVm locVm)
         {
             locationVm = locVm;

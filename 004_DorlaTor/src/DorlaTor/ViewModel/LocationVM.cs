@@ -120,6 +120,15 @@ namespace DorlaTor.ViewModel
             get { return !IsPrivateLocation; }
         }
 
+        /// <summary>"Public" for a shared network, "Private" for a private one.</summary>
+        public string NetType => IsSharedLocation ? "Public" : "Private";
+
+        /// <summary>A shared network, one the service may pick as the fastest for the automatic entry.</summary>
+        public bool IsFastestLocation => IsSharedLocation;
+
+        /// <summary>A network of the list; false for the automatic entry that stands for one.</summary>
+        public virtual bool IsVirtualLocation => true;
+
         public bool IsSelected
         {
             get { return _isSelected; }
@@ -211,6 +220,18 @@ namespace DorlaTor.ViewModel
         {
             this.m_vpn_wireguard_config = vc;
         }
+
+        /// <summary>
+        /// Raised when the service has deleted this network; the main page that created the
+        /// location takes it out of its lists (MainPageVm.RemoveLocationVm).
+        /// </summary>
+        public event Action<LocationVm> DeletedByRemoteClient;
+
+        /// <summary>
+        /// Marks the location deleted by the service. Called on the main thread, as the lists
+        /// bound to the UI are changed there.
+        /// </summary>
+        public void IsDeletedByRemoteClient() => DeletedByRemoteClient?.Invoke(this);
 
         public void SetOpenVPNConfig(OpenVPNConfig vc)
         {

@@ -1719,7 +1719,7 @@ namespace DorlaTor.ViewModel
 
         private bool IsProfileSyncedWithService()
         {
-            return _applicationServices.UserProfileAppService.IsSyncPending;
+            return _applicationServices.UserProfileAppService.IsSyncedWithService();
         }
 
         private void BringAppToFront()

@@ -555,7 +555,7 @@ namespace DorlaTor.ViewModel
                 return;
             }
 
-            CallOnMainThread(() => RemoveLocationVm(locVm));
+            CallOnMainThread(() => locVm.IsDeletedByRemoteClient());
         }
 
 		public void OnVpnNetworksChanged(OnVpnNetworksChangedArgs args)
@@ -571,10 +571,10 @@ namespace DorlaTor.ViewModel
                 if (locVm is AutomaticLocationVm curAutoVm)
 				    autoVm = curAutoVm;
 
-                // Deleted locations are removed on the main thread and left out of
+                // Deleted locations are only marked, not removed here, and they are left out of
                 // allUndeletedAndNew.
                 if (args.locationIdsToDelete.Contains(locVm.LocationId))
-                    CallOnMainThread(() => RemoveLocationVm(locVm));
+                    CallOnMainThread(() => locVm.IsDeletedByRemoteClient());
                 else
                     allUndeletedAndNew.Add(locVm);
 
@@ -801,11 +801,13 @@ namespace DorlaTor.ViewModel
 				}
 			});
 
-			// The upgraded notice, like the service's pending notices, goes through
-			// HandleWinServiceEvents (MainPageVm.7), which also hooks the service connection events;
-			// the decompiled call named a tray notification API no part has.
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
+				if (showUpgradedNotification)
+					_dorlaTorApp.ShowNotification("DorlaTor", Translations.YouHaveBeenUpgradedToDotDotDot.Translate(),
+						TrayIcon.BalloonIcon.Info);
+				// Hooks the service connection events and shows the service's pending notices and
+				// the in-window upgraded notice (MainPageVm.7); nothing else calls it.
 				HandleWinServiceEvents(showUpgradedNotification);
 			});
 		}

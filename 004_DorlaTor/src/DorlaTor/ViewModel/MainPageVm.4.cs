@@ -482,13 +482,14 @@ namespace DorlaTor.ViewModel
 					}
 				}
 			}
-			QuickAccessLocations = new ObservableCollection<LocationVm>(LocationsVm.Where(l => l.IsSharedLocation && l.IsQuickAccess).OrderBy(l => l.ListItemOrder).Take(3));
+			QuickAccessLocations = new ObservableCollection<LocationVm>(LocationsVm.Where(l => l.NetType == "Public" && l.IsQuickAccess).OrderBy(l => l.ListItemOrder).Take(3));
 			_locationsVm_CollectionChanged(this, null);
 		}
 
 		private LocationVm CreateLocationVm(Location loc, bool isOvpnInstallValid)
 		{
 			LocationVm vm = new LocationVm(loc);
+			vm.DeletedByRemoteClient += RemoveLocationVm;
 			if (loc.OpenVPNConfig != null && isOvpnInstallValid)
 			{
 				vm.SetOpenVPNConfig(loc.OpenVPNConfig);

@@ -358,6 +358,12 @@ namespace DorlaTor.ViewModel
             UpdateIcon();
         }
 
+        public void ShowBalloon(string title, string text, TrayIcon.BalloonIcon icon)
+        {
+            // The timeout is a hint; Windows shows the balloon for the user's notification time.
+            taskbarIcon?.ShowBalloonTip(5000, title, text, (ToolTipIcon)icon);
+        }
+
         private void OnUserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
         {
             // The event arrives on a system thread, so the update is posted to the WPF dispatcher;

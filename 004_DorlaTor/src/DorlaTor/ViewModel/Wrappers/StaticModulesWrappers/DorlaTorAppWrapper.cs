@@ -4,7 +4,8 @@ using AgentStartup;
 namespace DorlaTor.ViewModel.Wrappers.StaticModulesWrappers;
 
 /// <summary>
-/// Holds no state and forwards every member to AppStartup, so screens can depend on
+/// Holds no state and forwards the start-up checks to AppStartup and the tray notice to the tray
+/// icon, so screens can depend on
 /// IDorlaTorAppWrapper and be given another implementation in place of the static startup class.
 /// </summary>
 public class DorlaTorAppWrapper : IDorlaTorAppWrapper
@@ -52,5 +53,10 @@ public class DorlaTorAppWrapper : IDorlaTorAppWrapper
     public bool IsUninstallEnforcementFlow(IEnumerable<string> args)
     {
         return AppStartup.IsUninstallEnforcementArg(args);
+    }
+
+    public void ShowNotification(string title, string text, TrayIcon.BalloonIcon icon)
+    {
+        WpfApplication.GetInstance().GetTaskbarIconVm()?.ShowBalloon(title, text, icon);
     }
 }

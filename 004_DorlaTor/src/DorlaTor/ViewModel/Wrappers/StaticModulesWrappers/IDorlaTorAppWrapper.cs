@@ -19,5 +19,9 @@ namespace DorlaTor.ViewModel.Wrappers.StaticModulesWrappers
         bool UpgradeFailed(IEnumerable<string> args);
         bool AfterSilentInstall(IEnumerable<string> args);
         bool IsUninstallEnforcementFlow(IEnumerable<string> args);
+        /// <summary>
+        /// A balloon on the app's tray icon.
+        /// </summary>
+        void ShowNotification(string title, string text, TrayIcon.BalloonIcon icon);
     }
 }
