@@ -26,10 +26,7 @@ global using AgentConfiguration;
 global using AgentEnvironment;
 global using AgentEvents;
 global using AgentEvents.Publishing;
-global using AgentEventsProto;
-global using AgentRecoveryEvents;
 global using AgentShutdown;
-global using AgentStartFailedProtos;
 global using AgentStartup;
 global using AgentUpdates;
 global using AgentsRpc;
@@ -372,8 +369,6 @@ global using DiagnosticsLogs;
 global using DiagnosticsSection;
 global using DirectoryModels;
 global using DirectorySettings;
-global using DisableStartMinimizedDescriptors;
-global using DisableStartMinimizedSettings;
 global using DisconnectedStates;
 global using Dispatching;
 global using DjgQfOg9LHvWGWgqbCsv;
@@ -694,7 +689,6 @@ global using EM3D24DceUkThhwMDYI;
 global using ERvoGkEh5Zqlc6BJKYnf;
 global using EbUXKKXQBCJwb78jsxU;
 global using EkKcasCIOfc84Sy7qDq;
-global using EnableSendCrashReportDescriptors;
 global using EndpointConfiguration;
 global using EndpointDetection;
 global using EndpointDetectionStatuses;
@@ -731,7 +725,6 @@ global using EventSources;
 global using EventSubscriptions;
 global using Events;
 global using Events.DpcCallbacks;
-global using EventsReflection;
 global using Exceptions;
 global using ExecutionResults;
 global using Extensions;
@@ -754,7 +747,6 @@ global using FeatureToggles;
 global using FeatureTypes;
 global using Features;
 global using FieldBehaviorProto;
-global using FieldBehaviorProto2;
 global using FileStore;
 global using FileSystemAccess;
 global using FileSystemAdapter;
@@ -1041,7 +1033,6 @@ global using NetworkInterop;
 global using NetworkList;
 global using NetworkListComInterop;
 global using NetworkListInterop;
-global using NetworkMessages;
 global using NetworkMonitoring;
 global using NetworkPolicyChecks;
 global using NetworkProbes;
@@ -1050,8 +1041,6 @@ global using NetworkRouting;
 global using NetworkRouting2;
 global using NetworkServiceContracts;
 global using NetworkServices;
-global using NetworkSettingsDescriptorsOne;
-global using NetworkSettingsDescriptorsTwo;
 global using NetworkStatusCodes;
 global using Networking;
 global using Networking.Cidr;
@@ -1159,7 +1148,7 @@ global using ProtectionConfiguration;
 global using ProtectionLibrary;
 global using ProtectionSettingsModel;
 global using ProtoHeaders;
-global using ProtoMessages;
+global using ProtoRuntime;
 global using ProtocolSelection;
 global using ProtocolViewModels;
 global using PtrRecords;
@@ -1428,7 +1417,6 @@ global using TrayIcon;
 global using TriggerActions;
 global using TripleValueModels;
 global using TripleValueRecords;
-global using TroubleshootingEvents;
 global using TroubleshootingSwitches;
 global using TrustedNetworkEvents;
 global using TrustedNetworks;
@@ -1536,8 +1524,6 @@ global using VpnClient.Connection;
 global using VpnClientApi;
 global using VpnConnection;
 global using VpnConnectionControl;
-global using VpnConnectionEventMessages;
-global using VpnConnectionListMessages;
 global using VpnConnectorContract;
 global using VpnContracts;
 global using VpnControl;
@@ -1578,7 +1564,6 @@ global using W9rayy8VRfyURpcemyx;
 global using WMdIjax4pe4WRtx2BbG;
 global using WQI8xMS4BeCiYlJWjBQ;
 global using WSGRbODgWmEd7rWDIk9;
-global using WT9bFCCpa6xnB5jGxEF;
 global using WaMchrWWS3j2rSgOIxp;
 global using WebApiBindings;
 global using WebFiltering;
@@ -1616,7 +1601,6 @@ global using WlanComControl;
 global using WlanInterop;
 global using WlanNetworks;
 global using Workflow;
-global using WorkspaceWebAuthSuccessProtos;
 global using WpfTopNotification;
 global using WrlEHCDuByTGqtmtfRr;
 global using WsxZPhcsl80W9qZHJDM;
@@ -2027,10 +2011,7 @@ namespace AgentConfiguration { }
 namespace AgentEnvironment { }
 namespace AgentEvents { }
 namespace AgentEvents.Publishing { }
-namespace AgentEventsProto { }
-namespace AgentRecoveryEvents { }
 namespace AgentShutdown { }
-namespace AgentStartFailedProtos { }
 namespace AgentStartup { }
 namespace AgentUpdates { }
 namespace AgentsRpc { }
@@ -2376,8 +2357,6 @@ namespace DiagnosticsLogs { }
 namespace DiagnosticsSection { }
 namespace DirectoryModels { }
 namespace DirectorySettings { }
-namespace DisableStartMinimizedDescriptors { }
-namespace DisableStartMinimizedSettings { }
 namespace DisconnectedStates { }
 namespace Dispatching { }
 namespace DjgQfOg9LHvWGWgqbCsv { }
@@ -2699,7 +2678,6 @@ namespace EM3D24DceUkThhwMDYI { }
 namespace ERvoGkEh5Zqlc6BJKYnf { }
 namespace EbUXKKXQBCJwb78jsxU { }
 namespace EkKcasCIOfc84Sy7qDq { }
-namespace EnableSendCrashReportDescriptors { }
 namespace EndpointConfiguration { }
 namespace EndpointDetection { }
 namespace EndpointDetectionStatuses { }
@@ -2736,7 +2714,6 @@ namespace EventSources { }
 namespace EventSubscriptions { }
 namespace Events { }
 namespace Events.DpcCallbacks { }
-namespace EventsReflection { }
 namespace Exceptions { }
 namespace ExecutionResults { }
 namespace Extensions { }
@@ -2759,7 +2736,6 @@ namespace FeatureToggles { }
 namespace FeatureTypes { }
 namespace Features { }
 namespace FieldBehaviorProto { }
-namespace FieldBehaviorProto2 { }
 namespace FileStore { }
 namespace FileSystemAccess { }
 namespace FileSystemAdapter { }
@@ -3051,7 +3027,6 @@ namespace NetworkInterop { }
 namespace NetworkList { }
 namespace NetworkListComInterop { }
 namespace NetworkListInterop { }
-namespace NetworkMessages { }
 namespace NetworkMonitoring { }
 namespace NetworkPolicyChecks { }
 namespace NetworkProbes { }
@@ -3060,8 +3035,6 @@ namespace NetworkRouting { }
 namespace NetworkRouting2 { }
 namespace NetworkServiceContracts { }
 namespace NetworkServices { }
-namespace NetworkSettingsDescriptorsOne { }
-namespace NetworkSettingsDescriptorsTwo { }
 namespace NetworkStatusCodes { }
 namespace Networking { }
 namespace Networking.Cidr { }
@@ -3170,7 +3143,7 @@ namespace ProtectionConfiguration { }
 namespace ProtectionLibrary { }
 namespace ProtectionSettingsModel { }
 namespace ProtoHeaders { }
-namespace ProtoMessages { }
+namespace ProtoRuntime { }
 namespace ProtocolSelection { }
 namespace ProtocolViewModels { }
 namespace PtrRecords { }
@@ -3442,7 +3415,6 @@ namespace TrayIcon { }
 namespace TriggerActions { }
 namespace TripleValueModels { }
 namespace TripleValueRecords { }
-namespace TroubleshootingEvents { }
 namespace TroubleshootingSwitches { }
 namespace TrustedNetworkEvents { }
 namespace TrustedNetworks { }
@@ -3550,9 +3522,7 @@ namespace VpnClient.Connection { }
 namespace VpnClientApi { }
 namespace VpnConnection { }
 namespace VpnConnectionControl { }
-namespace VpnConnectionEventMessages { }
 namespace VpnConnectionEvents { }
-namespace VpnConnectionListMessages { }
 namespace VpnConnectorContract { }
 namespace VpnContracts { }
 namespace VpnControl { }
@@ -3595,7 +3565,6 @@ namespace W9rayy8VRfyURpcemyx { }
 namespace WMdIjax4pe4WRtx2BbG { }
 namespace WQI8xMS4BeCiYlJWjBQ { }
 namespace WSGRbODgWmEd7rWDIk9 { }
-namespace WT9bFCCpa6xnB5jGxEF { }
 namespace WaMchrWWS3j2rSgOIxp { }
 namespace WebApiBindings { }
 namespace WebFiltering { }
@@ -3633,7 +3602,6 @@ namespace WlanComControl { }
 namespace WlanInterop { }
 namespace WlanNetworks { }
 namespace Workflow { }
-namespace WorkspaceWebAuthSuccessProtos { }
 namespace WpfTopNotification { }
 namespace WrlEHCDuByTGqtmtfRr { }
 namespace WsxZPhcsl80W9qZHJDM { }

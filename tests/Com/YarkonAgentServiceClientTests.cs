@@ -73,6 +73,23 @@ public class YarkonAgentServiceClientTests
         Assert.False(reply.Error.HasError);
     }
 
+    [Fact]
+    public void ServiceSchema_ResolvesEveryRequestToTheClassItsMarshallerCarries()
+    {
+        // agents_rpc.proto links the event descriptors that the first-commit holders and the generated
+        // files build; each request type must map to its class, at its index, with every field's property.
+        var formatter = new Google.Protobuf.JsonFormatter(Google.Protobuf.JsonFormatter.Settings.Default.WithFormatDefaultValues(true));
+        foreach (var method in YarkonAgentService.Descriptor.Methods)
+        {
+            var message = (Google.Protobuf.IMessage)Activator.CreateInstance(method.InputType.ClrType);
+            Assert.Same(method.InputType, message.Descriptor);
+            Assert.StartsWith("{", formatter.Format(message));
+        }
+
+        // The reporter sets tenant_token_based, which the older device_register_failed.proto lacked.
+        Assert.Contains("\"tenantTokenBased\": true", formatter.Format(new DeviceRegisterFailed { TenantTokenBased = true }));
+    }
+
     private sealed class LoopbackInvoker : CallInvoker
     {
         private readonly Func<object, object> handler;

@@ -5,9 +5,9 @@ using pb = global::Google.Protobuf;
 using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
-namespace AgentRecoveryEvents {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
   /// <summary>Holder for reflection information generated from wake_recovery_failed.proto</summary>
-  public static class AgentEventsReflection {
+  public static class AwakeRecoveryFailedReflection {
     #region Descriptor
     private static pbr::FileDescriptor descriptor;
     /// <summary>File descriptor for wake_recovery_failed.proto</summary>
@@ -18,7 +18,7 @@ namespace AgentRecoveryEvents {
     /// Runs once, on first use of this class, so Descriptor is always built before any caller can
     /// read it.
     /// </summary>
-    static AgentEventsReflection() {
+    static AwakeRecoveryFailedReflection() {
       global::ProtoRuntime.RuntimeBootstrap.EnsureInitialized();
       // The bytes are a serialized file descriptor; editing the string by hand corrupts it.
       byte[] descriptorData = global::System.Convert.FromBase64String(
@@ -36,9 +36,9 @@ namespace AgentRecoveryEvents {
       // serialized bytes, and the property names must follow the message's field order, or
       // building the descriptor or its reflection accessors fails.
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::CommonDescriptors.CommonProtoReflection.Descriptor, global::AgentCommon.NetworkReflection.Descriptor, global::ProtoReflection.Descriptors.Descriptor, },
+          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.NetworkReflection.Descriptor, global::Validate.ValidateReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::AgentEvents.AwakeRecoveryFailed), global::AgentEvents.AwakeRecoveryFailed.Parser, new[]{ "AgentCommon", "Network", "RecoveryFailedInfo" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.AwakeRecoveryFailed), global::Com.EVBEZO.Yarkon.Agent.Events.AwakeRecoveryFailed.Parser, new[]{ "AgentCommon", "Network", "RecoveryFailedInfo" }, null, null, null, null)
           }));
     }
     #endregion

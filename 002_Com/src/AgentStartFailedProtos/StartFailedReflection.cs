@@ -1,23 +1,23 @@
 using pbr = global::Google.Protobuf.Reflection;
 
-namespace AgentStartFailedProtos {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
   /// <summary>
   /// Holds the protobuf file descriptor for the gateway start-failure event, built once when the
   /// type is first used.
   /// </summary>
-  public static class StartFailedReflection {
+  public static class SwgStartFailedReflection {
 
     #region Descriptor
     private static pbr::FileDescriptor descriptor;
-    public static pbr::FileDescriptor Descriptor() {
-      return descriptor;
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
     }
     /// <summary>
     /// Runs before the first use of Descriptor, so callers never see the field unset after this
     /// completes.
     /// </summary>
-    static StartFailedReflection() {
+    static SwgStartFailedReflection() {
       byte[] descriptorData = global::System.Convert.FromBase64String(
           string.Concat(
             "ChZzd2dfc3RhcnRfZmFpbGVkLnByb3RvEhtjb20ucDgxLnlhcmtvbi5hZ2Vu",
@@ -30,9 +30,9 @@ namespace AgentStartFailedProtos {
       // The dependency descriptors must be passed in the same order as the imports in the
       // serialized file, and the property names must match the message fields in field order.
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::AgentCommonReflection.Descriptor(), global::ErrorReflection.Descriptor(), global::ProtoDescriptors.ValidateReflection.Descriptor(), },
+          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.ErrorReflection.Descriptor, global::Validate.ValidateReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::StartFailedMessage), global::StartFailedMessage.Parser, new[]{ "AgentCommon", "Error" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SwgStartFailed), global::Com.EVBEZO.Yarkon.Agent.Events.SwgStartFailed.Parser, new[]{ "AgentCommon", "Error" }, null, null, null, null)
           }));
     }
     #endregion

@@ -5,7 +5,7 @@ using pb = global::Google.Protobuf;
 using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
-namespace DisableStartMinimizedDescriptors {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
     /// <summary>Holder for reflection information generated from settings_general_disable_start_minimized.proto</summary>
     public static class SettingsGeneralDisableStartMinimizedReflection {
 
@@ -16,8 +16,8 @@ namespace DisableStartMinimizedDescriptors {
         /// </summary>
         private static pbr::FileDescriptor descriptor;
 
-        public static pbr::FileDescriptor Descriptor() {
-          return descriptor;
+        public static pbr::FileDescriptor Descriptor {
+          get { return descriptor; }
         }
 
         static SettingsGeneralDisableStartMinimizedReflection() {
@@ -37,10 +37,10 @@ namespace DisableStartMinimizedDescriptors {
           // The imported common descriptor must be passed here, because the message field refers
           // to a type defined in that file.
           descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-              new pbr::FileDescriptor[] { global::CommonDescriptors.CommonProtoReflection.dnQMI9LNg7T(), },
+              new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
               new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::DisableStartMinimizedTypes.SettingsMessage), global::DisableStartMinimizedTypes.SettingsMessage.RnA8CCRUB0, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::EventsMessages.SettingsEventList), global::EventsMessages.SettingsEventList.yWk8anBw2a, new[]{ "Events" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralDisableStartMinimized), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralDisableStartMinimized.Parser, new[]{ "AgentCommon" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralDisableStartMinimizedList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralDisableStartMinimizedList.Parser, new[]{ "Events" }, null, null, null, null)
           }));
         }
         #endregion

@@ -1,7 +1,7 @@
 using pb = global::Google.Protobuf;
 using pbr = global::Google.Protobuf.Reflection;
 
-namespace DisableStartMinimizedSettings {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public sealed class SettingsGeneralDisableStartMinimized : pb::IMessage<SettingsGeneralDisableStartMinimized>
@@ -23,7 +23,7 @@ namespace DisableStartMinimizedSettings {
         public static pbr::MessageDescriptor Descriptor {
             // Index 0 means this type must stay the first message declared in the descriptor it
             // reads from; reordering the messages there would bind this class to the wrong schema.
-            get { return global::ProtoDescriptors2.AgentProtoReflection.eQmS7XWj0T().MessageTypes[0]; }
+            get { return global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralDisableStartMinimizedReflection.Descriptor.MessageTypes[0]; }
         }
 
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
@@ -54,10 +54,10 @@ namespace DisableStartMinimizedSettings {
             return new SettingsGeneralDisableStartMinimized(this);
         }
 
-        private global::AgentCommonTypes.AgentInfo agentCommon_;
+        private global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes agentCommon_;
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-        public global::AgentCommonTypes.AgentInfo AgentCommon {
+        public global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes AgentCommon {
             get { return agentCommon_; }
             set {
                 agentCommon_ = value;
@@ -157,7 +157,7 @@ namespace DisableStartMinimizedSettings {
                 // An existing AgentCommon is merged into, not replaced, so fields set only on this
                 // side survive.
                 if (agentCommon_ == null) {
-                    AgentCommon = new global::AgentCommonTypes.AgentInfo();
+                    AgentCommon = new global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes();
                 }
                 AgentCommon.MergeFrom(other.AgentCommon);
             }
@@ -187,7 +187,7 @@ namespace DisableStartMinimizedSettings {
               // If field 1 appears more than once, the later occurrences merge into the same
               // instance, following protobuf rules for repeated singular messages.
               if (agentCommon_ == null) {
-                AgentCommon = new global::AgentCommonTypes.AgentInfo();
+                AgentCommon = new global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes();
               }
               input.ReadMessage(AgentCommon);
               break;

@@ -5,9 +5,9 @@ using pb = global::Google.Protobuf;
 using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
-namespace EnableSendCrashReportDescriptors {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
     /// <summary>Holder for reflection information generated from settings_general_enable_send_crash_report.proto</summary>
-    public static class EnableSendCrashReportReflection {
+    public static class SettingsGeneralEnableSendCrashReportReflection {
 
         #region Descriptor
         private static pbr::FileDescriptor descriptor;
@@ -16,14 +16,14 @@ namespace EnableSendCrashReportDescriptors {
         /// Returns the descriptor built once by the static constructor; every call gets the same
         /// instance.
         /// </summary>
-        public static pbr::FileDescriptor Descriptor() {
-          return descriptor;
+        public static pbr::FileDescriptor Descriptor {
+          get { return descriptor; }
         }
 
         /// <summary>
         /// Runs once per AppDomain, on first use of this class.
         /// </summary>
-        static EnableSendCrashReportReflection() {
+        static SettingsGeneralEnableSendCrashReportReflection() {
           byte[] descriptorData = global::System.Convert.FromBase64String(
               string.Concat(
                 "Ci9zZXR0aW5nc19nZW5lcmFsX2VuYWJsZV9zZW5kX2NyYXNoX3JlcG9ydC5w",
@@ -39,10 +39,10 @@ namespace EnableSendCrashReportDescriptors {
           // type-info array follow the declaration order of the messages in the descriptor, and
           // each names its single field by property name.
           descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-              new pbr::FileDescriptor[] { global::CommonDescriptors.CommonProtoReflection.dnQMI9LNg7T(), },
+              new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
               new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::EnableSendCrashTypes.EnableSendCrashSettings), global::EnableSendCrashTypes.EnableSendCrashSettings.TtLaCZAlqe, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::EnableSendCrashEventTypes.EnableSendCrashEventList), global::EnableSendCrashEventTypes.EnableSendCrashEventList.DTiaaAHoW4, new[]{ "Events" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReport), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReport.Parser, new[]{ "AgentCommon" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReportList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReportList.Parser, new[]{ "Events" }, null, null, null, null)
           }));
         }
         #endregion

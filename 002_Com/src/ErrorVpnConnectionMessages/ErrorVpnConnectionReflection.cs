@@ -1,7 +1,7 @@
 using System;
 using Google.Protobuf.Reflection;
 
-namespace ErrorVpnConnectionMessages {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
     /// <summary>
     /// Holds the file descriptor for the VPN connection error schema, built once from the
@@ -34,13 +34,13 @@ namespace ErrorVpnConnectionMessages {
                       "HwobY29tLnA4MS55YXJrb24uYWdlbnQuZXZlbnRzUAFiBnByb3RvMw=="
                     )),
                 new FileDescriptor[] {
-                    CommonDescriptors.CommonProtoReflection.Descriptor,
-                    ErrorReflectionHolder.ErrorDescriptorHolder.Descriptor,
-                    Bg6tlqMqRvFKjuj9qlGg.AgentCommonReflection.Descriptor,
+                    global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor,
+                    global::Com.EVBEZO.Yarkon.Agent.Common.ErrorReflection.Descriptor,
+                    global::Com.EVBEZO.Yarkon.Agent.Common.VpnAttributesReflection.Descriptor,
                 },
                 new GeneratedClrTypeInfo(null, null, new GeneratedClrTypeInfo[] {
-                    new GeneratedClrTypeInfo(typeof(qpX6YrjcZZIfL3VTnqM.VpnConnection), global::qpX6YrjcZZIfL3VTnqM.VpnConnection.Parser, new[]{ "AgentCommon", "Error", "VpnAttributes" }, null, null, null, null),
-                    new GeneratedClrTypeInfo(typeof(VpnConnectionListMessages.VpnConnectionList), global::VpnConnectionListMessages.VpnConnectionList.Parser, new[]{ "Events" }, null, null, null, null)
+                    new GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection), global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection.Parser, new[]{ "AgentCommon", "Error", "VpnAttributes" }, null, null, null, null),
+                    new GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnectionList), global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnectionList.Parser, new[]{ "Events" }, null, null, null, null)
                 }));
         }
     }

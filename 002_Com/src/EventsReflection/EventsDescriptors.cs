@@ -1,26 +1,26 @@
 using pbr = global::Google.Protobuf.Reflection;
 
-namespace EventsReflection;
+namespace Com.EVBEZO.Yarkon.Agent.Events;
 
 /// <summary>
 /// Holder for reflection information generated from support_support_run_troubleshooting_failed.proto
 /// </summary>
-public static class EventsDescriptors
+public static class SupportSupportRunTroubleshootingFailedReflection
 {
     #region Descriptor
     private static pbr::FileDescriptor? descriptor;
 
     /// <summary>File descriptor for support_support_run_troubleshooting_failed.proto</summary>
-    public static pbr::FileDescriptor GetDescriptor()
+    public static pbr::FileDescriptor Descriptor
     {
-        return descriptor;
+        get { return descriptor; }
     }
 
     /// <summary>
     /// Runs once before the class is first used, so the descriptor is always set before
     /// GetDescriptor can return it.
     /// </summary>
-    static EventsDescriptors()
+    static SupportSupportRunTroubleshootingFailedReflection()
     {
         // This is a serialized file descriptor. The message and field order registered below is
         // matched against it, so the two must change together.
@@ -41,10 +41,10 @@ public static class EventsDescriptors
         // list follows message declaration order, and each name array follows field number order.
         // A mismatch breaks reflection and JSON formatting for these types.
         descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-            new pbr::FileDescriptor[] { global::CommonDescriptors.CommonProtoReflection.GetDescriptor(), global::ErrorReflectionHolder.ErrorDescriptorHolder.GetDescriptor(), },
+            new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.ErrorReflection.Descriptor, },
             new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::FailedRunEvents.FailedRunEvent), global::FailedRunEvents.FailedRunEvent.Parser, new[]{ "AgentCommon", "Error" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::FailedRunEventLists.FailedRunEventList), global::FailedRunEventLists.FailedRunEventList.Parser, new[]{ "Events" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SupportSupportRunTroubleshootingFailed), global::Com.EVBEZO.Yarkon.Agent.Events.SupportSupportRunTroubleshootingFailed.Parser, new[]{ "AgentCommon", "Error" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SupportSupportRunTroubleshootingFailedList), global::Com.EVBEZO.Yarkon.Agent.Events.SupportSupportRunTroubleshootingFailedList.Parser, new[]{ "Events" }, null, null, null, null)
         }));
     }
     #endregion

@@ -2,7 +2,7 @@
 #region Designer generated code
 
 
-namespace FieldBehaviorProto2 {
+namespace Google.Api {
 
   /// <summary>Holder for reflection information generated from google/api/field_behavior.proto</summary>
   public static class FieldBehaviorReflection {
@@ -27,18 +27,19 @@ namespace FieldBehaviorProto2 {
       // the FieldOptions extension can be resolved.
       descriptor = Google.Protobuf.Reflection.FileDescriptor.FromGeneratedCode(descriptorData,
           new Google.Protobuf.Reflection.FileDescriptor[] { global::Google.Protobuf.Reflection.DescriptorReflection.Descriptor, },
-          new Google.Protobuf.Reflection.GeneratedClrTypeInfo(new[] {typeof(global::FieldBehaviorProto.FieldBehavior), }, new Google.Protobuf.Extension[] { global::FieldOptionsExtensions.FieldBehavior }, null));
+          new Google.Protobuf.Reflection.GeneratedClrTypeInfo(new[] {typeof(global::Google.Api.FieldBehavior), }, new Google.Protobuf.Extension[] { global::FieldOptionsExtensions.FieldBehavior }, null));
     }
     #endregion
     [global::System.Runtime.CompilerServices.SpecialName]
-    public static Google.Protobuf.Reflection.FileDescriptor Descriptor() {
+    public static Google.Protobuf.Reflection.FileDescriptor Descriptor { get {
       // Assigned once in the static constructor, so every call returns the same instance.
       return descriptor;
-    }
+    } }
   }
 }
 
 
+#if FIELD_BEHAVIOR_UNREACHED_FRAGMENTS
 namespace DataMessages {
 
   #region Messages
@@ -220,5 +221,6 @@ namespace DataMessages {
 
 
 }
+#endif
 
 #endregion Designer generated code

@@ -5,7 +5,7 @@ using pb = global::Google.Protobuf;
 using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
-namespace NetworkMessages {
+namespace Com.EVBEZO.Yarkon.Agent.Common {
 
   /// <summary>Holder for reflection information generated from network.proto</summary>
   public static class NetworkReflection {
@@ -30,7 +30,7 @@ namespace NetworkMessages {
             "ZRgCIAEoCUIfChtjb20ucDgxLnlhcmtvbi5hZ2VudC5jb21tb25QAWIGcHJv",
             "dG8z")), new pbr::FileDescriptor[] { },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::NetworkInfo), global::NetworkInfo.Parser, new[]{ "NetworkId", "NetworkName" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Common.Network), global::Com.EVBEZO.Yarkon.Agent.Common.Network.Parser, new[]{ "NetworkId", "NetworkName" }, null, null, null, null)
           }));
     }
     #endregion

@@ -5,18 +5,18 @@ using pb = global::Google.Protobuf;
 using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
-namespace NetworkSettingsDescriptorsOne {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
   /// <summary>Holder for reflection information generated from settings_network_disable_wifi_security.proto</summary>
-  public static class DisableWifiSecurityReflection {
+  public static class SettingsNetworkDisableWifiSecurityReflection {
 
     #region Descriptor
     /// <summary>
     /// Returns the descriptor built once by the static constructor; the first call triggers that
     /// constructor, so the value is set before it is read.
     /// </summary>
-    public static pbr::FileDescriptor Descriptor() {
-      return descriptor;
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
     }
     private static pbr::FileDescriptor descriptor;
 
@@ -24,7 +24,7 @@ namespace NetworkSettingsDescriptorsOne {
     /// Runs once per process before first use. Any failure here, such as a missing dependency,
     /// surfaces as a type initialization error on every later access.
     /// </summary>
-    static DisableWifiSecurityReflection() {
+    static SettingsNetworkDisableWifiSecurityReflection() {
       // The Base64 text is a serialized file descriptor; it must stay byte-for-byte intact,
       // because the type list below is matched to its messages by position.
       byte[] descriptorData = global::System.Convert.FromBase64String(
@@ -42,10 +42,10 @@ namespace NetworkSettingsDescriptorsOne {
       // refers to that type. The two type entries follow the message order in the data: the single
       // event first, then its list.
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::AgentCommonReflection.Descriptor(), },
+          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::AgentCommonSettings), global::AgentCommonSettings.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::EventsSettings), global::EventsSettings.Parser, new[]{ "Events" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurity), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurity.Parser, new[]{ "AgentCommon" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurityList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurityList.Parser, new[]{ "Events" }, null, null, null, null)
           }));
     }
     #endregion

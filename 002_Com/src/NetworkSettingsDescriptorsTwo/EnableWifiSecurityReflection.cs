@@ -5,18 +5,18 @@ using pb = global::Google.Protobuf;
 using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
-namespace NetworkSettingsDescriptorsTwo {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
   /// <summary>Holder for reflection information generated from settings_network_enable_wifi_security.proto</summary>
-  public static class EnableWifiSecurityReflection {
+  public static class SettingsNetworkEnableWifiSecurityReflection {
 
     #region Descriptor
     /// <summary>
     /// Returns the descriptor set up by the static constructor; the first call forces that
     /// initialization.
     /// </summary>
-    public static pbr::FileDescriptor Descriptor() {
-      return descriptor;
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
     }
     private static pbr::FileDescriptor descriptor;
 
@@ -24,7 +24,7 @@ namespace NetworkSettingsDescriptorsTwo {
     /// Executes once per process; a failure here makes every later use of this class throw a type
     /// initialization error.
     /// </summary>
-    static EnableWifiSecurityReflection() {
+    static SettingsNetworkEnableWifiSecurityReflection() {
       // This Base64 block encodes the serialized descriptor for the enable event; changing any
       // character breaks parsing or the type mapping below.
       byte[] descriptorData = global::System.Convert.FromBase64String(
@@ -42,10 +42,10 @@ namespace NetworkSettingsDescriptorsTwo {
       // Type entries are matched by position: the event first, then the list holding repeated
       // events.
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::AgentCommonReflection.Descriptor(), },
+          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::AgentCommonWifiSettings), global::AgentCommonWifiSettings.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::EventsWifiSettings), global::EventsWifiSettings.Parser, new[]{ "Events" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurity), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurity.Parser, new[]{ "AgentCommon" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurityList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurityList.Parser, new[]{ "Events" }, null, null, null, null)
           }));
     }
     #endregion

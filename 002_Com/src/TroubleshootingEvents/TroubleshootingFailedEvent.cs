@@ -1,31 +1,31 @@
 using pb = global::Google.Protobuf;
 using pbr = global::Google.Protobuf.Reflection;
 
-namespace TroubleshootingEvents;
+namespace Com.EVBEZO.Yarkon.Agent.Events;
 
 #region Messages
 /// <summary>
 /// Reports a failed troubleshooting run, with agent details as field 1 and the error as field 2,
 /// both embedded messages.
 /// </summary>
-public sealed class TroubleshootingFailedEvent
-    : pb::IMessage<TroubleshootingFailedEvent>
+public sealed class SupportSupportRunTroubleshootingFailed
+    : pb::IMessage<SupportSupportRunTroubleshootingFailed>
     , pb::IBufferMessage
 
 {
-    private static readonly pb::MessageParser<TroubleshootingFailedEvent> _parser = new pb::MessageParser<TroubleshootingFailedEvent>(() => new TroubleshootingFailedEvent());
+    private static readonly pb::MessageParser<SupportSupportRunTroubleshootingFailed> _parser = new pb::MessageParser<SupportSupportRunTroubleshootingFailed>(() => new SupportSupportRunTroubleshootingFailed());
     /// <summary>
     /// Keeps fields unknown to this type so that parsing and re-writing does not lose them.
     /// </summary>
     private pb::UnknownFieldSet _unknownFields;
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public static pb::MessageParser<TroubleshootingFailedEvent> Parser { get { return _parser; } }
+    public static pb::MessageParser<SupportSupportRunTroubleshootingFailed> Parser { get { return _parser; } }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor MessageDescriptor {
         // Index 0 relies on this message being declared first in its descriptor.
-        get { return global::TroubleshootingReflectionHolder.TroubleshootingDescriptorHolder.GetDescriptor().MessageTypes[0]; }
+        get { return global::Com.EVBEZO.Yarkon.Agent.Events.SupportSupportRunTroubleshootingFailedReflection.Descriptor.MessageTypes[0]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -38,11 +38,11 @@ public sealed class TroubleshootingFailedEvent
     /// dereferencing.
     /// </summary>
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public TroubleshootingFailedEvent() {
+    public SupportSupportRunTroubleshootingFailed() {
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public TroubleshootingFailedEvent(TroubleshootingFailedEvent other) : this() {
+    public SupportSupportRunTroubleshootingFailed(SupportSupportRunTroubleshootingFailed other) : this() {
       // Deep copies of both sub-messages, so edits to the clone never reach the original.
       agentCommon_ = other.agentCommon_ != null ? other.agentCommon_.Clone() : null;
       error_ = other.error_ != null ? other.error_.Clone() : null;
@@ -50,24 +50,24 @@ public sealed class TroubleshootingFailedEvent
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public TroubleshootingFailedEvent Clone() {
-      return new TroubleshootingFailedEvent(this);
+    public SupportSupportRunTroubleshootingFailed Clone() {
+      return new SupportSupportRunTroubleshootingFailed(this);
     }
 
-    private global::AgentCommonTypes.AgentInfo agentCommon_;
+    private global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes agentCommon_;
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public global::AgentCommonTypes.AgentInfo AgentCommon {
+    public global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes AgentCommon {
       get { return agentCommon_; }
       set {
         agentCommon_ = value;
       }
     }
 
-    private global::ErrorTypes.ErrorDetail error_;
+    private global::Com.EVBEZO.Yarkon.Agent.Common.Error error_;
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public global::ErrorTypes.ErrorDetail Error {
+    public global::Com.EVBEZO.Yarkon.Agent.Common.Error Error {
       get { return error_; }
       set {
         // Null is allowed and means the field is absent. It is then left out of the output and out
@@ -78,11 +78,11 @@ public sealed class TroubleshootingFailedEvent
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public override bool Equals(object other) {
-      return Equals(other as TroubleshootingFailedEvent);
+      return Equals(other as SupportSupportRunTroubleshootingFailed);
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public bool Equals(TroubleshootingFailedEvent other) {
+    public bool Equals(SupportSupportRunTroubleshootingFailed other) {
       if (other == null) {
         return false;
       }
@@ -150,13 +150,13 @@ public sealed class TroubleshootingFailedEvent
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public void MergeFrom(TroubleshootingFailedEvent other) {
+    public void MergeFrom(SupportSupportRunTroubleshootingFailed other) {
       if (other == null) {
         return;
       }
       if (other.agentCommon_ != null) {
         if (agentCommon_ == null) {
-          AgentCommon = new global::AgentCommonTypes.AgentInfo();
+          AgentCommon = new global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes();
         }
         AgentCommon.MergeFrom(other.AgentCommon);
       }
@@ -164,7 +164,7 @@ public sealed class TroubleshootingFailedEvent
       // absent one changes nothing.
       if (other.error_ != null) {
         if (error_ == null) {
-          Error = new global::ErrorTypes.ErrorDetail();
+          Error = new global::Com.EVBEZO.Yarkon.Agent.Common.Error();
         }
         Error.MergeFrom(other.Error);
       }
@@ -187,7 +187,7 @@ public sealed class TroubleshootingFailedEvent
             break;
           case 10: {
             if (agentCommon_ == null) {
-              AgentCommon = new global::AgentCommonTypes.AgentInfo();
+              AgentCommon = new global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes();
             }
             input.ReadMessage(AgentCommon);
             break;
@@ -196,7 +196,7 @@ public sealed class TroubleshootingFailedEvent
             // Repeated occurrences of field 2 merge into the same instance instead of replacing
             // it.
             if (error_ == null) {
-              Error = new global::ErrorTypes.ErrorDetail();
+              Error = new global::Com.EVBEZO.Yarkon.Agent.Common.Error();
             }
             input.ReadMessage(Error);
             break;

@@ -4,7 +4,7 @@ using Google.Protobuf.Collections;
 using Google.Protobuf.Reflection;
 using M4m3Z4Q3xVCkq8YuuK8;
 
-namespace VpnConnectionEventMessages {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
     /// <summary>
     /// Wrapper for a repeated list of DeviceRegisterFailed entries under field 1. Any other field
@@ -29,7 +29,7 @@ namespace VpnConnectionEventMessages {
             get {
                 // Index 1 must match this message's position among the message types of that file
                 // descriptor. If those are reordered, this returns another type's schema.
-                return AgentEventsProto.AgentEventsReflection.Descriptor.MessageTypes[1];
+                return DeviceRegisterFailedReflection.Descriptor.MessageTypes[1];
             }
         }
 

@@ -4,7 +4,7 @@ using ErrorVpnConnectionMessages;
 using Google.Protobuf.Reflection;
 using Google.Protobuf;
 
-namespace VpnConnectionListMessages
+namespace Com.EVBEZO.Yarkon.Agent.Events
 {
     /// <summary>
     /// Wrapper for a repeated list of VpnConnection entries under field 1. Anything else read from
@@ -26,7 +26,7 @@ namespace VpnConnectionListMessages
         {
             // Index 1 matches this type's place as the second GeneratedClrTypeInfo entry in
             // ErrorVpnConnectionReflection. Both orders must change together.
-            get { return ErrorVpnConnectionMessages.ErrorVpnConnectionReflection.Descriptor.MessageTypes[1]; }
+            get { return ErrorVpnConnectionReflection.Descriptor.MessageTypes[1]; }
         }
 
         [global::System.Diagnostics.DebuggerNonUserCode]
@@ -41,7 +41,7 @@ namespace VpnConnectionListMessages
         public VpnConnectionList()
         {
             ProtoRuntime.RuntimeBootstrap.EnsureInitialized();
-            events_ = new RepeatedField<qpX6YrjcZZIfL3VTnqM.VpnConnection>();
+            events_ = new RepeatedField<global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection>();
         }
 
         [global::System.Diagnostics.DebuggerNonUserCode]
@@ -62,12 +62,12 @@ namespace VpnConnectionListMessages
             return new VpnConnectionList(this);
         }
 
-        private static readonly FieldCodec<qpX6YrjcZZIfL3VTnqM.VpnConnection> _repeated_events_codec;
-        private readonly RepeatedField<qpX6YrjcZZIfL3VTnqM.VpnConnection> events_;
+        private static readonly FieldCodec<global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection> _repeated_events_codec;
+        private readonly RepeatedField<global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection> events_;
 
         [global::System.Diagnostics.DebuggerNonUserCode]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-        public RepeatedField<qpX6YrjcZZIfL3VTnqM.VpnConnection> Events
+        public RepeatedField<global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection> Events
         {
             get { return events_; }
         }
@@ -200,7 +200,7 @@ namespace VpnConnectionListMessages
             _parser = new MessageParser<VpnConnectionList>(() => new VpnConnectionList());
             // The codec tag must equal the case label above, or written events would not be read
             // back into Events.
-            _repeated_events_codec = FieldCodec.ForMessage(10u, qpX6YrjcZZIfL3VTnqM.VpnConnection.Parser);
+            _repeated_events_codec = FieldCodec.ForMessage(10u, global::Com.EVBEZO.Yarkon.Agent.Events.VpnConnection.Parser);
         }
 
     }

@@ -1,7 +1,7 @@
 using System;
 using Google.Protobuf.Reflection;
 
-namespace WT9bFCCpa6xnB5jGxEF {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
     /// <summary>
     /// Holds the file descriptor for the "network connected" event schema, built once from the
@@ -36,13 +36,13 @@ namespace WT9bFCCpa6xnB5jGxEF {
                       "YXJrb24uYWdlbnQuZXZlbnRzUAFiBnByb3RvMw=="
                     )),
                 new FileDescriptor[] {
-                    CommonDescriptors.CommonProtoReflection.Descriptor,
-                    mPxVEJMLclPYGgAT87B3.NetworkReflection.Descriptor,
-                    Bg6tlqMqRvFKjuj9qlGg.AgentCommonReflection.Descriptor,
+                    global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor,
+                    global::Com.EVBEZO.Yarkon.Agent.Common.NetworkReflection.Descriptor,
+                    global::Com.EVBEZO.Yarkon.Agent.Common.VpnAttributesReflection.Descriptor,
                 },
                 new GeneratedClrTypeInfo(null, null, new GeneratedClrTypeInfo[] {
-                    new GeneratedClrTypeInfo(typeof(VRkRN0CLosNvMhDJSTR.NetworkConnectSuccess), global::VRkRN0CLosNvMhDJSTR.NetworkConnectSuccess.Parser, new[]{ "AgentCommon", "Network", "VpnAttributes" }, null, null, null, null),
-                    new GeneratedClrTypeInfo(typeof(vuUFxFChksas1KgvE26.NetworkConnectSuccessList), global::vuUFxFChksas1KgvE26.NetworkConnectSuccessList.Parser, new[]{ "Events" }, null, null, null, null)
+                    new GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccess), global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccess.Parser, new[]{ "AgentCommon", "Network", "VpnAttributes" }, null, null, null, null),
+                    new GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccessList), global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccessList.Parser, new[]{ "Events" }, null, null, null, null)
                 }));
         }
     }

@@ -1,6 +1,6 @@
 using pbr = global::Google.Protobuf.Reflection;
 
-namespace WorkspaceWebAuthSuccessProtos {
+namespace Com.EVBEZO.Yarkon.Agent.Events {
 
   /// <summary>
   /// Holds the protobuf file descriptor for the workspace web sign-in events, single and list
@@ -10,8 +10,8 @@ namespace WorkspaceWebAuthSuccessProtos {
 
     #region Descriptor
     private static pbr::FileDescriptor descriptor;
-    public static pbr::FileDescriptor Descriptor() {
-      return descriptor;
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
     }
     /// <summary>
     /// The static constructor builds the descriptor once, before Descriptor can return it.
@@ -30,10 +30,10 @@ namespace WorkspaceWebAuthSuccessProtos {
       // Message types are listed in the order they are declared in the serialized file, so the
       // single event comes before the list that repeats it; reordering breaks the mapping.
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::AgentCommonReflection.Descriptor(), },
+          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::WorkspaceWebAuthSuccessMessage), global::WorkspaceWebAuthSuccessMessage.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::WorkspaceWebAuthSuccessList), global::WorkspaceWebAuthSuccessList.Parser, new[]{ "Events" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccess), global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccess.Parser, new[]{ "AgentCommon" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccessList), global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccessList.Parser, new[]{ "Events" }, null, null, null, null)
           }));
     }
     #endregion

@@ -11,32 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Common {
 
-  /// <summary>Holder for reflection information generated from network.proto</summary>
-  public static partial class NetworkReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for network.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static NetworkReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "Cg1uZXR3b3JrLnByb3RvEhtjb20ucDgxLnlhcmtvbi5hZ2VudC5jb21tb24i",
-            "MwoHTmV0d29yaxISCgpuZXR3b3JrX2lkGAEgASgJEhQKDG5ldHdvcmtfbmFt",
-            "ZRgCIAEoCUIhqgIeQ29tLkVWQkVaTy5ZYXJrb24uQWdlbnQuQ29tbW9uYgZw",
-            "cm90bzM="));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Common.Network), global::Com.EVBEZO.Yarkon.Agent.Common.Network.Parser, new[]{ "NetworkId", "NetworkName" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class Network : pb::IMessage<Network>

@@ -11,36 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from awake_recovery_failed.proto</summary>
-  public static partial class AwakeRecoveryFailedReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for awake_recovery_failed.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static AwakeRecoveryFailedReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "Chthd2FrZV9yZWNvdmVyeV9mYWlsZWQucHJvdG8SG2NvbS5wODEueWFya29u",
-            "LmFnZW50LmV2ZW50cxoSYWdlbnRfY29tbW9uLnByb3RvGg1uZXR3b3JrLnBy",
-            "b3RvIrQBChNBd2FrZVJlY292ZXJ5RmFpbGVkEkgKDGFnZW50X2NvbW1vbhgB",
-            "IAEoCzIyLmNvbS5wODEueWFya29uLmFnZW50LmNvbW1vbi5BZ2VudENvbW1v",
-            "bkF0dHJpYnV0ZXMSNQoHbmV0d29yaxgCIAEoCzIkLmNvbS5wODEueWFya29u",
-            "LmFnZW50LmNvbW1vbi5OZXR3b3JrEhwKFHJlY292ZXJ5X2ZhaWxlZF9pbmZv",
-            "GAMgASgJQiGqAh5Db20uRVZCRVpPLllhcmtvbi5BZ2VudC5FdmVudHNiBnBy",
-            "b3RvMw=="));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.NetworkReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.AwakeRecoveryFailed), global::Com.EVBEZO.Yarkon.Agent.Events.AwakeRecoveryFailed.Parser, new[]{ "AgentCommon", "Network", "RecoveryFailedInfo" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class AwakeRecoveryFailed : pb::IMessage<AwakeRecoveryFailed>

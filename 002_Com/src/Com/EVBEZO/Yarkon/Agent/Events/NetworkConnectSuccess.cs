@@ -11,40 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from network_connect_success.proto</summary>
-  public static partial class NetworkConnectSuccessReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for network_connect_success.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static NetworkConnectSuccessReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "Ch1uZXR3b3JrX2Nvbm5lY3Rfc3VjY2Vzcy5wcm90bxIbY29tLnA4MS55YXJr",
-            "b24uYWdlbnQuZXZlbnRzGhJhZ2VudF9jb21tb24ucHJvdG8aDW5ldHdvcmsu",
-            "cHJvdG8aFHZwbl9hdHRyaWJ1dGVzLnByb3RvItwBChVOZXR3b3JrQ29ubmVj",
-            "dFN1Y2Nlc3MSSAoMYWdlbnRfY29tbW9uGAEgASgLMjIuY29tLnA4MS55YXJr",
-            "b24uYWdlbnQuY29tbW9uLkFnZW50Q29tbW9uQXR0cmlidXRlcxI1CgduZXR3",
-            "b3JrGAIgASgLMiQuY29tLnA4MS55YXJrb24uYWdlbnQuY29tbW9uLk5ldHdv",
-            "cmsSQgoOdnBuX2F0dHJpYnV0ZXMYAyABKAsyKi5jb20ucDgxLnlhcmtvbi5h",
-            "Z2VudC5jb21tb24uVnBuQXR0cmlidXRlcyJfChlOZXR3b3JrQ29ubmVjdFN1",
-            "Y2Nlc3NMaXN0EkIKBmV2ZW50cxgBIAMoCzIyLmNvbS5wODEueWFya29uLmFn",
-            "ZW50LmV2ZW50cy5OZXR3b3JrQ29ubmVjdFN1Y2Nlc3NCIaoCHkNvbS5FVkJF",
-            "Wk8uWWFya29uLkFnZW50LkV2ZW50c2IGcHJvdG8z"));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.NetworkReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.VpnAttributesReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccess), global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccess.Parser, new[]{ "AgentCommon", "Network", "VpnAttributes" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccessList), global::Com.EVBEZO.Yarkon.Agent.Events.NetworkConnectSuccessList.Parser, new[]{ "Events" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class NetworkConnectSuccess : pb::IMessage<NetworkConnectSuccess>

@@ -11,38 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from settings_general_enable_send_crash_report.proto</summary>
-  public static partial class SettingsGeneralEnableSendCrashReportReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for settings_general_enable_send_crash_report.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static SettingsGeneralEnableSendCrashReportReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "Ci9zZXR0aW5nc19nZW5lcmFsX2VuYWJsZV9zZW5kX2NyYXNoX3JlcG9ydC5w",
-            "cm90bxIbY29tLnA4MS55YXJrb24uYWdlbnQuZXZlbnRzGhJhZ2VudF9jb21t",
-            "b24ucHJvdG8icAokU2V0dGluZ3NHZW5lcmFsRW5hYmxlU2VuZENyYXNoUmVw",
-            "b3J0EkgKDGFnZW50X2NvbW1vbhgBIAEoCzIyLmNvbS5wODEueWFya29uLmFn",
-            "ZW50LmNvbW1vbi5BZ2VudENvbW1vbkF0dHJpYnV0ZXMifQooU2V0dGluZ3NH",
-            "ZW5lcmFsRW5hYmxlU2VuZENyYXNoUmVwb3J0TGlzdBJRCgZldmVudHMYASAD",
-            "KAsyQS5jb20ucDgxLnlhcmtvbi5hZ2VudC5ldmVudHMuU2V0dGluZ3NHZW5l",
-            "cmFsRW5hYmxlU2VuZENyYXNoUmVwb3J0QiGqAh5Db20uRVZCRVpPLllhcmtv",
-            "bi5BZ2VudC5FdmVudHNiBnByb3RvMw=="));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReport), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReport.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReportList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsGeneralEnableSendCrashReportList.Parser, new[]{ "Events" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class SettingsGeneralEnableSendCrashReport : pb::IMessage<SettingsGeneralEnableSendCrashReport>

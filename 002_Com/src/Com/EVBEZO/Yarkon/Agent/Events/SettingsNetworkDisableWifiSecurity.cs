@@ -11,38 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from settings_network_disable_wifi_security.proto</summary>
-  public static partial class SettingsNetworkDisableWifiSecurityReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for settings_network_disable_wifi_security.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static SettingsNetworkDisableWifiSecurityReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "CixzZXR0aW5nc19uZXR3b3JrX2Rpc2FibGVfd2lmaV9zZWN1cml0eS5wcm90",
-            "bxIbY29tLnA4MS55YXJrb24uYWdlbnQuZXZlbnRzGhJhZ2VudF9jb21tb24u",
-            "cHJvdG8ibgoiU2V0dGluZ3NOZXR3b3JrRGlzYWJsZVdpZmlTZWN1cml0eRJI",
-            "CgxhZ2VudF9jb21tb24YASABKAsyMi5jb20ucDgxLnlhcmtvbi5hZ2VudC5j",
-            "b21tb24uQWdlbnRDb21tb25BdHRyaWJ1dGVzInkKJlNldHRpbmdzTmV0d29y",
-            "a0Rpc2FibGVXaWZpU2VjdXJpdHlMaXN0Ek8KBmV2ZW50cxgBIAMoCzI/LmNv",
-            "bS5wODEueWFya29uLmFnZW50LmV2ZW50cy5TZXR0aW5nc05ldHdvcmtEaXNh",
-            "YmxlV2lmaVNlY3VyaXR5QiGqAh5Db20uRVZCRVpPLllhcmtvbi5BZ2VudC5F",
-            "dmVudHNiBnByb3RvMw=="));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurity), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurity.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurityList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkDisableWifiSecurityList.Parser, new[]{ "Events" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class SettingsNetworkDisableWifiSecurity : pb::IMessage<SettingsNetworkDisableWifiSecurity>

@@ -11,38 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from settings_network_enable_wifi_security.proto</summary>
-  public static partial class SettingsNetworkEnableWifiSecurityReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for settings_network_enable_wifi_security.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static SettingsNetworkEnableWifiSecurityReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "CitzZXR0aW5nc19uZXR3b3JrX2VuYWJsZV93aWZpX3NlY3VyaXR5LnByb3Rv",
-            "Ehtjb20ucDgxLnlhcmtvbi5hZ2VudC5ldmVudHMaEmFnZW50X2NvbW1vbi5w",
-            "cm90byJtCiFTZXR0aW5nc05ldHdvcmtFbmFibGVXaWZpU2VjdXJpdHkSSAoM",
-            "YWdlbnRfY29tbW9uGAEgASgLMjIuY29tLnA4MS55YXJrb24uYWdlbnQuY29t",
-            "bW9uLkFnZW50Q29tbW9uQXR0cmlidXRlcyJ3CiVTZXR0aW5nc05ldHdvcmtF",
-            "bmFibGVXaWZpU2VjdXJpdHlMaXN0Ek4KBmV2ZW50cxgBIAMoCzI+LmNvbS5w",
-            "ODEueWFya29uLmFnZW50LmV2ZW50cy5TZXR0aW5nc05ldHdvcmtFbmFibGVX",
-            "aWZpU2VjdXJpdHlCIaoCHkNvbS5FVkJFWk8uWWFya29uLkFnZW50LkV2ZW50",
-            "c2IGcHJvdG8z"));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurity), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurity.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurityList), global::Com.EVBEZO.Yarkon.Agent.Events.SettingsNetworkEnableWifiSecurityList.Parser, new[]{ "Events" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class SettingsNetworkEnableWifiSecurity : pb::IMessage<SettingsNetworkEnableWifiSecurity>

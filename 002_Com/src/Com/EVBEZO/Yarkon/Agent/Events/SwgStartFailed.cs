@@ -11,35 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from swg_start_failed.proto</summary>
-  public static partial class SwgStartFailedReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for swg_start_failed.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static SwgStartFailedReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "ChZzd2dfc3RhcnRfZmFpbGVkLnByb3RvEhtjb20ucDgxLnlhcmtvbi5hZ2Vu",
-            "dC5ldmVudHMaEmFnZW50X2NvbW1vbi5wcm90bxoLZXJyb3IucHJvdG8ijQEK",
-            "DlN3Z1N0YXJ0RmFpbGVkEkgKDGFnZW50X2NvbW1vbhgBIAEoCzIyLmNvbS5w",
-            "ODEueWFya29uLmFnZW50LmNvbW1vbi5BZ2VudENvbW1vbkF0dHJpYnV0ZXMS",
-            "MQoFZXJyb3IYAiABKAsyIi5jb20ucDgxLnlhcmtvbi5hZ2VudC5jb21tb24u",
-            "RXJyb3JCIaoCHkNvbS5FVkJFWk8uWWFya29uLkFnZW50LkV2ZW50c2IGcHJv",
-            "dG8z"));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, global::Com.EVBEZO.Yarkon.Agent.Common.ErrorReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.SwgStartFailed), global::Com.EVBEZO.Yarkon.Agent.Events.SwgStartFailed.Parser, new[]{ "AgentCommon", "Error" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class SwgStartFailed : pb::IMessage<SwgStartFailed>

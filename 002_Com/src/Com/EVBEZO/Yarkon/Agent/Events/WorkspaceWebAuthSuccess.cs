@@ -11,37 +11,6 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 
-  /// <summary>Holder for reflection information generated from workspace_web_auth_success.proto</summary>
-  public static partial class WorkspaceWebAuthSuccessReflection {
-
-    #region Descriptor
-    /// <summary>File descriptor for workspace_web_auth_success.proto</summary>
-    public static pbr::FileDescriptor Descriptor {
-      get { return descriptor; }
-    }
-    private static pbr::FileDescriptor descriptor;
-
-    static WorkspaceWebAuthSuccessReflection() {
-      byte[] descriptorData = global::System.Convert.FromBase64String(
-          string.Concat(
-            "CiB3b3Jrc3BhY2Vfd2ViX2F1dGhfc3VjY2Vzcy5wcm90bxIbY29tLnA4MS55",
-            "YXJrb24uYWdlbnQuZXZlbnRzGhJhZ2VudF9jb21tb24ucHJvdG8iYwoXV29y",
-            "a3NwYWNlV2ViQXV0aFN1Y2Nlc3MSSAoMYWdlbnRfY29tbW9uGAEgASgLMjIu",
-            "Y29tLnA4MS55YXJrb24uYWdlbnQuY29tbW9uLkFnZW50Q29tbW9uQXR0cmli",
-            "dXRlcyJjChtXb3Jrc3BhY2VXZWJBdXRoU3VjY2Vzc0xpc3QSRAoGZXZlbnRz",
-            "GAEgAygLMjQuY29tLnA4MS55YXJrb24uYWdlbnQuZXZlbnRzLldvcmtzcGFj",
-            "ZVdlYkF1dGhTdWNjZXNzQiGqAh5Db20uRVZCRVpPLllhcmtvbi5BZ2VudC5F",
-            "dmVudHNiBnByb3RvMw=="));
-      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
-          new pbr::FileDescriptor[] { global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonReflection.Descriptor, },
-          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccess), global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccess.Parser, new[]{ "AgentCommon" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccessList), global::Com.EVBEZO.Yarkon.Agent.Events.WorkspaceWebAuthSuccessList.Parser, new[]{ "Events" }, null, null, null, null)
-          }));
-    }
-    #endregion
-
-  }
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class WorkspaceWebAuthSuccess : pb::IMessage<WorkspaceWebAuthSuccess>

@@ -3,10 +3,10 @@ using Google.Protobuf.Collections;
 using Google.Protobuf.Reflection;
 using Google.Protobuf.WellKnownTypes;
 
-namespace AgentEvents;
-public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, global::Google.Protobuf.IMessage, global::System.IEquatable<AgentEvent>, global::Google.Protobuf.IDeepCloneable<AgentEvent>, global::Google.Protobuf.IBufferMessage
+namespace Com.EVBEZO.Yarkon.Agent.Events;
+public sealed class BiGeneralEvent : global::Google.Protobuf.IMessage<BiGeneralEvent>, global::Google.Protobuf.IMessage, global::System.IEquatable<BiGeneralEvent>, global::Google.Protobuf.IDeepCloneable<BiGeneralEvent>, global::Google.Protobuf.IBufferMessage
 {
-    private static readonly global::Google.Protobuf.MessageParser<AgentEvent> _parser = new global::Google.Protobuf.MessageParser<AgentEvent>(() => new AgentEvent());
+    private static readonly global::Google.Protobuf.MessageParser<BiGeneralEvent> _parser = new global::Google.Protobuf.MessageParser<BiGeneralEvent>(() => new BiGeneralEvent());
     /// <summary>
     /// This stays null until an unrecognised tag is parsed or merged in.
     /// </summary>
@@ -24,11 +24,11 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public static global::Google.Protobuf.MessageParser<AgentEvent> Parser => _parser;
+    public static global::Google.Protobuf.MessageParser<BiGeneralEvent> Parser => _parser;
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public static global::Google.Protobuf.Reflection.MessageDescriptor Descriptor => global::EventReflection.GetDescriptor().MessageTypes[0];
+    public static global::Google.Protobuf.Reflection.MessageDescriptor Descriptor => global::Com.EVBEZO.Yarkon.Agent.Events.BiGeneralEventReflection.Descriptor.MessageTypes[0];
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -36,14 +36,14 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public AgentEvent()
+    public BiGeneralEvent()
     {
         eventType_ = "";
     }
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public AgentEvent(AgentEvent other) : this()
+    public BiGeneralEvent(BiGeneralEvent other) : this()
     {
         // This is a deep copy. The nested message, the map and the unknown fields are cloned, so
         // changes to the copy do not reach other.
@@ -55,9 +55,9 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public AgentEvent Clone()
+    public BiGeneralEvent Clone()
     {
-        return new AgentEvent(this);
+        return new BiGeneralEvent(this);
     }
     public global::Com.EVBEZO.Yarkon.Agent.Common.AgentCommonAttributes AgentCommon
     {
@@ -93,12 +93,12 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public override bool Equals(object other)
     {
-        return Equals(other as AgentEvent);
+        return Equals(other as BiGeneralEvent);
     }
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public bool Equals(AgentEvent other)
+    public bool Equals(BiGeneralEvent other)
     {
         if (other == null)
         {
@@ -210,7 +210,7 @@ public sealed class AgentEvent : global::Google.Protobuf.IMessage<AgentEvent>, g
 
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public void MergeFrom(AgentEvent other)
+    public void MergeFrom(BiGeneralEvent other)
     {
         if (other == null)
         {
