@@ -842,6 +842,7 @@ global using Hubs;
 global using I38E2JUBjSLp6Grmkcr;
 global using ICSharpCode.SharpZipLib.Zip;
 global using IFQC168vt5LFFZpJ0aG;
+global using IKYJSgOH4iH6DYTVbHo;
 global using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
 global using IPCService;
 global using Identification;
@@ -1994,6 +1995,7 @@ global using yyoiFYQbXTGWgFRfiZsV;
 global using z0vhTOARj4aAHXON00a;
 global using z2WEdO9kGwlSe8DEMac;
 global using z5ASQ5QfjdRUfKlVxvSj;
+global using zRCrIHBhvxKHuS4cA0M;
 global using zXJnoFy9Mb8AgtOimTK;
 global using zhZPOjgmaANkYNqykv8f;
 global using zhfROuE5ij0ZK0iuifQ;
@@ -2851,6 +2853,7 @@ namespace Hubs { }
 namespace I38E2JUBjSLp6Grmkcr { }
 namespace ICSharpCode.SharpZipLib.Zip { }
 namespace IFQC168vt5LFFZpJ0aG { }
+namespace IKYJSgOH4iH6DYTVbHo { }
 namespace IP3JdOn2z8AfUNrJh05.fMr8vj3Xep { }
 namespace IPCService { }
 namespace Identification { }
@@ -4012,6 +4015,7 @@ namespace yyoiFYQbXTGWgFRfiZsV { }
 namespace z0vhTOARj4aAHXON00a { }
 namespace z2WEdO9kGwlSe8DEMac { }
 namespace z5ASQ5QfjdRUfKlVxvSj { }
+namespace zRCrIHBhvxKHuS4cA0M { }
 namespace zXJnoFy9Mb8AgtOimTK { }
 namespace zhZPOjgmaANkYNqykv8f { }
 namespace zhfROuE5ij0ZK0iuifQ { }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using LogSettings = Logging.LogSettings;
+using GlobalSettings = DirectorySettings.DirectoryPaths;
 
 namespace App.Config.Logging
 {

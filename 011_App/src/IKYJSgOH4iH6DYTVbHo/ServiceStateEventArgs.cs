@@ -1,0 +1,14 @@
+using System;
+using DorlaTor.Core.Vpn;
+
+namespace IKYJSgOH4iH6DYTVbHo
+{
+    /// <summary>
+    /// A state change of the VPN connection, as VpnServiceContracts.IVpnConnectionService hands it
+    /// to the handlers given to SubscribeStateChanged.
+    /// </summary>
+    public class ServiceStateEventArgs : EventArgs
+    {
+        public VPNConnectionState CurrentVpnState { get; init; }
+    }
+}
