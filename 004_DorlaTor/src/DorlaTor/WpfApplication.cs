@@ -112,6 +112,14 @@ public partial class WpfApplication : Application, IAppContext
     internal ServiceUiClient GetServiceUiClient() => _serviceUiClient;
     internal ServiceUiClient GetServices() => _serviceUiClient;
     internal IAppServices ApplicationServices() => _serviceUiClient;
+    // ... and the names the older pages and windows (LocationPage, SettingsWindow) read them by.
+    public static WpfApplication OpenVpnSingleton => GetInstance();
+    public AppStartupController Settings => _appSettings;
+    public ViewModelLocator GetViewModelLocator() => new ViewModelLocator();
+    public NavigationWindow GetMainWindow() => (NavigationWindow)MainWindow;
+    // The older tray icon, whose menu listed the locations; the current tray is the NotifyIcon above, with no
+    // such menu, so there is none.
+    public Hardcodet.Wpf.TaskbarNotification.TaskbarIcon Icon => null;
 
     public NavigationService GetNavigationService() => ((NavigationWindow)MainWindow)?.NavigationService;
 

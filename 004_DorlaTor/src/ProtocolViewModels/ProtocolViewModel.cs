@@ -1,5 +1,6 @@
 using System.Globalization;
 using DorlaTor.Core.Ipc.Model;
+using ProtocolType = DorlaTor.Core.Ipc.Model.ProtocolType; // not the older DorlaTor.ProtocolType
 using DorlaTor.Languages;
 using GalaSoft.MvvmLight;
 

@@ -6,6 +6,8 @@ using DorlaTor.Core.Ipc.Model;
 
 namespace DorlaTor.Converters
 {
+    using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here
+
     /// <summary>
     /// Maps a ProtocolType to its localized description text for display. One-way only.
     /// </summary>

@@ -286,6 +286,9 @@ namespace DorlaTor.Properties {
                 return ResourceManager.GetString("Welcome_Window_TitleFormat", resourceCulture);
             }
         }
+
+        // The welcome page reads its title format under this (obfuscated) method name.
+        internal static string d8OtzNwtlj() => Welcome_Window_TitleFormat;
         
         internal static string WinServiceStartupFix_FixButton_Text {
             get {

@@ -4,6 +4,8 @@ using System;
 
 namespace DorlaTor.ViewModel
 {
+    using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here
+
     /// <summary>
     /// Immutable snapshot of tunnel and account details.
     /// </summary>

@@ -40,6 +40,8 @@ using System.Windows.Threading;
 
 namespace DorlaTor.ViewModel
 {
+    using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here
+
     public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCallback
     {
 		public VPNConnectionState ConnectionState

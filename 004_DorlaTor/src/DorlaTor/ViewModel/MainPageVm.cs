@@ -29,6 +29,8 @@ using WpfTopNotification;
 
 namespace DorlaTor.ViewModel
 {
+    using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here
+
     public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCallback
     {
         /// <summary>
@@ -359,6 +361,9 @@ namespace DorlaTor.ViewModel
                 RaisePropertyChanged(nameof(LogoutCommand));
             }
         }
+
+        // The same command under the name the older top bar (Views/TopBarControl) reads.
+        public RelayCommand SignOutCommand => LogoutCommand;
 
         public RelayCommand ExitCommand
         {

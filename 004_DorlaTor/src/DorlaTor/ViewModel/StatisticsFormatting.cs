@@ -9,6 +9,8 @@ using DorlaTor.Languages;
 
 namespace DorlaTor.ViewModel
 {
+    using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here
+
     internal static class StatisticsFormatting
     {
         /// <summary>

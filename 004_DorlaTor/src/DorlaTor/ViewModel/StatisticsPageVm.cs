@@ -19,6 +19,7 @@ using Reporting;
 using qrG96Y8YZtmIYC7VU6A;
 
 namespace DorlaTor.ViewModel;
+using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here
 using EventReporting = global::Reporting.EventReporting; // the service's EventReporting namespace would hide the class here
 
 /// <summary>

@@ -17,6 +17,8 @@ namespace DorlaTor.Views
 
     using DorlaTor.ViewModel;
 
+    using ConnectionState = DorlaTor.Core.Vpn.VPNConnectionState; // the state MainPageVm.ConnectionState holds
+
     /// <summary>
     /// Interaction logic for LocationPage.xaml
     /// </summary>

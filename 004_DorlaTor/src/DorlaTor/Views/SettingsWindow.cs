@@ -137,6 +137,14 @@ namespace DorlaTor.Views
                 
         }
 
+        /// <summary>
+        /// A click on an SSID's text box selects its row, which the text box would otherwise swallow.
+        /// </summary>
+        private void SsidListboxItem_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            ((ListBoxItem)sender).IsSelected = true;
+        }
+
         private void TextboxSsid_OnLoaded(object sender, RoutedEventArgs e)
         {
             var ssidTextBox = (TextBox)sender;

@@ -13,6 +13,9 @@ using DorlaTor.Core.Logging;
 using Navigation2;
 
 namespace DorlaTor.Views {
+    // The built copy of Navigation2.NavigationExtensions; the namespace DorlaTor.NavigationExtensions would hide it here.
+    using NavigationExtensions = global::DorlaTor.NavigationExtensions.NavigationServiceExtensions;
+
     /// <summary>
     /// Interaction logic for WelcomePage.xaml
     /// </summary>

@@ -7,6 +7,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DorlaTor.SkinManagement;
 using ImageLoading;
+using ImageLoader = ImageLoading.ImageLoader; // not the service hub's ImageLoading2.ImageLoader
 
 namespace DorlaTor.Views {
     /// <summary>
