@@ -130,7 +130,7 @@ public sealed class UpdaterTests : IDisposable
             CallType = UpdaterCallType.Update, ZipFile = package, NewVersion = "1.0.0.0", InstallationDirectory = _root
         });
 
-        Assert.Equal(ErrorCode.UpdateFailed, await runner.ExecuteCallTypeAsync());
+        Assert.Equal(ErrorCode.UpdateFailed, await runner.GetUpdateInfoAsync());
         Assert.False(File.Exists(package));
     }
 
@@ -143,7 +143,7 @@ public sealed class UpdaterTests : IDisposable
 
         var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.BeforeUninstall, InstallationDirectory = _root });
 
-        Assert.Equal(ErrorCode.NotAllowed, await runner.ExecuteCallTypeAsync());
+        Assert.Equal(ErrorCode.NotAllowed, await runner.GetUpdateInfoAsync());
     }
 
     [Fact]
@@ -214,7 +214,7 @@ public sealed class UpdaterTests : IDisposable
             var paths = new StatePaths(_root, _root, _root, _root);
             var runner = new Runner(updaterParams, product, new ExportRestorer(paths));
 
-            Assert.Equal(ErrorCode.Success, await runner.ExecuteCallTypeAsync());
+            Assert.Equal(ErrorCode.Success, await runner.GetUpdateInfoAsync());
             Assert.Equal("device-42", (string)JObject.Parse(File.ReadAllText(paths.GetServiceContextPath()))["DeviceId"]);
             Assert.True(DowngradeResult.Read(product).Succeeded);
             Assert.Null(DowngradeState.Read(product));
@@ -241,7 +241,7 @@ public sealed class UpdaterTests : IDisposable
 
             var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.Uninstall }, product);
 
-            Assert.Equal(ErrorCode.Success, await runner.ExecuteCallTypeAsync());
+            Assert.Equal(ErrorCode.Success, await runner.GetUpdateInfoAsync());
             Assert.Equal("/rollback", File.ReadAllText(Path.Combine(folder, "args")).Trim());
             DowngradeState state = DowngradeState.Read(product);
             Assert.Equal(DowngradePhase.RolledBack, state.Phase);

@@ -217,7 +217,7 @@ namespace Updater
                     null,
                     null);
 
-                ErrorCode result = await updateRunner.ExecuteCallTypeAsync();
+                ErrorCode result = await updateRunner.GetUpdateInfoAsync();
 
                 logger.Info($"Updater command execution finished with result {result}");
 

@@ -963,7 +963,8 @@ namespace umX7XEIPT8BLSNXXLer
             return FileVersionInfo.GetVersionInfo(exePath).FileVersion;
         }
 
-        // Left out of the build: repeats RunPreflightAsync above; the updater runs ExecuteCallTypeAsync (gdTESVIXD3dRfanqBGi.cs).
+        // Left out of the build: same name and parameters as GetUpdateInfoAsync in gdTESVIXD3dRfanqBGi.cs, the built copy that
+        // Program.cs calls (it runs the call type); this older piece's copy launches the legacy updater, as RunPreflightAsync does.
 #if UPDATER_REPEATED_METHODS
         public async Task<ErrorCode> GetUpdateInfoAsync()
         {

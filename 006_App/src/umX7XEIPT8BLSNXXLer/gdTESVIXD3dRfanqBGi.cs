@@ -16,7 +16,9 @@ namespace umX7XEIPT8BLSNXXLer
         /// (Update ... RestoreConfig) under scrambled names; the labels are the values that
         /// Updater/Program.cs and the service's callargs.json set.
         /// </summary>
-        public async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
+        public Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> GetUpdateInfoAsync() => ExecuteCallTypeAsync();
+
+        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
         {
             switch (productSettings.GetUpdaterParams().CallType)
             {

@@ -9,6 +9,6 @@ namespace App.UpdateInfo
     /// </summary>
     public interface IUpdateInfoSource
     {
-        Task<ErrorCode> ExecuteCallTypeAsync();
+        Task<ErrorCode> GetUpdateInfoAsync();
     }
 }
