@@ -1090,6 +1090,7 @@ global using OsqueryIpc;
 global using OydGmkPiQEklqZno9aD;
 global using P4mT2VHJRUPAUrykOr9;
 global using P6BDTwMH8CHyrwLm3ho;
+global using PFo4uQ3HnNuSWtAysYym;
 global using PIcjl5MIZJCFQwgm5uq8;
 global using PJRqi8Udb32U9Ssgra;
 global using PNTvnYaDtdvWxPuDslo;
@@ -1168,6 +1169,7 @@ global using PublicIpLookup;
 global using PublicIpServices;
 global using PxA2e1ufFruLLhyP0FO;
 global using Q3GAdl8JSC0Xnk3tPyK;
+global using Q86PQ7tQS1EZprGdvZp;
 global using Q89X8mMEJDUqc7SWWR8b;
 global using QCPOwxeNMhoL9Ri3cYo;
 global using QH5juqy39JEiXnTyFNC;
@@ -1181,6 +1183,7 @@ global using R0tutolqsXjitQ54hO;
 global using R0v0XZwYcTwwQWHPcwET;
 global using R1PuE9EdhlR3fLBeQHNt;
 global using R3dCMJdOJLHlbTrwJ3j;
+global using RAIYSocJ8CKgTTglaE8;
 global using RB0AOqgEoldcyIUrHPLo;
 global using ROBF2Sri28NpLIC0R1Lh;
 global using RQ1x9LII4Ap51L01nSOC;
@@ -1579,6 +1582,7 @@ global using WMdIjax4pe4WRtx2BbG;
 global using WQI8xMS4BeCiYlJWjBQ;
 global using WSGRbODgWmEd7rWDIk9;
 global using WT9bFCCpa6xnB5jGxEF;
+global using WTfmFmBprURa7y0gA1A;
 global using WaMchrWWS3j2rSgOIxp;
 global using WebApiBindings;
 global using WebFiltering;
@@ -1825,6 +1829,7 @@ global using mBCoiJiRBC7W2p5t685;
 global using mC1rVq6Lyo349WCuwxZ;
 global using mFl6KyIQQPJE9TXwU4X;
 global using mI2qtWVF5nDuLOIvw91;
+global using mIBrDVrlborDiZwn4LuJ;
 global using mIEWXGAOx9YdZOZ7wVu;
 global using mMREh7olpUjY9B7oJxL;
 global using mMUWg3Qa6q2CLgN57WuA;
@@ -3100,6 +3105,7 @@ namespace OsqueryIpc { }
 namespace OydGmkPiQEklqZno9aD { }
 namespace P4mT2VHJRUPAUrykOr9 { }
 namespace P6BDTwMH8CHyrwLm3ho { }
+namespace PFo4uQ3HnNuSWtAysYym { }
 namespace PIcjl5MIZJCFQwgm5uq8 { }
 namespace PJRqi8Udb32U9Ssgra { }
 namespace PNTvnYaDtdvWxPuDslo { }
@@ -3179,6 +3185,7 @@ namespace PublicIpLookup { }
 namespace PublicIpServices { }
 namespace PxA2e1ufFruLLhyP0FO { }
 namespace Q3GAdl8JSC0Xnk3tPyK { }
+namespace Q86PQ7tQS1EZprGdvZp { }
 namespace Q89X8mMEJDUqc7SWWR8b { }
 namespace QCPOwxeNMhoL9Ri3cYo { }
 namespace QH5juqy39JEiXnTyFNC { }
@@ -3192,6 +3199,7 @@ namespace R0tutolqsXjitQ54hO { }
 namespace R0v0XZwYcTwwQWHPcwET { }
 namespace R1PuE9EdhlR3fLBeQHNt { }
 namespace R3dCMJdOJLHlbTrwJ3j { }
+namespace RAIYSocJ8CKgTTglaE8 { }
 namespace RB0AOqgEoldcyIUrHPLo { }
 namespace ROBF2Sri28NpLIC0R1Lh { }
 namespace RQ1x9LII4Ap51L01nSOC { }
@@ -3596,6 +3604,7 @@ namespace WMdIjax4pe4WRtx2BbG { }
 namespace WQI8xMS4BeCiYlJWjBQ { }
 namespace WSGRbODgWmEd7rWDIk9 { }
 namespace WT9bFCCpa6xnB5jGxEF { }
+namespace WTfmFmBprURa7y0gA1A { }
 namespace WaMchrWWS3j2rSgOIxp { }
 namespace WebApiBindings { }
 namespace WebFiltering { }
@@ -3842,6 +3851,7 @@ namespace mBCoiJiRBC7W2p5t685 { }
 namespace mC1rVq6Lyo349WCuwxZ { }
 namespace mFl6KyIQQPJE9TXwU4X { }
 namespace mI2qtWVF5nDuLOIvw91 { }
+namespace mIBrDVrlborDiZwn4LuJ { }
 namespace mIEWXGAOx9YdZOZ7wVu { }
 namespace mMREh7olpUjY9B7oJxL { }
 namespace mMUWg3Qa6q2CLgN57WuA { }

@@ -8,11 +8,11 @@ namespace AsyncResults
     /// Adapts the engine's completion callback into a task so callers can wait for one status code
     /// per call. Each instance serves exactly one operation.
     /// </summary>
-    internal class ResultCallback : SecurityEngineInterop.IResultCallback
+    internal class ResultCallback : ICompletionCallback
     {
         private TaskCompletionSource<int> resultSource;
 
-        public void OnResult([In][MarshalAs(UnmanagedType.U4)] int result)
+        public void OnCompleted([In][MarshalAs(UnmanagedType.U4)] int result)
         {
             resultSource?.SetResult(result);
         }

@@ -7,7 +7,7 @@ namespace AsyncResults
     /// <summary>
     /// Turns a single native callback into an awaitable int.
     /// </summary>
-    internal class ResultSignal : IIntCallback
+    internal class ResultSignal : ICompletionCallback
     {
         private TaskCompletionSource<int> completionSource;
 
@@ -19,7 +19,7 @@ namespace AsyncResults
         /// <summary>
         /// SetResult throws if called twice, so the callback must fire only once.
         /// </summary>
-        public void SetResult2([In, MarshalAs(UnmanagedType.U4)] int result)
+        public void OnCompleted([In, MarshalAs(UnmanagedType.U4)] int result)
         {
             completionSource?.SetResult(result);
         }

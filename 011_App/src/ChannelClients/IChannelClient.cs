@@ -9,7 +9,7 @@ namespace ChannelClients {
     /// </summary>
     public interface IChannelClient : IDisposable {
         event EventHandler<sdpv2.api.constants.ChannelState> StateChanged;
-        event EventHandler<e3Ai33G2Y1MhybT16Nu.ChannelEventArgs> MessageReceived;
+        event EventHandler<ChannelInfo.ChannelInfoEventArgs> MessageReceived;
         System.Collections.Generic.List<global::System.Guid> GetChannelIds();
         bool IsEnabled { get; set; }
         Task Configure(string configuration);

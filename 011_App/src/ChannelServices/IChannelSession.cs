@@ -17,8 +17,8 @@ namespace ChannelServices
     {
         void SubscribeChannelState(EventHandler<ChannelState> handler);
         void UnsubscribeChannelState(EventHandler<ChannelState> handler);
-        void SubscribeChannelEvent(EventHandler<ChannelEventArgs> handler);
-        void UnsubscribeChannelEvent(EventHandler<ChannelEventArgs> handler);
+        void SubscribeChannelEvent(EventHandler<ChannelInfoEventArgs> handler);
+        void UnsubscribeChannelEvent(EventHandler<ChannelInfoEventArgs> handler);
         List<Guid> GetChannelIds();
         bool GetIsOpen();
         /// <summary>

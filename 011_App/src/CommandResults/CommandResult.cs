@@ -6,7 +6,7 @@ namespace CommandResults
     /// Result of an executed command; every field must be present in the JSON or deserialization
     /// throws.
     /// </summary>
-    public class CommandResult : L6KpLhgiOHRpR1V0wKCA.CommandResultBase
+    public class CommandResult : Messages.EventMessageBase
     {
         private ulong totalExecutionTime;
 

@@ -11,5 +11,5 @@ namespace EventSinks;
 [ComVisible(true)]
 public interface IEventSink
 {
-    void HandleEvent([In] EventPayload payload);
+    void HandleEvent([In] DpcEventModels.IDpcEvent payload);
 }

@@ -9,12 +9,12 @@ namespace FireflyConfiguration
     {
         private string _tenantId;
         private object _rules;
-        private FireflyModels.FfConfigurationModel _ffConfiguration;
+        private LogConfiguration.LogConfig _ffConfiguration;
         [JsonProperty("tenant id")]
         public string TenantId { get => _tenantId; set => _tenantId = value; }
         [JsonProperty("rules")]
         public object Rules { get => _rules; set => _rules = value; }
         [JsonProperty("ff_configuration")]
-        public FireflyModels.FfConfigurationModel FfConfiguration { get => _ffConfiguration; set => _ffConfiguration = value; }
+        public LogConfiguration.LogConfig FfConfiguration { get => _ffConfiguration; set => _ffConfiguration = value; }
     }
 }

@@ -6,9 +6,9 @@ namespace FireflyPayloadModel
     /// </summary>
     public class FireflyPayload
     {
-        private FireflyData firefly;
+        private Requests.TenantRequest firefly;
         [Newtonsoft.Json.JsonProperty("firefly")]
-        public FireflyData Firefly
+        public Requests.TenantRequest Firefly
         {
             get => firefly;
             set => firefly = value;

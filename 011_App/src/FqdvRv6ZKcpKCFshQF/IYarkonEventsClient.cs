@@ -18,7 +18,7 @@ public interface IYarkonEventsClient
     /// Generic entry point for an event wrapper; the typed Send methods below each carry one
     /// concrete message type.
     /// </summary>
-    void PublishEvent(YarkonEvent evt);
+    void PublishEvent(IDeviceContextState evt);
     /// <summary>
     /// Handlers are raised on connection state changes; remove them with the matching Remove call
     /// to avoid keeping subscribers alive.

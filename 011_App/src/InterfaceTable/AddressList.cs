@@ -10,6 +10,6 @@ namespace InterfaceTable
 		public uint Count;
 
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
-		public pA7pOQ320TKxTOuyl4YQ.PeerInfo[] Entries;
+		public Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo[] Entries;
 	}
 }

@@ -4,7 +4,7 @@ using q6eXcfgtyY0YBLPPlPjq;
 
 namespace PingChecks
 {
-    public class PingConnectivityChecker : ConnectivityCheckBase
+    public class PingConnectivityChecker : PingProbing.IPingProbe
     {
         /// <summary>
         /// Timeout is in milliseconds; any status other than Success, including a timeout, returns

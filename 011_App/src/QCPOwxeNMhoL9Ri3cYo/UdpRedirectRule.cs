@@ -9,7 +9,7 @@ namespace QCPOwxeNMhoL9Ri3cYo
     /// <summary>
     /// Represents UDP Redirection (Remote Address Translation) entity
     /// </summary>
-    public class UdpRedirectRule : PolicyRule
+    public class UdpRedirectRule : ILabeled
     {
         /// <summary>
         /// Null means any source address, which ToString shows as "Any" and which equals only
@@ -173,7 +173,7 @@ namespace QCPOwxeNMhoL9Ri3cYo
         public override string ToString()
         {
             // "Any" is the text used when the family value has no name to format.
-            string family = FormatHelpers.FormatEnum<NfAddressFamily>(this, GetAddressFamily(), "Any");
+            string family = RuleFormatter.GetEnumName<NfAddressFamily>(this, GetAddressFamily(), "Any");
 
             string sourceRemoteStr = GetSourceAddress()?.ToString() ?? "Any";
 

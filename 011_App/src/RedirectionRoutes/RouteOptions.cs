@@ -4,7 +4,7 @@ namespace RedirectionRoutes
     /// This record is fixed to the SOA kind in its constructor. The seven fields are plain stored
     /// values with no range checks.
     /// </summary>
-    public sealed class RouteOptions : DnsRecord
+    public sealed class RouteOptions : DnsRecordModel.DnsResourceRecord
     {
         private DnsName source;
         public DnsName Source() { return source; }
@@ -31,7 +31,7 @@ namespace RedirectionRoutes
         {
             // The kind is set at construction so every instance reports itself as SOA, whatever
             // its fields hold.
-            tQbgE0PoHI5(DnsRecordKind.SOA);
+            RecordType = DnsRecordTypes.RecordType.SOA;
         }
 
     }

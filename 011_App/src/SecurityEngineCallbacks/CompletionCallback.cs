@@ -8,11 +8,11 @@ namespace SecurityEngineCallbacks
     /// One-shot bridge from the engine's completion callback to a task. Each engine call needs a
     /// new instance because the source can be completed only once.
     /// </summary>
-    internal class CompletionCallback : ISecurityEngineCallback
+    internal class CompletionCallback : ICompletionCallback
     {
         private TaskCompletionSource<int> completionSource;
 
-        public void ReportResult([In] [MarshalAs(UnmanagedType.U4)] int result)
+        public void OnCompleted([In] [MarshalAs(UnmanagedType.U4)] int result)
         {
             // SetResult throws if a result was already set, so a second report on the same
             // instance fails.

@@ -20,7 +20,7 @@ namespace SocketEndpoints
 
 		private byte[] data;
 
-		private b6MI6r3GpGAONXdOsAul.TransportType transport;
+		private System.Net.NetworkInformation.NetworkInterfaceType transport;
 
 		private byte scope;
 
@@ -75,13 +75,13 @@ namespace SocketEndpoints
 		}
 
 		[SpecialName]
-		public b6MI6r3GpGAONXdOsAul.TransportType GetTransport()
+		public System.Net.NetworkInformation.NetworkInterfaceType GetTransport()
 		{
 			return transport;
 		}
 
 		[SpecialName]
-		public void SetTransport(b6MI6r3GpGAONXdOsAul.TransportType value)
+		public void SetTransport(System.Net.NetworkInformation.NetworkInterfaceType value)
 		{
 			transport = value;
 		}
@@ -120,28 +120,28 @@ namespace SocketEndpoints
 			address = new IPAddress(0L);
 			// The same pointer is read three ways: as the peer record, as a 16-bit family, and as
 			// a socket address.
-			pA7pOQ320TKxTOuyl4YQ.PeerInfo peerInfo = (pA7pOQ320TKxTOuyl4YQ.PeerInfo)Marshal.PtrToStructure(pointer, typeof(pA7pOQ320TKxTOuyl4YQ.PeerInfo));
+			Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo peerInfo = (Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo)Marshal.PtrToStructure(pointer, typeof(Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo));
 			// The first two bytes hold the address family, which selects the socket-address
 			// variant read below.
 			AddressFamily addressFamily = (AddressFamily)Marshal.ReadInt16(pointer);
-			OSUAAC32i37D7mpZ8xmY.SocketAddressData socketAddress = (OSUAAC32i37D7mpZ8xmY.SocketAddressData)Marshal.PtrToStructure(pointer, typeof(OSUAAC32i37D7mpZ8xmY.SocketAddressData));
+			iBucWubWK7HN4UeZiZ4.SockAddrInet socketAddress = (iBucWubWK7HN4UeZiZ4.SockAddrInet)Marshal.PtrToStructure(pointer, typeof(iBucWubWK7HN4UeZiZ4.SockAddrInet));
 			switch (addressFamily)
 			{
 			case AddressFamily.InterNetwork:
-				Address = new IPAddress(socketAddress.U0032aPJsqW.hh73GhDVsmL);
+				Address = new IPAddress(socketAddress.Ipv4Address.Address);
 				break;
 			case AddressFamily.InterNetworkV6:
-				Address = new IPAddress(socketAddress.sJ732Dsl1aL.O7T32WGYQUC.baI323AOcyg);
+				Address = new IPAddress(socketAddress.Ipv6Address.Address.Bytes);
 				break;
 			}
-			SetFlowInfo(peerInfo.qHc321qv1im);
-			SetSequenceNumber(peerInfo.Xu632L7QVe2);
+			SetFlowInfo(peerInfo.InterfaceIndex);
+			SetSequenceNumber(peerInfo.InterfaceLuid);
 			// The copy length comes from the native count, so that many bytes must exist in the
 			// source array.
-			if (peerInfo.Ac132oCOyNV > 0)
+			if (peerInfo.PhysicalAddressLength > 0)
 			{
-				SetData(new byte[peerInfo.Ac132oCOyNV]);
-				Array.Copy(peerInfo.vnV32EA9rim, GetData(), peerInfo.Ac132oCOyNV);
+				SetData(new byte[peerInfo.PhysicalAddressLength]);
+				Array.Copy(peerInfo.PhysicalAddress, GetData(), peerInfo.PhysicalAddressLength);
 			}
 			else
 			{
@@ -149,9 +149,9 @@ namespace SocketEndpoints
 				// null.
 				SetData(new byte[6]);
 			}
-			SetTransport((b6MI6r3GpGAONXdOsAul.TransportType)peerInfo.rfn32MirF2x);
-			SetScope(peerInfo.KJP32QEDbGL);
-			SetChecksum(peerInfo.K0D32FdVOyL);
+			SetTransport((System.Net.NetworkInformation.NetworkInterfaceType)peerInfo.State);
+			SetScope(peerInfo.Flags);
+			SetChecksum(peerInfo.ReachabilityTime);
 		}
 	}
 }

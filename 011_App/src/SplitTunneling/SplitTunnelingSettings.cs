@@ -7,8 +7,8 @@ namespace SplitTunnelingConfig
     /// </summary>
     public class SplitTunnelingSettings
     {
-        SplitTunnelingModels.SplitTunnelingOptions _splitTunnelingMode;
+        FeatureSettingsModel.FeatureSettings _splitTunnelingMode;
         [JsonProperty("splitTunneling")]
-        public SplitTunnelingModels.SplitTunnelingOptions SplitTunnelingMode { get => _splitTunnelingMode; set => _splitTunnelingMode = value; }
+        public FeatureSettingsModel.FeatureSettings SplitTunnelingMode { get => _splitTunnelingMode; set => _splitTunnelingMode = value; }
     }
 }

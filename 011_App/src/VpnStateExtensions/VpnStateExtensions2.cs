@@ -19,7 +19,7 @@ namespace VpnStateAwaiting
         /// Returns the first of the given states the controller reaches; with no states given,
         /// Task.WhenAny throws.
         /// </summary>
-        public static async Task<VPNConnectionState> WaitForAnyOfStates(this VpnController vpnConnectionSvc, params VPNConnectionState[] anyOfTheseStatesIsOk)
+        public static async Task<VPNConnectionState> WaitForAnyOfStates(this VpnService.IVpnServiceHost vpnConnectionSvc, params VPNConnectionState[] anyOfTheseStatesIsOk)
         {
             var retState = await Task.WhenAny(anyOfTheseStatesIsOk.Select(state => vpnConnectionSvc.WhenInState(state)));
             // Safe to read Result here since WhenAny only returns a completed task.

@@ -1,12 +1,14 @@
 using System;
 using System.Linq;
 using System.Net;
-using ARSoft.Tools.Net.Dns;
-using Formatting;
 using DnsMessage = ARSoft.Tools.Net.Dns.DnsMessage;
 
 namespace VrQdlHmxmMlEUMZfM0T
 {
+    // Inside the namespace, so that the package's record types win over the same names that the
+    // global usings bring in.
+    using ARSoft.Tools.Net.Dns;
+
     public static class DnsLogFormatter
     {
         public static string FormatEndpoint(IPEndPoint ep, bool addPort = false, string defaultValue = "<null>")
@@ -36,7 +38,7 @@ namespace VrQdlHmxmMlEUMZfM0T
             return $"{FormatEndpoint(src, addPort)} {FormatDirection(isOut)} {FormatEndpoint(dst, addPort)}";
         }
         
-        public static string FormatValue(FormattedValue value)
+        public static string FormatValue(RecordType value)
         {
             return value.ToString();
         }

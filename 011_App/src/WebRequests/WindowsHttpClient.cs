@@ -4,9 +4,9 @@ namespace WebRequests
 {
     /// <summary>
     /// Creates HTTP requests through WebRequest, so that request creation can be replaced through
-    /// IWebRequestFactory.
+    /// IHttpTransport.
     /// </summary>
-    public class WindowsHttpClient : IWebRequestFactory
+    public class WindowsHttpClient : HttpTransport.IHttpTransport
     {
         public HttpWebRequest CreateRequest(string url)
         {
@@ -15,7 +15,7 @@ namespace WebRequests
             return (HttpWebRequest)WebRequest.Create(url);
         }
 
-        public void SetMethod(HttpWebRequest httpWebRequest, string method)
+        public void WriteRequestBody(HttpWebRequest httpWebRequest, string method)
         {
             httpWebRequest.Method = method;
         }

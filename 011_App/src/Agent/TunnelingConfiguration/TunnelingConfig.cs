@@ -7,6 +7,6 @@ namespace Agent.TunnelingConfiguration
     /// </summary>
     public class TunnelingConfig {
         [JsonProperty("splitTunneling")]
-        public l9XWKgha7ylxXoEsgkT.SplitTunnelingOptions SplitTunneling { get; set; }
+        public FeatureSettingsModel.FeatureSettings SplitTunneling { get; set; }
     }
 }

@@ -6,11 +6,11 @@ namespace Interop.AddressTables
 {
     public class NetworkTable
     {
-        private readonly List<d3DCGtrWBsxq15WNWiSb.IpTableRow> rows;
+        private readonly List<NetworkAdapterModels.AdapterInfo> rows;
 
         public NetworkTable()
         {
-            rows = new List<d3DCGtrWBsxq15WNWiSb.IpTableRow>();
+            rows = new List<NetworkAdapterModels.AdapterInfo>();
         }
 
         /// <summary>
@@ -18,24 +18,24 @@ namespace Interop.AddressTables
         /// </summary>
         public NetworkTable(IntPtr tablePointer)
         {
-            rows = new List<d3DCGtrWBsxq15WNWiSb.IpTableRow>();
-            var header = System.Runtime.InteropServices.Marshal.PtrToStructure<zGpmt7rAGjIqfWq4688v.IpTableHeader>(tablePointer);
+            rows = new List<NetworkAdapterModels.AdapterInfo>();
+            var header = System.Runtime.InteropServices.Marshal.PtrToStructure<InterfaceTable.AddressList>(tablePointer);
             rows.Clear();
 
-            if (header.sdMrAv2xPgS > 0)
+            if (header.Count > 0)
             {
-                // The stride is the marshalled size of IpNetRow and must equal the native row
-                // size, or later rows are read from wrong offsets.
-                var rowSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(EP883irA2YfpHieVngsR.IpNetRow));
-                // The field is looked up by name, so renaming Table in the header fails at run
+                // The stride is the marshalled size of NativeNetworkAddressInfo and must equal the
+                // native row size, or later rows are read from wrong offsets.
+                var rowSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo));
+                // The field is looked up by name, so renaming Entries in the header fails at run
                 // time.
-                var tableOffset = System.Runtime.InteropServices.Marshal.OffsetOf(typeof(zGpmt7rAGjIqfWq4688v.IpTableHeader), "Table");
+                var tableOffset = System.Runtime.InteropServices.Marshal.OffsetOf(typeof(InterfaceTable.AddressList), "Entries");
                 var tableStart = new IntPtr(tablePointer.ToInt64() + tableOffset.ToInt64());
 
-                for (uint i = 0; i < header.sdMrAv2xPgS; i++)
+                for (uint i = 0; i < header.Count; i++)
                 {
-                    var row = new d3DCGtrWBsxq15WNWiSb.IpTableRow(new IntPtr(tableStart.ToInt64() + (i * rowSize)));
-                    Console.WriteLine("address: " + row.Address.ToString());
+                    var row = new NetworkAdapterModels.AdapterInfo(new IntPtr(tableStart.ToInt64() + (i * rowSize)));
+                    Console.WriteLine("address: " + row.GetAddress().ToString());
                     rows.Add(row);
                 }
             }
@@ -49,7 +49,7 @@ namespace Interop.AddressTables
             }
         }
 
-        public d3DCGtrWBsxq15WNWiSb.IpTableRow this[int index]
+        public NetworkAdapterModels.AdapterInfo this[int index]
         {
             get
             {
@@ -57,10 +57,10 @@ namespace Interop.AddressTables
             }
         }
 
-        public d3DCGtrWBsxq15WNWiSb.IpTableRow FindByAddress(IPAddress address)
+        public NetworkAdapterModels.AdapterInfo FindByAddress(IPAddress address)
         {
             // Returns null when no row matches; rows with a null address are skipped.
-            return rows.Find(row => row != null && row.Address != null && row.Address.Equals(address));
+            return rows.Find(row => row != null && row.GetAddress() != null && row.GetAddress().Equals(address));
         }
     }
 }

@@ -1,0 +1,9 @@
+namespace DEAdXgZNcFZHp7mSm4Y
+{
+    /// <summary>
+    /// One flag change handed to IFlagStore.ProcessFlagChange; nothing built reads a member of it.
+    /// </summary>
+    public class FlagChangeArgs
+    {
+    }
+}

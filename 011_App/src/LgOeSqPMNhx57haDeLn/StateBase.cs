@@ -1,0 +1,15 @@
+namespace LgOeSqPMNhx57haDeLn
+{
+    /// <summary>
+    /// A named state (MessageState); the name is optional.
+    /// </summary>
+    public class StateBase
+    {
+        public StateBase(string? name)
+        {
+            Name = name;
+        }
+
+        public string? Name { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PFo4uQ3HnNuSWtAysYym
+{
+    /// <summary>
+    /// Base of SwgConfiguration; nothing built reads a setting of it.
+    /// </summary>
+    public class SwgConfigurationBase
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace duCgd5vJdX1NRNtAdat
+{
+    /// <summary>
+    /// The "malware protection" options of Protection/ProtectionSettings.cs; nothing built reads one
+    /// of them.
+    /// </summary>
+    public class ProtectionOptions
+    {
+    }
+}

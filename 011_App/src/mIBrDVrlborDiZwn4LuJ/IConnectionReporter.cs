@@ -1,0 +1,10 @@
+namespace mIBrDVrlborDiZwn4LuJ
+{
+    /// <summary>
+    /// The connection that reports a state change to an IVpnConnectionListener; the listener is
+    /// handed it and calls nothing on it.
+    /// </summary>
+    public interface IConnectionReporter
+    {
+    }
+}
