@@ -252,6 +252,7 @@ global using ComInterop;
 global using ComLegacyBridge;
 global using ComLogging;
 global using ComMessaging;
+global using ComModels;
 global using ComOperationHosts;
 global using ComOperations;
 global using ComServiceHosts;
@@ -2255,6 +2256,7 @@ namespace ComInterop { }
 namespace ComLegacyBridge { }
 namespace ComLogging { }
 namespace ComMessaging { }
+namespace ComModels { }
 namespace ComOperationHosts { }
 namespace ComOperations { }
 namespace ComServiceHosts { }

@@ -1,6 +1,8 @@
 using EndpointDetection;
 using EndpointDetectionStatuses;
 using Newtonsoft.Json;
+// The detection outcome the cache stores is the China location status (same four outcomes).
+using EndpointDetectionStatus = ChinaLocation.ChinaLocationStatus;
 
 namespace kYpApmBhMYO6cTjjlFxJ;
 

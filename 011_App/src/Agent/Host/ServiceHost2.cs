@@ -276,6 +276,8 @@ namespace Agent.Host
             ipcServer = serviceProvider.GetRequiredService<IIpcServer>();
             serviceProvider.GetRequiredService<IDpcInformerSvc>();
             serviceProvider.GetRequiredService<EventReportingService>();
+            serviceProvider.GetRequiredService<OsqueryService>();
+            serviceProvider.GetRequiredService<SnowplowReporter>();
             sdpChannel = serviceProvider.GetRequiredService<SdpChannel>();
             serviceProvider.GetRequiredService<ConfigSnapshotReporter>();
             channelManager = serviceProvider.GetRequiredService<IChannelManager>();

@@ -405,6 +405,17 @@ namespace ServiceHost.Startup
             services.AddSingleton<TrustedWiredNetworkService>();
             services.AddSingleton<EventReportingService>();
             services.AddSingleton<IEventReportingSvc>(provider => provider.GetService<EventReportingService>());
+            services.AddSingleton<OsqueryService>();
+            services.AddSingleton<IOsquerySvc>(provider => provider.GetService<OsqueryService>());
+            services.AddSingleton<ConnectionSettingsService>();
+            services.AddSingleton(provider =>
+            {
+                // The events SnowplowReporter's Telemetry takes go to the agent's event reporter.
+                SnowplowReporting.Telemetry.Use(provider.GetRequiredService<EventReporterBase>());
+                return new SnowplowReporter(provider.GetRequiredService<ConnectionSettingsService>(), provider.GetRequiredService<IServerCallInvoker>());
+            });
+            services.AddSingleton<ISnowplowSvc>(provider => provider.GetService<SnowplowReporter>());
+            services.AddSingleton<ISessionEventSink>(provider => provider.GetService<SnowplowReporter>());
             services.AddSingleton<ConfigSnapshotReporting.ConfigSnapshotReporter>();
 
             services.AddSingleton(provider =>

@@ -151,9 +151,9 @@ namespace DorlaTor.Core.EventReporter
                 .WithContextParam("fireflyVersion", fireflyVersion);
         }
 
-        public static ReportingEvent BuildSwgGenericEvent(string eventJson)
+        public static ReportingEvent BuildSwgGenericEvent(Newtonsoft.Json.Linq.JObject eventJson)
         {
-            return BuildEvent("Traffic", "swg|generic_event").WithContextParam("swgEventData", eventJson);
+            return BuildEvent("Traffic", "swg|generic_event").WithContextParam("swgEventData", eventJson.ToString(Formatting.None));
         }
 
         public static ReportingEvent BuildHMErrorMessage(string incidentType, string failureReason, string errorCode, string errorMessage, string stackTrace)

@@ -33,8 +33,9 @@ namespace DorlaTor.Core.Osquery
         [JsonIgnore]
         public int BundleIndex { get; set; }
 
+        /// <summary>True once the check has run and every expected value was matched.</summary>
         [JsonIgnore]
-        public bool Succeed { get; set; }
+        public bool Succeed => Failed != null && Failed.Count == 0;
 
         /// <summary>The expected values no output row matched.</summary>
         [JsonIgnore]

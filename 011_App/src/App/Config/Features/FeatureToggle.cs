@@ -1,4 +1,6 @@
 using Newtonsoft.Json;
+// A feature's attributes object, as FeatureSettingsModel.FeatureSettings reads it.
+using FeatureAttributes = global::Agent.EndpointPolicy.EndpointPolicy2;
 
 // ReSharper disable InconsistentNaming
 // ReSharper disable ArrangeStaticMemberQualifier

@@ -1,0 +1,14 @@
+using System.Runtime.InteropServices;
+
+namespace ComModels
+{
+    /// <summary>
+    /// The COM object ComInterop.IComNotifier.Advise hands to the native module; no member of it is
+    /// called here. The native side's IID is not in this source, so none is given.
+    /// </summary>
+    [ComVisible(true)]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface ComDataObject
+    {
+    }
+}

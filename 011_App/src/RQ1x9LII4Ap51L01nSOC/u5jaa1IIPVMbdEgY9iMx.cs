@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace RQ1x9LII4Ap51L01nSOC
+{
+    /// <summary>
+    /// The native SOCKADDR_INET union (28 bytes) as IpForwardNative's route rows carry it; no
+    /// field of it is read, so only its size is given.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    internal struct u5jaa1IIPVMbdEgY9iMx
+    {
+    }
+}

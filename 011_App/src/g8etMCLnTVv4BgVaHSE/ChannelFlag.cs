@@ -1,0 +1,10 @@
+namespace g8etMCLnTVv4BgVaHSE
+{
+    /// <summary>
+    /// The flags a FlagStore keeps.
+    /// </summary>
+    public enum ChannelFlag
+    {
+        QUICK_SERVICE_RESTART_LOGIN_FIX
+    }
+}
