@@ -249,6 +249,7 @@ global using ComInterop;
 global using ComLegacyBridge;
 global using ComLogging;
 global using ComMessaging;
+global using ComModels;
 global using ComOperationHosts;
 global using ComOperations;
 global using ComServiceHosts;
@@ -2243,6 +2244,7 @@ namespace ComInterop { }
 namespace ComLegacyBridge { }
 namespace ComLogging { }
 namespace ComMessaging { }
+namespace ComModels { }
 namespace ComOperationHosts { }
 namespace ComOperations { }
 namespace ComServiceHosts { }
