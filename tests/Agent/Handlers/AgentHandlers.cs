@@ -99,6 +99,7 @@ namespace Tests.Agent.Handlers
         public readonly YarkonEventReporter Reporter = new YarkonEventReporter(new YarkonAgentClientWrapper());
         public readonly Stand Device = new Stand();
         public readonly Stand Vpn = new Stand();
+        public readonly Stand DpcBundle = new Stand();
         public readonly UserProfileManager Profiles;
         public readonly UserProfileService ProfileService;
         public readonly PublicIpService PublicIp;
@@ -127,16 +128,18 @@ namespace Tests.Agent.Handlers
             UiSessions = new UiSessionManager(null, uiCallbacks, uiCallbacks, swg, Reporter, null, null, null, null, device, new SessionChangeNotifier(), null);
             LogsCollection = new LogsCollectionService(uiCallbacks, serviceConfig, Profiles, device, Reporter,
                 new LogsCollector(new DiagnosticsCollector(device), serviceConfig, null), new LogArchiver());
-            // The sign-in (ILoginSvc): what only a completed sign-in reaches (the DPC bundle, the
-            // trusted networks, the SWG's offline start) is null.
+            // The sign-in (ILoginSvc): what only a completed sign-in reaches (the SWG's offline
+            // start) is null; the DPC bundle control, which stops at dpc.dll, is a Stand.
             var autoLogout = new AutoLogoutService(uiCallbacks, Reporter);
             var idleTime = new IdleTimeProvider();
             var eventReporting = new EventReportingService(Profiles, Invoker, Reporter);
             var channel = new SdpChannel(eventReporting, evaluator, DorlaTor.Core.ConfigurationManager.IsChinaEnvironment);
             var channelManager = new SdpV2Manager(device, userConfig, Profiles, Reporter, swg);
             var configuration = DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create(Reporter);
-            Login = new LoginService(channel, channelManager, device, null, swg, Vpn.As<IVpnServiceHost>(), killSwitch, lanBlocker,
-                uiCallbacks, Profiles, new ISessionListener[] { eventReporting, wifi }, null, callbacks.Create<ILoginSvcCallback>(),
+            var trustedNetworks = new NfUuRjYjTen0BKWWrIo.TrustedNetworkMonitor(Reporter, new Lazy<ISdpChannel<SdpChannelState>>(() => channel),
+                null, new Stand().As<u8hPghY1Whta5Cks3q6.NetworkSettingsStore>(), false, evaluator);
+            Login = new LoginService(channel, channelManager, device, DpcBundle.As<SdpBundles.ISdpBundleControl>(), swg, Vpn.As<IVpnServiceHost>(), killSwitch, lanBlocker,
+                uiCallbacks, Profiles, new ISessionListener[] { eventReporting, wifi }, trustedNetworks, callbacks.Create<ILoginSvcCallback>(),
                 userConfig, GlobalConfig, null, eventReporting, wifi, autoLogout, new TenantInfoManager(device, Reporter, userConfig, channelManager),
                 new IdleLogoutService(autoLogout, idleTime), idleTime, Reporter, new InMemoryPreLoginStateStore(), configuration,
                 new FileSystemAdapter.FileSystemOperations(), new AgentConfigChecker(new HttpClientWrapper()),

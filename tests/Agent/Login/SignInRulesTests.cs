@@ -10,8 +10,10 @@ using System.Web;
 using App.Login;
 using DorlaTor.Core;
 using DorlaTor.Core.Configuration;
+using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Ipc.Service;
+using DorlaTor.Core.Resources;
 using DorlaTor.Core.Sdp;
 using DorlaTor.Core.WebApiForSmb.Auth0.SilentSso;
 using DorlaTor.Core.WebApiInterface;
@@ -94,6 +96,48 @@ namespace Tests.Agent.Login
             var state = await agent.Login.GetLoginStatus();
             Assert.Equal((LoginStatus.LoggedOut, LoginType.NoLogin), (state.Status, state.LoginType));
             Assert.Equal(("/oauth/token", "Bearer auth0-client"), Assert.Single(requests.Select(r => (r.Path, r.Authorization))));
+        }
+
+        /// <summary>
+        /// A renewable session that expires while signed in: the VPN host first leaves pre-login
+        /// mode. While silent SSO can't sign in again, the user is signed out in full (the UI is
+        /// told, the stored session dropped). Once it can, the session is torn down softly for the
+        /// silent re-login: the tunnel is terminated, the session cleared and the DPC bundle
+        /// disabled, the logged-out state applied (the profile's tenant kept) with the stored
+        /// session kept, and the UI asked to sign in again instead of being told of a sign-out.
+        /// </summary>
+        [Fact]
+        public async Task ARenewableSessionsExpirySignsOutOrTearsDownSoftlyForTheSilentReLogin()
+        {
+            var profile = new UserProfile { UserName = "jane", TenantId = "acme", QuickLoginEnabled = true, ProtectedSdpSession = "stored" };
+            using var agent = await AgentHandlers.StartAsync(profile: profile);
+            var (_, ui) = await agent.ConnectUiAsync();
+            // GetLoginStatus hands out the service's own state: signed in, as a completed sign-in
+            // leaves it (a sign-in itself stops here at the caller's SID).
+            var state = await agent.Login.GetLoginStatus();
+            (state.Status, state.Sid, state.LoginType) = (LoginStatus.LoggedIn, "S-1-5-21-7", LoginType.SilentSso);
+
+            await agent.Login.HandleRenewableSessionExpiry(NotificationResourceHelper.CreateLogoutNotification());
+
+            Assert.Equal(new object[] { false }, agent.Vpn.Log.First(c => c.Member == "SetPreLoginMode").Args);
+            await ui.Called(nameof(ISvcToUiCallbacks.OnSignOut));
+            Assert.Equal((false, null), (profile.QuickLoginEnabled, profile.ProtectedSdpSession));
+
+            (profile.QuickLoginEnabled, profile.ProtectedSdpSession) = (true, "stored");
+            agent.GlobalConfig.OnGlobalConfigReceived(new GlobalConfig { Sso = new SsoConfig { SsoClientId = "sso", Auth0ClientId = "auth0-client" } });
+            (state.Status, state.Sid, state.LoginType) = (LoginStatus.LoggedIn, "S-1-5-21-7", LoginType.SilentSso);
+            int vpnCalls = agent.Vpn.Log.Count, deviceCalls = agent.Device.Log.Count, bundleCalls = agent.DpcBundle.Log.Count, signOuts = ui.Log.Count(c => c.Member == nameof(ISvcToUiCallbacks.OnSignOut));
+
+            await agent.Login.HandleRenewableSessionExpiry(NotificationResourceHelper.CreateLogoutNotification());
+
+            var vpn = agent.Vpn.Log.Skip(vpnCalls).Where(c => c.Member is "SetPreLoginMode" or "Terminate").ToArray();
+            Assert.Equal(new object[] { "SetPreLoginMode", false, "Terminate" }, new[] { vpn[0].Member, vpn[0].Args[0], vpn[1].Member });
+            Assert.Contains(agent.Device.Log.Skip(deviceCalls), c => c.Member == "set_CurrentUserSession" && c.Args[0] == null);
+            Assert.Contains(agent.DpcBundle.Log.Skip(bundleCalls), c => c.Member == "Disable");
+            Assert.Equal((LoginStatus.LoggedOut, LoginType.None, "", "acme"), (state.Status, state.LoginType, state.Sid, state.TenantId));
+            Assert.Equal((true, "stored"), (profile.QuickLoginEnabled, profile.ProtectedSdpSession));
+            await ui.Called(nameof(ISvcToUiCallbacks.OnSsoReLoginRequired));
+            Assert.Equal(signOuts, ui.Log.Count(c => c.Member == nameof(ISvcToUiCallbacks.OnSignOut)));
         }
 
         /// <summary>

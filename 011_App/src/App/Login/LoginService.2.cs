@@ -163,7 +163,7 @@ namespace App.Login
                     CertificateManager.ClearTenantCerts();
                 }
 
-                await MaintainDeviceCertificateAsync(tenantId, cancellation.Token);
+                await CheckAndGenerateCertificates(tenantId, cancellation.Token);
                 ReportConnecting(ProgressMessageKeys.ConfigureFirewallStart);
                 // The channel is opened and then handed to recovery to reopen, and only then does
                 // the device security check run.

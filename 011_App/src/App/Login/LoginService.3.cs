@@ -65,7 +65,7 @@ namespace App.Login
         /// requested. A start event is reported, plus exactly one end or failed event unless the
         /// loop is cancelled.
         /// </summary>
-        private async System.Threading.Tasks.Task<DorlaTor.Core.CertificateUpdateResult> MaintainDeviceCertificateAsync(
+        private async System.Threading.Tasks.Task<DorlaTor.Core.CertificateUpdateResult> CheckAndGenerateCertificates(
             string tenantId, CancellationToken cancellationToken)
         {
                 this.eventReporter.ReportEvent(ReportingEventV2.BuildLoginDeviceRegisterStartEvent(DateTime.UtcNow));
@@ -305,9 +305,9 @@ namespace App.Login
         public async Task HandleRenewableSessionExpiry(DorlaTor.Core.Ipc.Model.LogoutNotification terminalNotification)
         {
             var gate = false;
-            // Consecutive re-login cycles are paced before the login lock is taken; the soft
-            // teardown itself runs in TryToSilentRenewAfterClose.
-            await this.EnforceSilentSsoMinimumSpacingAsync();
+            // Teardown runs before the login lock is taken. A failure here is not caught by the
+            // handler below and reaches the caller.
+            await this.CompleteSessionTeardownAsync();
             try
             {
                 await this.loginLock.WaitAsync("HandleRenewableSessionExpiry");

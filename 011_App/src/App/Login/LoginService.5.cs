@@ -122,6 +122,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     await Task.CompletedTask;
   }
 
+#if LOGIN_UNREACHED_FRAGMENTS // nothing calls it: TryToSilentRenewAfterClose awaits SoftTeardownForSsoReLogin (Zenrora.Service.cs), whose steps are joined to the same members
   /// <summary>
   /// Order matters: the current user session is captured for the end notification before it is
   /// cleared, and the channel is closed only after that notification.
@@ -142,6 +143,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     this.ApplyLoggedOutState();
     this.connectionEvaluator?.UpdateProviderState("login", ProviderReadiness.NotReady);
   }
+#endif
 
   /// <summary>
   /// Returns true only when a soft teardown for silent re-login succeeded; every other path signs
@@ -165,7 +167,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     this.lastStateChangeTime = DateTime.UtcNow;
     try
     {
-      await this.TerminateRenewableSessionAsync();
+      await this.SoftTeardownForSsoReLogin();
       // Set only after a successful teardown, so the failure path never leaves the service marked
       // as shutting down.
       this.isShuttingDown = true;

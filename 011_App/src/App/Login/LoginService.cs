@@ -95,6 +95,15 @@ namespace App.Login
         private bool isSwitchUserEnabled;
         private bool? switchUserPolicy;
         private readonly object policyLock;
+        // The soft teardown's own guards: its semaphore (waited on for at most the timeout, then
+        // the teardown goes on without it), the flag of a teardown in progress, and the sign-in
+        // epoch it checks. The teardown runs under loginLock, which every sign-in takes, so no
+        // sign-in moves the epoch here.
+        private readonly SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
+        private static readonly TimeSpan class4SR3pD2nF_Nuj6L = TimeSpan.FromSeconds(30);
+        private int logoutActive;
+        private int loginEpoch;
+        private static int s_capturedEpoch;
 
         private IVpnServiceHost GetCallbackHost()
         {

@@ -215,7 +215,7 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
-#if LOGIN_REPEATED_MEMBERS // repeats MaintainDeviceCertificateAsync in LoginService.3.cs (its certificate check), the copy that is built
+#if LOGIN_REPEATED_MEMBERS // repeats CheckAndGenerateCertificates in LoginService.3.cs, the copy that is built
         /// <summary>
         /// Checks all available trusted networks if there are any wrong definitions (currently old windows path patterns).
         /// Generates new client certificate if missing or has a wrong path pattern.
@@ -817,10 +817,8 @@ namespace App.Login
             await AuthRenewableSessionRequestController.Instance.LogoutWhenIdle();
         }
 #endif
-#if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
-        private async Task CompleteSessionTeardownAsync() => await FWcsFUlebTwwzSKnWPqK().JSxy6vlbvZ1(false);
-#endif
-#if LOGIN_REPEATED_MEMBERS // repeats TerminateRenewableSessionAsync in LoginService.5.cs (the soft teardown), the copy that is built
+        private async Task CompleteSessionTeardownAsync() => await GetCallbackHost().SetPreLoginMode(false);
+
         /// <summary>
         /// Tears down the full VPN data plane for a soft logout.
         /// Same WG + data-plane teardown and trusted-network coordination as normal logout (<see cref="LogoutImpl"/>),
@@ -850,64 +848,32 @@ namespace App.Login
 
                 Log2.Info("[SoftTeardown] Starting full VPN teardown (state1 kept for hard restore)");
 
-                AbortCurrentOperation();
-
-                await ExecuteFromPipeline(CancellationToken.None);
-
-                Log2.Info("[SoftTeardown] Executing Prologout functions");
-                SetLoginStateChanges();
+                // Trigger close of wait screen if it's open
+                Channel.TriggerWaitClose();
 
                 Log2.Info("[SoftTeardown] Continuing with the full teardown");
-                // High profile, soft tunnel and enforce DNS operations should be stopped before
-                // initiating the pipeline operations, else there could be a controlled exception
-                // while stopping SSO protection (like during system restart) which would disrupt the flow.
-                typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
-                    ?.SetValue(null, null);
-                myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
-                craPEbu4CLJTask(nh: NorthHighwayService.Instance, tenantId: XGfoFl33Dsf.FGokR0dYkzc());
-                myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
-                var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
-                await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
+                // The tunnel, the kill switch and the LAN blocking go down as in LogoutImpl.
+                await GetCallbackHost().Terminate("Renewable session expiry");
+                accountProvider.Disable();
+                clientResolver.ResetLanBlocking();
                 loginState.TenantId = null;
-
-                await ExecuteFromPipeline(CancellationToken.None);
-                await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
-                ProtectedSessionManager.ClearSessionArea();
-                await ExecuteFromPipeline(CancellationToken.None);
-
-                if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
-                    DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
 
                 // Deliberately do not switch session back to legacy - remains in user mode (State 1), user stays logged
 
-                // Re-apply the per-tenant ZTA FQDN after the full teardown wiped the WG
-                // peer. Skip when the current network is already a trusted zero-trust
-                // network - restoring routing AND starting the Zenrora tunnel
-                // simultaneously loops the traffic and stalls both connections.
-                if (SoftLogoutController.Instance.ShouldRestoreZtaDataAccess(TrustedNetworkSettings.Instance, zZsMNOcO4pGkQdGhS7Xk4.GIgOh4qeLKC().TenantId, ztaNetworkProvider, Log2))
-                {
-                    await Ghhjb8bs0vNoya3Q2diZ.GzAJVvkX5IyySICNLmQa(Log2);
-                }
-
                 // Restore state0 trusted networks now that the VPN session is fully closed.
-                RestoreTrustedNetworkState();
-
-                // Capture before the login state is reset to preserve the SoftLogout signal.
-                var tenantIdToRestore = loginState.TenantId;
+                PersistTrustedNetworks();
 
                 ClearSessionSafe();
                 ApplyLoggedOutState();
 
-                // Signal ready-to-serve only. Hard restore is driven by TrustedNetworkChanged in NetworkMonitorSupport
-                // to avoid a second restore attempt for the same trusted-network event.
-                TrustedLogoutFlowGate.CompleteSoftTeardown(tenantIdToRestore);
+                // Signal only: the silent re-login that follows makes the login provider ready again.
+                connectionEvaluator?.UpdateProviderState("login", ProviderReadiness.NotReady);
 
                 Log2.Info("[SoftTeardown] Full VPN teardown complete. State1 kept for hard restore.");
             }
             catch (Exception ex)
             {
                 Log2.Error(ex, "[SoftTeardown] Failed during soft teardown");
-                TrustedLogoutFlowGate.ClearPendingRestore();
                 throw;
             }
             finally
@@ -916,7 +882,20 @@ namespace App.Login
                 Interlocked.Exchange(ref logoutActive, 0);
             }
         }
-#endif
+
+        /// <summary>
+        /// Ends the user session: the session-aware services are told which session ends (one that
+        /// fails is logged, the others are still told), the session is cleared, and only then the
+        /// SDP channel is closed and the DPC bundle disabled.
+        /// </summary>
+        private void ClearSessionSafe()
+        {
+            var context = new SessionTerminationContext { userSession = CertificateManager.CurrentUserSession };
+            InvokeAllSessionAware(context.NotifySessionEndedOnSignOut);
+            CertificateManager.CurrentUserSession = null;
+            Channel.TriggerClose();
+            GetSessionRegistry().Disable();
+        }
 
         private void InvokeAllSessionAware(Action<ISessionListener> action)
         {
