@@ -47,6 +47,7 @@ using SessionEvents2;
 using SettingsStorage;
 using NetworkPolicyChecks;
 using Errors;
+using TrustedNetworkSettings = DorlaTor.Service.ServiceSettings;
 
 namespace App.Login
 {
@@ -848,32 +849,64 @@ namespace App.Login
 
                 Log2.Info("[SoftTeardown] Starting full VPN teardown (state1 kept for hard restore)");
 
-                // Trigger close of wait screen if it's open
-                Channel.TriggerWaitClose();
+                AbortCurrentOperation();
+
+                await ExecuteFromPipeline(CancellationToken.None);
+
+                Log2.Info("[SoftTeardown] Executing Prologout functions");
+                SetLoginStateChanges();
 
                 Log2.Info("[SoftTeardown] Continuing with the full teardown");
-                // The tunnel, the kill switch and the LAN blocking go down as in LogoutImpl.
-                await GetCallbackHost().Terminate("Renewable session expiry");
-                accountProvider.Disable();
-                clientResolver.ResetLanBlocking();
+                // High profile, soft tunnel and enforce DNS operations should be stopped before
+                // initiating the pipeline operations, else there could be a controlled exception
+                // while stopping SSO protection (like during system restart) which would disrupt the flow.
+                typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
+                    ?.SetValue(null, null);
+                myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
+                craPEbu4CLJTask(nh: NorthHighwayService.Instance, tenantId: XGfoFl33Dsf.FGokR0dYkzc());
+                myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
+                var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
+                await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
                 loginState.TenantId = null;
+
+                await ExecuteFromPipeline(CancellationToken.None);
+                await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
+                ProtectedSessionManager.ClearSessionArea();
+                await ExecuteFromPipeline(CancellationToken.None);
+
+                if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
+                    DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
 
                 // Deliberately do not switch session back to legacy - remains in user mode (State 1), user stays logged
 
+                // Re-apply the per-tenant ZTA FQDN after the full teardown wiped the WG
+                // peer. Skip when the current network is already a trusted zero-trust
+                // network - restoring routing AND starting the Zenrora tunnel
+                // simultaneously loops the traffic and stalls both connections.
+                if (SoftLogoutController.Instance.ShouldRestoreZtaDataAccess(TrustedNetworkSettings.Instance, zZsMNOcO4pGkQdGhS7Xk4.GIgOh4qeLKC().TenantId, ztaNetworkProvider, Log2))
+                {
+                    await Ghhjb8bs0vNoya3Q2diZ.GzAJVvkX5IyySICNLmQa(Log2);
+                }
+
                 // Restore state0 trusted networks now that the VPN session is fully closed.
-                PersistTrustedNetworks();
+                RestoreTrustedNetworkState();
+
+                // Capture before the login state is reset to preserve the SoftLogout signal.
+                var tenantIdToRestore = loginState.TenantId;
 
                 ClearSessionSafe();
                 ApplyLoggedOutState();
 
-                // Signal only: the silent re-login that follows makes the login provider ready again.
-                connectionEvaluator?.UpdateProviderState("login", ProviderReadiness.NotReady);
+                // Signal ready-to-serve only. Hard restore is driven by TrustedNetworkChanged in NetworkMonitorSupport
+                // to avoid a second restore attempt for the same trusted-network event.
+                TrustedLogoutFlowGate.CompleteSoftTeardown(tenantIdToRestore);
 
                 Log2.Info("[SoftTeardown] Full VPN teardown complete. State1 kept for hard restore.");
             }
             catch (Exception ex)
             {
                 Log2.Error(ex, "[SoftTeardown] Failed during soft teardown");
+                TrustedLogoutFlowGate.ClearPendingRestore();
                 throw;
             }
             finally
