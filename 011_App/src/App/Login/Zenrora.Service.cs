@@ -47,6 +47,7 @@ using SessionEvents2;
 using SettingsStorage;
 using NetworkPolicyChecks;
 using Errors;
+using TrustedNetworkSettings = DorlaTor.Service.ServiceSettings;
 
 namespace App.Login
 {
@@ -215,7 +216,7 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
-#if LOGIN_REPEATED_MEMBERS // repeats MaintainDeviceCertificateAsync in LoginService.3.cs (its certificate check), the copy that is built
+#if LOGIN_REPEATED_MEMBERS // repeats CheckAndGenerateCertificates in LoginService.3.cs, the copy that is built
         /// <summary>
         /// Checks all available trusted networks if there are any wrong definitions (currently old windows path patterns).
         /// Generates new client certificate if missing or has a wrong path pattern.
@@ -817,10 +818,8 @@ namespace App.Login
             await AuthRenewableSessionRequestController.Instance.LogoutWhenIdle();
         }
 #endif
-#if LOGIN_UNREACHED_FRAGMENTS // nothing calls it, and the names it calls stand nowhere (README: files left out)
-        private async Task CompleteSessionTeardownAsync() => await FWcsFUlebTwwzSKnWPqK().JSxy6vlbvZ1(false);
-#endif
-#if LOGIN_REPEATED_MEMBERS // repeats TerminateRenewableSessionAsync in LoginService.5.cs (the soft teardown), the copy that is built
+        private async Task CompleteSessionTeardownAsync() => await GetCallbackHost().SetPreLoginMode(false);
+
         /// <summary>
         /// Tears down the full VPN data plane for a soft logout.
         /// Same WG + data-plane teardown and trusted-network coordination as normal logout (<see cref="LogoutImpl"/>),
@@ -916,7 +915,20 @@ namespace App.Login
                 Interlocked.Exchange(ref logoutActive, 0);
             }
         }
-#endif
+
+        /// <summary>
+        /// Ends the user session: the session-aware services are told which session ends (one that
+        /// fails is logged, the others are still told), the session is cleared, and only then the
+        /// SDP channel is closed and the DPC bundle disabled.
+        /// </summary>
+        private void ClearSessionSafe()
+        {
+            var context = new SessionTerminationContext { userSession = CertificateManager.CurrentUserSession };
+            InvokeAllSessionAware(context.NotifySessionEndedOnSignOut);
+            CertificateManager.CurrentUserSession = null;
+            Channel.TriggerClose();
+            GetSessionRegistry().Disable();
+        }
 
         private void InvokeAllSessionAware(Action<ISessionListener> action)
         {
