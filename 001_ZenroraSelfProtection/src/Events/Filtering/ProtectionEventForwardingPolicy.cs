@@ -66,7 +66,9 @@ public static class ProtectionEventForwardingPolicy
             return null;
         }
 
-        if (IsBenignCallingProcess(evt))
+        // Name-only entries do not suppress blocked process requests that carry a tampering right.
+        if (IsBenignCallingProcess(evt) &&
+            (eventType != ProtectionEventType.Process || evt.Action != 1 || (evt.RequestedAccess & TAMPERING_PROCESS_RIGHTS) == 0 || IsVerifiedBenignCallingProcess(evt)))
         {
             return ProtectionEventDropReason.BenignCallingProcess;
         }
@@ -106,6 +108,25 @@ public static class ProtectionEventForwardingPolicy
         }
 
         return evt is ProcessProtectionEvent processEvt && IsBenignProcessName(processEvt.Caller.Image.Path);
+    }
+
+    /// <summary> True when the source or caller matches a benign entry whose directory was verified. </summary>
+    private static bool IsVerifiedBenignCallingProcess(ProtectionEventBase evt) =>
+        IsVerifiedBenignProcessName(evt.Source.Image.Path) ||
+        (evt is ProcessProtectionEvent processEvt && IsVerifiedBenignProcessName(processEvt.Caller.Image.Path));
+
+    private static bool IsVerifiedBenignProcessName(string? imagePath)
+    {
+        var fileName = Path.GetFileName(imagePath ?? string.Empty);
+        foreach (var benign in BenignCallingProcesses)
+        {
+            if (benign.AllowedDirectories != null && string.Equals(fileName, benign.Name, StringComparison.OrdinalIgnoreCase))
+            {
+                return IsInAnyDirectory(imagePath!, benign.AllowedDirectories);
+            }
+        }
+
+        return false;
     }
 
     private static bool IsBenignProcessName(string? imagePath)
