@@ -419,7 +419,7 @@ namespace AgentStartup
                     // Both the log line and the exception message are redacted: the message may
                     // quote the raw URL, so every occurrence is replaced before logging. Only
                     // scheme, authority and path survive.
-                    Log.Warn($"Rejected callback URL ({RedactUrl(url)}): {ex.Message.Replace(url, "<redacted>")}");
+                    Log.Warn($"Rejected callback URL ({RedactUrl(url)}): {(string.IsNullOrEmpty(url) ? ex.Message : ex.Message.Replace(url, "<redacted>"))}");
                     return;
                 }
                 content = WpfApplication.GetInstance().GetNavigationService().Content;
