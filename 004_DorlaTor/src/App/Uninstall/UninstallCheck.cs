@@ -267,7 +267,7 @@ public class UninstallGuard
     {
         string? presharedKey = LoadPresharedKey();
         
-        return string.Join("", _confirmationCodeService.GenerateCode(presharedKey, _CurrentProfile.TenantId, _CurrentProfile.UserID));
+        return string.Join("", _confirmationCodeService.GenerateCode(presharedKey, _CurrentProfile?.TenantId ?? default, _CurrentProfile?.UserID ?? default));
     }
 
     public virtual bool OpenUninstallWindow(string confirmationCode)
