@@ -7,7 +7,7 @@ namespace App.Validation
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            if (value?.ToString() == null)
+            if (string.IsNullOrEmpty(value?.ToString()))
             {
                 return new ValidationResult(false, "missing code");
             }
