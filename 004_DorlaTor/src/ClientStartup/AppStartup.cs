@@ -156,10 +156,9 @@ namespace ClientStartup
         public Uri GetStartPageUri()
         {
             // Only a major bump shows the welcome page: moving from 2.9 to 3.0 does, 3.0 to 3.5
-            // does not. The registry flag overrides both first run and upgrade. When the previous
-            // version is null, the first-run check must be true to avoid dereferencing it; on the
-            // legacy path that holds only if the legacy data sets it.
-            if (!IsWelcomeSuppressed() && (GetFirstRun() || DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion.Major > GetPreviousLaunchVersion().Major))
+            // does not. The registry flag overrides both first run and upgrade. A missing previous
+            // version counts as an upgrade, as in HasVersionChanged.
+            if (!IsWelcomeSuppressed() && (GetFirstRun() || GetPreviousLaunchVersion() == null || DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion.Major > GetPreviousLaunchVersion().Major))
             {
                 Log.Info<Version, Version>("First run of the new major app version. Previous version: {0}, new version {1}", GetPreviousLaunchVersion(), DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion);
                 return new Uri("/Views/WelcomePage.xaml", UriKind.Relative);
