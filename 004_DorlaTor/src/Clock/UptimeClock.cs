@@ -29,7 +29,7 @@ namespace Clock {
             ResetTo(new TimeSpan());
         }
         public void Start() {
-            timer.Change(0, TickIntervalMs);
+            timer.Change(TickIntervalMs, TickIntervalMs);
         }
         public void Stop() {
             timer.Change(Timeout.Infinite, Timeout.Infinite);
