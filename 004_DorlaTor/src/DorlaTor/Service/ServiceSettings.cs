@@ -151,7 +151,15 @@ namespace DorlaTor.Service
                 // Saving happens here, before listeners hear of the change. Save resets IsChanged,
                 // which re-enters this setter, so listeners get two IsChanged notifications, both
                 // reading false.
-                OnIsChangedChanged();
+                try
+                {
+                    OnIsChangedChanged();
+                }
+                catch
+                {
+                    _isChanged = false;
+                    throw;
+                }
                 OnPropertyChanged(nameof(IsChanged));
             }
         }
@@ -270,7 +278,7 @@ namespace DorlaTor.Service
         /// </summary>
         static ServiceSettings()
         {
-            Instance = Load();
+            Instance = Load() ?? new ServiceSettings();
             // Clears the flag set by the constructor or by deserialization, before saving is
             // enabled.
             Instance.IsChanged = false;
@@ -289,9 +297,12 @@ namespace DorlaTor.Service
             // Only the write is under the lock. Property setters are not.
             lock (syncRoot)
             {
-                // TrustedSsids and TrustedSsidsEnabled are written through their getters, so while
-                // an enforced list is set the file stores that list and true under those names.
-                var json = JsonConvert.SerializeObject(this);
+                // TrustedSsids and TrustedSsidsEnabled are written from the user's own values, so
+                // an enforced list is never stored under those names.
+                var jObject = JObject.FromObject(this);
+                jObject[nameof(TrustedSsids)] = new JArray(_trustedSsids ?? new string[] { });
+                jObject[nameof(TrustedSsidsEnabled)] = _trustedSsidsEnabled;
+                var json = jObject.ToString(Formatting.None);
                 Directory.CreateDirectory(ConfigurationDirectoryPath);
                 File.WriteAllText(ConfigurationFilePath, json);
                 // Clearing the flag lets the next change trigger another full write.
