@@ -1746,12 +1746,13 @@ namespace DorlaTor.ViewModel
                 if (e.Cancelled)
                 {
                     SelectedPageIndex = 0;
+                    _appContext.DisconnectedSignal.Set();
                     TearDownStaleMainPageAfterFailedReLogin();
                     return;
                 }
 
                 var err = e.Error;
-                var result = e.Result as LoginCallResult;
+                var result = err == null ? e.Result as LoginCallResult : null;
                 if (err != null || result?.Error != null)
                 {
                     if (result?.Error != null)
@@ -1762,6 +1763,9 @@ namespace DorlaTor.ViewModel
                     {
                         Logger.Error(err, "Login failed:");
                         SetError(Resources.Login_SomethingWrong_Title, Resources.Login_CantConnect_Text);
+                        SelectedPageIndex = 0;
+                        _appContext.DisconnectedSignal.Set();
+                        return;
                     }
                 }
 
@@ -1800,7 +1804,15 @@ namespace DorlaTor.ViewModel
                     loginCts = new CancellationTokenSource();
                 }
 
-                ContinueToMain(loginCts.Token);
+                ContinueToMain(loginCts.Token).ContinueWith(t =>
+                {
+                    Logger.Error(t.Exception, "Continuing to the main page failed");
+                    CallOnMainThread(() =>
+                    {
+                        SelectedPageIndex = 0;
+                        SetError(Resources.Login_SomethingWrong_Title, Resources.Login_CantConnect_Text);
+                    });
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (ObjectDisposedException ex)
             {
