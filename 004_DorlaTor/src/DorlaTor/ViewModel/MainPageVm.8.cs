@@ -137,6 +137,10 @@ namespace DorlaTor.ViewModel
             {
                 Logger.Info("Reconnect baloon task was cancelled");
             }
+            catch (IpcDisconnectedException)
+            {
+                Logger.Info("Service link was down while preparing the reconnect baloon");
+            }
         }
 
         private async Task RefreshImagesAsync(IEnumerable<LocationVm> allUndeletedAndNew)
