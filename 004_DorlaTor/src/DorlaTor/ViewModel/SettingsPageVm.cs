@@ -158,10 +158,11 @@ namespace DorlaTor.ViewModel
                     RaisePropertyChanged(nameof(IsRestrictedConnection));
 
                     // When leaving restricted mode, the selection goes back to the profile's saved
-                    // protocol. If that protocol is not in the list, IndexOfProtocol gives -1.
+                    // protocol. If that protocol is not in the list, the first entry is selected.
                     if (!value && CurrentProfile != null)
                     {
-                        SelectedIndex = IndexOfProtocol(CurrentProfile.ProtocolType);                    
+                        var profileIndex = IndexOfProtocol(CurrentProfile.ProtocolType);
+                        SelectedIndex = profileIndex >= 0 ? profileIndex : 0;
                     }
 
                     // This setter can run from SetState on a pool thread, while the notification
