@@ -13,12 +13,12 @@ namespace DorlaTor.Views
         /// <summary>
         /// The accent disabled
         /// </summary>
-        ACCENT_DISABLED = 1,
+        ACCENT_DISABLED = 0,
 
         /// <summary>
         /// The accent enable gradient
         /// </summary>
-        ACCENT_ENABLE_GRADIENT = 0,
+        ACCENT_ENABLE_GRADIENT = 1,
 
         /// <summary>
         /// The accent enable transparentgradient
