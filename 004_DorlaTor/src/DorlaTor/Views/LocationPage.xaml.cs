@@ -303,7 +303,7 @@ namespace DorlaTor.Views
         }
 
         /// <summary>
-        /// Runs once. It applies the current connection overlay, selects the first tab when there
+        /// Runs once per load. It applies the current connection overlay, selects the first tab when there
         /// is one, and only then subscribes to connection state changes.
         /// </summary>
         private void LocationsTab_Loaded(object sender, RoutedEventArgs e)
@@ -321,6 +321,21 @@ namespace DorlaTor.Views
             {
                 dataContextNotifier.PropertyChanged += this.OnDataContextPropertyChanged;
             }
+
+            this.LocationsTab.Unloaded += this.LocationsTab_Unloaded;
+        }
+
+        private void LocationsTab_Unloaded(object sender, RoutedEventArgs e)
+        {
+            this.LocationsTab.Unloaded -= this.LocationsTab_Unloaded;
+
+            var dataContextNotifier = this.DataContext as INotifyPropertyChanged;
+            if (dataContextNotifier != null)
+            {
+                dataContextNotifier.PropertyChanged -= this.OnDataContextPropertyChanged;
+            }
+
+            this.LocationsTab.Loaded += this.LocationsTab_Loaded;
         }
 
         private void TabItem_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
