@@ -18,6 +18,7 @@ namespace DorlaTor.Views
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private readonly ObservableCollection<SettingsMenuItemVm> _menuItems;
         private Rect settingsIconClickRect;
+        private Window _ownerWindow;
 
         #endregion
 
@@ -60,6 +61,12 @@ namespace DorlaTor.Views
             this.Unloaded -= OnTopBarUnloaded;
             this.SettingsPopup.Closed -= OnSettingsPopupClosed;
             this.SettingsPopup.CustomPopupPlacementCallback = null;
+            if (_ownerWindow != null)
+            {
+                _ownerWindow.LocationChanged -= OnOwnerWindowLocationChanged;
+                _ownerWindow.SizeChanged -= OnOwnerWindowSizeChanged;
+                _ownerWindow = null;
+            }
         }
 
         #endregion
@@ -67,7 +74,7 @@ namespace DorlaTor.Views
         #region Events
 
         /// <summary>
-        /// Runs on every load: the window handlers are added again each time and are never removed.
+        /// Runs on load: the window handlers are added here and removed when the bar unloads.
         /// </summary>
         private void OnTopBarLoaded(object sender, RoutedEventArgs e)
         {
@@ -77,24 +84,34 @@ namespace DorlaTor.Views
                 // A Popup does not follow its owner window when that window moves or resizes.
                 // Nudging HorizontalOffset by 1 and back makes it recompute its placement without
                 // moving it.
-                win.LocationChanged += delegate (object sender2, EventArgs args)
-                {
-                    // to update popup position
-                    double offset = this.SettingsPopup.HorizontalOffset;
-                    this.SettingsPopup.HorizontalOffset = offset + 1;
-                    this.SettingsPopup.HorizontalOffset = offset;
-                };
-                win.SizeChanged += delegate (object sender3, SizeChangedEventArgs e2)
-                {
-                    // to update popup position
-                    double offset = this.SettingsPopup.HorizontalOffset;
-                    this.SettingsPopup.HorizontalOffset = offset + 1;
-                    this.SettingsPopup.HorizontalOffset = offset;
-                };
+                _ownerWindow = win;
+                win.LocationChanged += OnOwnerWindowLocationChanged;
+                win.SizeChanged += OnOwnerWindowSizeChanged;
             }
+            UpdateSettingsIconClickRect();
+        }
+
+        private void OnOwnerWindowLocationChanged(object sender2, EventArgs args)
+        {
+            // to update popup position
+            double offset = this.SettingsPopup.HorizontalOffset;
+            this.SettingsPopup.HorizontalOffset = offset + 1;
+            this.SettingsPopup.HorizontalOffset = offset;
+        }
+
+        private void OnOwnerWindowSizeChanged(object sender3, SizeChangedEventArgs e2)
+        {
+            // to update popup position
+            double offset = this.SettingsPopup.HorizontalOffset;
+            this.SettingsPopup.HorizontalOffset = offset + 1;
+            this.SettingsPopup.HorizontalOffset = offset;
+        }
+
+        private void UpdateSettingsIconClickRect()
+        {
             // The hit area is the icon grown by one icon size on each side, in TopBar coordinates.
-            // A 16x16 icon at (100,10) gives a rect at (84,-6), 48x48. It is worked out only here,
-            // so later layout changes do not move it.
+            // A 16x16 icon at (100,10) gives a rect at (84,-6), 48x48. It is worked out again on
+            // each click, so it follows later layout changes.
             var settingsIconRelativeLocation = this.SettingsIcon.TransformToVisual(this.TopBar)
                                    .Transform(new Point(0, 0));
             var x = (int)(settingsIconRelativeLocation.X - this.SettingsIcon.ActualWidth);
@@ -110,6 +127,7 @@ namespace DorlaTor.Views
         /// </summary>
         private void OnSettingsIconClicked(object sender, MouseButtonEventArgs e)
         {
+            UpdateSettingsIconClickRect();
             Point mousePos = e.GetPosition(TopBar);
             if (!settingsIconClickRect.Contains(mousePos))
             {
