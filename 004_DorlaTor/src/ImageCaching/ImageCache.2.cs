@@ -23,9 +23,9 @@ namespace ImageCaching
                 Directory.CreateDirectory(text);
                 // Two URIs ending in the same file name share one cache entry.
                 string fileName = Path.GetFileName(uri.OriginalString);
-                // OpenOrCreate does not truncate; a shorter image written over a longer one keeps
-                // the old trailing bytes.
-                using (FileStream fileStream = File.Open(Path.Combine(text, fileName), FileMode.OpenOrCreate, FileAccess.Write))
+                // Create truncates an existing file, so a shorter image written over a longer one
+                // replaces it whole.
+                using (FileStream fileStream = File.Open(Path.Combine(text, fileName), FileMode.Create, FileAccess.Write))
                 {
                     stream.CopyTo(fileStream);
                 }
