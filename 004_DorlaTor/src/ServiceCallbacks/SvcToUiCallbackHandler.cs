@@ -311,16 +311,22 @@ namespace ServiceCallbacks
         {
             // A null state, or a loss while internet was available that was not a quick Wi-Fi
             // drop, is reported as an unexpected close. Anything else is treated as a network
-            // loss. MainPageVm is dereferenced without a null check on both paths.
+            // loss. Nothing is done when no MainPageVm exists.
+            var mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm;
+            if (mainPageVm == null)
+            {
+                return;
+            }
+
             if (state == null || state.HadInternetAccess() && !state.QuickWifiDropHappened)
             {
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm.ShowUnexpectedlyClosedError();
+                mainPageVm.ShowUnexpectedlyClosedError();
 
                 return;
             }
 
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm.SdpClosedByAirplaneMode = state.WasAirplaneModeOn;
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm.IsInternetAccessible = false;
+            mainPageVm.SdpClosedByAirplaneMode = state.WasAirplaneModeOn;
+            mainPageVm.IsInternetAccessible = false;
         }
 
         public void OnAppConfigReceived(SdpAppConfig appConfig)
@@ -382,7 +388,7 @@ namespace ServiceCallbacks
                      ServiceConnectionState.CloseReasons.AIRPLANE_MODE
                      && airplaneMode))
             {
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm.ShowUnexpectedlyClosedError();
+                WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm?.ShowUnexpectedlyClosedError();
             }
         }
 
