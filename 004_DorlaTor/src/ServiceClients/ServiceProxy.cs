@@ -11,8 +11,6 @@ namespace ServiceClients
     {
         private static readonly Logger m_Logger = LogManager.GetCurrentClassLogger();
 
-        private readonly IWifiSvc m_WifiSvc;
-
         public bool IsServiceReachable()
         {
             // Opens a fresh named-pipe channel for one call and closes it afterwards.
@@ -30,9 +28,9 @@ namespace ServiceClients
 
             try
             {
-                // Uses the long-lived channel created in the constructor, unlike the other calls
-                // here.
-                m_WifiSvc.EnableWifiNotifications(enable);
+                // Opens a fresh named-pipe channel for this call and closes it afterwards, like the
+                // other calls here.
+                Wcf.InvokeWcfThenClose(Wcf.CreateNamedPipesChannel<IWifiSvc>(), (s) => s.EnableWifiNotifications(enable));
 
                 var wifiListener = WifiSettings.Instance();
                 if (enable)
@@ -139,11 +137,6 @@ namespace ServiceClients
                 s.SetEnforcedTrustedSsids(enforcedTrustedSsids);
                 ServiceSettings.Instance.EnforcedTrustedSsids = enforcedTrustedSsids;
             });
-        }
-
-        public ServiceProxy()
-        {
-            m_WifiSvc = Wcf.CreateNamedPipesChannel<IWifiSvc>();
         }
     }
 }
