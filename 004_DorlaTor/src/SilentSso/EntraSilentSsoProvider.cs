@@ -15,13 +15,43 @@ public class EntraSilentSsoProvider : IEntraSubjectTokenProvider
     private static readonly string[] Scopes = ["openid", "profile", "email"];
 
     /// <summary>
-    /// Both parameters other than the client ID are ignored here; every call goes straight to an
-    /// interactive prompt.
+    /// The silent path is tried first; an interactive prompt is shown only when it fails and
+    /// allowInteractive is true.
     /// </summary>
     public async Task<EntraTokenResult> AcquireSubjectTokenAsync(string ssoClientId, bool allowInteractive,
         CancellationToken cancellationToken)
     {
         var app = PublicClientApplicationBuilder.Create(ssoClientId).WithRedirectUri("https://login.microsoftonline.com/common/oauth2/nativeclient").Build();
+        try
+        {
+            var silentResult = await AcquireSilentAsync(app, false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            if (IsExpiringSoon(silentResult.IdToken, DateTimeOffset.UtcNow))
+            {
+                silentResult = await AcquireSilentAsync(app, true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            }
+            Logger.Info($"[SilentSSO] Entra token acquired silently, expires {silentResult.ExpiresOn:u}.");
+            return CreateAcquiredResult(silentResult.IdToken);
+        }
+        catch (MsalException ex) when (!allowInteractive)
+        {
+            Logger.Info("[SilentSSO] Silent acquire failed (" + ex.ErrorCode + "); interactive prompts are not allowed.");
+            return new EntraTokenResult
+            {
+                Outcome = ClassifyMsalError(ex)
+            };
+        }
+        catch (MsalException ex)
+        {
+            Logger.Info("[SilentSSO] Silent acquire failed (" + ex.ErrorCode + "); trying interactive acquire.");
+        }
+        catch (SilentSsoCancelledException)
+        {
+            Logger.Warn("[SilentSSO] Silent acquire timed out.");
+            if (!allowInteractive)
+            {
+                return CreateFailedResult();
+            }
+        }
         return await AcquireInteractiveAsync(app, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
