@@ -11,6 +11,10 @@ namespace TriggerActions
     private object when;
     private object then;
 
+    public object When { get => this.when; set => this.when = value; }
+
+    public object Then { get => this.then; set => this.then = value; }
+
     [System.Runtime.CompilerServices.SpecialName]
     public object GetWhen() => this.when;
 
