@@ -408,7 +408,7 @@ namespace AppUpdate
                                 // Only processes running from the installation directory are
                                 // stopped. Others are left running, and the code waits
                                 // RetryDelayMs before moving to the next locker.
-                                if (!lockingProcessPath.StartsWith(context.YHxW7mahlY().InstallationDirectory, StringComparison.InvariantCultureIgnoreCase))
+                                if (!IsOwnInstallDirProcess(lockingProcessPath ?? throw new ArgumentNullException(nameof(lockingProcessPath)), context.YHxW7mahlY().InstallationDirectory))
                                 {
                                     Log.Warn($"File '{expectedDestFile}' is locked by {lockingProcessPath}, skipping because it's not our process...");
                                     await Task.Delay(RetryDelayMs());
