@@ -64,7 +64,7 @@ namespace DorlaTor.Updater.Components
                 }
 
                 logger.Info("Adding driver certificate");
-                if (!"certutil".TryExecute(new[] {"–addstore", "–f", "TrustedPublisher", $"\"{certPath}\""}))
+                if (!"certutil".TryExecute(new[] {"-addstore", "-f", "TrustedPublisher", $"\"{certPath}\""}))
                 {
                     logger.Info("Add certificate failed");
                     return false;
