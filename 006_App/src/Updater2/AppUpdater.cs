@@ -564,11 +564,9 @@ namespace Updater2
 						{
 							try
 							{
-								// This is a plain prefix test without a trailing separator, unlike
-								// IsUnderRoot, so a sibling folder sharing the prefix also counts
-								// as ours.
-								if (!lockingProcessPath.StartsWith(_productInfo.GetUpdaterParams().InstallationDirectory,
-									StringComparison.InvariantCultureIgnoreCase))
+								// IsUnderRoot tests with a trailing separator, so a sibling folder
+								// sharing the prefix does not count as ours.
+								if (!IsUnderRoot(lockingProcessPath, _productInfo.GetUpdaterParams().InstallationDirectory))
 								{
 									Log.Warn(
 										$"File '{installationFilePath}' is locked by {lockingProcessPath}, skipping because it's not our process...");
