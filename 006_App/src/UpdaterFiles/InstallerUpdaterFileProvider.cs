@@ -54,7 +54,7 @@ public class InstallerUpdaterFileProvider : IProductInfo
             {
                 var value = (string)RegistryManager.GetValue(DorlaTorProcess.AppKeyName, "InstalledFiles");
                 // A pipe-separated list; duplicate entries collapse in the set.
-                installedFiles = value.Split('|').ToHashSet();
+                installedFiles = value?.Split('|').ToHashSet() ?? new HashSet<string>();
             }
 
             return installedFiles;
