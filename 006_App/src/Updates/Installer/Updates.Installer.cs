@@ -40,7 +40,7 @@ namespace Updates.Installer
       {
         string str = (object) RegistryManager.GetValue(DorlaTorProcess.AppKeyName, "InstalledFiles") as string;
         // Splitting on "|" and collecting into a set drops duplicate paths.
-        this.installedFiles = ((IEnumerable<string>) str.Split("|")).ToHashSet<string>();
+        this.installedFiles = str == null ? new HashSet<string>() : ((IEnumerable<string>) str.Split("|")).ToHashSet<string>();
       }
       return (IReadOnlySet<string>) this.installedFiles;
     }
