@@ -656,16 +656,16 @@ namespace umX7XEIPT8BLSNXXLer
                         result = await FailWithResultAsync("Executing export executable failed", "KAxT4D22ux");
                     }
 
-                    // ElevationNeeded is retried every 5 seconds without limit until another
+                    // ElevationNeeded is retried every 5 seconds while elevated, until another
                     // result comes back.
-                    while (result == ErrorCode.ElevationNeeded)
+                    while (result == ErrorCode.ElevationNeeded && SumHWkaNDF())
                     {
                         await Task.Delay(5000);
                         result = await RunRemovalAsync();
                     }
                 }
 
-                while (result == ErrorCode.ElevationNeeded)
+                while (result == ErrorCode.ElevationNeeded && SumHWkaNDF())
                 {
                     await Task.Delay(5000);
                     result = await RunRemovalAsync();
@@ -1190,8 +1190,8 @@ namespace umX7XEIPT8BLSNXXLer
         public async Task<ErrorCode> RestoreDowngradeAsync()
         {
             DowngradeState state = DowngradeState.Read(B7QHVOQAId());
-            // This assumes a saved state exists; a missing one throws before the try block.
-            if (state.Phase == DowngradePhase.RolledBack)
+            // A missing saved state is refused, as a rolled-back one is.
+            if (state == null || state.Phase == DowngradePhase.RolledBack)
             {
                 return ErrorCode.InvalidChecksum;
             }
