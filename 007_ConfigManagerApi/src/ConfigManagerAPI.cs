@@ -38,8 +38,8 @@ namespace ConfigManagerApi
     {
         /// <summary>
         /// Guards every read and write of the library, loader and interface fields below. The
-        /// configuration and subscription calls hold it only long enough to copy an interface
-        /// reference, so native calls run outside it.
+        /// configuration and subscription calls also hold it around each native call, so an
+        /// interface cannot be released while a call is using it.
         /// </summary>
         private readonly object _lockObject = new object();
 
@@ -771,8 +771,8 @@ namespace ConfigManagerApi
         /// <returns>True if the configuration was successfully updated; false otherwise.</returns>
         public bool updateConfiguration(CMConfigurationSource source, string configData)
         {
-            // The reference is copied under the lock and used after it is released. A concurrent
-            // unload can release the COM wrapper while this call is still using it.
+            // The reference is copied under the lock, and the native call takes the lock again
+            // after checking that the reference is still the current one.
             ICMConfigurationData configDataInterface;
             lock (_lockObject)
             {
@@ -791,7 +791,16 @@ namespace ConfigManagerApi
                 // CMConfigurations mapping.
                 var configId = CMConfigurations.GetGuid(source);
 
-                configDataInterface.updateConfiguration(ref configId, configData);
+                lock (_lockObject)
+                {
+                    if (!ReferenceEquals(configDataInterface, _configurationData))
+                    {
+                        _logger?.Error("UpdateConfiguration: configuration data interface is not available");
+                        return false;
+                    }
+
+                    configDataInterface.updateConfiguration(ref configId, configData);
+                }
 
                 _logger?.Info($"Successfully updated {source} configuration.");
                 return true;
@@ -819,8 +828,8 @@ namespace ConfigManagerApi
         /// <returns>JSON configuration string.</returns>
         public string getConfiguration(CMConfigurationSource source)
         {
-            // The reference is copied under the lock and used without it, as in
-            // updateConfiguration.
+            // The reference is copied under the lock and checked again under the lock around
+            // each native call, as in updateConfiguration.
             ICMConfigurationData configDataInterface;
             lock (_lockObject)
             {
@@ -840,12 +849,21 @@ namespace ConfigManagerApi
             // earlier reaches the FreeHGlobal in finally.
             nint bufferPtr = nint.Zero;
             
-            // Query required buffer size outside lock
+            // Query required buffer size under the lock
             try
             {
                 // First pass: a null buffer asks only for the size. CM_E_BUFFER_TOO_SMALL is the
                 // expected reply, and it still fills requiredSize.
-                configDataInterface.getConfiguration(ref configId, IntPtr.Zero, ref requiredSize);
+                lock (_lockObject)
+                {
+                    if (!ReferenceEquals(configDataInterface, _configurationData))
+                    {
+                        _logger?.Error("GetConfiguration: configuration data interface is not available");
+                        return string.Empty;
+                    }
+
+                    configDataInterface.getConfiguration(ref configId, IntPtr.Zero, ref requiredSize);
+                }
             }
             catch (COMException ex)
             {
@@ -888,7 +906,16 @@ namespace ConfigManagerApi
             try
             {
                 // Now call again with an allocated buffer; ensure buffer is large enough.
-                configDataInterface.getConfiguration(ref configId, bufferPtr, ref requiredSize);
+                lock (_lockObject)
+                {
+                    if (!ReferenceEquals(configDataInterface, _configurationData))
+                    {
+                        _logger?.Error("GetConfiguration: configuration data interface is not available");
+                        return string.Empty;
+                    }
+
+                    configDataInterface.getConfiguration(ref configId, bufferPtr, ref requiredSize);
+                }
 
                 // Marshal as a UTF-16 string
                 string? result = Marshal.PtrToStringUni(bufferPtr, (int)requiredSize);
@@ -946,8 +973,8 @@ namespace ConfigManagerApi
         /// <returns>Subscription ID returned by the native library. Can be used to unsubscribe. Returns 0 if the subscription fails.</returns>
         public ulong subscribe(CMConfigurationSource source, CMSubscriptionType subscriptionType, Action<CMConfigurationSource, CMSubscriptionType> callback)
         {
-            // Interface capture follows the same pattern as the configuration methods: only the
-            // copy happens under the lock.
+            // Interface capture follows the same pattern as the configuration methods: the copy
+            // and the native call each happen under the lock.
             ICMConfigurationSubscription subscriptionInterface;
             lock (_lockObject)
             {
@@ -981,7 +1008,17 @@ namespace ConfigManagerApi
                 var eventType = CMSubscriptionTypes.GetGuid(subscriptionType);
                 // The returned id is what unsubscribe expects. A return of 0 from this method
                 // always means no subscription was made.
-                subscriptionInterface.subscribeToConfiguration(ref configId, ref eventType, subscriptionCallback, out ulong subscriptionId);
+                ulong subscriptionId;
+                lock (_lockObject)
+                {
+                    if (!ReferenceEquals(subscriptionInterface, _configurationSubscription))
+                    {
+                        _logger?.Error("Subscribe: configuration subscription interface is not available");
+                        return 0;
+                    }
+
+                    subscriptionInterface.subscribeToConfiguration(ref configId, ref eventType, subscriptionCallback, out subscriptionId);
+                }
 
                 _logger?.Info($"Successfully subscribed to {source}/{subscriptionType}, subscriptionId={subscriptionId}");
                 return subscriptionId;
@@ -1028,7 +1065,16 @@ namespace ConfigManagerApi
             {
                 // The native library alone decides whether the id is valid. An unknown id is
                 // reported only through the COMException branch.
-                subscriptionInterface.unsubscribeFromConfiguration(subscriptionId);
+                lock (_lockObject)
+                {
+                    if (!ReferenceEquals(subscriptionInterface, _configurationSubscription))
+                    {
+                        _logger?.Error("Unsubscribe: configuration subscription interface is not available");
+                        return false;
+                    }
+
+                    subscriptionInterface.unsubscribeFromConfiguration(subscriptionId);
+                }
 
                 _logger?.Info($"Successfully unsubscribed subscriptionId={subscriptionId}");
                 return true;
