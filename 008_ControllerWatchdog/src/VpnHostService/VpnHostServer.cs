@@ -114,6 +114,7 @@ namespace VpnHostService
             }
 
             CancellationToken token;
+            IVpnProtocol? previous;
             lock (protocolLock)
             {
                 // A new start supersedes any tunnel still connecting: its token is cancelled
@@ -121,8 +122,21 @@ namespace VpnHostService
                 tunnelCts?.Cancel();
                 tunnelCts?.Dispose();
                 tunnelCts = new CancellationTokenSource();
+                previous = activeProtocol;
                 activeProtocol = protocol;
                 token = tunnelCts.Token;
+            }
+
+            if (previous is not null && !ReferenceEquals(previous, protocol))
+            {
+                try
+                {
+                    await previous.DisconnectAsync();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "Disconnecting the previous tunnel failed");
+                }
             }
 
             try
