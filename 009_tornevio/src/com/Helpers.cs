@@ -34,12 +34,15 @@ public static class Helper
         // The interface id comes from the Guid of T, so T must be a COM interface type carrying a
         // Guid attribute.
         HRESULT retval = Marshal.QueryInterface(ptrToObject, in interfaceId, out interfacePointer);
+        Marshal.Release(ptrToObject);
 
         // Any status other than S_OK, including other success codes, is treated as a failure.
         if (retval != HRESULTValues.S_OK) throw new COMException($"Failed to retrieve interface {typeof(T).Name} ({interfaceId.ToString()})", retval);
 
         // The returned object wraps the pointer that QueryInterface handed out, so the cast to T
         // succeeds only if that object implements T.
-        return (T)Marshal.GetObjectForIUnknown(interfacePointer);
+        var wrapper = Marshal.GetObjectForIUnknown(interfacePointer);
+        Marshal.Release(interfacePointer);
+        return (T)wrapper;
     }
 }
