@@ -84,11 +84,12 @@ namespace DorlaTor.Core.Misc
             try
             {
                 Directory.CreateDirectory(newPath);
-                // Only top-level files are copied; subdirectories are not, yet the recursive
-                // delete below removes them with the source.
-                foreach (var file in Directory.GetFiles(sourcePath))
+                // Files in subdirectories are copied too, keeping their relative layout, before the
+                // recursive delete below removes the source.
+                foreach (var file in Directory.GetFiles(sourcePath, "*", SearchOption.AllDirectories))
                 {
-                    var dest = Path.Combine(newPath, Path.GetFileName(file));
+                    var dest = Path.Combine(newPath, file.Substring(sourcePath.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     // Overwrite allows a retry after a partial earlier copy into an existing empty
                     // destination.
                     File.Copy(file, dest, true);
