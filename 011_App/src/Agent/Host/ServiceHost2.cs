@@ -625,7 +625,7 @@ namespace Agent.Host
                 Logger.Info("Stop sequence initiated.");
                 // IPC stops first so no new calls arrive during teardown. Cancelling
                 // clientConnectionCts releases any WaitClientConnected on the resume path.
-                ipcServer.Stop();
+                ipcServer?.Stop();
                 clientConnectionCts.Cancel();
                 Logger.Info("Split Tunneling finalize before stoping the service.");
 
@@ -645,11 +645,11 @@ namespace Agent.Host
                 Logger.Info("Disconnecting vpn connections and reverting ip routes.");
                 // Unbounded, unlike the 180 second wait in BreakClientConnection. The kill switch,
                 // LAN blocker and DNS binding are reset only after the tunnels are down.
-                vpnServiceHost.Terminate("Service stop").GetAwaiter().GetResult();
+                vpnServiceHost?.Terminate("Service stop").GetAwaiter().GetResult();
 
-                killSwitchManager.Disable();
-                lanBlockerController.ResetLanBlocking();
-                dnsLeakFixer.Unbind();
+                killSwitchManager?.Disable();
+                lanBlockerController?.ResetLanBlocking();
+                dnsLeakFixer?.Unbind();
 
                 // Stop the embedded VpnHost, bounded by VpnHostStopTimeout.
                 try
@@ -687,8 +687,8 @@ namespace Agent.Host
 
                 Logger.Info("Unloading sdpv2");
                 // Stopped and then disposed, so it can't be restarted afterwards in this instance.
-                channelManager.StopChannelAsync().GetAwaiter().GetResult();
-                channelManager.Dispose();
+                channelManager?.StopChannelAsync().GetAwaiter().GetResult();
+                channelManager?.Dispose();
 
                 // SelfProtection
                 Logger.Info("Unloading SelfProtection");
@@ -697,8 +697,8 @@ namespace Agent.Host
 
                 // Dpc
                 Logger.Info("Unloading Dpc");
-                remoteCommandChannel.DisconnectAsync().GetAwaiter().GetResult();
-                remoteCommandChannel.Dispose();
+                remoteCommandChannel?.DisconnectAsync().GetAwaiter().GetResult();
+                remoteCommandChannel?.Dispose();
 
                 // Shutdown ProactiveMonitorManager
                 Logger.Info("Stopping ProactiveMonitorManager");
@@ -716,10 +716,10 @@ namespace Agent.Host
                 configurationManager?.Dispose();
 
                 Logger.Info("Stopping logs cleaner");
-                logsCleaner.Stop();
-                eventReporter.StopReportingAsync().GetAwaiter().GetResult();
+                logsCleaner?.Stop();
+                eventReporter?.StopReportingAsync().GetAwaiter().GetResult();
                 Logger.Info("Stopping .NET version moninoring");
-                serviceMonitor.Dispose();
+                serviceMonitor?.Dispose();
                 NetworkInterfaceProvider.Dispose();
 
                 // Restore the original name resolution policy, waiting up to 2s.
