@@ -1176,6 +1176,11 @@ namespace AgentUpdates
 
         private void ReportUpgradeFinishedIfSessionStarted()
         {
+            if (_upgradeCompleted != true)
+            {
+                return;
+            }
+
             // Wait until a session is available
             if (_eventReporter.GetPreviousSession() == null)
             {
@@ -1457,7 +1462,7 @@ namespace AgentUpdates
                 return false;
             }
 
-            if (!VersionHelper.NeedUpdateTo(Utils.GetCurrentAppVersion,
+            if (WebApi.AppConfig == null || !VersionHelper.NeedUpdateTo(Utils.GetCurrentAppVersion,
                     new Version(WebApi.AppConfig.LatestVersion)))
             {
                 return false;
