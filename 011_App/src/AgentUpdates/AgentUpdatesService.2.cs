@@ -510,7 +510,7 @@ namespace AgentUpdates
 
         private void SendUpgradeStatusAsync()
         {
-            if (_eventReporter.DfAzSZdXVf() == null) return;
+            if (_eventReporter.DfAzSZdXVf() == null || _upgradeSucceeded != true) return;
 
             _eventReporter.NuBzoFcj1F(ReportingEvent.BuildEvent("Upgrade", "UPGRADE_SUCCEED"));
 
@@ -657,7 +657,7 @@ namespace AgentUpdates
             // Returns false if it is still locked (running).
             if (!RemoveUpdaterExecutable()) return false;
             
-            if (!VersionHelper.NeedUpdateTo(Utils.GetCurrentAppVersion, new Version(WebApi.AppConfig.LatestVersion)))
+            if (WebApi.AppConfig == null || !VersionHelper.NeedUpdateTo(Utils.GetCurrentAppVersion, new Version(WebApi.AppConfig.LatestVersion)))
             {
                 return false;
             }
