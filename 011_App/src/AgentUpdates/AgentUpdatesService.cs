@@ -680,7 +680,7 @@ namespace AgentUpdates {
         private void ReportUpgradeResult() {
             // Nothing is reported while there is no user profile. OnSessionStarted calls this
             // again later.
-            if (this.eventReporter.GetUserProfile() == null) {
+            if (this.upgradeSucceeded != true || this.eventReporter.GetUserProfile() == null) {
                 return;
             }
 
