@@ -372,14 +372,14 @@ namespace AlveDor
             // every install attempt keeps failing, this loop never ends.
             while (!ServiceStatus(serviceName))
             {
-                // Reuses the caller's argument array with only the verb replaced, so any
-                // "-servicename:" argument is passed through to the child.
+                // Passes the default service name to the install and start children, because
+                // the install child accepts only the default name.
                 args[0] = "install";
-                using (var process1 = Process.Start(CreateStartInfo(DorlaTorProcess.ExePath, string.Join(" ", args))))
+                using (var process1 = Process.Start(CreateStartInfo(DorlaTorProcess.ExePath, $"install -servicename:{serviceName}")))
                 {
                     process1.WaitForExit(30000);
                 }
-                var startArg = GetServiceNameArg(args) ?? "-servicename:" + serviceName;
+                var startArg = "-servicename:" + serviceName;
                 using (var process2 = Process.Start(CreateStartInfo(DorlaTorProcess.ExePath, $"start {startArg}")))
                 {
                     if (!process2.WaitForExit(5000))
