@@ -19,6 +19,7 @@ namespace App.DnsRedirection
     {
         private static readonly Logger Log;
         private static readonly int DnsPort;
+        private static readonly TimeSpan ReplyTimeout;
 
         private readonly object _syncRoot;
         private readonly DnsInjectionCallback _injectionCallback;
@@ -167,7 +168,14 @@ namespace App.DnsRedirection
                     return;
                 }
 
-                var result = await udpClient.ReceiveAsync();
+                var receiveTask = udpClient.ReceiveAsync();
+                if (await Task.WhenAny(receiveTask, Task.Delay(ReplyTimeout)) != receiveTask)
+                {
+                    Log.Warn($"[DnsRedirector] No reply from {targetServerAddress}. Original dns message: {LogFormatter.Describe(dnsMessage)}");
+                    return;
+                }
+
+                var result = await receiveTask;
                 // A datagram from any other source ends the attempt without a callback.
                 if (!result.RemoteEndPoint.Equals(targetServerAddress))
                 {
@@ -235,6 +243,7 @@ namespace App.DnsRedirection
         {
             Log = NLog.LogManager.GetLogger("dns.redirection");
             DnsPort = 53;
+            ReplyTimeout = TimeSpan.FromMilliseconds(10000);
         }
     }
 }
