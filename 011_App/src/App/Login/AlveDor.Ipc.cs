@@ -258,6 +258,7 @@ namespace App.Login
                     if (environmentNotLoaded)
                     {
                         Log2.Error("Environment not loaded; skipping auto-login rather than retrying against a placeholder host.");
+                        return CreateFailedLoginResult(null);
                     }
 
                     // The cached session is restored only when all of these hold: no expiry
