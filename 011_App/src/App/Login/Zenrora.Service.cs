@@ -93,6 +93,7 @@ namespace App.Login
         public async Task<LoginCallResult> AutoLoginWithSid(SecurityIdentifier clientProcSid, string userPrincipalName, bool skipSso = false)
         {
             await semaphoreSlim.WaitAsync();
+            var semaphoreReleased = false;
             try
             {
                 var sid = clientProcSid.Value;
@@ -135,6 +136,7 @@ namespace App.Login
                 finally
                 {
                     semaphoreSlim.Release();
+                    semaphoreReleased = true;
                     if (loginState.Status == DorlaTor.Core.Ipc.Service.LoginStatus.Connecting)
                     {
                         SetLoginStatus(LoginStatus.None);
@@ -153,6 +155,7 @@ namespace App.Login
             }
             catch (Exception ex)
             {
+                if (!semaphoreReleased) semaphoreSlim.Release();
                 Log2.Error(ex, "Unexpected error in PreloginAndLogin");
                 return CreateFailedLoginResult(NotificationResourceHelper.CreateLoginError(NotificationTitleKeys.LoginError, NotificationMessageKeys.GeneralLoginError));
             }
@@ -202,7 +205,7 @@ namespace App.Login
 
         private void ReportConnecting(ProgressMessageKeys progressMsg)
         {
-            SetLoginStatus(LoginStatus.Connected);
+            SetLoginStatus(LoginStatus.Connecting);
             loginState.ProgressMessage =
                 NotificationResourceHelper.ToResourceKey(progressMsg);
             NotifyLoginStateChanged(loginState);
@@ -270,9 +273,9 @@ namespace App.Login
 
                 cancellationToken.ThrowIfCancellationRequested();
                 Log2.Info($"new thumbprint for client trusted network = {newThumbprint}");
-                trustedNetworkChanged = !string.IsNullOrEmpty(newThumbprint);
-                if (trustedNetworkChanged)
+                if (!string.IsNullOrEmpty(newThumbprint))
                 {
+                    trustedNetworkChanged = true;
                     newClientCertThumbprint = newThumbprint;
                     Log2.Info($"Updating client trusted network definition " +
                                 $"with new certificate thumbprint {newThumbprint}");
@@ -662,6 +665,7 @@ namespace App.Login
             // Acquire semaphore. In a restart scenario (semaphore held by another call during
             // tunnel teardown), proceed without waiting to allow navigation to proceed.
             bool semaphoreAcquired = false;
+            bool logoutOwned = false;
             try
             {
                 semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
@@ -673,6 +677,7 @@ namespace App.Login
                     Log2.Warn("Logout already in progress (another call holds the lock), skipping duplicate");
                     return;
                 }
+                logoutOwned = true;
 
                 // Double-check epoch: a new login may have started while we waited for the semaphore
                 if (Volatile.Read(ref loginEpoch) != s_capturedEpoch)
@@ -762,7 +767,7 @@ namespace App.Login
             finally
             {
                 if (semaphoreAcquired) semaphoreSlim.Release();
-                Interlocked.Exchange(ref logoutActive, 0);
+                if (logoutOwned) Interlocked.Exchange(ref logoutActive, 0);
             }
         }
 #endif
@@ -830,6 +835,7 @@ namespace App.Login
             if (logoutActive != 0) { Log2.Warn("[SoftTeardown] Logout already in progress, skipping"); return; }
 
             bool semaphoreAcquired = false;
+            bool teardownOwned = false;
             try
             {
                 semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
@@ -839,6 +845,7 @@ namespace App.Login
                     Log2.Warn("[SoftTeardown] Another soft operation already in progress — skipping");
                     return;
                 }
+                teardownOwned = true;
 
                 // Capture and check login epoch after acquiring the semaphore.
                 if (Volatile.Read(ref loginEpoch) != s_capturedEpoch)
@@ -867,6 +874,8 @@ namespace App.Login
                 myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
                 var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
                 await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
+                // Capture before the login state is reset to preserve the SoftLogout signal.
+                var tenantIdToRestore = loginState.TenantId;
                 loginState.TenantId = null;
 
                 await ExecuteFromPipeline(CancellationToken.None);
@@ -891,9 +900,6 @@ namespace App.Login
                 // Restore state0 trusted networks now that the VPN session is fully closed.
                 RestoreTrustedNetworkState();
 
-                // Capture before the login state is reset to preserve the SoftLogout signal.
-                var tenantIdToRestore = loginState.TenantId;
-
                 ClearSessionSafe();
                 ApplyLoggedOutState();
 
@@ -912,7 +918,7 @@ namespace App.Login
             finally
             {
                 if (semaphoreAcquired) semaphoreSlim.Release();
-                Interlocked.Exchange(ref logoutActive, 0);
+                if (teardownOwned) Interlocked.Exchange(ref logoutActive, 0);
             }
         }
 
