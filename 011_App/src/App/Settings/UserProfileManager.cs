@@ -397,8 +397,8 @@ namespace App.Settings
             {
                 _LOGGER.Trace($"{CurrentUserProfile.LastSyncedDateTimeUtc} ?=? {userProfile.LastSyncedDateTimeUtc}");
                 // Equal timestamps are accepted, so a profile saved in the same tick still
-                // applies; an older incoming profile is dropped, but the service updates below
-                // still run.
+                // applies; an older incoming profile is dropped and the service updates below
+                // are skipped.
                 if (CurrentUserProfile.LastSyncedDateTimeUtc <= userProfile.LastSyncedDateTimeUtc)
                 {
                     // Changes are reported before the swap, because LogUserProfileChange compares
@@ -417,6 +417,10 @@ namespace App.Settings
                     // Saving restamps LastSyncedDateTimeUtc with the current time, so a later push
                     // carrying an older stamp is ignored.
                     SaveSettings2(true, false);
+                }
+                else
+                {
+                    return;
                 }
             }
 
