@@ -259,7 +259,7 @@ public class TrustedNetworkMonitor
 
     public void RaiseStatusChanged(bool swgDisabled)
     {
-        StatusChanged.Invoke(this, swgDisabled);
+        StatusChanged?.Invoke(this, swgDisabled);
     }
 
     /// <summary>
@@ -448,7 +448,14 @@ public class TrustedNetworkMonitor
         var j = 0;
         while (i < newOnlyHexInString.Length)
         {
-            bytes[j] = Convert.ToByte(newOnlyHexInString.Substring(i, 2), 16);
+            try
+            {
+                bytes[j] = Convert.ToByte(newOnlyHexInString.Substring(i, 2), 16);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
             i += 2;
             j++;
         }
@@ -621,10 +628,9 @@ public class TrustedNetworkMonitor
         if (!trusted && SwgDisabled)
             SwgDisabled = false;
 
-        // The event is raised while _lockObject is held and throws NullReferenceException when no
-        // handler is registered.
+        // The event is raised while _lockObject is held.
         if (previousSwgDisabled != SwgDisabled)
-            StatusChanged.Invoke(this, SwgDisabled);
+            StatusChanged?.Invoke(this, SwgDisabled);
 
         RouterTrusted = trusted;
     }
@@ -641,6 +647,8 @@ public class TrustedNetworkMonitor
                 return;
 
             Logger.Info("Received network address change event");
+            if (WebServersReachable)
+                UpdateWebServerTrust();
             CheckNetworkEnvironment();
             UpdateIsTrustedNetworkConnected(RouterTrusted || WebServersReachable);
             _ = ReportStatusAsync();
