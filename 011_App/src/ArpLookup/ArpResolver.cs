@@ -70,9 +70,11 @@ namespace ArpLookup
 			}
 			lock (this.arpCache)
 			{
-				if (!this.cacheEnabled)
 				{
-					this.arpCache.Refresh();
+					if (!this.cacheEnabled)
+					{
+						this.arpCache.Refresh();
+					}
 					foreach (IPAddress ipaddress in ipAddresses)
 					{
 						byte[] byts = this.arpCache.FindPhysicalAddressByIPAddress(ipaddress);
