@@ -55,15 +55,14 @@ namespace CategoryService
 
                 try
                 {
-                    // The continuation takes the same token, so if the token is cancelled or the
-                    // 2000 ms timeout fires before the request finishes, OnRequestCompleted may
-                    // not run. On cancellation, PendingRequest.Cancel delivers the callback
-                    // itself.
+                    // The continuation runs whether the request finishes, fails, is cancelled or
+                    // hits the 2000 ms timeout. On cancellation, PendingRequest.Cancel may deliver
+                    // the callback first; it is delivered at most once.
                     _ = Task.Run(() =>
                     {
                         return _domainsClient.GetCategoriesForDomainAsync(domains, cancellationToken: context.CancellationToken()).ResponseAsync;
                     }, context.CancellationToken())
-                    .ContinueWith(OnRequestCompleted, context, context.CancellationToken(), TaskContinuationOptions.None, TaskScheduler.Default);
+                    .ContinueWith(OnRequestCompleted, context, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
 
                     Log.Trace($"requestCategories({domainName}, {requestId}) -> OK");
                 }
