@@ -60,7 +60,7 @@ namespace CategoryService
                         domainsClient.GetCategoriesForDomainAsync(domains,
                             null, null,
                             context.GetCancellationToken()).ResponseAsync, context.GetCancellationToken())
-                        .ContinueWith(OnRequestCompleted, context, context.GetCancellationToken(),
+                        .ContinueWith(OnRequestCompleted, context, CancellationToken.None,
                             System.Threading.Tasks.TaskContinuationOptions.None,
                             System.Threading.Tasks.TaskScheduler.Default);
 
