@@ -256,7 +256,15 @@ namespace ChinaConnectivity
                 // this point must either reconnect on the new environment or re-enable SWG on the
                 // old one.
                 await _swg.SetAlwaysOnAsync(false, userId, tenantId, installationId, ct).ConfigureAwait(false);
-                await _envSwitcher.UpdateEnvironment(chinaEnv).ConfigureAwait(false);
+                try
+                {
+                    await _envSwitcher.UpdateEnvironment(chinaEnv).ConfigureAwait(false);
+                }
+                catch
+                {
+                    await ReEnableSwgAsync(userId, tenantId, installationId, CancellationToken.None).ConfigureAwait(false);
+                    throw;
+                }
 
                 // Partner config didn't actually apply, so chinaEnv never became
                 // the current env. Re-arm SWG on the env we're staying on and bail.
@@ -271,7 +279,15 @@ namespace ChinaConnectivity
                 // Reconnect runs only after the new environment is confirmed current, so the
                 // tunnel is rebuilt against it; the measured duration therefore includes the
                 // reconnect.
-                await _vpnSvc.Reconnect("China ENV switch").ConfigureAwait(false);
+                try
+                {
+                    await _vpnSvc.Reconnect("China ENV switch").ConfigureAwait(false);
+                }
+                catch
+                {
+                    await ReEnableSwgAsync(userId, tenantId, installationId, CancellationToken.None).ConfigureAwait(false);
+                    throw;
+                }
                 sw.Stop();
                 ReportEnvSwitched("to-china", reason, sw.ElapsedMilliseconds, oldEnv, chinaEnv);
             }
