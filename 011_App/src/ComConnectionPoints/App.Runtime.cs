@@ -262,13 +262,19 @@ namespace NetworkCategorySetter
                 return tcs.Task;
             }
 
-            // Each call advises again on the same advisor. The cookie from any earlier
-            // subscription is overwritten and never unadvised.
-            if (!connectionPointAdvisor.Advise(eventSink))
+            // One subscription is shared by all pending calls. It is advised only when no call is
+            // waiting, and released once the last pending call completes.
+            Action<Guid, NetworkListInterfaces.NetworkConnectivity> handler = null;
+            Action<Guid, NetworkListInterfaces.NetworkConnectivity> forward = (id, connectivity) => handler?.Invoke(id, connectivity);
+            lock (eventSink)
             {
-                this.logger.Error("Failed to subscribe for network events");
-                tcs.SetResult(false);
-                return tcs.Task;
+                if (eventSink.ConnectivityChangedHandler == null && !connectionPointAdvisor.Advise(eventSink))
+                {
+                    this.logger.Error("Failed to subscribe for network events");
+                    tcs.SetResult(false);
+                    return tcs.Task;
+                }
+                eventSink.ConnectivityChangedHandler += forward;
             }
 
             var cancellationRegistration = cancellationToken.Register(() =>
@@ -282,12 +288,20 @@ namespace NetworkCategorySetter
             tcs.Task.ContinueWith(task =>
             {
                 cancellationRegistration.Dispose();
+                lock (eventSink)
+                {
+                    eventSink.ConnectivityChangedHandler -= forward;
+                    if (eventSink.ConnectivityChangedHandler == null)
+                    {
+                        connectionPointAdvisor.Unadvise();
+                    }
+                }
             });
 
             // The handler is assigned after Advise succeeds. A callback arriving in between is
-            // dropped by the null check in the sink. The handler is never cleared, so it keeps
-            // running after the task completes, and the next call replaces it.
-            eventSink.ConnectivityChangedHandler = (currNetworkConnectionId, newConnectivity) =>
+            // dropped by the null check in the forwarder. The forwarder is removed once the task
+            // completes.
+            handler = (currNetworkConnectionId, newConnectivity) =>
             {
                 try
                 {
@@ -305,6 +319,10 @@ namespace NetworkCategorySetter
                     // stays pending.
                     if (Guid.Parse(networkInterface.Id).Equals(networkId) && HasLocalNetworkConnectivity(newConnectivity))
                     {
+                        if (tcs.Task.IsCompleted || cancellationToken.IsCancellationRequested)
+                        {
+                            return;
+                        }
                         this.logger.Info($"{networkInterface.Name} has been identified");
                         var result = SetNetworkCategory(category, networkInterface.Id);
                         // TrySetResult is used because cancellation and later events can race to
