@@ -39,8 +39,9 @@ namespace ConfigIpc
 
         public Task<UserConfig> UpdateUserLanguageConfigAsync(ChangeLanguageRequest request) {
             serviceOptions.UpdateUserLanguage(request.Sid, request.Language);
-            // The config is not reloaded here, so this returns the manager's current UserConfig as
-            // last loaded.
+            // The config is reloaded for the requesting user, so this returns that user's updated
+            // UserConfig.
+            userConfigManager?.LoadConfig(request.Sid);
             return Task.FromResult(userConfigManager?.UserConfig);
         }
     }
