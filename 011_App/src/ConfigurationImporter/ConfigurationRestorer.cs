@@ -365,10 +365,18 @@ namespace ConfigurationImporter
 
             using var configurationManager = ConfigurationManagerFactory.Create(new NullEventReporter());
 
+            var firstValidProfile = profiles.Find(p => p != null && IsValidSid(p.Sid));
+            if (firstValidProfile == null)
+            {
+                LOG.Warn("[ConfigurationImporter] RestoreConfigManager: no profile has a valid SID; " +
+                         "nothing written to the Configuration Manager");
+                return;
+            }
+
             configurationManager.Load();
-            // Initialize uses the first profile's SID as-is, even if that SID is null or fails the
-            // validity check applied to the profiles below.
-            configurationManager.Initialize(installationId, profiles[0].Sid);
+            // Initialize uses the SID of the first profile that passes the validity check applied
+            // to the profiles below.
+            configurationManager.Initialize(installationId, firstValidProfile.Sid);
 
             for (var index = 0; index < profiles.Count; index++)
             {
