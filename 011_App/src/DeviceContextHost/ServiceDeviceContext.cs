@@ -249,6 +249,11 @@ namespace DeviceContextHost
                 sdpSession = smbWebApiClient.RefreshTokens(sdpSession, throwsException: false);
             }
 
+            if (sdpSession == null)
+            {
+                return false;
+            }
+
             return smbWebApiClient.Logout(
                     new DorlaTor.Core.WebApiForSmb.SmbWebApiAuth(sdpSession.AccessToken, serviceContextState.TenantId, serviceContextState.DeviceId));
         }
