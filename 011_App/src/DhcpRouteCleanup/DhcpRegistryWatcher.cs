@@ -133,9 +133,9 @@ public partial class DhcpRegistryWatcher
 		using (MemoryStream input = new MemoryStream(txtRecord))
 		{
 			using BinaryReader binaryReader = new BinaryReader(input);
-			// The smallest entry is 1 width byte, at least 1 destination byte and 4 gateway bytes,
-			// so anything of 5 bytes or fewer cannot hold another entry.
-			while (binaryReader.BaseStream.Length - binaryReader.BaseStream.Position > 5)
+			// The smallest entry is 1 width byte, no destination bytes for width 0 and 4 gateway bytes,
+			// so anything of fewer than 5 bytes cannot hold another entry.
+			while (binaryReader.BaseStream.Length - binaryReader.BaseStream.Position >= 5)
 			{
 				int num = binaryReader.ReadByte();
 				// The destination carries only the significant octets, e.g. width 20 reads 3 bytes
