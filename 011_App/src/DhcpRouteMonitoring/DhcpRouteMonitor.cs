@@ -175,9 +175,9 @@ namespace DhcpRouteMonitoring
             {
                 using (BinaryReader br = new BinaryReader(mem_str))
                 {
-                    // At least 6 bytes must remain before an entry is parsed; trailing padding
+                    // At least 5 bytes must remain before an entry is parsed; trailing padding
                     // shorter than that ends the loop.
-                    while (br.BaseStream.Length - br.BaseStream.Position > 5)
+                    while (br.BaseStream.Length - br.BaseStream.Position > 4)
                     {
                         int maskWidth = br.ReadByte();
                         // The destination holds only ceil(width/8) octets; for example, width 20
