@@ -174,6 +174,8 @@ public class DnsLeakFixer : ITelemetryReporter
                 catch (Exception e)
                 {
                     Log.Error(e, $"Failed to enable DNS redirection on {resolver}");
+                    newDnsLeakFixRules.Add(
+                        NetfilterRuleManager.CreateBlockPortRule(NfAddressFamily.InterNetwork, NfProtocol.Unspecified, DnsPort, LogPrefix));
                 }
             }
             else
