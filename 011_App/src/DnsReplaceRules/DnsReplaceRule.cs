@@ -52,7 +52,7 @@ public class DnsReplaceRule : ILabeled
     }
 
     /// <summary>
-    /// GetHashCode is not overridden, so equal rules can land in different hash buckets.
+    /// GetHashCode uses the same domain name and group as Equals, so equal rules share a hash bucket.
     /// </summary>
     public override bool Equals(object obj)
     {
@@ -60,6 +60,11 @@ public class DnsReplaceRule : ILabeled
         if (ReferenceEquals(this, obj)) return true;
         if (obj.GetType() != GetType()) return false;
         return RuleEquals((DnsReplaceRule)obj);
+    }
+
+    public override int GetHashCode()
+    {
+        return HashCode.Combine(GetDomainName(), GetGroupName());
     }
 
     public override string ToString()
