@@ -1845,6 +1845,7 @@ namespace DorlaTor.Agent.Analytics
                 {
                     {"ValidationErrors", Value.ForString(string.Join(", ", validationErrors)) }
                 };
+            yarkonEvent.Fields.Add(fields);
 
             YarkonReply reply = _grpcClient.SendBiGeneralErrorEvent(yarkonEvent);
             return BuildSendResult(reply, !string.IsNullOrEmpty(reportingEvent.EventName) ? reportingEvent.EventName : "BiGeneralErrorEvent", JsonConvert.SerializeObject(yarkonEvent));
