@@ -30,9 +30,9 @@ namespace DorlaTor.Connectivity
             log.Info("AddNetworkConnectivityCheckRoutes");
 
             var networkAdapterToRoute = networkInterface ?? NetworkInterfaceHelper.GetDefaultNetworkAdapter();
-            // The gateway lookup uses the argument as passed, so with no argument it receives null
-            // rather than the default adapter picked on the line above.
-            var routeAddress = NetworkInterfaceHelper.GetAdapterInformation(networkInterface).Item1;
+            // The gateway lookup uses the adapter picked on the line above, so with no argument it
+            // receives the default adapter.
+            var routeAddress = NetworkInterfaceHelper.GetAdapterInformation(networkAdapterToRoute).Item1;
 
             if (routeAddress == IPAddress.Any)
             {
