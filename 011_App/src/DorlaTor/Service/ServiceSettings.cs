@@ -21,7 +21,7 @@ namespace DorlaTor.Service
         /// Only a host whose assembly name ends in ".Service" ever writes the file. Any other
         /// process that loads these settings can change values in memory, but nothing is saved.
         /// </summary>
-        private static readonly bool CanWriteToFile = Assembly.GetExecutingAssembly().GetName().Name.EndsWith(".Service");
+        private static readonly bool CanWriteToFile = Assembly.GetEntryAssembly()?.GetName().Name.EndsWith(".Service") == true;
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private static readonly Logger SvcSettingsLogger = LogManager.GetLogger("settings");
         private readonly object _trustedSsidsEnabledLock = new object();
@@ -83,12 +83,14 @@ namespace DorlaTor.Service
                     SvcSettingsLogger.Info
                         (json);
                     // Resetting the flag fires OnIsChangedChanged again, but the IsChanged check
-                    // there stops a second save. If the write throws, IsChanged stays true.
+                    // there stops a second save. The flag is also reset when the write throws.
                     IsChanged = false;
                 }
                 catch (Exception e)
                 {
                     Logger.Error(e, "Error writing settings");
+                    // Cleared so that the next settings change triggers another save.
+                    IsChanged = false;
                 }
             }
         }
