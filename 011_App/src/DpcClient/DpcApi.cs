@@ -103,6 +103,7 @@ namespace DpcClient
                     if (e != ErrorCodeBits.PackedCodeNone)
                     {
                         logger?.Error($"dpc_initializeLibrary failed. Status: {e}");
+                        UnloadLibrary();
                         return DpcLoadResult.ErrorDpcInitializeLibraryFailed;
                     }
                 }
@@ -119,6 +120,8 @@ namespace DpcClient
                 if (commandHandler.Initialize(dpcParamsJson) != ErrorCodeBits.PackedCodeNone)
                 {
                     logger?.Error("Failed to initialize DPC library");
+                    commandHandler = null;
+                    finalizeLibrary?.Invoke();
                     UnloadLibrary();
                     return DpcLoadResult.ErrorInitCoreFailed;
                 }
@@ -290,6 +293,7 @@ namespace DpcClient
             return await Task.Run(() =>
             {
                 IDpcCommandHandler library;
+                IntPtr unknown;
                 lock (syncRoot)
                 {
                     library = commandHandler;
@@ -302,7 +306,8 @@ namespace DpcClient
 
                     // An extra COM reference is taken while under the lock so that the handler
                     // stays alive if Uninitialize clears the field during SetBundle.
-                    Marshal.AddRef(Marshal.GetIUnknownForObject(library));
+                    unknown = Marshal.GetIUnknownForObject(library);
+                    Marshal.AddRef(unknown);
                 }
 
                 try
@@ -325,6 +330,11 @@ namespace DpcClient
                     logger?.Error(e, "Set bundle to DPC library: Unexpected exception. Details: " + e.Message);
                     return false;
                 }
+                finally
+                {
+                    Marshal.Release(unknown);
+                    Marshal.Release(unknown);
+                }
             });
         }
 
@@ -343,6 +353,7 @@ namespace DpcClient
             return await Task.Run(() =>
             {
                 IDpcCommandHandler? library;
+                IntPtr unknown;
                 lock (syncRoot)
                 {
                     library = commandHandler;
@@ -355,7 +366,8 @@ namespace DpcClient
 
                     // Same reference handling as in IsHostReachableAsync, so the handler survives
                     // a concurrent Uninitialize.
-                    Marshal.AddRef(Marshal.GetIUnknownForObject(library));
+                    unknown = Marshal.GetIUnknownForObject(library);
+                    Marshal.AddRef(unknown);
                 }
 
                 try
@@ -375,6 +387,11 @@ namespace DpcClient
                 {
                     logger?.Error(e, "Stop bundle processing of DPC library: Unexpected exception. Details: " + e.Message);
                     return false;
+                }
+                finally
+                {
+                    Marshal.Release(unknown);
+                    Marshal.Release(unknown);
                 }
             });
         }
