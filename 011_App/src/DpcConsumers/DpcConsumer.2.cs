@@ -72,7 +72,7 @@ public class DpcConsumer : IDPCConsumer, IDPCConsumer2, IDpcStatusSource
             // ref parameter and retry with a larger buffer.
             bufferSize = requiredSize;
             _logger?.Debug($"Returning required buffer size: {requiredSize}");
-            throw new COMException("Buffer cannot be null", Marshal.GetLastPInvokeError());
+            throw new COMException("Buffer cannot be null", Marshal.GetHRForLastWin32Error());
         }
 
         // Check if buffer is large enough
