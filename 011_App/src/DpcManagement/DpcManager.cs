@@ -315,6 +315,11 @@ public class DpcManager : IRemoteCommandChannel, IDisposable
             await _dpcLifecycleSemaphore.WaitAsync();
         try
         {
+            if (NativeApi == null)
+            {
+                Log.Info($"[DPC] uninitializeInternal: API is not initialized, _dpcApi is null");
+                return false;
+            }
 
             if (await NativeApi.IsInternetReachableAsync())
             {
