@@ -54,7 +54,7 @@ namespace DpcOsqueryChecks
             for (int j = 0; j < list2.Count; j++)
             {
                 string query = list2[j].Query;
-                string postureCheckType = postureCheckTypes[list2[j].BundleIndex];
+                string postureCheckType = dpcData.Bundles[list2[j].BundleIndex].Type;
                 string deviceJson = LoadDevicesJson();
                 string postureCheckLabel = GetPostureLabel(deviceJson, postureCheckType);
 
