@@ -125,6 +125,7 @@ namespace DpcSecurity
             }
             else
             {
+                this.SetSecurityStatus(SecurityCheckStatus.Loading);
                 if (this.DpcData.RunAt.Type == DpcRunAtType.IntervalSeconds)
                 {
                     this.StartRetryTimer(this.DpcData.RunAt.Interval);
@@ -145,8 +146,8 @@ namespace DpcSecurity
             }
             this.retryTimer = new System.Timers.Timer();
             this.retryTimer.Elapsed += new ElapsedEventHandler(this.OnTimerElapsed);
-            this.retryTimer.AutoReset = false;
-            // One-shot timer: AutoReset is false, so it fires once per StartRetryTimer call. An
+            this.retryTimer.AutoReset = true;
+            // Recurring timer: AutoReset is true, so it fires every interval until stopped. An
             // interval of 30 gives 30000 ms.
             this.retryTimer.Interval = (double)(intervalSeconds * 1000);
             this.retryTimer.Start();
@@ -234,6 +235,10 @@ namespace DpcSecurity
             if (failed)
             {
                 logger.Debug("DPC failed bundles:");
+                if (GetDpcResult() == null)
+                {
+                    return failed;
+                }
                 foreach (DpcResultQuery query in GetDpcResult().Data.Bundles.SelectMany(bundle => bundle.Queries))
                 {
                     logger.Debug($"Query Id: {query.Id} ({query.Result}) [{string.Join(",", query.Payload.Failed)}]");
@@ -288,7 +293,7 @@ namespace DpcSecurity
             {
                 case SecurityCheckStatus.NotStarted:
                     // Reads the last stored result, which is null when no check has run yet.
-                    message = GetDpcResult().TotalFailedDescription();
+                    message = GetDpcResult()?.TotalFailedDescription();
                     if (!string.IsNullOrEmpty(message))
                     {
                         return message;
