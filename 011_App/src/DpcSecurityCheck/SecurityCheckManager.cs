@@ -227,8 +227,8 @@ namespace DpcSecurityCheck
         }
 
         /// <summary>
-        /// async void because it is an event handler; an exception thrown here, including the
-        /// COMException from ProcessAnalyticsEvent on empty data, is not observed by the caller.
+        /// async void because it is an event handler; an exception thrown here is not observed by
+        /// the caller, so the COMException from ProcessAnalyticsEvent on empty data is caught here.
         /// </summary>
         private async void OnDpcManagerEvent(Object sender, DpcEventArgs e)
         {
@@ -317,7 +317,14 @@ namespace DpcSecurityCheck
                     
                 case DpcEventType.DpcAnalytics:
                     logger.Trace("Received DPC_ANALYTICS event with data: " + e.GetData());
-                    ProcessAnalyticsEvent(e.GetData());
+                    try
+                    {
+                        ProcessAnalyticsEvent(e.GetData());
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex, "Error handling DPC analytics event");
+                    }
                     break;
                     
                 default:
@@ -937,6 +944,8 @@ namespace DpcSecurityCheck
             if (status == SecurityCheckStatus.FAILED || status == SecurityCheckStatus.DPC_FAILED)
             {
                 logger.Info($"Skipping security check execution because previous check failed, Status: {GetCheckStatus()}");
+                checkCompleted.Set();
+                dpcCompleted?.Invoke(null, false);
                 return;
             }
             
