@@ -158,6 +158,11 @@ namespace DpcSecurityChecks
             catch
             {
             }
+
+            // Re-arm the one-shot timer unless it was stopped or replaced meanwhile.
+            var timer = _securityCheckIntervalTimer;
+            if (timer != null && ReferenceEquals(timer, sender))
+                timer.Start();
         }
 
         void OnSecurityCheckTimer(object sender, ElapsedEventArgs args)
@@ -176,7 +181,17 @@ namespace DpcSecurityChecks
             bool failed = false;
             if (DpcData != null)
             {
-                DpcResult = ProcessDpcBundle();
+                try
+                {
+                    DpcResult = ProcessDpcBundle();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e, "Error processing dpc bundle");
+                    LastSecurityCheckStatus = SecurityCheckStatus.TotalFail;
+                    securityCheckResetEvent.Set();
+                    throw;
+                }
 
                 // A failed upload is only logged, so the local result still decides the status.
                 try
