@@ -42,7 +42,7 @@ public static class ErrorCodeBits
         => 0x53445032;
 
     public static bool HasSignature(in int tag)
-        => (GetSignatureBits(tag) == Signature);
+        => (GetSignatureBits(tag) == (Signature & 0x1FFF));
 
     /// <summary>
     /// A kind of 1 sets bit 31, so every kind-one tag is a negative int.
