@@ -19,8 +19,8 @@ namespace ErrorReporting
             EventReporter reporter = gdyUqQkDku().KaGUFwwPlo();
             // Missing error_type or error_description fields are replaced with fixed placeholder
             // texts, so the reported event never carries null for either.
-            ErrorStateData errorState = ((JToken)data).ToObject<ErrorStateData>();
-            reporter.iTqnJY5p8O(ReportingEvent.BuildSdpv2ErrorEvent(errorState.error_type ?? "General Error Type", errorState.error_description ?? "Missing error description"));
+            ErrorStateData errorState = ((JToken)data)?.ToObject<ErrorStateData>();
+            reporter.iTqnJY5p8O(ReportingEvent.BuildSdpv2ErrorEvent(errorState?.error_type ?? "General Error Type", errorState?.error_description ?? "Missing error description"));
         }
     }
 }
