@@ -458,12 +458,12 @@ namespace EventReporting
             catch (RpcException rpcEx2) when (rpcEx2.StatusCode == StatusCode.DeadlineExceeded)
             {
                 pcDjnngoxvY.Info("Health check (443) timed out. Possible public network restriction.");
-                return HealthCheckOutcome.Error.ToString();
+                return HealthCheckOutcome.Timeout.ToString();
             }
             catch (RpcException rpcEx2)
             {
                 pcDjnngoxvY.Info(rpcEx2, "gRPC error during health check (443).");
-                return HealthCheckOutcome.Timeout.ToString();
+                return HealthCheckOutcome.Error.ToString();
             }
         }
 
@@ -490,12 +490,12 @@ namespace EventReporting
             catch (RpcException rpcEx) when (rpcEx.StatusCode == StatusCode.DeadlineExceeded)
             {
                 pcDjnngoxvY.Info("Health check timed out. Possible public network restriction.");
-                return HealthCheckOutcome.Error.ToString();
+                return HealthCheckOutcome.Timeout.ToString();
             }
             catch (RpcException rpcEx)
             {
                 pcDjnngoxvY.Info(rpcEx, "gRPC error during health check.");
-                return HealthCheckOutcome.Timeout.ToString();
+                return HealthCheckOutcome.Error.ToString();
             }
         }
 
@@ -1344,8 +1344,8 @@ namespace EventReporting
             if (schema.Properties.TryGetValue(fieldName, out var field))
             {
                 // The schema's declared type decides the protobuf Value kind, lower-cased so the
-                // enum name "String" matches "string". The cast in each branch must match the
-                // boxed runtime type of the value. For example, a boxed long under an "integer"
+                // enum name "String" matches "string". The casts in the integer and boolean branches
+                // must match the boxed runtime type of the value. For example, a boxed long under an "integer"
                 // schema throws InvalidCastException, because unboxing to int needs an exact type
                 // match.
                 switch (field.Type.ToString().ToLower())
@@ -1354,7 +1354,7 @@ namespace EventReporting
                         result.StringValue = value.ToString();
                         return true;
                     case "number":
-                        result.NumberValue = (double)value;
+                        result.NumberValue = Convert.ToDouble(value);
                         return true;
                     case "integer":
                         result.NumberValue = (double)(int)value;
