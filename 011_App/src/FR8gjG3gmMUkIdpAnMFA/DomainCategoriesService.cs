@@ -53,13 +53,12 @@ namespace FR8gjG3gmMUkIdpAnMFA
                 domains.Domains_.Add(context.GetName());
                 try
                 {
-                    // The call, the Task.Run and the continuation all use the request's token,
-                    // which also fires on the two-second timeout. When a continuation is given a
-                    // token that is already cancelled, it is cancelled and its body never runs. In
-                    // that case the callback fires only if Cancel is called.
+                    // The call and the Task.Run use the request's token, which also fires on the
+                    // two-second timeout. The continuation is not tied to that token, so it always
+                    // runs and reports the outcome through the callback.
                     Task.Run(() => domainsClient.GetCategoriesForDomainAsync(domains, deadline: null, cancellationToken: context.GetToken())
                                 .ResponseAsync, context.GetToken())
-                        .ContinueWith(OnCategoriesReceived, context, context.GetToken(), TaskContinuationOptions.None, TaskScheduler.Default);
+                        .ContinueWith(OnCategoriesReceived, context, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
                 }
                 catch (Exception ex)
                 {
