@@ -84,7 +84,7 @@ namespace FilteringRules
                                                where x.PaEY3aSflV4() == AddressFamily.Unspecified || ipFamily == (int)x.PaEY3aSflV4()
                                                select x)
             {
-                IPEndPoint localEndPoint = null;
+                IPEndPoint localEndPoint = connection.localAddress == null ? null : NFUtil.convertToIpEndpoint(connection.localAddress);
                 if (rule.hM5Y3s3Zre4() != null)
                 {
                     if (connection.localAddress == null)
@@ -169,9 +169,19 @@ namespace FilteringRules
                 // exactly one handler.
                 if (this.processNameCache.TryAdd(processId, text))
                 {
-                    Process processById = Process.GetProcessById((int)processId);
-                    processById.EnableRaisingEvents = true;
-                    processById.Exited += new EventHandler(this.OnProcessExited);
+                    try
+                    {
+                        Process processById = Process.GetProcessById((int)processId);
+                        processById.EnableRaisingEvents = true;
+                        processById.Exited += new EventHandler(this.OnProcessExited);
+                    }
+                    catch (Exception exception)
+                    {
+                        // Without an exit handler the entry could outlive the process, so it is not kept.
+                        FilterRuleStore.Logger.Warn(exception, "Could not watch process for exit; name not cached.");
+                        string removed;
+                        this.processNameCache.TryRemove(processId, out removed);
+                    }
                 }
                 else
                 {
