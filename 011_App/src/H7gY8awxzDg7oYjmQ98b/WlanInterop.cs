@@ -127,10 +127,10 @@ public static partial class WlanInterop
     }
 
     /// <summary>
-    /// Cdecl is declared here; the native caller must use the same calling convention or the stack
+    /// StdCall is declared here; the native caller must use the same calling convention or the stack
     /// is unbalanced.
     /// </summary>
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate void NotificationCallback(NotificationData notifyData, IntPtr context);
 
     /// <summary>
