@@ -226,13 +226,13 @@ namespace IpRouteManagement
         public void ResolveSwgAddresses(string address, ref List<IPAddress> addresses)
         {
             var host = address.DropStart(new string[] { "http://", "https://" }, true, StringComparison.OrdinalIgnoreCase).Split(":")[0];
-            IPAddress[] swgAddressArr = null;
+            IPAddress[] swgAddressArr = Array.Empty<IPAddress>();
             Retries.InvokeWithRetries(() => swgAddressArr = CustomDnsClient.Resolve(host, null, 10000, false, true, true, true).ToArray(), 2,
                 null, (e => { logger.Warn("IpRouteManagerService: Failed to resolve address for Hostname: " + host); return true; }),
                 (e => { logger.Error("IpRouteManagerService: All attempts to resolve address failed for Hostname: " + host); return false; })
             );
 
-            // If every attempt failed, swgAddressArr is still null at this point.
+            // If every attempt failed, swgAddressArr is still empty at this point.
             logger.Info("SWG: resolved IP address --> " + string.Join(", ", swgAddressArr.Select(resolved => resolved.ToString())));
 
             foreach (var resolved in swgAddressArr)
