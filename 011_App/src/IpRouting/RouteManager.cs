@@ -197,7 +197,7 @@ namespace IpRouting
                 IntPtr pTcpTableArray = Marshal.AllocHGlobal(bufferSize);
                 dwStatus = GetIpForwardTable(pTcpTableArray, ref bufferSize, true);
 
-                IPForwardTable ftable = MarshalIPForwardTable(pTcpTableArray);
+                IPForwardTable ftable = dwStatus == 0 ? MarshalIPForwardTable(pTcpTableArray) : new IPForwardTable { Table = new IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(pTcpTableArray);
                 if (dwStatus != 0 || ftable.Table.Length == 0)
                 {
@@ -228,7 +228,7 @@ namespace IpRouting
                 IntPtr pTcpTableArray = Marshal.AllocHGlobal(bufferSize);
                 dwStatus = GetIpForwardTable(pTcpTableArray, ref bufferSize, true);
 
-                IPForwardTable ftable = MarshalIPForwardTable(pTcpTableArray);
+                IPForwardTable ftable = dwStatus == 0 ? MarshalIPForwardTable(pTcpTableArray) : new IPForwardTable { Table = new IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(pTcpTableArray);
                 if (dwStatus != 0 || ftable.Table.Length == 0)
                 {
@@ -539,7 +539,7 @@ namespace IpRouting
                 IntPtr pTcpTableArray = Marshal.AllocHGlobal((int)bufferSize);
                 dwStatus = GetIpForwardTable(pTcpTableArray, ref bufferSize, true);
 
-                IPForwardTable ftable = MarshalIPForwardTable(pTcpTableArray);
+                IPForwardTable ftable = dwStatus == 0 ? MarshalIPForwardTable(pTcpTableArray) : new IPForwardTable { Table = new IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(pTcpTableArray);
 
                 if (dwStatus != 0 || ftable.Table.Length == 0)
@@ -636,7 +636,7 @@ namespace IpRouting
                 IntPtr pTcpTableArray = Marshal.AllocHGlobal(bufferSize);
                 dwStatus = GetIpForwardTable(pTcpTableArray, ref bufferSize, true);
 
-                IPForwardTable ftable = MarshalIPForwardTable(pTcpTableArray);
+                IPForwardTable ftable = dwStatus == 0 ? MarshalIPForwardTable(pTcpTableArray) : new IPForwardTable { Table = new IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(pTcpTableArray);
                 if (dwStatus != 0 || ftable.Table.Length == 0)
                 {
