@@ -137,13 +137,19 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 		{
 			wSKcNVr02q("item");
 		}
-		// Appends by inserting at index Count, so overrides of InsertItem see every add.
-		InsertItem(items.Count, item);
+		lock (syncRoot)
+		{
+			// Appends by inserting at index Count, so overrides of InsertItem see every add.
+			InsertItem(items.Count, item);
+		}
 	}
 
 	public void Clear()
 	{
-		ClearItems();
+		lock (syncRoot)
+		{
+			ClearItems();
+		}
 	}
 
 	public bool Contains(TItem item)
@@ -183,11 +189,14 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 			wSKcNVr02q("item");
 		}
 		bool result = false;
-		int num = IndexOfItem(item);
-		if (num != -1)
+		lock (syncRoot)
 		{
-			RemoveAtIndex(num);
-			result = true;
+			int num = IndexOfItem(item);
+			if (num != -1)
+			{
+				RemoveAtIndex(num);
+				result = true;
+			}
 		}
 		return result;
 	}
@@ -213,7 +222,10 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 
 	public void RemoveAtIndex(int index)
 	{
-		RemoveItem(index);
+		lock (syncRoot)
+		{
+			RemoveItem(index);
+		}
 	}
 
 	/// <summary>
