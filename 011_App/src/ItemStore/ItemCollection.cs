@@ -181,9 +181,13 @@ namespace ItemStore
             {
                 keys.Insert(index, item);
             }
+            else
+            {
+                return;
+            }
 
-            // The item is always added to the list, even when it was not indexed above, so the
-            // list and the key index can then differ in length.
+            // The item is added to the list only when it was indexed above, so the list and the
+            // key index stay the same length.
             base.InsertItem(index, item);
         }
 
