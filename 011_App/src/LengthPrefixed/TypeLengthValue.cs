@@ -30,6 +30,8 @@ namespace LengthPrefixed
             using (var writer = new BinaryWriter(stream))
             {
                 writer.Write(GetTlvType());
+                // Types 0 and 0xFF are single-byte records with no length or value.
+                if (GetTlvType() == 0 || GetTlvType() == 0xFF) return stream.ToArray();
                 writer.Write(GetLength());
                 // Writes the stored value as is; the length byte is not checked against the
                 // value's size.
