@@ -270,15 +270,16 @@ namespace Login.Service
 
         public async Task<LoginCallResult> Login(LoginArgs args)
         {
+            var loginCts = new CancellationTokenSource();
             try
             {
-                _currentLoginState.LoginType = args.loginType;
+                _currentLoginState.LoginType = args.loginType == LoginType.ImplicitToken ? LoginType.None : args.loginType;
 
                 // Set up a new cancellation token source for this login attempt;
                 // it is stored in the field so that CancelLogin can cancel it
                 lock (_cancelTokenSync)
                 {
-                    _loginCancellationTokenSource = new CancellationTokenSource();
+                    _loginCancellationTokenSource = loginCts;
                 }
 
                 BasicLogger.StartFlow("LOGIN");
@@ -349,13 +350,21 @@ namespace Login.Service
             }
             finally
             {
+                if (_currentLoginState.Status == LoginStatus.LoggingIn)
+                {
+                    ResetLoginStatus();
+                }
+
                 _loginAndLogoutLock.Release(nameof(Login));
                 BasicLogger.FinishFlow("LOGIN");
 
-                // Ensure token source is removed after login completes
+                // Ensure this attempt's token source is removed after login completes
                 lock (_cancelTokenSync)
                 {
-                    _loginCancellationTokenSource = null;
+                    if (_loginCancellationTokenSource == loginCts)
+                    {
+                        _loginCancellationTokenSource = null;
+                    }
                 }
             }
         }
@@ -639,11 +648,12 @@ namespace Login.Service
 
         public async Task<LoginCallResult> AutoLoginWithSid(SecurityIdentifier clientProcSid, string userPrincipalName)
         {
+            var loginCts = new CancellationTokenSource();
             try
             {
                 lock (_cancelTokenSync)
                 {
-                    _loginCancellationTokenSource = new CancellationTokenSource();
+                    _loginCancellationTokenSource = loginCts;
                 }
 
                 await _loginAndLogoutLock.WaitAsync(nameof(AutoLoginWithSid));
@@ -726,7 +736,7 @@ namespace Login.Service
                 // not already received a live chat URL.
                 if (globalConfig != null && WebApi.AppConfig?.LiveChatUrl == null)
                 {
-                    UiCallbacks.OnAppConfigReceived(new SdpAppConfig
+                    UiCallbacks?.OnAppConfigReceived(new SdpAppConfig
                     {
                         LiveChatUrl = globalConfig.LiveChatUrl,
                         HideLiveChatUrl = globalConfig.HideLiveChatUrl,
@@ -925,11 +935,19 @@ namespace Login.Service
             }
             finally
             {
+                if (_currentLoginState.Status == LoginStatus.LoggingIn)
+                {
+                    ResetLoginStatus();
+                }
+
                 _loginAndLogoutLock.Release(nameof(AutoLoginWithSid));
                 lock (_cancelTokenSync)
                 {
                     // Same rule as in Login: a null source means no login is in progress.
-                    _loginCancellationTokenSource = null;
+                    if (_loginCancellationTokenSource == loginCts)
+                    {
+                        _loginCancellationTokenSource = null;
+                    }
                 }
             }
         }
