@@ -268,6 +268,7 @@ namespace LoginServices
 
         public async Task<LoginCallResult> Login(LoginArgs args)
         {
+            CancellationTokenSource loginTokenSource = null;
             try
             {
                 _currentLoginState.LoginType = args.loginType;
@@ -276,7 +277,7 @@ namespace LoginServices
                 // older one.
                 lock (_loginCancelationTokenSourceSyncRoot)
                 {
-                    _loginCancelationTokenSource = new CancellationTokenSource();
+                    _loginCancelationTokenSource = loginTokenSource = new CancellationTokenSource();
                 }
 
                 // From here until the finally block only one login, logout or cancel runs at a
@@ -339,6 +340,10 @@ namespace LoginServices
             catch (Exception ex)
             {
                 _currentLoginState.LoginType = LoginType.NotDefined;
+                if (GetIpcLoginState() == LoginStatus.LoggingIn)
+                {
+                    ResetToLoggedOut();
+                }
                 return FailedLoginResult(ex);
             }
             finally
@@ -346,9 +351,13 @@ namespace LoginServices
                 _authActionLock.Release(nameof(Login));
                 lock (_loginCancelationTokenSourceSyncRoot)
                 {
-                    // Clearing the source to null makes CancelLogin a no-op after the attempt
-                    // ends. The old source is not disposed.
-                    _loginCancelationTokenSource = null;
+                    // Clearing this attempt's source to null makes CancelLogin a no-op after the
+                    // attempt ends; a source set by a later attempt is kept. The old source is not
+                    // disposed.
+                    if (_loginCancelationTokenSource == loginTokenSource)
+                    {
+                        _loginCancelationTokenSource = null;
+                    }
                 }
             }
         }
@@ -621,12 +630,13 @@ namespace LoginServices
         /// </summary>
         public async Task<LoginCallResult> AutoLoginWithSid(SecurityIdentifier clientProcSid, string userPrincipalName)
         {
+            CancellationTokenSource loginTokenSource = null;
             try
             {
                 // Create a new cancellation token source for this login attempt
                 lock (_loginCancelationTokenSourceSyncRoot)
                 {
-                    _loginCancelationTokenSource = new CancellationTokenSource();
+                    _loginCancelationTokenSource = loginTokenSource = new CancellationTokenSource();
                 }
 
                 await _authActionLock.WaitAsync(nameof(AutoLoginWithSid));
@@ -884,6 +894,10 @@ namespace LoginServices
                 // channels for a later sign-in.
                 if (sdpSession == null || _userProfileManager.CurrentUserProfile.TenantId == null)
                 {
+                    if (GetIpcLoginState() == LoginStatus.LoggingIn)
+                    {
+                        ResetToLoggedOut();
+                    }
                     bool processed = await _tenantTokenHandler.SendDeviceLoginAsync(clientProcSid.Value, _loginCancelationTokenSource.Token, userPrincipalName);
                     Logger.Trace($"processed result: {processed}");
                     if (processed)
@@ -981,7 +995,10 @@ namespace LoginServices
                 _authActionLock.Release(nameof(AutoLoginWithSid));
                 lock (_loginCancelationTokenSourceSyncRoot)
                 {
-                    _loginCancelationTokenSource = null;
+                    if (_loginCancelationTokenSource == loginTokenSource)
+                    {
+                        _loginCancelationTokenSource = null;
+                    }
                 }
             }
         }
