@@ -369,7 +369,7 @@ namespace LoginServices
 		{
 			try
 			{
-				this.currentLoginState.LoginType = args.loginType;
+				this.currentLoginState.LoginType = (args.loginType == LoginType.WithImplicitToken) ? LoginType.None : args.loginType;
 				lock (this.cancellationLock)
 				{
 					this.loginCancellation = new CancellationTokenSource();
@@ -745,7 +745,7 @@ namespace LoginServices
 					SdpAppConfig appConfig = WebApi.AppConfig;
 					if (((appConfig != null) ? appConfig.LiveChatUrl : null) == null)
 					{
-						this.GetUiCallbacks().OnAppConfigReceived(new SdpAppConfig
+						this.GetUiCallbacks()?.OnAppConfigReceived(new SdpAppConfig
 						{
 							LiveChatUrl = globalConfig.LiveChatUrl,
 							HideLiveChatUrl = globalConfig.HideLiveChatUrl,
