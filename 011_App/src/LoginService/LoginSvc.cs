@@ -312,6 +312,7 @@ namespace LoginServices
 
         public async Task<LoginCallResult> Login(LoginArgs args)
         {
+            CancellationTokenSource loginCts = null;
             try
             {
                 _loginState.LoginType = args.loginType;
@@ -319,7 +320,7 @@ namespace LoginServices
                 // login that is still queued. Because CancelLogin then waits on the same lock, it
                 // only acts after this call ends.
                 lock (_ctsLock)
-                    _loginCts = new CancellationTokenSource();
+                    _loginCts = loginCts = new CancellationTokenSource();
 
                 BasicLogger.StartFlow("LOGIN");
                 await _loginLock.WaitAsync("Login");
@@ -390,7 +391,8 @@ namespace LoginServices
                 // Setting _loginCts to null tells CancelLogin that no login is running. It is
                 // nulled without being disposed.
                 lock (_ctsLock)
-                    _loginCts = null;
+                    if (_loginCts == loginCts)
+                        _loginCts = null;
             }
         }
 
@@ -568,11 +570,10 @@ namespace LoginServices
                         return;
                     case LoginStatus.SignedIn:
                         Logger.Info("User " + _deviceContext.CurrentUserSession?.aS2Je2yJIW() + " already logged in, quitting...");
-                        _loginState.Status = LoginStatus.Idle;
-                        // The status is set to Idle before SignOutAsync is called. SignOutAsync
-                        // returns early when the status is Idle, so only its UI OnSignOut callback
-                        // runs. keepSession true keeps the saved auth data.
+                        // SignOutAsync runs while the status is still SignedIn, so the full
+                        // teardown happens. keepSession true keeps the saved auth data.
                         SignOutAsync(null, true).GetAwaiter().GetResult();
+                        _loginState.Status = LoginStatus.Idle;
                         return;
                 }
 
@@ -1164,7 +1165,7 @@ namespace LoginServices
 
         /// <summary>
         /// Opens a signed-in session. If anything throws, the finally block resets the status to
-        /// Idle and the type to None. The UI is not told about that reset.
+        /// Idle and the type to None. Listeners are told about that reset.
         /// </summary>
         private async Task SetupSessionAndOpenSdpAsync(IUserSession userSession, Session sdpSession, string tenantId, string userName, bool cleanCertificates = false)
         {
@@ -1318,6 +1319,7 @@ namespace LoginServices
                 {
                     _loginState.Status = LoginStatus.Idle;
                     _loginState.LoginType = LoginType.None;
+                    RaiseLoginStatusChanged(_loginState);
                 }
             }
         }
