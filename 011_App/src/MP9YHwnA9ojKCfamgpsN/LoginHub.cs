@@ -327,20 +327,25 @@ namespace MP9YHwnA9ojKCfamgpsN {
         /// </summary>
         public async Task<LoginCallResult> Login(LoginArgs args)
         {
-            // The login type is recorded before the semaphore is taken, so it is set even while
-            // another login or logout holds the semaphore.
-            _cachedLoginState.LoginType = args.loginType;
+            // The login type is recorded once the semaphore is held, so it does not change the
+            // type of another login or logout in progress.
             
             // A fresh token source for each attempt lets CancelLogin reach this login. The finally
-            // sets it to null so a later cancel finds nothing to cancel.
+            // sets it to null, unless a newer attempt replaced it, so a later cancel finds nothing to cancel.
+            CancellationTokenSource loginTokenSource;
             lock (_cancellationTokenLock) {
-                _loginCancellationTokenSource = new CancellationTokenSource();
+                _loginCancellationTokenSource = loginTokenSource = new CancellationTokenSource();
             }
 
             BasicLogger.StartFlow("LOGIN");
             await _loginLogoutSemaphore.WaitAsync(nameof(Login));
 
             try {
+                lock (_cancellationTokenLock) {
+                    _loginCancellationTokenSource = loginTokenSource;
+                }
+                // The implicit-token type belongs to LoginWithImplicitToken only.
+                _cachedLoginState.LoginType = args.loginType == LoginType.LoginWithImplicitToken ? LoginType.UserLogin : args.loginType;
                 // Get session/login data
                 var loginStrategy = CreateUserSessionAndLoadProfile(args.clientPid);
                 // A new session id is issued for each interactive login. SignOut clears it again.
@@ -414,7 +419,9 @@ namespace MP9YHwnA9ojKCfamgpsN {
                 BasicLogger.FinishFlow("LOGIN");
 
                 lock (_cancellationTokenLock) {
-                    _loginCancellationTokenSource = null;
+                    if (_loginCancellationTokenSource == loginTokenSource) {
+                        _loginCancellationTokenSource = null;
+                    }
                 }
             }
         }
@@ -598,10 +605,9 @@ namespace MP9YHwnA9ojKCfamgpsN {
                     }
                     case LoginStatus.LoggedIn: {
                         Log.Info($"User {DpcProvider.CurrentUserSession?.Sid} already logged in, quitting...");
-                        // Status is set to LoggedOut before SignOut is called. Because SignOut
-                        // returns early on LoggedOut, it then only notifies the UI and does none
-                        // of the cleanup steps.
-                        _cachedLoginState.Status = LoginStatus.LoggedOut;
+                        // Status is set to LoggingOut before SignOut is called, so SignOut runs
+                        // all of its cleanup steps and then reports LoggedOut.
+                        _cachedLoginState.Status = LoginStatus.LoggingOut;
                         // Blocks synchronously because this method is not async. It already holds
                         // the semaphore, which is why it calls SignOut directly rather than
                         // Logout.
@@ -862,7 +868,7 @@ namespace MP9YHwnA9ojKCfamgpsN {
                     // API has not supplied a live chat URL yet.
                     if (wsconfig?.LiveChatUrl == null)
                     {
-                        UiCallbacks().OnAppConfigReceived(new SdpAppConfig
+                        UiCallbacks()?.OnAppConfigReceived(new SdpAppConfig
                         {
                             LiveChatUrl = globalConfig.LiveChatUrl,
                             KnowledgeBaseUrl = globalConfig.KnowledgeBaseUrl
