@@ -12,13 +12,18 @@ namespace NativeIpHelper
 		/// Addresses are IPv4 values in network byte order packed in a uint; macAddressLength is
 		/// the buffer size on input and the bytes written on output.
 		/// </summary>
+		internal static int SendArp(uint destinationIp, uint sourceIp, ref byte[] macAddress, ref uint macAddressLength)
+		{
+			return SendArpNative(destinationIp, sourceIp, macAddress, ref macAddressLength);
+		}
+
 		[System.Runtime.InteropServices.DllImportAttribute("Iphlpapi.dll", CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall, ExactSpelling=true, EntryPoint="SendARP")]
-		internal static extern int SendArp(
+		private static extern int SendArpNative(
 			[System.Runtime.InteropServices.InAttribute()]
 			[System.Runtime.InteropServices.MarshalAsAttribute(UnmanagedType.U4)] uint destinationIp,
 			[System.Runtime.InteropServices.InAttribute()]
 			[System.Runtime.InteropServices.MarshalAsAttribute(UnmanagedType.U4)] uint sourceIp,
-			[System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.OutAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(UnmanagedType.LPArray, SizeParamIndex = 3)] ref byte[] macAddress,
+			[System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.OutAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(UnmanagedType.LPArray, SizeParamIndex = 3)] byte[] macAddress,
 			[System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.OutAttribute()] [System.Runtime.InteropServices.MarshalAsAttribute(UnmanagedType.U4)] ref uint macAddressLength);
 
 		/// <summary>
