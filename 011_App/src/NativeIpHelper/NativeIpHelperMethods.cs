@@ -45,5 +45,10 @@ internal static class NativeIpHelperMethods
 	/// capacity and comes back as the bytes filled.
 	/// </summary>
 	[DllImport("Iphlpapi.dll", EntryPoint = "SendARP", ExactSpelling = true)]
-	internal static extern int SendARP([MarshalAs(UnmanagedType.U4)][In] uint destinationIp, [MarshalAs(UnmanagedType.U4)][In] uint sourceIp, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)][Out][In] ref byte[] macAddress, [MarshalAs(UnmanagedType.U4)][Out][In] ref uint physicalAddressLength);
+	private static extern int SendARPNative([MarshalAs(UnmanagedType.U4)][In] uint destinationIp, [MarshalAs(UnmanagedType.U4)][In] uint sourceIp, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)][Out][In] byte[] macAddress, [MarshalAs(UnmanagedType.U4)][Out][In] ref uint physicalAddressLength);
+
+	internal static int SendARP(uint destinationIp, uint sourceIp, ref byte[] macAddress, ref uint physicalAddressLength)
+	{
+		return SendARPNative(destinationIp, sourceIp, macAddress, ref physicalAddressLength);
+	}
 }
