@@ -89,7 +89,7 @@ namespace Net.Addressing
 				return false;
 			}
 			byte prefixLength;
-			if (!byte.TryParse(parts[1], out prefixLength))
+			if (!byte.TryParse(parts[1], out prefixLength) || prefixLength > GetMaxPrefixLength(address.AddressFamily))
 			{
 				return false;
 			}
