@@ -42,6 +42,7 @@ namespace Netfilter
         private static bool _filteringEnabled = false;
         private static NetfilterRulesFlags _rulesFlags = NetfilterRulesFlags.None;
         private static List<NF_RULE_EX> _nfapiRules = new List<NF_RULE_EX>();
+        private static IEnumerable<NF_RULE_EX> _wireguardNfapiRules = null;
         private static NetworkInterface _activeInterface = null;
         private static bool _nfapiInitialized = false;
         private static bool _wfpInitialized = false;
@@ -701,6 +702,7 @@ namespace Netfilter
                 // The complete NFAPI rule list is rebuilt from the flags on every change, in the
                 // order SWG, WireguardBypass, then DNS.
                 var newRules = new List<NF_RULE_EX>();
+                wireguardRules = wireguardRules?.ToList() ?? _wireguardNfapiRules;
                 AddRulesForFlag(NetfilterRulesFlags.SWG, GetSwgNfapiRules(), ref flags, ref newRules);
                 AddRulesForFlag(NetfilterRulesFlags.WireguardBypass, wireguardRules, ref flags, ref newRules);
                 AddRulesForFlag(NetfilterRulesFlags.Dns, GetDnsNfapiRules(), ref flags, ref newRules);
@@ -711,6 +713,7 @@ namespace Netfilter
                 {
                     Logger.Info("New NFAPI rules applied.");
                     _nfapiRules = newRules;
+                    _wireguardNfapiRules = wireguardRules;
                     _rulesFlags = flags;
                     return true;
                 }
