@@ -62,6 +62,7 @@ namespace NetfilterRules
         static int swgRefCount = 0;
         static bool netFilterEnabled = false; // true if netfilter is enabled, filtering all relevant connections
         static List<NF_RULE_EX> currentNfapiRules = new List<NF_RULE_EX>(); // last successfully loaded NFAPI rules
+        static List<NF_RULE_EX> currentWgBypassRules = null; // last successfully loaded WireGuard bypass rules
         static NetworkInterface gKillswitchScopeInterface = null;
         static bool nfapiInitialized = false;
         static bool wfpInitialized = false; // WFP module was loaded
@@ -1012,7 +1013,8 @@ namespace NetfilterRules
 
                 AddIfFlag(NetfilterRulesFlags.DHCP, GetDhcpNfapiRules());
                 AddIfFlag(NetfilterRulesFlags.SWG, GetSwgNfapiRules());
-                AddIfFlag(NetfilterRulesFlags.WireguardBypass, wgBypassRules);
+                var bypassRules = wgBypassRules?.ToList() ?? currentWgBypassRules;
+                AddIfFlag(NetfilterRulesFlags.WireguardBypass, bypassRules);
                 AddIfFlag(NetfilterRulesFlags.Dns, GetDnsProtectionNfapiRules());
                 AddIfFlag(NetfilterRulesFlags.QUIC, GetQuicNfapiRules());
 
@@ -1024,6 +1026,7 @@ namespace NetfilterRules
                 {
                     log.Info("New NFAPI rules applied.");
                     currentNfapiRules = newRules;
+                    currentWgBypassRules = flags.HasFlag(NetfilterRulesFlags.WireguardBypass) ? bypassRules : null;
                     gInjectedNfapiRulesFlags = flags;
                     return true;
                 }
