@@ -120,6 +120,8 @@ namespace NetfilterRules
             ((NetfilterEventHandlerProxy)KernelNotificationHandler).DnsRedirector;
         private static int _quicReferenceCount;
         private static int _openVpnRuleCount;
+        private static IEnumerable<NF_RULE_EX>? _wireguardExtensions;
+        private static IEnumerable<NF_RULE_EX>? _openVpnExtensions;
 
         /// <summary>
         /// Property relating to the SWG Http proxy.
@@ -1113,15 +1115,16 @@ namespace NetfilterRules
                 }
 
                 Logger.Debug($"New NFAPI flags: {flags}");
+                protocolGlobalExtensions ??= _wireguardExtensions?.ToList();
+                openVpnGlobalExtensions ??= _openVpnExtensions?.ToList();
                 var newRules = new List<NF_RULE_EX>();
                 // The order of these calls fixes the order of entries sent to the driver, so
                 // reordering changes which extension rule is evaluated first.
                 ApplyExtensionGlobalRules(NetfilterRulesFlags.DHCP, PrepareDhcpFilterExtensionSet());
                 ApplyExtensionGlobalRules(NetfilterRulesFlags.SWGHttp, PrepareSwgFilterExtensionSet());
                 ApplyExtensionGlobalRules(NetfilterRulesFlags.SWGDns, PrepareSwgDnsFilterExtensionSet());
-                // The WireGuard and OpenVPN sets are only added when the caller passes them. A
-                // call that keeps the flag set but passes null, such as any SWG, QUIC or DNS
-                // toggle, rebuilds the list without those bypass entries while the flag stays set.
+                // The WireGuard and OpenVPN sets come from the caller, or from the last applied
+                // sets when the caller passes null and the flag stays set.
                 ApplyExtensionGlobalRules(NetfilterRulesFlags.WireguardBypass, protocolGlobalExtensions);
                 ApplyExtensionGlobalRules(NetfilterRulesFlags.OpenVPNBypass, openVpnGlobalExtensions);
                 ApplyExtensionGlobalRules(NetfilterRulesFlags.Dns, PrepareDnsFilterExtensionSet());
@@ -1132,6 +1135,8 @@ namespace NetfilterRules
                     Logger.Info($"New NFAPI rules applied.");
                     _currentNfRulesEx = newRules;
                     _currentNfRulesFlags = flags;
+                    _wireguardExtensions = flags.HasFlag(NetfilterRulesFlags.WireguardBypass) ? protocolGlobalExtensions?.ToList() : null;
+                    _openVpnExtensions = flags.HasFlag(NetfilterRulesFlags.OpenVPNBypass) ? openVpnGlobalExtensions?.ToList() : null;
                     return true;
                 }
 
