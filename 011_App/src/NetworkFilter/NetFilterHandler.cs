@@ -471,6 +471,7 @@ namespace NetworkFilter
             catch (Exception e)
             {
                 Log.Error(e, "Failed to analyse outgoing UDP datagram: " + s);
+                NFAPI.nfsdk_udpPostSend(id, remoteAddress, buf, len, options);
             }
         }
 
