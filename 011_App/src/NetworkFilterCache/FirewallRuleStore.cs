@@ -117,9 +117,12 @@ public class FirewallRuleStore {
     }
 
     /// <summary>
-    /// The address must be at least as long as subnetMask, or indexing throws.
+    /// An address shorter than subnetMask does not match.
     /// </summary>
     private bool PerformMaskAndCompare(byte[] address, byte[] subnetMask) {
+        if (address.Length < subnetMask.Length) {
+            return false;
+        }
         for (int i = 0; i < subnetMask.Length; i++) {
             if ((subnetMask[i] & address[i]) != subnetMask[i]) {
                 return false;
@@ -131,7 +134,7 @@ public class FirewallRuleStore {
 
     /// <summary>
     /// Throws if the process has already exited when Process.GetProcessById runs; callers catch
-    /// this and treat the rule as unmatched, while the name stays cached.
+    /// this and treat the rule as unmatched, and the cached name is dropped.
     /// </summary>
     private string GetProcessName(uint processId) {
         string exePath = null;
@@ -140,9 +143,15 @@ public class FirewallRuleStore {
             // Only the thread that wins TryAdd subscribes to Exited, so one handler is attached
             // per cached id; a losing thread reads the winner's value.
             if (processExitCache.TryAdd(processId, exePath)) {
-                Process process = Process.GetProcessById((int)processId);
-                process.EnableRaisingEvents = true;
-                process.Exited += Process_Exited;
+                try {
+                    Process process = Process.GetProcessById((int)processId);
+                    process.EnableRaisingEvents = true;
+                    process.Exited += Process_Exited;
+                }
+                catch {
+                    _ = processExitCache.TryRemove(processId, out _);
+                    throw;
+                }
             }
             else {
                 processExitCache.TryGetValue(processId, out exePath);
