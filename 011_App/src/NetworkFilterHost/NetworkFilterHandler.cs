@@ -192,6 +192,7 @@ namespace NetworkFilterHost
             // Clearing the pending replacement on close keeps a reused socket id from inheriting
             // another socket's DNS override.
             _socketToProcessMap.Remove(id);
+            _socketToProcessIdMap.Remove(id);
             _socketReplaceMapLock.EnterWriteLock();
             try
             {
