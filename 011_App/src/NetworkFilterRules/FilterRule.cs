@@ -154,6 +154,7 @@ namespace NetworkFilterRules
                 Direction == other.Direction &&
                 LayerLevel == other.LayerLevel &&
                 ArraysEqual(LocalAddressBytes, other.LocalAddressBytes) &&
+                ArraysEqual(RemoteAddressBytes, other.RemoteAddressBytes) &&
                 ArraysEqual(LocalMaskBytes, other.LocalMaskBytes) &&
                 ArraysEqual(RemoteMaskBytes, other.RemoteMaskBytes) &&
                 ArraysEqual(Subnets, other.Subnets);
