@@ -145,6 +145,8 @@ namespace NetworkFilterRules
         /// <returns></returns>
         private bool CheckIfSubnetMasked(Byte[] a,Byte[] c)
         {
+            if (a.Length < c.Length)
+                return false;
             for(int index =0;index < c.Length; index++)
             {
                 if ((c[index] & a[index]) != c[index])
