@@ -204,9 +204,9 @@ namespace NetworkRouting
                     }
 
                     var cachedIndex = _ipRoutesManager.InterfaceIndex;
-                    // This holds the cached Gateway, not the local address, so it is the gateway
-                    // that must still appear among the adapter's IPv4 unicast addresses below.
-                    var cachedIp = _ipRoutesManager.Gateway;
+                    // This holds the cached local address, which must still appear among the
+                    // adapter's IPv4 unicast addresses below.
+                    var cachedIp = _ipRoutesManager.LocalAddress;
 
                     // Reads a fresh adapter list each time so that changes since the cache was
                     // captured are seen.
