@@ -118,9 +118,9 @@ namespace Networking.Cidr
             {
                 return false;
             }
-            // byte.TryParse accepts up to 255. A prefix such as 40 on IPv4 passes here, and the
-            // constructor then throws instead of returning false.
-            if (!byte.TryParse(splitCidr[1], out snm))
+            // byte.TryParse accepts up to 255. A prefix such as 40 on IPv4 is rejected here by the
+            // family limit, so the constructor is not reached and false is returned.
+            if (!byte.TryParse(splitCidr[1], out snm) || snm > MaxPrefixLength(ip.AddressFamily))
             {
                 return false;
             }
