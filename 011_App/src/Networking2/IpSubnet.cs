@@ -79,9 +79,10 @@ namespace Networking2
             if (!IPAddress.TryParse(parts[0], out IPAddress subnetAddress))
                 return false;
 
-            // byte.TryParse fails above 255. A value from 33 to 255 passes here, but for IPv4 the
-            // constructor then throws instead of this method returning false.
-            if (!byte.TryParse(parts[1], out byte subnetPrefix))
+            // byte.TryParse fails above 255. A value above the maximum for the address family is
+            // rejected as well, so this method returns false instead of the constructor throwing.
+            if (!byte.TryParse(parts[1], out byte subnetPrefix)
+                || subnetPrefix > GetMaxPrefixLength(subnetAddress.AddressFamily))
                 return false;
 
             subnet = new IpSubnet(subnetAddress, subnetPrefix);
