@@ -798,7 +798,9 @@ namespace NfUuRjYjTen0BKWWrIo
 
                 logger.Info("Received network address change event");
 
+                WebServerReachable = false;
                 CheckTrustedRouters();
+                CheckTrustedWebServers();
 
                 // Runs on the NetworkChange thread while holding the lock, so a slow web probe
                 // delays later address events.
@@ -824,7 +826,9 @@ namespace NfUuRjYjTen0BKWWrIo
                     rereadsLeft--;
                     logger.Info($"Trusted networks: re-reading the gateway, " +
                                     $"{rereadsLeft} re-reads left in this episode");
+                    WebServerReachable = false;
                     CheckTrustedRouters();
+                    CheckTrustedWebServers();
                     SetConnected(ConnectedToTrustedRouter || WebServerReachable);
                     SyncSwgState();
                     SendTrustedNetworkStatusAsync();
