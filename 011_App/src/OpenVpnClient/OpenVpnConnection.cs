@@ -471,9 +471,9 @@ namespace OpenVpnClient
 			DeleteIPDefaultRoute();
 			// The exit handler is detached before the process is closed. Otherwise this deliberate
 			// close would also be reported as an OpenVPN error.
-			OpenVpnProcess.RemoveOnExit(OnOpenVPNExit);
+			OpenVpnProcess?.RemoveOnExit(OnOpenVPNExit);
 
-			OpenVpnProcess.FastClose(true);
+			OpenVpnProcess?.FastClose(true);
 			OnStateChanged(VPNConnectionState.Disconnected);
 
 			// This releases an OnConnect that is still awaiting, so it does not wait forever after
