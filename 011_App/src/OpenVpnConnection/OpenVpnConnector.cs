@@ -326,6 +326,11 @@ namespace OpenVpnConnection
                                 ChangeState(VPNConnectionState.Disconnected);
                             }
                         }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex, "Error while connecting OpenVPN");
+                            Disconnect();
+                        }
                         finally
                         {
                             BasicLogger.FinishFlow("VPN CONNECT");
