@@ -513,8 +513,8 @@ namespace OpenVpnConnector
 			this.CancelSdpOpenWait();
 			// The listener is detached before StopService, so the deliberate stop is not reported
 			// as an Unknown connection error through OnVpnProcessStateChanged.
-			this.vpnProcess.RemoveStateListener(new EventHandler(this.OnVpnProcessStateChanged));
-			this.vpnProcess.StopService(true);
+			this.vpnProcess?.RemoveStateListener(new EventHandler(this.OnVpnProcessStateChanged));
+			this.vpnProcess?.StopService(true);
 			this.OnStateChanged(VPNConnectionState.Stopped);
 			// The result may not exist yet when disconnect comes before any start; a pending
 			// connect wait is released with Unknown.
