@@ -748,6 +748,11 @@ namespace OpenVpnControl
         /// </summary>
         private void HandlePassword(Message socketEvent)
         {
+            if (socketEvent.GetArguments() == null)
+            {
+                logger.Info("Unhandled 'PASSWORD' notification: " + socketEvent.GetText());
+                return;
+            }
             var authType = socketEvent.GetArguments()[0];
             var text = socketEvent.GetArguments()[1];
             var text2 = socketEvent.GetArguments()[2];
@@ -809,7 +814,7 @@ namespace OpenVpnControl
             {
                 val = 0L;
             }
-            logger.Info("{0}, {1}", array[2], val);
+            logger.Info("{0}, {1}", array.Length > 2 ? array[2] : responseLog, val);
         }
 
         /// <summary>
@@ -993,7 +998,7 @@ namespace OpenVpnControl
                     }
                     else
                     {
-                        ovpnLines[i] = $" remote {address} {array[2]}";
+                        ovpnLines[i] = array.Length > 2 ? $" remote {address} {array[2]}" : $" remote {address}";
                     }
                 }
             }
