@@ -1106,7 +1106,8 @@ namespace OpenVpnManagement
                 // port and protocol come from the service connection first, then from the
                 // template, then 1194 udp.
                 string entry = configEntries[i].TrimStart();
-                if (entry.StartsWith("remote", StringComparison.OrdinalIgnoreCase))
+                if (entry.StartsWith("remote", StringComparison.OrdinalIgnoreCase) &&
+                    (entry.Length == "remote".Length || char.IsWhiteSpace(entry["remote".Length])))
                 {
                     string[] remoteValues = entry.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (remoteValues.Length < 2)
