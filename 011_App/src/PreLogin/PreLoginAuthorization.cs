@@ -445,10 +445,21 @@ public class PreLoginAuthorization
                             DeviceFlowErrors.DeviceFlowErrorMessages.GetErrorMessage("parsing_error")) };
                     }
 
-                    // A body that is not valid JSON throws JsonException here, and nothing in this
-                    // method catches it. A body of JSON null gives a null errorData, which
-                    // IsPollingError treats as a failure.
-                    var errorData = JsonConvert.DeserializeObject<TokenResponse>(jsonContent);
+                    // A body that is not valid JSON is reported as a parsing error. A body of JSON
+                    // null gives a null errorData, which IsPollingError treats as a failure.
+                    TokenResponse? errorData;
+                    try
+                    {
+                        errorData = JsonConvert.DeserializeObject<TokenResponse>(jsonContent);
+                    }
+                    catch (JsonException ex)
+                    {
+                        Log.Error(ex, "Failed to deserialize polling error response.");
+
+                        return new TriggerInstance { Type = DeviceAuthState.Error, Param = CreateErrorRecord(
+                            "parsing_error",
+                            DeviceFlowErrors.DeviceFlowErrorMessages.GetErrorMessage("parsing_error")) };
+                    }
 
                     if (!IsPollingError(errorData))
                     {
