@@ -358,10 +358,10 @@ namespace PreLogin
         private void EvaluatePlapInstallation()
         {
             Log.Trace($"[PLAP] Evaluating PLAP installation conditions: PropertyEnabled={propertyEnabled}, FeatureFlagEnabled={featureFlagEnabled}");
-            // Either source alone is enough to install; PLAP is removed only when both the
-            // property and the feature flag are false. Both start false, so the first callback to
-            // arrive with false runs an uninstall even if the other source has not reported yet.
-            if (propertyEnabled || featureFlagEnabled)
+            // Both sources must be true to install; PLAP is removed when either the property
+            // or the feature flag is false. Both start false, so the first callback to arrive
+            // runs an uninstall even if the other source has not reported yet.
+            if (propertyEnabled && featureFlagEnabled)
             {
                 Log.Info("[PLAP] GlobalConfig indicates PLAP should be installed");
                 PLAPInstall();
