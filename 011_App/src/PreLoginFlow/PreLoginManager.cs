@@ -127,7 +127,8 @@ public class PreLoginManager : SdpChannelServiceBase, IClientSession
 
                 var timeout = TimeSpan.FromSeconds(30);
                 var timeoutTask = Task.Delay(timeout);
-                var loginTask = DoNormalLogin(idToken, tenantId, _cancellationTokenSource.Token);
+                var cancellationToken = _cancellationTokenSource.Token;
+                var loginTask = Task.Run(() => DoNormalLogin(idToken, tenantId, cancellationToken));
 
                 // Whichever finishes first wins; a timed-out login task is not awaited, so its
                 // later exceptions are never observed here.
