@@ -776,14 +776,21 @@ namespace PreLogonStateMachine
             try
             {
                 _logger.Trace("[PLAP] Starting pre-login login service");
-                // Exceptions are only logged. No LoginFailed is fired here, so the machine waits
-                // for the disconnected event.
+                // An exception here is logged and returned as LoginFailed, so the machine moves
+                // to Error.
                 _clientSession.Start(_idToken, _tenantId);
                 _logger.Trace("[PLAP] Pre-login login service started successfully");
             }
             catch (Exception ex)
             {
                 _logger.Warn(ex, "[PLAP] Exception in OnEnterLoginAsync");
+                UnsubscribeLoginEvents();
+                SetLastError(ex);
+                return Task.FromResult(new TriggerInstance
+                {
+                    Type = PreLoginTrigger.LoginFailed,
+                    Param = GetLastError()
+                });
             }
 
             _logger.Trace("[PLAP] OnEnterLoginAsync completed - returning null (no immediate trigger)");
@@ -816,14 +823,21 @@ namespace PreLogonStateMachine
             try
             {
                 _logger.Trace("[PLAP] Starting pre-login VPN service");
-                // As with login, a throw here is only logged, and the machine waits for a VPN
-                // event or Stop.
+                // As with login, a throw here is logged and returned as VpnError, so the machine
+                // moves to Error.
                 _vpnConnector.Start();
                 _logger.Trace("[PLAP] Pre-login VPN service started successfully");
             }
             catch (Exception ex)
             {
                 _logger.Warn(ex, "[PLAP] Exception in OnEnterVpnAsync");
+                UnsubscribeVpnEvents();
+                SetLastError(ex);
+                return Task.FromResult(new TriggerInstance
+                {
+                    Type = PreLoginTrigger.VpnError,
+                    Param = GetLastError()
+                });
             }
 
             _logger.Trace("[PLAP] OnEnterVpnAsync completed - returning null (no immediate trigger)");
