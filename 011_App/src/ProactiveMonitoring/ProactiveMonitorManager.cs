@@ -670,6 +670,11 @@ namespace ProactiveMonitoring
 
         private void OnDebouncedNetworkChange(object state)
         {
+            lock (timerLock)
+            {
+                retryScheduled = false;
+            }
+
             // The timer callback only hands off to the thread pool. NetworkChangeTaskAsync catches
             // its own exceptions, so the discarded task never faults unobserved.
             _ = Task.Run(() => NetworkChangeTaskAsync());
