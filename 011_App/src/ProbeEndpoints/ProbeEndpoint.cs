@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 
 namespace ProbeEndpoints
 {
@@ -52,7 +53,8 @@ namespace ProbeEndpoints
             this.path = path;
             // Built once here so GetUri returns the same instance every time. The address is used
             // as the host, so no name lookup is involved.
-            uri = new Uri($"https://{ip}:{port}{path}");
+            string host = ip.AddressFamily == AddressFamily.InterNetworkV6 ? $"[{ip}]" : ip.ToString();
+            uri = new Uri($"https://{host}:{port}{path}");
         }
     }
 }
