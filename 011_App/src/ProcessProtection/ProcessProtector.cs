@@ -227,7 +227,7 @@ namespace ProcessProtection
         {
             try
             {
-                if (await api?.DeinitializeAsync())
+                if (api != null && await api.DeinitializeAsync())
                 {
                     logger.Info("[ProcessProtection] uninitialization succeeded");
                     // Resetting to None lets StartAsync proceed after the protector is initialized
@@ -277,6 +277,7 @@ namespace ProcessProtection
                 var config = GetConfigJson();
                 if (string.IsNullOrEmpty(config))
                 {
+                    protectionState = ProtectionState.None;
                     logger.Error("[ProcessProtection] failed to generate process protection config");
                     return false;
                 }
