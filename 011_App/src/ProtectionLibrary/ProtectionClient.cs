@@ -65,7 +65,10 @@ namespace ProtectionLibrary
 		/// </summary>
 		~ProtectionClient()
 		{
-			_consumer.b8CHAvipsb -= OnLog;
+			if (_consumer != null)
+			{
+				_consumer.b8CHAvipsb -= OnLog;
+			}
 		}
 
 		public virtual Task<bool> InitializeAsync()
@@ -290,12 +293,13 @@ namespace ProtectionLibrary
 		}
 
 		/// <summary>
-		/// The manager is read and AddRef'd under the lock so it stays referenced even if
+		/// The manager is read and referenced under the lock so it stays referenced even if
 		/// uninitialize clears the field meanwhile.
 		/// </summary>
 		private bool StartProtection(string paramsJson)
 		{
 			IProtectionManager protectionManager;
+			IntPtr unknown;
 			lock (_syncRoot)
 			{
 				protectionManager = _protectionManager;
@@ -304,9 +308,9 @@ namespace ProtectionLibrary
 					_logger?.Error("library instance is not available");
 					return false;
 				}
-				// Paired with the Release in finally. Both calls take the IUnknown pointer again
-				// for the same object.
-				Marshal.AddRef(Marshal.GetIUnknownForObject(protectionManager));
+				// Paired with the Release in finally. Taking the IUnknown pointer adds the
+				// reference that is released there.
+				unknown = Marshal.GetIUnknownForObject(protectionManager);
 			}
 			ISelfProtectionManager selfProtectionManager = null;
 			try
@@ -337,7 +341,7 @@ namespace ProtectionLibrary
 				{
 					Marshal.ReleaseComObject(selfProtectionManager);
 				}
-				Marshal.Release(Marshal.GetIUnknownForObject(protectionManager));
+				Marshal.Release(unknown);
 			}
 		}
 
@@ -348,6 +352,7 @@ namespace ProtectionLibrary
 		private bool StopProtection()
 		{
 			IProtectionManager protectionManager;
+			IntPtr unknown;
 			lock (_syncRoot)
 			{
 				protectionManager = _protectionManager;
@@ -356,7 +361,7 @@ namespace ProtectionLibrary
 					_logger?.Error("library instance is not available");
 					return false;
 				}
-				Marshal.AddRef(Marshal.GetIUnknownForObject(protectionManager));
+				unknown = Marshal.GetIUnknownForObject(protectionManager);
 			}
 			ISelfProtectionManager selfProtectionManager = null;
 			try
@@ -387,7 +392,7 @@ namespace ProtectionLibrary
 				{
 					Marshal.ReleaseComObject(selfProtectionManager);
 				}
-				Marshal.Release(Marshal.GetIUnknownForObject(protectionManager));
+				Marshal.Release(unknown);
 			}
 		}
 	}
