@@ -125,9 +125,7 @@ namespace QCPOwxeNMhoL9Ri3cYo
                 const int hashFactor = 23;
                 int hash = (17 * hashFactor + GetGroupName()?.GetHashCode()) ?? 0;
                 hash = hash * hashFactor + (int) GetAddressFamily();
-                hash = hash * hashFactor + (GetTargetAddress()?.GetHashCode() ?? 0);
                 hash = hash * hashFactor + (GetSourceAddress()?.GetHashCode() ?? 0);
-                hash = hash * hashFactor + GetTargetPort();
                 return hash * hashFactor + GetSourcePort();
             }
         }
