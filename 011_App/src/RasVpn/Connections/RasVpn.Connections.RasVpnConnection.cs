@@ -96,8 +96,8 @@ namespace RasVpn.Connections
 
         protected RasVpnConnection(SdpChannel channel, RasVPNConfig config, fb17JGHrCb9lyLwOF5W connectionWatcher) : base(channel)
         {
-            // -1 means no session is known; AttachAlreadyConnected only records a handle hash
-            // while the value is still -1.
+            // -1 means no session is known; AttachAlreadyConnected records its handle hash
+            // over any earlier value.
             activeSessionHash = -1;
             reconnectTimeout = System.TimeSpan.FromSeconds(5.0);
             GfL4LmnXpE = config.Name;
@@ -154,8 +154,8 @@ namespace RasVpn.Connections
             int hashCode = connection.Handle.GetHashCode();
             Log.Info("Setting as already connected connection with RasHandle hash code " + hashCode.ToString());
             dialer = CreateDialer();
-            // Keeps an already recorded session hash; only an unset value (-1) is replaced.
-            System.Threading.Interlocked.CompareExchange(ref activeSessionHash, connection.Handle.GetHashCode(), -1);
+            // Records this session hash, replacing any earlier one.
+            System.Threading.Interlocked.Exchange(ref activeSessionHash, hashCode);
             SetReconnectEnabled(true);
             z6JhAs8O6I(VPNConnectionState.Connecting, null);
             SetStateConnected();
@@ -172,9 +172,9 @@ namespace RasVpn.Connections
             Op4FgAWVbK7AQ988y5h device = null;
             DorlaTor.Retries.InvokeWithRetries(delegate
             {
-                // Matches the first device whose name sorts at or after the given name ignoring
-                // case, not only an equal name; returns null if none matches after the retries.
-                device = Op4FgAWVbK7AQ988y5h.e7wWMDrBu8().FirstOrDefault((Op4FgAWVbK7AQ988y5h d) => string.Compare(d.IAKW3HM0mZ(), name, System.StringComparison.CurrentCultureIgnoreCase) >= 0);
+                // Matches the first device whose name equals the given name ignoring case;
+                // returns null if none matches after the retries.
+                device = Op4FgAWVbK7AQ988y5h.e7wWMDrBu8().FirstOrDefault((Op4FgAWVbK7AQ988y5h d) => string.Compare(d.IAKW3HM0mZ(), name, System.StringComparison.CurrentCultureIgnoreCase) == 0);
             }, 2, new System.TimeSpan?(System.TimeSpan.FromSeconds(1.0)));
             return device;
         }
