@@ -129,15 +129,15 @@ namespace RouteManagement
         }
 
         /// <summary>
-        /// unmanagedMemory may be null when the table could not be read, and get() is then called
-        /// on null.
+        /// unmanagedMemory may be null when the table could not be read, and an empty table is
+        /// then returned.
         /// </summary>
         public RouteManager.IPForwardTable GetForwardTable(bool sorted = true)
         {
             RouteManager.IPForwardTable result;
             using (UnmanagedMemory unmanagedMemory = GetIpForwardTableMemory(sorted, 5))
             {
-                result = RouteManager.ParseForwardTable(unmanagedMemory.get());
+                result = (unmanagedMemory == null) ? new RouteManager.IPForwardTable { Table = new RouteManager.IPFORWARDROW[0] } : RouteManager.ParseForwardTable(unmanagedMemory.get());
             }
             return result;
         }
@@ -308,7 +308,7 @@ namespace RouteManagement
                 int status = RouteManager.GetIpForwardTable(zero, ref size, true);
                 IntPtr buffer = Marshal.AllocHGlobal(size);
                 status = RouteManager.GetIpForwardTable(buffer, ref size, true);
-                RouteManager.IPForwardTable ipForwardTable = RouteManager.ParseForwardTable(buffer);
+                RouteManager.IPForwardTable ipForwardTable = (status == 0) ? RouteManager.ParseForwardTable(buffer) : new RouteManager.IPForwardTable { Table = new RouteManager.IPFORWARDROW[0] };
                 // The rows are copied into managed arrays by ParseForwardTable, so the buffer can
                 // be freed before the table is used.
                 Marshal.FreeHGlobal(buffer);
@@ -384,7 +384,7 @@ namespace RouteManagement
                 int status = RouteManager.GetIpForwardTable(zero, ref size, true);
                 IntPtr buffer = Marshal.AllocHGlobal(size);
                 status = RouteManager.GetIpForwardTable(buffer, ref size, true);
-                RouteManager.IPForwardTable ipForwardTable = RouteManager.ParseForwardTable(buffer);
+                RouteManager.IPForwardTable ipForwardTable = (status == 0) ? RouteManager.ParseForwardTable(buffer) : new RouteManager.IPForwardTable { Table = new RouteManager.IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(buffer);
                 if (status != 0 || ipForwardTable.Table.Length == 0)
                 {
@@ -412,7 +412,7 @@ namespace RouteManagement
                 int status = RouteManager.GetIpForwardTable(zero, ref size, true);
                 IntPtr buffer = Marshal.AllocHGlobal(size);
                 status = RouteManager.GetIpForwardTable(buffer, ref size, true);
-                RouteManager.IPForwardTable ipForwardTable = RouteManager.ParseForwardTable(buffer);
+                RouteManager.IPForwardTable ipForwardTable = (status == 0) ? RouteManager.ParseForwardTable(buffer) : new RouteManager.IPForwardTable { Table = new RouteManager.IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(buffer);
                 if (status != 0 || ipForwardTable.Table.Length == 0)
                 {
@@ -479,7 +479,7 @@ namespace RouteManagement
                 int status = RouteManager.GetIpForwardTable(zero, ref size, true);
                 IntPtr buffer = Marshal.AllocHGlobal(size);
                 status = RouteManager.GetIpForwardTable(buffer, ref size, true);
-                RouteManager.IPForwardTable ipForwardTable = RouteManager.ParseForwardTable(buffer);
+                RouteManager.IPForwardTable ipForwardTable = (status == 0) ? RouteManager.ParseForwardTable(buffer) : new RouteManager.IPForwardTable { Table = new RouteManager.IPFORWARDROW[0] };
                 Marshal.FreeHGlobal(buffer);
                 if (status != 0 || ipForwardTable.Table.Length == 0)
                 {
