@@ -185,7 +185,7 @@ namespace Routing
                 var entry = _entries[i];
                 // Removal needs both the address and the mask to match the stored entry. An
                 // address-only match leaves the entry in place.
-                if (entry.Address.Equals(address) && entry.Netmask.Equals(mask) && entry.UpdateRoute(_routingService))
+                if (entry.Address.Equals(address) && entry.Netmask.Equals(mask) && entry.RemoveRoute(_routingService))
                 {
                     try
                     { 
