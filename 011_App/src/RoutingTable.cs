@@ -279,7 +279,7 @@ public class RoutingTable
             }
 
             // Entries whose delete failed stay in the list so a later call can retry them.
-            _entries.RemoveAll(entry => !entry.WasDeleted());
+            _entries.RemoveAll(entry => entry.WasDeleted());
         }
     }
 
