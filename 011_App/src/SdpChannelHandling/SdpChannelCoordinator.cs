@@ -601,9 +601,12 @@ namespace SdpChannelHandling
                         );
                     }
 
-                    GlobalDiagnosticsContext.Set("UserId", sdpChnl.Connection.ChannelState.UserId);
-                    WebApi.UserId = sdpChnl.Connection.ChannelState.UserId;
-                    _userProfileManager.GetCurrentUserProfile().UserID = sdpChnl.Connection.ChannelState.UserId;
+                    if (sdpChnl.Connection.ChannelState != null)
+                    {
+                        GlobalDiagnosticsContext.Set("UserId", sdpChnl.Connection.ChannelState.UserId);
+                        WebApi.UserId = sdpChnl.Connection.ChannelState.UserId;
+                        _userProfileManager.GetCurrentUserProfile().UserID = sdpChnl.Connection.ChannelState.UserId;
+                    }
 
                     // Device context is updated before the UI notification, so the UI receives the
                     // new user state and plan id. A null account state gives a null plan id.
