@@ -361,6 +361,12 @@ public class SdpV2Manager : IChannelManager, IDisposable
         if (IsBusy())
             return await ReconnectGuardedAsync();
 
+        if (!_initialized || _sdpV2Api == null)
+        {
+            Log.Info("[SDPv2] Library is not initialized; refusing to connect");
+            return false;
+        }
+
         if (ConfigurationManager.SnapshotSdpV2Endpoint().Item1 == null)
         {
             Log.Error("[SDPv2] Environment not loaded; refusing to connect");
