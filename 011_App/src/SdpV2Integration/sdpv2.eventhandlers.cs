@@ -288,7 +288,7 @@ namespace SdpV2Integration
 
             // The UI receives the state read back from deviceState after UpdateSwgState, not the
             // pushed flag.
-            GetUiCallbacks().OnSwgEnabledChanged(new DorlaTor.Core.Ipc.Model.SwgStateAndError()
+            GetUiCallbacks()?.OnSwgEnabledChanged(new DorlaTor.Core.Ipc.Model.SwgStateAndError()
             {
                 Enabled = deviceState.IsSwgEnabled,
                 IsError = false,
