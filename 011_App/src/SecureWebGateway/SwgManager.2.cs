@@ -713,7 +713,10 @@ namespace SecureWebGateway
                 NetworkHelper.Deactivate();
                 StopMalwareProtection();
                 _securityEngine?.stop();
-                _swgState = LifecycleState.Initialized;
+                if (_swgState != LifecycleState.Uninitialized)
+                {
+                    _swgState = LifecycleState.Initialized;
+                }
             });
         }
 
@@ -913,8 +916,8 @@ namespace SecureWebGateway
         /// Ordered start-up of the native module: load the library, hook up logging, get the module
         /// and its ISwgModule2 interface, make sure the working directory exists, then submit the
         /// configuration. Only after the module confirms do malware protection and split tunneling
-        /// get built on it. On any failure before SetResult, _initializationCompletion never
-        /// completes.
+        /// get built on it. On a failure before the configuration is submitted,
+        /// _initializationCompletion never completes; a later failure faults it.
         /// </summary>
         private async void InitializeSwgModule()
         {
@@ -969,16 +972,16 @@ namespace SecureWebGateway
             }
             catch (COMException ex)
             {
-                // COM failures are reported and rethrown. Because the method is async void, the
-                // rethrow surfaces on the thread pool rather than to any caller.
+                // COM failures are reported and passed to everyone awaiting the initialization
+                // signal.
                 _eventSink.Send(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex, "onSWGServiceErrorAppear"));
-                throw;
+                _initializationCompletion.TrySetException(ex);
             }
             catch (Exception exception)
             {
                 Log.Error(exception, "Failed to initialize SWG module. Unknown exception.");
                 _eventSink.Send(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(exception, "onSWGServiceErrorAppear"));
-                throw;
+                _initializationCompletion.TrySetException(exception);
             }
         }
 
