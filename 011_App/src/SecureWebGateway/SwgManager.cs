@@ -26,7 +26,7 @@ namespace SecureWebGateway
         
         /// <summary>
         /// Completed only at the end of a successful module initialization. Every public entry
-        /// point awaits it, so if native setup throws, none of those calls ever proceed.
+        /// point awaits it, so if native setup fails, the task is faulted and those calls throw.
         /// </summary>
         private TaskCompletionSource _initializationCompleted = new TaskCompletionSource();
         private readonly SemaphoreSlim _swgLock = new SemaphoreSlim(1);
@@ -957,7 +957,8 @@ namespace SecureWebGateway
             int hResult = SwgNativeApi.neMXAX6FXs();
             if (!COMHelper.SUCCEEDED(hResult))
             {
-                throw new COMException($"Swg_InitializeLibrary failed. hResult = {hResult}", hResult);
+                _initializationCompleted.TrySetException(new COMException($"Swg_InitializeLibrary failed. hResult = {hResult}", hResult));
+                return;
             }
 
             _debugLogCallbackHost = new DebugLogCallbackHost(_clientHost);
@@ -974,7 +975,8 @@ namespace SecureWebGateway
             hResult = SwgNativeApi.MH8XrCcFsO(ref _swgModule);
             if (!COMHelper.SUCCEEDED(hResult))
             {
-                throw new COMException("Swg_GetModule failed", hResult);
+                _initializationCompleted.TrySetException(new COMException("Swg_GetModule failed", hResult));
+                return;
             }
 
             try
@@ -985,7 +987,8 @@ namespace SecureWebGateway
             {
                 Log.Warn(exc, "Failed to retrieve ISwgModule2");
                 // ISwgModule2 is needed for configuration, so its absence aborts initialization.
-                throw;
+                _initializationCompleted.TrySetException(exc);
+                return;
             }
 
             if (!Directory.Exists(_tempDirectory))
@@ -1010,23 +1013,23 @@ namespace SecureWebGateway
                 _malwareProtection = new MalwareProtection(_swgModule, _engineHost);
                 _splitTunneling = new SplitTunneling(_swgModule);
                 InitializeSplitTunneling();
-                // This is set only on full success. Any exception above leaves all waiting callers
-                // blocked.
+                // This is set only on full success. Any exception above faults it for all waiting
+                // callers.
                 _initializationCompleted.SetResult();
             }
             catch (COMException exc)
             {
-                // Initialization failures are reported as an event and then rethrown.
+                // Initialization failures are reported as an event and then passed to waiting callers.
                 _clientHost.mSbYviUmpl(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed")
                     .WithException(exc, "onSWGServiceErrorAppear", null));
-                throw;
+                _initializationCompleted.TrySetException(exc);
             }
             catch (Exception exc)
             {
                 Log.Error(exc, "Failed to initialize SWG module. Unknown exception.");
                 _clientHost.mSbYviUmpl(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed")
                     .WithException(exc, "onSWGServiceErrorAppear", null));
-                throw;
+                _initializationCompleted.TrySetException(exc);
             }
         }
 
@@ -1089,7 +1092,7 @@ namespace SecureWebGateway
         }
 
         /// <summary>
-        /// The state returns to Initialized whatever it was before. The engine instance is kept, so
+        /// The state returns to Initialized unless it is still None. The engine instance is kept, so
         /// a later start reuses it without creating a new one.
         /// </summary>
         private async Task StopSwgAfterInitAsync()
@@ -1103,7 +1106,10 @@ namespace SecureWebGateway
             FirewallController.uDPDJ6yGdZ();
 
             _securityEngine?.stop();
-            _swgState = SwgState.Initialized;
+            if (_swgState != SwgState.None)
+            {
+                _swgState = SwgState.Initialized;
+            }
         }
 
         /// <summary>
