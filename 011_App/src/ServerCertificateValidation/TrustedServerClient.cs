@@ -49,7 +49,7 @@ namespace ServerCertificateValidation
                 var basicConstraint = issuer?.Certificate.Extensions.FirstOrDefault(x => x.Oid.Value == "2.5.29.19") as X509BasicConstraintsExtension;
                 if (basicConstraint?.CertificateAuthority == true)
                 {
-                    chain.ChainPolicy.CustomTrustStore.Add(issuer.Certificate);
+                    chain.ChainPolicy.ExtraStore.Add(issuer.Certificate);
                     AddIssuersToTrustStore(issuer.Certificate, chain);
                 }
             }
@@ -57,6 +57,11 @@ namespace ServerCertificateValidation
 
         private bool CustomCertificateValidation(HttpRequestMessage request, X509Certificate2? cert, X509Chain? chain, System.Net.Security.SslPolicyErrors errors)
         {
+            if ((errors & ~System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != System.Net.Security.SslPolicyErrors.None)
+            {
+                logger.Warn($"Certificate policy errors reported: {errors}, returning false. Request: {request.RequestUri}");
+                return false;
+            }
             var trustedWebServer = TrustedWebServers.FirstOrDefault(x => request.RequestUri == new UriBuilder(EnsureScheme(x.WebServer)).Uri || request.RequestUri == new UriBuilder(EnsureScheme("www." + x.WebServer)).Uri);
             List<X509Certificate2>? certificates = ParseCertificates(trustedWebServer)?.Select(x => new X509Certificate2(x))?.ToList();
             if (certificates == null || certificates.Count == 0)
