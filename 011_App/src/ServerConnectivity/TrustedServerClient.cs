@@ -71,7 +71,12 @@ namespace ServerConnectivity
         {
             List<byte[]> list = GetTrustedCertificates(TrustedWebServers.FirstOrDefault((TrustedWebServer x) => request.RequestUri == new UriBuilder(NormalizeUrl(x.WebServer)).Uri || request.RequestUri == new UriBuilder(NormalizeUrl("www." + x.WebServer)).Uri));
             List<X509Certificate2> list2 = list?.Select((byte[] x) => new X509Certificate2(x)).ToList();
-            if (list2 == null)
+            if ((errors & (System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch | System.Net.Security.SslPolicyErrors.RemoteCertificateNotAvailable)) != 0)
+            {
+                Logger.Warn($"Server certificate is missing or does not match the host name, returning false. Request: {request.RequestUri}");
+                return false;
+            }
+            if (list2 == null || list2.Count == 0)
             {
                 Logger.Warn($"No valid certificates were found during custom validation, returning false. Request: {request.RequestUri}");
                 return false;
@@ -198,10 +203,10 @@ namespace ServerConnectivity
                 return null;
             }
             // The pinned text holds concatenated PEM blocks; splitting on the end marker and
-            // stripping the begin marker leaves base64 bodies. Empty pieces are skipped so
-            // trailing text after the last block is not decoded.
+            // stripping the begin marker leaves base64 bodies. Empty or whitespace-only pieces are
+            // skipped so trailing text after the last block is not decoded.
             return (from x in server.Certificate.Replace("\r\n", "").Split("-----END CERTIFICATE-----")
-              where !string.IsNullOrEmpty(x)
+              where !string.IsNullOrWhiteSpace(x)
               select x).ToList().Select((string x) => Convert.FromBase64String(x.Replace("-----BEGIN CERTIFICATE-----", ""))).ToList();
         }
     }
