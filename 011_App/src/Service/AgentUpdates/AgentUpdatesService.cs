@@ -546,13 +546,13 @@ namespace Service.AgentUpdates
 
         void TryTrackPostUpgradeSuccess()
         {
-            if (_eventReporter.GetCurrentSession() == null)
+            if (_eventReporter.GetCurrentSession() == null || _postUpgradeAttempt != true)
             {
                 return;
             }
             // Sends UPGRADE_SUCCEED only when a reporting session exists. Otherwise it is retried
-            // from OnSessionStarted. The value passed to OnUpgradeCompleted is stored but not
-            // checked here.
+            // from OnSessionStarted. It is sent only when OnUpgradeCompleted reported
+            // success.
             _eventReporter.TrackEvent(ReportingEvent.BuildEvent("Upgrade", "UPGRADE_SUCCEED"));
             _postUpgradeAttempt = null;
         }
@@ -723,7 +723,7 @@ namespace Service.AgentUpdates
                 return false;
             }
 
-            if (!VersionHelper.NeedUpdateTo(Utils.GetCurrentAppVersion, new Version(WebApi.AppConfig.LatestVersion)))
+            if (WebApi.AppConfig == null || !VersionHelper.NeedUpdateTo(Utils.GetCurrentAppVersion, new Version(WebApi.AppConfig.LatestVersion)))
             {
                 // The required version is already installed, nothing to do
                 return false;
