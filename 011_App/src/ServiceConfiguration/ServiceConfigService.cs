@@ -415,7 +415,7 @@ public class ServiceConfigService : IServiceConfigSvc
             {
                 try
                 {
-                    sw.WriteLine($"{p.Id}\t{p.ProcessName}\t{p.WorkingSet64}\t{p.TotalProcessorTime}\t{p.StartInfo.FileName} {p.StartInfo.Arguments}");
+                    sw.WriteLine($"{p.Id}\t{p.ProcessName}\t{p.WorkingSet64}\t{p.TotalProcessorTime}\t{p.MainModule?.FileName}");
                 }
                 catch (Exception)
                 {
