@@ -169,8 +169,14 @@ public static class ServiceStopCoordinator
     private static System.Threading.EventWaitHandle CreateRestrictedEvent(string name)
     {
         var eventObj = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, name, out bool createdNew);
-        // Access rules are only applied when this call creates the event. If an event with this
-        // name already exists, it keeps whatever security it already has.
+        // Access rules are only applied when this call creates the event. An event with this
+        // name that already exists was made by another process, so it is not used.
+        if (!createdNew)
+        {
+            eventObj.Dispose();
+            throw new System.InvalidOperationException($"Event {name} already exists.");
+        }
+
         if (createdNew)
         {
             var adminAccessRule = CreateEventAccessRule(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid);
