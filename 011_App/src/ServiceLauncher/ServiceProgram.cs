@@ -241,8 +241,8 @@ namespace ServiceLauncher
                 }
             }
 
-            // Repeats install and start until the service shows up, with no retry limit, so a
-            // persistent install failure keeps looping.
+            // Repeats install and start until the service shows up, and stops once the install
+            // process reports a failure.
             while (!IsServiceInstalled(serviceName))
             {
                 // Reuses the caller's arguments, including any -servicename switch, with only the
@@ -252,6 +252,11 @@ namespace ServiceLauncher
                 using (Process firstProcess = Process.Start(GetProcessStartInfo(DorlaTorProcess.ExePath, String.Join(" ", args))))
                 {
                     firstProcess.WaitForExit(30000);
+                    if (firstProcess.HasExited && firstProcess.ExitCode != 0)
+                    {
+                        logger.Warn($"Install process failed with exit code {firstProcess.ExitCode}");
+                        break;
+                    }
                 }
 
                 var maybeServiceNameArg = GetServiceNameArg(args);
