@@ -109,14 +109,12 @@ namespace Support.Logs
 
         public async Task CollectLogs(CollectLogsArgs args)
         {
-            _mode = args.LogsMode;
-
             // A second request while a run is active is dropped. A SupportTicket caller still gets
             // a Canceled completion, so it does not wait for a result that will not come.
             if (_collecting)
             {
-                Log($"Starting log collection mode: {_mode} Ignored because already running in mode {_mode}");
-                if (_mode == LogsCollectionMode.SupportTicket)
+                Log($"Starting log collection mode: {args.LogsMode} Ignored because already running in mode {_mode}");
+                if (args.LogsMode == LogsCollectionMode.SupportTicket)
                 {
                     GetCallbacks()?.OnLogsCollectionCompleted(new LogsCollectionCompletedArgs(
                         LogCollectionCompletedStatus.Canceled, "ignore collection", String.Empty, null));
@@ -124,6 +122,7 @@ namespace Support.Logs
 
                 return;
             }
+            _mode = args.LogsMode;
             request = args.LogsRequest;
 
             _userProfile = _dorlaTorProcess.GetCurrentUser();
@@ -695,8 +694,8 @@ namespace Support.Logs
                         IsCrypted = true
 
                     };
-                    s.PutNextEntry(entry);
                     s.Password = password;
+                    s.PutNextEntry(entry);
                     using (var fs = File.OpenRead(file))
                     {
                         int sourceBytes;
@@ -860,10 +859,12 @@ namespace Support.Logs
         private void RunCollectionJobForAgent()
         {
             _collecting = true;
-            Log("Starting CollectionJob ...");
             // The local save folder lives under ProgramData. It is also passed to the UI on
             // completion, even when nothing was saved there.
             string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Harmony SASE Logs");
+            try
+            {
+            Log("Starting CollectionJob ...");
 
             if (_mode == LogsCollectionMode.FireFlyLogs)
             {
@@ -901,8 +902,6 @@ namespace Support.Logs
             // against it.
             LoadGroupPolicies();
 
-            try
-            {
                 // The collectors run at the lowest priority. The finally block restores Normal
                 // before the pool thread is reused.
                 Thread.CurrentThread.Priority = ThreadPriority.Lowest;
