@@ -75,7 +75,7 @@ public static class SwgRootCertificateCleaner
     {
         // Returning an empty list here keeps the method safe to call on its own without the guard
         // in the caller.
-        if (activeSubject == WeldeVelSubject)
+        if (string.Equals(activeSubject, WeldeVelSubject, StringComparison.OrdinalIgnoreCase))
         {
             return Array.Empty<X509Certificate2>();
         }
