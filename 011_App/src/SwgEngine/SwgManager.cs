@@ -1301,7 +1301,7 @@ namespace SwgEngine
         }
 
         /// <summary>
-        /// Started fire-and-forget from the constructor. Every throw path here leaves
+        /// Started fire-and-forget from the constructor. Every failure path here leaves
         /// moduleInitialized incomplete, so all awaiting callers keep waiting. Order matters:
         /// library init, callback registration, module, module2, and then init with tenant config.
         /// </summary>
@@ -1312,7 +1312,8 @@ namespace SwgEngine
             int num = jlNA6L1otVFE6uwoZF8.DrmHf41xOsHOZyktiRK.arn1QrokJ4();
             if (!COMHelper.SUCCEEDED(num))
             {
-                throw new COMException($"Swg_InitializeLibrary failed. hResult = {num}", num);
+                Log.Error($"Swg_InitializeLibrary failed. hResult = {num}");
+                return;
             }
 
             moduleCallback = new vK0OXXTdEOPUKyLiD2i.QB52AOTN9Cnh4U15oE1(eventSink);
@@ -1327,7 +1328,8 @@ namespace SwgEngine
             num = jlNA6L1otVFE6uwoZF8.DrmHf41xOsHOZyktiRK.x8g1kpDVkI(ref swgModule);
             if (!COMHelper.SUCCEEDED(num))
             {
-                throw new COMException("Swg_GetModule failed", num);
+                Log.Error($"Swg_GetModule failed. hResult = {num}");
+                return;
             }
 
             try
@@ -1337,7 +1339,7 @@ namespace SwgEngine
             catch (COMException exception)
             {
                 Log.Warn(exception, "Failed to retrieve ISwgModule2");
-                throw;
+                return;
             }
 
             // Must exist before initialization, because the tenant configuration points the module
@@ -1369,14 +1371,15 @@ namespace SwgEngine
             }
             catch (COMException ex)
             {
+                Log.Error(ex, $"Failed to initialize SWG module. hResult = {ex.ErrorCode}");
                 eventSink.QXDj6NHMhhv(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex, "onSWGServiceErrorAppear"));
-                throw;
+                return;
             }
             catch (Exception ex2)
             {
                 Log.Error(ex2, "Failed to initialize SWG module. Unknown exception.");
                 eventSink.QXDj6NHMhhv(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex2, "onSWGServiceErrorAppear"));
-                throw;
+                return;
             }
         }
 
