@@ -210,14 +210,14 @@ namespace SwgSecurity
                     return false;
                 }
 
-                Logger.Info($"SWG: {engineName}: policy: {policy}");
+                Logger.Info($"SWG: {engineName}: policy: {DorlaTor.Core.Security.LogDataSecurity.RemoveSensitiveData(policy)}");
 
                 try
                 {
                     Logger.Info($"SWG: {engineName} retrieving startParams");
                     string swgStartParams = GetStartParams(ipAddress, dns2, policy);
 
-                    Logger.Info($"SWG: {engineName}: startParams: {swgStartParams}");
+                    Logger.Info($"SWG: {engineName}: startParams: {DorlaTor.Core.Security.LogDataSecurity.RemoveSensitiveData(swgStartParams)}");
 
                     var completionCallback = new EngineResultSink();
                     securityEngine.OwPJ3HTLPSY(swgStartParams, completionCallback);
@@ -296,7 +296,7 @@ namespace SwgSecurity
                     Logger.Info($"SWG: {engineName} retrieving refreshParams");
                     string swgRefreshParams = GetRefreshParams(ipAddress, dns2, policy);
 
-                    Logger.Info($"SWG: {engineName}: refreshParams: {swgRefreshParams}");
+                    Logger.Info($"SWG: {engineName}: refreshParams: {DorlaTor.Core.Security.LogDataSecurity.RemoveSensitiveData(swgRefreshParams)}");
 
                     // An empty parameter string is logged as an absent policy and is not reported
                     // as a refresh failure.
