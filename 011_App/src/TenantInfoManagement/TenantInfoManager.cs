@@ -379,6 +379,7 @@ namespace TenantInfoManagement
                 return false;
 			}
 
+			bool stored = false;
 			try
 			{
 				// Protecting the original text keeps the encrypted copy byte-for-byte the file
@@ -390,6 +391,7 @@ namespace TenantInfoManagement
                     Directory.CreateDirectory(encryptedDir);
                 }
 				File.WriteAllText(encryptedTenantInfoPath, protectedContent);
+				stored = true;
 			}
 			catch (Exception ex)
 			{
@@ -398,9 +400,11 @@ namespace TenantInfoManagement
 			}
 			finally
 			{
-				// Once this step is reached the plain file is always deleted, even if writing the
-				// encrypted copy failed, which then loses the tenant data.
-				this.DeleteTenantInfoFile();
+				// The plain file is deleted only once the encrypted copy has been written.
+				if (stored)
+				{
+					this.DeleteTenantInfoFile();
+				}
 			}
 
 			return true;
