@@ -830,7 +830,10 @@ namespace TrustedNetworks
                     if (setting.Enabled)
                     {
                         byte[] address = this.convertMacAddressToBytes(setting.MacAddress);
-                        enabledAddresses.Add(address);
+                        if (address != null)
+                        {
+                            enabledAddresses.Add(address);
+                        }
                     }
                 });
             this.trustedWiredNetworkAddresses.Clear();
@@ -944,7 +947,11 @@ namespace TrustedNetworks
             {
                 // The name is matched by formatting each configured MAC the way CurrentMacAddress
                 // was stored. For example, "aa:12:56:cd:57:1b" becomes "AA-12-56-CD-57-1B".
-                var networkSetting = this.trustedWiredNetworks.FirstOrDefault(x => BitConverter.ToString(this.convertMacAddressToBytes(x.MacAddress)) == this.CurrentMacAddress);
+                var networkSetting = this.trustedWiredNetworks.FirstOrDefault(x =>
+                {
+                    var macBytes = this.convertMacAddressToBytes(x.MacAddress);
+                    return macBytes != null && BitConverter.ToString(macBytes) == this.CurrentMacAddress;
+                });
                 status.Name = networkSetting?.Name;
             }
             else
