@@ -82,7 +82,11 @@ namespace UserProfileHost
 
         public async Task ApplySettingsAsync(UserProfileManager previousSettingsSvc, UserProfileManager currentSettingsSvc)
         {
-            await _vpnController.ChangeAlwaysOn((bool)currentSettingsSvc.GetCurrentUserProfile().AlwaysOnEnabled);
+            var alwaysOnEnabled = currentSettingsSvc.GetCurrentUserProfile().AlwaysOnEnabled;
+            if (alwaysOnEnabled != null)
+            {
+                await _vpnController.ChangeAlwaysOn(alwaysOnEnabled.Value);
+            }
 
             var currProfile = currentSettingsSvc.GetCurrentUserProfile();
             if (currProfile.ForcedUpgrageRequired(WebApi.AppConfig, Utils.GetCurrentAppVersion)
