@@ -514,9 +514,9 @@ namespace UserSettings
             SetTrustedWifiEnabled((bool)GetProfile().TrustedWifi);
 
             EnableAutoWifiSecurity((bool)GetProfile().AutoWifiSecurity);
-            // The live state is compared with the incoming profile, but the value applied is the
-            // current profile's.
-            if (_vpnController.IsDnsLeakFixEnabled().GetAwaiter().GetResult() != (bool)a.DnsLeakFix)
+            // The live state is compared with the current profile, and the current profile's
+            // value is applied.
+            if (_vpnController.IsDnsLeakFixEnabled().GetAwaiter().GetResult() != (bool)GetProfile().DnsLeakFix)
             {
                 _vpnController.EnableDnsLeakFix((bool)GetProfile().DnsLeakFix);
                 _dnsLeakFixChanged?.Invoke(this, EventArgs.Empty);
@@ -759,7 +759,7 @@ namespace UserSettings
             // state compares as an empty list.
             UserProfileSetting<string[]> temp2 = new UserProfileSetting<string[]>()
             {
-                Value = (bool)GetProfile().TrustedWifi
+                Value = GetProfile().TrustedWifi != null && (bool)GetProfile().TrustedWifi
                     ? GetProfile().TrustedWifiNetworks.ToArray()
                     : new string[0]
             };
