@@ -1146,7 +1146,10 @@ namespace Vpn.Connection
                     if (GetCurrentConfig().SplitTunnelingEnabled && !GetCurrentConfig().SplitTunnelingExclusionMode)
                     {
                         Log.Info($"Stopping split-tunneling because of {newState} state and exclusionMode={GetCurrentConfig().SplitTunnelingExclusionMode}");
-                        await networkLock?.StopSplitTunnelingAsync();
+                        if (networkLock != null)
+                        {
+                            await networkLock.StopSplitTunnelingAsync();
+                        }
                     }
                     break;
 
@@ -1391,7 +1394,7 @@ namespace Vpn.Connection
 
         public bool HasSplitTunnelFqdns()
         {
-            return GetCurrentConfig().SplitTunnelingFQDNs.Any() && GetCurrentConfig().SplitTunnelingEnabled && !GetCurrentConfig().SplitTunnelingExclusionMode;
+            return GetCurrentConfig().SplitTunnelingFQDNs?.Any() == true && GetCurrentConfig().SplitTunnelingEnabled && !GetCurrentConfig().SplitTunnelingExclusionMode;
         }
 
         public bool HasSplitTunnelUpdatableObjects()
