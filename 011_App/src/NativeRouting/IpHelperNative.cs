@@ -181,7 +181,7 @@ namespace NativeRouting
         }
 
         /// <summary>
-        /// Only Family, InterfaceLuid, InterfaceIndex and NlMtu are writable. The rest are filled
+        /// Only Family, InterfaceLuid, InterfaceIndex, SitePrefixLength and NlMtu are writable. The rest are filled
         /// by marshalling from native memory. Every field, including the sixteen zone entries, must
         /// stay in native order for the size to match.
         /// </summary>
@@ -265,7 +265,7 @@ namespace NativeRouting
 
             public readonly uint ZoneIndice15;
 
-            public readonly uint SitePrefixLength;
+            public uint SitePrefixLength;
 
             public readonly uint Metric;
 

@@ -70,8 +70,10 @@ namespace Vpn.MtuFix
                 return;
             }
 
-            // Only NlMtu changes; every other field is written back as read.
+            // NlMtu changes and SitePrefixLength is cleared, as an IPv4 set requires; every other
+            // field is written back as read.
             row.NlMtu = desiredMtu;
+            row.SitePrefixLength = 0;
 
             err = netClient.SetInterfaceRow(ref row);
             if (err != 0)
