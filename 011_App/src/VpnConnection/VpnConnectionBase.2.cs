@@ -792,7 +792,7 @@ public abstract class VpnConnectionBase<TConfig> : VpnConnectionComponent, IVpnC
                     {
                         Logger.Warn($"ST: VPN gateway IP address is equal to {IPAddress.Any}. SplitTunneling may malfunction.");
                     }
-                    int? vpnInterfaceIndex = GetVpnNetworkInterface().GetIPProperties()?.GetIPv4Properties()?.Index;
+                    int? vpnInterfaceIndex = GetVpnNetworkInterface()?.GetIPProperties()?.GetIPv4Properties()?.Index;
                     await StartSplitTunnelingAsync((VPNConfigBase)GetCurrentConfig(), vpnGatewayAddress, vpnInterfaceIndex ?? -1);
                 }
                 // Cancels any earlier category attempt. The new attempt is bounded to 5 minutes.
@@ -808,7 +808,10 @@ public abstract class VpnConnectionBase<TConfig> : VpnConnectionComponent, IVpnC
                 if (((VPNConfigBase)GetCurrentConfig()).SplitTunnelingEnabled && !((VPNConfigBase)GetCurrentConfig()).SplitTunnelingExclusionMode)
                 {
                     Logger.Info($"Stopping split-tunneling because of {newState} state and exclusionMode={((VPNConfigBase)GetCurrentConfig()).SplitTunnelingExclusionMode}");
-                    await sdpSession?.StopSplitTunnelingAsync();
+                    if (sdpSession != null)
+                    {
+                        await sdpSession.StopSplitTunnelingAsync();
+                    }
                 }
                 break;
             case VPNConnectionState.Disconnected:
@@ -842,8 +845,8 @@ public abstract class VpnConnectionBase<TConfig> : VpnConnectionComponent, IVpnC
             // The suffix order changes only when custom DNS is on, suffixes are present and the
             // DnsLeakFix flag is set. The previous order is saved so Disconnected can put it back.
             if (((VPNConfigBase)GetCurrentConfig()).CustomDnsEnabled &&
-                ((VPNConfigBase)GetCurrentConfig()).CustomDnsSuffixes.Length != 0 &&
-                (bool)(featureFlagsProvider?.GetFeatureFlags().DnsLeakFix))
+                (((VPNConfigBase)GetCurrentConfig()).CustomDnsSuffixes?.Length ?? 0) != 0 &&
+                (featureFlagsProvider?.GetFeatureFlags()?.DnsLeakFix ?? false))
             {
                 savedDnsSuffixSearchOrder = ApplyDnsSuffixSearchOrder(((VPNConfigBase)GetCurrentConfig()).CustomDnsSuffixes);
             }
