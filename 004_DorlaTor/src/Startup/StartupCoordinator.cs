@@ -82,7 +82,7 @@ namespace Startup
                 // Only a major bump shows the welcome page. For example, 3.9 to 4.0 shows it, but
                 // 4.0 to 4.5 does not. On a first run, short-circuiting skips reading the previous
                 // version.
-                if (GetFirstRun() || (WpfApplication.xmxVCAxri6().Mb2V9PBAPW().Major > GetPreviousVersion().Major))
+                if (GetFirstRun() || GetPreviousVersion() == null || (WpfApplication.xmxVCAxri6().Mb2V9PBAPW().Major > GetPreviousVersion().Major))
                 {
                     Log.Info("First run of the new major app version. " +
                         "Previous version: {0}, new version {1}",
