@@ -762,9 +762,7 @@ namespace ClientUi
             // A close requested by the user or caused by a compromised privilege is left out.
             if (sdpServiceConnectionState.State == ServiceConnectionState.Codes.ConnectionClosed && isSdpRestoring && sdpServiceConnectionState.CloseReason != ServiceConnectionState.CloseReasons.ConnectionPrivilegeCompromised && sdpServiceConnectionState.CloseReason != ServiceConnectionState.CloseReasons.UserRequested)
             {
-                // MainPageVm is used without a null check here, unlike most other handlers in this
-                // class.
-                WpfApplication.GetInstance().GetApp().MainPageVm.ShowUnexpectedlyClosedError();
+                WpfApplication.GetInstance().GetApp()?.MainPageVm?.ShowUnexpectedlyClosedError();
             }
         }
 
