@@ -13,6 +13,18 @@ namespace SwitchCases
         private object _when;
         private object _then;
 
+        public object When
+        {
+            get { return _when; }
+            set { _when = value; }
+        }
+
+        public object Then
+        {
+            get { return _then; }
+            set { _then = value; }
+        }
+
         public object GetWhen()
         {
             return _when;
