@@ -188,4 +188,18 @@ public class ClientAssemblyTests
         Assert.True((bool)method.Invoke(null, new object[] { new[] { "Zenrora.exe", argument } })!);
         Assert.False((bool)method.Invoke(null, new object[] { new[] { "Zenrora.exe", "/background" } })!);
     }
+
+    [Fact]
+    public void StartingTheConnectedClockAddsNoSecondThatDidNotPass()
+    {
+        Type clockType = Client.GetType("Clock.UptimeClock", throwOnError: true)!;
+        object clock = Activator.CreateInstance(clockType)!;
+
+        clockType.GetMethod("Start")!.Invoke(clock, null);
+        Thread.Sleep(200);
+        clockType.GetMethod("Stop")!.Invoke(clock, null);
+
+        // A new clock shows one second (ResetTo ticks once); the first timer tick is a second away.
+        Assert.Equal("00:00:01", (string)clockType.GetMethod("GetDisplay")!.Invoke(clock, null)!);
+    }
 }
