@@ -186,7 +186,7 @@ namespace AppFileManager
 								// directory are killed. For any other locker this just waits
 								// KillTimeoutMs (3000 ms) and hopes the lock is released before
 								// the next open attempt.
-								if (!procName.StartsWith(_app.UpdaterParams().InstallationDirectory, StringComparison.InvariantCultureIgnoreCase))
+								if (!procName.StartsWith(_app.UpdaterParams().InstallationDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
 								{
 									LOGGER.Warn($"File '{destPath}' is locked by {procName}, skipping because it's not our process...");
 									await Task.Delay(KillTimeoutMs());
