@@ -40,7 +40,7 @@ namespace Updater
                 string installedFiles = (string)RegistryManager.GetValue(DorlaTorProcess.AppKeyName, "InstalledFiles");
                 // The registry value is "|"-separated; duplicates collapse in the set, and the
                 // result is cached so the registry is read only once per instance.
-                _installedFiles = installedFiles.Split("|").ToHashSet();
+                _installedFiles = installedFiles?.Split("|").ToHashSet() ?? new HashSet<string>();
             }
             return _installedFiles;
         }
