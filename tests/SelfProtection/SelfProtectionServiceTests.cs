@@ -126,4 +126,28 @@ public class SelfProtectionServiceTests
         Assert.Contains(config.ProtectedProcesses, p => p.Path == DorlaTorProcess.ServiceExePath);
         Assert.Equal(SelfProtectionConfigBuilder.DefaultActivityLogVerbosity, config.ActivityLogVerbosity);
     }
+
+    [Fact]
+    public async Task ABlockedTerminateByAProgramNamedLikeANameOnlyBenignProcessIsReported()
+    {
+        var api = new CphsmonApi("Zenrora", "cphsmon-client.dll");
+        var reporter = new RecordingReporter();
+        var (service, aggregator) = Build(api, reporter);
+        await service.Initialize();
+        await service.Start();
+
+        string caller = Path.Combine("Downloads", "onedrive.exe");
+        api.RaiseProtectionEvent(ProtectionEventType.Process, new ProcessProtectionEvent
+        {
+            Source = { ProcessId = 4242, Image = { Path = caller } },
+            Caller = { ProcessId = 4242, Image = { Path = caller } },
+            Target = { ProcessId = 7, Image = { Path = Target } },
+            Action = 1,
+            RequestedAccess = 0x0001, // PROCESS_TERMINATE
+            Timestamp = DateTime.UtcNow.ToFileTimeUtc(),
+        });
+        aggregator.Flush();
+
+        Assert.Equal("security|anti_tampering_event", Assert.Single(reporter.Events).EventName);
+    }
 }
