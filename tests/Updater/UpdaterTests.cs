@@ -260,4 +260,20 @@ public sealed class UpdaterTests : IDisposable
         Assert.False(UpdateRunner.AreVersionsCompatible("5.2", "5.3"));
         Assert.True(UpdateRunner.AreVersionsCompatible(null, "5.3"));
     }
+
+    [Fact]
+    public async Task ARestoreWithoutASavedDowngradeStateIsRefused()
+    {
+        string product = DowngradeProduct(out string folder);
+        try
+        {
+            var runner = new Runner(new UpdaterParams { CallType = UpdaterCallType.Uninstall }, product);
+
+            Assert.Equal(ErrorCode.InvalidChecksum, await runner.RestoreDowngradeAsync());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
