@@ -892,7 +892,7 @@ namespace AgentUpdates {
                 return false;
             }
 
-            if (!VersionHelper.NeedUpdateTo(DorlaTor.Core.Utils.GetCurrentAppVersion, new Version(WebApi.AppConfig.LatestVersion))) {
+            if (WebApi.AppConfig == null || !VersionHelper.NeedUpdateTo(DorlaTor.Core.Utils.GetCurrentAppVersion, new Version(WebApi.AppConfig.LatestVersion))) {
                 return false;
             }
 
