@@ -467,9 +467,8 @@ namespace ProfileSync
 
         /// <summary>
         /// The "last" values are captured before the lock and before the profile may be replaced.
-        /// They are the baseline for the side effects after the lock. These side effects run even
-        /// when the incoming profile is rejected as stale, and they read GetCurrentUserProfile,
-        /// which is the old profile in that case.
+        /// They are the baseline for the side effects after the lock. These side effects are
+        /// skipped when the incoming profile is rejected as stale.
         /// </summary>
         public void MergeUserProfile(UserProfile profile)
         {
@@ -506,6 +505,10 @@ namespace ProfileSync
                     // SaveSettings2 takes _lock again. That is fine because C# lock is re-entrant
                     // on the same thread.
                     SaveSettings2(true);
+                }
+                else
+                {
+                    return;
                 }
             }
 
