@@ -56,9 +56,9 @@ namespace IpcConfig
         public Task<UserConfig> UpdateUserLanguageConfigAsync(ChangeLanguageRequest language)
         {
        
-            // Returns the currently loaded user config, which is the one most recently loaded by
-            // GetUserConfig, not necessarily the one for language.Sid.
+            // Reloads the requesting user's config, so the returned config carries the new language.
             _userProfileManager.SetSelectedLanguage(language.Sid, language.Language);
+            _userConfig?.LoadConfig(language.Sid);
 
             return Task.FromResult(_userConfig?.UserConfig);
         }
