@@ -45,9 +45,10 @@ namespace ConfigIpc
 
         public Task<UserConfig> UpdateUserLanguageConfigAsync(ChangeLanguageRequest changeLanguageRequest)
         {
-            // The returned config is not reloaded here; it reflects the last LoadConfig call, not
-            // necessarily this request's sid.
+            // The config is reloaded for this request's sid, so the returned config carries the
+            // new language.
             _userLanguageStore.UpdateUserLanguage(changeLanguageRequest.Sid, changeLanguageRequest.Language);
+            _userConfigManager?.LoadConfig(changeLanguageRequest.Sid);
             return Task.FromResult(_userConfigManager?.UserConfig);
         }
     }
