@@ -405,6 +405,11 @@ namespace DorlaTor.Device
                 session = smbWebApiClient.RefreshTokens(session, false);
             }
 
+            if (session == null)
+            {
+                return false;
+            }
+
             return smbWebApiClient.Logout(new SmbWebApiAuth(
                 session.AccessToken, context.TenantId, deviceId: context.DeviceId));
         }
