@@ -237,6 +237,11 @@ namespace DeviceService
                 sdpSession = client.RefreshTokens(sdpSession, false);
             }
 
+            if (sdpSession == null)
+            {
+                return false;
+            }
+
             return client.Logout(new SmbWebApiAuth(sdpSession.AccessToken, state.TenantId, deviceId: state.DeviceId));
         }
 
