@@ -433,7 +433,15 @@ namespace ChinaConnectivity
                 // This is set before the await so the finally still reopens the SDP channel if
                 // UpdateEnvironment throws.
                 environmentUpdateStarted = true;
-                await _envSwitcher.UpdateEnvironment(chinaEnv).ConfigureAwait(false);
+                try
+                {
+                    await _envSwitcher.UpdateEnvironment(chinaEnv).ConfigureAwait(false);
+                }
+                catch when (hasSessionIds)
+                {
+                    await ReenableSwgAsync(userId, tenantId, installationId, CancellationToken.None).ConfigureAwait(false);
+                    throw;
+                }
 
                 // The updater may refuse the target. The environment is read back and compared
                 // without regard to case before any state is committed.
@@ -476,7 +484,15 @@ namespace ChinaConnectivity
                 {
                     // Reconnect runs only while a tunnel is up or coming up. A Disconnected or
                     // Disconnecting VPN picks up the new environment on its next connect.
-                    await _vpnSvc.Reconnect("China ENV switch").ConfigureAwait(false);
+                    try
+                    {
+                        await _vpnSvc.Reconnect("China ENV switch").ConfigureAwait(false);
+                    }
+                    catch when (hasSessionIds)
+                    {
+                        await ReenableSwgAsync(userId, tenantId, installationId, CancellationToken.None).ConfigureAwait(false);
+                        throw;
+                    }
                 }
                 else
                 {
