@@ -1727,10 +1727,9 @@ namespace DorlaTor.Agent.Analytics
                         return true;
 
                     case "number":
-                        // These are unboxing casts, so the runtime type must match exactly. For
-                        // example, a long or an int held under a "number" property throws
-                        // InvalidCastException and is not converted.
-                        convertedValue.NumberValue = (double)value;
+                        // Converted rather than unboxed, so an int or a long held under a "number"
+                        // property is accepted too.
+                        convertedValue.NumberValue = Convert.ToDouble(value);
                         return true;
 
                     case "integer":
@@ -1878,12 +1877,12 @@ namespace DorlaTor.Agent.Analytics
             catch (RpcException ex) when (ex.StatusCode == StatusCode.DeadlineExceeded)
             {
                 ReporterLogger.Warn("Health check (low port) timed out. Possible public network restriction.");
-                return OperationResult.Error.ToString();
+                return OperationResult.Timeout.ToString();
             }
             catch (RpcException ex)
             {
                 ReporterLogger.Warn(ex, "gRPC error during health check (low port).");
-                return OperationResult.Timeout.ToString();
+                return OperationResult.Error.ToString();
             }
         }
 
@@ -1914,12 +1913,12 @@ namespace DorlaTor.Agent.Analytics
             catch (RpcException ex) when (ex.StatusCode == StatusCode.DeadlineExceeded)
             {
                 ReporterLogger.Warn("Health check (high port) timed out. Possible public network restriction.");
-                return OperationResult.Error.ToString();
+                return OperationResult.Timeout.ToString();
             }
             catch (RpcException ex)
             {
                 ReporterLogger.Warn(ex, "gRPC error during health check (high port).");
-                return OperationResult.Timeout.ToString();
+                return OperationResult.Error.ToString();
             }
         }
     }
