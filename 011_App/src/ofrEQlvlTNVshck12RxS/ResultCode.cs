@@ -46,7 +46,7 @@ public static class ResultCode
 
 	public static bool HasSignature([In] int code)
 	{
-		return GetSignatureBits(code) == Signature();
+		return GetSignatureBits(code) == (Signature() & 0x1FFF);
 	}
 
 	public static int Compose([In] int value, [In] int sign)
