@@ -11,7 +11,7 @@ public static partial class WlanNativeMethods
     /// referenced for as long as it is registered, or the collector can free it while native code
     /// still calls it.
     /// </summary>
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate void WlanNotificationCallback(WlanNotificationData notifyData, IntPtr context);
 
     /// <summary>
