@@ -91,7 +91,7 @@ namespace sReUDWbBxahRO2HSbkha {
         /// The notification record arrives by value. Any pointer inside it is only valid during the
         /// call.
         /// </summary>
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void NotificationCallback(NotificationData notifyData, IntPtr context);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
