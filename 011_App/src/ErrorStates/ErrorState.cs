@@ -25,14 +25,14 @@ namespace ErrorStates
 		}
 
 		/// <summary>
-		/// The payload must be present, since it is dereferenced without a check. Defaults fill
-		/// empty fields for the report only.
+		/// A missing payload is reported with the defaults. Defaults fill empty fields for the
+		/// report only.
 		/// </summary>
 		public override void HandleError(JObject? payload = null)
 		{
 			EventLog eventLog = QnpJStIp6q().GetEventReporter();
 
-			var data = payload!.ToObject<ErrorStateData>();
+			var data = payload?.ToObject<ErrorStateData>() ?? new ErrorStateData();
 
 			eventLog.rBBYbYIRo74(ReportingEvent.BuildSdpv2ErrorEvent(
 				data.error_type.IsNotNullOrEmpty() ? data.error_type : "General Error Type",
