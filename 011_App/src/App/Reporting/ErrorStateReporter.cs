@@ -35,8 +35,8 @@ namespace App.Reporting
         public override void HandleError(JObject jo = null)
         {
             ClientAgent reporter = GetContext().GetClientAgent();
-            // jo defaults to null but is used directly, so callers must pass the error object.
-            var restHandshakeError = ((JToken)jo).ToObject<ErrorStateData>();
+            // A missing error object is reported with the default texts below.
+            var restHandshakeError = ((JToken)jo)?.ToObject<ErrorStateData>() ?? new ErrorStateData();
 
             // Empty fields are replaced with fixed text, so the event always has a type and a
             // description.
