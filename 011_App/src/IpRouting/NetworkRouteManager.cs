@@ -335,7 +335,7 @@ namespace IpRouting
         public void ResolveHostAddresses(string host, ref List<IPAddress> outIpList)
         {
             var hostName = host.DropStart(new[] { "http://", "https://" }).Split(":")[0];
-            IPAddress[] swgAddressArr = null;
+            IPAddress[] swgAddressArr = Array.Empty<IPAddress>();
             // Resolution is attempted with a retry count of 2; onRetry returning true keeps
             // retrying, and onFinalError returning false marks the last failure.
             Retries.InvokeWithRetries(() => swgAddressArr = CustomDnsClient.Resolve(hostName).ToArray(), 2, onRetry: (e) =>
@@ -348,8 +348,7 @@ namespace IpRouting
                 return false;
             });
 
-            // If every attempt failed, swgAddressArr may still be null here and Select would
-            // throw.
+            // If every attempt failed, swgAddressArr is still empty here.
             Log.Info("SWG: resolved IP address --> " + string.Join(", ", swgAddressArr.Select(address => address.ToString())));
 
             foreach (var swgAddress in swgAddressArr)
