@@ -247,7 +247,7 @@ namespace NetworkRouting
         public void ResolveHostAddresses(string hostName, ref List<System.Net.IPAddress> addresses)
         {
             hostName = hostName.DropStart(new string[2] { "http://",  "https://" }, true, StringComparison.OrdinalIgnoreCase).Split(":")[0];
-            IPAddress[] swgAddressArr = null;
+            IPAddress[] swgAddressArr = Array.Empty<IPAddress>();
             // The failure handler returning true allows another try; the final handler returning
             // false stops retrying.
             DorlaTor.Retries.InvokeWithRetries(() =>
@@ -264,7 +264,7 @@ namespace NetworkRouting
                     return false;
                 });
 
-            // If every try failed, swgAddressArr is still null and this line throws.
+            // If every try failed, swgAddressArr is still empty.
             Log.Info("SWG: resolved IP address --> " + string.Join(", ", swgAddressArr.Select(address => address.ToString())));
 
             foreach (var address in swgAddressArr)
