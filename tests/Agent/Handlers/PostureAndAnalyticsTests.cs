@@ -88,5 +88,33 @@ namespace Tests.Agent.Handlers
 
             Assert.Equal(new object[] { "during" }, reporter.Events.Select(e => e.Context["fireflyEventData"]).ToArray());
         }
+
+        /// <summary>
+        /// Two bundles of the same type are both checked, each under its own bundle's type.
+        /// </summary>
+        [Fact]
+        public async Task TwoBundlesOfTheSameTypeAreBothChecked()
+        {
+            string osqueryi = DorlaTorProcess.GetAbsolutePath("bin\\osqueryi.exe");
+            File.WriteAllText(osqueryi, "#!/bin/sh\ncat >/dev/null\necho '[{\"name\":\"Defender\",\"state\":\"On\"}]'\n");
+            File.SetUnixFileMode(osqueryi, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            using var agent = await AgentHandlers.StartAsync(a => new OsqueryService(a.Invoker, a.Reporter));
+            var client = await agent.ConnectUiAsync();
+            const string query = "{\"id\":\"q1\",\"execEnvironment\":\"osquery\",\"query\":\"select name, state from av\",\"compareMode\":\"AnyRes\",\"expected\":{\"results\":[{\"operator\":\"Equals\",\"value\":\"Defender\"}]}}";
+            const string bundle = "{\"profileId\":\"p2\",\"bundles\":["
+                + "{\"type\":\"antivirus\",\"compareMode\":\"all\",\"queries\":[" + query + "]},"
+                + "{\"type\":\"antivirus\",\"compareMode\":\"all\",\"queries\":[" + query + "]}]}";
+            try
+            {
+                var result = await client.Calls.ExecuteCallAsync<DpcResult>(typeof(IOsquerySvc), nameof(IOsquerySvc.ProcessDpcBundle), bundle);
+
+                Assert.Equal("p2", result.ProfileId);
+                Assert.True(result.TotalResult);
+            }
+            finally
+            {
+                File.Delete(osqueryi);
+            }
+        }
     }
 }
