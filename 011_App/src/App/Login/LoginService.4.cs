@@ -59,7 +59,7 @@ namespace App.Login
         {
             // This is set before waiting on the lock, so a caller still queued behind another
             // login or logout has already changed loginState.LoginType.
-            loginState.LoginType = args.loginType;
+            loginState.LoginType = args.loginType == LoginType.SilentSso ? LoginType.None : args.loginType;
             // Serialize interactive login vs. background SSO re-login.
             await loginLock.WaitAsync("Login");
             // This is declared outside the try so the finally block can dispose it. It stays null
