@@ -87,9 +87,9 @@ namespace NetworkAddressing
 			{
 				return false;
 			}
-			// byte.TryParse rejects values above 255. Values from 33 to 255 for IPv4 still reach
-			// the constructor and throw there.
-			if (!byte.TryParse(array[1], out var result))
+			// byte.TryParse rejects values above 255. Values above the family's maximum are
+			// rejected too, so they never reach the constructor, which would throw.
+			if (!byte.TryParse(array[1], out var result) || result > GetMaxPrefixLength(address2.AddressFamily))
 			{
 				return false;
 			}
