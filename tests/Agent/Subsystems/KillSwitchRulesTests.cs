@@ -73,5 +73,22 @@ namespace Tests.Agent.Subsystems
             Assert.False(firewall.IsRuleEnabled("KillSwitch_2"));
             Assert.True(NetfilterRuleManager.HasOnlyDefaultRules());
         }
+
+        /// <summary>
+        /// The always-on set's allow rules differ only in their remote address: a store that holds
+        /// the SDP server's rule does not take the host's or the API's for a duplicate of it, and
+        /// the set keeps all of its rules through the rule manager's Distinct.
+        /// </summary>
+        [Fact]
+        public void AllowRulesForOtherAddressesAreNotDuplicatesOfEachOther()
+        {
+            var rules = KillSwitchManager.BuildAlwaysOnRules(Sdp, Host, Api).ToArray();
+            var store = new NetworkFilterCache.FirewallRuleStore();
+            store.InsertRules(rules.Take(1), false);
+
+            Assert.False(store.ContainsRule(rules[1]));
+            Assert.False(store.ContainsRule(rules[2]));
+            Assert.Equal(Shape(rules), Shape(rules.Distinct()));
+        }
     }
 }
