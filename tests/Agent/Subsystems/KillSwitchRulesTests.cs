@@ -90,5 +90,21 @@ namespace Tests.Agent.Subsystems
             Assert.False(store.ContainsRule(rules[2]));
             Assert.Equal(Shape(rules), Shape(rules.Distinct()));
         }
+
+        /// <summary>
+        /// A host firewall rule from the control plane whose destination has a prefix longer than
+        /// an IPv4 address is rejected on its own; the other rules of the set are still taken.
+        /// </summary>
+        [Fact]
+        public void AHostRuleWithAnOverlongPrefixIsRejectedAndTheOthersKept()
+        {
+            var rules = FirewallRuleParsing.FirewallRuleParser.ParseRules(new[]
+            {
+                new FirewallModels.FirewallRule { Protocol = "tcp", Action = "drop", Priority = 2, Destination = new() { "10.1.0.0/40" }, PortRange = new() { "8080" } },
+                new FirewallModels.FirewallRule { Protocol = "tcp", Action = "drop", Priority = 1, Destination = new() { "10.1.0.0/16" }, PortRange = new() { "8080" } },
+            });
+
+            Assert.Equal("swglib-rule-1-tcp", Assert.Single(rules).Name);
+        }
     }
 }
