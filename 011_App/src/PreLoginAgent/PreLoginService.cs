@@ -338,11 +338,10 @@ namespace PreLoginAgent
         {
             Logger.Trace($"[PLAP] Evaluating PLAP installation conditions: PropertyEnabled={_preLoginTunnelEnabled}, FeatureFlagEnabled={_preLoginFeatureFlagEnabled}");
             
-            // Either source alone is enough to keep the provider installed; it is removed only
-            // when both the configuration property and the feature flag are false. Both start out
-            // false, so whichever callback fires first with false triggers an uninstall until the
-            // other value arrives.
-            if (_preLoginTunnelEnabled || _preLoginFeatureFlagEnabled)
+            // Both sources must be true to keep the provider installed; it is removed when either
+            // the configuration property or the feature flag is false. Both start out false, so
+            // whichever callback fires first triggers an uninstall until the other value arrives.
+            if (_preLoginTunnelEnabled && _preLoginFeatureFlagEnabled)
             {
                 Logger.Info("[PLAP] GlobalConfig indicates PLAP should be installed");
                 InstallPlap();
