@@ -794,7 +794,10 @@ namespace SwgAgent
             await StopNetworkProfileAsync();
             _securityEngine?.stop();
             _ipv6NetBlocker?.Disable();
-            _swgState = ApplyResult.Y7oFYLHDCBA;
+            if (_swgState != ApplyResult.YQFmYYTER3G)
+            {
+                _swgState = ApplyResult.Y7oFYLHDCBA;
+            }
         }
 
         private async Task ShutdownEngineAsync()
@@ -1133,14 +1136,14 @@ namespace SwgAgent
                 {
                     _reporter.ReportEvent(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed")
                         .WithException(ex, "onSWGServiceErrorAppear", null));
-                    throw;
+                    activationTCS.TrySetException(ex);
                 }
                 catch (Exception ex)
                 {
                     Logger.Error(ex, "Failed to initialize SWG module. Unknown exception.");
                     _reporter.ReportEvent(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed")
                         .WithException(ex, "onSWGServiceErrorAppear", null));
-                    throw;
+                    activationTCS.TrySetException(ex);
                 }
             }
             finally
