@@ -1067,7 +1067,8 @@ namespace SwgAgent
             int hResult = SwgNativeLibrary.InitializeLibrary();
             if (!COMHelper.SUCCEEDED(hResult))
             {
-                throw new COMException($"Swg_InitializeLibrary failed. hResult = {hResult}", hResult);
+                activationTCS.TrySetException(new COMException($"Swg_InitializeLibrary failed. hResult = {hResult}", hResult));
+                return;
             }
 
             _loggerCallback = new SwgEventHandler(_reporter);
@@ -1081,7 +1082,8 @@ namespace SwgAgent
             hResult = SwgNativeLibrary.GetModule(ref _swgModule);
             if (!COMHelper.SUCCEEDED(hResult))
             {
-                throw new COMException("Swg_GetModule failed", hResult);
+                activationTCS.TrySetException(new COMException("Swg_GetModule failed", hResult));
+                return;
             }
 
             try
@@ -1091,7 +1093,8 @@ namespace SwgAgent
             catch (COMException ex)
             {
                 Logger.Warn(ex, "Failed to retrieve ISwgModule2");
-                throw;
+                activationTCS.TrySetException(ex);
+                return;
             }
 
             try
