@@ -218,11 +218,9 @@ namespace App.Login
             
             // Trigger close of wait screen if it's open
             Channel.TriggerWaitClose();
-            if (!GetAutoLoginAllowed())
+            if (!GetAutoLoginAllowed() && sessionManager != null)
             {
-                // If sessionManager is null, awaiting the null task throws a
-                // NullReferenceException.
-                await sessionManager?.StopSplitTunnelingAsync();
+                await sessionManager.StopSplitTunnelingAsync();
             }
             ReportProgressStep(ProgressMessageKeys.CleanUp_Protocols);
             await GetCallbackHost().Terminate("Sign out");
