@@ -72,5 +72,16 @@ namespace Tests.Agent.Handlers
             Assert.Same(profile, agent.Profiles.GetCurrentUserProfile());
             Assert.True(profile.NotifyVPNStateChange.Value);
         }
+
+        [Fact]
+        public async Task ApplyingAProfileWithoutAnAlwaysOnSettingLeavesAlwaysOnAlone()
+        {
+            Directory.CreateDirectory(ProfileDirectory);
+            using var agent = await AgentHandlers.StartAsync(profile: new UserProfile());
+
+            await agent.ProfileService.ApplySettingsAsync(agent.Profiles, agent.Profiles);
+
+            Assert.DoesNotContain(agent.Vpn.Log, c => c.Member == "ChangeAlwaysOn");
+        }
     }
 }
