@@ -75,7 +75,11 @@ namespace DorlaTor.Service
         {
             lock (syncRoot)
             {
-                var json = JsonConvert.SerializeObject(this);
+                // TrustedSsids is written from the user's own list, so an enforced list is never
+                // stored under that name.
+                var jObject = JObject.FromObject(this);
+                jObject[nameof(TrustedSsids)] = new JArray(_trustedSsids ?? new string[] { });
+                var json = jObject.ToString(Formatting.None);
                 Directory.CreateDirectory(ConfigurationDirectoryPath);
                 try
                 {
