@@ -206,7 +206,7 @@ namespace App.Login
                 // live-chat URL yet. An app config that is already present keeps precedence.
                 if (globalConfig != null && WebApi.AppConfig?.LiveChatUrl == null)
                 {
-                    GetUiCallbackClient().OnAppConfigReceived(new SdpAppConfig
+                    GetUiCallbackClient()?.OnAppConfigReceived(new SdpAppConfig
                     {
                         LiveChatUrl = globalConfig.LiveChatUrl,
                         HideLiveChatUrl = globalConfig.HideLiveChatUrl,
