@@ -408,7 +408,7 @@ namespace NetworkRouting
         {
 
             string hostname = swgGateway.DropStart(new[] { "http://", "https://" }, true, StringComparison.OrdinalIgnoreCase).Split(":")[0];
-            IPAddress[] swgAddressArr = null;
+            IPAddress[] swgAddressArr = Array.Empty<IPAddress>();
             // Tries the lookup up to two times; the first handler logs a warning and returns true,
             // and the final handler logs an error.
             Retries.InvokeWithRetries(() => {
@@ -421,7 +421,7 @@ namespace NetworkRouting
                 return false;
                     });
             // If every attempt fails and no exception escapes the retry helper, swgAddressArr is
-            // still null here and Select throws.
+            // still empty here.
             Logger.Info("SWG: resolved IP address --> " + string.Join(", ", swgAddressArr.Select(address => address.ToString())));
             foreach (var address in swgAddressArr)
             {
