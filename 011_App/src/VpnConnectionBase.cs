@@ -400,12 +400,12 @@ public abstract class VpnConnectionBase<TConfig> : VpnServiceBase, IVpnConnectio
     }
 
     /// <summary>
-    /// True only for inclusion-mode split tunneling with at least one FQDN. A null FQDN list throws
-    /// here.
+    /// True only for inclusion-mode split tunneling with at least one FQDN. A null FQDN list counts
+    /// as empty.
     /// </summary>
     public bool IsSplitTunnelingActive()
     {
-        return GetConfig().SplitTunnelingFQDNs.Any() && GetConfig().SplitTunnelingEnabled && !GetConfig().SplitTunnelingExclusionMode;
+        return (GetConfig().SplitTunnelingFQDNs?.Any() ?? false) && GetConfig().SplitTunnelingEnabled && !GetConfig().SplitTunnelingExclusionMode;
     }
 
     /// <summary>
@@ -896,9 +896,11 @@ public abstract class VpnConnectionBase<TConfig> : VpnServiceBase, IVpnConnectio
                 if (GetConfig().SplitTunnelingEnabled && !GetConfig().SplitTunnelingExclusionMode)
                 {
                     log.Info($"Stopping split-tunneling because of {newState} state and exclusionMode={GetConfig().SplitTunnelingExclusionMode}");
-                    // When sdpServiceProvider is null, the conditional call yields a null task and
-                    // awaiting it throws.
-                    await sdpServiceProvider?.StopSplitTunnelingAsync();
+                    // When sdpServiceProvider is null, the call is skipped.
+                    if (sdpServiceProvider != null)
+                    {
+                        await sdpServiceProvider.StopSplitTunnelingAsync();
+                    }
                 }
                 break;
             case VPNConnectionState.Connected:
@@ -912,7 +914,7 @@ public abstract class VpnConnectionBase<TConfig> : VpnServiceBase, IVpnConnectio
                     {
                         log.Warn($"ST: VPN gateway IP address is equal to {IPAddress.Any}. SplitTunneling may malfunction.");
                     }
-                    int vpnInterfaceIndex = GetVpnNetworkInterface().GetIPProperties()?.GetIPv4Properties()?.Index ?? -1;
+                    int vpnInterfaceIndex = GetVpnNetworkInterface()?.GetIPProperties()?.GetIPv4Properties()?.Index ?? -1;
                     await StartSplitTunnelingAsync(GetConfig(), vpnGateway, vpnInterfaceIndex);
                 }
                 // The previous private-category attempt is cancelled, and the new one gives up
@@ -1018,7 +1020,15 @@ public abstract class VpnConnectionBase<TConfig> : VpnServiceBase, IVpnConnectio
                 if ((bool)dnsSettings?.GetSettings().DnsLeakFix)
                 {
                     string[] originalSuffixSearchOrder = ApplyDnsSuffixSearchOrder(GetConfig().CustomDnsSuffixes);
-                    WhenInState(VPNConnectionState.Disconnected).ContinueWith(t => NetworkInterfaceHelper.SetDnsSuffixSearchOrder(originalSuffixSearchOrder));
+                    if (!GetDnsSuffixOverride())
+                    {
+                        SetDnsSuffixOverride(true);
+                        WhenInState(VPNConnectionState.Disconnected).ContinueWith(t =>
+                        {
+                            NetworkInterfaceHelper.SetDnsSuffixSearchOrder(originalSuffixSearchOrder);
+                            SetDnsSuffixOverride(false);
+                        });
+                    }
                 }
             }
         }
@@ -1088,10 +1098,10 @@ public abstract class VpnConnectionBase<TConfig> : VpnServiceBase, IVpnConnectio
             if (pendingDisconnect != null)
             {
                 log.Trace("Waiting for " + pendingNetworkId + " to disconnect");
-                // The field is read again here rather than the value captured under the lock. If
-                // another thread has cleared it in the meantime, this awaits null and throws.
-                await disconnectTask;
-                ClearDisconnectTask(disconnectTask);
+                // The value captured under the lock is awaited, so a concurrent clear of the field
+                // does not affect it.
+                await pendingDisconnect;
+                ClearDisconnectTask(pendingDisconnect);
             }
             try
             {
