@@ -84,13 +84,18 @@ namespace VpnKillSwitch
             }
 
             var hostIpFilter = FirewallService.FilterFor(_hostIpAddress, 0, "KillSwitch_1", null);
-            var dnsIpFilter = FirewallService.FilterFor(_dnsIpAddress, 0, "KillSwitch_1", null);
-            // Inserting at index 0 twice leaves the host filter first and the DNS filter second,
+            var newFilters = new List<INamed> { hostIpFilter };
+            // Inserting at index 0 leaves the host filter first and any DNS filter second,
             // both ahead of any existing rules.
-            _rules.Insert(0, dnsIpFilter);
+            if (_dnsIpAddress != null)
+            {
+                var dnsIpFilter = FirewallService.FilterFor(_dnsIpAddress, 0, "KillSwitch_1", null);
+                _rules.Insert(0, dnsIpFilter);
+                newFilters.Add(dnsIpFilter);
+            }
             _rules.Insert(0, hostIpFilter);
 
-            FirewallService.EditWfpRules(new List<INamed> { hostIpFilter, dnsIpFilter }, true);
+            FirewallService.EditWfpRules(newFilters, true);
         }
 
         public IDisposable BindConnection(VpnConnection conn)
@@ -344,9 +349,18 @@ namespace VpnKillSwitch
             // KillSwitch_1 cleanup below.
             if (keepAlwaysOnRules)
             {
-                keepAlwaysOnRulesList.Add(FirewallService.FilterFor(_sdpServerIpAddress, 0, "KillSwitch_2", null));
-                keepAlwaysOnRulesList.Add(FirewallService.FilterFor(_hostIpAddress, 0, "KillSwitch_2", null));
-                keepAlwaysOnRulesList.Add(FirewallService.FilterFor(_dnsIpAddress, 0, "KillSwitch_2", null));
+                if (_sdpServerIpAddress != null)
+                {
+                    keepAlwaysOnRulesList.Add(FirewallService.FilterFor(_sdpServerIpAddress, 0, "KillSwitch_2", null));
+                }
+                if (_hostIpAddress != null)
+                {
+                    keepAlwaysOnRulesList.Add(FirewallService.FilterFor(_hostIpAddress, 0, "KillSwitch_2", null));
+                }
+                if (_dnsIpAddress != null)
+                {
+                    keepAlwaysOnRulesList.Add(FirewallService.FilterFor(_dnsIpAddress, 0, "KillSwitch_2", null));
+                }
 
                 keepAlwaysOnRulesList.Add(FirewallService.FilterFor(null, 53, "KillSwitch_2", null));
                 keepAlwaysOnRulesList.AddRange(GetDefaultDnsIps("KillSwitch_2"));
