@@ -94,9 +94,9 @@ namespace VpnRouting
                     return false;
                 }
 
-                // Only the first gateway address is used; an interface with no gateway addresses
-                // throws here.
-                gatewayAddr = ipProperties.GatewayAddresses[0].Address;
+                // Only the first IPv4 gateway address is used; an interface with no IPv4 gateway
+                // address throws here.
+                gatewayAddr = ipProperties.GatewayAddresses.First(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Address;
                 ifIndex = ipProperties.GetIPv4Properties().Index;
             }
 
@@ -219,11 +219,21 @@ namespace VpnRouting
                 // iSize; the second call fills the buffer.
                 int iResult = GetIpForwardTable(pIpForwardTable, ref iSize, true);
                 pIpForwardTable = Marshal.AllocHGlobal(iSize);
-                iResult = GetIpForwardTable(pIpForwardTable, ref iSize, true);
-                IPForwardTable forwardTable = ParseForwardTable(pIpForwardTable);
-                // The rows are copied into managed memory by ParseForwardTable, so the native
-                // buffer can be freed before they are used.
-                Marshal.FreeHGlobal(pIpForwardTable);
+                IPForwardTable forwardTable = new IPForwardTable { Table = new IPFORWARDROW[0] };
+                try
+                {
+                    iResult = GetIpForwardTable(pIpForwardTable, ref iSize, true);
+                    if (iResult == 0)
+                    {
+                        forwardTable = ParseForwardTable(pIpForwardTable);
+                    }
+                }
+                finally
+                {
+                    // The rows are copied into managed memory by ParseForwardTable, so the native
+                    // buffer can be freed before they are used.
+                    Marshal.FreeHGlobal(pIpForwardTable);
+                }
 
                 if (iResult != 0 || forwardTable.Table.Length == 0)
                 {
