@@ -61,7 +61,8 @@ namespace Vw53AincxP4H3gO1OGJ
 
             sdpProxy_ = sdpProxy;
             //GET CURRENT CONNECTED AP
-            CheckWifiSecurityAsync();
+            if (ServiceSettings.Instance.AutoWifiSecEnabled || IsAlwaysOnEnabled)
+                CheckWifiSecurityAsync();
         }
 
         private void OnLoginStatusChanged(LoginState loginState)
