@@ -20,10 +20,9 @@ namespace WifiScanning
         private nint wlanHandle;
         /// <summary>
         /// Held in a field so the delegate handed to native code is not garbage-collected while the
-        /// WLAN API can still call it. Since the field is static, each new instance overwrites the
-        /// delegate kept by the previous one.
+        /// WLAN API can still call it. Each instance keeps its own delegate.
         /// </summary>
-        private static WlanNotificationCallback notificationCallback;
+        private WlanNotificationCallback notificationCallback;
         private string lastConnectedSsid;
         private string lastWifiMacAddress;
 
