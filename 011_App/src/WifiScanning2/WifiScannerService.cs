@@ -49,6 +49,11 @@ public class WifiScannerService : IWifiScannerSvc, IDisposable
             // Check initial WiFi status
             var initialStatus = GetInitialWifiStatus();
             CurrentWifiStatus = initialStatus;
+            if (initialStatus == WifiStatus.Connected)
+            {
+                _connectedSsid = GetConnectedSsid();
+                _connectedMacAddress = GetWifiMacAddress();
+            }
 
             // Subscribe to network status changes
             Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += OnNetworkStatusChanged;
@@ -269,8 +274,8 @@ public class WifiScannerService : IWifiScannerSvc, IDisposable
             else
             {
                 // On disconnect the adapter and SSID are already gone, so the values cached at the
-                // last connect are reported instead; both are null if no connect was seen since
-                // start-up.
+                // last connect are reported instead; both are null if no connection was seen at or
+                // since start-up.
                 ssid = _connectedSsid;
                 macAddress = _connectedMacAddress;
             }
