@@ -313,7 +313,7 @@ namespace WireGuardTunnelService
                         logger.Info(tunnelService(tunnelName) + " is still starting...");
                     else
                     {
-                        logger.Error(tunnelService(tunnelName) + " failed to start within the allowed time. Status: " + svc.Status.ToString());
+                        logger.Error(tunnelService(tunnelName) + " failed to start within the allowed time. Status: " + svcStatus.ToString());
                         return false;
                     }
                 }
