@@ -46,6 +46,7 @@ namespace WireGuardVpn
         private string connectedTunnelName;
         private readonly Timer keepAliveTimer;
         private long failedKeepAliveChecks;
+        private bool keepAliveEnabled;
         private IPAddress clientAddress;
         private IPEndPoint gatewayEndpoint;
         private string wireGuardConfig;
@@ -249,7 +250,32 @@ namespace WireGuardVpn
         {
             // Period 0 makes the timer one-shot. Each tick re-arms it in its finally block, so
             // ticks never overlap.
-            keepAliveTimer.Change(delay, 0);
+            lock (keepAliveTimer)
+            {
+                if (keepAliveEnabled)
+                {
+                    keepAliveTimer.Change(delay, 0);
+                }
+            }
+        }
+
+        private void StopStartedTunnel(string tunnelName)
+        {
+            try
+            {
+                if (tunnelManager.StopTunnel(tunnelName))
+                {
+                    tunnelStarted = false;
+                }
+                else
+                {
+                    Log.Error("Wireguard service stop failed");
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Wireguard service stop failed");
+            }
         }
 
         private void OnKeepAliveTimer(object state)
@@ -258,10 +284,15 @@ namespace WireGuardVpn
             {
                 // The failure count is checked before this tick's probe. With 5 failures at the 15
                 // s interval, a reconnect starts about 75 s after probes begin failing. The
-                // finally block still re-arms the timer after the reconnect is requested.
+                // timer is not re-armed after the reconnect is requested.
                 if (KeepAliveFailed())
                 {
                     Log.Trace("all keep-alive checks failed calling Reconnect();");
+                    ResetKeepAliveFailures();
+                    lock (keepAliveTimer)
+                    {
+                        keepAliveEnabled = false;
+                    }
                     GetReconnector().Reconnect("network|disconnect_keep_alive_fail");
                     return;
                 }
@@ -526,6 +557,10 @@ namespace WireGuardVpn
                         connectedTunnelName = tunnelName;
                         OnStateChanged(VPNConnectionState.Connected);
                         ResetKeepAliveFailures();
+                        lock (keepAliveTimer)
+                        {
+                            keepAliveEnabled = true;
+                        }
                         // The first keep-alive check is delayed 30 s. Later ones use the 15 s
                         // default.
                         ScheduleKeepAlive(30000);
@@ -538,6 +573,7 @@ namespace WireGuardVpn
                         return ConnectionErrorType.NA;
                     }
                     BasicLogger.Error("VPN CONNECT", 3, "Failed connect to WireGuard instance", null);
+                    StopStartedTunnel(tunnelName);
                     await ReportConnectionErrorAsync(ConnectionErrorType.NA);
                     OnStateChanged(VPNConnectionState.Disconnected);
                     return ConnectionErrorType.NA;
@@ -550,6 +586,10 @@ namespace WireGuardVpn
                         return ConnectionErrorType.NA;
                     }
                     Log.Error(ex, $"Unexpected exception while connecting to {GetConfig().DisplayName}");
+                    if (tunnelStarted)
+                    {
+                        StopStartedTunnel(tunnelName);
+                    }
                     await ReportConnectionErrorAsync(ConnectionErrorType.NA);
                     OnStateChanged(VPNConnectionState.Disconnected);
                     return ConnectionErrorType.NA;
@@ -577,7 +617,11 @@ namespace WireGuardVpn
             Log.Debug("Disabling keep-alive checks");
             // Stops the keep-alive timer before stopping the tunnel, so a stopping tunnel is not
             // counted as a failure.
-            keepAliveTimer.Change(-1, -1);
+            lock (keepAliveTimer)
+            {
+                keepAliveEnabled = false;
+                keepAliveTimer.Change(-1, -1);
+            }
             StopConnectTimer();
             await Task.Run(StopServiceAsync);
         }
