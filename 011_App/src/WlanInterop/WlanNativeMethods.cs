@@ -12,11 +12,11 @@ public static partial class WlanNativeMethods
     /// still calls it.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate void WlanNotificationCallback(WlanNotificationData notifyData, IntPtr context);
+    public delegate void WlanNotificationCallback(ref WlanNotificationData notifyData, IntPtr context);
 
     /// <summary>
-    /// Field order and sizes must match the native notification record exactly, since it arrives by
-    /// value.
+    /// Field order and sizes must match the native notification record exactly, since it is read
+    /// through the pointer native code passes.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct WlanNotificationData
