@@ -79,7 +79,7 @@ namespace kMIcUv8uuqnk4F57YTE
             try
             {
                 // A failed lookup only logs a warning, and apiServerAddress keeps its earlier
-                // value, which may be null, for the api rule below.
+                // value, which may be null, in which case no api rule is added below.
                 apiServerAddress = ResolveToIPv4(new Uri(ConfigurationManager.AppSettings["WebApi.Host"]).DnsSafeHost);
             }
             catch (Exception ex)
@@ -90,15 +90,24 @@ namespace kMIcUv8uuqnk4F57YTE
             var hostRule = NfRule.Allow(hostAddress, 0, KillSwitchId, null,
                 NfRuleLayerLevel.Application, NfRuleDirection.Outbound);
 
-            var apiRule = NfRule.Allow(apiServerAddress, 0, KillSwitchId, null,
-                NfRuleLayerLevel.Application, NfRuleDirection.Outbound);
+            INfRule apiRule = null;
+            if (apiServerAddress != null)
+            {
+                apiRule = NfRule.Allow(apiServerAddress, 0, KillSwitchId, null,
+                    NfRuleLayerLevel.Application, NfRuleDirection.Outbound);
+            }
             
             // Inserting api then host at index 0 leaves the host rule first in the tracking list.
-            killSwitchRules.Insert(0, apiRule);
+            var rulesToApply = new List<INfRule> { hostRule };
+            if (apiRule != null)
+            {
+                killSwitchRules.Insert(0, apiRule);
+                rulesToApply.Add(apiRule);
+            }
             killSwitchRules.Insert(0, hostRule);
 
             // These allows take effect right away, not only while connecting.
-            SecurityModule.ApplyRules(new List<INfRule> { hostRule, apiRule }, true);
+            SecurityModule.ApplyRules(rulesToApply, true);
         }
 
         private void ApplyVpnRules()
