@@ -63,6 +63,7 @@ namespace mIEWXGAOx9YdZOZ7wVu
 		}
 
 		private bool isRunning = false;
+		private readonly object runLock = new object();
 		public bool IsSaveToDiskEnabled()
 		{
 			return SaveToDisk;
@@ -113,24 +114,41 @@ namespace mIEWXGAOx9YdZOZ7wVu
 		/// </summary>
 		public async Task CollectLogs(CollectLogsArgs args)
 		{
-			// The mode is stored before the running check, so status messages for this request
-			// follow the caller's mode.
-			logsMode = args.LogsMode;
-			collectors.jYCY1fOXdKE(logsMode == LogsCollectionMode.User);
+			// The mode is stored only when the request is accepted, so a running job keeps its
+			// own mode.
+			bool accepted;
+			lock (runLock)
+			{
+				accepted = !isRunning;
+				if (accepted)
+				{
+					isRunning = true;
+					logsMode = args.LogsMode;
+					collectors.jYCY1fOXdKE(logsMode == LogsCollectionMode.User);
+				}
+			}
 
 			// A request that arrives while a run is active is not queued. In User mode the UI gets
 			// a Cancelled completion marked "ignore collection".
-			if (!isRunning)
+			if (accepted)
 			{
-				logsRequest = args.LogsRequest;
-				userProfile = sessionProvider.pEsY1ecIW1a();
-				ReportStatus($"Starting log collection in mode {logsMode}");
+				try
+				{
+					logsRequest = args.LogsRequest;
+					userProfile = sessionProvider.pEsY1ecIW1a();
+					ReportStatus($"Starting log collection in mode {logsMode}");
+				}
+				catch
+				{
+					isRunning = false;
+					throw;
+				}
 				await Task.Run(RunCollection);
 			}
 			else
 			{
-				ReportStatus($"Starting log collection mode: {logsMode} Ignored because already running in mode {logsMode}");
-				if (logsMode == LogsCollectionMode.User)
+				ReportStatus($"Starting log collection mode: {args.LogsMode} Ignored because already running in mode {logsMode}");
+				if (args.LogsMode == LogsCollectionMode.User)
 				{
 					GetCallbacks()?.OnLogsCollectionCompleted(new LogsCollectionCompletedArgs(LogCollectionCompletedStatus.Cancelled, "ignore collection", string.Empty, null));
 				}
@@ -414,47 +432,48 @@ namespace mIEWXGAOx9YdZOZ7wVu
 
 			var driverZipPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Harmony SASE Logs");
 
-			//reporting
-			if (logsMode == LogsCollectionMode.Service)
-			{
-				eventLog.rBBYbYIRo74(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start")
-					.WithContextParam("request_id", logsRequest?.RequestId));
-			}
-			else
-			{
-				eventLog.rBBYbYIRo74(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start"));
-			}
-
-			// The one timestamp appears twice in the name and is also passed to the archiver, so
-			// all of them match.
-			var time = DateTime.Now.ToString("yyyyMMddHHmmss");
-			// Service mode requires a request with an id, which tags the bundle "JV"+id. User mode
-			// uses "Agent"+timestamp.
-			var typeSignature = logsMode == LogsCollectionMode.Service
-				? $"JV{logsRequest!.RequestId}"
-				: $"Agent{time}";
-
-			var macAddress = archiver.rsgYnpPJm7R(deviceContext.DeviceId);
-
-			// Layout: tenant-time-user-mac-signature-time. Cleanup deletes the temp folder and zip
-			// by this name.
-			logFileName = $"{deviceContext.TenantId}-{time}-{userProfile.UserID}-{macAddress}-{typeSignature}-{time}";
-
-			tempFolderPath = Path.Combine(((AppPathProvider)(object?)sessionProvider).BF2Cg5RGsA(), "Temp", logFileName);
-			// The zip sits beside the temp folder, not inside it, so it is not archived into
-			// itself.
-			zipFilePath = tempFolderPath + ".zip";
-
-			collectors.XROY1clhnVH(tempFolderPath);
-
-			//prepare the logs collection function how to execute command dictionary like
-			Dictionary<LogCategory, Action> dictionary = BuildCollectors();
-
-			// The filter must be applied before the loop, because RunIfAllowed consults it for
-			// every category.
-			ApplyGroupPolicyFilter();
 			try
 			{
+				//reporting
+				if (logsMode == LogsCollectionMode.Service)
+				{
+					eventLog.rBBYbYIRo74(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start")
+						.WithContextParam("request_id", logsRequest?.RequestId));
+				}
+				else
+				{
+					eventLog.rBBYbYIRo74(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start"));
+				}
+
+				// The one timestamp appears twice in the name and is also passed to the archiver, so
+				// all of them match.
+				var time = DateTime.Now.ToString("yyyyMMddHHmmss");
+				// Service mode requires a request with an id, which tags the bundle "JV"+id. User mode
+				// uses "Agent"+timestamp.
+				var typeSignature = logsMode == LogsCollectionMode.Service
+					? $"JV{logsRequest!.RequestId}"
+					: $"Agent{time}";
+
+				var macAddress = archiver.rsgYnpPJm7R(deviceContext.DeviceId);
+
+				// Layout: tenant-time-user-mac-signature-time. Cleanup deletes the temp folder and zip
+				// by this name.
+				logFileName = $"{deviceContext.TenantId}-{time}-{userProfile.UserID}-{macAddress}-{typeSignature}-{time}";
+
+				tempFolderPath = Path.Combine(((AppPathProvider)(object?)sessionProvider).BF2Cg5RGsA(), "Temp", logFileName);
+				// The zip sits beside the temp folder, not inside it, so it is not archived into
+				// itself.
+				zipFilePath = tempFolderPath + ".zip";
+
+				collectors.XROY1clhnVH(tempFolderPath);
+
+				//prepare the logs collection function how to execute command dictionary like
+				Dictionary<LogCategory, Action> dictionary = BuildCollectors();
+
+				// The filter must be applied before the loop, because RunIfAllowed consults it for
+				// every category.
+				ApplyGroupPolicyFilter();
+
 				// Collection runs at lowest priority to limit impact on the machine. Priority is
 				// restored in finally.
 				System.Threading.Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Lowest;
@@ -524,9 +543,9 @@ namespace mIEWXGAOx9YdZOZ7wVu
 			}
 			finally
 			{
-				// In save-to-disk mode, the upload is still attempted after the local copy.
-				// Failures there are only logged and do not change the status.
-				if (IsSaveToDiskEnabled())
+				// In save-to-disk mode, the upload is still attempted after the local copy unless
+				// the run was cancelled. Failures there are only logged and do not change the status.
+				if (IsSaveToDiskEnabled() && completedStatus != LogCollectionCompletedStatus.Cancelled)
 				{
 					try
 					{
