@@ -256,17 +256,27 @@ namespace pFdJnJeElKUhCfne2OY
 				{
 					Log.Trace($"wg show returned {timeSinceLastHandshake}");
 					IncreaseKeepAliveCheckFailures();
+					if (IsKeepAliveCheckReachedMaxAttempt())
+					{
+						Log.Trace("all keep-alive checks failed");
+						RestartTunnelService();
+					}
 					return;
 				}
 
 				if (GetNetworkInterface() is null)
 				{
 					IncreaseKeepAliveCheckFailures();
+					if (IsKeepAliveCheckReachedMaxAttempt())
+					{
+						Log.Trace("all keep-alive checks failed");
+						RestartTunnelService();
+					}
 					return;
 				}
 
-				// The restart happens only on a successful check that follows five earlier
-				// failures, because both failure branches above return before reaching this test.
+				// Each failure branch above restarts the tunnel once five failures are reached.
+				// This test also restarts on a successful check that follows five failures.
 				if (IsKeepAliveCheckReachedMaxAttempt())
 				{
 					Log.Trace("all keep-alive checks failed");
@@ -319,6 +329,8 @@ namespace pFdJnJeElKUhCfne2OY
 				var service = GetWireGuardTunnelService(true);
 				if (service == null)
 				{
+					RaiseConnectionError(ConnectionErrorType.WireguardFailure);
+					Teardown();
 					return;
 				}
 				if (service.Status != ServiceControllerStatus.Stopped)
@@ -378,6 +390,8 @@ namespace pFdJnJeElKUhCfne2OY
 					return;
 				}
 				Log.Warn(e, $"Unexpected exception while reconnecting to {GetConfig().Name}");
+				RaiseConnectionError(ConnectionErrorType.WireguardFailure);
+				Teardown();
 			}
 			finally
 			{
