@@ -394,13 +394,21 @@ namespace q6pkERkySOuHgBKl6cS
 
                 Logger.Info("SwgPolicy processed by SDPv1");
 
+                ChannelConnection channelConnection = null;
+                SpinWait.SpinUntil(() => (channelConnection = channel.Connection) != null, 2000);
+                if (channelConnection == null)
+                {
+                    throw new TimeoutException(
+                        "Failed to update SWG policy due to SDP Channel connection not being updated in time.");
+                }
+
                 // swgLock serializes the policy change with the UI notification, so two
                 // overlapping SWG updates cannot report their enabled states out of order.
                 lock (swgLock)
                 {
                     // The UI is shown GetVpnClient().IsSwgEnabled, read after this call, rather
                     // than swgState.Enabled. What is displayed is the resulting client state.
-                    swgPolicyService?.vRYo8KNCbM(swgState.Enabled, channel.Connection.ChannelState.UserId,
+                    swgPolicyService?.vRYo8KNCbM(swgState.Enabled, channelConnection.ChannelState.UserId,
                         userProfileService.GetUserProfile()?.TenantId, GetVpnClient().InstallationId, null);
                     GetUiCallbackTarget()?.OnSwgEnabledChanged(new SwgStateAndError()
                     {
