@@ -88,11 +88,11 @@ namespace sReUDWbBxahRO2HSbkha {
         }
 
         /// <summary>
-        /// The notification record arrives by value. Any pointer inside it is only valid during the
+        /// The notification record arrives by pointer. Any pointer inside it is only valid during the
         /// call.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        public delegate void NotificationCallback(NotificationData notifyData, IntPtr context);
+        public delegate void NotificationCallback(ref NotificationData notifyData, IntPtr context);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct AvailableNetwork {
