@@ -33,7 +33,7 @@ namespace yC7ItT3jvJ3KVZnXZ4E
 
         public override void HandleEvent(JObject message = null)
         {
-            ErrorStateData data = message.ToObject<ErrorStateData>();
+            ErrorStateData data = (message ?? new JObject()).ToObject<ErrorStateData>();
 
             // Empty or missing type and description are replaced with fixed placeholders so the
             // report always carries both fields.
