@@ -120,9 +120,8 @@ internal static partial class ConfigSerializer
         {
             BinaryPrimitives.WriteUInt16LittleEndian(endpoint, (ushort)AddressFamily.InterNetworkV6);
             BinaryPrimitives.WriteUInt16BigEndian(endpoint[NativeLayout.WgSockaddrIn6PortOffset..], (ushort)ipEp.Port);
-            // The scope id is written at the offset named for flow info, and ReadEndpoint reads it
-            // back from that same offset.
-            BinaryPrimitives.WriteUInt32LittleEndian(endpoint[NativeLayout.WgSockaddrIn6FlowInfoOffset..], ipEp.Address.ScopeId is var s and not 0 ? unchecked((uint)s) : 0u);
+            // The scope id follows the 16-byte address in sockaddr_in6; flow info stays zero.
+            BinaryPrimitives.WriteUInt32LittleEndian(endpoint[NativeLayout.WgSockaddrIn6AddrEnd..], ipEp.Address.ScopeId is var s and not 0 ? unchecked((uint)s) : 0u);
             ipEp.Address.TryWriteBytes(endpoint[NativeLayout.WgSockaddrIn6AddrOffset..NativeLayout.WgSockaddrIn6AddrEnd], out _);
         }
     }
