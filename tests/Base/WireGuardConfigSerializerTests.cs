@@ -32,7 +32,7 @@ public class WireGuardConfigSerializerTests
         };
 
         int size = ConfigSerializer.ComputeSerializedSize(config);
-        Assert.Equal(80 + 128 + 2 * 24, size);
+        Assert.Equal(80 + 136 + 2 * 24, size);
         IntPtr buffer = Marshal.AllocHGlobal(size);
         try
         {

@@ -53,7 +53,7 @@ internal static partial class ConfigSerializer
 
     private static int ReadPeerLength(ReadOnlySpan<byte> buffer, int offset, int bytes)
     {
-        // The header has to fit before its count field is read; long arithmetic keeps offset + 128
+        // The header has to fit before its count field is read; long arithmetic keeps offset + 136
         // from overflowing.
         if ((long)offset + NativeLayout.WgPeerHeaderSize > bytes)
         {

@@ -8,8 +8,8 @@ namespace Zenrora.WireGuard.API.Native;
 internal static partial class ConfigSerializer
 {
     /// <summary>
-    /// Sizes the flat layout as the 80-byte interface, then per peer a 128-byte header plus 24
-    /// bytes per allowed IP. One peer with 2 IPs gives 80 + 128 + 48 = 256 bytes.
+    /// Sizes the flat layout as the 80-byte interface, then per peer a 136-byte header plus 24
+    /// bytes per allowed IP. One peer with 2 IPs gives 80 + 136 + 48 = 264 bytes.
     /// </summary>
     internal static int ComputeSerializedSize(WireGuardConfig config)
     {

@@ -35,15 +35,15 @@ internal static class NativeLayout
     internal const int WgSockaddrIn6FlowInfoOffset = 4;
     internal const int WgSockaddrIn6AddrOffset = 8;
     internal const int WgSockaddrIn6AddrSize = 16;
-    internal const int WgPeerTxBytesOffset = 100;   // 72 (endpoint) + 28 (endpoint size)
-    internal const int WgPeerRxBytesOffset = 108;
-    internal const int WgPeerLastHandshakeOffset = 116;
-    internal const int WgPeerAllowedIpsCountOffset = 124;
+    internal const int WgPeerTxBytesOffset = 104;   // 72 (endpoint) + 28 (endpoint size), aligned to 8
+    internal const int WgPeerRxBytesOffset = 112;
+    internal const int WgPeerLastHandshakeOffset = 120;
+    internal const int WgPeerAllowedIpsCountOffset = 128;
     /// <summary>
-    /// 124 + 4 for the allowed-IP count; the 128-byte header has to keep the 8-byte counters
+    /// 128 + 4 for the allowed-IP count, padded to 136; the 136-byte header has to keep the 8-byte counters
     /// aligned.
     /// </summary>
-    internal const int WgPeerHeaderSize = 128;
+    internal const int WgPeerHeaderSize = 136;
 
     internal const int WgIPv4AddressSize = 4;
     internal const int WgIPv6AddressSize = 16;
