@@ -119,6 +119,7 @@ public sealed class WireGuardAPI : IWireGuardAPI
             {
                 _nativeLoggerHandle.Free();
             }
+            GC.SuppressFinalize(this);
             loader.Dispose();
             throw;
         }
