@@ -100,7 +100,7 @@ namespace AgentEnvironment
                 // different values is printed twice.
                 foreach (var key in ServiceConfigJson.Union(AppConfigJson))
                 {
-                    ConsoleHost.ConsoleInterface.Instance.Print(key.Key, key.Value.ToString());
+                    ConsoleHost.ConsoleInterface.Instance.Print(key.Key, key.Value?.ToString() ?? string.Empty);
                 }
                 
                 return;
@@ -236,21 +236,21 @@ namespace AgentEnvironment
         
         private void CopyConfigFiles(string sourceEnv, string targetEnv)
         {
-            // A new object is built because the loop reads AppConfigJson; every value is stored as
-            // a string and null stays null.
+            // A new object is built because the loop reads AppConfigJson; only string values are
+            // rewritten and all other values are kept as they are.
             var newAppConfigContent = new ExpandoObject();
             foreach (var config in AppConfigJson)
             {
                 // Replace applies to any occurrence of the suffix, not just the host end, so other
                 // text containing it also changes.
-                newAppConfigContent.TryAdd(config.Key, config.Value?.ToString()?.Replace(sourceEnv, targetEnv));
+                newAppConfigContent.TryAdd(config.Key, config.Value is string text ? text.Replace(sourceEnv, targetEnv) : config.Value);
             }
             File.WriteAllText(AppConfigFile, JsonConvert.SerializeObject(newAppConfigContent, Formatting.Indented));
 
             newAppConfigContent = new ExpandoObject();
             foreach (var config in ServiceConfigJson)
             {
-                newAppConfigContent.TryAdd(config.Key, config.Value?.ToString()?.Replace(sourceEnv, targetEnv));
+                newAppConfigContent.TryAdd(config.Key, config.Value is string text ? text.Replace(sourceEnv, targetEnv) : config.Value);
             }
             File.WriteAllText(ServiceConfigFile, JsonConvert.SerializeObject(newAppConfigContent, Formatting.Indented));
             ConsoleHost.ConsoleInterface.Instance.Print("Config files changed successfully");
@@ -282,10 +282,10 @@ namespace AgentEnvironment
             }
             foreach (var backupValue in backupValues)
             {
-                // Restored values are written back as strings, and only for keys still present in
-                // each file.
-                SetValueToObject(AppConfigJson, backupValue.Key, backupValue.Value.ToString());
-                SetValueToObject(ServiceConfigJson, backupValue.Key, backupValue.Value.ToString());
+                // Restored values are written back as strings (null stays null), and only for keys
+                // still present in each file.
+                SetValueToObject(AppConfigJson, backupValue.Key, backupValue.Value?.ToString());
+                SetValueToObject(ServiceConfigJson, backupValue.Key, backupValue.Value?.ToString());
             }
             WriteConfigJsonFiles();
             // Deleted only after both configs are written, so a failed write leaves the backup in
