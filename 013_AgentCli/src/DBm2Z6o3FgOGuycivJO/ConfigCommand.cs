@@ -65,6 +65,11 @@ namespace DBm2Z6o3FgOGuycivJO
         public async Task<bool> SetSettingAsync(string settingName, string value)
         {
             var profile = await GetClient().pGKNL3QXA();
+            if (profile == null)
+            {
+                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Profile data: not available");
+                return false;
+            }
             // The setting name must match a public property name exactly, including case.
             var p = profile.GetType().GetProperty(settingName);
             if (p == null)
