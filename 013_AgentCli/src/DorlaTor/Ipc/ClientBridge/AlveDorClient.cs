@@ -96,6 +96,7 @@ namespace DorlaTor.Ipc.ClientBridge
             {
                 throw new IpcDisconnectedException();
             }
+            await connectToPipeTask;
 
             // The invoker must exist before any Subscribe call below, and every service proxy in
             // this class is built on it, so StartAsync must complete before any other public
@@ -103,8 +104,8 @@ namespace DorlaTor.Ipc.ClientBridge
             m_langIpcClientCallInvoker = new ClientCallInvoker(m_loginIpcClient);
             SubscribeToLoginSvcCallbacks();
             SubscribeToSvcToUiHubCallbacks();
-            // This is async void, so StartAsync returns before the profile load finishes and any
-            // exception from LoadProfile is not seen by the caller.
+            // This is async void, so StartAsync returns before the profile load finishes; a failed
+            // load is only logged.
             DownloadUserProfile();
         }
 
@@ -150,24 +151,31 @@ namespace DorlaTor.Ipc.ClientBridge
         /// </summary>
         private async void DownloadUserProfile()
         {
-            if (m_userProfileSvcRpc == null)
+            try
             {
-                m_langIpcClientCallInvoker.Subscribe(typeof(IUserProfileCallback), this);
-
-                m_userProfileSvcRpc = new UserProfileSvcClient(m_langIpcClientCallInvoker);
-                var userProfile = await m_userProfileSvcRpc.LoadProfile(new LoadProfileArgs
+                if (m_userProfileSvcRpc == null)
                 {
-                    clientPid = Process.GetCurrentProcess().Id,
-                    userProfileDir = DorlaTorProcess.GetAppDataDirectory(),
-                });
+                    m_langIpcClientCallInvoker.Subscribe(typeof(IUserProfileCallback), this);
 
-                // The loaded profile goes through the same handler as service pushes, marked as
-                // not synced.
-                OnUserProfileChanged(new OnUserProfileChangedArgs()
-                {
-                    userProfile = userProfile,
-                    syncedWithSdpc = false
-                });
+                    m_userProfileSvcRpc = new UserProfileSvcClient(m_langIpcClientCallInvoker);
+                    var userProfile = await m_userProfileSvcRpc.LoadProfile(new LoadProfileArgs
+                    {
+                        clientPid = Process.GetCurrentProcess().Id,
+                        userProfileDir = DorlaTorProcess.GetAppDataDirectory(),
+                    });
+
+                    // The loaded profile goes through the same handler as service pushes, marked as
+                    // not synced.
+                    OnUserProfileChanged(new OnUserProfileChangedArgs()
+                    {
+                        userProfile = userProfile,
+                        syncedWithSdpc = false
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                s_logger.Error(ex, "Loading the user profile failed.");
             }
         }
 
@@ -294,6 +302,8 @@ namespace DorlaTor.Ipc.ClientBridge
         /// <exception cref="IpcDisconnectedException">If connection to vpn service is lost.</exception>
         public async Task DisconnectAndAwaitDisconnectedAsync()
         {
+            var currentInfo = await GetConnectionInfoAsync();
+            GetVpnConnectionStateSubject().OnNext(currentInfo.ConnectionState);
             await DisconnectVpnAsync();
 
             // The subject replays its current value first, so if the state is already DISCONNECTED
