@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Dynamic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Presentation;
 using DorlaTor.Core;
@@ -108,6 +109,13 @@ public class EnvironmentCommand
                 {
                     string currentEnvCode = GetEnvCode(currentEnv);
                     string requestedEnvCode = GetEnvCode((EnvironmentModels.EnvironmentKind)requestedEnvParsed);
+                    if (string.IsNullOrEmpty(requestedEnvCode))
+                    {
+                        logger.Error("Invalid environment set arguments: " + requestedEnv);
+                        CommandOutput.GetInstance().WriteError("invalid environment set arguments: " + requestedEnv);
+                        EnvironmentCommand.PrintUsage();
+                        return;
+                    }
                     // Files are rewritten before the restart, so if the restart fails the new
                     // environment is already on disk.
                     ChangeConfigFilesToRequestedEnvironment(currentEnvCode, requestedEnvCode);
@@ -286,7 +294,7 @@ public class EnvironmentCommand
         dynamic newCliAppConfig = new ExpandoObject();
 
         foreach (var pair in _dynamicMetadata)
-            ((IDictionary<string, object>)newCliAppConfig).TryAdd(pair.Key, pair.Value?.ToString()?.Replace(sourceEnvironment, target));
+            ((IDictionary<string, object>)newCliAppConfig).TryAdd(pair.Key, ReplaceEnvSuffix(pair.Value, sourceEnvironment, target));
 
         // Write the updated JSON back to the appconfig.json
         File.WriteAllText(CliAppServiceFile,
@@ -295,7 +303,7 @@ public class EnvironmentCommand
         dynamic newAppConfig = new ExpandoObject();
 
         foreach (var pair in _appDynamicMetadata)
-            ((IDictionary<string, object>)newAppConfig).TryAdd(pair.Key, pair.Value?.ToString()?.Replace(sourceEnvironment, target));
+            ((IDictionary<string, object>)newAppConfig).TryAdd(pair.Key, ReplaceEnvSuffix(pair.Value, sourceEnvironment, target));
         
         File.WriteAllText(CommunicationServiceFile, JsonConvert.SerializeObject(newAppConfig, Formatting.Indented));
         CommandOutput.GetInstance().WriteLine("Config files changed successfully");
@@ -317,8 +325,8 @@ public class EnvironmentCommand
         // Check if the file exists
         if (File.Exists(BackupFile))
         {
-            // Reads back the array written by CreateBackup; a null value in it makes ToString
-            // throw.
+            // Reads back the array written by CreateBackup; values are written back with their
+            // JSON types.
             var outputCollection = JsonConvert.DeserializeObject<IEnumerable<KeyValuePair<string, object>>>(File.ReadAllText(BackupFile));
             if (outputCollection != null)
             {
@@ -326,8 +334,8 @@ public class EnvironmentCommand
                 {
                     // Each pair is written to whichever file has the key, so for duplicated keys
                     // the last entry wins in both files.
-                    SetMetadataValue(_dynamicMetadata, pair.Key, pair.Value.ToString());
-                    SetMetadataValue(_appDynamicMetadata, pair.Key, pair.Value.ToString());
+                    SetMetadataValue(_dynamicMetadata, pair.Key, pair.Value);
+                    SetMetadataValue(_appDynamicMetadata, pair.Key, pair.Value);
                 }
                 ExportConfigFiles();
                 // The backup is deleted after restoring, so the next set-env-metadata captures a
@@ -402,11 +410,18 @@ public class EnvironmentCommand
         return null;
     }
 
-    private void SetMetadataValue(ExpandoObject metadata, string key, string value)
+    private void SetMetadataValue(ExpandoObject metadata, string key, object? value)
     {
         // Keys not present in the file are never added.
         if (((IDictionary<string, object>)(metadata)).ContainsKey(key))
             ((IDictionary<string, object>)(metadata))[key] = value;
+    }
+
+    private static object? ReplaceEnvSuffix(object? value, string source, string target)
+    {
+        if (value is not string text)
+            return value;
+        return Regex.Replace(text, Regex.Escape(source) + "(?![A-Za-z0-9.-])", target.Replace("$", "$$"));
     }
 
     public static void PrintUsage()
