@@ -114,8 +114,8 @@ namespace EnvironmentCommands
                     // unparseable name falls to the help branch below.
                     if (Enum.TryParse(typeof(EnvironmentModels.EnvironmentKind), environmentArg, true, out object parsedEnvironment))
                     {
-                        // Detection throws UriFormatException when the stored value is non-empty
-                        // but not an absolute URI, since DetectEnvironment builds a Uri from it.
+                        // Detection reads the stored value as an absolute URI, or else as a bare
+                        // host name.
                         var currentEnvironment = DetectEnvironment();
                         if (currentEnvironment == EnvironmentModels.EnvironmentKind.Unknown)
                         {
@@ -354,7 +354,7 @@ namespace EnvironmentCommands
 
         /// <summary>
         /// Maps the stored environment to a kind by the suffix of its host; empty or whitespace
-        /// gives Unknown, and a value that is not an absolute URI makes the Uri constructor throw.
+        /// gives Unknown, and a value that is not an absolute URI is read as a bare host name.
         /// </summary>
         private EnvironmentModels.EnvironmentKind DetectEnvironment()
         {
@@ -365,7 +365,7 @@ namespace EnvironmentCommands
                 return EnvironmentModels.EnvironmentKind.Unknown;
             }
 
-            var environmentHost = new Uri(environment);
+            var environmentHost = Uri.TryCreate(environment, UriKind.Absolute, out var parsedUri) ? parsedUri : new Uri("http://" + environment);
             // The checks run in order, and a host matching no suffix is Unknown.
             if (environmentHost.Host.EndsWith(".com", System.StringComparison.InvariantCultureIgnoreCase))
             {
