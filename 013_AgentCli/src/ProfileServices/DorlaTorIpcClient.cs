@@ -73,6 +73,8 @@ namespace ProfileServices
                 throw new IpcDisconnectedException();
             }
 
+            await connectTask;
+
             // The call invoker must exist before any Init method runs, because each one builds its
             // service proxy from it and subscribes this instance for callbacks on it.
             callInvoker = new ClientCallInvoker(pipeClient);
@@ -121,9 +123,9 @@ namespace ProfileServices
         }
 
         /// <summary>
-        /// This is async void, so StartAsync returns before the profile has loaded, and an
-        /// exception thrown here is not seen by StartAsync's caller. userProfileSvc is assigned
-        /// before the await, so profile calls made right after StartAsync find a proxy in place.
+        /// This is async void, so StartAsync returns before the profile has loaded, and a failed
+        /// load is only logged. userProfileSvc is assigned before the await, so profile calls made
+        /// right after StartAsync find a proxy in place.
         /// </summary>
         private async void LoadUserProfile()
         {
@@ -137,13 +139,20 @@ namespace ProfileServices
             callInvoker.Subscribe(typeof(IUserProfileCallback), this);
 
             userProfileSvc = new UserProfileSvcClient(callInvoker);
-            var profile = await userProfileSvc.LoadProfile(new LoadProfileArgs
+            try
             {
-                clientPid = Process.GetCurrentProcess().Id,
-                userProfileDir = DorlaTorProcess.GetAppDataDirectory()
-            });
+                var profile = await userProfileSvc.LoadProfile(new LoadProfileArgs
+                {
+                    clientPid = Process.GetCurrentProcess().Id,
+                    userProfileDir = DorlaTorProcess.GetAppDataDirectory()
+                });
 
-            OnUserProfileChanged(new OnUserProfileChangedArgs { userProfile = profile, syncedWithSdpc = false });
+                OnUserProfileChanged(new OnUserProfileChangedArgs { userProfile = profile, syncedWithSdpc = false });
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "Failed to load the user profile.");
+            }
         }
 
         public async Task<bool> AutoLoginAsync(int? pid = null)
