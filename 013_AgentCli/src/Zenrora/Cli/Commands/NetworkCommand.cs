@@ -232,9 +232,8 @@ Connection Time:  {Math.Floor(connectionInfo.Duration.TotalHours)} h {connection
                 ConsoleWriter.Instance.Value("Network", network?.Name);
                 ConsoleWriter.Instance.Value("Status", connectionInfo.ConnectionState.ToString());
                 ConsoleWriter.Instance.Value("IPAddress", connectionInfo.PrivateIp);
-                // Unlike the text block above, this reads .Value directly, so it needs
-                // AlwaysOnEnabled to be set.
-                ConsoleWriter.Instance.Value("AlwaysOn", userProfile.AlwaysOnEnabled.Value);
+                // Like the text block above, an unset AlwaysOnEnabled is written as a null value.
+                ConsoleWriter.Instance.Value("AlwaysOn", userProfile.AlwaysOnEnabled);
                 ConsoleWriter.Instance.Value("PrivateDns", network?.PrivateDNSEnabled);
                 ConsoleWriter.Instance.Value("DnsFiltering", network?.DnsFilteringEnabled);
                 ConsoleWriter.Instance.Value("SplitTunneling", network?.SplitTunnelingEnabled);
