@@ -22,7 +22,7 @@ namespace TunnelService
         private static StreamWriter builtin_printer_writer;
         private static NamedPipeClientStream vpninfo_pipe;
 
-        private static async void controlThreadEntryPoint(RingLogger ringlogger, NLog.Logger logger, CancellationToken token)
+        private static void controlThreadEntryPoint(RingLogger ringlogger, NLog.Logger logger, CancellationToken token)
         {
             uint cursor = RingLogger.UnsetIndex;
             while(true)
@@ -59,7 +59,7 @@ namespace TunnelService
                 // the loop stops.
                 if (token.IsCancellationRequested)
                     break;
-                await Task.Delay(300);
+                Thread.Sleep(300);
             }
         }
         [HandleProcessCorruptedStateExceptions]
@@ -199,10 +199,12 @@ namespace TunnelService
                     // watcher from WaitForExit so its finally block still clears the presence
                     // mark.
                     thInterrupter.Interrupt();
+                    cts.Cancel();
                     t.Wait();
                 }
                 catch (Exception ex)
                 {
+                    thInterrupter.Interrupt();
                     logger.Error(ex);
                 }
                 finally
