@@ -1212,14 +1212,17 @@ namespace Vpn.Connection
                     if (userProfileManager?.GetCurrentUserProfile().DnsLeakFix?.Value == true)
                     {
                         // The regional suffixes take precedence. The custom list is used only when
-                        // custom DNS is on and the list is not empty.
+                        // custom DNS is on and the list is not empty. A reconnect reaches Connected
+                        // again before Disconnected; the order saved first is kept for the restore.
                         if (GetCurrentConfig().CustomDnsSuffixesRegional?.Length > 0)
                         {
-                            SetSavedDnsSuffixes(ApplyDnsSuffixes(GetCurrentConfig().CustomDnsSuffixesRegional));
+                            var previousOrder = ApplyDnsSuffixes(GetCurrentConfig().CustomDnsSuffixesRegional);
+                            SetSavedDnsSuffixes(GetSavedDnsSuffixes() ?? previousOrder);
                         }
                         else if (GetCurrentConfig().CustomDnsEnabled && GetCurrentConfig().CustomDnsSuffixes.Length != 0)
                         {
-                            SetSavedDnsSuffixes(ApplyDnsSuffixes(GetCurrentConfig().CustomDnsSuffixes));
+                            var previousOrder = ApplyDnsSuffixes(GetCurrentConfig().CustomDnsSuffixes);
+                            SetSavedDnsSuffixes(GetSavedDnsSuffixes() ?? previousOrder);
                         }
                     }
                 }
