@@ -1694,12 +1694,15 @@ public abstract class VpnConnectionBase<TVpnConfig> : IVpnConnection, IVpnConfig
                 if (regionalSuffixes != null && regionalSuffixes.Length != 0)
                 {
                     // The search order returned here is the one in effect before the change. It is
-                    // kept so Disconnected can restore it.
-                    SetDnsSuffixSearchOrder(ApplyDnsSuffixes(regionalSuffixes));
+                    // kept so Disconnected can restore it; a reconnect's second Connected keeps the
+                    // order saved first.
+                    var previousOrder = ApplyDnsSuffixes(regionalSuffixes);
+                    SetDnsSuffixSearchOrder(GetDnsSuffixSearchOrder() ?? previousOrder);
                 }
                 else if (GetCurrentConfig().CustomDnsEnabled && GetCurrentConfig().CustomDnsSuffixes.Length != 0)
                 {
-                    SetDnsSuffixSearchOrder(ApplyDnsSuffixes(GetCurrentConfig().CustomDnsSuffixes));
+                    var previousOrder = ApplyDnsSuffixes(GetCurrentConfig().CustomDnsSuffixes);
+                    SetDnsSuffixSearchOrder(GetDnsSuffixSearchOrder() ?? previousOrder);
                 }
             }
         }
