@@ -843,12 +843,14 @@ public abstract class VpnConnectionBase<TConfig> : VpnConnectionComponent, IVpnC
             ConnectionNotifier.NotifyConnected();
             CheckAndFixMetrics();
             // The suffix order changes only when custom DNS is on, suffixes are present and the
-            // DnsLeakFix flag is set. The previous order is saved so Disconnected can put it back.
+            // DnsLeakFix flag is set. The previous order is saved so Disconnected can put it back;
+            // a reconnect's second Connected keeps the order saved first.
             if (((VPNConfigBase)GetCurrentConfig()).CustomDnsEnabled &&
                 (((VPNConfigBase)GetCurrentConfig()).CustomDnsSuffixes?.Length ?? 0) != 0 &&
                 (featureFlagsProvider?.GetFeatureFlags()?.DnsLeakFix ?? false))
             {
-                savedDnsSuffixSearchOrder = ApplyDnsSuffixSearchOrder(((VPNConfigBase)GetCurrentConfig()).CustomDnsSuffixes);
+                var previousOrder = ApplyDnsSuffixSearchOrder(((VPNConfigBase)GetCurrentConfig()).CustomDnsSuffixes);
+                savedDnsSuffixSearchOrder ??= previousOrder;
             }
         }
         // Restores the saved order once and then clears it, so a repeated Disconnected does
