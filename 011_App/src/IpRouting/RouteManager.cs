@@ -327,13 +327,13 @@ namespace IpRouting
             else
             {
                 var bestInterface = NetworkInterfaceHelper.GetBestInterfaceForAddress(IPAddress.Parse("0.0.0.0"), true);
-                if (bestInterface == null || bestInterface.Ipv4Index < 0 || bestInterface.GatewayAddresses.Count == 0)
+                if (bestInterface == null || bestInterface.Ipv4Index < 0 || !bestInterface.GatewayAddresses.Any(g => g.AddressFamily == AddressFamily.InterNetwork))
                 {
                     Logger.Warn("Could not determine the interface to allow ip address on");
                     return false;
                 }
 
-                gateway = bestInterface.GatewayAddresses[0];
+                gateway = bestInterface.GatewayAddresses.First(g => g.AddressFamily == AddressFamily.InterNetwork);
                 interfaceIndex = bestInterface.Ipv4Index;
             }
 
