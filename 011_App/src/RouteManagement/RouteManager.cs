@@ -103,14 +103,14 @@ namespace RouteManagement
             {
                 System.Net.NetworkInformation.NetworkInterface bestInterfaceForAddress = NetworkInterfaceHelper.GetBestInterfaceForAddress(IPAddress.Parse("0.0.0.0"), true);
                 System.Net.NetworkInformation.IPInterfaceProperties iPProperties;
-                // The fallback needs an interface with IPv4 enabled and at least one gateway; only
-                // the first gateway is used.
-                if (bestInterfaceForAddress == null || (iPProperties = bestInterfaceForAddress.GetIPProperties()).GetIPv4Properties() == null || iPProperties.GatewayAddresses.Count == 0)
+                // The fallback needs an interface with IPv4 enabled and at least one IPv4 gateway;
+                // only the first IPv4 gateway is used.
+                if (bestInterfaceForAddress == null || (iPProperties = bestInterfaceForAddress.GetIPProperties()).GetIPv4Properties() == null || !iPProperties.GatewayAddresses.Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork))
                 {
                     RouteManager.Log.Warn("Could not determine the interface to allow ip address on");
                     return false;
                 }
-                gateway = iPProperties.GatewayAddresses[0].Address;
+                gateway = iPProperties.GatewayAddresses.First(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Address;
                 interfaceIndex = iPProperties.GetIPv4Properties().Index;
             }
             // Only new IPAddress(address) goes through the IPv4 check in AddForwardEntry; gateway
