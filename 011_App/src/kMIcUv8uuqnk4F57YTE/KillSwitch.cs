@@ -349,14 +349,23 @@ namespace kMIcUv8uuqnk4F57YTE
 
             if (keepAlwaysOnRules)
             {
-                alwaysOnRules.Add(NfRule.Allow(sdpServerAddress, 0, KillSwitchVpnId, null,
-                    NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+                if (sdpServerAddress != null)
+                {
+                    alwaysOnRules.Add(NfRule.Allow(sdpServerAddress, 0, KillSwitchVpnId, null,
+                        NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+                }
 
-                alwaysOnRules.Add(NfRule.Allow(hostAddress, 0, KillSwitchVpnId, null,
-                    NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+                if (hostAddress != null)
+                {
+                    alwaysOnRules.Add(NfRule.Allow(hostAddress, 0, KillSwitchVpnId, null,
+                        NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+                }
 
-                alwaysOnRules.Add(NfRule.Allow(apiServerAddress, 0, KillSwitchVpnId, null,
-                    NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+                if (apiServerAddress != null)
+                {
+                    alwaysOnRules.Add(NfRule.Allow(apiServerAddress, 0, KillSwitchVpnId, null,
+                        NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+                }
                 
                 alwaysOnRules.Add(NfRule.Allow(null, 80, KillSwitchVpnId, null,
                     NfRuleLayerLevel.Application, NfRuleDirection.Both));
