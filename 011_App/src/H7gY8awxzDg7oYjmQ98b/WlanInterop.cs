@@ -131,7 +131,7 @@ public static partial class WlanInterop
     /// is unbalanced.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate void NotificationCallback(NotificationData notifyData, IntPtr context);
+    public delegate void NotificationCallback(ref NotificationData notifyData, IntPtr context);
 
     /// <summary>
     /// Returns a Win32 error code, where zero means success; the out handle must later be passed to
