@@ -229,7 +229,7 @@ namespace WifiScanning
         /// Invoked by the WLAN API on its own thread, not on the thread that created the service,
         /// so UpdateWifiStatus and the event handlers run there too.
         /// </summary>
-        protected void OnWlanNotification(WlanNotificationData notificationData, nint context)
+        protected void OnWlanNotification(ref WlanNotificationData notificationData, nint context)
         {
             if (notificationData.NotificationSource == WlanNotificationSource.Acm)
             {
