@@ -47,6 +47,11 @@ namespace WifiScanning
                     // being missed.
                     RegisterNotifications();
                     CurrentWifiStatus = GetInitialWifiStatus();
+                    if (CurrentWifiStatus == WifiStatus.Connected)
+                    {
+                        lastConnectedSsid = GetConnectedSsid();
+                        lastWifiMacAddress = GetWifiMacAddress();
+                    }
                 }
             }
             catch (DllNotFoundException ex)
@@ -333,7 +338,8 @@ namespace WifiScanning
                     string text2 = null;
                     // On connect the current SSID and MAC are read live and cached. On disconnect
                     // the network is already gone, so the cached values from the last connect are
-                    // reported instead. These may be null if no connect was ever seen.
+                    // reported instead. These may be null if no connection was seen at or since
+                    // start-up.
                     if (status == WifiStatus.Connected)
                     {
                         text = GetConnectedSsid();
