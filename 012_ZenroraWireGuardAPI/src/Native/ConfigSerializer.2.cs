@@ -122,9 +122,9 @@ internal static partial class ConfigSerializer
         if (family == (ushort)AddressFamily.InterNetworkV6)
         {
             ushort port = BinaryPrimitives.ReadUInt16BigEndian(endpoint[NativeLayout.WgSockaddrIn6PortOffset..]);
-            uint scope = BinaryPrimitives.ReadUInt32LittleEndian(endpoint[NativeLayout.WgSockaddrIn6FlowInfoOffset..]);
+            uint scope = BinaryPrimitives.ReadUInt32LittleEndian(endpoint[NativeLayout.WgSockaddrIn6AddrEnd..]);
             byte[] addrBytes = endpoint.Slice(NativeLayout.WgSockaddrIn6AddrOffset, NativeLayout.WgSockaddrIn6AddrSize).ToArray();
-            // The fourth field is passed as the IPv6 scope id, matching what WriteEndpoint writes.
+            // The scope id follows the 16-byte address, where WriteEndpoint writes it.
             return new IPEndPoint(new IPAddress(addrBytes, scope), port);
         }
         throw new ArgumentException($"Unsupported endpoint family {family}");
