@@ -54,4 +54,31 @@ public class WireGuardConfigSerializerTests
             Marshal.FreeHGlobal(buffer);
         }
     }
+
+    [Fact]
+    public void LinkLocalEndpointScopeIdIsWrittenAfterTheAddressNotInFlowInfo()
+    {
+        var endpoint = new IPEndPoint(IPAddress.Parse("fe80::1%7"), 51820);
+        var config = new WireGuardConfig
+        {
+            Peers = [new WireGuardPeer { PublicKey = new byte[32], Endpoint = endpoint }],
+        };
+
+        int size = ConfigSerializer.ComputeSerializedSize(config);
+        IntPtr buffer = Marshal.AllocHGlobal(size);
+        try
+        {
+            unsafe { new Span<byte>((void*)buffer, size).Clear(); }
+            ConfigSerializer.Serialize(config, buffer, size);
+
+            // sockaddr_in6 at interface (80) + peer endpoint offset (72): flow info at 4, scope id at 24.
+            Assert.Equal(0, Marshal.ReadInt32(buffer, 80 + 72 + 4));
+            Assert.Equal(7, Marshal.ReadInt32(buffer, 80 + 72 + 24));
+            Assert.Equal(endpoint, Assert.Single(ConfigSerializer.Deserialize(buffer, size).Peers).Endpoint);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buffer);
+        }
+    }
 }
