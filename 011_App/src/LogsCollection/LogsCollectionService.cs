@@ -37,6 +37,7 @@ namespace LogsCollection {
 		private UserProfile userProfile;
 		private IDeviceContextState deviceContext;
 		private bool isRunning;
+		private readonly object runLock = new object();
 		private LogCollectionCompletedStatus completedStatus;
 		private YarkonEventReporter eventReporter;
 		private string fileName;
@@ -77,23 +78,35 @@ namespace LogsCollection {
 		}
 		public async Task CollectLogs(
 			CollectLogsArgs args) {
-			logsMode = args.LogsMode;
-			diagnosticsCollector.IsRunning = logsMode == LogsCollectionMode.Automatic;
-			// The mode fields are written before this check, so a second call while a run is in
-			// progress also changes the mode the running collection reports with.
-			if (isRunning) {
-				ReportStatus($"Starting log collection mode: {logsMode} Ignored because already running in mode {logsMode}");
+			// The mode fields are written only when the request is accepted, so a running
+			// collection keeps the mode it reports with.
+			bool accepted;
+			lock (runLock) {
+				accepted = !isRunning;
+				if (accepted) {
+					isRunning = true;
+					logsMode = args.LogsMode;
+					diagnosticsCollector.IsRunning = logsMode == LogsCollectionMode.Automatic;
+				}
+			}
+			if (!accepted) {
+				ReportStatus($"Starting log collection mode: {args.LogsMode} Ignored because already running in mode {logsMode}");
 				// Only automatic callers get a completion callback here, with Cancel status, so
 				// they are not left waiting; manual callers only get the logged status.
-				if (logsMode == LogsCollectionMode.Automatic) {
+				if (args.LogsMode == LogsCollectionMode.Automatic) {
 					GetUiCallbacks()?.OnLogsCollectionCompleted(new LogsCollectionCompletedArgs(
 						LogCollectionCompletedStatus.Cancel, "ignore collection", string.Empty, null));
 				}
 				return;
 			}
-			logsRequest = args.LogsRequest;
-			userProfile = profileSyncTarget.GetCurrentUserProfile();
-			ReportStatus($"Starting log collection in mode {logsMode}");
+			try {
+				logsRequest = args.LogsRequest;
+				userProfile = profileSyncTarget.GetCurrentUserProfile();
+				ReportStatus($"Starting log collection in mode {logsMode}");
+			} catch {
+				isRunning = false;
+				throw;
+			}
 			await Task.Run(RunCollection);
 		}
 		/// <summary>
@@ -248,28 +261,28 @@ namespace LogsCollection {
 			isRunning = true;
 			ReportStatus("LogsCollection_StartingJob");
 			string _ = DorlaTorProcess.GetCollectedLogsDirectory();
-			if (logsMode == LogsCollectionMode.Manual) {
-				eventReporter.ReportEvent(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start").WithContextParam("request_id", logsRequest?.RequestId));
-			} else {
-				eventReporter.ReportEvent(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start"));
-			}
-			// Local time to the second, e.g. 20240131094500; the same value is passed to
-			// ReplaceText below.
-			string path = DateTime.Now.ToString("yyyyMMddHHmmss");
-			string text = textUtilities.GetSafeHostName(deviceContext.DeviceId);
-			// Shape is tenant-timestamp-user-device; it names both the temp directory and the
-			// saved zip.
-			fileName = $"{deviceContext.TenantId}-{path}-{userProfile.UserID}-{text}";
-			collectionDirectory = Path.Combine(((UserProfileManager)profileSyncTarget).GetUserProfileDir(), "Temp", fileName);
-			// The archive sits beside the collection directory, e.g. ...\Temp\name and
-			// ...\Temp\name.zip, so deleting the directory does not remove it.
-			archivePath = collectionDirectory + ".zip";
-			diagnosticsCollector.SetOutputPath(collectionDirectory);
-			Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> next = BuildCollectors();
-			// Runs after BuildCollectors, so GroupPolicies stays in the map but RunIfEnabled skips
-			// it; the toggle, not the dictionary, decides what executes.
-			DisableUnsupportedCategories();
 			try {
+				if (logsMode == LogsCollectionMode.Manual) {
+					eventReporter.ReportEvent(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start").WithContextParam("request_id", logsRequest?.RequestId));
+				} else {
+					eventReporter.ReportEvent(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start"));
+				}
+				// Local time to the second, e.g. 20240131094500; the same value is passed to
+				// ReplaceText below.
+				string path = DateTime.Now.ToString("yyyyMMddHHmmss");
+				string text = textUtilities.GetSafeHostName(deviceContext.DeviceId);
+				// Shape is tenant-timestamp-user-device; it names both the temp directory and the
+				// saved zip.
+				fileName = $"{deviceContext.TenantId}-{path}-{userProfile.UserID}-{text}";
+				collectionDirectory = Path.Combine(((UserProfileManager)profileSyncTarget).GetUserProfileDir(), "Temp", fileName);
+				// The archive sits beside the collection directory, e.g. ...\Temp\name and
+				// ...\Temp\name.zip, so deleting the directory does not remove it.
+				archivePath = collectionDirectory + ".zip";
+				diagnosticsCollector.SetOutputPath(collectionDirectory);
+				Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> next = BuildCollectors();
+				// Runs after BuildCollectors, so GroupPolicies stays in the map but RunIfEnabled skips
+				// it; the toggle, not the dictionary, decides what executes.
+				DisableUnsupportedCategories();
 				// Collection runs at lowest priority to limit its impact; the finally block
 				// restores Normal because the pool thread is reused.
 				Thread.CurrentThread.Priority = ThreadPriority.Lowest;
