@@ -49,6 +49,7 @@ namespace Support.Logs
         private readonly UserContext _deviceConfig;
         private readonly EventReporter _reportingService;
         private bool _collecting;
+        private readonly object _runLock = new object();
         private LogCollectionCompletedStatus _uploadStatus = LogCollectionCompletedStatus.Failed;
         private string _assetPath = String.Empty;
         private GroupPolicyGate _groupPolicyGate = new GroupPolicyGate();
@@ -110,8 +111,15 @@ namespace Support.Logs
         public async Task CollectLogs(CollectLogsArgs args)
         {
             // A second request while a run is active is dropped. A SupportTicket caller still gets
-            // a Canceled completion, so it does not wait for a result that will not come.
-            if (_collecting)
+            // a Canceled completion, so it does not wait for a result that will not come. The check
+            // and the claim are one step, so two requests cannot both start a run.
+            bool accepted;
+            lock (_runLock)
+            {
+                accepted = !_collecting;
+                _collecting = true;
+            }
+            if (!accepted)
             {
                 Log($"Starting log collection mode: {args.LogsMode} Ignored because already running in mode {_mode}");
                 if (args.LogsMode == LogsCollectionMode.SupportTicket)
@@ -122,11 +130,19 @@ namespace Support.Logs
 
                 return;
             }
-            _mode = args.LogsMode;
-            request = args.LogsRequest;
+            try
+            {
+                _mode = args.LogsMode;
+                request = args.LogsRequest;
 
-            _userProfile = _dorlaTorProcess.GetCurrentUser();
-            Log($"Starting log collection in mode {_mode}");
+                _userProfile = _dorlaTorProcess.GetCurrentUser();
+                Log($"Starting log collection in mode {_mode}");
+            }
+            catch
+            {
+                _collecting = false;
+                throw;
+            }
             // Runs the whole job, including the upload and the cleanup, on a pool thread; the
             // returned task completes only after all of it.
             await Task.Run(RunCollectionJobForAgent);
@@ -965,10 +981,10 @@ namespace Support.Logs
             }
             finally
             {
-                // This upload runs whatever the outcome, even after a cancel or a failure, as long
+                // This upload runs after a success or a failure, but not after a cancel, as long
                 // as the flag is on. Upload errors are only logged, so the cleanup and the
                 // completion callback below always follow.
-                if (GetFeatureFlagEnabled())
+                if (GetFeatureFlagEnabled() && _uploadStatus != LogCollectionCompletedStatus.Canceled)
                 {
                     try
                     {
