@@ -540,6 +540,13 @@ namespace VpnSdpClient
 
                 var swgPolicyMessage = JsonConvert.DeserializeObject<SWGState>(jsonString);
                 Logger.Info("SwgPolicy processed by SDPv1");
+                ChannelConnection channelConnection = null;
+                var confirmed = SpinWait.SpinUntil(() => (channelConnection = sdpChnl.Connection) != null, 2000);
+
+                if (!confirmed)
+                    throw new TimeoutException(
+                        "Failed to update SWG policy due to SDP Channel connection not being updated in time.");
+
                 // The lock keeps the session flag, the UI notice and the policy update in step
                 // across concurrent updates.
                 lock (_swgLock)
@@ -551,7 +558,7 @@ namespace VpnSdpClient
                             Enabled = swgPolicyMessage.Enabled,
                             IsError = false
                         });
-                    _swgPolicyManager?.UpdateSwgState(swgPolicyMessage.Enabled, sdpChnl.Connection.ChannelState.UserId,
+                    _swgPolicyManager?.UpdateSwgState(swgPolicyMessage.Enabled, channelConnection.ChannelState.UserId,
                        _appSettingsStore.GetSettings()?.TenantId, UserContext.InstallationId, null);
                 }
             }
