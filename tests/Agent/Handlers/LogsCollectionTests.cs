@@ -48,6 +48,30 @@ namespace Tests.Agent.Handlers
         }
 
         /// <summary>
+        /// A support request's collection that ends before its steps (no user profile yet) leaves
+        /// the service free: the user's collection that follows runs and reports its own end.
+        /// </summary>
+        [Fact]
+        public async Task ACollectionThatEndsBeforeItsStepsDoesNotBlockTheNextOne()
+        {
+            using var agent = await AgentHandlers.StartAsync();
+            string profileDir = Directory.CreateTempSubdirectory("profile").FullName;
+            agent.Device.Answer("get_UserProfileDir", profileDir).Answer("get_DeviceId", "device1").Answer("get_TenantId", "acme");
+            agent.Profiles.SetUserProfileDir(profileDir);
+            var ui = await agent.ConnectUiAsync();
+
+            await Xunit.Record.ExceptionAsync(() => agent.LogsCollection.CollectLogs(new CollectLogsArgs
+                { LogsMode = LogsCollectionMode.AutoLogsCollectionWithSupportTicket, LogsRequest = new CollectLogsRequest { RequestId = "r1" } }));
+            agent.Profiles.SetCurrentUserProfile(new UserProfile { UserID = "u1" });
+            await agent.LogsCollection.CollectLogs(new CollectLogsArgs { LogsMode = LogsCollectionMode.CliTroubleshoot });
+
+            var end = (LogsCollectionCompletedArgs)(await ui.Callbacks.Called("OnLogsCollectionCompleted"))[0];
+            Assert.Equal(LogCollectionCompletedStatus.Failed, end.LogCollectionCompletedStatus);
+            Assert.StartsWith("acme-", end.FileName);
+            Directory.Delete(profileDir, true);
+        }
+
+        /// <summary>
         /// The run's last steps as RunCollection takes them: the collected files zipped under the
         /// run's timestamp, the zip copied to the collected-logs folder and wrapped in an outer
         /// archive there.
