@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Dynamic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using DorlaTor.Core;
 
@@ -74,6 +75,12 @@ namespace AgentEnvironment
                     // reports done.
                     if (envArg != currentEnv)
                     {
+                        if (string.IsNullOrEmpty(SanitizeEnvironment(envArg)))
+                        {
+                            ConsoleHost.ConsoleInterface.Instance.Error("invalid environment set arguments: " + sArg);
+                            PrintHelp();
+                            return;
+                        }
                         CopyConfigFiles(SanitizeEnvironment(currentEnv), SanitizeEnvironment(envArg));
                         try
                         {
@@ -241,16 +248,16 @@ namespace AgentEnvironment
             var newAppConfigContent = new ExpandoObject();
             foreach (var config in AppConfigJson)
             {
-                // Replace applies to any occurrence of the suffix, not just the host end, so other
-                // text containing it also changes.
-                newAppConfigContent.TryAdd(config.Key, config.Value is string text ? text.Replace(sourceEnv, targetEnv) : config.Value);
+                // Only a suffix that ends a host name is replaced, so other text containing it
+                // stays.
+                newAppConfigContent.TryAdd(config.Key, config.Value is string text ? ReplaceEnvSuffix(text, sourceEnv, targetEnv) : config.Value);
             }
             File.WriteAllText(AppConfigFile, JsonConvert.SerializeObject(newAppConfigContent, Formatting.Indented));
 
             newAppConfigContent = new ExpandoObject();
             foreach (var config in ServiceConfigJson)
             {
-                newAppConfigContent.TryAdd(config.Key, config.Value is string text ? text.Replace(sourceEnv, targetEnv) : config.Value);
+                newAppConfigContent.TryAdd(config.Key, config.Value is string text ? ReplaceEnvSuffix(text, sourceEnv, targetEnv) : config.Value);
             }
             File.WriteAllText(ServiceConfigFile, JsonConvert.SerializeObject(newAppConfigContent, Formatting.Indented));
             ConsoleHost.ConsoleInterface.Instance.Print("Config files changed successfully");
@@ -282,10 +289,10 @@ namespace AgentEnvironment
             }
             foreach (var backupValue in backupValues)
             {
-                // Restored values are written back as strings (null stays null), and only for keys
-                // still present in each file.
-                SetValueToObject(AppConfigJson, backupValue.Key, backupValue.Value?.ToString());
-                SetValueToObject(ServiceConfigJson, backupValue.Key, backupValue.Value?.ToString());
+                // Restored values are written back with their JSON types, and only for keys still
+                // present in each file.
+                SetValueToObject(AppConfigJson, backupValue.Key, backupValue.Value);
+                SetValueToObject(ServiceConfigJson, backupValue.Key, backupValue.Value);
             }
             WriteConfigJsonFiles();
             // Deleted only after both configs are written, so a failed write leaves the backup in
@@ -347,7 +354,7 @@ namespace AgentEnvironment
         /// <summary>
         /// Adds no new keys, so edits keep each file's existing key set.
         /// </summary>
-        private void SetValueToObject(ExpandoObject config, string key, string value)
+        private void SetValueToObject(ExpandoObject config, string key, object value)
         {
             var values = (IDictionary<string, object>) config;
             if (values.ContainsKey(key))
@@ -356,6 +363,11 @@ namespace AgentEnvironment
             }
         }
         
+        private static string ReplaceEnvSuffix(string text, string source, string target)
+        {
+            return Regex.Replace(text, Regex.Escape(source) + "(?![A-Za-z0-9.-])", target);
+        }
+
         public static void PrintHelp()
         {
             ConsoleHost.ConsoleInterface.Instance.Help("List of commands for environment:");
