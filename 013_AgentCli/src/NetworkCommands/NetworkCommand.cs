@@ -245,8 +245,8 @@ namespace NetworkCommands
         OutputLogger.Instance.Capture("Network", location?.Name);
         OutputLogger.Instance.Capture("Status", MapConnectionState(vpnConnection.ConnectionState.ToString()));
         OutputLogger.Instance.Capture("IPAddress", vpnConnection.PrivateIp);
-        // The explicit bool cast throws if AlwaysOnEnabled holds null.
-        OutputLogger.Instance.Capture("AlwaysOn", (bool)userProfile.AlwaysOnEnabled);
+        // An unset AlwaysOnEnabled is captured as a null value.
+        OutputLogger.Instance.Capture("AlwaysOn", userProfile.AlwaysOnEnabled?.Value);
         OutputLogger.Instance.Capture("PrivateDns", location?.PrivateDNSEnabled);
         OutputLogger.Instance.Capture("DnsFiltering", location?.DnsFilteringEnabled);
         OutputLogger.Instance.Capture("SplitTunneling", location?.SplitTunnelingEnabled);
