@@ -298,6 +298,21 @@ namespace Tests.Cli
             Assert.Equal(new[] { "DisconnectVpn", "SelectNetwork n1 False", "SelectProtocol WireGuard", "ConnectVpnByUser" }, vpn.Calls);
         }
 
+        /// <summary>
+        /// A profile with no Always-On setting (the default one) still gives the whole status.
+        /// </summary>
+        [Fact]
+        public async Task NetworkStatusWithoutAnAlwaysOnSettingPrintsTheStatus()
+        {
+            var vpn = new FakeVpnService { State = VPNConnectionState.Connected };
+            using var service = await StartAgentAsync(null, vpn.Start);
+
+            var json = JObject.Parse(await RunCliAsync("network", "status", "--json"));
+
+            Assert.Equal("Office", (string)json["Network"]);
+            Assert.Equal(JTokenType.Null, json["AlwaysOn"]?.Type);
+        }
+
         [Fact]
         public async Task WithoutACommandItPrintsUsageAndCallsNoService()
         {
