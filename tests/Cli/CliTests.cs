@@ -313,6 +313,27 @@ namespace Tests.Cli
             Assert.Equal(JTokenType.Null, json["AlwaysOn"]?.Type);
         }
 
+        /// <summary>
+        /// The environment is stored as a domain (what `set production` writes), not a URL.
+        /// </summary>
+        [Fact]
+        public async Task EnvironmentDisplayNamesAStoredDomain()
+        {
+            using var service = await StartAgentAsync();
+            try
+            {
+                DorlaTor.Core.ConfigurationManager.UpdateEnvironment(DorlaTorProcess.ProductName + ".com");
+
+                string output = await RunCliAsync("environment", "display");
+
+                Assert.Contains("Production", output);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(DorlaTorProcess.ExeDir, "environment.json"));
+            }
+        }
+
         [Fact]
         public async Task WithoutACommandItPrintsUsageAndCallsNoService()
         {
