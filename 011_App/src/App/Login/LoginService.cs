@@ -100,7 +100,7 @@ namespace App.Login
         // epoch it checks. The teardown runs under loginLock, which every sign-in takes, so no
         // sign-in moves the epoch here.
         private readonly SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
-        private static readonly TimeSpan class4SR3pD2nF_Nuj6L = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan TeardownSemaphoreTimeout = TimeSpan.FromSeconds(30);
         private int logoutActive;
         private int loginEpoch;
         private static int s_capturedEpoch;

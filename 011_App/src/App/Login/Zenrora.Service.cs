@@ -668,7 +668,7 @@ namespace App.Login
             bool logoutOwned = false;
             try
             {
-                semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
+                semaphoreAcquired = await semaphoreSlim.WaitAsync(TeardownSemaphoreTimeout);
 
                 // Interlocked exchange makes sure only one logout runs at a time.
                 if (Interlocked.Exchange(ref logoutActive, 1) != 0)
@@ -838,7 +838,7 @@ namespace App.Login
             bool teardownOwned = false;
             try
             {
-                semaphoreAcquired = await semaphoreSlim.WaitAsync(class4SR3pD2nF_Nuj6L);
+                semaphoreAcquired = await semaphoreSlim.WaitAsync(TeardownSemaphoreTimeout);
 
                 if (Interlocked.Exchange(ref logoutActive, 1) != 0)
                 {
