@@ -34,35 +34,35 @@ namespace App.Login
 
         private void SetLoginStateChanges() => ReportProgressStep(ProgressMessageKeys.CleanUp_Protocols);
 
-        private KillSwitchManager myvarEKG4mX2BgN06qeKu7n => accountProvider;
+        private KillSwitchManager TeardownKillSwitch => accountProvider;
 
-        private LanBlockerController myveOIVgRqLs4gXYR2FaUD => clientResolver;
+        private LanBlockerController TeardownLanBlocker => clientResolver;
 
         private IVpnServiceHost NorthHighwayService => GetCallbackHost();
 
-        private IDeviceContextState XGfoFl33Dsf => CertificateManager;
+        private IDeviceContextState TeardownDeviceContext => CertificateManager;
 
         /// <summary>
         /// Split tunneling stops, as LogoutImpl stops it, unless auto sign-in is allowed.
         /// </summary>
-        private Task craPEbu4CLJTask(IVpnServiceHost nh, string tenantId) =>
+        private Task StopSplitTunnelingForTeardown(IVpnServiceHost nh, string tenantId) =>
             GetAutoLoginAllowed() ? Task.CompletedTask : sessionManager.StopSplitTunnelingAsync();
 
         /// <summary>
         /// The tunnel host (the data-plane service) is handed in among the session listeners.
         /// </summary>
-        private IEnumerable<ITunnelHostControl> XFld0NYSAOoyVeNUjakB => items.OfType<ITunnelHostControl>();
+        private IEnumerable<ITunnelHostControl> TunnelHosts => items.OfType<ITunnelHostControl>();
 
-        private IEnumerable<ITunnelHostControl> Ghhjb8bs0vNoya3Q2diZ => XFld0NYSAOoyVeNUjakB;
+        private IEnumerable<ITunnelHostControl> DataPlaneTunnelHosts => TunnelHosts;
 
-        private SignOutOnIdleSettings ttkdIHZbTT5flH3clsk6 => SessionStore.GetCurrentUserProfile()?.SignOutOnIdle;
+        private SignOutOnIdleSettings CurrentSignOutOnIdle => SessionStore.GetCurrentUserProfile()?.SignOutOnIdle;
 
-        private IWindowsServiceHost N9toyfZ0pT3Py5GANaPz => idleMonitor;
+        private IWindowsServiceHost IdleMonitorService => idleMonitor;
 
         /// <summary>
         /// Idle monitoring stops, as LogoutImpl stops it: a failure is only logged.
         /// </summary>
-        private async Task DxwxAsqPyw8B(IWindowsServiceHost monitor)
+        private async Task StopIdleMonitoringAsync(IWindowsServiceHost monitor)
         {
             try
             {
@@ -75,7 +75,7 @@ namespace App.Login
             }
         }
 
-        private UserProfileManager zZsMNOcO4pGkQdGhS7Xk4 => SessionStore;
+        private UserProfileManager TeardownProfileManager => SessionStore;
 
         private TrustedNetworkMonitor ztaNetworkProvider => sessionStore;
 
@@ -92,22 +92,22 @@ namespace App.Login
         /// <summary>
         /// Whether the user asked for the disconnect: a teardown's never is.
         /// </summary>
-        private static class PMscxciwEa9FersUnjve
+        private static class TeardownDisconnect
         {
-            internal static class m2cBw1eD3CHNmV7l3odE
+            internal static class UserTrigger
             {
-                internal static bool BPyLuqVuBK1() => false;
+                internal static bool IsUserTriggered() => false;
             }
         }
 
         /// <summary>
         /// The disconnect's reason, TerminateRenewableSessionAsync's.
         /// </summary>
-        private static class WgADYBkVb9EbXFtLxkXZ
+        private static class TeardownReasons
         {
-            internal static class INQYN8aZk95UFjTXmXqN
+            internal static class RenewableSession
             {
-                internal const string noJYnFldFVtHCIboO8AM = "Renewable session expiry";
+                internal const string ExpiryReason = "Renewable session expiry";
             }
         }
     }

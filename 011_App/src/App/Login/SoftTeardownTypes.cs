@@ -28,32 +28,32 @@ namespace App.Login
             public IVpnServiceHost Instance => host;
         }
 
-        public static void p9kqBWVMhfaTask(this KillSwitchManager killSwitch) => killSwitch.Disable();
+        public static void DisableForTeardown(this KillSwitchManager killSwitch) => killSwitch.Disable();
 
-        public static void rOCqUX3k94sTask(this LanBlockerController lanBlocker, Logger log) => lanBlocker.ResetLanBlocking();
+        public static void ResetForTeardown(this LanBlockerController lanBlocker, Logger log) => lanBlocker.ResetLanBlocking();
 
         /// <summary>
         /// The WireGuard tunnel goes down as in LogoutImpl: the VPN host terminates it.
         /// </summary>
-        public static Task R42b5cBHncLPt2qh7VwM(this IEnumerable<ITunnelHostControl> dataPlane, IVpnServiceHost nh,
+        public static Task TerminateTunnel(this IEnumerable<ITunnelHostControl> dataPlane, IVpnServiceHost nh,
             object peer, object config, DisconnectContext ctx, CancellationToken cancellationToken) =>
             nh.Terminate(ctx.disconnectReason);
 
         /// <summary>
         /// The tunnel host service shuts down, as the service's stop shuts it down.
         /// </summary>
-        public static Task b9UqLRAd21K(this IEnumerable<ITunnelHostControl> dataPlane) =>
+        public static Task StopDataPlane(this IEnumerable<ITunnelHostControl> dataPlane) =>
             Task.WhenAll(dataPlane.Select(host => host.StopAsync()));
 
         /// <summary>
         /// The tunnel host service starts again, so the tenant's data access goes through it.
         /// </summary>
-        public static Task GzAJVvkX5IyySICNLmQa(this IEnumerable<ITunnelHostControl> dataPlane, Logger log) =>
+        public static Task StartDataPlane(this IEnumerable<ITunnelHostControl> dataPlane, Logger log) =>
             Task.WhenAll(dataPlane.Select(host => host.Start()));
 
-        public static string FGokR0dYkzc(this IDeviceContextState device) => device.TenantId;
+        public static string GetDeviceTenantId(this IDeviceContextState device) => device.TenantId;
 
-        public static UserProfile GIgOh4qeLKC(this UserProfileManager profiles) => profiles.GetCurrentUserProfile();
+        public static UserProfile GetCurrentProfile(this UserProfileManager profiles) => profiles.GetCurrentUserProfile();
     }
 
     /// <summary>

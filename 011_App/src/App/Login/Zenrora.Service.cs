@@ -714,25 +714,25 @@ namespace App.Login
                         // while stopping SSO protection (like during system restart) which would disrupt the flow.
                         typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
                             ?.SetValue(null, null);
-                        myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
-                        craPEbu4CLJTask(
+                        TeardownKillSwitch.DisableForTeardown();
+                        StopSplitTunnelingForTeardown(
                           nh: NorthHighwayService.Instance,
-                          tenantId: XGfoFl33Dsf.FGokR0dYkzc());
-                        myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
-                        var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
-                        await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
+                          tenantId: TeardownDeviceContext.GetDeviceTenantId());
+                        TeardownLanBlocker.ResetForTeardown(Log2);
+                        var ctx = new DisconnectContext(TeardownDisconnect.UserTrigger.IsUserTriggered(), TeardownReasons.RenewableSession.ExpiryReason);
+                        await TunnelHosts.TerminateTunnel(NorthHighwayService.Instance, null, null, ctx, default);
                         loginState.TenantId = null;
                     }
 
                     await ExecuteFromPipeline(CancellationToken.None);
 
-                    await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
+                    await TunnelHosts.StopDataPlane(); // Stop only the data-plane service, no more operations are required by the service
                     //Clearing all the fields after deleting WG and PolicyEngine
                     if (!keepSession) ProtectedSessionManager.ClearSessionArea();
                     await ExecuteFromPipeline(CancellationToken.None);
 
-                    if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
-                        DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
+                    if (!(CurrentSignOutOnIdle is null && IdleMonitorService is not null))
+                        StopIdleMonitoringAsync(IdleMonitorService);
 
                     // Restore state0 trusted networks now that the VPN session is fully closed and the
                     // user is confirmed logged out.
@@ -869,22 +869,22 @@ namespace App.Login
                 // while stopping SSO protection (like during system restart) which would disrupt the flow.
                 typeof(WindowsSsoProtectionMode).GetField("thMonitorThread", BindingFlags.Static | BindingFlags.NonPublic)
                     ?.SetValue(null, null);
-                myvarEKG4mX2BgN06qeKu7n.p9kqBWVMhfaTask();
-                craPEbu4CLJTask(nh: NorthHighwayService.Instance, tenantId: XGfoFl33Dsf.FGokR0dYkzc());
-                myveOIVgRqLs4gXYR2FaUD.rOCqUX3k94sTask(Log2);
-                var ctx = new DisconnectContext(PMscxciwEa9FersUnjve.m2cBw1eD3CHNmV7l3odE.BPyLuqVuBK1(), WgADYBkVb9EbXFtLxkXZ.INQYN8aZk95UFjTXmXqN.noJYnFldFVtHCIboO8AM);
-                await XFld0NYSAOoyVeNUjakB.R42b5cBHncLPt2qh7VwM(NorthHighwayService.Instance, null, null, ctx, default);
+                TeardownKillSwitch.DisableForTeardown();
+                StopSplitTunnelingForTeardown(nh: NorthHighwayService.Instance, tenantId: TeardownDeviceContext.GetDeviceTenantId());
+                TeardownLanBlocker.ResetForTeardown(Log2);
+                var ctx = new DisconnectContext(TeardownDisconnect.UserTrigger.IsUserTriggered(), TeardownReasons.RenewableSession.ExpiryReason);
+                await TunnelHosts.TerminateTunnel(NorthHighwayService.Instance, null, null, ctx, default);
                 // Capture before the login state is reset to preserve the SoftLogout signal.
                 var tenantIdToRestore = loginState.TenantId;
                 loginState.TenantId = null;
 
                 await ExecuteFromPipeline(CancellationToken.None);
-                await XFld0NYSAOoyVeNUjakB.b9UqLRAd21K(); // Stop only the data-plane service, no more operations are required by the service
+                await TunnelHosts.StopDataPlane(); // Stop only the data-plane service, no more operations are required by the service
                 ProtectedSessionManager.ClearSessionArea();
                 await ExecuteFromPipeline(CancellationToken.None);
 
-                if (!(ttkdIHZbTT5flH3clsk6 is null && N9toyfZ0pT3Py5GANaPz is not null))
-                    DxwxAsqPyw8B(N9toyfZ0pT3Py5GANaPz);
+                if (!(CurrentSignOutOnIdle is null && IdleMonitorService is not null))
+                    StopIdleMonitoringAsync(IdleMonitorService);
 
                 // Deliberately do not switch session back to legacy - remains in user mode (State 1), user stays logged
 
@@ -892,9 +892,9 @@ namespace App.Login
                 // peer. Skip when the current network is already a trusted zero-trust
                 // network - restoring routing AND starting the Zenrora tunnel
                 // simultaneously loops the traffic and stalls both connections.
-                if (SoftLogoutController.Instance.ShouldRestoreZtaDataAccess(TrustedNetworkSettings.Instance, zZsMNOcO4pGkQdGhS7Xk4.GIgOh4qeLKC().TenantId, ztaNetworkProvider, Log2))
+                if (SoftLogoutController.Instance.ShouldRestoreZtaDataAccess(TrustedNetworkSettings.Instance, TeardownProfileManager.GetCurrentProfile().TenantId, ztaNetworkProvider, Log2))
                 {
-                    await Ghhjb8bs0vNoya3Q2diZ.GzAJVvkX5IyySICNLmQa(Log2);
+                    await DataPlaneTunnelHosts.StartDataPlane(Log2);
                 }
 
                 // Restore state0 trusted networks now that the VPN session is fully closed.
