@@ -390,7 +390,7 @@ namespace App.Login
             try
             {
                 // Fetch profile
-                if (OrZ4uO1cYSiqhvCBXCg6() == ZenroraServicePipeMessageDispatcher.ServiceMode.User)
+                if (GetServiceMode() == ZenroraServicePipeMessageDispatcher.ServiceMode.User)
                 {
                     var profile = await FetchAndTrackLicenseStateAsync(c =>
                             VGlW4lIxhgmW7H7L51Fw(userSession, currentSession, null, userSid, c),
@@ -444,7 +444,7 @@ namespace App.Login
                 Log2.Info("Revoking admin Privileges ");
                 PrivilegedActionManager.Instance.Do(() =>
                 {
-                    var adAclHandler = new KKGokqf8slUUiRDoDkN8();
+                    var adAclHandler = new AdAclHandler();
                     adAclHandler.SetUserReadOnlyAccess(Systems.User.CurrentLoginedUser.Instance.SID);
                 });
 #endif
@@ -493,7 +493,7 @@ namespace App.Login
         {
             try
             {
-                if (OrZ4uO1cYSiqhvCBXCg6() != ZenroraServicePipeMessageDispatcher.ServiceMode.User) return;
+                if (GetServiceMode() != ZenroraServicePipeMessageDispatcher.ServiceMode.User) return;
                 var currentSid = IntPtr.Size == 8
                     ? SessionStore.GetCurrentUserProfile().UserSid
                     : AndijJaX5JZCS8CwkAK7.NOYY4JUSXEs8xhRL1lLC(loginState.TenantId, loginState.UserName);
