@@ -7,7 +7,7 @@ namespace RQ1x9LII4Ap51L01nSOC
     /// field of it is read, so only its size is given.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 28)]
-    internal struct u5jaa1IIPVMbdEgY9iMx
+    internal struct SOCKADDR_INET
     {
     }
 }
