@@ -6,14 +6,14 @@ namespace IpRouting.Native
         /// The native NL_ROUTE_PROTOCOL of a forward row (a 32-bit enum); no value is named
         /// because the code only carries it.
         /// </summary>
-        internal enum lDO2AAycHsTgr4HUS5C
+        internal enum NL_ROUTE_PROTOCOL
         {
         }
 
         /// <summary>
         /// The native NL_ROUTE_ORIGIN of a forward row (a 32-bit enum), carried only.
         /// </summary>
-        internal enum IUwtAYy5qaK7skw9eva
+        internal enum NL_ROUTE_ORIGIN
         {
         }
     }

@@ -75,13 +75,13 @@ namespace IpRouting.Native
             public UInt32 ValidLifetime;
             public UInt32 PreferredLifetime;
             public UInt32 Metric;
-            public IpForwardNative.lDO2AAycHsTgr4HUS5C Protocol;
+            public IpForwardNative.NL_ROUTE_PROTOCOL Protocol;
             public Byte Loopback;
             public Byte AutoconfigureAddress;
             public Byte Publish;
             public Byte Immortal;
             public UInt32 Age;
-            public IpForwardNative.IUwtAYy5qaK7skw9eva Origin;
+            public IpForwardNative.NL_ROUTE_ORIGIN Origin;
         }
 
         /// <summary>
