@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using DorlaTor.Service.Properties;
-using static RAIYSocJ8CKgTTglaE8.g2FOxNcrTUh8Cs9fAZG;
+using static RAIYSocJ8CKgTTglaE8.ThrowHelper;
 
 namespace ItemCollections;
 
@@ -45,7 +45,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 			index = -1;
 			if ((object)list == null)
 			{
-				wSKcNVr02q("c");
+				ThrowArgumentNullException("c");
 			}
 			owner = list;
 			owner.EnterLock();
@@ -135,7 +135,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 	{
 		if ((object)item == null)
 		{
-			wSKcNVr02q("item");
+			ThrowArgumentNullException("item");
 		}
 		lock (syncRoot)
 		{
@@ -156,7 +156,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 	{
 		if ((object)item == null)
 		{
-			wSKcNVr02q("item");
+			ThrowArgumentNullException("item");
 		}
 		return items.Contains(item);
 	}
@@ -165,11 +165,11 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 	{
 		if (array == null)
 		{
-			wSKcNVr02q("array");
+			ThrowArgumentNullException("array");
 		}
 		if (arrayIndex < 0)
 		{
-			OjMc2BYYd0("arrayIndex", arrayIndex, Resources.Arg_ValueCannotBeLessThanZero);
+			ThrowArgumentOutOfRangeException("arrayIndex", arrayIndex, Resources.Arg_ValueCannotBeLessThanZero);
 		}
 		items.CopyTo(array, arrayIndex);
 	}
@@ -186,7 +186,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 	{
 		if ((object)item == null)
 		{
-			wSKcNVr02q("item");
+			ThrowArgumentNullException("item");
 		}
 		bool result = false;
 		lock (syncRoot)
@@ -215,7 +215,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 	{
 		if ((object)item == null)
 		{
-			wSKcNVr02q("item");
+			ThrowArgumentNullException("item");
 		}
 		return items.IndexOf(item);
 	}
