@@ -3,7 +3,7 @@ namespace gGCanfNTQBU0ct8kqlWM
     /// <summary>
     /// The result an IResultSource gives; nothing built reads a member of it.
     /// </summary>
-    public class H3IV9INTbhDNpmAbholM
+    public class SessionResult
     {
     }
 }

@@ -4,5 +4,5 @@ namespace VpnCore.Sessions;
 
 public interface IResultSource
 {
-    H3IV9INTbhDNpmAbholM GetCurrentResult();
+    SessionResult GetCurrentResult();
 }
