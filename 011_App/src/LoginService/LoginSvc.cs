@@ -62,7 +62,7 @@ namespace LoginServices
     {
         public event Action<LoginState> LoginStatusChanged;
         public static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private readonly EventReporting.Rveyohjvc2A5towymANu _eventReporter;
+        private readonly EventReporting.YarkonEventReporter _eventReporter;
         private readonly IHostEvents _hostEvents;
         private readonly IEnumerable<IUserSessionAware> _sessionAwareServices;
         private readonly LoggingSemaphoreLock _loginLock = new LoggingSemaphoreLock { LogOnlyContention = false };
@@ -160,7 +160,7 @@ namespace LoginServices
             ITenantSessionOrchestrator tenantOrchestrator,
             IIdleMonitor idleMonitor,
             IIdleTimeProvider2 idleTimeProvider,
-            EventReporting.Rveyohjvc2A5towymANu eventReporter)
+            EventReporting.YarkonEventReporter eventReporter)
         {
             _sdpChannel = sdpChannel;
             _sdpV2Manager = sdpV2Manager;
@@ -1109,7 +1109,7 @@ namespace LoginServices
         /// </summary>
         private async Task<CertificateUpdateResult> CheckAndGenerateCertificates(string tenantId, CancellationToken cancellationToken)
         {
-            _eventReporter.QXDj6NHMhhv(ReportingEvent.BuildLoginDeviceRegisterStartEvent(DateTime.UtcNow));
+            _eventReporter.ReportEvent(ReportingEvent.BuildLoginDeviceRegisterStartEvent(DateTime.UtcNow));
             int retries = 0;
 
             while (true)
@@ -1118,7 +1118,7 @@ namespace LoginServices
                 try
                 {
                     var result = _deviceContext.CheckAndGenerateCertificates(tenantId);
-                    _eventReporter.QXDj6NHMhhv(ReportingEvent.BuildLoginDeviceRegisterEndEvent(DateTime.UtcNow));
+                    _eventReporter.ReportEvent(ReportingEvent.BuildLoginDeviceRegisterEndEvent(DateTime.UtcNow));
                     return result;
                 }
                 catch (Exception ex)
@@ -1136,7 +1136,7 @@ namespace LoginServices
                         if (retries >= 3)
                         {
                             Logger.Warn("Failed to register device certificate after maximum retries. Signing out...");
-                            _eventReporter.QXDj6NHMhhv(ReportingEvent.BuildLoginDeviceRegisterFailedEvent(DateTime.UtcNow));
+                            _eventReporter.ReportEvent(ReportingEvent.BuildLoginDeviceRegisterFailedEvent(DateTime.UtcNow));
                             throw certRegException;
                         }
 

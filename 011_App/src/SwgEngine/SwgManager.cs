@@ -128,7 +128,7 @@ namespace SwgEngine
 
         private readonly zH54oXjaxfuE3HSwhA1S.SessionTimer sessionTimer;
 
-        private readonly EventReporting.Rveyohjvc2A5towymANu eventSink;
+        private readonly EventReporting.YarkonEventReporter eventSink;
 
         private readonly xJAgEHPplDyxWJVHAgV.IAccountStore ipv6NetComponentBlocker;
 
@@ -166,7 +166,7 @@ namespace SwgEngine
         }
 
         public SwgManager(xEMf5DrW0ei0VyweGkU.IDeviceContextAdapter deviceContext,
-            SdpChannel sdpChannel, GlobalConfigManager globalConfigManager, SwgConfigManager configManager, zH54oXjaxfuE3HSwhA1S.SessionTimer sessionTimer, EventReporting.Rveyohjvc2A5towymANu eventSink, PkWrnbac2OCcRZqWOci.ProxyMonitor proxyMonitor, xJAgEHPplDyxWJVHAgV.IAccountStore ipv6NetComponentBlocker = null)
+            SdpChannel sdpChannel, GlobalConfigManager globalConfigManager, SwgConfigManager configManager, zH54oXjaxfuE3HSwhA1S.SessionTimer sessionTimer, EventReporting.YarkonEventReporter eventSink, PkWrnbac2OCcRZqWOci.ProxyMonitor proxyMonitor, xJAgEHPplDyxWJVHAgV.IAccountStore ipv6NetComponentBlocker = null)
         {
             this.deviceContext = deviceContext;
             this.sdpChannel = sdpChannel;
@@ -219,11 +219,11 @@ namespace SwgEngine
             UpdateSwgState(enable, userId, tenantId, installationId, null);
             if (Troubleshooting.OnpForceSwgError())
             {
-                eventSink.QXDj6NHMhhv(ReportingEvent.BuildOnpSwgStatusChangeOnTrustedNetworkEvent(enable, false, "Error simulated by troubleshooting opttion", "wired_network"));
+                eventSink.ReportEvent(ReportingEvent.BuildOnpSwgStatusChangeOnTrustedNetworkEvent(enable, false, "Error simulated by troubleshooting opttion", "wired_network"));
             }
             else
             {
-                eventSink.QXDj6NHMhhv(ReportingEvent.BuildOnpSwgStatusChangeOnTrustedNetworkEvent(enable, true, "", "wired_network"));
+                eventSink.ReportEvent(ReportingEvent.BuildOnpSwgStatusChangeOnTrustedNetworkEvent(enable, true, "", "wired_network"));
             }
         }
 
@@ -674,7 +674,7 @@ namespace SwgEngine
             bool flag = false;
             try
             {
-                eventSink.QXDj6NHMhhv(ReportingEvent.BuildSwgValidationStartEvent(DateTime.UtcNow));
+                eventSink.ReportEvent(ReportingEvent.BuildSwgValidationStartEvent(DateTime.UtcNow));
                 // An exception here leaves flag false, so it takes the same fallback path as a
                 // false return.
                 flag = securityEngine.start(userId, tenantId, policy);
@@ -692,7 +692,7 @@ namespace SwgEngine
                 if (policyFromCache == null)
                 {
                     Log.Error("SWG: Failed to start " + securityEngine.UFIjT4dQAgp() + " security engine and no fallback cache policy exists. Aborting.");
-                    eventSink.QXDj6NHMhhv(ReportingEvent.BuildSwgValidationFailedEvent(DateTime.UtcNow));
+                    eventSink.ReportEvent(ReportingEvent.BuildSwgValidationFailedEvent(DateTime.UtcNow));
                     return;
                 }
 
@@ -704,7 +704,7 @@ namespace SwgEngine
                 catch (Exception ex)
                 {
                     Log.Error(ex, "SWG: Failed to start " + (securityEngine?.UFIjT4dQAgp() ?? "null") + " security engine with policy from cache");
-                    eventSink.QXDj6NHMhhv(ReportingEvent.BuildSwgValidationFailedEvent(DateTime.UtcNow));
+                    eventSink.ReportEvent(ReportingEvent.BuildSwgValidationFailedEvent(DateTime.UtcNow));
                     return;
                 }
 
@@ -712,7 +712,7 @@ namespace SwgEngine
                 if (!flag)
                 {
                     Log.Error("SWG: Failed to start " + securityEngine.UFIjT4dQAgp() + " security engine with policy from cache. Aborting.");
-                    eventSink.QXDj6NHMhhv(ReportingEvent.BuildSwgValidationFailedEvent(DateTime.UtcNow));
+                    eventSink.ReportEvent(ReportingEvent.BuildSwgValidationFailedEvent(DateTime.UtcNow));
                     return;
                 }
 
@@ -729,7 +729,7 @@ namespace SwgEngine
             LlYPmOjmYUZSu8K8jv99.qW1mR8jmXCsXFAlb02rB.BHMjmyUJIEf();
             ipv6NetComponentBlocker?.j44jLy3y6pP();
             swgState = Xgmwkr6CQLWHUWrSUoR.Jd8kdZ68eQKVnsgknC5.Running;
-            eventSink.QXDj6NHMhhv(ReportingEvent.BuildSwgValidationEndEvent(DateTime.UtcNow));
+            eventSink.ReportEvent(ReportingEvent.BuildSwgValidationEndEvent(DateTime.UtcNow));
         }
 
         [Conditional("EVBEZO_MALWARE_PROTECTION")]
@@ -1372,13 +1372,13 @@ namespace SwgEngine
             catch (COMException ex)
             {
                 Log.Error(ex, $"Failed to initialize SWG module. hResult = {ex.ErrorCode}");
-                eventSink.QXDj6NHMhhv(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex, "onSWGServiceErrorAppear"));
+                eventSink.ReportEvent(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex, "onSWGServiceErrorAppear"));
                 return;
             }
             catch (Exception ex2)
             {
                 Log.Error(ex2, "Failed to initialize SWG module. Unknown exception.");
-                eventSink.QXDj6NHMhhv(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex2, "onSWGServiceErrorAppear"));
+                eventSink.ReportEvent(ReportingEvent.BuildEvent("Traffic", "traffic|swg|init_failed").WithException(ex2, "onSWGServiceErrorAppear"));
                 return;
             }
         }
