@@ -113,7 +113,7 @@ namespace WyaFfyjMfFB0T41vQQn
             {
                 Logger.Info("[SDPv2] BI event received");
 
-                ReportingEvent reportingEvent = N4xAggoDgYPmeCAjv2l.BuildBiEvent(eventData);
+                ReportingEvent reportingEvent = Sdpv2BiEventMapper.BuildBiEvent(eventData);
 
                 eventReporter_.report(reportingEvent);
             }
