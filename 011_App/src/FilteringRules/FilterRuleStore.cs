@@ -26,10 +26,10 @@ namespace FilteringRules
         /// Returns the reference to the current list. Later updates install a new list and leave
         /// this one unchanged.
         /// </summary>
-        private ReadOnlyCollection<iwLP85YlUONZ7wcBQKwc.FilterRule> GetRules()
+        private ReadOnlyCollection<NetworkFilterRules.FilterRule> GetRules()
         {
             this.rulesLock.EnterReadLock();
-            ReadOnlyCollection<iwLP85YlUONZ7wcBQKwc.FilterRule> result;
+            ReadOnlyCollection<NetworkFilterRules.FilterRule> result;
             try
             {
                 result = this.rules;
@@ -44,7 +44,7 @@ namespace FilteringRules
         /// <summary>
         /// Publishes a new list. Callers build the list completely before calling this.
         /// </summary>
-        private void SetRules(ReadOnlyCollection<iwLP85YlUONZ7wcBQKwc.FilterRule> newRules)
+        private void SetRules(ReadOnlyCollection<NetworkFilterRules.FilterRule> newRules)
         {
             this.rulesLock.EnterWriteLock();
             try
@@ -57,9 +57,9 @@ namespace FilteringRules
             }
         }
 
-        public iwLP85YlUONZ7wcBQKwc.FilterRule[] GetRulesArray()
+        public NetworkFilterRules.FilterRule[] GetRulesArray()
         {
-            return this.GetRules().ToArray<iwLP85YlUONZ7wcBQKwc.FilterRule>();
+            return this.GetRules().ToArray<NetworkFilterRules.FilterRule>();
         }
 
         public int RuleCount()
@@ -256,9 +256,9 @@ namespace FilteringRules
         /// With prepend, the new rules come first and take priority over existing ones. Otherwise
         /// they are only reached after all existing rules fail to match.
         /// </summary>
-        internal void UpdateRules(IEnumerable<iwLP85YlUONZ7wcBQKwc.FilterRule> newRules, bool prepend)
+        internal void UpdateRules(IEnumerable<NetworkFilterRules.FilterRule> newRules, bool prepend)
         {
-            List<iwLP85YlUONZ7wcBQKwc.FilterRule> list = new List<iwLP85YlUONZ7wcBQKwc.FilterRule>();
+            List<NetworkFilterRules.FilterRule> list = new List<NetworkFilterRules.FilterRule>();
             if (prepend)
             {
                 list.AddRange(newRules);
@@ -272,7 +272,7 @@ namespace FilteringRules
             this.SetRules(list.AsReadOnly());
         }
 
-        public bool ContainsRule(iwLP85YlUONZ7wcBQKwc.FilterRule rule)
+        public bool ContainsRule(NetworkFilterRules.FilterRule rule)
         {
             return this.GetRules().Contains(rule);
         }
@@ -280,9 +280,9 @@ namespace FilteringRules
         /// <summary>
         /// Returns how many rules were removed. Zero still installs a fresh copy of the list.
         /// </summary>
-        public int RemoveRules(Predicate<iwLP85YlUONZ7wcBQKwc.FilterRule> match)
+        public int RemoveRules(Predicate<NetworkFilterRules.FilterRule> match)
         {
-            List<iwLP85YlUONZ7wcBQKwc.FilterRule> list = this.GetRules().ToList<iwLP85YlUONZ7wcBQKwc.FilterRule>();
+            List<NetworkFilterRules.FilterRule> list = this.GetRules().ToList<NetworkFilterRules.FilterRule>();
             int result = list.RemoveAll(match);
             this.SetRules(list.AsReadOnly());
             return result;
@@ -290,7 +290,7 @@ namespace FilteringRules
 
         public void ClearRules()
         {
-            this.SetRules(new List<iwLP85YlUONZ7wcBQKwc.FilterRule>().AsReadOnly());
+            this.SetRules(new List<NetworkFilterRules.FilterRule>().AsReadOnly());
         }
 
         private ushort HostToNetworkPort(int port)
@@ -342,6 +342,6 @@ namespace FilteringRules
 
         private readonly ReaderWriterLockSlim rulesLock = new ReaderWriterLockSlim();
 
-        private ReadOnlyCollection<iwLP85YlUONZ7wcBQKwc.FilterRule> rules = new List<iwLP85YlUONZ7wcBQKwc.FilterRule>().AsReadOnly();
+        private ReadOnlyCollection<NetworkFilterRules.FilterRule> rules = new List<NetworkFilterRules.FilterRule>().AsReadOnly();
     }
 }
