@@ -8,9 +8,9 @@ using System;
 
 namespace ErrorReporting
 {
-    public class ErrorStateHandler : D13InUU9mY0q3S05p2N
+    public class ErrorStateHandler : StateHandlerBase
     {
-        public ErrorStateHandler(WeChpEUUrOHM01ofXWZ owner, Action callback) : base(owner, callback)
+        public ErrorStateHandler(SessionContext owner, Action callback) : base(owner, callback)
         {
         }
 
