@@ -98,7 +98,7 @@ public static class DnsFormatter
 		string text2 = string.Empty;
 		string text3 = string.Empty;
 		string text4 = string.Empty;
-		text = string.Join(',', response.XJfo3erX3Im().Select((phIwqIobr9o5AcyCCCfy msg) => msg));
+		text = string.Join(',', response.XJfo3erX3Im().Select((DnsQuestion msg) => msg));
 		text2 = string.Join(',', response.jw6o3t2brh8().Select(FormatResourceRecord));
 		text3 = string.Join(',', response.BKGo3zDRgkR().Select(FormatResourceRecord));
 		text4 = string.Join(',', response.GXJobDDEqTu().Select(FormatResourceRecord));
