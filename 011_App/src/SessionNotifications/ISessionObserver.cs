@@ -7,7 +7,7 @@ namespace SessionNotifications;
 /// </summary>
 public interface ISessionObserver
 {
-	internal void OnSessionStarted(RE54naDL74SMDKVrK7u session);
+	internal void OnSessionStarted(SettingsStore session);
 
-	internal void OnSessionEnded(RE54naDL74SMDKVrK7u session);
+	internal void OnSessionEnded(SettingsStore session);
 }
