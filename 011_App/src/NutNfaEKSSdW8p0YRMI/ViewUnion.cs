@@ -11,8 +11,8 @@ namespace NutNfaEKSSdW8p0YRMI;
 internal struct ViewUnion
 {
 	[FieldOffset(0)]
-	public eT7tT8EjQLK6BUhlGuK ConfigView;
+	public SockAddrIn ConfigView;
 
 	[FieldOffset(0)]
-	public PJkMWwEeEj1KKslDmFt StatusView;
+	public SockAddrIn6 StatusView;
 }
