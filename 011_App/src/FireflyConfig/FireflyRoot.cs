@@ -5,10 +5,10 @@ namespace FireflyConfiguration
     /// </summary>
     public class FireflyRoot
     {
-        private fsgC2YwT582qjln1HrH.xdVQbTwCKe2NH8dtFGq firefly;
+        private FireflyLibrary.FireflyOptions firefly;
 
         [Newtonsoft.Json.JsonPropertyAttribute("firefly")]
-        public fsgC2YwT582qjln1HrH.xdVQbTwCKe2NH8dtFGq Firefly
+        public FireflyLibrary.FireflyOptions Firefly
         {
             get
             {

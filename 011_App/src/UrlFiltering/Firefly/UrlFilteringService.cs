@@ -51,9 +51,9 @@ namespace UrlFiltering.Firefly
             return Newtonsoft.Json.JsonConvert.SerializeObject(
                 new FireflyConfiguration.FireflyRoot
                 {
-                    Firefly = new fsgC2YwT582qjln1HrH.xdVQbTwCKe2NH8dtFGq
+                    Firefly = new FireflyLibrary.FireflyOptions
                     {
-                        Wi8AISmlRb = FireflyLibraryPath
+                        LibraryPath = FireflyLibraryPath
                     }
                 },
                 Newtonsoft.Json.Formatting.Indented);
