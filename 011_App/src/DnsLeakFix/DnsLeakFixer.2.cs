@@ -94,8 +94,8 @@ namespace DnsLeakFix
                 // Without split tunneling, IPv6 traffic to port 53 is handled and IPv6 TCP on
                 // every port except 445 is covered, by two ranges: 0–444 and 446–65535.
                 rules.Add(d2YUZArg7MeSuO5YdRb.FirewallService.bgZr2X34pM(DorlaTor.Service.NetworkFiltering.NfAddressFamily.InterNetworkV6, DorlaTor.Service.NetworkFiltering.NfProtocol.Unspecified, 53, nameof(DnsLeakFix)));
-                rules.Add(d2YUZArg7MeSuO5YdRb.FirewallService.xIBrs97JOI(DorlaTor.Service.NetworkFiltering.NfAddressFamily.InterNetworkV6, DorlaTor.Service.NetworkFiltering.NfProtocol.Tcp, new hb4hNn2cNqFAf5IZ4bj(ushort.MinValue, (ushort) 444), nameof(DnsLeakFix)));
-                rules.Add(d2YUZArg7MeSuO5YdRb.FirewallService.xIBrs97JOI(DorlaTor.Service.NetworkFiltering.NfAddressFamily.InterNetworkV6, DorlaTor.Service.NetworkFiltering.NfProtocol.Tcp, new hb4hNn2cNqFAf5IZ4bj((ushort) 446, ushort.MaxValue), nameof(DnsLeakFix)));
+                rules.Add(d2YUZArg7MeSuO5YdRb.FirewallService.xIBrs97JOI(DorlaTor.Service.NetworkFiltering.NfAddressFamily.InterNetworkV6, DorlaTor.Service.NetworkFiltering.NfProtocol.Tcp, new PortRange(ushort.MinValue, (ushort) 444), nameof(DnsLeakFix)));
+                rules.Add(d2YUZArg7MeSuO5YdRb.FirewallService.xIBrs97JOI(DorlaTor.Service.NetworkFiltering.NfAddressFamily.InterNetworkV6, DorlaTor.Service.NetworkFiltering.NfProtocol.Tcp, new PortRange((ushort) 446, ushort.MaxValue), nameof(DnsLeakFix)));
             }
             // Added whether or not split tunneling is on.
             rules.Add(d2YUZArg7MeSuO5YdRb.FirewallService.y0orysdEDe(this.vpnServerAddress, 0, nameof(DnsLeakFix), (IPAddress) null));
