@@ -22,8 +22,8 @@ namespace SmartNameResolutionPolicy
         public static Task EnableSmartNameResolutionAsync() => SmartNameResolutionPolicy2.RunOnStaThread((Action) (() =>
         {
             PolicyState state;
-            nvIHDkNqYaO7t0K3cMo registryHelper = new nvIHDkNqYaO7t0K3cMo((DrYSxfNNB4hBSeC8y3j) null);
-            using (RegistryKey registryKey = registryHelper.e7ONonK9Xp((b2ndu6NRHVKq8KpGHpb) 2))
+            RegistryAccessor registryHelper = new RegistryAccessor((RegistryRoot) null);
+            using (RegistryKey registryKey = registryHelper.OpenRootKey((b2ndu6NRHVKq8KpGHpb) 2))
             {
                 RegistryKey dnsSubkey = registryKey.OpenSubKey("Software\\Policies\\Microsoft\\Windows NT\\DNSClient", true) ?? registryKey.CreateSubKey("Software\\Policies\\Microsoft\\Windows NT\\DNSClient");
                 if (dnsSubkey == null)
@@ -48,7 +48,7 @@ namespace SmartNameResolutionPolicy
             }
             // Called only after the key handles are disposed, since the using block closes them
             // first.
-            registryHelper.g4gNtw6CRj();
+            registryHelper.Close();
             string str = state != PolicyState.Enabled ? string.Format("SMHNR policy state changed: {0} -> {1}", (object) state, (object) PolicyState.Enabled) : string.Format("SMHNR policy state remains unchanged: {0}", (object) state);
             SmartNameResolutionPolicy2.logger.Info(str);
         }));
@@ -57,8 +57,8 @@ namespace SmartNameResolutionPolicy
         {
             SmartNameResolutionPolicy2.PolicyState state1;
             SmartNameResolutionPolicy2.PolicyState state2;
-            nvIHDkNqYaO7t0K3cMo registryHelper = new nvIHDkNqYaO7t0K3cMo((DrYSxfNNB4hBSeC8y3j) null);
-            using (RegistryKey registryKey = registryHelper.e7ONonK9Xp((b2ndu6NRHVKq8KpGHpb) 2))
+            RegistryAccessor registryHelper = new RegistryAccessor((RegistryRoot) null);
+            using (RegistryKey registryKey = registryHelper.OpenRootKey((b2ndu6NRHVKq8KpGHpb) 2))
             {
                 RegistryKey dnsSubkey = registryKey.OpenSubKey("Software\\Policies\\Microsoft\\Windows NT\\DNSClient", true);
                 if (dnsSubkey == null)
@@ -91,7 +91,7 @@ namespace SmartNameResolutionPolicy
                     dnsSubkey.DeleteValue(SmartNameResolutionPolicy2.BackupStateValueName, false);
                 }
             }
-            registryHelper.g4gNtw6CRj();
+            registryHelper.Close();
             string str = state2 != state1 ? string.Format("SMHNR original value restored: {0} -> {1}", (object) state2, (object) state1) : string.Format("SMHNR policy state remains unchanged: {0}", (object) state2);
             SmartNameResolutionPolicy2.logger.Info(str);
         }));
