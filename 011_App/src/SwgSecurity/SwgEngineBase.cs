@@ -22,13 +22,13 @@ namespace SwgSecurity
 
         protected readonly object syncRoot;
 
-        protected readonly PZZhuJnWN9ueITX6VoU2.IEventReporter reporter;
+        protected readonly DorlaTor.Core.EventReporter.IEventReporter reporter;
 
         protected readonly TEngine securityEngine;
 
         public string EngineName() => engineName;
 
-        public SwgEngineBase(TEngine securityEngineWrapper, PZZhuJnWN9ueITX6VoU2.IEventReporter reporter, string engineName = null)
+        public SwgEngineBase(TEngine securityEngineWrapper, DorlaTor.Core.EventReporter.IEventReporter reporter, string engineName = null)
         {
             syncRoot = new object();
             // A null or empty name falls back to "SwgSecurityEngine", so every log and report line
