@@ -57,7 +57,7 @@ namespace UserSettings
         private readonly CacheService _cacheService;
         private readonly IWifiScannerSvc _wifiScanner;
         private string _settingsDirectory;
-        private readonly irurIcw2J9hg6cG28tGZ.CallbackHolder<ISvcToUiCallbacks> _uiCallbacks;
+        private readonly DorlaTor.Core.Ipc.Client.CallbackHolder<ISvcToUiCallbacks> _uiCallbacks;
 
         // callback interface to notify on changes
         private IUserProfileCallback _userProfileCallback;
@@ -73,7 +73,7 @@ namespace UserSettings
         private EventHandler _dnsLeakFixChanged;
 
         // callback holder for communications with UI
-        private irurIcw2J9hg6cG28tGZ.CallbackHolder<ISvcToUiCallbacks> GetUiCallbacks()
+        private DorlaTor.Core.Ipc.Client.CallbackHolder<ISvcToUiCallbacks> GetUiCallbacks()
         {
             return _uiCallbacks;
         }
@@ -207,7 +207,7 @@ namespace UserSettings
             CacheService serviceCacheService, IWifiScannerSvc wifiScanner, KY1VPxwmYhoJbsBIv52T.VpnController vpnSvcService = null,
             iyRugHwG3clsRoxkYVDo.ProfileSession trustedWiredNetworks = null, 
             DorlaTor.Telemetry.GrpcEventReporter analyticsLogger = null,
-            irurIcw2J9hg6cG28tGZ.CallbackHolder<ISvcToUiCallbacks> callbacks = null)
+            DorlaTor.Core.Ipc.Client.CallbackHolder<ISvcToUiCallbacks> callbacks = null)
         {
             _saveLock = new object();
             _importLock = new object();
