@@ -70,7 +70,7 @@ namespace LoginServices
 
 		private readonly ReportSink reportSink;
 
-		private readonly IEnumerable<mDkjXtc8yD7Sp6g31aX> userSessionAwares;
+		private readonly IEnumerable<ISessionListener> userSessionAwares;
 
 		private readonly LoggingSemaphoreLock loginLock;
 
@@ -104,7 +104,7 @@ namespace LoginServices
 
 		private LoginState currentLoginState;
 
-		private OEsf8tsQAoLvMcYL7yV sessionTracker;
+		private ISessionTracker sessionTracker;
 
 		private readonly DDropnmWohLDPqHcxX9 sessionManager;
 
@@ -116,11 +116,11 @@ namespace LoginServices
 
 		private readonly Q46mQiJsslLj29K5uoV securityCheckService;
 
-		private readonly ME7UpocHXo866Tk164y idleMonitor;
+		private readonly IWindowsServiceHost idleMonitor;
 
-		private readonly yT3eUMBLEcOaIPA5LmQR idleTimeProvider;
+		private readonly IdleTimeProvider idleTimeProvider;
 
-		private readonly uQkW7ehmKKtfcPdjPf7 preLoginSessionStore;
+		private readonly InMemoryPreLoginStateStore preLoginSessionStore;
 
 		private readonly f6HM6aXaw6LIt9h26Wt configWorkspace;
 
@@ -147,7 +147,7 @@ namespace LoginServices
 			LoginServiceImpl.Logger = LogManager.GetCurrentClassLogger();
 		}
 
-		public LoginServiceImpl(SdpChannel sdpChannel, SdpMessageBus sdpMessageBus, SwgDeviceState swgDeviceState, Q46mQiJsslLj29K5uoV dpcCheckSingleton, SwgStateUpdater swgStateUpdater, VpnConnectionHost vpnConnectionHost, JePJoVsUYH2pHXItNtX tunnelManager, aU09tnL18ST1tbueGov networkMonitor, CallbackHolder<ISvcToUiCallbacks> uiCallbacksProxy, ProfileManager profileManager, IEnumerable<mDkjXtc8yD7Sp6g31aX> userSessionAwares, TrustedServerManager trustedServerManager, ILoginSvcCallback loginSvcCallback, SwgConfigManager swgConfigManager, UserConfigManager userConfigManager, GlobalConfigManager globalConfigManager, k7WPW4BOADvHNsdN0Z78 switchUserPortalV2Client, IEventReportingSvc eventReportingSvc, bwCvhv6nR43D5pcoQ0a wifiSecurityService, OEsf8tsQAoLvMcYL7yV sessionTracker, DDropnmWohLDPqHcxX9 sessionManager, ME7UpocHXo866Tk164y idleMonitor, yT3eUMBLEcOaIPA5LmQR idleTimeProvider, ReportSink reportSink, uQkW7ehmKKtfcPdjPf7 preLoginSessionStore, ConfigStore configStore, f6HM6aXaw6LIt9h26Wt configWorkspace, RotationScheduler rotationScheduler, CmWaUVB5qc95GTooAxHO settingsSyncService, IConnectionDecisionEvaluator connectionDecisionEvaluator = null) : base(sdpChannel, sdpMessageBus, swgDeviceState, profileManager)
+		public LoginServiceImpl(SdpChannel sdpChannel, SdpMessageBus sdpMessageBus, SwgDeviceState swgDeviceState, Q46mQiJsslLj29K5uoV dpcCheckSingleton, SwgStateUpdater swgStateUpdater, VpnConnectionHost vpnConnectionHost, JePJoVsUYH2pHXItNtX tunnelManager, aU09tnL18ST1tbueGov networkMonitor, CallbackHolder<ISvcToUiCallbacks> uiCallbacksProxy, ProfileManager profileManager, IEnumerable<ISessionListener> userSessionAwares, TrustedServerManager trustedServerManager, ILoginSvcCallback loginSvcCallback, SwgConfigManager swgConfigManager, UserConfigManager userConfigManager, GlobalConfigManager globalConfigManager, k7WPW4BOADvHNsdN0Z78 switchUserPortalV2Client, IEventReportingSvc eventReportingSvc, bwCvhv6nR43D5pcoQ0a wifiSecurityService, ISessionTracker sessionTracker, DDropnmWohLDPqHcxX9 sessionManager, IWindowsServiceHost idleMonitor, IdleTimeProvider idleTimeProvider, ReportSink reportSink, InMemoryPreLoginStateStore preLoginSessionStore, ConfigStore configStore, f6HM6aXaw6LIt9h26Wt configWorkspace, RotationScheduler rotationScheduler, CmWaUVB5qc95GTooAxHO settingsSyncService, IConnectionDecisionEvaluator connectionDecisionEvaluator = null) : base(sdpChannel, sdpMessageBus, swgDeviceState, profileManager)
 		{
 			this.loginLock = new LoggingSemaphoreLock
 			{
@@ -163,7 +163,7 @@ namespace LoginServices
 			this.networkMonitor = networkMonitor;
 			this.vpnConnectionHost = vpnConnectionHost;
 			this.uiCallbacksHolder = uiCallbacksProxy;
-			this.userSessionAwares = userSessionAwares.ToList<mDkjXtc8yD7Sp6g31aX>();
+			this.userSessionAwares = userSessionAwares.ToList<ISessionListener>();
 			this.trustedServerManager = trustedServerManager;
 			this.loginSvcCallback = loginSvcCallback;
 			this.globalConfigManager = globalConfigManager;
@@ -193,7 +193,7 @@ namespace LoginServices
 			loginState.LoginType = LoginType.None;
 			this.currentLoginState = loginState;
 			this.sessionTracker = sessionTracker;
-			this.idleMonitor.TY7BYonVxg9(new EventHandler<H18ZUXc4tkEnXJESt7D>(this.OnIdleStateChanged));
+			this.idleMonitor.TY7BYonVxg9(new EventHandler<IdleStateChangedEventArgs>(this.OnIdleStateChanged));
 			this.GetUiCallbacksHolder().Vy5BJ8yAeNO(new EventHandler(this.OnServerConnected));
 			this.uxcBLAIs9m9.J5TidIZOK0(new EventHandler(this.OnProfileChanged));
 			this.globalConfigManager.SubscribeToProperty<bool?>((GlobalConfig cfg) => cfg.SwitchUserDetectionEnabled, new Action<bool?>(this.OnSwitchUserPolicyChanged));
@@ -402,7 +402,7 @@ namespace LoginServices
 				this.currentLoginState.LoginType = LoginType.Implicit;
 				return this.LoginSucceeded();
 			}
-			catch (pRXjyEBu40mVnQm3iUPn ex)
+			catch (DpcException ex)
 			{
 				this.currentLoginState.LoginType = LoginType.None;
 				Logger.Error("DPC Check Failed, Login Cancelled Exception:" + ex.Message);
@@ -558,7 +558,7 @@ namespace LoginServices
 			}
 		}
 
-		private void OnIdleStateChanged(object sender, H18ZUXc4tkEnXJESt7D e)
+		private void OnIdleStateChanged(object sender, IdleStateChangedEventArgs e)
 		{
 			try
 			{
@@ -669,7 +669,7 @@ namespace LoginServices
 				}
 				if (this.preLoginSessionStore.AoGBAHMupFZ())
 				{
-					N4ACFkhyNb3tBFFiii6 preLoginState = this.preLoginSessionStore.xX6BABtrURm();
+					SessionInfo preLoginState = this.preLoginSessionStore.xX6BABtrURm();
 					Logger.Info("[PreLogin] Detected active pre-login session, restoring for user " + clientProcSid.Value);
 					Logger.Trace("[PreLogin] Pre-login backend UserId: " + preLoginState.UserId + ", TenantId: " + preLoginState.UC3h7LWIOg()?.TenantId);
 					try
@@ -706,7 +706,7 @@ namespace LoginServices
 						this.ResetToLoggedOut();
 						return this.LoginFailed(null);
 					}
-					catch (pRXjyEBu40mVnQm3iUPn ex2)
+					catch (DpcException ex2)
 					{
 						Logger.Error(ex2, "[PreLogin] DPC check failed during PLAP restore");
 						this.ResetToLoggedOut();
@@ -872,7 +872,7 @@ namespace LoginServices
 				}
 				return this.LoginFailed(null);
 			}
-			catch (pRXjyEBu40mVnQm3iUPn ex6)
+			catch (DpcException ex6)
 			{
 				this.currentLoginState.LoginType = LoginType.None;
 				Logger.Error("DPC Check Failed, Login Cancelled Exception:" + ex6.Message);
@@ -1062,8 +1062,8 @@ namespace LoginServices
 					this.wifiSecurityService.Osr6NiOVW7(false);
 					Logger.Error(ex2, "Error setting wifi service state after login");
 				}
-				Task sessionStartingTask = this.ForEachSessionAwareAsync((mDkjXtc8yD7Sp6g31aX userSessionAware) => userSessionAware.OnSessionStarting(userSession));
-				Task sessionStartedTask = this.ForEachSessionAwareAsync((mDkjXtc8yD7Sp6g31aX userSessionAware) => userSessionAware.OnSessionStarted(userSession));
+				Task sessionStartingTask = this.ForEachSessionAwareAsync((ISessionListener userSessionAware) => userSessionAware.OnSessionStarting(userSession));
+				Task sessionStartedTask = this.ForEachSessionAwareAsync((ISessionListener userSessionAware) => userSessionAware.OnSessionStarted(userSession));
 				try
 				{
 					if (Troubleshooting.IsEnabled())
@@ -1141,7 +1141,7 @@ namespace LoginServices
 				this.g7VBL9GGlML.TriggerClose();
 				string dpcFailureReason = this.GetSecurityCheckService().BjZJMn9Ddx();
 				this.GetSecurityCheckService().UYEJ9xtsrL(SecurityCheckStatus.Pending);
-				throw new pRXjyEBu40mVnQm3iUPn(dpcFailureReason);
+				throw new DpcException(dpcFailureReason);
 			}
 			}
 		}
@@ -1307,7 +1307,7 @@ namespace LoginServices
 			this.tunnelManager.FBJsLib9hG();
 			this.networkMonitor.m6BLJh7fRg();
 			TGNSm5XVvbdUNjBdUFR endedSession = this.zSqBLkttX7f.CurrentUserSession;
-			this.ForEachSessionAware((mDkjXtc8yD7Sp6g31aX userSessionAware) => userSessionAware.OnSessionEnded(endedSession));
+			this.ForEachSessionAware((ISessionListener userSessionAware) => userSessionAware.OnSessionEnded(endedSession));
 			this.zSqBLkttX7f.CurrentUserSession = null;
 			this.g7VBL9GGlML.TriggerClose();
 			this.GetSecurityCheckService().iZpJx9TcKJ();
@@ -1358,9 +1358,9 @@ namespace LoginServices
 			});
 		}
 
-		private void ForEachSessionAware(Action<mDkjXtc8yD7Sp6g31aX> action)
+		private void ForEachSessionAware(Action<ISessionListener> action)
 		{
-			foreach (mDkjXtc8yD7Sp6g31aX userSessionAware in this.userSessionAwares)
+			foreach (ISessionListener userSessionAware in this.userSessionAwares)
 			{
 				try
 				{
@@ -1373,10 +1373,10 @@ namespace LoginServices
 			}
 		}
 
-		private Task ForEachSessionAwareAsync(Func<mDkjXtc8yD7Sp6g31aX, Task> action)
+		private Task ForEachSessionAwareAsync(Func<ISessionListener, Task> action)
 		{
 			List<Task> list = new List<Task>();
-			foreach (mDkjXtc8yD7Sp6g31aX userSessionAware in this.userSessionAwares)
+			foreach (ISessionListener userSessionAware in this.userSessionAwares)
 			{
 				try
 				{
@@ -1421,7 +1421,7 @@ namespace LoginServices
 			{
 				loginError = NotificationResourceHelper.CreateLoginError(NotificationTitleKeys.IntegrityCheckErrorTitle, NotificationMessageKeys.IntegrityCheckErrorMessage);
 			}
-			else if (exception is pRXjyEBu40mVnQm3iUPn dpcException)
+			else if (exception is DpcException dpcException)
 			{
 				loginError = NotificationResourceHelper.CreateDpcError(NotificationTitleKeys.DpcSecurityCheckFailedSignOutTitle, dpcException.uBPBudV4gsK());
 			}
@@ -1441,7 +1441,7 @@ namespace LoginServices
 		/// <param name="windowsSid">Windows user SID</param>
 		/// <param name="cancellationToken">Cancellation token for aborting restoration</param>
 		/// <returns>Task</returns>
-		protected internal virtual async Task ApplyPreLoginSessionAsync(N4ACFkhyNb3tBFFiii6 state, string windowsSid, CancellationToken cancellationToken)
+		protected internal virtual async Task ApplyPreLoginSessionAsync(SessionInfo state, string windowsSid, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -1477,7 +1477,7 @@ namespace LoginServices
 			}
 		}
 
-		private async Task<Session> RestorePreLoginSessionAsync(N4ACFkhyNb3tBFFiii6 state)
+		private async Task<Session> RestorePreLoginSessionAsync(SessionInfo state)
 		{
 			Session session = Session.Parse(state.y9Kha6cYpw());
 			if (session.HasTcpTokenExpired())
@@ -1540,7 +1540,7 @@ namespace LoginServices
 				await this.StartSdpChannel(cancellationToken);
 				Logger.Info("[PreLogin] Security checks completed successfully");
 			}
-			catch (pRXjyEBu40mVnQm3iUPn ex)
+			catch (DpcException ex)
 			{
 				Logger.Error(ex, "[PreLogin] DPC check failed during pre-login session restore");
 				await this.GetVpnConnectionHost().Terminate("DPC Security check failed");
@@ -1568,15 +1568,15 @@ namespace LoginServices
 			}
 		}
 
-		private async Task NotifySessionAwareServicesAsync(N4ACFkhyNb3tBFFiii6 state, string windowsSid)
+		private async Task NotifySessionAwareServicesAsync(SessionInfo state, string windowsSid)
 		{
 			TGNSm5XVvbdUNjBdUFR userSession = new TGNSm5XVvbdUNjBdUFR(windowsSid);
 			this.zSqBLkttX7f.CurrentUserSession = userSession;
 			this.preLoginSessionStore.jkGBAQVqNjt();
 			Logger.Trace("[PreLogin] VPN service restoration marked - VpnSvc will skip Launch/Terminate");
-			Logger.Trace($"[PreLogin] Notifying {this.userSessionAwares.Count<mDkjXtc8yD7Sp6g31aX>()} session-aware services");
-			_ = this.ForEachSessionAwareAsync((mDkjXtc8yD7Sp6g31aX userSessionAware) => userSessionAware.OnSessionStarting(userSession));
-			_ = this.ForEachSessionAwareAsync((mDkjXtc8yD7Sp6g31aX userSessionAware) => userSessionAware.OnSessionStarted(userSession));
+			Logger.Trace($"[PreLogin] Notifying {this.userSessionAwares.Count<ISessionListener>()} session-aware services");
+			_ = this.ForEachSessionAwareAsync((ISessionListener userSessionAware) => userSessionAware.OnSessionStarting(userSession));
+			_ = this.ForEachSessionAwareAsync((ISessionListener userSessionAware) => userSessionAware.OnSessionStarted(userSession));
 			await Task.CompletedTask;
 		}
 
@@ -1608,7 +1608,7 @@ namespace LoginServices
 			{
 				if (this.idleMonitor != null)
 				{
-					this.idleMonitor.nhDBY7KmBD6(new EventHandler<H18ZUXc4tkEnXJESt7D>(this.OnIdleStateChanged));
+					this.idleMonitor.nhDBY7KmBD6(new EventHandler<IdleStateChangedEventArgs>(this.OnIdleStateChanged));
 				}
 				if (this.uxcBLAIs9m9 != null)
 				{
