@@ -54,7 +54,7 @@ public class SvcToUiHub : StreamingHubBase<ISvcToUiHub, ISvcToUiCallbacks>, ISvc
 	public Task OnUiExit()
 	{
 		GetDpcCheckRunner().THwtMWEBgK();
-		qvWuqdDqqqOTN66pd43.s74OYCDnfRxTUqmapYK.URwDXKKSHX(false);
+		ServiceHost.ServiceStopCoordinator.SignalServiceStop(false);
 		return Task.CompletedTask;
 	}
 
