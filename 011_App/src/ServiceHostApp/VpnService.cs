@@ -180,7 +180,7 @@ namespace ServiceHostApp
       // Registers the code-page encodings that .NET 8 does not ship by default; this must run
       // before any component asks for a legacy code page.
       System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-      wR0M0Fn91WssSf4MXRq.brMnySemu8(StopService);
+      ServiceStopCoordinator.RegisterStopWait(StopService);
       // The continuation runs only when InitializeAsync faults; a successful run leaves no trace
       // here.
       Task.Run((Func<Task>)InitializeAsync).ContinueWith(delegate (Task t)
@@ -243,7 +243,7 @@ namespace ServiceHostApp
     }
 
     /// <summary>
-    /// Registered with wR0M0Fn91WssSf4MXRq at Start, so it can run before InitializeAsync has
+    /// Registered with ServiceStopCoordinator at Start, so it can run before InitializeAsync has
     /// assigned the fields; a null field then throws and is caught by the outer catch, which skips
     /// every later step.
     /// </summary>
@@ -328,7 +328,7 @@ namespace ServiceHostApp
           try
           {
             logger.Info("Finalizing netfilter...");
-            T4RxCpzO0uwikbSC2On.dUizSFoYaq();
+            NetfilterRuleManager.Shutdown();
           }
           catch (Exception ex3)
           {
@@ -602,7 +602,7 @@ namespace ServiceHostApp
       NLog.Logger eventLogger = LogManager.GetLogger("eventlog");
       try
       {
-        if (!Ewy1yWni2nNr4qPRwsY.nwInma9pN7())
+        if (!DeviceSessionContext.LogoutFromServiceDirectory())
         {
           eventLogger.Error("Failed to logout during uninstall.");
         }
@@ -641,7 +641,7 @@ namespace ServiceHostApp
       {
         // Netfilter is never initialized below Windows 7, so StopService does not finalize it
         // there.
-        isNetfilterInitialized = T4RxCpzO0uwikbSC2On.rN8zJBIc2M(clientAgent);
+        isNetfilterInitialized = NetfilterRuleManager.Initialize(clientAgent);
       }
       Autorun.InitSingleton(Utils.GetUiExePath(), null);
       apiClient = ServiceProviderServiceExtensions.GetService<QCF7NVMUK2eo5LyUN0jO>((IServiceProvider)serviceProvider);
