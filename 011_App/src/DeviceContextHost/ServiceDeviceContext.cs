@@ -355,7 +355,7 @@ namespace DeviceContextHost
             CheckAndRefreshTokensIfExpired();
             var options = CertificateSubjectOptions.Create(tenantId, InstallationId, CountryCode, TimeZone);
             serviceContextState.TenantId = tenantId;
-            var deviceId = Certificates.GenerateAndLoadCertificates(options, SdpSession.AccessToken, clientAgent.qMfMJBoVsWv, null, false);
+            var deviceId = Certificates.GenerateAndLoadCertificates(options, SdpSession.AccessToken, clientAgent.ReportEvent, null, false);
             OnDeviceCertificatesLoaded(deviceId);
         }
 
@@ -364,7 +364,7 @@ namespace DeviceContextHost
             var options = CertificateSubjectOptions.Create(tenantId,
                 InstallationId, CountryCode, TimeZone);
             serviceContextState.TenantId = tenantId;
-            var deviceId = Certificates.GenerateAndLoadCertificates(options, accessToken, clientAgent.qMfMJBoVsWv, activationData, true);
+            var deviceId = Certificates.GenerateAndLoadCertificates(options, accessToken, clientAgent.ReportEvent, activationData, true);
             // The first enrollment for a tenant skips the inconsistency check, since there is no
             // earlier ID to compare against.
             OnDeviceCertificatesLoaded(deviceId, isCertRotation: false);
@@ -395,13 +395,13 @@ namespace DeviceContextHost
             if (serviceContextState.DeviceId != currentDeviceId && !string.IsNullOrEmpty(currentDeviceId) && !string.IsNullOrEmpty(serviceContextState.DeviceId))
             {
                 logger.Info("DeviceId is not the same prev: " + serviceContextState.DeviceId + " current: " + currentDeviceId);
-                clientAgent.qMfMJBoVsWv(SnowplowEventExtensions.WithContextParam(SnowplowEventExtensions.WithContextParam(ReportingEvent.BuildEvent(string.Empty, "sdp|device_id|inconsistent"), "prev_deviceId", serviceContextState.DeviceId), "new_deviceId", currentDeviceId));
+                clientAgent.ReportEvent(SnowplowEventExtensions.WithContextParam(SnowplowEventExtensions.WithContextParam(ReportingEvent.BuildEvent(string.Empty, "sdp|device_id|inconsistent"), "prev_deviceId", serviceContextState.DeviceId), "new_deviceId", currentDeviceId));
             }
 
             if (serviceContextState.InstallationId != InstallationId && !string.IsNullOrEmpty(InstallationId) && !string.IsNullOrEmpty(serviceContextState.InstallationId))
             {
                 logger.Info("InstallationId is not the same prev: " + serviceContextState.InstallationId + " current: " + InstallationId);
-                clientAgent.qMfMJBoVsWv(SnowplowEventExtensions.WithContextParam(SnowplowEventExtensions.WithContextParam(ReportingEvent.BuildEvent(string.Empty, "sdp|installation_id|inconsistent"), "prev_installationId", serviceContextState.InstallationId), "new_installationId", InstallationId));
+                clientAgent.ReportEvent(SnowplowEventExtensions.WithContextParam(SnowplowEventExtensions.WithContextParam(ReportingEvent.BuildEvent(string.Empty, "sdp|installation_id|inconsistent"), "prev_installationId", serviceContextState.InstallationId), "new_installationId", InstallationId));
             }
         }
 

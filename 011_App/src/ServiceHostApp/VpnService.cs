@@ -96,7 +96,7 @@ namespace ServiceHostApp
 
     private hj9cGoMlRdqJNiMHvXvD modernStandbyMonitor;
 
-    private T6w96QMex8sLsl2VC2Yt clientAgent;
+    private YarkonEventReporter clientAgent;
 
     private SdpChannel sdpChannel;
 
@@ -309,7 +309,7 @@ namespace ServiceHostApp
 
         logger.Info("Stopping logs cleaner");
         logsCleaner.Stop();
-        clientAgent.NdoM6TNY325().GetAwaiter().GetResult();
+        clientAgent.StopReportingAsync().GetAwaiter().GetResult();
         logger.Info("Stopping .NET version moninoring");
         clientMonitor.Dispose();
         NetworkInterfaceProvider.Dispose();
@@ -402,7 +402,7 @@ namespace ServiceHostApp
         // Cancels any resume still in progress before the system sleeps.
         cancellationSource.Cancel();
         sdpChannel.UnsibscribeSocketException();
-        clientAgent.qMfMJBoVsWv(ReportingEvent.BuildSystemEvent("system|sleep"));
+        clientAgent.ReportEvent(ReportingEvent.BuildSystemEvent("system|sleep"));
         DateTime now = DateTime.Now;
         // Measured from the moment the event arrived, not from when the task started, so time
         // spent waiting in the queue counts. For example, 1.5 s in the queue plus 0.7 s of work is
@@ -462,14 +462,14 @@ namespace ServiceHostApp
       }
       networkResetter.FxxkHYbYGn();
       token.ThrowIfCancellationRequested();
-      clientAgent.qMfMJBoVsWv(ReportingEvent.BuildNetworkEvent("awake|disconnect|onAwake", "", "", null, null));
+      clientAgent.ReportEvent(ReportingEvent.BuildNetworkEvent("awake|disconnect|onAwake", "", "", null, null));
       token.ThrowIfCancellationRequested();
       // A pending auto-update takes over here. The awake event is still reported, but the channel
       // is not reopened.
       if (agentUpdatesSvc.PerformAutoUpdateIfRequired().GetAwaiter().GetResult())
       {
         logger.Info("Performing auto update on session unlock after sleep.");
-        clientAgent.qMfMJBoVsWv(ReportingEvent.BuildSystemEvent("system|awake"));
+        clientAgent.ReportEvent(ReportingEvent.BuildSystemEvent("system|awake"));
         return;
       }
       token.ThrowIfCancellationRequested();
@@ -480,7 +480,7 @@ namespace ServiceHostApp
       logger.Info("Triggered Open, waiting until SpdChannel is on Opened state");
       bool isSocketOpened = await sdpChannel.WhenOpened(token);
       logger.Info("Finished waiting SdpChannel opened");
-      clientAgent.qMfMJBoVsWv(ReportingEvent.BuildSystemEvent("system|awake"));
+      clientAgent.ReportEvent(ReportingEvent.BuildSystemEvent("system|awake"));
       if (await IsLoggedOutAsync())
       {
         return;
@@ -499,7 +499,7 @@ namespace ServiceHostApp
           // 13.
           int timeTaken = Convert.ToInt32((DateTime.Now - awakeStartTime).TotalSeconds);
           logger.Info($"Vpn finally connected after sleep. (Time:{timeTaken}s)");
-          clientAgent.qMfMJBoVsWv(ReportingEvent.BuildAwakeConnectTimeEvent(timeTaken));
+          clientAgent.ReportEvent(ReportingEvent.BuildAwakeConnectTimeEvent(timeTaken));
         }
       }
       vpnConnectionManager.IsResumingAfterSleep = false;
@@ -635,8 +635,8 @@ namespace ServiceHostApp
       ServiceCollection serviceCollection = new ServiceCollection();
       new QDHZWqsrc5PLO5ayH3L().ConfigureServices(serviceCollection);
       ServiceProvider serviceProvider = serviceCollection.BuildServiceProvider();
-      clientAgent = ServiceProviderServiceExtensions.GetRequiredService<T6w96QMex8sLsl2VC2Yt>((IServiceProvider)serviceProvider);
-      clientAgent.MrpM6FBRIaB();
+      clientAgent = ServiceProviderServiceExtensions.GetRequiredService<YarkonEventReporter>((IServiceProvider)serviceProvider);
+      clientAgent.StartReporting();
       if (WinVersions.IsWin7OrHigher)
       {
         // Netfilter is never initialized below Windows 7, so StopService does not finalize it
