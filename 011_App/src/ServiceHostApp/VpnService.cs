@@ -78,9 +78,9 @@ namespace ServiceHostApp
 
     private O53CUdegkcaffBF2JQy deviceStateMonitor;
 
-    private MTglFsU7MTqHwmPdJaL killSwitch;
+    private KillSwitchManager killSwitch;
 
-    private pdPWcIfenqUESis4VRi lanBlocker;
+    private LanBlockerController lanBlocker;
 
     private MvFK1ZCYE7PvEbXrpZd firewallRules;
 
@@ -94,7 +94,7 @@ namespace ServiceHostApp
 
     private W3jXj0MU1B9YmTtIjK1C loginService;
 
-    private hj9cGoMlRdqJNiMHvXvD modernStandbyMonitor;
+    private PowerNotifier modernStandbyMonitor;
 
     private YarkonEventReporter clientAgent;
 
@@ -116,7 +116,7 @@ namespace ServiceHostApp
 
     private G7ZnXCMmym6X0BJ0FnhY statusMonitor;
 
-    private QWIPIFKRqpR3HHB7Tje tenantInfoStore;
+    private TenantInfoManager tenantInfoStore;
 
     private UserConfigManager userConfigManager;
 
@@ -664,13 +664,13 @@ namespace ServiceHostApp
       await dpcService.FssMOIUfsQQ();
       sessionSecurityCheck = ServiceProviderServiceExtensions.GetRequiredService<NuBb3Q5jUxbpOK5plKN>((IServiceProvider)serviceProvider);
       networkResetter = ServiceProviderServiceExtensions.GetRequiredService<paSE2fk9Yichkd09yIS>((IServiceProvider)serviceProvider);
-      killSwitch = ServiceProviderServiceExtensions.GetRequiredService<MTglFsU7MTqHwmPdJaL>((IServiceProvider)serviceProvider);
-      lanBlocker = ServiceProviderServiceExtensions.GetRequiredService<pdPWcIfenqUESis4VRi>((IServiceProvider)serviceProvider);
+      killSwitch = ServiceProviderServiceExtensions.GetRequiredService<KillSwitchManager>((IServiceProvider)serviceProvider);
+      lanBlocker = ServiceProviderServiceExtensions.GetRequiredService<LanBlockerController>((IServiceProvider)serviceProvider);
       firewallRules = ServiceProviderServiceExtensions.GetRequiredService<MvFK1ZCYE7PvEbXrpZd>((IServiceProvider)serviceProvider);
       ServiceProviderServiceExtensions.GetRequiredService<vYbqkuM6uYYRk4Ws8IR8>((IServiceProvider)serviceProvider);
       ServiceProviderServiceExtensions.GetRequiredService<x81QseX8Ixyc7c4vyMd>((IServiceProvider)serviceProvider);
       ServiceProviderServiceExtensions.GetRequiredService<QCF7NVMUK2eo5LyUN0jO>((IServiceProvider)serviceProvider).kDQMUThMiP3(ServiceProviderServiceExtensions.GetRequiredService<mB3Ey5p1NHg7a9fgAHe>((IServiceProvider)serviceProvider));
-      modernStandbyMonitor = ServiceProviderServiceExtensions.GetRequiredService<hj9cGoMlRdqJNiMHvXvD>((IServiceProvider)serviceProvider);
+      modernStandbyMonitor = ServiceProviderServiceExtensions.GetRequiredService<PowerNotifier>((IServiceProvider)serviceProvider);
       idleMonitoringService = ServiceProviderServiceExtensions.GetRequiredService<KG6BUdMdHqKg2yWBS4v>((IServiceProvider)serviceProvider);
       modernStandbyMonitor.nxlMlPkJEBG(OnModernStandbyStarted);
       modernStandbyMonitor.nnXMlhUGa0L(OnModernStandbyFinished);
@@ -705,7 +705,7 @@ namespace ServiceHostApp
       // assigned, because HandleClientConnectionLoss uses them.
       deviceStateMonitor.VX2el6QVDH();
       statusMonitor = ServiceProviderServiceExtensions.GetRequiredService<G7ZnXCMmym6X0BJ0FnhY>((IServiceProvider)serviceProvider);
-      tenantInfoStore = ServiceProviderServiceExtensions.GetRequiredService<QWIPIFKRqpR3HHB7Tje>((IServiceProvider)serviceProvider);
+      tenantInfoStore = ServiceProviderServiceExtensions.GetRequiredService<TenantInfoManager>((IServiceProvider)serviceProvider);
       tenantInfoStore.MoveAndEncryptTenantInfoFile();
       svcToUiHub = ServiceProviderServiceExtensions.GetRequiredService<ISvcToUiHubEx>((IServiceProvider)serviceProvider);
       clientMonitor.z44M7L6263J(OnClientSwitched);
