@@ -676,12 +676,12 @@ namespace ServiceHostApp
       modernStandbyMonitor.nnXMlhUGa0L(OnModernStandbyFinished);
       routeManager = ServiceProviderServiceExtensions.GetRequiredService<ldWd66At3blomT2qKR1>((IServiceProvider)serviceProvider);
       hostRoutes = ServiceProviderServiceExtensions.GetRequiredService<zhBqU3UR2t2KCJrOIDZ>((IServiceProvider)serviceProvider);
-      EM0yr0MZaZQuajeo7qU dns = ServiceProviderServiceExtensions.GetRequiredService<EM0yr0MZaZQuajeo7qU>((IServiceProvider)serviceProvider);
-      ServiceProviderServiceExtensions.GetRequiredService<TYdpjcmzWVpJJ27Huav>((IServiceProvider)serviceProvider).kAC7vrNski(delegate (object s, oFM4xomRskaA3vem5wy args)
+      DnsResolver dns = ServiceProviderServiceExtensions.GetRequiredService<DnsResolver>((IServiceProvider)serviceProvider);
+      ServiceProviderServiceExtensions.GetRequiredService<ServiceConfigService>((IServiceProvider)serviceProvider).AddRuntimeSettingsChangedHandler(delegate (object s, RuntimeSettingsChangedArgs args)
       {
         // Strings that do not parse become null entries rather than being dropped, so the array
         // keeps its length and order.
-        dns.OwGMK81SIf(args.zqhmPStKQB().Select((ipStr) => (!(System.Net.IPAddress.TryParse(ipStr, out var result2))) ? (System.Net.IPAddress)null : result2).ToArray<System.Net.IPAddress>());
+        dns.SetDnsServers(args.GetNetworkDomainNameResolvers().Select((ipStr) => (!(System.Net.IPAddress.TryParse(ipStr, out var result2))) ? (System.Net.IPAddress)null : result2).ToArray<System.Net.IPAddress>());
         // A null setting counts as disabled.
         killSwitch.myrUZXiuZr(ServiceSettings.Instance.IsNetworkKillSwitchEnabled.GetValueOrDefault());
         lanBlocker.E8efJUuAoi(ServiceSettings.Instance.IsLanBlockerEnabled.GetValueOrDefault());
