@@ -219,7 +219,7 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
-#if LOGIN_REPEATED_MEMBERS // repeats CheckAndGenerateCertificates in LoginService.3.cs, the copy that is built
+#if LOGIN_REPEATED_MEMBERS // repeats CheckAndGenerateCertificates in LoginService.SdpAndSso.cs, the copy that is built
         /// <summary>
         /// Checks all available trusted networks if there are any wrong definitions (currently old windows path patterns).
         /// Generates new client certificate if missing or has a wrong path pattern.
@@ -357,7 +357,7 @@ namespace App.Login
         }
 #endif
 
-#if LOGIN_REPEATED_MEMBERS // repeats AfterLogin in LoginService.2.cs, the copy that is built
+#if LOGIN_REPEATED_MEMBERS // repeats AfterLogin in LoginService.AfterLogin.cs, the copy that is built
         /// <summary>
         /// Called after a successful login, to populate the shared state and call the relevant <see cref="items"/>.
         /// When SMB mode, user session is in state0.
@@ -651,7 +651,7 @@ namespace App.Login
 
             await LogoutAsync(logoutNotification);
         }
-#if LOGIN_REPEATED_MEMBERS // repeats LogoutImpl in LoginService.4.cs, the copy that is built
+#if LOGIN_REPEATED_MEMBERS // repeats LogoutImpl in LoginService.LoginAndLogout.cs, the copy that is built
         /// <summary>
         /// Logs the current user out.
         /// </summary>
@@ -808,7 +808,7 @@ namespace App.Login
             NotifyLoginStateChanged(loginState);
         }
 
-#if LOGIN_REPEATED_MEMBERS // repeats HandleRenewableSessionExpiry in LoginService.3.cs, the copy that is built
+#if LOGIN_REPEATED_MEMBERS // repeats HandleRenewableSessionExpiry in LoginService.SdpAndSso.cs, the copy that is built
         /// <summary>
         /// Only currently called internally when an event for renewing the SDP session has been captured by the current IPC service
         /// operations queue.<br/>
