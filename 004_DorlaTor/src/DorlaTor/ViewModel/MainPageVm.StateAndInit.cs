@@ -613,7 +613,7 @@ namespace DorlaTor.ViewModel
 
         protected async Task UpdateImagesAsync(IEnumerable<LocationVm> allUndeletedAndNew)
         {
-			// The images are refreshed as RefreshImagesAsync (MainPageVm.8) does it.
+			// The images are refreshed as RefreshImagesAsync (MainPageVm.AsyncHandlers.cs) does it.
 			await RefreshImagesAsync(allUndeletedAndNew);
         }
 
@@ -809,7 +809,7 @@ namespace DorlaTor.ViewModel
 					_dorlaTorApp.ShowNotification("DorlaTor", Translations.YouHaveBeenUpgradedToDotDotDot.Translate(),
 						TrayIcon.BalloonIcon.Info);
 				// Hooks the service connection events and shows the service's pending notices and
-				// the in-window upgraded notice (MainPageVm.7); nothing else calls it.
+				// the in-window upgraded notice (MainPageVm.ServiceCallsAndNotices.cs); nothing else calls it.
 				HandleWinServiceEvents(showUpgradedNotification);
 			});
 		}
