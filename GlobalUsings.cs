@@ -213,12 +213,12 @@ global using ChinaLicenseStates;
 global using ChinaLicensing;
 global using ChinaLocation;
 global using ChinaNetworkMonitoring;
+global using ChinaProbe;
 global using ChinaProbe.Endpoints;
 global using ChinaProbe.Firewall;
 global using ChinaProbe.Results;
 global using ChinaProbe.Routing;
 global using ChinaProbe.State;
-global using ChinaProbe2;
 global using ChinaProbeRouting;
 global using ClearSettings.DataAccess;
 global using ClientKeys;
@@ -2208,12 +2208,12 @@ namespace ChinaLicenseStates { }
 namespace ChinaLicensing { }
 namespace ChinaLocation { }
 namespace ChinaNetworkMonitoring { }
+namespace ChinaProbe { }
 namespace ChinaProbe.Endpoints { }
 namespace ChinaProbe.Firewall { }
 namespace ChinaProbe.Results { }
 namespace ChinaProbe.Routing { }
 namespace ChinaProbe.State { }
-namespace ChinaProbe2 { }
 namespace ChinaProbeRouting { }
 namespace ClearSettings.DataAccess { }
 namespace ClientKeys { }

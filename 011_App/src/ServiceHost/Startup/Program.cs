@@ -28,7 +28,7 @@ using ChinaLicensing;
 using ChinaNetworkMonitoring;
 using ChinaProbe.Endpoints;
 using ChinaProbe.Firewall;
-using ChinaProbe2;
+using ChinaProbe;
 using ChinaProbeRouting;
 using ClientProcess;
 using ConfigSnapshotReporting = SnapshotReporting;

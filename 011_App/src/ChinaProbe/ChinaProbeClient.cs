@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace ChinaProbe2
+namespace ChinaProbe
 {
     public sealed class ChinaProbeClient : BatchProcessing.IBatchProcessor
     {
