@@ -852,7 +852,7 @@ global using ImageConversion;
 global using ImageLoading;
 global using ImageLoading2;
 global using ImageToggleControls;
-global using Info2;
+global using Info;
 global using Injection;
 global using InterfaceTable;
 global using InternetProbes;
@@ -2853,7 +2853,7 @@ namespace ImageConversion { }
 namespace ImageLoading { }
 namespace ImageLoading2 { }
 namespace ImageToggleControls { }
-namespace Info2 { }
+namespace Info { }
 namespace Injection { }
 namespace InterfaceTable { }
 namespace InternetProbes { }

@@ -21,7 +21,7 @@ using AutoUpdate;
 using ClientUi;
 using DeviceContracts;
 using GalaSoft.MvvmLight.Messaging;
-using Info2;
+using Info;
 using JumpLists;
 using Launcher;
 using MainWindowPlacement;

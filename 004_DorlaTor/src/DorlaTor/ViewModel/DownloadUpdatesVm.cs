@@ -31,7 +31,7 @@ namespace DorlaTor.ViewModel
         AppHostContracts.IAppServices _applicationServices;
         ISkinManager _skinManager;
         IApplicationDispatcherWrapper _applicationDispatcher;
-        Info2.IAppContext _applicationInfo;
+        Info.IAppContext _applicationInfo;
 
         private bool _isReady;
         public bool IsReady

@@ -14,7 +14,7 @@ using System.Windows.Navigation;
 using AppArguments;
 using AppHostContracts;
 using BrowserLauncher;
-using Info2;
+using Info;
 using PlainMessages;
 using Reporting;
 using DorlaTor.Contracts;

@@ -1,7 +1,7 @@
 using AppHostContracts;
 using Clock;
 using GalaSoft.MvvmLight.Command;
-using Info2;
+using Info;
 using QueueContracts;
 using DorlaTor.Contracts;
 using DorlaTor.Core.CommonClientCode.ViewModel;

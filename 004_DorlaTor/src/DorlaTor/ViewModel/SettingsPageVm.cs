@@ -31,7 +31,7 @@ namespace DorlaTor.ViewModel
     using AppHostContracts;
     using BrowserLauncher;
     using DeviceContracts;
-    using Info2;
+    using Info;
     using ProtocolViewModels;
     using Q3GAdl8JSC0Xnk3tPyK;
     // The settings-applied message is the one MainPageVm listens for.

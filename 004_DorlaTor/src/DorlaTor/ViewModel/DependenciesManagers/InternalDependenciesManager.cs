@@ -23,14 +23,14 @@ public class InternalDependenciesManager
 
     public ISkinManager SkinManager;
 
-    public Info2.IAppContext ApplicationInfo;
+    public Info.IAppContext ApplicationInfo;
 
     public IVpnSvc VpnSvc;
     public IFeatureFlagService FeatureFlagService;
     public ISilentSsoLoginService SilentSsoLoginService;
 
     public InternalDependenciesManager(DorlaTor.Contracts.IVpnService appContext, AppHostContracts.IAppServices applicationServices, DorlaTor.Imaging.IImageLoader imageProvider, ISkinManager skinManager,
-        Info2.IAppContext applicationInfo, IVpnSvc vpnSvc, IFeatureFlagService featureFlagService, ISilentSsoLoginService silentSsoLoginService)
+        Info.IAppContext applicationInfo, IVpnSvc vpnSvc, IFeatureFlagService featureFlagService, ISilentSsoLoginService silentSsoLoginService)
     {
         // Arguments are stored as given, with no null checks, so a missing service only shows up
         // when a caller first uses it.

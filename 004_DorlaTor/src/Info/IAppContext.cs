@@ -1,7 +1,7 @@
 using DorlaTor.Core.WebApiInterface;
 using System;
 
-namespace Info2
+namespace Info
 {
     /// <summary>
     /// Gives access to the taskbar icon view model and the running app version.
