@@ -993,7 +993,7 @@ global using NativeLayouts;
 global using NativeRouting;
 global using NativeStringComInterop;
 global using NativeStructs;
-global using Navigation2;
+global using Navigation;
 global using NavigationExtensions;
 global using NbyPVmSGTdT07KNKggR;
 global using Net.Addressing;
@@ -2995,7 +2995,7 @@ namespace NativeLayouts { }
 namespace NativeRouting { }
 namespace NativeStringComInterop { }
 namespace NativeStructs { }
-namespace Navigation2 { }
+namespace Navigation { }
 namespace NavigationExtensions { }
 namespace NbyPVmSGTdT07KNKggR { }
 namespace Net.Addressing { }

@@ -11,7 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using Newtonsoft.Json.Linq;
 using NLog;
-using Navigation2;
+using Navigation;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.InterProcCommunication;

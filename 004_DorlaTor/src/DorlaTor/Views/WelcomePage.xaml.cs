@@ -10,10 +10,10 @@ using System.Windows.Input;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Core.PrlDebug;
 using DorlaTor.Core.Logging;
-using Navigation2;
+using Navigation;
 
 namespace DorlaTor.Views {
-    // The built copy of Navigation2.NavigationExtensions; the namespace DorlaTor.NavigationExtensions would hide it here.
+    // The built copy of Navigation.NavigationExtensions; the namespace DorlaTor.NavigationExtensions would hide it here.
     using NavigationExtensions = global::DorlaTor.NavigationExtensions.NavigationServiceExtensions;
 
     /// <summary>

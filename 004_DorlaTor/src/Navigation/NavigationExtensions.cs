@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 
-namespace Navigation2
+namespace Navigation
 {
     public static class NavigationExtensions
     {
