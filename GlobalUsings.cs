@@ -1684,7 +1684,6 @@ global using afPY29BRJD19683SNhY;
 global using agent_plap_helper.plap_installer;
 global using ajWirqIv3oA72RUEKNQ;
 global using api;
-global using aq5xHyQWYAiwTTa7ZCdg;
 global using atuxDjM12Bt1vvaXMl2;
 global using b4ntsOCAbG1jJOYu8qN;
 global using bHHJsqryTOMao65MFRA8;
@@ -3693,7 +3692,6 @@ namespace afPY29BRJD19683SNhY { }
 namespace agent_plap_helper.plap_installer { }
 namespace ajWirqIv3oA72RUEKNQ { }
 namespace api { }
-namespace aq5xHyQWYAiwTTa7ZCdg { }
 namespace atuxDjM12Bt1vvaXMl2 { }
 namespace b4ntsOCAbG1jJOYu8qN { }
 namespace bHHJsqryTOMao65MFRA8 { }

@@ -4,7 +4,6 @@ namespace SmartNameResolutionPolicy {
     using System.Threading.Tasks;
     using Microsoft.Win32;
     using NLog;
-    using aq5xHyQWYAiwTTa7ZCdg;
     using mdM2ZeXrBxSySelPLwM;
     using pIYLunQWxEh7CAm76BCo;
     using ApplyResult = global::Microsoft.Win32.RegistryHive;

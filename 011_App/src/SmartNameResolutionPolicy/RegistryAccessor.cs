@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using Options;
 
-namespace aq5xHyQWYAiwTTa7ZCdg
+namespace SmartNameResolutionPolicy
 {
     /// <summary>
     /// Opens registry root keys for the policy code and closes them again.
