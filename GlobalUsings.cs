@@ -1686,7 +1686,6 @@ global using ajWirqIv3oA72RUEKNQ;
 global using api;
 global using atuxDjM12Bt1vvaXMl2;
 global using b4ntsOCAbG1jJOYu8qN;
-global using bHHJsqryTOMao65MFRA8;
 global using bHO7I4nSaxTXrj6sadb;
 global using bHsD3RjaXqOqWaHdW9N3;
 global using bJlUZPHbZlPBitH2oWX;
@@ -3694,7 +3693,6 @@ namespace ajWirqIv3oA72RUEKNQ { }
 namespace api { }
 namespace atuxDjM12Bt1vvaXMl2 { }
 namespace b4ntsOCAbG1jJOYu8qN { }
-namespace bHHJsqryTOMao65MFRA8 { }
 namespace bHO7I4nSaxTXrj6sadb { }
 namespace bHsD3RjaXqOqWaHdW9N3 { }
 namespace bJlUZPHbZlPBitH2oWX { }

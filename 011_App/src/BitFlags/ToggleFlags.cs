@@ -1,4 +1,4 @@
-namespace bHHJsqryTOMao65MFRA8
+namespace BitFlags
 {
     /// <summary>
     /// default(ToggleFlags) and new ToggleFlags() have both flags false, unlike the
