@@ -1698,7 +1698,6 @@ global using bjdAPBVSoSGLkScscFD;
 global using bm2ZsyLIiVj8rcUnCOD;
 global using bxXRensTZHiyAnt2Gx6;
 global using c1gym3Cxj9UxsK0MQ3G;
-global using cBesr2OmoBlQrYcr4vt;
 global using cD8JXXC5TE5aAxwaVle;
 global using cQQvC9ME5UnZYe9e4ccM;
 global using cUmZaGitfa8D4s7fq55;
@@ -3705,7 +3704,6 @@ namespace bjdAPBVSoSGLkScscFD { }
 namespace bm2ZsyLIiVj8rcUnCOD { }
 namespace bxXRensTZHiyAnt2Gx6 { }
 namespace c1gym3Cxj9UxsK0MQ3G { }
-namespace cBesr2OmoBlQrYcr4vt { }
 namespace cD8JXXC5TE5aAxwaVle { }
 namespace cQQvC9ME5UnZYe9e4ccM { }
 namespace cUmZaGitfa8D4s7fq55 { }

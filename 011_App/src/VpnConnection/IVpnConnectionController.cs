@@ -3,7 +3,7 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.Vpn;
 using System.Threading;
 
-namespace cBesr2OmoBlQrYcr4vt
+namespace VpnConnection
 {
     public interface IVpnConnectionController
     {
