@@ -1699,7 +1699,6 @@ global using bm2ZsyLIiVj8rcUnCOD;
 global using bxXRensTZHiyAnt2Gx6;
 global using c1gym3Cxj9UxsK0MQ3G;
 global using cD8JXXC5TE5aAxwaVle;
-global using cQQvC9ME5UnZYe9e4ccM;
 global using cUmZaGitfa8D4s7fq55;
 global using ceXbgAaqWTeRGNL9fuc;
 global using cgTvcb9L3VttlhxGdT7;
@@ -3705,7 +3704,6 @@ namespace bm2ZsyLIiVj8rcUnCOD { }
 namespace bxXRensTZHiyAnt2Gx6 { }
 namespace c1gym3Cxj9UxsK0MQ3G { }
 namespace cD8JXXC5TE5aAxwaVle { }
-namespace cQQvC9ME5UnZYe9e4ccM { }
 namespace cUmZaGitfa8D4s7fq55 { }
 namespace ceXbgAaqWTeRGNL9fuc { }
 namespace cgTvcb9L3VttlhxGdT7 { }

@@ -10,7 +10,7 @@ using DorlaTor.Core;
 using OBtMCeBlAbGXMBZNGUL;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Extensions;
-// The reporter QueryWscStatus names is the agent's event reporter (cQQvC9ME5UnZYe9e4ccM/EventReporter.cs is its older copy).
+// The reporter QueryWscStatus names is the agent's event reporter (EventReporting/EventReporter.cs is its older copy).
 using EventReporter = EventReporting.EventReporterBase;
 
 namespace OsqueryExecution

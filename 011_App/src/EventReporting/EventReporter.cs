@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 
 #nullable disable
-namespace cQQvC9ME5UnZYe9e4ccM
+namespace EventReporting
 {
     /// <summary>
     /// Base for reporters that queue events, back the queue up to a JSON file and post events one
