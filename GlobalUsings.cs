@@ -1708,7 +1708,6 @@ global using cxjrM98ZagAbLigpcis;
 global using cyuwdP3449B5vMW3FZ63;
 global using d2XlKjxQSwbZpnO6nku;
 global using d2YUZArg7MeSuO5YdRb;
-global using d2a27treEOwFJH5XCeXU;
 global using d3knLNRJJMZUec0Fb0a;
 global using d9hbvDJ2bm7ETjd1kY0;
 global using dCKBgTLa4dOAZXhUwXe;
@@ -3713,7 +3712,6 @@ namespace cxjrM98ZagAbLigpcis { }
 namespace cyuwdP3449B5vMW3FZ63 { }
 namespace d2XlKjxQSwbZpnO6nku { }
 namespace d2YUZArg7MeSuO5YdRb { }
-namespace d2a27treEOwFJH5XCeXU { }
 namespace d3knLNRJJMZUec0Fb0a { }
 namespace d9hbvDJ2bm7ETjd1kY0 { }
 namespace dCKBgTLa4dOAZXhUwXe { }

@@ -4,7 +4,7 @@ using NLog;
 using DorlaTor.Core.WebApiInterface;
 using DeviceSessionManagement;
 
-namespace d2a27treEOwFJH5XCeXU
+namespace PublicIpLookup
 {
     public class PublicIpSvc : DorlaTor.Core.Ipc.Service.IPublicIpSvc
     {
