@@ -1717,7 +1717,6 @@ global using dI3QHw9GMqBlQSdFtjy;
 global using deWRfmWs3uM7XtaRM7i;
 global using diw7jdrvLX2TfWvG5hKC;
 global using dpeSunDPA1SKK84CCwD;
-global using duCgd5vJdX1NRNtAdat;
 global using e7ENQKvQqSIn040tJryj;
 global using eDgfudoREbRQEGNf4rlL;
 global using eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr;
@@ -3721,7 +3720,6 @@ namespace dI3QHw9GMqBlQSdFtjy { }
 namespace deWRfmWs3uM7XtaRM7i { }
 namespace diw7jdrvLX2TfWvG5hKC { }
 namespace dpeSunDPA1SKK84CCwD { }
-namespace duCgd5vJdX1NRNtAdat { }
 namespace e7ENQKvQqSIn040tJryj { }
 namespace eDgfudoREbRQEGNf4rlL { }
 namespace eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr { }

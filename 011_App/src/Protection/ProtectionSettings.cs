@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using duCgd5vJdX1NRNtAdat;
+using Protection;
 
 namespace Protection
 {

@@ -1,4 +1,4 @@
-namespace duCgd5vJdX1NRNtAdat
+namespace Protection
 {
     /// <summary>
     /// The "malware protection" options of Protection/ProtectionSettings.cs; nothing built reads one
