@@ -1727,7 +1727,6 @@ global using f8AgFeuFAWG8fsZZjha;
 global using fADB4wYfNXjouGRSXSTe;
 global using fArIVo8hSQOL3g8HB0U;
 global using fE5nZR4StGwHYvq8Bm1;
-global using fKiOpl2Lf6dxCUwP22X3;
 global using fOMKmnHWudxQDhFQdvW;
 global using fOrYjVfb9wfxr7urJbW;
 global using fSht6MvujhFdhETnsiKm;
@@ -3730,7 +3729,6 @@ namespace f8AgFeuFAWG8fsZZjha { }
 namespace fADB4wYfNXjouGRSXSTe { }
 namespace fArIVo8hSQOL3g8HB0U { }
 namespace fE5nZR4StGwHYvq8Bm1 { }
-namespace fKiOpl2Lf6dxCUwP22X3 { }
 namespace fOMKmnHWudxQDhFQdvW { }
 namespace fOrYjVfb9wfxr7urJbW { }
 namespace fSht6MvujhFdhETnsiKm { }

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using DorlaTor.Core.Ipc.Client;
 
-namespace fKiOpl2Lf6dxCUwP22X3
+namespace UiCallbacks
 {
     /// <summary>
     /// Holds the UI callback sink and a status-changed event whose handler list is updated
