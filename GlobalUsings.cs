@@ -1735,7 +1735,6 @@ global using feiF5bEd2s4lVhuTB9fd;
 global using fqGF9xKATxJOM7cMvl1;
 global using fs7inGkf1sRHDIiZ8cW;
 global using fxpPRhiuBuGmatXwYBV;
-global using g36qmvLwQ9JftRKZLug;
 global using g6IFUQA71bcjWiQX0SE;
 global using g6T4WV75Z0efj11bska;
 global using g8etMCLnTVv4BgVaHSE;
@@ -3737,7 +3736,6 @@ namespace feiF5bEd2s4lVhuTB9fd { }
 namespace fqGF9xKATxJOM7cMvl1 { }
 namespace fs7inGkf1sRHDIiZ8cW { }
 namespace fxpPRhiuBuGmatXwYBV { }
-namespace g36qmvLwQ9JftRKZLug { }
 namespace g6IFUQA71bcjWiQX0SE { }
 namespace g6T4WV75Z0efj11bska { }
 namespace g8etMCLnTVv4BgVaHSE { }

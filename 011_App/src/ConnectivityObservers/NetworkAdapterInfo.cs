@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
 
-namespace g36qmvLwQ9JftRKZLug
+namespace ConnectivityObservers
 {
 	/// <summary>
 	/// Holds one network interface and a copy of the (address, bytes) pairs passed in. Later
