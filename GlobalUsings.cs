@@ -1737,7 +1737,6 @@ global using fs7inGkf1sRHDIiZ8cW;
 global using fxpPRhiuBuGmatXwYBV;
 global using g6IFUQA71bcjWiQX0SE;
 global using g6T4WV75Z0efj11bska;
-global using g8etMCLnTVv4BgVaHSE;
 global using gEvvfcBAuM9Ex0iqToy;
 global using gGCanfNTQBU0ct8kqlWM;
 global using gHOQNn6X6l1qwaLBucx;
@@ -3738,7 +3737,6 @@ namespace fs7inGkf1sRHDIiZ8cW { }
 namespace fxpPRhiuBuGmatXwYBV { }
 namespace g6IFUQA71bcjWiQX0SE { }
 namespace g6T4WV75Z0efj11bska { }
-namespace g8etMCLnTVv4BgVaHSE { }
 namespace gEvvfcBAuM9Ex0iqToy { }
 namespace gGCanfNTQBU0ct8kqlWM { }
 namespace gHOQNn6X6l1qwaLBucx { }

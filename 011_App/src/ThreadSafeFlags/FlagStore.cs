@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using g8etMCLnTVv4BgVaHSE;
+using ThreadSafeFlags;
 
 namespace ThreadSafeFlags
 {

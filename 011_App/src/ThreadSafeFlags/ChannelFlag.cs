@@ -1,4 +1,4 @@
-namespace g8etMCLnTVv4BgVaHSE
+namespace ThreadSafeFlags
 {
     /// <summary>
     /// The flags a FlagStore keeps.
