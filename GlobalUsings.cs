@@ -1738,7 +1738,6 @@ global using fxpPRhiuBuGmatXwYBV;
 global using g6IFUQA71bcjWiQX0SE;
 global using g6T4WV75Z0efj11bska;
 global using gEvvfcBAuM9Ex0iqToy;
-global using gGCanfNTQBU0ct8kqlWM;
 global using gHOQNn6X6l1qwaLBucx;
 global using gLjudBBOJBmrjbD8qIYs;
 global using gM13W5PCIdZXLe3Hiyr;
@@ -3738,7 +3737,6 @@ namespace fxpPRhiuBuGmatXwYBV { }
 namespace g6IFUQA71bcjWiQX0SE { }
 namespace g6T4WV75Z0efj11bska { }
 namespace gEvvfcBAuM9Ex0iqToy { }
-namespace gGCanfNTQBU0ct8kqlWM { }
 namespace gHOQNn6X6l1qwaLBucx { }
 namespace gLjudBBOJBmrjbD8qIYs { }
 namespace gM13W5PCIdZXLe3Hiyr { }

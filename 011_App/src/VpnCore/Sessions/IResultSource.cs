@@ -1,5 +1,3 @@
-using gGCanfNTQBU0ct8kqlWM;
-
 namespace VpnCore.Sessions;
 
 public interface IResultSource

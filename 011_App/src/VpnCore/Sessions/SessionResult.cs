@@ -1,4 +1,4 @@
-namespace gGCanfNTQBU0ct8kqlWM
+namespace VpnCore.Sessions
 {
     /// <summary>
     /// The result an IResultSource gives; nothing built reads a member of it.
