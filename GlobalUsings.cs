@@ -1746,7 +1746,6 @@ global using gkMgAKHQ2q0fft5QOXb;
 global using gkNFPFrZ6tAx61xLBTx5;
 global using gpi1ybyZMfOYSOIbNDy;
 global using gsUSWdAm1buHD6DnhDE;
-global using h1K5c3wz7XdotgitdkOy;
 global using hIsJsQdwyDA0eS5CeIH;
 global using hMpyR8ykEGyea7MjO1W;
 global using hOWrkDn5hadDYPDaTCC;
@@ -3745,7 +3744,6 @@ namespace gkMgAKHQ2q0fft5QOXb { }
 namespace gkNFPFrZ6tAx61xLBTx5 { }
 namespace gpi1ybyZMfOYSOIbNDy { }
 namespace gsUSWdAm1buHD6DnhDE { }
-namespace h1K5c3wz7XdotgitdkOy { }
 namespace hIsJsQdwyDA0eS5CeIH { }
 namespace hMpyR8ykEGyea7MjO1W { }
 namespace hOWrkDn5hadDYPDaTCC { }

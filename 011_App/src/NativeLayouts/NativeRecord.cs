@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using h1K5c3wz7XdotgitdkOy;
 
 namespace NativeLayouts;
 

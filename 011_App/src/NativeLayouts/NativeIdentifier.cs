@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace h1K5c3wz7XdotgitdkOy
+namespace NativeLayouts
 {
     /// <summary>
     /// The 16-byte identifier that NativeLayouts.NativeRecord holds at bytes 8 through 23.
