@@ -1757,7 +1757,6 @@ global using hkaLky2K3OJJfwLSlIc;
 global using huZDh0hH1xwFW5i0ZGO;
 global using i043FxTRLbJ6iBj6Fup;
 global using i5Lp5SjSohutTx8XlMu;
-global using iBucWubWK7HN4UeZiZ4;
 global using iCohotrxssSTMtPVGj1v;
 global using iLtggPsWGclO2QQ3kCJ;
 global using iM6Yl1wXT1G8T7XEnIN;
@@ -3755,7 +3754,6 @@ namespace hkaLky2K3OJJfwLSlIc { }
 namespace huZDh0hH1xwFW5i0ZGO { }
 namespace i043FxTRLbJ6iBj6Fup { }
 namespace i5Lp5SjSohutTx8XlMu { }
-namespace iBucWubWK7HN4UeZiZ4 { }
 namespace iCohotrxssSTMtPVGj1v { }
 namespace iLtggPsWGclO2QQ3kCJ { }
 namespace iM6Yl1wXT1G8T7XEnIN { }

@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using iBucWubWK7HN4UeZiZ4;
+using NativeRouting;
 using phfNrgbJC5VbNkGK87i;
 using Uxkll7bilGpZLrRS8UR;
 using NetworkInterfaceKind = System.Net.NetworkInformation.NetworkInterfaceType;

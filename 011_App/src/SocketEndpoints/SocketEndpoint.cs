@@ -124,7 +124,7 @@ namespace SocketEndpoints
 			// The first two bytes hold the address family, which selects the socket-address
 			// variant read below.
 			AddressFamily addressFamily = (AddressFamily)Marshal.ReadInt16(pointer);
-			iBucWubWK7HN4UeZiZ4.SockAddrInet socketAddress = (iBucWubWK7HN4UeZiZ4.SockAddrInet)Marshal.PtrToStructure(pointer, typeof(iBucWubWK7HN4UeZiZ4.SockAddrInet));
+			NativeRouting.SockAddrInet socketAddress = (NativeRouting.SockAddrInet)Marshal.PtrToStructure(pointer, typeof(NativeRouting.SockAddrInet));
 			switch (addressFamily)
 			{
 			case AddressFamily.InterNetwork:

@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using iBucWubWK7HN4UeZiZ4;
+using NativeRouting;
 
 namespace Uxkll7bilGpZLrRS8UR
 {

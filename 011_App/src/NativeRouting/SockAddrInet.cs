@@ -4,7 +4,7 @@ using tKGWU1beYYSNxh7Pxnr;
 using SockAddrIn4 = NativeRouting.NativeNetworkInterop.SockAddrIn;
 using SockAddrIn6 = NativeRouting.NativeNetworkInterop.SockAddrIn6;
 
-namespace iBucWubWK7HN4UeZiZ4
+namespace NativeRouting
 {
 	[StructLayout(LayoutKind.Explicit, Size = 28)]
 	internal struct SockAddrInet
