@@ -1762,7 +1762,6 @@ global using iLtggPsWGclO2QQ3kCJ;
 global using iM6Yl1wXT1G8T7XEnIN;
 global using iQAwTBpOcNSuVDfLXXc;
 global using iQSlttU3sva0I1Ur6mp;
-global using iW5XuHmyoxIYkSunHIK;
 global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 global using iagt4PwBlksRG1p3pA1I;
 global using ijNoL5Vi3KGO84Kex6w;
@@ -3759,7 +3758,6 @@ namespace iLtggPsWGclO2QQ3kCJ { }
 namespace iM6Yl1wXT1G8T7XEnIN { }
 namespace iQAwTBpOcNSuVDfLXXc { }
 namespace iQSlttU3sva0I1Ur6mp { }
-namespace iW5XuHmyoxIYkSunHIK { }
 namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
 namespace iagt4PwBlksRG1p3pA1I { }
 namespace ijNoL5Vi3KGO84Kex6w { }

@@ -1,7 +1,7 @@
 using DorlaTor.Core.Ipc.Model;
 using System;
 
-namespace iW5XuHmyoxIYkSunHIK
+namespace UserProfileContracts
 {
     /// <summary>
     /// Calls from the UI into the service for reading, writing and watching the user profile.
