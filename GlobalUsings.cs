@@ -1776,7 +1776,6 @@ global using j0TZqZbWVSPdMjX9XCJ;
 global using j9BfuCVwCkUWwnpsiTQ;
 global using jCpqkdEgKvshGS4DCYCG;
 global using jORQlWobiQyAuiAhpKm6;
-global using jRZwXESMqAG6Ilqh0OT;
 global using jcoNwVK4mEVlSRvODiJ;
 global using jjwZNFTpre3fiQlAXaF;
 global using jojqIb8QvqRGWGw5PZQ;
@@ -3772,7 +3771,6 @@ namespace j0TZqZbWVSPdMjX9XCJ { }
 namespace j9BfuCVwCkUWwnpsiTQ { }
 namespace jCpqkdEgKvshGS4DCYCG { }
 namespace jORQlWobiQyAuiAhpKm6 { }
-namespace jRZwXESMqAG6Ilqh0OT { }
 namespace jcoNwVK4mEVlSRvODiJ { }
 namespace jjwZNFTpre3fiQlAXaF { }
 namespace jojqIb8QvqRGWGw5PZQ { }

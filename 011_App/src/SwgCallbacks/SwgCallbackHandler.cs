@@ -6,7 +6,7 @@ using ComAutomation.Sinks;
 using ComMessaging;
 using FirewallConfigModels;
 using FirewallModels;
-using jRZwXESMqAG6Ilqh0OT;
+using SwgInterop;
 using mdM2ZeXrBxSySelPLwM;
 using Netfilter.Firewall;
 using Newtonsoft.Json;

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace jRZwXESMqAG6Ilqh0OT;
+namespace SwgInterop;
 
 /// <summary>
 /// The native SWG module's traffic callback, as SwgCallbacks.SwgCallbackHandler implements it:
