@@ -1777,7 +1777,6 @@ global using j9BfuCVwCkUWwnpsiTQ;
 global using jCpqkdEgKvshGS4DCYCG;
 global using jORQlWobiQyAuiAhpKm6;
 global using jcoNwVK4mEVlSRvODiJ;
-global using jjwZNFTpre3fiQlAXaF;
 global using jojqIb8QvqRGWGw5PZQ;
 global using jpCJgcSO1sCYiUwO6NU;
 global using jxxK0OrDDapy9X4NOw3h;
@@ -3772,7 +3771,6 @@ namespace j9BfuCVwCkUWwnpsiTQ { }
 namespace jCpqkdEgKvshGS4DCYCG { }
 namespace jORQlWobiQyAuiAhpKm6 { }
 namespace jcoNwVK4mEVlSRvODiJ { }
-namespace jjwZNFTpre3fiQlAXaF { }
 namespace jojqIb8QvqRGWGw5PZQ { }
 namespace jpCJgcSO1sCYiUwO6NU { }
 namespace jxxK0OrDDapy9X4NOw3h { }

@@ -12,6 +12,6 @@ namespace Agent.EventMessages
         [JsonProperty("category", Required = Required.Always)]
         public string Category { get; set; }
         [JsonProperty("body", Required = Required.Always)]
-        public jjwZNFTpre3fiQlAXaF.MessageBody Body { get; set; }
+        public MessageBody Body { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-namespace jjwZNFTpre3fiQlAXaF
+namespace Agent.EventMessages
 {
     /// <summary>
     /// The body object of an agent event message (for example {"passive":false,"policyTracking":false});
