@@ -1779,7 +1779,6 @@ global using jORQlWobiQyAuiAhpKm6;
 global using jcoNwVK4mEVlSRvODiJ;
 global using jojqIb8QvqRGWGw5PZQ;
 global using jpCJgcSO1sCYiUwO6NU;
-global using jxxK0OrDDapy9X4NOw3h;
 global using kEM1kqgvelrxN5VaCeOO;
 global using kFH4cVlT90HwEZsv3ES;
 global using kMIcUv8uuqnk4F57YTE;
@@ -3773,7 +3772,6 @@ namespace jORQlWobiQyAuiAhpKm6 { }
 namespace jcoNwVK4mEVlSRvODiJ { }
 namespace jojqIb8QvqRGWGw5PZQ { }
 namespace jpCJgcSO1sCYiUwO6NU { }
-namespace jxxK0OrDDapy9X4NOw3h { }
 namespace kEM1kqgvelrxN5VaCeOO { }
 namespace kFH4cVlT90HwEZsv3ES { }
 namespace kMIcUv8uuqnk4F57YTE { }

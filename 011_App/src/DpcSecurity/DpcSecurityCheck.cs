@@ -12,7 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Timer = System.Timers.Timer;
-namespace jxxK0OrDDapy9X4NOw3h;
+namespace DpcSecurity;
 public class DpcSecurityCheck
 {
     private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
