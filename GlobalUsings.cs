@@ -1780,7 +1780,6 @@ global using jcoNwVK4mEVlSRvODiJ;
 global using jojqIb8QvqRGWGw5PZQ;
 global using jpCJgcSO1sCYiUwO6NU;
 global using kEM1kqgvelrxN5VaCeOO;
-global using kFH4cVlT90HwEZsv3ES;
 global using kMIcUv8uuqnk4F57YTE;
 global using kYpApmBhMYO6cTjjlFxJ;
 global using ktl0XT34ik3TLYIl2V0e;
@@ -3773,7 +3772,6 @@ namespace jcoNwVK4mEVlSRvODiJ { }
 namespace jojqIb8QvqRGWGw5PZQ { }
 namespace jpCJgcSO1sCYiUwO6NU { }
 namespace kEM1kqgvelrxN5VaCeOO { }
-namespace kFH4cVlT90HwEZsv3ES { }
 namespace kMIcUv8uuqnk4F57YTE { }
 namespace kYpApmBhMYO6cTjjlFxJ { }
 namespace ktl0XT34ik3TLYIl2V0e { }

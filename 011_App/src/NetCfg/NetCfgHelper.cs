@@ -1,7 +1,6 @@
 using System;
 using Zenrora.CrossSolution;
 using HResultHelpers;
-using NetCfgInterop = kFH4cVlT90HwEZsv3ES.jQLQmSlIaJrrEtTDf1x;
 using System.Runtime.InteropServices;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;

@@ -1,14 +1,14 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace kFH4cVlT90HwEZsv3ES
+namespace NetCfg
 {
     /// <summary>
     /// COM interfaces of the Windows network configuration object (netcfgx.h) that NetCfgHelper
     /// uses to bind and unbind a protocol on an adapter. Methods keep the interfaces' vtable order;
     /// the ones NetCfgHelper does not call stand only as slots.
     /// </summary>
-    public static class jQLQmSlIaJrrEtTDf1x
+    public static class NetCfgInterop
     {
         [ComImport]
         [Guid("C0E8AE93-306E-11D1-AACF-00805FC1270E")]
