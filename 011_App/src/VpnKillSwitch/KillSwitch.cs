@@ -15,7 +15,7 @@ using NLog;
 using DorlaTor.Core.EventReporters;
 using fADB4wYfNXjouGRSXSTe;
 
-namespace kMIcUv8uuqnk4F57YTE
+namespace VpnKillSwitch
 {
     public class KillSwitch
     {
