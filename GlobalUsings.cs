@@ -1780,7 +1780,6 @@ global using jcoNwVK4mEVlSRvODiJ;
 global using jojqIb8QvqRGWGw5PZQ;
 global using jpCJgcSO1sCYiUwO6NU;
 global using kEM1kqgvelrxN5VaCeOO;
-global using kYpApmBhMYO6cTjjlFxJ;
 global using ktl0XT34ik3TLYIl2V0e;
 global using l4JL9VXIfS50jLa8G5V;
 global using l7jgP9lYNQ76LtjjfZR;
@@ -3771,7 +3770,6 @@ namespace jcoNwVK4mEVlSRvODiJ { }
 namespace jojqIb8QvqRGWGw5PZQ { }
 namespace jpCJgcSO1sCYiUwO6NU { }
 namespace kEM1kqgvelrxN5VaCeOO { }
-namespace kYpApmBhMYO6cTjjlFxJ { }
 namespace ktl0XT34ik3TLYIl2V0e { }
 namespace l4JL9VXIfS50jLa8G5V { }
 namespace l7jgP9lYNQ76LtjjfZR { }

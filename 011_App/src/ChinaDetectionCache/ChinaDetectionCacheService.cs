@@ -3,7 +3,6 @@ using ChinaDetectionContracts;
 using ConfigManagerApi.Constants;
 using DetectionCacheResults;
 using EndpointDetection;
-using kYpApmBhMYO6cTjjlFxJ;
 using Newtonsoft.Json;
 using DorlaTor.Core.Configuration;
 using ILogger = NLog.ILogger;

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 // The detection outcome the cache stores is the China location status (same four outcomes).
 using EndpointDetectionStatus = ChinaLocation.ChinaLocationStatus;
 
-namespace kYpApmBhMYO6cTjjlFxJ;
+namespace ChinaDetectionCache;
 
 /// <summary>
 /// The form of a cache entry in JSON storage. The property names are the stored keys, and renaming
