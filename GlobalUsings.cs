@@ -1787,7 +1787,6 @@ global using lE6aljwBG39EeCVXyrOB;
 global using lHuQyF6kHWKydCovUlJ;
 global using lJSoJH3gY7iMt3tNTMDt;
 global using lkmM7qBlNlIeIngvbrlg;
-global using lp83w77ajuolt4yUaUc;
 global using lpifJ7NX84YpQunoDf0;
 global using lveQ13QFP20AxoYbCAt6;
 global using m647Ne5NNB5oKVrp1TK;
@@ -3777,7 +3776,6 @@ namespace lE6aljwBG39EeCVXyrOB { }
 namespace lHuQyF6kHWKydCovUlJ { }
 namespace lJSoJH3gY7iMt3tNTMDt { }
 namespace lkmM7qBlNlIeIngvbrlg { }
-namespace lp83w77ajuolt4yUaUc { }
 namespace lpifJ7NX84YpQunoDf0 { }
 namespace lveQ13QFP20AxoYbCAt6 { }
 namespace m647Ne5NNB5oKVrp1TK { }

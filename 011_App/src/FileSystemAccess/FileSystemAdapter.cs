@@ -1,5 +1,4 @@
 using System.IO;
-using lp83w77ajuolt4yUaUc;
 
 namespace FileSystemAccess;
 

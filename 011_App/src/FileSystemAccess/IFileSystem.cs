@@ -1,4 +1,4 @@
-namespace lp83w77ajuolt4yUaUc
+namespace FileSystemAccess
 {
     /// <summary>
     /// The file system behind an interface so callers can substitute it (FileSystemAccess.FileSystemAdapter
