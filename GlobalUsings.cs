@@ -1791,7 +1791,6 @@ global using lpifJ7NX84YpQunoDf0;
 global using lveQ13QFP20AxoYbCAt6;
 global using m647Ne5NNB5oKVrp1TK;
 global using m7qTLLo31cWm26bAg8DF;
-global using mBCoiJiRBC7W2p5t685;
 global using mC1rVq6Lyo349WCuwxZ;
 global using mFl6KyIQQPJE9TXwU4X;
 global using mI2qtWVF5nDuLOIvw91;
@@ -3780,7 +3779,6 @@ namespace lpifJ7NX84YpQunoDf0 { }
 namespace lveQ13QFP20AxoYbCAt6 { }
 namespace m647Ne5NNB5oKVrp1TK { }
 namespace m7qTLLo31cWm26bAg8DF { }
-namespace mBCoiJiRBC7W2p5t685 { }
 namespace mC1rVq6Lyo349WCuwxZ { }
 namespace mFl6KyIQQPJE9TXwU4X { }
 namespace mI2qtWVF5nDuLOIvw91 { }

@@ -1,4 +1,4 @@
-namespace mBCoiJiRBC7W2p5t685 {
+namespace NamedItems {
     
     /// <summary>
     /// The name is read-only through this interface, but implementers may change it internally.
