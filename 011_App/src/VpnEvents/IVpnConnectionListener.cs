@@ -10,12 +10,12 @@ namespace VpnEvents
 		/// same state.
 		/// </summary>
 		void OnBeforeConnectionStateChanged(
-						mIBrDVrlborDiZwn4LuJ.IConnectionReporter reporter,
+						VpnEvents.IConnectionReporter reporter,
 						string networkId,
 						DorlaTor.Core.Vpn.VPNConnectionState newState);
 
 		void OnConnectionStateChanged(
-						mIBrDVrlborDiZwn4LuJ.IConnectionReporter reporter,
+						VpnEvents.IConnectionReporter reporter,
 						string networkId,
 						DorlaTor.Core.Vpn.VPNConnectionState newState);
 

@@ -1,4 +1,4 @@
-namespace mIBrDVrlborDiZwn4LuJ
+namespace VpnEvents
 {
     /// <summary>
     /// The connection that reports a state change to an IVpnConnectionListener; the listener is
