@@ -1,5 +1,5 @@
 #nullable enable
-namespace mIEWXGAOx9YdZOZ7wVu
+namespace LogsCollection
 {
 	using System;
 	using System.Collections.Generic;
