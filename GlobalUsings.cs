@@ -1794,7 +1794,6 @@ global using m7qTLLo31cWm26bAg8DF;
 global using mC1rVq6Lyo349WCuwxZ;
 global using mFl6KyIQQPJE9TXwU4X;
 global using mI2qtWVF5nDuLOIvw91;
-global using mMREh7olpUjY9B7oJxL;
 global using mMUWg3Qa6q2CLgN57WuA;
 global using mNQyeGvijLEF5qdCB0a;
 global using mQbOZRBusY06w4aTFv10;
@@ -3780,7 +3779,6 @@ namespace m7qTLLo31cWm26bAg8DF { }
 namespace mC1rVq6Lyo349WCuwxZ { }
 namespace mFl6KyIQQPJE9TXwU4X { }
 namespace mI2qtWVF5nDuLOIvw91 { }
-namespace mMREh7olpUjY9B7oJxL { }
 namespace mMUWg3Qa6q2CLgN57WuA { }
 namespace mNQyeGvijLEF5qdCB0a { }
 namespace mQbOZRBusY06w4aTFv10 { }

@@ -1,4 +1,4 @@
-using mMREh7olpUjY9B7oJxL;
+using Plugins;
 
 namespace Common
 {

@@ -1,4 +1,4 @@
-namespace mMREh7olpUjY9B7oJxL
+namespace Plugins
 {
     /// <summary>
     /// Base of the plugin types (DefaultModule); it holds nothing of its own.
