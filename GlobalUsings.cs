@@ -1800,7 +1800,6 @@ global using mQbOZRBusY06w4aTFv10;
 global using mUZtRZlsevCKu7bBVaH;
 global using mVwpT5eNf7O5VyNIaqx;
 global using mbW8wmG614viuHR3SdX;
-global using mbmS57Qj24b3r2X8DJQv;
 global using mcL14U34eO2gFj3TPZrm;
 global using mk1h3vmNQGO28kn18FQ;
 global using mkdicW8N3nsGT47dW9Z;
@@ -3785,7 +3784,6 @@ namespace mQbOZRBusY06w4aTFv10 { }
 namespace mUZtRZlsevCKu7bBVaH { }
 namespace mVwpT5eNf7O5VyNIaqx { }
 namespace mbW8wmG614viuHR3SdX { }
-namespace mbmS57Qj24b3r2X8DJQv { }
 namespace mcL14U34eO2gFj3TPZrm { }
 namespace mdM2ZeXrBxSySelPLwM { }
 namespace mk1h3vmNQGO28kn18FQ { }

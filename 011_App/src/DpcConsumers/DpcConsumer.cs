@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using mbmS57Qj24b3r2X8DJQv;
+using NLogSinks;
 using N2UuhfQoJiVhthnlE0po;
 using vCS0j2QoM4RJVVnHjZwK;
 using NLog;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using mbmS57Qj24b3r2X8DJQv;
 using N2UuhfQoJiVhthnlE0po;
 using ErrorCodeEncoding;
 using NLog;

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using LogSeverity = pm.api.constants.LogSeverity;
 
-namespace mbmS57Qj24b3r2X8DJQv;
+namespace NLogSinks;
 
 /// <summary>
 /// Log sink that a native library is handed: it calls Write once per log line. The severity is
