@@ -1918,7 +1918,6 @@ global using uqdS8f3ghE1ObacxSkfp;
 global using uqos8t5SY9klGaaFqhG;
 global using v6rwEcg3K8Ypx8fR7KY8;
 global using vAPpyjmBwcXZ4yLU0tn;
-global using vCS0j2QoM4RJVVnHjZwK;
 global using vS5mbuXvtPWOLhSvFMT;
 global using vUeCqYhrWK9xShhLsaw;
 global using vaR3MRPZOd6UZGS0xNj;
@@ -3903,7 +3902,6 @@ namespace uqdS8f3ghE1ObacxSkfp { }
 namespace uqos8t5SY9klGaaFqhG { }
 namespace v6rwEcg3K8Ypx8fR7KY8 { }
 namespace vAPpyjmBwcXZ4yLU0tn { }
-namespace vCS0j2QoM4RJVVnHjZwK { }
 namespace vS5mbuXvtPWOLhSvFMT { }
 namespace vUeCqYhrWK9xShhLsaw { }
 namespace vaR3MRPZOd6UZGS0xNj { }

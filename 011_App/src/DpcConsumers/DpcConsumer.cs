@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 using NLogSinks;
 using N2UuhfQoJiVhthnlE0po;
-using vCS0j2QoM4RJVVnHjZwK;
 using NLog;
 using DpcEventSinks;
 using SdpMessageCodes;

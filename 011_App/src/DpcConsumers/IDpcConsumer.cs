@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace vCS0j2QoM4RJVVnHjZwK;
+namespace DpcConsumers;
 
 /// <summary>
 /// The consumer the DPC library is initialised with: it asks for the consumer's name through
