@@ -2188,6 +2188,7 @@ namespace ChinaProbe.Firewall { }
 namespace ChinaProbe.Results { }
 namespace ChinaProbe.Routing { }
 namespace ChinaProbe.State { }
+namespace ChinaProbeResults { }
 namespace ChinaProbeRouting { }
 namespace ClearSettings.DataAccess { }
 namespace ClientKeys { }
@@ -3784,7 +3785,6 @@ namespace mUZtRZlsevCKu7bBVaH { }
 namespace mVwpT5eNf7O5VyNIaqx { }
 namespace mbW8wmG614viuHR3SdX { }
 namespace mcL14U34eO2gFj3TPZrm { }
-namespace mdM2ZeXrBxSySelPLwM { }
 namespace mk1h3vmNQGO28kn18FQ { }
 namespace mkdicW8N3nsGT47dW9Z { }
 namespace n5Boau8rZV2MuLiRo4 { }

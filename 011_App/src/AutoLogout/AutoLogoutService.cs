@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using App.Ipc;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using NLog;
 using DorlaTor.Agent.Analytics;
 using DorlaTor.Core.EventReporter;

@@ -4,7 +4,7 @@ using ChinaLocation;
 using EnvironmentUpdates;
 using EventReporting;
 using lveQ13QFP20AxoYbCAt6;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using NLog;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporters;

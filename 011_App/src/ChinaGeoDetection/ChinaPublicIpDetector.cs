@@ -12,7 +12,7 @@ using ChinaProbe.Routing;
 using ChinaProbe.State;
 using NLog;
 using Profiles.Catalog;
-using ApplyResult = global::mdM2ZeXrBxSySelPLwM.ApplyResult;
+using ApplyResult = global::ChinaProbeResults.ApplyResult;
 using ProbeFirewallState = global::ChinaProbe.Results.ProbeFirewallState;
 
 namespace ChinaGeoDetection

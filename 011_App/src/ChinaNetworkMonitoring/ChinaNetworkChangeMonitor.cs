@@ -1,7 +1,7 @@
 using Logger = NLog.Logger;
 using DeviceState;
 using lveQ13QFP20AxoYbCAt6;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using Networking.Routes;
 using NLog;
 using q14NdjQFEpZkmTy7kYg9;

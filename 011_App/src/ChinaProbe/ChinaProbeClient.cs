@@ -191,8 +191,8 @@ namespace ChinaProbe
 
                 var result = new ChinaProbe.Results.ProbeFirewallState();
                 result.SetState(parsed.InChina.Value
-                    ? mdM2ZeXrBxSySelPLwM.ApplyResult.InChina
-                    : mdM2ZeXrBxSySelPLwM.ApplyResult.NotInChina);
+                    ? ChinaProbeResults.ApplyResult.InChina
+                    : ChinaProbeResults.ApplyResult.NotInChina);
                 result.SetExitIp(exitIp);
                 result.SetLatency(sw.Elapsed);
                 return (result, null);
@@ -253,7 +253,7 @@ namespace ChinaProbe
         private static ChinaProbe.Results.ProbeFirewallState Timeout(TimeSpan elapsed)
         {
             var result = new ChinaProbe.Results.ProbeFirewallState();
-            result.SetState(mdM2ZeXrBxSySelPLwM.ApplyResult.Timeout);
+            result.SetState(ChinaProbeResults.ApplyResult.Timeout);
             result.SetLatency(elapsed);
             return result;
         }
@@ -261,7 +261,7 @@ namespace ChinaProbe
         private static ChinaProbe.Results.ProbeFirewallState Inconclusive(TimeSpan elapsed)
         {
             var result = new ChinaProbe.Results.ProbeFirewallState();
-            result.SetState(mdM2ZeXrBxSySelPLwM.ApplyResult.Inconclusive);
+            result.SetState(ChinaProbeResults.ApplyResult.Inconclusive);
             result.SetLatency(elapsed);
             return result;
         }

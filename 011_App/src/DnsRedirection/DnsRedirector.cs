@@ -9,7 +9,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using NLog;
 using DnsLogging;
 using PacketHandling;

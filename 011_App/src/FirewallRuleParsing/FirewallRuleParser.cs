@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NLog;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using Networking2;
 using FirewallPorts;
 using FirewallDestinations;

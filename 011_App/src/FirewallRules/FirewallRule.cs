@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using FirewallDestinations;
 using FirewallPorts;
 using PortRange = FirewallPorts.PortRange;

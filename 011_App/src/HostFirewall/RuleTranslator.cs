@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using NLog;
 using nfapinet;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using Networking2;
 using FirewallPorts;
 using FirewallRules;

@@ -4,7 +4,7 @@ namespace NetworkFilterFacade {
     using System.Net;
     using Firewall;
     using MetadataLabels;
-    using mdM2ZeXrBxSySelPLwM;
+    using ChinaProbeResults;
     using Netfilter.Firewall;
     using NetworkFilterRules;
     using DorlaTor.Service.NetworkFiltering;

@@ -23,7 +23,7 @@ using NetworkFilterCache;
 using NetworkFilterRules;
 using PacketHandling;
 using RuleExtensions;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using mMUWg3Qa6q2CLgN57WuA;
 using po4VKtQvbCq8uVUDJx89;
 using XgSy4OQam6j4BSyX2AOx;

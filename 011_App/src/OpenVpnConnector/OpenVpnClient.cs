@@ -38,7 +38,7 @@ using NetworkFilterRules;
 using Netfilter.Firewall;
 using IpRouting;
 using OpenVpnManagement;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using ApplyResult = global::ConnectionResults.ApplyResult;
 using ProtocolType = DorlaTor.Core.Ipc.Model.ProtocolType;
 

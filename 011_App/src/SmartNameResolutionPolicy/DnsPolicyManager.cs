@@ -4,7 +4,7 @@ namespace SmartNameResolutionPolicy {
     using System.Threading.Tasks;
     using Microsoft.Win32;
     using NLog;
-    using mdM2ZeXrBxSySelPLwM;
+    using ChinaProbeResults;
     using pIYLunQWxEh7CAm76BCo;
     using ApplyResult = global::Microsoft.Win32.RegistryHive;
 

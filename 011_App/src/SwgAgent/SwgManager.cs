@@ -19,7 +19,7 @@ using GeneralProfileConfiguration;
 using LaudxOSndaEAYaJgod0;
 using LoesSySAv7PkG3G2hyp;
 using LogOptionsConfiguration;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using Netfilter.Firewall;
 using NetworkProfileConfiguration;
 using NetworkRouting;

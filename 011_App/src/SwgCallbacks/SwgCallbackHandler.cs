@@ -7,7 +7,7 @@ using ComMessaging;
 using FirewallConfigModels;
 using FirewallModels;
 using SwgInterop;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using Netfilter.Firewall;
 using Newtonsoft.Json;
 using NLog;

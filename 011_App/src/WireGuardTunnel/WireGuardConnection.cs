@@ -21,7 +21,7 @@ using Identification;
 using IpRouting;
 using KillSwitch;
 using LanIsolation;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using Netfilter.Firewall;
 using NetworkBlocking;
 using NetworkChecks;

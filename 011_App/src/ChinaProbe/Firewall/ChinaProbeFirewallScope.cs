@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Firewall;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using MetadataLabels;
 using NLog;
 using oSuhYlQbkquPcqqMrW6Q;

@@ -1,5 +1,5 @@
 using System;
-using ApplyResult = global::mdM2ZeXrBxSySelPLwM.ApplyResult;
+using ApplyResult = global::ChinaProbeResults.ApplyResult;
 
 namespace ChinaProbe.Results
 {

@@ -1,5 +1,5 @@
 using System;
-using mdM2ZeXrBxSySelPLwM;
+using ChinaProbeResults;
 using ApplyResult = global::FirewallResults.ApplyResult;
 
 namespace ChinaProbe.State

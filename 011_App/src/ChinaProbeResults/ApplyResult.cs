@@ -1,4 +1,4 @@
-namespace mdM2ZeXrBxSySelPLwM
+namespace ChinaProbeResults
 {
     /// <summary>
     /// Verdict of one China probe pass (ChinaProbeClient), read by the public IP detector.
