@@ -1819,7 +1819,6 @@ global using o13B4KXKbCWLcVx5LtC;
 global using o1PGV0o307CHiUYsOSGU;
 global using o1d5emoxymCBA3aGlF9T;
 global using oBOQ5BCnNWcewHft4pt;
-global using oFQk1Rwl4yxoR1kW5jAk;
 global using oKbtkKCHdCaA54aiDNW;
 global using oSuhYlQbkquPcqqMrW6Q;
 global using oVBICKPPag8k5lqe46W;
@@ -3803,7 +3802,6 @@ namespace o13B4KXKbCWLcVx5LtC { }
 namespace o1PGV0o307CHiUYsOSGU { }
 namespace o1d5emoxymCBA3aGlF9T { }
 namespace oBOQ5BCnNWcewHft4pt { }
-namespace oFQk1Rwl4yxoR1kW5jAk { }
 namespace oKbtkKCHdCaA54aiDNW { }
 namespace oSuhYlQbkquPcqqMrW6Q { }
 namespace oVBICKPPag8k5lqe46W { }

@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Callbacks;
 
-namespace oFQk1Rwl4yxoR1kW5jAk;
+namespace NetworkServices;
 
 /// <summary>
 /// Every member picks the adapter by its interface name.
