@@ -1824,7 +1824,6 @@ global using oSuhYlQbkquPcqqMrW6Q;
 global using oVBICKPPag8k5lqe46W;
 global using oVNW0qYlErA7prkowmbG;
 global using obZL3aMAvmW3mclpRNVa;
-global using ofrEQlvlTNVshck12RxS;
 global using oqGLlTh5CBrphOuoQSa.bkxJx4XQre;
 global using orjSKfBWQwrwIe4Xva74;
 global using p7mhtcd2rbJwMSLrREB;
@@ -3807,7 +3806,6 @@ namespace oSuhYlQbkquPcqqMrW6Q { }
 namespace oVBICKPPag8k5lqe46W { }
 namespace oVNW0qYlErA7prkowmbG { }
 namespace obZL3aMAvmW3mclpRNVa { }
-namespace ofrEQlvlTNVshck12RxS { }
 namespace oqGLlTh5CBrphOuoQSa.bkxJx4XQre { }
 namespace orjSKfBWQwrwIe4Xva74 { }
 namespace p7mhtcd2rbJwMSLrREB { }

@@ -1,7 +1,7 @@
 #pragma warning disable
 using System.Runtime.InteropServices;
 
-namespace ofrEQlvlTNVshck12RxS;
+namespace ErrorCodeEncoding;
 
 /// <summary>
 /// Packs a result code with the sign in bit 31, a signature from bit 16, and the value in the low
