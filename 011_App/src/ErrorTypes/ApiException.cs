@@ -1,4 +1,3 @@
-using pCoA2iDvyWZxqSjfoiE;
 
 namespace ApiErrors
 {

@@ -1,6 +1,6 @@
 using System;
 
-namespace pCoA2iDvyWZxqSjfoiE
+namespace ApiErrors
 {
     /// <summary>
     /// An API error, tagged with the guid its thrower gives (null when none).
