@@ -1831,7 +1831,6 @@ global using p8JgFiKBrb25FsCvubi;
 global using p8jFZVXko66AyDSpDBx;
 global using p8jv8FQ7a895YC7oxyZS;
 global using p8v1mAfKXSxcxHCNipv;
-global using pFdJnJeElKUhCfne2OY;
 global using pHGq0n0y1C2jTSQ3Cal;
 global using pIYLunQWxEh7CAm76BCo;
 global using pRLXVNhfYdWjCc2YQcL;
@@ -3812,7 +3811,6 @@ namespace p8JgFiKBrb25FsCvubi { }
 namespace p8jFZVXko66AyDSpDBx { }
 namespace p8jv8FQ7a895YC7oxyZS { }
 namespace p8v1mAfKXSxcxHCNipv { }
-namespace pFdJnJeElKUhCfne2OY { }
 namespace pHGq0n0y1C2jTSQ3Cal { }
 namespace pIYLunQWxEh7CAm76BCo { }
 namespace pRLXVNhfYdWjCc2YQcL { }

@@ -16,7 +16,7 @@ using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using VpnClient.Connection;
 
-namespace pFdJnJeElKUhCfne2OY
+namespace WireGuardVpn
 {
 	public class WireGuardTunnel : VpnConnectionBase<WireGuardConfig>
 	{
