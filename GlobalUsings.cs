@@ -1848,7 +1848,6 @@ global using q14NdjQFEpZkmTy7kYg9;
 global using q1vrJuBkZfhTbIXkjC0;
 global using q2VJrGGWEIE5M9kkOxp;
 global using q6eXcfgtyY0YBLPPlPjq;
-global using q6pkERkySOuHgBKl6cS;
 global using qO3fDFEeEhn6Xa42vtU;
 global using qSBeug1fsQANLo1dnuy;
 global using qbQ351fQtw0E7f9CaAB;
@@ -3828,7 +3827,6 @@ namespace q14NdjQFEpZkmTy7kYg9 { }
 namespace q1vrJuBkZfhTbIXkjC0 { }
 namespace q2VJrGGWEIE5M9kkOxp { }
 namespace q6eXcfgtyY0YBLPPlPjq { }
-namespace q6pkERkySOuHgBKl6cS { }
 namespace qO3fDFEeEhn6Xa42vtU { }
 namespace qSBeug1fsQANLo1dnuy { }
 namespace qbQ351fQtw0E7f9CaAB { }

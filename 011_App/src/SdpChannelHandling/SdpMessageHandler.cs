@@ -28,7 +28,7 @@ using DorlaTor.Core.WebApiInterface;
 using static DorlaTor.Core.Extensions.EnumExtensions;
 using sdpv2.api.model;
 
-namespace q6pkERkySOuHgBKl6cS
+namespace SdpChannelHandling
 {
     public partial class SdpMessageHandler
     {
