@@ -1856,7 +1856,6 @@ global using qrG96Y8YZtmIYC7VU6A;
 global using r0b2dp3pX88Rx6t4BqO1;
 global using r1kupi2xa7NEkSdT4Xo;
 global using r4C3nRb9P2sGpnAJYuK;
-global using rAPTgwzBHp5iCAweJPW;
 global using rFhr1wsGXRedeiTiT5t;
 global using rXg753SA4h6ThspJvJv;
 global using rbcvpfm0QR8089aJZo9v;
@@ -3835,7 +3834,6 @@ namespace qrG96Y8YZtmIYC7VU6A { }
 namespace r0b2dp3pX88Rx6t4BqO1 { }
 namespace r1kupi2xa7NEkSdT4Xo { }
 namespace r4C3nRb9P2sGpnAJYuK { }
-namespace rAPTgwzBHp5iCAweJPW { }
 namespace rFhr1wsGXRedeiTiT5t { }
 namespace rXg753SA4h6ThspJvJv { }
 namespace rbcvpfm0QR8089aJZo9v { }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace rAPTgwzBHp5iCAweJPW
+namespace AssemblyAttributes
 {
     internal class AssemblyAttributeReader
     {
