@@ -1859,7 +1859,6 @@ global using r4C3nRb9P2sGpnAJYuK;
 global using rFhr1wsGXRedeiTiT5t;
 global using rXg753SA4h6ThspJvJv;
 global using rbcvpfm0QR8089aJZo9v;
-global using rfLFqtyDWmBN2K2g64hs;
 global using roGgfUo3WO1oc7BvDgSA;
 global using rpLd5ikD1dWp9aFuKtH;
 global using rvmc1LAVNUYAcjyN05g;
@@ -3837,7 +3836,6 @@ namespace r4C3nRb9P2sGpnAJYuK { }
 namespace rFhr1wsGXRedeiTiT5t { }
 namespace rXg753SA4h6ThspJvJv { }
 namespace rbcvpfm0QR8089aJZo9v { }
-namespace rfLFqtyDWmBN2K2g64hs { }
 namespace roGgfUo3WO1oc7BvDgSA { }
 namespace rpLd5ikD1dWp9aFuKtH { }
 namespace rvmc1LAVNUYAcjyN05g { }

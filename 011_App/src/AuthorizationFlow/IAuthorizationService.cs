@@ -1,4 +1,3 @@
-using rfLFqtyDWmBN2K2g64hs;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-namespace rfLFqtyDWmBN2K2g64hs
+namespace AuthorizationFlow
 {
     /// <summary>
     /// The answer to IAuthorizationService.RequestDeviceCodeAsync; nothing built reads a member of

@@ -1,6 +1,6 @@
 using System;
 
-namespace rfLFqtyDWmBN2K2g64hs
+namespace AuthorizationFlow
 {
     /// <summary>
     /// What IAuthorizationService.AuthorizationChanged hands its handlers; nothing built reads a
