@@ -1865,7 +1865,6 @@ global using rvmc1LAVNUYAcjyN05g;
 global using s3MaJDwz6dPsKu35B24l;
 global using sGuKaxQuEnSZfCLHKSW;
 global using sPqBc2rsLfYmcc700nq;
-global using sReUDWbBxahRO2HSbkha;
 global using sdpv2;
 global using sdpv2.api;
 global using sdpv2.api.constants;
@@ -3842,7 +3841,6 @@ namespace rvmc1LAVNUYAcjyN05g { }
 namespace s3MaJDwz6dPsKu35B24l { }
 namespace sGuKaxQuEnSZfCLHKSW { }
 namespace sPqBc2rsLfYmcc700nq { }
-namespace sReUDWbBxahRO2HSbkha { }
 namespace sdpv2 { }
 namespace sdpv2.api { }
 namespace sdpv2.api.constants { }

@@ -1,4 +1,4 @@
-namespace sReUDWbBxahRO2HSbkha {
+namespace WlanNetworks {
     using System;
     using System.Runtime.InteropServices;
 
