@@ -1878,7 +1878,6 @@ global using sfbMDUYnZmJGqd2nSKx;
 global using sgATHjg3oHBesnDGSktg;
 global using shMvfIgfrwYPCFkGoCa;
 global using slMt2CBXdn3nxIpaMU1;
-global using soeySCkBDZMQUetoB1k;
 global using strBmy3gKlpIol2vFTF9;
 global using t4EdRlGw4HNjo5nhlhV;
 global using t5D4Tpim9V8LUKvXpLK;
@@ -3854,7 +3853,6 @@ namespace sfbMDUYnZmJGqd2nSKx { }
 namespace sgATHjg3oHBesnDGSktg { }
 namespace shMvfIgfrwYPCFkGoCa { }
 namespace slMt2CBXdn3nxIpaMU1 { }
-namespace soeySCkBDZMQUetoB1k { }
 namespace strBmy3gKlpIol2vFTF9 { }
 namespace t4EdRlGw4HNjo5nhlhV { }
 namespace t5D4Tpim9V8LUKvXpLK { }

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Tf50OomMVSWITPHxi17;
 
 
-namespace soeySCkBDZMQUetoB1k {
+namespace EventReporting {
     public class EventReportingService
         : IEventReportingSvc, ISessionListener {
         private readonly EventLog eventLog;
