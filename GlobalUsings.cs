@@ -1879,7 +1879,6 @@ global using sgATHjg3oHBesnDGSktg;
 global using shMvfIgfrwYPCFkGoCa;
 global using slMt2CBXdn3nxIpaMU1;
 global using strBmy3gKlpIol2vFTF9;
-global using t4EdRlGw4HNjo5nhlhV;
 global using t5D4Tpim9V8LUKvXpLK;
 global using t7jM0KcXodJ9NOiK5JB;
 global using t8uXscj0lcpx9FmDhnEc;
@@ -3854,7 +3853,6 @@ namespace sgATHjg3oHBesnDGSktg { }
 namespace shMvfIgfrwYPCFkGoCa { }
 namespace slMt2CBXdn3nxIpaMU1 { }
 namespace strBmy3gKlpIol2vFTF9 { }
-namespace t4EdRlGw4HNjo5nhlhV { }
 namespace t5D4Tpim9V8LUKvXpLK { }
 namespace t7jM0KcXodJ9NOiK5JB { }
 namespace t8uXscj0lcpx9FmDhnEc { }

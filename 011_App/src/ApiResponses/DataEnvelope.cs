@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace t4EdRlGw4HNjo5nhlhV
+namespace ApiResponses
 {
     /// <summary>
     /// Data is kept as a raw JToken, so any JSON shape is accepted and converted later by the
