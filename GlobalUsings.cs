@@ -1905,7 +1905,6 @@ global using umX7XEIPT8BLSNXXLer;
 global using ume0GvhRueKK2x1dXeD;
 global using unZ8MJ9OQ6S7R1iQZ7n;
 global using uqdS8f3ghE1ObacxSkfp;
-global using uqos8t5SY9klGaaFqhG;
 global using v6rwEcg3K8Ypx8fR7KY8;
 global using vAPpyjmBwcXZ4yLU0tn;
 global using vS5mbuXvtPWOLhSvFMT;
@@ -3879,7 +3878,6 @@ namespace umX7XEIPT8BLSNXXLer { }
 namespace ume0GvhRueKK2x1dXeD { }
 namespace unZ8MJ9OQ6S7R1iQZ7n { }
 namespace uqdS8f3ghE1ObacxSkfp { }
-namespace uqos8t5SY9klGaaFqhG { }
 namespace v6rwEcg3K8Ypx8fR7KY8 { }
 namespace vAPpyjmBwcXZ4yLU0tn { }
 namespace vS5mbuXvtPWOLhSvFMT { }

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace uqos8t5SY9klGaaFqhG
+namespace ComInterop
 {
     /// <summary>
     /// ComImport binds by Guid and slot order, so members must keep the native vtable order; never
