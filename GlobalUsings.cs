@@ -1945,7 +1945,6 @@ global using yEhx0b8uPkXgNsnUeJW;
 global using yWk36Q0mPOlLRdJQHd;
 global using yunOfaOZWmTbtjKLTvg;
 global using yyoiFYQbXTGWgFRfiZsV;
-global using z0vhTOARj4aAHXON00a;
 global using z2WEdO9kGwlSe8DEMac;
 global using z5ASQ5QfjdRUfKlVxvSj;
 global using zRCrIHBhvxKHuS4cA0M;
@@ -3918,7 +3917,6 @@ namespace yEhx0b8uPkXgNsnUeJW { }
 namespace yWk36Q0mPOlLRdJQHd { }
 namespace yunOfaOZWmTbtjKLTvg { }
 namespace yyoiFYQbXTGWgFRfiZsV { }
-namespace z0vhTOARj4aAHXON00a { }
 namespace z2WEdO9kGwlSe8DEMac { }
 namespace z5ASQ5QfjdRUfKlVxvSj { }
 namespace zRCrIHBhvxKHuS4cA0M { }

@@ -1,4 +1,4 @@
-namespace z0vhTOARj4aAHXON00a
+namespace LogLevels
 {
     /// <summary>
     /// Upper-case level names used as string constants.
