@@ -1940,7 +1940,6 @@ global using xrsvsIu29QKyiF9mr1X;
 global using xsZnNK91TFwQaVm6jcL;
 global using y5E73Z7aD87G7r7Hqev;
 global using yANUDxyrkYJsMmnLfKHu;
-global using yC7ItT3jvJ3KVZnXZ4E;
 global using yEhx0b8uPkXgNsnUeJW;
 global using yWk36Q0mPOlLRdJQHd;
 global using yunOfaOZWmTbtjKLTvg;
@@ -3912,7 +3911,6 @@ namespace xrsvsIu29QKyiF9mr1X { }
 namespace xsZnNK91TFwQaVm6jcL { }
 namespace y5E73Z7aD87G7r7Hqev { }
 namespace yANUDxyrkYJsMmnLfKHu { }
-namespace yC7ItT3jvJ3KVZnXZ4E { }
 namespace yEhx0b8uPkXgNsnUeJW { }
 namespace yWk36Q0mPOlLRdJQHd { }
 namespace yunOfaOZWmTbtjKLTvg { }

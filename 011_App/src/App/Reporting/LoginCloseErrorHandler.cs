@@ -7,7 +7,7 @@ using sdpv2.api;
 using sdpv2.api.model;
 using sdpv2.api.model.events;
 
-namespace yC7ItT3jvJ3KVZnXZ4E
+namespace App.Reporting
 {
     /// <summary>
     /// Reports every login-close error to analytics, then runs the supplied action only for error
