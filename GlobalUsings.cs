@@ -1917,7 +1917,6 @@ global using wChwBnRuYOmYbr81Tl6;
 global using wGXHRw6LwmrNubC8fQH;
 global using wLFrpYM9cYrgU98p1ZC;
 global using wOhQA4Uam670A0PaMub;
-global using wTDA7pS0CLiqZ9EFrEs;
 global using wWffGd5fWoV2Uib13uv;
 global using whVdeuHxs3Lswu5v3g4;
 global using wkVycN3QwZy7u9vtCHY;
@@ -3888,7 +3887,6 @@ namespace wChwBnRuYOmYbr81Tl6 { }
 namespace wGXHRw6LwmrNubC8fQH { }
 namespace wLFrpYM9cYrgU98p1ZC { }
 namespace wOhQA4Uam670A0PaMub { }
-namespace wTDA7pS0CLiqZ9EFrEs { }
 namespace wWffGd5fWoV2Uib13uv { }
 namespace whVdeuHxs3Lswu5v3g4 { }
 namespace wkVycN3QwZy7u9vtCHY { }

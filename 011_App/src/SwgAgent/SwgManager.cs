@@ -50,7 +50,7 @@ using SwgNativeFlagsSync;
 using TrustedWiredNetworks;
 using TunnelingConfiguration;
 using VersionModels;
-using wTDA7pS0CLiqZ9EFrEs;
+using VpnFramework;
 using ApplyResult = global::Lifecycle.LifecycleState;
 using SwgNativeLibrary = SwgNative.NativeLibrary;
 using SwgStatus = sdpv2.api.model.SwgStatus;

@@ -8,7 +8,6 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Security;
 using NLog;
 using Ace;
-using wTDA7pS0CLiqZ9EFrEs;
 
 namespace VpnFramework
 {

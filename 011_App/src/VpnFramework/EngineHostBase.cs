@@ -1,4 +1,4 @@
-namespace wTDA7pS0CLiqZ9EFrEs
+namespace VpnFramework
 {
     /// <summary>
     /// The security engine as SwgManager drives it: VpnFramework.SwgEngineBase&lt;T&gt; holds the logic,
