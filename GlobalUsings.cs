@@ -1951,7 +1951,6 @@ global using zhZPOjgmaANkYNqykv8f;
 global using zhfROuE5ij0ZK0iuifQ;
 global using zqo6p3Ib1gBO3oq0Ddn;
 global using zthA3G2NPAvRlni8bIZ;
-global using zu9jrU1O43Qfv4EKnY5;
 
 namespace A7GVNcrZxPr727lXmKAU { }
 namespace AFUgwGtqTHfx4OYSBmD { }
@@ -3921,4 +3920,3 @@ namespace zhZPOjgmaANkYNqykv8f { }
 namespace zhfROuE5ij0ZK0iuifQ { }
 namespace zqo6p3Ib1gBO3oq0Ddn { }
 namespace zthA3G2NPAvRlni8bIZ { }
-namespace zu9jrU1O43Qfv4EKnY5 { }

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using NLog;
-using zu9jrU1O43Qfv4EKnY5;
+using DeviceIdentity;
 
 namespace UGOQ8G1kpaKGxuqapq1
 {

@@ -1,4 +1,4 @@
-namespace zu9jrU1O43Qfv4EKnY5
+namespace DeviceIdentity
 {
     /// <summary>
     /// Base of the device-properties provider (PlatformDeviceProperties); it holds nothing of its
