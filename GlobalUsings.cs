@@ -1928,7 +1928,6 @@ global using x3at985E6PHbCBArSp4;
 global using xEMf5DrW0ei0VyweGkU;
 global using xHNt39mN2Yua0HXdg1I;
 global using xXHe1uScEcPt1e2kSMb;
-global using xa4U5asGp1w3BZjKru9;
 global using xaelINRNW7lf0aUxlB1;
 global using xdrevBackDcpXMW95Zp;
 global using xieSFCg3p0pxLfrDvIYd;
@@ -3897,7 +3896,6 @@ namespace x3at985E6PHbCBArSp4 { }
 namespace xEMf5DrW0ei0VyweGkU { }
 namespace xHNt39mN2Yua0HXdg1I { }
 namespace xXHe1uScEcPt1e2kSMb { }
-namespace xa4U5asGp1w3BZjKru9 { }
 namespace xaelINRNW7lf0aUxlB1 { }
 namespace xdrevBackDcpXMW95Zp { }
 namespace xieSFCg3p0pxLfrDvIYd { }

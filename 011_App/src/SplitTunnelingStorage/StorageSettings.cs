@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace xa4U5asGp1w3BZjKru9
+namespace SplitTunnelingStorage
 {
     /// <summary>
     /// JSON model for the storage file name setting.
