@@ -1944,7 +1944,6 @@ global using yunOfaOZWmTbtjKLTvg;
 global using yyoiFYQbXTGWgFRfiZsV;
 global using z2WEdO9kGwlSe8DEMac;
 global using z5ASQ5QfjdRUfKlVxvSj;
-global using zRCrIHBhvxKHuS4cA0M;
 global using zXJnoFy9Mb8AgtOimTK;
 global using zhZPOjgmaANkYNqykv8f;
 global using zhfROuE5ij0ZK0iuifQ;
@@ -3912,7 +3911,6 @@ namespace yunOfaOZWmTbtjKLTvg { }
 namespace yyoiFYQbXTGWgFRfiZsV { }
 namespace z2WEdO9kGwlSe8DEMac { }
 namespace z5ASQ5QfjdRUfKlVxvSj { }
-namespace zRCrIHBhvxKHuS4cA0M { }
 namespace zXJnoFy9Mb8AgtOimTK { }
 namespace zhZPOjgmaANkYNqykv8f { }
 namespace zhfROuE5ij0ZK0iuifQ { }

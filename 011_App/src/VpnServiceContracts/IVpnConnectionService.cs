@@ -17,12 +17,12 @@ public interface IVpnConnectionService
 
     DorlaTor.Core.Vpn.VPNConfigBase GetVpnConfig();
 
-    global::System.Action<global::zRCrIHBhvxKHuS4cA0M.ConnectionEventArgs> GetStatusHandler();
+    global::System.Action<global::VpnServiceContracts.ConnectionEventArgs> GetStatusHandler();
 
     /// <summary>
     /// Replaces the status handler read back by GetStatusHandler rather than adding another.
     /// </summary>
-    void SetStatusHandler(global::System.Action<global::zRCrIHBhvxKHuS4cA0M.ConnectionEventArgs> handler);
+    void SetStatusHandler(global::System.Action<global::VpnServiceContracts.ConnectionEventArgs> handler);
 
     global::System.Net.NetworkInformation.NetworkInterface GetNetworkInterface();
 

@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 
-namespace zRCrIHBhvxKHuS4cA0M
+namespace VpnServiceContracts
 {
     /// <summary>
     /// A connection status update, as VpnServiceContracts.IVpnConnectionService passes it to its
