@@ -1799,7 +1799,6 @@ global using mNQyeGvijLEF5qdCB0a;
 global using mQbOZRBusY06w4aTFv10;
 global using mUZtRZlsevCKu7bBVaH;
 global using mVwpT5eNf7O5VyNIaqx;
-global using mbW8wmG614viuHR3SdX;
 global using mcL14U34eO2gFj3TPZrm;
 global using mk1h3vmNQGO28kn18FQ;
 global using mkdicW8N3nsGT47dW9Z;
@@ -3766,7 +3765,6 @@ namespace mNQyeGvijLEF5qdCB0a { }
 namespace mQbOZRBusY06w4aTFv10 { }
 namespace mUZtRZlsevCKu7bBVaH { }
 namespace mVwpT5eNf7O5VyNIaqx { }
-namespace mbW8wmG614viuHR3SdX { }
 namespace mcL14U34eO2gFj3TPZrm { }
 namespace mk1h3vmNQGO28kn18FQ { }
 namespace mkdicW8N3nsGT47dW9Z { }

@@ -1,12 +1,10 @@
-using mbW8wmG614viuHR3SdX;
-
 namespace ChannelStates
 {
     /// <summary>
     /// Carries the channel state before and after a change. The optional message goes to the base
     /// type.
     /// </summary>
-    public class ChannelStateTransition : SpRsauGoZXXt4ZtQDUP
+    public class ChannelStateTransition : StateTransitionBase
     {
         private sdpv2.api.constants.ChannelState oldState;
         private sdpv2.api.constants.ChannelState newState;

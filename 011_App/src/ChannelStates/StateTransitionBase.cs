@@ -1,11 +1,11 @@
-namespace mbW8wmG614viuHR3SdX
+namespace ChannelStates
 {
     /// <summary>
     /// Base of ChannelStateTransition: the optional message of a channel change.
     /// </summary>
-    public class SpRsauGoZXXt4ZtQDUP
+    public class StateTransitionBase
     {
-        public SpRsauGoZXXt4ZtQDUP(string message)
+        public StateTransitionBase(string message)
         {
             Message = message;
         }
