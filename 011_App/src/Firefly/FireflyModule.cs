@@ -164,7 +164,7 @@ namespace Firefly
                 }
                 catch (UriFormatException exception)
                 {
-                    Log.Error((string)$"{SO9kGISSSOB()}: Invalid URL '{url}' - {exception.Message}");
+                    Log.Error((string)$"{GetEngineName()}: Invalid URL '{url}' - {exception.Message}");
                 }
             }
             return hosts.Distinct(StringComparer.OrdinalIgnoreCase);
@@ -192,7 +192,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Failed to add static routes because of exception");
+                Log.Error(exception, GetEngineName() + ": Failed to add static routes because of exception");
             }
             return base.start(id, tenantId, rules);
         }
@@ -220,7 +220,7 @@ namespace Firefly
             {
                 throw new COMException("Parsing failed", SwgHResults.SWG_E_PARSING_FAILED);
             }
-            Log.Info(SO9kGISSSOB() + ": Event received: " + eventJson);
+            Log.Info(GetEngineName() + ": Event received: " + eventJson);
             ReportEvent(DorlaTor.Core.EventReporter.ReportingEvent.BuildFireflyEvent(eventJson));
         }
 
@@ -236,7 +236,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Failed to register events callback");
+                Log.Error(exception, GetEngineName() + ": Failed to register events callback");
             }
             try
             {
@@ -244,7 +244,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Failed to register UI events callback");
+                Log.Error(exception, GetEngineName() + ": Failed to register UI events callback");
             }
         }
 
@@ -261,7 +261,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Failed to unregister from events");
+                Log.Error(exception, GetEngineName() + ": Failed to unregister from events");
             }
             try
             {
@@ -269,7 +269,7 @@ namespace Firefly
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Failed to unregister from UI events");
+                Log.Error(exception, GetEngineName() + ": Failed to unregister from UI events");
             }
         }
 
@@ -286,12 +286,12 @@ namespace Firefly
             }
             catch (COMException comException)
             {
-                Log.Warn((Exception)comException, (string)$"{SO9kGISSSOB()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                Log.Warn((Exception)comException, (string)$"{GetEngineName()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
                 throw;
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Unexpected exception in COMHelper.QueryInterface");
+                Log.Error(exception, GetEngineName() + ": Unexpected exception in COMHelper.QueryInterface");
                 throw;
             }
         }
@@ -311,12 +311,12 @@ namespace Firefly
             }
             catch (COMException comException)
             {
-                Log.Error((Exception)comException, (string)$"{SO9kGISSSOB()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                Log.Error((Exception)comException, (string)$"{GetEngineName()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
                 throw;
             }
             catch (Exception exception)
             {
-                Log.Error(exception, SO9kGISSSOB() + ": Failed to perform action with type " + typeof(TManager).Name);
+                Log.Error(exception, GetEngineName() + ": Failed to perform action with type " + typeof(TManager).Name);
                 throw;
             }
         }

@@ -491,7 +491,7 @@ namespace SwgAgent
                 }
                 catch (Exception exc)
                 {
-                    Logger.Error(exc, "SWG: Failed to updateConfiguration " + (_securityEngine?.SO9kGISSSOB() ?? "null") + " ");
+                    Logger.Error(exc, "SWG: Failed to updateConfiguration " + (_securityEngine?.GetEngineName() ?? "null") + " ");
                 }
             }
             catch (Exception ex)
@@ -713,19 +713,19 @@ namespace SwgAgent
             }
             catch (Exception e)
             {
-                Logger.Error(e, "SWG: Failed to start " + (_securityEngine?.SO9kGISSSOB() ?? "null") + " security engine");
+                Logger.Error(e, "SWG: Failed to start " + (_securityEngine?.GetEngineName() ?? "null") + " security engine");
             }
 
-            Logger.Info($"SWG: {_securityEngine.SO9kGISSSOB()}: start returned {result}");
+            Logger.Info($"SWG: {_securityEngine.GetEngineName()}: start returned {result}");
 
             if (!result)
             {
-                Logger.Error($"SWG: Failed to start {_securityEngine.SO9kGISSSOB()} security engine. Aborting.");
+                Logger.Error($"SWG: Failed to start {_securityEngine.GetEngineName()} security engine. Aborting.");
                 _reporter.ReportEvent(ReportingEventV2.BuildSwgValidationFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(SwgError.StartEngineFailed)));
                 return;
             }
 
-            Logger.Info($"SWG: Successfully started {_securityEngine.SO9kGISSSOB()} security engine with policy");
+            Logger.Info($"SWG: Successfully started {_securityEngine.GetEngineName()} security engine with policy");
             NetfilterRuleManager.AcquireSwgHttpRules();
             StartNetworkProfile(policyString);
             NetfilterRuleManager.AcquireQuicRules();
@@ -757,19 +757,19 @@ namespace SwgAgent
             }
             catch (Exception e)
             {
-                Logger.Error(e, "SWG: Failed to reresh " + (_securityEngine?.SO9kGISSSOB() ?? "null") + " security engine with policy");
+                Logger.Error(e, "SWG: Failed to reresh " + (_securityEngine?.GetEngineName() ?? "null") + " security engine with policy");
             }
 
-            Logger.Info($"SWG: {_securityEngine.SO9kGISSSOB()}: refresh returned {result}");
+            Logger.Info($"SWG: {_securityEngine.GetEngineName()}: refresh returned {result}");
 
             if (!result)
             {
-                Logger.Error($"SWG: Failed to refresh {_securityEngine.SO9kGISSSOB()} security engine. Aborting.");
+                Logger.Error($"SWG: Failed to refresh {_securityEngine.GetEngineName()} security engine. Aborting.");
                 _reporter.ReportEvent(ReportingEventV2.BuildSwgRefreshFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(SwgError.StartEngineFailed)));
                 return;
             }
 
-            Logger.Info($"SWG: Successfully refreshed {_securityEngine.SO9kGISSSOB()} security engine with policy");
+            Logger.Info($"SWG: Successfully refreshed {_securityEngine.GetEngineName()} security engine with policy");
             RefreshNetworkProfile(policyString);
             _reporter.ReportEvent(ReportingEventV2.BuildSwgRefreshEndEvent(DateTime.UtcNow));
         }

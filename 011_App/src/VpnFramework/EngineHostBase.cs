@@ -6,7 +6,7 @@ namespace VpnFramework
     /// </summary>
     internal interface EngineHostBase
     {
-        string SO9kGISSSOB();
+        string GetEngineName();
         bool InitializeEngine();
         bool FinalizeEngine();
         bool start(string userId, string tenantId, string policy);

@@ -29,7 +29,7 @@ namespace VpnFramework
         protected readonly object syncLock = new object();
 
         protected readonly string engineName = "SwgSecurityEngine";
-        public string SO9kGISSSOB() {return engineName;}
+        public string GetEngineName() {return engineName;}
         /// <summary>
         /// A null or empty name falls back to the default name. A null wrapper throws here, so the
         /// null checks in each operation only matter for subclasses.
