@@ -278,7 +278,7 @@ namespace ClientStartup
         {
             // Settings from the current store take priority; the legacy XML file is read only when
             // that returns null.
-            if (buOr9WUNhwnnOq1e2aS.ue0htqU0tv1Dfite8QW.zLYUMNEaxZ() is { } settings)
+            if (SettingsCache.SettingsCacheFile.Load() is { } settings)
             {
                 return (settings, contextStorage.Load());
             }
@@ -299,7 +299,7 @@ namespace ClientStartup
             }
 
             // no settings at all
-            return (buOr9WUNhwnnOq1e2aS.ue0htqU0tv1Dfite8QW.a7wUCZHaoh(), contextStorage.Load());
+            return (SettingsCache.SettingsCacheFile.CreateDefaultProfile(), contextStorage.Load());
         }
 
         private class AppContextInfo
