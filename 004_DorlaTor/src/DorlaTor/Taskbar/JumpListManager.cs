@@ -46,7 +46,7 @@ namespace DorlaTor.Taskbar
                 TaskbarManager.Instance.ApplicationId = applicationId;
                 signOutLink = new JumpListLink(DorlaTorProcess.ExePath, "Sign Out")
                                  {
-                                     Arguments = M2X7uSFnbe2t9bpINhG.gmTXOMFLbNZwKvIfqrZ.ojKFX9vxeK, 
+                                     Arguments = JumpListArguments.SignOut, 
                                      WorkingDirectory = DorlaTorProcess.ExeDir, 
                                      IconReference = new IconReference(DorlaTorProcess.ExePath, 0)
                                  };
