@@ -10,16 +10,16 @@ namespace ParseFaults;
 /// </summary>
 public class CodedException : Exception
 {
-	private readonly TxHlsYP7sQhDlZrjS9T.ErrorCode code;
+	private readonly ErrorCode code;
 
-    public TxHlsYP7sQhDlZrjS9T.ErrorCode GetCode() { return code; }
+    public ErrorCode GetCode() { return code; }
 
     /// <summary>
     /// Omitting the code records the failure as Unknown.
     /// </summary>
     public CodedException(
         string message, 
-        TxHlsYP7sQhDlZrjS9T.ErrorCode code = TxHlsYP7sQhDlZrjS9T.ErrorCode.Unknown) 
+        ErrorCode code = ErrorCode.Unknown) 
 		: base(message)
 	{
 		this.code = code;
