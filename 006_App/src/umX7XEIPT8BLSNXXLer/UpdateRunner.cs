@@ -219,7 +219,7 @@ namespace umX7XEIPT8BLSNXXLer
         private Task InstallDotNetRuntimeAsync() => environment.CheckDotnetRuntime();
 
         /// <summary>Ok when the unzipped update is signed and of the expected version, else the failure code.</summary>
-        private ErrorCode F4fsbfEt6jQoGXQgckv(ErrorCode failure)
+        private ErrorCode VerifyExtractedUpdate(ErrorCode failure)
         {
             return IsVersionValid(productSettings.GetUpdaterParams().NewVersion) ? ErrorCode.Ok : failure;
         }

@@ -1061,7 +1061,7 @@ namespace umX7XEIPT8BLSNXXLer
             {
                 // Passing InvalidChecksum here as the failure code stops the run before any helper
                 // folder is created.
-                result = F4fsbfEt6jQoGXQgckv(ErrorCode.InvalidChecksum);
+                result = VerifyExtractedUpdate(ErrorCode.InvalidChecksum);
                 if (result != ErrorCode.Ok)
                 {
                     return result;
