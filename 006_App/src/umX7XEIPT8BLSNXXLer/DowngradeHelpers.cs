@@ -205,9 +205,9 @@ namespace umX7XEIPT8BLSNXXLer
     }
 
     /// <summary>The folder the migration helper is deployed under.</summary>
-    internal static class n5otyOvuj4uZg61EjH8
+    internal static class MigrationHelperFolder
     {
-        internal static string x7JmsvQz69() => Path.GetTempPath();
+        internal static string GetBaseDirectory() => Path.GetTempPath();
     }
 
     internal static class GXzj0iJlHM

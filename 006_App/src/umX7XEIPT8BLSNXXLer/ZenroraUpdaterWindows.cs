@@ -1067,7 +1067,7 @@ namespace umX7XEIPT8BLSNXXLer
                     return result;
                 }
 
-                migrationTargetFolder = Path.Combine(n5otyOvuj4uZg61EjH8.x7JmsvQz69(), "fwpMigrationHelper");
+                migrationTargetFolder = Path.Combine(MigrationHelperFolder.GetBaseDirectory(), "fwpMigrationHelper");
                 Directory.CreateDirectory(migrationTargetFolder);
                 await stateStore.KillMainAgent();
                 PrepareFwpMigrationHelper(text, migrationTargetFolder);
