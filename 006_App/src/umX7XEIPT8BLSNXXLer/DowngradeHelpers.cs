@@ -178,11 +178,11 @@ namespace umX7XEIPT8BLSNXXLer
     }
 
     /// <summary>The outcome of the backup check, logged.</summary>
-    internal static class LS4dmiPCLCDmlUNjA9p
+    internal static class BackupCheckReport
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
-        internal static void irDcQtfKm7(string name, bool result) => Log.Info($"Backup check {name}: {result}");
+        internal static void Record(string name, bool result) => Log.Info($"Backup check {name}: {result}");
     }
 
     /// <summary>The unzipped update.</summary>

@@ -695,7 +695,7 @@ namespace umX7XEIPT8BLSNXXLer
                 // fail.
                 if (restored.SetEquals(hashSet))
                 {
-                    LS4dmiPCLCDmlUNjA9p.irDcQtfKm7(okrBamxeCA.D8wnpFvsSm, result: true);
+                    BackupCheckReport.Record(okrBamxeCA.D8wnpFvsSm, result: true);
                     result = ErrorCode.RestartNeeded;
                 }
                 else
@@ -704,7 +704,7 @@ namespace umX7XEIPT8BLSNXXLer
                     // export.
                     restored.ExceptWith(hashSet);
                     log.Error($"Error while verifying backup logic - found missing pieces: {string.Join(", ", restored)}.");
-                    LS4dmiPCLCDmlUNjA9p.irDcQtfKm7(okrBamxeCA.L5fqvM0Wpf, result: false);
+                    BackupCheckReport.Record(okrBamxeCA.L5fqvM0Wpf, result: false);
                     result = ErrorCode.ElevationNeeded;
                 }
 
