@@ -53,13 +53,13 @@ namespace umX7XEIPT8BLSNXXLer
     /// Reports that a re-install waits for a restart. Its callers save the marker, arm the boot hook
     /// and return RestartNeeded themselves, and nothing reads an effect of these calls: they log.
     /// </summary>
-    internal static class JVOHAyuV7j
+    internal static class DowngradeRestartReport
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
-        internal static void eaa8yTaFErqeiEwxAh5(string productName) => Log.Info($"{productName}: the re-install runs from the boot hook after a restart");
+        internal static void ReportAwaitingReboot(string productName) => Log.Info($"{productName}: the re-install runs from the boot hook after a restart");
 
-        internal static void FtD9jugwSoEFD7HFUI9(string productName) => Log.Info($"{productName}: the re-install package is in place; a restart finishes it");
+        internal static void ReportAwaitingBinary(string productName) => Log.Info($"{productName}: the re-install package is in place; a restart finishes it");
     }
 
     /// <summary>The running build: its product name and version.</summary>

@@ -1132,7 +1132,7 @@ namespace umX7XEIPT8BLSNXXLer
                 state.Phase = DowngradePhase.AwaitingReboot;
                 state.RebootRequired = true;
                 state.Save();
-                JVOHAyuV7j.eaa8yTaFErqeiEwxAh5(B7QHVOQAId());
+                DowngradeRestartReport.ReportAwaitingReboot(B7QHVOQAId());
                 ArmRebootResumeHook();
                 return ErrorCode.RestartNeeded;
             }
@@ -1183,7 +1183,7 @@ namespace umX7XEIPT8BLSNXXLer
 
             state.Phase = DowngradePhase.AwaitingBinary;
             state.Save();
-            JVOHAyuV7j.FtD9jugwSoEFD7HFUI9(B7QHVOQAId());
+            DowngradeRestartReport.ReportAwaitingBinary(B7QHVOQAId());
             return ErrorCode.RestartNeeded;
         }
 
