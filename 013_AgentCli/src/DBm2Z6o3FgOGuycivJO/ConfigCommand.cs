@@ -25,12 +25,12 @@ namespace DBm2Z6o3FgOGuycivJO
 
         public async Task LogProfileAsync()
         {
-            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi("ProfileData");
+            ConsoleOutput.OutputLogger.Instance.WriteLine("ProfileData");
             var profileData = new ExpandoObject();
             var profile = await GetClient().pGKNL3QXA();
             if (profile == null)
             {
-                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi("Profile data: not available");
+                ConsoleOutput.OutputLogger.Instance.WriteLine("Profile data: not available");
                 return;
             }
 
@@ -55,11 +55,11 @@ namespace DBm2Z6o3FgOGuycivJO
                             : string.Join(",", list.Cast<object>());
                     }
 
-                    Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi($"{p.Name} = {value}");
+                    ConsoleOutput.OutputLogger.Instance.WriteLine($"{p.Name} = {value}");
                 }
             }
 
-            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().vU8oWw2VRU("ProfileData", profileData);
+            ConsoleOutput.OutputLogger.Instance.Capture("ProfileData", profileData);
         }
 
         public async Task<bool> SetSettingAsync(string settingName, string value)
@@ -67,14 +67,14 @@ namespace DBm2Z6o3FgOGuycivJO
             var profile = await GetClient().pGKNL3QXA();
             if (profile == null)
             {
-                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Profile data: not available");
+                ConsoleOutput.OutputLogger.Instance.WriteError("Profile data: not available");
                 return false;
             }
             // The setting name must match a public property name exactly, including case.
             var p = profile.GetType().GetProperty(settingName);
             if (p == null)
             {
-                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Invalid config item " + settingName);
+                ConsoleOutput.OutputLogger.Instance.WriteError("Invalid config item " + settingName);
                 return false;
             }
 
@@ -103,13 +103,13 @@ namespace DBm2Z6o3FgOGuycivJO
             }
             catch
             {
-                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Invalid config value " + value);
+                ConsoleOutput.OutputLogger.Instance.WriteError("Invalid config value " + value);
                 return false;
             }
 
             await GetClient().PuTUxukOi(profile);
-            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi(settingName + " was set to " + value);
-            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().Result("done");
+            ConsoleOutput.OutputLogger.Instance.WriteLine(settingName + " was set to " + value);
+            ConsoleOutput.OutputLogger.Instance.Result("done");
             return true;
         }
    }

@@ -36,7 +36,7 @@ namespace App.Cli
             {
                 // The flag is removed so command handlers never see it as an argument.
                 commandArgs = commandArgs.Except(new[] { j }).ToArray();
-                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.jl9oqRjZ2P(new Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt(true));
+                ConsoleOutput.OutputLogger.SetInstance(new ConsoleOutput.OutputLogger(true));
             }
             
             return true;
@@ -69,13 +69,13 @@ namespace App.Cli
             
             // The product line goes to the command output here only after parsing succeeds; the
             // usage path above never prints it.
-            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().iyyoM3vcRi($"{DorlaTorProcess.ProductName} v.{version}");
+            ConsoleOutput.OutputLogger.Instance.WriteLine($"{DorlaTorProcess.ProductName} v.{version}");
             
             await DispatchAsync(component, command, commandArgs);
 
             // Output is finished and logs are flushed before exit so buffered entries are not
             // lost.
-            Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().D4boGgCr9I();
+            ConsoleOutput.OutputLogger.Instance.WriteCapturedJson();
             LogManager.Flush();
             LogManager.Shutdown();
         }
@@ -192,7 +192,7 @@ namespace App.Cli
                 if (_retryCount < 5)
                 {
                     _retryCount++;
-                    Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().Help($"Error accessing service, retrying {_retryCount} of 5...");
+                    ConsoleOutput.OutputLogger.Instance.Help($"Error accessing service, retrying {_retryCount} of 5...");
                     _logger.Info($"Error accessing service, retrying {_retryCount} of 5...");
                     await Task.Delay(10000);
                     // The retry calls itself recursively, so the command runs again from the start
@@ -202,14 +202,14 @@ namespace App.Cli
                 else
                 {
                     _logger.Error($"Error accessing service after {_retryCount} retries: {pex.Message}");
-                    Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp(
+                    ConsoleOutput.OutputLogger.Instance.WriteError(
                         $"Error accessing service after {_retryCount} retries: {pex.Message}");
                 }
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Service error:");
-                Q6ACICojrhIRqW8A7up.D031GqovViUnYoJy0Pt.FFJoQOJn8j().WZbomkuRNp("Service error: " + ex.Message);
+                ConsoleOutput.OutputLogger.Instance.WriteError("Service error: " + ex.Message);
             }
         }
     }
