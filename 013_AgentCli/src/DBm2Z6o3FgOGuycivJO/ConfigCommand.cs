@@ -12,13 +12,13 @@ namespace DBm2Z6o3FgOGuycivJO
     /// </summary>
     public class ConfigCommand
     {
-        private readonly NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP _ipc;
+        private readonly ProfileServices.DorlaTorIpcClient _ipc;
 
-        public ConfigCommand(NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP ipc)
+        public ConfigCommand(ProfileServices.DorlaTorIpcClient ipc)
         {
             _ipc = ipc;
         }
-        public NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP GetClient()
+        public ProfileServices.DorlaTorIpcClient GetClient()
         {
             return _ipc;
         }
@@ -27,7 +27,7 @@ namespace DBm2Z6o3FgOGuycivJO
         {
             ConsoleOutput.OutputLogger.Instance.WriteLine("ProfileData");
             var profileData = new ExpandoObject();
-            var profile = await GetClient().pGKNL3QXA();
+            var profile = await GetClient().GetUserProfileAsync();
             if (profile == null)
             {
                 ConsoleOutput.OutputLogger.Instance.WriteLine("Profile data: not available");
@@ -64,7 +64,7 @@ namespace DBm2Z6o3FgOGuycivJO
 
         public async Task<bool> SetSettingAsync(string settingName, string value)
         {
-            var profile = await GetClient().pGKNL3QXA();
+            var profile = await GetClient().GetUserProfileAsync();
             if (profile == null)
             {
                 ConsoleOutput.OutputLogger.Instance.WriteError("Profile data: not available");
@@ -107,7 +107,7 @@ namespace DBm2Z6o3FgOGuycivJO
                 return false;
             }
 
-            await GetClient().PuTUxukOi(profile);
+            await GetClient().UpdateUserProfileAsync(profile);
             ConsoleOutput.OutputLogger.Instance.WriteLine(settingName + " was set to " + value);
             ConsoleOutput.OutputLogger.Instance.Result("done");
             return true;

@@ -152,8 +152,8 @@ namespace App.Cli
             try
             {
                 // The IPC client is rebuilt and reconnected on every attempt, including retries.
-                var ipc = new NpstOKRIcglvgOW5te.h2HLZYSgFtDqfM10cP(60);
-                await ipc.IhIBkrjen();
+                var ipc = new ProfileServices.DorlaTorIpcClient(60);
+                await ipc.StartAsync();
 
                 // Component names are matched without regard to case; an unknown name shows the
                 // general usage help.
