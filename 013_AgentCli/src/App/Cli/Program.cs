@@ -63,7 +63,7 @@ namespace App.Cli
             if (!TryParseArgs(args, out var component, out var command, out var commandArgs))
             {
                 _logger.Info("Unable to parse command line, show usage help message");
-                new edhEkx3n2vFNSYwJRmF.CH0aWMoz32pk0gII00A().DK233ZjxPr(null, null);
+                new CommandLine.UsageCommandHandler().Execute(null, null);
                 return;
             }
             
@@ -173,7 +173,7 @@ namespace App.Cli
                 }
                 else if ("help".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    new edhEkx3n2vFNSYwJRmF.CH0aWMoz32pk0gII00A().DK233ZjxPr(command, commandArgs);
+                    new CommandLine.UsageCommandHandler().Execute(command, commandArgs);
                 }
                 else if ("test".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -181,7 +181,7 @@ namespace App.Cli
                 }
                 else
                 {
-                    new edhEkx3n2vFNSYwJRmF.CH0aWMoz32pk0gII00A().DK233ZjxPr(null, null);
+                    new CommandLine.UsageCommandHandler().Execute(null, null);
                 }
             }
             catch (DorlaTor.Core.NamedPipesIpc.IpcDisconnectedException pex)
