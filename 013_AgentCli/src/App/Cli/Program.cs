@@ -159,7 +159,7 @@ namespace App.Cli
                 // general usage help.
                 if ("agent".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    await new nd8mK8m1JEp5mNnhs8.jo70hJAMGiS1fTjJUQ(ipc).s2yGxjUui(command, commandArgs);
+                    await new AgentCommands.AgentCommandHandler(ipc).ExecuteAsync(command, commandArgs);
                 }
                 else if ("network".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
