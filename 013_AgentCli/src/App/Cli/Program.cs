@@ -163,7 +163,7 @@ namespace App.Cli
                 }
                 else if ("network".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    await new AAL6Qa3IndnnqxqZfkV.oCL40w3Cc6uryZNV0nI(ipc).GI83fSx0D8(command, commandArgs);
+                    await new NetworkCommands.NetworkCommand(ipc).ExecuteAsync(command, commandArgs);
                 }
                 else if ("environment".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
