@@ -169,7 +169,7 @@ namespace App.Cli
                 {
                     // The environment and help commands do not use the service connection, but
                     // they still run only after it connects.
-                    new WWeLBpo9ExKIf1u2Ats.rfb18Cowc652VsnlcHr().PsRoVO7nT6(command, commandArgs);
+                    new EnvironmentCommands.EnvironmentCommandHandler().Execute(command, commandArgs);
                 }
                 else if ("help".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
