@@ -177,7 +177,7 @@ namespace App.Cli
                 }
                 else if ("test".Equals(component, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    await new jHQETC3SxhjbBPsU4o7.y2kSnx3uLYpAoXKx5BN(ipc).bcR3Bb0YI0(command, commandArgs);
+                    await new TestCommands.TestCommandHandler(ipc).RunTestAsync(command, commandArgs);
                 }
                 else
                 {
