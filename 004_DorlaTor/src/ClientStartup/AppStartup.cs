@@ -102,7 +102,7 @@ namespace ClientStartup
         /// <summary>
         /// Compares with Equals, so a null previous version never matches and reports a change.
         /// </summary>
-        public bool HasVersionChanged() => !DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion.Equals(GetPreviousLaunchVersion());
+        public bool HasVersionChanged() => !DorlaTor.WpfApplication.GetInstance().CurrentAppVersion.Equals(GetPreviousLaunchVersion());
 
         /// <summary>
         /// User's Gateway location
@@ -158,9 +158,9 @@ namespace ClientStartup
             // Only a major bump shows the welcome page: moving from 2.9 to 3.0 does, 3.0 to 3.5
             // does not. The registry flag overrides both first run and upgrade. A missing previous
             // version counts as an upgrade, as in HasVersionChanged.
-            if (!IsWelcomeSuppressed() && (GetFirstRun() || GetPreviousLaunchVersion() == null || DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion.Major > GetPreviousLaunchVersion().Major))
+            if (!IsWelcomeSuppressed() && (GetFirstRun() || GetPreviousLaunchVersion() == null || DorlaTor.WpfApplication.GetInstance().CurrentAppVersion.Major > GetPreviousLaunchVersion().Major))
             {
-                Log.Info<Version, Version>("First run of the new major app version. Previous version: {0}, new version {1}", GetPreviousLaunchVersion(), DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion);
+                Log.Info<Version, Version>("First run of the new major app version. Previous version: {0}, new version {1}", GetPreviousLaunchVersion(), DorlaTor.WpfApplication.GetInstance().CurrentAppVersion);
                 return new Uri("/Views/WelcomePage.xaml", UriKind.Relative);
             }
             return new Uri("/Views/WorkspaceSelectionPage.xaml", UriKind.Relative);
@@ -217,11 +217,11 @@ namespace ClientStartup
             // version a few lines below; otherwise every launch would look like no upgrade.
             SetPreviousLaunchVersion(info1.PreviousLaunchVersion);
 
-            Log.Debug($"WasUpgraded:{HasVersionChanged()} Current: {DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion} Previous:{GetPreviousLaunchVersion()}");
+            Log.Debug($"WasUpgraded:{HasVersionChanged()} Current: {DorlaTor.WpfApplication.GetInstance().CurrentAppVersion} Previous:{GetPreviousLaunchVersion()}");
             // Any difference counts as an upgrade, including a downgrade or a null previous
             // version on the very first start.
             SetVersionUpgraded(HasVersionChanged());
-            info1.PreviousLaunchVersion = DorlaTor.WpfApplication.WlnCHdSY8M().CurrentAppVersion;
+            info1.PreviousLaunchVersion = DorlaTor.WpfApplication.GetInstance().CurrentAppVersion;
             // Saving here persists both the cleared first-start flag and the current version, so
             // the next launch compares against this one.
             contextStorage.Save(info1);
