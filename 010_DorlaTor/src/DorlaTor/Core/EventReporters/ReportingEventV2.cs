@@ -98,32 +98,27 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildInitStartAgentAppStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|init|start-agent-app|start", timestamp);
-            return evt;
+            return Build("agent|init|start-agent-app|start", timestamp);
         }
 
         public static ReportingEvent BuildInitStartAgentAppEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|init|start-agent-app|end", timestamp);
-            return evt;
+            return Build("agent|init|start-agent-app|end", timestamp);
         }
 
         public static ReportingEvent BuildInitAgentWokenUpStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|init|agent-woken-up|start", timestamp);
-            return evt;
+            return Build("agent|init|agent-woken-up|start", timestamp);
         }
 
         public static ReportingEvent BuildInitAgentWokenUpEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|init|agent-woken-up|end", timestamp);
-            return evt;
+            return Build("agent|init|agent-woken-up|end", timestamp);
         }
 
         public static ReportingEvent BuildInitManualConnectStartSingleEvent(DateTime timestamp)
         {
-            var evt = Build("agent|init|manual-connect|start-single", timestamp);
-            return evt;
+            return Build("agent|init|manual-connect|start-single", timestamp);
         }
 
         public static ReportingEvent BuildInitInstallationIdInputsStartSingleEvent(DateTime timestamp, string machineName, object installationIdInputs)
@@ -136,14 +131,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildLoginDeviceRegisterStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|login|device-register|start", timestamp);
-            return evt;
+            return Build("agent|login|device-register|start", timestamp);
         }
 
         public static ReportingEvent BuildLoginDeviceRegisterEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|login|device-register|end", timestamp);
-            return evt;
+            return Build("agent|login|device-register|end", timestamp);
         }
 
         public static ReportingEvent BuildLoginDeviceRegisterFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -155,14 +148,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildLoginP81WebClientLoginStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|login|web-client-login|start", timestamp);
-            return evt;
+            return Build("agent|login|web-client-login|start", timestamp);
         }
 
         public static ReportingEvent BuildLoginP81WebClientLoginEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|login|web-client-login|end", timestamp);
-            return evt;
+            return Build("agent|login|web-client-login|end", timestamp);
         }
 
         public static ReportingEvent BuildLoginP81WebClientLoginFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -174,8 +165,7 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildLoginSilentSsoSucceededEvent(DateTime timestamp)
         {
-            var evt = Build("agent|login|silent-sso|end", timestamp);
-            return evt;
+            return Build("agent|login|silent-sso|end", timestamp);
         }
 
         public static ReportingEvent BuildLoginSilentSsoFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -187,14 +177,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildSwgValidationStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|swg|validation|start", timestamp);
-            return evt;
+            return Build("agent|swg|validation|start", timestamp);
         }
 
         public static ReportingEvent BuildSwgValidationEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|swg|validation|end", timestamp);
-            return evt;
+            return Build("agent|swg|validation|end", timestamp);
         }
 
         public static ReportingEvent BuildSwgValidationFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -206,14 +194,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildSwgRefreshStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|swg|refresh|start", timestamp);
-            return evt;
+            return Build("agent|swg|refresh|start", timestamp);
         }
 
         public static ReportingEvent BuildSwgRefreshEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|swg|refresh|end", timestamp);
-            return evt;
+            return Build("agent|swg|refresh|end", timestamp);
         }
 
         public static ReportingEvent BuildSwgRefreshFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -225,14 +211,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildGetDPCPolicyStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|dpc|get-dpc-policy|start", timestamp);
-            return evt;
+            return Build("agent|dpc|get-dpc-policy|start", timestamp);
         }
 
         public static ReportingEvent BuildGetDPCPolicyEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|dpc|get-dpc-policy|end", timestamp);
-            return evt;
+            return Build("agent|dpc|get-dpc-policy|end", timestamp);
         }
 
         public static ReportingEvent BuildGetDPCPolicyFailedEvent(DateTime timestamp, object dpcState, (string Code, string Message)? error)
@@ -245,14 +229,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildExecuteDPCPolicyStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|dpc|execute-policy|start", timestamp);
-            return evt;
+            return Build("agent|dpc|execute-policy|start", timestamp);
         }
 
         public static ReportingEvent BuildExecuteDPCPolicyEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|dpc|execute-policy|end", timestamp);
-            return evt;
+            return Build("agent|dpc|execute-policy|end", timestamp);
         }
 
         public static ReportingEvent BuildExecuteDPCPolicyFailedEvent(DateTime timestamp, object outcomeType, (string Code, string Message)? error)
@@ -265,14 +247,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildNetworkKillSwitchEnableStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|kill-switch-enable|start", timestamp);
-            return evt;
+            return Build("agent|network|kill-switch-enable|start", timestamp);
         }
 
         public static ReportingEvent BuildNetworkKillSwitchEnableEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|kill-switch-enable|end", timestamp);
-            return evt;
+            return Build("agent|network|kill-switch-enable|end", timestamp);
         }
 
         public static ReportingEvent BuildNetworkKillSwitchEnableFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -284,14 +264,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildNetworkKillSwitchDisableStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|kill-switch-disable|start", timestamp);
-            return evt;
+            return Build("agent|network|kill-switch-disable|start", timestamp);
         }
 
         public static ReportingEvent BuildNetworkKillSwitchDisableEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|kill-switch-disable|end", timestamp);
-            return evt;
+            return Build("agent|network|kill-switch-disable|end", timestamp);
         }
 
         public static ReportingEvent BuildNetworkKillSwitchDisableFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -303,14 +281,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildNetworkSplitIncludeStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|split-include|start", timestamp);
-            return evt;
+            return Build("agent|network|split-include|start", timestamp);
         }
 
         public static ReportingEvent BuildNetworkSplitIncludeEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|split-include|end", timestamp);
-            return evt;
+            return Build("agent|network|split-include|end", timestamp);
         }
 
         public static ReportingEvent BuildNetworkSplitIncludeFailedEvent(DateTime timestamp, (string Code, string Message)? error)
@@ -322,14 +298,12 @@ namespace DorlaTor.Core.EventReporters
 
         public static ReportingEvent BuildNetworkSplitExcludeStartEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|split-exclude|start", timestamp);
-            return evt;
+            return Build("agent|network|split-exclude|start", timestamp);
         }
 
         public static ReportingEvent BuildNetworkSplitExcludeEndEvent(DateTime timestamp)
         {
-            var evt = Build("agent|network|split-exclude|end", timestamp);
-            return evt;
+            return Build("agent|network|split-exclude|end", timestamp);
         }
 
         public static ReportingEvent BuildNetworkSplitExcludeFailedEvent(DateTime timestamp, (string Code, string Message)? error)
