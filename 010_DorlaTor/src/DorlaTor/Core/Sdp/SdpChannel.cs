@@ -233,7 +233,7 @@ namespace DorlaTor.Core.Sdp
                 }
 
                 notYetOpening &= state == SdpChannelState.Closed;
-                return state == SdpChannelState.Closed && !notYetOpening ? false : (bool?)null;
+                return state == SdpChannelState.Closed && !notYetOpening ? false : null;
             }, cancellationToken);
         }
 
@@ -241,7 +241,7 @@ namespace DorlaTor.Core.Sdp
         {
             await WaitForState(state => state == SdpChannelState.Open || state == SdpChannelState.Error || state == SdpChannelState.Closed
                 ? true
-                : (bool?)null, cancellationToken).ConfigureAwait(false);
+                : null, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
