@@ -52,7 +52,7 @@ namespace SpeedTest
             {
                 using (await Http.PostAsync(server.Url, new ByteArrayContent(payload), ct))
                 {
-                    return (long)payload.Length;
+                    return payload.Length;
                 }
             });
         }
