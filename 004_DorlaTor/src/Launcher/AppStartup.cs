@@ -52,7 +52,7 @@ namespace Launcher
             {
                 var description = (AssemblyDescriptionAttribute)Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false).FirstOrDefault();
                 if (description == null)
-                    return DorlaTor.WpfApplication.jdk8kGw1mW().KtX8tPp1Si().ToString();
+                    return DorlaTor.WpfApplication.GetInstance().KtX8tPp1Si().ToString();
 
                 return description.Description;
             }
@@ -300,7 +300,7 @@ namespace Launcher
                 string url = a.CommandLine[1];
                 if (url.StartsWith(DorlaTorProcess.ProductName.ToLower() + "://"))
                 {
-                    var mainWindowContent = DorlaTor.WpfApplication.jdk8kGw1mW().RUo8Q26WDi().Content;
+                    var mainWindowContent = DorlaTor.WpfApplication.GetInstance().RUo8Q26WDi().Content;
                     if (mainWindowContent is LoginPage loginPage)
                     {
                         ((LoginPageVm)loginPage.DataContext).CallbackReceived(url);
@@ -322,15 +322,15 @@ namespace Launcher
                         }
                         else
                         {
-                            DorlaTor.WpfApplication.jdk8kGw1mW().wOr8yH3JFq().qnDlIUJZxf().Reset();
+                            DorlaTor.WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Reset();
 
                             Task.Run(async () =>
                             {
                                 await AppController.qOsagnUbuG(null, false);
-                                DorlaTor.WpfApplication.jdk8kGw1mW().wOr8yH3JFq().DcslojeEYg();
+                                DorlaTor.WpfApplication.GetInstance().wOr8yH3JFq().DcslojeEYg();
                             }).ContinueWith((t =>
                             {
-                                var page = DorlaTor.WpfApplication.jdk8kGw1mW().RUo8Q26WDi().Content;
+                                var page = DorlaTor.WpfApplication.GetInstance().RUo8Q26WDi().Content;
                                 if (page is LoginPage signedOutLoginPage)
                                 {
                                     ((LoginPageVm)signedOutLoginPage.DataContext).CallbackReceived(url);
@@ -414,7 +414,7 @@ namespace Launcher
 
         public static bool ShouldUpdateOnBoot()
         {
-            return DorlaTorProcess.ShouldAgentUpdateOnBoot(DorlaTor.WpfApplication.jdk8kGw1mW().KtX8tPp1Si());
+            return DorlaTorProcess.ShouldAgentUpdateOnBoot(DorlaTor.WpfApplication.GetInstance().KtX8tPp1Si());
         }
     }
 }

@@ -86,7 +86,7 @@ namespace ServiceCallbacks
             await PrepareSignOutAsync();
             await HandleSignOutAsync(null);
 
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().CbxlNxe5aU()?.OnAutoLogin();
+            WpfApplication.GetInstance().wOr8yH3JFq().CbxlNxe5aU()?.OnAutoLogin();
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace ServiceCallbacks
         private void OnServiceConnectedAndAllowLogin(object state)
         {
             OnServiceConnected(state);
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().qnDlIUJZxf().Set();
+            WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Set();
         }
 
         private void OnServiceConnected(object state)
@@ -106,7 +106,7 @@ namespace ServiceCallbacks
             GetSessionFlags().pckVvZMRYJ(0);
 
             // Reporting defaults to enabled when no settings object is available.
-            bool snowplowEnabled = (bool)(WpfApplication.jdk8kGw1mW().wOr8yH3JFq().mBDlLrnVho()?.SnowplowReport ?? true);
+            bool snowplowEnabled = (bool)(WpfApplication.GetInstance().wOr8yH3JFq().mBDlLrnVho()?.SnowplowReport ?? true);
             Logger.Info($"Snowplow enabled : {snowplowEnabled}");
             if (snowplowEnabled)
             {
@@ -206,15 +206,15 @@ namespace ServiceCallbacks
         [Obsolete("handle in the service")]
         public void OnSecurityCheckCompleted(bool finished, LogoutNotification logoutNotification)
         {
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().DpcCheckPerformedForUser = true;
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().DpcCheckSucceeded = finished;
-            MainPageVm mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm;
+            WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckPerformedForUser = true;
+            WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckSucceeded = finished;
+            MainPageVm mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
             mainPageVm?.UpdateDpc();
             if (!finished)
             {
                 AppController.qOsagnUbuG(logoutNotification, false);
                 mainPageVm?.CloseQuickAccessWindow();
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm = null;
+                WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm = null;
             }
         }
 
@@ -233,7 +233,7 @@ namespace ServiceCallbacks
             StartupGuard.Wo3f8BIHNg();
 
             var isQuickAccess = false;
-            MainPageVm mainPageModel = WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm;
+            MainPageVm mainPageModel = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
             if (mainPageModel != null)
             {
                 isQuickAccess = mainPageModel.IsQuickAccess;
@@ -247,7 +247,7 @@ namespace ServiceCallbacks
 
             // Resets the event that HandleSignOutAsync sets after "SignOut completed", keeping
             // login blocked while sign-out runs.
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().qnDlIUJZxf().Reset();
+            WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Reset();
             await NavigateToSignOutProgress();
         }
 
@@ -261,7 +261,7 @@ namespace ServiceCallbacks
         {
             try
             {
-                MainPageVm mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm;
+                MainPageVm mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
                 if (mainPageVm != null)
                 {
                     await mainPageVm.OnSignOut();
@@ -269,12 +269,12 @@ namespace ServiceCallbacks
 
                 // Session state is cleared before login is allowed again, so a login that starts
                 // once the event is set never sees the old view model or app config.
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm = null;
+                WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm = null;
                 WebApi.AppConfig = null;
 
                 GetSessionFlags().J0WVHdKNrY(false);
 
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().qnDlIUJZxf().Set();
+                WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Set();
                 Logger.Info("SignOut completed, LoginAllowed event set");
 
                 await NavigateToLogin();
@@ -288,13 +288,13 @@ namespace ServiceCallbacks
             {
                 // If the login page is already showing, the notification goes to its view model
                 // instead of navigating again. A null notification yields null page parameters.
-                if (WpfApplication.jdk8kGw1mW().RUo8Q26WDi().Content is LoginPage loginPage)
+                if (WpfApplication.GetInstance().RUo8Q26WDi().Content is LoginPage loginPage)
                 {
                     ((LoginPageVm)loginPage.DataContext).OnSignOut(notification);
                 }
                 else
                 {
-                    NavigationService navigationService = WpfApplication.jdk8kGw1mW().RUo8Q26WDi();
+                    NavigationService navigationService = WpfApplication.GetInstance().RUo8Q26WDi();
                     WorkspaceSelectionPageParams pageParams = notification != null
                         ? new WorkspaceSelectionPageParams
                         {
@@ -312,7 +312,7 @@ namespace ServiceCallbacks
             // A null state, or a loss while internet was available that was not a quick Wi-Fi
             // drop, is reported as an unexpected close. Anything else is treated as a network
             // loss. Nothing is done when no MainPageVm exists.
-            var mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm;
+            var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
             if (mainPageVm == null)
             {
                 return;
@@ -334,18 +334,18 @@ namespace ServiceCallbacks
             Logger.Trace("OnAppConfigReceived(..)");
             WebApi.AppConfig = appConfig;
 
-            if (WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm != null)
+            if (WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm != null)
             {
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm.PreSharedKey =
+                WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm.PreSharedKey =
                     appConfig.TrueAlwaysOnConfirmationPresharedKey;
             }
 
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm?.CheckIfUpgradeRequiredAndShowNotification(appConfig);
+            WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm?.CheckIfUpgradeRequiredAndShowNotification(appConfig);
         }
 
         public void OnCanChangeNetworksChanged(bool b)
         {
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm?.SetCanChangeNetworks(b);
+            WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm?.SetCanChangeNetworks(b);
         }
 
         public void OnSdpServiceConnectionUpdate(
@@ -359,16 +359,16 @@ namespace ServiceCallbacks
                 // inside the callback because it may be gone by the time it runs.
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (WpfApplication.jdk8kGw1mW().wOr8yH3JFq() == null)
+                    if (WpfApplication.GetInstance().wOr8yH3JFq() == null)
                     {
                         return;
                     }
 
-                    WpfApplication.jdk8kGw1mW().wOr8yH3JFq().GatewayLocation =
+                    WpfApplication.GetInstance().wOr8yH3JFq().GatewayLocation =
                         sdpServiceConnectionState.ServiceConnection.GatewayRegion?.Name ?? "";
-                    WpfApplication.jdk8kGw1mW().wOr8yH3JFq().GatewayIp =
+                    WpfApplication.GetInstance().wOr8yH3JFq().GatewayIp =
                         sdpServiceConnectionState.ServiceConnection.GatewayPublicIp;
-                    var mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm;
+                    var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
                     if (mainPageVm != null)
                     {
                         mainPageVm.SdpClosedByAirplaneMode = false;
@@ -388,36 +388,36 @@ namespace ServiceCallbacks
                      ServiceConnectionState.CloseReasons.AIRPLANE_MODE
                      && airplaneMode))
             {
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm?.ShowUnexpectedlyClosedError();
+                WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm?.ShowUnexpectedlyClosedError();
             }
         }
 
         public void OnSdpServiceConnectionError()
         {
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm?.SetProtocolError();
+            WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm?.SetProtocolError();
         }
 
         public void OnSecurityCheckStatusChanged(SecurityCheckStatus status)
         {
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().DpcCheckPerformedForUser = true;
+            WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckPerformedForUser = true;
             // Any status marks the check as performed. Only STOPPED clears the success result back
             // to unknown.
             if (status == SecurityCheckStatus.STOPPED)
             {
-                WpfApplication.jdk8kGw1mW().wOr8yH3JFq().DpcCheckSucceeded = null;
+                WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckSucceeded = null;
             }
 
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm?.UpdateDpc();
+            WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm?.UpdateDpc();
         }
 
         public void OnSwgEnabledChanged(bool obj)
         {
-            WpfApplication.jdk8kGw1mW().wOr8yH3JFq().yjPlyLVkdP(obj);
+            WpfApplication.GetInstance().wOr8yH3JFq().yjPlyLVkdP(obj);
         }
 
         public void OnChannelUpdate(UserState state, string serverId)
         {
-            var currentUserSession = WpfApplication.jdk8kGw1mW().wOr8yH3JFq();
+            var currentUserSession = WpfApplication.GetInstance().wOr8yH3JFq();
             if (currentUserSession != null)
             {
                 currentUserSession.D1CliJieO3(state);
@@ -429,7 +429,7 @@ namespace ServiceCallbacks
         {
             try
             {
-                var mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm;
+                var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
 
                 // Acts only when the UI currently shows no internet and the new state reports
                 // access that did not come from a quick Wi-Fi drop.
@@ -459,7 +459,7 @@ namespace ServiceCallbacks
 
         public void OnSdpChannelRecoveryBegan()
         {
-            var mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm;
+            var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
             if (mainPageVm is null)
             {
                 return;
@@ -470,7 +470,7 @@ namespace ServiceCallbacks
 
         public void OnSdpChannelRecoveryEnded()
         {
-            var mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq()?.MainPageVm;
+            var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
             if (mainPageVm is null)
             {
                 return;
@@ -481,19 +481,19 @@ namespace ServiceCallbacks
 
         public void OnNotificationToUser(UserNotification notification)
         {
-            if (WpfApplication.jdk8kGw1mW().wOr8yH3JFq() == null)
+            if (WpfApplication.GetInstance().wOr8yH3JFq() == null)
             {
                 return;
             }
 
-            MainPageVm mainPageVm = WpfApplication.jdk8kGw1mW().wOr8yH3JFq().MainPageVm;
+            MainPageVm mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
             // With no main page yet, notices are queued under a lock on the shared collection,
             // because callbacks can arrive on other threads.
             if (mainPageVm is null)
             {
-                lock (WpfApplication.jdk8kGw1mW().wOr8yH3JFq().GE2RXFsw0Y())
+                lock (WpfApplication.GetInstance().wOr8yH3JFq().GE2RXFsw0Y())
                 {
-                    WpfApplication.jdk8kGw1mW().wOr8yH3JFq().GE2RXFsw0Y().Add(notification);
+                    WpfApplication.GetInstance().wOr8yH3JFq().GE2RXFsw0Y().Add(notification);
                 }
             }
             else
@@ -504,7 +504,7 @@ namespace ServiceCallbacks
 
         public void OnTrustedNetworkConnectionChanged(bool isTrustedNetworkConnected)
         {
-            var currentUserSession = WpfApplication.jdk8kGw1mW().wOr8yH3JFq();
+            var currentUserSession = WpfApplication.GetInstance().wOr8yH3JFq();
             if (currentUserSession != null)
             {
                 // The flag is stored on the session and copied to whichever of the two view models
@@ -525,7 +525,7 @@ namespace ServiceCallbacks
 
         internal static async ServiceTask NavigateToSignOutProgress()
         {
-            PageNavigator.Qom4thT7u4<LoginPage>(WpfApplication.jdk8kGw1mW().RUo8Q26WDi(),
+            PageNavigator.Qom4thT7u4<LoginPage>(WpfApplication.GetInstance().RUo8Q26WDi(),
                 new WorkspaceSelectionPageParams { ShowSignoutProgress = true });
         }
 
