@@ -322,12 +322,12 @@ namespace Launcher
                         }
                         else
                         {
-                            DorlaTor.WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Reset();
+                            DorlaTor.WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Reset();
 
                             Task.Run(async () =>
                             {
                                 await AppController.qOsagnUbuG(null, false);
-                                DorlaTor.WpfApplication.GetInstance().wOr8yH3JFq().DcslojeEYg();
+                                DorlaTor.WpfApplication.GetInstance().GetApp().DcslojeEYg();
                             }).ContinueWith((t =>
                             {
                                 var page = DorlaTor.WpfApplication.GetInstance().RUo8Q26WDi().Content;

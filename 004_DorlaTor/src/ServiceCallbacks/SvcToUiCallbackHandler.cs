@@ -86,7 +86,7 @@ namespace ServiceCallbacks
             await PrepareSignOutAsync();
             await HandleSignOutAsync(null);
 
-            WpfApplication.GetInstance().wOr8yH3JFq().CbxlNxe5aU()?.OnAutoLogin();
+            WpfApplication.GetInstance().GetApp().CbxlNxe5aU()?.OnAutoLogin();
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace ServiceCallbacks
         private void OnServiceConnectedAndAllowLogin(object state)
         {
             OnServiceConnected(state);
-            WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Set();
+            WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Set();
         }
 
         private void OnServiceConnected(object state)
@@ -106,7 +106,7 @@ namespace ServiceCallbacks
             GetSessionFlags().pckVvZMRYJ(0);
 
             // Reporting defaults to enabled when no settings object is available.
-            bool snowplowEnabled = (bool)(WpfApplication.GetInstance().wOr8yH3JFq().mBDlLrnVho()?.SnowplowReport ?? true);
+            bool snowplowEnabled = (bool)(WpfApplication.GetInstance().GetApp().mBDlLrnVho()?.SnowplowReport ?? true);
             Logger.Info($"Snowplow enabled : {snowplowEnabled}");
             if (snowplowEnabled)
             {
@@ -206,15 +206,15 @@ namespace ServiceCallbacks
         [Obsolete("handle in the service")]
         public void OnSecurityCheckCompleted(bool finished, LogoutNotification logoutNotification)
         {
-            WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckPerformedForUser = true;
-            WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckSucceeded = finished;
-            MainPageVm mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
+            WpfApplication.GetInstance().GetApp().DpcCheckPerformedForUser = true;
+            WpfApplication.GetInstance().GetApp().DpcCheckSucceeded = finished;
+            MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
             mainPageVm?.UpdateDpc();
             if (!finished)
             {
                 AppController.qOsagnUbuG(logoutNotification, false);
                 mainPageVm?.CloseQuickAccessWindow();
-                WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm = null;
+                WpfApplication.GetInstance().GetApp().MainPageVm = null;
             }
         }
 
@@ -233,7 +233,7 @@ namespace ServiceCallbacks
             StartupGuard.Wo3f8BIHNg();
 
             var isQuickAccess = false;
-            MainPageVm mainPageModel = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
+            MainPageVm mainPageModel = WpfApplication.GetInstance().GetApp().MainPageVm;
             if (mainPageModel != null)
             {
                 isQuickAccess = mainPageModel.IsQuickAccess;
@@ -247,7 +247,7 @@ namespace ServiceCallbacks
 
             // Resets the event that HandleSignOutAsync sets after "SignOut completed", keeping
             // login blocked while sign-out runs.
-            WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Reset();
+            WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Reset();
             await NavigateToSignOutProgress();
         }
 
@@ -261,7 +261,7 @@ namespace ServiceCallbacks
         {
             try
             {
-                MainPageVm mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
+                MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
                 if (mainPageVm != null)
                 {
                     await mainPageVm.OnSignOut();
@@ -269,12 +269,12 @@ namespace ServiceCallbacks
 
                 // Session state is cleared before login is allowed again, so a login that starts
                 // once the event is set never sees the old view model or app config.
-                WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm = null;
+                WpfApplication.GetInstance().GetApp().MainPageVm = null;
                 WebApi.AppConfig = null;
 
                 GetSessionFlags().J0WVHdKNrY(false);
 
-                WpfApplication.GetInstance().wOr8yH3JFq().qnDlIUJZxf().Set();
+                WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Set();
                 Logger.Info("SignOut completed, LoginAllowed event set");
 
                 await NavigateToLogin();
@@ -312,7 +312,7 @@ namespace ServiceCallbacks
             // A null state, or a loss while internet was available that was not a quick Wi-Fi
             // drop, is reported as an unexpected close. Anything else is treated as a network
             // loss. Nothing is done when no MainPageVm exists.
-            var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
+            var mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
             if (mainPageVm == null)
             {
                 return;
@@ -334,18 +334,18 @@ namespace ServiceCallbacks
             Logger.Trace("OnAppConfigReceived(..)");
             WebApi.AppConfig = appConfig;
 
-            if (WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm != null)
+            if (WpfApplication.GetInstance().GetApp().MainPageVm != null)
             {
-                WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm.PreSharedKey =
+                WpfApplication.GetInstance().GetApp().MainPageVm.PreSharedKey =
                     appConfig.TrueAlwaysOnConfirmationPresharedKey;
             }
 
-            WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm?.CheckIfUpgradeRequiredAndShowNotification(appConfig);
+            WpfApplication.GetInstance().GetApp().MainPageVm?.CheckIfUpgradeRequiredAndShowNotification(appConfig);
         }
 
         public void OnCanChangeNetworksChanged(bool b)
         {
-            WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm?.SetCanChangeNetworks(b);
+            WpfApplication.GetInstance().GetApp()?.MainPageVm?.SetCanChangeNetworks(b);
         }
 
         public void OnSdpServiceConnectionUpdate(
@@ -359,16 +359,16 @@ namespace ServiceCallbacks
                 // inside the callback because it may be gone by the time it runs.
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (WpfApplication.GetInstance().wOr8yH3JFq() == null)
+                    if (WpfApplication.GetInstance().GetApp() == null)
                     {
                         return;
                     }
 
-                    WpfApplication.GetInstance().wOr8yH3JFq().GatewayLocation =
+                    WpfApplication.GetInstance().GetApp().GatewayLocation =
                         sdpServiceConnectionState.ServiceConnection.GatewayRegion?.Name ?? "";
-                    WpfApplication.GetInstance().wOr8yH3JFq().GatewayIp =
+                    WpfApplication.GetInstance().GetApp().GatewayIp =
                         sdpServiceConnectionState.ServiceConnection.GatewayPublicIp;
-                    var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
+                    var mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
                     if (mainPageVm != null)
                     {
                         mainPageVm.SdpClosedByAirplaneMode = false;
@@ -388,36 +388,36 @@ namespace ServiceCallbacks
                      ServiceConnectionState.CloseReasons.AIRPLANE_MODE
                      && airplaneMode))
             {
-                WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm?.ShowUnexpectedlyClosedError();
+                WpfApplication.GetInstance().GetApp()?.MainPageVm?.ShowUnexpectedlyClosedError();
             }
         }
 
         public void OnSdpServiceConnectionError()
         {
-            WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm?.SetProtocolError();
+            WpfApplication.GetInstance().GetApp()?.MainPageVm?.SetProtocolError();
         }
 
         public void OnSecurityCheckStatusChanged(SecurityCheckStatus status)
         {
-            WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckPerformedForUser = true;
+            WpfApplication.GetInstance().GetApp().DpcCheckPerformedForUser = true;
             // Any status marks the check as performed. Only STOPPED clears the success result back
             // to unknown.
             if (status == SecurityCheckStatus.STOPPED)
             {
-                WpfApplication.GetInstance().wOr8yH3JFq().DpcCheckSucceeded = null;
+                WpfApplication.GetInstance().GetApp().DpcCheckSucceeded = null;
             }
 
-            WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm?.UpdateDpc();
+            WpfApplication.GetInstance().GetApp().MainPageVm?.UpdateDpc();
         }
 
         public void OnSwgEnabledChanged(bool obj)
         {
-            WpfApplication.GetInstance().wOr8yH3JFq().yjPlyLVkdP(obj);
+            WpfApplication.GetInstance().GetApp().yjPlyLVkdP(obj);
         }
 
         public void OnChannelUpdate(UserState state, string serverId)
         {
-            var currentUserSession = WpfApplication.GetInstance().wOr8yH3JFq();
+            var currentUserSession = WpfApplication.GetInstance().GetApp();
             if (currentUserSession != null)
             {
                 currentUserSession.D1CliJieO3(state);
@@ -429,7 +429,7 @@ namespace ServiceCallbacks
         {
             try
             {
-                var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
+                var mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
 
                 // Acts only when the UI currently shows no internet and the new state reports
                 // access that did not come from a quick Wi-Fi drop.
@@ -459,7 +459,7 @@ namespace ServiceCallbacks
 
         public void OnSdpChannelRecoveryBegan()
         {
-            var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
+            var mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
             if (mainPageVm is null)
             {
                 return;
@@ -470,7 +470,7 @@ namespace ServiceCallbacks
 
         public void OnSdpChannelRecoveryEnded()
         {
-            var mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq()?.MainPageVm;
+            var mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
             if (mainPageVm is null)
             {
                 return;
@@ -481,19 +481,19 @@ namespace ServiceCallbacks
 
         public void OnNotificationToUser(UserNotification notification)
         {
-            if (WpfApplication.GetInstance().wOr8yH3JFq() == null)
+            if (WpfApplication.GetInstance().GetApp() == null)
             {
                 return;
             }
 
-            MainPageVm mainPageVm = WpfApplication.GetInstance().wOr8yH3JFq().MainPageVm;
+            MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
             // With no main page yet, notices are queued under a lock on the shared collection,
             // because callbacks can arrive on other threads.
             if (mainPageVm is null)
             {
-                lock (WpfApplication.GetInstance().wOr8yH3JFq().GE2RXFsw0Y())
+                lock (WpfApplication.GetInstance().GetApp().GE2RXFsw0Y())
                 {
-                    WpfApplication.GetInstance().wOr8yH3JFq().GE2RXFsw0Y().Add(notification);
+                    WpfApplication.GetInstance().GetApp().GE2RXFsw0Y().Add(notification);
                 }
             }
             else
@@ -504,7 +504,7 @@ namespace ServiceCallbacks
 
         public void OnTrustedNetworkConnectionChanged(bool isTrustedNetworkConnected)
         {
-            var currentUserSession = WpfApplication.GetInstance().wOr8yH3JFq();
+            var currentUserSession = WpfApplication.GetInstance().GetApp();
             if (currentUserSession != null)
             {
                 // The flag is stored on the session and copied to whichever of the two view models

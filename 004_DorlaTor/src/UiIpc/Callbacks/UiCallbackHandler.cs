@@ -173,7 +173,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 			// without a notice.
 			await SignOutStartAsync();
 			await SignOutAsync(null);
-			WpfApplication.GetInstance().GnAVa0n5GH().o2mGckgwAL()?.OnAutoLogin();
+			WpfApplication.GetInstance().GetApp().o2mGckgwAL()?.OnAutoLogin();
 		}
 		finally
 		{
@@ -186,7 +186,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		lock (this)
 		{
 			InitializeAfterConnect();
-			WpfApplication.GetInstance().GnAVa0n5GH().cB1GqCFqyL()
+			WpfApplication.GetInstance().GetApp().cB1GqCFqyL()
 				.Set();
 		}
 	}
@@ -195,7 +195,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 	{
 		ConnectToHub();
 		GetSessionManager().QCpJ3rVbqt();
-		WpfApplication.GetInstance().GnAVa0n5GH().N2oGeEF5KP();
+		WpfApplication.GetInstance().GetApp().N2oGeEF5KP();
 		SnowplowReporter.StartReporting();
 	}
 
@@ -237,15 +237,15 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 	public void OnSecurityCheckCompleted(OnSecurityCheckCompletedArgs args)
 	{
 		args.Deconstruct(out bool succeeded, out LogoutNotification _);
-		WpfApplication.GetInstance().GnAVa0n5GH().DpcCheckPerformedForUser = true;
-		WpfApplication.GetInstance().GnAVa0n5GH().DpcCheckSucceeded = succeeded;
-		MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm;
+		WpfApplication.GetInstance().GetApp().DpcCheckPerformedForUser = true;
+		WpfApplication.GetInstance().GetApp().DpcCheckSucceeded = succeeded;
+		MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
 		mainPageVm?.UpdateDpc();
 		// On failure the quick access window is closed and the main page model dropped.
 		if (!succeeded)
 		{
 			mainPageVm?.CloseQuickAccessWindow();
-			WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm = null;
+			WpfApplication.GetInstance().GetApp().MainPageVm = null;
 		}
 	}
 
@@ -259,7 +259,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		ReadinessHelper.oAhhNxCXLG();
 		// IsQuickAccess is read before OnSignOutStart runs on the model.
 		bool flag = false;
-		MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm;
+		MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
 		if (mainPageVm != null)
 		{
 			flag = mainPageVm.IsQuickAccess;
@@ -271,7 +271,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		}
 		// Cleared here and set again once SignOutAsync finishes. The log calls this event
 		// LoginAllowed.
-		WpfApplication.GetInstance().GnAVa0n5GH().cB1GqCFqyL()
+		WpfApplication.GetInstance().GetApp().cB1GqCFqyL()
 			.Reset();
 		await NavigateToLoginAsync();
 	}
@@ -299,16 +299,16 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 	{
 		try
 		{
-			MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm;
+			MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
 			if (mainPageVm != null)
 			{
 				await mainPageVm.OnSignOut();
 			}
 			// Cleared whether or not a model existed, together with the app config.
-			WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm = null;
+			WpfApplication.GetInstance().GetApp().MainPageVm = null;
 			WebApi.AppConfig = null;
 			GetSessionManager().XbuJnH5Arr(false);
-			WpfApplication.GetInstance().GnAVa0n5GH().cB1GqCFqyL()
+			WpfApplication.GetInstance().GetApp().cB1GqCFqyL()
 				.Set();
 			Log.Info("SignOut completed, LoginAllowed event set");
 			await NavigateOnSignOutAsync();
@@ -341,16 +341,16 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 	{
 		Log.Trace("OnAppConfigReceived(..)");
 		WebApi.AppConfig = appConfig;
-		if (WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm != null)
+		if (WpfApplication.GetInstance().GetApp().MainPageVm != null)
 		{
-			WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm.PreSharedKey = appConfig.TrueAlwaysOnConfirmationPresharedKey;
+			WpfApplication.GetInstance().GetApp().MainPageVm.PreSharedKey = appConfig.TrueAlwaysOnConfirmationPresharedKey;
 		}
-		WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm?.CheckIfUpgradeRequiredAndShowNotification(appConfig);
+		WpfApplication.GetInstance().GetApp().MainPageVm?.CheckIfUpgradeRequiredAndShowNotification(appConfig);
 	}
 
 	public void OnCanChangeNetworksChanged(bool canChangeNetworks)
 	{
-		WpfApplication.GetInstance().GnAVa0n5GH()?.MainPageVm?.SetCanChangeNetworks(canChangeNetworks);
+		WpfApplication.GetInstance().GetApp()?.MainPageVm?.SetCanChangeNetworks(canChangeNetworks);
 	}
 
 	public void OnSdpServiceConnectionUpdate(OnSdpServiceConnectionUpdateArgs args)
@@ -361,11 +361,11 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 			// Updated through the dispatcher. A missing gateway region shows as an empty string.
 			Application.Current.Dispatcher.BeginInvoke((Action)delegate
 			{
-				if (WpfApplication.GetInstance().GnAVa0n5GH() != null)
+				if (WpfApplication.GetInstance().GetApp() != null)
 				{
-					WpfApplication.GetInstance().GnAVa0n5GH().GatewayLocation = sdpServiceConnectionState.ServiceConnection.GatewayRegion?.Name ?? "";
-					WpfApplication.GetInstance().GnAVa0n5GH().GatewayIp = sdpServiceConnectionState.ServiceConnection.GatewayPublicIp;
-					MainPageVm mainPageVm2 = WpfApplication.GetInstance().GnAVa0n5GH()?.MainPageVm;
+					WpfApplication.GetInstance().GetApp().GatewayLocation = sdpServiceConnectionState.ServiceConnection.GatewayRegion?.Name ?? "";
+					WpfApplication.GetInstance().GetApp().GatewayIp = sdpServiceConnectionState.ServiceConnection.GatewayPublicIp;
+					MainPageVm mainPageVm2 = WpfApplication.GetInstance().GetApp()?.MainPageVm;
 					if (mainPageVm2 != null)
 					{
 						mainPageVm2.SdpClosedByAirplaneMode = false;
@@ -380,30 +380,30 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		// false shows the error. NeedsReboot never shows it.
 		if (sdpServiceConnectionState.State == ServiceConnectionState.Codes.Closed & priorState && sdpServiceConnectionState.CloseReason != ServiceConnectionState.CloseReasons.NeedsReboot && (sdpServiceConnectionState.CloseReason != ServiceConnectionState.CloseReasons.OutOfControl || !serviceError))
 		{
-			WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm?.ShowUnexpectedlyClosedError();
+			WpfApplication.GetInstance().GetApp().MainPageVm?.ShowUnexpectedlyClosedError();
 		}
 	}
 
 	public void OnSdpServiceConnectionError()
 	{
-		WpfApplication.GetInstance().GnAVa0n5GH()?.MainPageVm?.SetProtocolError();
+		WpfApplication.GetInstance().GetApp()?.MainPageVm?.SetProtocolError();
 	}
 
 	public void OnSecurityCheckStatusChanged(SecurityCheckStatus newStatus)
 	{
-		WpfApplication.GetInstance().GnAVa0n5GH().DpcCheckPerformedForUser = true;
+		WpfApplication.GetInstance().GetApp().DpcCheckPerformedForUser = true;
 		// Only PendingForUser resets the result to null. Other statuses keep the last one.
 		if (newStatus == SecurityCheckStatus.PendingForUser)
 		{
-			WpfApplication.GetInstance().GnAVa0n5GH().DpcCheckSucceeded = null;
+			WpfApplication.GetInstance().GetApp().DpcCheckSucceeded = null;
 		}
-		WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm?.UpdateDpc();
+		WpfApplication.GetInstance().GetApp().MainPageVm?.UpdateDpc();
 	}
 
 	public void OnSwgEnabledChanged(bool isEnabled)
 	{
-		WpfApplication.GetInstance().GnAVa0n5GH().dLQGuakAeq(isEnabled);
-		WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm?.Update_SWG();
+		WpfApplication.GetInstance().GetApp().dLQGuakAeq(isEnabled);
+		WpfApplication.GetInstance().GetApp().MainPageVm?.Update_SWG();
 	}
 
 	public void OnChannelUpdate(OnChannelUpdateArgs args)
@@ -411,10 +411,10 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		UserState state = default(UserState);
 		string userId = default(string);
 		args.Deconstruct(out state, out userId);
-		if (WpfApplication.GetInstance().GnAVa0n5GH() != null)
+		if (WpfApplication.GetInstance().GetApp() != null)
 		{
-			WpfApplication.GetInstance().GnAVa0n5GH().jCJGjuHQXn(state);
-			WpfApplication.GetInstance().GnAVa0n5GH().PEjG8gao6V(userId);
+			WpfApplication.GetInstance().GetApp().jCJGjuHQXn(state);
+			WpfApplication.GetInstance().GetApp().PEjG8gao6V(userId);
 		}
 	}
 
@@ -425,7 +425,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 	{
 		try
 		{
-			MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH()?.MainPageVm;
+			MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
 			if (mainPageVm == null)
 			{
 				return;
@@ -461,7 +461,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		{
 			_recoveryCts?.Cancel();
 		}
-		MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH()?.MainPageVm;
+		MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
 		if (mainPageVm != null)
 		{
 			mainPageVm.IsSdpRestoring = true;
@@ -483,7 +483,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 				await Task.Delay(1000, _recoveryToken);
 				if (!_recoveryToken.IsCancellationRequested)
 				{
-					MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH()?.MainPageVm;
+					MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
 					if (mainPageVm != null)
 					{
 						mainPageVm.IsSdpRestoring = false;
@@ -499,9 +499,9 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 
 	public void OnNotificationToUser(UserNotification notification)
 	{
-		if (WpfApplication.GetInstance().GnAVa0n5GH() != null)
+		if (WpfApplication.GetInstance().GetApp() != null)
 		{
-			MainPageVm mainPageVm = WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm;
+			MainPageVm mainPageVm = WpfApplication.GetInstance().GetApp().MainPageVm;
 			if (mainPageVm != null)
 			{
 				mainPageVm.ShowUserNotification(notification);
@@ -509,9 +509,9 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 			}
 			// With no main page model, the notice is added to this collection under a lock on that
 			// collection.
-			lock (WpfApplication.GetInstance().GnAVa0n5GH().oA0aIFepqh())
+			lock (WpfApplication.GetInstance().GetApp().oA0aIFepqh())
 			{
-				WpfApplication.GetInstance().GnAVa0n5GH().oA0aIFepqh()
+				WpfApplication.GetInstance().GetApp().oA0aIFepqh()
 					.Add(notification);
 			}
 		}
@@ -519,17 +519,17 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 
 	public void OnTrustedNetworkConnectionChanged(bool connected)
 	{
-		if (WpfApplication.GetInstance().GnAVa0n5GH() != null)
+		if (WpfApplication.GetInstance().GetApp() != null)
 		{
-			WpfApplication.GetInstance().GnAVa0n5GH().eaYaFg9apF(connected);
-			if (WpfApplication.GetInstance().GnAVa0n5GH().o2mGckgwAL() != null)
+			WpfApplication.GetInstance().GetApp().eaYaFg9apF(connected);
+			if (WpfApplication.GetInstance().GetApp().o2mGckgwAL() != null)
 			{
-				WpfApplication.GetInstance().GnAVa0n5GH().o2mGckgwAL()
+				WpfApplication.GetInstance().GetApp().o2mGckgwAL()
 					.TrustedNetworkEnabledAndConnected = connected;
 			}
-			if (WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm != null)
+			if (WpfApplication.GetInstance().GetApp().MainPageVm != null)
 			{
-				WpfApplication.GetInstance().GnAVa0n5GH().MainPageVm.TrustedNetworkEnabledAndConnected = connected;
+				WpfApplication.GetInstance().GetApp().MainPageVm.TrustedNetworkEnabledAndConnected = connected;
 			}
 		}
 	}
