@@ -300,7 +300,7 @@ namespace Launcher
                 string url = a.CommandLine[1];
                 if (url.StartsWith(DorlaTorProcess.ProductName.ToLower() + "://"))
                 {
-                    var mainWindowContent = DorlaTor.WpfApplication.GetInstance().RUo8Q26WDi().Content;
+                    var mainWindowContent = DorlaTor.WpfApplication.GetInstance().GetNavigationService().Content;
                     if (mainWindowContent is LoginPage loginPage)
                     {
                         ((LoginPageVm)loginPage.DataContext).CallbackReceived(url);
@@ -330,7 +330,7 @@ namespace Launcher
                                 DorlaTor.WpfApplication.GetInstance().GetApp().DcslojeEYg();
                             }).ContinueWith((t =>
                             {
-                                var page = DorlaTor.WpfApplication.GetInstance().RUo8Q26WDi().Content;
+                                var page = DorlaTor.WpfApplication.GetInstance().GetNavigationService().Content;
                                 if (page is LoginPage signedOutLoginPage)
                                 {
                                     ((LoginPageVm)signedOutLoginPage.DataContext).CallbackReceived(url);

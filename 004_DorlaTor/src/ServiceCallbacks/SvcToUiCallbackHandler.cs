@@ -288,13 +288,13 @@ namespace ServiceCallbacks
             {
                 // If the login page is already showing, the notification goes to its view model
                 // instead of navigating again. A null notification yields null page parameters.
-                if (WpfApplication.GetInstance().RUo8Q26WDi().Content is LoginPage loginPage)
+                if (WpfApplication.GetInstance().GetNavigationService().Content is LoginPage loginPage)
                 {
                     ((LoginPageVm)loginPage.DataContext).OnSignOut(notification);
                 }
                 else
                 {
-                    NavigationService navigationService = WpfApplication.GetInstance().RUo8Q26WDi();
+                    NavigationService navigationService = WpfApplication.GetInstance().GetNavigationService();
                     WorkspaceSelectionPageParams pageParams = notification != null
                         ? new WorkspaceSelectionPageParams
                         {
@@ -525,7 +525,7 @@ namespace ServiceCallbacks
 
         internal static async ServiceTask NavigateToSignOutProgress()
         {
-            PageNavigator.Qom4thT7u4<LoginPage>(WpfApplication.GetInstance().RUo8Q26WDi(),
+            PageNavigator.Qom4thT7u4<LoginPage>(WpfApplication.GetInstance().GetNavigationService(),
                 new WorkspaceSelectionPageParams { ShowSignoutProgress = true });
         }
 
