@@ -86,7 +86,7 @@ namespace ServiceCallbacks
             await PrepareSignOutAsync();
             await HandleSignOutAsync(null);
 
-            WpfApplication.GetInstance().GetApp().CbxlNxe5aU()?.OnAutoLogin();
+            WpfApplication.GetInstance().GetApp().GetLoginPageVm()?.OnAutoLogin();
         }
 
         /// <summary>
@@ -511,9 +511,9 @@ namespace ServiceCallbacks
                 // currently exists.
                 currentUserSession.XNmRl9nr7u(isTrustedNetworkConnected);
 
-                if (currentUserSession.CbxlNxe5aU() != null)
+                if (currentUserSession.GetLoginPageVm() != null)
                 {
-                    currentUserSession.CbxlNxe5aU().TrustedNetworkEnabledAndConnected = isTrustedNetworkConnected;
+                    currentUserSession.GetLoginPageVm().TrustedNetworkEnabledAndConnected = isTrustedNetworkConnected;
                 }
 
                 if (currentUserSession.MainPageVm != null)

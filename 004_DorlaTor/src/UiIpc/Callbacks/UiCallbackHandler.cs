@@ -173,7 +173,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 			// without a notice.
 			await SignOutStartAsync();
 			await SignOutAsync(null);
-			WpfApplication.GetInstance().GetApp().o2mGckgwAL()?.OnAutoLogin();
+			WpfApplication.GetInstance().GetApp().GetLoginPageVm()?.OnAutoLogin();
 		}
 		finally
 		{
@@ -522,9 +522,9 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		if (WpfApplication.GetInstance().GetApp() != null)
 		{
 			WpfApplication.GetInstance().GetApp().eaYaFg9apF(connected);
-			if (WpfApplication.GetInstance().GetApp().o2mGckgwAL() != null)
+			if (WpfApplication.GetInstance().GetApp().GetLoginPageVm() != null)
 			{
-				WpfApplication.GetInstance().GetApp().o2mGckgwAL()
+				WpfApplication.GetInstance().GetApp().GetLoginPageVm()
 					.TrustedNetworkEnabledAndConnected = connected;
 			}
 			if (WpfApplication.GetInstance().GetApp().MainPageVm != null)
