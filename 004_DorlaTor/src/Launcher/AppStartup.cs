@@ -327,7 +327,7 @@ namespace Launcher
                             Task.Run(async () =>
                             {
                                 await AppController.qOsagnUbuG(null, false);
-                                DorlaTor.WpfApplication.GetInstance().GetApp().DcslojeEYg();
+                                DorlaTor.WpfApplication.GetInstance().GetApp().Disconnect();
                             }).ContinueWith((t =>
                             {
                                 var page = DorlaTor.WpfApplication.GetInstance().GetNavigationService().Content;
