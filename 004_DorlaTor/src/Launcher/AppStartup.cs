@@ -322,7 +322,7 @@ namespace Launcher
                         }
                         else
                         {
-                            DorlaTor.WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Reset();
+                            DorlaTor.WpfApplication.GetInstance().GetApp().ConnectedSignal.Reset();
 
                             Task.Run(async () =>
                             {

@@ -96,7 +96,7 @@ namespace ServiceCallbacks
         private void OnServiceConnectedAndAllowLogin(object state)
         {
             OnServiceConnected(state);
-            WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Set();
+            WpfApplication.GetInstance().GetApp().ConnectedSignal.Set();
         }
 
         private void OnServiceConnected(object state)
@@ -247,7 +247,7 @@ namespace ServiceCallbacks
 
             // Resets the event that HandleSignOutAsync sets after "SignOut completed", keeping
             // login blocked while sign-out runs.
-            WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Reset();
+            WpfApplication.GetInstance().GetApp().ConnectedSignal.Reset();
             await NavigateToSignOutProgress();
         }
 
@@ -274,7 +274,7 @@ namespace ServiceCallbacks
 
                 GetSessionFlags().J0WVHdKNrY(false);
 
-                WpfApplication.GetInstance().GetApp().qnDlIUJZxf().Set();
+                WpfApplication.GetInstance().GetApp().ConnectedSignal.Set();
                 Logger.Info("SignOut completed, LoginAllowed event set");
 
                 await NavigateToLogin();
