@@ -43,7 +43,7 @@ namespace Launcher
         static AppStartup() => Log = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Falls back to the value from KtX8tPp1Si when the entry assembly has no description
+        /// Falls back to the value from CurrentAppVersion when the entry assembly has no description
         /// attribute.
         /// </summary>
         public static string CurrentVersion
@@ -52,7 +52,7 @@ namespace Launcher
             {
                 var description = (AssemblyDescriptionAttribute)Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false).FirstOrDefault();
                 if (description == null)
-                    return DorlaTor.WpfApplication.GetInstance().KtX8tPp1Si().ToString();
+                    return DorlaTor.WpfApplication.GetInstance().CurrentAppVersion.ToString();
 
                 return description.Description;
             }
@@ -414,7 +414,7 @@ namespace Launcher
 
         public static bool ShouldUpdateOnBoot()
         {
-            return DorlaTorProcess.ShouldAgentUpdateOnBoot(DorlaTor.WpfApplication.GetInstance().KtX8tPp1Si());
+            return DorlaTorProcess.ShouldAgentUpdateOnBoot(DorlaTor.WpfApplication.GetInstance().CurrentAppVersion);
         }
     }
 }

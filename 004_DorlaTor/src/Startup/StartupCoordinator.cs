@@ -40,7 +40,7 @@ namespace Startup
         public ConnectionStatus GetConnectionStatus() { return connectionStatus; }
         public void SetConnectionStatus(ConnectionStatus value) { connectionStatus = value; }
 
-        public bool HasVersionChanged() { return !WpfApplication.GetInstance().Mb2V9PBAPW().Equals(GetPreviousVersion()); }
+        public bool HasVersionChanged() { return !WpfApplication.GetInstance().CurrentAppVersion.Equals(GetPreviousVersion()); }
 
         public string GatewayLocation { get { return gatewayLocation; } set { gatewayLocation = value; } }
         public string GatewayIp { get { return gatewayIp; } set { gatewayIp = value; } }
@@ -82,11 +82,11 @@ namespace Startup
                 // Only a major bump shows the welcome page. For example, 3.9 to 4.0 shows it, but
                 // 4.0 to 4.5 does not. On a first run, short-circuiting skips reading the previous
                 // version.
-                if (GetFirstRun() || GetPreviousVersion() == null || (WpfApplication.GetInstance().Mb2V9PBAPW().Major > GetPreviousVersion().Major))
+                if (GetFirstRun() || GetPreviousVersion() == null || (WpfApplication.GetInstance().CurrentAppVersion.Major > GetPreviousVersion().Major))
                 {
                     Log.Info("First run of the new major app version. " +
                         "Previous version: {0}, new version {1}",
-                        GetPreviousVersion(), WpfApplication.GetInstance().Mb2V9PBAPW());
+                        GetPreviousVersion(), WpfApplication.GetInstance().CurrentAppVersion);
 
                     return new Uri("/Views/WelcomePage.xaml", UriKind.Relative);
                 }
@@ -132,7 +132,7 @@ namespace Startup
             // Capture the stored version before it is overwritten below. GetStartPageUri compares
             // against this value for the rest of the session.
             SetPreviousVersion(info.PreviousLaunchVersion);
-            info.PreviousLaunchVersion = WpfApplication.GetInstance().Mb2V9PBAPW();
+            info.PreviousLaunchVersion = WpfApplication.GetInstance().CurrentAppVersion;
             // Saved on every launch, so the next launch sees this version as the previous one and
             // IsFirstStart stays false after the first save.
             contextInfoStorage.Save(info);
