@@ -211,7 +211,7 @@ namespace Startup
         /// </summary>
         private (UserProfile userProfile, AppContextInfo contextInfo) LoadUserProfileAndContextInfo()
         {
-            UserProfile userProfile = ProfileProvider.L8wJP2Eptp();
+            UserProfile userProfile = ProfileProvider.Load();
             if (userProfile != null) return (userProfile, contextInfoStorage.Load());
 
             // The second is the legacy settings XML. In that case the first-start flag and launch
@@ -229,7 +229,7 @@ namespace Startup
 
             // The third applies when neither source yields a profile, and it also uses the stored
             // context info.
-            return (ProfileProvider.N4aJSoGgcf(), contextInfoStorage.Load());
+            return (ProfileProvider.CreateDefaultProfile(), contextInfoStorage.Load());
         }
 
         static StartupCoordinator()
