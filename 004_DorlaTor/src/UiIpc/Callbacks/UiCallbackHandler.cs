@@ -186,7 +186,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		lock (this)
 		{
 			InitializeAfterConnect();
-			WpfApplication.GetInstance().GetApp().cB1GqCFqyL()
+			WpfApplication.GetInstance().GetApp().ConnectedSignal
 				.Set();
 		}
 	}
@@ -271,7 +271,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		}
 		// Cleared here and set again once SignOutAsync finishes. The log calls this event
 		// LoginAllowed.
-		WpfApplication.GetInstance().GetApp().cB1GqCFqyL()
+		WpfApplication.GetInstance().GetApp().ConnectedSignal
 			.Reset();
 		await NavigateToLoginAsync();
 	}
@@ -308,7 +308,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 			WpfApplication.GetInstance().GetApp().MainPageVm = null;
 			WebApi.AppConfig = null;
 			GetSessionManager().XbuJnH5Arr(false);
-			WpfApplication.GetInstance().GetApp().cB1GqCFqyL()
+			WpfApplication.GetInstance().GetApp().ConnectedSignal
 				.Set();
 			Log.Info("SignOut completed, LoginAllowed event set");
 			await NavigateOnSignOutAsync();
