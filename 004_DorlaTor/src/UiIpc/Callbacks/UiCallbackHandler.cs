@@ -284,7 +284,7 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 
 	internal static async Task NavigateToLoginAsync()
 	{
-		NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().ymJVhYR0O8(), new WorkspaceSelectionPageParams
+		NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), new WorkspaceSelectionPageParams
 		{
 			ShowSignoutProgress = true
 		});
@@ -322,13 +322,13 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 		{
 			// On the login page the notice goes to its existing model. Elsewhere the page opens,
 			// with parameters only when a notification is given.
-			if (WpfApplication.GetInstance().ymJVhYR0O8().Content is LoginPage loginPage)
+			if (WpfApplication.GetInstance().GetNavigationService().Content is LoginPage loginPage)
 			{
 				((LoginPageVm)loginPage.DataContext).OnSignOut(notification);
 			}
 			else
 			{
-				NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().ymJVhYR0O8(), (notification == null) ? null : new WorkspaceSelectionPageParams
+				NavigationServiceExtensions.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(), (notification == null) ? null : new WorkspaceSelectionPageParams
 				{
 					Notification = notification,
 					PerformAutoLogin = false
