@@ -491,9 +491,9 @@ namespace ServiceCallbacks
             // because callbacks can arrive on other threads.
             if (mainPageVm is null)
             {
-                lock (WpfApplication.GetInstance().GetApp().GE2RXFsw0Y())
+                lock (WpfApplication.GetInstance().GetApp().UserNotifications)
                 {
-                    WpfApplication.GetInstance().GetApp().GE2RXFsw0Y().Add(notification);
+                    WpfApplication.GetInstance().GetApp().UserNotifications.Add(notification);
                 }
             }
             else

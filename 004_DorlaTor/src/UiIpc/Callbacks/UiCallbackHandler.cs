@@ -509,9 +509,9 @@ internal class UiCallbackHandler : ISvcToUiCallbacks
 			}
 			// With no main page model, the notice is added to this collection under a lock on that
 			// collection.
-			lock (WpfApplication.GetInstance().GetApp().oA0aIFepqh())
+			lock (WpfApplication.GetInstance().GetApp().UserNotifications)
 			{
-				WpfApplication.GetInstance().GetApp().oA0aIFepqh()
+				WpfApplication.GetInstance().GetApp().UserNotifications
 					.Add(notification);
 			}
 		}
