@@ -302,7 +302,7 @@ namespace ServiceCallbacks
                             PerformAutoLogin = false
                         }
                         : null;
-                    PageNavigator.Qom4thT7u4<LoginPage>(navigationService, pageParams);
+                    PageNavigator.NavigateTo<LoginPage>(navigationService, pageParams);
                 }
             }
         }
@@ -525,7 +525,7 @@ namespace ServiceCallbacks
 
         internal static async ServiceTask NavigateToSignOutProgress()
         {
-            PageNavigator.Qom4thT7u4<LoginPage>(WpfApplication.GetInstance().GetNavigationService(),
+            PageNavigator.NavigateTo<LoginPage>(WpfApplication.GetInstance().GetNavigationService(),
                 new WorkspaceSelectionPageParams { ShowSignoutProgress = true });
         }
 
