@@ -69,7 +69,7 @@ namespace Launcher
 
         public static bool IsAuxiliaryCommand(IEnumerable<string> args) => HasArgument(args, CommandNames.kfbw039B9W);
 
-        public static bool IsUninstallCommand(IEnumerable<string> args) => HasArgument(args, CommandNames.m1fwfXIuj8);
+        public static bool IsUninstallCommand(IEnumerable<string> args) => HasArgument(args, CommandNames.Uninstall);
 
         /// <summary>
         /// Switch matching ignores case, so "/Quit" and "/quit" count as the same switch.
@@ -284,13 +284,13 @@ namespace Launcher
                 return;
             }
 
-            if (HasArgument(a.CommandLine, CommandNames.JNow40Oi63))
+            if (HasArgument(a.CommandLine, CommandNames.SignOut))
             {
                 AppController.dh1aSn2G5F().Execute(null);
                 return;
             }
 
-            if (HasArgument(a.CommandLine, CommandNames.MFbwcfnS8j))
+            if (HasArgument(a.CommandLine, CommandNames.Restart))
             {
                 return;
             }
