@@ -286,7 +286,7 @@ namespace Launcher
 
             if (HasArgument(a.CommandLine, CommandNames.SignOut))
             {
-                AppController.dh1aSn2G5F().Execute(null);
+                AppController.GetLogoutCommand().Execute(null);
                 return;
             }
 
@@ -326,7 +326,7 @@ namespace Launcher
 
                             Task.Run(async () =>
                             {
-                                await AppController.qOsagnUbuG(null, false);
+                                await AppController.LogoutAsync(null, false);
                                 DorlaTor.WpfApplication.GetInstance().GetApp().Disconnect();
                             }).ContinueWith((t =>
                             {
@@ -347,7 +347,7 @@ namespace Launcher
 
             // Runs for every forwarded launch that did not return early, such as a plain relaunch
             // or a callback link.
-            AppController.xkDaffspFL();
+            AppController.ShowMainWindow();
             base.OnStartupNextInstance(a);
         }
 

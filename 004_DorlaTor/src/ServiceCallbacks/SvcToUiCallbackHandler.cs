@@ -212,7 +212,7 @@ namespace ServiceCallbacks
             mainPageVm?.UpdateDpc();
             if (!finished)
             {
-                AppController.qOsagnUbuG(logoutNotification, false);
+                AppController.LogoutAsync(logoutNotification, false);
                 mainPageVm?.CloseQuickAccessWindow();
                 WpfApplication.GetInstance().GetApp().MainPageVm = null;
             }
@@ -531,7 +531,7 @@ namespace ServiceCallbacks
 
         internal static async ServiceTask ShowSignOutOverlay()
         {
-            AppController.y7sa2viZen(true);
+            AppController.ShowOnboarding(true);
         }
     }
 }
