@@ -477,7 +477,7 @@ namespace VpnConnectionControl;
             // The probe runs only after at least three WireGuard failures, while WireGuard is the
             // current protocol, and only once per fallback. After OpenVPN is chosen,
             // GetFallbackProtocol is non-null.
-            if (wireGuardFailureCount < 3 || GetCurrentProtocol() != ProtocolType.WireGuard || GetFallbackProtocol() != null)
+            if (wireGuardFailureCount < WgFailureThresholdForProbe || GetCurrentProtocol() != ProtocolType.WireGuard || GetFallbackProtocol() != null)
                 return;
 
             logger.Warn($"Probing restricted-network status (counter={wireGuardFailureCount})");
