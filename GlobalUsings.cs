@@ -2,7 +2,6 @@
 // Kept sorted; one line in each list per namespace (see README.md, "Build and test").
 global using A7GVNcrZxPr727lXmKAU;
 global using AFUgwGtqTHfx4OYSBmD;
-global using AJioSUampbxIqA1Fx4H;
 global using ARecordTypes;
 global using AST0nL3gkj86MLpyNkFw;
 global using AaCtaXQuMqqAYaTSum8l;
@@ -1951,7 +1950,6 @@ global using zthA3G2NPAvRlni8bIZ;
 
 namespace A7GVNcrZxPr727lXmKAU { }
 namespace AFUgwGtqTHfx4OYSBmD { }
-namespace AJioSUampbxIqA1Fx4H { }
 namespace ARecordTypes { }
 namespace AST0nL3gkj86MLpyNkFw { }
 namespace AaCtaXQuMqqAYaTSum8l { }

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 using DorlaTor.Core.Extensions;
 using NLog;
 
-namespace AJioSUampbxIqA1Fx4H
+namespace TunnelMtu
 {
     /// <summary>
     /// Sets the tunnel interface's MTU from a "tun-mtu N" line in the configuration text, using
