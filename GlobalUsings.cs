@@ -154,7 +154,6 @@ global using AuthorizationFlow;
 global using AutoLogout;
 global using AutoUpdate;
 global using B8O8QugEAYTvoyEGV6yR;
-global using BAhbGd7rNWaMA6aCKc9;
 global using BTncIRqdNv9JC1o5NLh;
 global using BUhN5wyXiejVBSFKxTj;
 global using BZDqvpKhOux5SO7D6S;
@@ -2103,7 +2102,6 @@ namespace AuthorizationFlow { }
 namespace AutoLogout { }
 namespace AutoUpdate { }
 namespace B8O8QugEAYTvoyEGV6yR { }
-namespace BAhbGd7rNWaMA6aCKc9 { }
 namespace BTncIRqdNv9JC1o5NLh { }
 namespace BUhN5wyXiejVBSFKxTj { }
 namespace BZDqvpKhOux5SO7D6S { }

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace BAhbGd7rNWaMA6aCKc9
+namespace Configuration
 {
     public class NetDriverSettings
     {
