@@ -729,7 +729,6 @@ global using ExecutionResults;
 global using Extensions;
 global using ExtractionProgress;
 global using F0kK4HM6fqwBmDRK5YAO;
-global using F1HIdXIbBTAYwJTHiOV;
 global using FKn92qHOy3ZfRlJowk3;
 global using FR8gjG3gmMUkIdpAnMFA;
 global using FTUDWrRAkCAVvbSFfQt;
@@ -2681,7 +2680,6 @@ namespace ExecutionResults { }
 namespace Extensions { }
 namespace ExtractionProgress { }
 namespace F0kK4HM6fqwBmDRK5YAO { }
-namespace F1HIdXIbBTAYwJTHiOV { }
 namespace FKn92qHOy3ZfRlJowk3 { }
 namespace FR8gjG3gmMUkIdpAnMFA { }
 namespace FTUDWrRAkCAVvbSFfQt { }

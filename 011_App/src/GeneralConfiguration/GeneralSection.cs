@@ -1,4 +1,4 @@
-using F1HIdXIbBTAYwJTHiOV;
+using GeneralConfiguration;
 using Newtonsoft.Json;
 
 namespace GeneralConfiguration;

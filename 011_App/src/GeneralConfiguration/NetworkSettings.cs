@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace F1HIdXIbBTAYwJTHiOV;
+namespace GeneralConfiguration;
 
 public class NetworkSettings
 {
