@@ -191,7 +191,6 @@ global using ChangeNotification;
 global using ChannelClients;
 global using ChannelInfo;
 global using ChannelManagement;
-global using ChannelManagement2;
 global using ChannelServices;
 global using ChannelStates;
 global using Channels.Base;
@@ -2138,7 +2137,6 @@ namespace ChangeNotification { }
 namespace ChannelClients { }
 namespace ChannelInfo { }
 namespace ChannelManagement { }
-namespace ChannelManagement2 { }
 namespace ChannelServices { }
 namespace ChannelStates { }
 namespace Channels.Base { }

@@ -74,7 +74,7 @@ namespace EventHandling
     }
 }
 
-namespace ChannelManagement2
+namespace ChannelManagement
 {
     /// <summary>
     /// Owns the broker channel lifecycle and raises state and event notifications to registered

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ChannelInfo;
-using ChannelManagement2;
+using ChannelManagement;
 
 namespace ChannelManagement {
 

@@ -1,4 +1,4 @@
-using ChannelManagement2;
+using ChannelManagement;
 using ChinaDetection;
 using ChinaLocation;
 using EnvironmentUpdates;

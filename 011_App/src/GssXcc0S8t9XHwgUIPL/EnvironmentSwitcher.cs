@@ -7,7 +7,7 @@ namespace GssXcc0S8t9XHwgUIPL {
     using DorlaTor.Core.Ipc.Client;
     using DorlaTor.Core.Sdp;
     using App.Ipc;
-    using ChannelManagement2;
+    using ChannelManagement;
     using Environment.Updates;
     using DorlaTor.Agent.Analytics;
 

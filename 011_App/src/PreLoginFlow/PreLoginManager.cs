@@ -6,7 +6,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using AaCtaXQuMqqAYaTSum8l;
-using ChannelManagement2;
+using ChannelManagement;
 using DeviceState;
 using Ipc.ClientSession;
 using ProfileSync;

@@ -32,7 +32,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using App.Ipc;
-using ChannelManagement2;
+using ChannelManagement;
 using DeviceState;
 using DpcNotices;
 using EventSubscriptions;

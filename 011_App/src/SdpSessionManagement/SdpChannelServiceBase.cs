@@ -1,5 +1,5 @@
 using NLog;
-using ChannelManagement2;
+using ChannelManagement;
 using DeviceState;
 using ProfileSync;
 using DorlaTor.Core;

@@ -1,6 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using ChannelInfo;
-using ChannelManagement2;
+using ChannelManagement;
 using Channels.Default;
 using Channels.Fallback;
 using ConnectionThrottling;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using App.Ipc;
 using ChannelInfo;
-using ChannelManagement2;
+using ChannelManagement;
 using ConfigManagerApi.Constants;
 using DeviceState;
 using ErrorResponseFields;

@@ -6,7 +6,7 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.SwgAlwaysOn;
 using DorlaTor.Agent.Analytics;
 using DeviceState;
-using ChannelManagement2;
+using ChannelManagement;
 
 #nullable disable
 namespace SwgStartup;

@@ -24,14 +24,14 @@ namespace TenantInfoManagement
         private DorlaTor.Core.Configuration.UserConfigManager userConfigManager;
         private readonly string tenantInfoPath;
         private readonly int retryDelayMs;
-        private readonly ChannelManagement2.IChannelManager machineConfigManager;
+        private readonly ChannelManagement.IChannelManager machineConfigManager;
         private readonly string encryptedTenantInfoPath;
 
         public TenantInfoManager(
             DeviceState.IDeviceContextState deviceTokenService,
             DorlaTor.Agent.Analytics.YarkonEventReporter csr,
             DorlaTor.Core.Configuration.UserConfigManager userConfigManager,
-            ChannelManagement2.IChannelManager machineConfigManager,
+            ChannelManagement.IChannelManager machineConfigManager,
             string tenantInfoPath = null,
             string encryptedTenantInfoPath = null,
             int retryDelayMs = 5000)

@@ -14,7 +14,7 @@ using App.Sso;
 using App.Statistics;
 using App.Support;
 using AutoLogout;
-using ChannelManagement2;
+using ChannelManagement;
 using ChinaNetworkMonitoring;
 using ConnectionDecision;
 using ConnectivityHealth;

@@ -24,7 +24,7 @@ using DorlaTor.Core.WebApiForSmb.Auth0.SilentSso;
 using DorlaTor.Core.WebApiInterface;
 using App.Ipc;
 using App.Sso.Contracts;
-using ChannelManagement2;
+using ChannelManagement;
 using DeviceState;
 using FileStore;
 using IdleEvents;

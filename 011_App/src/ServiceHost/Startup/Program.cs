@@ -19,7 +19,7 @@ using ArchiveCore;
 using Authentication;
 using AutoLogout;
 using BatchProcessing;
-using ChannelManagement2;
+using ChannelManagement;
 using ChinaGeo;
 using ChinaGeoDetection;
 using ChinaLicenseGating;
