@@ -200,6 +200,7 @@ global using Channels.Fallback;
 global using Channels.Pending;
 global using Channels.Transitions;
 global using Checkpoint.VPN.CrossSolution.Helpers;
+global using ChinaConnectivityContracts;
 global using ChinaDetection;
 global using ChinaDetectionCache;
 global using ChinaDetectionContracts;
@@ -1839,7 +1840,6 @@ global using pm.api.interop;
 global using pnJ75dfJO6mE0RmPg1;
 global using po4VKtQvbCq8uVUDJx89;
 global using pyfq5LBLp4fOMKtIIQDo;
-global using q14NdjQFEpZkmTy7kYg9;
 global using q1vrJuBkZfhTbIXkjC0;
 global using q2VJrGGWEIE5M9kkOxp;
 global using q6eXcfgtyY0YBLPPlPjq;
@@ -2147,6 +2147,7 @@ namespace Channels.Pending { }
 namespace Channels.Transitions { }
 namespace Checkpoint.VPN.CrossSolution.Helpers { }
 namespace ChinaConnectivity { }
+namespace ChinaConnectivityContracts { }
 namespace ChinaDetection { }
 namespace ChinaDetectionCache { }
 namespace ChinaDetectionContracts { }
@@ -3801,7 +3802,6 @@ namespace pm.api.interop { }
 namespace pnJ75dfJO6mE0RmPg1 { }
 namespace po4VKtQvbCq8uVUDJx89 { }
 namespace pyfq5LBLp4fOMKtIIQDo { }
-namespace q14NdjQFEpZkmTy7kYg9 { }
 namespace q1vrJuBkZfhTbIXkjC0 { }
 namespace q2VJrGGWEIE5M9kkOxp { }
 namespace q6eXcfgtyY0YBLPPlPjq { }

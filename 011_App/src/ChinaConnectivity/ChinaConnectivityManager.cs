@@ -34,7 +34,7 @@ namespace ChinaConnectivity
     /// Swaps the ENV to its China partner when a China network is detected under a China license,
     /// and reverts to the Global env when the license goes away or detection reports not-in-China.
     /// </summary>
-    public sealed class ChinaConnectivityManager : q14NdjQFEpZkmTy7kYg9.ChinaConnectivityManager, IVpnSvcCallback, ISessionListener, IDisposable
+    public sealed class ChinaConnectivityManager : ChinaConnectivityContracts.ChinaConnectivityManager, IVpnSvcCallback, ISessionListener, IDisposable
     {
         private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
 

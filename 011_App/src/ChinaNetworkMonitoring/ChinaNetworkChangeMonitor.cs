@@ -4,7 +4,7 @@ using lveQ13QFP20AxoYbCAt6;
 using ChinaProbeResults;
 using Networking.Routes;
 using NLog;
-using q14NdjQFEpZkmTy7kYg9;
+using ChinaConnectivityContracts;
 using DorlaTor.Core;
 using System;
 using System.Net.NetworkInformation;

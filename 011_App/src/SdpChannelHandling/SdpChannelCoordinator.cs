@@ -50,7 +50,7 @@ using UserSessions;
 using VpnService;
 using NfUuRjYjTen0BKWWrIo;
 using SywTQwQ6CZbLDpE7uNCw;
-using q14NdjQFEpZkmTy7kYg9;
+using ChinaConnectivityContracts;
 using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 
 namespace SdpChannelHandling

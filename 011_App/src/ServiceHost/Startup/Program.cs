@@ -298,11 +298,11 @@ namespace ServiceHost.Startup
             services.AddSingleton<ChinaLicenseState, ChinaLicenseGate>();
             // Contract and implementation share the class name but live in different namespaces.
             // Both qualifiers are needed to tell them apart.
-            services.AddSingleton<q14NdjQFEpZkmTy7kYg9.ChinaConnectivityManager, ChinaConnectivity.ChinaConnectivityManager>();
+            services.AddSingleton<ChinaConnectivityContracts.ChinaConnectivityManager, ChinaConnectivity.ChinaConnectivityManager>();
             // The explicit cast assumes the registered implementation also implements
             // ISessionListener. If it does not, resolving the listener list throws
             // InvalidCastException.
-            services.AddSingleton<ISessionListener>(provider => (ISessionListener)provider.GetRequiredService<q14NdjQFEpZkmTy7kYg9.ChinaConnectivityManager>());
+            services.AddSingleton<ISessionListener>(provider => (ISessionListener)provider.GetRequiredService<ChinaConnectivityContracts.ChinaConnectivityManager>());
             services.AddSingleton<Firewall2, ChinaProbeFirewallScope>();
             services.AddSingleton<ProbeRouteGuard, ChinaProbeRouter>();
             services.AddSingleton<ChinaGeoDetector, ChinaPublicIpDetector>();

@@ -2,7 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
 
-namespace q14NdjQFEpZkmTy7kYg9
+namespace ChinaConnectivityContracts
 {
     /// <summary>
     /// The China connectivity manager as the network monitor and the SDP channel coordinator see
