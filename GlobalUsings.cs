@@ -328,7 +328,6 @@ global using CustomControls;
 global using D3AM9G34xgxoDuYVvf1Z;
 global using D7Wms0IfhcefHgyRyAx;
 global using DBm2Z6o3FgOGuycivJO;
-global using DEAdXgZNcFZHp7mSm4Y;
 global using DQ0JVDF86WBBSG0gjmr;
 global using DZkMs0rPMHkG62C2SRrI;
 global using DataMessages;
@@ -2277,7 +2276,6 @@ namespace CustomControls { }
 namespace D3AM9G34xgxoDuYVvf1Z { }
 namespace D7Wms0IfhcefHgyRyAx { }
 namespace DBm2Z6o3FgOGuycivJO { }
-namespace DEAdXgZNcFZHp7mSm4Y { }
 namespace DQ0JVDF86WBBSG0gjmr { }
 namespace DZkMs0rPMHkG62C2SRrI { }
 namespace DataMessages { }

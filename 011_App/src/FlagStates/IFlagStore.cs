@@ -1,4 +1,4 @@
-using DEAdXgZNcFZHp7mSm4Y;
+using FlagStates;
 
 namespace FlagStates
 {

@@ -1,4 +1,4 @@
-namespace DEAdXgZNcFZHp7mSm4Y
+namespace FlagStates
 {
     /// <summary>
     /// One flag change handed to IFlagStore.ProcessFlagChange; nothing built reads a member of it.
