@@ -362,7 +362,6 @@ global using Diagnostics.Collection;
 global using Diagnostics.Writers;
 global using DiagnosticsBase;
 global using DiagnosticsCollection;
-global using DiagnosticsCollection2;
 global using DiagnosticsLogs;
 global using DiagnosticsSection;
 global using DirectoryModels;
@@ -2310,7 +2309,6 @@ namespace Diagnostics.Collection { }
 namespace Diagnostics.Writers { }
 namespace DiagnosticsBase { }
 namespace DiagnosticsCollection { }
-namespace DiagnosticsCollection2 { }
 namespace DiagnosticsLogs { }
 namespace DiagnosticsSection { }
 namespace DirectoryModels { }

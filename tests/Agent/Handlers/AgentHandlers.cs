@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Castle.DynamicProxy;
-using DiagnosticsCollection2;
+using DiagnosticsCollection;
 using DiagnosticsLogs;
 using DnsLeakFix;
 using DorlaTor.Agent.Analytics;

@@ -40,7 +40,7 @@ using ConnectionTiming;
 using Cphsmon.Api;
 using Diagnostics.Collection;
 using DiagnosticsBase;
-using DiagnosticsCollection2;
+using DiagnosticsCollection;
 using DiagnosticsLogs;
 using DnsLeakFix;
 using DnsProbes;

@@ -8,7 +8,7 @@ using DeviceState;
 using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 
-namespace DiagnosticsCollection2
+namespace DiagnosticsCollection
 {
     public class DiagnosticsCollector : DiagnosticsBase.DiagnosticCollectorBase
     {
