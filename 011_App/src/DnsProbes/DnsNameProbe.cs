@@ -4,7 +4,7 @@ using DorlaTor.Core.Misc.Dns;
 
 namespace DnsProbes;
 
-public class DnsNameProbe : uW9YiEQ6jFjD46LCrwYI.DnsResolver
+public class DnsNameProbe : DnsProbeContracts.DnsResolver
 {
     public bool HasResolvableAddress(string host, int timeoutMs)
     {

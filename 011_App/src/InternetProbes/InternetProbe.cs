@@ -21,7 +21,7 @@ public class InternetProbe : IInternetHealthProbe
 {
     private static readonly  Logger                                    Logger = LogManager.GetCurrentClassLogger();
     private readonly         z5ASQ5QfjdRUfKlVxvSj.ITcpConnector        tcpConnector;
-    private readonly         uW9YiEQ6jFjD46LCrwYI.DnsResolver          dnsResolver;
+    private readonly         DnsProbeContracts.DnsResolver          dnsResolver;
     private readonly         ISdpChannel<SdpChannelState>              sdpChannel;
     private readonly         INetworkInterfaceHelper                   networkInterfaceHelper;
     private readonly         Networking.Routes.INetworkManager         networkManager;
@@ -38,7 +38,7 @@ public class InternetProbe : IInternetHealthProbe
 
     public InternetProbe(
         z5ASQ5QfjdRUfKlVxvSj.ITcpConnector        tcp,
-        uW9YiEQ6jFjD46LCrwYI.DnsResolver          dns,
+        DnsProbeContracts.DnsResolver          dns,
         ISdpChannel<SdpChannelState>              sdpChannel,
         INetworkInterfaceHelper                   networkInterfaceHelper,
         Networking.Routes.INetworkManager         protocolSnapshot)

@@ -376,7 +376,7 @@ namespace ServiceHost.Startup
             services.AddSingleton<TcpConnector>();
             services.AddSingleton<ITcpConnector>(provider => provider.GetService<TcpConnector>());
             services.AddSingleton<DnsNameProbe>();
-            services.AddSingleton<uW9YiEQ6jFjD46LCrwYI.DnsResolver>(provider => provider.GetService<DnsNameProbe>());
+            services.AddSingleton<DnsProbeContracts.DnsResolver>(provider => provider.GetService<DnsNameProbe>());
             services.AddSingleton<InternetProbes.InternetProbe>();
             services.AddSingleton<InternetProbing.InternetProbe>(provider => provider.GetService<InternetProbes.InternetProbe>());
             services.AddSingleton<TunnelProbe>();

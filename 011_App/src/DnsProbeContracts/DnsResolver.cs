@@ -1,4 +1,4 @@
-namespace uW9YiEQ6jFjD46LCrwYI
+namespace DnsProbeContracts
 {
     /// <summary>
     /// Checks that a host name resolves within the timeout. DnsNameProbe implements it. Callers
