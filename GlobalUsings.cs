@@ -684,7 +684,6 @@ global using EB2d2yb0wl9n7fnW3aU;
 global using EJkC9IMlB2Qaed32CIUu;
 global using EM3D24DceUkThhwMDYI;
 global using ERvoGkEh5Zqlc6BJKYnf;
-global using EbUXKKXQBCJwb78jsxU;
 global using EkKcasCIOfc84Sy7qDq;
 global using EndpointConfiguration;
 global using EndpointDetection;
@@ -2632,7 +2631,6 @@ namespace EB2d2yb0wl9n7fnW3aU { }
 namespace EJkC9IMlB2Qaed32CIUu { }
 namespace EM3D24DceUkThhwMDYI { }
 namespace ERvoGkEh5Zqlc6BJKYnf { }
-namespace EbUXKKXQBCJwb78jsxU { }
 namespace EkKcasCIOfc84Sy7qDq { }
 namespace EndpointConfiguration { }
 namespace EndpointDetection { }

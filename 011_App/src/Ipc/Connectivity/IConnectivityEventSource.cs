@@ -2,7 +2,7 @@ using System;
 using System.Reactive;
 using DorlaTor.Core.Ipc.Model;
 
-namespace EbUXKKXQBCJwb78jsxU
+namespace Ipc.Connectivity
 {
     public interface IConnectivityEventSource
     {
