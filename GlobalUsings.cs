@@ -727,7 +727,6 @@ global using Extensions;
 global using ExtractionProgress;
 global using F0kK4HM6fqwBmDRK5YAO;
 global using FKn92qHOy3ZfRlJowk3;
-global using FR8gjG3gmMUkIdpAnMFA;
 global using FTUDWrRAkCAVvbSFfQt;
 global using FUE05ig948dGABVZhgpm;
 global using FYe4XqoiRdB0PQPithy;
@@ -2674,7 +2673,6 @@ namespace Extensions { }
 namespace ExtractionProgress { }
 namespace F0kK4HM6fqwBmDRK5YAO { }
 namespace FKn92qHOy3ZfRlJowk3 { }
-namespace FR8gjG3gmMUkIdpAnMFA { }
 namespace FTUDWrRAkCAVvbSFfQt { }
 namespace FUE05ig948dGABVZhgpm { }
 namespace FYe4XqoiRdB0PQPithy { }

@@ -15,7 +15,7 @@ using MZ9XqA3THJVOmy2uNpFp;
 using strBmy3gKlpIol2vFTF9;
 using StatusCode = StatusCodes.StatusCode;
 
-namespace FR8gjG3gmMUkIdpAnMFA
+namespace CategoryService
 {
     /// <summary>
     /// Category lookups go out to the cloud service through gRPC, and each result comes back later
