@@ -729,7 +729,6 @@ global using F0kK4HM6fqwBmDRK5YAO;
 global using FKn92qHOy3ZfRlJowk3;
 global using FTUDWrRAkCAVvbSFfQt;
 global using FUE05ig948dGABVZhgpm;
-global using FYe4XqoiRdB0PQPithy;
 global using Failures;
 global using Fbh2VT4TZ2Oouga9g6P;
 global using Feature.Toggles;
@@ -2675,7 +2674,6 @@ namespace F0kK4HM6fqwBmDRK5YAO { }
 namespace FKn92qHOy3ZfRlJowk3 { }
 namespace FTUDWrRAkCAVvbSFfQt { }
 namespace FUE05ig948dGABVZhgpm { }
-namespace FYe4XqoiRdB0PQPithy { }
 namespace Failures { }
 namespace Fbh2VT4TZ2Oouga9g6P { }
 namespace Feature.Toggles { }

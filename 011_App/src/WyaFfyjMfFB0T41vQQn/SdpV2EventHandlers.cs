@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using BbSSEUBRuaQ0QDQ2n3rF;
 using ConfigManagerApi.Constants;
-using FYe4XqoiRdB0PQPithy;
+using Telemetry.Parsing;
 using GPm22Et9KOTR1PQ1pE6;
 using GYd3shVthhluxLpqKYr;
 using KGlVZKcfIWHEF4j3jg1;

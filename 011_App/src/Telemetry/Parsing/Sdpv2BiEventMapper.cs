@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using DorlaTor.Core.EventReporter;
 
-namespace FYe4XqoiRdB0PQPithy
+namespace Telemetry.Parsing
 {
     public static class Sdpv2BiEventMapper
     {
