@@ -785,7 +785,6 @@ global using FlagSetters;
 global using FlagStates;
 global using Flags;
 global using Flags.Provider;
-global using FqdvRv6ZKcpKCFshQF;
 global using Fu8Th3LlbTmBEJvwxZq;
 global using FywAGxw08aW5tAEv8gx;
 global using G1BvHxHk5g6LNIfUfPG;
@@ -2731,7 +2730,6 @@ namespace FlagSetters { }
 namespace FlagStates { }
 namespace Flags { }
 namespace Flags.Provider { }
-namespace FqdvRv6ZKcpKCFshQF { }
 namespace Fu8Th3LlbTmBEJvwxZq { }
 namespace FywAGxw08aW5tAEv8gx { }
 namespace G1BvHxHk5g6LNIfUfPG { }

@@ -6,7 +6,7 @@ using Com.EVBEZO.Yarkon.Common;
 using Grpc.Core;
 using YarkonEvents;
 
-namespace FqdvRv6ZKcpKCFshQF;
+namespace AgentEvents.Publishing;
 
 /// <summary>
 /// Contract for the client that forwards usage and security events to the local telemetry agent
