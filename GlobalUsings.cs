@@ -794,7 +794,6 @@ global using GPm22Et9KOTR1PQ1pE6;
 global using GSRSRLBrVwow14arlAJ;
 global using GXaI3LTm1YOkSmT14aV;
 global using GYd3shVthhluxLpqKYr;
-global using GZhwipA4GNLHgKqptj2;
 global using GeFaGhrZgxoW8FbI2QGf;
 global using GeneralConfiguration;
 global using GeneralProfileConfiguration;
@@ -2739,7 +2738,6 @@ namespace GPm22Et9KOTR1PQ1pE6 { }
 namespace GSRSRLBrVwow14arlAJ { }
 namespace GXaI3LTm1YOkSmT14aV { }
 namespace GYd3shVthhluxLpqKYr { }
-namespace GZhwipA4GNLHgKqptj2 { }
 namespace GatewayDial { }
 namespace GeFaGhrZgxoW8FbI2QGf { }
 namespace GeneralConfiguration { }

@@ -93,7 +93,7 @@ namespace SwgAgent
         private readonly IDeviceContextState _deviceContext;
         private string _installationId;
         #region SWG State Cache
-        private GZhwipA4GNLHgKqptj2.AccountStatus _lastIntendedSwgState;
+        private SwgAgent.AccountStatus _lastIntendedSwgState;
         private bool _disabledBecauseInTrusted;
         private string _lastResolvedIp = string.Empty;
         private List<IPAddress> _remoteServers = new List<IPAddress>();
@@ -338,7 +338,7 @@ namespace SwgAgent
             Logger.Info($"UpdateSwgState: enable = {enable}, userId = {userId}, tenantId = {tenantId}");
             lock (_adtLock)
             {
-                _lastIntendedSwgState = new GZhwipA4GNLHgKqptj2.AccountStatus
+                _lastIntendedSwgState = new SwgAgent.AccountStatus
                 {
                     enabled = enable,
                     userId = userId,

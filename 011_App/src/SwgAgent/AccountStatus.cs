@@ -1,4 +1,4 @@
-namespace GZhwipA4GNLHgKqptj2;
+namespace SwgAgent;
 
 public class AccountStatus
 {
