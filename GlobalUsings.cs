@@ -818,7 +818,6 @@ global using HostFirewall;
 global using HostedServices;
 global using Hosting.Listeners;
 global using Hosting.Sessions;
-global using Hpyg15iJKN4y2e6G5tW;
 global using HttpTransport;
 global using HttpTransport2;
 global using Hubs;
@@ -2765,7 +2764,6 @@ namespace HostFirewall { }
 namespace HostedServices { }
 namespace Hosting.Listeners { }
 namespace Hosting.Sessions { }
-namespace Hpyg15iJKN4y2e6G5tW { }
 namespace HttpTransport { }
 namespace HttpTransport2 { }
 namespace Hubs { }

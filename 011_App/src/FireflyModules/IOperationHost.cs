@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using fxpPRhiuBuGmatXwYBV;
 using ComUnknown = CompletionCallbacks.ICompletionCallback;
 
-namespace Hpyg15iJKN4y2e6G5tW;
+namespace FireflyModules;
 
 /// <summary>
 /// COM binding is fixed by this GUID and the IUnknown layout; method order decides the vtable
