@@ -799,7 +799,6 @@ global using GeneralConfiguration;
 global using GeneralProfileConfiguration;
 global using GeneralProfileModels;
 global using Google.Api;
-global using GpelPPbuKu971s4vXngv;
 global using GrpcChannels;
 global using GssXcc0S8t9XHwgUIPL;
 global using H2spA0PI8muMku2IS61g;
@@ -2743,7 +2742,6 @@ namespace GeneralConfiguration { }
 namespace GeneralProfileConfiguration { }
 namespace GeneralProfileModels { }
 namespace Google.Api { }
-namespace GpelPPbuKu971s4vXngv { }
 namespace GrpcChannels { }
 namespace GssXcc0S8t9XHwgUIPL { }
 namespace H2spA0PI8muMku2IS61g { }

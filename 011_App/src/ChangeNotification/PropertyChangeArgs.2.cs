@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
-namespace GpelPPbuKu971s4vXngv;
+namespace ChangeNotification;
 
 [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 [DebuggerNonUserCode]
