@@ -800,7 +800,6 @@ global using GeneralProfileConfiguration;
 global using GeneralProfileModels;
 global using Google.Api;
 global using GrpcChannels;
-global using GssXcc0S8t9XHwgUIPL;
 global using H2spA0PI8muMku2IS61g;
 global using H3xjRiWQSEMl9wQG9T;
 global using H7gY8awxzDg7oYjmQ98b;
@@ -2743,7 +2742,6 @@ namespace GeneralProfileConfiguration { }
 namespace GeneralProfileModels { }
 namespace Google.Api { }
 namespace GrpcChannels { }
-namespace GssXcc0S8t9XHwgUIPL { }
 namespace H2spA0PI8muMku2IS61g { }
 namespace H3xjRiWQSEMl9wQG9T { }
 namespace H7gY8awxzDg7oYjmQ98b { }

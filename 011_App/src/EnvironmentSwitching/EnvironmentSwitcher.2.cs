@@ -1,4 +1,4 @@
-namespace GssXcc0S8t9XHwgUIPL {
+namespace EnvironmentSwitching {
     using System;
     using System.Threading;
     using System.Threading.Tasks;
