@@ -802,7 +802,6 @@ global using Google.Api;
 global using GrpcChannels;
 global using H2spA0PI8muMku2IS61g;
 global using H3xjRiWQSEMl9wQG9T;
-global using H7gY8awxzDg7oYjmQ98b;
 global using HHBBfuUEFoXRD98rRl;
 global using HMwcTG9Bit0X9F3Ydq6;
 global using HQAZoPbZdExGRdJJhD;
@@ -2744,7 +2743,6 @@ namespace Google.Api { }
 namespace GrpcChannels { }
 namespace H2spA0PI8muMku2IS61g { }
 namespace H3xjRiWQSEMl9wQG9T { }
-namespace H7gY8awxzDg7oYjmQ98b { }
 namespace HHBBfuUEFoXRD98rRl { }
 namespace HMwcTG9Bit0X9F3Ydq6 { }
 namespace HQAZoPbZdExGRdJJhD { }

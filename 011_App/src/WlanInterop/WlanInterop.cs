@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using DorlaTor.Core.Ipc.Model.Wifi;
 
-namespace H7gY8awxzDg7oYjmQ98b;
+namespace WlanInterop;
 
 public static partial class WlanInterop
 {
