@@ -821,7 +821,6 @@ global using Hubs;
 global using I38E2JUBjSLp6Grmkcr;
 global using ICSharpCode.SharpZipLib.Zip;
 global using IFQC168vt5LFFZpJ0aG;
-global using IKYJSgOH4iH6DYTVbHo;
 global using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
 global using IPCService;
 global using Identification;
@@ -2764,7 +2763,6 @@ namespace Hubs { }
 namespace I38E2JUBjSLp6Grmkcr { }
 namespace ICSharpCode.SharpZipLib.Zip { }
 namespace IFQC168vt5LFFZpJ0aG { }
-namespace IKYJSgOH4iH6DYTVbHo { }
 namespace IP3JdOn2z8AfUNrJh05.fMr8vj3Xep { }
 namespace IPCService { }
 namespace Identification { }

@@ -11,9 +11,9 @@ public interface IVpnConnectionService
     /// <summary>
     /// Pair every subscribe with an unsubscribe, or the service keeps the handler alive.
     /// </summary>
-    void SubscribeStateChanged(global::System.EventHandler<global::IKYJSgOH4iH6DYTVbHo.ServiceStateEventArgs> handler);
+    void SubscribeStateChanged(global::System.EventHandler<global::VpnServiceContracts.ServiceStateEventArgs> handler);
 
-    void UnsubscribeStateChanged(global::System.EventHandler<global::IKYJSgOH4iH6DYTVbHo.ServiceStateEventArgs> handler);
+    void UnsubscribeStateChanged(global::System.EventHandler<global::VpnServiceContracts.ServiceStateEventArgs> handler);
 
     DorlaTor.Core.Vpn.VPNConfigBase GetVpnConfig();
 

@@ -1,7 +1,7 @@
 using System;
 using DorlaTor.Core.Vpn;
 
-namespace IKYJSgOH4iH6DYTVbHo
+namespace VpnServiceContracts
 {
     /// <summary>
     /// A state change of the VPN connection, as VpnServiceContracts.IVpnConnectionService hands it
