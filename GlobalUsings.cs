@@ -871,7 +871,6 @@ global using JbcAKhL4UTZscV0vWta;
 global using JcQmWMYyv9TT6AAiYS5U;
 global using JsonSettings;
 global using JumpLists;
-global using K3cD01Av9nWiYmkGT21;
 global using K9rruGQtIbUv5KgypIMl;
 global using KE9p1IgibyOpGLxj4Xt;
 global using KGlVZKcfIWHEF4j3jg1;
@@ -2813,7 +2812,6 @@ namespace JbcAKhL4UTZscV0vWta { }
 namespace JcQmWMYyv9TT6AAiYS5U { }
 namespace JsonSettings { }
 namespace JumpLists { }
-namespace K3cD01Av9nWiYmkGT21 { }
 namespace K9rruGQtIbUv5KgypIMl { }
 namespace KE9p1IgibyOpGLxj4Xt { }
 namespace KGlVZKcfIWHEF4j3jg1 { }

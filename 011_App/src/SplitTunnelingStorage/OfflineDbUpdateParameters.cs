@@ -1,4 +1,4 @@
-namespace K3cD01Av9nWiYmkGT21
+namespace SplitTunnelingStorage
 {
     /// <summary>
     /// Serialized under the key "st_storage_file_name"; the property name itself does not appear in
