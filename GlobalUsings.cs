@@ -901,7 +901,6 @@ global using Ld2shgvuqst9l6yTh0wm;
 global using LdQNjNoQ1DAPNVnW8upH;
 global using LegacyComInterop;
 global using LengthPrefixed;
-global using LgOeSqPMNhx57haDeLn;
 global using Lifecycle;
 global using Listing.Providers;
 global using LiveMeasurementParsing;
@@ -2842,7 +2841,6 @@ namespace Ld2shgvuqst9l6yTh0wm { }
 namespace LdQNjNoQ1DAPNVnW8upH { }
 namespace LegacyComInterop { }
 namespace LengthPrefixed { }
-namespace LgOeSqPMNhx57haDeLn { }
 namespace Lifecycle { }
 namespace Listing.Providers { }
 namespace LiveMeasurementParsing { }

@@ -1,6 +1,6 @@
 namespace StateMessages
 {
-	using LgOeSqPMNhx57haDeLn;
+	using StateMessages;
 	/// <summary>
 	/// This adds nothing beyond naming the state for the base class.
 	/// </summary>

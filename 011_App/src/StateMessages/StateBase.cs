@@ -1,4 +1,4 @@
-namespace LgOeSqPMNhx57haDeLn
+namespace StateMessages
 {
     /// <summary>
     /// A named state (MessageState); the name is optional.
