@@ -922,7 +922,6 @@ global using LogsCollection;
 global using Lookup;
 global using M4m3Z4Q3xVCkq8YuuK8;
 global using M6MbOUf4Y385Caxj4f;
-global using MP9YHwnA9ojKCfamgpsN;
 global using MZ9XqA3THJVOmy2uNpFp;
 global using MZjOaXHyiE0v7fEE9dY;
 global using Machines;
@@ -2862,7 +2861,6 @@ namespace LogsCollection { }
 namespace Lookup { }
 namespace M4m3Z4Q3xVCkq8YuuK8 { }
 namespace M6MbOUf4Y385Caxj4f { }
-namespace MP9YHwnA9ojKCfamgpsN { }
 namespace MZ9XqA3THJVOmy2uNpFp { }
 namespace MZjOaXHyiE0v7fEE9dY { }
 namespace Machines { }

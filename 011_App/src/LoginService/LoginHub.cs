@@ -27,7 +27,7 @@ using DorlaTor.Service;
 using SdpChannelRecovery;
 using sdpv2.api.constants;
 
-namespace MP9YHwnA9ojKCfamgpsN {
+namespace LoginServices {
     /// <summary>
     /// Hub that all calls into LoginSvc service runs on.
     /// </summary>
