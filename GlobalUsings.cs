@@ -950,7 +950,6 @@ global using MtuDetection;
 global using Mu0KZZyCfArUo4ZckRmu;
 global using N2UuhfQoJiVhthnlE0po;
 global using N3rxBKhoruWOoOyFOPe;
-global using N7Km87aoh4Kl5gR4XxN;
 global using NETWORKLIST;
 global using NGjCc1c3nv8BNaw40M3;
 global using NJsonSchema;
@@ -2890,7 +2889,6 @@ namespace MtuDetection { }
 namespace Mu0KZZyCfArUo4ZckRmu { }
 namespace N2UuhfQoJiVhthnlE0po { }
 namespace N3rxBKhoruWOoOyFOPe { }
-namespace N7Km87aoh4Kl5gR4XxN { }
 namespace NETWORKLIST { }
 namespace NGjCc1c3nv8BNaw40M3 { }
 namespace NJsonSchema { }

@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using fqGF9xKATxJOM7cMvl1;
 
-namespace N7Km87aoh4Kl5gR4XxN
+namespace NetworkRouting
 {
     /// <summary>
     /// Route entry, compared by value so it can serve as a set or dictionary key.
