@@ -1031,7 +1031,6 @@ global using Networking.InterfaceMetrics;
 global using Networking.Routes;
 global using Networking2;
 global using Neugi0V0Akb6cZofD5h;
-global using NfUuRjYjTen0BKWWrIo;
 global using NotificationSources;
 global using Notifications;
 global using NotifyCache;
@@ -2970,7 +2969,6 @@ namespace Networking.InterfaceMetrics { }
 namespace Networking.Routes { }
 namespace Networking2 { }
 namespace Neugi0V0Akb6cZofD5h { }
-namespace NfUuRjYjTen0BKWWrIo { }
 namespace NotificationSources { }
 namespace Notifications { }
 namespace NotifyCache { }

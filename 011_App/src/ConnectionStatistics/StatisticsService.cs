@@ -17,7 +17,7 @@ using DeviceState;
 using DpcResults;
 using NativeRouting;
 using Networking.InterfaceMetrics;
-using NfUuRjYjTen0BKWWrIo;
+using TrustedNetworks;
 using ProactiveMonitoring;
 using SdpBundles;
 using VpnControl;

@@ -7,7 +7,7 @@ using ConfigManagerApi.Constants;
 using DeviceState;
 using NLog;
 using Newtonsoft.Json;
-using NfUuRjYjTen0BKWWrIo;
+using TrustedNetworks;
 using DorlaTor.Core;
 using DorlaTor.Core.Configuration;
 using DorlaTor.Core.EventReporter;

@@ -48,7 +48,7 @@ using SwgAgent;
 using UserProfileHost;
 using UserSessions;
 using VpnService;
-using NfUuRjYjTen0BKWWrIo;
+using TrustedNetworks;
 using SywTQwQ6CZbLDpE7uNCw;
 using ChinaConnectivityContracts;
 using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;

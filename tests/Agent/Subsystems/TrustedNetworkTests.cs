@@ -26,7 +26,7 @@ namespace Tests.Agent.Subsystems
     /// </summary>
     public class TrustedNetworkTests
     {
-        private sealed class GatewayMonitor : NfUuRjYjTen0BKWWrIo.TrustedNetworkMonitor
+        private sealed class GatewayMonitor : TrustedNetworks.TrustedNetworkMonitor
         {
             public byte[] GatewayMac;
 

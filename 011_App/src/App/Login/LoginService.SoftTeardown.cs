@@ -8,7 +8,7 @@ using DorlaTor.Core.Resources;
 using DorlaTor.Core.WebApiInterface;
 using KillSwitch;
 using LanIsolation;
-using NfUuRjYjTen0BKWWrIo;
+using TrustedNetworks;
 using ProfileSync;
 using Tunnel.HostControl;
 using VpnService;

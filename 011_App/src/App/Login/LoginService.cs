@@ -31,7 +31,7 @@ using IdleEvents;
 using IdleTiming;
 using KillSwitch;
 using LanIsolation;
-using NfUuRjYjTen0BKWWrIo;
+using TrustedNetworks;
 using PreLoginStorage;
 using ProfileSync;
 using DorlaTor.Agent.Analytics;

@@ -8,7 +8,7 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Service;
 using KillSwitch;
 using LanIsolation;
-using NfUuRjYjTen0BKWWrIo;
+using TrustedNetworks;
 using NLog;
 using ProfileSync;
 using Tunnel.HostControl;

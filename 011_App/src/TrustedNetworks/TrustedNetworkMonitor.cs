@@ -30,7 +30,7 @@ using static DorlaTor.Core.EventReporter.ReportingEvent;
 using static DorlaTor.Core.NetworkInterfaceHelper;
 using static System.Net.NetworkInformation.NetworkChange;
 
-namespace NfUuRjYjTen0BKWWrIo
+namespace TrustedNetworks
 {
     public class TrustedNetworkMonitor
     {
