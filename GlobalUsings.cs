@@ -1035,7 +1035,6 @@ global using NotificationSources;
 global using Notifications;
 global using NotifyCache;
 global using NotifySuspension;
-global using NutNfaEKSSdW8p0YRMI;
 global using Nwaaes4duTCUTFDZVtr;
 global using O2WFm2Ysuk2kj68lTsHW;
 global using O58cshQoLIKWNx8TJRPN;
@@ -2973,7 +2972,6 @@ namespace NotificationSources { }
 namespace Notifications { }
 namespace NotifyCache { }
 namespace NotifySuspension { }
-namespace NutNfaEKSSdW8p0YRMI { }
 namespace Nwaaes4duTCUTFDZVtr { }
 namespace O2WFm2Ysuk2kj68lTsHW { }
 namespace O58cshQoLIKWNx8TJRPN { }

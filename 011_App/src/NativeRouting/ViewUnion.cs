@@ -2,7 +2,7 @@ using zhfROuE5ij0ZK0iuifQ;
 using XiE5BZEQ79ZOPN8WllS;
 using System.Runtime.InteropServices;
 
-namespace NutNfaEKSSdW8p0YRMI;
+namespace NativeRouting;
 
 /// <summary>
 /// Both views share offset 0 within a fixed 28-byte block, so writing one overwrites the other.
