@@ -1060,7 +1060,6 @@ global using OsqueryIpc;
 global using OydGmkPiQEklqZno9aD;
 global using P4mT2VHJRUPAUrykOr9;
 global using P6BDTwMH8CHyrwLm3ho;
-global using PFo4uQ3HnNuSWtAysYym;
 global using PIcjl5MIZJCFQwgm5uq8;
 global using PJRqi8Udb32U9Ssgra;
 global using PNTvnYaDtdvWxPuDslo;
@@ -2997,7 +2996,6 @@ namespace OsqueryIpc { }
 namespace OydGmkPiQEklqZno9aD { }
 namespace P4mT2VHJRUPAUrykOr9 { }
 namespace P6BDTwMH8CHyrwLm3ho { }
-namespace PFo4uQ3HnNuSWtAysYym { }
 namespace PIcjl5MIZJCFQwgm5uq8 { }
 namespace PJRqi8Udb32U9Ssgra { }
 namespace PNTvnYaDtdvWxPuDslo { }

@@ -3,7 +3,7 @@ namespace SwgConfiguration
     /// <summary>
     /// Adds nothing. All settings come from the base type.
     /// </summary>
-    public class SwgConfiguration : PFo4uQ3HnNuSWtAysYym.SwgConfigurationBase
+    public class SwgConfiguration : SwgConfigurationBase
     {
         public SwgConfiguration() { }
     }

@@ -1,4 +1,4 @@
-namespace PFo4uQ3HnNuSWtAysYym
+namespace SwgConfiguration
 {
     /// <summary>
     /// Base of SwgConfiguration; nothing built reads a setting of it.
