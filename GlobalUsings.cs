@@ -1138,7 +1138,6 @@ global using PublicIpLookup;
 global using PublicIpServices;
 global using PxA2e1ufFruLLhyP0FO;
 global using Q3GAdl8JSC0Xnk3tPyK;
-global using Q86PQ7tQS1EZprGdvZp;
 global using Q89X8mMEJDUqc7SWWR8b;
 global using QCPOwxeNMhoL9Ri3cYo;
 global using QH5juqy39JEiXnTyFNC;
@@ -3075,7 +3074,6 @@ namespace PublicIpLookup { }
 namespace PublicIpServices { }
 namespace PxA2e1ufFruLLhyP0FO { }
 namespace Q3GAdl8JSC0Xnk3tPyK { }
-namespace Q86PQ7tQS1EZprGdvZp { }
 namespace Q89X8mMEJDUqc7SWWR8b { }
 namespace QCPOwxeNMhoL9Ri3cYo { }
 namespace QH5juqy39JEiXnTyFNC { }

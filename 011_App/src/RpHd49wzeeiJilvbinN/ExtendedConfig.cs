@@ -1,6 +1,6 @@
 namespace RpHd49wzeeiJilvbinN;
 
 //The JSON configurations
-public class ExtendedConfig : Q86PQ7tQS1EZprGdvZp.BaseConfig
+public class ExtendedConfig : Configuration.BaseConfig
 {
 }

@@ -1,4 +1,4 @@
-namespace Q86PQ7tQS1EZprGdvZp
+namespace Configuration
 {
     /// <summary>
     /// Base of the JSON configurations (ExtendedConfig); it holds no setting of its own.
