@@ -1184,7 +1184,6 @@ global using RouterProbes;
 global using RouterStatus;
 global using Routing;
 global using RoutingContracts;
-global using RpHd49wzeeiJilvbinN;
 global using RrQ6KEKRP8uRXT1SNKl;
 global using RuleExtensions;
 global using RuntimeSettingsEvents;
@@ -3120,7 +3119,6 @@ namespace RouterProbes { }
 namespace RouterStatus { }
 namespace Routing { }
 namespace RoutingContracts { }
-namespace RpHd49wzeeiJilvbinN { }
 namespace RrQ6KEKRP8uRXT1SNKl { }
 namespace RuleExtensions { }
 namespace RuntimeSettingsEvents { }

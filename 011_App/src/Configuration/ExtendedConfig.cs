@@ -1,4 +1,4 @@
-namespace RpHd49wzeeiJilvbinN;
+namespace Configuration;
 
 //The JSON configurations
 public class ExtendedConfig : Configuration.BaseConfig
