@@ -1139,7 +1139,6 @@ global using PublicIpServices;
 global using PxA2e1ufFruLLhyP0FO;
 global using Q3GAdl8JSC0Xnk3tPyK;
 global using Q89X8mMEJDUqc7SWWR8b;
-global using QCPOwxeNMhoL9Ri3cYo;
 global using QH5juqy39JEiXnTyFNC;
 global using QNnMLiY70RaQU4k5QqF;
 global using QdO1KeU60Jh0D9wOoEp;
@@ -3074,7 +3073,6 @@ namespace PublicIpServices { }
 namespace PxA2e1ufFruLLhyP0FO { }
 namespace Q3GAdl8JSC0Xnk3tPyK { }
 namespace Q89X8mMEJDUqc7SWWR8b { }
-namespace QCPOwxeNMhoL9Ri3cYo { }
 namespace QH5juqy39JEiXnTyFNC { }
 namespace QNnMLiY70RaQU4k5QqF { }
 namespace QdO1KeU60Jh0D9wOoEp { }

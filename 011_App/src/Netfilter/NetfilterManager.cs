@@ -14,7 +14,7 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.WfpModuleApi;
 using DorlaTor.Service.NetworkFiltering;
 using ARSoft.Tools.Net;
-using QCPOwxeNMhoL9Ri3cYo;
+using NetworkFilterRules;
 
 namespace Netfilter
 {

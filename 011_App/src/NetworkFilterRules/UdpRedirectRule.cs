@@ -4,7 +4,7 @@ using bHO7I4nSaxTXrj6sadb;
 using DorlaTor.Service.NetworkFiltering;
 using VYHU2G0bPYXwy9gf09i;
 
-namespace QCPOwxeNMhoL9Ri3cYo
+namespace NetworkFilterRules
 {
     /// <summary>
     /// Represents UDP Redirection (Remote Address Translation) entity
