@@ -1150,7 +1150,6 @@ global using R0tutolqsXjitQ54hO;
 global using R0v0XZwYcTwwQWHPcwET;
 global using R1PuE9EdhlR3fLBeQHNt;
 global using R3dCMJdOJLHlbTrwJ3j;
-global using RAIYSocJ8CKgTTglaE8;
 global using RB0AOqgEoldcyIUrHPLo;
 global using ROBF2Sri28NpLIC0R1Lh;
 global using RQ1x9LII4Ap51L01nSOC;
@@ -3084,7 +3083,6 @@ namespace R0tutolqsXjitQ54hO { }
 namespace R0v0XZwYcTwwQWHPcwET { }
 namespace R1PuE9EdhlR3fLBeQHNt { }
 namespace R3dCMJdOJLHlbTrwJ3j { }
-namespace RAIYSocJ8CKgTTglaE8 { }
 namespace RB0AOqgEoldcyIUrHPLo { }
 namespace ROBF2Sri28NpLIC0R1Lh { }
 namespace RQ1x9LII4Ap51L01nSOC { }

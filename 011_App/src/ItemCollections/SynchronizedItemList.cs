@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using DorlaTor.Service.Properties;
-using static RAIYSocJ8CKgTTglaE8.ThrowHelper;
+using static ItemCollections.ThrowHelper;
 
 namespace ItemCollections;
 

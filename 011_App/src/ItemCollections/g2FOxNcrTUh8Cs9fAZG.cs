@@ -1,6 +1,6 @@
 using System;
 
-namespace RAIYSocJ8CKgTTglaE8
+namespace ItemCollections
 {
     /// <summary>
     /// Argument checks of the locked item list (ItemCollections/SynchronizedItemList.cs): each one
