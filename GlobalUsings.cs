@@ -1152,7 +1152,6 @@ global using R1PuE9EdhlR3fLBeQHNt;
 global using R3dCMJdOJLHlbTrwJ3j;
 global using RB0AOqgEoldcyIUrHPLo;
 global using ROBF2Sri28NpLIC0R1Lh;
-global using RQ1x9LII4Ap51L01nSOC;
 global using RangeFilters;
 global using RasVpn.Connections;
 global using RateLimiting;
@@ -3085,7 +3084,6 @@ namespace R1PuE9EdhlR3fLBeQHNt { }
 namespace R3dCMJdOJLHlbTrwJ3j { }
 namespace RB0AOqgEoldcyIUrHPLo { }
 namespace ROBF2Sri28NpLIC0R1Lh { }
-namespace RQ1x9LII4Ap51L01nSOC { }
 namespace RangeFilters { }
 namespace RasVpn.Connections { }
 namespace RateLimiting { }

@@ -70,7 +70,7 @@ namespace IpRouting.Native
             public UInt64 InterfaceLuid;
             public UInt32 InterfaceIndex;
             public IP_ADDRESS_PREFIX DestinationPrefix;
-            public RQ1x9LII4Ap51L01nSOC.SOCKADDR_INET NextHop;
+            public IpRouting.Native.SOCKADDR_INET NextHop;
             public Byte SitePrefixLength;
             public UInt32 ValidLifetime;
             public UInt32 PreferredLifetime;
@@ -111,7 +111,7 @@ namespace IpRouting.Native
         /// </summary>
         internal struct IP_ADDRESS_PREFIX
         {
-            public RQ1x9LII4Ap51L01nSOC.SOCKADDR_INET Prefix;
+            public IpRouting.Native.SOCKADDR_INET Prefix;
             public UInt32 PrefixLength;
         }
 

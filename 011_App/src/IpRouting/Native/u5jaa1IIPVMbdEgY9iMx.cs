@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace RQ1x9LII4Ap51L01nSOC
+namespace IpRouting.Native
 {
     /// <summary>
     /// The native SOCKADDR_INET union (28 bytes) as IpForwardNative's route rows carry it; no
