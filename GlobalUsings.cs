@@ -1151,7 +1151,6 @@ global using R0v0XZwYcTwwQWHPcwET;
 global using R1PuE9EdhlR3fLBeQHNt;
 global using R3dCMJdOJLHlbTrwJ3j;
 global using RB0AOqgEoldcyIUrHPLo;
-global using ROBF2Sri28NpLIC0R1Lh;
 global using RangeFilters;
 global using RasVpn.Connections;
 global using RateLimiting;
@@ -3083,7 +3082,6 @@ namespace R0v0XZwYcTwwQWHPcwET { }
 namespace R1PuE9EdhlR3fLBeQHNt { }
 namespace R3dCMJdOJLHlbTrwJ3j { }
 namespace RB0AOqgEoldcyIUrHPLo { }
-namespace ROBF2Sri28NpLIC0R1Lh { }
 namespace RangeFilters { }
 namespace RasVpn.Connections { }
 namespace RateLimiting { }

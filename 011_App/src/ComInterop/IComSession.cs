@@ -1,4 +1,4 @@
-namespace ROBF2Sri28NpLIC0R1Lh
+namespace ComInterop
 {
 	using System;
 	using System.Runtime.InteropServices;
