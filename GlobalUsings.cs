@@ -1583,7 +1583,6 @@ global using WpfTopNotification;
 global using WrlEHCDuByTGqtmtfRr;
 global using WsxZPhcsl80W9qZHJDM;
 global using WxWN0GY35m2EgUGIOo7g;
-global using WyaFfyjMfFB0T41vQQn;
 global using X1AnfsrgGAu8kXmqOpf;
 global using X3OI3ALZBeSrgmdkLkS;
 global using X6m8o3iWblxpolJ3QS1;
@@ -3520,7 +3519,6 @@ namespace WpfTopNotification { }
 namespace WrlEHCDuByTGqtmtfRr { }
 namespace WsxZPhcsl80W9qZHJDM { }
 namespace WxWN0GY35m2EgUGIOo7g { }
-namespace WyaFfyjMfFB0T41vQQn { }
 namespace X1AnfsrgGAu8kXmqOpf { }
 namespace X3OI3ALZBeSrgmdkLkS { }
 namespace X6m8o3iWblxpolJ3QS1 { }

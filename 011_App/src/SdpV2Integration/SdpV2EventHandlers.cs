@@ -33,7 +33,7 @@ using WSGRbODgWmEd7rWDIk9;
 using YCiBOQ3aXGNIkSYYrDR;
 using yunOfaOZWmTbtjKLTvg;
 
-namespace WyaFfyjMfFB0T41vQQn
+namespace SdpV2Integration
 {
     public class SdpV2EventHandlers
     {
