@@ -1867,7 +1867,6 @@ global using tornevio.library_loader.Exceptions;
 global using u0l6MoJfYjVLiFfRS2L;
 global using u2QMdQrZYDcZrgTnLAMY;
 global using u7XPakqO5rCtkDGjFMR;
-global using u8hPghY1Whta5Cks3q6;
 global using uJX9EVEtMU4amR7v2iQ;
 global using uWeaGKoZKj3ZCxG1QHS;
 global using umX7XEIPT8BLSNXXLer;
@@ -3803,7 +3802,6 @@ namespace tornevio.library_loader.Exceptions { }
 namespace u0l6MoJfYjVLiFfRS2L { }
 namespace u2QMdQrZYDcZrgTnLAMY { }
 namespace u7XPakqO5rCtkDGjFMR { }
-namespace u8hPghY1Whta5Cks3q6 { }
 namespace uJX9EVEtMU4amR7v2iQ { }
 namespace uWeaGKoZKj3ZCxG1QHS { }
 namespace umX7XEIPT8BLSNXXLer { }

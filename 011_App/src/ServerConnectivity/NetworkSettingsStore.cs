@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace u8hPghY1Whta5Cks3q6
+namespace ServerConnectivity
 {
     /// <summary>
     /// The trusted web servers and the HTTPS check against them, as the trusted network monitor

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace ServerConnectivity
 {
-    public class TrustedServerClient : u8hPghY1Whta5Cks3q6.NetworkSettingsStore
+    public class TrustedServerClient : ServerConnectivity.NetworkSettingsStore
     {
         private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
 

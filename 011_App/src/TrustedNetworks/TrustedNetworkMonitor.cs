@@ -61,7 +61,7 @@ namespace TrustedNetworks
 
         private object syncRoot = new object();
 
-        private u8hPghY1Whta5Cks3q6.NetworkSettingsStore networkSettingsStore;
+        private ServerConnectivity.NetworkSettingsStore networkSettingsStore;
 
         private readonly IEventReportingSvc eventReportingSvc;
 
@@ -106,7 +106,7 @@ namespace TrustedNetworks
 
         private event NetworkStateHandler? SwgStateChanged;
 
-        public TrustedNetworkMonitor(YarkonEventReporter eventReporter, Lazy<ISdpChannel<SdpChannelState>?> sdpChannel, IIdentifiable identifiable, u8hPghY1Whta5Cks3q6.NetworkSettingsStore networkSettingsStore, bool trustAnyGateway = false, IConnectionDecisionEvaluator connectionDecisionEvaluator = null, TimeProvider timeProvider = null)
+        public TrustedNetworkMonitor(YarkonEventReporter eventReporter, Lazy<ISdpChannel<SdpChannelState>?> sdpChannel, IIdentifiable identifiable, ServerConnectivity.NetworkSettingsStore networkSettingsStore, bool trustAnyGateway = false, IConnectionDecisionEvaluator connectionDecisionEvaluator = null, TimeProvider timeProvider = null)
         {
             rereadTimer = (timeProvider ?? TimeProvider.System).CreateTimer(OnRereadTimer, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             this.eventReporter = eventReporter;

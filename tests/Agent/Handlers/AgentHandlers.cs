@@ -137,7 +137,7 @@ namespace Tests.Agent.Handlers
             var channelManager = new SdpV2Manager(device, userConfig, Profiles, Reporter, swg);
             var configuration = DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create(Reporter);
             var trustedNetworks = new TrustedNetworks.TrustedNetworkMonitor(Reporter, new Lazy<ISdpChannel<SdpChannelState>>(() => channel),
-                null, new Stand().As<u8hPghY1Whta5Cks3q6.NetworkSettingsStore>(), false, evaluator);
+                null, new Stand().As<ServerConnectivity.NetworkSettingsStore>(), false, evaluator);
             Login = new LoginService(channel, channelManager, device, DpcBundle.As<SdpBundles.ISdpBundleControl>(), swg, Vpn.As<IVpnServiceHost>(), killSwitch, lanBlocker,
                 uiCallbacks, Profiles, new ISessionListener[] { eventReporting, wifi }, trustedNetworks, callbacks.Create<ILoginSvcCallback>(),
                 userConfig, GlobalConfig, null, eventReporting, wifi, autoLogout, new TenantInfoManager(device, Reporter, userConfig, channelManager),

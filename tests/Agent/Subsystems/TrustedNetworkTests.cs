@@ -32,7 +32,7 @@ namespace Tests.Agent.Subsystems
 
             public GatewayMonitor()
                 : base(Fakes.EventReporter(), new Lazy<ISdpChannel<SdpChannelState>>(() => null),
-                    Recorder<IIdentifiable>.Create().Proxy, Recorder<u8hPghY1Whta5Cks3q6.NetworkSettingsStore>.Create().Proxy)
+                    Recorder<IIdentifiable>.Create().Proxy, Recorder<ServerConnectivity.NetworkSettingsStore>.Create().Proxy)
             {
             }
 
