@@ -1357,7 +1357,6 @@ global using SwitchConverters;
 global using SyncClient;
 global using SyoYunfo8PITpZFo0FX;
 global using Systems.SDP_V2.Api;
-global using SywTQwQ6CZbLDpE7uNCw;
 global using T8K8Skde5F4Exn5Yf3q;
 global using TD24MOYlalKJ0iipB4O;
 global using Taskbar;
@@ -3288,7 +3287,6 @@ namespace SwitchConverters { }
 namespace SyncClient { }
 namespace SyoYunfo8PITpZFo0FX { }
 namespace Systems.SDP_V2.Api { }
-namespace SywTQwQ6CZbLDpE7uNCw { }
 namespace T8K8Skde5F4Exn5Yf3q { }
 namespace TD24MOYlalKJ0iipB4O { }
 namespace Taskbar { }

@@ -15,7 +15,7 @@ using DpcEvents;
 using EventReporting;
 using RemoteCommands;
 using AgentConfiguration;
-using SywTQwQ6CZbLDpE7uNCw;
+using DorlaTor.Core.Sdp.Services;
 
 namespace DpcManagement;
 

@@ -33,7 +33,7 @@ using NetworkChecks;
 using VpnConnectionControl;
 using SnapshotReporting;
 using ServiceRunner;
-using SywTQwQ6CZbLDpE7uNCw;
+using DorlaTor.Core.Sdp.Services;
 using NetworkFilterRules;
 using Netfilter.Firewall;
 using IpRouting;

@@ -49,7 +49,7 @@ using UserProfileHost;
 using UserSessions;
 using VpnService;
 using TrustedNetworks;
-using SywTQwQ6CZbLDpE7uNCw;
+using DorlaTor.Core.Sdp.Services;
 using ChinaConnectivityContracts;
 using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 

@@ -20,7 +20,7 @@ using DorlaTor.Core.Vpn;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.StateMachine;
 using ErrorExtractor = DorlaTor.Core.EventReporters.ErrorExtractor;
-using SywTQwQ6CZbLDpE7uNCw;
+using DorlaTor.Core.Sdp.Services;
 using IVpnService = global::VpnServices.IVpnService;
 
 namespace VpnConnectionControl;

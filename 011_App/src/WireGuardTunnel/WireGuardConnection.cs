@@ -35,7 +35,7 @@ using Routing;
 using DorlaTor.Agent.Analytics;
 using SnapshotReporting;
 using SwgAgent;
-using SywTQwQ6CZbLDpE7uNCw;
+using DorlaTor.Core.Sdp.Services;
 using Telemetry.Reporting;
 using tf6hpQ2UAPVlJqoE5l2;
 using Vpn.Connection;

@@ -43,7 +43,7 @@ using SessionTracking;
 using SnapshotReporting;
 using SwgAgent;
 using SwgStartup;
-using SywTQwQ6CZbLDpE7uNCw;
+using DorlaTor.Core.Sdp.Services;
 using TenantInfoManagement;
 using UserSessions;
 using VpnService;

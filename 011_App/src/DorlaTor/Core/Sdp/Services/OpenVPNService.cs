@@ -3,7 +3,7 @@ using DorlaTor.Core.Sdp;
 using DorlaTor.Core.Sdp.Models;
 using DorlaTor.Core.Sdp.Services.Patterns;
 
-namespace SywTQwQ6CZbLDpE7uNCw
+namespace DorlaTor.Core.Sdp.Services
 {
     /// <summary>
     /// The SDP service connection of an OpenVPN tunnel: asks the SDP to open the network's
