@@ -1380,7 +1380,6 @@ global using Timers;
 global using Timing;
 global using TitledMessages;
 global using TkEnbYAxV00W0DMh57d;
-global using TlgRCdrh2wjuq4A8LMD0;
 global using TlsConfiguration;
 global using ToggleModels;
 global using ToggleStates;
@@ -3311,7 +3310,6 @@ namespace Timers { }
 namespace Timing { }
 namespace TitledMessages { }
 namespace TkEnbYAxV00W0DMh57d { }
-namespace TlgRCdrh2wjuq4A8LMD0 { }
 namespace TlsConfiguration { }
 namespace ToggleModels { }
 namespace ToggleStates { }

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TlgRCdrh2wjuq4A8LMD0
+namespace PowerSuspendResume
 {
 	public class SuspendResumeScheduler
 	{
