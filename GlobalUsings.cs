@@ -1416,7 +1416,6 @@ global using TunnelSettings;
 global using TunnelStatus;
 global using TunnelingConfiguration;
 global using TunnelingModels;
-global using U0DTVDytWDFeVgviBbth;
 global using U3PkusBsqYI9owhd9cG;
 global using U6GdLtMuqEc9Yw7byi7F;
 global using U7b5EI7Rj313EMoc3W;
@@ -3346,7 +3345,6 @@ namespace TunnelSettings { }
 namespace TunnelStatus { }
 namespace TunnelingConfiguration { }
 namespace TunnelingModels { }
-namespace U0DTVDytWDFeVgviBbth { }
 namespace U3PkusBsqYI9owhd9cG { }
 namespace U6GdLtMuqEc9Yw7byi7F { }
 namespace U7b5EI7Rj313EMoc3W { }

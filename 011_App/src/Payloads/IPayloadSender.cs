@@ -1,6 +1,6 @@
 using Newtonsoft.Json.Linq;
 
-namespace U0DTVDytWDFeVgviBbth
+namespace Payloads
 {
     public interface IPayloadSender
     {
