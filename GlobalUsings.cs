@@ -1420,7 +1420,6 @@ global using U3PkusBsqYI9owhd9cG;
 global using U6GdLtMuqEc9Yw7byi7F;
 global using U7b5EI7Rj313EMoc3W;
 global using UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF;
-global using UGOQ8G1kpaKGxuqapq1;
 global using UH9MF26WieKNdfiAGTM;
 global using UIYSiQHM8AgXYi1ih6A;
 global using UTDIDRdLh8wZi0PIyHa;
@@ -3349,7 +3348,6 @@ namespace U3PkusBsqYI9owhd9cG { }
 namespace U6GdLtMuqEc9Yw7byi7F { }
 namespace U7b5EI7Rj313EMoc3W { }
 namespace UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF { }
-namespace UGOQ8G1kpaKGxuqapq1 { }
 namespace UH9MF26WieKNdfiAGTM { }
 namespace UIYSiQHM8AgXYi1ih6A { }
 namespace UTDIDRdLh8wZi0PIyHa { }

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using NLog;
 using DeviceIdentity;
 
-namespace UGOQ8G1kpaKGxuqapq1
+namespace App.Hardware
 {
     /// <summary>
     /// Reads device identifiers from native SysIdUtils.dll exports, each returned as a BSTR that
