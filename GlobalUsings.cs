@@ -1472,7 +1472,6 @@ global using UserProfiles;
 global using UserProfiles2;
 global using UserSessions;
 global using UserSettings;
-global using Uu3OhOeuTwgI5bS5IRQ;
 global using Uxkll7bilGpZLrRS8UR;
 global using VF1t14dmEeWuvdog2WT;
 global using VSwVUBN3WvcPy9PQwPQ;
@@ -3400,7 +3399,6 @@ namespace UserProfiles { }
 namespace UserProfiles2 { }
 namespace UserSessions { }
 namespace UserSettings { }
-namespace Uu3OhOeuTwgI5bS5IRQ { }
 namespace Uxkll7bilGpZLrRS8UR { }
 namespace VF1t14dmEeWuvdog2WT { }
 namespace VSwVUBN3WvcPy9PQwPQ { }

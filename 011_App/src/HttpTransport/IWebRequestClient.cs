@@ -1,6 +1,6 @@
 using System.Net;
 
-namespace Uu3OhOeuTwgI5bS5IRQ
+namespace HttpTransport
 {
     public interface IWebRequestClient
     {
