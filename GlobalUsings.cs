@@ -1472,7 +1472,6 @@ global using UserProfiles;
 global using UserProfiles2;
 global using UserSessions;
 global using UserSettings;
-global using Uxkll7bilGpZLrRS8UR;
 global using VF1t14dmEeWuvdog2WT;
 global using VSwVUBN3WvcPy9PQwPQ;
 global using VYHU2G0bPYXwy9gf09i;
@@ -3399,7 +3398,6 @@ namespace UserProfiles { }
 namespace UserProfiles2 { }
 namespace UserSessions { }
 namespace UserSettings { }
-namespace Uxkll7bilGpZLrRS8UR { }
 namespace VF1t14dmEeWuvdog2WT { }
 namespace VSwVUBN3WvcPy9PQwPQ { }
 namespace VYHU2G0bPYXwy9gf09i { }

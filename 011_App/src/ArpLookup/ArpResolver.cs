@@ -5,7 +5,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using HlFENFtjtoHtbVm6rIV;
 using t5D4Tpim9V8LUKvXpLK;
-using Uxkll7bilGpZLrRS8UR;
+using NativeIpHelper;
 
 namespace ArpLookup
 {

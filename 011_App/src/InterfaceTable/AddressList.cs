@@ -10,6 +10,6 @@ namespace InterfaceTable
 		public uint Count;
 
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
-		public Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo[] Entries;
+		public NativeIpHelper.NativeNetworkAddressInfo[] Entries;
 	}
 }

@@ -38,7 +38,7 @@ internal static class NativeIpHelperMethods
 	/// of source address to the system.
 	/// </summary>
 	[DllImport("Iphlpapi.dll", EntryPoint = "ResolveIpNetEntry2", ExactSpelling = true)]
-	internal static extern int ResolveIpNetEntry2([In][Out] ref Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo row, nint sourceAddress);
+	internal static extern int ResolveIpNetEntry2([In][Out] ref NativeIpHelper.NativeNetworkAddressInfo row, nint sourceAddress);
 
 	/// <summary>
 	/// The MAC buffer and its length are read and written; the length must start as the buffer's

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using NativeRouting;
 using phfNrgbJC5VbNkGK87i;
-using Uxkll7bilGpZLrRS8UR;
+using NativeIpHelper;
 using NetworkInterfaceKind = System.Net.NetworkInformation.NetworkInterfaceType;
 
 namespace NetworkAdapterModels

@@ -120,7 +120,7 @@ namespace SocketEndpoints
 			address = new IPAddress(0L);
 			// The same pointer is read three ways: as the peer record, as a 16-bit family, and as
 			// a socket address.
-			Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo peerInfo = (Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo)Marshal.PtrToStructure(pointer, typeof(Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo));
+			NativeIpHelper.NativeNetworkAddressInfo peerInfo = (NativeIpHelper.NativeNetworkAddressInfo)Marshal.PtrToStructure(pointer, typeof(NativeIpHelper.NativeNetworkAddressInfo));
 			// The first two bytes hold the address family, which selects the socket-address
 			// variant read below.
 			AddressFamily addressFamily = (AddressFamily)Marshal.ReadInt16(pointer);

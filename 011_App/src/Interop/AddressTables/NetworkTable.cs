@@ -26,7 +26,7 @@ namespace Interop.AddressTables
             {
                 // The stride is the marshalled size of NativeNetworkAddressInfo and must equal the
                 // native row size, or later rows are read from wrong offsets.
-                var rowSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Uxkll7bilGpZLrRS8UR.NativeNetworkAddressInfo));
+                var rowSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeIpHelper.NativeNetworkAddressInfo));
                 // The field is looked up by name, so renaming Entries in the header fails at run
                 // time.
                 var tableOffset = System.Runtime.InteropServices.Marshal.OffsetOf(typeof(InterfaceTable.AddressList), "Entries");

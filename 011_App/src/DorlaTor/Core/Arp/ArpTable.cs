@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using NativeIpHelper;
 using NetworkAdapterModels;
-using Uxkll7bilGpZLrRS8UR;
+using NativeIpHelper;
 
 namespace DorlaTor.Core.Arp
 {

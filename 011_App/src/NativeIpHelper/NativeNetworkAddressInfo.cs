@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using NativeRouting;
 
-namespace Uxkll7bilGpZLrRS8UR
+namespace NativeIpHelper
 {
     /// <summary>
     /// One neighbour (ARP) entry as the ip helper reads and resolves it (MIB_IPNET_ROW2, 88 bytes).
