@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net;
 using DnsMessage = ARSoft.Tools.Net.Dns.DnsMessage;
 
-namespace VrQdlHmxmMlEUMZfM0T
+namespace DnsLogging
 {
     // Inside the namespace, so that the package's record types win over the same names that the
     // global usings bring in.
