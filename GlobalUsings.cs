@@ -1529,7 +1529,6 @@ global using VpnStateEvents;
 global using VpnStateFilters;
 global using VpnStatusReporting;
 global using VpnStatusSnapshot;
-global using Vw53AincxP4H3gO1OGJ;
 global using W9rayy8VRfyURpcemyx;
 global using WMdIjax4pe4WRtx2BbG;
 global using WQI8xMS4BeCiYlJWjBQ;
@@ -3457,7 +3456,6 @@ namespace VpnStateEvents { }
 namespace VpnStateFilters { }
 namespace VpnStatusReporting { }
 namespace VpnStatusSnapshot { }
-namespace Vw53AincxP4H3gO1OGJ { }
 namespace W9rayy8VRfyURpcemyx { }
 namespace WMdIjax4pe4WRtx2BbG { }
 namespace WQI8xMS4BeCiYlJWjBQ { }

@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using DorlaTor.Service;
 using VpnStatus;
 
-namespace Vw53AincxP4H3gO1OGJ
+namespace WifiIpcService
 {
     public class WifiService : ServiceBase<IWifiSvc>, IWifiSvc, IWifiMonitor
     {
