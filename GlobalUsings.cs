@@ -1533,7 +1533,6 @@ global using W9rayy8VRfyURpcemyx;
 global using WMdIjax4pe4WRtx2BbG;
 global using WQI8xMS4BeCiYlJWjBQ;
 global using WSGRbODgWmEd7rWDIk9;
-global using WTfmFmBprURa7y0gA1A;
 global using WaMchrWWS3j2rSgOIxp;
 global using WebApiBindings;
 global using WebFiltering;
@@ -3460,7 +3459,6 @@ namespace W9rayy8VRfyURpcemyx { }
 namespace WMdIjax4pe4WRtx2BbG { }
 namespace WQI8xMS4BeCiYlJWjBQ { }
 namespace WSGRbODgWmEd7rWDIk9 { }
-namespace WTfmFmBprURa7y0gA1A { }
 namespace WaMchrWWS3j2rSgOIxp { }
 namespace WebApiBindings { }
 namespace WebFiltering { }

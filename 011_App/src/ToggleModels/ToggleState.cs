@@ -1,5 +1,5 @@
 using System;
-using static WTfmFmBprURa7y0gA1A.EnumBitHelper;
+using static BitFlags.EnumBitHelper;
 
 namespace ToggleModels;
 

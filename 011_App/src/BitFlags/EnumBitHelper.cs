@@ -1,4 +1,4 @@
-namespace WTfmFmBprURa7y0gA1A
+namespace BitFlags
 {
     /// <summary>
     /// Flag tests on a packed int (ToggleModels/ToggleState.cs).
