@@ -1539,7 +1539,6 @@ global using WebFiltering;
 global using WebRequests;
 global using WgHost.Tunnel;
 global using Wh90VhUU0TfCnTLnnko;
-global using WhsiFXvrsVbIZqhJcCnE;
 global using WifiIpcService;
 global using WifiScanning;
 global using WifiScanning2;
@@ -3465,7 +3464,6 @@ namespace WebFiltering { }
 namespace WebRequests { }
 namespace WgHost.Tunnel { }
 namespace Wh90VhUU0TfCnTLnnko { }
-namespace WhsiFXvrsVbIZqhJcCnE { }
 namespace WifiIpcService { }
 namespace WifiScanning { }
 namespace WifiScanning2 { }

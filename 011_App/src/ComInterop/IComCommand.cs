@@ -1,5 +1,5 @@
 using System;
-using WhsiFXvrsVbIZqhJcCnE;
+using ComInterop;
 
 namespace ComInterop;
 

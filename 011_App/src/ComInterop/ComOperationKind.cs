@@ -1,4 +1,4 @@
-namespace WhsiFXvrsVbIZqhJcCnE
+namespace ComInterop
 {
     /// <summary>
     /// The operation ComInterop.IComCommand.SendCommand passes as a 32-bit unsigned value; no caller
