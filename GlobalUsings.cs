@@ -1578,7 +1578,6 @@ global using X3OI3ALZBeSrgmdkLkS;
 global using X6m8o3iWblxpolJ3QS1;
 global using XEPVetHq8Vr8RFcsip8;
 global using XI5cUUGTeflIjcPfGKM;
-global using XNYPHp34SrhZt8KsgOx;
 global using XgSy4OQam6j4BSyX2AOx;
 global using XiE5BZEQ79ZOPN8WllS;
 global using XuDly7jGeACCIMoy81u;
@@ -3503,7 +3502,6 @@ namespace X3OI3ALZBeSrgmdkLkS { }
 namespace X6m8o3iWblxpolJ3QS1 { }
 namespace XEPVetHq8Vr8RFcsip8 { }
 namespace XI5cUUGTeflIjcPfGKM { }
-namespace XNYPHp34SrhZt8KsgOx { }
 namespace XgSy4OQam6j4BSyX2AOx { }
 namespace XiE5BZEQ79ZOPN8WllS { }
 namespace XuDly7jGeACCIMoy81u { }

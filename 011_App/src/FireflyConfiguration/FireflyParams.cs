@@ -1,4 +1,4 @@
-namespace XNYPHp34SrhZt8KsgOx
+namespace FireflyConfiguration
 {
     /// <summary>
     /// The JSON keys contain spaces and must match the reader exactly. Renaming a property leaves
