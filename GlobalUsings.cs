@@ -1900,7 +1900,6 @@ global using yWk36Q0mPOlLRdJQHd;
 global using yunOfaOZWmTbtjKLTvg;
 global using yyoiFYQbXTGWgFRfiZsV;
 global using z2WEdO9kGwlSe8DEMac;
-global using z5ASQ5QfjdRUfKlVxvSj;
 global using zXJnoFy9Mb8AgtOimTK;
 global using zhZPOjgmaANkYNqykv8f;
 global using zhfROuE5ij0ZK0iuifQ;
@@ -3824,7 +3823,6 @@ namespace yWk36Q0mPOlLRdJQHd { }
 namespace yunOfaOZWmTbtjKLTvg { }
 namespace yyoiFYQbXTGWgFRfiZsV { }
 namespace z2WEdO9kGwlSe8DEMac { }
-namespace z5ASQ5QfjdRUfKlVxvSj { }
 namespace zXJnoFy9Mb8AgtOimTK { }
 namespace zhZPOjgmaANkYNqykv8f { }
 namespace zhfROuE5ij0ZK0iuifQ { }

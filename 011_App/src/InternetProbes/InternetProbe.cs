@@ -20,7 +20,7 @@ namespace InternetProbes;
 public class InternetProbe : IInternetHealthProbe
 {
     private static readonly  Logger                                    Logger = LogManager.GetCurrentClassLogger();
-    private readonly         z5ASQ5QfjdRUfKlVxvSj.ITcpConnector        tcpConnector;
+    private readonly         TcpConnect.ITcpConnector        tcpConnector;
     private readonly         DnsProbeContracts.DnsResolver          dnsResolver;
     private readonly         ISdpChannel<SdpChannelState>              sdpChannel;
     private readonly         INetworkInterfaceHelper                   networkInterfaceHelper;
@@ -37,7 +37,7 @@ public class InternetProbe : IInternetHealthProbe
     };
 
     public InternetProbe(
-        z5ASQ5QfjdRUfKlVxvSj.ITcpConnector        tcp,
+        TcpConnect.ITcpConnector        tcp,
         DnsProbeContracts.DnsResolver          dns,
         ISdpChannel<SdpChannelState>              sdpChannel,
         INetworkInterfaceHelper                   networkInterfaceHelper,

@@ -1,6 +1,6 @@
 using System.Net;
 
-namespace z5ASQ5QfjdRUfKlVxvSj
+namespace TcpConnect
 {
     /// <summary>
     /// Opens a TCP connection to a host and port from an optional source address; true when it

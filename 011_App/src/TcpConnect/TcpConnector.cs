@@ -6,7 +6,7 @@ using DorlaTor.Core.Security;
 
 namespace TcpConnect;
 
-public class TcpConnector : z5ASQ5QfjdRUfKlVxvSj.ITcpConnector
+public class TcpConnector : TcpConnect.ITcpConnector
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
