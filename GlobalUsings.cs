@@ -323,7 +323,6 @@ global using CryptoProcessingService;
 global using CsrConfig;
 global using CsrParametersModel;
 global using CsrSettingsModel;
-global using CuPOIk7nauElINwbs3;
 global using CustomControls;
 global using D3AM9G34xgxoDuYVvf1Z;
 global using D7Wms0IfhcefHgyRyAx;
@@ -2233,7 +2232,6 @@ namespace CryptoProcessingService { }
 namespace CsrConfig { }
 namespace CsrParametersModel { }
 namespace CsrSettingsModel { }
-namespace CuPOIk7nauElINwbs3 { }
 namespace CustomControls { }
 namespace D3AM9G34xgxoDuYVvf1Z { }
 namespace D7Wms0IfhcefHgyRyAx { }

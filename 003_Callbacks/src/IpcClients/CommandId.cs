@@ -1,4 +1,4 @@
-namespace CuPOIk7nauElINwbs3
+namespace IpcClients
 {
     /// <summary>
     /// Commands that the main service sends to the helper service; each has one registered handler.

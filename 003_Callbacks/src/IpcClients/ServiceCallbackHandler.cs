@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Callbacks;
-using CuPOIk7nauElINwbs3;
 using NLog;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.NamedPipesIpc;
