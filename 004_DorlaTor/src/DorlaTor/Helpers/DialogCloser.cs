@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace D7Wms0IfhcefHgyRyAx
+namespace DorlaTor.Helpers
 {
     /// <summary>
     /// Attached property that lets a view model close a dialog through a binding. A value set on a
