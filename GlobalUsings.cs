@@ -1089,7 +1089,6 @@ global using PolicyFlagsModel;
 global using PortRanges;
 global using PowerNotifications;
 global using PowerSuspendResume;
-global using PpTGEfBl82mRn6mmrfp;
 global using PreLogin;
 global using PreLogin2;
 global using PreLoginAgent;
@@ -3003,7 +3002,6 @@ namespace PolicyFlagsModel { }
 namespace PortRanges { }
 namespace PowerNotifications { }
 namespace PowerSuspendResume { }
-namespace PpTGEfBl82mRn6mmrfp { }
 namespace PreLogin { }
 namespace PreLogin2 { }
 namespace PreLoginAgent { }

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Threading;
 using DorlaTor.Core.Sdp.Models;
 using AgentStartup;
-using PpTGEfBl82mRn6mmrfp;
+using DorlaTor.Enums;
 using SessionRenewal;
 using SettingsCache;
 using VF1t14dmEeWuvdog2WT;

@@ -54,7 +54,7 @@ namespace DorlaTor.Contracts
 
 		string ServerCity { get; }
 
-		PpTGEfBl82mRn6mmrfp.SplitMode? TunnelSplitMode { get; }
+		DorlaTor.Enums.SplitMode? TunnelSplitMode { get; }
 
 		bool IsAutoConnectEnabled { get; set; }
 

@@ -1,4 +1,4 @@
-namespace PpTGEfBl82mRn6mmrfp
+namespace DorlaTor.Enums
 {
     /// <summary>How the selected network's tunnel splits traffic.</summary>
     public enum SplitMode
