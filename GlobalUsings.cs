@@ -1134,7 +1134,6 @@ global using PublicIp;
 global using PublicIpLookup;
 global using PublicIpServices;
 global using PxA2e1ufFruLLhyP0FO;
-global using Q3GAdl8JSC0Xnk3tPyK;
 global using Q89X8mMEJDUqc7SWWR8b;
 global using QH5juqy39JEiXnTyFNC;
 global using QNnMLiY70RaQU4k5QqF;
@@ -3048,7 +3047,6 @@ namespace PublicIp { }
 namespace PublicIpLookup { }
 namespace PublicIpServices { }
 namespace PxA2e1ufFruLLhyP0FO { }
-namespace Q3GAdl8JSC0Xnk3tPyK { }
 namespace Q89X8mMEJDUqc7SWWR8b { }
 namespace QH5juqy39JEiXnTyFNC { }
 namespace QNnMLiY70RaQU4k5QqF { }

@@ -499,7 +499,7 @@ namespace DorlaTor.ViewModel
 					LastConnectedLocations.Add(locVm);
 			}
 
-			MessengerInstance.Register<Q3GAdl8JSC0Xnk3tPyK.UserSettingsChangedMessage>(this,
+			MessengerInstance.Register<DorlaTor.Messages.UserSettingsChangedMessage>(this,
 				OnSettingsChangedByUser);
 
 			// The success view shows when the DPC check passed or when the app's major version is

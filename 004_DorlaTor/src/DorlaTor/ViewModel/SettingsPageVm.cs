@@ -33,9 +33,9 @@ namespace DorlaTor.ViewModel
     using DeviceContracts;
     using Info;
     using ProtocolViewModels;
-    using Q3GAdl8JSC0Xnk3tPyK;
+    using DorlaTor.Messages;
     // The settings-applied message is the one MainPageVm listens for.
-    using CloseSettingWinMessage = Q3GAdl8JSC0Xnk3tPyK.UserSettingsChangedMessage;
+    using CloseSettingWinMessage = DorlaTor.Messages.UserSettingsChangedMessage;
     using Reporting;
     using SettingsCache;
     using NLog;

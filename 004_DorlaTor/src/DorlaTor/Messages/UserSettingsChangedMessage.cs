@@ -1,4 +1,4 @@
-namespace Q3GAdl8JSC0Xnk3tPyK
+namespace DorlaTor.Messages
 {
     using GalaSoft.MvvmLight.Messaging;
 
