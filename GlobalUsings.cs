@@ -1806,7 +1806,6 @@ global using qO3fDFEeEhn6Xa42vtU;
 global using qSBeug1fsQANLo1dnuy;
 global using qbQ351fQtw0E7f9CaAB;
 global using qhQ1PPjzHmnY3TkdJQH;
-global using qrG96Y8YZtmIYC7VU6A;
 global using r0b2dp3pX88Rx6t4BqO1;
 global using r1kupi2xa7NEkSdT4Xo;
 global using r4C3nRb9P2sGpnAJYuK;
@@ -3725,7 +3724,6 @@ namespace qO3fDFEeEhn6Xa42vtU { }
 namespace qSBeug1fsQANLo1dnuy { }
 namespace qbQ351fQtw0E7f9CaAB { }
 namespace qhQ1PPjzHmnY3TkdJQH { }
-namespace qrG96Y8YZtmIYC7VU6A { }
 namespace r0b2dp3pX88Rx6t4BqO1 { }
 namespace r1kupi2xa7NEkSdT4Xo { }
 namespace r4C3nRb9P2sGpnAJYuK { }

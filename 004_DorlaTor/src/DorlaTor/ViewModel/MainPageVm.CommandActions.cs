@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using BrowserLauncher;
 using CompletionSignals;
 using GalaSoft.MvvmLight.Command;
-using qrG96Y8YZtmIYC7VU6A;
+using DorlaTor.Messages;
 using Reporting;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;

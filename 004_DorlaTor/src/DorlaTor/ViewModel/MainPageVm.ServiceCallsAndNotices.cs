@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using qrG96Y8YZtmIYC7VU6A;
+using DorlaTor.Messages;
 using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Model;

@@ -16,7 +16,7 @@ using DorlaTor.ViewModel.ExternalModulesWrappers;
 using AppHostContracts;
 using DorlaTor.Contracts;
 using Reporting;
-using qrG96Y8YZtmIYC7VU6A;
+using DorlaTor.Messages;
 
 namespace DorlaTor.ViewModel;
 using ProtocolType = global::DorlaTor.Core.Ipc.Model.ProtocolType; // DorlaTor.ProtocolType (the older settings window's) would hide it here

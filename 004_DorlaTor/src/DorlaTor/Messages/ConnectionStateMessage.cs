@@ -1,7 +1,7 @@
 using GalaSoft.MvvmLight.Messaging;
 using DorlaTor.Core.Vpn;
 
-namespace qrG96Y8YZtmIYC7VU6A
+namespace DorlaTor.Messages
 {
     /// <summary>
     /// Passes the VPN connection state between parts of the interface through the messenger.
