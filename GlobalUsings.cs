@@ -1468,7 +1468,6 @@ global using UserProfiles;
 global using UserProfiles2;
 global using UserSessions;
 global using UserSettings;
-global using VF1t14dmEeWuvdog2WT;
 global using VSwVUBN3WvcPy9PQwPQ;
 global using VYHU2G0bPYXwy9gf09i;
 global using Validate;
@@ -3383,7 +3382,6 @@ namespace UserProfiles { }
 namespace UserProfiles2 { }
 namespace UserSessions { }
 namespace UserSettings { }
-namespace VF1t14dmEeWuvdog2WT { }
 namespace VSwVUBN3WvcPy9PQwPQ { }
 namespace VYHU2G0bPYXwy9gf09i { }
 namespace Validate { }

@@ -14,7 +14,7 @@ using AgentStartup;
 using DorlaTor.Enums;
 using SessionRenewal;
 using SettingsCache;
-using VF1t14dmEeWuvdog2WT;
+using CommandLineParsing;
 
 namespace Launcher
 {

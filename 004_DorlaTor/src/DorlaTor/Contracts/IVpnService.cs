@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using VF1t14dmEeWuvdog2WT;
+using CommandLineParsing;
 
 namespace DorlaTor.Contracts
 {

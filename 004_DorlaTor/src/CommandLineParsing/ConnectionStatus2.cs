@@ -1,7 +1,7 @@
 using System;
 using ProtocolType = DorlaTor.Core.Ipc.Model.ProtocolType;
 
-namespace VF1t14dmEeWuvdog2WT
+namespace CommandLineParsing
 {
     /// <summary>
     /// The protocol named on the command line, if any: the first argument that is a protocol name.
