@@ -1632,7 +1632,6 @@ global using Zenrora.WireGuard.API.exceptions;
 global using Zenrora.Yarkon.Proto;
 global using Zenrora.Yarkon.Proto.Agent.V1;
 global using ZipArchiving;
-global using aCqhRP9cWHEIqBeB2Jf;
 global using aND1tuUi6Qbmu2r3hWi;
 global using aRAIVZy2DCNDyFy3je1;
 global using afPY29BRJD19683SNhY;
@@ -3549,7 +3548,6 @@ namespace Zenrora.WireGuard.API.exceptions { }
 namespace Zenrora.Yarkon.Proto { }
 namespace Zenrora.Yarkon.Proto.Agent.V1 { }
 namespace ZipArchiving { }
-namespace aCqhRP9cWHEIqBeB2Jf { }
 namespace aND1tuUi6Qbmu2r3hWi { }
 namespace aRAIVZy2DCNDyFy3je1 { }
 namespace afPY29BRJD19683SNhY { }

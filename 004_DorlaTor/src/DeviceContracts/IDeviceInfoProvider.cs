@@ -7,7 +7,7 @@ namespace DeviceContracts
         /// <summary>
         /// Static field shared across the whole process, not tied to any implementing instance.
         /// </summary>
-        public static aCqhRP9cWHEIqBeB2Jf.SharedConfig SharedInstance;
+        public static SharedConfig SharedInstance;
         Task<string> GetDeviceIdAsync();
         bool IsAvailable();
     }

@@ -1,7 +1,7 @@
 using App.Shell;
 using DeviceContracts;
 
-namespace aCqhRP9cWHEIqBeB2Jf
+namespace DeviceContracts
 {
     /// <summary>
     /// The process's one shared instance for the services' requests that need the user, set up at
