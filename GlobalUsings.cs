@@ -1657,7 +1657,6 @@ global using cUmZaGitfa8D4s7fq55;
 global using ceXbgAaqWTeRGNL9fuc;
 global using cgTvcb9L3VttlhxGdT7;
 global using clSPLlLxqjClNRM2YWVi;
-global using ct9KKTjTmke2rKbA26f;
 global using cxjrM98ZagAbLigpcis;
 global using cyuwdP3449B5vMW3FZ63;
 global using d2XlKjxQSwbZpnO6nku;
@@ -3573,7 +3572,6 @@ namespace cUmZaGitfa8D4s7fq55 { }
 namespace ceXbgAaqWTeRGNL9fuc { }
 namespace cgTvcb9L3VttlhxGdT7 { }
 namespace clSPLlLxqjClNRM2YWVi { }
-namespace ct9KKTjTmke2rKbA26f { }
 namespace cxjrM98ZagAbLigpcis { }
 namespace cyuwdP3449B5vMW3FZ63 { }
 namespace d2XlKjxQSwbZpnO6nku { }

@@ -68,27 +68,27 @@ namespace AgentStartup
 
         public static bool IsQuitArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Quit);
+            return HasArg(args, JumpLists.JumpListArguments.Quit);
         }
 
         public static bool IsShutdownArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Exit);
+            return HasArg(args, JumpLists.JumpListArguments.Exit);
         }
 
         public static bool IsRelaunchArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Relaunch);
+            return HasArg(args, JumpLists.JumpListArguments.Relaunch);
         }
 
         public static bool IsUninstallArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Uninstall);
+            return HasArg(args, JumpLists.JumpListArguments.Uninstall);
         }
 
         public static bool IsSettingsArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Settings);
+            return HasArg(args, JumpLists.JumpListArguments.Settings);
         }
 
         public static bool HasUpgradeFailedReason(System.Collections.Generic.IEnumerable<string> args)
@@ -105,17 +105,17 @@ namespace AgentStartup
 
         public static bool IsBackgroundArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.Background);
+            return HasArg(args, JumpLists.JumpListArguments.Background);
         }
 
         public static bool IsNoAutoUpdateArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.NoAutoUpdate);
+            return HasArg(args, JumpLists.JumpListArguments.NoAutoUpdate);
         }
 
         public static bool IsUninstallEnforcementArg(System.Collections.Generic.IEnumerable<string> args)
         {
-            return HasArg(args, ct9KKTjTmke2rKbA26f.JumpListArguments.UninstallEnforcement);
+            return HasArg(args, JumpLists.JumpListArguments.UninstallEnforcement);
         }
 
         private static bool HasArg(System.Collections.Generic.IEnumerable<string> args, string arg)
@@ -295,7 +295,7 @@ namespace AgentStartup
             
             // Putting this on the start of the process so that there is more chances that other processes have already started.
             // Actually, this flow here is only supposed to happen on Windows startup, but just to be sure...
-            if (ct9KKTjTmke2rKbA26f.JumpListArguments.HasStartupDelay())
+            if (JumpLists.JumpListArguments.HasStartupDelay())
             {
                 System.Threading.Thread.Sleep(15000);
             }
@@ -381,7 +381,7 @@ namespace AgentStartup
                 return;
             }
             
-            if (HasArg(e.CommandLine, ct9KKTjTmke2rKbA26f.JumpListArguments.SignOut))
+            if (HasArg(e.CommandLine, JumpLists.JumpListArguments.SignOut))
             {
                 AppShell.GetLogoutCommand().Execute(null);
                 return;
@@ -389,13 +389,13 @@ namespace AgentStartup
             
             // If the app was launched again with windows startup we should exit the function.
             // Its bad from service to trigger an app startup with this arg, but just to be sure we handle any edge case.
-            if (ct9KKTjTmke2rKbA26f.JumpListArguments.IsWindowsStartup(e.CommandLine))
+            if (JumpLists.JumpListArguments.IsWindowsStartup(e.CommandLine))
             {
                 Log.Info("Windows startup launch ignored; the agent UI is already running");
                 return;
             }
             
-            if (HasArg(e.CommandLine, ct9KKTjTmke2rKbA26f.JumpListArguments.Restart))
+            if (HasArg(e.CommandLine, JumpLists.JumpListArguments.Restart))
             {
                 return;
             }

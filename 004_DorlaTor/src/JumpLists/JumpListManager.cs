@@ -35,7 +35,7 @@ namespace JumpLists
                 TaskbarManager.Instance.ApplicationId = applicationId;
                 signOutLink = new JumpListLink(DorlaTorProcess.ExePath, "Sign Out")
                 {
-                    Arguments = ct9KKTjTmke2rKbA26f.JumpListArguments.SignOut,
+                    Arguments = JumpListArguments.SignOut,
                     WorkingDirectory = DorlaTorProcess.ExeDir,
                     IconReference = new IconReference(DorlaTorProcess.ExePath,0)
                 };

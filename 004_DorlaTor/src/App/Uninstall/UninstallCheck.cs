@@ -58,7 +58,7 @@ public class UninstallGuard
         _skinManager = internalDependenciesManager.SkinManager;
 
         args = e.Args;
-        IsUninstallAllowed = args.Contains(ct9KKTjTmke2rKbA26f.JumpListArguments.UninstallEnforcement);
+        IsUninstallAllowed = args.Contains(JumpLists.JumpListArguments.UninstallEnforcement);
 
         Logger.Info($"CheckUninstallAllowed {IsUninstallAllowed}");
 
@@ -84,7 +84,7 @@ public class UninstallGuard
         _skinManager = internalDependenciesManager.SkinManager;
         
         args = startupArgs.GetArgs();
-        IsUninstallAllowed = args.Contains(ct9KKTjTmke2rKbA26f.JumpListArguments.UninstallEnforcement);
+        IsUninstallAllowed = args.Contains(JumpLists.JumpListArguments.UninstallEnforcement);
 
         Logger.Info($"CheckUninstallAllowed {IsUninstallAllowed}");
 

@@ -4,7 +4,7 @@ using System.Linq;
 using DorlaTor.Core.InterProcCommunication;
 using DorlaTor.Core.Ipc.Model;
 
-namespace ct9KKTjTmke2rKbA26f
+namespace JumpLists
 {
     /// <summary>
     /// Command-line switches of the desktop program: those the jump list, the updater, the
