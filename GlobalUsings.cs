@@ -1672,7 +1672,6 @@ global using diw7jdrvLX2TfWvG5hKC;
 global using dpeSunDPA1SKK84CCwD;
 global using e7ENQKvQqSIn040tJryj;
 global using eDgfudoREbRQEGNf4rlL;
-global using eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr;
 global using ekBrkFnDIV8QyJ60GTd;
 global using eqcyXfvIR70iW9v9rRr;
 global using events;
@@ -3587,7 +3586,6 @@ namespace diw7jdrvLX2TfWvG5hKC { }
 namespace dpeSunDPA1SKK84CCwD { }
 namespace e7ENQKvQqSIn040tJryj { }
 namespace eDgfudoREbRQEGNf4rlL { }
-namespace eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr { }
 namespace ekBrkFnDIV8QyJ60GTd { }
 namespace eqcyXfvIR70iW9v9rRr { }
 namespace events { }

@@ -287,7 +287,7 @@ namespace WireGuardInterop
                 public unsafe fixed byte PublicKey[32];
                 public unsafe fixed byte PresharedKey[32];
                 public ushort PersistentKeepalive;
-                public eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr.PeerEndpoint Endpoint;
+                public PeerEndpoint Endpoint;
                 public ulong TxBytes;
                 public ulong RxBytes;
                 public ulong LastHandshake;
@@ -302,14 +302,14 @@ namespace WireGuardInterop
             {
                 [FieldOffset(0)]
                 [MarshalAs(UnmanagedType.Struct)]
-                public eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr.SockAddrIn IPv4;
+                public SockAddrIn IPv4;
 
                 [FieldOffset(0)]
                 [MarshalAs(UnmanagedType.Struct)]
-                public eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr.SockAddrIn6 IPv6;
+                public SockAddrIn6 IPv6;
 
                 [FieldOffset(16)]
-                public eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr.SockAddrInetScopeId ScopeId;
+                public SockAddrInetScopeId ScopeId;
 
                 [FieldOffset(20)]
                 public byte Family;

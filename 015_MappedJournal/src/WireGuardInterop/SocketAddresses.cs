@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace eH1vYqWNvTcroalXXV.bKMxdXZ08sV3FT5jnr
+namespace WireGuardInterop
 {
     /// <summary>
     /// Native SOCKADDR_INET, 28 bytes: the IPv4 and IPv6 forms overlay at offset 0 and both start
