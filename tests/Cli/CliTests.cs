@@ -16,7 +16,7 @@ using DorlaTor.Core.WebApiInterface;
 using Newtonsoft.Json.Linq;
 using Tests.Agent.Handlers;
 using Xunit;
-using CliProgram = uWeaGKoZKj3ZCxG1QHS.Program;
+using CliProgram = AgentCli.Program;
 
 namespace Tests.Cli
 {

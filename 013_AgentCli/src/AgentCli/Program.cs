@@ -20,7 +20,7 @@ using NetworkCommands;
 using ProfileServices;
 using TestCommands;
 
-namespace uWeaGKoZKj3ZCxG1QHS
+namespace AgentCli
 {
     public class Program
     {
