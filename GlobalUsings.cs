@@ -325,7 +325,6 @@ global using CsrParametersModel;
 global using CsrSettingsModel;
 global using CustomControls;
 global using D3AM9G34xgxoDuYVvf1Z;
-global using DBm2Z6o3FgOGuycivJO;
 global using DQ0JVDF86WBBSG0gjmr;
 global using DZkMs0rPMHkG62C2SRrI;
 global using DataMessages;
@@ -2225,7 +2224,6 @@ namespace CsrParametersModel { }
 namespace CsrSettingsModel { }
 namespace CustomControls { }
 namespace D3AM9G34xgxoDuYVvf1Z { }
-namespace DBm2Z6o3FgOGuycivJO { }
 namespace DQ0JVDF86WBBSG0gjmr { }
 namespace DZkMs0rPMHkG62C2SRrI { }
 namespace DataMessages { }

@@ -47,7 +47,7 @@ public class OutputLogger
     }
 
     // Title, InfoLine and WriteResult print a plain line as WriteLine does: the obfuscated twin
-    // (App/Cli/Program.cs, DBm2Z6o3FgOGuycivJO/ConfigCommand.cs) and the older copies of the
+    // (App/Cli/Program.cs, ProfileSync/ConfigCommand.cs) and the older copies of the
     // commands write these same lines with their WriteLine.
     public void Title(string text) => WriteLine(text);
 

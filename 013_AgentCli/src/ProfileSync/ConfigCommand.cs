@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using DorlaTor.Core.Ipc.Model;
 
-namespace DBm2Z6o3FgOGuycivJO
+namespace ProfileSync
 {
     /// <summary>
     /// Reads and changes the user profile held by the service through the given IPC client.
