@@ -1715,7 +1715,6 @@ global using iQAwTBpOcNSuVDfLXXc;
 global using iQSlttU3sva0I1Ur6mp;
 global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 global using iagt4PwBlksRG1p3pA1I;
-global using ijNoL5Vi3KGO84Kex6w;
 global using iloV4JsEYQ6XVoPh7Pl;
 global using imWFkPM7CLmxrVFNJKo1;
 global using interfaces;
@@ -3627,7 +3626,6 @@ namespace iQAwTBpOcNSuVDfLXXc { }
 namespace iQSlttU3sva0I1Ur6mp { }
 namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
 namespace iagt4PwBlksRG1p3pA1I { }
-namespace ijNoL5Vi3KGO84Kex6w { }
 namespace iloV4JsEYQ6XVoPh7Pl { }
 namespace imWFkPM7CLmxrVFNJKo1 { }
 namespace interfaces { }

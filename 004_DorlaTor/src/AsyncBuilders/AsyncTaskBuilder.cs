@@ -11,11 +11,11 @@ namespace AsyncBuilders
     /// SetDispatcher replaces it.
     /// </summary>
     private static IApplicationDispatcherWrapper dispatcher;
-    private readonly ijNoL5Vi3KGO84Kex6w.ResultCompletionSource completionSource;
+    private readonly ResultCompletionSource completionSource;
 
     public AsyncTaskBuilder(IApplicationDispatcherWrapper applicationDispatcher)
     {
-      this.completionSource = new ijNoL5Vi3KGO84Kex6w.ResultCompletionSource();
+      this.completionSource = new ResultCompletionSource();
       // A later constructor never overwrites an already set dispatcher, even with a different one.
       if (AsyncTaskBuilder.dispatcher != null)
         return;
@@ -45,7 +45,7 @@ namespace AsyncBuilders
     public void CompleteWithException(Exception exception) => this.GetCompletionSource().SU0Vwqkw1e().SetException(exception);
 
     [System.Runtime.CompilerServices.SpecialName]
-    public ijNoL5Vi3KGO84Kex6w.ResultCompletionSource GetCompletionSource() => this.completionSource;
+    public ResultCompletionSource GetCompletionSource() => this.completionSource;
 
     public void AwaitOnCompletedWith<TAwaiter, TStateMachine>(
       ref TAwaiter awaiter,

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace ijNoL5Vi3KGO84Kex6w
+namespace AsyncBuilders
 {
     /// <summary>
     /// The completion source an AsyncTaskBuilder completes; SU0Vwqkw1e gives the source itself.
