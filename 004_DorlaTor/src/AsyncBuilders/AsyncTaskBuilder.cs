@@ -40,9 +40,9 @@ namespace AsyncBuilders
     /// Completes with a null result; the source is created once per builder, so completing twice
     /// goes to the same source.
     /// </summary>
-    public void CompleteWithResult() => this.GetCompletionSource().SU0Vwqkw1e().SetResult((object) null);
+    public void CompleteWithResult() => this.GetCompletionSource().GetSource().SetResult((object) null);
 
-    public void CompleteWithException(Exception exception) => this.GetCompletionSource().SU0Vwqkw1e().SetException(exception);
+    public void CompleteWithException(Exception exception) => this.GetCompletionSource().GetSource().SetException(exception);
 
     [System.Runtime.CompilerServices.SpecialName]
     public ResultCompletionSource GetCompletionSource() => this.completionSource;
