@@ -1767,7 +1767,6 @@ global using o0k38tgesndtdk64tPQ;
 global using o13B4KXKbCWLcVx5LtC;
 global using o1PGV0o307CHiUYsOSGU;
 global using o1d5emoxymCBA3aGlF9T;
-global using oBOQ5BCnNWcewHft4pt;
 global using oKbtkKCHdCaA54aiDNW;
 global using oSuhYlQbkquPcqqMrW6Q;
 global using oVBICKPPag8k5lqe46W;
@@ -3678,7 +3677,6 @@ namespace o0k38tgesndtdk64tPQ { }
 namespace o13B4KXKbCWLcVx5LtC { }
 namespace o1PGV0o307CHiUYsOSGU { }
 namespace o1d5emoxymCBA3aGlF9T { }
-namespace oBOQ5BCnNWcewHft4pt { }
 namespace oKbtkKCHdCaA54aiDNW { }
 namespace oSuhYlQbkquPcqqMrW6Q { }
 namespace oVBICKPPag8k5lqe46W { }

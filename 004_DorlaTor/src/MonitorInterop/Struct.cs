@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace oBOQ5BCnNWcewHft4pt;
+namespace MonitorInterop;
 
 public static class Struct
 {
