@@ -1392,7 +1392,6 @@ global using TrustedNetworkEvents;
 global using TrustedNetworks;
 global using TrustedServers;
 global using TrustedWiredNetworks;
-global using Tt75JdPIt8YlvL6e3w;
 global using TtcVc1o3GXZwU8Ml2EdC;
 global using Tunnel.HostControl;
 global using TunnelCallbacks;
@@ -3299,7 +3298,6 @@ namespace TrustedNetworkEvents { }
 namespace TrustedNetworks { }
 namespace TrustedServers { }
 namespace TrustedWiredNetworks { }
-namespace Tt75JdPIt8YlvL6e3w { }
 namespace TtcVc1o3GXZwU8Ml2EdC { }
 namespace Tunnel.HostControl { }
 namespace TunnelCallbacks { }

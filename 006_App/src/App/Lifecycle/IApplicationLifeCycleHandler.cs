@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace Tt75JdPIt8YlvL6e3w
+namespace App.Lifecycle
 {
     /// <summary>
     /// Stages of the updater's life; the shown code fixes no call order, so callers decide the
