@@ -1696,7 +1696,6 @@ global using gkMgAKHQ2q0fft5QOXb;
 global using gkNFPFrZ6tAx61xLBTx5;
 global using gpi1ybyZMfOYSOIbNDy;
 global using gsUSWdAm1buHD6DnhDE;
-global using hIsJsQdwyDA0eS5CeIH;
 global using hMpyR8ykEGyea7MjO1W;
 global using hOWrkDn5hadDYPDaTCC;
 global using hUoOBw4a2ZRTNcEoITh;
@@ -3605,7 +3604,6 @@ namespace gkMgAKHQ2q0fft5QOXb { }
 namespace gkNFPFrZ6tAx61xLBTx5 { }
 namespace gpi1ybyZMfOYSOIbNDy { }
 namespace gsUSWdAm1buHD6DnhDE { }
-namespace hIsJsQdwyDA0eS5CeIH { }
 namespace hMpyR8ykEGyea7MjO1W { }
 namespace hOWrkDn5hadDYPDaTCC { }
 namespace hUoOBw4a2ZRTNcEoITh { }

@@ -7,7 +7,6 @@ using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Security;
 using DorlaTor.Core.Updater;
-using hIsJsQdwyDA0eS5CeIH;
 
 
 namespace UpdaterContracts

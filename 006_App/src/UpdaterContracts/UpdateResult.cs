@@ -1,4 +1,4 @@
-namespace hIsJsQdwyDA0eS5CeIH
+namespace UpdaterContracts
 {
     /// <summary>What UpdaterContracts/IUpdaterClient.cs returns from ExecuteAsync; the code names no member of it.</summary>
     public class UpdateResult
