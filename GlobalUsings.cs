@@ -1858,7 +1858,6 @@ global using w1ZgyXhpGMxwhf2TFiG;
 global using wChwBnRuYOmYbr81Tl6;
 global using wGXHRw6LwmrNubC8fQH;
 global using wLFrpYM9cYrgU98p1ZC;
-global using wOhQA4Uam670A0PaMub;
 global using wWffGd5fWoV2Uib13uv;
 global using whVdeuHxs3Lswu5v3g4;
 global using wkVycN3QwZy7u9vtCHY;
@@ -3766,7 +3765,6 @@ namespace w1ZgyXhpGMxwhf2TFiG { }
 namespace wChwBnRuYOmYbr81Tl6 { }
 namespace wGXHRw6LwmrNubC8fQH { }
 namespace wLFrpYM9cYrgU98p1ZC { }
-namespace wOhQA4Uam670A0PaMub { }
 namespace wWffGd5fWoV2Uib13uv { }
 namespace whVdeuHxs3Lswu5v3g4 { }
 namespace wkVycN3QwZy7u9vtCHY { }

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using wOhQA4Uam670A0PaMub;
 
 namespace Accounts
 {

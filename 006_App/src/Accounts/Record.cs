@@ -1,4 +1,4 @@
-namespace wOhQA4Uam670A0PaMub
+namespace Accounts
 {
     /// <summary>What Accounts/IRecordFetcher.cs fetches; the code names no member of it.</summary>
     public class Record
