@@ -12,7 +12,7 @@ using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
 using DorlaTor.Updater.Components;
 using huZDh0hH1xwFW5i0ZGO;
-using i043FxTRLbJ6iBj6Fup;
+using UpdaterCommands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using umX7XEIPT8BLSNXXLer;

@@ -19,7 +19,7 @@ using UpdaterCommands;
 using UpdaterFiles;
 using UpdaterLaunch;
 using VpnSetup;
-using RedirectCaseKind = i043FxTRLbJ6iBj6Fup;
+using RedirectCaseKind = UpdaterCommands;
 
 namespace Updater
 {

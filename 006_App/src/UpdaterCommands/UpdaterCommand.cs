@@ -1,5 +1,4 @@
 using huZDh0hH1xwFW5i0ZGO;
-using i043FxTRLbJ6iBj6Fup;
 
 namespace UpdaterCommands;
 

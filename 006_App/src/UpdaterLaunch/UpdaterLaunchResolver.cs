@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using huZDh0hH1xwFW5i0ZGO;
-using i043FxTRLbJ6iBj6Fup;
 using DorlaTor.Core;
 using UpdaterCommands;
 

@@ -1,4 +1,4 @@
-namespace i043FxTRLbJ6iBj6Fup
+namespace UpdaterCommands
 {
     /// <summary>
     /// What an updater invocation hands over to another updater (UpdaterCommands/UpdaterCommand.cs).
