@@ -1756,7 +1756,6 @@ global using nFenTl4riUKllSrOcsl;
 global using nHWYwXmDBXArjpxo7s0;
 global using nMHJTxpnK2bnZ6X5chj;
 global using nQXkfOo2ag7eL5ETcQD;
-global using nRovNWjmRlgd5ONdhq;
 global using nfapinet;
 global using nrQhKpaeR96gfsNuiIe;
 global using nwJyj2HEWbmbxT2l0A2;
@@ -3662,7 +3661,6 @@ namespace nFenTl4riUKllSrOcsl { }
 namespace nHWYwXmDBXArjpxo7s0 { }
 namespace nMHJTxpnK2bnZ6X5chj { }
 namespace nQXkfOo2ag7eL5ETcQD { }
-namespace nRovNWjmRlgd5ONdhq { }
 namespace nfapinet { }
 namespace nrQhKpaeR96gfsNuiIe { }
 namespace nwJyj2HEWbmbxT2l0A2 { }

@@ -1,4 +1,4 @@
-namespace nRovNWjmRlgd5ONdhq;
+namespace DowngradeRestore;
 
 using System;
 using System.Collections.Generic;
