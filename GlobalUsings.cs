@@ -1841,7 +1841,6 @@ global using u0l6MoJfYjVLiFfRS2L;
 global using u2QMdQrZYDcZrgTnLAMY;
 global using u7XPakqO5rCtkDGjFMR;
 global using uJX9EVEtMU4amR7v2iQ;
-global using umX7XEIPT8BLSNXXLer;
 global using ume0GvhRueKK2x1dXeD;
 global using unZ8MJ9OQ6S7R1iQZ7n;
 global using uqdS8f3ghE1ObacxSkfp;
@@ -3746,7 +3745,6 @@ namespace u0l6MoJfYjVLiFfRS2L { }
 namespace u2QMdQrZYDcZrgTnLAMY { }
 namespace u7XPakqO5rCtkDGjFMR { }
 namespace uJX9EVEtMU4amR7v2iQ { }
-namespace umX7XEIPT8BLSNXXLer { }
 namespace ume0GvhRueKK2x1dXeD { }
 namespace unZ8MJ9OQ6S7R1iQZ7n { }
 namespace uqdS8f3ghE1ObacxSkfp { }

@@ -15,7 +15,7 @@ using huZDh0hH1xwFW5i0ZGO;
 using UpdaterCommands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using umX7XEIPT8BLSNXXLer;
+using Updater;
 using Updater2;
 using UpdaterFiles;
 using UpdaterLaunch;

@@ -13,7 +13,6 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Security;
 using DorlaTor.Core.Updater;
-using umX7XEIPT8BLSNXXLer;
 using Updater2;
 using UpdaterCommands;
 using UpdaterFiles;

@@ -4,7 +4,7 @@ using huZDh0hH1xwFW5i0ZGO;
 namespace App.UpdateInfo
 {
     /// <summary>
-    /// The updater's core (umX7XEIPT8BLSNXXLer/UpdateRunner): runs the call type of the updater
+    /// The updater's core (Updater/UpdateRunner): runs the call type of the updater
     /// parameters and returns the process result.
     /// </summary>
     public interface IUpdateInfoSource

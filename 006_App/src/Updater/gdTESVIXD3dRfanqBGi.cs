@@ -6,7 +6,7 @@ using App.UpdateInfo;
 using Exceptions;
 using ShortcutReconciliation;
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
     public partial class UpdateRunner : IUpdateInfoSource
     {

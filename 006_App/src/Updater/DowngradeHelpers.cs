@@ -10,7 +10,7 @@ using NLog;
 
 // The helpers the downgrade, roll-back and rebranding steps of the core call under scrambled names
 // and that stand nowhere, written from those calls: each holds only what its callers use.
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
     /// <summary>The files of a downgrade in the product's downgrade working directory.</summary>
     internal static class bkPYFZ6O48
@@ -277,9 +277,9 @@ namespace umX7XEIPT8BLSNXXLer
 
 namespace RegistryMigration
 {
-    /// <summary>A hidden-string accessor (see umX7XEIPT8BLSNXXLer.HiddenString): not decoded.</summary>
+    /// <summary>A hidden-string accessor (see Updater.HiddenString): not decoded.</summary>
     internal static class vj0cbcAnuBZtwwPbEY
     {
-        internal static string BtsRWY9FPe() => throw umX7XEIPT8BLSNXXLer.HiddenString.NotDecoded();
+        internal static string BtsRWY9FPe() => throw Updater.HiddenString.NotDecoded();
     }
 }

@@ -11,7 +11,7 @@ using static DorlaTor.Core.DorlaTorProcess;
 using ErrorCode = huZDh0hH1xwFW5i0ZGO.ErrorCode;
 using Path = System.IO.Path;
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
   public partial class UpdateRunner: IUpdateInfoSource
   {

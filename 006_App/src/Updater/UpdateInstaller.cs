@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using App.UpdateInfo;
 using huZDh0hH1xwFW5i0ZGO;
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
 	public partial class UpdateRunner : IUpdateInfoSource
 	{

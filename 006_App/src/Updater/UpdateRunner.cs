@@ -12,7 +12,7 @@ using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
 using huZDh0hH1xwFW5i0ZGO;
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
     using DowngradeState = DorlaTor.Core.Updater.DowngradeState;
 

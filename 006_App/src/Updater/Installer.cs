@@ -9,7 +9,7 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Updater;
 using static huZDh0hH1xwFW5i0ZGO.ErrorCode;
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
     public partial class UpdateRunner : IUpdateInfoSource
     {

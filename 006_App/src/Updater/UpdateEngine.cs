@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
     using huZDh0hH1xwFW5i0ZGO;
     using App.UpdateInfo;

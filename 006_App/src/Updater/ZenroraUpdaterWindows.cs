@@ -42,7 +42,7 @@ using mkdicW8N3nsGT47dW9Z;
 using Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP;
 using biAgg7A5OXxXxcGATIO;
 
-namespace umX7XEIPT8BLSNXXLer
+namespace Updater
 {
     using DowngradeState = DorlaTor.Core.Updater.DowngradeState;
 
