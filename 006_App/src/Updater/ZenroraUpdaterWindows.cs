@@ -963,7 +963,7 @@ namespace Updater
             return FileVersionInfo.GetVersionInfo(exePath).FileVersion;
         }
 
-        // Left out of the build: same name and parameters as GetUpdateInfoAsync in gdTESVIXD3dRfanqBGi.cs, the built copy that
+        // Left out of the build: same name and parameters as GetUpdateInfoAsync in CallTypeDispatch.cs, the built copy that
         // Program.cs calls (it runs the call type); this older piece's copy launches the legacy updater, as RunPreflightAsync does.
 #if UPDATER_REPEATED_METHODS
         public async Task<ErrorCode> GetUpdateInfoAsync()

@@ -34,7 +34,7 @@ public enum UpdaterCallType
     UpdaterCallTypeBeforeUninstall = BeforeUninstall,
     UpdaterCallTypeBackupConfig = BackupConfig,
     UpdaterCallTypeRestoreConfig = RestoreConfig,
-    // The call-type dispatch of the updater's core (Updater/gdTESVIXD3dRfanqBGi.cs)
+    // The call-type dispatch of the updater's core (Updater/CallTypeDispatch.cs)
     // names the seven values in their order under these names.
     HotfixInstaller = Unzip,
     ConfigData = Uninstall,
