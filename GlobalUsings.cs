@@ -1703,7 +1703,6 @@ global using hXAtB7zvARZ0RYGHTs0;
 global using hawDYQyradi4K103PltA;
 global using hi5XqqyJoO1UO59cuZx;
 global using hkaLky2K3OJJfwLSlIc;
-global using huZDh0hH1xwFW5i0ZGO;
 global using i5Lp5SjSohutTx8XlMu;
 global using iCohotrxssSTMtPVGj1v;
 global using iLtggPsWGclO2QQ3kCJ;
@@ -3607,7 +3606,6 @@ namespace hXAtB7zvARZ0RYGHTs0 { }
 namespace hawDYQyradi4K103PltA { }
 namespace hi5XqqyJoO1UO59cuZx { }
 namespace hkaLky2K3OJJfwLSlIc { }
-namespace huZDh0hH1xwFW5i0ZGO { }
 namespace i5Lp5SjSohutTx8XlMu { }
 namespace iCohotrxssSTMtPVGj1v { }
 namespace iLtggPsWGclO2QQ3kCJ { }

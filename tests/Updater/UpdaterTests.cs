@@ -11,7 +11,6 @@ using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
 using DorlaTor.Updater.Components;
-using huZDh0hH1xwFW5i0ZGO;
 using UpdaterCommands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -7,7 +7,6 @@ using NLog;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
-using huZDh0hH1xwFW5i0ZGO;
 
 namespace RegistryMigration;
 

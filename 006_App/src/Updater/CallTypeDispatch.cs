@@ -16,9 +16,9 @@ namespace Updater
         /// (Update ... RestoreConfig) under scrambled names; the labels are the values that
         /// Updater/Program.cs and the service's callargs.json set.
         /// </summary>
-        public Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> GetUpdateInfoAsync() => ExecuteCallTypeAsync();
+        public Task<DorlaTor.Core.Updater.ErrorCode> GetUpdateInfoAsync() => ExecuteCallTypeAsync();
 
-        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> ExecuteCallTypeAsync()
+        private async Task<DorlaTor.Core.Updater.ErrorCode> ExecuteCallTypeAsync()
         {
             switch (productSettings.GetUpdaterParams().CallType)
             {
@@ -41,7 +41,7 @@ namespace Updater
             }
         }
 
-        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> RestoreExportedConfigurationAsync()
+        private async Task<DorlaTor.Core.Updater.ErrorCode> RestoreExportedConfigurationAsync()
         {
             var marker = DorlaTor.Core.Updater.DowngradeState.Read(B7QHVOQAId());
 
@@ -58,7 +58,7 @@ namespace Updater
                 YwkHtAlbr5(null);
                 bootHooks.Remove(B7QHVOQAId());
                 await stateStore.ResumeAgent();
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+                return DorlaTor.Core.Updater.ErrorCode.Ok;
             }
 
             // Declared outside the try so both catch blocks can pass whatever export was read,
@@ -81,25 +81,25 @@ namespace Updater
                 bootHooks.Remove(B7QHVOQAId());
 
                 log.Info("Downgrade completed");
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+                return DorlaTor.Core.Updater.ErrorCode.Ok;
             }
             catch (Errors.DowngradeExportException formatException)
             {
                 log.Error(formatException, "Downgrade restore refused: incompatible export format");
                 lb7HcxptxS(false, "format", null);
                 await ValidateExportAsync(exportJson);
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+                return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
             }
             catch (Exception exception)
             {
                 log.Error(exception, "Downgrade restore failed after install");
                 lb7HcxptxS(false, "install", null);
                 await ValidateExportAsync(exportJson);
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+                return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
             }
         }
 
-        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> CompleteRebrandingInstallAsync(DorlaTor.Core.Updater.DowngradeState marker)
+        private async Task<DorlaTor.Core.Updater.ErrorCode> CompleteRebrandingInstallAsync(DorlaTor.Core.Updater.DowngradeState marker)
         {
             try
             {
@@ -123,7 +123,7 @@ namespace Updater
                 bootHooks.Remove(B7QHVOQAId());
 
                 log.Info("Rebranding completed");
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+                return DorlaTor.Core.Updater.ErrorCode.Ok;
             }
             catch (Exception exception)
             {
@@ -131,18 +131,18 @@ namespace Updater
                 SaveDowngradeResult(false, "install", marker.DataRootsRelocated);
                 // No export exists for a rebranding, so validation receives null.
                 await ValidateExportAsync(null);
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+                return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
             }
         }
 
-        private async Task<huZDh0hH1xwFW5i0ZGO.ErrorCode> FailRebrandingTriggerAsync(string reason)
+        private async Task<DorlaTor.Core.Updater.ErrorCode> FailRebrandingTriggerAsync(string reason)
         {
             // Only the trigger state is cleared and stored with the reason; the legacy agent is
             // not touched and the boot hook is left in place.
             log.Error($"Rebranding trigger failed: {reason}; leaving the legacy agent untouched");
             YwkHtAlbr5(null);
             await stateStore.ResumeAgentAfterUpdate($"Rebranding trigger failed: {reason}");
-            return huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed;
+            return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
         }
 
         private async Task FinishWithExportAsync(string exportPath)
@@ -165,7 +165,7 @@ namespace Updater
 
                 if (!environment.fNM1BXLfAM())
                 {
-                    throw new ErrorCodeException("Failed to create the VpnHost service", huZDh0hH1xwFW5i0ZGO.ErrorCode.InstallationFailed);
+                    throw new ErrorCodeException("Failed to create the VpnHost service", DorlaTor.Core.Updater.ErrorCode.InstallationFailed);
                 }
             }
             catch (Exception ex)

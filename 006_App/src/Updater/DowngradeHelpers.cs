@@ -227,7 +227,7 @@ namespace Updater
 
     internal static class ErrorCodeExtensions
     {
-        internal static bool Succeeded(this huZDh0hH1xwFW5i0ZGO.ErrorCode code) => code == huZDh0hH1xwFW5i0ZGO.ErrorCode.Success;
+        internal static bool Succeeded(this DorlaTor.Core.Updater.ErrorCode code) => code == DorlaTor.Core.Updater.ErrorCode.Success;
 
         /// <summary>The control panel's sign-in the reason client passes on; no input of the updater carries one.</summary>
         internal static string GetControlPanelCredentials(this UpdaterParams updaterParams) => null;

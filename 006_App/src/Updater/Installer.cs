@@ -7,7 +7,7 @@ using Exceptions;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Updater;
-using static huZDh0hH1xwFW5i0ZGO.ErrorCode;
+using static DorlaTor.Core.Updater.ErrorCode;
 
 namespace Updater
 {

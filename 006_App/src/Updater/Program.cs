@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using HMwcTG9Bit0X9F3Ydq6;
-using huZDh0hH1xwFW5i0ZGO;
 using NLog;
 using NLog.Config;
 using NLog.Targets;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Updater
 {
-    using huZDh0hH1xwFW5i0ZGO;
+    using DorlaTor.Core.Updater;
     using App.UpdateInfo;
     using Exceptions;
     using ShortcutReconciliation;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using App.UpdateInfo;
-using huZDh0hH1xwFW5i0ZGO;
+using DorlaTor.Core.Updater;
 
 namespace Updater
 {

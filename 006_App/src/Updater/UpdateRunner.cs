@@ -10,7 +10,6 @@ using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
-using huZDh0hH1xwFW5i0ZGO;
 
 namespace Updater
 {

@@ -8,7 +8,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.Updater;
 using ShortcutReconciliation;
 using static DorlaTor.Core.DorlaTorProcess;
-using ErrorCode = huZDh0hH1xwFW5i0ZGO.ErrorCode;
+using ErrorCode = DorlaTor.Core.Updater.ErrorCode;
 using Path = System.IO.Path;
 
 namespace Updater

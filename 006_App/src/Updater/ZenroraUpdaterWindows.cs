@@ -32,7 +32,6 @@ using DowngradeRestore;
 using DowngradeStatePaths;
 using Errors;
 using RegistryMigration;
-using huZDh0hH1xwFW5i0ZGO;
 using wkVycN3QwZy7u9vtCHY;
 using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 using LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC;

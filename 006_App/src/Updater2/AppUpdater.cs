@@ -9,7 +9,6 @@ using App.ProductInfo;
 using App.Sessions;
 using App.Startup;
 using Exceptions;
-using huZDh0hH1xwFW5i0ZGO;
 using NLog;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;

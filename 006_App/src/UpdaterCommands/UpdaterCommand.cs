@@ -1,4 +1,4 @@
-using huZDh0hH1xwFW5i0ZGO;
+using DorlaTor.Core.Updater;
 
 namespace UpdaterCommands;
 

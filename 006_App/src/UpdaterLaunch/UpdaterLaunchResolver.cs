@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using huZDh0hH1xwFW5i0ZGO;
+using DorlaTor.Core.Updater;
 using DorlaTor.Core;
 using UpdaterCommands;
 

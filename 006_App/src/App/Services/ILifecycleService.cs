@@ -49,6 +49,6 @@ namespace App.Services
         Task CleanupSystemSettings();
 
         /// <summary>Places the downgrade export at the re-install's migration target.</summary>
-        huZDh0hH1xwFW5i0ZGO.ErrorCode mbegb0eqh7(string targetPath, bool overwrite);
+        DorlaTor.Core.Updater.ErrorCode mbegb0eqh7(string targetPath, bool overwrite);
     }
 }

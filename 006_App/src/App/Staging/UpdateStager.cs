@@ -32,20 +32,20 @@ namespace App.Staging
             }
         }
 
-        public bool jNakn3R7xn(out huZDh0hH1xwFW5i0ZGO.ErrorCode result)
+        public bool jNakn3R7xn(out DorlaTor.Core.Updater.ErrorCode result)
         {
             string productName = DorlaTorProcess.BuiltProductName;
             ProcessExecutionDetails details = default;
             if (DowngradeConstants.GetStagedUpdaterPath(productName).TryExecute(
                 new object[] { "/backupconfig:" + DowngradeConstants.GetExportPath(productName) }, ref details))
             {
-                result = huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+                result = DorlaTor.Core.Updater.ErrorCode.Ok;
                 return false;
             }
 
-            result = details.ExitCode != 0 && Enum.IsDefined(typeof(huZDh0hH1xwFW5i0ZGO.ErrorCode), details.ExitCode)
-                ? (huZDh0hH1xwFW5i0ZGO.ErrorCode)details.ExitCode
-                : huZDh0hH1xwFW5i0ZGO.ErrorCode.ExecutionFailed;
+            result = details.ExitCode != 0 && Enum.IsDefined(typeof(DorlaTor.Core.Updater.ErrorCode), details.ExitCode)
+                ? (DorlaTor.Core.Updater.ErrorCode)details.ExitCode
+                : DorlaTor.Core.Updater.ErrorCode.ExecutionFailed;
             return true;
         }
 

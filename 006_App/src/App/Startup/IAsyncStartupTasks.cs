@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using huZDh0hH1xwFW5i0ZGO;
+using DorlaTor.Core.Updater;
 
 namespace App.Startup
 {

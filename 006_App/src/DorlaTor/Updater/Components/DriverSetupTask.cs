@@ -172,13 +172,13 @@ namespace DorlaTor.Updater.Components
         /// the built product's) at the migration target, where the re-installed build restores
         /// from; a target that is the export itself already holds it.
         /// </summary>
-        public huZDh0hH1xwFW5i0ZGO.ErrorCode mbegb0eqh7(string targetPath, bool overwrite)
+        public DorlaTor.Core.Updater.ErrorCode mbegb0eqh7(string targetPath, bool overwrite)
         {
             string export = context.GetUpdaterParams().ExportPath ?? DorlaTor.Core.Updater.DowngradeConstants.GetExportPath(DorlaTorProcess.BuiltProductName);
             if (!File.Exists(export))
             {
                 logger.Error($"No downgrade export at '{export}' for the re-install to restore from");
-                return huZDh0hH1xwFW5i0ZGO.ErrorCode.FileError;
+                return DorlaTor.Core.Updater.ErrorCode.FileError;
             }
 
             if (!string.Equals(Path.GetFullPath(export), Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
@@ -186,7 +186,7 @@ namespace DorlaTor.Updater.Components
                 File.Copy(export, targetPath, overwrite);
             }
 
-            return huZDh0hH1xwFW5i0ZGO.ErrorCode.Ok;
+            return DorlaTor.Core.Updater.ErrorCode.Ok;
         }
 
         private static bool RemoveService(string serviceName)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using huZDh0hH1xwFW5i0ZGO;
 using Newtonsoft.Json;
 
 namespace DorlaTor.Core.Updater;

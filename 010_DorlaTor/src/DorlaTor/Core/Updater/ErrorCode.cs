@@ -1,4 +1,4 @@
-namespace huZDh0hH1xwFW5i0ZGO
+namespace DorlaTor.Core.Updater
 {
     /// <summary>
     /// Result of an updater command; the process exits with its value. The fragments of the
