@@ -1798,7 +1798,6 @@ global using r0b2dp3pX88Rx6t4BqO1;
 global using r1kupi2xa7NEkSdT4Xo;
 global using r4C3nRb9P2sGpnAJYuK;
 global using rFhr1wsGXRedeiTiT5t;
-global using rXg753SA4h6ThspJvJv;
 global using rbcvpfm0QR8089aJZo9v;
 global using roGgfUo3WO1oc7BvDgSA;
 global using rpLd5ikD1dWp9aFuKtH;
@@ -3701,7 +3700,6 @@ namespace r0b2dp3pX88Rx6t4BqO1 { }
 namespace r1kupi2xa7NEkSdT4Xo { }
 namespace r4C3nRb9P2sGpnAJYuK { }
 namespace rFhr1wsGXRedeiTiT5t { }
-namespace rXg753SA4h6ThspJvJv { }
 namespace rbcvpfm0QR8089aJZo9v { }
 namespace roGgfUo3WO1oc7BvDgSA { }
 namespace rpLd5ikD1dWp9aFuKtH { }

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Windows.Threading;
 
-namespace rXg753SA4h6ThspJvJv;
+namespace StaDispatcher;
 
 public static class DispatcherHost
 {
