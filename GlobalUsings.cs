@@ -1852,7 +1852,6 @@ global using vrUxiML5SFyd8BD64aN;
 global using w1ZgyXhpGMxwhf2TFiG;
 global using wChwBnRuYOmYbr81Tl6;
 global using wGXHRw6LwmrNubC8fQH;
-global using wLFrpYM9cYrgU98p1ZC;
 global using wWffGd5fWoV2Uib13uv;
 global using whVdeuHxs3Lswu5v3g4;
 global using wkVycN3QwZy7u9vtCHY;
@@ -3754,7 +3753,6 @@ namespace vrUxiML5SFyd8BD64aN { }
 namespace w1ZgyXhpGMxwhf2TFiG { }
 namespace wChwBnRuYOmYbr81Tl6 { }
 namespace wGXHRw6LwmrNubC8fQH { }
-namespace wLFrpYM9cYrgU98p1ZC { }
 namespace wWffGd5fWoV2Uib13uv { }
 namespace whVdeuHxs3Lswu5v3g4 { }
 namespace wkVycN3QwZy7u9vtCHY { }

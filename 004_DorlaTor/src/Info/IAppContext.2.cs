@@ -1,7 +1,7 @@
 using DorlaTor.ViewModel;
 
 
-namespace wLFrpYM9cYrgU98p1ZC
+namespace Info2
 {
     /// <summary>
     /// Shared access to the taskbar icon view model and the running version.
