@@ -43,7 +43,7 @@ namespace Updater
 
         private async Task<DorlaTor.Core.Updater.ErrorCode> RestoreExportedConfigurationAsync()
         {
-            var marker = DorlaTor.Core.Updater.DowngradeState.Read(B7QHVOQAId());
+            var marker = DorlaTor.Core.Updater.DowngradeState.Read(GetStateProductName());
 
             // A marker whose target version does not match the release being installed is treated
             // as stale: it is cleared and reported as success rather than restored.
@@ -56,7 +56,7 @@ namespace Updater
                 // a failed downgrade.
                 lb7HcxptxS(true, null, null);
                 YwkHtAlbr5(null);
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
                 await stateStore.ResumeAgent();
                 return DorlaTor.Core.Updater.ErrorCode.Ok;
             }
@@ -78,7 +78,7 @@ namespace Updater
                 // removed, so a crash in between leaves the hook able to run the restore again.
                 await stateStore.ResumeAgent();
                 YwkHtAlbr5(exportJson);
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
 
                 log.Info("Downgrade completed");
                 return DorlaTor.Core.Updater.ErrorCode.Ok;
@@ -120,7 +120,7 @@ namespace Updater
                 SaveDowngradeResult(true, null, marker.DataRootsRelocated);
                 await stateStore.ResumeAgent();
                 YwkHtAlbr5(null);
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
 
                 log.Info("Rebranding completed");
                 return DorlaTor.Core.Updater.ErrorCode.Ok;
@@ -147,7 +147,7 @@ namespace Updater
 
         private async Task FinishWithExportAsync(string exportPath)
         {
-            bootHooks.Remove(B7QHVOQAId());
+            bootHooks.Remove(GetStateProductName());
             await RestartLegacyServiceAfterFailedDowngradeAsync();
             YwkHtAlbr5(exportPath);
         }

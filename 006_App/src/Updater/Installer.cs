@@ -44,7 +44,7 @@ namespace Updater
                         return rebrandingOutcome.Value;
                     }
 
-                    DowngradeState marker = DowngradeState.Read(B7QHVOQAId());
+                    DowngradeState marker = DowngradeState.Read(GetStateProductName());
                     // A marker of kind "rebranding" means an earlier run stopped partway, so the
                     // run resumes from the marker rather than starting a fresh install.
                     if (marker?.Kind == "rebranding")
@@ -194,7 +194,7 @@ namespace Updater
 
             // Any existing marker blocks a second trigger, so only one rebranding is in flight at
             // a time.
-            if (DowngradeState.Read(B7QHVOQAId()) != null)
+            if (DowngradeState.Read(GetStateProductName()) != null)
             {
                 log.Warn("Rebranding trigger: a rebranding is already in flight; leaving it alone");
                 return Failed;
@@ -212,13 +212,13 @@ namespace Updater
 
             // Binaries are staged into the rebranding state directory, and phase B is launched
             // from its working directory.
-            if (!installerLocator.StageMigrationBinaries(DorlaTorProcess.ExeDir, productSettings.GetUpdaterParams().ZipFile, B7QHVOQAId()))
+            if (!installerLocator.StageMigrationBinaries(DorlaTorProcess.ExeDir, productSettings.GetUpdaterParams().ZipFile, GetStateProductName()))
             {
                 return await HandleFailureAsync("could not stage the migration binaries");
             }
 
             ProcessExecutionDetails executionDetails = default;
-            string clientPath = Path.Combine(DowngradeConstants.GetWorkingDirectory(B7QHVOQAId()), "Zenrora.Updater.exe");
+            string clientPath = Path.Combine(DowngradeConstants.GetWorkingDirectory(GetStateProductName()), "Zenrora.Updater.exe");
             // REBRAND and CHAIN_INSTALL tell phase B that it is part of a rebranding chain.
             if (!ProcessExtensions.TryExecute(clientPath, new object[] { "/uninstall", "REBRAND=1", "CHAIN_INSTALL=1" }, ref executionDetails))
             {

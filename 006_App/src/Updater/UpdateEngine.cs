@@ -36,7 +36,7 @@ namespace Updater
                 if (BootTaskWinsOverLeftovers())
                 {
                     log.Warn("Orphaned downgrade resume on a healthy machine; disarming the boot task");
-                    bootHooks.Remove(B7QHVOQAId());
+                    bootHooks.Remove(GetStateProductName());
                     YwkHtAlbr5(null);
                     return ErrorCode.Success;
                 }

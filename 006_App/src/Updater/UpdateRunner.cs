@@ -23,7 +23,7 @@ namespace Updater
     public partial class UpdateRunner
     {
         /// <summary>The product the downgrade state, result and boot hook are kept under: the built product.</summary>
-        private string B7QHVOQAId() => GetBuiltProductName();
+        private string GetStateProductName() => GetBuiltProductName();
 
         /// <summary>Elevated: an administrator token on Windows, root elsewhere.</summary>
         protected virtual bool SumHWkaNDF() => Environment.IsPrivilegedProcess;
@@ -42,13 +42,13 @@ namespace Updater
         /// <summary>The export file: the one the command names, else the product's default.</summary>
         private string d6JHSIF5MJ()
         {
-            return productSettings.GetUpdaterParams().ExportPath ?? DowngradeConstants.GetExportPath(B7QHVOQAId());
+            return productSettings.GetUpdaterParams().ExportPath ?? DowngradeConstants.GetExportPath(GetStateProductName());
         }
 
         /// <summary>Clears the downgrade marker and deletes the export at the path (none when null).</summary>
         private void YwkHtAlbr5(string exportPath)
         {
-            DowngradeState.Delete(B7QHVOQAId());
+            DowngradeState.Delete(GetStateProductName());
             if (!string.IsNullOrEmpty(exportPath) && File.Exists(exportPath))
             {
                 File.Delete(exportPath);
@@ -64,16 +64,16 @@ namespace Updater
                 Reason = reason,
                 DataRootsRelocated = xpyHXjlGxV(),
                 UnrestoredFields = unrestoredFields
-            }.Save(B7QHVOQAId());
+            }.Save(GetStateProductName());
         }
 
         /// <summary>Whether the marker records the legacy data roots as moved.</summary>
-        private bool xpyHXjlGxV() => DowngradeState.Read(B7QHVOQAId())?.DataRootsRelocated ?? false;
+        private bool xpyHXjlGxV() => DowngradeState.Read(GetStateProductName())?.DataRootsRelocated ?? false;
 
         /// <summary>A downgrade uninstall needs the marker a finished backup left.</summary>
         private bool DowngradePreconditionsMet()
         {
-            var state = DowngradeState.Read(B7QHVOQAId());
+            var state = DowngradeState.Read(GetStateProductName());
             if (state?.Phase != DowngradePhase.BackupCompleted)
             {
                 log.Error($"Downgrade uninstall refused: the configuration backup is not completed (phase {state?.Phase.ToString() ?? "none"})");
@@ -86,7 +86,7 @@ namespace Updater
         /// <summary>Records the uninstall's outcome on the downgrade marker the boot hook resumes from.</summary>
         private void ReportOutcome(ErrorCode result)
         {
-            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
+            DowngradeState state = DowngradeState.Read(GetStateProductName());
             state.UpdateResult = result;
             state.Save();
         }
@@ -106,7 +106,7 @@ namespace Updater
         /// <summary>The executable the boot hook resumes: the staged updater, else the updater in the recorded folder.</summary>
         private string gORHA4II51(string installDirectory)
         {
-            string staged = DowngradeConstants.GetStagedUpdaterPath(B7QHVOQAId());
+            string staged = DowngradeConstants.GetStagedUpdaterPath(GetStateProductName());
             return File.Exists(staged) || string.IsNullOrEmpty(installDirectory)
                 ? staged
                 : Path.Combine(installDirectory, LegacyProductName.UPDATER_FILE);
@@ -115,7 +115,7 @@ namespace Updater
         /// <summary>A resume marker while the agent is registered: the downgrade it would resume was overtaken.</summary>
         private bool BootTaskWinsOverLeftovers()
         {
-            var state = DowngradeState.Read(B7QHVOQAId());
+            var state = DowngradeState.Read(GetStateProductName());
             return (state?.Phase == DowngradePhase.AwaitingBinary || state?.Phase == DowngradePhase.AwaitingReboot)
                 && ServiceHelper.QueryServiceExists(DorlaTorProcess.MainServiceName) == true;
         }
@@ -123,8 +123,8 @@ namespace Updater
         /// <summary>Deletes a downgrade working directory no marker refers to.</summary>
         private void CleanLeftovers()
         {
-            string directory = DowngradeConstants.GetWorkingDirectory(B7QHVOQAId());
-            if (DowngradeState.Read(B7QHVOQAId()) != null || !Directory.Exists(directory))
+            string directory = DowngradeConstants.GetWorkingDirectory(GetStateProductName());
+            if (DowngradeState.Read(GetStateProductName()) != null || !Directory.Exists(directory))
             {
                 return;
             }
@@ -189,7 +189,7 @@ namespace Updater
         /// <summary>A rebranding marker left by an earlier run is dropped when no rebranding is due.</summary>
         private void ResetRebrandingState()
         {
-            if (DowngradeState.Read(B7QHVOQAId())?.Kind == "rebranding")
+            if (DowngradeState.Read(GetStateProductName())?.Kind == "rebranding")
             {
                 log.Info("Clearing a stale rebranding marker");
                 YwkHtAlbr5(null);
@@ -199,7 +199,7 @@ namespace Updater
         /// <summary>The outcome an earlier rebranding run left, or null when there is none.</summary>
         private ErrorCode? GetPendingRebrandingResult()
         {
-            var result = DowngradeResult.Read(B7QHVOQAId());
+            var result = DowngradeResult.Read(GetStateProductName());
             if (result?.Kind != "rebranding")
             {
                 return null;

@@ -106,7 +106,7 @@ namespace Updater
           // not resume a half-done downgrade.
           if (IsDowngrade())
           {
-            bootHooks.Remove(B7QHVOQAId());
+            bootHooks.Remove(GetStateProductName());
             YwkHtAlbr5(null);
             lb7HcxptxS(false, "uninstall", null);
           }
@@ -156,7 +156,7 @@ namespace Updater
 
         if (IsDowngrade())
         {
-          bootHooks.Remove(B7QHVOQAId());
+          bootHooks.Remove(GetStateProductName());
           YwkHtAlbr5(null);
           lb7HcxptxS(false, "uninstall", null);
         }
@@ -194,7 +194,7 @@ namespace Updater
       {
         // Existing saved state means another rebranding is still in progress, so this run leaves
         // it untouched.
-        if (DowngradeState.Read(B7QHVOQAId()) is not null)
+        if (DowngradeState.Read(GetStateProductName()) is not null)
         {
           log.Warn("Rebranding uninstall: a rebranding is already in flight; leaving it alone");
           return ErrorCode.Error;

@@ -133,7 +133,7 @@ namespace Updater
 
             // Any existing downgrade state means another rebranding pass is under way; starting a
             // second one would overwrite its record.
-            if (DowngradeState.Read(B7QHVOQAId()) != null)
+            if (DowngradeState.Read(GetStateProductName()) != null)
             {
                 log.Warn("Rebranding uninstall: a rebranding is already in flight; leaving it alone");
                 return ErrorCode.InvalidChecksum;
@@ -143,7 +143,7 @@ namespace Updater
             {
                 // The install folder is written to the registry before the legacy updater runs,
                 // because the uninstall may remove the files this process runs from.
-                RegistryManager.CreateKeyAndSetValue("SOFTWARE\\" + B7QHVOQAId(), "inst_dir", DorlaTorProcess.ExeDir);
+                RegistryManager.CreateKeyAndSetValue("SOFTWARE\\" + GetStateProductName(), "inst_dir", DorlaTorProcess.ExeDir);
             }
             catch (Exception exception)
             {
@@ -151,7 +151,7 @@ namespace Updater
                 return ErrorCode.InvalidChecksum;
             }
 
-            string text = installerLocator.StageLegacyUpdater(Environment.ProcessPath, B7QHVOQAId());
+            string text = installerLocator.StageLegacyUpdater(Environment.ProcessPath, GetStateProductName());
             if (text == null)
             {
                 return ErrorCode.InvalidChecksum;
@@ -181,7 +181,7 @@ namespace Updater
         {
             log.Info($"Cancelling the downgrade workflow: {reason}");
 
-            RecordResult(DowngradeState.Read(B7QHVOQAId()), ErrorCode.Ok, reason);
+            RecordResult(DowngradeState.Read(GetStateProductName()), ErrorCode.Ok, reason);
             return ErrorCode.Ok;
         }
         
@@ -196,11 +196,11 @@ namespace Updater
 
             // The boot-hook check runs first so the reinstall step knows whether to ask for
             // elevation.
-            bool elevate = bootHooks.ZZshCMQrlg(B7QHVOQAId());
+            bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
 
             try
             {
-                ErrorCode result = await eventLog.pB6sy28Zjn(B7QHVOQAId(), elevate);
+                ErrorCode result = await eventLog.pB6sy28Zjn(GetStateProductName(), elevate);
                 if (result != ErrorCode.Ok)
                 {
                     // A failed reinstall is recorded before returning, so the result survives even
@@ -227,7 +227,7 @@ namespace Updater
         {
             try
             {
-                foreach (ProcessExecutionDetails item in LTjReai9LW.ADsW66cSYt(B7QHVOQAId()))
+                foreach (ProcessExecutionDetails item in LTjReai9LW.ADsW66cSYt(GetStateProductName()))
                 {
                     // Exit code 0 means the leftover was removed by hand; any other code is logged
                     // at debug level and does not count as a failure.
@@ -252,7 +252,7 @@ namespace Updater
         {
             // When both staged files exist, the state is taken as already prepared and nothing
             // else runs.
-            if (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(B7QHVOQAId())) && File.Exists(bkPYFZ6O48.FOANSaZ1Du(B7QHVOQAId())))
+            if (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())) && File.Exists(bkPYFZ6O48.FOANSaZ1Du(GetStateProductName())))
             {
                 return ErrorCode.Ok;
             }
@@ -307,7 +307,7 @@ namespace Updater
 
         private async Task<ErrorCode> AbortWithReasonAsync(string reason)
         {
-            DowngradeState current = DowngradeState.Read(B7QHVOQAId());
+            DowngradeState current = DowngradeState.Read(GetStateProductName());
             if (current == null)
             {
                 return ErrorCode.Ok;
@@ -328,7 +328,7 @@ namespace Updater
 
             // A product still running after roll-back needs a restart to finish, so RestartNeeded
             // is returned instead of Ok.
-            if (LTjReai9LW.WgasuvetcM(B7QHVOQAId()))
+            if (LTjReai9LW.WgasuvetcM(GetStateProductName()))
             {
                 log.Info("Rebranding roll-back left the product running");
                 return ErrorCode.RestartNeeded;
@@ -341,21 +341,21 @@ namespace Updater
         {
             // The legacy folder is read before the hook is staged, because the hook step may
             // change the saved state.
-            string legacyInstallDir = DowngradeState.Read(B7QHVOQAId())?.LegacyInstallDir;
+            string legacyInstallDir = DowngradeState.Read(GetStateProductName())?.LegacyInstallDir;
 
             try
             {
-                if (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(B7QHVOQAId())) && File.Exists(bkPYFZ6O48.FOANSaZ1Du(B7QHVOQAId())))
+                if (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())) && File.Exists(bkPYFZ6O48.FOANSaZ1Du(GetStateProductName())))
                 {
                     // Paths are normalised with GetFullPath and compared case-insensitively, as
                     // Windows paths are.
-                    if (!string.IsNullOrWhiteSpace(legacyInstallDir) && string.Equals(Path.GetFullPath(bkPYFZ6O48.GQ8DZ8x0hb(B7QHVOQAId())), Path.GetFullPath(legacyInstallDir), StringComparison.OrdinalIgnoreCase))
+                    if (!string.IsNullOrWhiteSpace(legacyInstallDir) && string.Equals(Path.GetFullPath(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())), Path.GetFullPath(legacyInstallDir), StringComparison.OrdinalIgnoreCase))
                     {
-                        bootHooks.TryStage(B7QHVOQAId(), bkPYFZ6O48.FOANSaZ1Du(B7QHVOQAId()), "/rollback");
+                        bootHooks.TryStage(GetStateProductName(), bkPYFZ6O48.FOANSaZ1Du(GetStateProductName()), "/rollback");
                     }
                     else
                     {
-                        bootHooks.UJndscoO4T(B7QHVOQAId(), bkPYFZ6O48.MkkwIKzRQZ(B7QHVOQAId()), bkPYFZ6O48.kMIbZgylFw(B7QHVOQAId()), bkPYFZ6O48.OGTFemKIPF(B7QHVOQAId()), bkPYFZ6O48.nAkBDnvlvK(B7QHVOQAId()), "/rollback");
+                        bootHooks.UJndscoO4T(GetStateProductName(), bkPYFZ6O48.MkkwIKzRQZ(GetStateProductName()), bkPYFZ6O48.kMIbZgylFw(GetStateProductName()), bkPYFZ6O48.OGTFemKIPF(GetStateProductName()), bkPYFZ6O48.nAkBDnvlvK(GetStateProductName()), "/rollback");
                     }
                 }
             }
@@ -365,8 +365,8 @@ namespace Updater
                 log.Warn(exception, "Rebranding roll-back: rescue hook step failed");
             }
 
-            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
-            if (state != null && bkPYFZ6O48.LYhIfUOFlR(B7QHVOQAId()))
+            DowngradeState state = DowngradeState.Read(GetStateProductName());
+            if (state != null && bkPYFZ6O48.LYhIfUOFlR(GetStateProductName()))
             {
                 // The phase is reset to None only when the check holds, so a later start does not
                 // see a roll-back in progress.
@@ -408,7 +408,7 @@ namespace Updater
 
         private string EnsureInstallDirectoryRecorded(string text)
         {
-            string text2 = "SOFTWARE\\" + B7QHVOQAId();
+            string text2 = "SOFTWARE\\" + GetStateProductName();
             try
             {
                 if (RegistryManager.DoesKeyExist(text2))
@@ -441,7 +441,7 @@ namespace Updater
             new DowngradeState
             {
                 Phase = DowngradePhase.AwaitingBinary,
-                ProductName = B7QHVOQAId(),
+                ProductName = GetStateProductName(),
                 Kind = "rebranding",
                 LegacyProductName = GetProductName(),
                 LegacyInstallDir = text
@@ -470,7 +470,7 @@ namespace Updater
                     string.Equals(marker.Kind, DowngradeTelemetry.DowngradeKind.Rebranding, StringComparison.OrdinalIgnoreCase) ? RwxZPkH1t0.onwIDkObOz : RwxZPkH1t0.WAJInT3toE
                 };
 
-                if (DowngradeTelemetry.TryCreate(B7QHVOQAId(), DowngradeTelemetry.Reason.Rollback, process, out string text2))
+                if (DowngradeTelemetry.TryCreate(GetStateProductName(), DowngradeTelemetry.Reason.Rollback, process, out string text2))
                 {
                     arguments.AddRange(new List<string?> { "--reason=" + text2, null, "--guid=" + qM0shAY5td.pQlvJ9ySgL, productSettings.GetUpdaterParams().VersionBeforeUpdate, "--control_panel_signin=" + productSettings.GetUpdaterParams().GetControlPanelCredentials() });
                 }
@@ -525,7 +525,7 @@ namespace Updater
                 YwkHtAlbr5(exportPath);
                 // The boot hook is removed only after the result is saved, so a crash in between
                 // retries the restore on the next boot.
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
                 return ErrorCode.Ok;
             }
             catch (DowngradeExportException ex)
@@ -535,7 +535,7 @@ namespace Updater
                 // An incompatible export is final: its state and boot hook are cleared so boot
                 // does not retry a restore that cannot work.
                 YwkHtAlbr5(null);
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
                 return ErrorCode.InvalidChecksum;
             }
             catch (Exception exception)
@@ -556,7 +556,7 @@ namespace Updater
                 Reason = reason,
                 Kind = "rebranding",
                 DataRootsRelocated = dataRootsRelocated
-            }.Save(B7QHVOQAId());
+            }.Save(GetStateProductName());
         }
 
         private void ApplyLegacyProductName()
@@ -566,7 +566,7 @@ namespace Updater
 
         private async Task<ErrorCode> RunRebrandingAsync()
         {
-            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
+            DowngradeState state = DowngradeState.Read(GetStateProductName());
             if (state == null)
             {
                 return ErrorCode.Ok;
@@ -576,12 +576,12 @@ namespace Updater
             MarkDowngradeRebootState(ErrorCode.Ok);
             // The reinstall is retried only when a reboot was required and the staged binary is
             // still on disk; otherwise the state goes straight to restore.
-            if (state.RebootRequired && File.Exists(bkPYFZ6O48.FOANSaZ1Du(B7QHVOQAId())))
+            if (state.RebootRequired && File.Exists(bkPYFZ6O48.FOANSaZ1Du(GetStateProductName())))
             {
-                bool flag = bootHooks.ZZshCMQrlg(B7QHVOQAId());
+                bool flag = bootHooks.ZZshCMQrlg(GetStateProductName());
                 try
                 {
-                    switch (await eventLog.pB6sy28Zjn(B7QHVOQAId(), flag))
+                    switch (await eventLog.pB6sy28Zjn(GetStateProductName(), flag))
                     {
                         case ErrorCode.Ok:
                             log.Info("Downgrade reinstall resumed after reboot");
@@ -629,7 +629,7 @@ namespace Updater
 
         private async Task ValidateExportAsync(string exportPath)
         {
-            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
+            DowngradeState state = DowngradeState.Read(GetStateProductName());
             IFileListProvider service = GetBackupRestorer();
 
             // This starts as a failure, so an exception thrown before any result is known is not
@@ -758,7 +758,7 @@ namespace Updater
                 return ErrorCode.ElevationNeeded;
             }
 
-            if (!await LTjReai9LW.ADsW66cSYt(B7QHVOQAId()))
+            if (!await LTjReai9LW.ADsW66cSYt(GetStateProductName()))
             {
                 log.Error("Force closing " + GetProductName() + " failed");
                 return ErrorCode.ExecutionFailed;
@@ -766,16 +766,16 @@ namespace Updater
 
             // A stale purge flag left by an earlier try is removed before the legacy updater runs
             // again.
-            RegistryManager.DeleteValue(DorlaTorProcess.RegistryRoot + B7QHVOQAId(), "purge_flag");
+            RegistryManager.DeleteValue(DorlaTorProcess.RegistryRoot + GetStateProductName(), "purge_flag");
             log.Debug("Uninstall retry cleared the stale " + DorlaTorProcess.BuiltProductName + " purge_flag");
 
-            string text = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, B7QHVOQAId());
+            string text = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, GetStateProductName());
             if (text == null)
             {
                 return ErrorCode.ExecutionFailed;
             }
 
-            LTjReai9LW.WgasuvetcM(B7QHVOQAId());
+            LTjReai9LW.WgasuvetcM(GetStateProductName());
 
             if (!ProcessExtensions.TryExecute(text, out var processDetails))
             {
@@ -800,7 +800,7 @@ namespace Updater
                 // rebranding; null counts as not present.
                 if (serviceExists.GetValueOrDefault() && serviceExists.HasValue && IsRebranding())
                 {
-                    LTjReai9LW.Z9tJ4NVwCo(B7QHVOQAId());
+                    LTjReai9LW.Z9tJ4NVwCo(GetStateProductName());
                 }
 
                 if (!string.IsNullOrEmpty(standardError))
@@ -837,9 +837,9 @@ namespace Updater
         {
             // If no state exists, a new one is created for this product so the reboot flag is
             // never lost.
-            DowngradeState downgradeState = DowngradeState.Read(B7QHVOQAId()) ?? new DowngradeState
+            DowngradeState downgradeState = DowngradeState.Read(GetStateProductName()) ?? new DowngradeState
             {
-                ProductName = B7QHVOQAId()
+                ProductName = GetStateProductName()
             };
             downgradeState.Phase = DowngradePhase.AwaitingBinary;
             // RebootRequired is recomputed on every call, so a later non-restart result clears it.
@@ -864,7 +864,7 @@ namespace Updater
                 return;
             }
 
-            if (!bootHooks.TryStage(B7QHVOQAId(), downgradeExecutableParent, "/postreboot /action resume"))
+            if (!bootHooks.TryStage(GetStateProductName(), downgradeExecutableParent, "/postreboot /action resume"))
             {
                 log.Error("Downgrade proceeding without a reboot-resume boot hook");
             }
@@ -974,20 +974,20 @@ namespace Updater
 
             // Running copies of the product must be closed before the legacy updater can replace
             // its files.
-            if (!await LTjReai9LW.ADsW66cSYt(B7QHVOQAId()))
+            if (!await LTjReai9LW.ADsW66cSYt(GetStateProductName()))
             {
                 log.Error("Force closing " + GetProductName() + " failed");
                 return ErrorCode.ExecutionFailed;
             }
 
-            string text = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, B7QHVOQAId());
+            string text = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, GetStateProductName());
             if (text == null)
             {
                 return ErrorCode.ExecutionFailed;
             }
 
             // The result of this call is ignored; the updater runs whether or not it succeeds.
-            LTjReai9LW.WgasuvetcM(B7QHVOQAId());
+            LTjReai9LW.WgasuvetcM(GetStateProductName());
 
             ProcessExecutionDetails processDetails;
             if (!ProcessExtensions.TryExecute(text, out processDetails))
@@ -1023,7 +1023,7 @@ namespace Updater
                 // serviceExists == true treats both false and null as "no legacy service".
                 if (serviceExists == true && IsRebranding())
                 {
-                    LTjReai9LW.Z9tJ4NVwCo(B7QHVOQAId());
+                    LTjReai9LW.Z9tJ4NVwCo(GetStateProductName());
                 }
 
                 if (!string.IsNullOrEmpty(standardError))
@@ -1102,13 +1102,13 @@ namespace Updater
 
         private async Task<ErrorCode> PrepareReinstallAsync()
         {
-            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
+            DowngradeState state = DowngradeState.Read(GetStateProductName());
             ILifecycleService repository = environment;
-            bool flag = File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(B7QHVOQAId()));
+            bool flag = File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName()));
             string text;
             try
             {
-                text = GetFileVersion(flag ? bkPYFZ6O48.IPFzArydPh(flag ? "Zenrora.Launcher.exe" : "Zenrora.exe") : bkPYFZ6O48.zEpxKXZhFX(B7QHVOQAId()));
+                text = GetFileVersion(flag ? bkPYFZ6O48.IPFzArydPh(flag ? "Zenrora.Launcher.exe" : "Zenrora.exe") : bkPYFZ6O48.zEpxKXZhFX(GetStateProductName()));
             }
             catch (Exception exception)
             {
@@ -1126,12 +1126,12 @@ namespace Updater
             log.Info("Target version is: " + (string.IsNullOrWhiteSpace(text2) ? "empty" : string.IsNullOrWhiteSpace(text2) ? "empty" : text2));
             // When the check holds, the reinstall is left to boot: the state is saved as
             // AwaitingReboot and the resume hook is armed.
-            if (bkPYFZ6O48.LYhIfUOFlR(B7QHVOQAId()))
+            if (bkPYFZ6O48.LYhIfUOFlR(GetStateProductName()))
             {
                 state.Phase = DowngradePhase.AwaitingReboot;
                 state.RebootRequired = true;
                 state.Save();
-                DowngradeRestartReport.ReportAwaitingReboot(B7QHVOQAId());
+                DowngradeRestartReport.ReportAwaitingReboot(GetStateProductName());
                 ArmRebootResumeHook();
                 return ErrorCode.RestartNeeded;
             }
@@ -1142,7 +1142,7 @@ namespace Updater
             ErrorCode result = ErrorCode.ExecutionFailed;
             try
             {
-                string from = (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(B7QHVOQAId())) ? state.ExportPath : bkPYFZ6O48.sru9rajq1p(B7QHVOQAId()));
+                string from = (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())) ? state.ExportPath : bkPYFZ6O48.sru9rajq1p(GetStateProductName()));
                 // An empty restore folder is only logged; the download still goes ahead. A missing
                 // folder throws and is caught below.
                 if (!new DirectoryInfo(from).EnumerateFileSystemInfos().Any())
@@ -1182,13 +1182,13 @@ namespace Updater
 
             state.Phase = DowngradePhase.AwaitingBinary;
             state.Save();
-            DowngradeRestartReport.ReportAwaitingBinary(B7QHVOQAId());
+            DowngradeRestartReport.ReportAwaitingBinary(GetStateProductName());
             return ErrorCode.RestartNeeded;
         }
 
         public async Task<ErrorCode> RestoreDowngradeAsync()
         {
-            DowngradeState state = DowngradeState.Read(B7QHVOQAId());
+            DowngradeState state = DowngradeState.Read(GetStateProductName());
             // A missing saved state is refused, as a rolled-back one is.
             if (state == null || state.Phase == DowngradePhase.RolledBack)
             {
@@ -1199,7 +1199,7 @@ namespace Updater
             {
                 // Without the staged file there is nothing to roll back, so the saved state drives
                 // a resume instead.
-                if (!File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(B7QHVOQAId())))
+                if (!File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())))
                 {
                     return await RunRebrandingAsync();
                 }
@@ -1217,12 +1217,12 @@ namespace Updater
                 log.Info("Starting the downgrade rollback");
                 state.Phase = DowngradePhase.RollingBack;
                 state.Save();
-                bool flag = bootHooks.ZZshCMQrlg(B7QHVOQAId());
+                bool flag = bootHooks.ZZshCMQrlg(GetStateProductName());
                 try
                 {
                     // The rollback reinstall runs with the /rollback switch; only Ok marks the
                     // state RolledBack.
-                    ErrorCode updateResult = await eventLog.pB6sy28Zjn(B7QHVOQAId(), flag, "/rollback");
+                    ErrorCode updateResult = await eventLog.pB6sy28Zjn(GetStateProductName(), flag, "/rollback");
                     if (updateResult == ErrorCode.Ok)
                     {
                         log.Info("Restored the previously installed build");
@@ -1270,7 +1270,7 @@ namespace Updater
             try
             {
                 log.Info("Starting downgrade backup");
-                DowngradeConstants.EnsureWorkingDirectory(B7QHVOQAId());
+                DowngradeConstants.EnsureWorkingDirectory(GetStateProductName());
                 string exportPath = d6JHSIF5MJ();
                 // Any earlier export is deleted first so the new backup never mixes with stale
                 // files.
@@ -1280,7 +1280,7 @@ namespace Updater
                 new DowngradeState
                 {
                     Phase = DowngradePhase.BackupCompleted,
-                    ProductName = B7QHVOQAId(),
+                    ProductName = GetStateProductName(),
                     ExportPath = exportPath,
                     TargetVersion = targetVersion
                 }.Save();
@@ -1307,7 +1307,7 @@ namespace Updater
                 IReadOnlyList<string> restored = GetBackupRestorer().GetFileList(exportPath);
                 lb7HcxptxS(true, null, restored);
                 YwkHtAlbr5(exportPath);
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
                 return Task.FromResult(ErrorCode.Ok);
             }
             catch (DowngradeExportException exception)
@@ -1317,7 +1317,7 @@ namespace Updater
                 // An incompatible export is final, so both the export and the boot hook are
                 // removed.
                 YwkHtAlbr5(exportPath);
-                bootHooks.Remove(B7QHVOQAId());
+                bootHooks.Remove(GetStateProductName());
                 return Task.FromResult(ErrorCode.InvalidChecksum);
             }
             catch (Exception exception)
