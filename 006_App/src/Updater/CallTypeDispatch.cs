@@ -67,7 +67,7 @@ namespace Updater
 
             try
             {
-                exportJson = d6JHSIF5MJ();
+                exportJson = GetExportFilePath();
 
                 log.Info("Downgrade: restoring configuration");
 

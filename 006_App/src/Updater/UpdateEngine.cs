@@ -149,7 +149,7 @@ namespace Updater
         /// </summary>
         private async Task<ErrorCode?> DowngradePreFlight()
         {
-            var exportFile = d6JHSIF5MJ();
+            var exportFile = GetExportFilePath();
             // Without an export the downgrade has nothing to restore, so it stops before touching
             // the agent.
             if (!File.Exists(exportFile))

@@ -40,7 +40,7 @@ namespace Updater
         }
 
         /// <summary>The export file: the one the command names, else the product's default.</summary>
-        private string d6JHSIF5MJ()
+        private string GetExportFilePath()
         {
             return productSettings.GetUpdaterParams().ExportPath ?? DowngradeConstants.GetExportPath(GetStateProductName());
         }

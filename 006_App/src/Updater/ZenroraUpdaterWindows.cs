@@ -517,7 +517,7 @@ namespace Updater
 
             try
             {
-                string exportPath = d6JHSIF5MJ();
+                string exportPath = GetExportFilePath();
                 IReadOnlyList<string> readOnlyList = GetBackupRestorer().GetFileList(exportPath);
                 log.Debug($"Restore deserialized, {readOnlyList.Count} profile(s)");
                 // The relocation flag is true only when the restore listed at least one profile.
@@ -847,7 +847,7 @@ namespace Updater
             // An existing export path is kept; a new one is filled in only when none is set.
             if (string.IsNullOrEmpty(downgradeState.ExportPath))
             {
-                downgradeState.ExportPath = d6JHSIF5MJ();
+                downgradeState.ExportPath = GetExportFilePath();
             }
 
             downgradeState.Save();
@@ -1162,7 +1162,7 @@ namespace Updater
                 {
                     // Without a before-update version, the local export path is used as the
                     // target.
-                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(text2) ? lqney0tguT.bkF6Z1KBmn(false).XpxdDQmDsV() : d6JHSIF5MJ()), overwrite: true);
+                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(text2) ? lqney0tguT.bkF6Z1KBmn(false).XpxdDQmDsV() : GetExportFilePath()), overwrite: true);
                 }
             }
             catch (Exception exception)
@@ -1271,7 +1271,7 @@ namespace Updater
             {
                 log.Info("Starting downgrade backup");
                 DowngradeConstants.EnsureWorkingDirectory(GetStateProductName());
-                string exportPath = d6JHSIF5MJ();
+                string exportPath = GetExportFilePath();
                 // Any earlier export is deleted first so the new backup never mixes with stale
                 // files.
                 GetBackupExporter().DeleteDirectory(exportPath);
@@ -1302,7 +1302,7 @@ namespace Updater
             string exportPath = null;
             try
             {
-                exportPath = d6JHSIF5MJ();
+                exportPath = GetExportFilePath();
                 log.Info("Starting downgrade restore");
                 IReadOnlyList<string> restored = GetBackupRestorer().GetFileList(exportPath);
                 lb7HcxptxS(true, null, restored);
