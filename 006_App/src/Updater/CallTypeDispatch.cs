@@ -55,7 +55,7 @@ namespace Updater
                 // Recorded as a success with no referenced files, so a stale marker never reports
                 // a failed downgrade.
                 lb7HcxptxS(true, null, null);
-                YwkHtAlbr5(null);
+                ClearDowngradeMarker(null);
                 bootHooks.Remove(GetStateProductName());
                 await stateStore.ResumeAgent();
                 return DorlaTor.Core.Updater.ErrorCode.Ok;
@@ -77,7 +77,7 @@ namespace Updater
                 // The state store is updated before the export is handed on and the boot hook
                 // removed, so a crash in between leaves the hook able to run the restore again.
                 await stateStore.ResumeAgent();
-                YwkHtAlbr5(exportJson);
+                ClearDowngradeMarker(exportJson);
                 bootHooks.Remove(GetStateProductName());
 
                 log.Info("Downgrade completed");
@@ -119,7 +119,7 @@ namespace Updater
                 // the saved result describes them either way.
                 SaveDowngradeResult(true, null, marker.DataRootsRelocated);
                 await stateStore.ResumeAgent();
-                YwkHtAlbr5(null);
+                ClearDowngradeMarker(null);
                 bootHooks.Remove(GetStateProductName());
 
                 log.Info("Rebranding completed");
@@ -140,7 +140,7 @@ namespace Updater
             // Only the trigger state is cleared and stored with the reason; the legacy agent is
             // not touched and the boot hook is left in place.
             log.Error($"Rebranding trigger failed: {reason}; leaving the legacy agent untouched");
-            YwkHtAlbr5(null);
+            ClearDowngradeMarker(null);
             await stateStore.ResumeAgentAfterUpdate($"Rebranding trigger failed: {reason}");
             return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
         }
@@ -149,7 +149,7 @@ namespace Updater
         {
             bootHooks.Remove(GetStateProductName());
             await RestartLegacyServiceAfterFailedDowngradeAsync();
-            YwkHtAlbr5(exportPath);
+            ClearDowngradeMarker(exportPath);
         }
 
         private async Task InstallAsync(Func<Task> installDrivers)

@@ -37,7 +37,7 @@ namespace Updater
                 {
                     log.Warn("Orphaned downgrade resume on a healthy machine; disarming the boot task");
                     bootHooks.Remove(GetStateProductName());
-                    YwkHtAlbr5(null);
+                    ClearDowngradeMarker(null);
                     return ErrorCode.Success;
                 }
 

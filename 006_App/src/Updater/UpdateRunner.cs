@@ -46,7 +46,7 @@ namespace Updater
         }
 
         /// <summary>Clears the downgrade marker and deletes the export at the path (none when null).</summary>
-        private void YwkHtAlbr5(string exportPath)
+        private void ClearDowngradeMarker(string exportPath)
         {
             DowngradeState.Delete(GetStateProductName());
             if (!string.IsNullOrEmpty(exportPath) && File.Exists(exportPath))
@@ -192,7 +192,7 @@ namespace Updater
             if (DowngradeState.Read(GetStateProductName())?.Kind == "rebranding")
             {
                 log.Info("Clearing a stale rebranding marker");
-                YwkHtAlbr5(null);
+                ClearDowngradeMarker(null);
             }
         }
 

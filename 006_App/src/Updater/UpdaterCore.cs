@@ -107,7 +107,7 @@ namespace Updater
           if (IsDowngrade())
           {
             bootHooks.Remove(GetStateProductName());
-            YwkHtAlbr5(null);
+            ClearDowngradeMarker(null);
             lb7HcxptxS(false, "uninstall", null);
           }
 
@@ -157,7 +157,7 @@ namespace Updater
         if (IsDowngrade())
         {
           bootHooks.Remove(GetStateProductName());
-          YwkHtAlbr5(null);
+          ClearDowngradeMarker(null);
           lb7HcxptxS(false, "uninstall", null);
         }
 

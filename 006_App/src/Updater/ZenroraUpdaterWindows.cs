@@ -522,7 +522,7 @@ namespace Updater
                 log.Debug($"Restore deserialized, {readOnlyList.Count} profile(s)");
                 // The relocation flag is true only when the restore listed at least one profile.
                 SaveDowngradeResult(succeeded: true, null, readOnlyList.Count > 0);
-                YwkHtAlbr5(exportPath);
+                ClearDowngradeMarker(exportPath);
                 // The boot hook is removed only after the result is saved, so a crash in between
                 // retries the restore on the next boot.
                 bootHooks.Remove(GetStateProductName());
@@ -534,7 +534,7 @@ namespace Updater
                 SaveDowngradeResult(succeeded: false, "format", false);
                 // An incompatible export is final: its state and boot hook are cleared so boot
                 // does not retry a restore that cannot work.
-                YwkHtAlbr5(null);
+                ClearDowngradeMarker(null);
                 bootHooks.Remove(GetStateProductName());
                 return ErrorCode.InvalidChecksum;
             }
@@ -1291,7 +1291,7 @@ namespace Updater
             {
                 log.Error(exception, "Downgrade backup failed");
                 // On failure the downgrade record is cleared and a "backup" failure is recorded.
-                YwkHtAlbr5(null);
+                ClearDowngradeMarker(null);
                 lb7HcxptxS(false, "backup", null);
                 return Task.FromResult(ErrorCode.InvalidChecksum);
             }
@@ -1306,7 +1306,7 @@ namespace Updater
                 log.Info("Starting downgrade restore");
                 IReadOnlyList<string> restored = GetBackupRestorer().GetFileList(exportPath);
                 lb7HcxptxS(true, null, restored);
-                YwkHtAlbr5(exportPath);
+                ClearDowngradeMarker(exportPath);
                 bootHooks.Remove(GetStateProductName());
                 return Task.FromResult(ErrorCode.Ok);
             }
@@ -1316,7 +1316,7 @@ namespace Updater
                 lb7HcxptxS(false, "format", null);
                 // An incompatible export is final, so both the export and the boot hook are
                 // removed.
-                YwkHtAlbr5(exportPath);
+                ClearDowngradeMarker(exportPath);
                 bootHooks.Remove(GetStateProductName());
                 return Task.FromResult(ErrorCode.InvalidChecksum);
             }
