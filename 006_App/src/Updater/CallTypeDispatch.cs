@@ -54,7 +54,7 @@ namespace Updater
 
                 // Recorded as a success with no referenced files, so a stale marker never reports
                 // a failed downgrade.
-                lb7HcxptxS(true, null, null);
+                SaveDowngradeOutcome(true, null, null);
                 ClearDowngradeMarker(null);
                 bootHooks.Remove(GetStateProductName());
                 await stateStore.ResumeAgent();
@@ -72,7 +72,7 @@ namespace Updater
                 log.Info("Downgrade: restoring configuration");
 
                 IReadOnlyList<string> referenced = GetBackupRestorer().GetFileList(exportJson);
-                lb7HcxptxS(true, null, referenced);
+                SaveDowngradeOutcome(true, null, referenced);
 
                 // The state store is updated before the export is handed on and the boot hook
                 // removed, so a crash in between leaves the hook able to run the restore again.
@@ -86,14 +86,14 @@ namespace Updater
             catch (Errors.DowngradeExportException formatException)
             {
                 log.Error(formatException, "Downgrade restore refused: incompatible export format");
-                lb7HcxptxS(false, "format", null);
+                SaveDowngradeOutcome(false, "format", null);
                 await ValidateExportAsync(exportJson);
                 return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
             }
             catch (Exception exception)
             {
                 log.Error(exception, "Downgrade restore failed after install");
-                lb7HcxptxS(false, "install", null);
+                SaveDowngradeOutcome(false, "install", null);
                 await ValidateExportAsync(exportJson);
                 return DorlaTor.Core.Updater.ErrorCode.InstallationFailed;
             }

@@ -56,7 +56,7 @@ namespace Updater
         }
 
         /// <summary>Leaves the downgrade's outcome, with the export fields that were not restored, for the agent to report.</summary>
-        private void lb7HcxptxS(bool succeeded, string reason, IReadOnlyList<string> unrestoredFields)
+        private void SaveDowngradeOutcome(bool succeeded, string reason, IReadOnlyList<string> unrestoredFields)
         {
             new DowngradeResult
             {

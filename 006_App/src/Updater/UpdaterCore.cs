@@ -108,7 +108,7 @@ namespace Updater
           {
             bootHooks.Remove(GetStateProductName());
             ClearDowngradeMarker(null);
-            lb7HcxptxS(false, "uninstall", null);
+            SaveDowngradeOutcome(false, "uninstall", null);
           }
 
           return ErrorCode.Error;
@@ -158,7 +158,7 @@ namespace Updater
         {
           bootHooks.Remove(GetStateProductName());
           ClearDowngradeMarker(null);
-          lb7HcxptxS(false, "uninstall", null);
+          SaveDowngradeOutcome(false, "uninstall", null);
         }
 
         return ErrorCode.Error;

@@ -1094,7 +1094,7 @@ namespace Updater
         {
             if (xpyHXjlGxV())
             {
-                lb7HcxptxS(false, reason, null);
+                SaveDowngradeOutcome(false, reason, null);
             }
 
             return result;
@@ -1292,7 +1292,7 @@ namespace Updater
                 log.Error(exception, "Downgrade backup failed");
                 // On failure the downgrade record is cleared and a "backup" failure is recorded.
                 ClearDowngradeMarker(null);
-                lb7HcxptxS(false, "backup", null);
+                SaveDowngradeOutcome(false, "backup", null);
                 return Task.FromResult(ErrorCode.InvalidChecksum);
             }
         }
@@ -1305,7 +1305,7 @@ namespace Updater
                 exportPath = GetExportFilePath();
                 log.Info("Starting downgrade restore");
                 IReadOnlyList<string> restored = GetBackupRestorer().GetFileList(exportPath);
-                lb7HcxptxS(true, null, restored);
+                SaveDowngradeOutcome(true, null, restored);
                 ClearDowngradeMarker(exportPath);
                 bootHooks.Remove(GetStateProductName());
                 return Task.FromResult(ErrorCode.Ok);
@@ -1313,7 +1313,7 @@ namespace Updater
             catch (DowngradeExportException exception)
             {
                 log.Error(exception, "Downgrade restore refused: incompatible export format");
-                lb7HcxptxS(false, "format", null);
+                SaveDowngradeOutcome(false, "format", null);
                 // An incompatible export is final, so both the export and the boot hook are
                 // removed.
                 ClearDowngradeMarker(exportPath);
@@ -1324,7 +1324,7 @@ namespace Updater
             {
                 log.Error(exception, "Downgrade restore failed");
                 // Other failures keep the export and the boot hook, so the restore can be retried.
-                lb7HcxptxS(false, "install", null);
+                SaveDowngradeOutcome(false, "install", null);
                 return Task.FromResult(ErrorCode.InvalidChecksum);
             }
         }
