@@ -62,13 +62,13 @@ namespace Updater
             {
                 Succeeded = succeeded,
                 Reason = reason,
-                DataRootsRelocated = xpyHXjlGxV(),
+                DataRootsRelocated = AreDataRootsRelocated(),
                 UnrestoredFields = unrestoredFields
             }.Save(GetStateProductName());
         }
 
         /// <summary>Whether the marker records the legacy data roots as moved.</summary>
-        private bool xpyHXjlGxV() => DowngradeState.Read(GetStateProductName())?.DataRootsRelocated ?? false;
+        private bool AreDataRootsRelocated() => DowngradeState.Read(GetStateProductName())?.DataRootsRelocated ?? false;
 
         /// <summary>A downgrade uninstall needs the marker a finished backup left.</summary>
         private bool DowngradePreconditionsMet()

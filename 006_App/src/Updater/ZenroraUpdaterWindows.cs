@@ -315,7 +315,7 @@ namespace Updater
 
             // The relocation flag is read before the phase changes, so the saved state describes
             // the data roots as they were at roll-back.
-            bool dataRootsRelocated = xpyHXjlGxV();
+            bool dataRootsRelocated = AreDataRootsRelocated();
             current.Phase = DowngradePhase.RolledBack;
             current.Reason = reason;
             current.Kind = "rebranding";
@@ -1092,7 +1092,7 @@ namespace Updater
 
         private ErrorCode FinalizeDowngradeResult(ErrorCode result, string reason)
         {
-            if (xpyHXjlGxV())
+            if (AreDataRootsRelocated())
             {
                 SaveDowngradeOutcome(false, reason, null);
             }
@@ -1230,7 +1230,7 @@ namespace Updater
                         state.UpdateResult = updateResult;
                         state.Reason = "rollback";
                         state.Kind = "rebranding";
-                        state.DataRootsRelocated = xpyHXjlGxV();
+                        state.DataRootsRelocated = AreDataRootsRelocated();
                         state.Save();
                     }
                     else
