@@ -104,7 +104,7 @@ namespace Updater
         }
 
         /// <summary>The executable the boot hook resumes: the staged updater, else the updater in the recorded folder.</summary>
-        private string gORHA4II51(string installDirectory)
+        private string GetResumeUpdaterPath(string installDirectory)
         {
             string staged = DowngradeConstants.GetStagedUpdaterPath(GetStateProductName());
             return File.Exists(staged) || string.IsNullOrEmpty(installDirectory)

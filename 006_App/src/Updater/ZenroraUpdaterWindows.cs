@@ -855,7 +855,7 @@ namespace Updater
 
         private void ArmRebootResumeHook(string? text = null)
         {
-            string downgradeExecutableParent = gORHA4II51(text);
+            string downgradeExecutableParent = GetResumeUpdaterPath(text);
             // Without the resume executable on disk there is nothing to run at boot, so the hook
             // is not armed.
             if (downgradeExecutableParent == null || !File.Exists(downgradeExecutableParent))
