@@ -55,7 +55,7 @@ public sealed class UpdaterTests : IDisposable
 
         protected override string GetProductName() => _product;
 
-        protected override bool SumHWkaNDF() => true;
+        protected override bool IsElevated() => true;
     }
 
     // A product of its own per test, so its downgrade folder (machine-wide) is the test's.

@@ -26,7 +26,7 @@ namespace Updater
         private string GetStateProductName() => GetBuiltProductName();
 
         /// <summary>Elevated: an administrator token on Windows, root elsewhere.</summary>
-        protected virtual bool SumHWkaNDF() => Environment.IsPrivilegedProcess;
+        protected virtual bool IsElevated() => Environment.IsPrivilegedProcess;
 
         private bool IsDowngrade() => productSettings.GetUpdaterParams().HasCallTypeFlag("DOWNGRADE=1");
 

@@ -98,7 +98,7 @@ namespace Updater
 
         private async Task<ErrorCode> RunUninstallAsync()
         {
-            if (!SumHWkaNDF())
+            if (!IsElevated())
             {
                 return ErrorCode.ElevationNeeded;
             }
@@ -189,7 +189,7 @@ namespace Updater
 #if UPDATER_REPEATED_METHODS
         private async Task<ErrorCode> RunRemovalAsync()
         {
-            if (!SumHWkaNDF())
+            if (!IsElevated())
             {
                 return ErrorCode.ElevationNeeded;
             }
@@ -657,14 +657,14 @@ namespace Updater
 
                     // ElevationNeeded is retried every 5 seconds while elevated, until another
                     // result comes back.
-                    while (result == ErrorCode.ElevationNeeded && SumHWkaNDF())
+                    while (result == ErrorCode.ElevationNeeded && IsElevated())
                     {
                         await Task.Delay(5000);
                         result = await RunRemovalAsync();
                     }
                 }
 
-                while (result == ErrorCode.ElevationNeeded && SumHWkaNDF())
+                while (result == ErrorCode.ElevationNeeded && IsElevated())
                 {
                     await Task.Delay(5000);
                     result = await RunRemovalAsync();
@@ -753,7 +753,7 @@ namespace Updater
 
         private async Task<ErrorCode?> RunPreflightAsync()
         {
-            if (!SumHWkaNDF())
+            if (!IsElevated())
             {
                 return ErrorCode.ElevationNeeded;
             }
@@ -967,7 +967,7 @@ namespace Updater
 #if UPDATER_REPEATED_METHODS
         public async Task<ErrorCode> GetUpdateInfoAsync()
         {
-            if (!SumHWkaNDF())
+            if (!IsElevated())
             {
                 return ErrorCode.ElevationNeeded;
             }
@@ -1208,7 +1208,7 @@ namespace Updater
                 // that the rollback was started.
                 state.Phase = DowngradePhase.Reinstalling;
                 state.Save();
-                if (!SumHWkaNDF())
+                if (!IsElevated())
                 {
                     log.Error("Rollback needs administrator rights, cannot elevate now");
                     return ErrorCode.ElevationNeeded;
@@ -1260,7 +1260,7 @@ namespace Updater
 
         public Task<ErrorCode> BackupDowngradeData()
         {
-            if (!SumHWkaNDF())
+            if (!IsElevated())
             {
                 // Without elevation the backup reports InvalidChecksum, not ElevationNeeded,
                 // unlike the other entry points.
