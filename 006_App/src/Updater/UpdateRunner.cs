@@ -245,7 +245,7 @@ namespace Updater
     }
 
     /// <summary>Reads a value of the product's registry key.</summary>
-    internal static class uZjOllybLo
+    internal static class ProductRegistryValues
     {
         /// <summary>The value as text, or null when the name is null or the value is absent.</summary>
         internal static string GetIfExists(string valueName)

@@ -105,7 +105,7 @@ namespace Updater
 
             // A stored value of exactly 1 short-circuits the uninstall as already done; anything
             // unparsable or different falls through to a real run.
-            if (int.TryParse(uZjOllybLo.GetIfExists(CXBhKbw58I.wcyHgdICF3), out var result) && result == 1)
+            if (int.TryParse(ProductRegistryValues.GetIfExists(CXBhKbw58I.wcyHgdICF3), out var result) && result == 1)
             {
                 return ErrorCode.Ok;
             }
