@@ -266,10 +266,10 @@ namespace Updater
     }
 
     /// <summary>The product's processes.</summary>
-    internal static class LTjReai9LW
+    internal static class ProductProcesses
     {
         /// <summary>True while the product's UI or main service is running.</summary>
-        internal static bool WgasuvetcM(string productName)
+        internal static bool IsAnyRunning(string productName)
         {
             return Process.GetProcessesByName(productName).Length > 0
                 || Process.GetProcessesByName(productName + ".Service").Length > 0;
@@ -279,7 +279,7 @@ namespace Updater
         /// Force-closes the product's UI and main service. The core uses the one call two ways:
         /// awaited, it is true when none runs any more; enumerated, it lists the processes closed.
         /// </summary>
-        internal static ForceClose ADsW66cSYt(string productName) => new ForceClose(productName);
+        internal static ForceClose ForceCloseAll(string productName) => new ForceClose(productName);
 
         internal sealed class ForceClose : IEnumerable<ProcessExecutionDetails>
         {
@@ -290,7 +290,7 @@ namespace Updater
             public TaskAwaiter<bool> GetAwaiter() => Task.Run(() =>
             {
                 _ = this.ToList();
-                return !WgasuvetcM(productName);
+                return !IsAnyRunning(productName);
             }).GetAwaiter();
 
             /// <summary>Kills each process and waits for its end: its name, exit code 0.</summary>
@@ -308,6 +308,6 @@ namespace Updater
         }
 
         /// <summary>Stops the product's main service.</summary>
-        internal static bool Z9tJ4NVwCo(string productName) => ServiceHelper.StopServiceByName(productName + ".Service");
+        internal static bool StopMainService(string productName) => ServiceHelper.StopServiceByName(productName + ".Service");
     }
 }

@@ -227,7 +227,7 @@ namespace Updater
         {
             try
             {
-                foreach (ProcessExecutionDetails item in LTjReai9LW.ADsW66cSYt(GetStateProductName()))
+                foreach (ProcessExecutionDetails item in ProductProcesses.ForceCloseAll(GetStateProductName()))
                 {
                     // Exit code 0 means the leftover was removed by hand; any other code is logged
                     // at debug level and does not count as a failure.
@@ -328,7 +328,7 @@ namespace Updater
 
             // A product still running after roll-back needs a restart to finish, so RestartNeeded
             // is returned instead of Ok.
-            if (LTjReai9LW.WgasuvetcM(GetStateProductName()))
+            if (ProductProcesses.IsAnyRunning(GetStateProductName()))
             {
                 log.Info("Rebranding roll-back left the product running");
                 return ErrorCode.RestartNeeded;
@@ -758,7 +758,7 @@ namespace Updater
                 return ErrorCode.ElevationNeeded;
             }
 
-            if (!await LTjReai9LW.ADsW66cSYt(GetStateProductName()))
+            if (!await ProductProcesses.ForceCloseAll(GetStateProductName()))
             {
                 log.Error("Force closing " + GetProductName() + " failed");
                 return ErrorCode.ExecutionFailed;
@@ -775,7 +775,7 @@ namespace Updater
                 return ErrorCode.ExecutionFailed;
             }
 
-            LTjReai9LW.WgasuvetcM(GetStateProductName());
+            ProductProcesses.IsAnyRunning(GetStateProductName());
 
             if (!ProcessExtensions.TryExecute(text, out var processDetails))
             {
@@ -800,7 +800,7 @@ namespace Updater
                 // rebranding; null counts as not present.
                 if (serviceExists.GetValueOrDefault() && serviceExists.HasValue && IsRebranding())
                 {
-                    LTjReai9LW.Z9tJ4NVwCo(GetStateProductName());
+                    ProductProcesses.StopMainService(GetStateProductName());
                 }
 
                 if (!string.IsNullOrEmpty(standardError))
@@ -974,7 +974,7 @@ namespace Updater
 
             // Running copies of the product must be closed before the legacy updater can replace
             // its files.
-            if (!await LTjReai9LW.ADsW66cSYt(GetStateProductName()))
+            if (!await ProductProcesses.ForceCloseAll(GetStateProductName()))
             {
                 log.Error("Force closing " + GetProductName() + " failed");
                 return ErrorCode.ExecutionFailed;
@@ -987,7 +987,7 @@ namespace Updater
             }
 
             // The result of this call is ignored; the updater runs whether or not it succeeds.
-            LTjReai9LW.WgasuvetcM(GetStateProductName());
+            ProductProcesses.IsAnyRunning(GetStateProductName());
 
             ProcessExecutionDetails processDetails;
             if (!ProcessExtensions.TryExecute(text, out processDetails))
@@ -1023,7 +1023,7 @@ namespace Updater
                 // serviceExists == true treats both false and null as "no legacy service".
                 if (serviceExists == true && IsRebranding())
                 {
-                    LTjReai9LW.Z9tJ4NVwCo(GetStateProductName());
+                    ProductProcesses.StopMainService(GetStateProductName());
                 }
 
                 if (!string.IsNullOrEmpty(standardError))
