@@ -13,38 +13,38 @@ using NLog;
 namespace Updater
 {
     /// <summary>The files of a downgrade in the product's downgrade working directory.</summary>
-    internal static class bkPYFZ6O48
+    internal static class DowngradeWorkFiles
     {
         /// <summary>The package staged for the downgrade (content.zip).</summary>
-        internal static string GQ8DZ8x0hb(string productName) => DowngradeConstants.GetStagedContentZipPath(productName);
+        internal static string GetStagedContentZipPath(string productName) => DowngradeConstants.GetStagedContentZipPath(productName);
 
         /// <summary>The updater staged for the downgrade.</summary>
-        internal static string FOANSaZ1Du(string productName) => DowngradeConstants.GetStagedUpdaterPath(productName);
+        internal static string GetStagedUpdaterPath(string productName) => DowngradeConstants.GetStagedUpdaterPath(productName);
 
         /// <summary>A file of the running build, beside this updater.</summary>
-        internal static string IPFzArydPh(string fileName) => Path.Combine(DorlaTorProcess.ExeDir, fileName);
+        internal static string GetRunningBuildFilePath(string fileName) => Path.Combine(DorlaTorProcess.ExeDir, fileName);
 
         /// <summary>The running build's service executable.</summary>
-        internal static string zEpxKXZhFX(string productName) => Path.Combine(DorlaTorProcess.ExeDir, productName + DorlaTorProcess.ServiceSuffixWithExtension);
+        internal static string GetRunningServicePath(string productName) => Path.Combine(DorlaTorProcess.ExeDir, productName + DorlaTorProcess.ServiceSuffixWithExtension);
 
         /// <summary>The folder a re-install restores from.</summary>
-        internal static string sru9rajq1p(string productName) => DowngradeConstants.GetWorkingDirectory(productName);
+        internal static string GetWorkingDirectory(string productName) => DowngradeConstants.GetWorkingDirectory(productName);
 
         /// <summary>Files are waiting for a reboot to be renamed or deleted (Windows registry).</summary>
-        internal static bool LYhIfUOFlR(string productName)
+        internal static bool HasPendingFileRenames(string productName)
         {
             return RegistryManager.ValueExists(@"SYSTEM\CurrentControlSet\Control\Session Manager", "PendingFileRenameOperations");
         }
 
         /// <summary>The staged updater, copied aside by the rescue hook.</summary>
-        internal static string MkkwIKzRQZ(string productName) => FOANSaZ1Du(productName);
+        internal static string GetRescueUpdaterSource(string productName) => GetStagedUpdaterPath(productName);
 
-        internal static string kMIbZgylFw(string productName) => Path.Combine(GetRescueDirectory(productName), Path.GetFileName(FOANSaZ1Du(productName)));
+        internal static string GetRescueUpdaterPath(string productName) => Path.Combine(GetRescueDirectory(productName), Path.GetFileName(GetStagedUpdaterPath(productName)));
 
         /// <summary>The staged package, copied aside by the rescue hook.</summary>
-        internal static string OGTFemKIPF(string productName) => GQ8DZ8x0hb(productName);
+        internal static string GetRescuePackageSource(string productName) => GetStagedContentZipPath(productName);
 
-        internal static string nAkBDnvlvK(string productName) => Path.Combine(GetRescueDirectory(productName), Path.GetFileName(GQ8DZ8x0hb(productName)));
+        internal static string GetRescuePackagePath(string productName) => Path.Combine(GetRescueDirectory(productName), Path.GetFileName(GetStagedContentZipPath(productName)));
 
         private static string GetRescueDirectory(string productName) => Path.Combine(DowngradeConstants.GetWorkingDirectory(productName), "Rescue");
     }

@@ -252,7 +252,7 @@ namespace Updater
         {
             // When both staged files exist, the state is taken as already prepared and nothing
             // else runs.
-            if (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())) && File.Exists(bkPYFZ6O48.FOANSaZ1Du(GetStateProductName())))
+            if (File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName())) && File.Exists(DowngradeWorkFiles.GetStagedUpdaterPath(GetStateProductName())))
             {
                 return ErrorCode.Ok;
             }
@@ -345,17 +345,17 @@ namespace Updater
 
             try
             {
-                if (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())) && File.Exists(bkPYFZ6O48.FOANSaZ1Du(GetStateProductName())))
+                if (File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName())) && File.Exists(DowngradeWorkFiles.GetStagedUpdaterPath(GetStateProductName())))
                 {
                     // Paths are normalised with GetFullPath and compared case-insensitively, as
                     // Windows paths are.
-                    if (!string.IsNullOrWhiteSpace(legacyInstallDir) && string.Equals(Path.GetFullPath(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())), Path.GetFullPath(legacyInstallDir), StringComparison.OrdinalIgnoreCase))
+                    if (!string.IsNullOrWhiteSpace(legacyInstallDir) && string.Equals(Path.GetFullPath(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName())), Path.GetFullPath(legacyInstallDir), StringComparison.OrdinalIgnoreCase))
                     {
-                        bootHooks.TryStage(GetStateProductName(), bkPYFZ6O48.FOANSaZ1Du(GetStateProductName()), "/rollback");
+                        bootHooks.TryStage(GetStateProductName(), DowngradeWorkFiles.GetStagedUpdaterPath(GetStateProductName()), "/rollback");
                     }
                     else
                     {
-                        bootHooks.UJndscoO4T(GetStateProductName(), bkPYFZ6O48.MkkwIKzRQZ(GetStateProductName()), bkPYFZ6O48.kMIbZgylFw(GetStateProductName()), bkPYFZ6O48.OGTFemKIPF(GetStateProductName()), bkPYFZ6O48.nAkBDnvlvK(GetStateProductName()), "/rollback");
+                        bootHooks.UJndscoO4T(GetStateProductName(), DowngradeWorkFiles.GetRescueUpdaterSource(GetStateProductName()), DowngradeWorkFiles.GetRescueUpdaterPath(GetStateProductName()), DowngradeWorkFiles.GetRescuePackageSource(GetStateProductName()), DowngradeWorkFiles.GetRescuePackagePath(GetStateProductName()), "/rollback");
                     }
                 }
             }
@@ -366,7 +366,7 @@ namespace Updater
             }
 
             DowngradeState state = DowngradeState.Read(GetStateProductName());
-            if (state != null && bkPYFZ6O48.LYhIfUOFlR(GetStateProductName()))
+            if (state != null && DowngradeWorkFiles.HasPendingFileRenames(GetStateProductName()))
             {
                 // The phase is reset to None only when the check holds, so a later start does not
                 // see a roll-back in progress.
@@ -576,7 +576,7 @@ namespace Updater
             MarkDowngradeRebootState(ErrorCode.Ok);
             // The reinstall is retried only when a reboot was required and the staged binary is
             // still on disk; otherwise the state goes straight to restore.
-            if (state.RebootRequired && File.Exists(bkPYFZ6O48.FOANSaZ1Du(GetStateProductName())))
+            if (state.RebootRequired && File.Exists(DowngradeWorkFiles.GetStagedUpdaterPath(GetStateProductName())))
             {
                 bool flag = bootHooks.ZZshCMQrlg(GetStateProductName());
                 try
@@ -1104,11 +1104,11 @@ namespace Updater
         {
             DowngradeState state = DowngradeState.Read(GetStateProductName());
             ILifecycleService repository = environment;
-            bool flag = File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName()));
+            bool flag = File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName()));
             string text;
             try
             {
-                text = GetFileVersion(flag ? bkPYFZ6O48.IPFzArydPh(flag ? "Zenrora.Launcher.exe" : "Zenrora.exe") : bkPYFZ6O48.zEpxKXZhFX(GetStateProductName()));
+                text = GetFileVersion(flag ? DowngradeWorkFiles.GetRunningBuildFilePath(flag ? "Zenrora.Launcher.exe" : "Zenrora.exe") : DowngradeWorkFiles.GetRunningServicePath(GetStateProductName()));
             }
             catch (Exception exception)
             {
@@ -1126,7 +1126,7 @@ namespace Updater
             log.Info("Target version is: " + (string.IsNullOrWhiteSpace(text2) ? "empty" : string.IsNullOrWhiteSpace(text2) ? "empty" : text2));
             // When the check holds, the reinstall is left to boot: the state is saved as
             // AwaitingReboot and the resume hook is armed.
-            if (bkPYFZ6O48.LYhIfUOFlR(GetStateProductName()))
+            if (DowngradeWorkFiles.HasPendingFileRenames(GetStateProductName()))
             {
                 state.Phase = DowngradePhase.AwaitingReboot;
                 state.RebootRequired = true;
@@ -1142,7 +1142,7 @@ namespace Updater
             ErrorCode result = ErrorCode.ExecutionFailed;
             try
             {
-                string from = (File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())) ? state.ExportPath : bkPYFZ6O48.sru9rajq1p(GetStateProductName()));
+                string from = (File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName())) ? state.ExportPath : DowngradeWorkFiles.GetWorkingDirectory(GetStateProductName()));
                 // An empty restore folder is only logged; the download still goes ahead. A missing
                 // folder throws and is caught below.
                 if (!new DirectoryInfo(from).EnumerateFileSystemInfos().Any())
@@ -1199,7 +1199,7 @@ namespace Updater
             {
                 // Without the staged file there is nothing to roll back, so the saved state drives
                 // a resume instead.
-                if (!File.Exists(bkPYFZ6O48.GQ8DZ8x0hb(GetStateProductName())))
+                if (!File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName())))
                 {
                     return await RunRebrandingAsync();
                 }
