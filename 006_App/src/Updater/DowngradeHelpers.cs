@@ -63,13 +63,13 @@ namespace Updater
     }
 
     /// <summary>The running build: its product name and version.</summary>
-    internal class mKsyUUclhd
+    internal class RunningBuild
     {
-        internal static mKsyUUclhd Z0t2WMTkyd() => new mKsyUUclhd();
+        internal static RunningBuild Current() => new RunningBuild();
 
-        internal string vhg99JJFVS() => DorlaTorProcess.BuiltProductName;
+        internal string GetProductName() => DorlaTorProcess.BuiltProductName;
 
-        internal string EFNOfE5RYY() => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+        internal string GetVersion() => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
     }
 
     internal enum RepositoryLocation

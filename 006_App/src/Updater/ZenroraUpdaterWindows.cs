@@ -1121,7 +1121,7 @@ namespace Updater
             // For example, a before-update version of 4.1.0 against this build's 4.1.7 logs same
             // major/minor.
             log.Info($"Rollback compatibility check: before-update (target) {text2}, this build {text} -> " + (num ? "same major/minor" : "major/minor mismatch"));
-            IWMIftVl1V repositoryVersionService = new WMIftVl1V(mKsyUUclhd.Z0t2WMTkyd().vhg99JJFVS(), mKsyUUclhd.Z0t2WMTkyd().EFNOfE5RYY());
+            IWMIftVl1V repositoryVersionService = new WMIftVl1V(RunningBuild.Current().GetProductName(), RunningBuild.Current().GetVersion());
             log.Debug(state.GetAsString("After setting work folder and version file:"));
             log.Info("Target version is: " + (string.IsNullOrWhiteSpace(text2) ? "empty" : string.IsNullOrWhiteSpace(text2) ? "empty" : text2));
             // When the check holds, the reinstall is left to boot: the state is saved as
