@@ -77,9 +77,9 @@ namespace Updater
         WorkFolder
     }
 
-    internal interface IWMIftVl1V
+    internal interface IReinstallSource
     {
-        void lLt18bI6Vu(RepositoryLocation location);
+        void UseLocation(RepositoryLocation location);
     }
 
     /// <summary>
@@ -87,19 +87,19 @@ namespace Updater
     /// location or file of it (the marker the core logs after building it is not handed to it, and
     /// the step that follows runs on ILifecycleService), so it logs the location.
     /// </summary>
-    internal class WMIftVl1V : IWMIftVl1V
+    internal class ReinstallSource : IReinstallSource
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         private readonly string productName;
         private readonly string version;
 
-        internal WMIftVl1V(string productName, string version)
+        internal ReinstallSource(string productName, string version)
         {
             this.productName = productName;
             this.version = version;
         }
 
-        public void lLt18bI6Vu(RepositoryLocation location) => Log.Info($"Re-install of {productName} {version} from the {location}");
+        public void UseLocation(RepositoryLocation location) => Log.Info($"Re-install of {productName} {version} from the {location}");
     }
 
     /// <summary>

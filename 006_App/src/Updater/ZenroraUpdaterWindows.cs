@@ -1121,7 +1121,7 @@ namespace Updater
             // For example, a before-update version of 4.1.0 against this build's 4.1.7 logs same
             // major/minor.
             log.Info($"Rollback compatibility check: before-update (target) {text2}, this build {text} -> " + (num ? "same major/minor" : "major/minor mismatch"));
-            IWMIftVl1V repositoryVersionService = new WMIftVl1V(RunningBuild.Current().GetProductName(), RunningBuild.Current().GetVersion());
+            IReinstallSource repositoryVersionService = new ReinstallSource(RunningBuild.Current().GetProductName(), RunningBuild.Current().GetVersion());
             log.Debug(state.GetAsString("After setting work folder and version file:"));
             log.Info("Target version is: " + (string.IsNullOrWhiteSpace(text2) ? "empty" : string.IsNullOrWhiteSpace(text2) ? "empty" : text2));
             // When the check holds, the reinstall is left to boot: the state is saved as
@@ -1150,7 +1150,7 @@ namespace Updater
                     log.Error($"Restore folder not found bktx {state.ExportPath}");
                 }
 
-                repositoryVersionService.lLt18bI6Vu(RepositoryLocation.WorkFolder);
+                repositoryVersionService.UseLocation(RepositoryLocation.WorkFolder);
                 string restorePath = lqney0tguT.bkF6Z1KBmn(false).LaYwcA2tLn().bS7wC7DwLO("executorExportRestorePath");
                 // A restore path supplied by the console overrides the default target.
                 if (!string.IsNullOrWhiteSpace(restorePath))
