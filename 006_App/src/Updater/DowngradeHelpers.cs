@@ -106,26 +106,26 @@ namespace Updater
     /// The named settings that reach the updater: the call-type settings of the running updater's
     /// parameters (NAME=value after the verb), handed on when the UpdateRunner is built.
     /// </summary>
-    internal class lqney0tguT
+    internal class CallTypeSettings
     {
         private static UpdaterParams current;
 
         internal static void Use(UpdaterParams updaterParams) => current = updaterParams;
 
-        internal static lqney0tguT bkF6Z1KBmn(bool refresh) => new lqney0tguT();
+        internal static CallTypeSettings Load(bool refresh) => new CallTypeSettings();
 
-        internal lqney0tguT LaYwcA2tLn() => this;
+        internal CallTypeSettings LaYwcA2tLn() => this;
 
         /// <summary>The setting's value, or null when it is absent.</summary>
-        internal string bS7wC7DwLO(string name) => current?.GetCallTypeSetting(name);
+        internal string GetValue(string name) => current?.GetCallTypeSetting(name);
 
         /// <summary>
         /// The migration target of a re-install of another version: the export file that the product
         /// it brings back (TARGET_PRODUCT, else the built product) restores from when it starts.
         /// </summary>
-        internal string XpxdDQmDsV()
+        internal string GetMigrationTargetExportPath()
         {
-            string product = bS7wC7DwLO("TARGET_PRODUCT");
+            string product = GetValue("TARGET_PRODUCT");
             product = string.IsNullOrWhiteSpace(product) ? DorlaTorProcess.BuiltProductName : product;
             DowngradeConstants.EnsureWorkingDirectory(product);
             return DowngradeConstants.GetExportPath(product);

@@ -927,7 +927,7 @@ namespace Updater
             this.bootHooks = bootHooks ?? new BootTaskScheduler();
             this.installerLocator = installerLocator ?? new UpdateStager();
             this.eventLog = eventLog ?? new RegistryCarryOver();
-            lqney0tguT.Use(productSettings.GetUpdaterParams());
+            CallTypeSettings.Use(productSettings.GetUpdaterParams());
         }
 
         private IFileListProvider GetBackupRestorer()
@@ -1151,7 +1151,7 @@ namespace Updater
                 }
 
                 repositoryVersionService.UseLocation(RepositoryLocation.WorkFolder);
-                string restorePath = lqney0tguT.bkF6Z1KBmn(false).LaYwcA2tLn().bS7wC7DwLO("executorExportRestorePath");
+                string restorePath = CallTypeSettings.Load(false).LaYwcA2tLn().GetValue("executorExportRestorePath");
                 // A restore path supplied by the console overrides the default target.
                 if (!string.IsNullOrWhiteSpace(restorePath))
                 {
@@ -1162,7 +1162,7 @@ namespace Updater
                 {
                     // Without a before-update version, the local export path is used as the
                     // target.
-                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(text2) ? lqney0tguT.bkF6Z1KBmn(false).XpxdDQmDsV() : GetExportFilePath()), overwrite: true);
+                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(text2) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
                 }
             }
             catch (Exception exception)
