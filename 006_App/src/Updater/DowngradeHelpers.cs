@@ -157,9 +157,9 @@ namespace Updater
     }
 
     /// <summary>The reason and the manager page a downgrade was started from, when the marker holds them.</summary>
-    internal static class HmQ17y6AgO
+    internal static class DowngradeOrigin
     {
-        internal static bool XiK1d7Rdg4(DowngradeState marker, out string reason)
+        internal static bool TryGetReason(DowngradeState marker, out string reason)
         {
             reason = marker.Reason;
             return !string.IsNullOrEmpty(marker.PreDowngradeManagerUrl);

@@ -475,7 +475,7 @@ namespace Updater
                     arguments.AddRange(new List<string?> { "--reason=" + text2, null, "--guid=" + qM0shAY5td.pQlvJ9ySgL, productSettings.GetUpdaterParams().VersionBeforeUpdate, "--control_panel_signin=" + productSettings.GetUpdaterParams().GetControlPanelCredentials() });
                 }
 
-                if (HmQ17y6AgO.XiK1d7Rdg4(marker, out string reason))
+                if (DowngradeOrigin.TryGetReason(marker, out string reason))
                 {
                     arguments.AddRange(new List<string> { "--reason=" + reason, "--control_panel_link=" + marker.PreDowngradeManagerUrl });
                 }
