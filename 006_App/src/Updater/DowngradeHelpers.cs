@@ -169,7 +169,7 @@ namespace Updater
     /// <summary>Runs a backup executable on an export and lists the files it reports (one a line).</summary>
     internal static class ProductFilesBackupHelper
     {
-        internal static IEnumerable<string> lIk1pMgrrI(string executable, string exportPath, string arguments)
+        internal static IEnumerable<string> ListBackedUpFiles(string executable, string exportPath, string arguments)
         {
             ProcessExecutionDetails details = default;
             executable.TryExecute(new object[] { arguments, "\"" + exportPath + "\"" }, ref details);

@@ -685,7 +685,7 @@ namespace Updater
                 log.Error("Executing backup logic with new binary");
 
                 HashSet<string> restored = ProductFilesBackupHelper
-                    .lIk1pMgrrI(qM0shAY5td.YoBsGh9VAE,
+                    .ListBackedUpFiles(qM0shAY5td.YoBsGh9VAE,
                                 exportPath,
                                 xeffmRTVh5.PeJZyUedMn)
                     .ToHashSet();
