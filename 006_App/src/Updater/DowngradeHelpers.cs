@@ -186,11 +186,11 @@ namespace Updater
     }
 
     /// <summary>The unzipped update.</summary>
-    internal static class KAvtME7dM4
+    internal static class UnzippedUpdate
     {
-        internal static class vJQdll0bBt
+        internal static class Folder
         {
-            internal static bool pCnR4p1DH3() => Directory.Exists(DorlaTorProcess.GetExtractedUpdateDirectory());
+            internal static bool Exists() => Directory.Exists(DorlaTorProcess.GetExtractedUpdateDirectory());
         }
     }
 

@@ -1043,7 +1043,7 @@ namespace Updater
 
         public async Task<ErrorCode> RollbackRebrandAsync()
         {
-            if (!KAvtME7dM4.vJQdll0bBt.pCnR4p1DH3())
+            if (!UnzippedUpdate.Folder.Exists())
             {
                 return ErrorCode.ExtractionFailed;
             }
