@@ -195,9 +195,9 @@ namespace Updater
     }
 
     /// <summary>The updater of the unzipped update, or null when there is none.</summary>
-    internal static class szC16YJ9fk
+    internal static class UnzippedUpdater
     {
-        internal static string aQqZHnIKrQ()
+        internal static string GetPathIfExists()
         {
             string path = DorlaTorProcess.GetExtractedUpdaterExePath();
             return File.Exists(path) ? path : null;

@@ -1048,7 +1048,7 @@ namespace Updater
                 return ErrorCode.ExtractionFailed;
             }
 
-            string text = szC16YJ9fk.aQqZHnIKrQ();
+            string text = UnzippedUpdater.GetPathIfExists();
             if (text == null)
             {
                 return ErrorCode.ExtractionFailed;
