@@ -210,12 +210,12 @@ namespace Updater
         internal static string GetBaseDirectory() => Path.GetTempPath();
     }
 
-    internal static class GXzj0iJlHM
+    internal static class FolderTools
     {
         /// <summary>Removes a folder with what it holds.</summary>
-        internal class JmZT4CKSUY
+        internal class FolderRemover
         {
-            internal void Kj1T1EwKEm(string path)
+            internal void DeleteWithContents(string path)
             {
                 if (Directory.Exists(path))
                 {

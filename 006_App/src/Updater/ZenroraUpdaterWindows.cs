@@ -1084,7 +1084,7 @@ namespace Updater
             // explicitly requested; a null ShouldMigrate also allows cleanup.
             if (result2.Succeeded() && productSettings.GetUpdaterParams().ShouldMigrate != true)
             {
-                new GXzj0iJlHM.JmZT4CKSUY().Kj1T1EwKEm(migrationTargetFolder);
+                new FolderTools.FolderRemover().DeleteWithContents(migrationTargetFolder);
             }
 
             return result2;
