@@ -8,8 +8,9 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Updater;
 using NLog;
 
-// The helpers the downgrade, roll-back and rebranding steps of the core call under scrambled names
-// and that stand nowhere, written from those calls: each holds only what its callers use.
+// The helpers the downgrade, roll-back and rebranding steps of the core call and that stand
+// nowhere, written from those calls: each holds only what its callers use. The hidden-string
+// accessors keep the scrambled names the calls give them.
 namespace Updater
 {
     /// <summary>The files of a downgrade in the product's downgrade working directory.</summary>
