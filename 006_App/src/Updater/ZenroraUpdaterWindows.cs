@@ -377,27 +377,27 @@ namespace Updater
 
         protected virtual string GetLegacyInstallDirectory()
         {
-            string? text = GetRegisteredLegacyBinaryPath();
+            string? registeredBinaryPath = GetRegisteredLegacyBinaryPath();
             string installationDirectory = DorlaTorProcess.GetInstallationDirectory();
             // With no resolved install folder, the folder of the registered service binary is used
             // instead.
-            string text2 = (string.IsNullOrWhiteSpace(installationDirectory) ? Path.GetDirectoryName(text) : installationDirectory);
+            string installDirectory = (string.IsNullOrWhiteSpace(installationDirectory) ? Path.GetDirectoryName(registeredBinaryPath) : installationDirectory);
             string fullPath;
             try
             {
-                fullPath = Path.GetFullPath(Path.Combine(text2, "Zenrora.Service.exe"));
+                fullPath = Path.GetFullPath(Path.Combine(installDirectory, "Zenrora.Service.exe"));
             }
             catch (Exception exception)
             {
-                log.Error(exception, "Rebranding uninstall: legacy install folder '" + text2 + "' is not a valid path");
+                log.Error(exception, "Rebranding uninstall: legacy install folder '" + installDirectory + "' is not a valid path");
                 return null;
             }
 
             // The folder is accepted only if it holds the legacy service binary and that binary is
             // the very path registered for the service.
-            if (!File.Exists(fullPath) || !string.Equals(fullPath, text, StringComparison.OrdinalIgnoreCase))
+            if (!File.Exists(fullPath) || !string.Equals(fullPath, registeredBinaryPath, StringComparison.OrdinalIgnoreCase))
             {
-                log.Error("Rebranding uninstall: '" + fullPath + "' is not the registered legacy service '" + text + "'");
+                log.Error("Rebranding uninstall: '" + fullPath + "' is not the registered legacy service '" + registeredBinaryPath + "'");
                 return null;
             }
 
