@@ -406,30 +406,30 @@ namespace Updater
 
         private static string? GetRegisteredLegacyBinaryPath() => ServiceHelper.GetRegisteredBinaryPath("Zenrora.Service");
 
-        private string EnsureInstallDirectoryRecorded(string text)
+        private string EnsureInstallDirectoryRecorded(string installDirectory)
         {
-            string text2 = "SOFTWARE\\" + GetStateProductName();
+            string keyPath = "SOFTWARE\\" + GetStateProductName();
             try
             {
-                if (RegistryManager.DoesKeyExist(text2))
+                if (RegistryManager.DoesKeyExist(keyPath))
                 {
-                    string text3 = RegistryManager.GetValue(text2, "inst_dir") as string;
+                    string recordedDirectory = RegistryManager.GetValue(keyPath, "inst_dir") as string;
                     // Only a non-blank string counts as recorded; an empty or whitespace value is
                     // overwritten with the new folder.
-                    if (text3 != null && !string.IsNullOrWhiteSpace(text3))
+                    if (recordedDirectory != null && !string.IsNullOrWhiteSpace(recordedDirectory))
                     {
-                        log.Info("Keeping the recorded install folder '" + text3 + "' under '" + text2 + "'");
-                        return text3;
+                        log.Info("Keeping the recorded install folder '" + recordedDirectory + "' under '" + keyPath + "'");
+                        return recordedDirectory;
                     }
                 }
 
-                RegistryManager.CreateKeyAndSetValue(text2, "inst_dir", text);
-                log.Info("Wrote the inst_dir breadcrumb '" + text + "' under '" + text2 + "'");
-                return text;
+                RegistryManager.CreateKeyAndSetValue(keyPath, "inst_dir", installDirectory);
+                log.Info("Wrote the inst_dir breadcrumb '" + installDirectory + "' under '" + keyPath + "'");
+                return installDirectory;
             }
             catch (Exception exception)
             {
-                log.Error(exception, "Failed to write the inst_dir breadcrumb under '" + text2 + "'");
+                log.Error(exception, "Failed to write the inst_dir breadcrumb under '" + keyPath + "'");
                 // Null tells the caller the breadcrumb could not be stored, which it turns into
                 // RestartNeeded.
                 return null;
