@@ -436,7 +436,7 @@ namespace Updater
             }
         }
 
-        private void SaveRebrandingState(string text)
+        private void SaveRebrandingState(string legacyInstallDirectory)
         {
             new DowngradeState
             {
@@ -444,7 +444,7 @@ namespace Updater
                 ProductName = GetStateProductName(),
                 Kind = "rebranding",
                 LegacyProductName = GetProductName(),
-                LegacyInstallDir = text
+                LegacyInstallDir = legacyInstallDirectory
             }.Save();
         }
         
