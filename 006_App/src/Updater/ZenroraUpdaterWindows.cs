@@ -151,24 +151,24 @@ namespace Updater
                 return ErrorCode.InvalidChecksum;
             }
 
-            string text = installerLocator.StageLegacyUpdater(Environment.ProcessPath, GetStateProductName());
-            if (text == null)
+            string legacyUpdaterPath = installerLocator.StageLegacyUpdater(Environment.ProcessPath, GetStateProductName());
+            if (legacyUpdaterPath == null)
             {
                 return ErrorCode.InvalidChecksum;
             }
 
             // REBRAND=1 tells the uninstaller this is a rename; reboots are allowed only when the
             // check above permits them.
-            List<object> list = new List<object> { "/uninstall", "REBRAND=1" };
+            List<object> arguments = new List<object> { "/uninstall", "REBRAND=1" };
             if (IsRebootAllowed())
             {
-                list.Add("ALLOW_REBOOT=1");
+                arguments.Add("ALLOW_REBOOT=1");
             }
 
             ProcessExecutionDetails processDetails = default;
             // The call waits with an int.MaxValue timeout, so a hung uninstaller blocks this
             // thread indefinitely.
-            if (ProcessExtensions.TryExecute(text, list.ToArray(), ref processDetails, null, false, true, null, true, int.MaxValue, 1, false))
+            if (ProcessExtensions.TryExecute(legacyUpdaterPath, arguments.ToArray(), ref processDetails, null, false, true, null, true, int.MaxValue, 1, false))
             {
                 return ErrorCode.Ok;
             }
