@@ -264,8 +264,8 @@ namespace Updater
                 return ErrorCode.InvalidChecksum;
             }
 
-            string text = GetLegacyInstallDirectory();
-            if (text == null)
+            string legacyInstallDirectory = GetLegacyInstallDirectory();
+            if (legacyInstallDirectory == null)
             {
                 return ErrorCode.InvalidChecksum;
             }
@@ -277,7 +277,7 @@ namespace Updater
 
             // An install folder already recorded in the registry wins over the detected one; null
             // here means the registry write failed.
-            string exportPath = EnsureInstallDirectoryRecorded(text);
+            string exportPath = EnsureInstallDirectoryRecorded(legacyInstallDirectory);
             if (exportPath == null)
             {
                 return ErrorCode.RestartNeeded;
@@ -285,7 +285,7 @@ namespace Updater
 
             // The state is saved as AwaitingBinary before the reinstall, so a reboot during it can
             // be resumed from the saved legacy folder.
-            SaveRebrandingState(text);
+            SaveRebrandingState(legacyInstallDirectory);
 
             ErrorCode result = await PrepareReinstallAsync();
             if (result != ErrorCode.Ok)
@@ -300,7 +300,7 @@ namespace Updater
                 log.Info("Removing " + item);
             }
 
-            log.Info("Cleaning up " + exportPath + " " + text);
+            log.Info("Cleaning up " + exportPath + " " + legacyInstallDirectory);
             GetBackupExporter().Remove(exportPath);
             return result;
         }
