@@ -460,8 +460,8 @@ namespace Updater
             {
                 // The service binary is preferred; failing that, the client executable is used,
                 // with its path in quotes.
-                string text = Path.Combine(marker.ExportPath, "Zenrora.Service.exe");
-                string process = (File.Exists(text) ? text : "\"" + Path.Combine(marker.ExportPath, "Zenrora.exe") + "\"");
+                string servicePath = Path.Combine(marker.ExportPath, "Zenrora.Service.exe");
+                string process = (File.Exists(servicePath) ? servicePath : "\"" + Path.Combine(marker.ExportPath, "Zenrora.exe") + "\"");
 
                 var arguments = new List<string?> 
                 {
@@ -470,9 +470,9 @@ namespace Updater
                     string.Equals(marker.Kind, DowngradeTelemetry.DowngradeKind.Rebranding, StringComparison.OrdinalIgnoreCase) ? RwxZPkH1t0.onwIDkObOz : RwxZPkH1t0.WAJInT3toE
                 };
 
-                if (DowngradeTelemetry.TryCreate(GetStateProductName(), DowngradeTelemetry.Reason.Rollback, process, out string text2))
+                if (DowngradeTelemetry.TryCreate(GetStateProductName(), DowngradeTelemetry.Reason.Rollback, process, out string rollbackReason))
                 {
-                    arguments.AddRange(new List<string?> { "--reason=" + text2, null, "--guid=" + qM0shAY5td.pQlvJ9ySgL, productSettings.GetUpdaterParams().VersionBeforeUpdate, "--control_panel_signin=" + productSettings.GetUpdaterParams().GetControlPanelCredentials() });
+                    arguments.AddRange(new List<string?> { "--reason=" + rollbackReason, null, "--guid=" + qM0shAY5td.pQlvJ9ySgL, productSettings.GetUpdaterParams().VersionBeforeUpdate, "--control_panel_signin=" + productSettings.GetUpdaterParams().GetControlPanelCredentials() });
                 }
 
                 if (DowngradeOrigin.TryGetReason(marker, out string reason))
