@@ -150,9 +150,9 @@ namespace Updater
         internal static bool ShouldReport(string kind) => kind == null || string.Equals(kind, DowngradeKind.Rebranding, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>The reason argument, when the reason client to run exists.</summary>
-        internal static bool TryCreate(string productName, Reason reason, string process, out string text)
+        internal static bool TryCreate(string productName, Reason reason, string process, out string reasonArgument)
         {
-            text = reason.ToString().ToLowerInvariant();
+            reasonArgument = reason.ToString().ToLowerInvariant();
             return File.Exists(process.Trim('"'));
         }
     }
