@@ -518,10 +518,10 @@ namespace Updater
             try
             {
                 string exportPath = GetExportFilePath();
-                IReadOnlyList<string> readOnlyList = GetBackupRestorer().GetFileList(exportPath);
-                log.Debug($"Restore deserialized, {readOnlyList.Count} profile(s)");
+                IReadOnlyList<string> restoredProfiles = GetBackupRestorer().GetFileList(exportPath);
+                log.Debug($"Restore deserialized, {restoredProfiles.Count} profile(s)");
                 // The relocation flag is true only when the restore listed at least one profile.
-                SaveDowngradeResult(succeeded: true, null, readOnlyList.Count > 0);
+                SaveDowngradeResult(succeeded: true, null, restoredProfiles.Count > 0);
                 ClearDowngradeMarker(exportPath);
                 // The boot hook is removed only after the result is saved, so a crash in between
                 // retries the restore on the next boot.
