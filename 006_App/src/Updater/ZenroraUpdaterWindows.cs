@@ -578,10 +578,10 @@ namespace Updater
             // still on disk; otherwise the state goes straight to restore.
             if (state.RebootRequired && File.Exists(DowngradeWorkFiles.GetStagedUpdaterPath(GetStateProductName())))
             {
-                bool flag = bootHooks.ZZshCMQrlg(GetStateProductName());
+                bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
                 try
                 {
-                    switch (await eventLog.pB6sy28Zjn(GetStateProductName(), flag))
+                    switch (await eventLog.pB6sy28Zjn(GetStateProductName(), elevate))
                     {
                         case ErrorCode.Ok:
                             log.Info("Downgrade reinstall resumed after reboot");
