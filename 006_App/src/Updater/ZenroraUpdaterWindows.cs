@@ -613,18 +613,18 @@ namespace Updater
             return await CompleteDowngradeAsync(state);
         }
 
-        internal static bool AreVersionsCompatible(string s1, string s2)
+        internal static bool AreVersionsCompatible(string first, string second)
         {
             // Unparsable versions count as compatible, so a missing or malformed version never
             // blocks a downgrade.
-            if (!Version.TryParse(s1, out var result) || !Version.TryParse(s2, out var result2))
+            if (!Version.TryParse(first, out var firstVersion) || !Version.TryParse(second, out var secondVersion))
             {
                 return true;
             }
 
             // Only major and minor are compared; for example, 5.2.1 and 5.2.9 match but 5.2 and
             // 5.3 do not.
-            return result.Major == result2.Major && result.Minor == result2.Minor;
+            return firstVersion.Major == secondVersion.Major && firstVersion.Minor == secondVersion.Minor;
         }
 
         private async Task ValidateExportAsync(string exportPath)
