@@ -680,7 +680,7 @@ namespace Updater
                 }
 
                 // The export listing is the expected set that the restored set is checked against.
-                HashSet<string> hashSet = new HashSet<string>(service.szFT71GDJ9(exportPath));
+                HashSet<string> expected = new HashSet<string>(service.szFT71GDJ9(exportPath));
 
                 log.Error("Executing backup logic with new binary");
 
@@ -692,7 +692,7 @@ namespace Updater
 
                 // Only an exact match of both sets counts as verified; extra or missing items both
                 // fail.
-                if (restored.SetEquals(hashSet))
+                if (restored.SetEquals(expected))
                 {
                     BackupCheckReport.Record(okrBamxeCA.D8wnpFvsSm, result: true);
                     result = ErrorCode.RestartNeeded;
@@ -701,7 +701,7 @@ namespace Updater
                 {
                     // After ExceptWith, the set holds the restored items that are absent from the
                     // export.
-                    restored.ExceptWith(hashSet);
+                    restored.ExceptWith(expected);
                     log.Error($"Error while verifying backup logic - found missing pieces: {string.Join(", ", restored)}.");
                     BackupCheckReport.Record(okrBamxeCA.L5fqvM0Wpf, result: false);
                     result = ErrorCode.ElevationNeeded;
