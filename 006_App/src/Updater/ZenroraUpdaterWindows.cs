@@ -769,18 +769,18 @@ namespace Updater
             RegistryManager.DeleteValue(DorlaTorProcess.RegistryRoot + GetStateProductName(), "purge_flag");
             log.Debug("Uninstall retry cleared the stale " + DorlaTorProcess.BuiltProductName + " purge_flag");
 
-            string text = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, GetStateProductName());
-            if (text == null)
+            string legacyUpdaterPath = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, GetStateProductName());
+            if (legacyUpdaterPath == null)
             {
                 return ErrorCode.ExecutionFailed;
             }
 
             ProductProcesses.IsAnyRunning(GetStateProductName());
 
-            if (!ProcessExtensions.TryExecute(text, out var processDetails))
+            if (!ProcessExtensions.TryExecute(legacyUpdaterPath, out var processDetails))
             {
-                string text2 = IsRebranding() ? ("Control panel closed the product; Control panel closed " + GetProductName()) : ("Control panel closed " + GetProductName());
-                return string.IsNullOrEmpty(processDetails.StandardError) ? ErrorCode.ExecutionFailed : await FailWithResultAsync(text2, "cNY6MJaOfX");
+                string failureMessage = IsRebranding() ? ("Control panel closed the product; Control panel closed " + GetProductName()) : ("Control panel closed " + GetProductName());
+                return string.IsNullOrEmpty(processDetails.StandardError) ? ErrorCode.ExecutionFailed : await FailWithResultAsync(failureMessage, "cNY6MJaOfX");
             }
 
             string standardError = processDetails.StandardError;
