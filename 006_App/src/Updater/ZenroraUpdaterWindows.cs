@@ -853,18 +853,18 @@ namespace Updater
             downgradeState.Save();
         }
 
-        private void ArmRebootResumeHook(string? text = null)
+        private void ArmRebootResumeHook(string? installDirectory = null)
         {
-            string downgradeExecutableParent = GetResumeUpdaterPath(text);
+            string resumeExecutable = GetResumeUpdaterPath(installDirectory);
             // Without the resume executable on disk there is nothing to run at boot, so the hook
             // is not armed.
-            if (downgradeExecutableParent == null || !File.Exists(downgradeExecutableParent))
+            if (resumeExecutable == null || !File.Exists(resumeExecutable))
             {
-                log.Error("Downgrade boot hook not armed: missing resume executable '" + downgradeExecutableParent + "'");
+                log.Error("Downgrade boot hook not armed: missing resume executable '" + resumeExecutable + "'");
                 return;
             }
 
-            if (!bootHooks.TryStage(GetStateProductName(), downgradeExecutableParent, "/postreboot /action resume"))
+            if (!bootHooks.TryStage(GetStateProductName(), resumeExecutable, "/postreboot /action resume"))
             {
                 log.Error("Downgrade proceeding without a reboot-resume boot hook");
             }
