@@ -980,8 +980,8 @@ namespace Updater
                 return ErrorCode.ExecutionFailed;
             }
 
-            string text = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, GetStateProductName());
-            if (text == null)
+            string legacyUpdaterPath = installerLocator.StageLegacyUpdater(System.Environment.ProcessPath, GetStateProductName());
+            if (legacyUpdaterPath == null)
             {
                 return ErrorCode.ExecutionFailed;
             }
@@ -990,9 +990,9 @@ namespace Updater
             ProductProcesses.IsAnyRunning(GetStateProductName());
 
             ProcessExecutionDetails processDetails;
-            if (!ProcessExtensions.TryExecute(text, out processDetails))
+            if (!ProcessExtensions.TryExecute(legacyUpdaterPath, out processDetails))
             {
-                string text2 = IsRebranding() ? ("Control panel closed the product; Control panel closed " + GetProductName()) : ("Control panel closed " + GetProductName());
+                string failureMessage = IsRebranding() ? ("Control panel closed the product; Control panel closed " + GetProductName()) : ("Control panel closed " + GetProductName());
                 // A failed launch with no error output is a plain execution failure; with output
                 // it is treated as a roll-back.
                 if (string.IsNullOrEmpty(processDetails.StandardError))
@@ -1001,7 +1001,7 @@ namespace Updater
                 }
 
                 log.Warn("Control panel error output: " + processDetails.StandardError);
-                return await FailWithResultAsync(text2, "52El2o3fwB");
+                return await FailWithResultAsync(failureMessage, "52El2o3fwB");
             }
 
             string standardError = processDetails.StandardError;
