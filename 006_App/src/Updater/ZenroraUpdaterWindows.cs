@@ -1048,8 +1048,8 @@ namespace Updater
                 return ErrorCode.ExtractionFailed;
             }
 
-            string text = UnzippedUpdater.GetPathIfExists();
-            if (text == null)
+            string helperPath = UnzippedUpdater.GetPathIfExists();
+            if (helperPath == null)
             {
                 return ErrorCode.ExtractionFailed;
             }
@@ -1069,7 +1069,7 @@ namespace Updater
                 migrationTargetFolder = Path.Combine(MigrationHelperFolder.GetBaseDirectory(), "fwpMigrationHelper");
                 Directory.CreateDirectory(migrationTargetFolder);
                 await stateStore.KillMainAgent();
-                PrepareFwpMigrationHelper(text, migrationTargetFolder);
+                PrepareFwpMigrationHelper(helperPath, migrationTargetFolder);
                 await Task.Delay(2000);
             }
             catch (Exception exception)
@@ -1079,15 +1079,15 @@ namespace Updater
                 return ErrorCode.RestartNeeded;
             }
 
-            var result2 = await RunMaintenanceHelper(text);
+            var helperResult = await RunMaintenanceHelper(helperPath);
             // The migration folder is cleaned up only after success and when migration is not
             // explicitly requested; a null ShouldMigrate also allows cleanup.
-            if (result2.Succeeded() && productSettings.GetUpdaterParams().ShouldMigrate != true)
+            if (helperResult.Succeeded() && productSettings.GetUpdaterParams().ShouldMigrate != true)
             {
                 new FolderTools.FolderRemover().DeleteWithContents(migrationTargetFolder);
             }
 
-            return result2;
+            return helperResult;
         }
 
         private ErrorCode FinalizeDowngradeResult(ErrorCode result, string reason)
