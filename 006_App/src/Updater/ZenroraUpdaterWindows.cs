@@ -1104,11 +1104,11 @@ namespace Updater
         {
             DowngradeState state = DowngradeState.Read(GetStateProductName());
             ILifecycleService repository = environment;
-            bool flag = File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName()));
-            string text;
+            bool stagedPackageExists = File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName()));
+            string runningVersion;
             try
             {
-                text = GetFileVersion(flag ? DowngradeWorkFiles.GetRunningBuildFilePath(flag ? "Zenrora.Launcher.exe" : "Zenrora.exe") : DowngradeWorkFiles.GetRunningServicePath(GetStateProductName()));
+                runningVersion = GetFileVersion(stagedPackageExists ? DowngradeWorkFiles.GetRunningBuildFilePath(stagedPackageExists ? "Zenrora.Launcher.exe" : "Zenrora.exe") : DowngradeWorkFiles.GetRunningServicePath(GetStateProductName()));
             }
             catch (Exception exception)
             {
@@ -1116,14 +1116,14 @@ namespace Updater
                 return ErrorCode.InvalidChecksum;
             }
 
-            string text2 = productSettings.GetUpdaterParams().VersionBeforeUpdate ?? string.Empty;
-            bool num = AreVersionsCompatible(text, text2);
+            string targetVersion = productSettings.GetUpdaterParams().VersionBeforeUpdate ?? string.Empty;
+            bool versionsCompatible = AreVersionsCompatible(runningVersion, targetVersion);
             // For example, a before-update version of 4.1.0 against this build's 4.1.7 logs same
             // major/minor.
-            log.Info($"Rollback compatibility check: before-update (target) {text2}, this build {text} -> " + (num ? "same major/minor" : "major/minor mismatch"));
+            log.Info($"Rollback compatibility check: before-update (target) {targetVersion}, this build {runningVersion} -> " + (versionsCompatible ? "same major/minor" : "major/minor mismatch"));
             IReinstallSource repositoryVersionService = new ReinstallSource(RunningBuild.Current().GetProductName(), RunningBuild.Current().GetVersion());
             log.Debug(state.GetAsString("After setting work folder and version file:"));
-            log.Info("Target version is: " + (string.IsNullOrWhiteSpace(text2) ? "empty" : string.IsNullOrWhiteSpace(text2) ? "empty" : text2));
+            log.Info("Target version is: " + (string.IsNullOrWhiteSpace(targetVersion) ? "empty" : string.IsNullOrWhiteSpace(targetVersion) ? "empty" : targetVersion));
             // When the check holds, the reinstall is left to boot: the state is saved as
             // AwaitingReboot and the resume hook is armed.
             if (DowngradeWorkFiles.HasPendingFileRenames(GetStateProductName()))
@@ -1162,7 +1162,7 @@ namespace Updater
                 {
                     // Without a before-update version, the local export path is used as the
                     // target.
-                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(text2) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
+                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(targetVersion) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
                 }
             }
             catch (Exception exception)
