@@ -1121,7 +1121,7 @@ namespace Updater
             // For example, a before-update version of 4.1.0 against this build's 4.1.7 logs same
             // major/minor.
             log.Info($"Rollback compatibility check: before-update (target) {targetVersion}, this build {runningVersion} -> " + (versionsCompatible ? "same major/minor" : "major/minor mismatch"));
-            IReinstallSource repositoryVersionService = new ReinstallSource(RunningBuild.Current().GetProductName(), RunningBuild.Current().GetVersion());
+            IReinstallSource reinstallSource = new ReinstallSource(RunningBuild.Current().GetProductName(), RunningBuild.Current().GetVersion());
             log.Debug(state.GetAsString("After setting work folder and version file:"));
             log.Info("Target version is: " + (string.IsNullOrWhiteSpace(targetVersion) ? "empty" : string.IsNullOrWhiteSpace(targetVersion) ? "empty" : targetVersion));
             // When the check holds, the reinstall is left to boot: the state is saved as
@@ -1150,7 +1150,7 @@ namespace Updater
                     log.Error($"Restore folder not found bktx {state.ExportPath}");
                 }
 
-                repositoryVersionService.UseLocation(RepositoryLocation.WorkFolder);
+                reinstallSource.UseLocation(RepositoryLocation.WorkFolder);
                 string restorePath = CallTypeSettings.Load(false).LaYwcA2tLn().GetValue("executorExportRestorePath");
                 // A restore path supplied by the console overrides the default target.
                 if (!string.IsNullOrWhiteSpace(restorePath))
