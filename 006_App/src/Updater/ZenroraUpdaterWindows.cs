@@ -1103,7 +1103,6 @@ namespace Updater
         private async Task<ErrorCode> PrepareReinstallAsync()
         {
             DowngradeState state = DowngradeState.Read(GetStateProductName());
-            ILifecycleService repository = environment;
             bool stagedPackageExists = File.Exists(DowngradeWorkFiles.GetStagedContentZipPath(GetStateProductName()));
             string runningVersion;
             try
@@ -1156,13 +1155,13 @@ namespace Updater
                 if (!string.IsNullOrWhiteSpace(restorePath))
                 {
                     log.Info("Using the console-supplied migration target " + restorePath);
-                    result = repository.mbegb0eqh7(restorePath, overwrite: true);
+                    result = environment.mbegb0eqh7(restorePath, overwrite: true);
                 }
                 else
                 {
                     // Without a before-update version, the local export path is used as the
                     // target.
-                    result = repository.mbegb0eqh7((!string.IsNullOrWhiteSpace(targetVersion) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
+                    result = environment.mbegb0eqh7((!string.IsNullOrWhiteSpace(targetVersion) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
                 }
             }
             catch (Exception exception)
