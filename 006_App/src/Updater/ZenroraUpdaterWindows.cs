@@ -1216,12 +1216,12 @@ namespace Updater
                 log.Info("Starting the downgrade rollback");
                 state.Phase = DowngradePhase.RollingBack;
                 state.Save();
-                bool flag = bootHooks.ZZshCMQrlg(GetStateProductName());
+                bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
                 try
                 {
                     // The rollback reinstall runs with the /rollback switch; only Ok marks the
                     // state RolledBack.
-                    ErrorCode updateResult = await eventLog.pB6sy28Zjn(GetStateProductName(), flag, "/rollback");
+                    ErrorCode updateResult = await eventLog.pB6sy28Zjn(GetStateProductName(), elevate, "/rollback");
                     if (updateResult == ErrorCode.Ok)
                     {
                         log.Info("Restored the previously installed build");
