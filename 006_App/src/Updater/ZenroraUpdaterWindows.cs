@@ -1250,9 +1250,9 @@ namespace Updater
                     return ErrorCode.InvalidChecksum;
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                log.Error(exception2, "Downgrade roll-back entry failed");
+                log.Error(exception, "Downgrade roll-back entry failed");
                 return ErrorCode.InvalidChecksum;
             }
         }
