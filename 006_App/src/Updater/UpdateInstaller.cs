@@ -26,21 +26,21 @@ namespace Updater
 			// continue.
 			bool canLockFiles;
 			bool canLockDataRoots;
-			bool flag;
+			bool canUnloadNetfilter;
 			try
 			{
 				canLockFiles = installContext.CanLockFiles(null);
 				canLockDataRoots = installContext.CanLockDataRoots(GetProductName());
-				flag = await environment.CanUnloadNetfilterAsync();
+				canUnloadNetfilter = await environment.CanUnloadNetfilterAsync();
 			}
 			catch (Exception exception2)
 			{
 				log.Warn(exception2, "Rebranding pre-flight: verify probe failed");
 				return await AbortWithReasonAsync("verify probe failed");
 			}
-			log.Info($"Rebranding pre-flight: canLockFiles={canLockFiles}, " + $"canLockDataRoots={canLockDataRoots}, canUnloadNetfilter={flag}");
+			log.Info($"Rebranding pre-flight: canLockFiles={canLockFiles}, " + $"canLockDataRoots={canLockDataRoots}, canUnloadNetfilter={canUnloadNetfilter}");
 			// When any probe fails, only an allowed reboot lets the rebrand continue.
-			if (canLockFiles && canLockDataRoots && flag)
+			if (canLockFiles && canLockDataRoots && canUnloadNetfilter)
 			{
 				return null;
 			}
