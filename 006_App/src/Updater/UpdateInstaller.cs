@@ -33,9 +33,9 @@ namespace Updater
 				canLockDataRoots = installContext.CanLockDataRoots(GetProductName());
 				canUnloadNetfilter = await environment.CanUnloadNetfilterAsync();
 			}
-			catch (Exception exception2)
+			catch (Exception exception)
 			{
-				log.Warn(exception2, "Rebranding pre-flight: verify probe failed");
+				log.Warn(exception, "Rebranding pre-flight: verify probe failed");
 				return await AbortWithReasonAsync("verify probe failed");
 			}
 			log.Info($"Rebranding pre-flight: canLockFiles={canLockFiles}, " + $"canLockDataRoots={canLockDataRoots}, canUnloadNetfilter={canUnloadNetfilter}");
