@@ -6,8 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using H2spA0PI8muMku2IS61g;
-using mNQyeGvijLEF5qdCB0a;
 using Newtonsoft.Json;
 using NLog;
 using DorlaTor.Core;
@@ -23,7 +21,6 @@ using DorlaTor.Core.Updater;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using SharpCompress.Archives;
-using uJX9EVEtMU4amR7v2iQ;
 using VpnStateExtensions;
 
 namespace AgentUpdates

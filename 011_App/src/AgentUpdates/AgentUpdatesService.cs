@@ -32,7 +32,6 @@ using SharpCompress.Common;
 using SharpCompress.Readers;
 using VpnExtensions;
 using VpnService;
-using wqp7a6riltNpIQYDMDu;
 
 namespace AgentUpdates {
     public class AgentUpdatesService :

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using HlFENFtjtoHtbVm6rIV;
-using t5D4Tpim9V8LUKvXpLK;
 using NativeIpHelper;
 
 namespace ArpLookup

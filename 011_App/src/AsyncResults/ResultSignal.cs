@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using NK0lExL6rl2seDxW9hv;
 
 namespace AsyncResults
 {

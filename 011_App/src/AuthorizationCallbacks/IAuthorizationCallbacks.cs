@@ -1,6 +1,3 @@
-using yANUDxyrkYJsMmnLfKHu;
-using RekYWyyr3TCHmXG8auII;
-using hawDYQyradi4K103PltA;
 
 namespace AuthorizationCallbacks
 {

@@ -4,9 +4,6 @@ using System.Timers;
 using NLog;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Sdp;
-using dCg1QEEgieWliTpTSTF2;
-using jCpqkdEgKvshGS4DCYCG;
-using thAraNEWmmPV5nksLE3i;
 
 public class AutoLogoutService
 {

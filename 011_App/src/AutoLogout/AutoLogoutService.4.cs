@@ -1,6 +1,4 @@
-using A7GVNcrZxPr727lXmKAU;
 using EventSources;
-using GeFaGhrZgxoW8FbI2QGf;
 using NLog;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Sdp;

@@ -1,4 +1,3 @@
-using tNAkgX3LwiuNkjaWr7v3;
 
 namespace Callbacks
 {

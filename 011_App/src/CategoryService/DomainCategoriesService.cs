@@ -5,14 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using AST0nL3gkj86MLpyNkFw;
-using cyuwdP3449B5vMW3FZ63;
-using D3AM9G34xgxoDuYVvf1Z;
-using JBa5Ty3gbe3l8CmRlcu5;
-using ktl0XT34ik3TLYIl2V0e;
-using mcL14U34eO2gFj3TPZrm;
-using MZ9XqA3THJVOmy2uNpFp;
-using strBmy3gKlpIol2vFTF9;
 using StatusCode = StatusCodes.StatusCode;
 
 namespace CategoryService

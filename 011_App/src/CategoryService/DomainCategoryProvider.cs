@@ -5,16 +5,7 @@ using System.Threading;
 using Grpc.Core;
 using NLog;
 using SwgCloudUnit;
-using afPY29BRJD19683SNhY;
-using bdkTGyLNajowKJWjGXU;
-using JbcAKhL4UTZscV0vWta;
-using OydGmkPiQEklqZno9aD;
-using rbcvpfm0QR8089aJZo9v;
 using ResponseStreams;
-using Rxu8e9PpKVS3mwBSX6w;
-using SS9W39Fm6SouyvUPavJ;
-using vrUxiML5SFyd8BD64aN;
-using XuDly7jGeACCIMoy81u;
 using ResultCode = StatusCodes.ResultCode;
 
 namespace CategoryService

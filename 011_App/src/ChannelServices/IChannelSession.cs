@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using sdpv2.api.constants;
-using CnR1KZt2dQXclfYDOxh;
 
 #pragma warning disable CS1591
 #pragma warning disable IDE1006 // Naming Styles

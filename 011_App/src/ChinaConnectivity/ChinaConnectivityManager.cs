@@ -3,7 +3,6 @@ using ChinaDetection;
 using ChinaLocation;
 using EnvironmentUpdates;
 using EventReporting;
-using lveQ13QFP20AxoYbCAt6;
 using ChinaProbeResults;
 using NLog;
 using DorlaTor.Core;
@@ -21,9 +20,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using tmXRgeQFbwVt14fOqDcD;
 using VpnService;
-using yyoiFYQbXTGWgFRfiZsV;
 using ApplyResult = global::ChinaConnectivity.ChinaCheckTrigger;
 using ConfigurationManager = DorlaTor.Core.ConfigurationManager;
 

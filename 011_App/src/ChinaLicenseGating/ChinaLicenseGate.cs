@@ -1,7 +1,6 @@
 using Readiness;
 using DorlaTor.Core.SwgAlwaysOn;
 using System;
-using tmXRgeQFbwVt14fOqDcD;
 
 namespace ChinaLicenseGating
 {

@@ -1,6 +1,5 @@
 using Logger = NLog.Logger;
 using DeviceState;
-using lveQ13QFP20AxoYbCAt6;
 using ChinaProbeResults;
 using Networking.Routes;
 using NLog;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using WQI8xMS4BeCiYlJWjBQ;
 
 
 namespace ComCallbacks

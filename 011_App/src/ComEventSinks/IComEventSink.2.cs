@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using StatusCallback = CompletionCallbacks.ICompletionCallback;
-using iagt4PwBlksRG1p3pA1I;
-using lE6aljwBG39EeCVXyrOB;
 
 namespace ComEventSinks;
 

@@ -1,4 +1,3 @@
-using Qydr4xyDqFZusKXLD2yZ;
 using System.Runtime.InteropServices;
 
 namespace ComEventSinks

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using LoggingBase;
-using U6GdLtMuqEc9Yw7byi7F;
-using z2WEdO9kGwlSe8DEMac;
 
 namespace ComLogging;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using StatusCallback = CompletionCallbacks.ICompletionCallback;
-using iagt4PwBlksRG1p3pA1I;
 
 namespace ComOperations;
 

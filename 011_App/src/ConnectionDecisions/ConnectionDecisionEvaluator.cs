@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DorlaTor.Core.Connectivity;
 using DorlaTor.Core.EventReporters;
-using LDZHsv4iHluh0mDmbGj;
-using JLcsS4gVUUG2AhpSrgmJ;
 using DorlaTor.Core.Vpn;
 using NLog;
 

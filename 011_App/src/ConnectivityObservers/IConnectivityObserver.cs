@@ -1,4 +1,3 @@
-using Mu0KZZyCfArUo4ZckRmu;
 using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Model;
 using System;

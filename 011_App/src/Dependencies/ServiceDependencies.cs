@@ -1,8 +1,6 @@
 namespace Dependencies
 {
-	using cD8JXXC5TE5aAxwaVle;
 	using DorlaTor.Core.SwgAlwaysOn;
-	using O2WFm2Ysuk2kj68lTsHW;
 
 	/// <summary>
 	/// Bundles the shared services that connection states obtain through their base class.

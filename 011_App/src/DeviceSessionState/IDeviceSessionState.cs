@@ -1,5 +1,3 @@
-using GXaI3LTm1YOkSmT14aV;
-using PxA2e1ufFruLLhyP0FO;
 using DorlaTor.Core;
 using DorlaTor.Core.Sdp;
 using DorlaTor.Core.Sdp.Models;

@@ -2,7 +2,6 @@ namespace DisconnectedStates
 {
 	using System;
 	using Dependencies;
-	using LPy9nRJcXT1eSpHTl0Y;
 	using Newtonsoft.Json.Linq;
 	using NLog;
 

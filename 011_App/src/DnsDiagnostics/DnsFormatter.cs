@@ -2,15 +2,7 @@ namespace DnsDiagnostics {
     using System;
     using System.Linq;
     using System.Net;
-    using B8O8QugEAYTvoyEGV6yR;
-    using isuOougXnPxRD8NbmaTG;
-    using kEM1kqgvelrxN5VaCeOO;
-    using RB0AOqgEoldcyIUrHPLo;
     using RedirectionRoutes;
-    using RmXXcugESqMW6JV3VAXC;
-    using sgATHjg3oHBesnDGSktg;
-    using v6rwEcg3K8Ypx8fR7KY8;
-    using xieSFCg3p0pxLfrDvIYd;
 
     public static class DnsFormatter {
 

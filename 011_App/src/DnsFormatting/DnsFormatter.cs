@@ -1,15 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using gNVlbCoQW9but08TGSel;
-using jORQlWobiQyAuiAhpKm6;
-using LdQNjNoQ1DAPNVnW8upH;
-using m7qTLLo31cWm26bAg8DF;
-using NZ0qIsobkAPasTA2wmGq;
-using o1d5emoxymCBA3aGlF9T;
-using o1PGV0o307CHiUYsOSGU;
-using roGgfUo3WO1oc7BvDgSA;
-using TtcVc1o3GXZwU8Ml2EdC;
 
 namespace DnsFormatting;
 

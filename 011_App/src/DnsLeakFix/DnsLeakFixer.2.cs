@@ -6,15 +6,12 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using d2YUZArg7MeSuO5YdRb;
-using l4JL9VXIfS50jLa8G5V;
 using Naming;
 using NLog;
-using r1kupi2xa7NEkSdT4Xo;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Vpn;
 using SmartNameResolutionPolicy;
-using YjLdVfXrvpIc6Tn5Opq;
 #nullable disable
 namespace DnsLeakFix
 {

@@ -5,7 +5,6 @@ using ARecordTypes;
 using CNameRecords;
 using DnsMessaging;
 using DnsRecordModel;
-using K9rruGQtIbUv5KgypIMl;
 using PtrRecords;
 using SoaRecords;
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using DnsNames;
 using DnsRecordModel;
-using XgSy4OQam6j4BSyX2AOx;
 
 namespace DnsRecords;
 

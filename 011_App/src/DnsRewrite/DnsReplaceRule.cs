@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using ARSoft.Tools.Net;
-using hXAtB7zvARZ0RYGHTs0;
 
 namespace DnsRewrite
 {

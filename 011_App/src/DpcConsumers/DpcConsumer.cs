@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 
 using NLogSinks;
-using N2UuhfQoJiVhthnlE0po;
 using NLog;
 using DpcEventSinks;
 using SdpMessageCodes;

@@ -5,7 +5,6 @@ using NLog;
 using Zenrora.CrossSolution;
 
 using Events.DpcCallbacks;
-using O58cshQoLIKWNx8TJRPN;
 using SdpMessageCodes;
 using DpcEvents;
 

@@ -1,4 +1,3 @@
-using hOWrkDn5hadDYPDaTCC;
 using OsqueryExecution;
 using Newtonsoft.Json.Linq;
 using NLog;

@@ -1,9 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using eDgfudoREbRQEGNf4rlL;
-using g6T4WV75Z0efj11bska;
 using NLog;
-using O9snTSodO1jC9kJM6GjU;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Sdp;
 

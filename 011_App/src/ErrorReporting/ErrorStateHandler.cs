@@ -1,5 +1,3 @@
-using bd7bu8UX1LZmJVyDEWx;
-using iQSlttU3sva0I1Ur6mp;
 using Newtonsoft.Json.Linq;
 using OBtMCeBlAbGXMBZNGUL;
 using DorlaTor.Core.EventReporter;

@@ -1,7 +1,5 @@
 namespace ErrorStates
 {
-	using LPy9nRJcXT1eSpHTl0Y;
-	using O2WFm2Ysuk2kj68lTsHW;
 	using DorlaTor.Core.EventReporter;
 	using Newtonsoft.Json.Linq;
 	using Ace;

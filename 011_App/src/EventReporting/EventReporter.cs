@@ -1,5 +1,4 @@
 using NLog;
-using Q89X8mMEJDUqc7SWWR8b;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Ipc.Model;

@@ -1,11 +1,7 @@
-using cD8JXXC5TE5aAxwaVle;
-using mI2qtWVF5nDuLOIvw91;
-using O2WFm2Ysuk2kj68lTsHW;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.InterProcessCommunication;
 using DorlaTor.Core.NamedPipesIpc;
 using System.Threading.Tasks;
-using Tf50OomMVSWITPHxi17;
 
 
 namespace EventReporting {

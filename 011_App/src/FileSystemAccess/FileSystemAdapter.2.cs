@@ -1,4 +1,3 @@
-using GDcmhKKFtPBxHBIuVnQ;
 using System.IO;
 
 namespace FileSystemAccess

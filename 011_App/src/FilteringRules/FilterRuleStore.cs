@@ -10,9 +10,6 @@ using ARSoft.Tools.Net;
 using nfapinet;
 using NLog;
 using DorlaTor.Service.NetworkFiltering;
-using WxWN0GY35m2EgUGIOo7g;
-using C5M4GRY81b9qPUIWmYpK;
-using oVNW0qYlErA7prkowmbG;
 
 namespace FilteringRules
 {

@@ -5,26 +5,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using NLog;
 using Newtonsoft.Json;
-using hMpyR8ykEGyea7MjO1W;
-using YeB0uPhlWMudiueY0xu;
-using BoLQVu8I2Uv3Kx2ncmR;
-using fArIVo8hSQOL3g8HB0U;
-using xaelINRNW7lf0aUxlB1;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core;
 using Logging;
-using wvRnnh8FlvB5Ox17Nqo;
-using IFQC168vt5LFFZpJ0aG;
-using bJlUZPHbZlPBitH2oWX;
 using Requests;
-using d9hbvDJ2bm7ETjd1kY0;
-using d3knLNRJJMZUec0Fb0a;
-using nQXkfOo2ag7eL5ETcQD;
-using dpeSunDPA1SKK84CCwD;
-using yEhx0b8uPkXgNsnUeJW;
-using Ym1jegJdCX64igAQBL8;
 using IpRouteManagement;
-using zqo6p3Ib1gBO3oq0Ddn;
 using FireflyModuleRef = FireflyModules.IOperationHostExtended;
 
 namespace Firefly

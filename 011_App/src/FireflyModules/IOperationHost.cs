@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using fxpPRhiuBuGmatXwYBV;
 using ComUnknown = CompletionCallbacks.ICompletionCallback;
 
 namespace FireflyModules;

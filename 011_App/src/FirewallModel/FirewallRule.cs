@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using FirewallRuleFormatting;
 using m647Ne5NNB5oKVrp1TK;
-using MfVVmqaN6pwZadEvX5c;
 using DorlaTor.Service.NetworkFiltering;
-using wWffGd5fWoV2Uib13uv;
 
 namespace FirewallModel
 {

@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using G4X3CYgqFtJjZqCVxnO9;
 using Grpc.Core;
 using Grpc.Net.Client;
 using NLog;

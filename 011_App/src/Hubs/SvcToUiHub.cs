@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using MagicOnion.Server.Hubs;
-using QH5juqy39JEiXnTyFNC;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.Misc;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using fADB4wYfNXjouGRSXSTe;
 using NLog;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporters;

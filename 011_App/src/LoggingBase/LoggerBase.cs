@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using cgTvcb9L3VttlhxGdT7;
-using U6GdLtMuqEc9Yw7byi7F;
 
 namespace LoggingBase;
 

@@ -1,20 +1,6 @@
-using AFUgwGtqTHfx4OYSBmD;
-using ajWirqIv3oA72RUEKNQ;
-using bHsD3RjaXqOqWaHdW9N3;
-using bjdAPBVSoSGLkScscFD;
-using bVQmi4b3egjJJCUiKSS;
-using hkaLky2K3OJJfwLSlIc;
-using JZOgIGAm0WUeZx0OcwH;
-using l7jgP9lYNQ76LtjjfZR;
-using LR7VFrjaZJHihAawKui2;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using NLog;
-using oVBICKPPag8k5lqe46W;
-using pHGq0n0y1C2jTSQ3Cal;
-using pjY4XTUHHvI2NCxihEL;
-using plXlKTjaHHh18coOnuNI;
-using qhQ1PPjzHmnY3TkdJQH;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Extensions;
@@ -43,13 +29,7 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using t8uXscj0lcpx9FmDhnEc;
-using u0l6MoJfYjVLiFfRS2L;
-using X1AnfsrgGAu8kXmqOpf;
-using x1RhZGjyiwQVuSVi12E;
 using xEMf5DrW0ei0VyweGkU;
-using xrsvsIu29QKyiF9mr1X;
-using xsZnNK91TFwQaVm6jcL;
 
 namespace LoginServices
 {

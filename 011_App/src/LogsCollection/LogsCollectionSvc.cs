@@ -7,13 +7,7 @@ namespace LogsCollection
 	using System.Text.RegularExpressions;
 	using System.Threading.Tasks;
 	using System.Threading;
-	using cD8JXXC5TE5aAxwaVle;
-	using E0Jy87AUfOSnDEpimhq;
-	using EkKcasCIOfc84Sy7qDq;
-	using JcQmWMYyv9TT6AAiYS5U;
-	using nHWYwXmDBXArjpxo7s0;
 	using NLog;
-	using O2WFm2Ysuk2kj68lTsHW;
 	using Zenrora.CrossSolution;
 	using DorlaTor.Core;
 	using DorlaTor.Core.Ipc.Client;
@@ -23,9 +17,6 @@ namespace LogsCollection
 	using DorlaTor.Core.SwgAlwaysOn;
 	using DorlaTor.Core.WebApiInterface;
 	using DorlaTor.Core.EventReporter;
-	using TkEnbYAxV00W0DMh57d;
-	using xqCGMDA2Tdje6gFSEfc;
-	using YN2amnA3xZH53BxEPV8;
 	public class LogsCollectionSvc : ILogsCollectionSvc
 	{
 		private static readonly Logger Log = LogManager.GetCurrentClassLogger();

@@ -6,7 +6,6 @@ using FireflyModules;
 using ProcessControl;
 using DorlaTor.Core.Extensions;
 using NLog;
-using WQI8xMS4BeCiYlJWjBQ;
 
 namespace ModuleContracts
 {

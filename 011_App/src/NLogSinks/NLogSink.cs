@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using N2UuhfQoJiVhthnlE0po;
 using ErrorCodeEncoding;
 using NLog;
 using NLogLevel = NLog.LogLevel;

@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using EB2d2yb0wl9n7fnW3aU;
-using tKGWU1beYYSNxh7Pxnr;
 using SockAddrIn4 = NativeRouting.NativeNetworkInterop.SockAddrIn;
 using SockAddrIn6 = NativeRouting.NativeNetworkInterop.SockAddrIn6;
 

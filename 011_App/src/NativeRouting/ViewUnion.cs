@@ -1,5 +1,3 @@
-using zhfROuE5ij0ZK0iuifQ;
-using XiE5BZEQ79ZOPN8WllS;
 using System.Runtime.InteropServices;
 
 namespace NativeRouting;

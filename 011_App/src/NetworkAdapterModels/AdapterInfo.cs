@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using NativeRouting;
-using phfNrgbJC5VbNkGK87i;
 using NativeIpHelper;
 using NetworkInterfaceKind = System.Net.NetworkInformation.NetworkInterfaceType;
 

@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using fOrYjVfb9wfxr7urJbW;
-using fs7inGkf1sRHDIiZ8cW;
-using qbQ351fQtw0E7f9CaAB;
 using UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF;
 using NLog;
 

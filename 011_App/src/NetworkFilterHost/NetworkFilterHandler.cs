@@ -24,9 +24,6 @@ using NetworkFilterRules;
 using PacketHandling;
 using RuleExtensions;
 using ChinaProbeResults;
-using mMUWg3Qa6q2CLgN57WuA;
-using po4VKtQvbCq8uVUDJx89;
-using XgSy4OQam6j4BSyX2AOx;
 using ApplyResult = global::PacketHandling.InjectionResult;
 
 namespace NetworkFilterHost

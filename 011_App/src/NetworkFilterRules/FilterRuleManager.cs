@@ -1,10 +1,5 @@
 using ARSoft.Tools.Net;
-using BjcQ2mlKjllSuklJBVZ;
-using dCKBgTLa4dOAZXhUwXe;
-using Fu8Th3LlbTmBEJvwxZq;
 using Heijden.DNS;
-using NGjCc1c3nv8BNaw40M3;
-using nCJRetUjWwUs3WGft6J;
 using NLog;
 using nfapinet;
 using DorlaTor.Service.NetworkFiltering;

@@ -1,8 +1,6 @@
 using System;
 using System.Net;
-using bHO7I4nSaxTXrj6sadb;
 using DorlaTor.Service.NetworkFiltering;
-using VYHU2G0bPYXwy9gf09i;
 
 namespace NetworkFilterRules
 {

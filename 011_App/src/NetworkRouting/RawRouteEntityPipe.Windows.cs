@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using fqGF9xKATxJOM7cMvl1;
 
 namespace NetworkRouting
 {

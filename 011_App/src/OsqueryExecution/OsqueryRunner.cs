@@ -1,5 +1,4 @@
 using NLog;
-using hOWrkDn5hadDYPDaTCC;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

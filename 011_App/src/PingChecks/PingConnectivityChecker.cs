@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.NetworkInformation;
-using q6eXcfgtyY0YBLPPlPjq;
 
 namespace PingChecks
 {

@@ -5,11 +5,9 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.Vpn;
 using System;
 using System.Threading.Tasks;
-using AaCtaXQuMqqAYaTSum8l;
 using VpnConnectorContract;
 using VpnExtensions;
 using VpnService;
-using wqp7a6riltNpIQYDMDu;
 using Connectivity = DorlaTor.Core.Connectivity;
 using IpcUserProfile = DorlaTor.Core.Ipc.Model.UserProfile;
 

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using AaCtaXQuMqqAYaTSum8l;
 using ChannelManagement;
 using DeviceState;
 using Ipc.ClientSession;

@@ -1,7 +1,5 @@
-using gpi1ybyZMfOYSOIbNDy;
 using Newtonsoft.Json;
 using NLog;
-using OQm3lVq4hh6bD5G4Ng8;
 using DorlaTor.Core;
 using DorlaTor.Core.SwgAlwaysOn;
 using System;
@@ -10,9 +8,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using u7XPakqO5rCtkDGjFMR;
-using zXJnoFy9Mb8AgtOimTK;
-using aRAIVZy2DCNDyFy3je1;
 
 namespace ProcessProtection
 {

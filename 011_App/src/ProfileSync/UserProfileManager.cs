@@ -30,7 +30,6 @@ using SessionMonitoring;
 using SettingMerging;
 using SettingsStorage;
 using UserProfileMigration;
-using wqp7a6riltNpIQYDMDu;
 using Constants = DorlaTor.Core.Constants;
 using ConfigurationManager = DorlaTor.Core.Configuration.ConfigurationManager;
 #endregion

@@ -1,16 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using G1BvHxHk5g6LNIfUfPG;
 using DorlaTor.Core.Extensions;
 using SRBnsaDmQw8vjpcjvFV.zufOSADfnQH5PasdMAy;
 using DorlaTor.Core.DllLoader;
-using Wh90VhUU0TfCnTLnnko;
-using clSPLlLxqjClNRM2YWVi;
-using FKn92qHOy3ZfRlJowk3;
 using LogLevel = Gn0AhkLcBoEjiBPhIPAU.LogLevel;
 using NLog;
-using P4mT2VHJRUPAUrykOr9;
 
 namespace ProtectionLibrary
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using KGlVZKcfIWHEF4j3jg1;
 using NLog;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.WebApiInterface;

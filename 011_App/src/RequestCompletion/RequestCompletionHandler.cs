@@ -6,10 +6,6 @@ namespace RequestCompletion
     using NLog;
     using System;
     using System.Runtime.InteropServices;
-    using W9rayy8VRfyURpcemyx;
-    using mFl6KyIQQPJE9TXwU4X;
-    using yEhx0b8uPkXgNsnUeJW;
-    using jojqIb8QvqRGWGw5PZQ;
 
     /// <summary>
     /// Reports each finished request back to the sink as an HRESULT. COM failures are logged and

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using d9hbvDJ2bm7ETjd1kY0;
 
 namespace Requests
 {

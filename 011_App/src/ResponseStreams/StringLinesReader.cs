@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using OydGmkPiQEklqZno9aD;
-using Rxu8e9PpKVS3mwBSX6w;
-using X3OI3ALZBeSrgmdkLkS;
 
 namespace ResponseStreams
 {

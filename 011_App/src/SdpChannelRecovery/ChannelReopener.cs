@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using j0TZqZbWVSPdMjX9XCJ;
 using NLog;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Sdp;

@@ -8,7 +8,6 @@ using DeviceState;
 using ErrorResponseFields;
 using Machines;
 using Newtonsoft.Json.Linq;
-using p8jv8FQ7a895YC7oxyZS;
 using ProfileSync;
 using DorlaTor.Agent.Analytics;
 using DorlaTor.Core;

@@ -2,18 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using BbSSEUBRuaQ0QDQ2n3rF;
 using ConfigManagerApi.Constants;
 using Telemetry.Parsing;
-using GPm22Et9KOTR1PQ1pE6;
-using GYd3shVthhluxLpqKYr;
-using KGlVZKcfIWHEF4j3jg1;
-using LIRLSRBlGL7EJtRjqRpq;
-using lkmM7qBlNlIeIngvbrlg;
 using Newtonsoft.Json;
 using NLog;
-using O7JST5BLigebqamuBOkC;
-using p8v1mAfKXSxcxHCNipv;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Ipc.Client;
@@ -27,11 +19,6 @@ using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Core.Vpn;
 using sdpv2.api.model;
 using DorlaTor.Core.Connectivity;
-using tIW1TqjpZmp4kRZH8hI;
-using tZ4WcjjRc2Dj8OOrtN0;
-using WSGRbODgWmEd7rWDIk9;
-using YCiBOQ3aXGNIkSYYrDR;
-using yunOfaOZWmTbtjKLTvg;
 
 namespace SdpV2Integration
 {

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using qO3fDFEeEhn6Xa42vtU;
 
 namespace SecurityEngineCallbacks
 {

@@ -20,7 +20,6 @@ using LanIsolation;
 using NetworkBlocking;
 using RuntimeSettingsEvents;
 using WifiIpcService;
-using mVwpT5eNf7O5VyNIaqx;
 
 namespace ServiceConfiguration;
 

@@ -7,18 +7,13 @@ using System.IO;
 using System.Xml;
 using System.Diagnostics;
 using System.Linq;
-using q2VJrGGWEIE5M9kkOxp;
 using System.Reflection;
-using LC23lTG4Un6LXN0DFf1;
 using System.Collections.Generic;
 using System.Threading;
 using System.ServiceProcess;
-using i5Lp5SjSohutTx8XlMu;
 using NLog;
 using System.DirectoryServices.AccountManagement;
 using Topshelf.HostConfigurators;
-using sGuKaxQuEnSZfCLHKSW;
-using IrUYGAq3PHhdGV61jcc;
 
 namespace ServiceHost
 {

@@ -27,27 +27,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using Netfilter;
 using SnowplowReporting;
-using BZDqvpKhOux5SO7D6S;
-using Bc2qd2HcFKZFFrfdDLv;
-using EM3D24DceUkThhwMDYI;
-using NbyPVmSGTdT07KNKggR;
-using Neugi0V0Akb6cZofD5h;
-using ON6cXxrAuphXVsAMJWX;
-using R3dCMJdOJLHlbTrwJ3j;
-using TD24MOYlalKJ0iipB4O;
-using UH9MF26WieKNdfiAGTM;
-using VdRK0ECEfveMXETytS0;
-using WMdIjax4pe4WRtx2BbG;
-using ceXbgAaqWTeRGNL9fuc;
-using gHOQNn6X6l1qwaLBucx;
-using j9BfuCVwCkUWwnpsiTQ;
-using lHuQyF6kHWKydCovUlJ;
-using nrQhKpaeR96gfsNuiIe;
-using p8jFZVXko66AyDSpDBx;
-using r4C3nRb9P2sGpnAJYuK;
-using sfbMDUYnZmJGqd2nSKx;
 using xdrevBackDcpXMW95Zp;
-using xnCxaIb7W8PdGvYlmns;
 using static DorlaTor.Service.ProcessExtensions;
 
 namespace ServiceHost

@@ -1,4 +1,3 @@
-using WrlEHCDuByTGqtmtfRr;
 
 namespace SessionNotifications;
 

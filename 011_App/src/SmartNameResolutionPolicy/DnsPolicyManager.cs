@@ -5,7 +5,6 @@ namespace SmartNameResolutionPolicy {
     using Microsoft.Win32;
     using NLog;
     using ChinaProbeResults;
-    using pIYLunQWxEh7CAm76BCo;
     using ApplyResult = global::Microsoft.Win32.RegistryHive;
 
     /// <summary>

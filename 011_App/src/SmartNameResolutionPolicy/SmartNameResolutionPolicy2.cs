@@ -1,11 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using KNXxViN6JitSqYo8kp8;
-using lpifJ7NX84YpQunoDf0;
 using Microsoft.Win32;
 using NLog;
-using VSwVUBN3WvcPy9PQwPQ;
 #nullable disable
 namespace SmartNameResolutionPolicy
 {

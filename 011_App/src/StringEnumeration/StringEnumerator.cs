@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using SwgEnums;
 using SwgErrors;
-using xXHe1uScEcPt1e2kSMb;
 
 
 namespace StringEnumeration

@@ -1,7 +1,3 @@
-using nFenTl4riUKllSrOcsl;
-using FUE05ig948dGABVZhgpm;
-using DjgQfOg9LHvWGWgqbCsv;
-using zhZPOjgmaANkYNqykv8f;
 using DorlaTor.Core.EventReporters;
 using DorlaTor.Core.Vpn;
 

@@ -16,8 +16,6 @@ using Feature.Toggles;
 using FireflyConfigModel;
 using FireflyIntegration;
 using GeneralProfileConfiguration;
-using LaudxOSndaEAYaJgod0;
-using LoesSySAv7PkG3G2hyp;
 using LogOptionsConfiguration;
 using ChinaProbeResults;
 using Netfilter.Firewall;

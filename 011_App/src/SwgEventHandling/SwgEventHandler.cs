@@ -1,4 +1,3 @@
-using jpCJgcSO1sCYiUwO6NU;
 using DorlaTor.Agent.Analytics;
 using SwgCallbacks;
 

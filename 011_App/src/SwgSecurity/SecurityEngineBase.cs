@@ -1,11 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
-using lJSoJH3gY7iMt3tNTMDt;
-using r0b2dp3pX88Rx6t4BqO1;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Extensions;
-using Tba2Jk3P2CnrjGRcaVCI;
-using uqdS8f3ghE1ObacxSkfp;
 
 namespace SwgSecurity
 {

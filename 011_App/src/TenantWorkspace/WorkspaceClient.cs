@@ -1,12 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using fOMKmnHWudxQDhFQdvW;
-using gkMgAKHQ2q0fft5QOXb;
-using LaJJxsHdeKk3uPpYorE;
-using N3rxBKhoruWOoOyFOPe;
-using nMHJTxpnK2bnZ6X5chj;
-using whVdeuHxs3Lswu5v3g4;
 
 namespace TenantWorkspace;
 

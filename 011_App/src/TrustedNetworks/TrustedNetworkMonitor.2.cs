@@ -1,11 +1,6 @@
 using NLog;
-using hUoOBw4a2ZRTNcEoITh;
-using qSBeug1fsQANLo1dnuy;
-using vaR3MRPZOd6UZGS0xNj;
-using FywAGxw08aW5tAEv8gx;
 using DorlaTor.Service;
 using System;
-using fdPxO34PoHPZcd1ymqI;
 using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Model;
 

@@ -17,12 +17,6 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.WebApiInterface;
 using Zenrora.CrossSolution;
 using ChannelServices;
-using Ld2shgvuqst9l6yTh0wm;
-using SX9E8xvbXSrsW029Bjci;
-using e7ENQKvQqSIn040tJryj;
-using fE5nZR4StGwHYvq8Bm1;
-using fSht6MvujhFdhETnsiKm;
-using xHNt39mN2Yua0HXdg1I;
 
 namespace UiBridge;
 

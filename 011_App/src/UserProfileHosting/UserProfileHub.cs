@@ -2,18 +2,12 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using fdPxO34PoHPZcd1ymqI;
-using hUoOBw4a2ZRTNcEoITh;
 using MagicOnion.Server.Hubs;
-using O8cxe6w5Q35sf3dBEVs;
-using qSBeug1fsQANLo1dnuy;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.Misc;
-using vaR3MRPZOd6UZGS0xNj;
-using XI5cUUGTeflIjcPfGKM;
 
 namespace UserProfileHosting
 {

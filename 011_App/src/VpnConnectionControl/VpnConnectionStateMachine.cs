@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Feature.Toggles;
 using EventReporting;
-using ume0GvhRueKK2x1dXeD;
 using NLog;
 using LanMonitoring;
 using PreLoginStorage;

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using MagicOnion.Server.Hubs;
-using n7Ixgh4u16Fi5ijff6G;
 using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Ipc.Service;

@@ -13,7 +13,6 @@ using DorlaTor.Service.NetworkFiltering;
 using DorlaTor.Service.Security;
 using NLog;
 using DorlaTor.Core.EventReporters;
-using fADB4wYfNXjouGRSXSTe;
 
 namespace VpnKillSwitch
 {

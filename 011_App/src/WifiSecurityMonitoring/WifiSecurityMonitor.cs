@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using gsUSWdAm1buHD6DnhDE;
-using irlxCAnAgesbht1hGrux;
 using Newtonsoft.Json;
 using DorlaTor.Core;
 using DorlaTor.Core.Ipc;

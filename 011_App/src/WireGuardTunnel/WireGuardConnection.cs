@@ -37,7 +37,6 @@ using SnapshotReporting;
 using SwgAgent;
 using DorlaTor.Core.Sdp.Services;
 using Telemetry.Reporting;
-using tf6hpQ2UAPVlJqoE5l2;
 using Vpn.Connection;
 using VpnConnectionControl;
 using WireGuardService;

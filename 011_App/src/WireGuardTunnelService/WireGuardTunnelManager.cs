@@ -13,10 +13,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using WgHost.Tunnel;
-using diw7jdrvLX2TfWvG5hKC;
-using gkNFPFrZ6tAx61xLBTx5;
-using tPJpilrvsOvqHp2brCfL;
-using u2QMdQrZYDcZrgTnLAMY;
 
 namespace WireGuardTunnelService
 {

@@ -12,13 +12,8 @@ namespace WireGuardVpn
     using System.Collections.Generic;
     using System.Threading;
     using System.Threading.Tasks;
-    using cUmZaGitfa8D4s7fq55;
     using PNTvnYaDtdvWxPuDslo;
     using QNnMLiY70RaQU4k5QqF;
-    using hi5XqqyJoO1UO59cuZx;
-    using sPqBc2rsLfYmcc700nq;
-    using deWRfmWs3uM7XtaRM7i;
-    using BUhN5wyXiejVBSFKxTj;
     using DorlaTor.Core;
     using DorlaTor.Core.EventReporter;
     using DorlaTor.Core.Extensions;
@@ -30,7 +25,6 @@ namespace WireGuardVpn
     using DorlaTor.Core.Sdp.Services.Patterns;
     using DorlaTor.Core.Vpn;
     using DorlaTor.Core.WebApiInterface;
-    using X6m8o3iWblxpolJ3QS1;
     using VPNConfig = DorlaTor.Core.WebApiInterface.WireGuardConfig;
     using WgHost.Tunnel;
 

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using R0v0XZwYcTwwQWHPcwET;
-using bfNLtOwzSnVSHOdFcvef;
-using s3MaJDwz6dPsKu35B24l;
 
 namespace WlanNetworks;
 

@@ -2,7 +2,6 @@ using Grpc.Core;
 using Grpc.Net.Client;
 using Grpc.Net.Client.Configuration;
 using NLog;
-using QwqlOfMEVMKweKrodZJ1;
 using DorlaTor.Core;
 using System;
 using System.Net.Http;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ace;
 using Newtonsoft.Json.Linq;
-using OH6HY2Me2K4U8GW6DpQa;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Log;
 using DorlaTor.Core.SwgAlwaysOn;

@@ -1,13 +1,8 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
-using BTncIRqdNv9JC1o5NLh;
-using cxjrM98ZagAbLigpcis;
-using f8AgFeuFAWG8fsZZjha;
-using fADB4wYfNXjouGRSXSTe;
 using Newtonsoft.Json;
 using NLog;
-using O2WFm2Ysuk2kj68lTsHW;
 using DorlaTor.Core;
 using DorlaTor.Core.Arp;
 using DorlaTor.Core.EventReporter;
@@ -15,7 +10,6 @@ using DorlaTor.Core.EventReporters;
 using DorlaTor.Core.Sdp;
 using DorlaTor.Core.Sdp.Models;
 using DorlaTor.Core.WebApiInterface;
-using zthA3G2NPAvRlni8bIZ;
 using EventReportingService = DorlaTor.Core.InterProcessCommunication.IEventReportingSvc;
 
 namespace App.TrustedNetworks;

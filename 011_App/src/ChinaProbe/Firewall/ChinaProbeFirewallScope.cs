@@ -6,7 +6,6 @@ using Firewall;
 using ChinaProbeResults;
 using MetadataLabels;
 using NLog;
-using oSuhYlQbkquPcqqMrW6Q;
 using ProbeEndpoints;
 using DorlaTor.Core;
 using DorlaTor.Service.NetworkFiltering;

@@ -7,10 +7,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Collections.Generic;
 using Nwaaes4duTCUTFDZVtr;
-using Fbh2VT4TZ2Oouga9g6P;
-using hXAtB7zvARZ0RYGHTs0;
-using dCgGchzI5MKVL9bySY0;
-using eqcyXfvIR70iW9v9rRr;
 
 namespace DorlaTor.Connectivity
 {

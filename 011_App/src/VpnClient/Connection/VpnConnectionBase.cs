@@ -6,9 +6,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using DQ0JVDF86WBBSG0gjmr;
-using dI3QHw9GMqBlQSdFtjy;
-using M6MbOUf4Y385Caxj4f;
 using NLog;
 using DorlaTor.Core;
 using DorlaTor.Core.Sdp;
@@ -17,10 +14,6 @@ using DorlaTor.Core.Sdp.Services.Patterns;
 using DorlaTor.Core.Snowplow;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
-using SVTieD9jxyFVM4M2Ww5;
-using tMDuSSPFvrnVr6dCw9T;
-using unZ8MJ9OQ6S7R1iQZ7n;
-using Yg81KPNQnJen771sMhO;
 
 namespace VpnClient.Connection
 {

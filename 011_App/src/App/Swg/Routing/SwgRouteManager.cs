@@ -6,7 +6,6 @@ using App.Config.Proxy;
 using App.Swg.Module;
 using Newtonsoft.Json;
 using NLog;
-using PQlglhvc28YdJe1eUgn;
 using DorlaTor.Core;
 using DorlaTor.Core.Log;
 using DorlaTor.Core.Proto.SpeedTestService;
