@@ -9,8 +9,6 @@ using ProductUpdates;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using SyncClient;
-using vbk8nG2X1EwALN69xW;
-using yWk36Q0mPOlLRdJQHd;
 using Logger = NLog.Logger;
 
 namespace AppFileManager

@@ -13,11 +13,6 @@ using System.IO;
 using System.Security;
 using DorlaTor.Core.Security;
 using static System.Environment;
-using T8K8Skde5F4Exn5Yf3q;
-using n5Boau8rZV2MuLiRo4;
-using KIcMPMd7OYN6ihyaLww;
-using U7b5EI7Rj313EMoc3W;
-using p7mhtcd2rbJwMSLrREB;
 
 namespace Updater
 {

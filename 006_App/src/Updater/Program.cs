@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using HMwcTG9Bit0X9F3Ydq6;
 using NLog;
 using NLog.Config;
 using NLog.Targets;

@@ -32,14 +32,11 @@ using DowngradeRestore;
 using DowngradeStatePaths;
 using Errors;
 using RegistryMigration;
-using wkVycN3QwZy7u9vtCHY;
 using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 using LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC;
 using oqGLlTh5CBrphOuoQSa.bkxJx4XQre;
 using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
-using mkdicW8N3nsGT47dW9Z;
 using Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP;
-using biAgg7A5OXxXxcGATIO;
 
 namespace Updater
 {

@@ -9,13 +9,9 @@ using NLog.Config;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
 using OGCMqoBXEVF9mldcJUF;
-using PJRqi8Udb32U9Ssgra;
-using R0tutolqsXjitQ54hO;
 using DorlaTor.Core;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Updater;
-using HQAZoPbZdExGRdJJhD;
-using gEvvfcBAuM9Ex0iqToy;
 
 namespace UpdaterHost
 {
