@@ -2,7 +2,6 @@ using System;
 using Google.Protobuf;
 using Google.Protobuf.Collections;
 using Google.Protobuf.Reflection;
-using M4m3Z4Q3xVCkq8YuuK8;
 
 namespace Com.EVBEZO.Yarkon.Agent.Events {
 

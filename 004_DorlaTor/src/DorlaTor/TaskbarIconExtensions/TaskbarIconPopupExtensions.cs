@@ -1,5 +1,4 @@
 using Hardcodet.Wpf.TaskbarNotification;
-using KoUGQcIvYdVNZuDMv8X;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 

@@ -20,7 +20,6 @@ using DorlaTor.Languages;
 using DorlaTor.Views;
 using DorlaTor.Views.QuickAccess;
 using WindowDiagnostics;
-using XEPVetHq8Vr8RFcsip8;
 #nullable disable warnings
 
 namespace DorlaTor.ViewModel;

@@ -11,7 +11,6 @@ using DorlaTor.Core.NamedPipesIpc;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Languages;
-using XEPVetHq8Vr8RFcsip8;
 
 namespace DorlaTor.ViewModel
 {
