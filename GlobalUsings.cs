@@ -1,18 +1,12 @@
 // Joins the scrambled namespaces: every namespace that a file of the repository declares or imports.
 // Kept sorted; one line in each list per namespace (see README.md, "Build and test").
-global using A7GVNcrZxPr727lXmKAU;
-global using AFUgwGtqTHfx4OYSBmD;
 global using ARecordTypes;
-global using AST0nL3gkj86MLpyNkFw;
-global using AaCtaXQuMqqAYaTSum8l;
 global using Accounts;
 global using Ace;
 global using AdapterConfiguration;
 global using AdapterEndpoints;
 global using AdapterStates;
 global using AeDebugRegistry;
-global using AfqlQJ4hdr6JJLG1nWG;
-global using AgUdeUIwUR1Ma2S12hh;
 global using Agent.Configuration;
 global using Agent.EndpointPolicy;
 global using Agent.EventMessages;
@@ -153,28 +147,16 @@ global using AuthorizationCallbacks;
 global using AuthorizationFlow;
 global using AutoLogout;
 global using AutoUpdate;
-global using B8O8QugEAYTvoyEGV6yR;
-global using BTncIRqdNv9JC1o5NLh;
-global using BUhN5wyXiejVBSFKxTj;
-global using BZDqvpKhOux5SO7D6S;
-global using BaWFfZqenU0nV9ywjmq;
 global using BatchProcessing;
-global using BbSSEUBRuaQ0QDQ2n3rF;
-global using Bc2qd2HcFKZFFrfdDLv;
 global using BiEventModels;
 global using BiEvents;
 global using BiServices;
 global using BitFlags;
-global using BjcQ2mlKjllSuklJBVZ;
-global using BlPCRxSH9x4a85X1e4M;
-global using BoLQVu8I2Uv3Kx2ncmR;
 global using BoolConverters;
 global using BrowserLauncher;
 global using BrowserLinks;
 global using BuildConstants;
 global using BundleQueries;
-global using C5M4GRY81b9qPUIWmYpK;
-global using CIUQrUHQwHq7bGGLHmI;
 global using CNameRecords;
 global using CacheIpc;
 global using CallbackProxies;
@@ -224,7 +206,6 @@ global using ClientProcess;
 global using ClientStartup;
 global using ClientUi;
 global using Clock;
-global using CnR1KZt2dQXclfYDOxh;
 global using Com.EVBEZO.Ixrilia.Firefly.Events;
 global using Com.EVBEZO.Yarkon.Agent.Common;
 global using Com.EVBEZO.Yarkon.Agent.Events;
@@ -324,9 +305,6 @@ global using CsrConfig;
 global using CsrParametersModel;
 global using CsrSettingsModel;
 global using CustomControls;
-global using D3AM9G34xgxoDuYVvf1Z;
-global using DQ0JVDF86WBBSG0gjmr;
-global using DZkMs0rPMHkG62C2SRrI;
 global using DataMessages;
 global using DebugSettingsModel;
 global using Dependencies;
@@ -344,7 +322,6 @@ global using DeviceSessionManagement;
 global using DeviceSessionState;
 global using DeviceSessions;
 global using DeviceState;
-global using DftJy7cRSLgpuPJxDPc;
 global using Dhcp;
 global using DhcpExceptions;
 global using DhcpFiltering;
@@ -365,8 +342,6 @@ global using DirectoryModels;
 global using DirectorySettings;
 global using DisconnectedStates;
 global using Dispatching;
-global using DjgQfOg9LHvWGWgqbCsv;
-global using DkreL6JdIC8P14GTlDi;
 global using Dns.Rules;
 global using DnsCache;
 global using DnsDiagnostics;
@@ -676,12 +651,6 @@ global using DpcSecurityCheck;
 global using DpcSecurityChecks;
 global using DpcStateChanges;
 global using DpcStatus;
-global using E0Jy87AUfOSnDEpimhq;
-global using EB2d2yb0wl9n7fnW3aU;
-global using EJkC9IMlB2Qaed32CIUu;
-global using EM3D24DceUkThhwMDYI;
-global using ERvoGkEh5Zqlc6BJKYnf;
-global using EkKcasCIOfc84Sy7qDq;
 global using EndpointConfiguration;
 global using EndpointDetection;
 global using EndpointDetectionStatuses;
@@ -694,8 +663,6 @@ global using EnvironmentCommands;
 global using EnvironmentModels;
 global using EnvironmentSwitching;
 global using EnvironmentUpdates;
-global using Ep7a8tg4lLX5ZarILRK;
-global using Epx8LXMmdr3KblR3lrSe;
 global using ErrorCodeEncoding;
 global using ErrorReporting;
 global using ErrorResponseFields;
@@ -704,7 +671,6 @@ global using ErrorVpnConnectionMessages;
 global using Errors;
 global using Errors2;
 global using Errors3;
-global using Ev1tYqrjNmgjlD8Ds3KK;
 global using EventHandling;
 global using EventHandling2;
 global using EventLogRecovery;
@@ -722,12 +688,7 @@ global using Exceptions;
 global using ExecutionResults;
 global using Extensions;
 global using ExtractionProgress;
-global using F0kK4HM6fqwBmDRK5YAO;
-global using FKn92qHOy3ZfRlJowk3;
-global using FTUDWrRAkCAVvbSFfQt;
-global using FUE05ig948dGABVZhgpm;
 global using Failures;
-global using Fbh2VT4TZ2Oouga9g6P;
 global using Feature.Toggles;
 global using FeatureAttributesModel;
 global using FeatureModels;
@@ -782,32 +743,16 @@ global using FlagSetters;
 global using FlagStates;
 global using Flags;
 global using Flags.Provider;
-global using Fu8Th3LlbTmBEJvwxZq;
-global using FywAGxw08aW5tAEv8gx;
-global using G1BvHxHk5g6LNIfUfPG;
-global using G4X3CYgqFtJjZqCVxnO9;
-global using GDcmhKKFtPBxHBIuVnQ;
-global using GPm22Et9KOTR1PQ1pE6;
-global using GSRSRLBrVwow14arlAJ;
-global using GXaI3LTm1YOkSmT14aV;
-global using GYd3shVthhluxLpqKYr;
-global using GeFaGhrZgxoW8FbI2QGf;
 global using GeneralConfiguration;
 global using GeneralProfileConfiguration;
 global using GeneralProfileModels;
 global using Google.Api;
 global using GrpcChannels;
-global using H2spA0PI8muMku2IS61g;
-global using H3xjRiWQSEMl9wQG9T;
-global using HHBBfuUEFoXRD98rRl;
-global using HMwcTG9Bit0X9F3Ydq6;
-global using HQAZoPbZdExGRdJJhD;
 global using HResultHelpers;
 global using Handoff;
 global using HardwareIdentity;
 global using HealthCheckContracts;
 global using HealthProbes;
-global using HlFENFtjtoHtbVm6rIV;
 global using HostFirewall;
 global using HostedServices;
 global using Hosting.Listeners;
@@ -815,9 +760,7 @@ global using Hosting.Sessions;
 global using HttpTransport;
 global using HttpTransport2;
 global using Hubs;
-global using I38E2JUBjSLp6Grmkcr;
 global using ICSharpCode.SharpZipLib.Zip;
-global using IFQC168vt5LFFZpJ0aG;
 global using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
 global using IPCService;
 global using Identification;
@@ -827,7 +770,6 @@ global using IdentityProviders;
 global using IdleEvents;
 global using IdleLogout;
 global using IdleTiming;
-global using IhftbjVl11Kw0Z7RFhf;
 global using Ikev2SplitTunneling;
 global using ImageCaching;
 global using ImageConversion;
@@ -854,55 +796,25 @@ global using IpcHealthChecks;
 global using IpcProxies;
 global using Ipv6Control;
 global using Ipv6Management;
-global using IrUYGAq3PHhdGV61jcc;
-global using Ish38IBL2yXJ9jbQSH1K;
 global using ItemCollections;
 global using ItemStore;
-global using J8d49qf4G4Hcjlv01dL;
-global using JAe5thXxZRZlIrJxLk8;
-global using JBa5Ty3gbe3l8CmRlcu5;
-global using JL0HoqBLme87Cr3U3ZhF;
-global using JLcsS4gVUUG2AhpSrgmJ;
-global using JZOgIGAm0WUeZx0OcwH;
-global using JbcAKhL4UTZscV0vWta;
-global using JcQmWMYyv9TT6AAiYS5U;
 global using JsonSettings;
 global using JumpLists;
-global using K9rruGQtIbUv5KgypIMl;
-global using KE9p1IgibyOpGLxj4Xt;
-global using KGlVZKcfIWHEF4j3jg1;
-global using KIcMPMd7OYN6ihyaLww;
-global using KNXxViN6JitSqYo8kp8;
 global using KeyValueModels;
 global using KeyValueStorage;
 global using KeyValueStore;
 global using KillSwitch;
-global using KnBMoYXFrgSTHvlsMcb;
-global using KneSBWBmNWE8hTMJhYbi;
-global using KoUGQcIvYdVNZuDMv8X;
-global using L6yxMEViQMqrESoZX37;
-global using LBrcDvs5wsTJS7UCWlJ;
-global using LC23lTG4Un6LXN0DFf1;
-global using LDZHsv4iHluh0mDmbGj;
-global using LIRLSRBlGL7EJtRjqRpq;
-global using LPy9nRJcXT1eSpHTl0Y;
-global using LR7VFrjaZJHihAawKui2;
 global using LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC;
-global using LaJJxsHdeKk3uPpYorE;
 global using LanBlocking;
 global using LanIsolation;
 global using LanMonitoring;
-global using LaudxOSndaEAYaJgod0;
 global using Launcher;
-global using Ld2shgvuqst9l6yTh0wm;
-global using LdQNjNoQ1DAPNVnW8upH;
 global using LegacyComInterop;
 global using LengthPrefixed;
 global using Lifecycle;
 global using Listing.Providers;
 global using LiveMeasurementParsing;
 global using Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP;
-global using LoesSySAv7PkG3G2hyp;
 global using LogCollection;
 global using LogConfiguration;
 global using LogFormatting;
@@ -917,10 +829,6 @@ global using Login.Streaming;
 global using LoginServices;
 global using LogsCollection;
 global using Lookup;
-global using M4m3Z4Q3xVCkq8YuuK8;
-global using M6MbOUf4Y385Caxj4f;
-global using MZ9XqA3THJVOmy2uNpFp;
-global using MZjOaXHyiE0v7fEE9dY;
 global using Machines;
 global using MagicOnion;
 global using MagicOnion.Server;
@@ -937,25 +845,16 @@ global using MessageUI;
 global using Messages;
 global using Messaging2;
 global using MetadataLabels;
-global using MfVVmqaN6pwZadEvX5c;
 global using Models;
 global using ModuleContracts;
 global using MonitorInterop;
 global using Monitoring;
 global using Monitoring.Watchers;
 global using MtuDetection;
-global using Mu0KZZyCfArUo4ZckRmu;
-global using N2UuhfQoJiVhthnlE0po;
-global using N3rxBKhoruWOoOyFOPe;
 global using NETWORKLIST;
-global using NGjCc1c3nv8BNaw40M3;
 global using NJsonSchema;
 global using NJsonSchema.Validation;
-global using NK0lExL6rl2seDxW9hv;
-global using NK3OrdBykcBF1t6tiBC;
 global using NLogSinks;
-global using NXnQmNBbtFmFS9lefmt;
-global using NZ0qIsobkAPasTA2wmGq;
 global using NameAccessors;
 global using NameProviders;
 global using NamedItems;
@@ -973,7 +872,6 @@ global using NativeStringComInterop;
 global using NativeStructs;
 global using Navigation;
 global using NavigationExtensions;
-global using NbyPVmSGTdT07KNKggR;
 global using Net.Addressing;
 global using Net.NetworkInfo;
 global using NetCfg;
@@ -1027,24 +925,14 @@ global using Networking.Cidr;
 global using Networking.InterfaceMetrics;
 global using Networking.Routes;
 global using Networking2;
-global using Neugi0V0Akb6cZofD5h;
 global using NotificationSources;
 global using Notifications;
 global using NotifyCache;
 global using NotifySuspension;
 global using Nwaaes4duTCUTFDZVtr;
-global using O2WFm2Ysuk2kj68lTsHW;
-global using O58cshQoLIKWNx8TJRPN;
-global using O7JST5BLigebqamuBOkC;
-global using O8cxe6w5Q35sf3dBEVs;
-global using O9snTSodO1jC9kJM6GjU;
 global using OAuthModels;
 global using OBtMCeBlAbGXMBZNGUL;
 global using OGCMqoBXEVF9mldcJUF;
-global using OH6HY2Me2K4U8GW6DpQa;
-global using ON6cXxrAuphXVsAMJWX;
-global using OQm3lVq4hh6bD5G4Ng8;
-global using OShcRIMUOOVpdAa7kE86;
 global using OpenVpnConnection;
 global using OpenVpnConnector;
 global using OpenVpnControl;
@@ -1054,15 +942,8 @@ global using OperationResults;
 global using Options;
 global using OsqueryExecution;
 global using OsqueryIpc;
-global using OydGmkPiQEklqZno9aD;
-global using P4mT2VHJRUPAUrykOr9;
-global using P6BDTwMH8CHyrwLm3ho;
 global using PIcjl5MIZJCFQwgm5uq8;
-global using PJRqi8Udb32U9Ssgra;
 global using PNTvnYaDtdvWxPuDslo;
-global using PQlglhvc28YdJe1eUgn;
-global using PV6YOJE6omNgyHrp3E9g;
-global using PYlWwsEcl6adtXoboOMB;
 global using PackResources;
 global using PackedCodes;
 global using PacketHandling;
@@ -1132,20 +1013,9 @@ global using PtrRecords;
 global using PublicIp;
 global using PublicIpLookup;
 global using PublicIpServices;
-global using PxA2e1ufFruLLhyP0FO;
-global using Q89X8mMEJDUqc7SWWR8b;
-global using QH5juqy39JEiXnTyFNC;
 global using QNnMLiY70RaQU4k5QqF;
-global using QdO1KeU60Jh0D9wOoEp;
 global using QueueContracts;
 global using QuickRestartLogin;
-global using QwqlOfMEVMKweKrodZJ1;
-global using Qydr4xyDqFZusKXLD2yZ;
-global using R0tutolqsXjitQ54hO;
-global using R0v0XZwYcTwwQWHPcwET;
-global using R1PuE9EdhlR3fLBeQHNt;
-global using R3dCMJdOJLHlbTrwJ3j;
-global using RB0AOqgEoldcyIUrHPLo;
 global using RangeFilters;
 global using RasVpn.Connections;
 global using RateLimiting;
@@ -1156,7 +1026,6 @@ global using RedirectionRoutes;
 global using Regional.Network;
 global using RegistryFiltering;
 global using RegistryMigration;
-global using RekYWyyr3TCHmXG8auII;
 global using RemoteCommands;
 global using Reporting;
 global using RequestCompletion;
@@ -1164,7 +1033,6 @@ global using Requests;
 global using ResponseStreams;
 global using ResultCodes;
 global using ReturnCodes;
-global using RmXXcugESqMW6JV3VAXC;
 global using RouteHealth;
 global using RouteHealthCheckContracts;
 global using RouteHealthChecks;
@@ -1175,18 +1043,11 @@ global using RouterProbes;
 global using RouterStatus;
 global using Routing;
 global using RoutingContracts;
-global using RrQ6KEKRP8uRXT1SNKl;
 global using RuleExtensions;
 global using RuntimeSettingsEvents;
-global using Rxu8e9PpKVS3mwBSX6w;
-global using SGhatTmXQWu8oeJk18A;
-global using SM73ckURYKYRXv4d2Zk;
 global using SRBnsaDmQw8vjpcjvFV.zufOSADfnQH5PasdMAy;
-global using SS9W39Fm6SouyvUPavJ;
 global using SSOToolbox;
-global using SVTieD9jxyFVM4M2Ww5;
 global using SWGDLL;
-global using SX9E8xvbXSrsW029Bjci;
 global using Sdp.LoginRecovery;
 global using Sdp.WireGuard;
 global using SdpBundles;
@@ -1350,12 +1211,8 @@ global using SwgStartup;
 global using SwitchCases;
 global using SwitchConverters;
 global using SyncClient;
-global using SyoYunfo8PITpZFo0FX;
 global using Systems.SDP_V2.Api;
-global using T8K8Skde5F4Exn5Yf3q;
-global using TD24MOYlalKJ0iipB4O;
 global using Taskbar;
-global using Tba2Jk3P2CnrjGRcaVCI;
 global using TcpConnect;
 global using TcpConnectors;
 global using Telemetry.Envelopes;
@@ -1366,7 +1223,6 @@ global using TenantInfoModels;
 global using TenantWorkspace;
 global using TestCommands;
 global using TextConverters;
-global using Tf50OomMVSWITPHxi17;
 global using ThreadSafeFlags;
 global using Threading;
 global using TickTiming;
@@ -1374,7 +1230,6 @@ global using Timeouts.Provider;
 global using Timers;
 global using Timing;
 global using TitledMessages;
-global using TkEnbYAxV00W0DMh57d;
 global using TlsConfiguration;
 global using ToggleModels;
 global using ToggleStates;
@@ -1392,7 +1247,6 @@ global using TrustedNetworkEvents;
 global using TrustedNetworks;
 global using TrustedServers;
 global using TrustedWiredNetworks;
-global using TtcVc1o3GXZwU8Ml2EdC;
 global using Tunnel.HostControl;
 global using TunnelCallbacks;
 global using TunnelContracts;
@@ -1410,13 +1264,7 @@ global using TunnelSettings;
 global using TunnelStatus;
 global using TunnelingConfiguration;
 global using TunnelingModels;
-global using U3PkusBsqYI9owhd9cG;
-global using U6GdLtMuqEc9Yw7byi7F;
-global using U7b5EI7Rj313EMoc3W;
 global using UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF;
-global using UH9MF26WieKNdfiAGTM;
-global using UIYSiQHM8AgXYi1ih6A;
-global using UTDIDRdLh8wZi0PIyHa;
 global using Ui.Process;
 global using UiBridge;
 global using UiCallbacks;
@@ -1450,7 +1298,6 @@ global using UrlFilteringConfiguration;
 global using UrlFilteringModel;
 global using UrlFilteringPolicyModel;
 global using UrlSchemaCleanup;
-global using UsFyX8507wh84aHQ1fj;
 global using UserAccess;
 global using UserIdentity;
 global using UserNameResolution;
@@ -1466,18 +1313,13 @@ global using UserProfiles;
 global using UserProfiles2;
 global using UserSessions;
 global using UserSettings;
-global using VSwVUBN3WvcPy9PQwPQ;
-global using VYHU2G0bPYXwy9gf09i;
 global using Validate;
 global using ValueConverterContracts;
 global using ValueProviders;
 global using ValueSources;
-global using VdRK0ECEfveMXETytS0;
 global using VersionModels;
-global using VfMA8ZMUJTxZGIAZmBpr;
 global using ViewModel.Interfaces.BaseInterfaces;
 global using ViewModelContracts;
-global using VjhbeJHVyg2Hlxm3JeP;
 global using Vpn.Connection;
 global using Vpn.Events;
 global using Vpn.MtuFix;
@@ -1522,16 +1364,10 @@ global using VpnStateEvents;
 global using VpnStateFilters;
 global using VpnStatusReporting;
 global using VpnStatusSnapshot;
-global using W9rayy8VRfyURpcemyx;
-global using WMdIjax4pe4WRtx2BbG;
-global using WQI8xMS4BeCiYlJWjBQ;
-global using WSGRbODgWmEd7rWDIk9;
-global using WaMchrWWS3j2rSgOIxp;
 global using WebApiBindings;
 global using WebFiltering;
 global using WebRequests;
 global using WgHost.Tunnel;
-global using Wh90VhUU0TfCnTLnnko;
 global using WifiIpcService;
 global using WifiScanning;
 global using WifiScanning2;
@@ -1563,19 +1399,6 @@ global using WlanInterop;
 global using WlanNetworks;
 global using Workflow;
 global using WpfTopNotification;
-global using WrlEHCDuByTGqtmtfRr;
-global using WsxZPhcsl80W9qZHJDM;
-global using WxWN0GY35m2EgUGIOo7g;
-global using X1AnfsrgGAu8kXmqOpf;
-global using X3OI3ALZBeSrgmdkLkS;
-global using X6m8o3iWblxpolJ3QS1;
-global using XEPVetHq8Vr8RFcsip8;
-global using XI5cUUGTeflIjcPfGKM;
-global using XgSy4OQam6j4BSyX2AOx;
-global using XiE5BZEQ79ZOPN8WllS;
-global using XuDly7jGeACCIMoy81u;
-global using YCiBOQ3aXGNIkSYYrDR;
-global using YN2amnA3xZH53BxEPV8;
 global using Yarkon.Agent.Client;
 global using YarkonAgent;
 global using YarkonChannels;
@@ -1583,10 +1406,6 @@ global using YarkonClient;
 global using YarkonConnector;
 global using YarkonEvents;
 global using YarkonGrpc;
-global using YeB0uPhlWMudiueY0xu;
-global using Yg81KPNQnJen771sMhO;
-global using YjLdVfXrvpIc6Tn5Opq;
-global using Ym1jegJdCX64igAQBL8;
 global using Zenrora;
 global using Zenrora.Cli.Commands;
 global using Zenrora.Cli.Ipc;
@@ -1630,181 +1449,19 @@ global using Zenrora.WireGuard.API.exceptions;
 global using Zenrora.Yarkon.Proto;
 global using Zenrora.Yarkon.Proto.Agent.V1;
 global using ZipArchiving;
-global using aND1tuUi6Qbmu2r3hWi;
-global using aRAIVZy2DCNDyFy3je1;
-global using afPY29BRJD19683SNhY;
 global using agent_plap_helper.plap_installer;
-global using ajWirqIv3oA72RUEKNQ;
 global using api;
-global using atuxDjM12Bt1vvaXMl2;
-global using b4ntsOCAbG1jJOYu8qN;
-global using bHO7I4nSaxTXrj6sadb;
-global using bHsD3RjaXqOqWaHdW9N3;
-global using bJlUZPHbZlPBitH2oWX;
-global using bVQmi4b3egjJJCUiKSS;
-global using bd7bu8UX1LZmJVyDEWx;
-global using bdkTGyLNajowKJWjGXU;
-global using bfNLtOwzSnVSHOdFcvef;
-global using biAgg7A5OXxXxcGATIO;
-global using bjdAPBVSoSGLkScscFD;
-global using bm2ZsyLIiVj8rcUnCOD;
-global using bxXRensTZHiyAnt2Gx6;
-global using c1gym3Cxj9UxsK0MQ3G;
-global using cD8JXXC5TE5aAxwaVle;
-global using cUmZaGitfa8D4s7fq55;
-global using ceXbgAaqWTeRGNL9fuc;
-global using cgTvcb9L3VttlhxGdT7;
-global using clSPLlLxqjClNRM2YWVi;
-global using cxjrM98ZagAbLigpcis;
-global using cyuwdP3449B5vMW3FZ63;
-global using d2XlKjxQSwbZpnO6nku;
 global using d2YUZArg7MeSuO5YdRb;
-global using d3knLNRJJMZUec0Fb0a;
-global using d9hbvDJ2bm7ETjd1kY0;
-global using dCKBgTLa4dOAZXhUwXe;
-global using dCg1QEEgieWliTpTSTF2;
-global using dCgGchzI5MKVL9bySY0;
-global using dI3QHw9GMqBlQSdFtjy;
-global using deWRfmWs3uM7XtaRM7i;
-global using diw7jdrvLX2TfWvG5hKC;
-global using dpeSunDPA1SKK84CCwD;
-global using e7ENQKvQqSIn040tJryj;
-global using eDgfudoREbRQEGNf4rlL;
-global using ekBrkFnDIV8QyJ60GTd;
-global using eqcyXfvIR70iW9v9rRr;
 global using events;
-global using f8AgFeuFAWG8fsZZjha;
-global using fADB4wYfNXjouGRSXSTe;
-global using fArIVo8hSQOL3g8HB0U;
-global using fE5nZR4StGwHYvq8Bm1;
-global using fOMKmnHWudxQDhFQdvW;
-global using fOrYjVfb9wfxr7urJbW;
-global using fSht6MvujhFdhETnsiKm;
-global using fdPxO34PoHPZcd1ymqI;
-global using feiF5bEd2s4lVhuTB9fd;
-global using fqGF9xKATxJOM7cMvl1;
-global using fs7inGkf1sRHDIiZ8cW;
-global using fxpPRhiuBuGmatXwYBV;
-global using g6IFUQA71bcjWiQX0SE;
-global using g6T4WV75Z0efj11bska;
-global using gEvvfcBAuM9Ex0iqToy;
-global using gHOQNn6X6l1qwaLBucx;
-global using gLjudBBOJBmrjbD8qIYs;
-global using gM13W5PCIdZXLe3Hiyr;
-global using gNVlbCoQW9but08TGSel;
-global using gkMgAKHQ2q0fft5QOXb;
-global using gkNFPFrZ6tAx61xLBTx5;
-global using gpi1ybyZMfOYSOIbNDy;
-global using gsUSWdAm1buHD6DnhDE;
-global using hMpyR8ykEGyea7MjO1W;
-global using hOWrkDn5hadDYPDaTCC;
-global using hUoOBw4a2ZRTNcEoITh;
-global using hXAtB7zvARZ0RYGHTs0;
-global using hawDYQyradi4K103PltA;
-global using hi5XqqyJoO1UO59cuZx;
-global using hkaLky2K3OJJfwLSlIc;
-global using i5Lp5SjSohutTx8XlMu;
-global using iCohotrxssSTMtPVGj1v;
-global using iLtggPsWGclO2QQ3kCJ;
-global using iM6Yl1wXT1G8T7XEnIN;
-global using iQAwTBpOcNSuVDfLXXc;
-global using iQSlttU3sva0I1Ur6mp;
 global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
-global using iagt4PwBlksRG1p3pA1I;
-global using iloV4JsEYQ6XVoPh7Pl;
-global using imWFkPM7CLmxrVFNJKo1;
 global using interfaces;
-global using irlxCAnAgesbht1hGrux;
-global using isuOougXnPxRD8NbmaTG;
-global using iwu3a7RLSW4GggoPd2e;
-global using iyQwSTWOuP25gJCu80R;
-global using j0TZqZbWVSPdMjX9XCJ;
-global using j9BfuCVwCkUWwnpsiTQ;
-global using jCpqkdEgKvshGS4DCYCG;
-global using jORQlWobiQyAuiAhpKm6;
-global using jcoNwVK4mEVlSRvODiJ;
-global using jojqIb8QvqRGWGw5PZQ;
-global using jpCJgcSO1sCYiUwO6NU;
-global using kEM1kqgvelrxN5VaCeOO;
-global using ktl0XT34ik3TLYIl2V0e;
-global using l4JL9VXIfS50jLa8G5V;
-global using l7jgP9lYNQ76LtjjfZR;
-global using lE6aljwBG39EeCVXyrOB;
-global using lHuQyF6kHWKydCovUlJ;
-global using lJSoJH3gY7iMt3tNTMDt;
-global using lkmM7qBlNlIeIngvbrlg;
-global using lpifJ7NX84YpQunoDf0;
-global using lveQ13QFP20AxoYbCAt6;
 global using m647Ne5NNB5oKVrp1TK;
-global using m7qTLLo31cWm26bAg8DF;
-global using mC1rVq6Lyo349WCuwxZ;
-global using mFl6KyIQQPJE9TXwU4X;
-global using mI2qtWVF5nDuLOIvw91;
-global using mMUWg3Qa6q2CLgN57WuA;
-global using mNQyeGvijLEF5qdCB0a;
-global using mQbOZRBusY06w4aTFv10;
-global using mUZtRZlsevCKu7bBVaH;
-global using mVwpT5eNf7O5VyNIaqx;
-global using mcL14U34eO2gFj3TPZrm;
-global using mk1h3vmNQGO28kn18FQ;
-global using mkdicW8N3nsGT47dW9Z;
-global using n5Boau8rZV2MuLiRo4;
-global using n7Ixgh4u16Fi5ijff6G;
-global using nCJRetUjWwUs3WGft6J;
-global using nFenTl4riUKllSrOcsl;
-global using nHWYwXmDBXArjpxo7s0;
-global using nMHJTxpnK2bnZ6X5chj;
-global using nQXkfOo2ag7eL5ETcQD;
 global using nfapinet;
-global using nrQhKpaeR96gfsNuiIe;
-global using nwJyj2HEWbmbxT2l0A2;
-global using o0k38tgesndtdk64tPQ;
-global using o13B4KXKbCWLcVx5LtC;
-global using o1PGV0o307CHiUYsOSGU;
-global using o1d5emoxymCBA3aGlF9T;
-global using oKbtkKCHdCaA54aiDNW;
-global using oSuhYlQbkquPcqqMrW6Q;
-global using oVBICKPPag8k5lqe46W;
-global using oVNW0qYlErA7prkowmbG;
-global using obZL3aMAvmW3mclpRNVa;
 global using oqGLlTh5CBrphOuoQSa.bkxJx4XQre;
-global using orjSKfBWQwrwIe4Xva74;
-global using p7mhtcd2rbJwMSLrREB;
-global using p8JgFiKBrb25FsCvubi;
-global using p8jFZVXko66AyDSpDBx;
-global using p8jv8FQ7a895YC7oxyZS;
-global using p8v1mAfKXSxcxHCNipv;
-global using pHGq0n0y1C2jTSQ3Cal;
-global using pIYLunQWxEh7CAm76BCo;
-global using pRLXVNhfYdWjCc2YQcL;
-global using phfNrgbJC5VbNkGK87i;
-global using pjY4XTUHHvI2NCxihEL;
-global using plXlKTjaHHh18coOnuNI;
 global using pm.api;
 global using pm.api.impl;
 global using pm.api.interfaces;
 global using pm.api.interop;
-global using pnJ75dfJO6mE0RmPg1;
-global using po4VKtQvbCq8uVUDJx89;
-global using pyfq5LBLp4fOMKtIIQDo;
-global using q1vrJuBkZfhTbIXkjC0;
-global using q2VJrGGWEIE5M9kkOxp;
-global using q6eXcfgtyY0YBLPPlPjq;
-global using qO3fDFEeEhn6Xa42vtU;
-global using qSBeug1fsQANLo1dnuy;
-global using qbQ351fQtw0E7f9CaAB;
-global using qhQ1PPjzHmnY3TkdJQH;
-global using r0b2dp3pX88Rx6t4BqO1;
-global using r1kupi2xa7NEkSdT4Xo;
-global using r4C3nRb9P2sGpnAJYuK;
-global using rFhr1wsGXRedeiTiT5t;
-global using rbcvpfm0QR8089aJZo9v;
-global using roGgfUo3WO1oc7BvDgSA;
-global using rpLd5ikD1dWp9aFuKtH;
-global using rvmc1LAVNUYAcjyN05g;
-global using s3MaJDwz6dPsKu35B24l;
-global using sGuKaxQuEnSZfCLHKSW;
-global using sPqBc2rsLfYmcc700nq;
 global using sdpv2;
 global using sdpv2.api;
 global using sdpv2.api.constants;
@@ -1813,90 +1470,20 @@ global using sdpv2.api.model;
 global using sdpv2.api.model.events;
 global using sdpv2.api.support.interfaces;
 global using sdpv2.utils;
-global using seVs2eB5nrncbnlqxFF0;
-global using sfbMDUYnZmJGqd2nSKx;
-global using sgATHjg3oHBesnDGSktg;
-global using shMvfIgfrwYPCFkGoCa;
-global using slMt2CBXdn3nxIpaMU1;
-global using strBmy3gKlpIol2vFTF9;
-global using t5D4Tpim9V8LUKvXpLK;
-global using t7jM0KcXodJ9NOiK5JB;
-global using t8uXscj0lcpx9FmDhnEc;
-global using tIW1TqjpZmp4kRZH8hI;
-global using tKGWU1beYYSNxh7Pxnr;
-global using tMDuSSPFvrnVr6dCw9T;
-global using tNAkgX3LwiuNkjaWr7v3;
-global using tPJpilrvsOvqHp2brCfL;
-global using tZ4WcjjRc2Dj8OOrtN0;
 global using tcNx7MSOxloBQOZaYYV;
-global using tf6hpQ2UAPVlJqoE5l2;
-global using thAraNEWmmPV5nksLE3i;
-global using tmXRgeQFbwVt14fOqDcD;
 global using tornevio;
 global using tornevio.library_loader;
 global using tornevio.library_loader.Exceptions;
-global using u0l6MoJfYjVLiFfRS2L;
-global using u2QMdQrZYDcZrgTnLAMY;
-global using u7XPakqO5rCtkDGjFMR;
-global using uJX9EVEtMU4amR7v2iQ;
-global using ume0GvhRueKK2x1dXeD;
-global using unZ8MJ9OQ6S7R1iQZ7n;
-global using uqdS8f3ghE1ObacxSkfp;
-global using v6rwEcg3K8Ypx8fR7KY8;
-global using vAPpyjmBwcXZ4yLU0tn;
-global using vS5mbuXvtPWOLhSvFMT;
-global using vUeCqYhrWK9xShhLsaw;
-global using vaR3MRPZOd6UZGS0xNj;
-global using vbk8nG2X1EwALN69xW;
-global using vrUxiML5SFyd8BD64aN;
-global using w1ZgyXhpGMxwhf2TFiG;
-global using wChwBnRuYOmYbr81Tl6;
-global using wGXHRw6LwmrNubC8fQH;
-global using wWffGd5fWoV2Uib13uv;
-global using whVdeuHxs3Lswu5v3g4;
-global using wkVycN3QwZy7u9vtCHY;
-global using wqp7a6riltNpIQYDMDu;
-global using wvRnnh8FlvB5Ox17Nqo;
-global using x1RhZGjyiwQVuSVi12E;
-global using x1T5HOHjbPPyUoJYeGb;
-global using x3at985E6PHbCBArSp4;
 global using xEMf5DrW0ei0VyweGkU;
-global using xHNt39mN2Yua0HXdg1I;
-global using xXHe1uScEcPt1e2kSMb;
-global using xaelINRNW7lf0aUxlB1;
 global using xdrevBackDcpXMW95Zp;
-global using xieSFCg3p0pxLfrDvIYd;
-global using xnCxaIb7W8PdGvYlmns;
-global using xpwuS4en7SKIjSSAQCi;
-global using xqCGMDA2Tdje6gFSEfc;
-global using xrsvsIu29QKyiF9mr1X;
-global using xsZnNK91TFwQaVm6jcL;
-global using y5E73Z7aD87G7r7Hqev;
-global using yANUDxyrkYJsMmnLfKHu;
-global using yEhx0b8uPkXgNsnUeJW;
-global using yWk36Q0mPOlLRdJQHd;
-global using yunOfaOZWmTbtjKLTvg;
-global using yyoiFYQbXTGWgFRfiZsV;
-global using z2WEdO9kGwlSe8DEMac;
-global using zXJnoFy9Mb8AgtOimTK;
-global using zhZPOjgmaANkYNqykv8f;
-global using zhfROuE5ij0ZK0iuifQ;
-global using zqo6p3Ib1gBO3oq0Ddn;
-global using zthA3G2NPAvRlni8bIZ;
 
-namespace A7GVNcrZxPr727lXmKAU { }
-namespace AFUgwGtqTHfx4OYSBmD { }
 namespace ARecordTypes { }
-namespace AST0nL3gkj86MLpyNkFw { }
-namespace AaCtaXQuMqqAYaTSum8l { }
 namespace Accounts { }
 namespace Ace { }
 namespace AdapterConfiguration { }
 namespace AdapterEndpoints { }
 namespace AdapterStates { }
 namespace AeDebugRegistry { }
-namespace AfqlQJ4hdr6JJLG1nWG { }
-namespace AgUdeUIwUR1Ma2S12hh { }
 namespace Agent.Configuration { }
 namespace Agent.EndpointPolicy { }
 namespace Agent.EventMessages { }
@@ -2038,28 +1625,16 @@ namespace AuthorizationCallbacks { }
 namespace AuthorizationFlow { }
 namespace AutoLogout { }
 namespace AutoUpdate { }
-namespace B8O8QugEAYTvoyEGV6yR { }
-namespace BTncIRqdNv9JC1o5NLh { }
-namespace BUhN5wyXiejVBSFKxTj { }
-namespace BZDqvpKhOux5SO7D6S { }
-namespace BaWFfZqenU0nV9ywjmq { }
 namespace BatchProcessing { }
-namespace BbSSEUBRuaQ0QDQ2n3rF { }
-namespace Bc2qd2HcFKZFFrfdDLv { }
 namespace BiEventModels { }
 namespace BiEvents { }
 namespace BiServices { }
 namespace BitFlags { }
-namespace BjcQ2mlKjllSuklJBVZ { }
-namespace BlPCRxSH9x4a85X1e4M { }
-namespace BoLQVu8I2Uv3Kx2ncmR { }
 namespace BoolConverters { }
 namespace BrowserLauncher { }
 namespace BrowserLinks { }
 namespace BuildConstants { }
 namespace BundleQueries { }
-namespace C5M4GRY81b9qPUIWmYpK { }
-namespace CIUQrUHQwHq7bGGLHmI { }
 namespace CNameRecords { }
 namespace CacheIpc { }
 namespace CallbackProxies { }
@@ -2111,7 +1686,6 @@ namespace ClientProcess { }
 namespace ClientStartup { }
 namespace ClientUi { }
 namespace Clock { }
-namespace CnR1KZt2dQXclfYDOxh { }
 namespace Com.EVBEZO.Ixrilia.Firefly.Events { }
 namespace Com.EVBEZO.Yarkon.Agent.Common { }
 namespace Com.EVBEZO.Yarkon.Agent.Events { }
@@ -2212,9 +1786,6 @@ namespace CsrConfig { }
 namespace CsrParametersModel { }
 namespace CsrSettingsModel { }
 namespace CustomControls { }
-namespace D3AM9G34xgxoDuYVvf1Z { }
-namespace DQ0JVDF86WBBSG0gjmr { }
-namespace DZkMs0rPMHkG62C2SRrI { }
 namespace DataMessages { }
 namespace DebugSettingsModel { }
 namespace Dependencies { }
@@ -2232,7 +1803,6 @@ namespace DeviceSessionManagement { }
 namespace DeviceSessionState { }
 namespace DeviceSessions { }
 namespace DeviceState { }
-namespace DftJy7cRSLgpuPJxDPc { }
 namespace Dhcp { }
 namespace DhcpExceptions { }
 namespace DhcpFiltering { }
@@ -2253,8 +1823,6 @@ namespace DirectoryModels { }
 namespace DirectorySettings { }
 namespace DisconnectedStates { }
 namespace Dispatching { }
-namespace DjgQfOg9LHvWGWgqbCsv { }
-namespace DkreL6JdIC8P14GTlDi { }
 namespace Dns.Rules { }
 namespace DnsCache { }
 namespace DnsDiagnostics { }
@@ -2565,12 +2133,6 @@ namespace DpcSecurityCheck { }
 namespace DpcSecurityChecks { }
 namespace DpcStateChanges { }
 namespace DpcStatus { }
-namespace E0Jy87AUfOSnDEpimhq { }
-namespace EB2d2yb0wl9n7fnW3aU { }
-namespace EJkC9IMlB2Qaed32CIUu { }
-namespace EM3D24DceUkThhwMDYI { }
-namespace ERvoGkEh5Zqlc6BJKYnf { }
-namespace EkKcasCIOfc84Sy7qDq { }
 namespace EndpointConfiguration { }
 namespace EndpointDetection { }
 namespace EndpointDetectionStatuses { }
@@ -2583,8 +2145,6 @@ namespace EnvironmentCommands { }
 namespace EnvironmentModels { }
 namespace EnvironmentSwitching { }
 namespace EnvironmentUpdates { }
-namespace Ep7a8tg4lLX5ZarILRK { }
-namespace Epx8LXMmdr3KblR3lrSe { }
 namespace ErrorCodeEncoding { }
 namespace ErrorReporting { }
 namespace ErrorResponseFields { }
@@ -2593,7 +2153,6 @@ namespace ErrorVpnConnectionMessages { }
 namespace Errors { }
 namespace Errors2 { }
 namespace Errors3 { }
-namespace Ev1tYqrjNmgjlD8Ds3KK { }
 namespace EventHandling { }
 namespace EventHandling2 { }
 namespace EventLogRecovery { }
@@ -2611,12 +2170,7 @@ namespace Exceptions { }
 namespace ExecutionResults { }
 namespace Extensions { }
 namespace ExtractionProgress { }
-namespace F0kK4HM6fqwBmDRK5YAO { }
-namespace FKn92qHOy3ZfRlJowk3 { }
-namespace FTUDWrRAkCAVvbSFfQt { }
-namespace FUE05ig948dGABVZhgpm { }
 namespace Failures { }
-namespace Fbh2VT4TZ2Oouga9g6P { }
 namespace Feature.Toggles { }
 namespace FeatureAttributesModel { }
 namespace FeatureModels { }
@@ -2672,27 +2226,12 @@ namespace FlagSetters { }
 namespace FlagStates { }
 namespace Flags { }
 namespace Flags.Provider { }
-namespace Fu8Th3LlbTmBEJvwxZq { }
-namespace FywAGxw08aW5tAEv8gx { }
-namespace G1BvHxHk5g6LNIfUfPG { }
-namespace G4X3CYgqFtJjZqCVxnO9 { }
-namespace GDcmhKKFtPBxHBIuVnQ { }
-namespace GPm22Et9KOTR1PQ1pE6 { }
-namespace GSRSRLBrVwow14arlAJ { }
-namespace GXaI3LTm1YOkSmT14aV { }
-namespace GYd3shVthhluxLpqKYr { }
 namespace GatewayDial { }
-namespace GeFaGhrZgxoW8FbI2QGf { }
 namespace GeneralConfiguration { }
 namespace GeneralProfileConfiguration { }
 namespace GeneralProfileModels { }
 namespace Google.Api { }
 namespace GrpcChannels { }
-namespace H2spA0PI8muMku2IS61g { }
-namespace H3xjRiWQSEMl9wQG9T { }
-namespace HHBBfuUEFoXRD98rRl { }
-namespace HMwcTG9Bit0X9F3Ydq6 { }
-namespace HQAZoPbZdExGRdJJhD { }
 namespace HResultHelpers { }
 namespace Handoff { }
 namespace HardwareIdentity { }
@@ -2700,7 +2239,6 @@ namespace HealthCheckContracts { }
 namespace HealthProbes { }
 namespace Heijden.DNS { }
 namespace Heijden.Dns { }
-namespace HlFENFtjtoHtbVm6rIV { }
 namespace HostFirewall { }
 namespace HostedServices { }
 namespace Hosting.Listeners { }
@@ -2708,9 +2246,7 @@ namespace Hosting.Sessions { }
 namespace HttpTransport { }
 namespace HttpTransport2 { }
 namespace Hubs { }
-namespace I38E2JUBjSLp6Grmkcr { }
 namespace ICSharpCode.SharpZipLib.Zip { }
-namespace IFQC168vt5LFFZpJ0aG { }
 namespace IP3JdOn2z8AfUNrJh05.fMr8vj3Xep { }
 namespace IPCService { }
 namespace Identification { }
@@ -2720,7 +2256,6 @@ namespace IdentityProviders { }
 namespace IdleEvents { }
 namespace IdleLogout { }
 namespace IdleTiming { }
-namespace IhftbjVl11Kw0Z7RFhf { }
 namespace Ikev2SplitTunneling { }
 namespace ImageCaching { }
 namespace ImageConversion { }
@@ -2747,55 +2282,25 @@ namespace IpcHealthChecks { }
 namespace IpcProxies { }
 namespace Ipv6Control { }
 namespace Ipv6Management { }
-namespace IrUYGAq3PHhdGV61jcc { }
-namespace Ish38IBL2yXJ9jbQSH1K { }
 namespace ItemCollections { }
 namespace ItemStore { }
-namespace J8d49qf4G4Hcjlv01dL { }
-namespace JAe5thXxZRZlIrJxLk8 { }
-namespace JBa5Ty3gbe3l8CmRlcu5 { }
-namespace JL0HoqBLme87Cr3U3ZhF { }
-namespace JLcsS4gVUUG2AhpSrgmJ { }
-namespace JZOgIGAm0WUeZx0OcwH { }
-namespace JbcAKhL4UTZscV0vWta { }
-namespace JcQmWMYyv9TT6AAiYS5U { }
 namespace JsonSettings { }
 namespace JumpLists { }
-namespace K9rruGQtIbUv5KgypIMl { }
-namespace KE9p1IgibyOpGLxj4Xt { }
-namespace KGlVZKcfIWHEF4j3jg1 { }
-namespace KIcMPMd7OYN6ihyaLww { }
-namespace KNXxViN6JitSqYo8kp8 { }
 namespace KeyValueModels { }
 namespace KeyValueStorage { }
 namespace KeyValueStore { }
 namespace KillSwitch { }
-namespace KnBMoYXFrgSTHvlsMcb { }
-namespace KneSBWBmNWE8hTMJhYbi { }
-namespace KoUGQcIvYdVNZuDMv8X { }
-namespace L6yxMEViQMqrESoZX37 { }
-namespace LBrcDvs5wsTJS7UCWlJ { }
-namespace LC23lTG4Un6LXN0DFf1 { }
-namespace LDZHsv4iHluh0mDmbGj { }
-namespace LIRLSRBlGL7EJtRjqRpq { }
-namespace LPy9nRJcXT1eSpHTl0Y { }
-namespace LR7VFrjaZJHihAawKui2 { }
 namespace LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC { }
-namespace LaJJxsHdeKk3uPpYorE { }
 namespace LanBlocking { }
 namespace LanIsolation { }
 namespace LanMonitoring { }
-namespace LaudxOSndaEAYaJgod0 { }
 namespace Launcher { }
-namespace Ld2shgvuqst9l6yTh0wm { }
-namespace LdQNjNoQ1DAPNVnW8upH { }
 namespace LegacyComInterop { }
 namespace LengthPrefixed { }
 namespace Lifecycle { }
 namespace Listing.Providers { }
 namespace LiveMeasurementParsing { }
 namespace Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP { }
-namespace LoesSySAv7PkG3G2hyp { }
 namespace LogCollection { }
 namespace LogConfiguration { }
 namespace LogFormatting { }
@@ -2810,10 +2315,6 @@ namespace Login.Streaming { }
 namespace LoginServices { }
 namespace LogsCollection { }
 namespace Lookup { }
-namespace M4m3Z4Q3xVCkq8YuuK8 { }
-namespace M6MbOUf4Y385Caxj4f { }
-namespace MZ9XqA3THJVOmy2uNpFp { }
-namespace MZjOaXHyiE0v7fEE9dY { }
 namespace Machines { }
 namespace MagicOnion { }
 namespace MagicOnion.Server { }
@@ -2831,25 +2332,16 @@ namespace Messages { }
 namespace Messaging { }
 namespace Messaging2 { }
 namespace MetadataLabels { }
-namespace MfVVmqaN6pwZadEvX5c { }
 namespace Models { }
 namespace ModuleContracts { }
 namespace MonitorInterop { }
 namespace Monitoring { }
 namespace Monitoring.Watchers { }
 namespace MtuDetection { }
-namespace Mu0KZZyCfArUo4ZckRmu { }
-namespace N2UuhfQoJiVhthnlE0po { }
-namespace N3rxBKhoruWOoOyFOPe { }
 namespace NETWORKLIST { }
-namespace NGjCc1c3nv8BNaw40M3 { }
 namespace NJsonSchema { }
 namespace NJsonSchema.Validation { }
-namespace NK0lExL6rl2seDxW9hv { }
-namespace NK3OrdBykcBF1t6tiBC { }
 namespace NLogSinks { }
-namespace NXnQmNBbtFmFS9lefmt { }
-namespace NZ0qIsobkAPasTA2wmGq { }
 namespace NameAccessors { }
 namespace NameProviders { }
 namespace NamedItems { }
@@ -2867,7 +2359,6 @@ namespace NativeStringComInterop { }
 namespace NativeStructs { }
 namespace Navigation { }
 namespace NavigationExtensions { }
-namespace NbyPVmSGTdT07KNKggR { }
 namespace Net.Addressing { }
 namespace Net.NetworkInfo { }
 namespace NetCfg { }
@@ -2921,24 +2412,14 @@ namespace Networking.Cidr { }
 namespace Networking.InterfaceMetrics { }
 namespace Networking.Routes { }
 namespace Networking2 { }
-namespace Neugi0V0Akb6cZofD5h { }
 namespace NotificationSources { }
 namespace Notifications { }
 namespace NotifyCache { }
 namespace NotifySuspension { }
 namespace Nwaaes4duTCUTFDZVtr { }
-namespace O2WFm2Ysuk2kj68lTsHW { }
-namespace O58cshQoLIKWNx8TJRPN { }
-namespace O7JST5BLigebqamuBOkC { }
-namespace O8cxe6w5Q35sf3dBEVs { }
-namespace O9snTSodO1jC9kJM6GjU { }
 namespace OAuthModels { }
 namespace OBtMCeBlAbGXMBZNGUL { }
 namespace OGCMqoBXEVF9mldcJUF { }
-namespace OH6HY2Me2K4U8GW6DpQa { }
-namespace ON6cXxrAuphXVsAMJWX { }
-namespace OQm3lVq4hh6bD5G4Ng8 { }
-namespace OShcRIMUOOVpdAa7kE86 { }
 namespace OpenVpnConnection { }
 namespace OpenVpnConnector { }
 namespace OpenVpnControl { }
@@ -2948,15 +2429,8 @@ namespace OperationResults { }
 namespace Options { }
 namespace OsqueryExecution { }
 namespace OsqueryIpc { }
-namespace OydGmkPiQEklqZno9aD { }
-namespace P4mT2VHJRUPAUrykOr9 { }
-namespace P6BDTwMH8CHyrwLm3ho { }
 namespace PIcjl5MIZJCFQwgm5uq8 { }
-namespace PJRqi8Udb32U9Ssgra { }
 namespace PNTvnYaDtdvWxPuDslo { }
-namespace PQlglhvc28YdJe1eUgn { }
-namespace PV6YOJE6omNgyHrp3E9g { }
-namespace PYlWwsEcl6adtXoboOMB { }
 namespace PackResources { }
 namespace PackedCodes { }
 namespace PacketHandling { }
@@ -3027,20 +2501,9 @@ namespace PtrRecords { }
 namespace PublicIp { }
 namespace PublicIpLookup { }
 namespace PublicIpServices { }
-namespace PxA2e1ufFruLLhyP0FO { }
-namespace Q89X8mMEJDUqc7SWWR8b { }
-namespace QH5juqy39JEiXnTyFNC { }
 namespace QNnMLiY70RaQU4k5QqF { }
-namespace QdO1KeU60Jh0D9wOoEp { }
 namespace QueueContracts { }
 namespace QuickRestartLogin { }
-namespace QwqlOfMEVMKweKrodZJ1 { }
-namespace Qydr4xyDqFZusKXLD2yZ { }
-namespace R0tutolqsXjitQ54hO { }
-namespace R0v0XZwYcTwwQWHPcwET { }
-namespace R1PuE9EdhlR3fLBeQHNt { }
-namespace R3dCMJdOJLHlbTrwJ3j { }
-namespace RB0AOqgEoldcyIUrHPLo { }
 namespace RangeFilters { }
 namespace RasVpn.Connections { }
 namespace RateLimiting { }
@@ -3051,7 +2514,6 @@ namespace RedirectionRoutes { }
 namespace Regional.Network { }
 namespace RegistryFiltering { }
 namespace RegistryMigration { }
-namespace RekYWyyr3TCHmXG8auII { }
 namespace RemoteCommands { }
 namespace Reporting { }
 namespace RequestCompletion { }
@@ -3059,7 +2521,6 @@ namespace Requests { }
 namespace ResponseStreams { }
 namespace ResultCodes { }
 namespace ReturnCodes { }
-namespace RmXXcugESqMW6JV3VAXC { }
 namespace RouteHealth { }
 namespace RouteHealthCheckContracts { }
 namespace RouteHealthChecks { }
@@ -3070,18 +2531,11 @@ namespace RouterProbes { }
 namespace RouterStatus { }
 namespace Routing { }
 namespace RoutingContracts { }
-namespace RrQ6KEKRP8uRXT1SNKl { }
 namespace RuleExtensions { }
 namespace RuntimeSettingsEvents { }
-namespace Rxu8e9PpKVS3mwBSX6w { }
-namespace SGhatTmXQWu8oeJk18A { }
-namespace SM73ckURYKYRXv4d2Zk { }
 namespace SRBnsaDmQw8vjpcjvFV.zufOSADfnQH5PasdMAy { }
-namespace SS9W39Fm6SouyvUPavJ { }
 namespace SSOToolbox { }
-namespace SVTieD9jxyFVM4M2Ww5 { }
 namespace SWGDLL { }
-namespace SX9E8xvbXSrsW029Bjci { }
 namespace Sdp.LoginRecovery { }
 namespace Sdp.WireGuard { }
 namespace SdpBundles { }
@@ -3247,12 +2701,8 @@ namespace SwgStartup { }
 namespace SwitchCases { }
 namespace SwitchConverters { }
 namespace SyncClient { }
-namespace SyoYunfo8PITpZFo0FX { }
 namespace Systems.SDP_V2.Api { }
-namespace T8K8Skde5F4Exn5Yf3q { }
-namespace TD24MOYlalKJ0iipB4O { }
 namespace Taskbar { }
-namespace Tba2Jk3P2CnrjGRcaVCI { }
 namespace TcpConnect { }
 namespace TcpConnectors { }
 namespace Telemetry.Envelopes { }
@@ -3264,7 +2714,6 @@ namespace TenantSettings { }
 namespace TenantWorkspace { }
 namespace TestCommands { }
 namespace TextConverters { }
-namespace Tf50OomMVSWITPHxi17 { }
 namespace ThreadSafeFlags { }
 namespace Threading { }
 namespace TickTiming { }
@@ -3272,7 +2721,6 @@ namespace Timeouts.Provider { }
 namespace Timers { }
 namespace Timing { }
 namespace TitledMessages { }
-namespace TkEnbYAxV00W0DMh57d { }
 namespace TlsConfiguration { }
 namespace ToggleModels { }
 namespace ToggleStates { }
@@ -3290,7 +2738,6 @@ namespace TrustedNetworkEvents { }
 namespace TrustedNetworks { }
 namespace TrustedServers { }
 namespace TrustedWiredNetworks { }
-namespace TtcVc1o3GXZwU8Ml2EdC { }
 namespace Tunnel.HostControl { }
 namespace TunnelCallbacks { }
 namespace TunnelContracts { }
@@ -3308,13 +2755,7 @@ namespace TunnelSettings { }
 namespace TunnelStatus { }
 namespace TunnelingConfiguration { }
 namespace TunnelingModels { }
-namespace U3PkusBsqYI9owhd9cG { }
-namespace U6GdLtMuqEc9Yw7byi7F { }
-namespace U7b5EI7Rj313EMoc3W { }
 namespace UD53vuV7F7H7dbVPkku.bJUsy4VmHjUC49v62QF { }
-namespace UH9MF26WieKNdfiAGTM { }
-namespace UIYSiQHM8AgXYi1ih6A { }
-namespace UTDIDRdLh8wZi0PIyHa { }
 namespace Ui.Process { }
 namespace UiBridge { }
 namespace UiCallbacks { }
@@ -3348,7 +2789,6 @@ namespace UrlFilteringConfiguration { }
 namespace UrlFilteringModel { }
 namespace UrlFilteringPolicyModel { }
 namespace UrlSchemaCleanup { }
-namespace UsFyX8507wh84aHQ1fj { }
 namespace UserAccess { }
 namespace UserIdentity { }
 namespace UserNameResolution { }
@@ -3364,18 +2804,13 @@ namespace UserProfiles { }
 namespace UserProfiles2 { }
 namespace UserSessions { }
 namespace UserSettings { }
-namespace VSwVUBN3WvcPy9PQwPQ { }
-namespace VYHU2G0bPYXwy9gf09i { }
 namespace Validate { }
 namespace ValueConverterContracts { }
 namespace ValueProviders { }
 namespace ValueSources { }
-namespace VdRK0ECEfveMXETytS0 { }
 namespace VersionModels { }
-namespace VfMA8ZMUJTxZGIAZmBpr { }
 namespace ViewModel.Interfaces.BaseInterfaces { }
 namespace ViewModelContracts { }
-namespace VjhbeJHVyg2Hlxm3JeP { }
 namespace Vpn.Connection { }
 namespace Vpn.Events { }
 namespace Vpn.MtuFix { }
@@ -3423,16 +2858,10 @@ namespace VpnStateEvents { }
 namespace VpnStateFilters { }
 namespace VpnStatusReporting { }
 namespace VpnStatusSnapshot { }
-namespace W9rayy8VRfyURpcemyx { }
-namespace WMdIjax4pe4WRtx2BbG { }
-namespace WQI8xMS4BeCiYlJWjBQ { }
-namespace WSGRbODgWmEd7rWDIk9 { }
-namespace WaMchrWWS3j2rSgOIxp { }
 namespace WebApiBindings { }
 namespace WebFiltering { }
 namespace WebRequests { }
 namespace WgHost.Tunnel { }
-namespace Wh90VhUU0TfCnTLnnko { }
 namespace WifiIpcService { }
 namespace WifiScanning { }
 namespace WifiScanning2 { }
@@ -3464,19 +2893,6 @@ namespace WlanInterop { }
 namespace WlanNetworks { }
 namespace Workflow { }
 namespace WpfTopNotification { }
-namespace WrlEHCDuByTGqtmtfRr { }
-namespace WsxZPhcsl80W9qZHJDM { }
-namespace WxWN0GY35m2EgUGIOo7g { }
-namespace X1AnfsrgGAu8kXmqOpf { }
-namespace X3OI3ALZBeSrgmdkLkS { }
-namespace X6m8o3iWblxpolJ3QS1 { }
-namespace XEPVetHq8Vr8RFcsip8 { }
-namespace XI5cUUGTeflIjcPfGKM { }
-namespace XgSy4OQam6j4BSyX2AOx { }
-namespace XiE5BZEQ79ZOPN8WllS { }
-namespace XuDly7jGeACCIMoy81u { }
-namespace YCiBOQ3aXGNIkSYYrDR { }
-namespace YN2amnA3xZH53BxEPV8 { }
 namespace Yarkon.Agent.Client { }
 namespace YarkonAgent { }
 namespace YarkonChannels { }
@@ -3484,10 +2900,6 @@ namespace YarkonClient { }
 namespace YarkonConnector { }
 namespace YarkonEvents { }
 namespace YarkonGrpc { }
-namespace YeB0uPhlWMudiueY0xu { }
-namespace Yg81KPNQnJen771sMhO { }
-namespace YjLdVfXrvpIc6Tn5Opq { }
-namespace Ym1jegJdCX64igAQBL8 { }
 namespace Zenrora { }
 namespace Zenrora.Cli.Commands { }
 namespace Zenrora.Cli.Ipc { }
@@ -3531,181 +2943,19 @@ namespace Zenrora.WireGuard.API.exceptions { }
 namespace Zenrora.Yarkon.Proto { }
 namespace Zenrora.Yarkon.Proto.Agent.V1 { }
 namespace ZipArchiving { }
-namespace aND1tuUi6Qbmu2r3hWi { }
-namespace aRAIVZy2DCNDyFy3je1 { }
-namespace afPY29BRJD19683SNhY { }
 namespace agent_plap_helper.plap_installer { }
-namespace ajWirqIv3oA72RUEKNQ { }
 namespace api { }
-namespace atuxDjM12Bt1vvaXMl2 { }
-namespace b4ntsOCAbG1jJOYu8qN { }
-namespace bHO7I4nSaxTXrj6sadb { }
-namespace bHsD3RjaXqOqWaHdW9N3 { }
-namespace bJlUZPHbZlPBitH2oWX { }
-namespace bVQmi4b3egjJJCUiKSS { }
-namespace bd7bu8UX1LZmJVyDEWx { }
-namespace bdkTGyLNajowKJWjGXU { }
-namespace bfNLtOwzSnVSHOdFcvef { }
-namespace biAgg7A5OXxXxcGATIO { }
-namespace bjdAPBVSoSGLkScscFD { }
-namespace bm2ZsyLIiVj8rcUnCOD { }
-namespace bxXRensTZHiyAnt2Gx6 { }
-namespace c1gym3Cxj9UxsK0MQ3G { }
-namespace cD8JXXC5TE5aAxwaVle { }
-namespace cUmZaGitfa8D4s7fq55 { }
-namespace ceXbgAaqWTeRGNL9fuc { }
-namespace cgTvcb9L3VttlhxGdT7 { }
-namespace clSPLlLxqjClNRM2YWVi { }
-namespace cxjrM98ZagAbLigpcis { }
-namespace cyuwdP3449B5vMW3FZ63 { }
-namespace d2XlKjxQSwbZpnO6nku { }
 namespace d2YUZArg7MeSuO5YdRb { }
-namespace d3knLNRJJMZUec0Fb0a { }
-namespace d9hbvDJ2bm7ETjd1kY0 { }
-namespace dCKBgTLa4dOAZXhUwXe { }
-namespace dCg1QEEgieWliTpTSTF2 { }
-namespace dCgGchzI5MKVL9bySY0 { }
-namespace dI3QHw9GMqBlQSdFtjy { }
-namespace deWRfmWs3uM7XtaRM7i { }
-namespace diw7jdrvLX2TfWvG5hKC { }
-namespace dpeSunDPA1SKK84CCwD { }
-namespace e7ENQKvQqSIn040tJryj { }
-namespace eDgfudoREbRQEGNf4rlL { }
-namespace ekBrkFnDIV8QyJ60GTd { }
-namespace eqcyXfvIR70iW9v9rRr { }
 namespace events { }
-namespace f8AgFeuFAWG8fsZZjha { }
-namespace fADB4wYfNXjouGRSXSTe { }
-namespace fArIVo8hSQOL3g8HB0U { }
-namespace fE5nZR4StGwHYvq8Bm1 { }
-namespace fOMKmnHWudxQDhFQdvW { }
-namespace fOrYjVfb9wfxr7urJbW { }
-namespace fSht6MvujhFdhETnsiKm { }
-namespace fdPxO34PoHPZcd1ymqI { }
-namespace feiF5bEd2s4lVhuTB9fd { }
-namespace fqGF9xKATxJOM7cMvl1 { }
-namespace fs7inGkf1sRHDIiZ8cW { }
-namespace fxpPRhiuBuGmatXwYBV { }
-namespace g6IFUQA71bcjWiQX0SE { }
-namespace g6T4WV75Z0efj11bska { }
-namespace gEvvfcBAuM9Ex0iqToy { }
-namespace gHOQNn6X6l1qwaLBucx { }
-namespace gLjudBBOJBmrjbD8qIYs { }
-namespace gM13W5PCIdZXLe3Hiyr { }
-namespace gNVlbCoQW9but08TGSel { }
-namespace gkMgAKHQ2q0fft5QOXb { }
-namespace gkNFPFrZ6tAx61xLBTx5 { }
-namespace gpi1ybyZMfOYSOIbNDy { }
-namespace gsUSWdAm1buHD6DnhDE { }
-namespace hMpyR8ykEGyea7MjO1W { }
-namespace hOWrkDn5hadDYPDaTCC { }
-namespace hUoOBw4a2ZRTNcEoITh { }
-namespace hXAtB7zvARZ0RYGHTs0 { }
-namespace hawDYQyradi4K103PltA { }
-namespace hi5XqqyJoO1UO59cuZx { }
-namespace hkaLky2K3OJJfwLSlIc { }
-namespace i5Lp5SjSohutTx8XlMu { }
-namespace iCohotrxssSTMtPVGj1v { }
-namespace iLtggPsWGclO2QQ3kCJ { }
-namespace iM6Yl1wXT1G8T7XEnIN { }
-namespace iQAwTBpOcNSuVDfLXXc { }
-namespace iQSlttU3sva0I1Ur6mp { }
 namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
-namespace iagt4PwBlksRG1p3pA1I { }
-namespace iloV4JsEYQ6XVoPh7Pl { }
-namespace imWFkPM7CLmxrVFNJKo1 { }
 namespace interfaces { }
-namespace irlxCAnAgesbht1hGrux { }
-namespace isuOougXnPxRD8NbmaTG { }
-namespace iwu3a7RLSW4GggoPd2e { }
-namespace iyQwSTWOuP25gJCu80R { }
-namespace j0TZqZbWVSPdMjX9XCJ { }
-namespace j9BfuCVwCkUWwnpsiTQ { }
-namespace jCpqkdEgKvshGS4DCYCG { }
-namespace jORQlWobiQyAuiAhpKm6 { }
-namespace jcoNwVK4mEVlSRvODiJ { }
-namespace jojqIb8QvqRGWGw5PZQ { }
-namespace jpCJgcSO1sCYiUwO6NU { }
-namespace kEM1kqgvelrxN5VaCeOO { }
-namespace ktl0XT34ik3TLYIl2V0e { }
-namespace l4JL9VXIfS50jLa8G5V { }
-namespace l7jgP9lYNQ76LtjjfZR { }
-namespace lE6aljwBG39EeCVXyrOB { }
-namespace lHuQyF6kHWKydCovUlJ { }
-namespace lJSoJH3gY7iMt3tNTMDt { }
-namespace lkmM7qBlNlIeIngvbrlg { }
-namespace lpifJ7NX84YpQunoDf0 { }
-namespace lveQ13QFP20AxoYbCAt6 { }
 namespace m647Ne5NNB5oKVrp1TK { }
-namespace m7qTLLo31cWm26bAg8DF { }
-namespace mC1rVq6Lyo349WCuwxZ { }
-namespace mFl6KyIQQPJE9TXwU4X { }
-namespace mI2qtWVF5nDuLOIvw91 { }
-namespace mMUWg3Qa6q2CLgN57WuA { }
-namespace mNQyeGvijLEF5qdCB0a { }
-namespace mQbOZRBusY06w4aTFv10 { }
-namespace mUZtRZlsevCKu7bBVaH { }
-namespace mVwpT5eNf7O5VyNIaqx { }
-namespace mcL14U34eO2gFj3TPZrm { }
-namespace mk1h3vmNQGO28kn18FQ { }
-namespace mkdicW8N3nsGT47dW9Z { }
-namespace n5Boau8rZV2MuLiRo4 { }
-namespace n7Ixgh4u16Fi5ijff6G { }
-namespace nCJRetUjWwUs3WGft6J { }
-namespace nFenTl4riUKllSrOcsl { }
-namespace nHWYwXmDBXArjpxo7s0 { }
-namespace nMHJTxpnK2bnZ6X5chj { }
-namespace nQXkfOo2ag7eL5ETcQD { }
 namespace nfapinet { }
-namespace nrQhKpaeR96gfsNuiIe { }
-namespace nwJyj2HEWbmbxT2l0A2 { }
-namespace o0k38tgesndtdk64tPQ { }
-namespace o13B4KXKbCWLcVx5LtC { }
-namespace o1PGV0o307CHiUYsOSGU { }
-namespace o1d5emoxymCBA3aGlF9T { }
-namespace oKbtkKCHdCaA54aiDNW { }
-namespace oSuhYlQbkquPcqqMrW6Q { }
-namespace oVBICKPPag8k5lqe46W { }
-namespace oVNW0qYlErA7prkowmbG { }
-namespace obZL3aMAvmW3mclpRNVa { }
 namespace oqGLlTh5CBrphOuoQSa.bkxJx4XQre { }
-namespace orjSKfBWQwrwIe4Xva74 { }
-namespace p7mhtcd2rbJwMSLrREB { }
-namespace p8JgFiKBrb25FsCvubi { }
-namespace p8jFZVXko66AyDSpDBx { }
-namespace p8jv8FQ7a895YC7oxyZS { }
-namespace p8v1mAfKXSxcxHCNipv { }
-namespace pHGq0n0y1C2jTSQ3Cal { }
-namespace pIYLunQWxEh7CAm76BCo { }
-namespace pRLXVNhfYdWjCc2YQcL { }
-namespace phfNrgbJC5VbNkGK87i { }
-namespace pjY4XTUHHvI2NCxihEL { }
-namespace plXlKTjaHHh18coOnuNI { }
 namespace pm.api { }
 namespace pm.api.impl { }
 namespace pm.api.interfaces { }
 namespace pm.api.interop { }
-namespace pnJ75dfJO6mE0RmPg1 { }
-namespace po4VKtQvbCq8uVUDJx89 { }
-namespace pyfq5LBLp4fOMKtIIQDo { }
-namespace q1vrJuBkZfhTbIXkjC0 { }
-namespace q2VJrGGWEIE5M9kkOxp { }
-namespace q6eXcfgtyY0YBLPPlPjq { }
-namespace qO3fDFEeEhn6Xa42vtU { }
-namespace qSBeug1fsQANLo1dnuy { }
-namespace qbQ351fQtw0E7f9CaAB { }
-namespace qhQ1PPjzHmnY3TkdJQH { }
-namespace r0b2dp3pX88Rx6t4BqO1 { }
-namespace r1kupi2xa7NEkSdT4Xo { }
-namespace r4C3nRb9P2sGpnAJYuK { }
-namespace rFhr1wsGXRedeiTiT5t { }
-namespace rbcvpfm0QR8089aJZo9v { }
-namespace roGgfUo3WO1oc7BvDgSA { }
-namespace rpLd5ikD1dWp9aFuKtH { }
-namespace rvmc1LAVNUYAcjyN05g { }
-namespace s3MaJDwz6dPsKu35B24l { }
-namespace sGuKaxQuEnSZfCLHKSW { }
-namespace sPqBc2rsLfYmcc700nq { }
 namespace sdpv2 { }
 namespace sdpv2.api { }
 namespace sdpv2.api.constants { }
@@ -3714,73 +2964,9 @@ namespace sdpv2.api.model { }
 namespace sdpv2.api.model.events { }
 namespace sdpv2.api.support.interfaces { }
 namespace sdpv2.utils { }
-namespace seVs2eB5nrncbnlqxFF0 { }
-namespace sfbMDUYnZmJGqd2nSKx { }
-namespace sgATHjg3oHBesnDGSktg { }
-namespace shMvfIgfrwYPCFkGoCa { }
-namespace slMt2CBXdn3nxIpaMU1 { }
-namespace strBmy3gKlpIol2vFTF9 { }
-namespace t5D4Tpim9V8LUKvXpLK { }
-namespace t7jM0KcXodJ9NOiK5JB { }
-namespace t8uXscj0lcpx9FmDhnEc { }
-namespace tIW1TqjpZmp4kRZH8hI { }
-namespace tKGWU1beYYSNxh7Pxnr { }
-namespace tMDuSSPFvrnVr6dCw9T { }
-namespace tNAkgX3LwiuNkjaWr7v3 { }
-namespace tPJpilrvsOvqHp2brCfL { }
-namespace tZ4WcjjRc2Dj8OOrtN0 { }
 namespace tcNx7MSOxloBQOZaYYV { }
-namespace tf6hpQ2UAPVlJqoE5l2 { }
-namespace thAraNEWmmPV5nksLE3i { }
-namespace tmXRgeQFbwVt14fOqDcD { }
 namespace tornevio { }
 namespace tornevio.library_loader { }
 namespace tornevio.library_loader.Exceptions { }
-namespace u0l6MoJfYjVLiFfRS2L { }
-namespace u2QMdQrZYDcZrgTnLAMY { }
-namespace u7XPakqO5rCtkDGjFMR { }
-namespace uJX9EVEtMU4amR7v2iQ { }
-namespace ume0GvhRueKK2x1dXeD { }
-namespace unZ8MJ9OQ6S7R1iQZ7n { }
-namespace uqdS8f3ghE1ObacxSkfp { }
-namespace v6rwEcg3K8Ypx8fR7KY8 { }
-namespace vAPpyjmBwcXZ4yLU0tn { }
-namespace vS5mbuXvtPWOLhSvFMT { }
-namespace vUeCqYhrWK9xShhLsaw { }
-namespace vaR3MRPZOd6UZGS0xNj { }
-namespace vbk8nG2X1EwALN69xW { }
-namespace vrUxiML5SFyd8BD64aN { }
-namespace w1ZgyXhpGMxwhf2TFiG { }
-namespace wChwBnRuYOmYbr81Tl6 { }
-namespace wGXHRw6LwmrNubC8fQH { }
-namespace wWffGd5fWoV2Uib13uv { }
-namespace whVdeuHxs3Lswu5v3g4 { }
-namespace wkVycN3QwZy7u9vtCHY { }
-namespace wqp7a6riltNpIQYDMDu { }
-namespace wvRnnh8FlvB5Ox17Nqo { }
-namespace x1RhZGjyiwQVuSVi12E { }
-namespace x1T5HOHjbPPyUoJYeGb { }
-namespace x3at985E6PHbCBArSp4 { }
 namespace xEMf5DrW0ei0VyweGkU { }
-namespace xHNt39mN2Yua0HXdg1I { }
-namespace xXHe1uScEcPt1e2kSMb { }
-namespace xaelINRNW7lf0aUxlB1 { }
 namespace xdrevBackDcpXMW95Zp { }
-namespace xieSFCg3p0pxLfrDvIYd { }
-namespace xnCxaIb7W8PdGvYlmns { }
-namespace xpwuS4en7SKIjSSAQCi { }
-namespace xqCGMDA2Tdje6gFSEfc { }
-namespace xrsvsIu29QKyiF9mr1X { }
-namespace xsZnNK91TFwQaVm6jcL { }
-namespace y5E73Z7aD87G7r7Hqev { }
-namespace yANUDxyrkYJsMmnLfKHu { }
-namespace yEhx0b8uPkXgNsnUeJW { }
-namespace yWk36Q0mPOlLRdJQHd { }
-namespace yunOfaOZWmTbtjKLTvg { }
-namespace yyoiFYQbXTGWgFRfiZsV { }
-namespace z2WEdO9kGwlSe8DEMac { }
-namespace zXJnoFy9Mb8AgtOimTK { }
-namespace zhZPOjgmaANkYNqykv8f { }
-namespace zhfROuE5ij0ZK0iuifQ { }
-namespace zqo6p3Ib1gBO3oq0Ddn { }
-namespace zthA3G2NPAvRlni8bIZ { }
