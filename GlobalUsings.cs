@@ -942,7 +942,6 @@ global using OperationResults;
 global using Options;
 global using OsqueryExecution;
 global using OsqueryIpc;
-global using PIcjl5MIZJCFQwgm5uq8;
 global using PNTvnYaDtdvWxPuDslo;
 global using PackResources;
 global using PackedCodes;
@@ -2429,7 +2428,6 @@ namespace OperationResults { }
 namespace Options { }
 namespace OsqueryExecution { }
 namespace OsqueryIpc { }
-namespace PIcjl5MIZJCFQwgm5uq8 { }
 namespace PNTvnYaDtdvWxPuDslo { }
 namespace PackResources { }
 namespace PackedCodes { }

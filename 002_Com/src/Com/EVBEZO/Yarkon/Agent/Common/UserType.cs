@@ -1,8 +1,7 @@
 using Grpc.Core;
-using PIcjl5MIZJCFQwgm5uq8;
 using Google.Protobuf.Reflection;
 
-namespace PIcjl5MIZJCFQwgm5uq8
+namespace Com.EVBEZO.Yarkon.Agent.Common
 {
     /// <summary>
     /// Zero is the protobuf default, so an unset user type reads as Unspecified.
