@@ -163,7 +163,7 @@ namespace Updater
                 await environment.RegisterServicesAsync();
                 await installDrivers();
 
-                if (!environment.fNM1BXLfAM())
+                if (!environment.EnsureVpnHostService())
                 {
                     throw new ErrorCodeException("Failed to create the VpnHost service", DorlaTor.Core.Updater.ErrorCode.InstallationFailed);
                 }

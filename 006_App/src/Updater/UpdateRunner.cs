@@ -174,7 +174,7 @@ namespace Updater
         private async Task CreateServices()
         {
             log.Info("Creating services");
-            if (!environment.fNM1BXLfAM())
+            if (!environment.EnsureVpnHostService())
             {
                 log.Warn("The VpnHost service was not created, it will be created on the first connect");
             }

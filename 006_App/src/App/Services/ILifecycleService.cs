@@ -27,7 +27,7 @@ namespace App.Services
         bool VpnHostServiceExists();
 
         /// <summary>Registers the VpnHost service when it is missing; false when that fails.</summary>
-        bool fNM1BXLfAM();
+        bool EnsureVpnHostService();
 
         /// <summary>True when the netfilter driver can be stopped now, without a reboot.</summary>
         Task<bool> CanUnloadNetfilterAsync();

@@ -58,7 +58,7 @@ namespace DorlaTor.Updater.Components
             return ServiceHelper.ServiceExists(DorlaTorProcess.VpnHostServiceName);
         }
 
-        public bool fNM1BXLfAM()
+        public bool EnsureVpnHostService()
         {
             if (VpnHostServiceExists())
             {
