@@ -636,7 +636,7 @@ namespace Updater
             try
             {
                 log.Info("Executing " + RegistryMigration.vj0cbcAnuBZtwwPbEY.BtsRWY9FPe() + " backup executable " + HKwPclJO81.VNLNVMdTJE());
-                if (installerLocator.jNakn3R7xn(out result))
+                if (installerLocator.StagedConfigBackupFailed(out result))
                 {
                     if (result == ErrorCode.ElevationNeeded)
                     {
@@ -705,7 +705,7 @@ namespace Updater
                 }
 
                 if (result == ErrorCode.RestartNeeded &&
-                installerLocator.jNakn3R7xn(out _))
+                installerLocator.StagedConfigBackupFailed(out _))
                 {
                     result = ErrorCode.ElevationNeeded;
                 }

@@ -16,6 +16,6 @@ namespace App.Staging
         /// Runs the staged updater's configuration export; true when it did not succeed, with the
         /// code it ended with.
         /// </summary>
-        bool jNakn3R7xn(out DorlaTor.Core.Updater.ErrorCode result);
+        bool StagedConfigBackupFailed(out DorlaTor.Core.Updater.ErrorCode result);
     }
 }

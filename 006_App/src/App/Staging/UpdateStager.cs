@@ -32,7 +32,7 @@ namespace App.Staging
             }
         }
 
-        public bool jNakn3R7xn(out DorlaTor.Core.Updater.ErrorCode result)
+        public bool StagedConfigBackupFailed(out DorlaTor.Core.Updater.ErrorCode result)
         {
             string productName = DorlaTorProcess.BuiltProductName;
             ProcessExecutionDetails details = default;
