@@ -78,7 +78,7 @@ public class DowngradeExportService : IDirectoryRemover
         Log.Info("Downgrade export written to " + path);
     }
 
-    public IEnumerable<string> szFT71GDJ9(string path)
+    public IEnumerable<string> ListEntries(string path)
     {
         return Directory.EnumerateFileSystemEntries(path);
     }

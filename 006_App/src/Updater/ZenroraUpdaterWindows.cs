@@ -292,7 +292,7 @@ namespace Updater
 
             // The list is copied first so the listing is complete before Remove below changes the
             // export folder.
-            foreach (string item in new List<string>(GetBackupExporter().szFT71GDJ9(exportPath)))
+            foreach (string item in new List<string>(GetBackupExporter().ListEntries(exportPath)))
             {
                 log.Info("Removing " + item);
             }

@@ -9,7 +9,7 @@ namespace App.Cleanup
         void DeleteDirectory(string path);
 
         /// <summary>The entries of the folder, listed as they are read.</summary>
-        System.Collections.Generic.IEnumerable<string> szFT71GDJ9(string path);
+        System.Collections.Generic.IEnumerable<string> ListEntries(string path);
 
         /// <summary>Deletes the folder with all it holds.</summary>
         void Remove(string path);
