@@ -115,7 +115,7 @@ namespace DowngradeRestore
       return issues;
     }
 
-    public IEnumerable<string> szFT71GDJ9(string exportPath)
+    public IEnumerable<string> ListExportFolderFiles(string exportPath)
     {
       return Directory.EnumerateFiles(Path.GetDirectoryName(Path.GetFullPath(exportPath)));
     }

@@ -677,7 +677,7 @@ namespace Updater
                 }
 
                 // The export listing is the expected set that the restored set is checked against.
-                HashSet<string> expected = new HashSet<string>(service.szFT71GDJ9(exportPath));
+                HashSet<string> expected = new HashSet<string>(service.ListExportFolderFiles(exportPath));
 
                 log.Error("Executing backup logic with new binary");
 

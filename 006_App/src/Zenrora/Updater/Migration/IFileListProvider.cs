@@ -11,6 +11,6 @@ namespace Zenrora.Updater.Migration
         IReadOnlyList<string> GetFileList(string f_rglob_pattern);
 
         /// <summary>The files that the export beside the path holds, the set a backup check expects.</summary>
-        IEnumerable<string> szFT71GDJ9(string exportPath);
+        IEnumerable<string> ListExportFolderFiles(string exportPath);
     }
 }
