@@ -118,7 +118,7 @@ namespace DowngradeBoot
     /// The rescue hook: the updater and the package are copied aside first, so the roll-back still
     /// finds them when the staged ones are cleaned up. A failed copy is logged and stages nothing.
     /// </summary>
-    public bool UJndscoO4T(string version, string updaterPath, string rescueUpdaterPath, string packagePath, string rescuePackagePath, string arguments)
+    public bool TryStageWithRescueCopies(string version, string updaterPath, string rescueUpdaterPath, string packagePath, string rescuePackagePath, string arguments)
     {
       try
       {

@@ -352,7 +352,7 @@ namespace Updater
                     }
                     else
                     {
-                        bootHooks.UJndscoO4T(GetStateProductName(), DowngradeWorkFiles.GetRescueUpdaterSource(GetStateProductName()), DowngradeWorkFiles.GetRescueUpdaterPath(GetStateProductName()), DowngradeWorkFiles.GetRescuePackageSource(GetStateProductName()), DowngradeWorkFiles.GetRescuePackagePath(GetStateProductName()), "/rollback");
+                        bootHooks.TryStageWithRescueCopies(GetStateProductName(), DowngradeWorkFiles.GetRescueUpdaterSource(GetStateProductName()), DowngradeWorkFiles.GetRescueUpdaterPath(GetStateProductName()), DowngradeWorkFiles.GetRescuePackageSource(GetStateProductName()), DowngradeWorkFiles.GetRescuePackagePath(GetStateProductName()), "/rollback");
                     }
                 }
             }

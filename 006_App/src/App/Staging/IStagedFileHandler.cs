@@ -17,6 +17,6 @@ namespace App.Staging
         /// Copies the updater and the package to where the rescue hook keeps them, then stages the
         /// copied updater with the arguments.
         /// </summary>
-        bool UJndscoO4T(string version, string updaterPath, string rescueUpdaterPath, string packagePath, string rescuePackagePath, string arguments);
+        bool TryStageWithRescueCopies(string version, string updaterPath, string rescueUpdaterPath, string packagePath, string rescuePackagePath, string arguments);
     }
 }
