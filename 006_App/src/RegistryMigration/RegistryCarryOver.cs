@@ -44,7 +44,7 @@ public class RegistryCarryOver : IPublisherVerifier
     /// Runs the installer the agent staged for the downgrade (the resume installer of the target
     /// build) and waits for it; its exit code is the result.
     /// </summary>
-    public Task<ErrorCode> pB6sy28Zjn(string productName, bool elevate, string arguments = null)
+    public Task<ErrorCode> ReinstallStagedBuildAsync(string productName, bool elevate, string arguments = null)
     {
         ProcessExecutionDetails details = default;
         if (DowngradeConstants.GetStagedResumeInstallerPath(productName).TryExecute(new object[] { arguments }, ref details, runElevated: elevate))

@@ -197,7 +197,7 @@ namespace Updater
 
             try
             {
-                ErrorCode result = await eventLog.pB6sy28Zjn(GetStateProductName(), elevate);
+                ErrorCode result = await eventLog.ReinstallStagedBuildAsync(GetStateProductName(), elevate);
                 if (result != ErrorCode.Ok)
                 {
                     // A failed reinstall is recorded before returning, so the result survives even
@@ -578,7 +578,7 @@ namespace Updater
                 bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
                 try
                 {
-                    switch (await eventLog.pB6sy28Zjn(GetStateProductName(), elevate))
+                    switch (await eventLog.ReinstallStagedBuildAsync(GetStateProductName(), elevate))
                     {
                         case ErrorCode.Ok:
                             log.Info("Downgrade reinstall resumed after reboot");
@@ -1218,7 +1218,7 @@ namespace Updater
                 {
                     // The rollback reinstall runs with the /rollback switch; only Ok marks the
                     // state RolledBack.
-                    ErrorCode updateResult = await eventLog.pB6sy28Zjn(GetStateProductName(), elevate, "/rollback");
+                    ErrorCode updateResult = await eventLog.ReinstallStagedBuildAsync(GetStateProductName(), elevate, "/rollback");
                     if (updateResult == ErrorCode.Ok)
                     {
                         log.Info("Restored the previously installed build");

@@ -9,6 +9,6 @@ namespace App.Verification
         bool VerifyPublisher(string oldUninstallKeyPath, string currentUninstallKeyPath);
 
         /// <summary>Re-installs the build staged for the product's downgrade, with the arguments.</summary>
-        System.Threading.Tasks.Task<DorlaTor.Core.Updater.ErrorCode> pB6sy28Zjn(string productName, bool elevate, string arguments = null);
+        System.Threading.Tasks.Task<DorlaTor.Core.Updater.ErrorCode> ReinstallStagedBuildAsync(string productName, bool elevate, string arguments = null);
     }
 }
