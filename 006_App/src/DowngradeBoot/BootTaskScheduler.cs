@@ -96,7 +96,7 @@ namespace DowngradeBoot
     }
 
     /// <summary>Whether the version's task is registered; a failure is logged and reported as false.</summary>
-    public bool ZZshCMQrlg(string version)
+    public bool IsStaged(string version)
     {
       var taskName = DowngradeConstants.GetBootTaskName(version);
       try

@@ -193,7 +193,7 @@ namespace Updater
 
             // The boot-hook check runs first so the reinstall step knows whether to ask for
             // elevation.
-            bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
+            bool elevate = bootHooks.IsStaged(GetStateProductName());
 
             try
             {
@@ -575,7 +575,7 @@ namespace Updater
             // still on disk; otherwise the state goes straight to restore.
             if (state.RebootRequired && File.Exists(DowngradeWorkFiles.GetStagedUpdaterPath(GetStateProductName())))
             {
-                bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
+                bool elevate = bootHooks.IsStaged(GetStateProductName());
                 try
                 {
                     switch (await eventLog.ReinstallStagedBuildAsync(GetStateProductName(), elevate))
@@ -1213,7 +1213,7 @@ namespace Updater
                 log.Info("Starting the downgrade rollback");
                 state.Phase = DowngradePhase.RollingBack;
                 state.Save();
-                bool elevate = bootHooks.ZZshCMQrlg(GetStateProductName());
+                bool elevate = bootHooks.IsStaged(GetStateProductName());
                 try
                 {
                     // The rollback reinstall runs with the /rollback switch; only Ok marks the

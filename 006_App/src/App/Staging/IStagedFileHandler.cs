@@ -11,7 +11,7 @@ namespace App.Staging
         void Remove(string version);
 
         /// <summary>Whether the boot hook of the version is registered.</summary>
-        bool ZZshCMQrlg(string version);
+        bool IsStaged(string version);
 
         /// <summary>
         /// Copies the updater and the package to where the rescue hook keeps them, then stages the
