@@ -206,7 +206,7 @@ public sealed class UpdaterTests : IDisposable
 
             // The re-install's step without a version to go back to (PrepareReinstallAsync, which
             // stops here earlier, at the registry's pending-rename check): its target is the export.
-            Assert.Equal(ErrorCode.Ok, new DriverSetupTask(new InstallerUpdaterFileProvider(updaterParams)).mbegb0eqh7(export, overwrite: true));
+            Assert.Equal(ErrorCode.Ok, new DriverSetupTask(new InstallerUpdaterFileProvider(updaterParams)).PlaceDowngradeExport(export, overwrite: true));
             // The re-install takes the package; the uninstall that resumes restores the export.
             File.Delete(staged);
 

@@ -1152,13 +1152,13 @@ namespace Updater
                 if (!string.IsNullOrWhiteSpace(restorePath))
                 {
                     log.Info("Using the console-supplied migration target " + restorePath);
-                    result = environment.mbegb0eqh7(restorePath, overwrite: true);
+                    result = environment.PlaceDowngradeExport(restorePath, overwrite: true);
                 }
                 else
                 {
                     // Without a before-update version, the local export path is used as the
                     // target.
-                    result = environment.mbegb0eqh7((!string.IsNullOrWhiteSpace(targetVersion) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
+                    result = environment.PlaceDowngradeExport((!string.IsNullOrWhiteSpace(targetVersion) ? CallTypeSettings.Load(false).GetMigrationTargetExportPath() : GetExportFilePath()), overwrite: true);
                 }
             }
             catch (Exception exception)

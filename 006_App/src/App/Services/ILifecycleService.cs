@@ -49,6 +49,6 @@ namespace App.Services
         Task CleanupSystemSettings();
 
         /// <summary>Places the downgrade export at the re-install's migration target.</summary>
-        DorlaTor.Core.Updater.ErrorCode mbegb0eqh7(string targetPath, bool overwrite);
+        DorlaTor.Core.Updater.ErrorCode PlaceDowngradeExport(string targetPath, bool overwrite);
     }
 }

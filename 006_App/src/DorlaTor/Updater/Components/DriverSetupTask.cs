@@ -172,7 +172,7 @@ namespace DorlaTor.Updater.Components
         /// the built product's) at the migration target, where the re-installed build restores
         /// from; a target that is the export itself already holds it.
         /// </summary>
-        public DorlaTor.Core.Updater.ErrorCode mbegb0eqh7(string targetPath, bool overwrite)
+        public DorlaTor.Core.Updater.ErrorCode PlaceDowngradeExport(string targetPath, bool overwrite)
         {
             string export = context.GetUpdaterParams().ExportPath ?? DorlaTor.Core.Updater.DowngradeConstants.GetExportPath(DorlaTorProcess.BuiltProductName);
             if (!File.Exists(export))
