@@ -115,7 +115,7 @@ namespace Updater
 
         internal static CallTypeSettings Load(bool refresh) => new CallTypeSettings();
 
-        internal CallTypeSettings LaYwcA2tLn() => this;
+        internal CallTypeSettings Values() => this;
 
         /// <summary>The setting's value, or null when it is absent.</summary>
         internal string GetValue(string name) => current?.GetCallTypeSetting(name);

@@ -1147,7 +1147,7 @@ namespace Updater
                 }
 
                 reinstallSource.UseLocation(RepositoryLocation.WorkFolder);
-                string restorePath = CallTypeSettings.Load(false).LaYwcA2tLn().GetValue("executorExportRestorePath");
+                string restorePath = CallTypeSettings.Load(false).Values().GetValue("executorExportRestorePath");
                 // A restore path supplied by the console overrides the default target.
                 if (!string.IsNullOrWhiteSpace(restorePath))
                 {
