@@ -761,7 +761,6 @@ global using HttpTransport;
 global using HttpTransport2;
 global using Hubs;
 global using ICSharpCode.SharpZipLib.Zip;
-global using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
 global using IPCService;
 global using Identification;
 global using Identity;
@@ -804,7 +803,6 @@ global using KeyValueModels;
 global using KeyValueStorage;
 global using KeyValueStore;
 global using KillSwitch;
-global using LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC;
 global using LanBlocking;
 global using LanIsolation;
 global using LanMonitoring;
@@ -814,7 +812,6 @@ global using LengthPrefixed;
 global using Lifecycle;
 global using Listing.Providers;
 global using LiveMeasurementParsing;
-global using Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP;
 global using LogCollection;
 global using LogConfiguration;
 global using LogFormatting;
@@ -1452,11 +1449,9 @@ global using agent_plap_helper.plap_installer;
 global using api;
 global using d2YUZArg7MeSuO5YdRb;
 global using events;
-global using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
 global using interfaces;
 global using m647Ne5NNB5oKVrp1TK;
 global using nfapinet;
-global using oqGLlTh5CBrphOuoQSa.bkxJx4XQre;
 global using pm.api;
 global using pm.api.impl;
 global using pm.api.interfaces;
@@ -2246,7 +2241,6 @@ namespace HttpTransport { }
 namespace HttpTransport2 { }
 namespace Hubs { }
 namespace ICSharpCode.SharpZipLib.Zip { }
-namespace IP3JdOn2z8AfUNrJh05.fMr8vj3Xep { }
 namespace IPCService { }
 namespace Identification { }
 namespace Identity { }
@@ -2289,7 +2283,6 @@ namespace KeyValueModels { }
 namespace KeyValueStorage { }
 namespace KeyValueStore { }
 namespace KillSwitch { }
-namespace LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC { }
 namespace LanBlocking { }
 namespace LanIsolation { }
 namespace LanMonitoring { }
@@ -2299,7 +2292,6 @@ namespace LengthPrefixed { }
 namespace Lifecycle { }
 namespace Listing.Providers { }
 namespace LiveMeasurementParsing { }
-namespace Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP { }
 namespace LogCollection { }
 namespace LogConfiguration { }
 namespace LogFormatting { }
@@ -2945,11 +2937,9 @@ namespace agent_plap_helper.plap_installer { }
 namespace api { }
 namespace d2YUZArg7MeSuO5YdRb { }
 namespace events { }
-namespace iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY { }
 namespace interfaces { }
 namespace m647Ne5NNB5oKVrp1TK { }
 namespace nfapinet { }
-namespace oqGLlTh5CBrphOuoQSa.bkxJx4XQre { }
 namespace pm.api { }
 namespace pm.api.impl { }
 namespace pm.api.interfaces { }

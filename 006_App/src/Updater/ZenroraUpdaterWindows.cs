@@ -32,11 +32,6 @@ using DowngradeRestore;
 using DowngradeStatePaths;
 using Errors;
 using RegistryMigration;
-using iaYtlVh2NBoHDVVJi76.RWSOGMhh6EOJqZoXaqY;
-using LZ9kzghIMTUcNKmDdPq.Zn3s4MhhRNytjXyQmxC;
-using oqGLlTh5CBrphOuoQSa.bkxJx4XQre;
-using IP3JdOn2z8AfUNrJh05.fMr8vj3Xep;
-using Lm3DuMTdCoui1z2wfVd.qyDJTOBEXJMFv3M11TP;
 
 namespace Updater
 {
