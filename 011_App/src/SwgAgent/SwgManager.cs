@@ -85,8 +85,8 @@ namespace SwgAgent
         private EngineHostBase _securityEngine;
         private SplitTunnelingManager _splitTunneling;
         #endregion
-        private ApplyResult _swgState = ApplyResult.YQFmYYTER3G;
-        private ApplyResult _splitTunnelingState = ApplyResult.YQFmYYTER3G;
+        private ApplyResult _swgState = ApplyResult.Created;
+        private ApplyResult _splitTunnelingState = ApplyResult.Created;
         private string _localCertStorage = Path.Combine(DorlaTorProcess.GetAppDataDirectory(), "temp");
         private readonly IDeviceContextState _deviceContext;
         private string _installationId;
@@ -522,7 +522,7 @@ namespace SwgAgent
             {
                 _tenantIdChanged(tenantId);
                 var state = _swgState;
-                if (state == ApplyResult.YQFmYYTER3G || state == ApplyResult.Y7oFYLHDCBA)
+                if (state == ApplyResult.Created || state == ApplyResult.Initialized)
                 {
                     if (!enable)
                     {
@@ -532,7 +532,7 @@ namespace SwgAgent
 
                     await RefreshPolicyAsync(userId, tenantId, installationId);
                 }
-                else if (state == ApplyResult.FMTFY0wj5ER)
+                else if (state == ApplyResult.Running)
                 {
                     if (enable)
                     {
@@ -564,19 +564,19 @@ namespace SwgAgent
                     ? policyUpdateMessage.SwgPolicy == null ? string.Empty : JsonConvert.SerializeObject(policyUpdateMessage.SwgPolicy)
                     : policyString;
                 Logger.Info($"SWG: StartSWG: state: {_swgState}");
-                if (_swgState == ApplyResult.YQFmYYTER3G)
+                if (_swgState == ApplyResult.Created)
                 {
                     Logger.Info("SWG: calling internalInitializeSWG");
                     InternalInitializeSWG(securityEngineConfigString);
                 }
                 switch (_swgState)
                 {
-                    case ApplyResult.Y7oFYLHDCBA:
+                    case ApplyResult.Initialized:
                         Logger.Info("SWG: going to start SWG features");
                         InternalStartSWG(userId, tenantId, securityEngineConfigString);
                         break;
 
-                    case ApplyResult.FMTFY0wj5ER:
+                    case ApplyResult.Running:
                         Logger.Info("SWG: going to refresh SWG features");
                         InternalRefreshSWG(userId, tenantId, securityEngineConfigString);
                         break;
@@ -590,7 +590,7 @@ namespace SwgAgent
 
         private void InternalInitializeSWG(string policyString)
         {
-            if (_swgState != ApplyResult.YQFmYYTER3G)
+            if (_swgState != ApplyResult.Created)
             {
                 Logger.Warn("Cannot initialize SWG. Unexpected state.");
                 return;
@@ -606,7 +606,7 @@ namespace SwgAgent
                 return;
             }
 
-            _swgState = ApplyResult.Y7oFYLHDCBA;
+            _swgState = ApplyResult.Initialized;
         }
 
         private EngineHostBase CreateSecurityEngine()
@@ -688,7 +688,7 @@ namespace SwgAgent
 
         private void InternalStartSWG(string userId, string tenantId, string policyString)
         {
-            if (_swgState != ApplyResult.Y7oFYLHDCBA)
+            if (_swgState != ApplyResult.Initialized)
             {
                 Logger.Warn("Inappropriate state. Cannot start SWG.");
                 return;
@@ -728,15 +728,15 @@ namespace SwgAgent
             StartNetworkProfile(policyString);
             NetfilterRuleManager.AcquireQuicRules();
             _ipv6NetBlocker?.Enable();
-            _swgState = ApplyResult.FMTFY0wj5ER;
+            _swgState = ApplyResult.Running;
             _reporter.ReportEvent(ReportingEventV2.BuildSwgValidationEndEvent(DateTime.UtcNow));
         }
 
         private void InternalRefreshSWG(string userId, string tenantId, string policyString)
         {
-            if (_swgState != ApplyResult.FMTFY0wj5ER)
+            if (_swgState != ApplyResult.Running)
             {
-                Logger.Error($"SWG: Cannot refresh SWG due to invalid state. Expected {ApplyResult.FMTFY0wj5ER}, Received {_swgState}");
+                Logger.Error($"SWG: Cannot refresh SWG due to invalid state. Expected {ApplyResult.Running}, Received {_swgState}");
                 return;
             }
             if (_securityEngine == null)
@@ -792,9 +792,9 @@ namespace SwgAgent
             await StopNetworkProfileAsync();
             _securityEngine?.stop();
             _ipv6NetBlocker?.Disable();
-            if (_swgState != ApplyResult.YQFmYYTER3G)
+            if (_swgState != ApplyResult.Created)
             {
-                _swgState = ApplyResult.Y7oFYLHDCBA;
+                _swgState = ApplyResult.Initialized;
             }
         }
 
@@ -810,7 +810,7 @@ namespace SwgAgent
 
         private void _internalInitializeSplitTunneling()
         {
-            if (_splitTunnelingState != ApplyResult.YQFmYYTER3G)
+            if (_splitTunnelingState != ApplyResult.Created)
             {
                 Logger.Warn("Cannot initialize SplitTunneling due to invalid state");
                 return;
@@ -818,7 +818,7 @@ namespace SwgAgent
 
             if (_splitTunneling?.Initialize() ?? false)
             {
-                _splitTunnelingState = ApplyResult.Y7oFYLHDCBA;
+                _splitTunnelingState = ApplyResult.Initialized;
                 NetfilterRuleManager.AcquireSwgDnsRules();
             }
         }
@@ -834,9 +834,9 @@ namespace SwgAgent
                                                     int vpnInterfaceIndex,
                                                     TunnelingSection settings)
         {
-            if (_splitTunnelingState != ApplyResult.FMTFY0wj5ER)
+            if (_splitTunnelingState != ApplyResult.Running)
             {
-                Logger.Error($"SWG: Cannot refresh split tunneling. Unexpected state. Expected: {ApplyResult.FMTFY0wj5ER}, Received: {_splitTunnelingState}");
+                Logger.Error($"SWG: Cannot refresh split tunneling. Unexpected state. Expected: {ApplyResult.Running}, Received: {_splitTunnelingState}");
                 return false;
             }
 
@@ -857,9 +857,9 @@ namespace SwgAgent
                                                   int vpnInterfaceIndex,
                                                   TunnelingSection settings)
         {
-            if (_splitTunnelingState != ApplyResult.Y7oFYLHDCBA)
+            if (_splitTunnelingState != ApplyResult.Initialized)
             {
-                Logger.Error($"SWG: Cannot start split tunneling. Unexpected state. Expected: {ApplyResult.Y7oFYLHDCBA}, Received: {_splitTunnelingState}");
+                Logger.Error($"SWG: Cannot start split tunneling. Unexpected state. Expected: {ApplyResult.Initialized}, Received: {_splitTunnelingState}");
                 return false;
             }
             if (_splitTunneling == null)
@@ -877,7 +877,7 @@ namespace SwgAgent
 
             if (result)
             {
-                _splitTunnelingState = ApplyResult.FMTFY0wj5ER;
+                _splitTunnelingState = ApplyResult.Running;
             }
 
             return result;
@@ -885,9 +885,9 @@ namespace SwgAgent
 
         private void _internalStopSplitTunneling()
         {
-            if (_splitTunnelingState != ApplyResult.FMTFY0wj5ER)
+            if (_splitTunnelingState != ApplyResult.Running)
             {
-                Logger.Error($"SWG: Cannot stop split tunneling. Unexpected state. Expected: {ApplyResult.FMTFY0wj5ER}, Received: {_splitTunnelingState}");
+                Logger.Error($"SWG: Cannot stop split tunneling. Unexpected state. Expected: {ApplyResult.Running}, Received: {_splitTunnelingState}");
                 return;
             }
 
@@ -902,7 +902,7 @@ namespace SwgAgent
 
             if (result)
             {
-                _splitTunnelingState = ApplyResult.Y7oFYLHDCBA;
+                _splitTunnelingState = ApplyResult.Initialized;
             }
         }
 
@@ -969,7 +969,7 @@ namespace SwgAgent
             await _stSemaphore.WaitAsync();
             try
             {
-                if (_splitTunnelingState == ApplyResult.YQFmYYTER3G)
+                if (_splitTunnelingState == ApplyResult.Created)
                 {
                     Logger.Warn("InternalInitializeSplitTunneling was triggered from StartSplitTunneling!");
                     _internalInitializeSplitTunneling();
@@ -977,7 +977,7 @@ namespace SwgAgent
 
                 switch (_splitTunnelingState)
                 {
-                    case ApplyResult.Y7oFYLHDCBA:
+                    case ApplyResult.Initialized:
                         result = _internalStartSplitTunneling(
                                                             physicalGateway,
                                                             vpnGateway,
@@ -986,7 +986,7 @@ namespace SwgAgent
                                                             settings);
                         break;
 
-                    case ApplyResult.FMTFY0wj5ER:
+                    case ApplyResult.Running:
                         result = _internalRefreshSplitTunneling(
                                                               physicalGateway,
                                                               vpnGateway,
@@ -1020,7 +1020,7 @@ namespace SwgAgent
 
         internal void FinalizeSplitTunneling()
         {
-            if (_splitTunnelingState != ApplyResult.YQFmYYTER3G)
+            if (_splitTunnelingState != ApplyResult.Created)
             {
                 Logger.Info("SWG: performing split tunneling finalize");
                 _splitTunneling.Uninitialize();
