@@ -49,7 +49,6 @@ using TrustedWiredNetworks;
 using TunnelingConfiguration;
 using VersionModels;
 using VpnFramework;
-using ApplyResult = global::Lifecycle.LifecycleState;
 using SwgNativeLibrary = SwgNative.NativeLibrary;
 using SwgStatus = sdpv2.api.model.SwgStatus;
 
@@ -85,8 +84,8 @@ namespace SwgAgent
         private EngineHostBase _securityEngine;
         private SplitTunnelingManager _splitTunneling;
         #endregion
-        private ApplyResult _swgState = ApplyResult.Created;
-        private ApplyResult _splitTunnelingState = ApplyResult.Created;
+        private LifecycleState _swgState = LifecycleState.Created;
+        private LifecycleState _splitTunnelingState = LifecycleState.Created;
         private string _localCertStorage = Path.Combine(DorlaTorProcess.GetAppDataDirectory(), "temp");
         private readonly IDeviceContextState _deviceContext;
         private string _installationId;
@@ -115,7 +114,7 @@ namespace SwgAgent
 
         public bool DisabledBecauseInTrusted => _disabledBecauseInTrusted;
 
-        public ApplyResult SwgState => _swgState;
+        public LifecycleState SwgState => _swgState;
 
         public SwgManager(
             IDeviceContextState deviceContext,
@@ -522,7 +521,7 @@ namespace SwgAgent
             {
                 _tenantIdChanged(tenantId);
                 var state = _swgState;
-                if (state == ApplyResult.Created || state == ApplyResult.Initialized)
+                if (state == LifecycleState.Created || state == LifecycleState.Initialized)
                 {
                     if (!enable)
                     {
@@ -532,7 +531,7 @@ namespace SwgAgent
 
                     await RefreshPolicyAsync(userId, tenantId, installationId);
                 }
-                else if (state == ApplyResult.Running)
+                else if (state == LifecycleState.Running)
                 {
                     if (enable)
                     {
@@ -564,19 +563,19 @@ namespace SwgAgent
                     ? policyUpdateMessage.SwgPolicy == null ? string.Empty : JsonConvert.SerializeObject(policyUpdateMessage.SwgPolicy)
                     : policyString;
                 Logger.Info($"SWG: StartSWG: state: {_swgState}");
-                if (_swgState == ApplyResult.Created)
+                if (_swgState == LifecycleState.Created)
                 {
                     Logger.Info("SWG: calling internalInitializeSWG");
                     InternalInitializeSWG(securityEngineConfigString);
                 }
                 switch (_swgState)
                 {
-                    case ApplyResult.Initialized:
+                    case LifecycleState.Initialized:
                         Logger.Info("SWG: going to start SWG features");
                         InternalStartSWG(userId, tenantId, securityEngineConfigString);
                         break;
 
-                    case ApplyResult.Running:
+                    case LifecycleState.Running:
                         Logger.Info("SWG: going to refresh SWG features");
                         InternalRefreshSWG(userId, tenantId, securityEngineConfigString);
                         break;
@@ -590,7 +589,7 @@ namespace SwgAgent
 
         private void InternalInitializeSWG(string policyString)
         {
-            if (_swgState != ApplyResult.Created)
+            if (_swgState != LifecycleState.Created)
             {
                 Logger.Warn("Cannot initialize SWG. Unexpected state.");
                 return;
@@ -606,7 +605,7 @@ namespace SwgAgent
                 return;
             }
 
-            _swgState = ApplyResult.Initialized;
+            _swgState = LifecycleState.Initialized;
         }
 
         private EngineHostBase CreateSecurityEngine()
@@ -688,7 +687,7 @@ namespace SwgAgent
 
         private void InternalStartSWG(string userId, string tenantId, string policyString)
         {
-            if (_swgState != ApplyResult.Initialized)
+            if (_swgState != LifecycleState.Initialized)
             {
                 Logger.Warn("Inappropriate state. Cannot start SWG.");
                 return;
@@ -728,15 +727,15 @@ namespace SwgAgent
             StartNetworkProfile(policyString);
             NetfilterRuleManager.AcquireQuicRules();
             _ipv6NetBlocker?.Enable();
-            _swgState = ApplyResult.Running;
+            _swgState = LifecycleState.Running;
             _reporter.ReportEvent(ReportingEventV2.BuildSwgValidationEndEvent(DateTime.UtcNow));
         }
 
         private void InternalRefreshSWG(string userId, string tenantId, string policyString)
         {
-            if (_swgState != ApplyResult.Running)
+            if (_swgState != LifecycleState.Running)
             {
-                Logger.Error($"SWG: Cannot refresh SWG due to invalid state. Expected {ApplyResult.Running}, Received {_swgState}");
+                Logger.Error($"SWG: Cannot refresh SWG due to invalid state. Expected {LifecycleState.Running}, Received {_swgState}");
                 return;
             }
             if (_securityEngine == null)
@@ -792,9 +791,9 @@ namespace SwgAgent
             await StopNetworkProfileAsync();
             _securityEngine?.stop();
             _ipv6NetBlocker?.Disable();
-            if (_swgState != ApplyResult.Created)
+            if (_swgState != LifecycleState.Created)
             {
-                _swgState = ApplyResult.Initialized;
+                _swgState = LifecycleState.Initialized;
             }
         }
 
@@ -810,7 +809,7 @@ namespace SwgAgent
 
         private void _internalInitializeSplitTunneling()
         {
-            if (_splitTunnelingState != ApplyResult.Created)
+            if (_splitTunnelingState != LifecycleState.Created)
             {
                 Logger.Warn("Cannot initialize SplitTunneling due to invalid state");
                 return;
@@ -818,7 +817,7 @@ namespace SwgAgent
 
             if (_splitTunneling?.Initialize() ?? false)
             {
-                _splitTunnelingState = ApplyResult.Initialized;
+                _splitTunnelingState = LifecycleState.Initialized;
                 NetfilterRuleManager.AcquireSwgDnsRules();
             }
         }
@@ -834,9 +833,9 @@ namespace SwgAgent
                                                     int vpnInterfaceIndex,
                                                     TunnelingSection settings)
         {
-            if (_splitTunnelingState != ApplyResult.Running)
+            if (_splitTunnelingState != LifecycleState.Running)
             {
-                Logger.Error($"SWG: Cannot refresh split tunneling. Unexpected state. Expected: {ApplyResult.Running}, Received: {_splitTunnelingState}");
+                Logger.Error($"SWG: Cannot refresh split tunneling. Unexpected state. Expected: {LifecycleState.Running}, Received: {_splitTunnelingState}");
                 return false;
             }
 
@@ -857,9 +856,9 @@ namespace SwgAgent
                                                   int vpnInterfaceIndex,
                                                   TunnelingSection settings)
         {
-            if (_splitTunnelingState != ApplyResult.Initialized)
+            if (_splitTunnelingState != LifecycleState.Initialized)
             {
-                Logger.Error($"SWG: Cannot start split tunneling. Unexpected state. Expected: {ApplyResult.Initialized}, Received: {_splitTunnelingState}");
+                Logger.Error($"SWG: Cannot start split tunneling. Unexpected state. Expected: {LifecycleState.Initialized}, Received: {_splitTunnelingState}");
                 return false;
             }
             if (_splitTunneling == null)
@@ -877,7 +876,7 @@ namespace SwgAgent
 
             if (result)
             {
-                _splitTunnelingState = ApplyResult.Running;
+                _splitTunnelingState = LifecycleState.Running;
             }
 
             return result;
@@ -885,9 +884,9 @@ namespace SwgAgent
 
         private void _internalStopSplitTunneling()
         {
-            if (_splitTunnelingState != ApplyResult.Running)
+            if (_splitTunnelingState != LifecycleState.Running)
             {
-                Logger.Error($"SWG: Cannot stop split tunneling. Unexpected state. Expected: {ApplyResult.Running}, Received: {_splitTunnelingState}");
+                Logger.Error($"SWG: Cannot stop split tunneling. Unexpected state. Expected: {LifecycleState.Running}, Received: {_splitTunnelingState}");
                 return;
             }
 
@@ -902,7 +901,7 @@ namespace SwgAgent
 
             if (result)
             {
-                _splitTunnelingState = ApplyResult.Initialized;
+                _splitTunnelingState = LifecycleState.Initialized;
             }
         }
 
@@ -969,7 +968,7 @@ namespace SwgAgent
             await _stSemaphore.WaitAsync();
             try
             {
-                if (_splitTunnelingState == ApplyResult.Created)
+                if (_splitTunnelingState == LifecycleState.Created)
                 {
                     Logger.Warn("InternalInitializeSplitTunneling was triggered from StartSplitTunneling!");
                     _internalInitializeSplitTunneling();
@@ -977,7 +976,7 @@ namespace SwgAgent
 
                 switch (_splitTunnelingState)
                 {
-                    case ApplyResult.Initialized:
+                    case LifecycleState.Initialized:
                         result = _internalStartSplitTunneling(
                                                             physicalGateway,
                                                             vpnGateway,
@@ -986,7 +985,7 @@ namespace SwgAgent
                                                             settings);
                         break;
 
-                    case ApplyResult.Running:
+                    case LifecycleState.Running:
                         result = _internalRefreshSplitTunneling(
                                                               physicalGateway,
                                                               vpnGateway,
@@ -1020,7 +1019,7 @@ namespace SwgAgent
 
         internal void FinalizeSplitTunneling()
         {
-            if (_splitTunnelingState != ApplyResult.Created)
+            if (_splitTunnelingState != LifecycleState.Created)
             {
                 Logger.Info("SWG: performing split tunneling finalize");
                 _splitTunneling.Uninitialize();
