@@ -1174,7 +1174,7 @@ namespace SwgAgent
             try
             {
                 nint cookie = 0;
-                _nativeModuleSwg.MLZkGF1nCuY(JsonConvert.SerializeObject(generalProfile, Formatting.Indented), completionSink, ref cookie);
+                _nativeModuleSwg.RefreshConfiguration(JsonConvert.SerializeObject(generalProfile, Formatting.Indented), completionSink, ref cookie);
                 int hResult = await completionSink.WaitForResultAsync();
                 if (!COMHelper.SUCCEEDED(hResult))
                 {
