@@ -242,7 +242,7 @@ namespace Firefly
             ArgumentNullException.ThrowIfNull(fireflyModule, "fireflyModule");
             try
             {
-                WithManager<IEventManager>(fireflyModule, manager => manager.KtKfjFQqm0o());
+                WithManager<IEventManager>(fireflyModule, manager => manager.UnregisterEventCallback());
             }
             catch (Exception exception)
             {
@@ -250,7 +250,7 @@ namespace Firefly
             }
             try
             {
-                WithManager<IUiEventManager>(fireflyModule, manager => manager.KtKfjFQqm0o());
+                WithManager<IUiEventManager>(fireflyModule, manager => manager.UnregisterEventCallback());
             }
             catch (Exception exception)
             {
@@ -327,13 +327,13 @@ namespace Firefly
         {
             // The module itself is the event callback, so its ReceiveEvent is what the library
             // calls.
-            manager.D9hfjcbJouQ(this);
+            manager.RegisterEventCallback(this);
         }
 
         private void RegisterUiEvents(IUiEventManager manager)
         {
             // UI events get the manager handle rather than this module.
-            manager.D9hfjcbJouQ(managerHandle);
+            manager.RegisterEventCallback(managerHandle);
         }
     }
 }

@@ -3,16 +3,16 @@ using System.Runtime.InteropServices;
 namespace Firefly
 {
     /// <summary>
-    /// An events manager of the native module: D9hfjcbJouQ registers the event callback,
-    /// KtKfjFQqm0o unregisters it. The native side's IID is not in this source, so none is given here.
+    /// An events manager of the native module: RegisterEventCallback registers the event callback,
+    /// UnregisterEventCallback unregisters it. The native side's IID is not in this source, so none is given here.
     /// </summary>
     [ComVisible(true)]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IEventManager
     {
-        void D9hfjcbJouQ([In][MarshalAs(UnmanagedType.Interface)] IFireflyHost callback);
+        void RegisterEventCallback([In][MarshalAs(UnmanagedType.Interface)] IFireflyHost callback);
 
-        void KtKfjFQqm0o();
+        void UnregisterEventCallback();
     }
 
     /// <summary>
