@@ -269,7 +269,6 @@ global using ConfigManagerApi.KeyValue;
 global using ConfigManagerApi.Model;
 global using ConfigManagerApi.Subscription;
 global using Configuration;
-global using Configuration2;
 global using ConfigurationExport;
 global using ConfigurationImporter;
 global using ConnectResults;
@@ -1743,7 +1742,6 @@ namespace ConfigManagerApi.KeyValue { }
 namespace ConfigManagerApi.Model { }
 namespace ConfigManagerApi.Subscription { }
 namespace Configuration { }
-namespace Configuration2 { }
 namespace ConfigurationExport { }
 namespace ConfigurationImporter { }
 namespace ConnectResults { }

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Configuration2
+namespace Configuration
 {
     /// <summary>
     /// Serialised with Newtonsoft.Json using the spaced key names below; a key renamed on either
