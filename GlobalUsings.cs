@@ -668,7 +668,6 @@ global using ErrorResponseFields;
 global using ErrorStates;
 global using ErrorVpnConnectionMessages;
 global using Errors;
-global using Errors2;
 global using Errors3;
 global using EventHandling;
 global using EventHandling2;
@@ -2143,7 +2142,6 @@ namespace ErrorResponseFields { }
 namespace ErrorStates { }
 namespace ErrorVpnConnectionMessages { }
 namespace Errors { }
-namespace Errors2 { }
 namespace Errors3 { }
 namespace EventHandling { }
 namespace EventHandling2 { }

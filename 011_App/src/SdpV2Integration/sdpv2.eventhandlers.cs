@@ -8,7 +8,7 @@ using ChannelManagement;
 using ConfigManagerApi.Constants;
 using DeviceState;
 using ErrorResponseFields;
-using Errors2;
+using Errors;
 using EventReporting;
 using NetworkPolicyChecks;
 using Newtonsoft.Json;

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DorlaTor.Core.EventReporter;
 using Telemetry.Envelopes;
-using Errors2;
+using Errors;
 using System;
 using System.Collections.Generic;
 using SessionEvents;

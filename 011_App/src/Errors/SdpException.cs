@@ -1,5 +1,5 @@
 #pragma warning disable MD002
-namespace Errors2
+namespace Errors
 {
     public class SdpException : ConnectionErrors.ConnectionFailedException
     {
