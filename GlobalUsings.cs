@@ -668,7 +668,6 @@ global using ErrorResponseFields;
 global using ErrorStates;
 global using ErrorVpnConnectionMessages;
 global using Errors;
-global using Errors3;
 global using EventHandling;
 global using EventHandling2;
 global using EventLogRecovery;
@@ -2142,7 +2141,6 @@ namespace ErrorResponseFields { }
 namespace ErrorStates { }
 namespace ErrorVpnConnectionMessages { }
 namespace Errors { }
-namespace Errors3 { }
 namespace EventHandling { }
 namespace EventHandling2 { }
 namespace EventLogRecovery { }

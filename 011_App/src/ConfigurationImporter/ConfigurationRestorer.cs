@@ -1,7 +1,7 @@
 #nullable enable
 
 using ConfigManagerApi.Constants;
-using Errors3;
+using Errors;
 using EventReporting2;
 using Extensions;
 using Newtonsoft.Json;

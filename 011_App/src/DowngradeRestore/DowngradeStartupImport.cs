@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using ConfigurationImporter;
 using DowngradeFiles;
-using Errors3;
+using Errors;
 using DorlaTor.Core.Updater;
 using NLog;
 

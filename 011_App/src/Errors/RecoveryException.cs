@@ -1,6 +1,6 @@
 using System;
 
-namespace Errors3
+namespace Errors
 {
     /// <summary>
     /// Carries only a message and wraps no inner exception.
