@@ -669,7 +669,6 @@ global using ErrorStates;
 global using ErrorVpnConnectionMessages;
 global using Errors;
 global using EventHandling;
-global using EventHandling2;
 global using EventLogRecovery;
 global using EventPayloads;
 global using EventReporting;
@@ -2142,7 +2141,6 @@ namespace ErrorStates { }
 namespace ErrorVpnConnectionMessages { }
 namespace Errors { }
 namespace EventHandling { }
-namespace EventHandling2 { }
 namespace EventLogRecovery { }
 namespace EventPayloads { }
 namespace EventReporting { }

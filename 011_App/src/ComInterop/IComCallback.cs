@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using EventHandling2;
+using EventHandling;
 
 namespace ComInterop
 {

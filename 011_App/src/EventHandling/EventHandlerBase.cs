@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace EventHandling2
+namespace EventHandling
 {
     /// <summary>
     /// The COM handler FireflyEvents.INativeRouteTable.RegisterAdapter hands to the native module;
