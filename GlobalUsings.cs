@@ -672,7 +672,6 @@ global using EventHandling;
 global using EventLogRecovery;
 global using EventPayloads;
 global using EventReporting;
-global using EventReporting2;
 global using EventReporting3;
 global using EventReporting4;
 global using EventSinks;
@@ -2144,7 +2143,6 @@ namespace EventHandling { }
 namespace EventLogRecovery { }
 namespace EventPayloads { }
 namespace EventReporting { }
-namespace EventReporting2 { }
 namespace EventReporting3 { }
 namespace EventReporting4 { }
 namespace EventSinks { }

@@ -135,7 +135,7 @@ namespace ConfigurationExport
                 return profiles;
             }
 
-            using (DorlaTor.Core.Configuration.ConfigurationManager configurationManager = DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create(new EventReporting2.NullEventReporter()))
+            using (DorlaTor.Core.Configuration.ConfigurationManager configurationManager = DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create(new EventReporting.NullEventReporter()))
             {
                 // A failed load of the Configuration Manager aborts the whole export.
                 if (!configurationManager.Load())

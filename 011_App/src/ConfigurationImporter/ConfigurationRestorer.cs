@@ -2,7 +2,7 @@
 
 using ConfigManagerApi.Constants;
 using Errors;
-using EventReporting2;
+using EventReporting;
 using Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,6 +1,6 @@
 using DorlaTor.Core.EventReporter;
 
-namespace EventReporting2
+namespace EventReporting
 {
     /// <summary>
     /// <see cref="DorlaTor.Core.EventReporter.IEventReporter"/> that ignores every event.
