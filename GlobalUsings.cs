@@ -753,7 +753,6 @@ global using HostedServices;
 global using Hosting.Listeners;
 global using Hosting.Sessions;
 global using HttpTransport;
-global using HttpTransport2;
 global using Hubs;
 global using ICSharpCode.SharpZipLib.Zip;
 global using IPCService;
@@ -2228,7 +2227,6 @@ namespace HostedServices { }
 namespace Hosting.Listeners { }
 namespace Hosting.Sessions { }
 namespace HttpTransport { }
-namespace HttpTransport2 { }
 namespace Hubs { }
 namespace ICSharpCode.SharpZipLib.Zip { }
 namespace IPCService { }

@@ -7,7 +7,7 @@ using DorlaTor.Agent.Analytics;
 using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Ipc.Service;
-using HttpTransport2;
+using HttpTransport;
 using SessionEvents2;
 using Tests.Cli;
 using VpnService;

@@ -63,7 +63,6 @@ using FlagEvaluation;
 using Flags.Provider;
 using HardwareIdentity;
 using HttpTransport;
-using HttpTransport2;
 using IdentityProviders;
 using Identification;
 using IdleLogout;

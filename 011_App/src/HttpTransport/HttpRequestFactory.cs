@@ -1,8 +1,7 @@
 #pragma warning disable 1591
-namespace HttpTransport2 {
+namespace HttpTransport {
     using System;
     using System.Net;
-    using HttpTransport;
 
     /// <summary>
     /// Default http wrapper.
