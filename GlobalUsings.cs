@@ -885,7 +885,6 @@ global using NetworkCommands;
 global using NetworkConfig;
 global using NetworkDefaults;
 global using NetworkEvents;
-global using NetworkEvents2;
 global using NetworkEvents3;
 global using NetworkFilter;
 global using NetworkFilterCache;
@@ -2360,7 +2359,6 @@ namespace NetworkCommands { }
 namespace NetworkConfig { }
 namespace NetworkDefaults { }
 namespace NetworkEvents { }
-namespace NetworkEvents2 { }
 namespace NetworkEvents3 { }
 namespace NetworkFilter { }
 namespace NetworkFilterCache { }

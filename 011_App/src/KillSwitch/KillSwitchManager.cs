@@ -2,7 +2,7 @@ using EventReporting;
 using EventSubscriptions;
 using MetadataLabels;
 using Netfilter.Firewall;
-using NetworkEvents2;
+using NetworkEvents;
 using NLog;
 using OpenVpnConnector;
 using DorlaTor.Core;

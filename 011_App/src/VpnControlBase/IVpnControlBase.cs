@@ -7,8 +7,8 @@ namespace VpnControlBase
     public interface IVpnControlBase : ConfigAccess.IVpnConfigProvider
     {
         void AddStateChanged(System.EventHandler<VpnEvents.VpnStateChangedEventArgs> handler);
-        System.Action<NetworkEvents2.IpAddressEventArgs> GetGatewayChanged();
-        void SetGatewayChanged(System.Action<NetworkEvents2.IpAddressEventArgs> value);
+        System.Action<NetworkEvents.IpAddressEventArgs> GetGatewayChanged();
+        void SetGatewayChanged(System.Action<NetworkEvents.IpAddressEventArgs> value);
         DorlaTor.Core.INetworkAdapter GetVpnAdapter();
         string GetGatewayDns();
         string GetGatewayCountryCode();

@@ -26,7 +26,7 @@ using Netfilter.Firewall;
 using NetworkBlocking;
 using NetworkChecks;
 using NetworkDefaults;
-using NetworkEvents2;
+using NetworkEvents;
 using Networking.Routes;
 using Networking2;
 using ProfileSync;

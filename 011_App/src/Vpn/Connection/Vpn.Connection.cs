@@ -42,7 +42,7 @@ namespace Vpn.Connection
         private DorlaTor.Core.Sdp.ISdpChannel<DorlaTor.Core.Sdp.SdpChannelState> sdpChannel;
         private TConfig currentConfig;
         private VpnServices.IVpnService statusSink;
-        private System.Action<NetworkEvents2.IpAddressEventArgs> gatewayChanged;
+        private System.Action<NetworkEvents.IpAddressEventArgs> gatewayChanged;
         private string gatewayRegion;
         private string gatewayPublicIp;
         private string gatewayCountryCode;
@@ -96,8 +96,8 @@ namespace Vpn.Connection
         public void SetCurrentConfig(TConfig config) { currentConfig = config; }
         public VpnServices.IVpnService GetStatusSink() { return statusSink; }
         public void SetStatusSink(VpnServices.IVpnService value) { statusSink = value; }
-        public System.Action<NetworkEvents2.IpAddressEventArgs> GetGatewayChanged() { return gatewayChanged; }
-        public void SetGatewayChanged(System.Action<NetworkEvents2.IpAddressEventArgs> value) { gatewayChanged = value; }
+        public System.Action<NetworkEvents.IpAddressEventArgs> GetGatewayChanged() { return gatewayChanged; }
+        public void SetGatewayChanged(System.Action<NetworkEvents.IpAddressEventArgs> value) { gatewayChanged = value; }
         public string GetDeviceIdentifier() { return gatewayRegion; }
         public void SetGatewayRegion(string value) { gatewayRegion = value; }
         public string GetGatewayPublicIp() { return gatewayPublicIp; }
@@ -971,7 +971,7 @@ namespace Vpn.Connection
 
         protected void RaiseGatewayChanged(System.Net.IPAddress address)
         {
-            GetGatewayChanged()?.Invoke(new NetworkEvents2.IpAddressEventArgs(address));
+            GetGatewayChanged()?.Invoke(new NetworkEvents.IpAddressEventArgs(address));
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 
-namespace NetworkEvents2
+namespace NetworkEvents
 {
     /// <summary>
     /// Carries an IP address with an event; the address is fixed at construction and has no setter.
