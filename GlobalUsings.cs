@@ -885,7 +885,6 @@ global using NetworkCommands;
 global using NetworkConfig;
 global using NetworkDefaults;
 global using NetworkEvents;
-global using NetworkEvents3;
 global using NetworkFilter;
 global using NetworkFilterCache;
 global using NetworkFilterFacade;
@@ -2359,7 +2358,6 @@ namespace NetworkCommands { }
 namespace NetworkConfig { }
 namespace NetworkDefaults { }
 namespace NetworkEvents { }
-namespace NetworkEvents3 { }
 namespace NetworkFilter { }
 namespace NetworkFilterCache { }
 namespace NetworkFilterFacade { }

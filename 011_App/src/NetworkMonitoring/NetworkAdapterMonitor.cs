@@ -10,7 +10,7 @@ namespace NetworkMonitoring
    {
       static readonly Logger Log = LogManager.GetCurrentClassLogger();
       private uint Cookie;
-      private NetworkEvents3.NetworkConnectionListener NlmEvents;
+      private NetworkEvents.NetworkConnectionListener NlmEvents;
       private NetworkListInterfaces.IConnectionPoint ConnectionPoint;
 
       public void StartMonitoring(EventHandling.INotificationHandler clearDnsCache)
@@ -18,7 +18,7 @@ namespace NetworkMonitoring
          try
          {
             var networkListManager = new NetworkListManagerClass();
-            NlmEvents = new NetworkEvents3.NetworkConnectionListener();
+            NlmEvents = new NetworkEvents.NetworkConnectionListener();
             NlmEvents.ConnectivityChanged += clearDnsCache.HandleEvent;
 
             var connectionPointContainer = (NetworkListInterfaces.IConnectionPointContainer)(object)networkListManager;

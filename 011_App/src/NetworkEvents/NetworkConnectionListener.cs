@@ -2,7 +2,7 @@ using NLog;
 using NETWORKLIST;
 using System;
 
-namespace NetworkEvents3
+namespace NetworkEvents
 {
    /// <summary>
    /// Only connectivity changes are forwarded; property changes are ignored.
