@@ -905,7 +905,6 @@ global using NetworkPolicyChecks;
 global using NetworkProbes;
 global using NetworkProfileConfiguration;
 global using NetworkRouting;
-global using NetworkRouting2;
 global using NetworkServiceContracts;
 global using NetworkServices;
 global using NetworkStatusCodes;
@@ -2378,7 +2377,6 @@ namespace NetworkPolicyChecks { }
 namespace NetworkProbes { }
 namespace NetworkProfileConfiguration { }
 namespace NetworkRouting { }
-namespace NetworkRouting2 { }
 namespace NetworkServiceContracts { }
 namespace NetworkServices { }
 namespace NetworkStatusCodes { }

@@ -5,7 +5,7 @@ using System.Net;
 using NLog;
 using NetworkChecks;
 using NetworkDefaults;
-using NetworkRouting2;
+using NetworkRouting;
 
 namespace Routing
 {

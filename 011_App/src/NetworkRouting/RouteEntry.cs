@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using NetworkChecks;
 
-namespace NetworkRouting2
+namespace NetworkRouting
 {
     /// <summary>
     /// Route description compared by value. Netmask and IsEnabled take no part in equality or
