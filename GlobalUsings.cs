@@ -912,7 +912,6 @@ global using Networking;
 global using Networking.Cidr;
 global using Networking.InterfaceMetrics;
 global using Networking.Routes;
-global using Networking2;
 global using NotificationSources;
 global using Notifications;
 global using NotifyCache;
@@ -2384,7 +2383,6 @@ namespace Networking { }
 namespace Networking.Cidr { }
 namespace Networking.InterfaceMetrics { }
 namespace Networking.Routes { }
-namespace Networking2 { }
 namespace NotificationSources { }
 namespace Notifications { }
 namespace NotifyCache { }

@@ -2,7 +2,7 @@ namespace FirewallDestinations;
 
 public class DestinationAddress
 {
-	public Networking2.IpSubnet Cidr { get; set; }
+	public Networking.IpSubnet Cidr { get; set; }
 
 	/// <summary>
 	/// A null Cidr stands for the "any" destination.

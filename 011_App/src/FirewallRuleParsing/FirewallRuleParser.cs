@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NLog;
 using ChinaProbeResults;
-using Networking2;
+using Networking;
 using FirewallPorts;
 using FirewallDestinations;
 using PortRange = FirewallPorts.PortRange;

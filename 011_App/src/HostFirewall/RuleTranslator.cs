@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using NLog;
 using nfapinet;
 using ChinaProbeResults;
-using Networking2;
+using Networking;
 using FirewallPorts;
 using FirewallRules;
 using FirewallDestinations;

@@ -6,7 +6,7 @@ using DnsNames;
 using DnsReplaceRules;
 using MetadataLabels;
 using NetworkFilterRules;
-using Networking2;
+using Networking;
 using nfapinet;
 using NLog;
 using DorlaTor.Service.NetworkFiltering;

@@ -1,5 +1,5 @@
 using MetadataLabels;
-using Networking2;
+using Networking;
 using PortRanges;
 using RuleExtensions;
 using DorlaTor.Service.NetworkFiltering;

@@ -28,7 +28,7 @@ using NetworkChecks;
 using NetworkDefaults;
 using NetworkEvents;
 using Networking.Routes;
-using Networking2;
+using Networking;
 using ProfileSync;
 using RecoveryControl;
 using Routing;

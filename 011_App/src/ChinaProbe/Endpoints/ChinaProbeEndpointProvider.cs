@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using Networking2;
+using Networking;
 using NLog;
 using ProbeEndpoints;
 using DorlaTor.Core;

@@ -14,7 +14,7 @@ using Failures;
 using FirewallRuleParsing;
 using HostFirewall;
 using MetadataLabels;
-using Networking2;
+using Networking;
 using NetworkFilterCache;
 using NetworkFilterResults;
 using NetworkFilterRules;

@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using DorlaTor.Core.Extensions;
 
-namespace Networking2
+namespace Networking
 {
     public partial class IpSubnet
     {
