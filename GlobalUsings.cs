@@ -956,7 +956,6 @@ global using PortRanges;
 global using PowerNotifications;
 global using PowerSuspendResume;
 global using PreLogin;
-global using PreLogin2;
 global using PreLoginAgent;
 global using PreLoginEvents;
 global using PreLoginFlow;
@@ -2427,7 +2426,6 @@ namespace PortRanges { }
 namespace PowerNotifications { }
 namespace PowerSuspendResume { }
 namespace PreLogin { }
-namespace PreLogin2 { }
 namespace PreLoginAgent { }
 namespace PreLoginEvents { }
 namespace PreLoginFlow { }

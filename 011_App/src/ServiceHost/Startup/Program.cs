@@ -110,7 +110,7 @@ using PingProbes;
 using PingProbing;
 using PlapActivity;
 using PowerNotifications;
-using PreLogin2;
+using PreLogin;
 using PreLoginAgent;
 using PreLoginFlow;
 using PreLoginStorage;

@@ -11,7 +11,7 @@ using VpnService;
 using Connectivity = DorlaTor.Core.Connectivity;
 using IpcUserProfile = DorlaTor.Core.Ipc.Model.UserProfile;
 
-namespace PreLogin2
+namespace PreLogin
 {
     /// <summary>
     /// Drives one pre-sign-in connection attempt and reports the outcome only through
