@@ -1096,7 +1096,6 @@ global using SessionChange;
 global using SessionCommands;
 global using SessionControl;
 global using SessionEvents;
-global using SessionEvents2;
 global using SessionExpiry;
 global using SessionHandlers;
 global using SessionModels;
@@ -2567,7 +2566,6 @@ namespace SessionChange { }
 namespace SessionCommands { }
 namespace SessionControl { }
 namespace SessionEvents { }
-namespace SessionEvents2 { }
 namespace SessionExpiry { }
 namespace SessionHandlers { }
 namespace SessionModels { }

@@ -25,7 +25,7 @@ using DorlaTor.Core.Storage;
 using DorlaTor.Core.Updater;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
-using SessionEvents2;
+using SessionEvents;
 using SettingsStorage;
 using SharpCompress.Archives;
 using SharpCompress.Common;

@@ -13,7 +13,7 @@ using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.Sdp;
 using DorlaTor.Core.SwgAlwaysOn;
 using DorlaTor.Core.Vpn;
-using SessionEvents2;
+using SessionEvents;
 using SettingsStorage;
 using SignInClient;
 using System;

@@ -4,7 +4,7 @@ using DorlaTor.Agent.Analytics;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.InterProcessCommunication;
 using DorlaTor.Core.NamedPipesIpc;
-using SessionEvents2;
+using SessionEvents;
 using SessionModels;
 
 namespace EventReporting3;

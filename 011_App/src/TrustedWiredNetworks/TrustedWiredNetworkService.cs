@@ -14,7 +14,7 @@ using DorlaTor.Service;
 
 namespace TrustedWiredNetworks
 {
-    public class TrustedWiredNetworkService : EventSubscriptions.IEventRegistry, SessionEvents2.ISessionListener
+    public class TrustedWiredNetworkService : EventSubscriptions.IEventRegistry, SessionEvents.ISessionListener
     {
         private static readonly Logger Log;
 
@@ -424,12 +424,12 @@ namespace TrustedWiredNetworks
             PublishTrustedState(false);
         }
 
-        Task SessionEvents2.ISessionListener.OnSessionStarting(SettingsStorage.SettingsStore settings)
+        Task SessionEvents.ISessionListener.OnSessionStarting(SettingsStorage.SettingsStore settings)
         {
             return Task.CompletedTask;
         }
 
-        Task SessionEvents2.ISessionListener.OnSessionStarted(SettingsStorage.SettingsStore settings)
+        Task SessionEvents.ISessionListener.OnSessionStarted(SettingsStorage.SettingsStore settings)
         {
             lock (swgPendingLock)
             {
@@ -452,7 +452,7 @@ namespace TrustedWiredNetworks
             return Task.CompletedTask;
         }
 
-        void SessionEvents2.ISessionListener.OnSessionEnded(SettingsStorage.SettingsStore settings)
+        void SessionEvents.ISessionListener.OnSessionEnded(SettingsStorage.SettingsStore settings)
         {
         }
 

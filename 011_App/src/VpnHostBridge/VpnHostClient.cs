@@ -3,7 +3,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Vpn;
-using SessionEvents2;
+using SessionEvents;
 using SettingsStorage;
 using Tunnel.HostControl;
 using VpnHostEvents;

@@ -18,7 +18,7 @@ using VpnConnectionControl;
 using ApplyResult = global::GatewayDial.ApplyResult;
 using ConnectionUpdateResult = global::ConnectionResults.ApplyResult;
 using IVpnConnection = global::VpnControl.IVpnConnection;
-using ISessionListener = global::SessionEvents2.ISessionListener;
+using ISessionListener = global::SessionEvents.ISessionListener;
 using StateChangedEventArgs = DorlaTor.Core.StateMachine.StateMachineBase2<DorlaTor.Core.Vpn.VPNConnectionState, DorlaTor.Core.Vpn.VpnConnectionTrigger>.StateChangedEventArgs;
 
 namespace VpnService

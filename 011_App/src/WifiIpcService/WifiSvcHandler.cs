@@ -8,7 +8,7 @@ using DorlaTor.Core.Ipc.Client;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.NamedPipesIpc;
 using DorlaTor.Service;
-using SessionEvents2;
+using SessionEvents;
 using SettingsStorage;
 using WifiSecurityMonitor;
 

@@ -8,7 +8,7 @@ using DorlaTor.Core;
 using DorlaTor.Core.EventReporter;
 using DorlaTor.Core.Ipc.Service;
 using HttpTransport;
-using SessionEvents2;
+using SessionEvents;
 using Tests.Cli;
 using VpnService;
 using Yarkon.Agent.Client;

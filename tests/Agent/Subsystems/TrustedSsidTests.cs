@@ -6,7 +6,7 @@ using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Ipc.Service;
 using DorlaTor.Core.NamedPipesIpc;
 using DorlaTor.Service;
-using SessionEvents2;
+using SessionEvents;
 using UiCallbacks;
 using VpnConnectionControl;
 using WifiIpcService;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using DorlaTor.Core.Ipc.Model;
-using SessionEvents2;
+using SessionEvents;
 using SettingsStorage;
 using sdpv2.api.constants;
 

@@ -37,7 +37,7 @@ using ProfileSync;
 using DorlaTor.Agent.Analytics;
 using SdpBundles;
 using SdpSessionManagement;
-using SessionEvents2;
+using SessionEvents;
 using Sessions.Notifications;
 using SessionTracking;
 using SnapshotReporting;

@@ -43,7 +43,7 @@ using Systems.SDP_V2.Api;
 using DorlaTor.Service.Authentication.Sso;
 using SdpSessionManagement;
 using UserSessions;
-using SessionEvents2;
+using SessionEvents;
 using SettingsStorage;
 using NetworkPolicyChecks;
 using Errors;

@@ -16,7 +16,7 @@ using DorlaTor.Core.WebApiForSmb;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Core.WebApiInterface.Object;
 using DorlaTor.Service;
-using SessionEvents2;
+using SessionEvents;
 using SessionTracking;
 using SettingsStorage;
 using System;

@@ -152,7 +152,7 @@ using ServerConnectivity;
 using ServiceConfiguration;
 using ServiceMonitoring;
 using SessionChange;
-using SessionEvents2;
+using SessionEvents;
 using SessionExpiry;
 using Sessions.Notifications;
 using SessionTracking;

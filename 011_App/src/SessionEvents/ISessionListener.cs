@@ -1,7 +1,7 @@
 using SettingsStorage;
 using System.Threading.Tasks;
 
-namespace SessionEvents2
+namespace SessionEvents
 {
     /// <summary>
     /// Told when a user session starts (before and after the sign-in completes) and when it ends,
