@@ -1265,7 +1265,6 @@ global using UpdateChecks;
 global using UpdateContracts;
 global using UpdateWorkflow;
 global using Updater;
-global using Updater2;
 global using UpdaterClient;
 global using UpdaterCommands;
 global using UpdaterContracts;
@@ -2738,7 +2737,6 @@ namespace UpdateChecks { }
 namespace UpdateContracts { }
 namespace UpdateWorkflow { }
 namespace Updater { }
-namespace Updater2 { }
 namespace UpdaterClient { }
 namespace UpdaterCommands { }
 namespace UpdaterContracts { }

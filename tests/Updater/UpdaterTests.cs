@@ -15,7 +15,6 @@ using UpdaterCommands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Updater;
-using Updater2;
 using UpdaterFiles;
 using UpdaterLaunch;
 using Xunit;

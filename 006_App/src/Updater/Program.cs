@@ -11,7 +11,6 @@ using DorlaTor.Core.Extensions;
 using DorlaTor.Core.Misc;
 using DorlaTor.Core.Security;
 using DorlaTor.Core.Updater;
-using Updater2;
 using UpdaterCommands;
 using UpdaterFiles;
 using UpdaterLaunch;

@@ -4,7 +4,7 @@ using DorlaTor.Core.Updater;
 namespace App.Sessions
 {
     /// <summary>
-    /// The updater's file work (Updater2/AppUpdater.cs): extracting the package, locking, copying
+    /// The updater's file work (Updater/AppUpdater.cs): extracting the package, locking, copying
     /// and removing the product's files, relocating data roots.
     /// </summary>
     public interface IUpdateSession

@@ -17,7 +17,7 @@ using SharpCompress.Archives;
 using SharpCompress.Common;
 
 
-namespace Updater2
+namespace Updater
 {
 	public partial class AppUpdater : IUpdateSession
 	{
