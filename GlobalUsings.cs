@@ -1293,7 +1293,6 @@ global using UserProfileSids;
 global using UserProfileStorage;
 global using UserProfileSync;
 global using UserProfiles;
-global using UserProfiles2;
 global using UserSessions;
 global using UserSettings;
 global using Validate;
@@ -2765,7 +2764,6 @@ namespace UserProfileSids { }
 namespace UserProfileStorage { }
 namespace UserProfileSync { }
 namespace UserProfiles { }
-namespace UserProfiles2 { }
 namespace UserSessions { }
 namespace UserSettings { }
 namespace Validate { }

@@ -26,7 +26,7 @@ namespace UserSettings
     /// <summary>
     /// This class contains all the properties and methods for the user profile settings.
     /// </summary>
-    public class SettingsManager : UserProfiles2.IProfileStore
+    public class SettingsManager : UserProfiles.IProfileStore
     {
         // **** private static variables *****
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();

@@ -1,7 +1,7 @@
 using System;
 using DorlaTor.Core.Ipc.Model;
 
-namespace UserProfiles2;
+namespace UserProfiles;
 
 public interface IProfileStore
 {
