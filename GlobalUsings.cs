@@ -1360,7 +1360,6 @@ global using WifiSettingsMessages;
 global using WindowDiagnostics;
 global using WindowPositioning;
 global using WindowsServiceHost;
-global using WindowsServiceHost2;
 global using WireGuard.Control;
 global using WireGuardFactories;
 global using WireGuardHealth;
@@ -2834,7 +2833,6 @@ namespace WifiSettingsMessages { }
 namespace WindowDiagnostics { }
 namespace WindowPositioning { }
 namespace WindowsServiceHost { }
-namespace WindowsServiceHost2 { }
 namespace WireGuard.Control { }
 namespace WireGuardFactories { }
 namespace WireGuardHealth { }

@@ -23,7 +23,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using WindowsServiceHost2;
+using WindowsServiceHost;
 
 namespace AlveDor
 {

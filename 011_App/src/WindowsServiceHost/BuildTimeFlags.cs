@@ -1,4 +1,4 @@
-namespace WindowsServiceHost2;
+namespace WindowsServiceHost;
 
 /// <summary>
 /// Switches fixed when the service is built. Like the IPC caller verification bypass, stopping the

@@ -8,7 +8,7 @@ using DorlaTor.Core;
 using System;
 using System.ServiceProcess;
 
-namespace WindowsServiceHost2;
+namespace WindowsServiceHost;
 
 /// <summary>
 /// Windows Service lifetime that forwards power, session-change and shutdown
