@@ -22,20 +22,20 @@ namespace ControllerWatchdog
 
 		public void WatchClient(int processId)
 		{
-			object obj = this.syncRoot;
-			bool flag;
-			lock (obj)
+			object lockObject = this.syncRoot;
+			bool watchFailed;
+			lock (lockObject)
 			{
 				// After dispose or a shutdown, new clients are ignored rather than opened.
-				bool flag3 = this.disposed || this.shutdownTriggered != 0;
-				if (flag3)
+				bool ignoreClient = this.disposed || this.shutdownTriggered != 0;
+				if (ignoreClient)
 				{
 					return;
 				}
-				flag = !this.TryWatch(processId);
+				watchFailed = !this.TryWatch(processId);
 			}
-			bool flag4 = flag;
-			if (flag4)
+			bool shutdownNeeded = watchFailed;
+			if (shutdownNeeded)
 			{
 				this.TriggerShutdown(processId);
 			}
@@ -43,23 +43,23 @@ namespace ControllerWatchdog
 
 		public void Dispose()
 		{
-			List<Process> list;
-			object obj = this.syncRoot;
-			lock (obj)
+			List<Process> processesToRelease;
+			object lockObject = this.syncRoot;
+			lock (lockObject)
 			{
-				bool flag2 = this.disposed;
-				if (flag2)
+				bool alreadyDisposed = this.disposed;
+				if (alreadyDisposed)
 				{
 					return;
 				}
 				this.disposed = true;
 				// The list is copied under the lock and released outside it, so Exited handlers
 				// running at the same time cannot deadlock against Dispose.
-				list = new List<Process>(this.watchedProcesses);
+				processesToRelease = new List<Process>(this.watchedProcesses);
 				this.watchedProcesses.Clear();
 				this.watchedPids.Clear();
 			}
-			foreach (Process process in list)
+			foreach (Process process in processesToRelease)
 			{
 				try
 				{
@@ -102,18 +102,18 @@ namespace ControllerWatchdog
 
 		protected void OnProcessExited(object sender, EventArgs e)
 		{
-			int num = 0;
+			int exitedProcessId = 0;
 			try
 			{
 				// Reading Id throws InvalidOperationException once the process object is unusable;
 				// 0 is then logged in place of the PID.
-				num = ((sender as Process) ?.Id ?? 0);
+				exitedProcessId = ((sender as Process) ?.Id ?? 0);
 			}
 			catch (InvalidOperationException)
 			{
-				num = 0;
+				exitedProcessId = 0;
 			}
-			this.TriggerShutdown(num);
+			this.TriggerShutdown(exitedProcessId);
 		}
 
 		private bool TryWatch(int processId)
@@ -123,16 +123,16 @@ namespace ControllerWatchdog
 			{
 				// A PID already watched counts as success, so reconnects from the same client do
 				// not open it twice.
-				bool flag = this.watchedPids.Contains(processId);
-				if (flag)
+				bool alreadyWatched = this.watchedPids.Contains(processId);
+				if (alreadyWatched)
 				{
 					result = true;
 				}
 				else
 				{
 					Process process = this.OpenWatchedProcess(processId);
-					bool flag2 = process == null;
-					if (flag2)
+					bool processGone = process == null;
+					if (processGone)
 					{
 						ControllerProcessWatcher.Log.Info(string.Format("Controller process {0} is already gone", processId));
 						result = false;
@@ -158,11 +158,11 @@ namespace ControllerWatchdog
 		{
 			// Exchange lets only the first caller through, so the callback runs at most once
 			// across the lifetime of the watcher.
-			bool flag = Interlocked.Exchange(ref this.shutdownTriggered, 1) != 0;
-			if (!flag)
+			bool alreadyTriggered = Interlocked.Exchange(ref this.shutdownTriggered, 1) != 0;
+			if (!alreadyTriggered)
 			{
-				bool flag2 = !this.disposed;
-				if (flag2)
+				bool notDisposed = !this.disposed;
+				if (notDisposed)
 				{
 					ControllerProcessWatcher.Log.Info(string.Format("Controller process {0} exited; shutting the tunnel host down", processId));
 					try
