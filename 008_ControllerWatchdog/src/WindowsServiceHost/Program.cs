@@ -58,12 +58,12 @@ namespace WindowsServiceHost
 			// tries until the service entry is gone.
 			ServiceProgram.StopAndUninstall(args);
 			string defaultServiceName = Utils.GetDefaultServiceName();
-			int num = 0;
+			int attempts = 0;
 			while (ServiceHelper.ServiceExists(defaultServiceName))
 			{
 				Thread.Sleep(1000);
-				num++;
-				if (num > 120)
+				attempts++;
+				if (attempts > 120)
 				{
 					ServiceProgram.Log.Warn("Didn't finish stop and uninstall in 120sec.");
 					break;
@@ -75,21 +75,21 @@ namespace WindowsServiceHost
 			{
 				'"'
 			}) + "\"";
-			num = 0;
+			attempts = 0;
 			// Creation is retried each second for up to 120 tries; the method returns true even
 			// when the timeout is hit.
 			while (!ServiceHelper.ServiceExists(defaultServiceName))
 			{
-				bool flag = ServiceHelper.CreateService(defaultServiceName, binPath, ServiceAPIHelper.ServiceType.SERVICE_WIN32_OWN_PROCESS, ServiceAPIHelper.ServiceStartType.SERVICE_DEMAND_START, ServiceAPIHelper.ServiceError.SERVICE_ERROR_NORMAL, null, null);
-				if (flag)
+				bool serviceCreated = ServiceHelper.CreateService(defaultServiceName, binPath, ServiceAPIHelper.ServiceType.SERVICE_WIN32_OWN_PROCESS, ServiceAPIHelper.ServiceStartType.SERVICE_DEMAND_START, ServiceAPIHelper.ServiceError.SERVICE_ERROR_NORMAL, null, null);
+				if (serviceCreated)
 				{
 					ServiceProgram.Log.Info("Service created");
 					ServiceHelper.StartServiceByName(defaultServiceName);
 					break;
 				}
 				Thread.Sleep(1000);
-				num++;
-				if (num > 120)
+				attempts++;
+				if (attempts > 120)
 				{
 					ServiceProgram.Log.Warn("Service creation failed by timeout (120sec)");
 					break;
@@ -108,11 +108,11 @@ namespace WindowsServiceHost
 			bool result;
 			try
 			{
-				bool flag = ServiceHelper.StopServiceByName(defaultServiceName);
-				ServiceProgram.Log.Trace("StopServiceByName returned {Result}", flag);
+				bool stopRequested = ServiceHelper.StopServiceByName(defaultServiceName);
+				ServiceProgram.Log.Trace("StopServiceByName returned {Result}", stopRequested);
 				// Waits up to 120000 ms, i.e. 120 s, for the stop before the service is deleted.
-				bool flag2 = ServiceHelper.WaitServiceStopped(defaultServiceName, 120000);
-				ServiceProgram.Log.Trace("WaitServiceStopped returned {Result}", flag2);
+				bool serviceStopped = ServiceHelper.WaitServiceStopped(defaultServiceName, 120000);
+				ServiceProgram.Log.Trace("WaitServiceStopped returned {Result}", serviceStopped);
 			}
 			catch (Exception ex)
 			{
@@ -121,8 +121,8 @@ namespace WindowsServiceHost
 			}
 			finally
 			{
-				bool flag3 = ServiceHelper.DeleteService(defaultServiceName);
-				ServiceProgram.Log.Trace("DeleteService returned {Result}", flag3);
+				bool serviceDeleted = ServiceHelper.DeleteService(defaultServiceName);
+				ServiceProgram.Log.Trace("DeleteService returned {Result}", serviceDeleted);
 			}
 			result = true;
 			return result;
@@ -200,8 +200,8 @@ namespace WindowsServiceHost
 						Task pendingInitialization = ServiceProgram.initializationTask;
 						// A null task counts as completed; otherwise stopping waits up to 5 s for
 						// initialization before the session is disposed.
-						bool flag2 = !(pendingInitialization?.Wait(TimeSpan.FromSeconds(5.0)) ?? true);
-						if (flag2)
+						bool initializationStillRunning = !(pendingInitialization?.Wait(TimeSpan.FromSeconds(5.0)) ?? true);
+						if (initializationStillRunning)
 						{
 							ServiceProgram.Log.Warn(string.Format("VpnHost initialization still running after {0}s stop wait", 5));
 						}
@@ -230,26 +230,26 @@ namespace WindowsServiceHost
 		{
 			// Hardening runs before anything else loads, but its result is only logged once
 			// logging is configured.
-			int num = DllSearchOrderHardening.Apply();
+			int hardeningError = DllSearchOrderHardening.Apply();
 			ServiceProgram.ConfigureLogging();
 			LogManager.GetLogger("starts.header").Info("");
-			if (num != 0)
+			if (hardeningError != 0)
 			{
 				ServiceProgram.Log.Warn("DllSearchOrderHardening: failed with error code {ErrorCode}", new object[]
 				{
-					num
+					hardeningError
 				});
 			}
 			// A recognized switch performs that action and returns; with none, the process runs as
 			// the service.
-			bool flag = ServiceProgram.CommandProcessor.ProcessCommands(args);
-			if (flag)
+			bool commandsProcessed = ServiceProgram.CommandProcessor.ProcessCommands(args);
+			if (commandsProcessed)
 			{
 				ServiceProgram.Log.Trace("Command line arguments processed successfully");
 				return;
 			}
-			bool flag2 = !ServiceProgram.RunService();
-			if (flag2)
+			bool serviceFailed = !ServiceProgram.RunService();
+			if (serviceFailed)
 			{
 				ServiceProgram.Log.Error("Failed to configure or start the service");
 			}
