@@ -75,7 +75,7 @@ namespace AgentCommands
           string tenant = null;
           string email = null;
           string apiKey = null;
-          string str = null;
+          string token = null;
           // The loop stops one before the end, so a flag given as the last argument has no value
           // and is ignored. For example, "--tenant windows --token" leaves the token null. Each
           // recognised flag consumes the following argument through ++index. Unrecognised
@@ -89,11 +89,11 @@ namespace AgentCommands
             else if ("--apiKey".Equals(commandArgs[index], StringComparison.InvariantCultureIgnoreCase))
               apiKey = commandArgs[++index];
             else if ("--token".Equals(commandArgs[index], StringComparison.InvariantCultureIgnoreCase))
-              str = commandArgs[++index];
+              token = commandArgs[++index];
           }
           // A token takes precedence over email. When both are given, the email and apiKey are
           // ignored.
-          if (!string.IsNullOrEmpty(str))
+          if (!string.IsNullOrEmpty(token))
           {
             if (string.IsNullOrEmpty(tenant))
             {
@@ -105,7 +105,7 @@ namespace AgentCommands
               // failed result.
               return;
             }
-            succeeded = await this._client.LoginWithTokenAsync(str, tenant);
+            succeeded = await this._client.LoginWithTokenAsync(token, tenant);
           }
           else
           {
@@ -137,26 +137,26 @@ namespace AgentCommands
       else if ("status".Equals(command, StringComparison.InvariantCultureIgnoreCase))
       {
         LoginState loginState = await this._client.GetLoginStateAsync();
-        string str1 = loginState.SwgEnabled ? "On" : "Off";
+        string swgState = loginState.SwgEnabled ? "On" : "Off";
         // A null check result means no posture check has run. This gives three states instead of
         // two.
-        string str2 = !loginState.DpcCheckSucceeded.HasValue ? "Inactive" : (loginState.DpcCheckSucceeded.Value ? "Healthy" : "At Risk");
+        string postureState = !loginState.DpcCheckSucceeded.HasValue ? "Inactive" : (loginState.DpcCheckSucceeded.Value ? "Healthy" : "At Risk");
         // The public IP is fetched on every status call, whatever the login state.
         string ip = (await this._client.GetPublicIpAsync()).GeoIpInfo.Ip;
         // When the status is the default value, the posture, gateway, filtering and malware fields
         // are blanked. A null inside the interpolated string prints as empty text.
         bool active = loginState.Status != default(LoginStatus);
-        string str3 = $"General\nUser Name:                {loginState.UserName}\nTenant Id:                {loginState.TenantId}\nStatus:                   {loginState.Status} {loginState.ProgressMessage}\nPublic IP:                {ip}\nDevice Posture Check:     {(active ? str2 : null)}\nSecure Web Gateway:       {(active ? str1 : null)}\nWeb Filtering State:      {(active ? loginState.WF_State : null)}\nMalware Protection State: {(active ? loginState.MP_State : null)}";
-        OutputLogger.Instance.WriteLine(str3);
-        AgentCommandHandler.Logger.Info(str3);
+        string statusText = $"General\nUser Name:                {loginState.UserName}\nTenant Id:                {loginState.TenantId}\nStatus:                   {loginState.Status} {loginState.ProgressMessage}\nPublic IP:                {ip}\nDevice Posture Check:     {(active ? postureState : null)}\nSecure Web Gateway:       {(active ? swgState : null)}\nWeb Filtering State:      {(active ? loginState.WF_State : null)}\nMalware Protection State: {(active ? loginState.MP_State : null)}";
+        OutputLogger.Instance.WriteLine(statusText);
+        AgentCommandHandler.Logger.Info(statusText);
         // The captured keys are read by whoever consumes the structured output. Note that malware
         // protection is captured as "MWP_State", even though the field is MP_State.
         OutputLogger.Instance.Capture("UserName", loginState.UserName);
         OutputLogger.Instance.Capture("TenantId", loginState.TenantId);
         OutputLogger.Instance.Capture("Status", loginState.Status.ToString());
         OutputLogger.Instance.Capture("PublicIP", ip);
-        OutputLogger.Instance.Capture("DPC", active ? str2 : null);
-        OutputLogger.Instance.Capture("SWG", active ? str1 : null);
+        OutputLogger.Instance.Capture("DPC", active ? postureState : null);
+        OutputLogger.Instance.Capture("SWG", active ? swgState : null);
         OutputLogger.Instance.Capture("WF_State", active ? loginState.WF_State : null);
         OutputLogger.Instance.Capture("MWP_State", active ? loginState.MP_State : null);
         // ProgressMessage is captured only when it is non-empty. The other keys are always
@@ -195,10 +195,10 @@ namespace AgentCommands
         AgentCommandHandler.Logger.Info("Downloading and starting installer...");
         // The result only reflects whether downloading and starting the installer succeeded, as
         // returned by the service.
-        bool flag = await this._client.DownloadAndUpdateAsync();
-        AgentCommandHandler.Logger.Info(flag ? "Update success!" : "Update failed.");
-        OutputLogger.Instance.WriteLine(flag ? " success!" : " failed.");
-        OutputLogger.Instance.Result(flag ? "success" : "failed");
+        bool updateSucceeded = await this._client.DownloadAndUpdateAsync();
+        AgentCommandHandler.Logger.Info(updateSucceeded ? "Update success!" : "Update failed.");
+        OutputLogger.Instance.WriteLine(updateSucceeded ? " success!" : " failed.");
+        OutputLogger.Instance.Result(updateSucceeded ? "success" : "failed");
       }
       else
       {
