@@ -15,30 +15,30 @@ namespace DorlaTor.ImageConversion
         public static bool ConvertToIcon(Stream input, Stream output, int size = 16, bool keepAspectRatio = false)
         {
             Image image = Image.FromStream(input);
-            Bitmap bitmap1 = (Bitmap)image;
-            if (bitmap1 == null)
+            Bitmap sourceBitmap = (Bitmap)image;
+            if (sourceBitmap == null)
             {
                 return false;
             }
 
-            int num1 = size;
-            int num2 = size;
+            int iconWidth = size;
+            int iconHeight = size;
             if (keepAspectRatio)
             {
-                num1 = size;
+                iconWidth = size;
                 // Height follows width. For example, 200x100 at size 32 gives 32x16.
-                num2 = image.Height * size / image.Width;
+                iconHeight = image.Height * size / image.Width;
             }
 
-            Bitmap bitmap2 = new Bitmap(image, new Size(num1, num2));
-            if (bitmap2 == null)
+            Bitmap resizedBitmap = new Bitmap(image, new Size(iconWidth, iconHeight));
+            if (resizedBitmap == null)
             {
                 return false;
             }
 
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                bitmap2.Save(memoryStream, ImageFormat.Png);
+                resizedBitmap.Save(memoryStream, ImageFormat.Png);
                 BinaryWriter binaryWriter = new BinaryWriter(output);
                 if (output == null || binaryWriter == null)
                 {
@@ -50,8 +50,8 @@ namespace DorlaTor.ImageConversion
                 binaryWriter.Write((short)1);
                 binaryWriter.Write((short)1);
                 // Dimensions are stored as single bytes, so 256 becomes 0, which ICO reads as 256.
-                binaryWriter.Write((byte)num1);
-                binaryWriter.Write((byte)num2);
+                binaryWriter.Write((byte)iconWidth);
+                binaryWriter.Write((byte)iconHeight);
                 binaryWriter.Write((byte)0);
                 binaryWriter.Write((byte)0);
                 binaryWriter.Write((short)0);
