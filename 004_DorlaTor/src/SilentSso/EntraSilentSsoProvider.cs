@@ -138,9 +138,9 @@ public class EntraSilentSsoProvider : IEntraSubjectTokenProvider
                 Outcome = outcome
             };
         }
-        catch (Exception ex3)
+        catch (Exception unexpectedException)
         {
-            Logger.Error(ex3, "[SilentSSO] Unexpected error during the interactive acquire.");
+            Logger.Error(unexpectedException, "[SilentSSO] Unexpected error during the interactive acquire.");
             return CreateFailedResult();
         }
         finally
@@ -151,9 +151,9 @@ public class EntraSilentSsoProvider : IEntraSubjectTokenProvider
             {
                 application.Dispatcher.Invoke(new Action(anchorWindow.Close));
             }
-            catch (Exception ex4)
+            catch (Exception closeException)
             {
-                Logger.Warn(ex4, "[SilentSSO] Failed to close the broker prompt anchor window.");
+                Logger.Warn(closeException, "[SilentSSO] Failed to close the broker prompt anchor window.");
             }
         }
     }
@@ -177,10 +177,10 @@ public class EntraSilentSsoProvider : IEntraSubjectTokenProvider
     /// </summary>
     internal static bool IsExpiringSoon(string a, DateTimeOffset d)
     {
-        var nullable = GetTokenExpiry(a);
-        if (nullable.HasValue)
+        var expiry = GetTokenExpiry(a);
+        if (expiry.HasValue)
         {
-            return nullable.Value <= d.AddSeconds(60.0);
+            return expiry.Value <= d.AddSeconds(60.0);
         }
         return true;
     }
@@ -195,20 +195,20 @@ public class EntraSilentSsoProvider : IEntraSubjectTokenProvider
         {
             return null;
         }
-        var array = a.Split('.');
-        if (array.Length < 2)
+        var tokenParts = a.Split('.');
+        if (tokenParts.Length < 2)
         {
             return null;
         }
         try
         {
-            using var jsonDocument = JsonDocument.Parse(DecodeBase64Url(array[1]), default(JsonDocumentOptions));
-            if (!jsonDocument.RootElement.TryGetProperty("exp", out var value) || !value.TryGetInt64(out var value2))
+            using var jsonDocument = JsonDocument.Parse(DecodeBase64Url(tokenParts[1]), default(JsonDocumentOptions));
+            if (!jsonDocument.RootElement.TryGetProperty("exp", out var expClaim) || !expClaim.TryGetInt64(out var expSeconds))
             {
                 return null;
             }
             // exp is Unix seconds, e.g. 1700000000 becomes 2023-11-14 22:13:20 UTC.
-            return DateTimeOffset.FromUnixTimeSeconds(value2);
+            return DateTimeOffset.FromUnixTimeSeconds(expSeconds);
         }
         catch (Exception ex) when (ex is FormatException || ex is JsonException || ex is ArgumentOutOfRangeException)
         {
@@ -221,19 +221,19 @@ public class EntraSilentSsoProvider : IEntraSubjectTokenProvider
     /// </summary>
     private static byte[] DecodeBase64Url(string a)
     {
-        var text = a.Replace('-', '+').Replace('_', '/');
+        var base64 = a.Replace('-', '+').Replace('_', '/');
         // Length % 4 of 1 is never valid base64 and is left for FromBase64String to reject with
         // FormatException.
-        switch (text.Length % 4)
+        switch (base64.Length % 4)
         {
             case 2:
-                text += "==";
+                base64 += "==";
                 break;
             case 3:
-                text += "=";
+                base64 += "=";
                 break;
         }
-        return Convert.FromBase64String(text);
+        return Convert.FromBase64String(base64);
     }
 
     /// <summary>
