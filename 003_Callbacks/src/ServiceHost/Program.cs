@@ -121,16 +121,16 @@ namespace ServiceHost
             {
                 try
                 {
-                    System.DateTime t1 = DateTime.Now;
-                    Logger.Trace($"StopServiceByName initiated at: {t1}");
-                    bool result = ServiceHelper.StopServiceByName(svcName);
-                    Logger.Trace($"StopServiceByName returned {result}, initiating WaitServiceStopped");
+                    System.DateTime stopStartedAt = DateTime.Now;
+                    Logger.Trace($"StopServiceByName initiated at: {stopStartedAt}");
+                    bool stopRequested = ServiceHelper.StopServiceByName(svcName);
+                    Logger.Trace($"StopServiceByName returned {stopRequested}, initiating WaitServiceStopped");
 
                     // Waits up to 120000 ms (two minutes) for the service to reach the stopped
                     // state.
-                    bool result2 = ServiceHelper.WaitServiceStopped(svcName, 120000);
-                    var t2 = DateTime.Now;
-                    Logger.Trace($"WaitServiceStopped returned {result2}, total time (seconds) of stopping service: {(t2 - t1).TotalSeconds}");
+                    bool serviceStopped = ServiceHelper.WaitServiceStopped(svcName, 120000);
+                    var stopFinishedAt = DateTime.Now;
+                    Logger.Trace($"WaitServiceStopped returned {serviceStopped}, total time (seconds) of stopping service: {(stopFinishedAt - stopStartedAt).TotalSeconds}");
                 }
                 catch (Exception ex)
                 {
@@ -140,8 +140,8 @@ namespace ServiceHost
                 finally
                 {
                     Logger.Trace("Initiate DeleteService");
-                    bool result3 = ServiceHelper.DeleteService(svcName);
-                    Logger.Trace($"DeleteService returned {result3}");
+                    bool serviceDeleted = ServiceHelper.DeleteService(svcName);
+                    Logger.Trace($"DeleteService returned {serviceDeleted}");
                 }
             }
             return true;
@@ -266,9 +266,9 @@ namespace ServiceHost
                                     {
                                         await NotifiyDisplayStatusChangeAsync(displayStatus);
                                     }
-                                    catch (Exception ex2)
+                                    catch (Exception retryException)
                                     {
-                                        Logger.Error(ex2, "Failed to send display status notification (2)");
+                                        Logger.Error(retryException, "Failed to send display status notification (2)");
                                     }
                                 }
                                 catch (Exception ex)
