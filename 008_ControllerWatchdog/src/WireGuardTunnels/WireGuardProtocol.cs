@@ -197,17 +197,17 @@ namespace WireGuardTunnels
                             // network steps from being reverted.
                             wireGuardAdapter.State = AdapterState.Down;
                         }
-                        catch (Exception arg)
+                        catch (Exception adapterDownException)
                         {
-                            logger.Warn(arg, "Failed to bring the adapter down on disconnect");
+                            logger.Warn(adapterDownException, "Failed to bring the adapter down on disconnect");
                         }
                         RevertNetworkSteps(currentLuid);
                     }
                     TransitionTo(VpnState.Idle);
                 }
-                catch (Exception ex2)
+                catch (Exception disconnectException)
                 {
-                    logger.Error(ex2, "WireGuard disconnect failed on adapter " + interfaceName);
+                    logger.Error(disconnectException, "WireGuard disconnect failed on adapter " + interfaceName);
                     TransitionTo(VpnState.Failed, ConnectionErrorType.ConnectionFailed);
                     throw;
                 }
@@ -228,17 +228,17 @@ namespace WireGuardTunnels
             // throws ObjectDisposedException instead of running.
             disposed = true;
             wireGuardApi.NativeLogReceived -= new Action<WireGuardLogLevel, DateTime, string>(OnNativeLog);
-            bool got = false;
+            bool gateAcquired = false;
             try
             {
                 // The wait is bounded by DisposeGateTimeout (2 s). If an operation holds the gate
                 // longer, teardown is skipped and the adapter is left as it is.
-                got = gate.Wait(DisposeGateTimeout);
+                gateAcquired = gate.Wait(DisposeGateTimeout);
             }
             catch (ObjectDisposedException)
             {
             }
-            if (!got)
+            if (!gateAcquired)
             {
                 logger.Warn($"WireGuard adapter teardown skipped: gate not acquired within {DisposeGateTimeout.TotalSeconds}s");
                 return;
@@ -253,9 +253,9 @@ namespace WireGuardTunnels
                     {
                         wireGuardAdapter.State = AdapterState.Down;
                     }
-                    catch (Exception arg)
+                    catch (Exception adapterDownException)
                     {
-                        logger.Warn(arg, "Failed to bring the adapter down on dispose");
+                        logger.Warn(adapterDownException, "Failed to bring the adapter down on dispose");
                     }
                     RevertNetworkSteps(currentLuid);
                 }
@@ -265,17 +265,17 @@ namespace WireGuardTunnels
                 {
                     wireGuardAdapter?.Dispose();
                 }
-                catch (Exception arg2)
+                catch (Exception adapterDisposeException)
                 {
-                    logger.Warn(arg2, "Failed to dispose WireGuard adapter handle");
+                    logger.Warn(adapterDisposeException, "Failed to dispose WireGuard adapter handle");
                 }
                 try
                 {
                     wireGuardApi.Dispose();
                 }
-                catch (Exception arg3)
+                catch (Exception apiDisposeException)
                 {
-                    logger.Warn(arg3, "Failed to dispose WireGuard API");
+                    logger.Warn(apiDisposeException, "Failed to dispose WireGuard API");
                 }
             }
             finally
@@ -337,28 +337,28 @@ namespace WireGuardTunnels
         {
             // There is no per-step try here. The first step that throws stops the loop, and the
             // exception reaches ConnectAsync, which reverts every step.
-            foreach (TunnelNetworkStep item in BuildNetworkSteps(interfaceLuid, tunnel, allowedIps))
+            foreach (TunnelNetworkStep step in BuildNetworkSteps(interfaceLuid, tunnel, allowedIps))
             {
-                logger.Trace($"Applying network step {item.Name} for adapter {interfaceName}");
-                item.Apply();
-                logger.Trace($"Applied network step {item.Name} for adapter {interfaceName} successfully");
+                logger.Trace($"Applying network step {step.Name} for adapter {interfaceName}");
+                step.Apply();
+                logger.Trace($"Applied network step {step.Name} for adapter {interfaceName} successfully");
             }
         }
 
         private void RevertNetworkSteps(ulong interfaceLuid)
         {
             // Every revert is attempted even if an earlier one throws. Failures are only logged.
-            foreach (TunnelNetworkStep item in BuildNetworkSteps(interfaceLuid, null, null).Reverse())
+            foreach (TunnelNetworkStep step in BuildNetworkSteps(interfaceLuid, null, null).Reverse())
             {
                 try
                 {
-                    logger.Trace($"Reverting network step {item.Name} for adapter {interfaceName}");
-                    item.Revert();
-                    logger.Trace($"Reverted network step {item.Name} for adapter {interfaceName} successfully");
+                    logger.Trace($"Reverting network step {step.Name} for adapter {interfaceName}");
+                    step.Revert();
+                    logger.Trace($"Reverted network step {step.Name} for adapter {interfaceName} successfully");
                 }
-                catch (Exception arg)
+                catch (Exception revertException)
                 {
-                    logger.Warn(arg, "Tunnel " + item.Name + " revert failed");
+                    logger.Warn(revertException, "Tunnel " + step.Name + " revert failed");
                 }
             }
         }
@@ -384,9 +384,9 @@ namespace WireGuardTunnels
                 {
                     wireGuardAdapter.State = AdapterState.Down;
                 }
-                catch (Exception arg)
+                catch (Exception adapterDownException)
                 {
-                    logger.Warn(arg, "Failed to bring the adapter down during connect rollback");
+                    logger.Warn(adapterDownException, "Failed to bring the adapter down during connect rollback");
                 }
                 RevertNetworkSteps(currentLuid);
             }
@@ -436,9 +436,9 @@ namespace WireGuardTunnels
             {
                 wireGuardApi.InstallDriver(driverInf);
             }
-            catch (Exception arg)
+            catch (Exception installException)
             {
-                logger.Warn(arg, "Connect-time WireGuard-NT driver install failed");
+                logger.Warn(installException, "Connect-time WireGuard-NT driver install failed");
             }
         }
 
@@ -579,7 +579,7 @@ namespace WireGuardTunnels
                 // Any transition not listed in AllowedTransitions is logged and dropped without
                 // throwing. Callers therefore cannot tell a rejected transition from an applied
                 // one.
-                if (!AllowedTransitions.TryGetValue(state, out HashSet<VpnState> value) || !value.Contains(nextState))
+                if (!AllowedTransitions.TryGetValue(state, out HashSet<VpnState> allowedNextStates) || !allowedNextStates.Contains(nextState))
                 {
                     logger.Warn($"Rejected illegal WireGuard transition {state} -> {nextState} (error {error})");
                     return;
@@ -603,9 +603,9 @@ namespace WireGuardTunnels
             {
                 StatusChanged?.Invoke(this, statusEvent);
             }
-            catch (Exception arg)
+            catch (Exception handlerException)
             {
-                logger.Error(arg, $"StatusChanged handler failed for state {nextState}");
+                logger.Error(handlerException, $"StatusChanged handler failed for state {nextState}");
             }
         }
 
@@ -636,30 +636,30 @@ namespace WireGuardTunnels
             {
                 return Array.Empty<WireGuardAllowedIp>();
             }
-            List<WireGuardAllowedIp> list = new List<WireGuardAllowedIp>();
-            string[] array = allowedIps.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            foreach (string text in array)
+            List<WireGuardAllowedIp> parsedIps = new List<WireGuardAllowedIp>();
+            string[] entries = allowedIps.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            foreach (string entry in entries)
             {
-                string[] array2 = text.Split('/');
+                string[] entryParts = entry.Split('/');
                 // Each entry is trimmed and split on '/'. More than one '/' or an unparsable
                 // address rejects the entire list.
-                if (array2.Length > 2 || !IPAddress.TryParse(array2[0], out IPAddress result))
+                if (entryParts.Length > 2 || !IPAddress.TryParse(entryParts[0], out IPAddress address))
                 {
-                    throw new ArgumentException("Invalid AllowedIps entry '" + text + "'", "allowedIps");
+                    throw new ArgumentException("Invalid AllowedIps entry '" + entry + "'", "allowedIps");
                 }
-                byte maxCidr = ((result.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) ? ((byte)128) : ((byte)32));
+                byte maxCidr = ((address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) ? ((byte)128) : ((byte)32));
                 byte cidr = maxCidr;
-                if (array2.Length == 2 && (!byte.TryParse(array2[1], out cidr) || cidr > maxCidr))
+                if (entryParts.Length == 2 && (!byte.TryParse(entryParts[1], out cidr) || cidr > maxCidr))
                 {
-                    throw new ArgumentException("Invalid AllowedIps entry '" + text + "'", "allowedIps");
+                    throw new ArgumentException("Invalid AllowedIps entry '" + entry + "'", "allowedIps");
                 }
-                list.Add(new WireGuardAllowedIp
+                parsedIps.Add(new WireGuardAllowedIp
                 {
-                    Address = result,
+                    Address = address,
                     Cidr = cidr
                 });
             }
-            return list;
+            return parsedIps;
         }
 
         private readonly record struct TunnelNetworkStep(string Name, Action Apply, Action Revert);
