@@ -16,25 +16,25 @@ namespace DorlaTor.Converters
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            double num = 0.0;
-            double num2 = 0.0;
-            double num3 = 1.0;
+            double x = 0.0;
+            double y = 0.0;
+            double scale = 1.0;
             // A parameter given as a string from XAML is not a double and leaves the scale at 1.
             if (parameter != null && parameter is double)
             {
-                num3 = (double)parameter;
+                scale = (double)parameter;
             }
             if (values.Length != 0)
             {
                 // Missing or non-convertible values become 0; a string that does not parse as a
                 // number throws.
-                num = ((values[0] as IConvertible)?.ToDouble(CultureInfo.InvariantCulture) ?? 0.0);
+                x = ((values[0] as IConvertible)?.ToDouble(CultureInfo.InvariantCulture) ?? 0.0);
             }
             if (values.Length > 1)
             {
-                num2 = ((values[1] as IConvertible)?.ToDouble(CultureInfo.InvariantCulture) ?? 0.0);
+                y = ((values[1] as IConvertible)?.ToDouble(CultureInfo.InvariantCulture) ?? 0.0);
             }
-            return new Point(num * num3, num2 * num3);
+            return new Point(x * scale, y * scale);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
