@@ -82,9 +82,9 @@ namespace VpnHostLifecycle
 					pipeServer.Dispose();
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				VpnHostSession.Log.Warn(ex2, "VpnHost command server dispose failed");
+				VpnHostSession.Log.Warn(ex, "VpnHost command server dispose failed");
 			}
 		}
 
