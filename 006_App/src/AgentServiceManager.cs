@@ -267,39 +267,39 @@ public class AgentServiceManager : IAsyncStartupTasks
 	/// </summary>
 	public Task DownloadAsync(string a)
 	{
-		string text = Path.GetFileNameWithoutExtension(a);
-		Process[] array;
+		string processName = Path.GetFileNameWithoutExtension(a);
+		Process[] processes;
 		try
 		{
-			array = Process.GetProcessesByName(text);
+			processes = Process.GetProcessesByName(processName);
 		}
 		catch (Exception ex)
 		{
-			_logger.Warn(ex, "Cannot enumerate processes with name " + text);
+			_logger.Warn(ex, "Cannot enumerate processes with name " + processName);
 			return Task.CompletedTask;
 		}
-		foreach (Process process in array)
+		foreach (Process process in processes)
 		{
 			try
 			{
 				if (process.HasExited)
 				{
-					_logger.Info($"Process {text}:{process.Id} has already exited, skipping");
+					_logger.Info($"Process {processName}:{process.Id} has already exited, skipping");
 				}
 				else if (!process.MainModule!.FileName.Equals(a, StringComparison.OrdinalIgnoreCase))
 				{
-					_logger.Info($"Skipping {text}:{process.Id} because is was started from {process.MainModule.FileName}...");
+					_logger.Info($"Skipping {processName}:{process.Id} because is was started from {process.MainModule.FileName}...");
 				}
 				else
 				{
-					_logger.Info($"Killing {text}:{process.Id}...");
+					_logger.Info($"Killing {processName}:{process.Id}...");
 					process.Kill();
 					process.WaitForExit(60000);
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				_logger.Warn(ex2, $"Cannot kill {text}:{process.Id}, continuing");
+				_logger.Warn(ex, $"Cannot kill {processName}:{process.Id}, continuing");
 			}
 		}
 		return Task.CompletedTask;
@@ -333,19 +333,19 @@ public class AgentServiceManager : IAsyncStartupTasks
 			_logger.Info($"Restoring main service start type to {_originalMainServiceStartType.Value}: {restored}");
 		}
 		string fileName = Path.Combine(_productInfo.GetUpdaterParams().InstallationDirectory, DorlaTorProcess.ProductName + DorlaTorProcess.UiSuffixWithExtension);
-		bool flag;
+		bool uiStarted;
 		try
 		{
 			// The UI is launched in the session of the logged-on user, with the start reason
 			// passed on the command line.
-			flag = ProcessExtensions.StartProcessAsCurrentUser(fileName, AppStartReasonCmdArg.Compose(a), _productInfo.GetUpdaterParams().InstallationDirectory, true);
+			uiStarted = ProcessExtensions.StartProcessAsCurrentUser(fileName, AppStartReasonCmdArg.Compose(a), _productInfo.GetUpdaterParams().InstallationDirectory, true);
 		}
 		catch (Exception ex)
 		{
 			_logger.Warn(ex, "Cannot start agent as current user");
-			flag = false;
+			uiStarted = false;
 		}
-		if (flag)
+		if (uiStarted)
 		{
 			_logger.Info("Resume completed");
 		}
@@ -422,19 +422,19 @@ public class AgentServiceManager : IAsyncStartupTasks
 	{
 		string installationDirectory = _productInfo.GetUpdaterParams().InstallationDirectory;
 		string productName = DorlaTorProcess.ProductName;
-		string text = Path.Combine(installationDirectory, productName + DorlaTorProcess.UiSuffixWithExtension);
-		FileInfo fileInfo = new FileInfo(text);
+		string uiPath = Path.Combine(installationDirectory, productName + DorlaTorProcess.UiSuffixWithExtension);
+		FileInfo fileInfo = new FileInfo(uiPath);
 		if (!(fileInfo.Exists && fileInfo.Length > 0))
 		{
-			_logger.Info($"CheckIfCanUninstall: {text} is missing or empty " + $"(Exists={fileInfo.Exists}, Length={(fileInfo.Exists ? fileInfo.Length : 0L)}). " + $"Skipping uninstall code prompt and allowing uninstall (broken install state).");
+			_logger.Info($"CheckIfCanUninstall: {uiPath} is missing or empty " + $"(Exists={fileInfo.Exists}, Length={(fileInfo.Exists ? fileInfo.Length : 0L)}). " + $"Skipping uninstall code prompt and allowing uninstall (broken install state).");
 			return Task.FromResult(ErrorCode.Success);
 		}
-		_logger.Info("Launching UI to check if user allows uninstall: " + text + " /CheckUninstallAllowed");
+		_logger.Info("Launching UI to check if user allows uninstall: " + uiPath + " /CheckUninstallAllowed");
 		try
 		{
 			ProcessStartInfo startInfo = new ProcessStartInfo
 			{
-				FileName = text,
+				FileName = uiPath,
 				Arguments = "/CheckUninstallAllowed",
 				UseShellExecute = false,
 				CreateNoWindow = false,
@@ -443,7 +443,7 @@ public class AgentServiceManager : IAsyncStartupTasks
 			using Process? process = Process.Start(startInfo);
 			if (process == null)
 			{
-				_logger.Warn("CheckIfCanUninstall: failed to start " + text);
+				_logger.Warn("CheckIfCanUninstall: failed to start " + uiPath);
 				return Task.FromResult(ErrorCode.Failed);
 			}
 			_logger.Info($"CheckIfCanUninstall: UI process started, PID={process.Id}");
@@ -464,7 +464,7 @@ public class AgentServiceManager : IAsyncStartupTasks
 		}
 		catch (Exception ex)
 		{
-			_logger.Warn(ex, "CheckIfCanUninstall: failed to start " + text);
+			_logger.Warn(ex, "CheckIfCanUninstall: failed to start " + uiPath);
 			return Task.FromResult(ErrorCode.Failed);
 		}
 	}
