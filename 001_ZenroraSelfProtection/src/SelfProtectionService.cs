@@ -467,9 +467,9 @@ namespace Zenrora.SelfProtection
                 {
                     _aeDebug.RestoreOriginal();
                 }
-                catch (Exception ex2)
+                catch (Exception restoreException)
                 {
-                    _logger.Error(ex2, "[SelfProtection] AeDebug restore threw during Dispose");
+                    _logger.Error(restoreException, "[SelfProtection] AeDebug restore threw during Dispose");
                 }
             }
             finally
