@@ -316,12 +316,12 @@ namespace ClientUi
                 // learn about this UI's callback channel again on each new pipe connection.
                 _hub.SetCallback();
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
                 // A failed hub call is only logged, so the connect and reconnect handlers still go
                 // on to refresh the profile, the secure web gateway state, the trusted network
                 // state and the feature flags.
-                logger.Warn<Exception>("ISvcToUiHub: hub connection failed", arg);
+                logger.Warn<Exception>("ISvcToUiHub: hub connection failed", ex);
             }
         }
 
@@ -1011,16 +1011,16 @@ namespace ClientUi
         public void StartServiceIfNeeded(bool waitUntilServicedStart = false)
         {
             string serviceName = DorlaTorProcess.MainServiceName;
-            bool result = ServiceHelper.WaitServiceStopped(serviceName, 10000);
-            logger.Info($"Finished waiting for service to stop: result = {result}");
-            if (!result && waitUntilServicedStart)
+            bool serviceStopped = ServiceHelper.WaitServiceStopped(serviceName, 10000);
+            logger.Info($"Finished waiting for service to stop: result = {serviceStopped}");
+            if (!serviceStopped && waitUntilServicedStart)
             {
                 logger.Warn("Can`t proceed with service start because the service is not in stopped state");
             }
             else
             {
-                bool flag = ServiceHelper.StartServiceByName(serviceName);
-                logger.Info($"Service start result: {flag}");
+                bool serviceStarted = ServiceHelper.StartServiceByName(serviceName);
+                logger.Info($"Service start result: {serviceStarted}");
             }
         }
 
@@ -1050,9 +1050,9 @@ namespace ClientUi
                     logger.Error("RestartAgent: elevated service start launch failed");
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                logger.Error(ex2, "Unexpected exception in RestartAgent");
+                logger.Error(ex, "Unexpected exception in RestartAgent");
             }
         }
 
