@@ -217,14 +217,14 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         // The window is lined up with the top of the matching quick-access button. For example,
         // with the quick-access window at Top 100 and the button 240 px down inside it, Top
         // becomes 340. If the button is not found, Top falls back to -16.
-        Point? nullable = ((Button)source.FindName(isPublic ? "btnPublicNetworks" : "btnPrivateNetworks"))?.TransformToAncestor(source).Transform(new Point(0, 0));
+        Point? buttonOffset = ((Button)source.FindName(isPublic ? "btnPublicNetworks" : "btnPrivateNetworks"))?.TransformToAncestor(source).Transform(new Point(0, 0));
         NetworksWindow networksWindow1 = networksWindow;
         double top = qaw.Top;
-        double? nullable1;
-        nullable1 = nullable.HasValue ? new double?(nullable.GetValueOrDefault().Y) : new double?();
-        double? nullable2;
-        nullable2 = nullable1.HasValue ? new double?(top + nullable1.GetValueOrDefault()) : new double?();
-        networksWindow1.Top = nullable2.GetValueOrDefault(-16);
+        double? buttonTop;
+        buttonTop = buttonOffset.HasValue ? new double?(buttonOffset.GetValueOrDefault().Y) : new double?();
+        double? windowTop;
+        windowTop = buttonTop.HasValue ? new double?(top + buttonTop.GetValueOrDefault()) : new double?();
+        networksWindow1.Top = windowTop.GetValueOrDefault(-16);
         if (isPublic)
             PublicNetworksWindowVisible = true;
         else
@@ -560,20 +560,20 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
     private void OpenLiveChat()
     {
         EventReporting.ReportEventAsync(ReportingEvent.BuildEvent("Chat", "support|chat|start"), awaitExecution: false);
-        string text = WebApi.AppConfig.LiveChatUrl;
-        if (string.IsNullOrEmpty(text))
+        string liveChatUrl = WebApi.AppConfig.LiveChatUrl;
+        if (string.IsNullOrEmpty(liveChatUrl))
         {
-            text = "https://support.example/live-chat";
+            liveChatUrl = "https://support.example/live-chat";
         }
 
         // Parameters are appended with '?', so the configured URL must not already carry a query
         // string. The result ends in "?version=<app
         // version>&os_version=<prefix>_<major.minor.build.revision>".
-        string arg3 = _applicationInfo.CurrentAppVersion.ToString();
+        string appVersion = _applicationInfo.CurrentAppVersion.ToString();
         Version version = Environment.OSVersion.Version;
 
-        text += $"?version={arg3}&os_version={Utils.OsPlatformPrefix}_{version}";
-        _browser.OpenUrl(text);
+        liveChatUrl += $"?version={appVersion}&os_version={Utils.OsPlatformPrefix}_{version}";
+        _browser.OpenUrl(liveChatUrl);
     }
 
     private void RunTroubleshooting()
@@ -584,10 +584,10 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         {
             Owner = _application.MainWindow
         };
-        bool? flag = troubleshootingWindow.ShowDialog();
+        bool? dialogResult = troubleshootingWindow.ShowDialog();
         // The error notification appears only when the dialog returned an explicit false and the
         // window recorded an error. A null result shows nothing.
-        if (flag.GetValueOrDefault() == false && flag.HasValue && troubleshootingWindow.Error != null)
+        if (dialogResult.GetValueOrDefault() == false && dialogResult.HasValue && troubleshootingWindow.Error != null)
         {
             ShowTroubleshootingError();
         }
