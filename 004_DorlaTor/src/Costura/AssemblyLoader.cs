@@ -93,10 +93,10 @@ namespace Costura
         static void CopyTo(Stream source, Stream destination)
         {
             var buffer = new byte[81920];
-            int num;
-            while ((num = source.Read(buffer, 0, buffer.Length)) != 0)
+            int bytesRead;
+            while ((bytesRead = source.Read(buffer, 0, buffer.Length)) != 0)
             {
-                destination.Write(buffer, 0, num);
+                destination.Write(buffer, 0, bytesRead);
             }
         }
 
