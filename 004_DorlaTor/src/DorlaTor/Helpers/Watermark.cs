@@ -73,14 +73,14 @@ namespace DorlaTor.Helpers {
             /// non-empty string is kept, and values that are not strings are ignored.
             /// </summary>
             public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) {
-                string str = null;
+                string firstText = null;
                 for (int i = 0; i <= 2; i++) {
-                    if (values[i] is string && string.IsNullOrEmpty(str))
-                        str = (string)values[i];
+                    if (values[i] is string && string.IsNullOrEmpty(firstText))
+                        firstText = (string)values[i];
                 }
                 // Visible means the hint is shown, which happens only when every string input is
                 // null or empty.
-                return string.IsNullOrEmpty(str) ? Visibility.Visible : Visibility.Collapsed;
+                return string.IsNullOrEmpty(firstText) ? Visibility.Visible : Visibility.Collapsed;
             }
 
             /// <summary>
