@@ -124,8 +124,8 @@ namespace DorlaTor.Views
         {
             if (e.Key != Key.Enter) return;
             var tBox = (TextBox)sender;
-            var item = TextBox.TextProperty;
-            var expression = BindingOperations.GetBindingExpression(tBox, item);
+            var textProperty = TextBox.TextProperty;
+            var expression = BindingOperations.GetBindingExpression(tBox, textProperty);
             if (expression != null)
             {
                 // The binding uses UpdateSourceTrigger=Explicit, so Enter is the only path that
