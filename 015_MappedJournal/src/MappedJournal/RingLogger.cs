@@ -86,14 +86,14 @@ namespace MappedJournal
 
             public string ReadMessage()
             {
-                byte[] array = new byte[512];
-                accessor.ReadArray<byte>((long)(offset + 8), array, 0, array.Length);
+                byte[] messageBytes = new byte[512];
+                accessor.ReadArray<byte>((long)(offset + 8), messageBytes, 0, messageBytes.Length);
                 // If no zero byte is found, IndexOf returns -1. Both that case and an empty
                 // message read as null.
-                int length = Array.IndexOf(array, (byte)0);
+                int length = Array.IndexOf(messageBytes, (byte)0);
                 if (length > 0)
                 {
-                    return Encoding.UTF8.GetString(array, 0, length);
+                    return Encoding.UTF8.GetString(messageBytes, 0, length);
                 }
                 return null;
             }
@@ -122,12 +122,12 @@ namespace MappedJournal
                 {
                     return null;
                 }
-                string text = ReadMessage();
-                if (text == null)
+                string message = ReadMessage();
+                if (message == null)
                 {
                     return null;
                 }
-                return $"{stamp}: {text}";
+                return $"{stamp}: {message}";
             }
         }
 
@@ -247,10 +247,10 @@ namespace MappedJournal
                 LogSlot slot = header.GetSlot(i + start);
                 if (!slot.ReadStamp().IsEmpty())
                 {
-                    string text = slot.ToString();
-                    if (text != null)
+                    string line = slot.ToString();
+                    if (line != null)
                     {
-                        writer.WriteLine(text);
+                        writer.WriteLine(line);
                     }
                 }
             }
@@ -288,10 +288,10 @@ namespace MappedJournal
                     // For example, with cursor 5 and write cursor 8, slots 5 through 7 are
                     // returned and cursor becomes 8.
                     cursor = (position + 1) % header.Capacity();
-                    string text = slot.ToString();
-                    if (text != null)
+                    string line = slot.ToString();
+                    if (line != null)
                     {
-                        result.Add(text);
+                        result.Add(line);
                     }
                 }
                 position++;
