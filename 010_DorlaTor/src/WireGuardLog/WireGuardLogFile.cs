@@ -168,12 +168,12 @@ namespace WireGuardLog
                 {
                     return null;
                 }
-                string text = Text;
-                if (text == null)
+                string message = Text;
+                if (message == null)
                 {
                     return null;
                 }
-                return string.Format("{0}: {1}", timestamp, text);
+                return string.Format("{0}: {1}", timestamp, message);
             }
         }
 
