@@ -68,13 +68,13 @@ namespace DorlaTor.Core.NamedPipesIpc
 
         public static string SerializeArguments(MethodInfo method, object[] arguments)
         {
-            var array = new JArray();
+            var argumentTokens = new JArray();
             var parameters = method?.GetParameters();
             for (int i = 0; i < (arguments?.Length ?? 0); i++)
             {
-                array.Add(ToToken(arguments[i], parameters?[i].ParameterType ?? typeof(object)));
+                argumentTokens.Add(ToToken(arguments[i], parameters?[i].ParameterType ?? typeof(object)));
             }
-            return array.ToString(Newtonsoft.Json.Formatting.None);
+            return argumentTokens.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         public static JArray ParseArguments(string content)
