@@ -69,22 +69,22 @@ namespace DorlaTor.Core.Sdp.Models
 
         public static ServiceConnectionState GetFromJson(string json)
         {
-            var obj = JObject.Parse(json);
-            if (string.Equals((string)obj["serviceType"], WireGuardServiceType, System.StringComparison.OrdinalIgnoreCase))
+            var jsonObject = JObject.Parse(json);
+            if (string.Equals((string)jsonObject["serviceType"], WireGuardServiceType, System.StringComparison.OrdinalIgnoreCase))
             {
-                var state = obj.ToObject<WireGuardServiceConnectionState>();
-                state.Connection = obj["serviceConnection"]?.ToObject<WireGuardServiceConnection>();
+                var state = jsonObject.ToObject<WireGuardServiceConnectionState>();
+                state.Connection = jsonObject["serviceConnection"]?.ToObject<WireGuardServiceConnection>();
                 return state;
             }
 
-            if (string.Equals((string)obj["serviceType"], OpenVpnServiceType, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals((string)jsonObject["serviceType"], OpenVpnServiceType, System.StringComparison.OrdinalIgnoreCase))
             {
-                var state = obj.ToObject<OpenVpnServiceConnectionState>();
-                state.Connection = obj["serviceConnection"]?.ToObject<OpenVpnServiceConnection>();
+                var state = jsonObject.ToObject<OpenVpnServiceConnectionState>();
+                state.Connection = jsonObject["serviceConnection"]?.ToObject<OpenVpnServiceConnection>();
                 return state;
             }
 
-            return obj.ToObject<ServiceConnectionState>();
+            return jsonObject.ToObject<ServiceConnectionState>();
         }
 
         public override string ToString()
