@@ -42,13 +42,13 @@ namespace DorlaTor.Core.NamedPipesIpc
         {
             lock (subscribers)
             {
-                if (!subscribers.TryGetValue(callbackType, out var list))
+                if (!subscribers.TryGetValue(callbackType, out var callbackSubscribers))
                 {
-                    subscribers[callbackType] = list = new List<object>();
+                    subscribers[callbackType] = callbackSubscribers = new List<object>();
                 }
-                if (!list.Contains(subscriber))
+                if (!callbackSubscribers.Contains(subscriber))
                 {
-                    list.Add(subscriber);
+                    callbackSubscribers.Add(subscriber);
                 }
             }
         }
@@ -57,9 +57,9 @@ namespace DorlaTor.Core.NamedPipesIpc
         {
             lock (subscribers)
             {
-                if (subscribers.TryGetValue(callbackType, out var list))
+                if (subscribers.TryGetValue(callbackType, out var callbackSubscribers))
                 {
-                    list.Remove(subscriber);
+                    callbackSubscribers.Remove(subscriber);
                 }
             }
         }
