@@ -117,9 +117,9 @@ namespace App.Shell
                 // command can return before the windows are hidden and Quit blocks the dispatcher.
                 WpfApplication.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    foreach (var item in Application.Current.Windows.OfType<Window>())
+                    foreach (var window in Application.Current.Windows.OfType<Window>())
                     {
-                        item.Hide();
+                        window.Hide();
                     }
 
                     Quit(true, true);
