@@ -1263,20 +1263,20 @@ namespace DorlaTor.ViewModel
                 return;
             }
 
-            var list = new List<string>();
-            list.AddRange(ssids.Select(x => x.Value).ToList());
+            var ssidNames = new List<string>();
+            ssidNames.AddRange(ssids.Select(x => x.Value).ToList());
             if (CurrentProfile.TrustedWifiNetworks != null)
-                list.AddRange(CurrentProfile.TrustedWifiNetworks);
+                ssidNames.AddRange(CurrentProfile.TrustedWifiNetworks);
             // Duplicate names from the two sources are collapsed, with the first occurrence kept.
             // For example, [A,B] plus [B,C] gives A,B,C.
-            list = list.Distinct().ToList();
+            ssidNames = ssidNames.Distinct().ToList();
 
             WhitelistedSSIDs.Clear();
-            foreach (var s in list)
+            foreach (var ssidName in ssidNames)
             {
                 WhitelistedSSIDs.Add(new Ssid()
                 {
-                    Value = s
+                    Value = ssidName
                 });
             }
         }
