@@ -839,19 +839,19 @@ namespace DorlaTor.ViewModel
             }
             else
             {
-                var val = "";
+                var locationName = "";
                 try
                 {
                     // Name is read dynamically, so any item type exposing Name works. If the item
                     // has no Name, or the read throws, the name counts as empty and the item is
                     // rejected whenever a filter is set.
                     string name = ((dynamic)e.Item).Name;
-                    val = name ?? "";
+                    locationName = name ?? "";
                 }
                 catch { }
                 // ToLower uses the current culture, so matching follows the language chosen in
                 // ChangeLanguage.
-                if (val.ToLower().Contains(LocationsFilterText.Trim().ToLower()))
+                if (locationName.ToLower().Contains(LocationsFilterText.Trim().ToLower()))
                     e.Accepted = true;
                 else
                     e.Accepted = false;
