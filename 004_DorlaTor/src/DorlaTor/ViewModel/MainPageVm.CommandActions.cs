@@ -315,8 +315,8 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         canChangeNetwork = false;
         NavigateToLocationPageCommand.RaiseCanExecuteChanged();
         _navigationService.Navigate<MainPage>();
-        ReportingEvent obj = ReportingEvent.BuildNetworkEvent("network|choose_network", locVm.LocationId, locVm.Name, SelectedProtocol.ToString()).WithLabel("Change Network");
-        EventReporting.ReportEventAsync(obj, awaitExecution: false);
+        ReportingEvent reportingEvent = ReportingEvent.BuildNetworkEvent("network|choose_network", locVm.LocationId, locVm.Name, SelectedProtocol.ToString()).WithLabel("Change Network");
+        EventReporting.ReportEventAsync(reportingEvent, awaitExecution: false);
         VPNConnectionState connectionState = ConnectionState;
         VPNConnectionState vPNConnectionState = connectionState;
         // Only a disconnected client selects the location and starts a new connection. When
