@@ -50,12 +50,12 @@ namespace Zenrora.CrossSolution.Logging
 
         private static void AppendField(StringBuilder sb, string label, string key)
         {
-            string v = GlobalDiagnosticsContext.Get(key);
-            if (string.IsNullOrEmpty(v))
+            string value = GlobalDiagnosticsContext.Get(key);
+            if (string.IsNullOrEmpty(value))
                 return;
             // Every field ends with " :: ", so the call site's message body follows directly after
             // the last field.
-            sb.Append(label).Append(": ").Append(v).Append(" :: ");
+            sb.Append(label).Append(": ").Append(value).Append(" :: ");
         }
     }
 }
