@@ -454,8 +454,8 @@ namespace App.Shell
                     ShowQuickAccess();
                 }
 
-                var quickWindow2 = quickAccessWindow;
-                if (@quickWindow2 != null) quickWindow2.IsDeactivated = false;
+                var shownQuickWindow = quickAccessWindow;
+                if (@shownQuickWindow != null) shownQuickWindow.IsDeactivated = false;
             }
         }
 
