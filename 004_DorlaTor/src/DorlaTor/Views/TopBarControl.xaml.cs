@@ -91,7 +91,7 @@ namespace DorlaTor.Views
             UpdateSettingsIconClickRect();
         }
 
-        private void OnOwnerWindowLocationChanged(object sender2, EventArgs args)
+        private void OnOwnerWindowLocationChanged(object sender, EventArgs args)
         {
             // to update popup position
             double offset = this.SettingsPopup.HorizontalOffset;
@@ -99,7 +99,7 @@ namespace DorlaTor.Views
             this.SettingsPopup.HorizontalOffset = offset;
         }
 
-        private void OnOwnerWindowSizeChanged(object sender3, SizeChangedEventArgs e2)
+        private void OnOwnerWindowSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // to update popup position
             double offset = this.SettingsPopup.HorizontalOffset;
