@@ -88,13 +88,13 @@ namespace ImageLoading
                             imageCache.SaveToCache(uri.OriginalString, imgStream);
                         }
                         imgStream.Seek(0L, SeekOrigin.Begin);
-                        BitmapImage bitmapImage2 = CreateBitmapSafe(imgStream, "Failed to create the bitmap for " + uri);
-                        onComplete(bitmapImage2);
+                        BitmapImage downloadedBitmap = CreateBitmapSafe(imgStream, "Failed to create the bitmap for " + uri);
+                        onComplete(downloadedBitmap);
                     });
                     return;
                 }
-                BitmapImage bitmapImage = CreateBitmapSafe(imgStream, "Failed to create the bitmap from cache for " + uri);
-                onComplete(bitmapImage);
+                BitmapImage cachedBitmap = CreateBitmapSafe(imgStream, "Failed to create the bitmap from cache for " + uri);
+                onComplete(cachedBitmap);
             };
             // Attempt 0 starts on the UI dispatcher, so cache hits complete there.
             UiDispatcher.UiThread.Dispatcher.BeginInvoke(e, e, 0);
