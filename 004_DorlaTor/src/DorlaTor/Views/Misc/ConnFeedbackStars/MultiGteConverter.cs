@@ -15,10 +15,10 @@ namespace DorlaTor.Views.Misc.ConnFeedbackStars
             }
             // A non-int or null value counts as 0. For example, (null, 3) gives false and (3,
             // null) gives true.
-            var istarVal1 = values[0] as int? ?? 0;
-            var istarVal2 = values[1] as int? ?? 0;
+            var referenceValue = values[0] as int? ?? 0;
+            var starValue = values[1] as int? ?? 0;
 
-            return istarVal1 >= istarVal2 ? true : false;
+            return referenceValue >= starValue ? true : false;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
