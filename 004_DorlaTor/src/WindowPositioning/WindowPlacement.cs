@@ -77,9 +77,9 @@ namespace WindowPositioning {
             double.IsNaN(value) ? fallback : value;
 
         internal static double NullableOrFallback(double? remembered, double value, double fallback) {
-            if (remembered is not double remembered0)
+            if (remembered is not double rememberedValue)
                 return FirstNotNaN(value, fallback);
-            return remembered0;
+            return rememberedValue;
         }
 
         /// <summary>
