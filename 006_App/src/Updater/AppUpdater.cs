@@ -689,7 +689,7 @@ namespace Updater
 			// When running as another product than the legacy one, the legacy updater binary is not copied
 			var isDowngradeToLegacy = !string.Equals(DorlaTorProcess.ProductName, "Zenrora", StringComparison.OrdinalIgnoreCase);
 
-			foreach (var (fileName, destStream2, sourceStream) in _lockedFiles)
+			foreach (var (fileName, destStream, sourceStream) in _lockedFiles)
 			{
 				// The legacy updater binary is never copied into a non-legacy installation; its
 				// placeholder destination and its extracted source are both deleted.
@@ -697,10 +697,10 @@ namespace Updater
 					string.Equals(fileName, "Zenrora.Updater.exe", StringComparison.OrdinalIgnoreCase))
 				{
 					// Record paths before Dispose so we can delete after close
-					var destinationFile = destStream2.Name;
+					var destinationFile = destStream.Name;
 					var sourceFile = sourceStream.Name;
 
-					ReleaseLock((fileName, destStream2, sourceStream));
+					ReleaseLock((fileName, destStream, sourceStream));
 					SetProductName(destinationFile);
 					SetProductName(sourceFile);
 					continue;
@@ -711,9 +711,9 @@ namespace Updater
 				{
 					// Only the destination placeholder is deleted here; the extracted forwarder is
 					// left in place for ClearCache, which copies it into the legacy folder.
-					var destinationFile = destStream2.Name;
+					var destinationFile = destStream.Name;
 
-					ReleaseLock((fileName, destStream2, sourceStream));
+					ReleaseLock((fileName, destStream, sourceStream));
 					SetProductName(destinationFile);
 					continue;
 				}
@@ -723,13 +723,13 @@ namespace Updater
 				{
 					try
 					{
-						Log.Info($"Updating '{sourceStream.Name}' -> '{destStream2.Name}'");
+						Log.Info($"Updating '{sourceStream.Name}' -> '{destStream.Name}'");
 
 						// Truncating first keeps a shorter new file from leaving bytes of the old
 						// one at its end.
-						destStream2.SetLength(0);
+						destStream.SetLength(0);
 
-						await sourceStream.CopyToAsync(destStream2);
+						await sourceStream.CopyToAsync(destStream);
 					}
 					catch (Exception e)
 					{
@@ -740,7 +740,7 @@ namespace Updater
 
 				// Release the locks and delete the extracted file
 				var source = sourceStream.Name;
-				ReleaseLock((fileName, destStream2, sourceStream));
+				ReleaseLock((fileName, destStream, sourceStream));
 				SetProductName(source);
 			}
 
