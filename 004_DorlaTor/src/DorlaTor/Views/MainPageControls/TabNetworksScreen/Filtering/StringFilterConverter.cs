@@ -63,18 +63,18 @@ namespace DorlaTor.Views.MainPageControls.TabNetworksScreen.Filtering
             // plain.
             if (index >= 0) //Found, split into tokens and highlight the matching part
             {
-                string part1 = original_text.Substring(0, index);
-                string part2 = original_text.Substring(index, search_term.Length);
-                string part3 = original_text.Substring(index + search_term.Length);
+                string textBefore = original_text.Substring(0, index);
+                string matchedText = original_text.Substring(index, search_term.Length);
+                string textAfter = original_text.Substring(index + search_term.Length);
 
                 // An empty leading part is left out, but the trailing part below is always added,
                 // even when empty.
-                if (!string.IsNullOrEmpty(part1))
+                if (!string.IsNullOrEmpty(textBefore))
                 {
                     token = new StrTokenVM()
                     {
                         IsHighlight = false,
-                        Value = part1
+                        Value = textBefore
                     };
                     tokens.Add(token);
                 }
@@ -82,14 +82,14 @@ namespace DorlaTor.Views.MainPageControls.TabNetworksScreen.Filtering
                 token = new StrTokenVM()
                 {
                     IsHighlight = true,
-                    Value = part2
+                    Value = matchedText
                 };
                 tokens.Add(token);
 
                 token = new StrTokenVM()
                 {
                     IsHighlight = false,
-                    Value = part3
+                    Value = textAfter
                 };
                 tokens.Add(token);
             }
