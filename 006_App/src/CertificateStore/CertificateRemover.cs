@@ -13,12 +13,12 @@ namespace CertificateStore
                 return false;
             }
 
-            X509Store list = null;
+            X509Store store = null;
             try
             {
                 // OpenExistingOnly makes a missing store fail here rather than create it; the
                 // HResult is reported through errorCode.
-                list = new X509Store(storeLocation, StoreLocation.LocalMachine, OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
+                store = new X509Store(storeLocation, StoreLocation.LocalMachine, OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
             }
             catch (Exception e)
             {
@@ -29,13 +29,13 @@ namespace CertificateStore
             try
             {
                 // Only the first certificate whose simple name matches, ignoring case, is removed.
-                foreach (X509Certificate2 cert in list.Certificates)
+                foreach (X509Certificate2 cert in store.Certificates)
                 {
                     if (string.Equals(cert.GetNameInfo(X509NameType.SimpleName, false), certificate, StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
-                            list.Remove(cert);
+                            store.Remove(cert);
                             return true;
                         }
                         catch (Exception e)
@@ -53,8 +53,8 @@ namespace CertificateStore
             {
                 // Runs on every exit after the store opened, including the early returns inside
                 // the loop.
-                list?.Close();
-                list?.Dispose();
+                store?.Close();
+                store?.Dispose();
             }
         }
     }
