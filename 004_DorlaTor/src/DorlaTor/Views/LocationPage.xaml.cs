@@ -75,13 +75,13 @@ namespace DorlaTor.Views
 
             // The tray's location container is found as the first one whose collection holds
             // grouped items; other containers are left alone. If none matches, nothing changes.
-            var o = apiItems
+            var locationContainer = apiItems
                 .OfType<CollectionContainer>()
                 .FirstOrDefault(c => c.Collection.OfType<CollectionViewGroup>().Any());
 
-            if (o != null)
+            if (locationContainer != null)
             {
-                o.Collection = this.LocationsTab.ItemsSource;
+                locationContainer.Collection = this.LocationsTab.ItemsSource;
             }
         }
 
