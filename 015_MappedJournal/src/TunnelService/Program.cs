@@ -191,7 +191,7 @@ namespace TunnelService
                     }
                     var ringlogger = new RingLogger(logPath, "GUI");
                     var cts = new CancellationTokenSource();
-                    var t = Task.Run(()=> { controlThreadEntryPoint(ringlogger, logger, cts.Token); });
+                    var controlTask = Task.Run(()=> { controlThreadEntryPoint(ringlogger, logger, cts.Token); });
                     thInterrupter.Start();
                     logger.Info($"Starting WireGuard tunnel service for '{args[3]}' (config: {args[1]})");
                     TunnelController.Run(args[1]);
@@ -200,7 +200,7 @@ namespace TunnelService
                     // mark.
                     thInterrupter.Interrupt();
                     cts.Cancel();
-                    t.Wait();
+                    controlTask.Wait();
                 }
                 catch (Exception ex)
                 {
