@@ -213,18 +213,16 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
             Left = qaw.Left + qaw.Width + 10,
             ShowInTaskbar = false
         };
-        var source = qaw;
         // The window is lined up with the top of the matching quick-access button. For example,
         // with the quick-access window at Top 100 and the button 240 px down inside it, Top
         // becomes 340. If the button is not found, Top falls back to -16.
-        Point? buttonOffset = ((Button)source.FindName(isPublic ? "btnPublicNetworks" : "btnPrivateNetworks"))?.TransformToAncestor(source).Transform(new Point(0, 0));
-        NetworksWindow networksWindow1 = networksWindow;
+        Point? buttonOffset = ((Button)qaw.FindName(isPublic ? "btnPublicNetworks" : "btnPrivateNetworks"))?.TransformToAncestor(qaw).Transform(new Point(0, 0));
         double top = qaw.Top;
         double? buttonTop;
         buttonTop = buttonOffset.HasValue ? new double?(buttonOffset.GetValueOrDefault().Y) : new double?();
         double? windowTop;
         windowTop = buttonTop.HasValue ? new double?(top + buttonTop.GetValueOrDefault()) : new double?();
-        networksWindow1.Top = windowTop.GetValueOrDefault(-16);
+        networksWindow.Top = windowTop.GetValueOrDefault(-16);
         if (isPublic)
             PublicNetworksWindowVisible = true;
         else
@@ -318,10 +316,9 @@ public partial class MainPageVm : SupportViewModelBase, IMainPageHost, IVpnSvcCa
         ReportingEvent reportingEvent = ReportingEvent.BuildNetworkEvent("network|choose_network", locVm.LocationId, locVm.Name, SelectedProtocol.ToString()).WithLabel("Change Network");
         EventReporting.ReportEventAsync(reportingEvent, awaitExecution: false);
         VPNConnectionState connectionState = ConnectionState;
-        VPNConnectionState vPNConnectionState = connectionState;
         // Only a disconnected client selects the location and starts a new connection. When
         // upgrade is suggested, it closes quick access instead.
-        if (vPNConnectionState == VPNConnectionState.Disconnected)
+        if (connectionState == VPNConnectionState.Disconnected)
         {
             SelectConfiguration(locVm);
             UpdateLastConnections(locVm);
