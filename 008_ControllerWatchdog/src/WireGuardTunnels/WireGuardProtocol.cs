@@ -527,13 +527,9 @@ namespace WireGuardTunnels
             }
             if (beginHandshake)
             {
-                VpnState vpnState = VpnState.Connected;
-                DateTime? lastHandshakeTime = lastHandshake;
-                string adapterName = interfaceName;
-                ulong adapterLuid = currentLuid;
                 // The Connected event carries the handshake time, the adapter name and the LUID.
                 // The Failed event below carries only the handshake time.
-                TransitionTo(vpnState, null, recoverable: false, lastHandshakeTime, adapterName, adapterLuid);
+                TransitionTo(VpnState.Connected, null, recoverable: false, lastHandshake, interfaceName, currentLuid);
             }
             if (hardFail)
             {
