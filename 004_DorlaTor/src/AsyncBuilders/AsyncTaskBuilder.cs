@@ -40,7 +40,7 @@ namespace AsyncBuilders
     /// Completes with a null result; the source is created once per builder, so completing twice
     /// goes to the same source.
     /// </summary>
-    public void CompleteWithResult() => this.GetCompletionSource().GetSource().SetResult((object) null);
+    public void CompleteWithResult() => this.GetCompletionSource().GetSource().SetResult(null);
 
     public void CompleteWithException(Exception exception) => this.GetCompletionSource().GetSource().SetException(exception);
 

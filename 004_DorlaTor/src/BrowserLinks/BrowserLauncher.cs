@@ -36,7 +36,7 @@ namespace BrowserLinks
                     Logger.Warn(e, $"Failed to open url in the default browser. {url}");
                     // Clipboard and MessageBox need the UI thread, so the fallback is sent to the
                     // dispatcher.
-                    Application.Current.Dispatcher.BeginInvoke((Action) (() =>
+                    Application.Current.Dispatcher.BeginInvoke(() =>
                     {
                         try
                         {
@@ -50,7 +50,7 @@ namespace BrowserLinks
                             // Failures here are only logged, and the user sees nothing.
                             Logger.Error(ex, "Failed to notify user about the issue with the default browser or url");
                         }
-                    }));
+                    });
                 }
             });
         }

@@ -679,8 +679,8 @@ namespace ClientUi
             }
             // The cast goes straight through, so a config that does not implement IAppConfig
             // throws here.
-            WebApi.AppConfig = (IAppConfig)config;
-            this.AppConfigChanged?.Invoke((IAppConfig)config);
+            WebApi.AppConfig = config;
+            this.AppConfigChanged?.Invoke(config);
             if (WpfApplication.GetInstance().GetApp().MainPageVm != null)
             {
                 // The always-on confirmation key is handed to the main page only when that page
@@ -714,7 +714,7 @@ namespace ClientUi
             }
             // Invoke blocks the calling IPC thread until the logout notification command has run
             // on the UI thread.
-            System.Windows.Application.Current.Dispatcher.Invoke((System.Action)delegate
+            System.Windows.Application.Current.Dispatcher.Invoke(delegate
             {
                 AppShell.GetChildNavigateBackCommand()
                     .Execute(logoutNotification);

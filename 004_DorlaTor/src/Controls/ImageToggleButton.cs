@@ -16,21 +16,21 @@ namespace Controls
     public bool IsChecked
     {
       get => (bool) this.GetValue(ImageToggleButton.IsCheckedProperty);
-      set => this.SetValue(ImageToggleButton.IsCheckedProperty, (object) value);
+      set => this.SetValue(ImageToggleButton.IsCheckedProperty, value);
     }
 
     public DrawingImage Image
     {
       get => (DrawingImage) this.GetValue(ImageToggleButton.ImageProperty);
-      set => this.SetValue(ImageToggleButton.ImageProperty, (object) value);
+      set => this.SetValue(ImageToggleButton.ImageProperty, value);
     }
 
     static ImageToggleButton()
     {
       // IsChecked defaults to false, so the bool cast in the getter never sees null.
-      ImageToggleButton.IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof (bool), typeof (ImageToggleButton), (PropertyMetadata) new UIPropertyMetadata((object) false));
+      ImageToggleButton.IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof (bool), typeof (ImageToggleButton), new UIPropertyMetadata(false));
       // Image has no default and reads as null until set.
-      ImageToggleButton.ImageProperty = DependencyProperty.Register("Image", typeof (DrawingImage), typeof (ImageToggleButton), (PropertyMetadata) new UIPropertyMetadata());
+      ImageToggleButton.ImageProperty = DependencyProperty.Register("Image", typeof (DrawingImage), typeof (ImageToggleButton), new UIPropertyMetadata());
     }
   }
 }

@@ -17,7 +17,7 @@ namespace TrayIcon
         /// </summary>
         static public void ScheduleDefaultIcon()
         {
-            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 try
                 {
@@ -25,7 +25,7 @@ namespace TrayIcon
                     WpfApplication.Current.MainWindow.Icon = System.Windows.Media.Imaging.BitmapFrame.Create(icon_uri);
                 }
                 catch (Exception ex) { Log.Error(ex, "Unexpected exception when trying to set default app icon"); }
-            }));
+            });
         }
     }
 }

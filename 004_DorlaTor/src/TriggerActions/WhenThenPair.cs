@@ -43,7 +43,7 @@ namespace TriggerActions
     public override string ToString()
     {
       // Null When or Then prints as empty text rather than throwing.
-      return string.Format("When={0}; Then={1}", (object) this.GetWhen()?.ToString(), (object) this.GetThen()?.ToString());
+      return string.Format("When={0}; Then={1}", this.GetWhen()?.ToString(), this.GetThen()?.ToString());
     }
   }
 }

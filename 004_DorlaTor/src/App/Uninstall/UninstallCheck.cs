@@ -245,11 +245,11 @@ public class UninstallGuard
                     UserConfig userConfig = userConfigFileStorage.Load();
                     decryptedUserConfig.DecryptPartiallyEncrypted(userConfig);
                 }
-                Logger.Info($"Loaded UserConfig for elevated SID. UserID: {(decryptedUserConfig as UserConfig).UserId}");
+                Logger.Info($"Loaded UserConfig for elevated SID. UserID: {decryptedUserConfig.UserId}");
                 if (_appContext is not null)
                 {
-                    _appContext.CurrentProfile.TenantId = (decryptedUserConfig as UserConfig).TenantId;
-                    _appContext.CurrentProfile.UserID = (decryptedUserConfig as UserConfig).UserId;
+                    _appContext.CurrentProfile.TenantId = decryptedUserConfig.TenantId;
+                    _appContext.CurrentProfile.UserID = decryptedUserConfig.UserId;
                 }
             }
             catch (Exception e)

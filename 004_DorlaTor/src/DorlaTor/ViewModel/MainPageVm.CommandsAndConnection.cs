@@ -278,7 +278,7 @@ namespace DorlaTor.ViewModel
 		{
 			if (!_applicationDispatcher.CheckAccess())
 			{
-				_applicationDispatcher.BeginInvoke((Action<LocationVm>)UpdateLastConnections, loc);
+				_applicationDispatcher.BeginInvoke(UpdateLastConnections, loc);
 				return;
 			}
 
@@ -551,7 +551,7 @@ namespace DorlaTor.ViewModel
 			{
 				IsInfoVisible = false;
 			}
-			_applicationDispatcher.BeginInvoke((Action)UpdateTaskbarIconState, Array.Empty<object>());
+			_applicationDispatcher.BeginInvoke(UpdateTaskbarIconState, Array.Empty<object>());
 
 			if (newState == VPNConnectionState.Connected)
 			{
@@ -626,7 +626,7 @@ namespace DorlaTor.ViewModel
 			ConnectionState = VPNConnectionState.Disconnected;
 			timerLabel.Stop();
 			timerLabel.ResetTo(TimeSpan.Zero);
-			_applicationDispatcher.BeginInvoke((Action)EnableConnectFlag, Array.Empty<object>());
+			_applicationDispatcher.BeginInvoke(EnableConnectFlag, Array.Empty<object>());
 			TaskbarIconTooltip = GetDisconnectedTaskbarIconTooltip();
 
 			if (locVm != null && locVm == SelectedConfiguration && prevConState != VPNConnectionState.Disconnected)

@@ -248,7 +248,7 @@ namespace DorlaTor.Views
             // Activated and Navigated share this handler. The jump list follows the main window's
             // current page, or null when the content is not a Page.
             if (Application.Current.MainWindow is not null)
-                JumpListManager.RefreshJumpList(((Window)Application.Current.MainWindow).Content as Page);
+                JumpListManager.RefreshJumpList(Application.Current.MainWindow.Content as Page);
         }
 
         private void OnWindowStateChanged(object? sender, EventArgs e) => UpdateStatisticsWindowVisibility();

@@ -102,7 +102,7 @@ namespace DorlaTor.Views {
 
             var newSelectedIndex = frame.Children.IndexOf (indicator);
 
-            var selector = Slider.ContentTransitionSelector as WizardTransitionSelector;
+            var selector = Slider.ContentTransitionSelector;
 
             if (selector != null) {
                 // A forward jump slides left to right, and any other jump, including the current

@@ -23,7 +23,7 @@ namespace DorlaTor.Views.LoginPageControls
                 return;
             _contentLoaded = true;
             Uri resourceLocator = new Uri("/Zenrora;component/views/loginpagecontrols/loadingpagecontrol.xaml", UriKind.Relative);
-            Application.LoadComponent((object) this, resourceLocator);
+            Application.LoadComponent(this, resourceLocator);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace DorlaTor.Views.LoginPageControls
                 return;
             _contentLoaded = true;
             Uri resourceLocator = new Uri("/Zenrora;component/views/loginpagecontrols/loadingsquarescontrol.xaml", UriKind.Relative);
-            Application.LoadComponent((object) this, resourceLocator);
+            Application.LoadComponent(this, resourceLocator);
         }
 
         public LoadingSquaresControl()

@@ -53,7 +53,7 @@ DependencyProperty.Register("ButtonMargin", typeof(Thickness), typeof(ProtocolsC
 
         public object ButtonImage
         {
-            get { return (object)GetValue(ButtonImageProperty); }
+            get { return GetValue(ButtonImageProperty); }
             set { SetValue(ButtonImageProperty, value); }
         }
 
