@@ -576,13 +576,13 @@ namespace AgentUpdates {
             try {
                 this.fileSystem.SetReadOnlyFlag(GetExtractedUpdateDirectory(), true);
                 List<string> list = new List<string>();
-                using (IArchive archive = ArchiveFactory.Open(zipFilePath, (ReaderOptions)null)) {
-                    foreach (IArchiveEntry entry in archive.Entries.Where(e => !((IEntry)e).IsDirectory)) {
+                using (IArchive archive = ArchiveFactory.Open(zipFilePath, null)) {
+                    foreach (IArchiveEntry entry in archive.Entries.Where(e => !e.IsDirectory)) {
                         entry.WriteToDirectory(GetExtractedUpdateDirectory(), new ExtractionOptions {
                             ExtractFullPath = true,
                             Overwrite = true
                         });
-                        list.Add(((IEntry)entry).Key.Replace('/', '\\'));
+                        list.Add(entry.Key.Replace('/', '\\'));
                     }
                 }
 
@@ -734,12 +734,12 @@ namespace AgentUpdates {
 
         private static ReportingEvent BuildDowngradeResultEvent(DowngradeResult downgradeResult) {
             if (downgradeResult.Succeeded) {
-                return ReportingEvent.BuildEvent("Downgrade", "DOWNGRADE_SUCCEEDED").WithContextParam("unrestorableFields", (IEnumerable<string>)downgradeResult.UnrestorableFields);
+                return ReportingEvent.BuildEvent("Downgrade", "DOWNGRADE_SUCCEEDED").WithContextParam("unrestorableFields", downgradeResult.UnrestorableFields);
             }
 
             return ReportingEvent.BuildEvent("Downgrade", "DOWNGRADE_FAILED")
                 .WithContextParam("reason", downgradeResult.Reason ?? string.Empty)
-                .WithContextParam("unrestorableFields", (IEnumerable<string>)downgradeResult.UnrestorableFields);
+                .WithContextParam("unrestorableFields", downgradeResult.UnrestorableFields);
         }
 
         protected bool RemoveUpdaterExecutable() {

@@ -199,7 +199,7 @@ namespace DpcClient
             try
             {
                 // The loader takes ownership of the module handle; ReleaseLibrary disposes it.
-                libraryLoader = new LibraryLoader(libraryFileName, (ILogger?)null);
+                libraryLoader = new LibraryLoader(libraryFileName, null);
                 return true;
             }
             catch (Exception e)

@@ -327,7 +327,7 @@ namespace DpcCompliance
             NumRetries = 3,
             BackoffRatio = 2
           };
-          var webApiClient = WebApi.NewSmbWebApiClient((IEventReportingSvc)null);
+          var webApiClient = WebApi.NewSmbWebApiClient(null);
           webApiClient.UploadDpcCheckResults(accessToken, tenantId, deviceId, data, requestOptions);
 
           Logger.Info("[DPCService] DPC check results successfully uploaded");

@@ -149,7 +149,7 @@ namespace Firefly
                 }
                 catch (UriFormatException exception)
                 {
-                    Log.Error((string)$"{GetEngineName()}: Invalid URL '{url}' - {exception.Message}");
+                    Log.Error($"{GetEngineName()}: Invalid URL '{url}' - {exception.Message}");
                 }
             }
             return hosts.Distinct(StringComparer.OrdinalIgnoreCase);
@@ -271,7 +271,7 @@ namespace Firefly
             }
             catch (COMException comException)
             {
-                Log.Warn((Exception)comException, (string)$"{GetEngineName()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                Log.Warn(comException, $"{GetEngineName()}: Unsupported events manager type: {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
                 throw;
             }
             catch (Exception exception)
@@ -296,7 +296,7 @@ namespace Firefly
             }
             catch (COMException comException)
             {
-                Log.Error((Exception)comException, (string)$"{GetEngineName()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
+                Log.Error(comException, $"{GetEngineName()}: Failed to perform action with type {typeof(TManager).Name}. hResult = {comException.ErrorCode}");
                 throw;
             }
             catch (Exception exception)

@@ -536,7 +536,7 @@ namespace IpRouting
                 int bufferSize = 0;
 
                 int dwStatus = GetIpForwardTable(pForwardTable, ref bufferSize, true);
-                IntPtr pTcpTableArray = Marshal.AllocHGlobal((int)bufferSize);
+                IntPtr pTcpTableArray = Marshal.AllocHGlobal(bufferSize);
                 dwStatus = GetIpForwardTable(pTcpTableArray, ref bufferSize, true);
 
                 IPForwardTable ftable = dwStatus == 0 ? MarshalIPForwardTable(pTcpTableArray) : new IPForwardTable { Table = new IPFORWARDROW[0] };

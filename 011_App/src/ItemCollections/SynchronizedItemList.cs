@@ -43,7 +43,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 		{
 			// Starts before the first item so the first MoveNext lands on index 0.
 			index = -1;
-			if ((object)list == null)
+			if (list == null)
 			{
 				ThrowArgumentNullException("c");
 			}
@@ -133,7 +133,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 
 	public void Add(TItem item)
 	{
-		if ((object)item == null)
+		if (item == null)
 		{
 			ThrowArgumentNullException("item");
 		}
@@ -154,7 +154,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 
 	public bool Contains(TItem item)
 	{
-		if ((object)item == null)
+		if (item == null)
 		{
 			ThrowArgumentNullException("item");
 		}
@@ -184,7 +184,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 	/// </summary>
 	public bool Remove(TItem item)
 	{
-		if ((object)item == null)
+		if (item == null)
 		{
 			ThrowArgumentNullException("item");
 		}
@@ -213,7 +213,7 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 
 	public int IndexOfItem(TItem item)
 	{
-		if ((object)item == null)
+		if (item == null)
 		{
 			ThrowArgumentNullException("item");
 		}

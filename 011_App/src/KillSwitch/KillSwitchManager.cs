@@ -308,7 +308,7 @@ namespace KillSwitch
         {
             if (sdpAddress == null || hostAddress == null || apiAddress == null)
             {
-                Logger.Warn((string)
+                Logger.Warn(
                     $"AlwaysOn ruleset built with null addresses " +
                     $"(sdp:{sdpAddress != null} host:{hostAddress != null} api:{apiAddress != null}); " +
                     $"missing allow rules omitted");
@@ -337,7 +337,7 @@ namespace KillSwitch
             {
                 // The resolve call is given a 10000 timeout. Only the first IPv4 result is taken,
                 // and IPv6 answers are skipped.
-                foreach (IPAddress item in CustomDnsClient.Resolve(host, (IEnumerable<IPAddress>)null, 10000, false, true))
+                foreach (IPAddress item in CustomDnsClient.Resolve(host, null, 10000, false, true))
                 {
                     if (item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     {
@@ -386,7 +386,7 @@ namespace KillSwitch
                     // new always-on rules have still been applied at this point.
                     return;
                 }
-                Logger.Info((string)$"Removing Kill Switch rules. keepAlwaysOnRules:{keepAlwaysOnRules}");
+                Logger.Info($"Removing Kill Switch rules. keepAlwaysOnRules:{keepAlwaysOnRules}");
                 if (isEnabled && rulesApplied)
                 {
                     eventReporter.ReportEvent

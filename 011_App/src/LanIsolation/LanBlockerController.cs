@@ -215,11 +215,11 @@ namespace LanIsolation
 				if (unicastAdapterAddress != null && iPAddress != null)
 				{
 					FilterRule filterRule = firewallRuleManager.AddAllowRule(iPAddress, unicastAdapterAddress.IPv4Mask, bssid);
-					allowRulesList.Add((ILabeled)filterRule);
+					allowRulesList.Add(filterRule);
 					filterRule = firewallRuleManager.AddIpRule(iPAddress, NfRuleLayerLevel.Ip, NfRuleDirection.Both, bssid);
 					FilterRule filterRule2 = firewallRuleManager.AddIpRule(iPAddress, NfRuleLayerLevel.Application, NfRuleDirection.Both, bssid);
-					denyRulesList.Add((ILabeled)filterRule);
-					denyRulesList.Add((ILabeled)filterRule2);
+					denyRulesList.Add(filterRule);
+					denyRulesList.Add(filterRule2);
 				}
 				else
 				{

@@ -355,7 +355,7 @@ namespace LiveMeasurementParsing
             {
                 // An integer too large for long reads as null, not as true.
                 var number = ReadLong(token);
-                return number.HasValue ? (bool?)(number.Value != 0) : null;
+                return number.HasValue ? number.Value != 0 : null;
             }
             if (token.Type != JTokenType.String)
             {
@@ -367,7 +367,7 @@ namespace LiveMeasurementParsing
                 return parsed;
             }
             return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long number2)
-                ? (bool?)(number2 != 0)
+                ? number2 != 0
                 : null;
         }
 

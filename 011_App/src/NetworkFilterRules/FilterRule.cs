@@ -165,7 +165,7 @@ namespace NetworkFilterRules
         {
             // Two null arrays are equal, but a null array never equals an empty or filled one.
             if (first == null && second == null) { return true; }
-            return first != null && second != null && ((ReadOnlySpan<T>)first).SequenceEqual(second, (IEqualityComparer<T>)null);
+            return first != null && second != null && ((ReadOnlySpan<T>)first).SequenceEqual(second, null);
         }
 
         #endregion

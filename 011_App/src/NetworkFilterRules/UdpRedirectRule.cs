@@ -156,7 +156,7 @@ namespace NetworkFilterRules
         {
             // This reference check also covers both being null, meaning two "any address" sources
             // match.
-            if ((object) ipa == ipb) return true;
+            if (ipa == ipb) return true;
 
             if (ipa == null) return false;
             if (ipb == null) return false;

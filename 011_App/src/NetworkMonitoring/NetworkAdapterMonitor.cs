@@ -27,7 +27,7 @@ namespace NetworkMonitoring
             // has nothing to bind the listener to.
             connectionPointContainer.FindConnectionPoint(ref riid, out ConnectionPoint);      // allows us to perform operations on a IConnectionPoint object
             // Cookie identifies this subscription and must be kept for Unadvise in StopMonitoring.
-            ConnectionPoint.Advise((object)NlmEvents, out Cookie);
+            ConnectionPoint.Advise(NlmEvents, out Cookie);
             Log.Info("Monitoring started.");
          }
          catch (Exception ex)

@@ -225,7 +225,7 @@ namespace ServiceMonitoring
             Task.Factory.StartNew(async () =>
             {
                 await Task.Delay(2000);
-                ((IDisposable)_ipcServer).Dispose();
+                _ipcServer.Dispose();
             });
 
             return Task.CompletedTask;

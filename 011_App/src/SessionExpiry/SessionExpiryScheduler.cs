@@ -140,7 +140,7 @@ namespace SessionExpiry
                 var skipped = alreadyPast == null
                     ? string.Empty
                     : " Already past at arm, skipped: "
-                      + string.Join("/", alreadyPast.ConvertAll(v => FormatOffset(v) as string)) + ".";
+                      + string.Join("/", alreadyPast.ConvertAll(v => FormatOffset(v))) + ".";
                 Logger.Info(
                     $"Session-expiry scheduler armed. Session end (local): {_sessionEndLocal:yyyy-MM-dd HH:mm:ss}. " +
                     $"Thresholds at -24h/-2h/-30m.{skipped}");

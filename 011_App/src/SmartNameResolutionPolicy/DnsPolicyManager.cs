@@ -83,7 +83,7 @@ namespace SmartNameResolutionPolicy {
         /// </summary>
         private static void EnableSmartNameResolution() {
             PolicyState state;
-            var accessor = new RegistryAccessor((RegistryRoot)null);
+            var accessor = new RegistryAccessor(null);
             using (RegistryKey rootKey = accessor.OpenRootKey(ApplyResult.LocalMachine)) {
                 // Opening for write first keeps an existing key; CreateSubKey is only reached when
                 // the key is absent.
@@ -124,7 +124,7 @@ namespace SmartNameResolutionPolicy {
         private static void RestorePolicy() {
             PolicyState current;
             PolicyState original;
-            var accessor = new RegistryAccessor((RegistryRoot)null);
+            var accessor = new RegistryAccessor(null);
             using (RegistryKey rootKey = accessor.OpenRootKey(ApplyResult.LocalMachine)) {
                 // The key is not created here; without it there is nothing to restore, and the
                 // policy reads as NotConfigured.

@@ -156,7 +156,7 @@ namespace SplitTunnelingControl
                         }
                     };
                     ComCompletionSink completionSink = new ComCompletionSink();
-                    string value = JsonConvert.SerializeObject((object)startParams, Formatting.Indented);
+                    string value = JsonConvert.SerializeObject(startParams, Formatting.Indented);
                     logger.Info("ST: StartParams: " + value);
                     nint apiResult = 0;
                     operationHost!.start(value, completionSink, ref apiResult);
@@ -230,7 +230,7 @@ namespace SplitTunnelingControl
                     };
                     ComCompletionSink completionSink = new ComCompletionSink();
                     nint apiResult = 0;
-                    operationHost!.GetStatus(JsonConvert.SerializeObject((object)refreshParams, Formatting.Indented), completionSink, ref apiResult);
+                    operationHost!.GetStatus(JsonConvert.SerializeObject(refreshParams, Formatting.Indented), completionSink, ref apiResult);
                     // Raw HRESULT from the module; a negative value is a failure.
                     int num = completionSink.WaitForResultAsync().GetAwaiter().GetResult();
                     logger.Info($"SWG: ST: refreshResult: {num}");

@@ -1429,7 +1429,7 @@ namespace SwgAgent
             {
                 _deviceContext.CheckAndRefreshTokensIfExpired();
                 string accessToken = _deviceContext.SdpSession?.AccessToken;
-                var policy = DorlaTor.Core.WebApiInterface.WebApi.NewSmbWebApiClient((IEventReportingSvc)null).GetSwgRules(accessToken, tenantId, deviceId, dnsServer);
+                var policy = DorlaTor.Core.WebApiInterface.WebApi.NewSmbWebApiClient(null).GetSwgRules(accessToken, tenantId, deviceId, dnsServer);
                 return JsonConvert.DeserializeObject<DataPayload>(policy).Data.ToString();
             }
             catch (Exception ex)

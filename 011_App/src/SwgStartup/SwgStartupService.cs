@@ -54,7 +54,7 @@ public class SwgStartupService
     }
     await this.publicIpService.GetPublicIp();
     // No session exists offline, so the device context is configured with the tenant alone.
-    this.deviceContextState.Configure(tenantId, (DorlaTor.Core.Sdp.Session) null);
+    this.deviceContextState.Configure(tenantId, null);
     if (this.deviceContextState.CheckAndLoadCertificates(tenantId) == CertificateUpdateResult.CertificatesUpdated)
     {
       SwgStartupService.Log.Trace("Try to configure SDPv2 manager with: " + tenantId);

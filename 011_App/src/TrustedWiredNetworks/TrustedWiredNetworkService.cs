@@ -194,7 +194,7 @@ namespace TrustedWiredNetworks
             for (int i = 0; i < trustedWiredNetworks.Length; i++)
             {
                 TrustedWiredNetworkSetting trustedWiredNetworkSetting = trustedWiredNetworks[i];
-                Log.Info("TrustedWiredNetworkDefinition: " + ((object)trustedWiredNetworkSetting).ToString());
+                Log.Info("TrustedWiredNetworkDefinition: " + trustedWiredNetworkSetting.ToString());
             }
         }
 

@@ -18,7 +18,7 @@ namespace App.DependencyInjection
             // second instance.
             return services
                 .AddSingleton<TImplementation> ()
-                .AddSingleton<TInterface> ((p) => (TInterface) p.GetService<TImplementation> ());
+                .AddSingleton<TInterface> ((p) => p.GetService<TImplementation>());
         }
 
         /// <summary>
@@ -32,8 +32,8 @@ namespace App.DependencyInjection
         {
             return services
                 .AddSingleton<TImplementation> ()
-                .AddSingleton<TInterface1> ((p) => (TInterface1) p.GetService<TImplementation> ())
-                .AddSingleton<TInterface2> ((p) => (TInterface2) p.GetService<TImplementation> ());
+                .AddSingleton<TInterface1> ((p) => p.GetService<TImplementation>())
+                .AddSingleton<TInterface2> ((p) => p.GetService<TImplementation>());
         }
     }
 }

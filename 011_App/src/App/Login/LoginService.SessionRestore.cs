@@ -104,7 +104,7 @@ public partial class LoginService : SdpChannelServiceBase, ILoginSvc, IUserSessi
     this.CertificateManager.Configure(state.GetProfile().TenantId, session);
     this.CertificateManager.CheckAndLoadCertificates(state.GetProfile().TenantId);
     // A closed channel is only logged; the session is still returned.
-    if (((StateMachineBase<SdpChannelState, SdpChannelTrigger>) this.Channel).State != SdpChannelState.Open)
+    if (Channel.State != SdpChannelState.Open)
       LoginService.Log2.Warn("[PreLogin] SDP channel not open, may need to reopen");
     return await Task.FromResult(session);
   }

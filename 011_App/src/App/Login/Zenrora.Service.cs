@@ -577,7 +577,7 @@ namespace App.Login
                 return;
             }
 
-            if (((ConfigManagerBase)userConfigManager).LoadConfig(userSid.Value)
+            if (userConfigManager.LoadConfig(userSid.Value)
                 && !string.IsNullOrEmpty(userConfigManager.UserConfig?.TenantId)
                 && !string.IsNullOrEmpty(userConfigManager.UserConfig?.UserId))
             {
@@ -1009,7 +1009,7 @@ namespace App.Login
 
         private Task ApplyPreLoginConfig(UserProfile userProfile, Session sdpSession, string windowsSid)
         {
-            CertificateManager.UserSid = ((ConfigManagerBase)globalConfig).Sid = ((ConfigManagerBase)userConfigManager).Sid = windowsSid;
+            CertificateManager.UserSid = globalConfig.Sid = userConfigManager.Sid = windowsSid;
             if (globalConfig.GlobalConfig is not null)
             {
                 globalConfig.OnGlobalConfigReceived(globalConfig.GlobalConfig);
@@ -1037,7 +1037,7 @@ namespace App.Login
             Log2.Info("User profile applied with session persistence enabled: " + userProfile.UserID);
             if (userConfigManager.UserConfig is not null)
             {
-                ((ConfigManagerBase)userConfigManager).SaveConfig(windowsSid, (ConfigBase)userConfigManager.UserConfig);
+                userConfigManager.SaveConfig(windowsSid, userConfigManager.UserConfig);
                 Log2.Trace("[PreLogin] UserConfig copied from Session0 to Windows user directory");
             }
         }

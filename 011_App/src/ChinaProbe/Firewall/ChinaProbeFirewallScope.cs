@@ -163,7 +163,7 @@ namespace ChinaProbe.Firewall
 
                 // Each rule allows outbound TCP from the client executable to one address and
                 // port, at the application layer.
-                list.Add((ILabeled)_netfilter.AddProtocolRule(item.GetAddress(), item.GetPort(), "ChinaProbeFirewall",
+                list.Add(_netfilter.AddProtocolRule(item.GetAddress(), item.GetPort(), "ChinaProbeFirewall",
                     DorlaTorProcess.ExePath,
                     NfProtocol.Tcp, NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
             }

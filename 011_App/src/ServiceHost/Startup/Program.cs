@@ -315,7 +315,7 @@ namespace ServiceHost.Startup
             services.AddSingleton<PublicIpMonitor>();
             // The configuration manager is created by the factory on first resolve. It receives
             // the YarkonEventReporter singleton through the EventReporterBase mapping.
-            services.AddSingleton(provider => DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create((IEventReporter)provider.GetRequiredService<EventReporterBase>()));
+            services.AddSingleton(provider => DorlaTor.Core.Configuration.ConfigurationManagerFactory.Create(provider.GetRequiredService<EventReporterBase>()));
             services.AddSingleton<IFeatureToggle, Ipv6Disabler>();
             services.AddSingleton<SwgManager>();
             services.AddSingleton<ISignInClient>(provider => provider.GetRequiredService<SwgManager>());

@@ -1059,7 +1059,7 @@ namespace Vpn.Connection
             Log.Trace("OnSdpServiceOpened()");
             var conn = GetSdpChannel().Connection;
             var sessionSecret = conn.SessionSecret;
-            Log.Trace($"Connection = 0x{((object)(conn)).GetHashCode():X8}, hasSessionSecret={sessionSecret != null}");
+            Log.Trace($"Connection = 0x{conn.GetHashCode():X8}, hasSessionSecret={sessionSecret != null}");
             SetPrivateIp(state?.IpAddress);
             SetGatewayRegion(state?.ServiceConnection?.GatewayRegion?.Name);
             SetGatewayCountryCode(state?.ServiceConnection?.GatewayRegion?.CountryCode);
@@ -1236,7 +1236,7 @@ namespace Vpn.Connection
                 if (GetSavedDnsSuffixes() != null)
                 {
                     networkInterfaceHelper.SetDnsSuffixSearchOrder(GetSavedDnsSuffixes());
-                    SetSavedDnsSuffixes((string[])null);
+                    SetSavedDnsSuffixes(null);
                 }
                 isRestricted = false;
             }

@@ -1718,7 +1718,7 @@ namespace DorlaTor.Agent.Analytics
                 // The switch uses NJsonSchema's Type flag name in lower case. A property that
                 // allows several types, or has none, falls through to the default and is sent as a
                 // null value.
-                var type = ((NJsonSchema.JsonSchema)propertySchema).Type.ToString().ToLower();
+                var type = propertySchema.Type.ToString().ToLower();
                 switch (type)
                 {
                     case "string":
