@@ -388,7 +388,7 @@ public sealed class WireGuardAPI : IWireGuardAPI
 
         // The major version is in the high 16 bits and the minor in the low 16, e.g. 0x00010002
         // gives 1.2.
-        int major = (int)(unchecked((int)packed) >>> DriverVersionMajorShift) & 0xFFFF;
+        int major = (unchecked((int)packed) >>> DriverVersionMajorShift) & 0xFFFF;
         int minor = (int)(packed & DriverVersionMinorMask);
         Version version = new(major, minor);
         _logger?.Debug($"GetRunningDriverVersion: {version}");

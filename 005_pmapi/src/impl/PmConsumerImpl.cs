@@ -105,7 +105,7 @@ namespace pm.api.impl
             byte[] nameBytes = Encoding.Unicode.GetBytes(_consumerName);
             Marshal.Copy(nameBytes, 0, buffer, nameBytes.Length);
             // Write null terminator
-            Marshal.WriteInt16(buffer + nameBytes.Length, (short)0); 
+            Marshal.WriteInt16(buffer + nameBytes.Length, 0); 
             
             bufferSize = requiredsize;
             

@@ -119,7 +119,7 @@ namespace WireGuardLog
             public LogRecord(MemoryMappedViewAccessor accessor, uint index)
             {
                 this.accessor = accessor;
-                offset = (int)(LogMemoryLayout.HeaderSize + (long)index * RecordSize);
+                offset = (int)(LogMemoryLayout.HeaderSize + index * RecordSize);
             }
 
             public static int RecordSize => 520;

@@ -279,7 +279,7 @@ namespace ProfileServices
             // the deadline passes first, the sequence ends empty and FirstAsync throws
             // InvalidOperationException.
             await GetConnectionStateSubject()
-                .TakeUntil(DateTimeOffset.UtcNow.AddSeconds((double)maxConnectDelaySeconds))
+                .TakeUntil(DateTimeOffset.UtcNow.AddSeconds(maxConnectDelaySeconds))
                 .FirstAsync(state => state == VPNConnectionState.Connected);
         }
 
@@ -296,7 +296,7 @@ namespace ProfileServices
             // the tunnel is down). If the tunnel is already down, this completes immediately because
             // of the BehaviorSubject's current value.
             await GetConnectionStateSubject()
-                .TakeUntil(DateTimeOffset.UtcNow.AddSeconds((double)maxConnectDelaySeconds))
+                .TakeUntil(DateTimeOffset.UtcNow.AddSeconds(maxConnectDelaySeconds))
                 .FirstAsync(state => state == VPNConnectionState.Disconnected);
         }
 

@@ -64,7 +64,7 @@ namespace MappedJournal
                 MemoryMappedViewAccessor memoryMappedViewAccessor = viewAccessor;
                 // The offset is 8 + index * 520. Slot 2047 starts at 1,064,448, and the file is
                 // 1,064,968 bytes.
-                int slotOffset = (int)((long)RingHeader.HeaderSize() + (long)(ulong)index * (long)SlotSize());
+                int slotOffset = (int)(RingHeader.HeaderSize() + (long)(ulong)index * SlotSize());
                 accessor = memoryMappedViewAccessor;
                 offset = slotOffset;
             }
@@ -76,18 +76,18 @@ namespace MappedJournal
 
             public Timestamp ReadStamp()
             {
-                return new Timestamp(accessor.ReadInt64((long)offset));
+                return new Timestamp(accessor.ReadInt64(offset));
             }
 
             public void WriteStamp(Timestamp stamp)
             {
-                accessor.Write((long)offset, stamp.GetNanoseconds());
+                accessor.Write(offset, stamp.GetNanoseconds());
             }
 
             public string ReadMessage()
             {
                 byte[] messageBytes = new byte[512];
-                accessor.ReadArray<byte>((long)(offset + 8), messageBytes, 0, messageBytes.Length);
+                accessor.ReadArray<byte>(offset + 8, messageBytes, 0, messageBytes.Length);
                 // If no zero byte is found, IndexOf returns -1. Both that case and an empty
                 // message read as null.
                 int length = Array.IndexOf(messageBytes, (byte)0);
@@ -102,7 +102,7 @@ namespace MappedJournal
             {
                 if (message == null)
                 {
-                    accessor.WriteArray<byte>((long)(offset + 8), new byte[512], 0, 512);
+                    accessor.WriteArray<byte>(offset + 8, new byte[512], 0, 512);
                 }
                 else
                 {
@@ -110,8 +110,8 @@ namespace MappedJournal
                     int length = Math.Min(511, bytes.Length);
                     // The terminator is written before the text. The 511-byte cap always leaves
                     // room for it in the 512-byte area.
-                    accessor.Write((long)(offset + 8) + (long)length, (byte)0);
-                    accessor.WriteArray<byte>((long)(offset + 8), bytes, 0, length);
+                    accessor.Write(offset + 8 + (long)length, (byte)0);
+                    accessor.WriteArray<byte>(offset + 8, bytes, 0, length);
                 }
             }
 
@@ -147,7 +147,7 @@ namespace MappedJournal
 
             public static int FileSize()
             {
-                return (int)((long)HeaderSize() + (long)LogSlot.SlotSize() * 2048L);
+                return (int)(HeaderSize() + LogSlot.SlotSize() * 2048L);
             }
 
             public uint Magic()
