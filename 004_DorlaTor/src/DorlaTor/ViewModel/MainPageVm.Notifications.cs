@@ -12,7 +12,7 @@ private void OnConnectionSucceeded() { Reporting.EventReporting.ReportEventAsync
 public string GatewayLocation => _appContext.GatewayLocation;
 public string GatewayIp => _appContext.GatewayIp;
 public void UpdateGateway() { this.RaisePropertyChanged("GatewayLocation"); this.RaisePropertyChanged("GatewayIp"); }
-public void ShowConnectionError(DorlaTor.Core.Vpn.ConnectionErrorType errorType) { Logger.Trace("ShowConnectionError"); if (errorType == (DorlaTor.Core.Vpn.ConnectionErrorType)1) { SetAuthError(); } else { SetProtocolError(); } }
+public void ShowConnectionError(DorlaTor.Core.Vpn.ConnectionErrorType errorType) { Logger.Trace("ShowConnectionError"); if (errorType == DorlaTor.Core.Vpn.ConnectionErrorType.NA) { SetAuthError(); } else { SetProtocolError(); } }
 private void ShowConnectionStatusBaloon(string msg, string iconUri, bool showAlways = false) { if (!(bool)CurrentProfile.NotifyVPNStateChange) { return; } _applicationDispatcher.BeginInvoke((System.Action)delegate { ShowConnectionStatusNotification(msg, showAlways); }, System.Array.Empty<object>()); } // The decompiled body named members no part holds; the notice is ShowConnectionStatusNotification (MainPageVm.ServiceCallsAndNotices.cs).
 private void ShowReconnectBaloon(int popUpDelay) { OnConnectionDropped(popUpDelay); }
 private void OnBaloonUnloaded(object sender, System.Windows.RoutedEventArgs routedEventArgs) { if (!(sender is System.Windows.FrameworkElement element)) { return; } element.Unloaded -= OnBaloonUnloaded; element.MouseLeftButtonUp -= OnBaloonMouseLeftButtonUp; }
