@@ -1,7 +1,7 @@
 using DorlaTor.ViewModel;
 
 
-namespace Info2
+namespace Info
 {
     /// <summary>
     /// Shared access to the taskbar icon view model and the running version.
