@@ -69,14 +69,14 @@ namespace ServerConnectivity
 
         private bool ValidateServerCertificate(HttpRequestMessage request, X509Certificate2 serverCertificate, X509Chain chain, System.Net.Security.SslPolicyErrors errors)
         {
-            List<byte[]> list = GetTrustedCertificates(TrustedWebServers.FirstOrDefault((TrustedWebServer x) => request.RequestUri == new UriBuilder(NormalizeUrl(x.WebServer)).Uri || request.RequestUri == new UriBuilder(NormalizeUrl("www." + x.WebServer)).Uri));
-            List<X509Certificate2> list2 = list?.Select((byte[] x) => new X509Certificate2(x)).ToList();
+            List<byte[]> trustedCertificateBytes = GetTrustedCertificates(TrustedWebServers.FirstOrDefault((TrustedWebServer x) => request.RequestUri == new UriBuilder(NormalizeUrl(x.WebServer)).Uri || request.RequestUri == new UriBuilder(NormalizeUrl("www." + x.WebServer)).Uri));
+            List<X509Certificate2> trustedCertificates = trustedCertificateBytes?.Select((byte[] x) => new X509Certificate2(x)).ToList();
             if ((errors & (System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch | System.Net.Security.SslPolicyErrors.RemoteCertificateNotAvailable)) != 0)
             {
                 Logger.Warn($"Server certificate is missing or does not match the host name, returning false. Request: {request.RequestUri}");
                 return false;
             }
-            if (list2 == null || list2.Count == 0)
+            if (trustedCertificates == null || trustedCertificates.Count == 0)
             {
                 Logger.Warn($"No valid certificates were found during custom validation, returning false. Request: {request.RequestUri}");
                 return false;
@@ -85,99 +85,99 @@ namespace ServerConnectivity
             {
                 Logger.Trace($"Certificate #{i} from TLS certificate chain: subject:{chain.ChainElements[i].Certificate.Subject} issuer:{chain.ChainElements[i].Certificate.Issuer}");
             }
-            bool flag = false;
-            string text = string.Empty;
+            bool hasPinnedRoot = false;
+            string expectedIssuer = string.Empty;
             // The system trust store is dropped and only certificates added below can act as
             // anchors, so the pinned set decides trust rather than the platform roots.
             chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
             chain.ChainPolicy.CustomTrustStore.Clear();
             chain.ChainPolicy.ExtraStore.Clear();
-            foreach (X509Certificate2 item in list2)
+            foreach (X509Certificate2 trustedCertificate in trustedCertificates)
             {
-                bool flag2 = false;
-                X509ExtensionCollection extensions = item.Extensions;
+                bool isCertificateAuthority = false;
+                X509ExtensionCollection extensions = trustedCertificate.Extensions;
                 foreach (X509Extension x509Extension in extensions)
                 {
                     if (x509Extension.Oid.Value == "2.5.29.19")
                     {
-                        flag2 = ((X509BasicConstraintsExtension)x509Extension).CertificateAuthority;
+                        isCertificateAuthority = ((X509BasicConstraintsExtension)x509Extension).CertificateAuthority;
                         break;
                     }
                 }
-                if (flag2)
+                if (isCertificateAuthority)
                 {
-                    if (item.Subject == item.Issuer)
+                    if (trustedCertificate.Subject == trustedCertificate.Issuer)
                     {
-                        flag = true;
+                        hasPinnedRoot = true;
                     }
                     else
                     {
-                        text = item.Issuer;
+                        expectedIssuer = trustedCertificate.Issuer;
                         // A pinned intermediate must be the direct issuer of the server
                         // certificate; any other pinned non-root CA rejects the connection.
-                        if (item.Subject != serverCertificate.Issuer)
+                        if (trustedCertificate.Subject != serverCertificate.Issuer)
                         {
                             return false;
                         }
                     }
-                    Logger.Trace($"Valid CA certificate from SDP: subject:{item.Subject} issuer:{item.Issuer} CA:{flag2} Root:{flag}");
-                    chain.ChainPolicy.CustomTrustStore.Add(item);
-                    if (!flag)
+                    Logger.Trace($"Valid CA certificate from SDP: subject:{trustedCertificate.Subject} issuer:{trustedCertificate.Issuer} CA:{isCertificateAuthority} Root:{hasPinnedRoot}");
+                    chain.ChainPolicy.CustomTrustStore.Add(trustedCertificate);
+                    if (!hasPinnedRoot)
                     {
-                        AddIssuedCertificatesToTrustStore(item, chain);
+                        AddIssuedCertificatesToTrustStore(trustedCertificate, chain);
                     }
                     continue;
                 }
                 // A pinned certificate without the CA flag is treated as the leaf and must be
                 // byte-identical to the presented certificate, compared by thumbprint.
-                if (item.Thumbprint != serverCertificate.Thumbprint)
+                if (trustedCertificate.Thumbprint != serverCertificate.Thumbprint)
                 {
-                    Logger.Warn($"Leaf certificate Thumbprint doesn't match with server certificate subject:{item.Subject} issuer:{item.Issuer} CA:{flag2}\"");
+                    Logger.Warn($"Leaf certificate Thumbprint doesn't match with server certificate subject:{trustedCertificate.Subject} issuer:{trustedCertificate.Issuer} CA:{isCertificateAuthority}\"");
                     return false;
                 }
-                Logger.Trace($"Valid leaf certificate from SDP: subject:{item.Subject} issuer:{item.Issuer} CA:{flag2}");
-                chain.ChainPolicy.ExtraStore.Add(item);
-                text = item.Issuer;
+                Logger.Trace($"Valid leaf certificate from SDP: subject:{trustedCertificate.Subject} issuer:{trustedCertificate.Issuer} CA:{isCertificateAuthority}");
+                chain.ChainPolicy.ExtraStore.Add(trustedCertificate);
+                expectedIssuer = trustedCertificate.Issuer;
             }
             // With no self-signed pinned root, the anchor is completed from the presented chain,
             // following issuer names from the last pinned certificate upward.
-            if (!flag)
+            if (!hasPinnedRoot)
             {
                 Logger.Trace("ROOT CA was not found, step 2 required: analyzing TLS certificate chain elements...");
-                foreach (X509Certificate2 item2 in chain.ChainElements.Select((X509ChainElement x) => x.Certificate))
+                foreach (X509Certificate2 chainCertificate in chain.ChainElements.Select((X509ChainElement x) => x.Certificate))
                 {
-                    bool flag3 = false;
-                    X509ExtensionCollection extensions = item2.Extensions;
-                    foreach (X509Extension x509Extension2 in extensions)
+                    bool isSelfSignedRoot = false;
+                    X509ExtensionCollection extensions = chainCertificate.Extensions;
+                    foreach (X509Extension chainExtension in extensions)
                     {
-                        if (x509Extension2.Oid.Value == "2.5.29.19")
+                        if (chainExtension.Oid.Value == "2.5.29.19")
                         {
-                            flag3 = ((X509BasicConstraintsExtension)x509Extension2).CertificateAuthority && item2.Subject == item2.Issuer;
+                            isSelfSignedRoot = ((X509BasicConstraintsExtension)chainExtension).CertificateAuthority && chainCertificate.Subject == chainCertificate.Issuer;
                             // Only non-root CAs whose subject equals the expected issuer are
                             // added; each addition moves the expected issuer one link higher.
-                            if (flag3 || !(item2.Subject == text))
+                            if (isSelfSignedRoot || !(chainCertificate.Subject == expectedIssuer))
                             {
                                 break;
                             }
-                            Logger.Trace($"Add extra intermediate cert from the chain, reasigning interm issuer: subject:{item2.Subject} issuer:{item2.Issuer} CA:{flag3}");
-                            chain.ChainPolicy.CustomTrustStore.Add(item2);
-                            text = item2.Issuer;
+                            Logger.Trace($"Add extra intermediate cert from the chain, reasigning interm issuer: subject:{chainCertificate.Subject} issuer:{chainCertificate.Issuer} CA:{isSelfSignedRoot}");
+                            chain.ChainPolicy.CustomTrustStore.Add(chainCertificate);
+                            expectedIssuer = chainCertificate.Issuer;
                             break;
                         }
                     }
-                    if (flag3)
+                    if (isSelfSignedRoot)
                     {
                         // A self-signed root from the presented chain is trusted only when it is
                         // the issuer still expected, or when nothing pinned set an expected
                         // issuer.
-                        if (string.IsNullOrEmpty(text) || text == item2.Subject)
+                        if (string.IsNullOrEmpty(expectedIssuer) || expectedIssuer == chainCertificate.Subject)
                         {
-                            Logger.Trace("Adding Root CA additionaly to lead/intermediate to make the chain valid. subject:" + item2.Subject + " issuer:" + item2.Issuer);
-                            chain.ChainPolicy.CustomTrustStore.Add(item2);
+                            Logger.Trace("Adding Root CA additionaly to lead/intermediate to make the chain valid. subject:" + chainCertificate.Subject + " issuer:" + chainCertificate.Issuer);
+                            chain.ChainPolicy.CustomTrustStore.Add(chainCertificate);
                         }
                         else
                         {
-                            Logger.Trace("We don't add Root CA because condition doesn't match. Expected issuer: " + text + " Certificate subject:" + item2.Subject);
+                            Logger.Trace("We don't add Root CA because condition doesn't match. Expected issuer: " + expectedIssuer + " Certificate subject:" + chainCertificate.Subject);
                         }
                     }
                 }
@@ -189,10 +189,10 @@ namespace ServerConnectivity
                 ChainPolicy = chain.ChainPolicy
             };
             customChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-            bool flag4 = customChain.Build(serverCertificate);
+            bool isChainValid = customChain.Build(serverCertificate);
             // The status logged comes from the chain passed in, not from the one just built.
-            Logger.Info($"Final result of certificate chain build {flag4}. status: {chain.ChainStatus.FirstOrDefault().Status}");
-            return flag4;
+            Logger.Info($"Final result of certificate chain build {isChainValid}. status: {chain.ChainStatus.FirstOrDefault().Status}");
+            return isChainValid;
         }
 
         private List<byte[]> GetTrustedCertificates(TrustedWebServer server)
