@@ -32,7 +32,7 @@ namespace DpcOsqueryChecks
         public DpcResult RunPostureCheck(string queryJson)
         {
             dpcData = JsonHelper.DeserializeAndVerify<DpcData>(queryJson);
-            List<List<string>> list = new List<List<string>>();
+            List<List<string>> queryOutputs = new List<List<string>>();
             for (int i = 0; i < dpcData.Bundles.Length; i++)
             {
                 DpcQuery[] queries = dpcData.Bundles[i].Queries;
@@ -43,45 +43,45 @@ namespace DpcOsqueryChecks
                     dpcQuery.BundleIndex = i;
                 }
             }
-            List<DpcQuery> list2 = (from x in dpcData.Bundles.SelectMany((DpcBundle x) => x.Queries)
+            List<DpcQuery> osqueryQueries = (from x in dpcData.Bundles.SelectMany((DpcBundle x) => x.Queries)
                                     where x.ExecEnvironment.Equals("osquery", StringComparison.InvariantCultureIgnoreCase)
                                     select x).ToList();
 
             List<string> postureCheckTypes = dpcData.Bundles.Select((DpcBundle bundle) => bundle.Type).Distinct().ToList();
 
             Stopwatch totalQueryStopwatch = Stopwatch.StartNew();
-            for (int j = 0; j < list2.Count; j++)
+            for (int j = 0; j < osqueryQueries.Count; j++)
             {
-                string query = list2[j].Query;
-                string postureCheckType = dpcData.Bundles[list2[j].BundleIndex].Type;
+                string query = osqueryQueries[j].Query;
+                string postureCheckType = dpcData.Bundles[osqueryQueries[j].BundleIndex].Type;
                 string deviceJson = LoadDevicesJson();
                 string postureCheckLabel = GetPostureLabel(deviceJson, postureCheckType);
 
                 logger.Debug("Calling RunCustomQuery : " + query + ", posture check type: " + postureCheckType);
                 Stopwatch osQueryStopwatch = Stopwatch.StartNew();
-                List<string> list3 = RunCustomQuery(query);
+                List<string> queryOutput = RunCustomQuery(query);
                 osQueryStopwatch.Stop();
                 double executionDuration = osQueryStopwatch.Elapsed.TotalMilliseconds;
-                list.Add(list3);
+                queryOutputs.Add(queryOutput);
 
                 // This flag only feeds the event. Compliance is decided later by
                 // ProcessQueryResult.
-                bool succeeded = list3?.Any() ?? false;
-                string resultJson = string.Join(", ", list3 ?? new List<string>());
+                bool succeeded = queryOutput?.Any() ?? false;
+                string resultJson = string.Join(", ", queryOutput ?? new List<string>());
                 eventReporter.ReportEvent(ReportingEvent.BuildDpcOsquery(postureCheckLabel, query, succeeded, resultJson, executionDuration));
             }
-            // list and list2 are filled in the same order, so index k pairs each query with its
+            // queryOutputs and osqueryQueries are filled in the same order, so index k pairs each query with its
             // own output.
-            for (int k = 0; k < list2.Count; k++)
+            for (int k = 0; k < osqueryQueries.Count; k++)
             {
-                list2[k] = ProcessQueryResult(list2[k], list[k]);
+                osqueryQueries[k] = ProcessQueryResult(osqueryQueries[k], queryOutputs[k]);
             }
             // The total time covers result comparison as well as the query runs.
             totalQueryStopwatch.Stop();
 
             double totalExecutionDuration = totalQueryStopwatch.Elapsed.TotalMilliseconds;
 
-            DpcResult dpcResult = BuildResult(list2);
+            DpcResult dpcResult = BuildResult(osqueryQueries);
             if (dpcResult == null)
             {
                 eventReporter.ReportEvent(ReportingEvent.BuildMetricDcpOsquery(totalExecutionDuration, compliant: false, "Could not be executed"));
@@ -120,15 +120,15 @@ namespace DpcOsqueryChecks
         /// </summary>
         private string LoadDevicesJson()
         {
-            string text = "DorlaTor.Service.devices.json";
+            string resourceName = "DorlaTor.Service.devices.json";
             try
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(text))
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
                     if (stream == null)
                     {
-                        logger.Error("Resource not found: " + text);
-                        throw new FileNotFoundException("Resource not found: " + text);
+                        logger.Error("Resource not found: " + resourceName);
+                        throw new FileNotFoundException("Resource not found: " + resourceName);
                     }
 
                     using (StreamReader streamReader = new StreamReader(stream))
@@ -139,7 +139,7 @@ namespace DpcOsqueryChecks
             }
             catch (Exception e)
             {
-                logger.Error(e, "Error decoding resource at " + text);
+                logger.Error(e, "Error decoding resource at " + resourceName);
                 // Rethrowing keeps the original stack trace, so a missing resource aborts the
                 // whole posture check.
                 throw;
@@ -169,23 +169,23 @@ namespace DpcOsqueryChecks
             for (int j = 0; j < Query.Expected.Results.Length; j++)
             {
                 DpcExpectedResult expectedResult = Query.Expected.Results[j];
-                bool flag = false;
+                bool isMatched = false;
                 // In SameResByIndex mode the expected value at index j needs at least j+1 output
                 // rows. For example, with 2 rows the third expected value fails. Past that count
                 // check, matching still scans every row.
                 if (results == null || (Query.CompareMode == CompareMode.SameResByIndex && results?.Count <= j))
                 {
-                    flag = false;
+                    isMatched = false;
                 }
                 else if (expectedResult.Operator == DpcOperator.Equals && results.Any((string x) => x == expectedResult.Value))
                 {
-                    flag = true;
+                    isMatched = true;
                 }
                 else if (expectedResult.Operator == DpcOperator.Contains && results.Any((string x) => x.Contains(expectedResult.Value)))
                 {
-                    flag = true;
+                    isMatched = true;
                 }
-                if (!flag)
+                if (!isMatched)
                 {
                     Query.Failed.Add(expectedResult.Value);
                 }
@@ -201,20 +201,20 @@ namespace DpcOsqueryChecks
         {
             DpcResult dpcResult = new DpcResult();
             dpcResult.ProfileId = dpcData.ProfileId;
-            List<IGrouping<int, DpcQuery>> list = queries.GroupBy((DpcQuery x) => x.BundleIndex).ToList();
-            for (int i = 0; i < list.Count; i++)
+            List<IGrouping<int, DpcQuery>> queriesByBundle = queries.GroupBy((DpcQuery x) => x.BundleIndex).ToList();
+            for (int i = 0; i < queriesByBundle.Count; i++)
             {
                 // An "any_or" bundle passes if at least one of its queries succeeded. Any other
                 // mode string, compared case-sensitively, requires every query to succeed.
-                if (dpcData.Bundles[list[i].Key].CompareMode == "any_or" && (from query in list[i].ToList()
+                if (dpcData.Bundles[queriesByBundle[i].Key].CompareMode == "any_or" && (from query in queriesByBundle[i].ToList()
                                                                             where query.Succeed == true
                                                                             select query).Any())
                 {
-                    dpcData.Bundles[list[i].Key].Succeed = true;
+                    dpcData.Bundles[queriesByBundle[i].Key].Succeed = true;
                 }
                 else
                 {
-                    dpcData.Bundles[list[i].Key].Succeed = list[i].ToList().TrueForAll((DpcQuery x) => x.Succeed);
+                    dpcData.Bundles[queriesByBundle[i].Key].Succeed = queriesByBundle[i].ToList().TrueForAll((DpcQuery x) => x.Succeed);
                 }
             }
             // This covers all bundles, including any without osquery queries, whose Succeed was
@@ -236,22 +236,22 @@ namespace DpcOsqueryChecks
                     DpcResultBundle dpcResultBundle = new DpcResultBundle();
                     dpcResultBundle.Type = failedBundles[i].Type;
                     // Only the queries of this bundle that did not succeed are reported.
-                    List<DpcQuery> list3 = queries.Where((DpcQuery x) => x.BundleIndex == failedBundles[i].BundleIndex && !x.Succeed).ToList();
-                    dpcResultBundle.Queries = new DpcResultQuery[list3.Count];
-                    for (int j = 0; j < list3.Count; j++)
+                    List<DpcQuery> failedQueries = queries.Where((DpcQuery x) => x.BundleIndex == failedBundles[i].BundleIndex && !x.Succeed).ToList();
+                    dpcResultBundle.Queries = new DpcResultQuery[failedQueries.Count];
+                    for (int j = 0; j < failedQueries.Count; j++)
                     {
                         dpcResultBundle.Queries[j] = new DpcResultQuery
                         {
-                            Id = list3[j].Id,
-                            Result = list3[j].Succeed
+                            Id = failedQueries[j].Id,
+                            Result = failedQueries[j].Succeed
                         };
                         if (!dpcResultBundle.Queries[j].Result)
                         {
                             dpcResultBundle.Queries[j].Payload = new DpcResultQueryPayload
                             {
-                                Failed = list3[j].Failed.ToArray()
+                                Failed = failedQueries[j].Failed.ToArray()
                             };
-                            dpcResultBundle.Queries[j].ErrorDescription = list3[j].Description;
+                            dpcResultBundle.Queries[j].ErrorDescription = failedQueries[j].Description;
                         }
                     }
                     dpcResult.Data.Bundles[i] = dpcResultBundle;
@@ -268,28 +268,28 @@ namespace DpcOsqueryChecks
         /// </summary>
         private void WaitForWscAvailability(int timeout, string query)
         {
-            bool flag = false;
-            int j = 0;
-            for (int i = 0; j < timeout && !flag; i++)
+            bool isWscRunning = false;
+            int serviceWaitTime = 0;
+            for (int i = 0; serviceWaitTime < timeout && !isWscRunning; i++)
             {
-                flag = ServiceHelper.WaitServiceRunning("wscsvc", 1000);
-                logger.Info($"DPC: Waiting for WSC service to start, attempt = {i}, result = {flag}");
-                j += 1000;
+                isWscRunning = ServiceHelper.WaitServiceRunning("wscsvc", 1000);
+                logger.Info($"DPC: Waiting for WSC service to start, attempt = {i}, result = {isWscRunning}");
+                serviceWaitTime += 1000;
             }
-            if (flag)
+            if (isWscRunning)
             {
                 logger.Info("DPC: WSC service runs, waiting performing custom test query");
-                bool flag2 = false;
+                bool hasTestQueryOutput = false;
                 OsqueryRunner osqueryRunner = new OsqueryRunner(eventReporter);
-                int num = 0;
-                for (int k = 0; num < timeout && !flag2; k++)
+                int queryWaitTime = 0;
+                for (int k = 0; queryWaitTime < timeout && !hasTestQueryOutput; k++)
                 {
-                    List<string> list = osqueryRunner.ExecuteQuery(query);
+                    List<string> testQueryOutput = osqueryRunner.ExecuteQuery(query);
                     // Rows that are empty or whitespace-only do not count as data.
-                    flag2 = list?.Count > 0 && list.Any((string s) => !string.IsNullOrEmpty(s) && !string.IsNullOrWhiteSpace(s));
-                    logger.Info($"DPC: WSC Test query succeeded = {flag2}, attempt = {k}");
-                    logger.Info("DPC: test query output: " + string.Join(",", list ?? new List<string>()));
-                    num += 1000;
+                    hasTestQueryOutput = testQueryOutput?.Count > 0 && testQueryOutput.Any((string s) => !string.IsNullOrEmpty(s) && !string.IsNullOrWhiteSpace(s));
+                    logger.Info($"DPC: WSC Test query succeeded = {hasTestQueryOutput}, attempt = {k}");
+                    logger.Info("DPC: test query output: " + string.Join(",", testQueryOutput ?? new List<string>()));
+                    queryWaitTime += 1000;
                 }
             }
             else
