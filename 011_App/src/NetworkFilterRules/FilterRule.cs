@@ -113,32 +113,32 @@ namespace NetworkFilterRules
         /// </summary>
         public override int GetHashCode()
         {
-            int num1 = 17 * 23 + (int)Action;
-            int num2 = num1 * 23 + (int)AddressFamily;
-            int num3 = num2 * 23 + ComputeByteHash(LocalAddressBytes, 29, 31);
-            int num4 = num3 * 23 + ComputeByteHash(LocalMaskBytes, 33, 37);
-            int num5 = num4 * 23 + ComputeByteHash(RemoteMaskBytes, 39, 41);
-            int num6 = num5 * 23 + (int)Protocol;
-            int num7 = num6 * 23 + LocalEndpoint.GetHashCode();
-            int num8 = num7 * 23 + RemoteEndpoint.GetHashCode();
-            int num9 = num8 * 23 + (Name != null ? Name.GetHashCode() : 0);
-            num9 = num9 * 23 + (Description != null ? Description.GetHashCode() : 0);
-            int num10;
+            int hashWithAction = 17 * 23 + (int)Action;
+            int hashWithAddressFamily = hashWithAction * 23 + (int)AddressFamily;
+            int hashWithLocalAddress = hashWithAddressFamily * 23 + ComputeByteHash(LocalAddressBytes, 29, 31);
+            int hashWithLocalMask = hashWithLocalAddress * 23 + ComputeByteHash(LocalMaskBytes, 33, 37);
+            int hashWithRemoteMask = hashWithLocalMask * 23 + ComputeByteHash(RemoteMaskBytes, 39, 41);
+            int hashWithProtocol = hashWithRemoteMask * 23 + (int)Protocol;
+            int hashWithLocalEndpoint = hashWithProtocol * 23 + LocalEndpoint.GetHashCode();
+            int hashWithRemoteEndpoint = hashWithLocalEndpoint * 23 + RemoteEndpoint.GetHashCode();
+            int fieldsHash = hashWithRemoteEndpoint * 23 + (Name != null ? Name.GetHashCode() : 0);
+            fieldsHash = fieldsHash * 23 + (Description != null ? Description.GetHashCode() : 0);
+            int subnetsHash;
             if (Subnets != null)
             {
                 IpSubnet[] subnets = Subnets;
                 // With Subnets {a, b}, the result is (31 * 43 + a.GetHashCode()) * 43 +
                 // b.GetHashCode().
-                num10 = System.Linq.Enumerable.Aggregate(subnets, 31, (current, subnet) => current * 43 + subnet.GetHashCode());
+                subnetsHash = System.Linq.Enumerable.Aggregate(subnets, 31, (current, subnet) => current * 43 + subnet.GetHashCode());
             }
             else
             {
-                num10 = 47;
+                subnetsHash = 47;
             }
             // The subnet part is added rather than multiplied in, so it does not scale the earlier
             // fields.
-            int num11 = num9 + num10;
-            return num11;
+            int combinedHash = fieldsHash + subnetsHash;
+            return combinedHash;
         }
 
         protected bool MatchesRule(FilterRule other)
