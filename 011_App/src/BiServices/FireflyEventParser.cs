@@ -29,30 +29,30 @@ namespace BiServices
             try
             {
                 JObject json = JObject.Parse(eventData);
-                string text = json.Value<string>("eventType");
-                if (string.Equals(text, "swg|generic_event", StringComparison.OrdinalIgnoreCase))
+                string eventType = json.Value<string>("eventType");
+                if (string.Equals(eventType, "swg|generic_event", StringComparison.OrdinalIgnoreCase))
                 {
                     eventReporter.ReportEvent(ReportingEvent.BuildSwgGenericEvent(json));
                     return;
                 }
-                string text2 = json.Value<string>("initiator");
-                string text3 = json.Value<string>("severity");
-                int? num = json.Value<int?>("errorCode");
+                string initiator = json.Value<string>("initiator");
+                string severity = json.Value<string>("severity");
+                int? errorCode = json.Value<int?>("errorCode");
                 string srcFlow = json.Value<string>("flow");
-                string text4 = json.Value<string>("dstIp");
-                int? num2 = json.Value<int?>("dstPort");
-                string text5 = json.Value<string>("url");
-                string text6 = json.Value<string>("userAgent");
-                string text7 = json.Value<string>("httpVersion");
-                string text8 = json.Value<string>("fireflyVersion");
-                eventReporter.ReportEvent(ReportingEvent.BuildFireflyGenericEvent(text, text2, text3, num, srcFlow, text4, num2, text5, text6, text7, text8));
+                string dstIp = json.Value<string>("dstIp");
+                int? dstPort = json.Value<int?>("dstPort");
+                string url = json.Value<string>("url");
+                string userAgent = json.Value<string>("userAgent");
+                string httpVersion = json.Value<string>("httpVersion");
+                string fireflyVersion = json.Value<string>("fireflyVersion");
+                eventReporter.ReportEvent(ReportingEvent.BuildFireflyGenericEvent(eventType, initiator, severity, errorCode, srcFlow, dstIp, dstPort, url, userAgent, httpVersion, fireflyVersion));
             }
             catch (Exception ex)
             {
                 // The raw payload is cut to 500 characters plus "..." so one bad event cannot
                 // flood the log.
-                string text9 = ((eventData != null && eventData.Length > 500) ? (eventData.Substring(0, 500) + "...") : eventData);
-                logger.Warn(ex, "Failed to parse firefly BI event. Raw eventData (truncated): {0}", new object[1] { text9 });
+                string truncatedEventData = ((eventData != null && eventData.Length > 500) ? (eventData.Substring(0, 500) + "...") : eventData);
+                logger.Warn(ex, "Failed to parse firefly BI event. Raw eventData (truncated): {0}", new object[1] { truncatedEventData });
             }
         }
     }
