@@ -453,9 +453,9 @@ namespace TrustedNetworks
             // Calling CheckServerAsync starts every probe at once; each task maps back to its
             // server address. Duplicate addresses would create two tasks, and any duplicate key
             // makes ToDictionary throw.
-            var dictionary = servers.ToDictionary(server => CheckServerAsync(server.Server, server.SwgEnabled, token.Token), server => server.Server);
+            var serverAddressesByTask = servers.ToDictionary(server => CheckServerAsync(server.Server, server.SwgEnabled, token.Token), server => server.Server);
             // run all checks in parallel
-            var allServers = dictionary.Keys.ToList();
+            var allServers = serverAddressesByTask.Keys.ToList();
 
             // An empty server list skips the loop and yields (false, true): unreachable, SWG
             // enabled.
@@ -470,7 +470,7 @@ namespace TrustedNetworks
                     {
                         // The first server to answer wins and the others are cancelled; the winner
                         // is remembered for GetTrustedNetworkName.
-                        reachableServerAddress = dictionary[finishedTask];
+                        reachableServerAddress = serverAddressesByTask[finishedTask];
                         token.Cancel();
                         return res;
                     }
@@ -521,7 +521,7 @@ namespace TrustedNetworks
         {
             // Returns true only when switching from disabled to enabled, which tells the caller to
             // run an initial check.
-            bool flag = false;
+            bool needsInitialCheck = false;
             if (trustedNetworksEnabled != value)
             {
                 trustedNetworksEnabled = value;
@@ -542,11 +542,11 @@ namespace TrustedNetworks
                 else
                 {
                     SubscribeNetworkChanges();
-                    flag = true;
+                    needsInitialCheck = true;
                 }
             }
 
-            return flag;
+            return needsInitialCheck;
         }
 
         private byte[]? ParseMacAddress(string? macAddress)
@@ -558,25 +558,25 @@ namespace TrustedNetworks
 
             // Separators are removed first, so "AA-BB-CC", "aa:bb:cc" and "aabbcc" all parse to
             // the same three bytes. Only 3 to 16 bytes are accepted, with an even digit count.
-            string text = macAddress.Trim().Replace("-", Empty).Replace(":", Empty)
+            string hexDigits = macAddress.Trim().Replace("-", Empty).Replace(":", Empty)
                 .ToLower();
-            if (text.Length % 2 != 0 || text.Length < 6 || text.Length > 32)
+            if (hexDigits.Length % 2 != 0 || hexDigits.Length < 6 || hexDigits.Length > 32)
             {
                 return null;
             }
 
-            byte[] array = new byte[text.Length / 2];
+            byte[] macBytes = new byte[hexDigits.Length / 2];
             int i = 0;
-            int num = 0;
-            while (i < text.Length)
+            int byteIndex = 0;
+            while (i < hexDigits.Length)
             {
                 // A pair that is not hexadecimal makes ToByte throw rather than return null.
-                array[num] = ToByte(text.Substring(i, 2), 16);
+                macBytes[byteIndex] = ToByte(hexDigits.Substring(i, 2), 16);
                 i += 2;
-                num++;
+                byteIndex++;
             }
 
-            return array;
+            return macBytes;
         }
 
         private void RebuildTrustedGatewayMacs() // "only called in locked"
@@ -628,8 +628,8 @@ namespace TrustedNetworks
             // get the network interfaces
             INetworkAdapter[] allInterfaces = GetUpAdapters();
             
-            List<IPAddress> list = new List<IPAddress>();
-            HashSet<IPAddress> hashSet = new HashSet<IPAddress>();
+            List<IPAddress> gatewaysToResolve = new List<IPAddress>();
+            HashSet<IPAddress> adapterGateways = new HashSet<IPAddress>();
             int? internalTunnelIndex = null;
             logger.Info($"Number of available network interfaces: {allInterfaces.Length}");
             // Entries are rebuilt on every pass; a gateway that is now gone must not still match.
@@ -662,24 +662,24 @@ namespace TrustedNetworks
                             {
                                 foreach (var gatewayAddress in gatewayAddresses)
                                 {
-                                    list.Add(gatewayAddress);
-                                    hashSet.Add(gatewayAddress);
+                                    gatewaysToResolve.Add(gatewayAddress);
+                                    adapterGateways.Add(gatewayAddress);
                                 }
 
                                 // The list is resolved per adapter and cleared afterwards, so each
                                 // entry holds only that adapter's gateways.
-                                var item =  arpResolver.ResolveMacs(list);
-                                logger.Info($"Resolved {item.Count} physical addresses for {networkAdapter.Description ?? Empty} adapter");
+                                var resolvedMacs =  arpResolver.ResolveMacs(gatewaysToResolve);
+                                logger.Info($"Resolved {resolvedMacs.Count} physical addresses for {networkAdapter.Description ?? Empty} adapter");
 
-                                if (item.Count > 0)
+                                if (resolvedMacs.Count > 0)
                                 {
-                                    var item2 = new AdapterEndpointList(networkAdapter, item);
-                                    physicalAddressEntries.Add(item2);
+                                    var adapterEntry = new AdapterEndpointList(networkAdapter, resolvedMacs);
+                                    physicalAddressEntries.Add(adapterEntry);
                                 }
                             }
                             finally
                             {
-                                list.Clear();
+                                gatewaysToResolve.Clear();
                             }
                         }
                     }
@@ -693,19 +693,19 @@ namespace TrustedNetworks
                 ResolvedGateways = distinctAddresses;
                 foreach (var address in distinctAddresses)
                 {
-                     if(!hashSet.Contains(address))
-                        list.Add(address);
+                     if(!adapterGateways.Contains(address))
+                        gatewaysToResolve.Add(address);
                 }
 
-                if (list.Any())
+                if (gatewaysToResolve.Any())
                 {
-                    var item =  arpResolver.ResolveMacs(list);
-                    logger.Info($"Resolved {item.Count} physical addresses for gateways not linked to adapters ({string.Join(',',list)})");
+                    var resolvedMacs =  arpResolver.ResolveMacs(gatewaysToResolve);
+                    logger.Info($"Resolved {resolvedMacs.Count} physical addresses for gateways not linked to adapters ({string.Join(',',gatewaysToResolve)})");
 
-                    if (item.Count > 0)
+                    if (resolvedMacs.Count > 0)
                     {
-                        var item2 = new AdapterEndpointList(null, item);
-                        physicalAddressEntries.Add(item2);
+                        var adapterEntry = new AdapterEndpointList(null, resolvedMacs);
+                        physicalAddressEntries.Add(adapterEntry);
                     }
                 }
             }
@@ -717,73 +717,73 @@ namespace TrustedNetworks
 
         private void EvaluateTrustedRouters()
         {
-            bool flag = false;
-            bool flag2 = false;
-            bool flag3 = false;
-            foreach (AdapterEndpointList item in physicalAddressEntries)
+            bool isTrustedRouterFound = false;
+            bool isAnyGatewayResolved = false;
+            bool isZeroedGatewaySeen = false;
+            foreach (AdapterEndpointList adapterEntry in physicalAddressEntries)
             {
-                for (int i = 0; i < item.GetCount(); i++)
+                for (int i = 0; i < adapterEntry.GetCount(); i++)
                 {
                     // An all-zero MAC means the ARP entry has not resolved yet; it does not count
                     // as a match but can start the reread poll.
-                    if (item.GetItem(i).Item2.All(singleByte => singleByte == 0))
+                    if (adapterEntry.GetItem(i).Item2.All(singleByte => singleByte == 0))
                     {
-                        flag3 = true;
+                        isZeroedGatewaySeen = true;
                         continue;
                     }
 
-                    flag2 = true;
+                    isAnyGatewayResolved = true;
                     foreach (byte[] entry in trustedGatewayMacs)
                     {
-                        logger.Trace("Trusted check for address " + BitConverter.ToString(item.GetItem(i).Item2) + " ...");
+                        logger.Trace("Trusted check for address " + BitConverter.ToString(adapterEntry.GetItem(i).Item2) + " ...");
 
                         // With trustAnyGateway set, any resolved gateway of matching length counts
                         // as trusted, as long as at least one trusted MAC of that length is
                         // configured.
-                        if (entry.Length != item.GetItem(i).Item2.Length || !(flag = entry.AsSpan().SequenceEqual(item.GetItem(i).Item2) || trustAnyGateway))
+                        if (entry.Length != adapterEntry.GetItem(i).Item2.Length || !(isTrustedRouterFound = entry.AsSpan().SequenceEqual(adapterEntry.GetItem(i).Item2) || trustAnyGateway))
                         {
                             continue;
                         }
 
-                        TrustedGatewayMac = BitConverter.ToString(item.GetItem(i).Item2);
+                        TrustedGatewayMac = BitConverter.ToString(adapterEntry.GetItem(i).Item2);
                         // SWG is disabled only when the matching setting exists and has SwgEnabled
                         // false; with no matching setting it stays enabled.
                         SwgDisabled = trustedWiredSettings.FirstOrDefault(x => entry.AsSpan().SequenceEqual(ParseMacAddress(x.MacAddress)))
                             ?.SwgEnabled == false;
-                        trustedRouterAdapter = item.GetAdapter();
+                        trustedRouterAdapter = adapterEntry.GetAdapter();
                         if (SwgDisabled)
                         {
-                            logger.Trace("Trusted network " + BitConverter.ToString(item.GetItem(i).Item2) + " found and SWG should be disabled...");
+                            logger.Trace("Trusted network " + BitConverter.ToString(adapterEntry.GetItem(i).Item2) + " found and SWG should be disabled...");
                         }
 
                         break;
                     }
 
-                    if (flag)
+                    if (isTrustedRouterFound)
                     {
                         break;
                     }
                 }
 
-                if (flag)
+                if (isTrustedRouterFound)
                 {
                     break;
                 }
             }
 
-            logger.Info($"Trusted networks: environment recheck --> available: {flag} any network available {flag2} zeroed gateway address seen {flag3}");
+            logger.Info($"Trusted networks: environment recheck --> available: {isTrustedRouterFound} any network available {isAnyGatewayResolved} zeroed gateway address seen {isZeroedGatewaySeen}");
 
             // Without a router match, a SWG-disabled flag from an earlier router match is cleared
             // here.
-            if (!flag && SwgDisabled)
+            if (!isTrustedRouterFound && SwgDisabled)
             {
                 SwgDisabled = false;
             }
 
-            ConnectedToTrustedRouter = flag;
+            ConnectedToTrustedRouter = isTrustedRouterFound;
             // Polling continues only while an unresolved gateway exists and nothing matched; a
             // match or full resolution stops it.
-            var hasTrustedConfiguration = flag3 && !flag;
+            var hasTrustedConfiguration = isZeroedGatewaySeen && !isTrustedRouterFound;
             UpdateRereadPoll(hasTrustedConfiguration);
         }
 
@@ -949,15 +949,15 @@ namespace TrustedNetworks
                     return trustedWiredSettings
                         .FirstOrDefault(x =>
                         {
-                            byte[]? array = ParseMacAddress(x.MacAddress);
-                            if (array == null)
+                            byte[]? configuredMac = ParseMacAddress(x.MacAddress);
+                            if (configuredMac == null)
                             {
                                 return false;
                             }                                
                             // TrustedGatewayMac uses BitConverter's upper-case, dash-separated
                             // form, so configured MACs are brought to the same form before
                             // comparing.
-                            return BitConverter.ToString(array) == macAddress;
+                            return BitConverter.ToString(configuredMac) == macAddress;
                         })?.Name;
                 }
 
@@ -1041,9 +1041,9 @@ namespace TrustedNetworks
                 {
                     TrustedNetwork = networkStatus
                 };
-                var text = JsonConvert.SerializeObject(channelStatusRequest);
-                var bytes = Encoding.UTF8.GetBytes(text);
-                if (text == null || bytes == null)
+                var requestJson = JsonConvert.SerializeObject(channelStatusRequest);
+                var bytes = Encoding.UTF8.GetBytes(requestJson);
+                if (requestJson == null || bytes == null)
                 {
                     logger.Error("Failed to serialize channel status request to JSON or convert to bytes. Not sending trusted network status to SDP.");
                     return false;
@@ -1058,7 +1058,7 @@ namespace TrustedNetworks
                     ref bytes,
                     ref d);
                 await sdpChannel.Value.Session.SendAsync(sdpMessage, default(CancellationToken));
-                logger.Info("Sent trusted network status to SDP v1: " + text);
+                logger.Info("Sent trusted network status to SDP v1: " + requestJson);
                 return true;
             }
             catch (Exception e)
