@@ -688,8 +688,8 @@ namespace TrustedNetworks
                 var resolver = new RouteManager();
                 // Routing-table gateways not already resolved through an adapter are resolved
                 // together, with no adapter attached.
-                var dnsServers = resolver.EnumerateGatewaysExcludingInterface(internalTunnelIndex);
-                var distinctAddresses = dnsServers.Distinct();
+                var routeGateways = resolver.EnumerateGatewaysExcludingInterface(internalTunnelIndex);
+                var distinctAddresses = routeGateways.Distinct();
                 ResolvedGateways = distinctAddresses;
                 foreach (var address in distinctAddresses)
                 {
