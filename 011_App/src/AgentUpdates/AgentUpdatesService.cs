@@ -59,12 +59,12 @@ namespace AgentUpdates {
         private readonly IFileStore fileSystem;
 
         private static string GetUpdatesDirectory() {
-            string text = DorlaTorProcess.GetAppDataDirectory("Updates");
-            if (!Directory.Exists(text)) {
-                Directory.CreateDirectory(text);
+            string updatesDirectory = DorlaTorProcess.GetAppDataDirectory("Updates");
+            if (!Directory.Exists(updatesDirectory)) {
+                Directory.CreateDirectory(updatesDirectory);
             }
 
-            return text;
+            return updatesDirectory;
         }
 
         private static string GetExtractedUpdateDirectory() {
@@ -438,29 +438,29 @@ namespace AgentUpdates {
         }
 
         private bool TriggerDowngrade(string stagedZip, Version target) {
-            string text = this.GetTargetProductName(target);
+            string productName = this.GetTargetProductName(target);
             try {
-                this.EnsureDowngradeWorkingDirectory(text);
-                if (!this.VerifyStagedPackage(stagedZip, target, text)) {
+                this.EnsureDowngradeWorkingDirectory(productName);
+                if (!this.VerifyStagedPackage(stagedZip, target, productName)) {
                     Log.Error("Downgrade: staged package failed verification; staying on the current version");
                     this.ReportDowngradeFailure("verification");
-                    this.CleanupStagedFiles(text);
+                    this.CleanupStagedFiles(productName);
                     return false;
                 }
 
-                if (!this.BackupConfig(target, text)) {
+                if (!this.BackupConfig(target, productName)) {
                     this.ReportDowngradeFailure("backup");
-                    this.CleanupStagedFiles(text);
+                    this.CleanupStagedFiles(productName);
                     return false;
                 }
 
-                if (!this.StageResumeBinaries(text)) {
+                if (!this.StageResumeBinaries(productName)) {
                     this.ReportDowngradeFailure("install");
-                    this.CleanupStagedFiles(text);
+                    this.CleanupStagedFiles(productName);
                     return false;
                 }
 
-                this.LaunchDowngradeUninstall(text);
+                this.LaunchDowngradeUninstall(productName);
                 return true;
             } catch (Exception ex) {
                 Log.Error(ex, "Downgrade: unexpected failure during trigger");
@@ -473,7 +473,7 @@ namespace AgentUpdates {
                     this.DeleteDowngradeResults();
                 }
 
-                this.CleanupStagedFiles(text);
+                this.CleanupStagedFiles(productName);
                 return false;
             } finally {
                 lock (this.syncRoot) {
@@ -511,8 +511,8 @@ namespace AgentUpdates {
                     return Task.FromResult(false);
                 }
 
-                string[] array = this.UnzipUpdate(GetUpdateZipPath());
-                if (array == null || array.Length == 0) {
+                string[] extractedFiles = this.UnzipUpdate(GetUpdateZipPath());
+                if (extractedFiles == null || extractedFiles.Length == 0) {
                     Log.Error("No files found to upgrade after zip extract");
                     this.eventReporter.ReportEvent(ReportingEvent.BuildEvent("Upgrade", "UPGRADE_FAILED").WithError("", "No files found to upgrade after zip extract"));
                     return Task.FromResult(false);
@@ -526,7 +526,7 @@ namespace AgentUpdates {
                     ZipFile = GetUpdateZipPath(),
                     InstallationDirectory = DorlaTorProcess.ExeDir,
                     IsManualUpdate = isForced,
-                    Files = array
+                    Files = extractedFiles
                 };
                 if (!this.VerifyUpdateFiles(vpnVersionExecutable)) {
                     Log.Error("There are errors during files verification");
@@ -543,7 +543,7 @@ namespace AgentUpdates {
                 Log.Info("Signatures and versions verification passed");
                 ulong availableSpace = 0;
                 ulong totalSpaceRequired = 0;
-                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(out availableSpace, out totalSpaceRequired, array)) {
+                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(out availableSpace, out totalSpaceRequired, extractedFiles)) {
                     Log.Warn($"No disk space available for upgrade. Available: {availableSpace} required: {totalSpaceRequired}");
                     this.eventReporter.ReportEvent(ReportingEvent.BuildEvent("Upgrade", "UPGRADE_FAILED").WithError("", $"No disk space available for upgrade. Available: {availableSpace} required: {totalSpaceRequired}"));
                     return Task.FromResult(false);
@@ -575,20 +575,20 @@ namespace AgentUpdates {
             Log.Info(LogIdentity.Update(1) + "Unzipping update");
             try {
                 this.fileSystem.SetReadOnlyFlag(GetExtractedUpdateDirectory(), true);
-                List<string> list = new List<string>();
+                List<string> extractedFiles = new List<string>();
                 using (IArchive archive = ArchiveFactory.Open(zipFilePath, null)) {
                     foreach (IArchiveEntry entry in archive.Entries.Where(e => !e.IsDirectory)) {
                         entry.WriteToDirectory(GetExtractedUpdateDirectory(), new ExtractionOptions {
                             ExtractFullPath = true,
                             Overwrite = true
                         });
-                        list.Add(entry.Key.Replace('/', '\\'));
+                        extractedFiles.Add(entry.Key.Replace('/', '\\'));
                     }
                 }
 
                 // Entry keys use backslashes. Keys that end in a separator, which are folder
                 // entries, are not listed as files.
-                return list.Where(file => !file.EndsWith("\\")).ToArray();
+                return extractedFiles.Where(file => !file.EndsWith("\\")).ToArray();
             } catch (Exception ex) {
                 Log.Error(ex, "Unexpected error during extracting zip");
                 return null;
@@ -760,15 +760,15 @@ namespace AgentUpdates {
                 Log.Info("Removing " + extractedUpdaterExePath + "...");
                 // Up to 5 delete attempts, with 1 second pauses between them. The lock is held
                 // throughout, so other update activity is held off for up to about 4 seconds.
-                int num = 5;
+                int attemptsLeft = 5;
                 while (true) {
-                    num--;
+                    attemptsLeft--;
                     try {
                         this.fileSystem.DeleteFile(extractedUpdaterExePath);
                         Log.Info(extractedUpdaterExePath + " removed");
                         return true;
                     } catch (Exception ex) {
-                        if (num == 0) {
+                        if (attemptsLeft == 0) {
                             Log.Warn(ex, "Cannot remove updater executable");
                             return false;
                         }
@@ -783,8 +783,8 @@ namespace AgentUpdates {
 
         public Task CancelDownloadUpdateTask() {
             Log.Trace("CancelDownloadUpdateTask() Start");
-            Task<bool> task = null;
-            Task task2 = null;
+            Task<bool> updateDownload = null;
+            Task downgradeDownload = null;
             lock (this.syncRoot) {
                 if (!this.downloadCancellation.IsCancellationRequested) {
                     this.downloadCancellation.Cancel();
@@ -794,15 +794,15 @@ namespace AgentUpdates {
                     this.downgradeDownloadCancellation.Cancel();
                 }
 
-                task = this.downloadTask;
-                task2 = this.downgradeDownloadTask;
+                updateDownload = this.downloadTask;
+                downgradeDownload = this.downgradeDownloadTask;
             }
 
             // Each wait is capped at 30 seconds. A download that does not stop in time is logged
             // and left running.
-            if (task != null) {
+            if (updateDownload != null) {
                 try {
-                    if (!task.Wait(30000)) {
+                    if (!updateDownload.Wait(30000)) {
                         Log.Warn("Update download did not stop within the cancel timeout");
                     }
                 } catch (AggregateException ex) when (ex.InnerException is OperationCanceledException) {
@@ -810,12 +810,12 @@ namespace AgentUpdates {
                 }
             }
 
-            if (task2 != null) {
+            if (downgradeDownload != null) {
                 try {
-                    if (!task2.Wait(30000)) {
+                    if (!downgradeDownload.Wait(30000)) {
                         Log.Warn("Downgrade download did not stop within the cancel timeout");
                     }
-                } catch (AggregateException ex2) when (ex2.InnerException is OperationCanceledException) {
+                } catch (AggregateException ex) when (ex.InnerException is OperationCanceledException) {
                     Log.Trace("Downgrade download canceled");
                 }
             }
@@ -947,9 +947,9 @@ namespace AgentUpdates {
                     return Task.FromResult(false);
                 }
 
-                string text = GetContentZipPath();
-                string[] array = this.UnzipUpdate(text);
-                if (array == null || array.Length == 0) {
+                string contentZipPath = GetContentZipPath();
+                string[] extractedFiles = this.UnzipUpdate(contentZipPath);
+                if (extractedFiles == null || extractedFiles.Length == 0) {
                     Log.Error("No files found after extracting content.zip");
                     return Task.FromResult(false);
                 }
@@ -961,22 +961,22 @@ namespace AgentUpdates {
 
                 // The installed updater's own file version is passed as the new version for the
                 // content.zip install.
-                string text2 = FileVersionInfo.GetVersionInfo(DorlaTorProcess.UpdaterExePath).FileVersion;
+                string updaterVersion = FileVersionInfo.GetVersionInfo(DorlaTorProcess.UpdaterExePath).FileVersion;
 
                 ulong freeOrTotal = 0;
                 ulong totalSpaceRequired = 0;
-                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(out freeOrTotal, out totalSpaceRequired, array)) {
+                if (!DorlaTor.Core.Updater.UpdaterHelper.IsDiskSpaceEnough(out freeOrTotal, out totalSpaceRequired, extractedFiles)) {
                     Log.Warn($"No disk space for content.zip update. Available: {freeOrTotal} required: {totalSpaceRequired}");
                     return Task.FromResult(false);
                 }
 
                 UpdaterParams updaterParams = new UpdaterParams {
                     CallType = UpdaterCallType.Upgrade,
-                    NewVersion = text2,
+                    NewVersion = updaterVersion,
                     ProductName = DorlaTorProcess.ProductName,
-                    ZipFile = text,
+                    ZipFile = contentZipPath,
                     InstallationDirectory = DorlaTorProcess.ExeDir,
-                    Files = array
+                    Files = extractedFiles
                 };
                 this.StartInstalledUpdater(updaterParams);
                 return Task.FromResult(true);
@@ -1181,7 +1181,7 @@ namespace AgentUpdates {
             // The body is written to a side file and moved over the destination only after a
             // complete read. A partial download never appears under the staged name, and the
             // finally block removes any leftover side file.
-            string text = dest + ".download";
+            string partialDownloadPath = dest + ".download";
             try {
                 int retriesLeft = 3;
                 while (retriesLeft > 0) {
@@ -1200,7 +1200,7 @@ namespace AgentUpdates {
                                     throw new InvalidOperationException("Downgrade: refusing a target package served over a non-https URL after redirect");
                                 }
 
-                                using (FileStream fileStream = new FileStream(text, FileMode.Create))
+                                using (FileStream fileStream = new FileStream(partialDownloadPath, FileMode.Create))
                                 using (Stream responseStream = response.GetResponseStream()) {
                                     if (responseStream == null) {
                                         throw new InvalidOperationException("Downgrade: empty response stream for the target package");
@@ -1218,7 +1218,7 @@ namespace AgentUpdates {
 
                         // Overwrite is allowed, so a previously staged package for the same
                         // product is replaced.
-                        File.Move(text, dest, true);
+                        File.Move(partialDownloadPath, dest, true);
                         return;
                     } catch (Exception ex) when (ex is not OperationCanceledException) {
                         // An exception caused by the abort above surfaces as a cancellation here
@@ -1238,14 +1238,14 @@ namespace AgentUpdates {
                     }
                 }
             } finally {
-                this.TryDeleteFile(text);
+                this.TryDeleteFile(partialDownloadPath);
             }
         }
 
         private bool VerifyStagedPackage(string stagedZip, Version target, string productName) {
             Log.Info("Downgrade: verifying the staged target package (trust, publisher and version check)");
-            string[] array = this.UnzipUpdate(stagedZip);
-            if (array == null || array.Length == 0) {
+            string[] extractedFiles = this.UnzipUpdate(stagedZip);
+            if (extractedFiles == null || extractedFiles.Length == 0) {
                 Log.Error("Downgrade: no files extracted from the staged package");
                 return false;
             }
@@ -1265,21 +1265,21 @@ namespace AgentUpdates {
                     return false;
                 }
 
-                string path = Path.Combine(GetExtractedUpdateDirectory(), productName + DorlaTorProcess.UpdaterSuffixWithExtension);
-                if (!this.VerifyPackageBinary(path, DorlaTorProcess.UpdaterExePath, DorlaTorProcess.ServiceExePath)) {
+                string updaterPath = Path.Combine(GetExtractedUpdateDirectory(), productName + DorlaTorProcess.UpdaterSuffixWithExtension);
+                if (!this.VerifyPackageBinary(updaterPath, DorlaTorProcess.UpdaterExePath, DorlaTorProcess.ServiceExePath)) {
                     return false;
                 }
 
-                string fileVersion = FileVersionInfo.GetVersionInfo(path).FileVersion;
-                Version result;
-                if (!Version.TryParse(fileVersion, out result) || VersionHelper.AtPrecisionOf(result, target) != target) {
-                    Log.Error("Downgrade: version check failed for '" + path + "': " +
+                string fileVersion = FileVersionInfo.GetVersionInfo(updaterPath).FileVersion;
+                Version packageVersion;
+                if (!Version.TryParse(fileVersion, out packageVersion) || VersionHelper.AtPrecisionOf(packageVersion, target) != target) {
+                    Log.Error("Downgrade: version check failed for '" + updaterPath + "': " +
                         $"found '{fileVersion}', expected {target}");
                     return false;
                 }
 
-                string path2 = Path.Combine(GetExtractedUpdateDirectory(), "ProductInstaller.exe");
-                if (!this.VerifyPackageBinary(path2, DorlaTorProcess.ProductInstallerExePath)) {
+                string installerPath = Path.Combine(GetExtractedUpdateDirectory(), "ProductInstaller.exe");
+                if (!this.VerifyPackageBinary(installerPath, DorlaTorProcess.ProductInstallerExePath)) {
                     return false;
                 }
 
@@ -1324,7 +1324,7 @@ namespace AgentUpdates {
                 Log.Info("Downgrade: staging the target updater and resume installer to " + workingDirectory);
                 // Each staged file is paired with the installed binaries whose publisher it must
                 // match.
-                ValueTuple<string, string[]>[] array = new ValueTuple<string, string[]>[2] {
+                ValueTuple<string, string[]>[] stagedBinaries = new ValueTuple<string, string[]>[2] {
                     new ValueTuple<string, string[]>(DowngradeConstants.GetStagedUpdaterPath(productName), new string[2] {
                         DorlaTorProcess.UpdaterExePath,
                         DorlaTorProcess.ServiceExePath
@@ -1333,19 +1333,19 @@ namespace AgentUpdates {
                         DorlaTorProcess.ProductInstallerExePath
                     })
                 };
-                for (int i = 0; i < array.Length; i++) {
-                    ValueTuple<string, string[]> valueTuple = array[i];
-                    string fileName = Path.GetFileName(valueTuple.Item1);
-                    string text = Path.Combine(AgentUpdatesService.GetExtractedUpdateDirectory(), fileName);
-                    if (!this.fileSystem.FileExists(text)) {
+                for (int i = 0; i < stagedBinaries.Length; i++) {
+                    ValueTuple<string, string[]> stagedBinary = stagedBinaries[i];
+                    string fileName = Path.GetFileName(stagedBinary.Item1);
+                    string extractedPath = Path.Combine(AgentUpdatesService.GetExtractedUpdateDirectory(), fileName);
+                    if (!this.fileSystem.FileExists(extractedPath)) {
                         Log.Error("Downgrade: target package is missing resume binary '" + fileName + "'");
                         return false;
                     }
 
                     // The publisher is checked on the file at its staged location, after the move,
                     // so the check covers the file that the uninstall will use.
-                    this.fileSystem.MoveFile(text, valueTuple.Item1, true);
-                    if (!AuthenticodeTrust.HasProductPublisher(valueTuple.Item1, valueTuple.Item2)) {
+                    this.fileSystem.MoveFile(extractedPath, stagedBinary.Item1, true);
+                    if (!AuthenticodeTrust.HasProductPublisher(stagedBinary.Item1, stagedBinary.Item2)) {
                         return false;
                     }
                 }
@@ -1402,8 +1402,8 @@ namespace AgentUpdates {
         }
 
         private void DeleteDowngradeResults() {
-            foreach (string text in this.GetProductNames()) {
-                DowngradeResult.Delete(text);
+            foreach (string productName in this.GetProductNames()) {
+                DowngradeResult.Delete(productName);
             }
         }
 
@@ -1419,21 +1419,21 @@ namespace AgentUpdates {
         }
 
         internal static object[] BuildBackupArguments(string backupPath, Version target, string productName) {
-            List<object> list = new List<object>();
-            list.Add("/backupconfig:" + backupPath);
+            List<object> arguments = new List<object>();
+            arguments.Add("/backupconfig:" + backupPath);
             // For example, for target 5.1.0 this produces TARGETVERSION=5.1.0.
-            list.Add($"{"TARGETVERSION"}={target}");
-            AppendProductFeature(list, productName);
-            return list.ToArray();
+            arguments.Add($"{"TARGETVERSION"}={target}");
+            AppendProductFeature(arguments, productName);
+            return arguments.ToArray();
         }
 
         internal static object[] BuildUninstallArguments(string productName) {
-            List<object> list = new List<object>();
-            list.Add("/uninstall");
-            list.Add("DOWNGRADE=1");
-            list.Add("CHAIN_INSTALL=1");
-            AppendProductFeature(list, productName);
-            return list.ToArray();
+            List<object> arguments = new List<object>();
+            arguments.Add("/uninstall");
+            arguments.Add("DOWNGRADE=1");
+            arguments.Add("CHAIN_INSTALL=1");
+            AppendProductFeature(arguments, productName);
+            return arguments.ToArray();
         }
 
         private static void AppendProductFeature(List<object> args, string productName) {
