@@ -37,10 +37,10 @@ public partial class DhcpRegistryWatcher
 		{
 			// -2147483646 is the HKEY_LOCAL_MACHINE predefined handle, so the subkey is opened
 			// under the local machine hive.
-			int num = RegOpenKeyW(new IntPtr(-2147483646), state.subkey, ref ptr);
-			if (num != 0)
+			int errorCode = RegOpenKeyW(new IntPtr(-2147483646), state.subkey, ref ptr);
+			if (errorCode != 0)
 			{
-				Log.Warn($"call to RegOpenKeyW returned nonzero outcome: {num}");
+				Log.Warn($"call to RegOpenKeyW returned nonzero outcome: {errorCode}");
 				return;
 			}
 			state.watchedKeySafeHandle = new SafeRegistryHandle(ptr, ownsHandle: true);
@@ -48,10 +48,10 @@ public partial class DhcpRegistryWatcher
 			// The notification fires once per arm, which is why each wait re-registers a fresh
 			// watch before handling the change. ThreadAgnostic keeps the notification alive when
 			// the registering thread ends.
-			num = RegNotifyChangeKeyValue(ptr, watchSubtree: true, RegistryNotifyFilter.ChangeName | RegistryNotifyFilter.ChangeLastSet | RegistryNotifyFilter.ThreadAgnostic, state.keyChangeEventWaitHandle.SafeWaitHandle.DangerousGetHandle(), asynchronous: true);
-			if (num != 0)
+			errorCode = RegNotifyChangeKeyValue(ptr, watchSubtree: true, RegistryNotifyFilter.ChangeName | RegistryNotifyFilter.ChangeLastSet | RegistryNotifyFilter.ThreadAgnostic, state.keyChangeEventWaitHandle.SafeWaitHandle.DangerousGetHandle(), asynchronous: true);
+			if (errorCode != 0)
 			{
-				Log.Warn($"call to RegNotifyChangeKeyValue returned nonzero outcome: {num}");
+				Log.Warn($"call to RegNotifyChangeKeyValue returned nonzero outcome: {errorCode}");
 				return;
 			}
 			// The wait runs on a pool thread so StartWatching returns immediately.
@@ -74,28 +74,28 @@ public partial class DhcpRegistryWatcher
 	public void ScanDhcpInterfaces()
 	{
 		Log.Trace("Dhcp registry scan beginning");
-		foreach (INetworkAdapter allNetworkAdaptersWithCache in NetworkInterfaceProvider.GetAllNetworkAdaptersWithCache())
+		foreach (INetworkAdapter networkAdapter in NetworkInterfaceProvider.GetAllNetworkAdaptersWithCache())
 		{
-			if (!RegistryManager.DoesKeyExist("SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + allNetworkAdaptersWithCache.Id))
+			if (!RegistryManager.DoesKeyExist("SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + networkAdapter.Id))
 			{
 				continue;
 			}
-			object value = RegistryManager.GetValue("SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + allNetworkAdaptersWithCache.Id, "DhcpInterfaceOptions");
-			if (value == null)
+			object dhcpInterfaceOptions = RegistryManager.GetValue("SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + networkAdapter.Id, "DhcpInterfaceOptions");
+			if (dhcpInterfaceOptions == null)
 			{
 				continue;
 			}
-			Log.Trace($"Interface {allNetworkAdaptersWithCache.Id} found to have {"DhcpInterfaceOptions"} key value");
-			foreach (var item in ParseRouteOptions((byte[])value, allNetworkAdaptersWithCache))
+			Log.Trace($"Interface {networkAdapter.Id} found to have {"DhcpInterfaceOptions"} key value");
+			foreach (var routeRemoval in ParseRouteOptions((byte[])dhcpInterfaceOptions, networkAdapter))
 			{
-				Log.Trace($"Success: {item.success}, Removed Gateway IP: {item.gatewayIP}");
+				Log.Trace($"Success: {routeRemoval.success}, Removed Gateway IP: {routeRemoval.gatewayIP}");
 			}
 		}
 	}
 
 	public List<(bool success, string gatewayIP)> ParseRouteOptions(byte[] registryValue, INetworkAdapter networkAdapter)
 	{
-		List<(bool, string)> list = new List<(bool, string)>();
+		List<(bool, string)> removalResults = new List<(bool, string)>();
 		using (MemoryStream input = new MemoryStream(registryValue))
 		{
 			using BinaryReader binaryReader = new BinaryReader(input);
@@ -106,72 +106,72 @@ public partial class DhcpRegistryWatcher
 				// Only the first byte of each header field is used: the option code from the first
 				// 8 bytes and the data length from the next 4. The two 4-byte fields after those
 				// are skipped.
-				byte b = binaryReader.ReadBytes(8)[0];
-				byte b2 = binaryReader.ReadBytes(4)[0];
+				byte optionCode = binaryReader.ReadBytes(8)[0];
+				byte dataLength = binaryReader.ReadBytes(4)[0];
 				binaryReader.ReadBytes(4);
 				binaryReader.ReadBytes(4);
-				if (b2 > 0)
+				if (dataLength > 0)
 				{
 					// Rounds the length up to 4-byte alignment, e.g. length 10 reads 12 bytes and
 					// length 8 reads 8.
-					byte[] data = binaryReader.ReadBytes((b2 % 4 == 0) ? b2 : ((b2 / 4 + 1) * 4));
-					if (b == 121)
+					byte[] data = binaryReader.ReadBytes((dataLength % 4 == 0) ? dataLength : ((dataLength / 4 + 1) * 4));
+					if (optionCode == 121)
 					{
 						// Each option-121 record replaces the list, so only the last such record's
 						// results are returned.
-						list = RemoveClasslessRoutes(data, networkAdapter.Ipv4Index, networkAdapter.GatewayAddresses);
+						removalResults = RemoveClasslessRoutes(data, networkAdapter.Ipv4Index, networkAdapter.GatewayAddresses);
 					}
 				}
 			}
 		}
-		return list;
+		return removalResults;
 	}
 
-	private List<(bool success, string gatewayIP)> RemoveClasslessRoutes(byte[] txtRecord, int ifIndex, IReadOnlyList<System.Net.IPAddress> existingGwAddresses)
+	private List<(bool success, string gatewayIP)> RemoveClasslessRoutes(byte[] optionData, int ifIndex, IReadOnlyList<System.Net.IPAddress> existingGwAddresses)
 	{
-		List<(bool success, string gatewayIP)> list = new List<(bool success, string gatewayIP)>();
-		using (MemoryStream input = new MemoryStream(txtRecord))
+		List<(bool success, string gatewayIP)> removalResults = new List<(bool success, string gatewayIP)>();
+		using (MemoryStream input = new MemoryStream(optionData))
 		{
 			using BinaryReader binaryReader = new BinaryReader(input);
 			// The smallest entry is 1 width byte, no destination bytes for width 0 and 4 gateway bytes,
 			// so anything of fewer than 5 bytes cannot hold another entry.
 			while (binaryReader.BaseStream.Length - binaryReader.BaseStream.Position >= 5)
 			{
-				int num = binaryReader.ReadByte();
+				int prefixLength = binaryReader.ReadByte();
 				// The destination carries only the significant octets, e.g. width 20 reads 3 bytes
 				// and width 8 reads 1. Width 0 reads none and uses 0.0.0.0.
-				byte[] array = ((num > 0) ? binaryReader.ReadBytes((num - 1) / 8 + 1) : System.Net.IPAddress.Any.GetAddressBytes());
-				byte[] array2 = binaryReader.ReadBytes(4);
-				System.Net.IPAddress iPAddress = new System.Net.IPAddress(array2);
-				bool flag = true;
+				byte[] destinationBytes = ((prefixLength > 0) ? binaryReader.ReadBytes((prefixLength - 1) / 8 + 1) : System.Net.IPAddress.Any.GetAddressBytes());
+				byte[] gatewayBytes = binaryReader.ReadBytes(4);
+				System.Net.IPAddress gatewayAddress = new System.Net.IPAddress(gatewayBytes);
+				bool shouldRemove = true;
 				// A default route whose gateway matches one of the adapter's own gateways is kept.
 				// Every other route, including defaults through a different gateway, is handed to
 				// the route manager.
-				if (num == 0)
+				if (prefixLength == 0)
 				{
 					for (int i = 0; i < existingGwAddresses.Count; i++)
 					{
-						Log.Trace($"DHCP_REG: Comparing: {iPAddress} and gateway ip {existingGwAddresses[i]}");
-						if (iPAddress.Equals(existingGwAddresses[i]))
+						Log.Trace($"DHCP_REG: Comparing: {gatewayAddress} and gateway ip {existingGwAddresses[i]}");
+						if (gatewayAddress.Equals(existingGwAddresses[i]))
 						{
-							flag = false;
+							shouldRemove = false;
 							break;
 						}
 					}
 				}
-				if (flag)
+				if (shouldRemove)
 				{
-					bool flag2 = routeManager.AddRouteEntry(ToIpAddress(array), MaskFromPrefixLength(num), iPAddress, ifIndex);
-					Log.Info("Discovered record of option-121 route in registry, with: " + $"destination IP:{string.Join('.', array)}, mask width:{num}, " + $"gateway IP: {string.Join('.', array2)}. Removal outcome: {flag2}");
-					list.Add((flag2, string.Join('.', array)));
+					bool removalOutcome = routeManager.AddRouteEntry(ToIpAddress(destinationBytes), MaskFromPrefixLength(prefixLength), gatewayAddress, ifIndex);
+					Log.Info("Discovered record of option-121 route in registry, with: " + $"destination IP:{string.Join('.', destinationBytes)}, mask width:{prefixLength}, " + $"gateway IP: {string.Join('.', gatewayBytes)}. Removal outcome: {removalOutcome}");
+					removalResults.Add((removalOutcome, string.Join('.', destinationBytes)));
 				}
 				else
 				{
-					Log.Info($"Discovered record of option-121 route in registry, with: destination IP:{string.Join('.', array)}, mask width:{num}, gateway IP: {string.Join('.', array2)}. Skipped removing, since it is a default route");
+					Log.Info($"Discovered record of option-121 route in registry, with: destination IP:{string.Join('.', destinationBytes)}, mask width:{prefixLength}, gateway IP: {string.Join('.', gatewayBytes)}. Skipped removing, since it is a default route");
 				}
 			}
 		}
-		return list;
+		return removalResults;
 	}
 
 	private System.Net.IPAddress MaskFromPrefixLength(int prefixLength)
@@ -189,15 +189,15 @@ public partial class DhcpRegistryWatcher
 	{
 		// Pads short destinations with zero octets to a full IPv4 address. More than 4 input bytes
 		// would overflow the array.
-		byte[] array = new byte[4];
+		byte[] addressBytes = new byte[4];
 		if (bytes != null)
 		{
 			for (int i = 0; i < bytes.Length; i++)
 			{
-				array[i] = bytes[i];
+				addressBytes[i] = bytes[i];
 			}
 		}
-		return new System.Net.IPAddress(array);
+		return new System.Net.IPAddress(addressBytes);
 	}
 
 	public DhcpRegistryWatcher()
