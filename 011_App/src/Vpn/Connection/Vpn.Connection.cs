@@ -122,9 +122,9 @@ namespace Vpn.Connection
             // The full fences on both sides make this read see the latest value written by
             // SetPrivateIp on another thread, and keep it from being reordered.
             System.Threading.Thread.MemoryBarrier();
-            string value = serverAddress;
+            string address = serverAddress;
             System.Threading.Thread.MemoryBarrier();
-            return value;
+            return address;
         }
 
         public virtual void SetPrivateIp(string value)
@@ -369,10 +369,10 @@ namespace Vpn.Connection
         public bool IsRestrictedConnection()
         {
             // Restricted is the inverse of the health check. The result is cached for IsLoggedIn.
-            bool num = !RunHealthCheck();
-            Log.Info($"Is restricted connection: {num}");
-            isRestricted = num;
-            return num;
+            bool restricted = !RunHealthCheck();
+            Log.Info($"Is restricted connection: {restricted}");
+            isRestricted = restricted;
+            return restricted;
         }
 
         private bool RunHealthCheck()
@@ -563,9 +563,9 @@ namespace Vpn.Connection
             suffixes = suffixes.ToArray();
             string primaryDnsSuffix = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
             MoveToFront(suffixes, (string suffix) => suffix.Equals(primaryDnsSuffix, StringComparison.OrdinalIgnoreCase));
-            string[] array = networkInterfaceHelper.GetDnsSuffixSearchOrder();
+            string[] previousSuffixes = networkInterfaceHelper.GetDnsSuffixSearchOrder();
             networkInterfaceHelper.SetDnsSuffixSearchOrder(suffixes);
-            return array;
+            return previousSuffixes;
         }
 
         /// <summary>
@@ -580,15 +580,15 @@ namespace Vpn.Connection
                 return false;
             }
 
-            int num = System.Array.FindIndex(items, match);
-            if (num == -1)
+            int matchIndex = System.Array.FindIndex(items, match);
+            if (matchIndex == -1)
             {
                 return false;
             }
 
-            T value = items[num];
-            System.Array.Copy(items, 0, items, 1, num);
-            items[0] = value;
+            T matchedItem = items[matchIndex];
+            System.Array.Copy(items, 0, items, 1, matchIndex);
+            items[0] = matchedItem;
             return true;
         }
 
@@ -717,19 +717,19 @@ namespace Vpn.Connection
             {
                 // An update to a network that is not current needs no action. For the current one,
                 // reconnect is checked before the cheaper split-tunnel refresh.
-                if (connections.TryGetValue(config.NetworkId, out var value))
+                if (connections.TryGetValue(config.NetworkId, out var existingConfig))
                 {
-                    Log.Trace("Updating connection: " + value.DisplayName);
+                    Log.Trace("Updating connection: " + existingConfig.DisplayName);
                     connections[config.NetworkId] = config;
                     if (GetCurrentConfig()?.NetworkId != config.NetworkId)
                     {
                         return ConnectionResults.ApplyResult.CurrentConnectionUpdateResult_NoActionRequired;
                     }
-                    if (value.IsReconnectNeeded(config))
+                    if (existingConfig.IsReconnectNeeded(config))
                     {
                         return ConnectionResults.ApplyResult.CurrentConnectionUpdateResult_ReconnectNeeded;
                     }
-                    if (value.IsSplitTunnelRefreshSufficient(config))
+                    if (existingConfig.IsSplitTunnelRefreshSufficient(config))
                     {
                         return ConnectionResults.ApplyResult.CurrentConnectionUpdateResult_RefreshSplitTunnelingHostsIpMap;
                     }
@@ -801,14 +801,14 @@ namespace Vpn.Connection
         /// </summary>
         protected bool TryAddRoute(string cidr, System.Nullable<int> interfaceIndex = default)
         {
-            bool flag = false;
+            bool isInSameNetwork = false;
             IpRouting.RouteManager routeManager = new IpRouting.RouteManager();
             (System.Net.IPAddress subnet, System.Net.IPAddress netmask) = ParseSubnetAndNetmask(cidr);
             if (subnet != null && netmask != null)
             {
-                flag = routeManager.IsInSameNetwork(subnet, netmask, interfaceIndex);
+                isInSameNetwork = routeManager.IsInSameNetwork(subnet, netmask, interfaceIndex);
             }
-            return flag;
+            return isInSameNetwork;
         }
 
         /// <summary>
@@ -818,12 +818,12 @@ namespace Vpn.Connection
         protected virtual DorlaTor.Core.INetworkAdapter WaitForDefaultAdapter()
         {
             DorlaTor.Core.INetworkAdapter defaultAdapter = null;
-            bool flag = System.Threading.SpinWait.SpinUntil(delegate
+            bool isAdapterUp = System.Threading.SpinWait.SpinUntil(delegate
             {
                 defaultAdapter = networkInterfaceHelper.GetDefaultNetworkAdapter();
                 return defaultAdapter?.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up;
             }, TimeSpan.FromSeconds(30.0));
-            return flag ? defaultAdapter : null;
+            return isAdapterUp ? defaultAdapter : null;
         }
 
         protected async System.Threading.Tasks.Task OnConnectionErrorAsync(DorlaTor.Core.Vpn.ConnectionErrorType errorType)
@@ -1100,13 +1100,13 @@ namespace Vpn.Connection
         {
             // Item3 of the default adapter information is the interface index. -1 triggers a
             // network-state log.
-            int item = networkInterfaceHelper.GetDefaultAdapterInformation().Item3;
-            Log.Trace($"Physical interface index: {item}");
-            if (item == -1)
+            int interfaceIndex = networkInterfaceHelper.GetDefaultAdapterInformation().Item3;
+            Log.Trace($"Physical interface index: {interfaceIndex}");
+            if (interfaceIndex == -1)
             {
                 networkChecker.LogNetworkState(true, null);
             }
-            return item;
+            return interfaceIndex;
         }
 
         internal System.Net.IPAddress GetPhysicalGateway()
@@ -1413,14 +1413,14 @@ namespace Vpn.Connection
         {
             try
             {
-                System.Net.IPAddress item = System.Net.IPAddress.Parse(cidr.Split('/')[0]);
-                int value = int.Parse(cidr.Split('/')[1]);
-                System.Net.IPAddress item2 = networkInterfaceHelper.NetmaskValueToIPAddress(value);
-                return (subnet: item, netmask: item2);
+                System.Net.IPAddress subnet = System.Net.IPAddress.Parse(cidr.Split('/')[0]);
+                int prefixLength = int.Parse(cidr.Split('/')[1]);
+                System.Net.IPAddress netmask = networkInterfaceHelper.NetmaskValueToIPAddress(prefixLength);
+                return (subnet: subnet, netmask: netmask);
             }
-            catch (System.Exception item)
+            catch (System.Exception ex)
             {
-                Log.Error(item, "Error in GetSubnetAndNetmask : " + item.Message);
+                Log.Error(ex, "Error in GetSubnetAndNetmask : " + ex.Message);
                 return (subnet: null, netmask: null);
             }
         }
