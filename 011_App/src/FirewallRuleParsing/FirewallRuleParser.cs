@@ -37,15 +37,15 @@ internal static class FirewallRuleParser
 		{
 			return Array.Empty<FirewallRules.FirewallRule>();
 		}
-		List<FirewallRules.FirewallRule> list = new List<FirewallRules.FirewallRule>();
-		foreach (FirewallModels.FirewallRule? item in rules)
+		List<FirewallRules.FirewallRule> builtRules = new List<FirewallRules.FirewallRule>();
+		foreach (FirewallModels.FirewallRule? sourceRule in rules)
 		{
-			if (item != null && IsSupportedAction(item.Action) && TryBuildRule(item, out var rule))
+			if (sourceRule != null && IsSupportedAction(sourceRule.Action) && TryBuildRule(sourceRule, out var rule))
 			{
-				list.Add(rule);
+				builtRules.Add(rule);
 			}
 		}
-		return list.OrderByDescending((FirewallRules.FirewallRule r) => r.Priority).ToList();
+		return builtRules.OrderByDescending((FirewallRules.FirewallRule r) => r.Priority).ToList();
 	}
 
 	private static bool IsSupportedAction(string action)
@@ -60,38 +60,38 @@ internal static class FirewallRuleParser
 	private static bool TryBuildRule(FirewallModels.FirewallRule source, out FirewallRules.FirewallRule? rule)
 	{
 		rule = null;
-		bool flag = string.Equals(source.Protocol, "tcp", StringComparison.OrdinalIgnoreCase);
-		bool flag2 = string.Equals(source.Protocol, "udp", StringComparison.OrdinalIgnoreCase);
+		bool isTcp = string.Equals(source.Protocol, "tcp", StringComparison.OrdinalIgnoreCase);
+		bool isUdp = string.Equals(source.Protocol, "udp", StringComparison.OrdinalIgnoreCase);
 		// A missing priority becomes 1. The name is built from priority and protocol, so two rules
 		// can share a name.
-		int num = source.Priority ?? 1;
-		string text = $"swglib-rule-{num}-{source.Protocol}";
-		if (!flag && !flag2)
+		int priority = source.Priority ?? 1;
+		string ruleName = $"swglib-rule-{priority}-{source.Protocol}";
+		if (!isTcp && !isUdp)
 		{
-			LogRejected(text, "protocol='" + source.Protocol + "' is not 'tcp' or 'udp'");
+			LogRejected(ruleName, "protocol='" + source.Protocol + "' is not 'tcp' or 'udp'");
 			return false;
 		}
-		if (!TryParseDestinations(source.Destination, text, out var destinations))
+		if (!TryParseDestinations(source.Destination, ruleName, out var destinations))
 		{
 			return false;
 		}
-		if (!TryParsePortRanges(source.PortRange, text, source.Protocol, out var portRanges))
+		if (!TryParsePortRanges(source.PortRange, ruleName, source.Protocol, out var portRanges))
 		{
 			return false;
 		}
 		ApplyResult action = (string.Equals(source.Action, "drop", StringComparison.OrdinalIgnoreCase) ? ApplyResult.Drop : ApplyResult.Allow);
-		FirewallRules.FirewallRule obj = new FirewallRules.FirewallRule
+		FirewallRules.FirewallRule builtRule = new FirewallRules.FirewallRule
 		{
-			Name = text,
-			Priority = num,
+			Name = ruleName,
+			Priority = priority,
 			Action = action,
 			Destinations = destinations
 		};
 		// Only one protocol list is filled. The other is left empty rather than null.
-		obj.TcpPorts = flag ? portRanges : Array.Empty<PortRange>();
-		obj.UdpPorts = flag2 ? portRanges : Array.Empty<PortRange>();
-		obj.Enabled = source.Log ?? true;
-		rule = obj;
+		builtRule.TcpPorts = isTcp ? portRanges : Array.Empty<PortRange>();
+		builtRule.UdpPorts = isUdp ? portRanges : Array.Empty<PortRange>();
+		builtRule.Enabled = source.Log ?? true;
+		rule = builtRule;
 		return true;
 	}
 
@@ -103,40 +103,40 @@ internal static class FirewallRuleParser
 			LogRejected(ruleName, "destination[] is missing or empty");
 			return false;
 		}
-		List<DestinationAddress> list = new List<DestinationAddress>();
-		foreach (string item in entries)
+		List<DestinationAddress> parsedDestinations = new List<DestinationAddress>();
+		foreach (string entry in entries)
 		{
 			// A single bad entry rejects the whole rule. Partial destination lists are never kept.
-			if (string.IsNullOrWhiteSpace(item))
+			if (string.IsNullOrWhiteSpace(entry))
 			{
 				LogRejected(ruleName, "destination entry is empty");
 				return false;
 			}
-			if (string.Equals(item, "any", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(entry, "any", StringComparison.OrdinalIgnoreCase))
 			{
-				list.Add(new DestinationAddress
+				parsedDestinations.Add(new DestinationAddress
 				{
 					Cidr = null
 				});
 				continue;
 			}
-			if (!IpSubnet.TryParseCidr(item, out var r))
+			if (!IpSubnet.TryParseCidr(entry, out var cidr))
 			{
-				LogRejected(ruleName, "destination '" + item + "' is not 'any' or a valid CIDR");
+				LogRejected(ruleName, "destination '" + entry + "' is not 'any' or a valid CIDR");
 				return false;
 			}
 			// An IPv6 CIDR parses successfully, so it is rejected here.
-			if (r.Address().AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+			if (cidr.Address().AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
 			{
-				LogRejected(ruleName, "destination '" + item + "' is IPv6; only IPv4 is supported");
+				LogRejected(ruleName, "destination '" + entry + "' is IPv6; only IPv4 is supported");
 				return false;
 			}
-			list.Add(new DestinationAddress
+			parsedDestinations.Add(new DestinationAddress
 			{
-				Cidr = r
+				Cidr = cidr
 			});
 		}
-		destinations = list;
+		destinations = parsedDestinations;
 		return true;
 	}
 
@@ -148,22 +148,22 @@ internal static class FirewallRuleParser
 			LogRejected(ruleName, "portRange[] is missing or empty");
 			return false;
 		}
-		List<PortRange> list = new List<PortRange>();
-		foreach (string item in entries)
+		List<PortRange> parsedRanges = new List<PortRange>();
+		foreach (string entry in entries)
 		{
-			if (!TryParsePortRange(item, out var range))
+			if (!TryParsePortRange(entry, out var range))
 			{
-				LogRejected(ruleName, protocol + " port entry '" + item + "' is not a valid port or range");
+				LogRejected(ruleName, protocol + " port entry '" + entry + "' is not a valid port or range");
 				return false;
 			}
-			if (OverlapsProtectedPort(range.Start, range.End, out var num))
+			if (OverlapsProtectedPort(range.Start, range.End, out var protectedPort))
 			{
-				LogRejected(ruleName, $"{protocol} range [{range.Start},{range.End}] overlaps protected port {num}");
+				LogRejected(ruleName, $"{protocol} range [{range.Start},{range.End}] overlaps protected port {protectedPort}");
 				return false;
 			}
-			list.Add(range);
+			parsedRanges.Add(range);
 		}
-		ranges = list;
+		ranges = parsedRanges;
 		return true;
 	}
 
@@ -174,23 +174,23 @@ internal static class FirewallRuleParser
 		{
 			return false;
 		}
-		int num = text!.IndexOf('-');
-		if (num < 0)
+		int dashIndex = text!.IndexOf('-');
+		if (dashIndex < 0)
 		{
-			if (ushort.TryParse(text, out var result) && result >= 1)
+			if (ushort.TryParse(text, out var port) && port >= 1)
 			{
-				range = PortRange.Create(result, result);
+				range = PortRange.Create(port, port);
 				return true;
 			}
 			return false;
 		}
-		string s = text.Substring(0, num);
-		string s2 = text.Substring(num + 1);
+		string lowerText = text.Substring(0, dashIndex);
+		string upperText = text.Substring(dashIndex + 1);
 		// Port 0 is refused and reversed ranges are rejected, e.g. "10-20" passes but "20-10" and
 		// "0-5" fail. A second '-' makes the upper part unparsable, so "1-2-3" fails.
-		if (ushort.TryParse(s, out var result2) && result2 >= 1 && ushort.TryParse(s2, out var result3) && result2 <= result3)
+		if (ushort.TryParse(lowerText, out var lowerPort) && lowerPort >= 1 && ushort.TryParse(upperText, out var upperPort) && lowerPort <= upperPort)
 		{
-			range = PortRange.Create(result2, result3);
+			range = PortRange.Create(lowerPort, upperPort);
 			return true;
 		}
 		return false;
@@ -198,13 +198,13 @@ internal static class FirewallRuleParser
 
 	private static bool OverlapsProtectedPort(ushort start, ushort end, out int port)
 	{
-		foreach (int item in ProtectedPorts)
+		foreach (int protectedPort in ProtectedPorts)
 		{
 			// Finds the first protected port inside the range, e.g. 400-500 hits 443. The
 			// protected set is a HashSet, so which port is reported can vary.
-			if (item >= start && item <= end)
+			if (protectedPort >= start && protectedPort <= end)
 			{
-				port = item;
+				port = protectedPort;
 				return true;
 			}
 		}
