@@ -75,50 +75,50 @@ namespace SwgCallbacks
                     logger.Warn(ex, "Fail to creat uri, Exception " + ex.Message + ", urlProcessed: " + url);
                 }
             }
-            string value = "No information";
+            string hostAndPath = "No information";
             if (uri != null && uri.Host != null && uri.LocalPath != null)
             {
-                value = uri.Host + uri.LocalPath;
+                hostAndPath = uri.Host + uri.LocalPath;
             }
             // The IPAddress(long) constructor reads the address in network byte order, so the uint
             // must arrive in that order.
-            IPAddress iPAddress = new IPAddress(destinationIp);
-            IPAddress iPAddress2 = new IPAddress(sourceIp);
-            ApplyResult.ThreatTypes left = (ApplyResult.ThreatTypes)threatType;
-            ApplyResult.FlagsRaised right = (ApplyResult.FlagsRaised)flags;
+            IPAddress destinationAddress = new IPAddress(destinationIp);
+            IPAddress sourceAddress = new IPAddress(sourceIp);
+            ApplyResult.ThreatTypes threat = (ApplyResult.ThreatTypes)threatType;
+            ApplyResult.FlagsRaised raisedFlags = (ApplyResult.FlagsRaised)flags;
             SnowplowTrafficActionType snowplowTrafficActionType = default;
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            switch (left)
+            Dictionary<string, string> eventData = new Dictionary<string, string>();
+            switch (threat)
             {
 
                 case ApplyResult.ThreatTypes.Pua:
                     // A PUA event is reported only when the flags equal exactly the modified flag,
                     // with no other bits set.
-                    if (right != ApplyResult.FlagsRaised.AVP_FLAGS_MODIFIED)
+                    if (raisedFlags != ApplyResult.FlagsRaised.AVP_FLAGS_MODIFIED)
                     {
                         return;
                     }
-                    dictionary = ParseAdditionalEventData(additionalEventData);
+                    eventData = ParseAdditionalEventData(additionalEventData);
                     snowplowTrafficActionType = SnowplowTrafficActionType.MalwareShadowCalculated;
                     break;
                 case ApplyResult.ThreatTypes.FileScanner:
                     snowplowTrafficActionType = SnowplowTrafficActionType.MalwareVirusScan;
-                    dictionary = ParseAdditionalEventData(additionalEventData);
-                    string physDevPath = string.Empty;
-                    if (dictionary.ContainsKey("infectionName"))
+                    eventData = ParseAdditionalEventData(additionalEventData);
+                    string infectionName = string.Empty;
+                    if (eventData.ContainsKey("infectionName"))
                     {
-                        physDevPath = dictionary["infectionName"];
+                        infectionName = eventData["infectionName"];
                     }
                     // A fully downloaded file upgrades the report to payload-blocked; any other
                     // flag value keeps the plain virus-scan action.
-                    switch (right)
+                    switch (raisedFlags)
                     {
                         case ApplyResult.FlagsRaised.AVP_FLAGS_FILE_FULLY_DOWNLOADED:
-                            logger.Info("Malicious payload was blocked: " + physDevPath);
+                            logger.Info("Malicious payload was blocked: " + infectionName);
                             snowplowTrafficActionType = SnowplowTrafficActionType.MalwarePayloadBlocked;
                             break;
                         case ApplyResult.FlagsRaised.AVP_FLAGS_REQUIRES_POST_SCAN:
-                            logger.Info("Large file is being scanned for malware: " + physDevPath);
+                            logger.Info("Large file is being scanned for malware: " + infectionName);
                             break;
                     }
                     break;
@@ -126,7 +126,7 @@ namespace SwgCallbacks
                     snowplowTrafficActionType = SnowplowTrafficActionType.MalwareProtectionNotResponding;
                     break;
                 case ApplyResult.ThreatTypes.DeviceQueueFull:
-                    switch (right)
+                    switch (raisedFlags)
                     {
                         case ApplyResult.FlagsRaised.AVP_FLAGS_ERROR_SENDING_HEADER:
                             snowplowTrafficActionType = SnowplowTrafficActionType.MalwareDeviceQueueFullSkip;
@@ -142,12 +142,12 @@ namespace SwgCallbacks
                 default:
                     return;
             }
-            string[] array = null;
+            string[] categoryList = null;
             if (!categories.IsNullOrEmpty())
             {
                 // Quotes are removed, then the list is split on ';'; for example
                 // "\"ads\";\"news\"" becomes ["ads","news"].
-                array = categories.Replace("\"", string.Empty).Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
+                categoryList = categories.Replace("\"", string.Empty).Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
             }
             // Scan and not-responding use the plain traffic event; the other malware actions also
             // carry the parsed key/value data.
@@ -155,13 +155,13 @@ namespace SwgCallbacks
             {
                 case SnowplowTrafficActionType.MalwareVirusScan:
                 case SnowplowTrafficActionType.MalwareProtectionNotResponding:
-                    eventReporter.ReportEvent(ReportingEvent.BuildTrafficEvent(url, uri?.Host ?? "No information", value, uri?.Query ?? "No information", iPAddress2.ToString(), iPAddress.ToString(), snowplowTrafficActionType, array, policyName, ruleName));
+                    eventReporter.ReportEvent(ReportingEvent.BuildTrafficEvent(url, uri?.Host ?? "No information", hostAndPath, uri?.Query ?? "No information", sourceAddress.ToString(), destinationAddress.ToString(), snowplowTrafficActionType, categoryList, policyName, ruleName));
                     break;
                 case SnowplowTrafficActionType.MalwarePayloadBlocked:
                 case SnowplowTrafficActionType.MalwareShadowCalculated:
                 case SnowplowTrafficActionType.MalwareDeviceQueueFullSkip:
                 case SnowplowTrafficActionType.MalwareDeviceQueueFullDrop:
-                    eventReporter.ReportEvent(ReportingEvent.BuildTrafficMPEvent(snowplowTrafficActionType, url, uri?.Host ?? "No information", value, uri?.Query ?? "No information", iPAddress2.ToString(), iPAddress.ToString(), array, dictionary));
+                    eventReporter.ReportEvent(ReportingEvent.BuildTrafficMPEvent(snowplowTrafficActionType, url, uri?.Host ?? "No information", hostAndPath, uri?.Query ?? "No information", sourceAddress.ToString(), destinationAddress.ToString(), categoryList, eventData));
                     break;
             }
         }
@@ -176,25 +176,25 @@ namespace SwgCallbacks
             {
                 return new Dictionary<string, string>();
             }
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            string[] array = data.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string text in array)
+            Dictionary<string, string> parsedData = new Dictionary<string, string>();
+            string[] pairs = data.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string pair in pairs)
             {
                 // Because empty parts are removed, "k=" yields one element and is skipped, and
                 // "a=b=c" yields three and is skipped as well.
-                string[] array2 = text.Split(new char[1] { '=' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                if (array2.Length != 2)
+                string[] keyAndValue = pair.Split(new char[1] { '=' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                if (keyAndValue.Length != 2)
                 {
-                    logger.Warn("Unexpected number of elements in additionalEventData entry." + $"Expected 2, received {array2.Length}. Failed item: {text}, Original data: {data}");
+                    logger.Warn("Unexpected number of elements in additionalEventData entry." + $"Expected 2, received {keyAndValue.Length}. Failed item: {pair}, Original data: {data}");
                 }
                 else
                 {
                     // Add throws on a repeated key, and the caller does not catch it, so the
                     // exception escapes the traffic callback.
-                    dictionary.Add(array2[0], array2[1]);
+                    parsedData.Add(keyAndValue[0], keyAndValue[1]);
                 }
             }
-            return dictionary;
+            return parsedData;
         }
 
         /// <summary>
