@@ -214,14 +214,14 @@ namespace LogsCollection {
 		/// <summary>
 		/// A category that is disabled never runs its action.
 		/// </summary>
-		private void RunIfEnabled(DiagnosticsCollection.DiagnosticCategory a, Action b) {
-			if (!featureToggles.IsEnabled(a)) {
+		private void RunIfEnabled(DiagnosticsCollection.DiagnosticCategory category, Action collect) {
+			if (!featureToggles.IsEnabled(category)) {
 				return;
 			}
-			b();
+			collect();
 		}
 		private Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> BuildCollectors() {
-			var _ = new Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> {
+			var collectors = new Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> {
 				{ DiagnosticsCollection.DiagnosticCategory.ApplicationLogs, CollectApplicationLogs },
 				{ DiagnosticsCollection.DiagnosticCategory.ServiceLogs, diagnosticsCollector.ClearCollectedData},
 				{ DiagnosticsCollection.DiagnosticCategory.GroupPolicies, CollectGroupPolicies},
@@ -243,10 +243,10 @@ namespace LogsCollection {
 			// Extensive categories are chosen once per run, when the map is built; a change raised
 			// during a run takes effect on the next one.
 			if (isExtensiveLogsCollectionEnabled) {
-				_.TryAdd(DiagnosticsCollection.DiagnosticCategory.ServiceDumpFiles, diagnosticsCollector.StopCollection);
-				_.TryAdd(DiagnosticsCollection.DiagnosticCategory.SpeedTest, RunSpeedTest);
+				collectors.TryAdd(DiagnosticsCollection.DiagnosticCategory.ServiceDumpFiles, diagnosticsCollector.StopCollection);
+				collectors.TryAdd(DiagnosticsCollection.DiagnosticCategory.SpeedTest, RunSpeedTest);
 			}
-			return _;
+			return collectors;
 		}
 		private void ReportCompleted() {
 			// Manual runs carry the request id so analytics events can be matched to the user's
@@ -260,7 +260,7 @@ namespace LogsCollection {
 		private void RunCollection() {
 			isRunning = true;
 			ReportStatus("LogsCollection_StartingJob");
-			string _ = DorlaTorProcess.GetCollectedLogsDirectory();
+			string collectedLogsDirectory = DorlaTorProcess.GetCollectedLogsDirectory();
 			try {
 				if (logsMode == LogsCollectionMode.Manual) {
 					eventReporter.ReportEvent(ReportingEvent.BuildEvent("Logs", "support|support|run_troubleshooting_start").WithContextParam("request_id", logsRequest?.RequestId));
@@ -269,17 +269,17 @@ namespace LogsCollection {
 				}
 				// Local time to the second, e.g. 20240131094500; the same value is passed to
 				// ReplaceText below.
-				string path = DateTime.Now.ToString("yyyyMMddHHmmss");
-				string text = textUtilities.GetSafeHostName(deviceContext.DeviceId);
+				string timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+				string safeHostName = textUtilities.GetSafeHostName(deviceContext.DeviceId);
 				// Shape is tenant-timestamp-user-device; it names both the temp directory and the
 				// saved zip.
-				fileName = $"{deviceContext.TenantId}-{path}-{userProfile.UserID}-{text}";
+				fileName = $"{deviceContext.TenantId}-{timestamp}-{userProfile.UserID}-{safeHostName}";
 				collectionDirectory = Path.Combine(((UserProfileManager)profileSyncTarget).GetUserProfileDir(), "Temp", fileName);
 				// The archive sits beside the collection directory, e.g. ...\Temp\name and
 				// ...\Temp\name.zip, so deleting the directory does not remove it.
 				archivePath = collectionDirectory + ".zip";
 				diagnosticsCollector.SetOutputPath(collectionDirectory);
-				Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> next = BuildCollectors();
+				Dictionary<DiagnosticsCollection.DiagnosticCategory, Action> collectors = BuildCollectors();
 				// Runs after BuildCollectors, so GroupPolicies stays in the map but RunIfEnabled skips
 				// it; the toggle, not the dictionary, decides what executes.
 				DisableUnsupportedCategories();
@@ -290,14 +290,14 @@ namespace LogsCollection {
 				// Cancellation is only checked between actions, so a running action finishes (or
 				// honours the shared token itself) before the loop stops; the dictionary's
 				// enumeration order sets the run order.
-				foreach (KeyValuePair<DiagnosticsCollection.DiagnosticCategory, Action> keyValuePair in next) {
-					RunIfEnabled(keyValuePair.Key, keyValuePair.Value);
+				foreach (KeyValuePair<DiagnosticsCollection.DiagnosticCategory, Action> collector in collectors) {
+					RunIfEnabled(collector.Key, collector.Value);
 					if (cancellationTokenSource.IsCancellationRequested) {
 						break;
 					}
 				}
 				ReportStatus("LogsCollection_CompressingFiles");
-				textUtilities.ReplaceText(path, archivePath, collectionDirectory);
+				textUtilities.ReplaceText(timestamp, archivePath, collectionDirectory);
 				// Cancellation after compressing ends the run before anything is copied to the
 				// collected-logs directory; the finally block still cleans up and reports Cancel.
 				if (cancellationTokenSource.IsCancellationRequested) {
@@ -305,13 +305,13 @@ namespace LogsCollection {
 					completedStatus = LogCollectionCompletedStatus.Cancel;
 					return;
 				}
-				Directory.CreateDirectory(_);
-				string text2 = Path.Combine(_, fileName + ".zip");
-				logger.Info("Saving logs to disk, path " + text2);
+				Directory.CreateDirectory(collectedLogsDirectory);
+				string savedArchivePath = Path.Combine(collectedLogsDirectory, fileName + ".zip");
+				logger.Info("Saving logs to disk, path " + savedArchivePath);
 				// Overwrites any existing file of the same name, which can only happen if two runs
 				// start within the same second.
-				File.Copy(archivePath, text2, true);
-				textUtilities.NormalizeText(text2);
+				File.Copy(archivePath, savedArchivePath, true);
+				textUtilities.NormalizeText(savedArchivePath);
 				completedStatus = LogCollectionCompletedStatus.Success;
 				ReportCompleted();
 			} catch (Exception ex) {
@@ -332,14 +332,14 @@ namespace LogsCollection {
 				// last argument is the collected-logs directory.
 				if (logsMode == LogsCollectionMode.Automatic) {
 					GetUiCallbacks()?.OnLogsCollectionCompleted(new LogsCollectionCompletedArgs(
-						completedStatus, fileName, string.Empty, _));
+						completedStatus, fileName, string.Empty, collectedLogsDirectory));
 				}
 			}
 		}
 		static LogsCollectionService() {
 			logger = LogManager.GetCurrentClassLogger();
 		}
-		private void OnExtensiveLogsCollectionChanged(object a, bool b) { IsExtensiveLogsCollectionEnabled = b; }
-		private void OnCollectorStatus(object sender, string a) { ReportStatus(a); }
+		private void OnExtensiveLogsCollectionChanged(object sender, bool isEnabled) { IsExtensiveLogsCollectionEnabled = isEnabled; }
+		private void OnCollectorStatus(object sender, string status) { ReportStatus(status); }
 	}
 }
