@@ -145,26 +145,26 @@ namespace KillSwitch
                 }
                 try
                 {
-                    var list = new List<ILabeled>();
+                    var allowRules = new List<ILabeled>();
                     if (vpnServerAddress != null)
                     {
-                        list.Add(NetfilterRuleManager.CreateAllowRule(vpnServerAddress, 0, "KillSwitch_1"));
-                        list.Add(NetfilterRuleManager.CreateAllowRule(vpnServerAddress, 80, "KillSwitch_1", null, NfRuleLayerLevel.Application, NfRuleDirection.Both));
+                        allowRules.Add(NetfilterRuleManager.CreateAllowRule(vpnServerAddress, 0, "KillSwitch_1"));
+                        allowRules.Add(NetfilterRuleManager.CreateAllowRule(vpnServerAddress, 80, "KillSwitch_1", null, NfRuleLayerLevel.Application, NfRuleDirection.Both));
                     }
                     if (hostAddress != null)
                     {
-                        list.Add(NetfilterRuleManager.CreateAllowRule(hostAddress, 0, "KillSwitch_1"));
+                        allowRules.Add(NetfilterRuleManager.CreateAllowRule(hostAddress, 0, "KillSwitch_1"));
                     }
                     // This allows port 53 to any address so name resolution keeps working while
                     // everything else is blocked.
-                    list.Add(NetfilterRuleManager.CreateAllowRule(null, 53, "KillSwitch_1"));
-                    activeRules.InsertRange(0, list);
+                    allowRules.Add(NetfilterRuleManager.CreateAllowRule(null, 53, "KillSwitch_1"));
+                    activeRules.InsertRange(0, allowRules);
                     // The allow rules are applied before the block-all rule, so the VPN, host and
                     // DNS paths stay open at the moment the block takes effect.
-                    NetfilterRuleManager.ApplyRules(list, prepend: true);
-                    IList<ILabeled> list2 = CreateBlockAllRules("KillSwitch_1");
-                    activeRules.AddRange(list2);
-                    NetfilterRuleManager.ApplyRules(list2, prepend: false);
+                    NetfilterRuleManager.ApplyRules(allowRules, prepend: true);
+                    IList<ILabeled> blockAllRules = CreateBlockAllRules("KillSwitch_1");
+                    activeRules.AddRange(blockAllRules);
+                    NetfilterRuleManager.ApplyRules(blockAllRules, prepend: false);
                     eventReporter.ReportEvent
                     (
                         ReportingEventV2.BuildNetworkKillSwitchEnableEndEvent(DateTime.UtcNow)
@@ -276,11 +276,11 @@ namespace KillSwitch
                     // On a network change, every tracked rule is removed without reporting any
                     // event, so the OpenVPN adapter can reach the network. Removal here goes by
                     // rule, not by group, and rulesApplied is left as it is.
-                    var list = Interlocked.Exchange(ref activeRules, new List<ILabeled>());
-                    if (list.Count > 0)
+                    var removedRules = Interlocked.Exchange(ref activeRules, new List<ILabeled>());
+                    if (removedRules.Count > 0)
                     {
                         Logger.Info("Removing current Kill Switch rules - to let OpenVPN adapter initialize connection.");
-                        NetfilterRuleManager.RemoveRules(list);
+                        NetfilterRuleManager.RemoveRules(removedRules);
                     }
                 };
             }
@@ -313,35 +313,35 @@ namespace KillSwitch
                     $"(sdp:{sdpAddress != null} host:{hostAddress != null} api:{apiAddress != null}); " +
                     $"missing allow rules omitted");
             }
-            List<ILabeled> list = new List<ILabeled>();
+            List<ILabeled> alwaysOnRules = new List<ILabeled>();
             if (sdpAddress != null)
             {
-                list.Add(NetfilterRuleManager.CreateAllowRule(sdpAddress, 0, "KillSwitch_2"));
+                alwaysOnRules.Add(NetfilterRuleManager.CreateAllowRule(sdpAddress, 0, "KillSwitch_2"));
             }
             if (hostAddress != null)
             {
-                list.Add(NetfilterRuleManager.CreateAllowRule(hostAddress, 0, "KillSwitch_2"));
+                alwaysOnRules.Add(NetfilterRuleManager.CreateAllowRule(hostAddress, 0, "KillSwitch_2"));
             }
             if (apiAddress != null)
             {
-                list.Add(NetfilterRuleManager.CreateAllowRule(apiAddress, 0, "KillSwitch_2"));
+                alwaysOnRules.Add(NetfilterRuleManager.CreateAllowRule(apiAddress, 0, "KillSwitch_2"));
             }
-            list.AddRange(CreateBlockAllRules("KillSwitch_2"));
-            return list;
+            alwaysOnRules.AddRange(CreateBlockAllRules("KillSwitch_2"));
+            return alwaysOnRules;
         }
 
         private IPAddress ResolveIpv4Address(string host)
         {
-            IPAddress iPAddress = null;
+            IPAddress ipv4Address = null;
             try
             {
                 // The resolve call is given a 10000 timeout. Only the first IPv4 result is taken,
                 // and IPv6 answers are skipped.
-                foreach (IPAddress item in CustomDnsClient.Resolve(host, null, 10000, false, true))
+                foreach (IPAddress address in CustomDnsClient.Resolve(host, null, 10000, false, true))
                 {
-                    if (item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     {
-                        iPAddress = item;
+                        ipv4Address = address;
                         break;
                     }
                 }
@@ -350,16 +350,16 @@ namespace KillSwitch
             {
                 // If a match was already found before the enumeration threw, that address is kept
                 // and the exception is dropped.
-                if (iPAddress == null)
+                if (ipv4Address == null)
                 {
                     throw;
                 }
             }
-            if (iPAddress == null)
+            if (ipv4Address == null)
             {
                 throw new Exception("Unable to resolve to ipv4 address!");
             }
-            return iPAddress;
+            return ipv4Address;
         }
 
         private void ClearRules(bool keepAlwaysOnRules = false)
@@ -373,14 +373,14 @@ namespace KillSwitch
             }
             lock (SyncRoot)
             {
-                List<ILabeled> list = Interlocked.Exchange(ref activeRules, rules);
+                List<ILabeled> previousRules = Interlocked.Exchange(ref activeRules, rules);
                 if (keepAlwaysOnRules)
                 {
                     // The always-on rules are applied before the KillSwitch_1 rules are removed,
                     // so no moment passes without a block.
                     NetfilterRuleManager.ApplyRules(rules, prepend: false);
                 }
-                if (list.Count == 0)
+                if (previousRules.Count == 0)
                 {
                     // When nothing was tracked, the group removal and the events are skipped. The
                     // new always-on rules have still been applied at this point.
