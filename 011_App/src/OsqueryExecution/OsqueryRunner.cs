@@ -139,9 +139,9 @@ namespace OsqueryExecution
             {
                 return null;
             }
-            return (from value in from result in JsonHelper.DeserializeAndVerify<IList<IDictionary<object, object>>>(input)
-                                  from str2 in result.Values
-                                  select str2
+            return (from value in from row in JsonHelper.DeserializeAndVerify<IList<IDictionary<object, object>>>(input)
+                                  from columnValue in row.Values
+                                  select columnValue
                     select value.ToString()).ToList();
         }
     }
