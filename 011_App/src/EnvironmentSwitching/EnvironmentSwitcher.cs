@@ -34,7 +34,7 @@ public sealed class EnvironmentSwitcher : IEnvironmentUpdater
 	public async Task UpdateEnvironment(string environment)
 	{
 		// Captured before the update so the UI is told only when the environment actually moved.
-		string text = global::DorlaTor.Core.ConfigurationManager.SnapshotEnvironment();
+		string previousEnvironment = global::DorlaTor.Core.ConfigurationManager.SnapshotEnvironment();
 		// An invalid environment returns before anything is closed, leaving the current channel
 		// and settings untouched.
 		if (!global::DorlaTor.Core.ConfigurationManager.IsEnvironmentValid(environment))
@@ -49,7 +49,7 @@ public sealed class EnvironmentSwitcher : IEnvironmentUpdater
 		global::DorlaTor.Core.ConfigurationManager.UpdateEnvironment(environment);
 		Log.Info("phase[1/3 of identity] - environment switch - setting environment: " + global::DorlaTor.Core.ConfigurationManager.CurrentEnvironment);
 		_configurationManager.Identity.setEnvironment(global::DorlaTor.Core.ConfigurationManager.CurrentEnvironment);
-		NotifyEnvironmentChanged(text, environment);
+		NotifyEnvironmentChanged(previousEnvironment, environment);
 		// Each follow-up step has its own catch so a reporter failure cannot stop the reconnect
 		// below, and neither can fail the switch already committed.
 		try
@@ -64,9 +64,9 @@ public sealed class EnvironmentSwitcher : IEnvironmentUpdater
 		{
 			await _sdpV2Manager.Reconnect().ConfigureAwait(continueOnCapturedContext: false);
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			Log.Error(ex2, "sdpv2 connection failed during env switch");
+			Log.Error(ex, "sdpv2 connection failed during env switch");
 		}
 	}
 
