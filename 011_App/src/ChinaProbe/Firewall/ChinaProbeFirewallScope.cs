@@ -62,19 +62,19 @@ namespace ChinaProbe.Firewall
                 // Two attempts at most before giving up.
                 for (int i = 1; i <= 2; i++)
                 {
-                    bool flag;
+                    bool isRemoved;
                     try
                     {
-                        flag = _netfilter.RuleExists("ChinaProbeFirewall");
+                        isRemoved = _netfilter.RuleExists("ChinaProbeFirewall");
                     }
                     catch (Exception ex)
                     {
                         Log.Error(ex, $"China probe firewall: removing {"ChinaProbeFirewall"} threw " + $"(attempt {i}/{2})");
                         // A throwing check counts as a failed attempt and goes on to the next try.
-                        flag = false;
+                        isRemoved = false;
                     }
 
-                    if (flag)
+                    if (isRemoved)
                     {
                         // Ownership is released only on this path, so a failed close keeps the
                         // scope held and later opens are refused.
@@ -86,9 +86,9 @@ namespace ChinaProbe.Firewall
                     Log.Error($"China probe firewall: {"ChinaProbeFirewall"} is still resident after removal " + $"(attempt {i}/{2})");
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Log.Error(ex2, "China probe firewall: removing ChinaProbeFirewall failed outright");
+                Log.Error(ex, "China probe firewall: removing ChinaProbeFirewall failed outright");
             }
 
             Log.Error("China probe firewall: ChinaProbeFirewall could not be removed and may still be enforced; refusing further passes rather than sharing the group");
