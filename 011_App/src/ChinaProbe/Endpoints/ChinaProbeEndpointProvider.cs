@@ -152,9 +152,9 @@ namespace ChinaProbe.Endpoints
             {
                 return "rejected by URI construction (" + ex.GetType().Name + ")";
             }
-            catch (ArgumentException ex2)
+            catch (ArgumentException ex)
             {
-                return "rejected by endpoint validation (" + ex2.GetType().Name + ")";
+                return "rejected by endpoint validation (" + ex.GetType().Name + ")";
             }
 
             return null;
