@@ -449,7 +449,7 @@ namespace OpenVpnManagement
         /// </summary>
         private static Process[] GetOpenVPNProcesses()
         {
-            var list = new List<Process>();
+            var processes = new List<Process>();
             try
             {
                 var openVPNProcesses = Process.GetProcessesByName("openvpn");
@@ -465,7 +465,7 @@ namespace OpenVpnManagement
                         if (Path.GetDirectoryName(p.MainModule?.FileName).Equals(dorlaTorProcessPath,
                             StringComparison.OrdinalIgnoreCase))
                         {
-                            list.Add(p);
+                            processes.Add(p);
                         }
                     }
                     catch (Exception)
@@ -478,7 +478,7 @@ namespace OpenVpnManagement
             {
                 Logger.Warn(e, "Error reading openvpn process list");
             }
-            return list.ToArray();
+            return processes.ToArray();
         }
 
         private static void SendExitSignalToOpenVpn()
@@ -546,9 +546,9 @@ namespace OpenVpnManagement
             Task.WaitAll(tasks.ToArray());
         }
 
-        private void ExecuteAsyncEvent(LogMessage obj)
+        private void ExecuteAsyncEvent(LogMessage message)
         {
-            Logger.Trace($"Extracted async event:  {obj.GetKind()}: {obj.Message}, waitState={_waitState}");
+            Logger.Trace($"Extracted async event:  {message.GetKind()}: {message.Message}, waitState={_waitState}");
             // While a command is waiting for its reply, notifications are queued so that handlers
             // run one at a time; FinishHoldWait dispatches them in arrival order once the lock is
             // released.
@@ -558,7 +558,7 @@ namespace OpenVpnManagement
                 Logger.Trace("lock(todo)");
                 lock (_todo)
                 {
-                    _todo.Add(obj);
+                    _todo.Add(message);
                 }
                 Logger.Trace("lock(todo) released");
             }
@@ -566,7 +566,7 @@ namespace OpenVpnManagement
             {
                 // We are idle right now, this makes sure everything is in sync again
                 // by executing E sequentially
-                DispatchAsyncEvent(obj);
+                DispatchAsyncEvent(message);
             }
         }
 
@@ -574,7 +574,7 @@ namespace OpenVpnManagement
         /// Advances the command state machine by one step per reply. Startup runs "log on all" or
         /// "log on", then "state on", then "hold release", after which the state returns to None.
         /// </summary>
-        private void DispatchResponse(string obj)
+        private void DispatchResponse(string response)
         {
             switch (_waitState)
             {
@@ -587,7 +587,7 @@ namespace OpenVpnManagement
                 case ManagementLockState.WaitingLogOn:
                     // No break, intentional
                 case ManagementLockState.WaitingLogFinish:
-                    HandleState(obj);
+                    HandleState(response);
                     break;
 
                 case ManagementLockState.WaitingStateResponse:
@@ -645,7 +645,7 @@ namespace OpenVpnManagement
         /// </summary>
         private void FinishHoldWait()
         {
-            LogMessage obj = null;
+            LogMessage queuedMessage = null;
 
             Logger.Trace("ReleaseLock() exit");
 
@@ -654,7 +654,7 @@ namespace OpenVpnManagement
             {
                 if (_todo.Count > 0)
                 {
-                    obj = _todo[0];
+                    queuedMessage = _todo[0];
                     _todo.RemoveAt(0);
                 }
             }
@@ -665,12 +665,12 @@ namespace OpenVpnManagement
             // arriving in between is queued behind it instead of overtaking it.
             _waitState = ManagementLockState.None;
 
-            if (obj != null)
+            if (queuedMessage != null)
             {
                 // We just released a lock, so we are idle now.
                 // In case any event was queued up in the background
                 // while we were waiting disaptch it now.
-                DispatchAsyncEvent(obj);
+                DispatchAsyncEvent(queuedMessage);
             }
 
             Logger.Trace("ReleaseLock() exit");
@@ -706,25 +706,25 @@ namespace OpenVpnManagement
             ManagementWrite("state on");
         }
 
-        private void DispatchAsyncEvent(LogMessage obj)
+        private void DispatchAsyncEvent(LogMessage message)
         {
-            Logger.Trace($"ExecuteAsyncEvent({obj.GetKind()})");
-            switch (obj.GetKind())
+            Logger.Trace($"ExecuteAsyncEvent({message.GetKind()})");
+            switch (message.GetKind())
             {
                 case LogMessage.MessageKind.verification_needed:
-                    HandlePasswordNeed(obj);
+                    HandlePasswordNeed(message);
                     break;
 
                 case LogMessage.MessageKind.hold:
-                    HandleHold(obj);
+                    HandleHold(message);
                     break;
 
                 case LogMessage.MessageKind.state_line:
-                    HandleStateSingleLine(obj);
+                    HandleStateSingleLine(message);
                     break;
 
                 case LogMessage.MessageKind.log_line:
-                    HandleLog(obj);
+                    HandleLog(message);
                     break;
 
                 case LogMessage.MessageKind.fatal_error:
@@ -735,19 +735,19 @@ namespace OpenVpnManagement
                 default:
                     break;
             }
-            Logger.Trace($"ExecuteAsyncEvent({obj.GetKind()}) finished");
+            Logger.Trace($"ExecuteAsyncEvent({message.GetKind()}) finished");
         }
 
-        private void HandleLog(LogMessage obj)
+        private void HandleLog(LogMessage message)
         {
-            ExtractLogLineParts(obj.Message);
+            ExtractLogLineParts(message.Message);
             // Only pushed option lines are inspected. The first "dhcp-option DNS" and the first
             // "route-gateway" entry are taken, and either value is passed as null when absent.
-            if (obj.Message.Contains("PUSH_REPLY", StringComparison.InvariantCultureIgnoreCase))
+            if (message.Message.Contains("PUSH_REPLY", StringComparison.InvariantCultureIgnoreCase))
             {
                 string dns = null;
                 string gatewayIp = null;
-                string[] splits = obj.Message.Split(',');
+                string[] splits = message.Message.Split(',');
                 string dnsRow =
                     splits.FirstOrDefault(x => x.StartsWith("dhcp-option DNS", StringComparison.InvariantCultureIgnoreCase));
                 if (dnsRow != null)
@@ -806,19 +806,19 @@ namespace OpenVpnManagement
             }
         }
 
-        private void HandleStateSingleLine(LogMessage obj)
+        private void HandleStateSingleLine(LogMessage message)
         {
-            string[] parts = obj.GetDetails();
+            string[] parts = message.GetDetails();
             HandleStateStringParts(parts);
 
-            Logger.Info("State change: " + obj.GetDetails()[1]);
+            Logger.Info("State change: " + message.GetDetails()[1]);
         }
 
-        private void HandleHold(LogMessage obj)
+        private void HandleHold(LogMessage message)
         {
             // The hold is released only on a "Waiting" hold message and only while _releaseHold is
             // set; SendQuit and SendReconnect clear it so a stopping client is not released again.
-            if (obj.Message.Contains("Waiting") && _releaseHold)
+            if (message.Message.Contains("Waiting") && _releaseHold)
             {
                 // _firstRun is never set to true in this class, so unless it is set elsewhere,
                 // "log on" without history is the path taken.
@@ -835,11 +835,11 @@ namespace OpenVpnManagement
             }
         }
 
-        /// <param name="obj"></param>
+        /// <param name="message"></param>
         /// <remarks> >PASSWORD:Need 'Auth' username/password or >PASSWORD:Need 'Private Key' password</remarks>
-        private void HandlePasswordNeed(LogMessage obj)
+        private void HandlePasswordNeed(LogMessage message)
         {
-            string[] parts = obj.GetDetails();
+            string[] parts = message.GetDetails();
             string args = parts[0];
             string subcmd = parts[1];
             string response = parts[2];
