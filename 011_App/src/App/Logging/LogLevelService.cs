@@ -86,43 +86,43 @@ namespace App.Logging
         /// </summary>
         public void Refresh()
         {
-            DateTime? dateTime = logLevelStore.ReadExtensiveTraceUntilUtc();
-            bool flag = false;
-            TimeSpan zero = TimeSpan.Zero;
+            DateTime? traceUntilUtc = logLevelStore.ReadExtensiveTraceUntilUtc();
+            bool isWindowActive = false;
+            TimeSpan remaining = TimeSpan.Zero;
             lock (syncRoot)
             {
-                if (dateTime.HasValue && DateTime.UtcNow < dateTime.Value)
+                if (traceUntilUtc.HasValue && DateTime.UtcNow < traceUntilUtc.Value)
                 {
                     extensiveTraceActive = true;
-                    extensiveTraceUntilUtc = dateTime.Value;
+                    extensiveTraceUntilUtc = traceUntilUtc.Value;
                     effectiveSeverity = "TRACE";
                     // Remaining time, e.g. an end time 2 days 3 hours ahead gives 2d 3h 0m.
                     // ScheduleRevert clamps a negative value, in case the clock passes the end
                     // time between the two reads.
-                    zero = dateTime.Value - DateTime.UtcNow;
-                    flag = true;
+                    remaining = traceUntilUtc.Value - DateTime.UtcNow;
+                    isWindowActive = true;
                 }
             }
-            if (flag)
+            if (isWindowActive)
             {
                 ApplyMinimumLevel("TRACE");
                 BroadcastLogLevelChanged("TRACE");
-                ScheduleRevert(zero);
+                ScheduleRevert(remaining);
                 // Reads extensiveTraceUntilUtc outside the lock; it was set above in this same
                 // call.
-                Log.Info("Extensive trace window re-armed at startup; reverts in {Remaining}, at {RevertLocalTime} (local)", FormatRemaining(zero), extensiveTraceUntilUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
+                Log.Info("Extensive trace window re-armed at startup; reverts in {Remaining}, at {RevertLocalTime} (local)", FormatRemaining(remaining), extensiveTraceUntilUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
             }
-            else if (dateTime.HasValue)
+            else if (traceUntilUtc.HasValue)
             {
                 logLevelStore.ClearExtensiveTraceUntilUtc();
-                string text;
+                string severity;
                 lock (syncRoot)
                 {
                     effectiveSeverity = configuredSeverity;
-                    text = configuredSeverity;
+                    severity = configuredSeverity;
                 }
-                ApplyMinimumLevel(text);
-                BroadcastLogLevelChanged(text);
+                ApplyMinimumLevel(severity);
+                BroadcastLogLevelChanged(severity);
                 RaiseExpired();
             }
         }
@@ -140,7 +140,7 @@ namespace App.Logging
         /// </summary>
         public void Close()
         {
-            DateTime dateTime;
+            DateTime traceUntilUtc;
             lock (syncRoot)
             {
                 if (disposed)
@@ -150,12 +150,12 @@ namespace App.Logging
                 extensiveTraceActive = true;
                 extensiveTraceUntilUtc = DateTime.UtcNow + ExtensiveTraceDuration;
                 effectiveSeverity = "TRACE";
-                dateTime = extensiveTraceUntilUtc;
+                traceUntilUtc = extensiveTraceUntilUtc;
             }
-            logLevelStore.WriteExtensiveTraceUntilUtc(dateTime);
+            logLevelStore.WriteExtensiveTraceUntilUtc(traceUntilUtc);
             ApplyMinimumLevel("TRACE");
             BroadcastLogLevelChanged("TRACE");
-            Log.Info("Extensive trace window started; reverts in {Remaining}, at {RevertLocalTime} (local)", FormatRemaining(ExtensiveTraceDuration), dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
+            Log.Info("Extensive trace window started; reverts in {Remaining}, at {RevertLocalTime} (local)", FormatRemaining(ExtensiveTraceDuration), traceUntilUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
             ScheduleRevert(ExtensiveTraceDuration);
         }
 
@@ -183,7 +183,7 @@ namespace App.Logging
 
         private void EndExtensiveTrace(bool expired)
         {
-            string text;
+            string severity;
             lock (syncRoot)
             {
                 // Makes ending idempotent, so a timer callback racing with Open only reverts once.
@@ -193,26 +193,26 @@ namespace App.Logging
                 }
                 extensiveTraceActive = false;
                 effectiveSeverity = configuredSeverity;
-                text = configuredSeverity;
+                severity = configuredSeverity;
             }
             StopRevertTimer();
             logLevelStore.ClearExtensiveTraceUntilUtc();
-            ApplyMinimumLevel(text);
-            BroadcastLogLevelChanged(text);
+            ApplyMinimumLevel(severity);
+            BroadcastLogLevelChanged(severity);
             if (expired)
             {
-                Log.Info("Extensive trace window expired; reverting log level to {Severity}", text);
+                Log.Info("Extensive trace window expired; reverting log level to {Severity}", severity);
                 RaiseExpired();
             }
             else
             {
-                Log.Info("Extensive trace window ended; reverting log level to {Severity}", text);
+                Log.Info("Extensive trace window ended; reverting log level to {Severity}", severity);
             }
         }
 
         private void SetLogLevel(string severity)
         {
-            bool flag;
+            bool appliesNow;
             lock (syncRoot)
             {
                 // A case-insensitive match with the configured level is a no-op: nothing is
@@ -224,14 +224,14 @@ namespace App.Logging
                 configuredSeverity = severity;
                 // During a trace window the new level is only stored and remembered. It takes
                 // effect when the window ends.
-                flag = !extensiveTraceActive;
-                if (flag)
+                appliesNow = !extensiveTraceActive;
+                if (appliesNow)
                 {
                     effectiveSeverity = severity;
                 }
             }
             logLevelStore.Write(severity);
-            if (flag)
+            if (appliesNow)
             {
                 ApplyMinimumLevel(severity);
                 BroadcastLogLevelChanged(severity);
