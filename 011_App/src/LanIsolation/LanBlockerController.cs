@@ -75,8 +75,8 @@ namespace LanIsolation
 			
 			// The comparer is given both lists in the same gateway-then-mask order, so adapters
 			// that are only enumerated in a different order do not count as a change.
-			bool flag = !orderedSource.SequenceEqual(orderedActiveAdapters, adapterComparer);
-			if (flag)
+			bool adaptersChanged = !orderedSource.SequenceEqual(orderedActiveAdapters, adapterComparer);
+			if (adaptersChanged)
 			{
 				RuleGroupNumber nextGroup;
 				if (ActiveGroup != RuleGroupNumber.LanBlocker_1)
@@ -92,7 +92,7 @@ namespace LanIsolation
 				// is still made against them.
 				RuleGroups[(int)nextGroup].Adapters = source;
 			}
-			return flag;
+			return adaptersChanged;
 		}
 
 		public LanBlockerController(IFirewallRuleManager netfilter, IMonitorWatcher networkMonitor, YarkonEventReporter reporter, LanConnectivityMonitor lanMonitor, IWifiScannerSvc wifiScannerSvc)
@@ -144,7 +144,7 @@ namespace LanIsolation
 			DateTime utcNow = DateTime.UtcNow;
 			// Only automatic applies report start, end and failure events. Internal group swaps
 			// report none.
-			bool flag = applyReason == ApplyReason.Auto;
+			bool reportsEvents = applyReason == ApplyReason.Auto;
 			try
 			{
 				// Anything outside the two defined groups would index past the two-element
@@ -153,7 +153,7 @@ namespace LanIsolation
 				{
 					string groupName = RuleGroups[(int)lanBlockerRgIndex].GroupName;
 					List<INetworkAdapter> adapters = RuleGroups[(int)lanBlockerRgIndex].Adapters;
-					if (flag)
+					if (reportsEvents)
 					{
 						var networkInfo = GetNetworkInfo();
 						cmAddress = networkInfo.Item1;
@@ -174,14 +174,14 @@ namespace LanIsolation
 					// AddRules receives the same list instance that AppliedRules holds, deny rules
 					// first and then allow rules.
 					firewallRuleManager.AddRules(AppliedRules, true);
-					if (flag)
+					if (reportsEvents)
 					{
 						eventReporter?.ReportEvent(ReportingEventV2.BuildNetworkLanIsolationEnableEndEvent(DateTime.UtcNow, cmAddress, ssid));
 					}
 					return;
 				}
 				Log.Warn("Invalid enum RuleGroupNumber was received by method BlockLanNetwork");
-				if (flag)
+				if (reportsEvents)
 				{
 					eventReporter?.ReportEvent(ReportingEventV2.BuildNetworkLanIsolationEnableFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(LanIsolationError.InternalError), cmAddress, ssid));
 				}
@@ -190,7 +190,7 @@ namespace LanIsolation
 			catch (Exception exception)
 			{
 				Log.Error(exception, "Failed to enable LAN isolation");
-				if (flag)
+				if (reportsEvents)
 				{
 					eventReporter?.ReportEvent(ReportingEventV2.BuildNetworkLanIsolationEnableFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(LanIsolationError.UnExpectedError), cmAddress, ssid));
 				}
@@ -211,15 +211,15 @@ namespace LanIsolation
 			foreach (INetworkAdapter networkAdapter in activeAdapters)
 			{
 				UnicastAdapterAddress unicastAdapterAddress = networkAdapter.UnicastAddresses.FirstOrDefault((UnicastAdapterAddress ua) => ua.Address.AddressFamily == AddressFamily.InterNetwork);
-				IPAddress iPAddress = networkAdapter.GatewayAddresses.FirstOrDefault((IPAddress ga) => ga.AddressFamily == AddressFamily.InterNetwork);
-				if (unicastAdapterAddress != null && iPAddress != null)
+				IPAddress gatewayAddress = networkAdapter.GatewayAddresses.FirstOrDefault((IPAddress ga) => ga.AddressFamily == AddressFamily.InterNetwork);
+				if (unicastAdapterAddress != null && gatewayAddress != null)
 				{
-					FilterRule filterRule = firewallRuleManager.AddAllowRule(iPAddress, unicastAdapterAddress.IPv4Mask, bssid);
+					FilterRule filterRule = firewallRuleManager.AddAllowRule(gatewayAddress, unicastAdapterAddress.IPv4Mask, bssid);
 					allowRulesList.Add(filterRule);
-					filterRule = firewallRuleManager.AddIpRule(iPAddress, NfRuleLayerLevel.Ip, NfRuleDirection.Both, bssid);
-					FilterRule filterRule2 = firewallRuleManager.AddIpRule(iPAddress, NfRuleLayerLevel.Application, NfRuleDirection.Both, bssid);
+					filterRule = firewallRuleManager.AddIpRule(gatewayAddress, NfRuleLayerLevel.Ip, NfRuleDirection.Both, bssid);
+					FilterRule applicationDenyRule = firewallRuleManager.AddIpRule(gatewayAddress, NfRuleLayerLevel.Application, NfRuleDirection.Both, bssid);
 					denyRulesList.Add(filterRule);
-					denyRulesList.Add(filterRule2);
+					denyRulesList.Add(applicationDenyRule);
 				}
 				else
 				{
@@ -246,12 +246,12 @@ namespace LanIsolation
 			DateTime utcNow = DateTime.UtcNow;
 			// Events are reported only for RevertReason.Auto. A VPN disconnect, a close-process
 			// reset and a group swap all revert without reporting.
-			bool flag = lanBlockerDisableCause == RevertReason.Auto;
+			bool reportsEvents = lanBlockerDisableCause == RevertReason.Auto;
 			try
 			{
 				if (lanBlockerRgIndex >= RuleGroupNumber.LanBlocker_1 && lanBlockerRgIndex <= RuleGroupNumber.LanBlocker_2)
 				{
-					if (flag)
+					if (reportsEvents)
 					{
 						var networkInfo = GetNetworkInfo();
 						cmAddress = networkInfo.Item1;
@@ -263,14 +263,14 @@ namespace LanIsolation
 					// Rules are removed by group name, not from the AppliedRules list.
 					firewallRuleManager.RemoveRule(groupName);
 					AppliedRules.Clear();
-					if (flag)
+					if (reportsEvents)
 					{
 						eventReporter?.ReportEvent(ReportingEventV2.BuildNetworkLanIsolationDisableEndEvent(DateTime.UtcNow, cmAddress, ssid));
 					}
 					return;
 				}
 				Log.Warn("Invalid enum RuleGroupNumber was received by method UnApplyNetfilterRules");
-				if (flag)
+				if (reportsEvents)
 				{
 					eventReporter?.ReportEvent(ReportingEventV2.BuildNetworkLanIsolationDisableFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(LanIsolationError.InternalError), cmAddress, ssid));
 				}
@@ -279,7 +279,7 @@ namespace LanIsolation
 			catch (Exception exception)
 			{
 				Log.Error(exception, "Failed to disable LAN isolation");
-				if (flag)
+				if (reportsEvents)
 				{
 					eventReporter?.ReportEvent(ReportingEventV2.BuildNetworkLanIsolationDisableFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(LanIsolationError.DisableFailed), cmAddress, ssid));
 				}
