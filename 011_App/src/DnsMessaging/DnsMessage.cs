@@ -216,49 +216,49 @@ namespace DnsMessaging
 		{
 			StringBuilder stringBuilder = new StringBuilder();
 			int i = offset;
-			int num = 0;
+			int nameLength = 0;
 			while (true)
 			{
 				if (i >= data.Length)
 				{
 					throw new FormatException("DNS name extends past the end of the buffer.");
 				}
-				byte b = data[i];
-				if (b == 0)
+				byte labelLength = data[i];
+				if (labelLength == 0)
 				{
 					i++;
 					break;
 				}
 				// Compression pointers (top two bits set) are refused instead of followed, so a
 				// name is always one contiguous run of labels.
-				if ((b & 0xC0) == 192)
+				if ((labelLength & 0xC0) == 192)
 				{
 					throw new FormatException("DNS question contains a compression pointer; not supported in QNAME.");
 				}
-				if ((b & 0xC0) != 0)
+				if ((labelLength & 0xC0) != 0)
 				{
-					throw new FormatException($"Reserved DNS label length bits set: 0x{b:X2}.");
+					throw new FormatException($"Reserved DNS label length bits set: 0x{labelLength:X2}.");
 				}
-				if (b > 63)
+				if (labelLength > 63)
 				{
-					throw new FormatException($"DNS label exceeds {63} bytes ({b}).");
+					throw new FormatException($"DNS label exceeds {63} bytes ({labelLength}).");
 				}
 				i++;
-				if (i + b > data.Length)
+				if (i + labelLength > data.Length)
 				{
 					throw new FormatException("DNS label extends past the end of the buffer.");
 				}
 				// Counts each length byte plus its label; the extra one in the check below is the
 				// terminating zero. Labels "www" and "example" give 4 + 8 = 12, with 13 checked
 				// against the limit.
-				num += 1 + b;
-				if (num + 1 > 255)
+				nameLength += 1 + labelLength;
+				if (nameLength + 1 > 255)
 				{
 					throw new FormatException($"DNS name exceeds {255} bytes.");
 				}
 				// Non-ASCII bytes are refused so Encoding.ASCII never turns them into question
 				// marks.
-				for (int j = 0; j < b; j++)
+				for (int j = 0; j < labelLength; j++)
 				{
 					if (data[i + j] > 127)
 					{
@@ -271,8 +271,8 @@ namespace DnsMessaging
 				{
 					stringBuilder.Append('.');
 				}
-				stringBuilder.Append(Encoding.ASCII.GetString(data, i, b));
-				i += b;
+				stringBuilder.Append(Encoding.ASCII.GetString(data, i, labelLength));
+				i += labelLength;
 			}
 			offset = i;
 			return DnsName.FromText(stringBuilder.ToString());
@@ -287,27 +287,27 @@ namespace DnsMessaging
 				throw new FormatException($"DNS message exceeds {(ushort)65535} bytes ({data.Length}); cannot pass to Win32.");
 			}
 			// Works on a copy so the caller's buffer keeps network byte order.
-			byte[] array = new byte[data.Length];
-			Buffer.BlockCopy(data, 0, array, 0, data.Length);
+			byte[] messageCopy = new byte[data.Length];
+			Buffer.BlockCopy(data, 0, messageCopy, 0, data.Length);
 			// Header words are swapped before the native call, which reads them in host order. The
 			// flags word at offset 2 is left as it is.
-			SwapHeaderByteOrder(array);
-			using UnmanagedMemory unmanagedMemory = MarshallingHelper.AllocateFromByteArray(array);
-			int num = NativeDnsMethods.ExtractRecordsFromMessage(unmanagedMemory.get(), (ushort)array.Length, out var ppDnsRecords);
+			SwapHeaderByteOrder(messageCopy);
+			using UnmanagedMemory unmanagedMemory = MarshallingHelper.AllocateFromByteArray(messageCopy);
+			int status = NativeDnsMethods.ExtractRecordsFromMessage(unmanagedMemory.get(), (ushort)messageCopy.Length, out var ppDnsRecords);
 			try
 			{
 				// A nonzero status is accepted only when it agrees with the header rcode; every
 				// other nonzero status aborts the parse.
-				if (num != 0 && !IsRcodeConsistent(num, dnsMessage.ResponseCode))
+				if (status != 0 && !IsRcodeConsistent(status, dnsMessage.ResponseCode))
 				{
-					string text = ((num == 9003 || num == 9501) ? $"DnsExtractRecordsFromMessage_W status 0x{num:X8} contradicts header rcode {dnsMessage.ResponseCode}; rejected by rcode consistency check." : $"DnsExtractRecordsFromMessage_W failed with status 0x{num:X8} " + $"(header rcode {dnsMessage.ResponseCode}).");
-					throw new FormatException(text);
+					string errorMessage = ((status == 9003 || status == 9501) ? $"DnsExtractRecordsFromMessage_W status 0x{status:X8} contradicts header rcode {dnsMessage.ResponseCode}; rejected by rcode consistency check." : $"DnsExtractRecordsFromMessage_W failed with status 0x{status:X8} " + $"(header rcode {dnsMessage.ResponseCode}).");
+					throw new FormatException(errorMessage);
 				}
-				if (num != 0)
+				if (status != 0)
 				{
 					// A tolerated status is kept so callers can tell a name-error or empty reply
 					// from a clean one.
-					dnsMessage.SetNativeStatus(num);
+					dnsMessage.SetNativeStatus(status);
 				}
 				if (ppDnsRecords != IntPtr.Zero)
 				{
@@ -342,24 +342,24 @@ namespace DnsMessaging
 
 		private static void AddRecords(IntPtr head, DnsMessage dnsMessage)
 		{
-			IntPtr intPtr = head;
-			while (intPtr != IntPtr.Zero)
+			IntPtr recordPtr = head;
+			while (recordPtr != IntPtr.Zero)
 			{
-				DNS_RECORDW dNS_RECORDW = Marshal.PtrToStructure<DNS_RECORDW>(intPtr);
-				DnsResourceRecord item = ConvertRecord(intPtr, dNS_RECORDW);
+				DNS_RECORDW dnsRecord = Marshal.PtrToStructure<DNS_RECORDW>(recordPtr);
+				DnsResourceRecord resourceRecord = ConvertRecord(recordPtr, dnsRecord);
 				// The low two bits of the record flags hold the section: 1 answer, 2 authority, 3
 				// additional. Zero is rejected.
-				int num = (int)dNS_RECORDW.Flags & 3;
-				List<DnsResourceRecord> obj = num switch
+				int section = (int)dnsRecord.Flags & 3;
+				List<DnsResourceRecord> sectionRecords = section switch
 				{
 					1 => dnsMessage.Answers, 
 					2 => dnsMessage.Authorities, 
 					3 => dnsMessage.Additionals, 
-					_ => throw new FormatException($"Unexpected DNS section value 0x{num:X}."), 
+					_ => throw new FormatException($"Unexpected DNS section value 0x{section:X}."), 
 				};
-				obj.Add(item);
+				sectionRecords.Add(resourceRecord);
 				// Records stay in the extractor's list order within each section.
-				intPtr = dNS_RECORDW.pNext;
+				recordPtr = dnsRecord.pNext;
 			}
 		}
 
