@@ -43,14 +43,14 @@ namespace ArpLookup
 
 		public byte[] ResolveMac(IPAddress ipAddress)
 		{
-			List<Tuple<IPAddress, byte[]>> list = this.ResolveMacs(new List<IPAddress>
+			List<Tuple<IPAddress, byte[]>> resolvedMacs = this.ResolveMacs(new List<IPAddress>
 			{
 				ipAddress
 			});
-			int? count = list?.Count;
+			int? count = resolvedMacs?.Count;
 			if (!(count == 0))
 			{
-				return list[0].Item2;
+				return resolvedMacs[0].Item2;
 			}
 			return new byte[6];
 		}
@@ -75,25 +75,25 @@ namespace ArpLookup
 					}
 					foreach (IPAddress ipaddress in ipAddresses)
 					{
-						byte[] byts = this.arpCache.FindPhysicalAddressByIPAddress(ipaddress);
+						byte[] macBytes = this.arpCache.FindPhysicalAddressByIPAddress(ipaddress);
 
 						try
 						{
-							bool flag = true;
-							if (byts != null)
+							bool isUnresolved = true;
+							if (macBytes != null)
 							{
-								flag = (Array.FindIndex(byts, b => b != 0) == -1);
+								isUnresolved = (Array.FindIndex(macBytes, b => b != 0) == -1);
 							}
-							if (flag)
+							if (isUnresolved)
 							{
-								byts = this.ResolveFromNetwork(ipaddress);
+								macBytes = this.ResolveFromNetwork(ipaddress);
 							}
 						}
 						catch
 						{
 						}
 						result.Add(new Tuple<IPAddress, byte[]>(
-							ipaddress, ((byts == null) ? new byte[6] : byts)
+							ipaddress, ((macBytes == null) ? new byte[6] : macBytes)
 						));
 					}
 				}
@@ -134,21 +134,21 @@ namespace ArpLookup
 			{
 				if (networkInterface.OperationalStatus == OperationalStatus.Up && networkInterface.Supports(family))
 				{
-					int num = 0;
+					int interfaceIndex = 0;
 					if (family == NetworkInterfaceComponent.IPv4)
 					{
-						num = networkInterface.GetIPProperties().GetIPv4Properties().Index;
+						interfaceIndex = networkInterface.GetIPProperties().GetIPv4Properties().Index;
 					}
 					else
 					{
-						num = networkInterface.GetIPProperties().GetIPv6Properties().Index;
+						interfaceIndex = networkInterface.GetIPProperties().GetIPv6Properties().Index;
 					}
-					row.InterfaceIndex = (uint)num;
+					row.InterfaceIndex = (uint)interfaceIndex;
 					if (NativeIpHelperMethods.ResolveIpNetEntry2(ref row, IntPtr.Zero) == 0)
 					{
-						byte[] array = new byte[row.PhysicalAddressLength];
-						Array.Copy(row.PhysicalAddress, array, (long)((ulong)row.PhysicalAddressLength));
-						return array;
+						byte[] macBytes = new byte[row.PhysicalAddressLength];
+						Array.Copy(row.PhysicalAddress, macBytes, (long)((ulong)row.PhysicalAddressLength));
+						return macBytes;
 					}
 				}
 			}
