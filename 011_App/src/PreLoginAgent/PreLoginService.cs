@@ -130,19 +130,19 @@ namespace PreLoginAgent
         private static string GetAuthBaseUrl()
         {
             Logger.Trace("[PLAP] Getting Auth Base URL from configuration");
-            string text = ConfigurationManager.AppSettings["WebApi.Auth"];
-            Logger.Info("Auth Base URL: " + text);
-            Logger.Trace($"[PLAP] Auth Base URL retrieved: '{text ?? "NULL"}'");
-            return text;
+            string authBaseUrl = ConfigurationManager.AppSettings["WebApi.Auth"];
+            Logger.Info("Auth Base URL: " + authBaseUrl);
+            Logger.Trace($"[PLAP] Auth Base URL retrieved: '{authBaseUrl ?? "NULL"}'");
+            return authBaseUrl;
         }
 
         private static string GetHostBaseUrl()
         {
             Logger.Trace("[PLAP] Getting Host Base URL from configuration");
-            string text = ConfigurationManager.AppSettings["WebApi.Host"];
-            Logger.Info("Host Base URL: " + text);
-            Logger.Trace($"[PLAP] Host Base URL retrieved: '{text ?? "NULL"}'");
-            return text;
+            string hostBaseUrl = ConfigurationManager.AppSettings["WebApi.Host"];
+            Logger.Info("Host Base URL: " + hostBaseUrl);
+            Logger.Trace($"[PLAP] Host Base URL retrieved: '{hostBaseUrl ?? "NULL"}'");
+            return hostBaseUrl;
         }
 
         private string GetTenantId()
@@ -307,9 +307,9 @@ namespace PreLoginAgent
             Logger.Trace("[PLAP] Calling InstallPLAP on installer");
             // The result is only logged; a failed install does not throw and leaves no state
             // behind for a later retry.
-            bool flag = pLAPInstaller.InstallPLAP(PlapDllPath, DorlaTorProcess.ProductName, DorlaTorProcess.GetCommonAppLogsDirectory());
-            Logger.Info($"[PLAP] Installation result: {flag}");
-            Logger.Trace($"[PLAP] InstallPLAP completed with result: {flag}");
+            bool isInstalled = pLAPInstaller.InstallPLAP(PlapDllPath, DorlaTorProcess.ProductName, DorlaTorProcess.GetCommonAppLogsDirectory());
+            Logger.Info($"[PLAP] Installation result: {isInstalled}");
+            Logger.Trace($"[PLAP] InstallPLAP completed with result: {isInstalled}");
         }
 
         private void OnPreLoginTunnelEnabledChanged(bool enabled)
@@ -356,10 +356,10 @@ namespace PreLoginAgent
         private static string GetCurrentEnvironment()
         {
             Logger.Trace("[PLAP] Getting Current Environment from configuration");
-            string text = DorlaTor.Core.ConfigurationManager.CurrentEnvironment;
-            Logger.Info("Current Enviroment: " + text);
-            Logger.Trace($"[PLAP] Current Environment retrieved: '{text ?? "NULL"}'");
-            return text;
+            string currentEnvironment = DorlaTor.Core.ConfigurationManager.CurrentEnvironment;
+            Logger.Info("Current Enviroment: " + currentEnvironment);
+            Logger.Trace($"[PLAP] Current Environment retrieved: '{currentEnvironment ?? "NULL"}'");
+            return currentEnvironment;
         }
 
         private void HandleServerMessage(object sender, EventArgs eventArgs)
