@@ -122,11 +122,11 @@ namespace OpenVpnConnector
 				VPNConnectionState.Reconnecting
 			}))
 			{
-				List<FilterRule> list = new List<FilterRule>();
+				List<FilterRule> allowRules = new List<FilterRule>();
 				// While connecting or reconnecting, the OpenVPN executable gets an
 				// application-level outbound allow rule in its own group.
-				list.Add(NetfilterRuleManager.CreateAllowRule(null, 0, OpenVpnClient.RulesGroupName, this.GetCurrentConfig().OpenVpnExePath, NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
-				NetfilterRuleManager.ApplyRules(list, true);
+				allowRules.Add(NetfilterRuleManager.CreateAllowRule(null, 0, OpenVpnClient.RulesGroupName, this.GetCurrentConfig().OpenVpnExePath, NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
+				NetfilterRuleManager.ApplyRules(allowRules, true);
 			}
 			// The bypass is enabled only when the account name parses as an IP address, paired
 			// with the gateway port.
@@ -222,10 +222,10 @@ namespace OpenVpnConnector
 				Guid guid;
 				if (this.TryGetAdapterGuid(adapter, "set", out guid))
 				{
-					string[] array = this.GetTapDnsServers();
+					string[] tapDnsServers = this.GetTapDnsServers();
 					// A null or empty server list clears the adapter's DNS, so settings from an
 					// earlier session do not remain.
-					if (array == null || array.Length == 0)
+					if (tapDnsServers == null || tapDnsServers.Length == 0)
 					{
 						OpenVpnClient.Logger.Warn<bool, string>("No DNS resolved (UseVpnInterfaceDns={UseVpnInterfaceDns}, GatewayDns='{GatewayDns}'); attempting to clear TAP DNS to avoid stale settings from a previous session", this.IsAutoConnectEnabled(), this.GetGatewayDns());
 						if (!this.networkInterfaceHelper.ClearAdapterDnsServers(guid))
@@ -237,7 +237,7 @@ namespace OpenVpnConnector
 					{
 						// If setting fails, a clear is tried so the adapter is not left with old
 						// servers.
-						if (!this.networkInterfaceHelper.SetAdapterDnsServers(guid, array))
+						if (!this.networkInterfaceHelper.SetAdapterDnsServers(guid, tapDnsServers))
 						{
 							OpenVpnClient.Logger.Warn<Guid>("SetAdapterDnsServers returned false for adapter {AdapterGuid}; clearing TAP DNS to avoid stale settings", guid);
 							if (!this.networkInterfaceHelper.ClearAdapterDnsServers(guid))
@@ -356,10 +356,10 @@ namespace OpenVpnConnector
 				if (state == VPNConnectionState.Connected && (this.HasSplitTunnelFqdns() || this.HasSplitTunnelUpdatableObjects()))
 				{
 					int ipv4Index = this.GetPhysicalInterfaceIndex();
-					bool flag = this.TryAddRoute("0.0.0.0/0", new int?(ipv4Index));
-					Log.Info($"Route 0.0.0.0/0 remove for adapter{ipv4Index} result : {flag}");
-					flag = new RouteManager().MatchesSubnet(IPAddress.Parse("0.0.0.0"), IPAddress.Parse("0.0.0.0"), this.connectionEvents.GetLocalAddress(), this.connectionEvents.GetMtu());
-					Log.Info($"Route 0.0.0.0/0 add for adapter {this.connectionEvents.GetMtu()} with gateway {this.connectionEvents.GetLocalAddress()} : {flag}");
+					bool routeResult = this.TryAddRoute("0.0.0.0/0", new int?(ipv4Index));
+					Log.Info($"Route 0.0.0.0/0 remove for adapter{ipv4Index} result : {routeResult}");
+					routeResult = new RouteManager().MatchesSubnet(IPAddress.Parse("0.0.0.0"), IPAddress.Parse("0.0.0.0"), this.connectionEvents.GetLocalAddress(), this.connectionEvents.GetMtu());
+					Log.Info($"Route 0.0.0.0/0 add for adapter {this.connectionEvents.GetMtu()} with gateway {this.connectionEvents.GetLocalAddress()} : {routeResult}");
 				}
 				// Firewall rules are updated before the TAP adapter, and both only after the base
 				// class has taken the new state.
