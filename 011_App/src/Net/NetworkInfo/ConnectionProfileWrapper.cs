@@ -26,12 +26,12 @@ namespace Net.NetworkInfo
             // NetworkAdapterId is a Guid, so its default text has no braces; the result takes the
             // form "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}". Trimming a doubled brace keeps
             // exactly one brace on each side.
-            string str = "{" + this._profile.NetworkAdapter.NetworkAdapterId.ToString() + "}";
-            if (str.StartsWith("{{"))
-                str = str.Substring(1);
-            if (str.EndsWith("}}"))
-                str = str.Substring(0, str.Length - 1);
-            return str;
+            string adapterId = "{" + this._profile.NetworkAdapter.NetworkAdapterId.ToString() + "}";
+            if (adapterId.StartsWith("{{"))
+                adapterId = adapterId.Substring(1);
+            if (adapterId.EndsWith("}}"))
+                adapterId = adapterId.Substring(0, adapterId.Length - 1);
+            return adapterId;
         }
     }
 }
