@@ -191,10 +191,10 @@ public abstract class SynchronizedItemList<TItem> : MarshalByRefObject, ICollect
 		bool result = false;
 		lock (syncRoot)
 		{
-			int num = IndexOfItem(item);
-			if (num != -1)
+			int index = IndexOfItem(item);
+			if (index != -1)
 			{
-				RemoveAtIndex(num);
+				RemoveAtIndex(index);
 				result = true;
 			}
 		}
