@@ -58,13 +58,13 @@ namespace DnsResolution
 
                 // Only A records are kept. A successful reply with no A records returns an empty
                 // array without trying the next server.
-                var array = response
+                var addresses = response
                     .Answers
                     .Where(a => a.Type == Type.A)
                     .Select(a => IPAddress.Parse(a.RECORD.ToString()))
                     .ToArray();
-                logger.Info($"Domain name resolution success. DNS server: {dnsServers[i]}, Domain name: {domain}, IP addresses: {string.Join(", ", array.Select(ip => ip.ToString()))}");
-                return array;
+                logger.Info($"Domain name resolution success. DNS server: {dnsServers[i]}, Domain name: {domain}, IP addresses: {string.Join(", ", addresses.Select(ip => ip.ToString()))}");
+                return addresses;
             }
             // Empty result when every server reported an error.
             return new IPAddress[0];
@@ -73,10 +73,10 @@ namespace DnsResolution
         private static IPAddress[] ValidateDnsServers(IPAddress[] dnsServerIps)
         {
             // A null array throws from Where before the length check.
-            var array = dnsServerIps.Where(ip => ip != null).ToArray();
-            if (array == null || array.Length == 0)
+            var validServers = dnsServerIps.Where(ip => ip != null).ToArray();
+            if (validServers == null || validServers.Length == 0)
                 throw new ArgumentNullException("dnsServerIps", "No dns server ips to resolve domain names to IPs");
-            return array;
+            return validServers;
         }
 
         static DnsResolver()
