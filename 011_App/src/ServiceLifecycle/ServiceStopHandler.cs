@@ -85,19 +85,19 @@ namespace ServiceLifecycle
 
 		private static EventWaitHandle CreateEvent(string name)
 		{
-			bool flag;
+			bool createdNew;
 			// The ACL is applied only when this call created the event; an existing event keeps
 			// its current security.
-			EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, name, out flag);
-			if (flag)
+			EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, name, out createdNew);
+			if (createdNew)
 			{
-				EventWaitHandleAccessRule accessRule = ServiceStopHandler.CreateAccessRule(WellKnownSidType.BuiltinAdministratorsSid);
-				EventWaitHandleAccessRule accessRule2 = ServiceStopHandler.CreateAccessRule(WellKnownSidType.LocalServiceSid);
-				EventWaitHandleAccessRule accessRule3 = ServiceStopHandler.CreateAccessRule(WellKnownSidType.LocalSystemSid);
+				EventWaitHandleAccessRule administratorsRule = ServiceStopHandler.CreateAccessRule(WellKnownSidType.BuiltinAdministratorsSid);
+				EventWaitHandleAccessRule localServiceRule = ServiceStopHandler.CreateAccessRule(WellKnownSidType.LocalServiceSid);
+				EventWaitHandleAccessRule localSystemRule = ServiceStopHandler.CreateAccessRule(WellKnownSidType.LocalSystemSid);
 				EventWaitHandleSecurity eventWaitHandleSecurity = new EventWaitHandleSecurity();
-				eventWaitHandleSecurity.AddAccessRule(accessRule);
-				eventWaitHandleSecurity.AddAccessRule(accessRule2);
-				eventWaitHandleSecurity.AddAccessRule(accessRule3);
+				eventWaitHandleSecurity.AddAccessRule(administratorsRule);
+				eventWaitHandleSecurity.AddAccessRule(localServiceRule);
+				eventWaitHandleSecurity.AddAccessRule(localSystemRule);
 				eventWaitHandle.SetAccessControl(eventWaitHandleSecurity);
 			}
 			return eventWaitHandle;
@@ -130,8 +130,8 @@ namespace ServiceLifecycle
 				try
 				{
 					ServiceStopHandler.logger.Info("Trying to remove service recovery configuration...");
-					bool flag = ServiceHelper.RemoveServiceRecoveryConfiguration(Utils.GetDefaultServiceName(), 86400u);
-					ServiceStopHandler.logger.Info(string.Format("RemoveServiceRecoveryConfiguration -> {0}", flag));
+					bool isRemoved = ServiceHelper.RemoveServiceRecoveryConfiguration(Utils.GetDefaultServiceName(), 86400u);
+					ServiceStopHandler.logger.Info(string.Format("RemoveServiceRecoveryConfiguration -> {0}", isRemoved));
 				}
 				catch (Exception exc)
 				{
