@@ -56,7 +56,7 @@ namespace ConnectivityMonitoring
 
         public virtual IEnumerable<IListingProvider> GetNetworkAdapters()
         {
-            List<ConnectionProfile> list = new List<ConnectionProfile>();
+            List<ConnectionProfile> connectedProfiles = new List<ConnectionProfile>();
             foreach (ConnectionProfile connectionProfile in NetworkInformation.GetConnectionProfiles())
             {
                 // Keeps only profiles with some connectivity and a physical adapter; the wrappers
@@ -64,10 +64,10 @@ namespace ConnectivityMonitoring
                 if (!connectionProfile.GetNetworkConnectivityLevel().IsAnyOf(NetworkConnectivityLevel.None)
                     && connectionProfile.NetworkAdapter != null)
                 {
-                    list.Add(connectionProfile);
+                    connectedProfiles.Add(connectionProfile);
                 }
             }
-            return list.Select((ConnectionProfile item) => new ConnectionProfileWrapper(item));
+            return connectedProfiles.Select((ConnectionProfile profile) => new ConnectionProfileWrapper(profile));
         }
 
         public virtual INetworkAdapter FindAdapter(IListingProvider profile)
