@@ -366,8 +366,8 @@ namespace LiveMeasurementParsing
             {
                 return parsed;
             }
-            return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long number2)
-                ? number2 != 0
+            return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsedNumber)
+                ? parsedNumber != 0
                 : null;
         }
 
