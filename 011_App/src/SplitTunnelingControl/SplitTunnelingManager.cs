@@ -232,10 +232,10 @@ namespace SplitTunnelingControl
                     nint apiResult = 0;
                     operationHost!.GetStatus(JsonConvert.SerializeObject(refreshParams, Formatting.Indented), completionSink, ref apiResult);
                     // Raw HRESULT from the module; a negative value is a failure.
-                    int num = completionSink.WaitForResultAsync().GetAwaiter().GetResult();
-                    logger.Info($"SWG: ST: refreshResult: {num}");
-                    bool flag = COMHelper.SUCCEEDED(num);
-                    return flag;
+                    int hresult = completionSink.WaitForResultAsync().GetAwaiter().GetResult();
+                    logger.Info($"SWG: ST: refreshResult: {hresult}");
+                    bool succeeded = COMHelper.SUCCEEDED(hresult);
+                    return succeeded;
                 }
                 catch (COMException ex)
                 {
