@@ -81,11 +81,11 @@ namespace DiagnosticsLogs
             SendStatusMessage("Collecting service dump files...");
             var serviceLogsFolderPath = Path.Combine(OutputDirectory, _fileOperationsWrapper.GetServiceLogsFolderName());
             if (!_fileOperationsWrapper.CreateFolderIfNotExists(serviceLogsFolderPath)) return;
-            var task = _serviceConfigSvc.CopyServiceDumpFiles(serviceLogsFolderPath);
+            var copyDumpFilesTask = _serviceConfigSvc.CopyServiceDumpFiles(serviceLogsFolderPath);
 
             // Blocks until the service has copied the dump files, then appends their names to the
             // summary written by StartCollection.
-            File.AppendAllText(Path.Combine(OutputDirectory, _fileOperationsWrapper.GetSummaryFileName()), string.Join(Environment.NewLine, task.GetAwaiter().GetResult()));
+            File.AppendAllText(Path.Combine(OutputDirectory, _fileOperationsWrapper.GetSummaryFileName()), string.Join(Environment.NewLine, copyDumpFilesTask.GetAwaiter().GetResult()));
         }
 
         public void ClearCollectedData()
@@ -97,10 +97,10 @@ namespace DiagnosticsLogs
         {
             var backupFolderPath = Path.Combine(OutputDirectory, _fileOperationsWrapper.GetLogBackupFolderName());
             SendStatusMessage("LogsCollection_ServiceLogs");
-            string[] task = await _serviceConfigSvc.CopyServiceLogs(Path.Combine(backupFolderPath, "service"));
+            string[] copiedLogFiles = await _serviceConfigSvc.CopyServiceLogs(Path.Combine(backupFolderPath, "service"));
 
             // Appends, so the service log names follow the entries already in the summary.
-            File.AppendAllText(Path.Combine(OutputDirectory, _fileOperationsWrapper.GetSummaryFileName()), string.Join(Environment.NewLine, task));
+            File.AppendAllText(Path.Combine(OutputDirectory, _fileOperationsWrapper.GetSummaryFileName()), string.Join(Environment.NewLine, copiedLogFiles));
         }
 
         public void SetVerboseLogging(bool useVerboseOutput)
