@@ -75,15 +75,15 @@ namespace ChinaProbe.Endpoints
             HashSet<string> seenAddresses = new HashSet<string>(StringComparer.Ordinal);
             // Empty segments from ";;" or a trailing ";" are dropped before trimming; a segment of
             // only spaces still reaches validation and fails there.
-            string[] array = configured.Split(';', StringSplitOptions.RemoveEmptyEntries);
-            foreach (string entry in array)
+            string[] entries = configured.Split(';', StringSplitOptions.RemoveEmptyEntries);
+            foreach (string entry in entries)
             {
-                string text = entry.Trim();
+                string trimmedEntry = entry.Trim();
                 ProbeEndpoint endpoint;
-                string error = ValidateEndpoint(text, out endpoint);
+                string error = ValidateEndpoint(trimmedEntry, out endpoint);
                 if (error != null)
                 {
-                    Log.Warn("China probe endpoint '" + text + "' rejected: " + error);
+                    Log.Warn("China probe endpoint '" + trimmedEntry + "' rejected: " + error);
                     continue;
                 }
 
@@ -91,7 +91,7 @@ namespace ChinaProbe.Endpoints
                 // IP but different ports or paths keep only the first.
                 if (!seenAddresses.Add(endpoint.GetAddress().ToString()))
                 {
-                    Log.Warn("China probe endpoint '" + text + "' duplicates an earlier address; ignored");
+                    Log.Warn("China probe endpoint '" + trimmedEntry + "' duplicates an earlier address; ignored");
                 }
                 else
                 {
