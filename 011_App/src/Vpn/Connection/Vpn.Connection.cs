@@ -411,10 +411,10 @@ namespace Vpn.Connection
         private string PerformHealthCheckWithTimeout(DorlaTor.Core.EventReporter.ReportingEvent evt, out bool success)
         {
             string result = null;
-            var task = System.Threading.Tasks.Task.Run(() => result = eventReporter.SerializeEvent(evt));
+            var serializeTask = System.Threading.Tasks.Task.Run(() => result = eventReporter.SerializeEvent(evt));
             try
             {
-                success = task.Wait(TimeSpan.FromSeconds(3));
+                success = serializeTask.Wait(TimeSpan.FromSeconds(3));
             }
             catch (AggregateException ae) when (ae.InnerExceptions.All(e => e is Networking.NetworkException))
             {
