@@ -586,10 +586,10 @@ namespace TrustedNetworks
             {
                 if (setting.Enabled)
                 {
-                    var b = ParseMacAddress(setting.MacAddress);
-                    if (b != null)
+                    var macBytes = ParseMacAddress(setting.MacAddress);
+                    if (macBytes != null)
                     {
-                        enabledAddresses.Add(b);
+                        enabledAddresses.Add(macBytes);
                     }
                 }
             });
