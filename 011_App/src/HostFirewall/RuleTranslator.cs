@@ -68,17 +68,17 @@ namespace HostFirewall
 
             // The flag depends only on the rule and the protocol, so it is computed once and
             // shared by every port and destination.
-            uint flag = GetFilteringFlag(rule.Action, rule.Enabled, protocol);
+            uint filteringFlag = GetFilteringFlag(rule.Action, rule.Enabled, protocol);
             foreach (PortRange port in ports)
             foreach (DestinationAddress destination in rule.Destinations)
                 if (destination.IsAny)
                 {
-                    result.Add(CreateRule(protocol, port, flag, AddressFamily.InterNetwork));
+                    result.Add(CreateRule(protocol, port, filteringFlag, AddressFamily.InterNetwork));
                     installed++;
                 }
                 else
                 {
-                    result.Add(CreateRule(protocol, port, flag, destination.Cidr.Address().AddressFamily, destination.Cidr));
+                    result.Add(CreateRule(protocol, port, filteringFlag, destination.Cidr.Address().AddressFamily, destination.Cidr));
                     installed++;
                 }
         }
