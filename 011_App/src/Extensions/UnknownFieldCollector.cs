@@ -11,22 +11,22 @@ namespace Extensions
         /// </summary>
         public static List<string> CollectUnknownFieldNames(DowngradeExport export)
         {
-            List<string> list = new List<string>();
+            List<string> unknownFieldNames = new List<string>();
             // An empty prefix yields bare top-level keys, e.g. "foo" rather than ".foo".
-            AddPrefixedKeys(list, string.Empty, export.UnknownFields);
-            AddPrefixedKeys(list, "machine", export.Machine?.UnknownFields);
+            AddPrefixedKeys(unknownFieldNames, string.Empty, export.UnknownFields);
+            AddPrefixedKeys(unknownFieldNames, "machine", export.Machine?.UnknownFields);
             // Null-conditional chains let a missing parent object contribute nothing instead of
             // throwing.
-            AddPrefixedKeys(list, "machine.tenantInfo", export.Machine?.TenantInfo?.UnknownFields);
-            AddPrefixedKeys(list, "machine.ssoConfig", export.Machine?.SsoConfig?.UnknownFields);
-            AddPrefixedKeys(list, "machine.serviceContext", export.Machine?.ServiceContext?.UnknownFields);
+            AddPrefixedKeys(unknownFieldNames, "machine.tenantInfo", export.Machine?.TenantInfo?.UnknownFields);
+            AddPrefixedKeys(unknownFieldNames, "machine.ssoConfig", export.Machine?.SsoConfig?.UnknownFields);
+            AddPrefixedKeys(unknownFieldNames, "machine.serviceContext", export.Machine?.ServiceContext?.UnknownFields);
             if (export.Certificates != null)
             {
                 for (int i = 0; i < export.Certificates.Count; i++)
                 {
                     // The index keeps entries from different list items apart, e.g.
                     // "certificates[2].extra".
-                    AddPrefixedKeys(list, $"certificates[{i}]", export.Certificates[i]?.UnknownFields);
+                    AddPrefixedKeys(unknownFieldNames, $"certificates[{i}]", export.Certificates[i]?.UnknownFields);
                 }
             }
             if (export.Profiles != null)
@@ -36,12 +36,12 @@ namespace Extensions
                     ProfileEntry p = export.Profiles[i];
                     // A null list element is passed through as null fields and skipped, so one
                     // null entry does not stop the scan.
-                    AddPrefixedKeys(list, $"profiles[{i}]", p?.UnknownFields);
-                    AddPrefixedKeys(list, $"profiles[{i}].userProfile", p?.UserProfile?.UnknownFields);
-                    AddPrefixedKeys(list, $"profiles[{i}].userConfig", p?.UserConfig?.UnknownFields);
+                    AddPrefixedKeys(unknownFieldNames, $"profiles[{i}]", p?.UnknownFields);
+                    AddPrefixedKeys(unknownFieldNames, $"profiles[{i}].userProfile", p?.UserProfile?.UnknownFields);
+                    AddPrefixedKeys(unknownFieldNames, $"profiles[{i}].userConfig", p?.UserConfig?.UnknownFields);
                 }
             }
-            return list;
+            return unknownFieldNames;
         }
 
         private static void AddPrefixedKeys(List<string> target, string prefix, IDictionary<string, Newtonsoft.Json.Linq.JToken> fields)
