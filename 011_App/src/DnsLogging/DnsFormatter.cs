@@ -116,39 +116,39 @@ namespace DnsLogging
             authority = string.Join(",", msg.Authorities.Select(r => FormatResourceRecord(r)));
             additional = string.Join(",", msg.Additionals.Select(r => FormatResourceRecord(r)));
 
-            string text = $"[DNS {FormatTransactionId(msg.Id)}]";
+            string summary = $"[DNS {FormatTransactionId(msg.Id)}]";
             // Queries carry no meaningful return code, so it is shown only on replies.
             if (!msg.IsQuery)
             {
-                text += $" RetCode={msg.ResponseCode}";
+                summary += $" RetCode={msg.ResponseCode}";
             }
             // The native status appears only when nonzero, as eight uppercase hex digits, e.g.
             // 0x0000251D.
             if (msg.NativeStatus != 0)
             {
-                text += $" ExtractStatus=0x{msg.NativeStatus:X8}";
+                summary += $" ExtractStatus=0x{msg.NativeStatus:X8}";
             }
 
             // Each section is appended only when non-empty, so a reply with no records is just the
             // ID and status.
             if (queries.Length > 0)
             {
-                text += " " + queries;
+                summary += " " + queries;
             }
             if (answers.Length > 0)
             {
-                text += ", Answers: " + answers;
+                summary += ", Answers: " + answers;
             }
             if (authority.Length > 0)
             {
-                text += ", Authority: " + authority;
+                summary += ", Authority: " + authority;
             }
             if (additional.Length > 0)
             {
-                text += ", Additional: " + additional;
+                summary += ", Additional: " + additional;
             }
 
-            return text;
+            return summary;
         }
 
         public static string FormatTransactionId(ushort transactionId)
