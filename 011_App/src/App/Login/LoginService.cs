@@ -320,18 +320,18 @@ namespace App.Login
             connectionEvaluator?.UpdateProviderState("login", ProviderReadiness.NotReady);
         }
 
-        internal static string ExtractJwtIssuer(string a)
+        internal static string ExtractJwtIssuer(string jwt)
         {
             try
             {
                 // A compact JWT has exactly three dot-separated parts (header, payload,
                 // signature); anything else yields null rather than an exception.
-                string[] b = a.Split('.');
-                if (b.Length != 3) { return null; }
+                string[] parts = jwt.Split('.');
+                if (parts.Length != 3) { return null; }
                 // The payload is base64url, not plain base64, so it needs the URL-safe decoder
                 // before JSON parsing.
-                byte[] c = P81JwtPayload.Base64UrlDecode(b[1]);
-                return JObject.Parse(Encoding.UTF8.GetString(c))["iss"]?.ToString();
+                byte[] payload = P81JwtPayload.Base64UrlDecode(parts[1]);
+                return JObject.Parse(Encoding.UTF8.GetString(payload))["iss"]?.ToString();
             }
             catch (Exception ex) { Log2.Error(ex, "Failed to extract issuer from JWT token"); return null; }
         }
