@@ -439,32 +439,32 @@ public class ServiceConfigService : IServiceConfigSvc
     /// </summary>
     public Task CollectPowerSettings(string destinationDirectory)
     {
-        var tmpPath = ScratchFiles.GetTempFilePath("sleepstudy-report.html");
-        var runArgs = new object[] { "/sleepstudy", "/output", $"\"{tmpPath}\"" };
+        var sleepStudyPath = ScratchFiles.GetTempFilePath("sleepstudy-report.html");
+        var sleepStudyArgs = new object[] { "/sleepstudy", "/output", $"\"{sleepStudyPath}\"" };
         ProcessExecutionDetails executionDetails = default;
-        if (ProcessExtensions.TryExecute("powercfg", runArgs, ref executionDetails))
+        if (ProcessExtensions.TryExecute("powercfg", sleepStudyArgs, ref executionDetails))
         {
             FileHelper.WriteAllText(Path.Combine(destinationDirectory, "sleepstudy.html"), executionDetails.Output);
         }
-        ScratchFiles.TryCopyToolOutput(tmpPath, Path.Combine(destinationDirectory, "sleepstudy-report.html"));
+        ScratchFiles.TryCopyToolOutput(sleepStudyPath, Path.Combine(destinationDirectory, "sleepstudy-report.html"));
 
-        var tmpPath2 = ScratchFiles.GetTempFilePath("system-sleep-diagnostics.html");
-        var runArgs2 = new object[] { "/systemsleepdiagnostics", "/output", $"\"{tmpPath2}\"" };
-        if (ProcessExtensions.TryExecute("powercfg", runArgs2, ref executionDetails))
+        var sleepDiagnosticsPath = ScratchFiles.GetTempFilePath("system-sleep-diagnostics.html");
+        var sleepDiagnosticsArgs = new object[] { "/systemsleepdiagnostics", "/output", $"\"{sleepDiagnosticsPath}\"" };
+        if (ProcessExtensions.TryExecute("powercfg", sleepDiagnosticsArgs, ref executionDetails))
         {
             FileHelper.WriteAllText(Path.Combine(destinationDirectory, "systemsleepdiagnostics.html"), executionDetails.Output);
         }
-        ScratchFiles.TryCopyToolOutput(tmpPath2, Path.Combine(destinationDirectory, "system-sleep-diagnostics.html"));
+        ScratchFiles.TryCopyToolOutput(sleepDiagnosticsPath, Path.Combine(destinationDirectory, "system-sleep-diagnostics.html"));
 
-        var runArgs3 = new object[] { "/availablesleepstates" };
-        if (ProcessExtensions.TryExecute("powercfg", runArgs3, ref executionDetails))
+        var sleepStatesArgs = new object[] { "/availablesleepstates" };
+        if (ProcessExtensions.TryExecute("powercfg", sleepStatesArgs, ref executionDetails))
         {
             FileHelper.WriteAllText(Path.Combine(destinationDirectory, "availablesleepstates.html"), executionDetails.Output);
         }
 
         var powerRegPath = ScratchFiles.GetTempFilePath("power.reg");
-        var runArgs4 = new object[] { "export", @"HKLM\SYSTEM\CurrentControlSet\Control\Power", new SecureString(powerRegPath, SecureString.ObfuscationMode.None, true, "") };
-        ProcessExtensions.TryExecute("reg", runArgs4, ref executionDetails);
+        var powerExportArgs = new object[] { "export", @"HKLM\SYSTEM\CurrentControlSet\Control\Power", new SecureString(powerRegPath, SecureString.ObfuscationMode.None, true, "") };
+        ProcessExtensions.TryExecute("reg", powerExportArgs, ref executionDetails);
         ScratchFiles.TryCopyToolOutput(powerRegPath, Path.Combine(destinationDirectory, "power.reg"));
 
         return Task.CompletedTask;
@@ -475,15 +475,15 @@ public class ServiceConfigService : IServiceConfigSvc
     /// </summary>
     public Task CollectServicesAndDrivers(string destinationDirectory)
     {
-        var runArgs = new object[] { "query" };
+        var scQueryArgs = new object[] { "query" };
         ProcessExecutionDetails executionDetails = default;
-        if (ProcessExtensions.TryExecute("sc", runArgs, ref executionDetails))
+        if (ProcessExtensions.TryExecute("sc", scQueryArgs, ref executionDetails))
         {
             FileHelper.WriteAllText(Path.Combine(destinationDirectory, "services_and_drivers.txt"), executionDetails.Output);
         }
 
-        var runArgs2 = new object[] { "process", "where", "name=\"" + DorlaTorProcess.ProductName + ".Service.exe\"", "get", "CommandLine" };
-        if (ProcessExtensions.TryExecute("wmic", runArgs2, ref executionDetails))
+        var serviceCommandLineArgs = new object[] { "process", "where", "name=\"" + DorlaTorProcess.ProductName + ".Service.exe\"", "get", "CommandLine" };
+        if (ProcessExtensions.TryExecute("wmic", serviceCommandLineArgs, ref executionDetails))
         {
             FileHelper.WriteAllText(Path.Combine(destinationDirectory, "service_command_line.txt"), executionDetails.Output);
         }
