@@ -191,10 +191,10 @@ namespace Networking.Cidr
             }
             if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
-                var snm = new System.Collections.BitArray(Address.GetAddressBytes());
-                var address2 = new System.Collections.BitArray(address.GetAddressBytes());
+                var networkBits = new System.Collections.BitArray(Address.GetAddressBytes());
+                var addressBits = new System.Collections.BitArray(address.GetAddressBytes());
 
-                if (snm.Length != address2.Length)
+                if (networkBits.Length != addressBits.Length)
                 {
                     throw new System.ArgumentException("Length of IP Address and Subnet Mask do not match.");
                 }
@@ -204,7 +204,7 @@ namespace Networking.Cidr
                     // BitArray stores each byte least significant bit first, so prefix bit i maps
                     // to index i/8*8 + 7 - i%8: bit 0 goes to 7, bit 9 to 14.
                     var bit = i / 8 * 8 + (7 - i % 8);
-                    if (address2[bit] != snm[bit])
+                    if (addressBits[bit] != networkBits[bit])
                     {
                         return false;
                     }
