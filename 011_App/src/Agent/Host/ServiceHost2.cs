@@ -476,12 +476,12 @@ namespace Agent.Host
             OnResume();
         }
 
-        private void OnClientConnectionTimeout(object a, EventArgs b)
+        private void OnClientConnectionTimeout(object sender, EventArgs e)
         {
             Logger.Warn("STUBBED OUT CLIENT CONNECTION TIMEOUT");
         }
 
-        private void OnUiProcessChanged(object a, EventArgs b)
+        private void OnUiProcessChanged(object sender, EventArgs e)
         {
             BreakClientConnection(false);
         }
@@ -517,20 +517,20 @@ namespace Agent.Host
             }
         }
 
-        private void OnProtocolChanged(object a, EventArgs b)
+        private void OnProtocolChanged(object sender, EventArgs e)
         {
             // The sender must be the UserProfileManager, which is the source of this handler's
             // registration.
-            var profileManager = (UserProfileManager)a;
+            var profileManager = (UserProfileManager)sender;
             vpnServiceHost.SelectProtocol(profileManager.GetCurrentUserProfile().ProtocolType);
         }
 
-        private void OnSessionConnected(object a, EventArgs b)
+        private void OnSessionConnected(object sender, EventArgs e)
         {
             userProfileManager?.DisableExtensiveLogs();
         }
 
-        private void OnAgentConfigReceived(object a, string agentConfigJson)
+        private void OnAgentConfigReceived(object sender, string agentConfigJson)
         {
             // Null, empty or whitespace payloads are ignored.
             if (string.IsNullOrWhiteSpace(agentConfigJson))
