@@ -285,12 +285,12 @@ namespace App.Login
             lock (policyLock)
             {
                 // A null policy (not configured) means switch user is disabled.
-                bool a = switchUserPolicy ?? false;
-                if (IsSwitchUserEnabled != a) { Log2.Info("IsSwitchUserEnabled recomputed: policy={Policy}, result={Result}", switchUserPolicy, a); IsSwitchUserEnabled = a; }
+                bool isEnabled = switchUserPolicy ?? false;
+                if (IsSwitchUserEnabled != isEnabled) { Log2.Info("IsSwitchUserEnabled recomputed: policy={Policy}, result={Result}", switchUserPolicy, isEnabled); IsSwitchUserEnabled = isEnabled; }
             }
         }
 
-        private void OnSessionSignedOut(object a, EventArgs b)
+        private void OnSessionSignedOut(object sender, EventArgs e)
         {
             // Only forwards the sign-out to the UI when the service already considers the user
             // logged out.
@@ -376,37 +376,37 @@ namespace App.Login
             catch (Exception ex) { Log2.Warn(ex, "[SilentSSO] Could not report the SSO outcome event."); }
         }
 
-        private void RecordSessionOwner(int a)
+        private void RecordSessionOwner(int processId)
         {
             try
             {
-                SecurityIdentifier owner = GetProcessOwnerSid(a);
+                SecurityIdentifier owner = GetProcessOwnerSid(processId);
                 CertificateManager.SetSessionUserSid(owner.Value);
                 Log2.Info("Recorded session owner " + owner.Value + ".");
             }
             catch (Exception ex)
             {
                 // Failure is logged but not rethrown; the session simply has no recorded owner.
-                Log2.Warn(ex, $"Could not record the session owner for pid {a}; a later user switch may be treated as a device with no recorded owner.");
+                Log2.Warn(ex, $"Could not record the session owner for pid {processId}; a later user switch may be treated as a device with no recorded owner.");
             }
         }
 
-        private static bool IsRetryableHttpError(HttpClientException a)
+        private static bool IsRetryableHttpError(HttpClientException exception)
         {
             // Network failures with no HTTP response are always retryable.
-            if (a.NetworkIssue) { return true; }
-            if (a.HttpStatus.HasValue)
+            if (exception.NetworkIssue) { return true; }
+            if (exception.HttpStatus.HasValue)
             {
                 // Below 500 only 429 is retryable; for example 401 or 404 returns false, while 500
                 // or 503 returns true.
-                if ((int)a.HttpStatus.Value < 500) { return a.HttpStatus.Value == HttpStatusCode.TooManyRequests; }
+                if ((int)exception.HttpStatus.Value < 500) { return exception.HttpStatus.Value == HttpStatusCode.TooManyRequests; }
                 return true;
             }
             // No network issue and no status code means the error is not retried.
             return false;
         }
 
-        public Task<LoginCallResult> ImplicitLogin(LoginArgs a)
+        public Task<LoginCallResult> ImplicitLogin(LoginArgs exception)
         {
             throw new UnauthorizedAccessException("Implicit login disabled for security");
         }
@@ -468,18 +468,18 @@ namespace App.Login
         /// <summary>
         /// Handle idle state change events for logging purposes
         /// </summary>
-        private void OnIdleStateChanged(object a, IdleStateChangedEventArgs b)
+        private void OnIdleStateChanged(object sender, IdleStateChangedEventArgs e)
         {
             // Exceptions from formatting are caught so the power listener never throws back into
             // its event source.
-            try { Log2.Trace($"Idle state changed: IsIdle={b.IsIdle}, Duration={b.IdleDuration.TotalMinutes:F1} minutes"); }
-            catch (Exception c) { Log2.Error(c, "Error handling idle state change"); }
+            try { Log2.Trace($"Idle state changed: IsIdle={e.IsIdle}, Duration={e.IdleDuration.TotalMinutes:F1} minutes"); }
+            catch (Exception ex) { Log2.Error(ex, "Error handling idle state change"); }
         }
 
-        private void OnProfileChanged(object a, EventArgs b)
+        private void OnProfileChanged(object sender, EventArgs e)
         {
             try { UpdateIdleMonitoringSettings(); }
-            catch (Exception c) { Log2.Error(c, "Error updating idle monitoring settings after profile change"); }
+            catch (Exception ex) { Log2.Error(ex, "Error updating idle monitoring settings after profile change"); }
         }
 
         private void UpdateIdleMonitoringSettings()
