@@ -98,21 +98,21 @@ namespace DpcClient
 
                     // The native call fills commandHandler through the ref argument; a nonzero
                     // packed code means failure.
-                    var e = initializeLibrary(consumer, ref commandHandler);
+                    var status = initializeLibrary(consumer, ref commandHandler);
 
-                    if (e != ErrorCodeBits.PackedCodeNone)
+                    if (status != ErrorCodeBits.PackedCodeNone)
                     {
-                        logger?.Error($"dpc_initializeLibrary failed. Status: {e}");
+                        logger?.Error($"dpc_initializeLibrary failed. Status: {status}");
                         UnloadLibrary();
                         return DpcLoadResult.ErrorDpcInitializeLibraryFailed;
                     }
                 }
-                catch (Exception m)
+                catch (Exception ex)
                 {
                     // Only an exception unloads the library here; the failure returns above leave
                     // anything already loaded in place.
                     UnloadLibrary();
-                    logger?.Error($"dpc_initializeLibrary failed. Exception thrown: {m.Message}, stack: {m.StackTrace}");
+                    logger?.Error($"dpc_initializeLibrary failed. Exception thrown: {ex.Message}, stack: {ex.StackTrace}");
                     return DpcLoadResult.ErrorDpcInitializeLibraryExceptionThrown;
                 }
 
@@ -149,8 +149,8 @@ namespace DpcClient
                 if (finalizeLibrary != null)
                 {
                     // The finalize status is only logged; unloading goes ahead either way.
-                    var e = finalizeLibrary();
-                    logger?.Info($"dpc_finalizeLibrary status: {e}");
+                    var status = finalizeLibrary();
+                    logger?.Info($"dpc_finalizeLibrary status: {status}");
                 }
 
                 UnloadLibrary();
