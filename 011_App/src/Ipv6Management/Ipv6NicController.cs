@@ -69,7 +69,7 @@ namespace Ipv6Management
             }
         }
 
-        private static bool ModifyTcpIpv6(INetworkAdapter a, bool b)
+        private static bool ModifyTcpIpv6(INetworkAdapter adapter, bool enable)
         {
             var os = System.Environment.OSVersion.Version;
 
@@ -77,14 +77,14 @@ namespace Ipv6Management
             // without touching bindings.
             if (!(os.Major > 6 || os.Major == 6 && os.Minor > 1)) // 6.1 = Windows 7
             {
-                _logger.Info("IPv6 on NIC " + a.Name + " - cannot modify on Windows 7 and lower.");
+                _logger.Info("IPv6 on NIC " + adapter.Name + " - cannot modify on Windows 7 and lower.");
                 return false;
             }
 
-            if (b == false)
+            if (enable == false)
             {
                 // Addresses are logged before unbinding, while they still exist.
-                LogUnicastAddresses(a);
+                LogUnicastAddresses(adapter);
             }
 
             try
@@ -93,33 +93,33 @@ namespace Ipv6Management
                 {
                     netInterface.Initialize();
 
-                    var succes = b ?
-                        netInterface.BindComponent("ms_tcpip6", a.Id) :
-                        netInterface.UnbindComponent("ms_tcpip6", a.Id);
+                    var succes = enable ?
+                        netInterface.BindComponent("ms_tcpip6", adapter.Id) :
+                        netInterface.UnbindComponent("ms_tcpip6", adapter.Id);
                     if (succes)
                     {
-                        _logger.Info("IPv6 on NIC " + a.Name + " - has been successfully " + (b ? "enabled" : "disabled"));
+                        _logger.Info("IPv6 on NIC " + adapter.Name + " - has been successfully " + (enable ? "enabled" : "disabled"));
                         return true;
                     }
 
-                    _logger.Warn("IPv6 on NIC " + a.Name + " - failed to " + (b ? "enable" : "disable"));
+                    _logger.Warn("IPv6 on NIC " + adapter.Name + " - failed to " + (enable ? "enable" : "disable"));
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                _logger.Warn(ex, "IPv6 on NIC " + a.Name + " - failed to " + (b ? "enable" : "disable"));
+                _logger.Warn(ex, "IPv6 on NIC " + adapter.Name + " - failed to " + (enable ? "enable" : "disable"));
                 return false;
             }
         }
 
-        private static void LogUnicastAddresses(INetworkAdapter a)
+        private static void LogUnicastAddresses(INetworkAdapter adapter)
         {
             // Logging must never break the enable or disable flow, so any failure is only warned
             // about.
             try
             {
-                var unicastAddresses = a.UnicastAddresses;
+                var unicastAddresses = adapter.UnicastAddresses;
                 if (unicastAddresses == null)
                 {
                     return;
@@ -128,12 +128,12 @@ namespace Ipv6Management
                 var addresses = string.Join(", ", unicastAddresses.Where(address => address.Address.AddressFamily == AddressFamily.InterNetworkV6).Select(address => $"{address.Address}/{address.PrefixLength}"));
                 if (!string.IsNullOrEmpty(addresses))
                 {
-                    _logger.Info("IPv6 on NIC " + a.Name + " - addresses: " + addresses);
+                    _logger.Info("IPv6 on NIC " + adapter.Name + " - addresses: " + addresses);
                 }
             }
             catch (Exception ex)
             {
-                _logger.Warn(ex, "IPv6 on NIC " + a.Name + " - failed to log addresses");
+                _logger.Warn(ex, "IPv6 on NIC " + adapter.Name + " - failed to log addresses");
             }
         }
 
