@@ -127,10 +127,10 @@ namespace LogsCollection {
 		/// <summary>
 		/// Every status is logged, but only automatic mode forwards it to the UI.
 		/// </summary>
-		private void ReportStatus(string a) {
-			logger.Info("Logs collection status:" + a);
+		private void ReportStatus(string status) {
+			logger.Info("Logs collection status:" + status);
 			if (logsMode == LogsCollectionMode.Automatic) {
-				GetUiCallbacks()?.OnLogsCollectionStatus(a);
+				GetUiCallbacks()?.OnLogsCollectionStatus(status);
 			}
 		}
 		private void CollectFireFly() {
