@@ -107,17 +107,17 @@ namespace KillSwitch
             var rules = new List<ILabeled>();
             if (apiAddress != null)
             {
-                var e = NetfilterRuleManager.CreateAllowRule(apiAddress, 0, "KillSwitch_1");
+                var allowRule = NetfilterRuleManager.CreateAllowRule(apiAddress, 0, "KillSwitch_1");
                 // These rules are inserted at the front of activeRules, so allow rules come before
                 // any block-all rule already tracked.
-                activeRules.Insert(0, e);
-                rules.Add(e);
+                activeRules.Insert(0, allowRule);
+                rules.Add(allowRule);
             }
             if (hostAddress != null)
             {
-                var e = NetfilterRuleManager.CreateAllowRule(hostAddress, 0, "KillSwitch_1");
-                activeRules.Insert(0, e);
-                rules.Add(e);
+                var allowRule = NetfilterRuleManager.CreateAllowRule(hostAddress, 0, "KillSwitch_1");
+                activeRules.Insert(0, allowRule);
+                rules.Add(allowRule);
             }
             if (rules.Count > 0)
             {
