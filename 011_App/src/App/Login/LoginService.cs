@@ -489,23 +489,23 @@ namespace App.Login
             if (loginState.Status != LoginStatus.LoggedIn || SessionStore.GetCurrentUserProfile()?.SignOutOnIdle == null) { return; }
             try
             {
-                bool a; int b;
+                bool isIdleMonitoringEnabled; int idleTimeoutMinutes;
                 // When troubleshooting is enabled, its idle settings override the profile's.
-                if (Troubleshooting.IsEnabled()) { a = Troubleshooting.IdleMonitoringEnabled(); b = Troubleshooting.IdleTimeoutMinutes(); }
-                else { a = SessionStore.GetCurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled; b = SessionStore.GetCurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes; }
+                if (Troubleshooting.IsEnabled()) { isIdleMonitoringEnabled = Troubleshooting.IdleMonitoringEnabled(); idleTimeoutMinutes = Troubleshooting.IdleTimeoutMinutes(); }
+                else { isIdleMonitoringEnabled = SessionStore.GetCurrentUserProfile().SignOutOnIdle.SignOutOnIdleEnabled; idleTimeoutMinutes = SessionStore.GetCurrentUserProfile().SignOutOnIdle.IdleTimeoutMinutes; }
                 // Restarts monitoring only when either the enabled flag or the timeout actually
                 // differs, so repeated profile saves with the same values do nothing.
-                if (idleMonitor.IsRunning() != a || idleMonitor.GetExitCode() != b)
+                if (idleMonitor.IsRunning() != isIdleMonitoringEnabled || idleMonitor.GetExitCode() != idleTimeoutMinutes)
                 {
-                    Log2.Info($"Updating idle monitoring settings: IsEnabled={a}, IdleTimeoutMinutes={b}");
-                    idleMonitor.SetRunning(a);
-                    idleMonitor.SetExitCode(b);
+                    Log2.Info($"Updating idle monitoring settings: IsEnabled={isIdleMonitoringEnabled}, IdleTimeoutMinutes={idleTimeoutMinutes}");
+                    idleMonitor.SetRunning(isIdleMonitoringEnabled);
+                    idleMonitor.SetExitCode(idleTimeoutMinutes);
                     // Restart runs in the background so a profile save handler is not blocked; its
                     // exceptions are not observed here.
                     _ = Task.Run(() => RestartIdleMonitoringAsync());
                 }
             }
-            catch (Exception c) { Log2.Error(c, "Error in UpdateIdleMonitoringSettings"); }
+            catch (Exception ex) { Log2.Error(ex, "Error in UpdateIdleMonitoringSettings"); }
         }
     }
 }
