@@ -299,9 +299,9 @@ namespace ServiceMonitoring
                     return;
                 }
 
-                var s = GetVpnConnectionState();
+                var vpnState = GetVpnConnectionState();
 
-                if (s != VPNConnectionState.Disconnected)
+                if (vpnState != VPNConnectionState.Disconnected)
                     continue;
 
                 Log.Warn(".NET version changed restart: VPN is now disconnected - restarting");
