@@ -729,7 +729,7 @@ namespace SdpChannelHandling
 
                     // Only missing binaries get specific errors. Any other code, including unknown
                     // ones, is reported as connection_failed.
-                    var e = (ServiceConnectionError.Codes)sce.MessageCode switch
+                    var sdpError = (ServiceConnectionError.Codes)sce.MessageCode switch
                     {
                         ServiceConnectionError.Codes.NO_OPENVPN_BINARY => SdpError.no_openvpn_binary,
                         ServiceConnectionError.Codes.NO_PPTP_BINARY => SdpError.no_pptp_binary,
@@ -737,7 +737,7 @@ namespace SdpChannelHandling
                         _ => SdpError.connection_failed
                     };
 
-                    sdpChnl.ReportSdpConnectFailed(e);
+                    sdpChnl.ReportSdpConnectFailed(sdpError);
                     sdpChnl.ReportYarkonEvent(
                           ReportingEvent.BuildEvent(
                               "Sdp",
