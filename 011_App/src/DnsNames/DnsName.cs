@@ -21,8 +21,8 @@ public sealed class DnsName : IEquatable<DnsName>
     {
         if (name == null) throw new ArgumentNullException(nameof(name));
         // All trailing dots are removed first, so "a.." and "a" both become "a.".
-        var t = name.TrimEnd('.');
-        return new DnsName(t.Length == 0 ? "." : t + ".");
+        var trimmed = name.TrimEnd('.');
+        return new DnsName(trimmed.Length == 0 ? "." : trimmed + ".");
     }
 
     internal static DnsName FromText(string label)
