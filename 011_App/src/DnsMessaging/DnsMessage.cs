@@ -368,14 +368,14 @@ namespace DnsMessaging
 			DnsName name = DnsName.FromText(rec.pName);
 			RecordType recordType = (RecordType)rec.wType;
 			// The type-specific data sits directly after the fixed record header in native memory.
-			IntPtr intPtr = pRecord + Marshal.SizeOf<DNS_RECORDW>();
+			IntPtr recordDataPtr = pRecord + Marshal.SizeOf<DNS_RECORDW>();
 			DnsResourceRecord record = recordType switch
 			{
-				RecordType.A => ReadARecord(intPtr), 
-				RecordType.AAAA => ReadAaaaRecord(intPtr), 
-				RecordType.CNAME => ReadCNameRecord(intPtr), 
-				RecordType.PTR => ReadPtrRecord(intPtr), 
-				RecordType.SOA => ReadSoaRecord(intPtr), 
+				RecordType.A => ReadARecord(recordDataPtr), 
+				RecordType.AAAA => ReadAaaaRecord(recordDataPtr), 
+				RecordType.CNAME => ReadCNameRecord(recordDataPtr), 
+				RecordType.PTR => ReadPtrRecord(recordDataPtr), 
+				RecordType.SOA => ReadSoaRecord(recordDataPtr), 
 				_ => new UnknownRecord(), 
 			};
 			record.OwnerName = name;
