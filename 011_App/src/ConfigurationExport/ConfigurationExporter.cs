@@ -207,7 +207,7 @@ namespace ConfigurationExport
                     SdpSession = DowngradeFiles.DowngradeFileUtils.UnprotectOrNull(protectedSdpSession),
                     UserId = userId,
                     TenantId = tenantId,
-                    QuickLoginEnabled = bool.TryParse(quickLoginEnabled, out bool flag) && flag
+                    QuickLoginEnabled = bool.TryParse(quickLoginEnabled, out bool isQuickLoginEnabled) && isQuickLoginEnabled
                 },
                 UserConfig = new UserConfigEntry
                 {
