@@ -156,9 +156,9 @@ namespace ConnectivityMonitoring
             return Observable.FromEvent<NetworkStatusChangedEventHandler, object>(
                 delegate (Action<object> action)
                 {
-                    NetworkStatusChangedEventHandler handler = delegate (object obj)
+                    NetworkStatusChangedEventHandler handler = delegate (object sender)
                     {
-                        action(obj);
+                        action(sender);
                     };
                     return handler;
                 }, delegate (NetworkStatusChangedEventHandler handler)
