@@ -529,12 +529,12 @@ namespace AlveDor
         /// </summary>
         private static void KillOpenVpn()
         {
-            var plugin = DorlaTorProcess.OpenVpnExePath;
-            foreach (var item in Process.GetProcesses())
+            var openVpnExePath = DorlaTorProcess.OpenVpnExePath;
+            foreach (var process in Process.GetProcesses())
             {
-                if (item.ProcessName.Equals("openvpn") && item.MainModule.FileName.Equals(plugin))
+                if (process.ProcessName.Equals("openvpn") && process.MainModule.FileName.Equals(openVpnExePath))
                 {
-                    item.Kill();
+                    process.Kill();
                 }
             }
         }
