@@ -1617,12 +1617,12 @@ namespace DorlaTor.Agent.Analytics
 
             // A string list becomes a protobuf ListValue, and null entries become empty strings.
             // Any other type, including null, becomes a single string.
-            if (value is IEnumerable<string> list)
+            if (value is IEnumerable<string> strings)
             {
                 var listValue = new ListValue();
-                foreach (var item in list)
+                foreach (var entry in strings)
                 {
-                    listValue.Values.Add(new Value { StringValue = item ?? string.Empty });
+                    listValue.Values.Add(new Value { StringValue = entry ?? string.Empty });
                 }
 
                 return new Value { ListValue = listValue };
@@ -1815,13 +1815,13 @@ namespace DorlaTor.Agent.Analytics
                 EventType = eventName,
             };
 
-            foreach (var item in reportingEvent.Context)
+            foreach (var contextEntry in reportingEvent.Context)
             {
                 // Context keys that are not in the schema's top-level properties are logged and
                 // left out of the sent event.
-                if (TryConvertField(item.Key, item.Value, schema, out var convertedValue))
+                if (TryConvertField(contextEntry.Key, contextEntry.Value, schema, out var convertedValue))
                 {
-                    yarkonEvent.Fields.Add(item.Key, convertedValue);
+                    yarkonEvent.Fields.Add(contextEntry.Key, convertedValue);
                 }
             }
 
