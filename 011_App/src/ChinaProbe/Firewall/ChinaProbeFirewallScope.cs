@@ -144,31 +144,31 @@ namespace ChinaProbe.Firewall
 
         private List<ILabeled> BuildRules(IReadOnlyList<ProbeEndpoint> endpoints)
         {
-            List<ILabeled> list = new List<ILabeled>();
+            List<ILabeled> rules = new List<ILabeled>();
             // A null list gives an empty rule list, not the DNS-port null.
             if (endpoints == null)
             {
-                return list;
+                return rules;
             }
 
-            foreach (ProbeEndpoint item in endpoints)
+            foreach (ProbeEndpoint endpoint in endpoints)
             {
                 // Port 53 fails the whole set rather than dropping one endpoint, so the pass is
                 // never partly covered.
-                if (item.GetPort() == 53)
+                if (endpoint.GetPort() == 53)
                 {
-                    Log.Warn($"China probe firewall: endpoint {item.GetAddress()}:{item.GetPort()} uses the DNS port, " + "which the DNS-leak block owns; failing closed rather than covering part of the pass");
+                    Log.Warn($"China probe firewall: endpoint {endpoint.GetAddress()}:{endpoint.GetPort()} uses the DNS port, " + "which the DNS-leak block owns; failing closed rather than covering part of the pass");
                     return null;
                 }
 
                 // Each rule allows outbound TCP from the client executable to one address and
                 // port, at the application layer.
-                list.Add(_netfilter.AddProtocolRule(item.GetAddress(), item.GetPort(), "ChinaProbeFirewall",
+                rules.Add(_netfilter.AddProtocolRule(endpoint.GetAddress(), endpoint.GetPort(), "ChinaProbeFirewall",
                     DorlaTorProcess.ExePath,
                     NfProtocol.Tcp, NfRuleLayerLevel.Application, NfRuleDirection.Outbound));
             }
 
-            return list;
+            return rules;
         }
     }
 }
