@@ -361,12 +361,12 @@ namespace LiveMeasurementParsing
             {
                 return null;
             }
-            var text = token.Value<string>();
-            if (bool.TryParse(text, out bool parsed))
+            var rawValue = token.Value<string>();
+            if (bool.TryParse(rawValue, out bool parsed))
             {
                 return parsed;
             }
-            return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsedNumber)
+            return long.TryParse(rawValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsedNumber)
                 ? parsedNumber != 0
                 : null;
         }
