@@ -102,7 +102,7 @@ namespace DhcpFiltering
         /// </summary>
         public bool FilterOffer(ulong id, System.Net.IPEndPoint local, System.Net.IPEndPoint remote, byte[] payload, byte[] options)
         {
-            FilterContext l = new FilterContext
+            FilterContext context = new FilterContext
             {
                 local = local,
                 remote = remote,
@@ -111,19 +111,19 @@ namespace DhcpFiltering
                 payload = payload
             };
 
-            if (l.local == null || l.remote == null)
+            if (context.local == null || context.remote == null)
             {
                 logger.Trace($"[DhcpFilter] Remote or local parameters are null");
                 return false;
             }
 
             // Only server port 67 to client port 68 is handled. All other traffic is refused.
-            if (l.local.Port != 68 || l.remote.Port != 67)
+            if (context.local.Port != 68 || context.remote.Port != 67)
             {
                 return false;
             }
 
-            l.injectionCallback = null;
+            context.injectionCallback = null;
 
             // The enabled check and the callback read happen under one lock. A Disable after this
             // point does not stop a packet that was already accepted.
@@ -134,39 +134,39 @@ namespace DhcpFiltering
                     return false;
                 }
 
-                l.injectionCallback = this.injectionCallback;
+                context.injectionCallback = this.injectionCallback;
             }
 
-            if (l.injectionCallback == null)
+            if (context.injectionCallback == null)
             {
                 logger.Error($"[DhcpFilter] Injection callback is not set");
                 return false;
             }
 
-            l.dhcpPacket = null;
+            context.dhcpPacket = null;
 
             try
             {
-                l.dhcpPacket = DnsPacket.Parse(l.payload);
+                context.dhcpPacket = DnsPacket.Parse(context.payload);
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                logger.Warn(e2, $"[DhcpFilter] Failed to parse DhcpPacket: {l.payload}; {DnsFormatter.FormatFlow(l.local, l.remote, true, true)}");
+                logger.Warn(ex, $"[DhcpFilter] Failed to parse DhcpPacket: {context.payload}; {DnsFormatter.FormatFlow(context.local, context.remote, true, true)}");
                 return false;
             }
 
             // Non-offers are refused before any option is removed.
-            if (!l.dhcpPacket.IsOffer)
+            if (!context.dhcpPacket.IsOffer)
             {
-                logger.Warn($"[DhcpFilter] Received a non-offer DHCP message: " + $"{DnsFormatter.FormatPacket(l.dhcpPacket)}, {DnsFormatter.FormatFlow(l.local, l.remote, true, true)}");
+                logger.Warn($"[DhcpFilter] Received a non-offer DHCP message: " + $"{DnsFormatter.FormatPacket(context.dhcpPacket)}, {DnsFormatter.FormatFlow(context.local, context.remote, true, true)}");
                 return false;
             }
 
-            logger.Info($"[DhcpFilter] Received DHCP offer message: " + $"{DnsFormatter.FormatPacket(l.dhcpPacket)}, {DnsFormatter.FormatFlow(l.local, l.remote, true, true)}");
+            logger.Info($"[DhcpFilter] Received DHCP offer message: " + $"{DnsFormatter.FormatPacket(context.dhcpPacket)}, {DnsFormatter.FormatFlow(context.local, context.remote, true, true)}");
 
             // This task is not awaited. FilterOffer returns before injection, and an exception
             // from the callback never reaches this caller.
-            Task.Run(l.RunAsync);
+            Task.Run(context.RunAsync);
 
             return true;
         }
