@@ -668,9 +668,9 @@ namespace Agent.Host
                         Logger.Info("VpnHost stop completed.");
                     }
                 }
-                catch (Exception e2)
+                catch (Exception ex)
                 {
-                    Logger.Error(e2, "Failed to stop VpnHost.");
+                    Logger.Error(ex, "Failed to stop VpnHost.");
                 }
 
                 Logger.Info("Stopping SdpChannel");
