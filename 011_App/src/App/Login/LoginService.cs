@@ -347,31 +347,31 @@ namespace App.Login
             }
         }
 
-        private void ReleaseLoginCancellationSource(CancellationTokenSource a)
+        private void ReleaseLoginCancellationSource(CancellationTokenSource source)
         {
-            if (a == null) { return; }
+            if (source == null) { return; }
             lock (cancellationLock)
             {
                 // Clears the shared field only if it still points at this login's source, so a
                 // newer login's source is not dropped by an older login finishing.
-                if (cancellation == a) { cancellation = null; }
+                if (cancellation == source) { cancellation = null; }
             }
             // Cancel and dispose happen outside the lock; disposing after cancel makes any late
             // CancelLogin on this source hit the catch in CancelLogin.
-            try { a.Cancel(); a.Dispose(); }
-            catch (Exception d) { Log2.Warn(d, "Failed to dispose the login cancellation token source"); }
+            try { source.Cancel(); source.Dispose(); }
+            catch (Exception ex) { Log2.Warn(ex, "Failed to dispose the login cancellation token source"); }
         }
 
-        private void ReportSilentSsoOutcome(LoginCallResult a)
+        private void ReportSilentSsoOutcome(LoginCallResult result)
         {
             try
             {
                 // Any result other than an explicit success, including a null result, is reported
                 // as a failure with an unknown error.
-                ReportingEvent r = a?.LoginSucceeded == true
+                ReportingEvent outcomeEvent = result?.LoginSucceeded == true
                     ? ReportingEventV2.BuildLoginSilentSsoSucceededEvent(DateTime.UtcNow)
                     : ReportingEventV2.BuildLoginSilentSsoFailedEvent(DateTime.UtcNow, ErrorExtractor.Get(SilentSsoError.Unknown));
-                eventReporter.ReportEvent(r);
+                eventReporter.ReportEvent(outcomeEvent);
             }
             catch (Exception ex) { Log2.Warn(ex, "[SilentSSO] Could not report the SSO outcome event."); }
         }
@@ -430,9 +430,9 @@ namespace App.Login
                         Log2.Info("Login cancellation initiated, waiting for completion...");
                     }
                 }
-                catch (Exception c)
+                catch (Exception ex)
                 {
-                    Log2.Warn(c, "login token cancellation failed");
+                    Log2.Warn(ex, "login token cancellation failed");
                 }
             }
 
