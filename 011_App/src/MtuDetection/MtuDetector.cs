@@ -401,16 +401,16 @@ namespace MtuDetection
                 sliceCts.CancelAfter(sliceMs);
                 try
                 {
-                    var n = await sock.ReceiveAsync(buf.AsMemory(), SocketFlags.None, sliceCts.Token);
+                    var bytesRead = await sock.ReceiveAsync(buf.AsMemory(), SocketFlags.None, sliceCts.Token);
                     // A zero-byte read means the peer closed the connection, so further slices
                     // would return immediately and are skipped.
-                    if (n <= 0)
+                    if (bytesRead <= 0)
                     {
                         Logger.Trace($"MTU detection: drain: peer closed after {total} bytes " +
                                      $"(slice {i + 1}/{slices})");
                         return;
                     }
-                    total += n;
+                    total += bytesRead;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
