@@ -490,14 +490,14 @@ namespace ProfileSync
                     ReportSettingChange(profile);
 
                     Logger.Trace($"{GetCurrentUserProfile().ProtocolType} ?!= {profile.ProtocolType}");
-                    bool notif = profile.ProtocolType != GetCurrentUserProfile().ProtocolType;
-                    ProtocolType t = GetCurrentUserProfile().ProtocolType;
+                    bool protocolChanged = profile.ProtocolType != GetCurrentUserProfile().ProtocolType;
+                    ProtocolType previousProtocol = GetCurrentUserProfile().ProtocolType;
 
                     SetCurrentUserProfile(profile);
 
-                    if (notif)
+                    if (protocolChanged)
                     {
-                        Logger.Info($"Protocol changed: {t} -> {GetCurrentUserProfile().ProtocolType}");
+                        Logger.Info($"Protocol changed: {previousProtocol} -> {GetCurrentUserProfile().ProtocolType}");
                         OnProtocolChangedEvent?.Invoke(this, EventArgs.Empty);
                     }
 
