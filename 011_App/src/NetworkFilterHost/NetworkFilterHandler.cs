@@ -392,7 +392,7 @@ namespace NetworkFilterHost
         public void udpSend(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options, int optionsLen)
         {
             // process part
-            var s = $"UDP id={id} [out] len={len} ";
+            var packetSummary = $"UDP id={id} [out] len={len} ";
             try
             {
                 IPEndPoint? localEndpoint = null;
@@ -402,15 +402,15 @@ namespace NetworkFilterHost
                 _socketToProcessIdMap.TryGetValue(id, out processId);
 
                 // message part
-                s += $"{localEndpoint} -> ";
+                packetSummary += $"{localEndpoint} -> ";
                 var remoteEndpoint = NFUtil.convertToIpEndpoint(NFUtil.convertToAddressBytes(remoteAddress));
-                s += $"{remoteEndpoint}";
+                packetSummary += $"{remoteEndpoint}";
 
                 // For traffic that is neither DNS nor on a protected port, a set flag bit in the
                 // options drops the datagram silently: it is not posted and no rule is consulted.
                 if (remoteEndpoint.Port != 53 && !FirewallRuleParser.IsProtectedPort(remoteEndpoint.Port) && IsOptionFlagSet(options))
                 {
-                    Log.Trace(() => $"[HostFirewall] BLOCKED outbound UDP id={id} {s}");
+                    Log.Trace(() => $"[HostFirewall] BLOCKED outbound UDP id={id} {packetSummary}");
                     return;
                 }
 
@@ -427,19 +427,19 @@ namespace NetworkFilterHost
                     }
                     catch (Exception ex)
                     {
-                        Log.Warn(ex, $"Failed to parse outgoing DNS query, forwarding without inspection. {s}");
+                        Log.Warn(ex, $"Failed to parse outgoing DNS query, forwarding without inspection. {packetSummary}");
                     }
 
                     if (msg is not null)
                     {
-                        s += string.Join(", ", msg.Questions.Select(q => $"{q.Class} {q.Name}"));
+                        packetSummary += string.Join(", ", msg.Questions.Select(q => $"{q.Class} {q.Name}"));
                     }
 
                     // A DNS query whose options carry the flag bit is dropped after being logged,
                     // before any replace rule or the analyzer sees it.
                     if (IsOptionFlagSet(options))
                     {
-                        Log.Info(() => $"[DNS] Dropping query marked NF_BLOCK by swg. id={id} {s}");
+                        Log.Info(() => $"[DNS] Dropping query marked NF_BLOCK by swg. id={id} {packetSummary}");
                         return;
                     }
 
@@ -490,9 +490,9 @@ namespace NetworkFilterHost
                 {
 
                     if (matchedRule != null)
-                        Log.Trace(() => $"ALLOWED id={id} {s} - rule: {matchedRule?.ToLogString()}");
+                        Log.Trace(() => $"ALLOWED id={id} {packetSummary} - rule: {matchedRule?.ToLogString()}");
                     else
-                        Log.Trace($"ALLOWED (no match) id={id}" + s);
+                        Log.Trace($"ALLOWED (no match) id={id}" + packetSummary);
 
                     // Allowed datagrams are posted through the injected _udpPostSend delegate.
                     // Blocked ones are simply not posted, which drops them.
@@ -500,12 +500,12 @@ namespace NetworkFilterHost
                 }
                 else
                 {
-                    Log.Trace(() => $"BLOCKED id={id} {s} - rule: {matchedRule?.ToLogString()}");
+                    Log.Trace(() => $"BLOCKED id={id} {packetSummary} - rule: {matchedRule?.ToLogString()}");
                 }
             }
             catch (Exception e)
             {
-                Log.Error(e, $"Failed to analyse outgoing UDP datagram: {s}");
+                Log.Error(e, $"Failed to analyse outgoing UDP datagram: {packetSummary}");
             }
         }
 
