@@ -271,12 +271,12 @@ namespace App.Login
 
         public void SetActiveUserInfo(IDpcEventReporter a) { activeUserInfo = a; }
 
-        private void OnSwitchUserPolicyChanged(bool? a)
+        private void OnSwitchUserPolicyChanged(bool? policy)
         {
-            Log2.Info("Switch user global-config policy changed. New value: {Policy}", a);
+            Log2.Info("Switch user global-config policy changed. New value: {Policy}", policy);
             // The raw policy is stored under the lock, and recomputation takes the same lock, so a
             // concurrent change cannot interleave between store and compare.
-            lock (policyLock) { switchUserPolicy = a; }
+            lock (policyLock) { switchUserPolicy = policy; }
             RecomputeSwitchUserEnabled();
         }
 
