@@ -730,16 +730,16 @@ namespace ChinaConnectivity
             }
         }
 
-        private static void LogReopenResult(Task<bool> t)
+        private static void LogReopenResult(Task<bool> reopenTask)
         {
-            if (t.IsCanceled)
+            if (reopenTask.IsCanceled)
             {
                 Logger.Warn("SDP reopen after the China ENV switch was cancelled; the channel stays parked");
                 return;
             }
             // This only runs for faulted tasks, because the continuation skips tasks that ran to
             // completion and cancelled ones return above.
-            Logger.Error(t.Exception, "Failed to reopen the SDP channel after the China ENV switch");
+            Logger.Error(reopenTask.Exception, "Failed to reopen the SDP channel after the China ENV switch");
         }
 
         private async Task ReenableSwgAsync(string userId, string tenantId, string installationId, CancellationToken ct)
