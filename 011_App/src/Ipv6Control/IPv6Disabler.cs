@@ -94,7 +94,7 @@ public class Ipv6Disabler : IFeatureToggle
     /// Uses atomic transition from default to processing to prevent race conditions
     /// when multiple threads handle network adapter changes concurrently.
     /// </summary>
-    private void OnNetworkAdapterStateChange(object sender, EventArgs a)
+    private void OnNetworkAdapterStateChange(object sender, EventArgs e)
     {
         try
         {
