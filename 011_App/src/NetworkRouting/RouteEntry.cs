@@ -80,11 +80,11 @@ namespace NetworkRouting
         /// Fields compared here must stay the same set that GetHashCode mixes in, or equal entries
         /// could hash differently in dictionaries and sets.
         /// </summary>
-        private bool EqualsCore(RouteEntry a)
+        private bool EqualsCore(RouteEntry other)
         {
             // object.Equals handles null addresses on either side, and NetworkId uses ordinal
             // string equality.
-            return object.Equals(this.Address, a.Address) && object.Equals(this.Gateway, a.Gateway) && object.Equals(this.InterfaceAddress, a.InterfaceAddress) && this.InterfaceIndex == a.InterfaceIndex && this.NetworkId == a.NetworkId;
+            return object.Equals(this.Address, other.Address) && object.Equals(this.Gateway, other.Gateway) && object.Equals(this.InterfaceAddress, other.InterfaceAddress) && this.InterfaceIndex == other.InterfaceIndex && this.NetworkId == other.NetworkId;
         }
 
         public override int GetHashCode()
