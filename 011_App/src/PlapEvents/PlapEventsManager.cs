@@ -92,11 +92,11 @@ namespace PlapEvents
             ipcServer.BroadcastCallback(ipcMessage);
         }
 
-        private void OnIpcMessage(object s, MessageEventArgs a)
+        private void OnIpcMessage(object sender, MessageEventArgs e)
         {
             Logger.Trace("[PLAP] Received IPC message from server.");
             
-            IpcMessage? ipcMessage = a.Message;
+            IpcMessage? ipcMessage = e.Message;
             // A message-less event throws here, before any type checks, out of the server's
             // OnMessage callback.
             ArgumentNullException.ThrowIfNull(ipcMessage, nameof(ipcMessage));
@@ -132,7 +132,7 @@ namespace PlapEvents
 
             Logger.Trace("[PLAP] PLAP_START message received, invoking OnServerMessage event.");
             // Subscribers only ever see messages that passed both checks above.
-            OnServerMessage?.Invoke(this, a);
+            OnServerMessage?.Invoke(this, e);
         }
 
         /// <summary>
