@@ -574,9 +574,9 @@ namespace ProfileSync
             }
         }
 
-        private void EnableExtensiveLogsCollection(bool v)
+        private void EnableExtensiveLogsCollection(bool enabled)
         {
-            _lanBlocker.SetExtensiveLogsCollection(v);
+            _lanBlocker.SetExtensiveLogsCollection(enabled);
         }
 
         /// <summary>
@@ -601,15 +601,15 @@ namespace ProfileSync
             }
         }
 
-        private void EnableAutoWifiSecurity(bool v)
+        private void EnableAutoWifiSecurity(bool enabled)
         {
-            _lanBlocker.EnableAutoWifiSecurity(v);
+            _lanBlocker.EnableAutoWifiSecurity(enabled);
         }
 
-        private void EnableTrustedWifiNetworks(bool v)
+        private void EnableTrustedWifiNetworks(bool enabled)
         {
-            DorlaTor.Service.ServiceSettings.Instance.TrustedSsidsEnabled = v;
-            UiCallbacks?.OnTrustedWifiNetworksEnabled(v);
+            DorlaTor.Service.ServiceSettings.Instance.TrustedSsidsEnabled = enabled;
+            UiCallbacks?.OnTrustedWifiNetworksEnabled(enabled);
         }
 
         /// <summary>
