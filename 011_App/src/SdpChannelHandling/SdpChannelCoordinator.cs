@@ -471,21 +471,21 @@ namespace SdpChannelHandling
         /// This is async void, so nothing awaits it. All parsing failures are caught and logged
         /// below, and the sign-out check afterwards still runs even when handling threw.
         /// </summary>
-        private async void SdpChannelOnMessageReceived(object s, Message m)
+        private async void SdpChannelOnMessageReceived(object sender, Message sdpMessage)
         {
-            var sdpChnl = (SdpChannel)s;
-            Logger.Trace($"SdpMESSAGE ({m.Code})");
+            var sdpChnl = (SdpChannel)sender;
+            Logger.Trace($"SdpMESSAGE ({sdpMessage.Code})");
 
             try
             {
                 // Returning here also skips the sign-out check at the end of this handler.
-                if (SdpChannelRecovery.ShouldReopenChannel(m, sdpChnl.Connection, _preLoginStateStore))
+                if (SdpChannelRecovery.ShouldReopenChannel(sdpMessage, sdpChnl.Connection, _preLoginStateStore))
                 {
-                    Logger.Trace($"Skipping OnSdpChannelOnMessageReceived({m.Code}) due to QuickServiceRestartLoginFix");
+                    Logger.Trace($"Skipping OnSdpChannelOnMessageReceived({sdpMessage.Code}) due to QuickServiceRestartLoginFix");
                     return;
                 }
 
-                if (m.Code == SdpCode.Event_NetworkConfig_onUpdate)
+                if (sdpMessage.Code == SdpCode.Event_NetworkConfig_onUpdate)
                 {
                     ChannelConnection channelConnection = null;
                     // Same 2000 ms wait for the Connection as in the global config path. A timeout
@@ -494,7 +494,7 @@ namespace SdpChannelHandling
                     {
                         throw new TimeoutException("Failed to update networks due to SDP Channel connection not being updated in time.");
                     }
-                    var message = m.ContentString;
+                    var message = sdpMessage.ContentString;
                     _configurationProvider.UpdateConfiguration(CMConfigurationSource.SDPV1UserProfile, message);
                     // The profile is read back from the combined source, not from the raw message,
                     // so the SDP copy is merged with any other profile sources first.
@@ -549,21 +549,21 @@ namespace SdpChannelHandling
                     sdpChnl.SetKeepAliveSettings(appSetting.Win.KeepaliveProbes?.Value ?? 0,
                         appSetting.Win.KeepaliveTimeout?.Value ?? 0);
                 }
-                else if (m.Code == SdpCode.GlobalConfig_onUpdate)
+                else if (sdpMessage.Code == SdpCode.GlobalConfig_onUpdate)
                 {
-                    SdpChannelOnTransitioned_GlobalConfig_onUpdate(sdpChnl, m.ContentString);
+                    SdpChannelOnTransitioned_GlobalConfig_onUpdate(sdpChnl, sdpMessage.ContentString);
                 }
-                else if (m.Code == SdpCode.SWGNonSplitDefinitions_onUpdate)
+                else if (sdpMessage.Code == SdpCode.SWGNonSplitDefinitions_onUpdate)
                 {
                     Logger.Trace("Received SDPv1 SWG policy; skipping parsing (only SDPv2 SWG is supported)");
                 }
-                else if (m.Code == SdpCode.DPCState_onUpdate)
+                else if (sdpMessage.Code == SdpCode.DPCState_onUpdate)
                 {
                     // Fire-and-forget: the DPC flow awaits cloud and login calls and must not hold
                     // up message handling. Its exceptions are not seen by the catch below.
-                    _ = HandleDpcMessage(m);
+                    _ = HandleDpcMessage(sdpMessage);
                 }
-                else if (m.Code == SdpCode.Event_Channel_OnUpdate)
+                else if (sdpMessage.Code == SdpCode.Event_Channel_OnUpdate)
                 {
                     Logger.Log(LogLevel.Info, $"Got {nameof(SdpCode.Event_Channel_OnUpdate)} event, state: {sdpChnl.Connection.State}");
 
@@ -671,7 +671,7 @@ namespace SdpChannelHandling
                         Logger.Log(logLevel, "SDP Channel RouteDelete " + (status ? "succeeded" : "failed"));
                     }
                 }
-                else if (m.Code == SdpCode.VPNConfig_Saver_onUpdate)
+                else if (sdpMessage.Code == SdpCode.VPNConfig_Saver_onUpdate)
                 {
                     ChannelConnection channelConnection = null;
                     if (!SpinWait.SpinUntil(() => (channelConnection = sdpChnl.Connection) != null, 2000))
@@ -690,7 +690,7 @@ namespace SdpChannelHandling
                         SecretKey = currentUser.VpnPassword
                     };
 
-                    var vpnCfg = m.GetContent<SmbVpnConfigs>();
+                    var vpnCfg = sdpMessage.GetContent<SmbVpnConfigs>();
                     // Split-tunnel defaults are filled in before the networks are built, so the
                     // VPN host never receives configs with null split-tunnel parts.
                     ApplySplitTunnelDefaults(vpnCfg);
@@ -698,9 +698,9 @@ namespace SdpChannelHandling
                             new VpnNetworks(vpnCfg, id, username);
                     VpnServiceHost.UpdateVpnNetworks(networkMetadata);
                 }
-                else if (m.Code == SdpCode.ServiceConnection_onUpdate)
+                else if (sdpMessage.Code == SdpCode.ServiceConnection_onUpdate)
                 {
-                    _serviceConnectionState = ServiceConnectionState.GetFromJson(m.ContentString);
+                    _serviceConnectionState = ServiceConnectionState.GetFromJson(sdpMessage.ContentString);
                     // Whether the VPN is connected is read before any reconnect, so the UI gets
                     // the state as it was when the message arrived.
                     var inConnectedByUserState = VpnServiceHost.CurrentConnectionState == VPNConnectionState.Connected;
@@ -718,9 +718,9 @@ namespace SdpChannelHandling
 
                     vPNC_DoPingIfNeeded();
                 }
-                else if (m.Code == SdpCode.ServiceConnection_onError)
+                else if (sdpMessage.Code == SdpCode.ServiceConnection_onError)
                 {
-                    var sce = m.GetContent<ServiceConnectionError>();
+                    var sce = sdpMessage.GetContent<ServiceConnectionError>();
 
                     if (sce.Message == "ERR_NETWORK_NO_PERMISSION")
                     {
@@ -744,16 +744,16 @@ namespace SdpChannelHandling
                               "sdp|service_connection_error")
                           .WithErrorAndCallStack(sce.Message, sce.Message, Environment.StackTrace, "Sdp error"));
                 }
-                else if (m.Code == SdpCode.Event_ChannelError_OnUpdate)
+                else if (sdpMessage.Code == SdpCode.Event_ChannelError_OnUpdate)
                 {
-                    var sce = m.GetContent<ChannelError>();
+                    var sce = sdpMessage.GetContent<ChannelError>();
                     sdpChnl.ReportYarkonEvent(
                           ReportingEvent.BuildEvent(
                               "Sdp",
                               "sdp|channel|error")
                           .WithErrorAndCallStack(sce.Message, sce.Message, Environment.StackTrace, "Sdp error"));
                 }
-                else if (m.Code == SdpCode.Event_Session_onTimeout)
+                else if (sdpMessage.Code == SdpCode.Event_Session_onTimeout)
                 {
                     sdpChnl.ReportYarkonEvent(
                           ReportingEvent.BuildEvent(
@@ -762,10 +762,10 @@ namespace SdpChannelHandling
                           .WithErrorAndCallStack("OnSessionTimeout", "OnSessionTimeout", Environment.StackTrace, "Sdp error"));
 
                 }
-                else if (m.Code == SdpCode.Event_DiagnosticLogsCollection_onTrigger)
+                else if (sdpMessage.Code == SdpCode.Event_DiagnosticLogsCollection_onTrigger)
                 {
-                    var request = JsonHelper.DeserializeAndVerify<CollectLogsRequest>(m.ContentString);
-                    Logger.Info($"Calling to log collection from sdp message handler. message code: {m.Code}");
+                    var request = JsonHelper.DeserializeAndVerify<CollectLogsRequest>(sdpMessage.ContentString);
+                    Logger.Info($"Calling to log collection from sdp message handler. message code: {sdpMessage.Code}");
                     // Request ids already handled are skipped, so a repeated trigger does not
                     // collect logs twice. Ids are never removed, so the list grows with each
                     // distinct request.
@@ -783,21 +783,21 @@ namespace SdpChannelHandling
             }
             catch (Exception ex)
             {
-                Logger.Error(ex, $"Fail to parse SDP message : {m.Code}, ");
+                Logger.Error(ex, $"Fail to parse SDP message : {sdpMessage.Code}, ");
             }
 
             SdpSignoutConditionNotification signoutNotification;
             // Sign-out handling order: a recoverable China license error returns first, then a
             // renewable session expiry goes to renewal, and everything else logs out. Failures of
             // either task are only logged.
-            if (SdpSignoutConditions.CausesSignOut(m, out signoutNotification))
+            if (SdpSignoutConditions.CausesSignOut(sdpMessage, out signoutNotification))
             {
-                if (IsKnownLicenseMissingAtSdpOpen(m, "mid-session"))
+                if (IsKnownLicenseMissingAtSdpOpen(sdpMessage, "mid-session"))
                 {
                     return;
                 }
 
-                if (SdpSignoutConditions.IsRenewableSessionExpiry(m, DeviceContext.SdpSession))
+                if (SdpSignoutConditions.IsRenewableSessionExpiry(sdpMessage, DeviceContext.SdpSession))
                 {
                     _userSessionManager.HandleRenewableSessionExpiry(signoutNotification)
                         .ContinueWith(t => Logger.Error(t.Exception),
