@@ -599,39 +599,39 @@ namespace AgentUpdates {
             Log.Info(LogIdentity.Update(2) + "Verifying update");
             try {
                 string extractedUpdaterExePath = DorlaTorProcess.GetExtractedUpdaterExePath();
-                FileToValidate fileToValidate = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.ServiceExePath);
-                if (fileToValidate == null) {
+                FileToValidate serviceRecord = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.ServiceExePath);
+                if (serviceRecord == null) {
                     throw new Exception("Missing service file validation record");
                 }
 
-                FileToValidate fileToValidate2 = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.UpdaterExePath);
-                if (fileToValidate2 == null) {
+                FileToValidate updaterRecord = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.UpdaterExePath);
+                if (updaterRecord == null) {
                     throw new Exception("Missing updater file validation record");
                 }
 
-                FileToValidate file2 = new FileToValidate {
+                FileToValidate updaterPublisherCheck = new FileToValidate {
                     FileName = extractedUpdaterExePath,
                     CertificateHash = null,
-                    IssuedTo = fileToValidate2.IssuedTo
+                    IssuedTo = updaterRecord.IssuedTo
                 };
-                FileToValidate file3 = new FileToValidate {
+                FileToValidate servicePublisherCheck = new FileToValidate {
                     FileName = extractedUpdaterExePath,
                     CertificateHash = null,
-                    IssuedTo = fileToValidate.IssuedTo
+                    IssuedTo = serviceRecord.IssuedTo
                 };
                 // The updater counts as valid if it carries either the updater's or the service's
                 // expected publisher. It fails only when both checks fail, and both status
                 // messages are then logged.
-                if (!FileIntegrityValidation.CertificateIsValid(file2, out string statusMessage) && !FileIntegrityValidation.CertificateIsValid(file3, out string statusMessage2)) {
+                if (!FileIntegrityValidation.CertificateIsValid(updaterPublisherCheck, out string updaterPublisherStatus) && !FileIntegrityValidation.CertificateIsValid(servicePublisherCheck, out string servicePublisherStatus)) {
                     string fileName = Path.GetFileName(extractedUpdaterExePath);
-                    Log.Error($"Upgrade validation error for file {fileName}: {statusMessage} {statusMessage2}");
+                    Log.Error($"Upgrade validation error for file {fileName}: {updaterPublisherStatus} {servicePublisherStatus}");
                     return false;
                 }
 
                 string fileVersion = FileVersionInfo.GetVersionInfo(extractedUpdaterExePath).FileVersion;
                 if (fileVersion != vpnVersionExecutable) {
-                    string fileName2 = Path.GetFileName(extractedUpdaterExePath);
-                    Log.Error($"Version check error for file {fileName2}: version {fileVersion}, but expected {vpnVersionExecutable}");
+                    string fileName = Path.GetFileName(extractedUpdaterExePath);
+                    Log.Error($"Version check error for file {fileName}: version {fileVersion}, but expected {vpnVersionExecutable}");
                     return false;
                 }
             } catch (Exception ex) {
@@ -1007,28 +1007,28 @@ namespace AgentUpdates {
             Log.Info("Verifying installed updater signature");
             try {
                 string updaterExePath = DorlaTorProcess.UpdaterExePath;
-                FileToValidate fileToValidate = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.ServiceExePath);
-                if (fileToValidate == null) {
+                FileToValidate serviceRecord = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.ServiceExePath);
+                if (serviceRecord == null) {
                     throw new Exception("Missing service file validation record");
                 }
 
-                FileToValidate fileToValidate2 = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.UpdaterExePath);
-                if (fileToValidate2 == null) {
+                FileToValidate updaterRecord = FilesToValidateInitializer.GetFilesToValidate().FirstOrDefault((FileToValidate file) => file.FileName == DorlaTorProcess.UpdaterExePath);
+                if (updaterRecord == null) {
                     throw new Exception("Missing updater file validation record");
                 }
 
-                FileToValidate file2 = new FileToValidate {
+                FileToValidate updaterPublisherCheck = new FileToValidate {
                     FileName = updaterExePath,
                     CertificateHash = null,
-                    IssuedTo = fileToValidate2.IssuedTo
+                    IssuedTo = updaterRecord.IssuedTo
                 };
-                FileToValidate file3 = new FileToValidate {
+                FileToValidate servicePublisherCheck = new FileToValidate {
                     FileName = updaterExePath,
                     CertificateHash = null,
-                    IssuedTo = fileToValidate.IssuedTo
+                    IssuedTo = serviceRecord.IssuedTo
                 };
-                if (!FileIntegrityValidation.CertificateIsValid(file2, out string statusMessage) && !FileIntegrityValidation.CertificateIsValid(file3, out string statusMessage2)) {
-                    Log.Error("Installed updater signature verification error: " + statusMessage + " " + statusMessage2);
+                if (!FileIntegrityValidation.CertificateIsValid(updaterPublisherCheck, out string updaterPublisherStatus) && !FileIntegrityValidation.CertificateIsValid(servicePublisherCheck, out string servicePublisherStatus)) {
+                    Log.Error("Installed updater signature verification error: " + updaterPublisherStatus + " " + servicePublisherStatus);
                     return false;
                 }
 
