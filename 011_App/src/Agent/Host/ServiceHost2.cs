@@ -680,9 +680,9 @@ namespace Agent.Host
                     sdpChannel.WaitForClose();
                     Logger.Info("SdpChannel stopped");
                 }
-                catch (Exception e3)
+                catch (Exception ex)
                 {
-                    Logger.Error(e3, "Exception when trying to close sdp channel");
+                    Logger.Error(ex, "Exception when trying to close sdp channel");
                 }
 
                 Logger.Info("Unloading sdpv2");
