@@ -17,14 +17,14 @@ namespace App.Files
         {
             // Keeps only the final name segment, so directory parts of the argument cannot move
             // the file outside the scratch directory.
-            string fileName2 = Path.GetFileName(fileName);
-            if (string.IsNullOrWhiteSpace(fileName2))
+            string safeFileName = Path.GetFileName(fileName);
+            if (string.IsNullOrWhiteSpace(safeFileName))
             {
                 throw new ArgumentException("'" + fileName + "' does not contain a valid file name", "fileName");
             }
             // The 32-hex-digit GUID prefix keeps concurrent calls with the same name from
             // colliding.
-            return Path.Combine(GetScratchDirectory(), $"{Guid.NewGuid():N}_{fileName2}");
+            return Path.Combine(GetScratchDirectory(), $"{Guid.NewGuid():N}_{safeFileName}");
         }
 
         public static string GetScratchDirectory()
