@@ -50,24 +50,24 @@ namespace DnsLogging
                 return "<null>";
             }
             if (answer is ARecord) {
-                ARecord answer2 = answer as ARecord;
-                return $"[A] {answer2.Address}";
+                ARecord aRecord = answer as ARecord;
+                return $"[A] {aRecord.Address}";
             }
             if (answer is CNameRecord) {
-                CNameRecord answer3 = answer as CNameRecord;
-                return $"[CNAME] {answer3.CanonicalName}";
+                CNameRecord cNameRecord = answer as CNameRecord;
+                return $"[CNAME] {cNameRecord.CanonicalName}";
             }
             if (answer is AaaaRecord) {
-                AaaaRecord answer4 = answer as AaaaRecord;
-                return $"[AAAA] {answer4.Address}";
+                AaaaRecord aaaaRecord = answer as AaaaRecord;
+                return $"[AAAA] {aaaaRecord.Address}";
             }
             if (answer is PtrRecord) {
-                PtrRecord answer5 = answer as PtrRecord;
-                return $"[PTR] {answer5.PointerDomainName}";
+                PtrRecord ptrRecord = answer as PtrRecord;
+                return $"[PTR] {ptrRecord.PointerDomainName}";
             }
             if (answer is SoaRecord) {
-                SoaRecord answer7 = answer as SoaRecord;
-                return $"[SOA] {answer7.MasterName}";
+                SoaRecord soaRecord = answer as SoaRecord;
+                return $"[SOA] {soaRecord.MasterName}";
             }
             // Record types without a case above fall back to showing only their type, with no
             // data.
