@@ -181,9 +181,9 @@ namespace WireGuardTunnel
         /// </summary>
         protected bool HasInitRoutes()
         {
-            bool a1 = TryAddRoute(FirstInitRoute, null);
-            bool a2 = TryAddRoute(SecondInitRoute, null);
-            return a1 && a2;
+            bool hasFirstInitRoute = TryAddRoute(FirstInitRoute, null);
+            bool hasSecondInitRoute = TryAddRoute(SecondInitRoute, null);
+            return hasFirstInitRoute && hasSecondInitRoute;
         }
         /// <summary>
         /// All state transitions are serialized on the shared lock. This keeps the bypass rules and
