@@ -172,7 +172,6 @@ namespace NetworkFilterRules
 
         static internal int ComputeByteHash(byte[]? bytes, int seed, int multiplier)
         {
-            int magicNumber2 = multiplier;
             if (bytes != null)
             {
                 // An all-zero array hashes to 0, the same as null. Equals still tells them apart,
@@ -184,7 +183,7 @@ namespace NetworkFilterRules
                 // For {1, 2} with seed 29 and multiplier 31: 29 * 31 + 1 = 900, then 900 * 31 + 2
                 // = 27902.
                 return System.Linq.Enumerable.Aggregate(bytes, seed,
-                    (current, value) => current * magicNumber2 + value.GetHashCode());
+                    (current, value) => current * multiplier + value.GetHashCode());
             }
 
             return 0;

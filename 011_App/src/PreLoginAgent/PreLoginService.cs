@@ -458,10 +458,9 @@ namespace PreLoginAgent
                         ipcMessage.ClientPid = Environment.ProcessId;
                         ipcMessage.UtcTimeStamp = DateTime.UtcNow;
                         ipcMessage.Content = JsonConvert.SerializeObject(plapMessage);
-                        IpcMessage ipcMessage2 = ipcMessage;
 
-                        Logger.Trace($"[PLAP] Callback message created - ID: {ipcMessage2.Id}, PID: {ipcMessage2.ClientPid}");
-                        this._plapEventsManager.BroadcastMessage(ipcMessage2);
+                        Logger.Trace($"[PLAP] Callback message created - ID: {ipcMessage.Id}, PID: {ipcMessage.ClientPid}");
+                        this._plapEventsManager.BroadcastMessage(ipcMessage);
                         Logger.Trace("[PLAP] Callback message sent successfully");
                         break;
 
@@ -469,20 +468,19 @@ namespace PreLoginAgent
                         Logger.Info("[PLAP] Sending PLAP_STATUS message.");
                         Logger.Trace($"[PLAP] Creating status message with ID: {_messageId}");
                         
-                        IpcMessage ipcMessage3 = new IpcMessage
+                        IpcMessage statusMessage = new IpcMessage
                         {
                             Type = IpcMessageType.Notification,
                             SubType = Enum.GetName(PlapIpcMessageType.Status)
                         };
-                        ipcMessage3.Id = this._messageId++;
-                        ipcMessage3.OriginalId = 0;
-                        ipcMessage3.ClientPid = Environment.ProcessId;
-                        ipcMessage3.UtcTimeStamp = DateTime.UtcNow;
-                        ipcMessage3.Content = JsonConvert.SerializeObject(plapMessage);
-                        IpcMessage ipcMessage4 = ipcMessage3;
+                        statusMessage.Id = this._messageId++;
+                        statusMessage.OriginalId = 0;
+                        statusMessage.ClientPid = Environment.ProcessId;
+                        statusMessage.UtcTimeStamp = DateTime.UtcNow;
+                        statusMessage.Content = JsonConvert.SerializeObject(plapMessage);
 
-                        Logger.Trace($"[PLAP] Status message created - ID: {ipcMessage4.Id}, PID: {ipcMessage4.ClientPid}");
-                        this._plapEventsManager.BroadcastMessage(ipcMessage4);
+                        Logger.Trace($"[PLAP] Status message created - ID: {statusMessage.Id}, PID: {statusMessage.ClientPid}");
+                        this._plapEventsManager.BroadcastMessage(statusMessage);
                         Logger.Trace("[PLAP] Status message sent successfully");
                         break;
                         
