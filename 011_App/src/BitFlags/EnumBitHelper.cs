@@ -8,7 +8,7 @@ namespace BitFlags
         /// <summary>
         /// True when every bit of flag is set in value.
         /// </summary>
-        internal static bool qxjBGEfZoc(int value, int flag)
+        internal static bool HasFlag(int value, int flag)
         {
             return (value & flag) == flag;
         }

@@ -20,7 +20,7 @@ public class ToggleState : ICloneable
 	/// </summary>
 	internal ToggleState(int flags)
 	{
-		SetEnabled(qxjBGEfZoc(flags, 1));
+		SetEnabled(HasFlag(flags, 1));
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
