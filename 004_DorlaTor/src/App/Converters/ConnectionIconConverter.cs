@@ -23,8 +23,8 @@ namespace App.Converters
             switch (state)
             {
                 case VPNConnectionState.Connected:
-                case VPNConnectionState.Connecting:
                     return "/Skin/images/icons/connected.ico";
+                case VPNConnectionState.Connecting:
                 case VPNConnectionState.Initializing:
                 case VPNConnectionState.Switching:
                     return "/Skin/images/icons/connecting.ico";
