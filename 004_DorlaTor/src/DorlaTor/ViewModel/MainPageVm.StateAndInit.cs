@@ -562,6 +562,9 @@ namespace DorlaTor.ViewModel
 
 		public void OnVpnNetworksChanged(OnVpnNetworksChangedArgs args)
         {
+            // This is recorded before any location is removed, added or reconciled, so the reload can tell
+            // a first arrival of locations from a loss of all of them.
+            var hadLocationsBeforeReload = LocationsVm.Any(NotDummyLocation);
             // change existing LocatioinVms in LocationsVm to Deleted
             AutomaticLocationVm autoVm = null;
             var allUndeletedAndNew = new List<LocationVm>();
@@ -600,9 +603,6 @@ namespace DorlaTor.ViewModel
                 }
             }
 
-            // This is recorded before the automatic location is reconciled, so the reload can tell
-            // a first arrival of locations from a loss of all of them.
-            var hadLocationsBeforeReload = LocationsVm.Any(NotDummyLocation);
             ReloadLocations_AutoLocation(allUndeletedAndNew, args.newAutomaticLocationId, autoVm, hadLocationsBeforeReload);
 
             CallOnMainThread(SelectFirstLocationIfNone);
