@@ -362,7 +362,15 @@ namespace DorlaTor.ViewModel
 		protected void LogAndShowConnectionErrorsOnUiIfNeeded(AggregateException aggrEx)
 		{
 			bool showError = false;
-			aggrEx?.Handle(ex => IsHarmlessConnectionException(ex));
+			aggrEx?.Handle(ex =>
+			{
+				if (!IsHarmlessConnectionException(ex))
+				{
+					Logger.Error(ex, "Connection attempt failed");
+					showError = true;
+				}
+				return true;
+			});
 			if (showError)
 			{
 				ShowConnectionError(ConnectionErrorType.MetworkErrorTryPro);
