@@ -332,9 +332,10 @@ namespace LoginServices
                             var unprotectedSession = StringProtection.LegacyUnprotect(userData.ProtectedSdpSession);
                             userData.ProtectedSdpSession = StringProtection.Protect(unprotectedSession);
                             await CompleteLogoutProcess(userData);
-                            userData.EncryptionAlgVersion = UserProfile.EncryptionAlg.DpapiMachineScope;
-                            userProfile.Save(false, false);
                         }
+
+                        userData.EncryptionAlgVersion = UserProfile.EncryptionAlg.DpapiMachineScope;
+                        userProfile.Save(false, false);
 
                         return BuildFailedLoginResult(new LoginError()
                         {

@@ -786,9 +786,10 @@ namespace Login.Service
                         userProfile.ProtectedSdpSession = StringProtection.Protect(unprotectedSession);
                         Log.Debug("LogoutFromWebApiAndClearAuthData was raised because of re-encrypt");
                         await LogoutFromWebApiAndClearAuthData(userProfile);
-                        userProfile.EncryptionAlgVersion = UserProfile.EncryptionAlg.Fixed;
-                        UserProfileManager.Save(false, false);
                     }
+
+                    userProfile.EncryptionAlgVersion = UserProfile.EncryptionAlg.Fixed;
+                    UserProfileManager.Save(false, false);
 
                     return SendLoginCallResultBad(NotificationResourceHelper.CreateLoginError(NotificationTitleKeys.SessionExpired, NotificationMessageKeys.PleaseLoginAgain));
                 }
