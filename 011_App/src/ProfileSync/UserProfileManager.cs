@@ -205,8 +205,8 @@ namespace ProfileSync
 
         /// <summary>
         /// Returns false only when there is no profile file and the client sent a null profile
-        /// directory. Every other path loads a profile, or a fresh empty one when loading fails,
-        /// and returns true.
+        /// directory. A profile file that cannot be loaded throws; every other path loads a
+        /// profile, or a fresh empty one when there is no file, and returns true.
         /// </summary>
         internal Boolean LoadUserProfile(SettingsStore machineSettings)
         {
@@ -217,8 +217,7 @@ namespace ProfileSync
             try
             {
                 // Migration failure is not fatal. Loading goes on with whatever format is on disk,
-                // and DeserializeSettings falls back to an empty profile if that format cannot be
-                // read.
+                // and DeserializeSettings throws if that format cannot be read.
                 if (UserProfileMigrator.TryMigrateToEncrypted(_userProfileStorage))
                 {
                     Logger.Info("UserProfile migration to encrypted format completed");
@@ -319,8 +318,8 @@ namespace ProfileSync
         }
 
         /// <summary>
-        /// Any failure to load or decrypt gives an empty profile instead of an exception. The next
-        /// save will then overwrite the file on disk with that empty profile.
+        /// A failure to load or decrypt is logged and thrown on, so no empty profile stands in for
+        /// the file on disk and a later save cannot overwrite it.
         /// </summary>
         private UserProfile DeserializeSettings()
         {
@@ -332,7 +331,7 @@ namespace ProfileSync
             catch (Exception ex)
             {
                 Logger.Warn(ex, "Error deserializing settings");
-                return new UserProfile();
+                throw;
             }
         }
 

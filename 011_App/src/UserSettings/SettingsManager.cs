@@ -384,14 +384,14 @@ namespace UserSettings
                 }
             }
             // Also reached when no profile file exists and no settings.xml is found. In that case
-            // LoadProfile's failure path supplies a default profile.
+            // the storage's Load supplies a default profile.
             SetProfile(LoadProfile());
             return true;
         }
 
         /// <summary>
-        /// Never returns null. An unreadable or corrupt file yields a fresh default profile, whose
-        /// unset nullable flags make ValidateChange return false.
+        /// An unreadable or corrupt file is logged and thrown on, so no default profile stands in
+        /// for the file on disk and a later save cannot overwrite it.
         /// </summary>
         private UserProfile LoadProfile()
         {
@@ -402,7 +402,7 @@ namespace UserSettings
             catch (Exception e)
             {
                 Log.Warn(e, @"Error deserializing settings");
-                return new UserProfile();
+                throw;
             }
         }
 

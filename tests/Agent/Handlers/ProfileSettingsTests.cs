@@ -73,6 +73,24 @@ namespace Tests.Agent.Handlers
             Assert.True(profile.NotifyVPNStateChange.Value);
         }
 
+        /// <summary>
+        /// A profile file that cannot be read just now (another process holds it) fails the load
+        /// instead of loading an empty profile, which the next save would write over the file.
+        /// </summary>
+        [Fact]
+        public async Task AProfileFileThatCannotBeReadFailsTheLoadInsteadOfLoadingAnEmptyProfile()
+        {
+            using var agent = await AgentHandlers.StartAsync();
+            Directory.CreateDirectory(ProfileDirectory);
+            string file = Path.Combine(ProfileDirectory, "UserProfile.json");
+            File.WriteAllText(file, ProfileFile);
+
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.ThrowsAny<IOException>(() => agent.Profiles.LoadUserProfile(store));
+            }
+        }
+
         [Fact]
         public async Task ApplyingAProfileWithoutAnAlwaysOnSettingLeavesAlwaysOnAlone()
         {

@@ -180,7 +180,7 @@ namespace App.Settings
             }
 
             // When the file is missing and no legacy XML exists either, this falls through and
-            // ends up with an empty profile, because load errors return a new UserProfile.
+            // ends up with an empty profile, because a missing file loads as a new UserProfile.
             CurrentUserProfile = GetObjectFromProfile();
 
             // INIT scenario
@@ -268,7 +268,8 @@ namespace App.Settings
         }
 
         /// <summary>
-        /// Any load or decrypt error gives an empty profile rather than failing startup.
+        /// A load or decrypt error is logged and thrown on, so no empty profile stands in for the
+        /// file on disk and a later save cannot overwrite it.
         /// </summary>
         private UserProfile GetObjectFromProfile()
         {
@@ -279,7 +280,7 @@ namespace App.Settings
             catch (Exception e)
             {
                 _LOGGER.Warn(e, "Error deserializing settings");
-                return new UserProfile();
+                throw;
             }
         }
 
