@@ -23,9 +23,10 @@ namespace CategoryService
         private readonly DomainsServiceClient _domainsClient;
         private readonly ConcurrentDictionary<nint, PendingRequest> _pendingRequests;
 
-        public CategoryRequestHandler(ComHosting.ComObjectContext context)
+        public CategoryRequestHandler(ComHosting.ComObjectContext context, DomainsServiceClient domainsClient)
             : base(context)
         {
+            _domainsClient = domainsClient;
             _pendingRequests = new ConcurrentDictionary<nint, PendingRequest>();
         }
 
