@@ -20,8 +20,11 @@ namespace CategoryService
         private readonly SwgCloudUnit.DomainsService.DomainsServiceClient domainsClient;
         private readonly ConcurrentDictionary<nint, PendingRequest> pendingRequests;
 
-        public DomainCategoriesService(ReportingBackend backend) : base(backend) =>
+        public DomainCategoriesService(ReportingBackend backend, SwgCloudUnit.DomainsService.DomainsServiceClient domainsClient) : base(backend)
+        {
+            this.domainsClient = domainsClient;
             pendingRequests = new ConcurrentDictionary<nint, PendingRequest>();
+        }
 
         /// <summary>
         /// This method always ends by throwing, even when scheduling works. The SWG_S_PENDING
