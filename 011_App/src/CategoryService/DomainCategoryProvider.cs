@@ -17,8 +17,9 @@ namespace CategoryService
         private readonly DomainsService.DomainsServiceClient domainsClient;
         private readonly ConcurrentDictionary<nint, PendingRequest> pendingRequests;
 
-        public DomainCategoryProvider(IEventReporter eventReporter, ServiceOptions options) : base(eventReporter, options)
+        public DomainCategoryProvider(IEventReporter eventReporter, ServiceOptions options, DomainsService.DomainsServiceClient domainsClient) : base(eventReporter, options)
         {
+            this.domainsClient = domainsClient;
             pendingRequests = new ConcurrentDictionary<nint, PendingRequest>();
         }
 
