@@ -367,7 +367,7 @@ namespace DpcCompliance
     /// Gets the CM config source for the current DPC delivery pipeline.
     /// </summary>
     private CMConfigurationSource ActiveSource() =>
-      _dpcOverSdpV2Enabled ? CMConfigurationSource.DpcPolicy : CMConfigurationSource.SDPV1DpcPolicy;
+      _dpcOverSdpV2Enabled ? CMConfigurationSource.SDPV2DpcPolicy : CMConfigurationSource.SDPV1DpcPolicy;
 
     /// <summary>
     /// Handles changes of the DPC-over-SDPv2 feature flag.

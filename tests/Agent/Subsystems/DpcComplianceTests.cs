@@ -32,6 +32,7 @@ namespace Tests.Agent.Subsystems
         private readonly Dictionary<CMConfigurationSource, string> _engine = new();
         private readonly Recorder<IRemoteCommandChannel> _dpc;
         private readonly DpcComplianceService _service;
+        private readonly GlobalConfigManager _globals = new();
         private EventHandler<DpcEventArgs> _dpcEvents;
 
         public DpcComplianceTests()
@@ -52,7 +53,7 @@ namespace Tests.Agent.Subsystems
             _service = new DpcComplianceService(Fakes.EventReporter(), dpc, device,
                 Recorder<IDpcEventReporter>.Create().Proxy, new ConfigurationManager(api, ".", null),
                 Recorder<Sessions.Monitoring.ISessionMonitor>.Create().Proxy,
-                Recorder<IPlapActivityNotifier>.Create().Proxy, new GlobalConfigManager());
+                Recorder<IPlapActivityNotifier>.Create().Proxy, _globals);
         }
 
         private async Task<DpcNotice> RunWithResultAsync(string dpcResult)
@@ -95,6 +96,17 @@ namespace Tests.Agent.Subsystems
             await _service.EnableBundleAsync(true);
             Assert.Equal(DPCComplianceStatus.Disabled, (await _service.FetchBundleAsync().WaitAsync(TimeSpan.FromSeconds(5))).GetComplianceStatus());
             Assert.Single(_dpc.Of(nameof(IRemoteCommandChannel.ValidateAsync)));
+        }
+
+        [Fact]
+        public async Task BundleDeliveredOverSdpV2RunsWhenItsFlagIsOn()
+        {
+            _globals.OnGlobalConfigReceived(new GlobalConfig { FeatureFlags = new HashSet<string> { "ffKey.agent.dpc.sdpv2" } });
+            _service.UpdateSdpV2Bundle(true, JObject.Parse(Bundle));
+
+            await _service.EnableBundleAsync(true);
+
+            Assert.True(JToken.DeepEquals(JObject.Parse(Bundle), JObject.Parse((string)Assert.Single(_dpc.Of(nameof(IRemoteCommandChannel.ValidateAsync)))[0])));
         }
     }
 }
