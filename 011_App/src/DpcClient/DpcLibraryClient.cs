@@ -172,6 +172,7 @@ namespace DpcClient
             return await Task.Run(() =>
             {
                 IDpcLibrary libraryInstance;
+                IntPtr unknown;
                 lock (_libraryLock)
                 {
                     libraryInstance = _libraryInstance;
@@ -184,7 +185,8 @@ namespace DpcClient
                     // Takes an extra COM reference while still locked so the object stays alive
                     // for the call after the lock is released, even if uninitialize runs
                     // concurrently.
-                    Marshal.AddRef(Marshal.GetIUnknownForObject(libraryInstance));
+                    unknown = Marshal.GetIUnknownForObject(libraryInstance);
+                    Marshal.AddRef(unknown);
                 }
 
                 // SetBundle runs outside the lock so a slow native call does not block initialize
@@ -206,6 +208,11 @@ namespace DpcClient
                     _logger?.Error(ex, $"Set bundle to DPC library: Unexpected exception. Details: {ex.Message}");
                     return false;
                 }
+                finally
+                {
+                    Marshal.Release(unknown);
+                    Marshal.Release(unknown);
+                }
 
             });
         }
@@ -221,6 +228,7 @@ namespace DpcClient
             return await Task.Run(() =>
             {
                 IDpcLibrary libraryInstance;
+                IntPtr unknown;
                 lock (_libraryLock)
                 {
                     libraryInstance = _libraryInstance;
@@ -230,7 +238,8 @@ namespace DpcClient
                         return false;
                     }
 
-                    Marshal.AddRef(Marshal.GetIUnknownForObject(libraryInstance));
+                    unknown = Marshal.GetIUnknownForObject(libraryInstance);
+                    Marshal.AddRef(unknown);
                 }
 
                 try
@@ -252,6 +261,11 @@ namespace DpcClient
                 {
                     _logger?.Error(ex, $"Stop bundle processing of DPC library: Unexpected exception. Details: {ex.Message}");
                     return false;
+                }
+                finally
+                {
+                    Marshal.Release(unknown);
+                    Marshal.Release(unknown);
                 }
             });
         }
