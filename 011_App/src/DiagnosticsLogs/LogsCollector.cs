@@ -50,10 +50,10 @@ namespace DiagnosticsLogs
             SendStatusMessage("LogsCollection_AppLogs");
 
             var appLogsSubfoldersWithPath = _fileOperationsWrapper.GetAppLogsSubfolders();
+            List<string> files = new List<string>();
 
             foreach (var (folderName, folderPath) in appLogsSubfoldersWithPath)
             {
-                List<string> files = new List<string>();
                 string logBackupFolderPath = Path.Combine(OutputDirectory, _fileOperationsWrapper.GetLogBackupFolderName(), folderName);
                 IList<string> userLogFilesPath = GetUserLogFiles(folderPath).ToList();
 
@@ -71,7 +71,8 @@ namespace DiagnosticsLogs
                 if (!_fileOperationsWrapper.CreateFolderIfNotExists(logBackupFolderPath)) return;
 
                 _fileOperationsWrapper.CopyAppLogs(userLogFilesPath, logBackupFolderPath, files, cts);
-                // The summary file is written with the list of files copied for this subfolder.
+                // The summary file is rewritten with the files copied so far, for this and the
+                // earlier subfolders.
                 File.WriteAllText(Path.Combine(OutputDirectory, _fileOperationsWrapper.GetSummaryFileName()), string.Join(Environment.NewLine, files));
             }
         }

@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using DiagnosticsLogs;
 using DorlaTor.Core;
 using DorlaTor.Core.Ipc.Model;
 using DorlaTor.Core.Ipc.Service;
@@ -101,6 +104,50 @@ namespace Tests.Agent.Handlers
             using var log = new StreamReader(inner.GetInputStream(entry));
             Assert.Equal("agent log", log.ReadToEnd());
             Directory.Delete(root, true);
+        }
+
+        /// <summary>
+        /// The app-logs step with two users' log folders: the summary lists the files copied for
+        /// both, not only the last user's.
+        /// </summary>
+        [Fact]
+        public void TheSummaryListsTheAppLogsOfEveryUser()
+        {
+            string root = Directory.CreateTempSubdirectory("logs").FullName;
+            var files = new SummaryFiles(root);
+            var collector = new LogsCollector(files, null, null);
+            collector.SetOutputPath(Path.Combine(root, "out"));
+
+            collector.StartCollection(new CancellationTokenSource());
+
+            Assert.Equal(new[] { Path.Combine(root, "jane", "log", "agent.log"), Path.Combine(root, "john", "log", "agent.log") },
+                File.ReadAllLines(Path.Combine(root, "out", "copied_logs.txt")));
+            Directory.Delete(root, true);
+        }
+
+        /// <summary>Two users' log folders under one root; copying only lists the files.</summary>
+        private sealed class SummaryFiles(string root) : DiagnosticsBase.DiagnosticCollectorBase
+        {
+            private string logPath;
+            public string UserProfileDir => root;
+            public string GetSummaryFileName() => "copied_logs.txt";
+            public string GetLogBackupFolderName() => "app_logs";
+            public string GetServiceLogsFolderName() => "dump_files";
+            public string GetRoutesFileName() => "routing_table.txt";
+            public string GetLogPath() => logPath;
+            public void SetLogPath(string directory) => logPath = directory;
+            public bool CreateFolderIfNotExists(string dir) => Directory.CreateDirectory(dir).Exists;
+            public void CopyAppLogs(IList<string> appLogFiles, string targetAppLogsDir, List<string> copiedAppLogFiles, CancellationTokenSource cts) => copiedAppLogFiles.AddRange(appLogFiles);
+
+            public IEnumerable<(string username, string dir)> GetAppLogsSubfolders()
+            {
+                foreach (string user in new[] { "jane", "john" })
+                {
+                    Directory.CreateDirectory(Path.Combine(root, user, "log"));
+                    File.WriteAllText(Path.Combine(root, user, "log", "agent.log"), "log");
+                    yield return (user, Path.Combine(root, user));
+                }
+            }
         }
     }
 }
