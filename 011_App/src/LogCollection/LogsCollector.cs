@@ -73,11 +73,11 @@ namespace LogCollection
         {
             InvokeCollectMessage("LogsCollection_AppLogs");
 
+            List<string> results = new List<string>();
             // The update folder comes from UserProfileDir, not from this profile's path, so every
             // profile gets the same update logs appended.
             foreach (var (folderName, userProfilePath) in _dumpAdditionalLogsManager.GetUserProfiles())
             {
-                List<string> results = new List<string>();
                 var targetDirectory = Path.Combine(LogFolder, _dumpAdditionalLogsManager.RelativeLogsFolder, folderName);
                 IList<string> logFiles = GetUserLogFiles(userProfilePath).ToList();
 
@@ -95,9 +95,9 @@ namespace LogCollection
                 }
 
                 _dumpAdditionalLogsManager.CopyLogFiles(logFiles, targetDirectory, results, token);
-                // WriteAllText overwrites the listing on each pass. After the loop it holds only
-                // the last profile's results, and CollectServiceDumps and CollectServiceLogs
-                // append to it later.
+                // WriteAllText rewrites the listing on each pass with the results of this and the
+                // earlier profiles, and CollectServiceDumps and CollectServiceLogs append to it
+                // later.
                 File.WriteAllText(Path.Combine(LogFolder, _dumpAdditionalLogsManager.RelativeServiceLogsDumpFile), string.Join(Environment.NewLine, results));
             }
         }
