@@ -95,8 +95,8 @@ namespace NetCfg
             try
             {
                 int hr = _netCfgCast.AcquireWriteLock(timeout, productName, out var ptrHolderName); 
-                // A successful result marks the lock as held, so Dispose knows to release it.
-                if (COMHelper.SUCCEEDED(hr))
+                // Only S_OK marks the lock as held, so Dispose knows to release it.
+                if (hr == ComHResultHelper.SuccessCode())
                 {
                     _isLocked = true;
                     return true;
