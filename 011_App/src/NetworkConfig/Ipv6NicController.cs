@@ -96,7 +96,7 @@ namespace NetworkConfig
         static void FlushIpv6Dns(NetworkInterface networkInterface)
         {
             ProcessExtensions.TryExecute("cmd",
-                new object[] { "/C", "chcp", "437", "&", "netsh", "interface", "ipv6", "show addresses", new SecureString(networkInterface.Name, SecureString.ObfuscationMode.None, true, "") },
+                new object[] { "/C", "chcp", "437", "&", "netsh", "interface", "ipv6", "delete destinationcache", new SecureString(networkInterface.Name, SecureString.ObfuscationMode.None, true, "") },
                 out _, null, false, true, null, true, int.MaxValue, 1, false);
         }
     }
