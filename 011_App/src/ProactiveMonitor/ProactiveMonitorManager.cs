@@ -147,10 +147,14 @@ namespace ProactiveMonitor
 
                 _isInitialized = true;
                 Logger.Info($"[PM] Initialized successfully from {dllPath}");
+                // Callbacks are registered only after initialization succeeded and before the
+                // state is read. A state-change callback that arrives now queues on the semaphore
+                // instead of running against a half-built manager, so no change is missed.
+                _vpnSvcApi.RegisterCallback(this);
 
                 var connectionInfo = await _vpnSvcApi.GetCurrentConnectionInfo();
                 // The current state is read once after init. Later changes arrive through the
-                // callback registered below.
+                // callback registered above.
                 _isTunnelConnected = connectionInfo.ConnectionState == VPNConnectionState.Connected;
                 if (_isTunnelConnected)
                     await HandleVpnConnected();
@@ -161,12 +165,6 @@ namespace ProactiveMonitor
             {
                 _semaphore.Release();
             }
-
-            // Callbacks are registered only after initialization succeeded and after the semaphore
-            // is released. A state-change callback that arrives here queues on the semaphore
-            // instead of running against a half-built manager.
-            if (_isInitialized)
-                _vpnSvcApi.RegisterCallback(this);
         }
 
         public async Task Shutdown()

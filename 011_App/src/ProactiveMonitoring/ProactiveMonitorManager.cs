@@ -247,6 +247,11 @@ namespace ProactiveMonitoring
                 NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
 
                 _vpnServiceHost.RegisterCallback(this);
+                // A change between the state read above and this registration sent no callback,
+                // so a state that differs now is delivered the same way.
+                VpnConnectionInfo currentInfo = await _vpnServiceHost.GetCurrentConnectionInfo();
+                if (currentInfo.ConnectionState != networkInfo.ConnectionState)
+                    ((IVpnSvcCallback)this).OnConnectionStateChanged(currentInfo);
             }
         }
 
