@@ -142,8 +142,14 @@ namespace DnsRedirection
 				}
 				else
 				{
-					// Only one datagram is awaited and there is no timeout here.
-					UdpReceiveResult udpReceiveResult = await udpClient.ReceiveAsync();
+					// Only one datagram is awaited, for at most 10000 ms; then the socket is disposed.
+					Task<UdpReceiveResult> receiveTask = udpClient.ReceiveAsync();
+					if (await Task.WhenAny(receiveTask, Task.Delay(10000)) != receiveTask)
+					{
+						Log.Warn($"[DnsRedirector] No reply from {targetServerAddress}. Original dns message: {LogFormatter.FormatMessage(dnsMessage)}");
+						return;
+					}
+					UdpReceiveResult udpReceiveResult = await receiveTask;
 					// A reply from any other endpoint is dropped rather than injected.
 					if (!udpReceiveResult.RemoteEndPoint.Equals(targetServerAddress))
 					{
