@@ -746,7 +746,7 @@ namespace ClientUi
                     else
                     {
                         WpfApplication.GetInstance().GetApp().GatewayLocation = sdpServiceConnectionState.ServiceConnection.GatewayRegion?.Name ?? "";
-                        WpfApplication.GetInstance().GetApp().GatewayLocation = sdpServiceConnectionState.ServiceConnection.GatewayRegion?.CountryCode ?? "";
+                        WpfApplication.GetInstance().GetApp().GatewayCountryCode = sdpServiceConnectionState.ServiceConnection.GatewayRegion?.CountryCode ?? "";
                         WpfApplication.GetInstance().GetApp().GatewayIp = sdpServiceConnectionState.ServiceConnection.GatewayPublicIp;
                         var mainPageVm = WpfApplication.GetInstance().GetApp()?.MainPageVm;
                         if (mainPageVm != null)
@@ -831,7 +831,7 @@ namespace ClientUi
             if (WpfApplication.GetInstance().GetApp() != null)
             {
                 WpfApplication.GetInstance().GetApp().UserState = userState;
-                WpfApplication.GetInstance().GetApp().GatewayIp = mfaMode;
+                WpfApplication.GetInstance().GetApp().PlanId = mfaMode;
             }
         }
 

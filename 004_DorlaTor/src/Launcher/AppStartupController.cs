@@ -78,9 +78,11 @@ namespace Launcher
         bool IVpnService.IsUserSignedIn { get; set; }
 
         public string GatewayLocation { get; set; }
-        string IVpnService.GatewayLocation { get; set; }
+        string IVpnService.GatewayLocation { get => GatewayLocation; set => GatewayLocation = value; }
+        public string GatewayCountryCode { get; set; }
         public string GatewayIp { get; set; }
-        string IVpnService.GatewayIp { get; set; }
+        string IVpnService.GatewayIp { get => GatewayIp; set => GatewayIp = value; }
+        public string PlanId { get; set; }
 
         /// <summary>
         /// True when the running version differs from the version saved at the previous launch, so

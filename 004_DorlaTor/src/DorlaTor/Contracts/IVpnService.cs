@@ -13,7 +13,11 @@ namespace DorlaTor.Contracts
 
 		string GatewayLocation { get; set; }
 
+		string GatewayCountryCode { get; set; }
+
 		string GatewayIp { get; set; }
+
+		string PlanId { get; set; }
 
 		Version ClientVersion { get; }
 

@@ -860,11 +860,11 @@ namespace DorlaTor.ViewModel
             SelectedPageIndex = 0;
 
             AgentVersion = _dorlaTorApp.CurrentVersion;
-            // Enterprise is detected by the substring "enterprise" in the gateway address; a null
-            // address means not enterprise.
+            // Enterprise is detected by the substring "enterprise" in the plan id; a null
+            // plan id means not enterprise.
             IsEnterprisePlan =
-                _appContext?.GatewayIp != null &&
-                _appContext.GatewayIp.Contains("enterprise");
+                _appContext?.PlanId != null &&
+                _appContext.PlanId.Contains("enterprise");
 
             // Both countdown timers tick once per second and only run while a code dialog has time
             // left.
@@ -1116,7 +1116,7 @@ namespace DorlaTor.ViewModel
             var AppVersion = _applicationInfo.CurrentAppVersion.ToString();
             var OsVersion = Environment.OSVersion.Version;
 
-            var AuthMethod = _appContext.GatewayIp;
+            var AuthMethod = _appContext.PlanId;
 
             // Only the app and OS versions are sent to the chat page.
             url += $"?version={AppVersion}&os_version={Utils.OsPlatformPrefix}_{OsVersion}";

@@ -473,10 +473,10 @@ namespace DorlaTor.ViewModel
 				Logger.Warn("Fail to init ... " + ex.Message);
 			}
 
-			// The plan is detected only by the substring "enterprise" in the gateway IP string. A
-			// null gateway means not enterprise.
-			IsEnterprisePlan = _appContext.GatewayIp != null &&
-							   _appContext.GatewayIp.Contains("enterprise");
+			// The plan is detected only by the substring "enterprise" in the plan id. A
+			// null plan id means not enterprise.
+			IsEnterprisePlan = _appContext.PlanId != null &&
+							   _appContext.PlanId.Contains("enterprise");
 			SelectedPageIndex = 0;
 			// SelectedPageIndex was just set to 0, so this always tells the statistics page it is
 			// not selected.

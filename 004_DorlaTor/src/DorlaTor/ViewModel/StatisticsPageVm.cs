@@ -969,7 +969,7 @@ public class StatisticsPageVm : ViewModelBase
             VersionInstalledAt = details?.VersionInstalledAt,
             EnvironmentHost = ConfigurationManager.CurrentEnvironment,
             GatewayLocation = _appContext.GatewayLocation,
-            GatewayCountryCode = _appContext.GatewayLocation,
+            GatewayCountryCode = _appContext.GatewayCountryCode,
             PrivateNetworkName = _appContext.ServerCity,
             TrustedNetworkName = details?.TrustedNetworkName,
             ConnectedSsid = details?.ConnectedSsid,
