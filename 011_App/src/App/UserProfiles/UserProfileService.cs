@@ -288,14 +288,14 @@ namespace App.UserProfiles
         {
             try
             {
-                // Any read or decrypt failure yields an empty default profile rather than an
-                // exception.
+                // A read or decrypt failure is logged and thrown on, so no empty profile stands in
+                // for the file on disk and a later save cannot overwrite it.
                 return _userProfileStorage.LoadEncryptedUserProfile();
             }
             catch (Exception ex)
             {
                 LOGGER.Warn(ex, "Error deserializing settings");
-                return new UserProfile();
+                throw;
             }
         }
 
