@@ -77,11 +77,12 @@ namespace DpcClient
                             return InitResult.InitializeFunctionMissing;
                         }
                         // The native call fills _libraryInstance by reference; on a nonzero status
-                        // the loaded library stays loaded.
+                        // the loaded library is unloaded, so a later attempt can load it again.
                         int status = _initializeLibrary(_libraryConsumer, ref _libraryInstance);
                         if (status != DpcStatus.Success())
                         {
                             _logger?.Error($"{InitializeFunctionName} failed. Status: {status}");
+                            UnloadLibrary();
                             return InitResult.InitializeFailed;
                         }
                     }
@@ -94,11 +95,23 @@ namespace DpcClient
                         return InitResult.InitializeException;
                     }
                     
-                    // Configuration runs after the try block, so an exception here is not caught
-                    // by it; only a non-success status unloads.
-                    if (_libraryInstance.SetConfiguration(GetLibraryConfiguration()) != DpcStatus.Success())
+                    // Configuration runs after the try block; an exception or a non-success status
+                    // finalizes the initialized library and unloads it.
+                    bool configured = false;
+                    try
+                    {
+                        configured = _libraryInstance.SetConfiguration(GetLibraryConfiguration()) == DpcStatus.Success();
+                    }
+                    catch (Exception e)
+                    {
+                        _logger?.Error($"Configuration failed. Exception thrown: {e.Message}, stack: {e.StackTrace}");
+                    }
+
+                    if (!configured)
                     {
                         _logger?.Error("Failed to initialize DPC library");
+                        _libraryInstance = null;
+                        _finalizeLibrary?.Invoke();
                         UnloadLibrary();
                         return InitResult.ConfigureFailed;
                     }
@@ -182,36 +195,34 @@ namespace DpcClient
                         return false;
                     }
 
-                    // Takes an extra COM reference while still locked so the object stays alive
-                    // for the call after the lock is released, even if uninitialize runs
-                    // concurrently.
+                    // Takes an extra COM reference so the object stays alive for the call.
                     unknown = Marshal.GetIUnknownForObject(libraryInstance);
                     Marshal.AddRef(unknown);
-                }
 
-                // SetBundle runs outside the lock so a slow native call does not block initialize
-                // or uninitialize.
-                try
-                {  
-                    int result = libraryInstance.SetBundle(policyBundleJson);
-                    if (result != DpcStatus.Success())
+                    // SetBundle runs under the lock so uninitialize cannot finalize and free the
+                    // library while the native call is still running.
+                    try
+                    {  
+                        int result = libraryInstance.SetBundle(policyBundleJson);
+                        if (result != DpcStatus.Success())
+                        {
+                            _logger?.Error($"Failed to Set bundle to DPC library. Status: {result}");
+                            return false;
+                        }
+
+                        _logger?.Info($"Set bundle to DPC library started successfully");
+                        return true;
+                    }
+                    catch (COMException ex)
                     {
-                        _logger?.Error($"Failed to Set bundle to DPC library. Status: {result}");
+                        _logger?.Error(ex, $"Set bundle to DPC library: Unexpected exception. Details: {ex.Message}");
                         return false;
                     }
-
-                    _logger?.Info($"Set bundle to DPC library started successfully");
-                    return true;
-                }
-                catch (COMException ex)
-                {
-                    _logger?.Error(ex, $"Set bundle to DPC library: Unexpected exception. Details: {ex.Message}");
-                    return false;
-                }
-                finally
-                {
-                    Marshal.Release(unknown);
-                    Marshal.Release(unknown);
+                    finally
+                    {
+                        Marshal.Release(unknown);
+                        Marshal.Release(unknown);
+                    }
                 }
 
             });
@@ -240,32 +251,32 @@ namespace DpcClient
 
                     unknown = Marshal.GetIUnknownForObject(libraryInstance);
                     Marshal.AddRef(unknown);
-                }
 
-                try
-                {
-                    // An empty bundle is what this client sends to stop processing;
-                    // SetPolicyBundleAsync rejects empty input, so this is the only path that
-                    // sends it.
-                    int result = libraryInstance.SetBundle("");
-                    if (result != DpcStatus.Success())
+                    try
                     {
-                        _logger?.Error($"Failed to stop DPC library bundle processing. Status: {result}");
+                        // An empty bundle is what this client sends to stop processing;
+                        // SetPolicyBundleAsync rejects empty input, so this is the only path that
+                        // sends it.
+                        int result = libraryInstance.SetBundle("");
+                        if (result != DpcStatus.Success())
+                        {
+                            _logger?.Error($"Failed to stop DPC library bundle processing. Status: {result}");
+                            return false;
+                        }
+
+                        _logger?.Info($"successfully stopped DPC library bundle processing.");
+                        return true;
+                    }
+                    catch (COMException ex)
+                    {
+                        _logger?.Error(ex, $"Stop bundle processing of DPC library: Unexpected exception. Details: {ex.Message}");
                         return false;
                     }
-
-                    _logger?.Info($"successfully stopped DPC library bundle processing.");
-                    return true;
-                }
-                catch (COMException ex)
-                {
-                    _logger?.Error(ex, $"Stop bundle processing of DPC library: Unexpected exception. Details: {ex.Message}");
-                    return false;
-                }
-                finally
-                {
-                    Marshal.Release(unknown);
-                    Marshal.Release(unknown);
+                    finally
+                    {
+                        Marshal.Release(unknown);
+                        Marshal.Release(unknown);
+                    }
                 }
             });
         }
