@@ -83,8 +83,7 @@ namespace DpcClient
                         return DpcLoadResult.ErrorApiAlreadyInitialized;
                     }
 
-                    // A false result here also covers the case where a library is still loaded,
-                    // for example after a failed Initialize below.
+                    // A false result here also covers the case where a library is still loaded.
                     if (!LoadLibrary())
                     {
                         return DpcLoadResult.ErrorFailedToLoadLibrary;
@@ -109,15 +108,26 @@ namespace DpcClient
                 }
                 catch (Exception ex)
                 {
-                    // Only an exception unloads the library here; the failure returns above leave
-                    // anything already loaded in place.
+                    // An exception unloads the library here, as a failed status above does, so a
+                    // later attempt starts from scratch.
                     UnloadLibrary();
                     logger?.Error($"dpc_initializeLibrary failed. Exception thrown: {ex.Message}, stack: {ex.StackTrace}");
                     return DpcLoadResult.ErrorDpcInitializeLibraryExceptionThrown;
                 }
 
                 //If we could successfully load the library file, then, call the function which initializes the library object.
-                if (commandHandler.Initialize(dpcParamsJson) != ErrorCodeBits.PackedCodeNone)
+                // An exception from it is handled as a failed status: finalize, then unload.
+                bool coreInitialized = false;
+                try
+                {
+                    coreInitialized = commandHandler.Initialize(dpcParamsJson) == ErrorCodeBits.PackedCodeNone;
+                }
+                catch (Exception ex)
+                {
+                    logger?.Error($"Initialize of DPC library failed. Exception thrown: {ex.Message}, stack: {ex.StackTrace}");
+                }
+
+                if (!coreInitialized)
                 {
                     logger?.Error("Failed to initialize DPC library");
                     commandHandler = null;
