@@ -178,6 +178,11 @@ namespace NetCfg
                 // The component is looked up by componentId before the adapter, so an unknown
                 // component fails before the adapter search runs.
                 _netCfg.FindComponent(componentId, out var netCfgComponentClass);
+                if (netCfgComponentClass == null)
+                {
+                    _logger.Warn($"Failed to find component with id: {componentId}");
+                    return false;
+                }
                 // Adapters are looked up by bind name within the network adapter class, and nicId
                 // is compared against that name.
                 var networkInterface = FindComponentByBindName(ComHResultHelper.NetworkAdapterClassGuid, nicId);
@@ -217,6 +222,11 @@ namespace NetCfg
             try
             {
                 _netCfg.FindComponent(componentId, out var netCfgComponentClass);
+                if (netCfgComponentClass == null)
+                {
+                    _logger.Error($"Failed to find component with id: {componentId}");
+                    return false;
+                }
                 var networkInterface = FindComponentByBindName(ComHResultHelper.NetworkAdapterClassGuid, nicId);
                 if (networkInterface == null)
                 {
