@@ -62,9 +62,9 @@ namespace NetworkFilterRules
                     r.AddressFamily != AddressFamily.Unspecified && connectInfo.ip_family != (short) r.AddressFamily)
                     continue;
 
-                // Stays null unless a local address rule is present, so the local port check below
-                // rejects the rule when it names a local port but no local address.
-                IPEndPoint localEndpoint = null;
+                // Taken from the connection whenever it has a local address, so the local port
+                // check below also works for a rule that names a local port but no local address.
+                IPEndPoint localEndpoint = connectInfo.localAddress == null ? null : NFUtil.convertToIpEndpoint(connectInfo.localAddress);
                 if (r.TargetLocalAddress != null)
                 {
                     if (connectInfo.localAddress == null)
@@ -81,8 +81,6 @@ namespace NetworkFilterRules
                 if (!(r.TargetRemotePort.IsAny || connectInfo.remoteAddress != null && remoteEndpoint != null && r.TargetRemotePort.IsInRange((ushort) remoteEndpoint.Port)))
                     continue;
 
-                // Relies on localEndpoint being set above; a rule with a local port but no local
-                // address never matches here.
                 if (!r.TargetLocalPort.IsAny && (connectInfo.localAddress == null || localEndpoint == null || !r.TargetLocalPort.IsInRange((ushort)localEndpoint.Port)))
                     continue;
 
