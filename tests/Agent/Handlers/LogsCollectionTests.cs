@@ -75,6 +75,31 @@ namespace Tests.Agent.Handlers
         }
 
         /// <summary>
+        /// A support request that arrives while the user's collection runs is ignored: the user's
+        /// run keeps its mode, and so still reports its end to the UI.
+        /// </summary>
+        [Fact]
+        public async Task ASupportRequestDuringTheUsersCollectionLeavesItsEndToTheUi()
+        {
+            using var agent = await AgentHandlers.StartAsync();
+            string profileDir = Directory.CreateTempSubdirectory("profile").FullName;
+            agent.Device.Answer("get_UserProfileDir", profileDir).Answer("get_DeviceId", "device1").Answer("get_TenantId", "acme");
+            agent.Profiles.SetUserProfileDir(profileDir);
+            agent.Profiles.SetCurrentUserProfile(new UserProfile { UserID = "u1" });
+            var ui = await agent.ConnectUiAsync();
+
+            Task users = agent.LogsCollection.CollectLogs(new CollectLogsArgs { LogsMode = LogsCollectionMode.CliTroubleshoot });
+            await agent.LogsCollection.CollectLogs(new CollectLogsArgs
+                { LogsMode = LogsCollectionMode.AutoLogsCollectionWithSupportTicket, LogsRequest = new CollectLogsRequest { RequestId = "r1" } });
+            await users;
+
+            var end = (LogsCollectionCompletedArgs)(await ui.Callbacks.Called("OnLogsCollectionCompleted"))[0];
+            Assert.Equal(LogCollectionCompletedStatus.Failed, end.LogCollectionCompletedStatus);
+            Assert.StartsWith("acme-", end.FileName);
+            Directory.Delete(profileDir, true);
+        }
+
+        /// <summary>
         /// The run's last steps as RunCollection takes them: the collected files zipped under the
         /// run's timestamp, the zip copied to the collected-logs folder and wrapped in an outer
         /// archive there.
