@@ -352,7 +352,7 @@ namespace UrlFiltering.Firefly
             try
             {
                 // A failure to register is logged with its status code and rethrown to the caller.
-                b.vVPIN6nrJkO();
+                b.vVPIN6nrJkO(this);
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
