@@ -248,8 +248,8 @@ namespace AgentEnvironment
             var newAppConfigContent = new ExpandoObject();
             foreach (var config in AppConfigJson)
             {
-                // Only a suffix that ends a host name is replaced, so other text containing it
-                // stays.
+                // Only a suffix that ends the host of a URL or of a bare host name is replaced, so
+                // the same text in a file path, a URL path or a mail address stays.
                 newAppConfigContent.TryAdd(config.Key, config.Value is string text ? ReplaceEnvSuffix(text, sourceEnv, targetEnv) : config.Value);
             }
             File.WriteAllText(AppConfigFile, JsonConvert.SerializeObject(newAppConfigContent, Formatting.Indented));
@@ -365,7 +365,9 @@ namespace AgentEnvironment
         
         private static string ReplaceEnvSuffix(string text, string source, string target)
         {
-            return Regex.Replace(text, Regex.Escape(source) + "(?![A-Za-z0-9.-])", target);
+            // Anchored at the start: the value is a bare host name or a URL, and only the end of
+            // its host (before a port, path, query or fragment) is switched.
+            return Regex.Replace(text, @"^((?:[A-Za-z][A-Za-z0-9+.-]*://(?:[^/?#@]*@)?)?[A-Za-z0-9.-]*)" + Regex.Escape(source) + "(?=$|[:/?#])", "${1}" + target);
         }
 
         public static void PrintHelp()
