@@ -421,7 +421,10 @@ public class EnvironmentCommand
     {
         if (value is not string text)
             return value;
-        return Regex.Replace(text, Regex.Escape(source) + "(?![A-Za-z0-9.-])", target.Replace("$", "$$"));
+        // Anchored at the start: the value is a bare host name or a URL, and only the end of its
+        // host (before a port, path, query or fragment) is switched, so the same text in a file
+        // path, a URL path or a mail address stays.
+        return Regex.Replace(text, @"^((?:[A-Za-z][A-Za-z0-9+.-]*://(?:[^/?#@]*@)?)?[A-Za-z0-9.-]*)" + Regex.Escape(source) + "(?=$|[:/?#])", "${1}" + target.Replace("$", "$$"));
     }
 
     public static void PrintUsage()
