@@ -1263,8 +1263,8 @@ namespace Updater
                 log.Info("Starting downgrade backup");
                 DowngradeConstants.EnsureWorkingDirectory(GetStateProductName());
                 string exportPath = GetExportFilePath();
-                // Any earlier export is deleted first so the new backup never mixes with stale
-                // files.
+                // Builds the export of the current configuration and writes it to exportPath, over
+                // any earlier export.
                 GetBackupExporter().DeleteDirectory(exportPath);
                 // An empty TargetVersion falls back to the TARGETVERSION call-type setting.
                 string targetVersion = string.IsNullOrWhiteSpace(productSettings.GetUpdaterParams().TargetVersion) ? productSettings.GetUpdaterParams().GetCallTypeSetting("TARGETVERSION") : productSettings.GetUpdaterParams().TargetVersion;
